@@ -1,0 +1,9 @@
+using Fenverel.Rooms;
+using Fenverel.Store.Presets;
+using Fenverel.Core.Loc;
+
+namespace Fenverel.Store
+{
+    /// <summary>Which of the three named rule sets an entry holds.</summary>
+    public enum PresetKind { Room, Tournament, BintRules }
+}

@@ -155,7 +155,7 @@ public sealed class BotPlanner
         List<int> pool = new();
         foreach (int k in hand)
             if ((SuitX.IsRed(Fenverel.Domain.Kc.Suit(k)) ? 1 : 0) == pref) pool.Add(k);
-        SolvedMelds es = MeldSolver.Best(pool, null, null, 0, 0, preferCommit: true);
+        SolvedMelds es = MeldSolver.Best(pool, null, null, 0, 0, preferCoverage: true);
         return es == null || es.CardCount < LeanCover ? -1 : pref;
     }
 
@@ -288,7 +288,7 @@ public sealed class BotPlanner
     public List<int> Candidates()
     {
         IReadOnlyList<int> hand = _s.Hands[_seat];
-        SolvedMelds best = MeldSolver.Best(hand, null, null, 0, 0, preferCommit: true);
+        SolvedMelds best = MeldSolver.Best(hand, null, null, 0, 0, preferCoverage: true);
 
         var melded = new HashSet<int>();
         if (best != null)
@@ -467,7 +467,7 @@ public sealed class BotPlanner
     private Cand Evaluate(int card, List<int> rest, bool descended)
     {
         // Under three cards no meld can form, so everything left is dead.
-        SolvedMelds best = rest.Count < 3 ? null : MeldSolver.Best(rest, null, null, 0, 0, preferCommit: true);
+        SolvedMelds best = rest.Count < 3 ? null : MeldSolver.Best(rest, null, null, 0, 0, preferCoverage: true);
         var melded = new HashSet<int>();
         if (best != null)
             foreach (IReadOnlyList<int> g in best.Groups)
@@ -489,7 +489,7 @@ public sealed class BotPlanner
             int floor = _s.Config.MinDescentRuns;
             // The second solve requires the configured minimum of runs and does not prefer
             // commitment; its Value becomes D2, the descent distance Score rewards.
-            SolvedMelds d2 = MeldSolver.Best(rest, null, null, floor, 0, preferCommit: false);
+            SolvedMelds d2 = MeldSolver.Best(rest, null, null, floor, 0, preferCoverage: false);
             if (d2 != null)
             {
                 cand.D2 = d2.Value;
@@ -565,17 +565,17 @@ public sealed class BotPlanner
             var test = new List<int>(c.Rest) { id };
             // Every face costs at least one full solve, and up to three, which is why PickDiscard
             // limits the faces from the remaining budget.
-            SolvedMelds full = MeldSolver.Best(test, null, null, 0, 0, preferCommit: true);
+            SolvedMelds full = MeldSolver.Best(test, null, null, 0, 0, preferCoverage: true);
             int ra = full == null ? 0 : full.CardCount;
 
             int gain = 0;
             // Finish: the solver melds the whole hand with the required runs.
-            if (!descended && ra >= c.Rest.Count && MeldSolver.Best(test, null, null, _s.Config.MinDescentRuns, 0, preferCommit: true) != null)
+            if (!descended && ra >= c.Rest.Count && MeldSolver.Best(test, null, null, _s.Config.MinDescentRuns, 0, preferCoverage: true) != null)
                 gain = GainFinish;
             // Descend: D2 plus the card must reach the descent.
             if (gain == 0 && !descended && !_chase && ra >= 8 && c.D2 + DescentReach >= _s.RequiredDescent
                 && MeldSolver.Best(test, id, FenverelRules.TwinsIn(c.Rest, id),
-                    _s.Config.MinDescentRuns, _s.RequiredDescent, preferCommit: false) != null)
+                    _s.Config.MinDescentRuns, _s.RequiredDescent, preferCoverage: false) != null)
                 gain = GainDescent;
             if (gain == 0)
             {

@@ -469,7 +469,7 @@ public sealed class FenverelRules : IGameRules<FenverelState, FenverelMove, Fenv
         {
             return false; // only a descended seat's discard may be taken
         }
-        return MeldSolver.Best(Lists.Append(hand, top), top, null, 0, 0, throughControl: false) is not null;
+        return MeldSolver.Best(Lists.Append(hand, top), top, null, 0, 0, preferCoverage: false) is not null;
     }
 
     /// <summary>
@@ -490,7 +490,7 @@ public sealed class FenverelRules : IGameRules<FenverelState, FenverelMove, Fenv
         // Looks for the highest-valued solution covering every card of keep but one, never leaving
         // out the top card or its twins.
         SolvedMelds? solved = KeepingOneWhole(keep, p => MeldSolver.Best(p, top, twins, s.Config.MinDescentRuns, 0,
-                                                                         throughControl: true), pool);
+                                                                         preferCoverage: true), pool);
         if (solved is null || solved.CardCount != keep.Length - 1)
         {
             return null;
@@ -623,7 +623,7 @@ public sealed class FenverelRules : IGameRules<FenverelState, FenverelMove, Fenv
             }
             // Searches the pile with no required card, no twins and no value floor; IsLegal
             // applies the real minimums inside Check.
-            SolvedMelds? solved = MeldSolver.Best(cover, null, null, s.Config.MinDescentRuns, 0, throughControl: true);
+            SolvedMelds? solved = MeldSolver.Best(cover, null, null, s.Config.MinDescentRuns, 0, preferCoverage: true);
             if (solved is null)
             {
                 continue;
@@ -651,7 +651,7 @@ public sealed class FenverelRules : IGameRules<FenverelState, FenverelMove, Fenv
                             rest.Add(c);
                         }
                     }
-                    SolvedMelds? shed = MeldSolver.Best(rest, null, null, s.Config.MinDescentRuns, 0, throughControl: true);
+                    SolvedMelds? shed = MeldSolver.Best(rest, null, null, s.Config.MinDescentRuns, 0, preferCoverage: true);
                     HandPlan? plan2 = shed is null ? null : Check(shed.Groups);
                     if (plan2 is not null)
                     {

@@ -294,7 +294,7 @@ namespace Fenverel.Domain {
     /// </summary>
     public int? GreedOwner => ShofohSeat ?? RoundWinner;
 
-    public HandTier RequiredHandTier => ShofohTier ?? HandTier.None;
+    public HandTier RequiredHandTier => ShofohTier ?? HandTier.Plain;
 
     /// A new player's descent must meet this much to be above water.
     public int DescentBar {

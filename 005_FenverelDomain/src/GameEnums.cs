@@ -1,6 +1,6 @@
 /*
- * Declares the shared enumerations for suits, meld kinds, round endings, hand tiers and turn
- * phases.
+ * Declares the shared enumerations for suits, meld kinds, round endings and turn phases (HandTier
+ * is in HandTier.cs).
  */
 namespace Fenverel.Domain;
 
@@ -9,8 +9,6 @@ public enum Suit { Spade, Heart, Diamond, Club }
 public enum MeldKind { Set, Run }
 
 public enum RoundEnding { Dead, Kan, Hand, Shofoh }
-
-public enum HandTier { Plain, Color, Suit }
 
 public enum TurnPhase
 {

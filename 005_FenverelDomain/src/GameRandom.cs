@@ -8,11 +8,6 @@ using System.Collections.Generic;
 
 namespace Fenverel.Domain
 {
-    /// <summary>
-    /// What a hand ended as.
-    /// </summary>
-    public enum GameOutcomeKind { None, Concede, Kan, Shofoh }
-
     public sealed class GameOutcome : IEquatable<GameOutcome>
     {
         public GameOutcomeKind Kind { get; }

@@ -382,6 +382,4 @@ namespace Fenverel.Domain
         public override bool Equals(object obj) => Equals(obj as FinalRoundGuide);
         public override int GetHashCode() => Seat * 31 + Place + Lists.Hash(Totals);
     }
-
-    public enum GuideVerdict { Certain, Conditional, NotEnough }
 }

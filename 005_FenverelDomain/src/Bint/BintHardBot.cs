@@ -300,8 +300,8 @@ namespace Fenverel.Domain.Bint
                 int me = v.Me;
                 var known = new bool[52];
                 // Cards this seat passed are known to be with the receiver once passing is over
-                // and the pass direction is not Keep.
-                if (v.Dir != PassDir.Keep && (v.Phase == BintPhase.Window || v.Phase == BintPhase.Play))
+                // and the pass direction is not None.
+                if (v.Dir != PassDir.None && (v.Phase == BintPhase.Window || v.Phase == BintPhase.Play))
                 {
                     int target = BintRules.PassTarget(v.N, me, v.Dir);
                     if (target != me)

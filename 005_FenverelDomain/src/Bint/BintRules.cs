@@ -644,7 +644,7 @@ public static class BintRules
             // their cards or asks.
             if (collector >= 0)
             {
-                sr.Kind = i == collector ? RoundKind.Collection : RoundKind.CollectionVictim;
+                sr.Kind = i == collector ? RoundKind.Collector : RoundKind.Collected;
                 sr.Delta = i == collector ? -o.CollectionPoints : o.CollectionPoints;
             }
             else if (sr.Minus)
@@ -670,7 +670,7 @@ public static class BintRules
             }
             else
             {
-                sr.Kind = sr.CardPoints == 0 ? RoundKind.Zero : RoundKind.Normal;
+                sr.Kind = sr.CardPoints == 0 ? RoundKind.ZeroPoints : RoundKind.Normal;
                 sr.Delta = sr.CardPoints;
             }
             result.Seats[i] = sr;

@@ -77,7 +77,7 @@ namespace Fenverel.Core.Voice
             // this call takes the next number as its own.
             Disconnect();
             var gen = ++_generation;
-            Emit(new VoiceSnapshot(VoiceLink.Joining, false, null, null));
+            Emit(new VoiceSnapshot(VoiceLink.Connecting, false, null, null));
 
             var room = new Room();
             _room = room;
@@ -149,7 +149,7 @@ namespace Fenverel.Core.Voice
             if (speakers != null)
                 foreach (var p in speakers)
                     if (p != null) ids.Add(p.Identity);
-            Emit(Current.With(speakers: ids));
+            Emit(Current.With(speaking: ids));
         }
 
         private void OnDisconnected(Room room)
@@ -255,7 +255,7 @@ namespace Fenverel.Core.Voice
             var room = _room;
             // With no connection the wish is cleared too, so it does not linger into the next
             // session.
-            if (room == null || !Current.Connected) { MicWanted = false; return Refuse(MicFailure.NoConnection); }
+            if (room == null || !Current.Connected) { MicWanted = false; return Refuse(MicFailure.NotConnected); }
             // Turning the mic off is synchronous and always reports success.
             if (!on) { CloseMic(); Emit(Current.With(micOn: false)); return true; }
             if (_micTrack != null) return true;
@@ -275,7 +275,7 @@ namespace Fenverel.Core.Voice
                 }
                 // The session changed while the prompt was up. Nothing has been built yet, so
                 // refusing is enough.
-                if (gen != _generation || room != _room) return Refuse(MicFailure.NoConnection);
+                if (gen != _generation || room != _room) return Refuse(MicFailure.NotConnected);
                 // The user may have toggled off while the permission prompt
                 // was up; publishing now would switch the mic back on.
                 if (!MicWanted) { Emit(Current.With(micOn: false)); return Refuse(MicFailure.Cancelled); }
@@ -306,7 +306,7 @@ namespace Fenverel.Core.Voice
                 if (gen != _generation || room != _room)
                 {
                     mic.Dispose();
-                    return Refuse(MicFailure.NoConnection);
+                    return Refuse(MicFailure.NotConnected);
                 }
                 if (pub.IsError)
                 {
@@ -315,7 +315,7 @@ namespace Fenverel.Core.Voice
                     mic.Dispose();
                     DestroyMicHost();
                     Emit(Current.With(micOn: false));
-                    return Refuse(MicFailure.PublishRefused);
+                    return Refuse(MicFailure.Failed);
                 }
                 // The user switched off during the publish, so the track that was just published
                 // is withdrawn.
@@ -344,7 +344,7 @@ namespace Fenverel.Core.Voice
                 MicWanted = false;
                 CloseMic();
                 Emit(Current.With(micOn: false));
-                return Refuse(MicFailure.PublishRefused);
+                return Refuse(MicFailure.Failed);
             }
             finally
             {

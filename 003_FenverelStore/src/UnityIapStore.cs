@@ -12,7 +12,6 @@
 using System;
 using System.Collections.Generic;
 using Fenverel.Shell.Data;
-using Fenverel.Shell.Util;
 using UnityEngine;
 using UnityEngine.Purchasing;
 
@@ -39,6 +38,7 @@ namespace Fenverel.Store {
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Register() {
+            Iap.Factory = () => new UnityIapStore();
         }
 
         /// <summary>
@@ -269,14 +269,14 @@ namespace Fenverel.Store {
             Start();
             // False after ConnectWaitSeconds without both a connection and a catalogue.
             if (!await WaitReady()) {
-                return new IapResult(IapOutcome.Failed);
+                return new IapResult(IapOutcome.Unavailable);
             }
 
             Product product = _store.GetProductById(productId);
             // An id missing from the catalogue, or one the store marks unavailable, fails without
             // opening a purchase.
             if (product == null || !product.availableToPurchase) {
-                return new IapResult(IapOutcome.Failed);
+                return new IapResult(IapOutcome.Unavailable);
             }
 
             // The account the server grants to is written into the signed transaction
@@ -348,15 +348,15 @@ namespace Fenverel.Store {
 
         private void OnPurchaseFailed(FailedOrder order) {
             // Example: UserCancelled gives Cancelled and is not logged; any reason not listed
-            // gives Failed and is logged.
+            // gives Unavailable and is logged.
             IapOutcome outcome = order.FailureReason switch
                                  {
                                      PurchaseFailureReason.ExistingPurchasePending => IapOutcome.Pending,
                                      PurchaseFailureReason.UserCancelled => IapOutcome.Cancelled,
-                                     _ => IapOutcome.Failed,
+                                     _ => IapOutcome.Unavailable,
                                  };
 
-            if (outcome == IapOutcome.Failed) {
+            if (outcome == IapOutcome.Unavailable) {
                 Debug.LogWarning("[IAP] purchase failed: " + order.FailureReason + " " + order.Details);
             }
 
@@ -389,7 +389,7 @@ namespace Fenverel.Store {
                 (IapVerdict verdict, IapGrant grant, string error) = await IapVerifier.Verify(ReceiptOf(order, productId));
 
                 switch (verdict) {
-                    case IapVerdict.Settled:
+                    case IapVerdict.Granted:
                         // Removes any held copy so RetryHeld does not submit a settled order
                         // again.
                         Release(key);
@@ -408,15 +408,15 @@ namespace Fenverel.Store {
                         Finish(productId, new IapResult(IapOutcome.Granted, grant));
 
                         break;
-                    case IapVerdict.RetryLater:
-                        // RetryLater and NotYet both keep the order for retry; they differ only in
-                        // the outcome the buyer sees, Unavailable versus Held.
+                    case IapVerdict.SignedOut:
+                        // SignedOut and Offline both keep the order for retry; they differ only in
+                        // the outcome the buyer sees, SignInRequired versus Offline.
                         Hold(order, key);
-                        Finish(productId, new IapResult(IapOutcome.Unavailable));
+                        Finish(productId, new IapResult(IapOutcome.SignInRequired));
                         break;
-                    case IapVerdict.NotYet:
+                    case IapVerdict.Offline:
                         Hold(order, key);
-                        Finish(productId, new IapResult(IapOutcome.Held));
+                        Finish(productId, new IapResult(IapOutcome.Offline));
                         break;
                     case IapVerdict.Rejected:
                         // The server proved it invalid - retrying the same proof changes
@@ -429,18 +429,19 @@ namespace Fenverel.Store {
 
                         Finish(productId, new IapResult(IapOutcome.Rejected, null, error));
                         break;
-                    // Any other verdict leaves the order neither held nor confirmed.
+                    // The remaining verdict, OtherAccount (the account that paid holds it), leaves
+                    // the order neither held nor confirmed.
                     default:
                         Release(key);
-                        Finish(productId, new IapResult(IapOutcome.Unknown, null, error));
+                        Finish(productId, new IapResult(IapOutcome.OtherAccount, null, error));
                         break;
                 }
             } catch (Exception exception) {
                 Debug.LogWarning("[IAP] verify: " + exception.Message);
-                // A thrown verification is treated like NotYet: the order is held and the buyer
-                // sees Held.
+                // A thrown verification is treated like Offline: the order is held and the buyer
+                // sees Offline.
                 Hold(order, key);
-                Finish(productId, new IapResult(IapOutcome.Held));
+                Finish(productId, new IapResult(IapOutcome.Offline));
             } finally {
                 // Runs after Hold as well, so a later RetryHeld can process the same key again.
                 _inflight.Remove(key);

@@ -17,8 +17,9 @@ namespace Fenverel.Core.App
         /// <summary>The store's version code.</summary>
         public const int Build = 65;
 
-        /// <summary>Platform-specific manifest additions: none.</summary>
-        public static string Platform => null;
+        /// <summary>The platform name the server keys its version policy and headers by.</summary>
+        public static string Platform => Application.platform == RuntimePlatform.IPhonePlayer ? "ios"
+            : Application.platform == RuntimePlatform.Android ? "android" : "other";
 
         /// <summary>
         /// Zero until the first read and always positive after it, since both Build and any

@@ -848,6 +848,11 @@ namespace Fenverel.Core.Audio
                     // Shares the hand-call clip.
                     return new CueSpec(One("jingle_hand"), 0.85f, Haptic.Medium, 0f, 0.3f, ducks: true);
                 case Cue.BintFasl: return new CueSpec(One("bint_fasl"), 0.85f, Haptic.Medium, 0f, 0.3f, ducks: true);
+
+                // Majlis mic request and grant, and the whoosh of a scene or page change.
+                case Cue.MicRequest: return new CueSpec(One("mic_request"), 0.8f, Haptic.Light, 0.02f, 0.2f);
+                case Cue.MicGranted: return new CueSpec(One("mic_granted"), 0.85f, Haptic.Success, 0f, 0.2f);
+                case Cue.SceneWhoosh: return new CueSpec(One("scene_whoosh"), 0.7f, Haptic.None, 0.03f, 0.2f);
                 default:
                     // A cue with no case plays nothing and gives no haptic, and it still gets a
                     // valid spec, not an error.

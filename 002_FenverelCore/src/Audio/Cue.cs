@@ -58,5 +58,8 @@ namespace Fenverel.Core.Audio
         /// </summary>
         ClockWarnLast,
         FinishSlam,
+        MicRequest,
+        MicGranted,
+        SceneWhoosh,
     }
 }

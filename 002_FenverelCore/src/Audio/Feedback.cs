@@ -33,7 +33,7 @@ namespace Fenverel.Core.Audio
         /// <summary>
         /// One shared generator for clip choice, pitch and volume variation.
         /// </summary>
-        private static readonly Random Rng = new();
+        private static readonly System.Random Rng = new();
 
         public static Func<bool> SoundOn = () => true;
         public static Func<bool> HapticsOn = () => true;
@@ -97,7 +97,7 @@ namespace Fenverel.Core.Audio
         // reported and swallowed — feedback is trimming around an action that already
         // happened, and a problem with its sound must not become a problem with its
         // result.
-        public static void Play(Cue cue)
+        public static void Play(this Cue cue)
         {
             if (cue == Cue.None)
                 return;

@@ -454,7 +454,7 @@ namespace Fenverel.Core.Net
                 case 400: case 422: return ApiFailure.Validation;
                 case 401: return ApiFailure.Unauthorized;
                 case 403: return ApiFailure.Forbidden;
-                case 404: return ApiFailure.NotFound;
+                case 404: case 410: return ApiFailure.NotFound;
                 case 409: return ApiFailure.Conflict;
                 case 429: return ApiFailure.RateLimited;
                 case 426: return ApiFailure.UpgradeRequired;

@@ -21,7 +21,7 @@ namespace Fenverel.Core.Net
         /// <summary>
         /// Replies built here carry no raw text, are never stale and have a default fetch time.
         /// </summary>
-        public ApiResult(ApiFailure failure, long status, object body, string key)
+        public ApiResult(ApiFailure failure, long status = 0, object body = null, string key = null)
             : this(failure, status, body, key, null, false, default) { }
 
         internal ApiResult(ApiFailure failure, long status, object body, string key, string text, bool stale, DateTime fetchedAt)

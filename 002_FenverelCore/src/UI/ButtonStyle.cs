@@ -11,6 +11,8 @@ namespace Fenverel.Core.UI
         Ghost,
         White,
         Danger,
-        DangerOutline
+        DangerOutline,
+        Gold,
+        Success
     }
 }

@@ -35,7 +35,7 @@ namespace Fenverel.Core.UI {
         private static readonly Texture2D[] _roundShadows = new Texture2D[ShadowLevels + 1];
 
         /// Absolutely-position in a Relative parent.
-        public static T Abs<T>(T e, float x, float y, float w, float h) where T : VisualElement {
+        public static T Abs<T>(this T e, float x, float y, float w, float h) where T : VisualElement {
             // Only sets offsets, so the parent must be positioned for these coordinates to mean
             // anything.
             e.style.position = Position.Absolute;
@@ -45,7 +45,7 @@ namespace Fenverel.Core.UI {
         /// <summary>
         /// Like Abs but leaves size to the content or to later styles.
         /// </summary>
-        public static T At<T>(T e, float x, float y) where T : VisualElement {
+        public static T At<T>(this T e, float x, float y) where T : VisualElement {
             e.style.position = Position.Absolute;
             e.style.left = x; e.style.top = y;
             return e;
@@ -53,7 +53,13 @@ namespace Fenverel.Core.UI {
         /// <summary>
         /// Pins all four edges to zero so the element covers its parent whatever the parent's size.
         /// </summary>
-        public static T Fill<T>(T e) where T : VisualElement {
+        /// <summary>Fixed width and height in the flow, without absolute placement.</summary>
+        public static T Fixed<T>(this T e, float w, float h) where T : VisualElement {
+            e.style.width = w;
+            e.style.height = h;
+            return e;
+        }
+        public static T Fill<T>(this T e) where T : VisualElement {
             e.style.position = Position.Absolute;
             e.style.left = 0; e.style.top = 0; e.style.right = 0; e.style.bottom = 0;
             return e;
@@ -65,7 +71,7 @@ namespace Fenverel.Core.UI {
             if (name != null) e.name = name;
             return e;
         }
-        public static VisualElement Solid(Color fill, float radius, Color? stroke = null, float strokeWidth = 1) {
+        public static VisualElement Solid(Color fill, float radius = 0f, Color? stroke = null, float strokeWidth = 1) {
             var e = Box();
             e.style.backgroundColor = fill;
             Radius(e, radius);
@@ -74,7 +80,7 @@ namespace Fenverel.Core.UI {
             if (stroke is Color s) Border(e, s, strokeWidth);
             return e;
         }
-        public static void Radius(VisualElement e, float r) {
+        public static void Radius(this VisualElement e, float r) {
             // A radius of 100 or more means a pill that tracks its own size.
             if (r >= 100) {
                 // Registering once per element matters: a second registration would be ignored by
@@ -113,7 +119,7 @@ namespace Fenverel.Core.UI {
             e.style.borderBottomLeftRadius = r;
             e.style.borderBottomRightRadius = r;
         }
-        public static void Border(VisualElement e, Color c, float w) {
+        public static void Border(this VisualElement e, Color c, float w = 1f) {
             e.style.borderTopColor = c; e.style.borderBottomColor = c; e.style.borderLeftColor = c; e.style.borderRightColor = c;
             e.style.borderTopWidth = w; e.style.borderBottomWidth = w; e.style.borderLeftWidth = w; e.style.borderRightWidth = w;
         }
@@ -333,7 +339,7 @@ namespace Fenverel.Core.UI {
         /// DisplayStyle.None removes the element from layout as well as from view, unlike zero
         /// opacity.
         /// </summary>
-        public static void Show(VisualElement e, bool visible) => e.style.display = visible ? DisplayStyle.Flex : DisplayStyle.None;
+        public static void Show(this VisualElement e, bool visible) => e.style.display = visible ? DisplayStyle.Flex : DisplayStyle.None;
     }
 
     /// <summary>Calm ambient field: two slow colour blooms and a handful of motes drifting upward and twinkling in, mounted over a scene. Construct, then let the host start it through its managed-tween funnel.</summary>

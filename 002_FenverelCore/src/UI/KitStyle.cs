@@ -35,7 +35,7 @@ namespace Fenverel.Core.UI
 		/// Declared as an extension so any token can be re-tinted inline, as in
 		/// Gold500.WithAlpha(0.5f).
 		/// </summary>
-		public static Color WithAlpha(this Color c, float a) => new Color(c.r, c.g, c.b, a);
+		public static Color WithAlpha(this Color c, float a = 1f) => new Color(c.r, c.g, c.b, a);
 
 		// Surfaces
 		public static readonly Color BgDeep = Hex(0x12050d);     // --bg-deep
@@ -98,11 +98,10 @@ namespace Fenverel.Core.UI
 	public static class KkFonts
 	{
 		/// <summary>
-		/// Both arrays are indexed by the KkFont value cast to int, so every member passed to Set
-		/// must lie in 0–11.
+		/// Both arrays are indexed by the KkFont value cast to int, one slot per member.
 		/// </summary>
-		static readonly FontDefinition[] Definitions = new FontDefinition[12];
-		static readonly Font[] Fonts = new Font[12];
+		static readonly FontDefinition[] Definitions = new FontDefinition[System.Enum.GetValues(typeof(KkFont)).Length];
+		static readonly Font[] Fonts = new Font[Definitions.Length];
 
 		/// <summary>
 		/// Must run before any screen calls Get or Raw; until then those return a default
@@ -125,6 +124,65 @@ namespace Fenverel.Core.UI
 
 			Set(KkFont.Cairo, assets.Font("Cairo-600"));
 			Set(KkFont.CairoBold, assets.Font("Cairo-700"));
+
+			Set(KkFont.BodyLight, assets.Font("Vazirmatn-300"));
+			Set(KkFont.BodySemiBold, assets.Font("Vazirmatn-600"));
+			Set(KkFont.BodyBlack, assets.Font("Vazirmatn-900"));
+
+			Set(KkFont.Mono, assets.Font("JetBrainsMono-400"));
+			Set(KkFont.MonoBold, assets.Font("JetBrainsMono-700"));
+			Set(KkFont.Amiri, assets.Font("Amiri-400"));
+			Set(KkFont.Schluber, assets.Font("Schluber-400"));
+			Set(KkFont.Rajdhani, assets.Font("Rajdhani-400"));
+			Set(KkFont.RajdhaniMedium, assets.Font("Rajdhani-500"));
+			Set(KkFont.RajdhaniSemiBold, assets.Font("Rajdhani-600"));
+			Set(KkFont.RajdhaniBold, assets.Font("Rajdhani-700"));
+			Set(KkFont.Nunito, assets.Font("Nunito-400"));
+			Set(KkFont.NunitoSemi, assets.Font("Nunito-600"));
+			Set(KkFont.NunitoBold, assets.Font("Nunito-700"));
+			Set(KkFont.NunitoSans, assets.Font("NunitoSans-400"));
+			Set(KkFont.Hebrew400, assets.Font("Hebrew-400"));
+			Set(KkFont.Hebrew500, assets.Font("Hebrew-500"));
+			Set(KkFont.Hebrew700, assets.Font("Hebrew-700"));
+			Set(KkFont.Hebrew800, assets.Font("Hebrew-800"));
+			Set(KkFont.Hebrew900, assets.Font("Hebrew-900"));
+			Set(KkFont.NotoRegular, assets.Font("Noto-400"));
+			Set(KkFont.NotoBold, assets.Font("Noto-700"));
+			Set(KkFont.NotoExtraBold, assets.Font("Noto-800"));
+			Set(KkFont.NotoBlack, assets.Font("Noto-900"));
+			Set(KkFont.SC400, assets.Font("SC-400"));
+			Set(KkFont.SC500, assets.Font("SC-500"));
+			Set(KkFont.SC700, assets.Font("SC-700"));
+			Set(KkFont.Exo, assets.Font("Exo-400"));
+			Set(KkFont.ExoBold, assets.Font("Exo-700"));
+			Set(KkFont.PushPlayLight, assets.Font("PushPlay-300"));
+			Set(KkFont.PushPlayRegular, assets.Font("PushPlay-400"));
+			Set(KkFont.PushPlayMedium, assets.Font("PushPlay-500"));
+			Set(KkFont.PushPlayBold, assets.Font("PushPlay-700"));
+			Set(KkFont.MusticaRegular, assets.Font("Mustica-400"));
+			Set(KkFont.MusticaSemibold, assets.Font("Mustica-600"));
+			Set(KkFont.MusticaBold, assets.Font("Mustica-700"));
+			Set(KkFont.MusticaBlack, assets.Font("Mustica-900"));
+			Set(KkFont.QuicksandBold, assets.Font("Quicksand-700"));
+			Set(KkFont.Kufam, assets.Font("Kufam-400"));
+			Set(KkFont.SemiBoldKufam, assets.Font("Kufam-600"));
+			Set(KkFont.BoldKufam, assets.Font("Kufam-700"));
+			Set(KkFont.Serif, assets.Font("Serif-400"));
+			Set(KkFont.SerifBold, assets.Font("Serif-700"));
+			Set(KkFont.Serif800, assets.Font("Serif-800"));
+			Set(KkFont.SerifBlack, assets.Font("Serif-900"));
+			Set(KkFont.Rounded, assets.Font("Rounded-400"));
+			Set(KkFont.RoundedBold, assets.Font("Rounded-700"));
+			Set(KkFont.Bubble, assets.Font("Bubble-400"));
+			Set(KkFont.BubbleBold, assets.Font("Bubble-700"));
+			Set(KkFont.Comic, assets.Font("Comic-400"));
+			Set(KkFont.Mane, assets.Font("Mane-400"));
+			Set(KkFont.Neue, assets.Font("Neue-400"));
+			Set(KkFont.Rozha, assets.Font("Rozha-400"));
+			Set(KkFont.Fredoka, assets.Font("Fredoka-400"));
+			Set(KkFont.Norse, assets.Font("Norse-400"));
+			Set(KkFont.UrbanistBlack, assets.Font("Urbanist-900"));
+			Set(KkFont.MontBold, assets.Font("Mont-700"));
 		}
 
 		static void Set(KkFont font, Font asset)

@@ -47,7 +47,7 @@ namespace Fenverel.Core.UI
 			generateVisualContent += Paint;
 		}
 
-		public KkBox Stroke(Color color, float width)
+		public KkBox Stroke(Color color, float width = 1f)
 		{
 			_stroke = color; _strokeWidth = width;
 			MarkDirtyRepaint();
@@ -69,7 +69,7 @@ namespace Fenverel.Core.UI
 		}
 
 		/// <summary>Multi-stop gradients with their own times (Burst wallet colours).</summary>
-		public KkBox Stops(Color[] colors, float[] times)
+		public KkBox Stops(Color[] colors, params float[] times)
 		{
 			_stopColors = colors;
 			_stopTimes = times;

@@ -34,7 +34,7 @@ namespace Fenverel.Core.UI
         /// <summary>The inner label — for callers that need to tint it post-construction.</summary>
         public Label Label => _label;
 
-        public KkButton(string text, Action onTap,
+        public KkButton(string text, Action onTap = null,
             ButtonStyle kind = ButtonStyle.Primary,
             float width = 120f, float height = 40f, float radius = 14f,
             float fontSize = 13f, KkFont font = KkFont.BodyBold,
@@ -130,6 +130,8 @@ namespace Fenverel.Core.UI
                 ButtonStyle.Danger => KkColors.StateDanger,
                 ButtonStyle.White => Color.white,
                 ButtonStyle.Secondary => KkColors.GlassFillStrong,
+                ButtonStyle.Gold => KkColors.Gold500,
+                ButtonStyle.Success => KkColors.StateSuccess,
                 _ => new Color(0, 0, 0, 0),
             };
             switch (s)
@@ -149,7 +151,7 @@ namespace Fenverel.Core.UI
             _label.style.color = s switch
             {
                 ButtonStyle.DangerOutline => KkColors.StateDanger,
-                ButtonStyle.White => KkColors.Plum,
+                ButtonStyle.White or ButtonStyle.Gold => KkColors.Plum,
                 ButtonStyle.Ghost => KkColors.Gold300,
                 _ => KkColors.TextPrimary,
             };

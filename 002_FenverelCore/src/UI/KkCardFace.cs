@@ -22,7 +22,7 @@ namespace Fenverel.Core.UI
             style.height = height;
 
             // Soft drop shadow behind the card.
-            Add(Kk.Shadow(0, 0, width, height, spread: 6 * scale, offsetY: 4 * scale,
+            Add(Kk.Shadow(0, 0, width, height, radius: 6 * scale, offsetY: 4 * scale,
                           opacity: 0.45f, blur: 8 * scale));
 
             // White card body with a thin dark border.

@@ -63,7 +63,7 @@ namespace Fenverel.Core.UI
             _changed?.Invoke(_value);
         }
 
-        public void Apply(bool value, bool animate)
+        public void Apply(bool value, bool animate = true)
         {
             _value = value;
             // The knob sits at left 3 when off and at left 21 when on. With a 20-wide knob in the
@@ -454,7 +454,7 @@ namespace Fenverel.Core.UI
         // its own border, sitting on top of our glass container. This strips all that,
         // descends into the translucent inner input, and replaces the uncolourable
         // virtual-keyboard caret with a visible coral one. Shared by every themed input.
-        public static void StyleInput(TextField field, float size, bool ltr)
+        public static void StyleInput(TextField field, float size = 14f, bool ltr = false)
         {
             // Finds the inner input element by its USS class. If none is found, only the outer
             // field styles below are applied.

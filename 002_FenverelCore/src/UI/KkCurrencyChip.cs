@@ -35,7 +35,7 @@ namespace Fenverel.Core.UI
         // The currency icon — used as the flight destination.
         public VisualElement IconElement => _icon;
 
-        public KkCurrencyChip(bool gem, Action onTap, bool night = false)
+        public KkCurrencyChip(bool gem, Action onTap = null, bool night = false)
         {
             // RowReverse puts the wallet at the right end and the currency icon at the left end in
             // the night variant.
@@ -62,7 +62,7 @@ namespace Fenverel.Core.UI
             }
             Add(wallet);
             Add(KkUi.Gap(night ? 8 : 6));
-            _amount = Kk.Text("—", night ? 15 : 14, night ? KkFont.BodyBold : KkFont.Display, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            _amount = Kk.Text("—", night ? 15 : 14, night ? KkFont.BodyBold : KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             // Forced left-to-right so digit groups keep their order under a right-to-left locale.
             _amount.languageDirection = LanguageDirection.LTR;
             _amount.style.unityTextAlign = TextAnchor.MiddleCenter;
@@ -99,7 +99,7 @@ namespace Fenverel.Core.UI
         }
 
         // Entrance reveal: count up from 0 with a small delay (used by the remount intro).
-        public void Intro(long value, float delay)
+        public void Intro(long value, float delay = 0f)
         {
             // There is no equality check, so Intro always restarts. A later Set compares against
             // this target value, not against the number currently on screen.

@@ -75,7 +75,7 @@ namespace Fenverel.Core.UI
 
         /// <summary>Moves the title box to end at <paramref name="end"/> with the given
         /// top and height, keeping the trailing-box clearance that FitTitle applies.</summary>
-        public void TitleBox(float end, float top, float height)
+        public void TitleBox(float end, float top, float height = 44f)
         {
             _titleEnd = end;
             _titleTop = top;

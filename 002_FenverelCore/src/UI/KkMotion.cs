@@ -101,7 +101,7 @@ namespace Fenverel.Core.UI
 			return Tween.Custom(e, from, to, duration, SetOpacity, Soft(ease), 1, CycleMode.Restart, delay);
 		}
 
-		public static Tween ScaleTo(VisualElement e, float from, float to, float duration, float delay = 0f, Ease ease = Ease.OutBack)
+		public static Tween ScaleTo(VisualElement e, float from, float to, float duration = Fast, float delay = 0f, Ease ease = Ease.OutBack)
 		{
 			if (Reduced) from = to; // prefers-reduced-motion
 			e.style.scale = new Scale(new Vector2(from, from));
@@ -205,7 +205,7 @@ namespace Fenverel.Core.UI
 		}
 
 		/// <summary>Balance/counter count-up — CSS `bcTip`/`pbcStTip` (tooltip reveal) and `cntIn` (1.5s) space their count-ups out via animation-delay. Ticks only when the rounded value actually changes.</summary>
-		public static Tween CountUp(Label label, long from, long to, float duration, Func<long, string> format, float delay = 0f)
+		public static Tween CountUp(this Label label, long from, long to, float duration, Func<long, string> format, float delay = 0f)
 		{
 			// shown lives in the closure across frames, so format runs only when the rounded value
 			// changes rather than on every frame.

@@ -162,7 +162,7 @@ namespace Fenverel.Core.UI
             if (e.pointerId != _pointer || _cancelled) return;
 
             // Example: with Slop 10, the threshold is 100 squared pixels.
-            if ((e.position - _start).sqrMagnitude > Slop * Slop)
+            if (((Vector2)e.position - _start).sqrMagnitude > Slop * Slop)
             {
                 _cancelled = true;
                 // Release springs the button back immediately, so a drift reads as cancelled

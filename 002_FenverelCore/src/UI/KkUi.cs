@@ -42,7 +42,7 @@ namespace Fenverel.Core.UI
         /// Absolute placement given a design x and width, mirrored through
         /// <c>Kk.Dx</c> against <paramref name="parentWidth"/>.
         /// </summary>
-        public static T Place<T>(T e, float x, float y, float w, float h,
+        public static T Place<T>(this T e, float x, float y, float w, float h,
             float parentWidth = 844f) where T : VisualElement
             => Kk.Abs(e, Kk.Dx(x, w, parentWidth), y, w, h);
 
@@ -96,7 +96,7 @@ namespace Fenverel.Core.UI
 
         /// <summary>Apply the row direction to an element a builder already
         /// constructed.</summary>
-        public static void FigmaRow(VisualElement e)
+        public static void FigmaRow(this VisualElement e)
             => e.style.flexDirection = Loc.Loc.IsRtl ? FlexDirection.Row : FlexDirection.RowReverse;
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace Fenverel.Core.UI
         public static Align End => Loc.Loc.IsRtl ? Align.FlexEnd : Align.FlexStart;
 
         /// <summary>A fixed-size spacer.</summary>
-        public static VisualElement Gap(float w, float h = 0f)
+        public static VisualElement Gap(float w = 0f, float h = 0f)
         {
             var g = Kk.Box();
             g.style.width = w;
@@ -140,7 +140,7 @@ namespace Fenverel.Core.UI
         /// <summary>
         /// Panel with the theme's glass border.
         /// </summary>
-        public static VisualElement Glass(float radius, Color? fill = null, float stroke = 1f)
+        public static VisualElement Glass(float radius = 16f, Color? fill = null, float stroke = 1f)
             => Kk.Solid(fill ?? KkColors.GlassFill, radius, KkColors.GlassStroke, stroke);
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace Fenverel.Core.UI
             return wrap;
         }
 
-        public static VisualElement Icon(string name, float size)
+        public static VisualElement Icon(string name, float size = 16f)
         {
             // While Assets is unset, Tex gives null, and the result is an empty box of the
             // requested size rather than an exception.
@@ -296,7 +296,7 @@ namespace Fenverel.Core.UI
             return _glow = tex;
         }
 
-        public static void Rotate(VisualElement e, float degrees)
+        public static void Rotate(this VisualElement e, float degrees)
         {
             // The origin is pinned to the centre explicitly, so the turn happens about the
             // element's middle whatever origin was set before.

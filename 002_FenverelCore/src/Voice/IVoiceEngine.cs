@@ -218,12 +218,12 @@ namespace Fenverel.Core.Voice
 				return _opening.Awaitable;
 			}
 			// Turning the mic off succeeds whenever connected. Turning it on also needs DenyMic
-			// false, so connected with DenyMic gives Denied, and not connected gives Lost.
+			// false, so connected with DenyMic gives Denied, and not connected gives NotConnected.
 			bool ok = Current.Connected && (!on || !DenyMic);
 			if (!ok) MicWanted = false;
 			// LastMicFailure changes only for open requests; a close leaves the previous reason in
 			// place.
-			if (on) LastMicFailure = ok ? MicFailure.None : Current.Connected ? MicFailure.Denied : MicFailure.Lost;
+			if (on) LastMicFailure = ok ? MicFailure.None : Current.Connected ? MicFailure.Denied : MicFailure.NotConnected;
 			Emit(Current.With(micOn: ok && on));
 			return Result(ok);
 		}
@@ -237,10 +237,10 @@ namespace Fenverel.Core.Voice
 			// starts a new request instead of getting Busy.
 			_opening = null;
 			bool granted = MicWanted && Current.Connected && !DenyMic;
-			// Reasons are checked in order: a withdrawn intent reports Revoked before Lost or
+			// Reasons are checked in order: a withdrawn intent reports Cancelled before NotConnected or
 			// Denied.
-			LastMicFailure = !MicWanted ? MicFailure.Revoked
-				: !Current.Connected ? MicFailure.Lost : DenyMic ? MicFailure.Denied : MicFailure.None;
+			LastMicFailure = !MicWanted ? MicFailure.Cancelled
+				: !Current.Connected ? MicFailure.NotConnected : DenyMic ? MicFailure.Denied : MicFailure.None;
 			if (!granted) MicWanted = false;
 			Emit(Current.With(micOn: granted));
 			// The result is set after the emit, so an awaiting caller already sees the updated

@@ -32,7 +32,7 @@ namespace Fenverel.App
     public static class AppRoutes
     {
         /// <summary>The splash that runs the bootstrap.</summary>
-        public static Core.UI.KkScreen Splash() => new Shell.SplashScreen(runBootstrap: true);
+        public static Core.UI.KkScreen Splash() => new Shell.SplashScreen(autoLeave: true);
         public static Core.UI.KkScreen Onboarding(int page = 0) => new Shell.Onboarding.IntroScreen(page);
         public static Core.UI.KkScreen Login() => new Shell.Onboarding.LoginScreen();
         public static Core.UI.KkScreen Otp(string phoneDigits) => new Shell.Onboarding.OtpScreen(phoneDigits);
@@ -40,9 +40,9 @@ namespace Fenverel.App
         /// The cast gives both branches of the conditional the common KkScreen type. Note that the
         /// edit path builds EditProfileScreen with false.
         /// </summary>
-        public static Core.UI.KkScreen ProfileSetup(bool edit) => edit ? new Shell.Profile.EditProfileScreen(false) : (Core.UI.KkScreen)new Shell.Onboarding.ProfileSetupScreen();
+        public static Core.UI.KkScreen ProfileSetup(bool edit) => edit ? new Shell.Profile.EditProfileScreen(false) : (Core.UI.KkScreen)new Shell.Onboarding.ProfileSetupScreen(false);
         public static Core.UI.KkScreen Permissions(bool returning = false) => new Shell.Onboarding.PermissionsScreen(returning);
-        public static Core.UI.KkScreen Home() => new Shell.Home.HomeScreen(daily: true);
+        public static Core.UI.KkScreen Home() => new Shell.Home.HomeScreen(dailyPopup: true);
 
         // Lobbies.
         public static Core.UI.KkScreen Setup() => new Shell.Setup.GamePickerScreen();
@@ -60,7 +60,7 @@ namespace Fenverel.App
         /// <summary>
         /// The real table, 1 vs bots.
         /// </summary>
-        public static Core.UI.KkScreen QuickPlay(int seats, int level, int rounds, Fenverel.Domain.Pairs.TableMode mode = Fenverel.Domain.Pairs.TableMode.Basic)
+        public static Core.UI.KkScreen QuickPlay(int seats, int level, int rounds, Fenverel.Domain.Pairs.TableMode mode = Fenverel.Domain.Pairs.TableMode.Solo)
         {
             // Level is clamped to 0..2 before the cast, so a level of 5 becomes 2 and -1 becomes
             // 0. With no current profile, the ?. operators leave PlayerName and Avatar null.
@@ -109,7 +109,7 @@ namespace Fenverel.App
             {
                 // Entry + onboarding.
                 case "splash": return Splash();
-                case "splash_still": return new Shell.SplashScreen(runBootstrap: false); // still art
+                case "splash_still": return new Shell.SplashScreen(autoLeave: false); // still art
                 case "onboarding": return Onboarding(0);
                 case "onboarding_b": return Onboarding(1);
                 case "onboarding_c": return Onboarding(2);
@@ -117,14 +117,14 @@ namespace Fenverel.App
                 case "otp": return Otp("0551234567");
                 case "profile_setup": return ProfileSetup(false);
                 // The object initializer sets the flag after the parameterless constructor runs.
-                case "profile_setup_library": return new Shell.Onboarding.ProfileSetupScreen { OpenLibraryOnEnter = true };
+                case "profile_setup_library": return new Shell.Onboarding.ProfileSetupScreen(false) { OpenLibraryOnEnter = true };
                 case "profile_edit": return ProfileSetup(true);
                 // §25.4 — a player inside an active match whose name is locked.
                 case "profile_edit_locked": return new Shell.Profile.EditProfileScreen(true);
 
                 // Identity Formation before permissions.
                 case "profile_setup_edit_a5":
-                    return new Shell.Onboarding.ProfileSetupScreen(editing: true);
+                    return new Shell.Onboarding.ProfileSetupScreen(edit: true);
                 case "permissions": return Permissions(false);
                 case "home": return Home();
 
@@ -189,9 +189,9 @@ namespace Fenverel.App
                 case "update_required":
                     return new Updates.UpdateRequiredScreen(null, null);
                 case "soon":
-                    return new Shell.Home.HomeScreen(daily: true, soon: true);
+                    return new Shell.Home.HomeScreen(dailyPopup: true, previewSoon: true);
                 case "home_claim":
-                    return new Shell.Home.HomeScreen(daily: true, claim: true);
+                    return new Shell.Home.HomeScreen(dailyPopup: true, autoClaim: true);
                 case "home_plain":
                     return new Shell.Home.HomeScreen();
                 // Home over the friends hub fixture.
@@ -199,8 +199,8 @@ namespace Fenverel.App
                     Social.Hub.FriendsLive.UseFixture(Social.Hub.HubFixture.SampleSummary());
                     return new Shell.Home.HomeScreen();
                 // The daily-reward trigger.
-                case "home_daily": Shell.Data.DailyRewardStore.DevFixture = null; return new Shell.Home.HomeScreen(daily: true, dailyHot: true);
-                case "home_daily7": Shell.Data.DailyRewardStore.DevFixture = new Shell.Data.DailyRewardState(true, 7, 6, Shell.Data.DailyRewardTable.Coins(7), Shell.Data.DailyRewardTable.Gems(7)); return new Shell.Home.HomeScreen(daily: true, dailyHot: true);
+                case "home_daily": Shell.Data.DailyRewardStore.DevFixture = null; return new Shell.Home.HomeScreen(dailyPopup: true, forceDaily: true);
+                case "home_daily7": Shell.Data.DailyRewardStore.DevFixture = new Shell.Data.DailyRewardState(true, 7, 6, Shell.Data.DailyRewardTable.Coins(7), Shell.Data.DailyRewardTable.Gems(7)); return new Shell.Home.HomeScreen(dailyPopup: true, forceDaily: true);
 
                 // Four seats, bot level 1, five rounds, and the default Basic mode.
                 case "quickplay": return QuickPlay(4, 1, 5);

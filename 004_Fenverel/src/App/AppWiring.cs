@@ -280,7 +280,7 @@ namespace Fenverel.App {
                 await EnterBintCompetitionTable(matchId, roomId, context);
                 return;
             }
-            var (session, joinKey) = await OnlineMatchSession.Join(matchId, roomId);
+            var (session, joinKey) = await OnlineMatchSession.Join(matchId, roomId, null);
             // SeatLost always plays the losing cue but shows a notice only for the seat-lost key;
             // any other failure key gives just the sound.
             if (session == null) {
@@ -301,7 +301,7 @@ namespace Fenverel.App {
             BintOnlineSession session = null;
             string joinKey = null;
             try {
-                (session, joinKey) = await BintOnlineSession.Join(matchId, roomId);
+                (session, joinKey) = await BintOnlineSession.Join(matchId, roomId, null);
             }
             catch (Exception e) {
                 Debug.LogWarning("[Competition] bint join: " + e.Message);
@@ -310,7 +310,7 @@ namespace Fenverel.App {
                 // In a league, any failure except a lost seat goes to league.Failed; a direct
                 // tournament match, where league is null, always goes to SeatLost.
                 if (league != null && joinKey != "COMPETITION_SEAT_LOST") {
-                    Feedback.Play(Cue.Lose);
+                    Feedback.Play(Cue.MatchLose);
                     league.Failed?.Invoke();
                     return;
                 }
@@ -340,7 +340,7 @@ namespace Fenverel.App {
         /// gives only the sound.
         /// </summary>
         static void SeatLost(string key, string roomId, CompetitionTableInfo context) {
-            Feedback.Play(Cue.Lose);
+            Feedback.Play(Cue.MatchLose);
             if (key == "COMPETITION_SEAT_LOST") {
                 var top = R.Top;
                 if (top != null) {
@@ -367,7 +367,7 @@ namespace Fenverel.App {
             OnlineMatchSession session = null;
             string joinKey = null;
             try {
-                (session, joinKey) = await OnlineMatchSession.Join(call.MatchId, call.RoomId);
+                (session, joinKey) = await OnlineMatchSession.Join(call.MatchId, call.RoomId, null);
             }
             catch (Exception e) {
                 Debug.LogWarning("[League] join: " + e.Message);
@@ -379,7 +379,7 @@ namespace Fenverel.App {
                     SeatLost(joinKey, call.RoomId, competition);
                     return;
                 }
-                Feedback.Play(Cue.Lose);
+                Feedback.Play(Cue.MatchLose);
                 call.Failed?.Invoke();
                 return;
             }

@@ -291,7 +291,7 @@ namespace Fenverel.App
         public static void Apply()
         {
             // Session and tokens live only in memory, so the demo leaves no stored login behind.
-            Session.UseInMemory(Owner, AuthMethod.Guest, guest: true);
+            Session.UseInMemory(Owner, AuthMethod.Guest, remote: true);
             Tokens.UseInMemory("dev-offline", "dev-offline");
 
             // The cache sits in its own temp folder, capped at 8 MiB in total and 1 MiB per entry.

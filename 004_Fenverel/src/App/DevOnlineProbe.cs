@@ -75,7 +75,7 @@ namespace Fenverel.App {
         async void Start() {
             try {
                 await Awaitable.WaitForSecondsAsync(3f);
-                Log("role=" + _role + " build=" + FenverelVersion.BuildNumber
+                Log("role=" + _role + " build=" + FenverelVersion.Reported
                     + " culture=" + System.Globalization.CultureInfo.CurrentCulture.Name
                     + " signedIn=" + Session.SignedInRemote);
                 if (!Session.SignedInRemote) {
@@ -132,9 +132,9 @@ namespace Fenverel.App {
                 TurnSeconds = 15,
             };
             var paid = await RoomsService.Create(paidAsk);
-            Room room = paid.Room;
+            Room room = paid.room;
             // room?.Fee prints empty when creation returned no room.
-            Log("room create (asked fee 500) → key=" + paid.Key + " fee=" + room?.Fee);
+            Log("room create (asked fee 500) → key=" + paid.error + " fee=" + room?.Fee);
             var listed = await Api.Get("/rooms", new Dictionary<string, object> {
                 { "limit", 50 },
                 { "offset", 0 },
@@ -215,7 +215,7 @@ namespace Fenverel.App {
                 System.IO.File.WriteAllText(codeFile, room.Code + " " + publicId + " " + room.Id);
             }
             var watch = await GameSocket.WatchRoom(room.Id);
-            Log("watchRoom → ok=" + watch.ok + " active=" + watch.activeMatch
+            Log("watchRoom → ok=" + watch.ok + " active=" + watch.matchId
                 + " connected=" + GameSocket.IsConnected);
             // Polls for up to 90 seconds of real time. Each pass may accept and invite, then
             // re-reads the room detail, leaving as soon as two seats are taken; otherwise it
@@ -254,9 +254,9 @@ namespace Fenverel.App {
             // Start runs even when no second player arrived; a null match skips play, but the room
             // is still left.
             var start = await GameSocket.Start(room.Id, 3, BotLevel.Easy, false);
-            Log("start → match=" + start.match + " key=" + start.key);
-            if (start.match != null) {
-                await Play(start.match);
+            Log("start → match=" + start.matchId + " key=" + start.failure);
+            if (start.matchId != null) {
+                await Play(start.matchId);
             }
             await RoomsService.Leave(room);
             Log("left room");
@@ -271,8 +271,8 @@ namespace Fenverel.App {
             string started;
             var norm = RoomCodes.Normalize(code);
             var found = await RoomsService.ByCode(norm);
-            room = found.Room;
-            Log("by-code " + norm + " → room=" + room?.Id + " status=" + found.Status);
+            room = found.room;
+            Log("by-code " + norm + " → room=" + room?.Id + " status=" + found.outcome);
             if (room == null) {
                 return;
             }
@@ -311,10 +311,10 @@ namespace Fenverel.App {
             // The handlers are subscribed before this first watch, so an event raised during the
             // call still reaches them.
             var watch = await GameSocket.WatchRoom(room.Id);
-            Log("watchRoom → ok=" + watch.ok + " active=" + watch.activeMatch
+            Log("watchRoom → ok=" + watch.ok + " active=" + watch.matchId
                 + " connected=" + GameSocket.IsConnected);
-            if (watch.activeMatch != null) {
-                started = watch.activeMatch;
+            if (watch.matchId != null) {
+                started = watch.matchId;
             }
             // Wait length is KK_PROBE_WAIT in seconds; a missing or unparsable value gives 120.
             var wait = float.TryParse(Env("KK_PROBE_WAIT"), out var w) ? w : 120f;
@@ -379,14 +379,14 @@ namespace Fenverel.App {
             FenverelState lastMover = null;
             while (_moves < cap && Time.realtimeSinceStartup < wallDeadline) {
                 var state = latest.State;
-                if (state.Phase == TurnPhase.Finished) {
+                if (state.Phase == TurnPhase.MatchOver) {
                     break;
                 }
                 // Moves only when seat 0 is to act, the state is a new object, and the phase is
-                // not ResolvingButt. Checking reference identity stops a second move on the same
+                // not RoundOver. Checking reference identity stops a second move on the same
                 // state. For example, a view with CurrentSeat 0 gets one move, and later passes
                 // wait until a fresh view replaces latest.
-                if (state.CurrentSeat == 0 && !ReferenceEquals(state, lastMover) && state.Phase != TurnPhase.ResolvingButt) {
+                if (state.CurrentSeat == 0 && !ReferenceEquals(state, lastMover) && state.Phase != TurnPhase.RoundOver) {
                     lastMover = state;
                     var choice = bot.Choose(state);
                     var rejection = await GameSocket.Move(matchId, choice);

@@ -13,7 +13,6 @@ using Fenverel.Core.App;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Links;
 using Fenverel.Core.Loc;
-using Fenverel.Core.Media;
 using Fenverel.Core.Net;
 using Fenverel.Core.Platform;
 using Fenverel.Core.Settings;

@@ -31,10 +31,10 @@ namespace Fenverel.App
             ProfileStore.Changed += ReportLevel;
             ProgressCounterStore.MatchRecorded += won =>
             {
-                if (won) GameCenter.ReportAchievement(GameCenter.AchFirstWin, 100);
+                if (won) GameCenter.ReportAchievement(GameCenterIds.FirstWin, 100);
             };
             TutorialProgress.CourseCompleted += () =>
-                GameCenter.ReportAchievement(GameCenter.AchFirstLevel, 100);
+                GameCenter.ReportAchievement(GameCenterIds.TutorialDone, 100);
         }
 
         static void ReportLevel()
@@ -45,8 +45,8 @@ namespace Fenverel.App
             int lvl = ProfileStore.Level.Level;
             if (lvl == _reportedLevel) return;
             _reportedLevel = lvl;
-            GameCenter.ReportScore(GameCenter.LbLevelProgress, lvl);
-            if (lvl >= 10) GameCenter.ReportAchievement(GameCenter.AchFirstLevel, 100);
+            GameCenter.ReportScore(GameCenterIds.LevelLeaderboard, lvl);
+            if (lvl >= GameCenterIds.LevelMilestone) GameCenter.ReportAchievement(GameCenterIds.LevelTen, 100);
         }
     }
 }

@@ -158,8 +158,8 @@ namespace Fenverel.App
     public sealed class InviteLeaveSheet : Sheet
     {
         /// <summary>
-        /// W by Hgt is the size of the dialog box in design units; Build centres it on Kk.DesignW
-        /// by Kk.DesignH.
+        /// W by Hgt is the size of the dialog box in design units; Build centres it on Stage.DesignWidth
+        /// by Stage.DesignHeight.
         /// </summary>
         const float W = 500f;
         const float Hgt = 214f;
@@ -181,8 +181,8 @@ namespace Fenverel.App
 
         protected override void Build()
         {
-            float L = Kk.DesignW / 2f - W / 2f; // centered
-            float T = Kk.DesignH / 2f - Hgt / 2f;
+            float L = Stage.DesignWidth / 2f - W / 2f; // centered
+            float T = Stage.DesignHeight / 2f - Hgt / 2f;
             Panel.Add(Kk.Shadow(L, T, W, Hgt, 24f, 10f, 0.60f, 0f));
             var box = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, 22f, 90f, false)
                 .Stroke(KkColors.WithAlpha(KkColors.Gold300, 0.55f), 1.2f)
@@ -192,12 +192,12 @@ namespace Fenverel.App
             box.name = "invite-leave";
             Panel.Add(box);
 
-            var title = Kk.Text(Loc.Tr("r42net.invite.title"), 20f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var title = Kk.Text(Loc.Tr("r42net.invite.title"), 20f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             Kk.Abs(title, 40f, 18f, W - 80f, 30f);
             Kk.Fit(title, 12f);
             box.Add(title);
 
-            var body = Kk.Text(Loc.Tr(_online ? "r42net.invite.body_online" : "r42net.invite.body_offline"), 12.5f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
+            var body = Kk.Text(Loc.Tr(_online ? "r42net.invite.body_online" : "r42net.invite.body_offline"), 12.5f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
             Kk.Abs(body, 28f, 58f, W - 56f, 56f);
             Kk.Fit(body, 8f);
             box.Add(body);
@@ -207,10 +207,10 @@ namespace Fenverel.App
             float btnW = (W - 72f) / 2f;
             float btnY = Hgt - 76f;
             var stay = new KkButton(Loc.Tr("r42net.invite.stay"), () => Decide(false),
-                ButtonStyle.Ghost, btnW, 42f, 14f, 15f, KkFont.Bold, Fenverel.Core.Audio.Cue.GhostButton);
+                ButtonStyle.Ghost, btnW, 42f, 14f, 15f, KkFont.BodyBold, Fenverel.Core.Audio.Cue.UiTap);
             stay.name = "invite-stay";
             var leave = new KkButton(Loc.Tr("r42net.invite.leave"), () => Decide(true),
-                ButtonStyle.Secondary, btnW, 42f, 14f, 13f, KkFont.SemiBold, Fenverel.Core.Audio.Cue.Back);
+                ButtonStyle.Secondary, btnW, 42f, 14f, 13f, KkFont.BodySemiBold, Fenverel.Core.Audio.Cue.UiBack);
             leave.name = "invite-leave-go";
             Kk.Fit(leave.Label, 9f);
             Kk.Abs(stay, Kk.Dx(29f + btnW + 14f, btnW, W), btnY, btnW, 42f);

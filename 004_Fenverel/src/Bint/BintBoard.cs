@@ -450,7 +450,7 @@ namespace Fenverel.Bint {
             // A taken queen of spades plays a different cue for the local winner than for others,
             // then raises QueenTaken with the winner.
             if (winner >= 0 && Array.IndexOf(next.LastTrickCards, Bc.QueenOfSpades) >= 0) {
-                _c.Sound(winner == _c.Me ? Cue.DaudJhara : Cue.Reject);
+                _c.Sound(winner == _c.Me ? Cue.BintQueen : Cue.RejectDescent);
                 QueenTaken?.Invoke(winner);
             }
         }
@@ -531,7 +531,7 @@ namespace Fenverel.Bint {
             if (last != null) {
                 last.Landed = _ => { };
             }
-            _c.Sound(_sawaV.SawaSeat == _c.Me ? Cue.Unga : Cue.BattuTherinjathu);
+            _c.Sound(_sawaV.SawaSeat == _c.Me ? Cue.BintTrickWin : Cue.BintTrickCollect);
         }
 
         /// <summary>
@@ -629,7 +629,7 @@ namespace Fenverel.Bint {
             } else {
                 OnPileLanded(null);
             }
-            _c.Sound(_readWinner == _c.Me ? Cue.Unga : Cue.BattuTherinjathu);
+            _c.Sound(_readWinner == _c.Me ? Cue.BintTrickWin : Cue.BintTrickCollect);
         }
 
         /// <summary>
@@ -738,7 +738,7 @@ namespace Fenverel.Bint {
                 // The loop catches up when one frame spans several cues; at a time of 0.2, cues 0,
                 // 1 and 2 (due at 0.10, 0.14 and 0.18) all play.
                 while (_dealCue < _dealTotal && _dealT >= _dealCue * 0.04f + 0.10f) {
-                    _c.Sound(Cue.DealBurst);
+                    _c.Sound(Cue.Deal);
                     _dealCue++;
                 }
                 if (_dealCue >= _dealTotal) {

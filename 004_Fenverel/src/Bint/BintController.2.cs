@@ -252,10 +252,10 @@ namespace Fenverel.Bint
         {
             // A selected card is removed; otherwise it is added while there is room, and a full
             // selection is refused with passFull.
-            if (!CanSelectPass || Array.IndexOf(View.Hand, card) < 0) return Refuse("passSelect", Cue.CardInvalid);
+            if (!CanSelectPass || Array.IndexOf(View.Hand, card) < 0) return Refuse("passSelect", Cue.InvalidInput);
             if (PassSel.Remove(card)) Sound(Cue.CardDeselect);
             else if (PassSel.Count < View.PassCount) { PassSel.Add(card); Sound(Cue.CardSelect); }
-            else return Refuse("passFull", Cue.CardInvalid);
+            else return Refuse("passFull", Cue.InvalidInput);
             Dirty = true;
             return true;
         }
@@ -265,7 +265,7 @@ namespace Fenverel.Bint
             // Settle first so offline checks run against the newest state, not a view still
             // waiting in the queue.
             Settle();
-            if (!PassReady) return Refuse("passCount", Cue.CardInvalid);
+            if (!PassReady) return Refuse("passCount", Cue.InvalidInput);
             int[] sel = PassSel.ToArray();
             // If the submit fails, _sentPass stays false and the selection is kept for another
             // try.
@@ -278,21 +278,21 @@ namespace Fenverel.Bint
         public bool Reveal(int card)
         {
             Settle();
-            if (!CanDeclare || !View.CanReveal(card)) return Refuse("notRevealable", Cue.CardInvalid);
+            if (!CanDeclare || !View.CanReveal(card)) return Refuse("notRevealable", Cue.InvalidInput);
             return Submit(BintMove.Reveal(Me, card));
         }
 
         public bool Minus()
         {
             Settle();
-            if (!CanDeclare || !View.CanMinus) return Refuse("alreadyRequested", Cue.CardInvalid);
+            if (!CanDeclare || !View.CanMinus) return Refuse("alreadyRequested", Cue.InvalidInput);
             return Submit(BintMove.Minus(Me));
         }
 
         public bool Ready()
         {
             Settle();
-            if (!CanDeclare) return Refuse("alreadyReady", Cue.CardInvalid);
+            if (!CanDeclare) return Refuse("alreadyReady", Cue.InvalidInput);
             return Submit(BintMove.Ready(Me));
         }
 
@@ -303,8 +303,8 @@ namespace Fenverel.Bint
         public bool Play(int card)
         {
             if (View.Phase != BintPhase.Play || View.Turn != Me || Busy || MeAuto)
-                return Refuse("notYourTurn", Cue.ActionBlocked);
-            if (!View.LegalPlays().Contains(card)) return Refuse("mustFollow", Cue.CardInvalid);
+                return Refuse("notYourTurn", Cue.Blocked);
+            if (!View.LegalPlays().Contains(card)) return Refuse("mustFollow", Cue.InvalidInput);
             return Submit(BintMove.Play(Me, card));
         }
 
@@ -313,7 +313,7 @@ namespace Fenverel.Bint
         {
             // Phase and turn are not checked here; View.CanSawa alone decides whether the call is
             // offered.
-            if (Busy || MeAuto || !View.CanSawa) return Refuse("notSure", Cue.ActionBlocked);
+            if (Busy || MeAuto || !View.CanSawa) return Refuse("notSure", Cue.Blocked);
             return Submit(BintMove.Sawa(Me));
         }
 
@@ -347,7 +347,7 @@ namespace Fenverel.Bint
             if (_online == null && !Dealing && !Picking) while (_queue.Count > 0) Present(_queue.Dequeue());
         }
 
-        private bool Refuse(string key, Cue cue = Cue.CardInvalid)
+        private bool Refuse(string key, Cue cue = Cue.InvalidInput)
         {
             RejectKey = key;
             RejectNonce++;
@@ -452,7 +452,7 @@ namespace Fenverel.Bint
             if (ClockSeat == Me && !MeAuto)
             {
                 int whole = (int)Math.Ceiling(ClockLeft);
-                if (whole != _lastWarn && whole <= 5 && whole > 0 && before > ClockLeft) { _lastWarn = whole; Sound(Cue.HandTimerPulse); }
+                if (whole != _lastWarn && whole <= 5 && whole > 0 && before > ClockLeft) { _lastWarn = whole; Sound(Cue.ClockWarn); }
             }
             // Online the clock only counts down for display; expiry is left to the server.
             if (ClockLeft > 0 || _online != null) return;
@@ -487,18 +487,18 @@ namespace Fenverel.Bint
                         hold = Math.Max(hold, DealTime(v));
                         break;
                     case BintEventKind.PassDone:
-                        if (e.Seat == Me) Sound(Cue.PassHandoff);
+                        if (e.Seat == Me) Sound(Cue.BintPass);
                         hold = Math.Max(hold, 0.15f); break;
-                    case BintEventKind.DealerChosen: Sound(Cue.PassHandoff); hold = Math.Max(hold, 0.85f); break;
+                    case BintEventKind.DealerChosen: Sound(Cue.BintPass); hold = Math.Max(hold, 0.85f); break;
                     // The human's own reveal adds no pause; another seat's reveal holds 0.4
                     // seconds.
-                    case BintEventKind.Revealed: Sound(e.Seat == Me ? Cue.PenaltyDeclare : Cue.OpponentDeclare); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
-                    case BintEventKind.Minused: Sound(e.Seat == Me ? Cue.PenaltyRemove : Cue.OpponentDeclare); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
-                    case BintEventKind.Ready: if (e.Seat == Me) Sound(Cue.CancelReady); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.25f); break;
-                    case BintEventKind.TrickTaken: Sound(e.Seat == Me ? Cue.TrickMy : Cue.TrickVisible); hold = Math.Max(hold, 0.22f); break;
+                    case BintEventKind.Revealed: Sound(e.Seat == Me ? Cue.BintReveal : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
+                    case BintEventKind.Minused: Sound(e.Seat == Me ? Cue.BintMinus : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
+                    case BintEventKind.Ready: if (e.Seat == Me) Sound(Cue.BintReady); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.25f); break;
+                    case BintEventKind.TrickTaken: Sound(e.Seat == Me ? Cue.BintTrickWin : Cue.BintTrickCollect); hold = Math.Max(hold, 0.22f); break;
                     case BintEventKind.TrickReview: hold = Math.Max(hold, 1.9f); break;
                     case BintEventKind.Sawa:
-                        Sound(Cue.CardQueue);
+                        Sound(Cue.BintCollectAll);
                         hold += 4.1000004f; // its own reveal + re-score rest, past the shared hold
                         SawaCalled?.Invoke(e.Seat, e.Aux);
                         break;

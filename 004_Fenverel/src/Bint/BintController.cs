@@ -23,7 +23,7 @@ namespace Fenverel.Bint
         /// Without Options the limit falls back to 151. Otherwise Options.Limit decides.
         /// </summary>
         public int Limit => Options != null ? Options.Limit : 151;
-        public BotLevel Level = BotLevel.Casual;
+        public BotLevel Level = BotLevel.Easy;
         public long Seed = -1;
 
         public bool RecordMatch = true;

@@ -81,7 +81,7 @@ namespace Fenverel.Bint
             // A misclick during the deal must never strand the player (ADR-0054).
             _root.RegisterCallback<PointerUpEvent>(_ => Skip());
 
-            var title = Kk.Text(BintPanelUi.T("dealer.title"), 28f, KkFont.Bold, KkColors.TextPrimary);
+            var title = Kk.Text(BintPanelUi.T("dealer.title"), 28f, KkFont.BodyBold, KkColors.TextPrimary);
             Kk.Abs(title, 0f, 22f, 844f, 40f);
             Kk.Fit(title, 14f);
             _root.Add(title);
@@ -89,7 +89,7 @@ namespace Fenverel.Bint
 
             var rule = H.Glass(999f, KkColors.GlassDark, KkColors.Gold500);
             H.Pad(rule, 16f, 5f, 16f, 6f);
-            rule.Add(H.Text(BintPanelUi.T("dealer.rule"), 12f, KkFont.SemiBold, KkColors.Gold300));
+            rule.Add(H.Text(BintPanelUi.T("dealer.rule"), 12f, KkFont.BodySemiBold, KkColors.Gold300));
             rule.Add(H.Gap(8f));
             rule.Add(H.Text("·", 12f, KkFont.Body, KkColors.TextSecondary));
             rule.Add(H.Gap(8f));
@@ -112,7 +112,7 @@ namespace Fenverel.Bint
             }
             _root.Add(row);
 
-            _result = Kk.Text("", 17f, KkFont.SemiBold, KkColors.Gold300);
+            _result = Kk.Text("", 17f, KkFont.BodySemiBold, KkColors.Gold300);
             Kk.Abs(_result, 0f, 322f, 844f, 28f);
             Kk.Fit(_result, 10f);
             _root.Add(_result);
@@ -170,13 +170,13 @@ namespace Fenverel.Bint
 
             var nb = H.Glass(999f, null, null, 1f);
             H.Pad(nb, 10f, 3f, 10f, 4f);
-            var nl = H.Text(p.DisplayName, 12f, KkFont.SemiBold, KkColors.TextPrimary);
+            var nl = H.Text(p.DisplayName, 12f, KkFont.BodySemiBold, KkColors.TextPrimary);
             nl.style.maxWidth = SlotW - 24f;
             Kk.Fit(nl, 8f);
             nb.Add(nl);
             s.Col.Add(nb);
 
-            s.Status = Kk.Text("", 11f, KkFont.SemiBold, KkColors.Gold300);
+            s.Status = Kk.Text("", 11f, KkFont.BodySemiBold, KkColors.Gold300);
             s.Status.style.height = 16f;
             s.Status.style.width = SlotW;
             s.Status.style.marginTop = 4f;
@@ -190,7 +190,7 @@ namespace Fenverel.Bint
         /// </summary>
         private void Run()
         {
-            Feedback.Play(Cue.DrawReveal);
+            Feedback.Play(Cue.BintReveal);
             // One relaxed beat: everyone's backs, then flips in strict order 0..N-1.
             for (int i = 0; i < _slots.Length; i++)
             {
@@ -311,7 +311,7 @@ namespace Fenverel.Bint
             }
             _result.text = BintPanelUi.T("dealer.tie");
             KkMotion.Pop(_result, 0f, 0.85f, 0.24f);
-            Feedback.Play(Cue.NearMiss);
+            Feedback.Play(Cue.Notice);
             After(0.7f, () => Reveal(r + 1, tied));
         }
 
@@ -352,7 +352,7 @@ namespace Fenverel.Bint
             }
             _result.text = BintPanelUi.T("dealer.result", BintPanelUi.Name(_cast, _v.N, dealer));
             KkMotion.Pop(_result, 0f, 0.8f, 0.36f);
-            Feedback.Play(Cue.TurnCue);
+            Feedback.Play(Cue.Notice);
             After(instant ? 0.9f : 1f, Finish);
         }
 
@@ -436,7 +436,7 @@ namespace Fenverel.Bint
                 Ease.InQuad, 1, CycleMode.Restart, delay);
             roll.OnComplete(face, f =>
             {
-                Feedback.Play(Cue.TileSelect);
+                Feedback.Play(Cue.CardSelect);
                 Tween.Custom(f, 0f, 1f, FlipIn, (c, x) => c.style.scale =
                     new Scale(new Vector2(x, 1f + 0.08f * Mathf.Sin(x * Mathf.PI))),
                     Ease.OutBack, 1, CycleMode.Restart);

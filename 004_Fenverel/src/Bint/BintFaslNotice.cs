@@ -53,12 +53,12 @@ namespace Fenverel.Bint
             rim.style.alignItems = Align.Center;
             H.Pad(rim, 22f, 16f, 22f, 14f);
 
-            var title = Kk.Text(BintPanelUi.T("fasl.title"), 30f, KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleCenter);
+            var title = Kk.Text(BintPanelUi.T("fasl.title"), 30f, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleCenter);
             title.style.height = 38f;
             title.style.width = 440f;
             Kk.Fit(title, 14f);
             rim.Add(title);
-            var rule = Kk.Text(BintPanelUi.T("fasl.rule"), 14f, KkFont.SemiBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var rule = Kk.Text(BintPanelUi.T("fasl.rule"), 14f, KkFont.BodySemiBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             rule.style.height = 22f;
             rule.style.width = 440f;
             Kk.Fit(rule, 9f);
@@ -79,7 +79,7 @@ namespace Fenverel.Bint
                 av.Add(H.Avatar(prof.Avatar, 48f));
                 col.Add(av);
 
-                var nl = H.Text(prof.DisplayName, 12f, KkFont.SemiBold, KkColors.TextPrimary);
+                var nl = H.Text(prof.DisplayName, 12f, KkFont.BodySemiBold, KkColors.TextPrimary);
                 nl.style.maxWidth = 92f;
                 nl.style.marginTop = 4f;
                 Kk.Fit(nl, 8f);
@@ -111,7 +111,7 @@ namespace Fenverel.Bint
                 e.style.scale = new Scale(new Vector2(s, s));
             }, Ease.OutBack);
             KkMotion.Enter(title, 0.1f, 8f, 0.24f);
-            Feedback.Play(Cue.MilestoneMajor);
+            Feedback.Play(Cue.Reward);
 
             // Targets root like the other tweens and closes through the same guarded path as a
             // tap.

@@ -74,7 +74,7 @@ namespace Fenverel.Bint
             bool fasl = false;
             foreach (var r in v.History) fasl |= r.Fasl;
 
-            var note = Kk.Text(Note(v, cast, fasl), 12, KkFont.Label, KkColors.TextSecondary)
+            var note = Kk.Text(Note(v, cast, fasl), 12, KkFont.Body, KkColors.TextSecondary)
                 .Abs(172, 4, 500, 18);
             note.Fit(8);
             panel.Add(note);
@@ -119,7 +119,7 @@ namespace Fenverel.Bint
             }
 
             // Starts empty; Paint fills it in, or hides it when there is no reason line.
-            var why = Kk.Text("", 11, KkFont.Label, KkColors.TextSecondary).Abs(122, NoteTop, 600, 16);
+            var why = Kk.Text("", 11, KkFont.Body, KkColors.TextSecondary).Abs(122, NoteTop, 600, 16);
             panel.Add(why);
 
             var coins = H.Row(Align.Center);
@@ -158,11 +158,11 @@ namespace Fenverel.Bint
             }
 
             var buttons = H.Row(Align.Center);
-            buttons.Add(new KkButton(BintPanelUi.T("gr.ledger"), () => onLedger?.Invoke(), ButtonStyle.Tertiary, 120, 40, font: KkFont.Button, cue: Cue.UiNav));
+            buttons.Add(new KkButton(BintPanelUi.T("gr.ledger"), () => onLedger?.Invoke(), ButtonStyle.Ghost, 120, 40, font: KkFont.BodyBold, cue: Cue.UiTap));
             buttons.Add(H.Gap(10));
-            buttons.Add(new KkButton(BintPanelUi.T("gr.home"), () => onHome?.Invoke(), ButtonStyle.Secondary, 120, 40, font: KkFont.Button, cue: Cue.BoardHome));
+            buttons.Add(new KkButton(BintPanelUi.T("gr.home"), () => onHome?.Invoke(), ButtonStyle.Secondary, 120, 40, font: KkFont.BodyBold, cue: Cue.UiTap));
             buttons.Add(H.Gap(10));
-            var again = new KkButton(BintPanelUi.T("gr.again"), () => onAgain?.Invoke(), ButtonStyle.Primary, 120, 40, font: KkFont.Button, cue: Cue.BoardAgain);
+            var again = new KkButton(BintPanelUi.T("gr.again"), () => onAgain?.Invoke(), ButtonStyle.Primary, 120, 40, font: KkFont.BodyBold, cue: Cue.UiTap);
             buttons.Add(again);
             var buttonsPlace = H.CenterAt(ButtonsTop, buttons);
             panel.Add(buttonsPlace);
@@ -263,7 +263,7 @@ namespace Fenverel.Bint
                 badge.Add(bg);
             }
             H.Pad(badge, 8, 1, 8, 2);
-            badge.Add(H.Text(place.ToString(), 11, KkFont.Display, first ? KkColors.TextInverse : KkColors.TextPrimary));
+            badge.Add(H.Text(place.ToString(), 11, KkFont.Title, first ? KkColors.TextInverse : KkColors.TextPrimary));
             badgeRow.Add(badge);
             if (first && fasl)
             {
@@ -280,13 +280,13 @@ namespace Fenverel.Bint
 
             col.Add(H.Gap(0, 4));
 
-            var name = H.Text(prof.DisplayName, first ? 18 : 13, KkFont.Button, KkColors.TextPrimary);
+            var name = H.Text(prof.DisplayName, first ? 18 : 13, KkFont.BodyBold, KkColors.TextPrimary);
             name.style.maxWidth = first ? 170 : 130;
             name.Fit(8);
             col.Add(name);
             col.Add(H.Gap(0, 2));
             // Totals is indexed by seat number, just like pills.
-            col.Add(H.Text(H.T("game.match_points", H.Num(v.Totals[seat])), 12, KkFont.Label, KkColors.TextSecondary));
+            col.Add(H.Text(H.T("game.match_points", H.Num(v.Totals[seat])), 12, KkFont.Body, KkColors.TextSecondary));
 
             col.Add(H.Gap(0, 5));
             var reward = new RewardPill(RewardPill.Seat(seat), true);
@@ -314,18 +314,18 @@ namespace Fenverel.Bint
 
             var numberBox = H.Capsule(KkColors.GlassFillStrong);
             H.Pad(numberBox, 7, 1, 7, 2);
-            numberBox.Add(H.Text(place.ToString(), 11, KkFont.Display, KkColors.TextPrimary));
+            numberBox.Add(H.Text(place.ToString(), 11, KkFont.Title, KkColors.TextPrimary));
             row.Add(numberBox);
             row.Add(H.Gap(6, 0));
             row.Add(H.Avatar(prof.Avatar, 24));
             row.Add(H.Gap(6, 0));
-            var name = H.Text(prof.DisplayName, 13, KkFont.Button, KkColors.TextPrimary);
+            var name = H.Text(prof.DisplayName, 13, KkFont.BodyBold, KkColors.TextPrimary);
             name.style.maxWidth = 110;
             name.Fit(8);
             row.Add(name);
 
             row.Add(H.Gap(8, 0));
-            row.Add(H.Text(H.T("game.match_points", H.Num(v.Totals[seat])), 12, KkFont.Label, KkColors.TextSecondary));
+            row.Add(H.Text(H.T("game.match_points", H.Num(v.Totals[seat])), 12, KkFont.Body, KkColors.TextSecondary));
             if (Array.IndexOf(v.Losers, seat) >= 0 && seat != v.Winner)
             {
                 row.Add(H.Gap(8, 0));
@@ -351,7 +351,7 @@ namespace Fenverel.Bint
             box.style.flexDirection = FlexDirection.Row;
             box.style.alignItems = Align.Center;
             H.Pad(box, 7, 1, 7, 2);
-            box.Add(H.Text(text, 10, KkFont.Button, color));
+            box.Add(H.Text(text, 10, KkFont.BodyBold, color));
             return box;
         }
     }

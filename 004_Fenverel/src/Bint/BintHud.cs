@@ -230,13 +230,13 @@ namespace Fenverel.Bint
             _hud.Add(top);
 
             var left = H.Row();
-            left.Add(H.Plate(new KkIconButton("menu", 20, OpenMenu, 44, 16, Cue.Open)));
+            left.Add(H.Plate(new KkIconButton("menu", 20, OpenMenu, 44, 16, Cue.PanelOpen)));
             left.Add(H.Gap(8));
             // LedgerButton returns the label for the local place plus the elements that show it.
             // Spectators hold no place, so those elements are hidden and a watch badge follows the
             // ledger button instead.
             var ledger = LedgerButton(out _ledgerValue, out var minePart);
-            Kk.Tap(ledger, OpenLedger, Cue.Open);
+            Kk.Tap(ledger, OpenLedger, Cue.PanelOpen);
             left.Add(ledger);
             _left = left;
             _ledgerButton = ledger;
@@ -253,7 +253,7 @@ namespace Fenverel.Bint
             _hint = H.Glass(999);
             H.Pad(_hint, 12, 5, 12, 6);
             _hint.style.maxWidth = 300;
-            _hintText = H.Text("", 12, KkFont.Bold, KkColors.TextPrimary);
+            _hintText = H.Text("", 12, KkFont.BodyBold, KkColors.TextPrimary);
             _hintText.style.fontSize = 12;
             _hint.Add(_hintText);
             var middle = H.Row();
@@ -291,8 +291,8 @@ namespace Fenverel.Bint
             _banner.style.flexDirection = FlexDirection.Column;
             _banner.style.alignItems = Align.Center;
             H.Pad(_banner, 18, 6, 18, 7);
-            _bannerTitle = H.Text("", 15, KkFont.ArabicBold, KkColors.Gold300);
-            _bannerSub = H.Text("", 11, KkFont.Medium, KkColors.TextSecondary);
+            _bannerTitle = H.Text("", 15, KkFont.BodyBold, KkColors.Gold300);
+            _bannerSub = H.Text("", 11, KkFont.BodyMedium, KkColors.TextSecondary);
             _banner.Add(_bannerTitle);
             _banner.Add(_bannerSub);
             var bannerAt = H.CenterAt(146, _banner);
@@ -301,13 +301,13 @@ namespace Fenverel.Bint
             // The button's enabled state and its selected/required count are updated in Refresh.
             // Its centred host is what Refresh shows or hides.
             _confirm = new KkButton(H.T("bint.table.pass_confirm"), () => _c.ConfirmPass(),
-                ButtonStyle.Primary, 190, 44, 22, 14, KkFont.Bold, Cue.Tap);
+                ButtonStyle.Primary, 190, 44, 22, 14, KkFont.BodyBold, Cue.UiTap);
             var confirmAt = H.CenterAt(206, _confirm);
             _hud.Add(confirmAt);
 
             _waiting = H.Glass(999);
             H.Pad(_waiting, 14, 6, 14, 7);
-            _waitingText = H.Text(H.T("bint.table.waiting"), 12, KkFont.Bold, KkColors.TextPrimary);
+            _waitingText = H.Text(H.T("bint.table.waiting"), 12, KkFont.BodyBold, KkColors.TextPrimary);
             _waiting.Add(_waitingText);
             var waitingAt = H.CenterAt(214, _waiting);
             _hud.Add(waitingAt);
@@ -318,14 +318,14 @@ namespace Fenverel.Bint
             _windowRow = H.Row();
             var pink = new Color(0.17f, 0.07f, 0.14f, 1);
             var deep = new Color(0.32f, 0.07f, 0.10f, 1);
-            var revealQ = new KkButton(H.T("bint.table.reveal_queen"), () => _c.Reveal(Bc.QueenOfSpades), ButtonStyle.Ghost, 128, 44, 16, 12, KkFont.Bold, Cue.Tap);
-            var revealT = new KkButton(H.T("bint.table.reveal_ten"), () => _c.Reveal(Bc.TenOfDiamonds), ButtonStyle.Ghost, 128, 44, 16, 12, KkFont.Bold, Cue.Tap);
-            _minus = new KkButton(H.T("bint.table.ask_minus"), () => _c.Minus(), ButtonStyle.SoftRed, 112, 44, 16, 12, KkFont.Bold, Cue.Tap);
+            var revealQ = new KkButton(H.T("bint.table.reveal_queen"), () => _c.Reveal(Bc.QueenOfSpades), ButtonStyle.Ghost, 128, 44, 16, 12, KkFont.BodyBold, Cue.UiTap);
+            var revealT = new KkButton(H.T("bint.table.reveal_ten"), () => _c.Reveal(Bc.TenOfDiamonds), ButtonStyle.Ghost, 128, 44, 16, 12, KkFont.BodyBold, Cue.UiTap);
+            _minus = new KkButton(H.T("bint.table.ask_minus"), () => _c.Minus(), ButtonStyle.DangerOutline, 112, 44, 16, 12, KkFont.BodyBold, Cue.UiTap);
             _minus.Label.style.color = KkColors.CoralLight;
             _revealQueenBox = Backed(revealQ, pink, 128);
             _revealTenBox = Backed(revealT, pink, 128);
             _minusBox = Backed(_minus, deep, 112);
-            _ready = new KkButton(H.T("bint.table.ready"), () => _c.Ready(), ButtonStyle.Primary, 112, 44, 22, 14, KkFont.Bold, Cue.Tap);
+            _ready = new KkButton(H.T("bint.table.ready"), () => _c.Ready(), ButtonStyle.Primary, 112, 44, 22, 14, KkFont.BodyBold, Cue.UiTap);
             _windowRow.Add(_revealQueenBox);
             _windowRow.Add(H.Gap(8));
             _windowRow.Add(_revealTenBox);
@@ -337,7 +337,7 @@ namespace Fenverel.Bint
             _hud.Add(windowAt);
 
             _sawaRow = H.Row();
-            _sawa = new KkButton(H.T("bint.table.sawa"), () => _c.Sawa(), ButtonStyle.Primary, 128, 44, 22, 14, KkFont.Bold, Cue.Tap);
+            _sawa = new KkButton(H.T("bint.table.sawa"), () => _c.Sawa(), ButtonStyle.Primary, 128, 44, 22, 14, KkFont.BodyBold, Cue.UiTap);
             _sawaRow.Add(_sawa);
             var sawaAt = H.CenterAt(206, _sawaRow);
             _hud.Add(sawaAt);
@@ -346,9 +346,9 @@ namespace Fenverel.Bint
             // through the controller.
             _autoBar = H.Glass(999, KkColors.GlassDark, KkColors.WithAlpha(KkColors.StateWarning, 0.8f));
             H.Pad(_autoBar, 14, 3, 3, 3);
-            _autoBar.Add(H.Text(H.T("bint.table.auto_text"), 12, KkFont.Bold, KkColors.TextPrimary));
+            _autoBar.Add(H.Text(H.T("bint.table.auto_text"), 12, KkFont.BodyBold, KkColors.TextPrimary));
             _autoBar.Add(H.Gap(10));
-            _autoBar.Add(new KkButton(H.T("bint.table.resume"), () => _c.Resume(), ButtonStyle.Primary, 118, 44, 22, 12, KkFont.Bold, Cue.Tap));
+            _autoBar.Add(new KkButton(H.T("bint.table.resume"), () => _c.Resume(), ButtonStyle.Primary, 118, 44, 22, 12, KkFont.BodyBold, Cue.UiTap));
             _hud.Add(Kk.At(_autoBar, 466, 236));
 
             // Spectators get a leave button and a seat button. The seat button starts hidden, and
@@ -396,13 +396,13 @@ namespace Fenverel.Bint
             var trophy = H.Row();
             trophy.Add(KkUi.Icon("trophy", 16));
             trophy.Add(H.Gap(5));
-            trophy.Add(H.Text(H.T("bint.table.ledger_button"), 13, KkFont.Display, KkColors.Gold300));
+            trophy.Add(H.Text(H.T("bint.table.ledger_button"), 13, KkFont.Title, KkColors.Gold300));
             var mark = H.Row();
             mine = H.Text("0", 14);
             mine.languageDirection = LanguageDirection.LTR;
             mark.Add(mine);
             mark.Add(H.Gap(4));
-            mark.Add(H.Text(H.T("bint.table.my_place"), 11, KkFont.Medium, KkColors.TextSecondary));
+            mark.Add(H.Text(H.T("bint.table.my_place"), 11, KkFont.BodyMedium, KkColors.TextSecondary));
             var divider = Kk.Solid(KkColors.GlassStroke);
             divider.style.width = 1;
             divider.style.height = 18;
@@ -423,7 +423,7 @@ namespace Fenverel.Bint
             H.Pad(b, 10, 5, 12, 6);
             b.Add(KkUi.Icon("eye", 15));
             b.Add(H.Gap(5));
-            b.Add(H.Text(H.T("spectate.badge"), 12, KkFont.Bold, KkColors.Gold300));
+            b.Add(H.Text(H.T("spectate.badge"), 12, KkFont.BodyBold, KkColors.Gold300));
             return b;
         }
 
@@ -443,13 +443,13 @@ namespace Fenverel.Bint
             row.style.justifyContent = Justify.Center;
             row.Add(KkUi.Icon("logout", 15));
             row.Add(H.Gap(6));
-            var label = H.Text(H.T("spectate.leave"), 13, KkFont.Bold, KkColors.TextPrimary);
+            var label = H.Text(H.T("spectate.leave"), 13, KkFont.BodyBold, KkColors.TextPrimary);
             label.style.maxWidth = 112;
             label.style.height = 20;
             Kk.Fit(label, 8);
             row.Add(label);
             b.Add(row);
-            Kk.Tap(b, () => _onLeave?.Invoke(), Cue.Nav);
+            Kk.Tap(b, () => _onLeave?.Invoke(), Cue.UiTap);
             return b;
         }
 
@@ -468,13 +468,13 @@ namespace Fenverel.Bint
             row.style.justifyContent = Justify.Center;
             row.Add(KkUi.Icon("cards", 15));
             row.Add(H.Gap(6));
-            _watchSeatLabel = H.Text(H.T("spectate.take_seat_hud"), 13, KkFont.Bold, KkColors.TextPrimary);
+            _watchSeatLabel = H.Text(H.T("spectate.take_seat_hud"), 13, KkFont.BodyBold, KkColors.TextPrimary);
             _watchSeatLabel.style.maxWidth = 112;
             _watchSeatLabel.style.height = 20;
             Kk.Fit(_watchSeatLabel, 8);
             row.Add(_watchSeatLabel);
             b.Add(row);
-            Kk.Tap(b, OnWatchSeat, Cue.TakeSeat);
+            Kk.Tap(b, OnWatchSeat, Cue.Confirm);
             return b;
         }
 
@@ -544,7 +544,7 @@ namespace Fenverel.Bint
                     var frame = KkUi.Coral(13).Stroke(KkColors.Gold300, 1.5f);
                     Kk.Fill(frame);
                     tag.Add(frame);
-                    var label = Kk.Text(H.T("spectate.seat_here"), 12, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+                    var label = Kk.Text(H.T("spectate.seat_here"), 12, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
                     Kk.Fill(label);
                     Kk.Fit(label, 7);
                     tag.Add(label);
@@ -554,7 +554,7 @@ namespace Fenverel.Bint
                     // The copy is needed because the for-loop variable is shared by every lambda,
                     // and each tap must keep its own seat index.
                     int shown = s;
-                    Kk.Tap(tag, () => TakeShownSeat(shown), Cue.TakeSeat);
+                    Kk.Tap(tag, () => TakeShownSeat(shown), Cue.Confirm);
                 }
                 Kk.Show(_seatHere[s], true);
             }
@@ -572,7 +572,7 @@ namespace Fenverel.Bint
             StopPicking();
             if (offer == null || info.RoomId == null)
             {
-                Feedback.Play(Cue.Reject);
+                Feedback.Play(Cue.RejectDescent);
                 KkToast.Show(_root, H.T("spectate.seat_taken"), 330);
                 return;
             }
@@ -902,7 +902,7 @@ namespace Fenverel.Bint
         internal void DevNext() => OnNext(_c.View);
         /// <summary>
         /// Takes the local seat's delta from the last round, or 0 when there is no record or no
-        /// valid seat. A fasl cue wins if any seat's kind is Fasl. Otherwise a delta of 0 or below
+        /// valid seat. A fasl cue wins if the round was a fasl round. Otherwise a delta of 0 or below
         /// plays the win cue, in line with Places ranking lower totals first.
         /// </summary>
         void OpenResult(BintView v)
@@ -910,8 +910,8 @@ namespace Fenverel.Bint
             var c = _c;
             int mine = v.Last != null && c.Me >= 0 && c.Me < v.Last.Seats.Length ? v.Last.Seats[c.Me].Delta : 0;
             bool fasl = false;
-            if (v.Last != null) foreach (var seat in v.Last.Seats) if (seat.Kind == RoundKind.Fasl) fasl = true;
-            c.Sound(fasl ? Cue.FaslRound : mine <= 0 ? Cue.VerdictWin : Cue.VerdictLose);
+            if (v.Last != null) fasl = v.Last.Fasl;
+            c.Sound(fasl ? Cue.BintFasl : mine <= 0 ? Cue.RoundWin : Cue.RoundLose);
             _result = BintPanels.RoundResult(v, c.Cast, 8, () => OnNext(v), OpenLedger);
             _panels.Add(_result);
         }
@@ -926,7 +926,7 @@ namespace Fenverel.Bint
             Close(ref _result);
             if (v.FaslSeats.Length > 0 && !v.GameEnds)
             {
-                c.Sound(Cue.Fasl);
+                c.Sound(Cue.BintFasl);
                 _fasl = BintPanels.FaslNotice(v, c.Cast, () => { Close(ref _fasl); c.Next(); });
                 _panels.Add(_fasl);
                 return;
@@ -941,7 +941,7 @@ namespace Fenverel.Bint
         void OpenGame(BintView v)
         {
             var c = _c;
-            c.Sound(v.Winner == c.Me || c.Spectator ? Cue.GameWin : Cue.GameLose);
+            c.Sound(v.Winner == c.Me || c.Spectator ? Cue.MatchWin : Cue.MatchLose);
             _game = BintPanels.GameResult(v, c.Cast, RewardsOf?.Invoke(v),
                 () => { Close(ref _game); _onAgain(); },
                 () => { Close(ref _game); _onLeave(); },
@@ -1034,8 +1034,8 @@ namespace Fenverel.Bint
 
             var head = H.Row();
             head.style.justifyContent = Justify.SpaceBetween;
-            head.Add(new KkIconButton("settings", 16, CloseMenu, 36, 12, Cue.Back));
-            head.Add(H.Text(H.T("bint.table.menu"), 24, KkFont.ArabicBold, KkColors.TextPrimary));
+            head.Add(new KkIconButton("settings", 16, CloseMenu, 36, 12, Cue.UiBack));
+            head.Add(H.Text(H.T("bint.table.menu"), 24, KkFont.BodyBold, KkColors.TextPrimary));
             sheet.Add(head);
             sheet.Add(H.Gap(0, 16));
 
@@ -1050,7 +1050,7 @@ namespace Fenverel.Bint
             sheet.Add(H.Gap(0, 10));
             sheet.Add(MenuButton(H.T("bint.table.menu_rules"), ButtonStyle.Secondary, () => { CloseMenu(); _onRules(); }));
             sheet.Add(H.Gap(0, 10));
-            sheet.Add(MenuButton(H.T("bint.table.menu_leave"), ButtonStyle.SoftRed, () => { CloseMenu(); _onLeave(); }));
+            sheet.Add(MenuButton(H.T("bint.table.menu_leave"), ButtonStyle.DangerOutline, () => { CloseMenu(); _onLeave(); }));
 
             _menu.Add(sheet);
             KkMotion.Translate(sheet, new Vector2(300, 0), Vector2.zero, 0.24f);
@@ -1058,7 +1058,7 @@ namespace Fenverel.Bint
         }
 
         static VisualElement MenuButton(string text, ButtonStyle style, Action onTap)
-            => new KkButton(text, onTap, style, 256, 46, 16, 14, KkFont.Bold, Cue.Tap);
+            => new KkButton(text, onTap, style, 256, 46, 16, 14, KkFont.BodyBold, Cue.UiTap);
 
         void CloseMenu()
         {
@@ -1116,12 +1116,12 @@ namespace Fenverel.Bint
             chip.style.alignItems = Align.Center;
             chip.style.maxWidth = 150;
             H.Pad(chip, 10, 3, 10, 4);
-            chip.Add(H.Text(BintRulesText.T("custom_tag"), 11, KkFont.Display, KkColors.Gold300));
-            var summary = H.Text(BintRulesText.Compact(rules), 9, KkFont.Medium, KkColors.TextSecondary);
+            chip.Add(H.Text(BintRulesText.T("custom_tag"), 11, KkFont.Title, KkColors.Gold300));
+            var summary = H.Text(BintRulesText.Compact(rules), 9, KkFont.BodyMedium, KkColors.TextSecondary);
             summary.style.maxWidth = 130;
             Kk.Fit(summary, 6);
             chip.Add(summary);
-            Kk.Tap(chip, _onRules, Cue.Tap);
+            Kk.Tap(chip, _onRules, Cue.UiTap);
             return chip;
         }
     }

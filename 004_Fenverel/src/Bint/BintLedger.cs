@@ -172,19 +172,19 @@ namespace Fenverel.Bint
             {
                 if (v.Me >= 0)
                 {
-                    foot.Add(new KkButton(BintPanelUi.T(v.GameEnds ? "rr.final" : "rr.continue"), Next, ButtonStyle.Primary, 140f, 36f, 14f, 13f, KkFont.UiHeavy, Cue.Accept));
+                    foot.Add(new KkButton(BintPanelUi.T(v.GameEnds ? "rr.final" : "rr.continue"), Next, ButtonStyle.Primary, 140f, 36f, 14f, 13f, KkFont.BodyHeavy, Cue.Confirm));
                 }
             }
             else
             {
                 // Without a next callback the button closes the ledger, worded as close once the
                 // game is over and as back otherwise.
-                foot.Add(new KkButton(BintPanelUi.T(over ? "ledger.close" : "ledger.back"), Close, ButtonStyle.Primary, 128f, 36f, 14f, 13f, KkFont.UiHeavy, Cue.Cancel));
+                foot.Add(new KkButton(BintPanelUi.T(over ? "ledger.close" : "ledger.back"), Close, ButtonStyle.Primary, 128f, 36f, 14f, 13f, KkFont.BodyHeavy, Cue.UiBack));
             }
             foot.Add(H.Gap(8f, 0f));
             // Created with empty text; RefreshDetailsButton sets its label and visibility each
             // time a view is shown or a row is selected.
-            _details = new KkButton("", OnDetails, ButtonStyle.Secondary, 150f, 36f, 14f, 13f, KkFont.UiHeavy, Cue.Tap);
+            _details = new KkButton("", OnDetails, ButtonStyle.Secondary, 150f, 36f, 14f, 13f, KkFont.BodyHeavy, Cue.UiTap);
             foot.Add(_details);
             foot.Add(H.Gap(12f, 0f));
             // Countdown footer: a full-width bar that Countdown shrinks, and a label showing the
@@ -204,7 +204,7 @@ namespace Fenverel.Bint
                 timer.Add(_bar);
                 foot.Add(timer);
                 foot.Add(H.Gap(8f, 0f));
-                _nextLabel = Fenverel.Core.UI.Kk.Text(NextText(_autoSeconds), 12f, KkFont.UiBlack, KkColors.TextSecondary, TextAnchor.MiddleRight, false);
+                _nextLabel = Fenverel.Core.UI.Kk.Text(NextText(_autoSeconds), 12f, KkFont.BodyBlack, KkColors.TextSecondary, TextAnchor.MiddleRight, false);
                 _nextLabel.style.flexGrow = 1;
                 _nextLabel.style.flexShrink = 1;
                 _nextLabel.style.height = Pad;
@@ -216,7 +216,7 @@ namespace Fenverel.Bint
             }
             else
             {
-                var hint = Fenverel.Core.UI.Kk.Text(BintPanelUi.T("ledger.foot"), 11f, KkFont.UiBlack, KkColors.TextSecondary, TextAnchor.MiddleRight, false);
+                var hint = Fenverel.Core.UI.Kk.Text(BintPanelUi.T("ledger.foot"), 11f, KkFont.BodyBlack, KkColors.TextSecondary, TextAnchor.MiddleRight, false);
                 hint.style.flexGrow = 1;
                 hint.style.flexShrink = 1;
                 hint.style.height = Pad;
@@ -228,7 +228,7 @@ namespace Fenverel.Bint
 
             _root.Add(panel);
             KkMotion.Pop(panel, 0f, 0.96f, 0.26f);
-            Feedback.Play(Cue.Open);
+            Feedback.Play(Cue.PanelOpen);
             // Show runs after the footer exists because it updates _details; Countdown runs last
             // because it writes to _bar and _nextLabel.
             Show(tab);
@@ -279,7 +279,7 @@ namespace Fenverel.Bint
         private void Close()
         {
             // The cue plays before _onClose, which may tear the overlay down.
-            Feedback.Play(Cue.Cancel);
+            Feedback.Play(Cue.UiBack);
             _onClose?.Invoke();
         }
 
@@ -304,7 +304,7 @@ namespace Fenverel.Bint
             string sub = Completed > 0
                 ? BintPanelUi.T("ledger.subtitle", _v.History[Completed - 1].Round)
                 : BintPanelUi.T("ledger.subtitle_none");
-            col.Add(H.Text(sub, 11f, KkFont.UiBlack, KkColors.TextSecondary));
+            col.Add(H.Text(sub, 11f, KkFont.BodyBlack, KkColors.TextSecondary));
             row.Add(col);
             row.Add(BintPanelUi.Spacer());
 
@@ -326,7 +326,7 @@ namespace Fenverel.Bint
             // The corner close icon is omitted in next mode, matching the scrim, so the step can
             // only be left through Next.
             if (_onNext == null)
-                row.Add(new KkIconButton("close", 16f, Close, 32f, PanelY, Cue.Cancel));
+                row.Add(new KkIconButton("close", 16f, Close, 32f, PanelY, Cue.UiBack));
             return row;
         }
 
@@ -380,10 +380,10 @@ namespace Fenverel.Bint
             head.style.height = 18f;
             H.Pad(head, PanelY, 0f, PanelY, 0f);
             var faint = KkColors.TextSecondary;
-            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_place"), ColPlace, PanelY, KkFont.UiHeavy, faint, TextAnchor.MiddleCenter));
-            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_player"), PlayerW, PanelY, KkFont.UiHeavy, faint, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft));
-            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_total"), ColTotal, PanelY, KkFont.UiHeavy, faint, TextAnchor.MiddleCenter));
-            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_status"), ColStatus, PanelY, KkFont.UiHeavy, faint, TextAnchor.MiddleCenter));
+            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_place"), ColPlace, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_player"), PlayerW, PanelY, KkFont.BodyHeavy, faint, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft));
+            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_total"), ColTotal, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_status"), ColStatus, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
             col.Add(head);
 
             var list = Scroll();
@@ -450,7 +450,7 @@ namespace Fenverel.Bint
                 !none && place == 1 ? KkColors.Gold500 : KkColors.GlassFillStrong, 12f, KkColors.GlassStroke, 1f);
             chip.style.width = 24f;
             chip.style.height = 24f;
-            var num = Fenverel.Core.UI.Kk.Text(none ? "—" : place.ToString(), 13f, KkFont.Numeral,
+            var num = Fenverel.Core.UI.Kk.Text(none ? "—" : place.ToString(), 13f, KkFont.Number,
                 !none && place == 1 ? KkColors.TextInverse : KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             Fenverel.Core.UI.Kk.Fill(num);
             chip.Add(num);
@@ -462,7 +462,7 @@ namespace Fenverel.Bint
             who.style.width = PlayerW;
             who.Add(H.Avatar(profile.Avatar, h - 8f));
             who.Add(H.Gap(8f, 0f));
-            var nm = Fenverel.Core.UI.Kk.Text(profile.DisplayName, 14f, KkFont.UiHeavy,
+            var nm = Fenverel.Core.UI.Kk.Text(profile.DisplayName, 14f, KkFont.BodyHeavy,
                 mine ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleRight, false);
             nm.style.height = 22f;
             nm.style.flexShrink = 1;
@@ -480,7 +480,7 @@ namespace Fenverel.Bint
 
             int total = _v.Totals[seat];
             // Totals at or above the limit are drawn in the danger color.
-            var score = BintPanelUi.Cell(H.Num(total), ColTotal, 18f, KkFont.DisplayBlack,
+            var score = BintPanelUi.Cell(H.Num(total), ColTotal, 18f, KkFont.TitleBlack,
                 total >= _v.Limit ? KkColors.StateDanger : KkColors.TextPrimary, TextAnchor.MiddleCenter);
             // The number counts up from 0 to the total over 0.7 seconds after a 0.15-second delay.
             KkMotion.CountUp(score, 0, total, 0.7f, x => H.Num((int)x), 0.15f);
@@ -499,7 +499,7 @@ namespace Fenverel.Bint
             // Checks run in a fixed order: no rounds, game-over winner, game-over loser, tied
             // total, first place, and otherwise the gap to the lowest total; a tied leader
             // therefore shows the tied chip, not the crown.
-            if (none) return H.Text("—", 13f, KkFont.UiBlack, KkColors.TextSecondary);
+            if (none) return H.Text("—", 13f, KkFont.BodyBlack, KkColors.TextSecondary);
             if (_v.Phase == BintPhase.GameOver && _v.Winner == seat)
                 return Crowned(BintPanelUi.T("ledger.winner"), "trophy");
             if (_v.Phase == BintPhase.GameOver && Array.IndexOf(_v.Losers, seat) >= 0)
@@ -513,7 +513,7 @@ namespace Fenverel.Bint
             // seat 1 a gap of 25.
             int lowest = int.MaxValue;
             foreach (int t in _v.Totals) lowest = Math.Min(lowest, t);
-            return H.Text(BintPanelUi.T("ledger.behind", _v.Totals[seat] - lowest), 11f, KkFont.UiBlack, KkColors.TextSecondary);
+            return H.Text(BintPanelUi.T("ledger.behind", _v.Totals[seat] - lowest), 11f, KkFont.BodyBlack, KkColors.TextSecondary);
         }
 
         /// <summary>
@@ -527,7 +527,7 @@ namespace Fenverel.Bint
             H.Pad(row, 8f, 2f, PanelY, 3f);
             row.Add(KkUi.Icon(icon, 14f));
             row.Add(H.Gap(4f, 0f));
-            row.Add(H.Text(text, 11f, KkFont.DisplayBlack, KkColors.TextInverse));
+            row.Add(H.Text(text, 11f, KkFont.TitleBlack, KkColors.TextInverse));
             return row;
         }
 
@@ -549,7 +549,7 @@ namespace Fenverel.Bint
             // An empty history shows one placeholder line, and the loop below adds no rows.
             if (Completed == 0)
             {
-                var empty = Fenverel.Core.UI.Kk.Text(BintPanelUi.T("ledger.empty"), 13f, KkFont.UiBlack, KkColors.TextSecondary, TextAnchor.MiddleCenter, false);
+                var empty = Fenverel.Core.UI.Kk.Text(BintPanelUi.T("ledger.empty"), 13f, KkFont.BodyBlack, KkColors.TextSecondary, TextAnchor.MiddleCenter, false);
                 empty.style.height = 40f;
                 list.Add(empty);
             }
@@ -596,7 +596,7 @@ namespace Fenverel.Bint
             row.style.alignItems = Align.Center;
             row.style.height = 32f;
             row.style.flexShrink = 0;
-            row.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.round"), LabelW, PanelY, KkFont.UiHeavy, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+            row.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.round"), LabelW, PanelY, KkFont.BodyHeavy, KkColors.TextSecondary, TextAnchor.MiddleCenter));
             float cw = ColW;
             for (int s = 0; s < _v.N; s++)
             {
@@ -609,7 +609,7 @@ namespace Fenverel.Bint
                 if (s == _v.Me) Fenverel.Core.UI.Kk.Border(avatar, KkColors.Gold300, 1.5f);
                 cell.Add(avatar);
                 cell.Add(H.Gap(5f, 0f));
-                var name = Fenverel.Core.UI.Kk.Text(profile.DisplayName, 12f, KkFont.UiHeavy,
+                var name = Fenverel.Core.UI.Kk.Text(profile.DisplayName, 12f, KkFont.BodyHeavy,
                     s == _v.Me ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleRight, false);
                 name.style.maxWidth = cw - 34f;
                 name.style.flexShrink = 1;
@@ -645,12 +645,12 @@ namespace Fenverel.Bint
                 _selected = index;
                 for (int i = 0; i < _rows.Count; i++) Mark(_rows[i], i);
                 RefreshDetailsButton();
-            }, Cue.Tap);
+            }, Cue.UiTap);
 
             var label = H.Column(Align.Center);
             label.style.width = LabelW;
             var n = H.Row(Align.Center);
-            n.Add(H.Text(BintPanelUi.T("ledger.round_n", res.Round), 12f, KkFont.UiHeavy, KkColors.TextPrimary));
+            n.Add(H.Text(BintPanelUi.T("ledger.round_n", res.Round), 12f, KkFont.BodyHeavy, KkColors.TextPrimary));
             if (fule)
             {
                 n.Add(H.Gap(4f, 0f));
@@ -658,7 +658,7 @@ namespace Fenverel.Bint
             }
             label.Add(n);
             // The direction line comes from BintRules for the seat count and round number.
-            label.Add(H.Text(BintPanelUi.T(BintPanelUi.DirKey(BintRules.Direction(_v.N, res.Round))), 9f, KkFont.UiBlack, KkColors.TextSecondary));
+            label.Add(H.Text(BintPanelUi.T(BintPanelUi.DirKey(BintRules.Direction(_v.N, res.Round))), 9f, KkFont.BodyBlack, KkColors.TextSecondary));
             row.Add(label);
 
             float cw = ColW;
@@ -670,25 +670,25 @@ namespace Fenverel.Bint
                 // instead of points.
                 if (!_part[r][s] || s >= res.Seats.Length)
                 {
-                    cell.Add(H.Text("—", 13f, KkFont.UiBlack, KkColors.TextSecondary));
+                    cell.Add(H.Text("—", 13f, KkFont.BodyBlack, KkColors.TextSecondary));
                     row.Add(cell);
                     continue;
                 }
                 var seat = SeatOf(res, s);
                 var values = H.Row(Align.Center);
-                values.Add(H.Text(H.Signed(seat.Delta), 15f, KkFont.DisplayBlack, BintPanelUi.Good(seat.Delta)));
+                values.Add(H.Text(H.Signed(seat.Delta), 15f, KkFont.TitleBlack, BintPanelUi.Good(seat.Delta)));
                 string tag = KindTag(seat.Kind);
                 if (tag != null)
                 {
                     values.Add(H.Gap(4f, 0f));
-                    var chip = H.Text(tag, 9f, KkFont.UiHeavy, KindColor(seat.Kind));
+                    var chip = H.Text(tag, 9f, KkFont.BodyHeavy, KindColor(seat.Kind));
                     values.Add(chip);
                 }
                 cell.Add(values);
                 int before = _before[r][s];
                 // Shows the total before and after the round, e.g. 40 with a delta of +13 reads 40
                 // → 53.
-                cell.Add(H.Text(before + " → " + (before + seat.Delta), PanelY, KkFont.UiBlack, KkColors.TextSecondary));
+                cell.Add(H.Text(before + " → " + (before + seat.Delta), PanelY, KkFont.BodyBlack, KkColors.TextSecondary));
                 row.Add(cell);
             }
             return row;
@@ -713,7 +713,7 @@ namespace Fenverel.Bint
             row.style.height = 42f;
             row.style.marginTop = 3f;
             row.style.flexShrink = 0;
-            row.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.total"), LabelW, 13f, KkFont.DisplayBlack, KkColors.Gold300, TextAnchor.MiddleCenter));
+            row.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.total"), LabelW, 13f, KkFont.TitleBlack, KkColors.Gold300, TextAnchor.MiddleCenter));
             float cw = ColW;
             for (int s = 0; s < _v.N; s++)
             {
@@ -721,7 +721,7 @@ namespace Fenverel.Bint
                 cell.style.width = cw;
                 // Starts at "0" and counts up to the total, each seat 0.05 seconds after the
                 // previous.
-                var t = H.Text("0", 17f, KkFont.DisplayBlack,
+                var t = H.Text("0", 17f, KkFont.TitleBlack,
                     _v.Totals[s] >= _v.Limit ? KkColors.StateDanger : KkColors.TextPrimary);
                 cell.Add(t);
                 KkMotion.CountUp(t, 0, _v.Totals[s], 0.7f, x => H.Num((int)x), 0.2f + 0.05f * s);
@@ -732,7 +732,7 @@ namespace Fenverel.Bint
                     : BintPanelUi.Tied(_v.Totals, s)
                         ? BintPanelUi.T("ledger.place_tied", _places[s])
                         : BintPanelUi.T("ledger.place_short", _places[s]);
-                cell.Add(H.Text(place, 9f, KkFont.UiHeavy, s == _v.Me ? KkColors.Gold300 : KkColors.TextSecondary));
+                cell.Add(H.Text(place, 9f, KkFont.BodyHeavy, s == _v.Me ? KkColors.Gold300 : KkColors.TextSecondary));
                 row.Add(cell);
             }
             return row;
@@ -776,12 +776,12 @@ namespace Fenverel.Bint
             header.style.height = 16f;
             H.Pad(header, 8f, 0f, 8f, 0f);
             var faint = KkColors.TextSecondary;
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_player"), DPlayer, PanelY, KkFont.UiHeavy, faint, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_before"), DBefore, PanelY, KkFont.UiHeavy, faint, TextAnchor.MiddleCenter));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_points"), DPoints, PanelY, KkFont.UiHeavy, faint, TextAnchor.MiddleCenter));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_effect"), DEffect, PanelY, KkFont.UiHeavy, faint, TextAnchor.MiddleCenter));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_result"), DResult, PanelY, KkFont.UiHeavy, faint, TextAnchor.MiddleCenter));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_after"), DAfter, PanelY, KkFont.UiHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_player"), DPlayer, PanelY, KkFont.BodyHeavy, faint, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_before"), DBefore, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_points"), DPoints, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_effect"), DEffect, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_result"), DResult, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_after"), DAfter, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
             col.Add(header);
 
             var list = Scroll();
@@ -839,7 +839,7 @@ namespace Fenverel.Bint
             who.style.width = DPlayer;
             who.Add(H.Avatar(profile.Avatar, 24f));
             who.Add(H.Gap(6f, 0f));
-            var nm = Fenverel.Core.UI.Kk.Text(profile.DisplayName, 12f, KkFont.UiHeavy,
+            var nm = Fenverel.Core.UI.Kk.Text(profile.DisplayName, 12f, KkFont.BodyHeavy,
                 mine ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleRight, false);
             nm.style.height = Pad;
             nm.style.flexShrink = 1;
@@ -854,23 +854,23 @@ namespace Fenverel.Bint
             row.Add(who);
 
             int before = _before[_selected][seat];
-            row.Add(BintPanelUi.Cell(H.Num(before), DBefore, 13f, KkFont.UiHeavy, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+            row.Add(BintPanelUi.Cell(H.Num(before), DBefore, 13f, KkFont.BodyHeavy, KkColors.TextSecondary, TextAnchor.MiddleCenter));
 
             // Non-participants get dashes, the out text, and an after value equal to the before
             // value.
             if (!_part[_selected][seat] || seat >= res.Seats.Length)
             {
-                row.Add(BintPanelUi.Cell("—", DPoints, 13f, KkFont.UiBlack, KkColors.TextSecondary, TextAnchor.MiddleCenter));
-                row.Add(BintPanelUi.Cell(BintPanelUi.T("rr.out"), DEffect, 11f, KkFont.UiBlack, KkColors.TextSecondary, TextAnchor.MiddleCenter));
-                row.Add(BintPanelUi.Cell("—", DResult, 13f, KkFont.UiBlack, KkColors.TextSecondary, TextAnchor.MiddleCenter));
-                row.Add(BintPanelUi.Cell(H.Num(before), DAfter, 14f, KkFont.DisplayBlack, KkColors.TextPrimary, TextAnchor.MiddleCenter));
+                row.Add(BintPanelUi.Cell("—", DPoints, 13f, KkFont.BodyBlack, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+                row.Add(BintPanelUi.Cell(BintPanelUi.T("rr.out"), DEffect, 11f, KkFont.BodyBlack, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+                row.Add(BintPanelUi.Cell("—", DResult, 13f, KkFont.BodyBlack, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+                row.Add(BintPanelUi.Cell(H.Num(before), DAfter, 14f, KkFont.TitleBlack, KkColors.TextPrimary, TextAnchor.MiddleCenter));
                 return row;
             }
 
             var seat2 = SeatOf(res, seat);
             // Card points are dimmed for Collector and Collected results.
             bool aloof = seat2.Kind == RoundKind.Collector || seat2.Kind == RoundKind.Collected;
-            var pts = BintPanelUi.Cell(seat2.CardPoints.ToString(), DPoints, 13f, KkFont.UiHeavy, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var pts = BintPanelUi.Cell(seat2.CardPoints.ToString(), DPoints, 13f, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             if (aloof) pts.style.opacity = 0.4f;
             row.Add(pts);
 
@@ -880,13 +880,13 @@ namespace Fenverel.Bint
             effectCell.Add(BintRoundResult.EffectChip(seat2, DEffect));
             row.Add(effectCell);
 
-            row.Add(BintPanelUi.Cell(H.Signed(seat2.Delta), DResult, 15f, KkFont.DisplayBlack, BintPanelUi.Good(seat2.Delta), TextAnchor.MiddleCenter));
+            row.Add(BintPanelUi.Cell(H.Signed(seat2.Delta), DResult, 15f, KkFont.TitleBlack, BintPanelUi.Good(seat2.Delta), TextAnchor.MiddleCenter));
 
             var after = Fenverel.Core.UI.Kk.Solid(KkColors.WithAlpha(KkColors.Gold500, 0.12f), 8f);
             after.style.width = DAfter;
             after.style.height = 26f;
             after.style.justifyContent = Justify.Center;
-            after.Add(BintPanelUi.Cell(H.Num(before + seat2.Delta), DAfter, 14f, KkFont.DisplayBlack, KkColors.Gold300, TextAnchor.MiddleCenter));
+            after.Add(BintPanelUi.Cell(H.Num(before + seat2.Delta), DAfter, 14f, KkFont.TitleBlack, KkColors.Gold300, TextAnchor.MiddleCenter));
             row.Add(after);
             return row;
         }
@@ -908,9 +908,9 @@ namespace Fenverel.Bint
         {
             switch (k)
             {
-                case RoundKind.MinusOk: return BintPanelUi.T("ledger.k_minus_ok");
+                case RoundKind.MinusSuccess: return BintPanelUi.T("ledger.k_minus_ok");
                 case RoundKind.MinusFail: return BintPanelUi.T("ledger.k_minus_fail");
-                case RoundKind.NoTricks: return BintPanelUi.T("ledger.k_no_tricks");
+                case RoundKind.NoTrickBonus: return BintPanelUi.T("ledger.k_no_tricks");
                 case RoundKind.Collector: return BintPanelUi.T("ledger.k_collector");
                 case RoundKind.Collected: return BintPanelUi.T("ledger.k_collected");
                 // Other kinds return null, and RoundRow then adds no tag.

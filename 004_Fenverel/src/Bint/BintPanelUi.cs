@@ -92,7 +92,7 @@ namespace Fenverel.Bint
             chip.style.flexDirection = FlexDirection.Row;
             chip.style.alignItems = Align.Center;
             H.Pad(chip, 10, 3, 10, 4);
-            var label = H.Text(text, size, KkFont.Label, color);
+            var label = H.Text(text, size, KkFont.Body, color);
             chip.Add(label);
             return chip;
         }

@@ -19,7 +19,7 @@ namespace Fenverel.Bint
     {
         private static int Heart(int rank)
         {
-            return Kc.Make(Suit.Hearts, rank);
+            return Kc.Make(Suit.Heart, rank);
         }
 
         // A view paused in the dealer pick, with or without a tie among the reveals.
@@ -267,16 +267,16 @@ namespace Fenverel.Bint
             // tricks.
             foreach (var x in r.Seats)
             {
-                if (x.Delta == 0)          { x.Kind = RoundKind.NoTricks; x.Tricks = 2; }
-                else if (x.Delta == -10)   { x.Kind = RoundKind.CleanCollection; x.Minus = true; }
-                else if (x.Delta == -5)    { x.Kind = RoundKind.Pity; }
+                if (x.Delta == 0)          { x.Kind = RoundKind.ZeroPoints; x.Tricks = 2; }
+                else if (x.Delta == -10)   { x.Kind = RoundKind.MinusSuccess; x.Minus = true; }
+                else if (x.Delta == -5)    { x.Kind = RoundKind.NoTrickBonus; }
                 else                       { x.CardPoints = x.Delta; }
                 if (x.Delta > 0) x.Tricks = 1 + (x.Delta % 4);
                 // The failed call is applied last, over whatever kind was set above. In round 6
                 // seat 1's delta of 16 with the default penalty of 10 leaves 6 card points.
                 if (x.Seat == minusFailSeat)
                 {
-                    x.Kind = RoundKind.FailedMinus;
+                    x.Kind = RoundKind.MinusFail;
                     x.Minus = true;
                     x.MinusPenalty = penalty;
                     x.CardPoints = x.Delta - penalty;

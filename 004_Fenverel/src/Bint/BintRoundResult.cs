@@ -132,11 +132,11 @@ namespace Fenverel.Bint
             for (int i = 0; i < order.Length; i++)
             {
                 var sr = Seat(order[i]);
-                if (sr.Kind == RoundKind.Collect) collector = sr.Seat;
+                if (sr.Kind == RoundKind.Collector) collector = sr.Seat;
                 var row = Row(sr, compact);
                 body.Add(row);
                 // يدخل صفّاً صفّاً ثم تُعَدّ أرقامه.
-                KkMotion.Enter(row, 0.16f + 0.07f * i, offsetY: 8, dur: 0.24f);
+                KkMotion.Enter(row, 0.16f + 0.07f * i, rise: 8, duration: 0.24f);
                 // Each row starts 0.07 seconds after the one before, and its numbers start 0.14
                 // seconds after the row; the third row (i = 2) enters at 0.30 and counts from
                 // 0.44.
@@ -214,11 +214,11 @@ namespace Fenverel.Bint
             row.style.height = 34;
             // The round title may shrink within the row and fits down to 14 pt, so the chips after
             // it keep their room.
-            var round = Kk.Text(BintPanelUi.T("rr.title", _res.Round), 26, KkFont.Display,
-                new Color?(KkColors.TextPrimary), anchor: TextAnchor.MiddleRight, loc: false);
+            var round = Kk.Text(BintPanelUi.T("rr.title", _res.Round), 26, KkFont.Title,
+                new Color?(KkColors.TextPrimary), align: TextAnchor.MiddleRight, wrap: false);
             round.style.flexShrink = 1;
             round.style.height = 34;
-            Kk.Fit(round, min: 14);
+            Kk.Fit(round, minSize: 14);
             row.Add(round);
             row.Add(H.Gap(12));
             row.Add(BintPanelUi.Chip(BintPanelUi.T("rr.dir", BintPanelUi.T(BintPanelUi.DirKey(_v.Dir))),
@@ -311,7 +311,7 @@ namespace Fenverel.Bint
         VisualElement Row(SeatRound sr, bool compact)
         {
             int seat = sr.Seat;
-            bool gets = sr.Kind == RoundKind.Collect;
+            bool gets = sr.Kind == RoundKind.Collector;
             // The border is gold and 1.5 pixels wide for the forced collector, softer gold for the
             // local player and a plain stroke for everyone else.
             var row = Kk.Solid(H.RowFill, 12,
@@ -327,17 +327,17 @@ namespace Fenverel.Bint
             if (!_in[seat]) row.style.opacity = 0.55f;   // خارج هذه الجولة
             row.Add(PlaceCell(seat, compact));
             row.Add(PlayerCell(seat, compact));
-            row.Add(BintPanelUi.Cell(sr.Tricks.ToString(), ColTricks, 15, KkFont.Heading, KkColors.TextPrimary, TextAnchor.MiddleCenter));
+            row.Add(BintPanelUi.Cell(sr.Tricks.ToString(), ColTricks, 15, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter));
             row.Add(TakenCell(sr));
             // The points and delta labels start at "0" and are named so Numbers can query them;
             // for the two collect kinds, card points are greyed and set to 0.4 opacity.
-            var pts = BintPanelUi.Cell("0", ColPoints, 16, KkFont.Heading,
-                sr.Kind == RoundKind.Collect || sr.Kind == RoundKind.CollectFail ? KkColors.TextSecondary : KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var pts = BintPanelUi.Cell("0", ColPoints, 16, KkFont.Title,
+                sr.Kind == RoundKind.Collector || sr.Kind == RoundKind.Collected ? KkColors.TextSecondary : KkColors.TextPrimary, TextAnchor.MiddleCenter);
             pts.name = "points";
-            if (sr.Kind == RoundKind.Collect || sr.Kind == RoundKind.CollectFail) pts.style.opacity = 0.4f;
+            if (sr.Kind == RoundKind.Collector || sr.Kind == RoundKind.Collected) pts.style.opacity = 0.4f;
             row.Add(pts);
             row.Add(LineCell(sr));
-            var delta = BintPanelUi.Cell("0", ColDelta, compact ? 16 : 18, KkFont.Heading, BintPanelUi.Good(sr.Delta), TextAnchor.MiddleCenter);
+            var delta = BintPanelUi.Cell("0", ColDelta, compact ? 16 : 18, KkFont.Title, BintPanelUi.Good(sr.Delta), TextAnchor.MiddleCenter);
             delta.name = "delta";
             // A seat outside the round shows a dash instead of a delta, and Numbers never counts
             // over it.
@@ -368,8 +368,8 @@ namespace Fenverel.Bint
             var num = Kk.Solid(first ? KkColors.Gold500 : KkColors.GlassFillStrong, 11,
                 KkColors.GlassStroke, 1);
             num.style.width = 22; num.style.height = 22;
-            var l = Kk.Text(_places[seat].ToString(), 12, KkFont.Numeric,
-                new Color?(first ? KkColors.TextInverse : KkColors.TextPrimary), anchor: TextAnchor.MiddleCenter, loc: false);
+            var l = Kk.Text(_places[seat].ToString(), 12, KkFont.Number,
+                new Color?(first ? KkColors.TextInverse : KkColors.TextPrimary), align: TextAnchor.MiddleCenter, wrap: false);
             Kk.Fill(l);
             num.Add(l);
             c.Add(num);
@@ -387,7 +387,7 @@ namespace Fenverel.Bint
             row.Add(H.Avatar(prof.Avatar, compact ? 26 : 32));
             row.Add(H.Gap(8));
             var n = Kk.Text(prof.DisplayName, 13, KkFont.Body,
-                new Color?(seat == _v.Me ? KkColors.Gold300 : KkColors.TextPrimary), anchor: TextAnchor.MiddleRight, loc: false);
+                new Color?(seat == _v.Me ? KkColors.Gold300 : KkColors.TextPrimary), align: TextAnchor.MiddleRight, wrap: false);
             n.style.width = 90;
             n.style.height = 20;
             n.style.flexShrink = 1;
@@ -426,17 +426,17 @@ namespace Fenverel.Bint
                 group.style.marginLeft = 5; group.style.marginRight = 5;
                 group.Add(KkUi.Icon("heart", 15));
                 group.Add(H.Gap(3));
-                group.Add(H.Text(hearts.ToString(), 14, KkFont.Heading, KkColors.TextPrimary));
+                group.Add(H.Text(hearts.ToString(), 14, KkFont.Title, KkColors.TextPrimary));
                 if (mult)
                 {
                     group.Add(H.Gap(3));
-                    group.Add(H.Text("×2", 11, KkFont.Heading, KkColors.Gold300));
+                    group.Add(H.Text("×2", 11, KkFont.Title, KkColors.Gold300));
                 }
                 row.Add(group);
             }
             // A seat that took none of the scoring cards shows a dash.
             if (!hasQ && !hasT && hearts == 0)
-                row.Add(H.Text("—", 13, KkFont.Bold, KkColors.TextSecondary));
+                row.Add(H.Text("—", 13, KkFont.BodyBold, KkColors.TextSecondary));
             return row;
         }
 
@@ -449,7 +449,7 @@ namespace Fenverel.Bint
             pip.style.marginLeft = 5; pip.style.marginRight = 5;
             pip.Add(H.CardFace(card, 22));
             pip.Add(H.Gap(4));
-            pip.Add(H.Text(value.ToString(), 14, KkFont.Heading, declared ? KkColors.Gold300 : KkColors.TextPrimary));
+            pip.Add(H.Text(value.ToString(), 14, KkFont.Title, declared ? KkColors.Gold300 : KkColors.TextPrimary));
             return pip;
         }
 
@@ -461,7 +461,7 @@ namespace Fenverel.Bint
             c.style.justifyContent = UnityEngine.UIElements.Justify.Center;
             if (!_in[sr.Seat])                                  // خارج هذه الجولة
             {
-                c.Add(H.Text(BintPanelUi.T("rr.out"), 11, KkFont.Bold, KkColors.TextSecondary));
+                c.Add(H.Text(BintPanelUi.T("rr.out"), 11, KkFont.BodyBold, KkColors.TextSecondary));
                 return c;
             }
             c.Add(EffectChip(sr, ColLine));
@@ -478,7 +478,7 @@ namespace Fenverel.Bint
             var color = KkColors.TextPrimary;
             switch (sr.Kind)
             {
-                case RoundKind.MinusMet:
+                case RoundKind.MinusSuccess:
                     text = BintPanelUi.T("rr.minus_ok", H.Signed(sr.Delta));
                     bg = KkColors.WithAlpha(KkColors.StateSuccess, 0.22f);
                     color = KkColors.StateSuccess;
@@ -489,32 +489,32 @@ namespace Fenverel.Bint
                     bg = KkColors.WithAlpha(KkColors.StateDanger, 0.22f);
                     color = KkColors.StateDanger;
                     break;
-                case RoundKind.NoTricks:
+                case RoundKind.NoTrickBonus:
                     text = BintPanelUi.T("rr.no_tricks", H.Signed(sr.Delta));
                     bg = KkColors.WithAlpha(KkColors.StateSuccess, 0.22f);
                     color = KkColors.StateSuccess;
                     break;
-                case RoundKind.Collect:
+                case RoundKind.Collector:
                     text = BintPanelUi.T("rr.collect", H.Signed(sr.Delta));
                     bg = KkColors.Gold500;
                     color = KkColors.TextInverse;
                     break;
-                // CollectFail reuses the collect wording but takes the danger colours.
-                case RoundKind.CollectFail:
+                // Collected reuses the collect wording but takes the danger colours.
+                case RoundKind.Collected:
                     text = BintPanelUi.T("rr.collect", H.Signed(sr.Delta));
                     bg = KkColors.WithAlpha(KkColors.StateDanger, 0.22f);
                     color = KkColors.StateDanger;
                     break;
             }
             if (text == null)
-                return H.Text("—", 13, KkFont.Bold, KkColors.TextSecondary);
+                return H.Text("—", 13, KkFont.BodyBold, KkColors.TextSecondary);
             var chip = BintPanelUi.Chip(text, bg, color, 10);
             chip.style.maxWidth = width;                        // لا تطِل على العمود
             // Q returns the chip's first label; letting it shrink and fit down to 6 pt keeps long
             // translations within the width.
             var lb = chip.Q<Label>();
             lb.style.flexShrink = 1;
-            Kk.Fit(lb, min: 6);
+            Kk.Fit(lb, minSize: 6);
             return chip;
         }
 
@@ -557,11 +557,11 @@ namespace Fenverel.Bint
             bool final = _v.GameEnds;
             // The primary button calls Next, so pressing it also stops the countdown.
             row.Add(new KkButton(BintPanelUi.T(final ? "rr.final" : "rr.continue"), Next,
-                                 width: ColPlayer, height: ColTricks, radius: 14, fontSize: 14, font: KkFont.Body, sound: Cue.ButtonPrimary));
+                                 width: ColPlayer, height: ColTricks, radius: 14, fontSize: 14, font: KkFont.Body, cue: Cue.UiTap));
             row.Add(H.Gap(10));
             // The ledger callback may be null; the null-conditional call then does nothing.
             row.Add(new KkButton(BintPanelUi.T("rr.ledger"), () => onLedger?.Invoke(),
-                                 style: ButtonStyle.Ghost, width: 136, height: ColTricks, radius: 14, fontSize: 13, font: KkFont.Body, sound: Cue.ButtonSecondary));
+                                 kind: ButtonStyle.Ghost, width: 136, height: ColTricks, radius: 14, fontSize: 13, font: KkFont.Body, cue: Cue.UiTap));
             row.Add(H.Gap(14));
             if (autoSeconds > 0)
             {
@@ -579,7 +579,7 @@ namespace Fenverel.Bint
                 row.Add(track);
                 row.Add(H.Gap(10));
                 // The label starts with the full second count and fits down to 7 pt.
-                _nextLabel = Kk.Text(NextText(autoSeconds), 12, KkFont.Bold, new Color?(KkColors.TextSecondary), anchor: TextAnchor.MiddleRight, loc: false);
+                _nextLabel = Kk.Text(NextText(autoSeconds), 12, KkFont.BodyBold, new Color?(KkColors.TextSecondary), align: TextAnchor.MiddleRight, wrap: false);
                 _nextLabel.style.flexGrow = 1;
                 _nextLabel.style.flexShrink = 1;
                 Kk.Fit(_nextLabel, 7);
@@ -641,7 +641,7 @@ namespace Fenverel.Bint
             // Seats that sat out the round, or whose score did not change, also stay silent.
             if (!_in[_v.Me] || d == 0) return;
             // A negative delta plays the lose cue and a positive one the win cue.
-            Feedback.Play(d < 0 ? Cue.RummyWheelLose : Cue.RummyWheelWin);
+            Feedback.Play(d < 0 ? Cue.RoundLose : Cue.RoundWin);
         }
 
         // ─── إعلان المستلم الإجباري ───────────────────────────
@@ -650,7 +650,7 @@ namespace Fenverel.Bint
         {
             // Runs instead of Sound when a forced collector exists, so that round plays the
             // round-result cue.
-            Feedback.Play(Cue.RoundResult);
+            Feedback.Play(Cue.Notice);
             var banner = BintPanelUi.Chip(BintPanelUi.T("rr.collect_banner", Name(collector)),
                                           KkColors.Gold500, KkColors.TextInverse, 13);
             // The banner is centred over the whole overlay rather than the panel, then pops in

@@ -155,7 +155,7 @@ public sealed class BintRulesEditorScreen : ShellScreen
         card.style.flexShrink = 0;
         card.style.justifyContent = Justify.Center;
         card.style.alignItems = Loc.IsRtl ? Align.FlexEnd : Align.FlexStart;
-        H.Pad(card, 12, 4);
+        H.Pad(card, 12, 4, 12, 4);
         var name = Kk.Text(R("preset." + p.Id), 13f, KkFont.Rajdhani, KkColors.TextPrimary, TextAnchor.MiddleRight);
         name.style.height = 20;
         Kk.Fit(name, 8);
@@ -166,7 +166,7 @@ public sealed class BintRulesEditorScreen : ShellScreen
         card.Add(sub);
         // Tapping copies the preset's rules into the working copy rather than sharing the preset
         // object.
-        Kk.Tap(card, () => { Load(p.Rules); Toast(R("template_applied")); }, Cue.Select);
+        Kk.Tap(card, () => { Load(p.Rules); Toast(R("template_applied")); }, Cue.CardSelect);
         return card;
     }
 
@@ -257,7 +257,7 @@ public sealed class BintRulesEditorScreen : ShellScreen
         box.style.flexShrink = 0;
         box.style.marginBottom = 8;
         box.style.alignItems = Align.Stretch;
-        H.Pad(box, 14, 8);
+        H.Pad(box, 14, 8, 14, 8);
         var head = BintPanelUi.RowRead();
         head.style.height = 24;
         var name = Kk.Text(R("group." + key), 15f, KkFont.Rajdhani, BintPalette.AccentLight, TextAnchor.MiddleRight);
@@ -314,7 +314,7 @@ public sealed class BintRulesEditorScreen : ShellScreen
     }
 
     static VisualElement Segmented(string[] labels, int selected, Action<int> pick, float width) =>
-        new KkSegmented(labels, selected, width, 26, pick, 11f, tabular: true);
+        new KkSegmented(labels, selected, width, 26, pick, 11f, readingOrder: true);
 
     static VisualElement Switch(bool value, Action<bool> pick) => new KkSwitch(value, pick);
 

@@ -159,7 +159,7 @@ namespace Fenverel.Bint
             b.style.alignItems = Align.Center;
             b.Add(KkUi.Icon("cards", 16f));
             b.Add(KkUi.Gap(6f, 0f));
-            b.Add(Kk.Text(Loc.Loc.Tr("bint_tutorial.rules_entry"), 12f, KkFont.Display, BintPalette.AccentLight, TextAnchor.MiddleCenter));
+            b.Add(Kk.Text(Loc.Loc.Tr("bint_tutorial.rules_entry"), 12f, KkFont.Title, BintPalette.AccentLight, TextAnchor.MiddleCenter));
             // Tapping hands control to the tutorial route; nothing on this screen changes.
             Kk.Tap(b, BintTutorialRoutes.Open);
             return b;
@@ -210,7 +210,7 @@ namespace Fenverel.Bint
             bullet.Add(H.Text("♠", 14f, KkFont.Number, Color.white));
             head.Add(bullet);
             head.Add(H.Gap(10f, 0f));
-            var title = Kk.Text(Loc.Loc.Tr("bintlook.rules.overview_title"), 17f, KkFont.Display,
+            var title = Kk.Text(Loc.Loc.Tr("bintlook.rules.overview_title"), 17f, KkFont.Title,
                 BintPalette.AccentLight, TextAnchor.MiddleRight);
             title.style.height = 26f;
             title.Fit();
@@ -325,7 +325,7 @@ namespace Fenverel.Bint
                 row.style.marginRight = 16f;
                 row.Add(KkUi.Icon(icons[i], 18f));
                 row.Add(H.Gap(6f, 0f));
-                row.Add(H.Text(Tr("suit." + keys[i]), 13f, KkFont.Display, KkColors.TextPrimary));
+                row.Add(H.Text(Tr("suit." + keys[i]), 13f, KkFont.Title, KkColors.TextPrimary));
                 suits.Add(row);
             }
             body.Add(suits);
@@ -472,7 +472,7 @@ namespace Fenverel.Bint
                 row.Add(H.Gap(6f, 0f));
                 // An arrow between hands, RTL-mirrored, and a return mark after the last.
                 row.Add(H.Text(i == steps.Length - 1 ? "↻" : Loc.Loc.IsRtl ? "‹" : "›",
-                    14f, KkFont.Display, KkColors.Gold300));
+                    14f, KkFont.Title, KkColors.Gold300));
                 row.Add(H.Gap(6f, 0f));
             }
             block.Add(row);
@@ -562,7 +562,7 @@ namespace Fenverel.Bint
 
             // State takes the remaining width; the three number columns keep theirs.
             var stateLabel = Kk.Text(state, head ? 11 : 12,
-                head ? KkFont.Display : KkFont.Body,
+                head ? KkFont.Title : KkFont.Body,
                 head ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleRight);
             // Grow and shrink let the state label take whatever width the three fixed 84-pixel
             // cells leave, and Fit keeps it on one line.
@@ -576,7 +576,7 @@ namespace Fenverel.Bint
             // swap in gold for particular values.
             var ink = head ? KkColors.Gold300 : KkColors.TextPrimary;
             var digits = head ? 11f : 14f;
-            var mono = head ? KkFont.Display : KkFont.Number;
+            var mono = head ? KkFont.Title : KkFont.Number;
             // Gold only on a doubled value.
             row.Add(BintPanelUi.Cell(q, 84f, digits, mono,
                 !head && q == "26" ? KkColors.Gold300 : ink));
@@ -646,7 +646,7 @@ namespace Fenverel.Bint
                 lines.style.flexShrink = 1;
                 lines.style.flexBasis = 0;
                 lines.style.alignItems = Loc.Loc.IsRtl ? Align.FlexEnd : Align.FlexStart;
-                lines.Add(Kk.Text(Tr("s9.i" + i), 13f, KkFont.Display, KkColors.TextPrimary, TextAnchor.MiddleRight));
+                lines.Add(Kk.Text(Tr("s9.i" + i), 13f, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleRight));
                 lines.Add(Paragraph(ScoringBody(i), 12f, KkColors.TextSecondary));
                 item.Add(lines);
                 body.Add(item);
@@ -786,7 +786,7 @@ namespace Fenverel.Bint
             body.style.alignItems = Align.Stretch;
             body.Pad(14f, 10f, 14f, 12f);
 
-            var head = Kk.Text(RT("table_title"), 17f, KkFont.Display, KkColors.Gold300, TextAnchor.MiddleRight);
+            var head = Kk.Text(RT("table_title"), 17f, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
             head.style.height = 26f;
             head.Fit();
             body.Add(head);
@@ -874,7 +874,7 @@ namespace Fenverel.Bint
             head.Add(H.Gap(10f, 0f));
             // An explicit title wins; otherwise the heading key is built from key, for example
             // "s4" reads "bint.panels.rules.s4.title".
-            var text = Kk.Text(title ?? Tr(key + ".title"), 17f, KkFont.Display, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var text = Kk.Text(title ?? Tr(key + ".title"), 17f, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleRight);
             // The heading fits rather than wrapping.
             text.style.flexShrink = 1;
             text.style.height = 26f;

@@ -201,7 +201,7 @@ public sealed class BintSawaFx
     {
         // Each layer's font grows by twice grow, and its box extends grow on every side while dy
         // shifts it down. With grow 1.5 the font is 107.
-        var t = Kk.Text(text, 104f + grow * 2, KkFont.Display, color, TextAnchor.MiddleCenter, rich: false);
+        var t = Kk.Text(text, 104f + grow * 2, KkFont.Title, color, TextAnchor.MiddleCenter, wrap: false);
         t.style.position = Position.Absolute;
         t.style.left = -grow; t.style.right = -grow;
         t.style.top = dy - grow; t.style.bottom = -dy - grow;

@@ -394,7 +394,7 @@ public sealed class BintScreen : KkScreen, IOnlineScreen
     /// <summary>المغادرة: مغادرة الغرفة ثم العودة إلى القائمة، والمشاهد يعود خطوة واحدة.</summary>
     void Leave()
     {
-        Feedback.Play(Cue.Tap);
+        Feedback.Play(Cue.UiTap);
         if (_args.Online != null)
             try { _args.Online.LeaveRoom(); } catch (Exception e) { Debug.LogException(e); }
         // A spectator with a screen beneath returns one step; everyone else goes to the home

@@ -109,7 +109,7 @@ namespace Fenverel.Bint
             H.Pad(plate, 7, 1, 7, 2);
             plate.style.marginTop = 3;
             plate.style.marginLeft = 3;
-            plate.Add(H.Text(text, 10f, KkFont.Medium, ink));
+            plate.Add(H.Text(text, 10f, KkFont.BodyMedium, ink));
             return plate;
         }
 
@@ -192,7 +192,7 @@ namespace Fenverel.Bint
 
             _chip = H.Glass(999f, KkColors.GlassDark, KkColors.GlassStroke);
             H.Pad(_chip, 6, 1, 7, 2);
-            _text = H.Text("", 10f, KkFont.Medium, KkColors.TextPrimary);
+            _text = H.Text("", 10f, KkFont.BodyMedium, KkColors.TextPrimary);
             _chip.Add(_text);
             Add(_chip);
             Kk.Show(this, false);

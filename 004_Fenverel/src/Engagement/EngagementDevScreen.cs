@@ -3,7 +3,6 @@
  * callback it was built with, passing it the shell Router, so a view opens with no tap.
  */
 using System;
-using Fenverel.Core.Config;
 using Fenverel.Core.UI;
 using Fenverel.Shell;
 

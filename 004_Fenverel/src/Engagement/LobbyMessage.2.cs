@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Fenverel.Core.Audio;
-using Fenverel.Core.Config;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
 using Fenverel.Domain;
@@ -75,12 +74,12 @@ namespace Fenverel.Engagement
                 cy += 130f;
             }
 
-            var title = Kk.Text(_message.Title ?? "", 22, KkFont.Caption, KkColors.TextPrimary);
+            var title = Kk.Text(_message.Title ?? "", 22, KkFont.Body, KkColors.TextPrimary);
             Kk.Abs(title, 18f, cy, 404f, 32f);
             Kk.Fit(title, 12f);
             bg.Add(title);
 
-            var body = Kk.Text(_message.Body ?? "", 14, KkFont.Label, KkColors.TextSecondary,
+            var body = Kk.Text(_message.Body ?? "", 14, KkFont.Body, KkColors.TextSecondary,
                 UnityEngine.TextAnchor.UpperCenter, wrap: true);
             Kk.Abs(body, 24f, cy + 40f, 392f, 76f);
             Kk.Fit(body, 10f);
@@ -99,7 +98,7 @@ namespace Fenverel.Engagement
             if (hasLink)
             {
                 var go = new KkButton(label, Act, ButtonStyle.Gold, 200f, 42f, 14f, 14f,
-                    KkFont.LabelEmph, Cue.WALLET_OPEN);
+                    KkFont.BodyBold, Cue.PanelOpen);
                 Kk.Abs(go, Kk.Dx(222f, 200f, W), by, 200f, 42f);
                 bg.Add(go);
                 var later = new KkButton(Loc.Tr("notif.lobby.later"), () => Close(), ButtonStyle.Ghost,
@@ -112,7 +111,7 @@ namespace Fenverel.Engagement
                 // Without a link the single button only closes; it neither reports a click nor
                 // opens anything.
                 var ok = new KkButton(label, () => Close(), ButtonStyle.Gold, 220f, 42f,
-                    14f, 14f, KkFont.LabelEmph, Cue.WALLET_OPEN);
+                    14f, 14f, KkFont.BodyBold, Cue.PanelOpen);
                 Kk.Abs(ok, 110f, by, 220f, 42f);
                 bg.Add(ok);
             }

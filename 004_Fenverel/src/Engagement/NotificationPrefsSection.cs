@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Fenverel.Core.Config;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
 using Fenverel.Domain;

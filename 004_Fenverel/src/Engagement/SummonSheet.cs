@@ -59,7 +59,7 @@ namespace Fenverel.Engagement
             Card.Add(_status);
 
             _number = new KkTextInput(Loc.Tr("notif.summon.number"), "", Loc.Tr("notif.summon.number_hint"),
-                300, true, maxLength: 16, keyboardType: UnityEngine.TouchScreenKeyboardType.NumberPad);
+                300, true, maxLength: 16, keyboard: UnityEngine.TouchScreenKeyboardType.NumberPad);
             Kk.Abs(_number, Kk.Dx(182, 300, W), 62, 300, 80);
             Card.Add(_number);
             var send = new KkButton(Loc.Tr("notif.summon.send_number"), CallByNumber, ButtonStyle.Secondary,
@@ -142,7 +142,7 @@ namespace Fenverel.Engagement
             var sub = who.Online ? Loc.Tr("notif.summon.online")
                 : who.PublicId != null ? "#" + who.PublicId : null;
             var center = KkUi.Row(0);
-            center.Add(SocialUi.Who(SocialUi.PlayerName(who.Name), sub));
+            center.Add(SocialUi.Who(SocialUi.PlayerName(who.Name), sub, 220));
             center.Add(KkUi.Gap(8, 0));
             center.Add(SocialUi.Avatar(who.AvatarId, 32, who.Online));
             row.Add(center);
@@ -158,7 +158,7 @@ namespace Fenverel.Engagement
             if (raw.Length < 3)
             {
                 _number.SetError(true, Loc.Tr("notif.summon.not_found"));
-                Feedback.Play(Cue.Deny);
+                Feedback.Play(Cue.Blocked);
                 return;
             }
             _number.SetError(false, "");
@@ -183,7 +183,7 @@ namespace Fenverel.Engagement
                 if (ok)
                 {
                     if (userId != null) _called.Add(userId);
-                    Feedback.Play(Cue.Tap);
+                    Feedback.Play(Cue.UiTap);
                     _status.style.color = KkColors.Gold300;
                     // The name returned by the server is preferred, with the name passed in as the
                     // fallback.
@@ -195,7 +195,7 @@ namespace Fenverel.Engagement
                 }
                 else
                 {
-                    Feedback.Play(Cue.Deny);
+                    Feedback.Play(Cue.Blocked);
                     _status.style.color = KkColors.StateDanger;
                     _status.text = Loc.Tr(MessageFor(fail));
                     KkMotion.Shake(_status);

@@ -24,9 +24,8 @@ namespace Fenverel.LiveContent
                     // the emote store with a fixture of six emote ids, all unlocked.
                     Seed("men");
                     Social.Emotes.EmoteStore.UseFixture(
-                        new string[0],
                         new[] { "live_star", "g_salam", "g_salam_r", "g_welcome", "g_here", "g_chill" },
-                        allUnlocked: true);
+                        new[] { "live_star", "g_salam", "g_salam_r", "g_welcome", "g_here", "g_chill" });
                     // The screen opens with the seeded live_star emote selected.
                     return new Social.Emotes.EmotesScreen("live_star", false, false);
                 case "content_avatars_demo":

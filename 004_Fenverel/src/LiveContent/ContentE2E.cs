@@ -113,7 +113,7 @@ namespace Fenverel.LiveContent
             {
                 // A missing or unreadable spec file throws into the catch below, and the report is
                 // still written with that single failure.
-                _spec = JsonRead.Obj(Json.Parse(File.ReadAllText(specPath)));
+                _spec = JsonRead.Obj(Fenverel.Core.Json.Json.Parse(File.ReadAllText(specPath)));
                 _root = Arg("-kk-content-root");
                 var phase = JsonRead.Str(_spec, "phase");
                 // The first report line names the phase and the host taken from
@@ -299,16 +299,16 @@ namespace Fenverel.LiveContent
             var solo = new TableArgs().Config;
             var pairs = new TableArgs { Mode = TableMode.Pairs }.Config;
             Check("offline solo table = the engine's defaults",
-                solo.Equals(new GameSetup(BotLevel.Skilled, 5, 4).Config));
+                solo.Equals(new GameSetup(BotLevel.Hard, 5, 4).Config));
             Check("offline pairs table = the engine's defaults",
-                pairs.Equals(new GameSetup(BotLevel.Skilled, 5, 4, null, null, 0, 0, true).Config));
+                pairs.Equals(new GameSetup(BotLevel.Hard, 5, 4, null, null, 0, 0, true).Config));
 
             // The first pass runs in whatever language is active, under the label Arabic. The
             // second switches to English, and the saved language is restored afterwards.
             SameAsBuilt("Arabic");
             var app = FenverelApp.Instance;
             var was = AppSettingsLanguage();
-            app.ApplyLanguage(AppLanguage.En);
+            app.ApplyLanguage(AppLanguage.English);
             SameAsBuilt("English");
             app.ApplyLanguage(was);
         }

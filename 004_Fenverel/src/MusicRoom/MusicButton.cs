@@ -45,7 +45,7 @@ namespace Fenverel.MusicRoom
             Add(_dot);
 
             Paint();
-            Kk.Tap(this, onTap, Cue.Tap);
+            Kk.Tap(this, onTap, Cue.UiTap);
 
             RegisterCallback<AttachToPanelEvent>(_ => RoomMusic.Changed += Paint);
             RegisterCallback<DetachFromPanelEvent>(_ => RoomMusic.Changed -= Paint);

@@ -76,7 +76,7 @@ namespace Fenverel.MusicRoom
             // itself just wrote is not applied again.
             if (_mute != null && _mute.Value != Core.Settings.AppSettings.Music)
             {
-                _mute.Apply(Core.Settings.AppSettings.Music, notify: true);
+                _mute.Apply(Core.Settings.AppSettings.Music, animate: true);
             }
             // The volume slider is enabled only while music is on.
             if (_volume != null) _volume.Enabled = Core.Settings.AppSettings.Music;
@@ -91,7 +91,7 @@ namespace Fenverel.MusicRoom
 
             var top = KkUi.Row(0, Align.Center);
             top.style.justifyContent = Justify.SpaceBetween;
-            top.Add(new KkIconButton("back", 16, () => Close(), 32, 10, Cue.Sheet));
+            top.Add(new KkIconButton("back", 16, () => Close(), 32, 10, Cue.PanelOpen));
             top.Add(Kk.Text(Loc.Tr("music.title"), 24, KkFont.Title, KkColors.TextPrimary));
             _body.Add(top);
 
@@ -129,21 +129,21 @@ namespace Fenverel.MusicRoom
                 actions.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
                 // While an upload is busy, the same button shows the uploading label and is
                 // disabled, so a second pick cannot start.
-                var device = new KkButton(Loc.Tr(RoomMusic.Busy ? "music.uploading" : "music.from_device"), RoomMusic.PickFile, ButtonStyle.Secondary, 150, 40, 14, 13, KkFont.Body, Cue.Menu);
+                var device = new KkButton(Loc.Tr(RoomMusic.Busy ? "music.uploading" : "music.from_device"), RoomMusic.PickFile, ButtonStyle.Secondary, 150, 40, 14, 13, KkFont.Body, Cue.PanelOpen);
                 device.name = "music-from-device";
                 if (RoomMusic.Busy) device.SetEnabled(false);
                 actions.Add(device);
                 actions.Add(KkUi.Gap(8, 0));
                 // The stop button appears only while something is playing.
-                if (playing) actions.Add(new KkButton(Loc.Tr("music.stop_all"), RoomMusic.Stop, ButtonStyle.Ghost, 150, 40, 14, 13, KkFont.Body, Cue.Sheet));
+                if (playing) actions.Add(new KkButton(Loc.Tr("music.stop_all"), RoomMusic.Stop, ButtonStyle.Ghost, 150, 40, 14, 13, KkFont.Body, Cue.PanelOpen));
                 _body.Add(actions);
 
                 _body.Add(KkUi.Gap(0, 4));
-                _body.Add(Kk.Text(Loc.Tr("music.rights"), 10, KkFont.Italic, KkColors.TextSecondary, TextAnchor.UpperRight, wrap: true));
+                _body.Add(Kk.Text(Loc.Tr("music.rights"), 10, KkFont.Body, KkColors.TextSecondary, TextAnchor.UpperRight, wrap: true));
             }
             else
             {
-                var hint = Kk.Text(Loc.Tr("music.host_only"), 12, KkFont.Italic, KkColors.TextSecondary, TextAnchor.UpperRight, wrap: true);
+                var hint = Kk.Text(Loc.Tr("music.host_only"), 12, KkFont.Body, KkColors.TextSecondary, TextAnchor.UpperRight, wrap: true);
                 _body.Add(hint);
             }
 
@@ -206,7 +206,7 @@ namespace Fenverel.MusicRoom
             // of the title.
             pill.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
             pill.style.alignItems = Align.Center;
-            pill.Add(Kk.Text(on ? "♪" : "▶", 12, KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleCenter));
+            pill.Add(Kk.Text(on ? "♪" : "▶", 12, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleCenter));
             pill.Add(KkUi.Gap(6, 0));
             var name = Kk.Text(t.Title, 12, KkFont.Body, KkColors.TextPrimary);
             name.style.flexGrow = 1;
@@ -214,7 +214,7 @@ namespace Fenverel.MusicRoom
             Kk.Fit(name, 8);
             pill.Add(name);
             if (on) KkMotion.Breathe(pill, 0.02f, 1.6f);
-            Kk.Tap(pill, () => RoomMusic.PlayTrack(t), Cue.Select);
+            Kk.Tap(pill, () => RoomMusic.PlayTrack(t), Cue.CardSelect);
             return pill;
         }
     }

@@ -81,10 +81,10 @@ namespace Fenverel.MusicRoom
             // the name x.mp3.
             if (remote)
             {
-                // The url path attaches to a room id with allowed set to false and applies an
+                // The url path attaches to a room id as a non-host and applies an
                 // upload snapshot directly. Its StartedAt is set 1500 ms before now, as if the
                 // tune had begun 1.5 s earlier.
-                RoomMusic.Attach("dev.music.remote", allowed: false);
+                RoomMusic.Attach("dev.music.remote", isHost: false, online: false);
                 RoomMusic.Apply(new RoomMusicNow { Source = "upload", Url = source, Title = "tone", Playing = true, StartedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1500 });
             }
             else await RoomMusic.PlayFile(source, System.IO.Path.GetFileName(source ?? "x.mp3"));

@@ -204,7 +204,7 @@ namespace Fenverel.MusicRoom
             // A cancelled picker, or leaving the room while the picker was open, ends the call
             // without an error.
             if (file.Status == PickStatus.Cancelled || RoomId == null) return;
-            if (file.Status == PickStatus.Error) { Debug.LogWarning("[RoomMusic] picker failed: " + file.Error); Fail(ErrorPicker); return; }
+            if (file.Status == PickStatus.Failed) { Debug.LogWarning("[RoomMusic] picker failed: " + file.Error); Fail(ErrorPicker); return; }
             // Size and extension are checked on the device, before any upload. Any other result
             // falls through to PlayFile.
             switch (MusicFileRules.Check(file.Name, file.Bytes))

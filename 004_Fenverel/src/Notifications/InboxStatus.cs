@@ -1,7 +1,6 @@
 /*
  * The inbox's load states: idle, loading, ready or unavailable.
  */
-using Fenverel.Domain.Notifications;
 
 namespace Fenverel.Notifications
 {

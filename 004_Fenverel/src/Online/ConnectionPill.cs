@@ -86,7 +86,7 @@ namespace Fenverel.Online
             gap.style.width = 8f;
             _pill.Add(gap);
 
-            _label = Kk.Text("", 12f, KkFont.Medium, KkColors.TextPrimary);
+            _label = Kk.Text("", 12f, KkFont.BodyMedium, KkColors.TextPrimary);
             _label.style.position = Position.Relative;
             _label.style.whiteSpace = WhiteSpace.NoWrap;
             _label.style.width = 174f;

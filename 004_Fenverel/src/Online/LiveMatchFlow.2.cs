@@ -377,7 +377,7 @@ public sealed class LiveMatchSheet : Sheet
             ease: PrimeTween.Ease.InOutSine, cycles: -1, cycleMode: PrimeTween.CycleMode.Yoyo);
 
         var head = Kk.Text(T(_conflict ? "r42net.conflict.title" : "r42net.resume.title"),
-            20f, KkFont.Name, KkColors.TextPrimary);
+            20f, KkFont.Body, KkColors.TextPrimary);
         Kk.Abs(head, 48f, 16f, 404f, 30f);
         Kk.Fit(head, 12f);
         card.Add(head);
@@ -389,7 +389,7 @@ public sealed class LiveMatchSheet : Sheet
 
         // Auto selects the auto-play note instead of the seat-waiting note.
         var waiting = Kk.Text(T(_info.Auto ? "r42net.auto_now" : "r42net.seat_waiting"),
-            12f, KkFont.Text, KkColors.TextSecondary, multiline: true);
+            12f, KkFont.Body, KkColors.TextSecondary, wrap: true);
         Kk.Abs(waiting, 24f, 74f, 452f, 36f);
         Kk.Fit(waiting, 8f);
         card.Add(waiting);
@@ -404,7 +404,7 @@ public sealed class LiveMatchSheet : Sheet
         ret.name = "live-return";
         var leave = new KkButton(T(_conflict ? "r42net.conflict.leave" : "r42net.resume.leave"),
             () => Decide(LiveChoice.Leave), ButtonStyle.Secondary,
-            width: btnW, height: 42f, fontSize: 13f, labelFont: KkFont.Number, press: Cue.Tap);
+            width: btnW, height: 42f, fontSize: 13f, font: KkFont.Number, cue: Cue.UiTap);
         leave.name = "live-leave";
         Kk.Fit(leave.Label, 9f);
         // Return sits to the right of Leave: Leave starts at 29 and Return at 29 + 214 + 14 = 257,
@@ -414,8 +414,8 @@ public sealed class LiveMatchSheet : Sheet
         card.Add(ret);
         card.Add(leave);
 
-        var note = Kk.Text(T("r42net.leave_note"), 11f, KkFont.Text, KkColors.TextSecondary,
-            multiline: true);
+        var note = Kk.Text(T("r42net.leave_note"), 11f, KkFont.Body, KkColors.TextSecondary,
+            wrap: true);
         Kk.Abs(note, 24f, 176f, 452f, 44f);
         Kk.Fit(note, 8f);
         card.Add(note);
@@ -431,7 +431,7 @@ public sealed class LiveMatchSheet : Sheet
         if (_decided)
             return;
         _decided = true;
-        Close(animate: false);                    // close first, then answer
+        Close(immediate: true);                    // close first, then answer
         _done?.Invoke(choice);
     }
 
@@ -476,13 +476,13 @@ public sealed class OfflineOfferSheet : Sheet
         card.name = "offline-offer";
         Panel.Add(card);
 
-        var head = Kk.Text(Loc.Tr("r42net.offer.title"), 19f, KkFont.Name, KkColors.TextPrimary);
+        var head = Kk.Text(Loc.Tr("r42net.offer.title"), 19f, KkFont.Body, KkColors.TextPrimary);
         Kk.Abs(head, 24f, 16f, 412f, 28f);
         Kk.Fit(head, 12f);
         card.Add(head);
 
-        var body = Kk.Text(Loc.Tr("r42net.offer.body"), 12.5f, KkFont.Text, KkColors.TextSecondary,
-            multiline: true);
+        var body = Kk.Text(Loc.Tr("r42net.offer.body"), 12.5f, KkFont.Body, KkColors.TextSecondary,
+            wrap: true);
         Kk.Abs(body, 28f, 50f, 404f, 56f);
         Kk.Fit(body, 8f);
         card.Add(body);
@@ -495,9 +495,9 @@ public sealed class OfflineOfferSheet : Sheet
         var play = new KkButton(Loc.Tr("r42net.offer.play"), Play, ButtonStyle.Primary,
             width: btnW, height: 42f, fontSize: 15f);
         play.name = "offline-play";
-        var wait = new KkButton(Loc.Tr("r42net.offer.wait"), () => Close(animate: false),
-            ButtonStyle.Secondary, width: btnW, height: 42f, fontSize: 14f, labelFont: KkFont.Number,
-            press: Cue.Tap);
+        var wait = new KkButton(Loc.Tr("r42net.offer.wait"), () => Close(immediate: true),
+            ButtonStyle.Secondary, width: btnW, height: 42f, fontSize: 14f, font: KkFont.Number,
+            cue: Cue.UiTap);
         wait.name = "offline-wait";
         Kk.Abs(play, Kk.Dx(right - btnW, btnW, W), 126f, btnW, 42f);
         Kk.Abs(wait, Kk.Dx(right - btnW * 2 - gap, btnW, W), 126f, btnW, 42f);
@@ -514,7 +514,7 @@ public sealed class OfflineOfferSheet : Sheet
         if (_decided)
             return;
         _decided = true;
-        Close(animate: false);                    // close first, then act
+        Close(immediate: true);                    // close first, then act
         _play?.Invoke();
     }
 }

@@ -425,7 +425,7 @@ namespace Fenverel.Online
             if (Older(view.State, _latest.State)) return;
             _latest = view;
             // 这局已进入结算：登记为结束。
-            if (!Spectator && view.State != null && view.State.Phase == TurnPhase.Summary)
+            if (!Spectator && view.State != null && view.State.Phase == TurnPhase.MatchOver)
                 LiveMatch.NoteDone(MatchId);
             // Compared seat by seat in list order, so a reordered list counts as changed even when
             // the same people are seated.

@@ -35,7 +35,7 @@ namespace Fenverel.Prayer
     protected override void Build()
     {
       // Centres the card across the design width, 30 units from the top.
-      const float x = (KkUi.Design.W - W) / 2, y = 30;
+      const float x = (Stage.DesignWidth - W) / 2, y = 30;
       Panel.Add(Kk.Shadow(x, y, W, H, 24, 10, 0.6f));
       KkBox sheet = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, 22)
                       .Stroke(KkColors.GlassStroke, 1)

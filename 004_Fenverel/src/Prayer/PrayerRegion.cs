@@ -85,7 +85,7 @@ namespace Fenverel.Prayer
             if (!string.IsNullOrEmpty(AppSettings.PrayerCity)
                 || AppSettings.TryPrayerCoordinates(out _, out _)) return;
 
-            if (TrackingConsent.Prompts && TrackingConsent.Status == TrackingStatus.DisabledForDevelopment)
+            if (TrackingConsent.Prompts && TrackingConsent.Status == TrackingStatus.Restricted)
                 return;
 
             if (Application.isEditor) return;

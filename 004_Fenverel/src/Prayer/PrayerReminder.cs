@@ -272,7 +272,7 @@ namespace Fenverel.Prayer
             _layer.Add(_glow);
 
             // the pill: gold-500 stroke, 92 tall, radius 26
-            _pill = new KkBox(KkColors.Hex(0x3B1A2E), KkColors.Hex(0x16070F), radius: 26f, shadow: 90f)
+            _pill = new KkBox(KkColors.Hex(0x3B1A2E), KkColors.Hex(0x16070F), radius: 26f, angleDegrees: 90f)
                 .Stroke(KkColors.Gold500, 2f).Highlight(KkColors.WithAlpha(KkColors.Gold300, 0.22f));
             _pill.name = "prayer-card";
             Kk.Abs(_pill, 0f, 0f, Width, Height);
@@ -286,7 +286,7 @@ namespace Fenverel.Prayer
             _layer.Add(_pill);
 
             // the disc: icon-only, the icon is the prayer
-            _disc = new KkBox(KkColors.Gold300, KkColors.Gold700, radius: 31f, shadow: 135f);
+            _disc = new KkBox(KkColors.Gold300, KkColors.Gold700, radius: 31f, angleDegrees: 135f);
             _disc.name = "prayer-disc";
             _disc.style.width = 62f;
             _disc.style.height = 62f;
@@ -309,12 +309,12 @@ namespace Fenverel.Prayer
             text.style.justifyContent = Justify.Center;
             text.pickingMode = PickingMode.Ignore;
             // This alignment is replaced by Repaint according to text direction.
-            _label = Kk.Text("", 24f, KkFont.Display, KkColors.Gold300, alignment: TextAnchor.MiddleRight);
+            _label = Kk.Text("", 24f, KkFont.Title, KkColors.Gold300, align: TextAnchor.MiddleRight);
             _label.style.height = 34f;
             Kk.Fit(_label, 14f);
             _label.pickingMode = PickingMode.Ignore;
             text.Add(_label);
-            _sub = Kk.Text("", 14f, KkFont.Body, KkColors.TextPrimary, alignment: TextAnchor.MiddleRight);
+            _sub = Kk.Text("", 14f, KkFont.Body, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
             _sub.style.height = 22f;
             Kk.Fit(_sub, 10f);
             _sub.pickingMode = PickingMode.Ignore;

@@ -100,9 +100,9 @@ namespace Fenverel.Progress
         public override void OnEnter()
         {
             EnterProgressHeader();
-            KkMotion.Pop(_tabs, delay: 0.12f, settle: 0.8f, from: 0.45f);
-            KkMotion.Rise(_chest, delay: 0.08f, fromPx: 22f, seconds: 0.55f);
-            KkMotion.Pop(_chestArt, delay: 0.22f, settle: 0.4f, from: 0.6f);
+            KkMotion.Pop(_tabs, delay: 0.12f, from: 0.8f, duration: 0.45f);
+            KkMotion.Rise(_chest, delay: 0.08f, rise: 22f, duration: 0.55f);
+            KkMotion.Pop(_chestArt, delay: 0.22f, from: 0.4f, duration: 0.6f);
             int i = 0;
             // Rows rise one after another, 70 ms apart: row 0 starts at 0.16 s and row 3 at 0.37
             // s.
@@ -195,36 +195,36 @@ namespace Fenverel.Progress
             _chest.style.justifyContent = Justify.Center;
             _chest.style.paddingLeft = _chest.style.paddingRight = 14f;
 
-            var title = Kk.Text(T("progress.tasks.chest_title"), 20f, KkFont.BlackItalic, KkColors.TextPrimary);
+            var title = Kk.Text(T("progress.tasks.chest_title"), 20f, KkFont.BodyBlack, KkColors.TextPrimary);
             // Width AND height, not width alone.
             title.style.width = 212f; title.style.height = 28f;
             Kk.Fit(title, 11);
             _chest.Add(title);
-            _chest.Add(KkUi.Gap(height: 8));
+            _chest.Add(KkUi.Gap(h: 8));
 
             var art = KkUi.Glow(KkColors.WithAlpha(KkColors.Gold500, 0.35f));
             Kk.Abs(art, 50, 50, 140, 120);
             _chest.Add(art);
             _chestArt = KkUi.Icon("package", 84f);
             _chest.Add(_chestArt);
-            _chest.Add(KkUi.Gap(height: 8)); // real flow past the art, so the bar and text render
+            _chest.Add(KkUi.Gap(h: 8)); // real flow past the art, so the bar and text render
 
-            _points = Kk.Text("", 22, KkFont.Black, KkColors.Gold300);
+            _points = Kk.Text("", 22, KkFont.BodyBlack, KkColors.Gold300);
             _points.style.width = 212f; _points.style.height = 28f;
             Kk.Fit(_points, 12);
             _chest.Add(_points);
-            _chest.Add(KkUi.Gap(height: 8));
+            _chest.Add(KkUi.Gap(h: 8));
             _chest.Add(PUi.Bar(BarW, 10f, KkColors.Gold500, out _chestFill));
-            _chest.Add(KkUi.Gap(height: 4));
+            _chest.Add(KkUi.Gap(h: 4));
 
             _marks = Kk.Box("marks");
             _marks.style.width = BarW;
             _marks.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
             _marks.style.justifyContent = Justify.SpaceBetween;
             _chest.Add(_marks);
-            _chest.Add(KkUi.Gap(height: 8));
+            _chest.Add(KkUi.Gap(h: 8));
 
-            _renew = Kk.Text("", 12, KkFont.SemiBold, KkColors.TextSecondary);
+            _renew = Kk.Text("", 12, KkFont.BodySemiBold, KkColors.TextSecondary);
             _renew.style.width = 212f; _renew.style.height = 18f;
             Kk.Fit(_renew, 8);
             _chest.Add(_renew);
@@ -269,8 +269,8 @@ namespace Fenverel.Progress
                 bool open = DailyTasksStore.MarkReached(m);
                 var mark = PUi.Pill(null, null, h: 22f) as VisualElement;
                 mark.Add(PUi.PillText(T(open ? "progress.tasks.mark_open" : "progress.tasks.mark_locked", m),
-                    11f, open ? KkColors.StateSuccess : KkColors.TextSecondary, KkFont.Black));
-                mark.Add(KkUi.Gap(width: 5f));
+                    11f, open ? KkColors.StateSuccess : KkColors.TextSecondary, KkFont.BodyBlack));
+                mark.Add(KkUi.Gap(w: 5f));
                 mark.Add(open ? PUi.Check(KkColors.StateSuccess, 14f) : KkUi.Icon("lock", 14f));
                 _marks.Add(mark);
             }
@@ -321,7 +321,7 @@ namespace Fenverel.Progress
                 // Both round-based metrics open the game setup screen.
                 case TaskMetric.Descents:     Router.Push(AppRoutes.Setup()); break;
                 case TaskMetric.GiftsSent:    ProgressRoutes.OpenFriends(); break; // Social lives inside Friends
-                default: Feedback.Play(Cue.Tab); break;
+                default: Feedback.Play(Cue.UiToggle); break;
             }
         }
 
@@ -330,9 +330,9 @@ namespace Fenverel.Progress
             // When the store refuses the claim, the row shakes with the tab cue and no reward
             // sound plays. On success, the row's new state arrives through the store's Changed
             // event.
-            if (!DailyTasksStore.Claim(t)) { Feedback.Play(Cue.Tab); KkMotion.Shake(row.Root); return; }
+            if (!DailyTasksStore.Claim(t)) { Feedback.Play(Cue.UiToggle); KkMotion.Shake(row.Root); return; }
             // One row, one sound — a chest reward gets its own louder cue.
-            Feedback.Play(t.Reward == RewardKind.Chest ? Cue.Unlock : Cue.Purchase);
+            Feedback.Play(t.Reward == RewardKind.Chest ? Cue.Reward : Cue.Reward);
             KkMotion.Bounce(row.Root, 0.06f, 0.45f);
         }
 
@@ -369,12 +369,12 @@ namespace Fenverel.Progress
                 Kk.Radius(Root, 12f);
 
                 _actionSlot = Kk.Box("action"); Root.Add(_actionSlot);
-                Root.Add(KkUi.Gap(width: 6));
+                Root.Add(KkUi.Gap(w: 6));
 
                 var pts = PUi.Pill(null, null, h: 22f);
                 pts.Add(PUi.Number("+" + task.Points, 11f, KkColors.Gold300));
                 Root.Add(pts);
-                Root.Add(KkUi.Gap(width: 6));
+                Root.Add(KkUi.Gap(w: 6));
 
                 Root.Add(RewardPill(task));
                 Root.Add(PUi.Spacer());
@@ -383,47 +383,47 @@ namespace Fenverel.Progress
                 mid.style.flexShrink = 1f;
                 // The localized title takes task.Target as its argument, and its key is built from
                 // task.Id.
-                var title = Kk.Text(Loc.Tr("progress.tasks.t_" + task.Id, task.Target), 13f, KkFont.BlackItalic, null, TextAnchor.MiddleRight);
+                var title = Kk.Text(Loc.Tr("progress.tasks.t_" + task.Id, task.Target), 13f, KkFont.BodyBlack, null, TextAnchor.MiddleRight);
                 title.style.height = 20f; title.style.maxWidth = 250f;
                 Kk.Fit(title, 8);
                 mid.Add(title);
-                mid.Add(KkUi.Gap(height: 4));
+                mid.Add(KkUi.Gap(h: 4));
                 var sub = KkUi.Row(0f, Align.Center);
-                _count = PUi.Number("", 10f, KkColors.TextSecondary, KkFont.BlackItalic);
+                _count = PUi.Number("", 10f, KkColors.TextSecondary, KkFont.BodyBlack);
                 sub.Add(_count);
-                sub.Add(KkUi.Gap(width: 6));
+                sub.Add(KkUi.Gap(w: 6));
                 sub.Add(PUi.Bar(110f, 6f, KkColors.Gold500, out _fill));
                 mid.Add(sub);
                 Root.Add(mid);
 
-                Root.Add(KkUi.Gap(width: 8));
+                Root.Add(KkUi.Gap(w: 8));
                 Root.Add(Icon(task.Metric));
             }
 
             /// <summary>The leading visual has to say what the task is at a glance — one RTL
             /// word here would read the wrong way around, so every icon is a drawn chip.</summary>
-            static VisualElement Icon(TaskMetric m) => KkUi.Icon(glyph: m switch
+            static VisualElement Icon(TaskMetric m) => KkUi.Icon(name: m switch
             {
                 TaskMetric.RoundsPlayed => "cards",
                 TaskMetric.Descents     => "sparkle",
                 TaskMetric.GiftsSent    => "gift",
                 TaskMetric.PairWins     => "handshake",
                 _                       => "play",
-            }, s: 30f);
+            }, size: 30f);
 
             static VisualElement RewardPill(TaskDef t)
             {
                 var pill = PUi.Pill(null, null, h: 22f);
                 if (t.Reward == RewardKind.Chest)
                 {
-                    pill.Add(PUi.PillText(Loc.Tr("progress.tasks.chest_reward"), 11f));
-                    pill.Add(KkUi.Gap(width: 5f));
+                    pill.Add(PUi.PillText(Loc.Tr("progress.tasks.chest_reward"), 11f, KkColors.TextPrimary));
+                    pill.Add(KkUi.Gap(w: 5f));
                     pill.Add(KkUi.Icon("package", 14f));
                 }
                 else
                 {
-                    pill.Add(PUi.Number(Loc.Number(t.Amount), 11f));
-                    pill.Add(KkUi.Gap(width: 5f));
+                    pill.Add(PUi.Number(Loc.Number(t.Amount), 11f, KkColors.TextPrimary));
+                    pill.Add(KkUi.Gap(w: 5f));
                     pill.Add(KkUi.Icon(t.Reward == RewardKind.Gems ? "gem" : "gold", 14f));
                 }
                 return pill;
@@ -468,14 +468,14 @@ namespace Fenverel.Progress
                 if (state == 2)
                 {
                     action = PUi.Pill(null, null, 10f, 30f);
-                    action.Add(PUi.PillText(Loc.Tr("progress.tasks.claimed"), 13f, KkColors.StateSuccess, KkFont.BlackItalic));
-                    action.Add(KkUi.Gap(width: 5f));
+                    action.Add(PUi.PillText(Loc.Tr("progress.tasks.claimed"), 13f, KkColors.StateSuccess, KkFont.BodyBlack));
+                    action.Add(KkUi.Gap(w: 5f));
                     action.Add(PUi.Check(KkColors.StateSuccess, 16f));
                 }
                 else if (state == 1)
                 {
                     action = PUi.Pill(KkColors.Coral, null, 14f, 30f);
-                    action.Add(PUi.PillText(Loc.Tr("progress.tasks.claim"), 13f, KkColors.TextPrimary, KkFont.BlackItalic));
+                    action.Add(PUi.PillText(Loc.Tr("progress.tasks.claim"), 13f, KkColors.TextPrimary, KkFont.BodyBlack));
                     // Cue.None is passed because Claim chooses the sound itself, based on success
                     // and reward kind.
                     Kk.Tap(action, () => _claim(_task, this), Cue.None);
@@ -484,11 +484,11 @@ namespace Fenverel.Progress
                 else
                 {
                     action = PUi.Pill(KkColors.GlassDark, KkColors.GlassStroke, 14f, 30f);
-                    action.Add(PUi.PillText(Loc.Tr("progress.tasks.go"), 13f, KkColors.TextPrimary, KkFont.BlackItalic));
+                    action.Add(PUi.PillText(Loc.Tr("progress.tasks.go"), 13f, KkColors.TextPrimary, KkFont.BodyBlack));
                     Kk.Tap(action, () => _go(_task));
                 }
                 _actionSlot.Add(action);
-                if (first && animate) KkMotion.Pop(action, settle: 0.6f, from: 0.45f);
+                if (first && animate) KkMotion.Pop(action, from: 0.6f, duration: 0.45f);
             }
 
             /// <summary>Only claimable rows breathe. Called from StartAmbient, after the last

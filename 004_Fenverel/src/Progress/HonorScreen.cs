@@ -115,7 +115,7 @@ namespace Fenverel.Progress
             _prize.style.paddingTop = 8;
             _prize.style.paddingBottom = 8;
             _prize.style.alignItems = KkUi.End;
-            _prize.Add(Kk.Text(T("progress.honor.reward_title"), 11, KkFont.DisplayBold, KkColors.Gold300, TextAnchor.MiddleRight));
+            _prize.Add(Kk.Text(T("progress.honor.reward_title"), 11, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight));
             _prize.Add(KkUi.Gap(0, 4));
             var body = Kk.Text(T("progress.honor.reward_body"), 10, KkFont.Body, KkColors.TextSecondary,
                 TextAnchor.UpperRight, wrap: true);
@@ -135,9 +135,9 @@ namespace Fenverel.Progress
             EnterProgressHeader();
             // Delays step 0.1, 0.16, 0.22 so the toggle, note and prize land in sequence; Load is
             // last and repaints the board on every enter.
-            KkMotion.Pop(_tabs, delay: 0.1f, overshoot: 0.8f, dur: 0.45f);
-            KkMotion.Pop(_weekly, delay: 0.16f, overshoot: 0.7f, dur: 0.45f);
-            KkMotion.Rise(_prize, delay: 0.22f, distance: 16f, dur: 0.34f);
+            KkMotion.Pop(_tabs, delay: 0.1f, from: 0.8f, duration: 0.45f);
+            KkMotion.Pop(_weekly, delay: 0.16f, from: 0.7f, duration: 0.45f);
+            KkMotion.Rise(_prize, delay: 0.22f, rise: 16f, duration: 0.34f);
             Load();
         }
 
@@ -236,7 +236,7 @@ namespace Fenverel.Progress
             row.style.marginBottom = 6;
             _rows.Add(row);
             // rows cascade in one after another
-            KkMotion.Rise(row, delay: 0.1f + 0.06f * index, distance: 14f, dur: 0.34f);
+            KkMotion.Rise(row, delay: 0.1f + 0.06f * index, rise: 14f, duration: 0.34f);
         }
 
         /// <summary>One podium stack at its absolute position: the crown for #1,
@@ -308,7 +308,7 @@ namespace Fenverel.Progress
             col.Add(stage);
 
             // The whole column is tappable, not just the avatar; it opens the same route as a row.
-            Kk.Tap(col, () => ProgressRoutes.OpenPlayer(e.UserId, e.Me), Cue.Tap);
+            Kk.Tap(col, () => ProgressRoutes.OpenPlayer(e.UserId, e.Me), Cue.UiTap);
             // the block grows bottom-first (scaleY 0→1) while fading in, then the
             // avatar, name, score, crown and halo follow
             stage.style.transformOrigin = new StyleTransformOrigin(
@@ -319,12 +319,12 @@ namespace Fenverel.Progress
             PrimeTween.Tween.Custom(stage, 0f, 1f, 0.55f,
                 (p, t) => p.style.scale = new Scale(new Vector2(1f, t)),
                 ease: Ease.OutBack, startDelay: delay);
-            KkMotion.Rise(ring, delay: delay + 0.25f, distance: 24f, dur: 0.34f);
-            KkMotion.Enter(name, delay: delay + 0.32f, distance: 8f);
+            KkMotion.Rise(ring, delay: delay + 0.25f, rise: 24f, duration: 0.34f);
+            KkMotion.Enter(name, delay: delay + 0.32f, rise: 8f);
             KkMotion.CountUp(score, 0, e.Score, 1f, Loc.Number, delay + 0.30f);
-            if (crown != null) KkMotion.Pop(crown, delay: delay + 0.50f, overshoot: 0.3f, dur: 0.6f);
+            if (crown != null) KkMotion.Pop(crown, delay: delay + 0.50f, from: 0.3f, duration: 0.6f);
             // Starts with no delay and keeps looping until ClearBoard stops the podium's tweens.
-            KkMotion.Glow(halo, baseline: 0.6f, peak: 1f, period: 2.6f, from: 0.08f);
+            KkMotion.Glow(halo, low: 0.6f, high: 1f, period: 2.6f, grow: 0.08f);
             return col;
         }
 
@@ -353,7 +353,7 @@ namespace Fenverel.Progress
             row.Add(PUi.Number(Loc.Number(e.Score), 14, KkColors.TextSecondary));
 
             // the name, avatar and rank group
-            var group = KkUi.Row(spacing: 0f, align: Align.Center);
+            var group = KkUi.Row(gap: 0f, align: Align.Center);
 
             // the name with a smaller title chip when earned
             var left = KkUi.Column(Align.FlexEnd);
@@ -381,7 +381,7 @@ namespace Fenverel.Progress
             row.Add(group);
 
             // the whole row opens the player's profile; your own row opens your card
-            Kk.Tap(row, () => ProgressRoutes.OpenPlayer(e.UserId, e.Me), Cue.Tap);
+            Kk.Tap(row, () => ProgressRoutes.OpenPlayer(e.UserId, e.Me), Cue.UiTap);
             return row;
         }
 

@@ -142,7 +142,7 @@ namespace Fenverel.Progress {
             col.Add(halo);
             col.Add(KkUi.Gap(0f, 4f));
 
-            var name = Kk.Text(PUi.Name(e), 13f, KkFont.Arabic, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var name = Kk.Text(PUi.Name(e), 13f, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             name.style.width = 100f; name.style.height = 20f;
             Kk.Fit(name);
             VipLook.Name(name, e.Vip);
@@ -150,7 +150,7 @@ namespace Fenverel.Progress {
             col.Add(KkUi.Gap(0f, 4f));
 
             // The score label starts at "0" and CountUp below animates it to the entry's score.
-            var score = PUi.Number("0", 14f, KkColors.Gold300, KkFont.Arabic);
+            var score = PUi.Number("0", 14f, KkColors.Gold300, KkFont.Body);
             col.Add(score);
             col.Add(KkUi.Gap(0f, 4f));
 
@@ -164,7 +164,7 @@ namespace Fenverel.Progress {
             col.Add(plinth);
 
             // A podium is a leaderboard — these avatars ARE rows, so they're as tappable as the rows.
-            Kk.Tap(col, () => ProgressRoutes.OpenPlayer(e.UserId, e.Me), Cue.Tap);
+            Kk.Tap(col, () => ProgressRoutes.OpenPlayer(e.UserId, e.Me), Cue.UiTap);
 
             // Anchoring the transform at bottom centre makes the Y scale grow the plinth upward
             // from its base. Scaling goes from 0 to 1, and OutBack overshoots briefly.
@@ -195,12 +195,12 @@ namespace Fenverel.Progress {
 
             // Children are added in this order: score, spacer, optional VIP badge, name, avatar,
             // rank. The spacer takes up the free width between the score and the name.
-            row.Add(PUi.Number(Loc.Number(e.Score), 14f, KkColors.Gold300, KkFont.Arabic));
+            row.Add(PUi.Number(Loc.Number(e.Score), 14f, KkColors.Gold300, KkFont.Body));
             row.Add(PUi.Spacer());
 
             // JSX: <div className="min-w-0 flex-1"><div className="truncate text-sm font-semibold text-white">
             //      truncate, shrinkable and right-aligned so the avatar that follows keeps its spot.
-            var name = Kk.Text(PUi.Name(e), 13f, KkFont.Arabic, null, TextAnchor.MiddleRight);
+            var name = Kk.Text(PUi.Name(e), 13f, KkFont.Body, null, TextAnchor.MiddleRight);
             name.style.maxWidth = 220f;
             name.style.height = 20f;
             Kk.Fit(name);
@@ -210,9 +210,9 @@ namespace Fenverel.Progress {
             row.Add(KkUi.Gap(10f));
             row.Add(PUi.Avatar(e.AvatarId, 28f));
             row.Add(KkUi.Gap(10f));
-            row.Add(PUi.Number(e.Rank.ToString(), 14f, me ? KkColors.CoralLight : KkColors.TextSecondary, KkFont.Arabic));
+            row.Add(PUi.Number(e.Rank.ToString(), 14f, me ? KkColors.CoralLight : KkColors.TextSecondary, KkFont.Body));
 
-            Kk.Tap(row, () => ProgressRoutes.OpenPlayer(e.UserId, e.Me), Cue.Tap);
+            Kk.Tap(row, () => ProgressRoutes.OpenPlayer(e.UserId, e.Me), Cue.UiTap);
             return row;
         }
 

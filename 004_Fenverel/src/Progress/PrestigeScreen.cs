@@ -103,7 +103,7 @@ namespace Fenverel.Progress {
             // no pill, but the stats above still animate.
             if (string.IsNullOrEmpty(me.TierLabelKey)) return;
             var pill = PUi.Pill(KkColors.Gold500, null, 9f, 22f);
-            pill.Add(PUi.PillText(T(me.TierLabelKey), 11f, KkColors.BgDeep, KkFont.ArabicBold));
+            pill.Add(PUi.PillText(T(me.TierLabelKey), 11f, KkColors.BgDeep, KkFont.BodyBold));
             pill.Add(KkUi.Gap(5f));
             pill.Add(KkUi.Icon("crown", 14f));
             _tierSlot.Add(pill);
@@ -125,7 +125,7 @@ namespace Fenverel.Progress {
             _card.Add(KkUi.Gap(0f, 7f));
 
             var name = Kk.Text(ProfileStore.Current != null ? ProfileStore.Current.Name : T("progress.you"),
-                26f, KkFont.ArabicDisplay, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+                26f, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             name.style.width = 208f; name.style.height = 32f;
             Kk.Fit(name, 12f);
             _card.Add(name);
@@ -151,15 +151,15 @@ namespace Fenverel.Progress {
             row.style.justifyContent = Justify.SpaceBetween;
             // "—" stays until Paint counts this label up. The label is stored by index for that
             // purpose.
-            var value = PUi.Number("—", 14f, KkColors.Gold300, KkFont.Arabic);
+            var value = PUi.Number("—", 14f, KkColors.Gold300, KkFont.Body);
             row.Add(value);
-            row.Add(Kk.Text(T(key), 12f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight));
+            row.Add(Kk.Text(T(key), 12f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
             _stats[index] = value;
             return row;
         }
 
         void BuildWall() {
-            _wall = Kk.Text(T("progress.prestige.wall"), 20f, KkFont.Arabic, KkColors.TextPrimary, TextAnchor.MiddleRight).
+            _wall = Kk.Text(T("progress.prestige.wall"), 20f, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleRight).
                 Place(44f, 64f, 508f, 28f, 844f);
             Root.Add(_wall);
 
@@ -177,12 +177,12 @@ namespace Fenverel.Progress {
                 art.name = "art";
                 cell.Add(art);
                 cell.Add(KkUi.Gap(0f, 3f));
-                var giftName = Kk.Text(T("progress.prestige.g_" + Kinds[i]), 12f, KkFont.Medium, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+                var giftName = Kk.Text(T("progress.prestige.g_" + Kinds[i]), 12f, KkFont.BodyMedium, KkColors.TextPrimary, TextAnchor.MiddleCenter);
                 giftName.style.width = 109f; giftName.style.height = 18f;
                 Kk.Fit(giftName);
                 cell.Add(giftName);
                 cell.Add(KkUi.Gap(0f, 3f));
-                cell.Add(PUi.Number("× —", 14f, KkColors.TextSecondary, KkFont.Arabic));
+                cell.Add(PUi.Number("× —", 14f, KkColors.TextSecondary, KkFont.Body));
 
                 _gifts[i] = cell;
                 Root.Add(cell);

@@ -43,7 +43,7 @@ namespace Fenverel.Progress
 
         public override void Build()
         {
-            ProgressHeader(T("progress.season.title"), back: true);
+            ProgressHeader(T("progress.season.title"), wallet: true);
 
             _info = Kk.Box("info");
             KkUi.Place(_info, 44, 60, W, 30, 844);
@@ -145,7 +145,7 @@ namespace Fenverel.Progress
             else bar.style.width = Mathf.Max(8, 180 * pct);
             left.Add(KkUi.Gap(8f));
             var level = PUi.TextPill(T("progress.season.level", s == null ? "—" : s.Level.ToString(), s == null ? "—" : s.MaxLevel.ToString()),
-                13f, KkColors.TextPrimary, tint: PUi.GoldTint);
+                13f, KkColors.TextPrimary, fill: PUi.GoldTint);
             left.Add(level);
             row.Add(left);
 
@@ -155,7 +155,7 @@ namespace Fenverel.Progress
             right.Add(days);
             right.Add(KkUi.Gap(8f));
             var title = Kk.Text(T("progress.season.name", s == null ? "—" : s.Number.ToString()),
-                20f, KkFont.Heading, wrap: false);
+                20f, KkFont.Title, wrap: false);
             // Caps the season title at 300 wide before Kk.Fit runs with 11, so a long translation
             // does not push the days pill out of the row.
             title.style.maxWidth = 300;
@@ -275,7 +275,7 @@ namespace Fenverel.Progress
             var lock1 = KkUi.Icon("lock", 16); Kk.Abs(lock1, 64, 15, 16, 16); col.Add(lock1);
 
             var node = Kk.Solid(current ? KkColors.Gold500 : KkColors.GlassDark, radius: 13,
-                                border: current ? KkColors.Gold500 : KkColors.GlassStroke);
+                                stroke: current ? KkColors.Gold500 : KkColors.GlassStroke);
             Kk.Abs(node, 28, 93, 30, 26);
             // Digits, never translated
             var num = PUi.Number(lv.Level.ToString(), 11, current ? KkColors.BgDeep : KkColors.TextPrimary);
@@ -294,7 +294,7 @@ namespace Fenverel.Progress
             {
                 // The current level's node pops after a 0.5 s delay, once the column stagger is
                 // mostly done.
-                KkMotion.Pop(node, delay: 0.5f, from: 0.5f, dur: 0.5f);
+                KkMotion.Pop(node, delay: 0.5f, from: 0.5f, duration: 0.5f);
             }
             return col;
         }
@@ -310,7 +310,7 @@ namespace Fenverel.Progress
             cell.Add(KkUi.Gap(0, 4));
             // wire id → localized name
             var t = Kk.Text(r.Kind == SeasonRewardKind.Coins || r.Kind == SeasonRewardKind.Gems
-                ? Loc.Number(r.Amount) : Loc.Tr("progress.season.r_" + Wire(r.Kind)), 10f, KkFont.Heading,
+                ? Loc.Number(r.Amount) : Loc.Tr("progress.season.r_" + Wire(r.Kind)), 10f, KkFont.Title,
                 KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             t.style.width = 80; t.style.height = 16;
             Kk.Fit(t, 6f);
@@ -349,21 +349,21 @@ namespace Fenverel.Progress
             _cta = KkUi.Row();
             KkUi.Place(_cta, 44, 320, W, 50, 844);
 
-            _unlock = new KkButton(T("price.season_unlock"), () => Feedback.Play(Cue.Tap),
+            _unlock = new KkButton(T("price.season_unlock"), () => Feedback.Play(Cue.UiTap),
                 ButtonStyle.Gold, 230f, 44, 14, 14);
             _cta.Add(_unlock);
             _cta.Add(KkUi.Gap(16));
 
             var notes = KkUi.Column(Align.FlexEnd);
             notes.style.flexGrow = 1; notes.style.flexShrink = 1;
-            var missed = Kk.Text(T("progress.season.missed"), 13f, KkFont.Heading, KkColors.Gold300, wrap: false);
+            var missed = Kk.Text(T("progress.season.missed"), 13f, KkFont.Title, KkColors.Gold300, wrap: false);
             // Both notes get a fixed 510 width and height so Kk.Fit can shrink them to fit on a
             // single line.
             missed.style.height = 20; missed.style.width = 510;
             Kk.Fit(missed, 8f);
             notes.Add(missed);
             notes.Add(KkUi.Gap(0, 2));
-            var free = Kk.Text(T("progress.season.free_note"), 10f, KkFont.Heading, KkColors.TextSecondary, wrap: false);
+            var free = Kk.Text(T("progress.season.free_note"), 10f, KkFont.Title, KkColors.TextSecondary, wrap: false);
             free.style.height = 16; free.style.width = 510;
             Kk.Fit(free, 7f);
             notes.Add(free);

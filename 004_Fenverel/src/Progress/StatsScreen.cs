@@ -67,7 +67,7 @@ namespace Fenverel.Progress
             var header = ProgressHeader(ShellScreen.T("profile.stats.title"), true);
             _detailed = new KkButton(ShellScreen.T("profile.stats.detailed"),
                 () => ProgressRoutes.OpenDetailedStats(), ButtonStyle.Secondary, 150f, 34f,
-                12f, 11.5f, KkFont.Shadow, Cue.Swipe);
+                12f, 11.5f, KkFont.Body, Cue.SceneWhoosh);
             header.Trailing.Insert(0, _detailed);
             header.Trailing.Insert(1, KkUi.Gap(8f, 0));
 
@@ -173,7 +173,7 @@ namespace Fenverel.Progress
             _bars.style.paddingTop = _bars.style.paddingBottom = 16f;
             _bars.style.alignItems = KkUi.End;
 
-            var head = Kk.Text(ShellScreen.T("profile.stats.endings_title"), 20f, KkFont.Shadow,
+            var head = Kk.Text(ShellScreen.T("profile.stats.endings_title"), 20f, KkFont.Body,
                 null, TextAnchor.MiddleRight);
             head.style.height = 28f;
             _bars.Add(head);
@@ -184,7 +184,7 @@ namespace Fenverel.Progress
                 var row = KkUi.Row(0, Align.Center);
                 row.style.height = 17f;
 
-                var count = PUi.Number("—", 14f, Fenverel.Core.UI.KkColors.TextPrimary, KkFont.Shadow);
+                var count = PUi.Number("—", 14f, Fenverel.Core.UI.KkColors.TextPrimary, KkFont.Body);
                 count.style.minWidth = 24f;
                 row.Add(count);
                 row.Add(KkUi.Gap(10, 0));
@@ -207,7 +207,7 @@ namespace Fenverel.Progress
                 row.Add(track);
 
                 row.Add(KkUi.Gap(10, 0));
-                var label = Kk.Text(ShellScreen.T(Keys[i]), 12f, KkFont.Inter, Fenverel.Core.UI.KkColors.TextSecondary,
+                var label = Kk.Text(ShellScreen.T(Keys[i]), 12f, KkFont.Number, Fenverel.Core.UI.KkColors.TextSecondary,
                     TextAnchor.MiddleRight);
                 label.style.width = LabelW;
                 label.style.height = 17f;
@@ -222,7 +222,7 @@ namespace Fenverel.Progress
 
             _bars.Add(KkUi.Gap(0, 10f));
             _total = Kk.Text(ShellScreen.T("profile.stats.endings_total", "—"), 10f,
-                KkFont.Shadow, Fenverel.Core.UI.KkColors.TextSecondary, TextAnchor.MiddleRight);
+                KkFont.Body, Fenverel.Core.UI.KkColors.TextSecondary, TextAnchor.MiddleRight);
             _bars.Add(_total);
 
             Root.Add(_bars);
@@ -266,18 +266,18 @@ namespace Fenverel.Progress
             box.style.paddingTop = box.style.paddingBottom = 7f;
             box.style.alignItems = KkUi.End;
 
-            var label = Kk.Text(RuleNumbers.Tr(labelKey), 12f, KkFont.Inter,
+            var label = Kk.Text(RuleNumbers.Tr(labelKey), 12f, KkFont.Number,
                 Fenverel.Core.UI.KkColors.TextSecondary, TextAnchor.MiddleRight);
             label.style.height = 17f;
             box.Add(label);
 
-            value = Kk.Text("—", 22f, KkFont.Bundle, color, TextAnchor.MiddleRight);
+            value = Kk.Text("—", 22f, KkFont.Body, color, TextAnchor.MiddleRight);
             // Needed because Paint prefixes the minus sign to the number as a string.
             value.languageDirection = LanguageDirection.LTR;
             value.style.height = 26f;
             box.Add(value);
 
-            var note = Kk.Text(sub, 10f, KkFont.Shadow, Fenverel.Core.UI.KkColors.TextSecondary,
+            var note = Kk.Text(sub, 10f, KkFont.Body, Fenverel.Core.UI.KkColors.TextSecondary,
                 TextAnchor.MiddleRight);
             note.style.height = 14f;
             box.Add(note);

@@ -52,9 +52,9 @@ namespace Fenverel.Progress
         }
 
         /// <summary>Plain text for a pill — no corners, no background, so the pill's own geometry is what shows.</summary>
-        public static Label PillText(string text, float size, Color color, KkFont font = KkFont.Bold)
+        public static Label PillText(string text, float size, Color color, KkFont font = KkFont.BodyBold)
         {
-            Label l = Kk.Text(text, size, font, color, corners: false);
+            Label l = Kk.Text(text, size, font, color, wrap: false);
             l.style.flexShrink = 0f;      // never squeezed by a neighbour — stays its size	
             return l;
         }
@@ -177,20 +177,20 @@ namespace Fenverel.Progress
         /// with strings: bidi control characters place oddly wherever line wrapping or truncation touches them, and two
         /// numbers can end up sharing one run, reading swapped — which is what this fixes.
         /// </summary>
-        public static Label Number(string text, float size, Color color, KkFont font = KkFont.Medium)
+        public static Label Number(string text, float size, Color color, KkFont font = KkFont.BodyMedium)
         {
-            Label l = Kk.Text(text, size, font, color, corners: false);
+            Label l = Kk.Text(text, size, font, color, wrap: false);
             l.languageDirection = LanguageDirection.Ltr;
             l.style.flexShrink = 0f;
             return l;
         }
 
         /// <summary>The quiet status line — a title, a provider note, or a fallback reason.</summary>
-        public static Label Status(VisualElement parent, string text, bool loading, float w, float h)
+        public static Label Status(VisualElement parent, string text, bool loading, float w, float h = 40f)
         {
             // 13-point secondary text, placed absolutely over a w by h box at the parent's
             // top-left corner and fitted to it.
-            Label s = Kk.Text(text, 13f, KkFont.Medium, KkColors.TextSecondary, corners: false);
+            Label s = Kk.Text(text, 13f, KkFont.BodyMedium, KkColors.TextSecondary, wrap: false);
             Kk.Abs(s, 0f, 0f, w, h);
             Kk.Fit(s);
             // The label is added to the parent here, so the caller must not add it again.
@@ -256,11 +256,11 @@ namespace Fenverel.Progress
                 item.style.height = 30f;
                 item.style.paddingLeft = 16f; item.style.paddingRight = 16f;
                 item.style.justifyContent = Justify.Center;
-                Label l = Kk.Text(labels[i], 13f, KkFont.Medium, KkColors.TextSecondary);
+                Label l = Kk.Text(labels[i], 13f, KkFont.BodyMedium, KkColors.TextSecondary);
                 item.Add(l);
                 // A switch built without a callback still reacts to taps, but with no select cue;
                 // Tapped then plays the slash cue.
-                Kk.Tap(item, () => Tapped(index), onSelect == null ? Cue.None : Cue.Select);
+                Kk.Tap(item, () => Tapped(index), onSelect == null ? Cue.None : Cue.CardSelect);
                 _items[i] = item;
                 _labels[i] = l;
                 Add(item);
@@ -273,7 +273,7 @@ namespace Fenverel.Progress
             // Tapping the pill that is already selected does nothing, so the callback fires only
             // on a real change.
             if (index == _selected) return;
-            if (_onSelect == null) { Feedback.Play(Cue.Slash); return; }		//	no pills to choose between — a dead toggle says so
+            if (_onSelect == null) { Feedback.Play(Cue.Blocked); return; }		//	no pills to choose between — a dead toggle says so
             // Selection and repaint happen before the callback, so the new pill is already lit
             // when the callback runs.
             _selected = index;

@@ -46,18 +46,18 @@ namespace Fenverel.Progress
     {
       _streak = winStreak;
       name    = "win-streak";
-      this.Abs( 0, 0, KkUi.Design.W, 390 );
+      this.Abs( 0, 0, Stage.DesignWidth, 390 );
       pickingMode             = PickingMode.Position;
       style.overflow          = Overflow.Hidden;
       Add(Kk.Image(KkUi.Tex("majlis_streak"), ScaleMode.ScaleAndCrop).Fill());
 
       KkBox sky = Kk.Abs(new KkBox(new Color(0.05f, 0.03f, 0.02f, 0.45f), new Color(0.05f, 0.03f, 0.02f, 0f), 0, 180, false),
-                         0, 0, KkUi.Design.W, 70);
+                         0, 0, Stage.DesignWidth, 70);
       Add(sky);
       // Starts at 281 with height 109, so this shade ends at 390, the panel's bottom edge, the
       // mirror of the 70-unit sky shade at the top.
       KkBox ground = Kk.Abs(new KkBox(new Color(0.05f, 0.03f, 0.02f, 0f), new Color(0.05f, 0.03f, 0.02f, 0.55f), 0, 180, false),
-                            0, 281, KkUi.Design.W, 109);
+                            0, 281, Stage.DesignWidth, 109);
       Add(ground);
       //  A heavy solid plate over the whole photo: it mutes the photo's own
       //  faces and bright window behind the copy and the journey strip.
@@ -67,7 +67,7 @@ namespace Fenverel.Progress
 
       // A 560-unit square centred on the design width (left edge at W/2 - 280) and lifted 150
       // units above the top, so the hidden overflow clips it to a warm bloom behind the flame.
-      _glow = Kk.Abs(KkUi.Glow(new Color(1, 0.55f, 0.25f, 0.5f)), KkUi.Design.W / 2f - 280, -150, 560, 560);
+      _glow = Kk.Abs(KkUi.Glow(new Color(1, 0.55f, 0.25f, 0.5f)), Stage.DesignWidth / 2f - 280, -150, 560, 560);
       Add(_glow);
       // Ends the tree's motions when the panel is detached, so the tweens Enter starts do not
       // outlive it.
@@ -110,10 +110,10 @@ namespace Fenverel.Progress
       string shareText = Loc.Tr("progress.streak.share_text", Loc.Number(winStreak));
       buttons.Add(new KkButton(Loc.Tr("progress.streak.share"),
                                onShare ?? (() => ProgressShare.Share(this, shareText)),
-                               ButtonStyle.Secondary, 166, 40, 14, 14, KkFont.PushPlayBold, Cue.Pop));
+                               ButtonStyle.Secondary, 166, 40, 14, 14, KkFont.PushPlayBold, Cue.UiTap));
       _rematch = new KkButton(Loc.Tr("progress.streak.rematch"),
-                              onRematch ?? (() => Feedback.Play(Cue.Winning)),
-                              ButtonStyle.CoralGold, 166, 40, 14, 14, KkFont.PushPlayBold, Cue.Confirm);
+                              onRematch ?? (() => Feedback.Play(Cue.MatchWin)),
+                              ButtonStyle.Primary, 166, 40, 14, 14, KkFont.PushPlayBold, Cue.Confirm);
       buttons.Add(_rematch);
       _column.Add(buttons);
     }
@@ -225,7 +225,7 @@ namespace Fenverel.Progress
       // The track's children include the gap elements as well as the cells, and all of them are
       // staggered.
       KkMotion.RiseChildren(_track, 0.20f, 14, 0.04f);
-      Feedback.Play(Cue.Rise);
+      Feedback.Play(Cue.SceneWhoosh);
       _rematch.Shimmer();
       KkMotion.Glow(_glow, 0.6f, 1, 0.05f, 2.4f);
     }

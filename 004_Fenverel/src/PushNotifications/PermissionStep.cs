@@ -12,9 +12,9 @@ namespace Fenverel.PushNotifications
     public static class PermissionStep
     {
         /// <summary>
-        /// Restricted gives false here, although the registrar keeps polling on it.
+        /// Asking gives false here, although the registrar keeps polling on it.
         /// </summary>
         public static bool Due(PermissionState notifications, bool shownOnThisInstall)
-            => !shownOnThisInstall && notifications == PermissionState.NotDetermined;
+            => !shownOnThisInstall && notifications == PermissionState.NotAsked;
     }
 }

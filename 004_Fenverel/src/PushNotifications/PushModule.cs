@@ -6,7 +6,6 @@
  * The other entry points do nothing until Init has run.
  */
 using System;
-using Fenverel.Core.Navigation;
 using Fenverel.Notifications;
 using Fenverel.Shell.Data;
 using UnityEngine;

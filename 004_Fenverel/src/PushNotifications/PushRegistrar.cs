@@ -86,8 +86,8 @@ namespace Fenverel.PushNotifications
             if (!Active) return;
             switch (_permission.State)
             {
-                case PermissionState.NotDetermined:
-                case PermissionState.Restricted:
+                case PermissionState.NotAsked:
+                case PermissionState.Asking:
                     // Undecided: keep watching until the user answers.
                     WaitForAnswer();
                     break;
@@ -96,7 +96,7 @@ namespace Fenverel.PushNotifications
                 case PermissionState.Denied:
                     // Declined: nothing to send.
                     break;
-                case PermissionState.Authorized:
+                case PermissionState.Granted:
                     // Subscribed once for the registrar's lifetime; Stop does not unsubscribe, and
                     // OnRefresh checks Active instead.
                     if (!_listening)

@@ -80,7 +80,7 @@ public sealed class CodeEntry : VisualElement
         _field.style.marginLeft = 0;
         _field.style.marginRight = 0;
         // Gold + widely tracked: it's a code, read like one.
-        _field.StyleInput(22, true);
+        KkTextInput.StyleInput(_field, 22, true);
         // The inner input element is styled directly; if the query finds nothing, the field keeps
         // the look StyleInput gave it.
         var inner = _field.Q(className: TextField.inputUssClassName);
@@ -124,13 +124,13 @@ public sealed class CodeEntry : VisualElement
         if (onCancel != null)
         {
             actions.Add(new KkButton(Loc.Loc.Tr("rooms.cancel"), onCancel, ButtonStyle.Ghost,
-                110, 40, 14, 14, KkFont.Rounded, Cue.Tap));
+                110, 40, 14, 14, KkFont.Rounded, Cue.UiTap));
             actions.Add(KkUi.Gap(12, 0));
         }
         // The join button is 200 wide when there is no cancel button and 140 when it shares the
         // row.
         _submit = new KkButton(Loc.Loc.Tr("rooms.code_join"), Submit,
-            width: onCancel == null ? 200 : 140, h: 48, hPad: 16, fontSize: 17, cue: Cue.Confirm);
+            width: onCancel == null ? 200 : 140, height: 48, radius: 16, fontSize: 17, cue: Cue.Confirm);
         actions.Add(_submit);
         Add(actions);
     }
@@ -151,7 +151,7 @@ public sealed class CodeEntry : VisualElement
         if (key == null) return;
         KkMotion.Shake(_box);
         KkMotion.Pop(_error);
-        Feedback.Play(Cue.Deny);
+        Feedback.Play(Cue.Blocked);
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ public sealed class CodeEntry : VisualElement
     {
         _error.text = Loc.Loc.Tr(key);
         KkMotion.Pop(_error);
-        Feedback.Play(Cue.Deny);
+        Feedback.Play(Cue.Blocked);
     }
 
     private async void Submit()

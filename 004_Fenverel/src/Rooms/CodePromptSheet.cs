@@ -28,8 +28,8 @@ public sealed class CodePromptSheet : Sheet
     protected override void Build()
     {
         const float w = 340, h = 248, x = 252, y = 71;
-        Panel.Add(Kk.Shadow(x, y, w, h, 24, alpha: 0.6f));
-        var card = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, 22).Stroke().Highlight(KkColors.Faint(0.12f));
+        Panel.Add(Kk.Shadow(x, y, w, h, 24, opacity: 0.6f));
+        var card = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, 22).Stroke(KkColors.GlassStroke).Highlight(KkColors.Faint(0.12f));
         card.Abs(x, y, w, h);
         card.pickingMode = PickingMode.Position;
         card.style.paddingLeft = card.style.paddingRight = 18;

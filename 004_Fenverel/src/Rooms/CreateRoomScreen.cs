@@ -127,7 +127,7 @@ namespace Fenverel.Rooms
             // seat ladder, so the card can go out as the default table it really is.
             if (!BintOn && _draft.Game == "bint") _draft.Game = "fenverel";
             if (!PairsOn && _draft.Mode == Domain.Pairs.TableMode.Pairs)
-                _draft.Mode = Domain.Pairs.TableMode.Classic;
+                _draft.Mode = Domain.Pairs.TableMode.Solo;
             // Runs after the game and mode clamps so the seat check sees the final pair; an
             // unplayable count is reset to 4.
             if (!RoomsConfig.Playable(_draft.Game, _draft.Mode, _draft.Seats))
@@ -257,7 +257,7 @@ namespace Fenverel.Rooms
             // animated without a change.
             if (game == _draft.Game) return;
             _draft.Game = game;
-            if (game == "bint") _draft.Mode = Domain.Pairs.TableMode.Classic;
+            if (game == "bint") _draft.Mode = Domain.Pairs.TableMode.Solo;
             Kk.Show(_modeRow, PairsOn && game != "bint");
             // Checked after the mode is forced to Classic, because which counts are playable
             // depends on game and mode together.
@@ -271,7 +271,7 @@ namespace Fenverel.Rooms
         /// <summary>Switch between Solo and Pairs; the seat ladder narrows around the choice.</summary>
         private void SetMode(int index)
         {
-            var mode = index == 1 ? Domain.Pairs.TableMode.Pairs : Domain.Pairs.TableMode.Classic;
+            var mode = index == 1 ? Domain.Pairs.TableMode.Pairs : Domain.Pairs.TableMode.Solo;
             // Same early exit as SetGame. The seat count is then rechecked against the new mode
             // before the ladder is rebuilt.
             if (mode == _draft.Mode) return;
@@ -313,26 +313,26 @@ namespace Fenverel.Rooms
             _preview.style.paddingRight = 15f;
             _preview.style.paddingTop = 14f;
             _preview.style.alignItems = Align.Center;
-            Label caption = Kk.Text(T("rooms.preview"), 10f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            Label caption = Kk.Text(T("rooms.preview"), 10f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             caption.style.height = 14f;
             _preview.Add(caption);
             _preview.Add(KkUi.Gap(0f, 10f));
             _preview.Add(RoomsUi.Photo(270f, 124.8f, 16f));
             _preview.Add(KkUi.Gap(0f, 10f));
-            _previewName = Kk.Text("", 20f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            _previewName = Kk.Text("", 20f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             _previewName.style.width = 270f;
             _previewName.style.height = 28f;
             Kk.Fit(_previewName, 10f);
             _preview.Add(_previewName);
             _preview.Add(KkUi.Gap(0f, 8f));
-            _summary = Kk.Text("", 12f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            _summary = Kk.Text("", 12f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             _summary.style.width = 270f;
             _summary.style.height = 18f;
             Kk.Fit(_summary, 7f);
             _preview.Add(_summary);
             _preview.Add(KkUi.Gap(0f, 12f));
             _create = new KkButton(T("rooms.create_cta"), Create, ButtonStyle.Primary, 270f, 48f, 16f, 17f,
-                KkFont.Black, Cue.Press);
+                KkFont.BodyBlack, Cue.UiTap);
             _preview.Add(_create);
             Root.Add(_preview);
         }
@@ -408,7 +408,7 @@ namespace Fenverel.Rooms
                 // and shakes the button.
                 if (_draft.Error == RoomDraftError.EmptyName)
                     _name.SetError(true, T("rooms.name_error"));
-                Feedback.Play(Cue.Deny);
+                Feedback.Play(Cue.Blocked);
                 KkMotion.Shake(_create, 6f, 3, 0.36f);
                 return;
             }
@@ -433,16 +433,16 @@ namespace Fenverel.Rooms
                     }
                     else if (error == "NO_SESSION" && SessionExpiry.ShowIfNeeded())
                     {
-                        Feedback.Play(Cue.Deny);
+                        Feedback.Play(Cue.Blocked);
                     }
                     else if (error == "TEXT_OFFENSIVE")
                     {
-                        Feedback.Play(Cue.Deny);
+                        Feedback.Play(Cue.Blocked);
                         _name.SetError(true, T("rooms.name_offensive"));
                     }
                     else
                     {
-                        Feedback.Play(Cue.Deny);
+                        Feedback.Play(Cue.Blocked);
                         Toast(T(CreateProblemKey(error)));
                     }
                     return;

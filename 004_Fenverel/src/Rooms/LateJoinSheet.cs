@@ -89,7 +89,7 @@ namespace Fenverel.Rooms
             card.pickingMode = PickingMode.Position;
             Panel.Add(card);
 
-            var title = Kk.Text(T(FriendPlaying.LateJoinTitleKey(_game)), 19f, KkFont.Heading, KkColors.TextPrimary);
+            var title = Kk.Text(T(FriendPlaying.LateJoinTitleKey(_game)), 19f, KkFont.Title, KkColors.TextPrimary);
             Kk.Abs(title, 24f, 14f, W - 48f, 28f);
             Kk.Fit(title, 12f);
             card.Add(title);
@@ -124,7 +124,7 @@ namespace Fenverel.Rooms
             // Centres two 180-wide buttons with a 14 gap: (560 - 360 - 14) / 2 = 93, so postpone
             // starts at 93 and confirm at 93 + 194 = 287 before each x passes through Kk.Dx.
             float bx = (W - 2 * 180f - 14f) / 2f;
-            _go = new KkButton(T("join.late.confirm"), Confirm, ButtonStyle.Primary, 180f, 38f, 14f, 14f, Fenverel.Core.UI.KkFont.Display, Cue.RoundWon);
+            _go = new KkButton(T("join.late.confirm"), Confirm, ButtonStyle.Primary, 180f, 38f, 14f, 14f, Fenverel.Core.UI.KkFont.Title, Cue.RoundWin);
             _go.name = "late-confirm";
             var postpone = new KkButton(T("join.late.postpone"), Postpone, ButtonStyle.Ghost, 180f, 38f);
             postpone.name = "late-postpone";
@@ -226,7 +226,7 @@ namespace Fenverel.Rooms
 
                 // A negative total is drawn in the success colour; zero and positive totals use
                 // the normal text colour.
-                var total = Kk.Text(Table.H.Num(p.Total), 12f, KkFont.Display,
+                var total = Kk.Text(Table.H.Num(p.Total), 12f, KkFont.Title,
                     p.Total < 0 ? KkColors.StateSuccess : KkColors.TextPrimary, TextAnchor.MiddleCenter);
                 total.style.width = 54f;
                 total.style.flexShrink = 0f;
@@ -305,7 +305,7 @@ namespace Fenverel.Rooms
                 line = T("join.late.rule_solo");
             }
 
-            var head = Kk.Text(headline, 17f, KkFont.Heading, KkColors.Gold300,
+            var head = Kk.Text(headline, 17f, KkFont.Title, KkColors.Gold300,
                 TextAnchor.MiddleCenter);
             Kk.Abs(head, 12f, 6f, w - 24f, 28f);
             Kk.Fit(head, 10f);

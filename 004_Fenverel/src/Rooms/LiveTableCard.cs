@@ -41,15 +41,15 @@ namespace Fenverel.Rooms
             row.style.paddingLeft = 10f;
             row.style.paddingRight = 12f;
             row.style.backgroundColor = KkColors.WithAlpha(KkColors.Gold500, 0.08f);
-            Radius(row, 16f);
-            Border(row, KkColors.WithAlpha(KkColors.Gold500, 0.75f), 1.2f);
+            Kk.Radius(row, 16f);
+            Kk.Border(row, KkColors.WithAlpha(KkColors.Gold500, 0.75f), 1.2f);
 
             // A joinable table gets a join button, 150 wide when the join lands at the next match
             // and 104 otherwise. A full table instead gets a 104 by 32 label in the same slot.
             if (t.Joinable)
             {
                 var join = new KkButton(t.JoinText, onJoin, ButtonStyle.Primary,
-                    t.JoinsNextMatch ? 150 : 104, 32f, 12f, 13f, KkFont.Amiri, Cue.RoundWon);
+                    t.JoinsNextMatch ? 150 : 104, 32f, 12f, 13f, KkFont.Amiri, Cue.RoundWin);
                 join.name = "live-join";
                 row.Add(join);
             }
@@ -60,9 +60,9 @@ namespace Fenverel.Rooms
                 full.style.width = 104;
                 full.style.height = 32f;
                 full.style.backgroundColor = KkColors.GlassFill;
-                Radius(full, 12f);
-                Border(full, KkColors.GlassStroke);
-                Fit(full, 8f);
+                Kk.Radius(full, 12f);
+                Kk.Border(full, KkColors.GlassStroke);
+                Kk.Fit(full, 8f);
                 row.Add(full);
             }
 
@@ -85,7 +85,7 @@ namespace Fenverel.Rooms
             // and fitted down to 7.
             var seats = Kk.Text(t.SeatsText, 10f, KkFont.Amiri, t.Computers > 0 ? KkColors.Gold300 : KkColors.TextSecondary, TextAnchor.MiddleRight);
             seats.style.maxWidth = 150;
-            Fit(seats, 7f);
+            Kk.Fit(seats, 7f);
             meta.Add(seats);
             row.Add(meta);
 
@@ -104,7 +104,7 @@ namespace Fenverel.Rooms
             game.Add(KkUi.Gap(0f, 4f));
             var gameText = Kk.Text(t.GameText, 11f, KkFont.Amiri, t.IsBint ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleRight);
             gameText.style.maxWidth = 140;
-            Fit(gameText, 8f);
+            Kk.Fit(gameText, 8f);
             game.Add(gameText);
             row.Add(game);
 
@@ -122,8 +122,8 @@ namespace Fenverel.Rooms
             row.style.paddingRight = 7f;
             row.style.flexShrink = 0f;
             row.style.backgroundColor = KkColors.WithAlpha(KkColors.Coral, 0.22f);
-            Radius(row, 9f);
-            Border(row, KkColors.Coral);
+            Kk.Radius(row, 9f);
+            Kk.Border(row, KkColors.Coral);
             row.Add(Kk.Text(Loc.Tr("live.badge"), 10f, KkFont.Amiri, KkColors.CoralLight,
                 TextAnchor.MiddleCenter));
             row.Add(KkUi.Gap(5f, 0f));
@@ -200,13 +200,13 @@ namespace Fenverel.Rooms
             pill.Add(KkUi.Gap(5f, 0f));
             pill.Add(KkUi.Icon("eye", 14f));
             // A full audience dims the whole pill, but the tap is still wired to onWatch; only the
-            // cue changes, to Cue.Locked.
+            // cue changes, to Cue.Blocked.
             if (full)
             {
                 pill.style.opacity = 0.55f;
             }
 
-            Tap(pill, onWatch, full ? Cue.Locked : Cue.RoundWon);
+            Kk.Tap(pill, onWatch, full ? Cue.Blocked : Cue.RoundWin);
             return pill;
         }
     }

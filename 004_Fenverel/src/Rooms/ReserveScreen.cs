@@ -81,7 +81,7 @@ namespace Fenverel.Rooms
             _match.style.flexDirection = FlexDirection.Column;
             var t = Kk.Text(T(_room.IsBint ? "rooms.reserve.match_bint"
                                            : "rooms.reserve.match_fenverel", _room.Name),
-                16, KkFont.DisplayBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                16, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleRight);
             t.style.height = 24; Kk.Fit(t, 9); _match.Add(t);
             _match.Add(KkUi.Gap(0, 10));
             VisualElement photo = RoomsUi.Photo(298, 90);
@@ -98,7 +98,7 @@ namespace Fenverel.Rooms
             _queueCard.style.paddingLeft = _queueCard.style.paddingRight = 16;
             _queueCard.style.paddingTop = _queueCard.style.paddingBottom = 14;
             _queueCard.style.flexDirection = FlexDirection.Column;
-            var qt = Kk.Text(T("rooms.reserve.queue"), 16, KkFont.DisplayBold,
+            var qt = Kk.Text(T("rooms.reserve.queue"), 16, KkFont.Title,
                 KkColors.TextPrimary, TextAnchor.MiddleRight);
             qt.style.height = 24; _queueCard.Add(qt);
             _queueCard.Add(KkUi.Gap(0, 8));
@@ -117,7 +117,7 @@ namespace Fenverel.Rooms
             stack.Add(_state);
             _queueCard.Add(stack);
 
-            _cancel = new KkButton(T("rooms.reserve.cancel"), Cancel, ButtonStyle.Destructive, 368, 40, 14, 14);
+            _cancel = new KkButton(T("rooms.reserve.cancel"), Cancel, ButtonStyle.Danger, 368, 40, 14, 14);
             _queueCard.Add(_cancel);
             Root.Add(_queueCard);
             Header("rooms.reserve.title");
@@ -313,7 +313,7 @@ namespace Fenverel.Rooms
                     string refusal = RoomsRoutes.JoinRefusalKey(joined);
                     if (refusal != null)
                     {
-                        Feedback.Play(Cue.Nav);
+                        Feedback.Play(Cue.UiTap);
                         Toast(T(refusal));
                     }
                     // The router is kept in a local so AfterJoin can navigate after this screen is
@@ -325,7 +325,7 @@ namespace Fenverel.Rooms
                     if (refusal == null) RoomsRoutes.AfterJoin(router, joined);
                     return true;
                 case Refusal.Leave:
-                    Feedback.Play(Cue.Nav);
+                    Feedback.Play(Cue.UiTap);
                     Toast(T(LeaveKey(key)));
                     Back();
                     return true;
@@ -363,14 +363,14 @@ namespace Fenverel.Rooms
                 var text = KkUi.Column(Align.FlexEnd);
                 text.style.flexShrink = 1;               // a long name takes what width is there
                 var nm = Kk.Text(r.IsMe ? T("rooms.reserve.you") : r.Name,
-                    13, KkFont.DisplayBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                    13, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleRight);
                 Kk.Fit(nm, 8);
                 text.Add(nm);
                 // An offer label outranks the "you are next" line, which appears only on the
                 // player's own row at position 1.
                 if (r.Offered)
                     text.Add(Kk.Text(T(r.IsMe ? "seat_offer.row_mine" : "seat_offer.row_other"),
-                        10, KkFont.DisplayBold, KkColors.Gold300, TextAnchor.MiddleRight));
+                        10, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight));
                 else if (r.IsMe && r.Position == 1)
                     text.Add(Kk.Text(T("rooms.reserve.you_next"), 10, KkFont.Body,
                         KkColors.TextSecondary, TextAnchor.MiddleRight));

@@ -283,7 +283,7 @@ namespace Fenverel.Rooms
         public string Game = RoomsConfig.GameFenverel;
 
         // The table mode. Standard on anything the server has not sent.
-        public TableMode Mode = TableMode.Standard;
+        public TableMode Mode = TableMode.Solo;
 
         /// <summary>
         /// The rules this room actually plays by, carried on the row so the list can say
@@ -578,7 +578,7 @@ namespace Fenverel.Rooms
         /// Draft table mode; Pairs is never playable with the Bint game, so that pair always fails
         /// validation with SeatsNotPlayable.
         /// </summary>
-        public TableMode Mode = TableMode.Standard;
+        public TableMode Mode = TableMode.Solo;
         public RoomPrivacy Privacy;
         /// <summary>
         /// Turn length is copied from the current global default when the draft is created and is
@@ -766,7 +766,7 @@ namespace Fenverel.Rooms
         /// </summary>
         public static string Summary(int seats, RoomPrivacy privacy, int fee, int turnSeconds,
                                      string game = RoomsConfig.GameFenverel,
-                                     TableMode mode = TableMode.Standard, bool customRules = false)
+                                     TableMode mode = TableMode.Solo, bool customRules = false)
         {
             // With stakes switched off, the fee part is left out entirely, separator included, so
             // even a free room shows no payment text.

@@ -61,18 +61,18 @@ namespace Fenverel.Rooms
             Card.name = "room-seats-sheet";
             var head = KkUi.Row(0, Align.Center);
             head.style.justifyContent = Justify.Center;
-            Abs(head, 60, 14, 480, 30);
-            head.Add(Text(T("rooms_seating.title"), 21, KkFont.BoldItalic, KkColors.TextPrimary));
+            Kk.Abs(head, 60, 14, 480, 30);
+            head.Add(Text(T("rooms_seating.title"), 21, KkFont.BodyBold, KkColors.TextPrimary));
             head.Add(KkUi.Gap(8));
             head.Add(KkUi.Icon("crown", 24));
             Card.Add(head);
-            var close = new KkIconButton("close", 14f, () => Close(), 28f, 9f, Cue.UiGoBack);
-            Abs(close, W - 46, 16, 28f, 28f);
+            var close = new KkIconButton("close", 14f, () => Close(), 28f, 9f, Cue.UiBack);
+            Kk.Abs(close, W - 46, 16, 28f, 28f);
             Card.Add(close);
 
-            _note = Text("", 11, KkFont.Medium, KkColors.Gold300, TextAnchor.MiddleCenter, wrap: true);
-            Abs(_note, 24, 46, W - 48, 30);
-            Fit(_note, 8);
+            _note = Text("", 11, KkFont.BodyMedium, KkColors.Gold300, TextAnchor.MiddleCenter, wrap: true);
+            Kk.Abs(_note, 24, 46, W - 48, 30);
+            Kk.Fit(_note, 8);
             Card.Add(_note);
 
             // The scroll list sits below the note and fills the rest of the card.
@@ -196,7 +196,7 @@ namespace Fenverel.Rooms
                 {
                     // Label depends on whether the chair is occupied: an occupied chair says swap,
                     // an empty one says put here.
-                    r.Add(SocialUi.Pill(T(member != null || computer != null ? "rooms_seating.swap_here" : "rooms_seating.put_here"), () => MoveTo(seat), true, icon: "check", fontSize: 12, tap: Cue.UiNavigate));
+                    r.Add(SocialUi.Pill(T(member != null || computer != null ? "rooms_seating.swap_here" : "rooms_seating.put_here"), () => MoveTo(seat), true, icon: "check", fontSize: 12, cue: Cue.UiTap));
                 }
                 else if (moving)
                 {
@@ -205,21 +205,21 @@ namespace Fenverel.Rooms
                 else if (member != null)
                 {
                     var move = SocialUi.Pill(T("rooms_seating.move"), () => Pick(member.UserId), false, KkColors.Gold500, fontSize: 12,
-                        iconColor: KkColors.Gold300, icon: "forward", tap: Cue.UiConfirm);
+                        text: KkColors.Gold300, icon: "forward", cue: Cue.Confirm);
                     move.name = $"seat-move-{seat}";
                     r.Add(move);
                 }
                 else if (computer != null)
                 {
                     var take = SocialUi.Pill(T("rooms_seating.remove_computer"), () => SetComputer(seat, false), false, KkColors.StateDanger, fontSize: 12,
-                        iconColor: KkColors.CoralLight);
+                        text: KkColors.CoralLight);
                     take.name = $"seat-remove-computer-{seat}";
                     r.Add(take);
                 }
                 else
                 {
                     var put = SocialUi.Pill(T("rooms_seating.add_computer"), () => SetComputer(seat, true), true, fontSize: 12,
-                        icon: "plus", tap: Cue.UiOpen);
+                        icon: "plus", cue: Cue.PanelOpen);
                     put.name = $"seat-add-computer-{seat}";
                     r.Add(put);
                 }
@@ -262,7 +262,7 @@ namespace Fenverel.Rooms
                 var mark = Box();
                 mark.style.width = 36; mark.style.height = 36; mark.style.flexShrink = 0;
                 mark.style.alignItems = Align.Center; mark.style.justifyContent = Justify.Center;
-                mark.Add(Fill<RoomsUi.DashedCircle>(new RoomsUi.DashedCircle(36)));
+                mark.Add(Kk.Fill<RoomsUi.DashedCircle>(new RoomsUi.DashedCircle(36)));
                 mark.Add(KkUi.Icon("plus_dim", 16));
                 r.Add(mark);
             }
@@ -276,22 +276,22 @@ namespace Fenverel.Rooms
                 // still read as one line.
                 var teamRow = KkUi.Row(0, Align.Center);
                 teamRow.style.justifyContent = Justify.Center;
-                var badgeName = Text(TeamLook.Name(team), 10, KkFont.Bold, TeamLook.Color(team));
-                Fit(badgeName, 7);
+                var badgeName = Text(TeamLook.Name(team), 10, KkFont.BodyBold, TeamLook.Color(team));
+                Kk.Fit(badgeName, 7);
                 teamRow.Add(badgeName);
                 teamRow.Add(KkUi.Gap(4));
                 teamRow.Add(TeamLook.Disc(team, 16));
                 id.Add(teamRow);
             }
             // Chairs are shown numbered from 1, so seat 0 reads as chair 1.
-            var number = Text(T("rooms_seating.chair", seat + 1), 11, KkFont.SemiBold, KkColors.TextPrimary);
-            Fit(number, 7);
+            var number = Text(T("rooms_seating.chair", seat + 1), 11, KkFont.BodySemiBold, KkColors.TextPrimary);
+            Kk.Fit(number, 7);
             id.Add(number);
             r.Add(id);
 
             // While a player is armed, tapping anywhere on a target row places them, not only the
             // pill.
-            if (placing) Tap(r, () => MoveTo(seat), Cue.UiNavigate);
+            if (placing) Kk.Tap(r, () => MoveTo(seat), Cue.UiTap);
             return r;
         }
 
@@ -345,8 +345,8 @@ namespace Fenverel.Rooms
             if (!Open) return;
             // Success plays the navigate cue. Outside Dev mode a fresh read is requested either
             // way, so the chairs match the server after a success or a refusal.
-            if (key == null) { Feedback.Play(Cue.UiNavigate); if (!RoomRights.Dev) RoomRightsSync.Refresh(); return; }
-            Feedback.Play(Cue.UiInvalid);
+            if (key == null) { Feedback.Play(Cue.UiTap); if (!RoomRights.Dev) RoomRightsSync.Refresh(); return; }
+            Feedback.Play(Cue.InvalidInput);
             Toast(ErrorText(key));
             if (!RoomRights.Dev) RoomRightsSync.Refresh();
         }

@@ -124,13 +124,13 @@ namespace Fenverel.Rooms
             var r = Header("rooms.title");
             // The leagues and tournaments pills show unless their remote flags are off. Each is
             // followed by an 8px gap before the wallet chips.
-            if (RemoteContent.Flag("leagues", defaultValue: true))
+            if (RemoteContent.Flag("leagues", fallback: true))
             {
                 r.Trailing.Add(Pill("leagues.entry", "shield", () => OpenOr(RoomsRoutes.Leagues, "leagues.entry")));
                 r.Trailing.Add(KkUi.Gap(8));
             }
 
-            if (RemoteContent.Flag("tournaments", defaultValue: true))
+            if (RemoteContent.Flag("tournaments", fallback: true))
             {
                 r.Trailing.Add(Pill("tournaments.entry", "crown", () => OpenOr(RoomsRoutes.Tournaments, "home.nav_tournaments")));
                 r.Trailing.Add(KkUi.Gap(8));
@@ -169,7 +169,7 @@ namespace Fenverel.Rooms
             Kk.Radius(pill, 12);
             Kk.Border(pill, KkColors.GlassStroke);
 
-            var title = Text(Loc.Tr(key), 12, KkFont.Bold, KkColors.TextPrimary);
+            var title = Text(Loc.Tr(key), 12, KkFont.BodyBold, KkColors.TextPrimary);
             title.style.flexShrink = 1;
             Kk.Fit(title, 8f);
             pill.Add(title);
@@ -199,7 +199,7 @@ namespace Fenverel.Rooms
 
             // The placeholder is our own 12px label and hides on focus or text.
             _search = new TextField { maxLength = 40 };
-            var hint = Kk.Text(T("rooms.search_hint"), 12, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var hint = Kk.Text(T("rooms.search_hint"), 12, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
             hint.style.position = Position.Absolute;
             hint.style.top = hint.style.bottom = 0f;
             // The hint sits absolutely over the pill, 40 in from one side and 12 from the other;
@@ -240,7 +240,7 @@ namespace Fenverel.Rooms
             // The game chip is always built but only added when the bint flag is on. With the flag
             // off it can't be tapped, CycleGame never runs and _game stays null.
             _gameChip = new RoomsUi.Chip(GameLabel(_game), false, CycleGame, 28, 12);
-            if (RemoteContent.Flag("bint", defaultValue: true)) { _bar.Add(KkUi.Gap(8)); _bar.Add(_gameChip); }
+            if (RemoteContent.Flag("bint", fallback: true)) { _bar.Add(KkUi.Gap(8)); _bar.Add(_gameChip); }
             foreach (var filter in Order)
             {
                 _bar.Add(KkUi.Gap(8));
@@ -279,8 +279,8 @@ namespace Fenverel.Rooms
         /// </summary>
         private static bool Listed(Room room)
         {
-            return (!room.IsBint || RemoteContent.Flag("bint", defaultValue: true))
-                && (!room.IsPairs || RemoteContent.Flag("pairs", defaultValue: true));
+            return (!room.IsBint || RemoteContent.Flag("bint", fallback: true))
+                && (!room.IsPairs || RemoteContent.Flag("pairs", fallback: true));
         }
 
         /// <summary>The game chip's label: null is "all games".</summary>
@@ -367,7 +367,7 @@ namespace Fenverel.Rooms
             Root.Add(_list);
 
             // Non-blocking state line: rooms may already be painted above.
-            _offline = Text(T("social.unreachable"), 11, KkFont.Bold, KkColors.StateWarning);
+            _offline = Text(T("social.unreachable"), 11, KkFont.BodyBold, KkColors.StateWarning);
             KkUi.Place(_offline, RowH, 360, ListW, 16);
             Kk.Fit(_offline, 7);
             Kk.Show(_offline, false);
@@ -381,7 +381,7 @@ namespace Fenverel.Rooms
             _spinner = RoomsUi.Spinner();
             _state.Add(_spinner);
             _state.Add(KkUi.Gap(0, 10));
-            _stateText = Text(T("tournaments.loading"), 13, KkFont.Medium, KkColors.TextSecondary);
+            _stateText = Text(T("tournaments.loading"), 13, KkFont.BodyMedium, KkColors.TextSecondary);
             _state.Add(_stateText);
             Root.Add(_state);
         }
@@ -525,8 +525,8 @@ namespace Fenverel.Rooms
         {
             return flag switch
             {
-                "bint" => RemoteContent.Flag("bint", defaultValue: true),
-                "pairs" => RemoteContent.Flag("pairs", defaultValue: true),
+                "bint" => RemoteContent.Flag("bint", fallback: true),
+                "pairs" => RemoteContent.Flag("pairs", fallback: true),
                 _ => true, // every other flag is not client-gated
             };
         }
@@ -578,7 +578,7 @@ namespace Fenverel.Rooms
             if (_joining) return;
             if (_devLive != null)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 return;
             }
 
@@ -611,7 +611,7 @@ namespace Fenverel.Rooms
             // flow. Under the harness, a table with free watch seats does nothing.
             if (t.WatchFull)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 Toast(T("spectate.err_full"));
                 return;
             }
@@ -704,7 +704,7 @@ namespace Fenverel.Rooms
             // Seats plate: occupied / seats, then the people glyph.
             var plate = KkUi.Row();
             plate.style.flexShrink = 0;
-            var seats = Text(room.Occupied + " / " + room.Seats, 14, KkFont.Bold, KkColors.TextPrimary);
+            var seats = Text(room.Occupied + " / " + room.Seats, 14, KkFont.BodyBold, KkColors.TextPrimary);
             // Forced left-to-right so "3 / 4" keeps its order in right-to-left layouts.
             seats.languageDirection = LanguageDirection.LTR;
             plate.Add(seats);
@@ -723,12 +723,12 @@ namespace Fenverel.Rooms
             nm.style.flexShrink = 1;
             var head = KkUi.Row();
             head.style.flexShrink = 1;
-            var nameLabel = Text(room.Name, 13, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var nameLabel = Text(room.Name, 13, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
             nameLabel.style.flexShrink = 1;
             // The name and host lines are both capped at 300 wide, so a long name can't push the
             // seats plate aside.
             nameLabel.style.maxWidth = 300;
-            Fit(nameLabel, 8f);
+            Kk.Fit(nameLabel, 8f);
             if (room.IsPrivate)
             {
                 head.Add(KkUi.Icon("lock", 14));
@@ -748,9 +748,9 @@ namespace Fenverel.Rooms
             nm.Add(head);
             // The host line is the localized host label filled with RoomsText.HostLabel for this
             // room.
-            var sub = Text(T("rooms.host_label", RoomsText.HostLabel(room)), 10, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var sub = Text(T("rooms.host_label", RoomsText.HostLabel(room)), 10, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight);
             sub.style.maxWidth = 300;
-            Fit(sub, 7f);
+            Kk.Fit(sub, 7f);
             nm.Add(sub);
             info.Add(nm);
 
@@ -783,7 +783,7 @@ namespace Fenverel.Rooms
                 Kk.Border(tag, TeamLook.Color(0));
             }
 
-            tag.Add(Text(name, 9, KkFont.Bold, bint ? KkColors.Gold300 : KkColors.TextSecondary));
+            tag.Add(Text(name, 9, KkFont.BodyBold, bint ? KkColors.Gold300 : KkColors.TextSecondary));
             return tag;
         }
 
@@ -799,7 +799,7 @@ namespace Fenverel.Rooms
             Kk.Radius(tag, 8);
             tag.style.backgroundColor = KkColors.WithAlpha(KkColors.Coral, 0.160f);
             Kk.Border(tag, KkColors.Coral);
-            tag.Add(Text(Loc.Tr("bint.rules.custom_tag"), 9, KkFont.Bold, KkColors.Coral));
+            tag.Add(Text(Loc.Tr("bint.rules.custom_tag"), 9, KkFont.BodyBold, KkColors.Coral));
             return tag;
         }
 
@@ -822,12 +822,12 @@ namespace Fenverel.Rooms
                     break;
                 default:
                     key = "rooms.action_join";
-                    style = ButtonStyle.Cta;
+                    style = ButtonStyle.Primary;
                     break;
             }
 
             var button = new KkButton(T(key), () => OnAction(room), style, width: 120, height: 32, radius: 12,
-                fontSize: 13, weight: KkFont.Bold, tap: Cue.Tap);
+                fontSize: 13, font: KkFont.BodyBold, cue: Cue.UiTap);
             // Unplayable rooms are dimmed, except Reserve rows, because OnAction handles reserve
             // before it checks playability.
             if (!room.IsPlayable && room.Action != RoomAction.Reserve) button.style.opacity = 0.45f;
@@ -851,13 +851,13 @@ namespace Fenverel.Rooms
             pill.style.paddingLeft = 9;
             pill.style.paddingRight = 10;
 
-            var well = Text(full ? T("spectate.full") : room.Spectators + "/" + room.MaxSpectators, 11, KkFont.Bold,
+            var well = Text(full ? T("spectate.full") : room.Spectators + "/" + room.MaxSpectators, 11, KkFont.BodyBold,
                 full ? KkColors.TextSecondary : KkColors.Gold300);
             // The count is forced left-to-right so "2/8" keeps its order.
             if (!full) well.languageDirection = LanguageDirection.LTR;
             pill.Add(well);
             pill.Add(KkUi.Gap(5));
-            pill.Add(Text(T("spectate.watch"), 12, KkFont.Bold, full ? KkColors.TextSecondary : KkColors.TextPrimary));
+            pill.Add(Text(T("spectate.watch"), 12, KkFont.BodyBold, full ? KkColors.TextSecondary : KkColors.TextPrimary));
             pill.Add(KkUi.Gap(4));
             pill.Add(KkUi.Icon("eye", 14));
             if (full)
@@ -866,13 +866,13 @@ namespace Fenverel.Rooms
                 // Cue.None on the tap leaves the error cue as the only sound.
                 Kk.Tap(pill, () =>
                 {
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     Toast(T("spectate.err_full"));
                 }, Cue.None);
             }
             else
             {
-                Kk.Tap(pill, () => SpectateFlow.Start(Router, room.Id, null), Cue.Open);
+                Kk.Tap(pill, () => SpectateFlow.Start(Router, room.Id, null), Cue.PanelOpen);
             }
 
             return pill;
@@ -889,7 +889,7 @@ namespace Fenverel.Rooms
             {
                 // A quick room that was taken reads as gone.
                 Toast(T(result.Room != null && result.Room.Quick && refusal == "join.room_quick" ? "live.gone" : refusal));
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 // When the room is gone, or the player was kicked, the list reloads so the stale
                 // row disappears.
                 if (RoomsRoutes.RoomGone(result) || result.Check == JoinCheck.Kicked) Load();
@@ -908,7 +908,7 @@ namespace Fenverel.Rooms
                 // Reserving opens the reserve screen only for remote rooms; any other reserve tap
                 // just plays the error cue.
                 if (room.IsRemote) Router.Push(RoomsRoutes.Reserve(room, null));
-                else Feedback.Play(Cue.Error);
+                else Feedback.Play(Cue.InvalidInput);
                 return;
             }
 
@@ -916,7 +916,7 @@ namespace Fenverel.Rooms
             if (!room.IsPlayable)
             {
                 Toast(T("join.not_playable"));
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 return;
             }
 

@@ -427,7 +427,7 @@ namespace Fenverel.Rooms
                     // A reserve screen is pushed only for remote rooms; local rooms just play the
                     // error cue.
                     if (result.Room.IsRemote) router.Push(Reserve(result.Room, result.Code));
-                    else Feedback.Play(Cue.Error);
+                    else Feedback.Play(Cue.InvalidInput);
                     break;
                 case JoinCheck.LateConfirm:
                     // A match already in progress first asks the player to confirm joining late.
@@ -440,7 +440,7 @@ namespace Fenverel.Rooms
                 default:
                     // Covers NotPlayable and any other result; its toast, if any, comes from
                     // JoinRefusalKey.
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     break;
             }
         }
@@ -470,7 +470,7 @@ namespace Fenverel.Rooms
                         // the cue plays.
                         var screen = router.Top;
                         if (screen != null) KkToast.Show(screen.Root, Loc.Tr(key), 330f);
-                        Feedback.Play(Cue.Error);
+                        Feedback.Play(Cue.InvalidInput);
                         // Refreshes the list only when the room is gone and the list is the top
                         // screen.
                         if (RoomGone(r) && screen is RoomsListScreen list) list.OnResume();
@@ -638,8 +638,8 @@ namespace Fenverel.Rooms
             }
             // Both timers start at 10 s while dealing and 15 s in any other phase.
             var view = new OnlineView { MatchId = "dev.match", Spectator = true, Players = people,
-                Waiting = new(), State = state, TurnSeconds = state.Phase == TurnPhase.Dealing ? 10 : 15,
-                SecondsLeft = state.Phase == TurnPhase.Dealing ? 10 : 15, ReceivedAt = Time.realtimeSinceStartup };
+                Waiting = new(), State = state, TurnSeconds = state.Phase == TurnPhase.Kasho ? 10 : 15,
+                SecondsLeft = state.Phase == TurnPhase.Kasho ? 10 : 15, ReceivedAt = Time.realtimeSinceStartup };
             // waiter makes the viewer a spectator who is queued for a seat; social picks which
             // social panel the table shows.
             return SpectateFlow.Table(OnlineMatchSession.SpectatorFixture(view, "dev.room", waiter),
@@ -660,8 +660,8 @@ namespace Fenverel.Rooms
                 MatchId = seated.MatchId,
                 Players = new(seated.Seats), Waiting = new(),
                 State = seated.FirstState,
-                TurnSeconds = seated.FirstState.Phase == TurnPhase.Dealing ? 10 : 15,
-                SecondsLeft = seated.FirstState.Phase == TurnPhase.Dealing ? 10 : 15,
+                TurnSeconds = seated.FirstState.Phase == TurnPhase.Kasho ? 10 : 15,
+                SecondsLeft = seated.FirstState.Phase == TurnPhase.Kasho ? 10 : 15,
                 ReceivedAt = Time.realtimeSinceStartup,
             }, "dev.room");
             return OnlineTable(joined, a => a.SocialDev = "spectators");
@@ -821,8 +821,8 @@ namespace Fenverel.Rooms
             var view = new OnlineView
             {
                 MatchId = "dev.match", Players = people, Waiting = new(), State = state,
-                TurnSeconds = state.Phase == TurnPhase.Dealing ? 10 : 15,
-                SecondsLeft = state.Phase == TurnPhase.Dealing ? 10 : 15,
+                TurnSeconds = state.Phase == TurnPhase.Kasho ? 10 : 15,
+                SecondsLeft = state.Phase == TurnPhase.Kasho ? 10 : 15,
                 ReceivedAt = Time.realtimeSinceStartup,
             };
             if (pairs)

@@ -22,7 +22,7 @@ namespace Fenverel.Rooms
     public static class RoomsUi
     {
         /// <summary>A room photo, cover to fill: the majlis under a theme wash.</summary>
-        public static VisualElement Photo(float w, float h, float radius)
+        public static VisualElement Photo(float w, float h, float radius = 16f)
         {
             // The base is a rounded solid, and the hidden overflow below clips both the image and
             // the wash to its corners.
@@ -46,7 +46,7 @@ namespace Fenverel.Rooms
         }
 
         /// <summary>A player's face; a glass disc with a user icon when there is no avatar.</summary>
-        public static VisualElement Face(string avatarId, float size)
+        public static VisualElement Face(string avatarId, float size = 32f)
         {
             // Null and empty ids both get the placeholder; any other id goes to AvatarImages
             // unchecked.
@@ -83,7 +83,7 @@ namespace Fenverel.Rooms
             pill.style.paddingLeft = 8; pill.style.paddingRight = 8;
             pill.style.height = 20;
             pill.style.justifyContent = Justify.Center;
-            pill.Add(Kk.Text(Loc.Tr(key), 10, KkFont.Bold, color));
+            pill.Add(Kk.Text(Loc.Tr(key), 10, KkFont.BodyBold, color));
             return pill;
         }
 
@@ -92,7 +92,7 @@ namespace Fenverel.Rooms
         {
             var fee = KkUi.Row(0, Align.Center);
             fee.style.flexShrink = 0;
-            var n = Kk.Text(RoomsText.Fee(amount), 14, KkFont.Bold, KkColors.Gold300);
+            var n = Kk.Text(RoomsText.Fee(amount), 14, KkFont.BodyBold, KkColors.Gold300);
             // Only a positive amount is forced left-to-right and gets the coin; zero or a negative
             // amount shows the RoomsText.Fee text alone.
             if (amount > 0) n.languageDirection = LanguageDirection.LTR;
@@ -114,7 +114,7 @@ namespace Fenverel.Rooms
             // The control goes first and the label last, so SpaceBetween pushes them to opposite
             // ends; the label has a fixed 96 width and is anchored right.
             row.Add(control);
-            var l = Kk.Text(label, 13, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var l = Kk.Text(label, 13, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight);
             l.style.width = 96;
             Kk.Fit(l, 8);
             row.Add(l);
@@ -131,7 +131,7 @@ namespace Fenverel.Rooms
         }
 
         /// <summary>A loading spinner: an arc, turning.</summary>
-        public static VisualElement Spinner(float size)
+        public static VisualElement Spinner(float size = 24f)
         {
             var s = Kk.Box("spinner");
             s.style.width = size;
@@ -192,8 +192,8 @@ namespace Fenverel.Rooms
             /// <summary>Paint the wallet as the store holds it just now.</summary>
             private void Paint()
             {
-                Gems.Set(WalletStore.Gems, animate: true);
-                Coins.Set(WalletStore.Coins, animate: true);
+                Gems.Set(WalletStore.Gems, roll: true);
+                Coins.Set(WalletStore.Coins, roll: true);
             }
 
             /// <summary>Play the chips' intro, from the wallet as it reads now.</summary>
@@ -222,9 +222,9 @@ namespace Fenverel.Rooms
                 style.justifyContent = Justify.Center;
                 // Half the height as radius makes the chip a pill.
                 Kk.Radius(this, height / 2);
-                _label = Kk.Text(label, fontSize, KkFont.Medium, KkColors.TextSecondary);
+                _label = Kk.Text(label, fontSize, KkFont.BodyMedium, KkColors.TextSecondary);
                 Add(_label);
-                Kk.Tap(this, onTap, Cue.Tap);
+                Kk.Tap(this, onTap, Cue.UiTap);
                 Paint(selected, animate: false);
             }
 

@@ -167,7 +167,7 @@ namespace Fenverel.Rooms
             card.name = "seat-offer";
             Panel.Add(card);
 
-            var title = Kk.Text(T("seat_offer.title"), 20, KkFont.Display, KkColors.TextPrimary);
+            var title = Kk.Text(T("seat_offer.title"), 20, KkFont.Title, KkColors.TextPrimary);
             Kk.Abs(title, 24, 14, W - 48, 28); Kk.Fit(title, 12);
             card.Add(title);
             // SeatIndex is zero-based and shown plus one (index 2 reads as seat 3); a negative
@@ -177,7 +177,7 @@ namespace Fenverel.Rooms
             // null, which shows as empty text.
             string info = string.IsNullOrEmpty(_roomName) ? seat
                 : seat == null ? _roomName : _roomName + " · " + seat;
-            var where = Kk.Text(info ?? "", 12, KkFont.Bold, KkColors.Gold300);
+            var where = Kk.Text(info ?? "", 12, KkFont.BodyBold, KkColors.Gold300);
             Kk.Abs(where, 24, 42, W - 48, 18); Kk.Fit(where, 9);
             card.Add(where);
 
@@ -192,7 +192,7 @@ namespace Fenverel.Rooms
             clock.Add(track);
             _ring = new RingElement(Ring, Ring / 2 - 5);
             clock.Add(_ring);
-            _seconds = Kk.Text("", 30, KkFont.Black, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            _seconds = Kk.Text("", 30, KkFont.BodyBlack, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             // Digits stay left-to-right whatever the page's text direction.
             _seconds.languageDirection = LanguageDirection.LTR;
             Kk.Fill(_seconds);
@@ -201,14 +201,14 @@ namespace Fenverel.Rooms
 
             // What taking the seat costs is the point of the question.
             var note = Kk.Text(T(_fee > 0 ? "seat_offer.note_fee" : "seat_offer.note",
-                RoomsText.Coins(_fee)), 11, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
+                RoomsText.Coins(_fee)), 11, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
             Kk.Abs(note, 28, 166, W - 56, 36); Kk.Fit(note, 8);
             card.Add(note);
 
             const float pw = 180f, ph = 38f, gap = 14f;
             // (470 - 360 - 14) / 2 = 48 on each side of the button pair.
             float row = (W - pw * 2 - gap) / 2;
-            _go = new KkButton(T("join.late.confirm"), Confirm, ButtonStyle.Primary, pw, ph, 14, 14, KkFont.SemiBold, Cue.Play);
+            _go = new KkButton(T("join.late.confirm"), Confirm, ButtonStyle.Primary, pw, ph, 14, 14, KkFont.BodySemiBold, Cue.UiTap);
             _go.name = "seat-offer-confirm";
             _decline = new KkButton(T("seat_offer.decline"), Decline, ButtonStyle.Secondary, pw, ph, fontSize: 14);
             _decline.name = "seat-offer-decline";
@@ -259,7 +259,7 @@ namespace Fenverel.Rooms
             _shown = s;
             _seconds.text = s.ToString();
             _seconds.style.color = warning ? KkColors.Coral : KkColors.TextPrimary;
-            if (warning && s > 0) KkMotion.Pop(_seconds, toScale: 0.9f, seconds: 0.14f);
+            if (warning && s > 0) KkMotion.Pop(_seconds, from: 0.9f, duration: 0.14f);
         }
 
         /// <summary>The offer's deadline went. It lands once, whichever of the host's event and
@@ -277,10 +277,10 @@ namespace Fenverel.Rooms
         /// </summary>
         private void Expire()
         {
-            Feedback.Play(Cue.Error);
+            Feedback.Play(Cue.InvalidInput);
             // Captured before Close(): the toast tells the player why the sheet went.
             var stage = Stage?.Frame;
-            Close(animate: false);
+            Close(immediate: true);
             if (stage != null) KkToast.Show(stage, T("seat_offer.expired"), 330f);
             Expired?.Invoke();
         }
@@ -304,7 +304,7 @@ namespace Fenverel.Rooms
                 {
                     case SeatOfferGate.After.Join:
                         SeatOffers.Taken(_offer.RoomId);
-                        Close(animate: false);
+                        Close(immediate: true);
                         // Uses the router captured before the await, since the sheet has already
                         // closed; the fee comes from the returned table.
                         RoomsRoutes.AfterJoin(router, new JoinResult(JoinCheck.Ok, table, table.Fee));
@@ -314,7 +314,7 @@ namespace Fenverel.Rooms
                         Expire();
                         break;
                     case SeatOfferGate.After.Retry:
-                        Feedback.Play(Cue.Error);
+                        Feedback.Play(Cue.InvalidInput);
                         // Shows the mapped error key, then reopens both buttons for another try.
                         KkToast.Show(Stage.Frame, T(error), 330f);
                         _go.Enabled = true; _decline.Enabled = true;
@@ -345,7 +345,7 @@ namespace Fenverel.Rooms
                 // Marks the room's offer taken before closing.
                 SeatOffers.Taken(_offer.RoomId);
                 var stage = Stage.Frame;
-                Close(animate: false);
+                Close(immediate: true);
                 // No code and SEAT_OFFER_NOT_FOUND both read as a plain decline; any other code
                 // shows its mapped error.
                 KkToast.Show(stage, T(code == null || code == "SEAT_OFFER_NOT_FOUND"

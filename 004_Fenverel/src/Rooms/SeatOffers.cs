@@ -62,7 +62,7 @@ namespace Fenverel.Rooms {
 			// With no router from Init there is nowhere to toast, so the sheet closes silently.
 			var top = _router?.Top;
 			if (top == null) return;
-			Feedback.Play(Cue.SeatOfferGone);
+			Feedback.Play(Cue.Notice);
 			KkToast.Show(top.Root, Loc.Loc.Tr("seat_offer.skipped"), 330f);
 		}
 
@@ -94,7 +94,7 @@ namespace Fenverel.Rooms {
 
 			// In a live game the sheet would pop up over the table.
 			if (top != null && top.UsesWorld) {
-				Feedback.Play(Cue.Notification);
+				Feedback.Play(Cue.Notice);
 				KkToast.Show(top.Root, Loc.Loc.Tr("seat_offer.at_table", offer.SecondsLeft(ServerClock.LocalMs)), 330f);
 				return;
 			}

@@ -574,7 +574,7 @@ namespace Fenverel.Rooms
                 GameSocket.SpectateRefused -= refused;
                 if (closed() || router.Top != screen) return;
 
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 // Pops the bound table only when a screen lies below it, and the toast then lands
                 // on that screen. At depth 1 the table stays and the toast shows on the table
                 // itself.
@@ -681,7 +681,7 @@ namespace Fenverel.Rooms
         {
             // The error cue plays even when no screen is on top; the toast is skipped only in that
             // case.
-            Feedback.Play(Cue.Error);
+            Feedback.Play(Cue.InvalidInput);
             var top = router.Top;
             if (top != null)
                 KkToast.Show(top.Root, Loc.Tr(key), 330f);

@@ -40,7 +40,7 @@ namespace Fenverel.Rooms
             // The router is kept in a local because Reset takes this screen off the stack; the
             // toast then lands on whatever screen is on top.
             var router = Router;
-            Feedback.Play(Cue.Locked);
+            Feedback.Play(Cue.Blocked);
             router.Reset(AppRoutes.Home());
             var top = router.Top;
             if (top != null) KkToast.Show(top.Root, T(KickNotice.CurrentKey), 330);
@@ -50,7 +50,7 @@ namespace Fenverel.Rooms
         {
             _left = true;                       // nothing left to refund, or to tell a host
             CancelAutoStart();
-            Feedback.Play(Cue.Locked);
+            Feedback.Play(Cue.Blocked);
             var router = Router;
             var paid = _feePaid > 0;
             var name = _room.Name;
@@ -204,7 +204,7 @@ namespace Fenverel.Rooms
                 var problem = await RoomsService.MoveSeat(_room, seatIndex);
                 if (!Alive) return;
                 if (problem != null) { TeamProblem(problem); return; }
-                Feedback.Play(Cue.Chip);
+                Feedback.Play(Cue.Coins);
                 Reload();
             }
             catch (Exception e) { Debug.LogWarning("[B6] move seat: " + e.Message); }
@@ -213,7 +213,7 @@ namespace Fenverel.Rooms
 
         private void TeamProblem(string key)
         {
-            Feedback.Play(Cue.Locked);
+            Feedback.Play(Cue.Blocked);
             // Server keys become pairs.move_error.<key>, and a key with no text falls back to the
             // generic message. The room is read again either way, since the seats may have
             // changed.
@@ -232,9 +232,9 @@ namespace Fenverel.Rooms
         private void OnChair(int seatIndex)
         {
             // Quick rooms have no arranged seats at all.
-            if (Quick) { Feedback.Play(Cue.Locked); return; }
+            if (Quick) { Feedback.Play(Cue.Blocked); return; }
             if (CanArrange) { Router.Open(new RoomSeatsSheet(seatIndex)); return; }
-            Feedback.Play(Cue.Locked);
+            Feedback.Play(Cue.Blocked);
             // A started match or an open table explains the lock; otherwise a guest is told the
             // chairs are the host's.
             Toast(T(_started || _atTable ? "rooms_seating.locked" : "rooms_seating.guest_tap"));
@@ -248,7 +248,7 @@ namespace Fenverel.Rooms
                 _problem = "ROOM_SEATS_UNDECIDED";
                 PaintPanel();
                 KkMotion.Shake(_hint, 4f, 3);
-                Feedback.Play(Cue.Locked);
+                Feedback.Play(Cue.Blocked);
                 return;
             }
             if (!_online)
@@ -260,7 +260,7 @@ namespace Fenverel.Rooms
                 Router.Push(_room.IsBint ? RoomsRoutes.OfflineBintTable(_room, _level) : RoomsRoutes.OfflineTable(_room, _level, _rounds));
                 return;
             }
-            if (!CanStart) { Feedback.Play(Cue.Locked); return; }
+            if (!CanStart) { Feedback.Play(Cue.Blocked); return; }
             StartOnline();
         }
 
@@ -280,7 +280,7 @@ namespace Fenverel.Rooms
                 _problem = "ROOM_SEATS_UNDECIDED";
                 PaintPanel();
                 KkMotion.Shake(_hint, 4f, 3);
-                Feedback.Play(Cue.Locked);
+                Feedback.Play(Cue.Blocked);
                 foreach (var seat in _roster)        // say which, on the board
                     if (seat.Occupant == null && _seatViews.TryGetValue(seat.Slot, out var open))
                         KkMotion.Shake(open, 5f, 3);
@@ -313,7 +313,7 @@ namespace Fenverel.Rooms
                     _problem = key;
                     PaintPanel();
                     KkMotion.Shake(_hint, 4f, 3);
-                    Feedback.Play(Cue.Locked);
+                    Feedback.Play(Cue.Blocked);
                     Reload();
                 }
             }

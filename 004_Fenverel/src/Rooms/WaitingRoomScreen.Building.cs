@@ -196,7 +196,7 @@ namespace Fenverel.Rooms
             pill.style.paddingLeft = 12; pill.style.paddingRight = 12;
             pill.style.backgroundColor = KkColors.WithAlpha(KkColors.Gold500, 0.22f);
             Fenverel.Core.UI.Kk.Radius(pill, 12); Fenverel.Core.UI.Kk.Border(pill, KkColors.Gold500, 1.5f);
-            var word = Fenverel.Core.UI.Kk.Text(T("host.menu_title"), 13, KkFont.Bold, KkColors.Gold300);
+            var word = Fenverel.Core.UI.Kk.Text(T("host.menu_title"), 13, KkFont.BodyBold, KkColors.Gold300);
             pill.Add(word);
             pill.Add(KkUi.Gap(6));
             pill.Add(KkUi.Icon("crown", 20));
@@ -268,7 +268,7 @@ namespace Fenverel.Rooms
 
         private static Label Caption(string key)
         {
-            var caption = Fenverel.Core.UI.Kk.Text(Fenverel.Core.Loc.Loc.Tr(key), 12, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var caption = Fenverel.Core.UI.Kk.Text(Fenverel.Core.Loc.Loc.Tr(key), 12, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
             caption.style.maxWidth = 90;
             Fenverel.Core.UI.Kk.Fit(caption, 8);
             return caption;
@@ -314,7 +314,7 @@ namespace Fenverel.Rooms
                 icons.Add(_copyIcon);
                 icons.Add(_checkIcon);
                 _codeBox.Add(icons);
-                var code = Fenverel.Core.UI.Kk.Text(_room.Code, 22, KkFont.Bold, KkColors.Gold300);
+                var code = Fenverel.Core.UI.Kk.Text(_room.Code, 22, KkFont.BodyBold, KkColors.Gold300);
                 // The code stays left to right even in right-to-left languages.
                 code.languageDirection = LanguageDirection.LTR;
                 code.style.letterSpacing = 2;
@@ -322,10 +322,10 @@ namespace Fenverel.Rooms
                 Fenverel.Core.UI.Kk.Tap(_codeBox, new Action(CopyCode));
                 _panel.Add(_codeBox);
             }
-            _invite = new KkButton(T("rooms.invite_friends"), Invite, ButtonStyle.Jade, 218, 38, 14, 13, KkFont.Body, Cue.Tap);
+            _invite = new KkButton(T("rooms.invite_friends"), Invite, ButtonStyle.Success, 218, 38, 14, 13, KkFont.Body, Cue.UiTap);
             _invite.style.marginBottom = 8;
             _panel.Add(_invite);
-            _ready = new KkButton(ReadyLabel(), OnReady, ButtonStyle.Gold, 218, 44, 16, 17, KkFont.Bold, Cue.Start);
+            _ready = new KkButton(ReadyLabel(), OnReady, ButtonStyle.Gold, 218, 44, 16, 17, KkFont.BodyBold, Cue.UiTap);
             _ready.name = "b6-start";
             _ready.style.marginBottom = 8;
             // A guest's start button is disabled; on a host-seated table it is also hidden.
@@ -334,7 +334,7 @@ namespace Fenverel.Rooms
             _panel.Add(_ready);
             if (Quick)
             {
-                _quickClock = Fenverel.Core.UI.Kk.Text("", 34, KkFont.Bold, KkColors.Gold300);
+                _quickClock = Fenverel.Core.UI.Kk.Text("", 34, KkFont.BodyBold, KkColors.Gold300);
                 _quickClock.name = "quick-clock";
                 _quickClock.languageDirection = LanguageDirection.LTR;
                 _quickClock.style.height = 46;

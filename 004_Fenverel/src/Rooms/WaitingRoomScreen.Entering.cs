@@ -117,7 +117,7 @@ namespace Fenverel.Rooms
 
         private void QuickStuck()
         {
-            Feedback.Play(Cue.Locked);
+            Feedback.Play(Cue.Blocked);
             KkToast.Show(Root, T("rooms.quick_stuck"), 330, T("rooms.quick_stuck_retry"),
                 () => { if (Alive && !_left) { _quickOverdueAsks = 0; Resync(); } });
         }

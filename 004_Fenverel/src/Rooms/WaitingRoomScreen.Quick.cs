@@ -33,7 +33,7 @@ namespace Fenverel.Rooms
         {
             if (!Quick) return;
             _playNow = new KkButton(T("r42lobby.quick.play_now"), OnPlayNow, ButtonStyle.Gold,
-                PlayNowW, PlayNowH, 20, 16, KkFont.Bold, Cue.Start);
+                PlayNowW, PlayNowH, 20, 16, KkFont.BodyBold, Cue.UiTap);
             _playNow.name = "quick-play-now";
             // Centred under the photo: 44 + (489.52 − 210) / 2 puts the left edge at 183.76.
             KkUi.Place(_playNow, PhotoX + (PhotoW - PlayNowW) / 2f, PlayNowY, PlayNowW, PlayNowH);
@@ -80,7 +80,7 @@ namespace Fenverel.Rooms
             if (_playNow.Label.text != text) _playNow.SetText(text, true);
             // Jade marks a press already made, a starting game or a wait; a lost seat keeps gold
             // for the search.
-            var style = !_seatLost && (mine || _started || wait) ? ButtonStyle.Jade : ButtonStyle.Gold;
+            var style = !_seatLost && (mine || _started || wait) ? ButtonStyle.Success : ButtonStyle.Gold;
             if (_playNow.Style != style) _playNow.SetStyle(style);
             // Taps are taken only when a lost seat can search, or when no press, start or request
             // is outstanding.
@@ -97,7 +97,7 @@ namespace Fenverel.Rooms
             // deciders is told.
             if (QuickRematch.PlayNowHeld(_room))
             {
-                Feedback.Play(Cue.Locked);
+                Feedback.Play(Cue.Blocked);
                 Toast(T("live.again_hold", QuickRematch.Deciding(_room)));
                 return;
             }
@@ -133,7 +133,7 @@ namespace Fenverel.Rooms
                 if (key == "ROOM_NOT_MEMBER" || key == "ROOM_NOT_FOUND")
                 { Reload(); return; }
                 SetMyPress(false);   // the word the server refused is no press at all
-                Feedback.Play(Cue.Locked);
+                Feedback.Play(Cue.Blocked);
                 // Network failures get the offline message, and any other key the generic one.
                 Toast(T(key == "OFFLINE" || key == "NOT_SENT" ? "quick.err.offline" : "r42lobby.quick.err"));
                 return;
@@ -173,7 +173,7 @@ namespace Fenverel.Rooms
             row.Add(value);
             // The value is added before its label; with space-between they sit at opposite ends of
             // the row.
-            row.Add(Fenverel.Core.UI.Kk.Text(T(key), 12, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleRight));
+            row.Add(Fenverel.Core.UI.Kk.Text(T(key), 12, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight));
             _panel.Add(row);
             return value;
         }
@@ -534,13 +534,13 @@ namespace Fenverel.Rooms
             _matchOver = false;
             PaintPanel();
             if (!say) return;
-            Feedback.Play(Cue.Locked);
+            Feedback.Play(Cue.Blocked);
             Toast(T("live.again_lost"));
         }
 
         private void SearchAnew()
         {
-            if (!_online) { Feedback.Play(Cue.Locked); return; }
+            if (!_online) { Feedback.Play(Cue.Blocked); return; }
             QuickSearch.Again(Router, this, _room, () => { _left = true; }, "live.again_searched");
         }
 

@@ -64,7 +64,7 @@ namespace Fenverel.Rooms
                     {
                         KkMotion.Pop(view, 0f, 0.6f, 0.45f);
                         if (s.Occupant != null && !s.Occupant.IsMe)
-                            Feedback.Play(Cue.Seat);
+                            Feedback.Play(Cue.Notice);
                     }
                 }
             }

@@ -261,7 +261,7 @@ namespace Fenverel.Rooms
         {
             if (!RoomsUi.CopyCode(_room.Code))
             {
-                Feedback.Play(Cue.Locked);      // platform refused — say so
+                Feedback.Play(Cue.Blocked);      // platform refused — say so
                 return;
             }
             // Tick counts this down and then swaps the icons back; _checkIcon is null when the

@@ -79,10 +79,10 @@ namespace Fenverel.SettingsPages
             row.Add(KkUi.Gap(w: 10));
 
             // The title shrinks rather than pushing the widget past the rounded edge.
-            VisualElement words = KkUi.Column(align: Align.FlexEnd);
+            VisualElement words = KkUi.Column(cross: Align.FlexEnd);
             words.style.flexGrow = 1; words.style.flexShrink = 1;
             Label label = Kk.Text(title, 13, KkFont.Bubble, KkColors.TextPrimary);
-            label.Fit(min: 8);
+            label.Fit(minSize: 8);
             words.Add(label);
             // A null sub leaves the column with a single label. Prayer passes an empty string so
             // the second label exists and can be fetched later.
@@ -117,7 +117,7 @@ namespace Fenverel.SettingsPages
             VisualElement textPair = cityRow.ElementAt(cityRow.childCount - 1);
             Label cityTitle = (Label)textPair.ElementAt(0);
             Label citySub = (Label)textPair.ElementAt(1);
-            citySub.Fit(min: 7);
+            citySub.Fit(minSize: 7);
             content.Add(cityRow);
             content.Add(KkUi.Gap(h: 8));
 
@@ -170,7 +170,7 @@ namespace Fenverel.SettingsPages
 
             // Opening the place's own sheet from here, so the change reads the same
             // way it does from the first run.
-            Kk.Tap(cityRow, delegate { screen.Router.Open(new PrayerCitySheet(Locate)); }, Cue.SoftClick);
+            Kk.Tap(cityRow, delegate { screen.Router.Open(new PrayerCitySheet(Locate)); }, Cue.UiTap);
 
             void Paint()
             {
@@ -216,9 +216,9 @@ namespace Fenverel.SettingsPages
                 bool busy = PrayerLocation.Busy;
                 KkButton action = PrayerReminder.AutoWithoutFix
                     ? new KkButton(Loc.Tr(busy ? "settings.g2.locating" : "settings.g2.locate"),
-                        () => Locate(), ButtonStyle.Primary, 104, 30, 10, 11, cue: Cue.Click)
+                        () => Locate(), ButtonStyle.Primary, 104, 30, 10, 11, cue: Cue.UiTap)
                     : new KkButton(Loc.Tr("settings.g2.change"),
-                        () => screen.Router.Open(new PrayerCitySheet(Locate)), ButtonStyle.Soft, 72, 30, 10, 11, cue: Cue.SoftClick);
+                        () => screen.Router.Open(new PrayerCitySheet(Locate)), ButtonStyle.Secondary, 72, 30, 10, 11, cue: Cue.UiTap);
                 action.name = "prayer-city-button";
                 leading.Add(action);
 
@@ -350,7 +350,7 @@ namespace Fenverel.SettingsPages
                 // has moved on by the time anyone taps.
                 int which = i;
                 content.Add(KkUi.Gap(h: 6));
-                VisualElement item = KkUi.Column(align: Align.FlexEnd);
+                VisualElement item = KkUi.Column(cross: Align.FlexEnd);
                 item.style.alignSelf = Align.Stretch;
                 item.Radius(12);
                 item.style.paddingLeft = 12; item.style.paddingRight = 12;
@@ -365,7 +365,7 @@ namespace Fenverel.SettingsPages
                 Label q = Kk.Text(Loc.Tr("settings.g4.q_" + Faq[i]), 13, KkFont.Bubble, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
                 q.style.flexGrow = 1; q.style.flexShrink = 1;
                 // Where the full line does not fit, it is shrunk to the page.
-                q.Fit(min: 8);
+                q.Fit(minSize: 8);
                 question.Add(q);
                 item.Add(question);
 
@@ -383,7 +383,7 @@ namespace Fenverel.SettingsPages
                     open = open == which ? -1 : which;
                     ApplyOpen();
                     if (open == which) KkMotion.Enter(answers[which], 0f, 6f, 0.14f);
-                }, Cue.Toggle);
+                }, Cue.UiToggle);
                 // The arrays are filled before the first ApplyOpen call below and before any tap
                 // can happen, so ApplyOpen always finds every slot set.
                 items[i] = item;
@@ -399,12 +399,12 @@ namespace Fenverel.SettingsPages
             // button appears only when an onFeedback action is given.
             row.Add(new KkButton(Loc.Tr("settings.g4.support"),
                 onSupport ?? (() => SupportLink.Open()),
-                ButtonStyle.Primary, 150, 40, 14, 13, cue: Cue.SoftClick));
+                ButtonStyle.Primary, 150, 40, 14, 13, cue: Cue.UiTap));
             if (onFeedback != null)
             {
                 row.Add(KkUi.Gap(w: 10));
                 row.Add(new KkButton(Loc.Tr("feedback.title"), onFeedback,
-                    ButtonStyle.Soft, 150, 40, 14, 13, cue: Cue.SoftClick));
+                    ButtonStyle.Secondary, 150, 40, 14, 13, cue: Cue.UiTap));
             }
             content.Add(row);
             return panel;
@@ -467,7 +467,7 @@ namespace Fenverel.SettingsPages
         public void Unavailable()
         {
             // This plays the lock cue and then shows the same toast as the social page.
-            Feedback.Play(Cue.Lock);
+            Feedback.Play(Cue.Blocked);
             Toast(T("social.demo_toast"));
         }
     }

@@ -35,7 +35,7 @@ namespace Fenverel.Shell
             var panel = KkUi.Glass(18);
             panel.Abs(44, 20, 756, 350);
             panel.style.paddingLeft = 16; panel.style.paddingRight = 16; panel.style.paddingTop = 12;
-            _log = Kk.Text("net smoke…", 12, KkFont.JetBrainsMono, KkColors.TextPrimary, TextAnchor.UpperLeft, true);
+            _log = Kk.Text("net smoke…", 12, KkFont.Mono, KkColors.TextPrimary, TextAnchor.UpperLeft, true);
             _log.languageDirection = LanguageDirection.LTR; // status codes read left to right
             _log.style.unityTextAlign = TextAnchor.UpperLeft;
             panel.Add(_log);
@@ -67,9 +67,9 @@ namespace Fenverel.Shell
                 var me = await Api.Get("/users/me");
                 Line("GET /users/me → " + me.Status + " " + me.Failure + " name=" + JsonRead.Str(me.Map, "name") +
                     " publicId=" + JsonRead.Str(me.Map, "publicId") + " rounds=" + JsonRead.Int(me.Map, "roundsPlayed"));
-                // Only a successful response reaches ProfileStore, with merge off. Later reads of
+                // Only a successful response reaches ProfileStore, without adopting the profile. Later reads of
                 // Current and Level then reflect what the server returned.
-                if (me.Ok) ProfileStore.Absorb(me.Map, merge: false);
+                if (me.Ok) ProfileStore.Absorb(me.Map, adoptProfile: false);
 
                 var wallet = await Api.Get("/wallet/me");
                 Line("GET /wallet/me → " + wallet.Status + " coins=" + JsonRead.Long(wallet.Map, "coins") +
@@ -86,13 +86,13 @@ namespace Fenverel.Shell
                 // Captured before the test save so it can be written back afterward. If there was
                 // no profile, the restore step is skipped.
                 var before = ProfileStore.Current;
-                ProfileStore.Save(new PlayerProfile("لاعب تجريبي", "nora", "SA", null, null), remote: true);
+                ProfileStore.Save(new PlayerProfile("لاعب تجريبي", "nora", "SA", null, null), push: true);
                 // A fixed two-second wait separates the remote save from the read-back GET.
                 await Awaitable.WaitForSecondsAsync(2f);
                 var after = await Api.Get("/users/me");
                 Line("PATCH /users/me then GET → name=" + JsonRead.Str(after.Map, "name") +
                     " avatar=" + JsonRead.Str(after.Map, "avatarId"));
-                if (before != null) ProfileStore.Save(before, remote: true);
+                if (before != null) ProfileStore.Save(before, push: true);
 
                 var level = ProfileStore.Level;
                 Line("level " + level.Level + " xp " + level.XpIntoLevel + "/" + level.XpForNext + " title " + level.TitleKey);

@@ -41,7 +41,7 @@ namespace Fenverel.Shell
             card.pickingMode = PickingMode.Position;
             Panel.Add(card);
 
-            _badge = KkUi.Disc(54, strong: true, KkUi.Icon("icon_sparkle", 28));
+            _badge = KkUi.Disc(54, coral: true, KkUi.Icon("icon_sparkle", 28));
             // Centres the 54-wide badge on the 380-wide card: (380 - 54) / 2 = 163.
             _badge.Abs(163, 18, 54, 54);
             card.Add(_badge);
@@ -51,7 +51,7 @@ namespace Fenverel.Shell
             Kk.Fit(title, 12);
             card.Add(title);
 
-            var body = Kk.Text(Loc.Tr("session.expired.body"), 12, KkFont.RajdhaniRegular, color: KkColors.TextSecondary, wrap: true);
+            var body = Kk.Text(Loc.Tr("session.expired.body"), 12, KkFont.Rajdhani, color: KkColors.TextSecondary, wrap: true);
             body.Abs(24, 108, 332, 40);
             Kk.Fit(body, 9);
             card.Add(body);
@@ -60,10 +60,10 @@ namespace Fenverel.Shell
             const float startX = 34;
             // The sheet is closed first, then SessionExpiry.SignIn resets the Router to the login
             // route.
-            _signIn = new KkButton(Loc.Tr("session.expired.sign_in"), () => { Close(swallow: true); SessionExpiry.SignIn(); },
-                ButtonStyle.Mint, bw, bh, 14, 14, KkFont.RajdhaniSemiBold, Cue.Confirm);
+            _signIn = new KkButton(Loc.Tr("session.expired.sign_in"), () => { Close(immediate: true); SessionExpiry.SignIn(); },
+                ButtonStyle.Success, bw, bh, 14, 14, KkFont.RajdhaniSemiBold, Cue.Confirm);
             var later = new KkButton(Loc.Tr("session.expired.later"), () => Close(),
-                ButtonStyle.Glass, bw, bh, 14, 14, KkFont.RajdhaniMedium, Cue.Back);
+                ButtonStyle.Secondary, bw, bh, 14, 14, KkFont.RajdhaniMedium, Cue.UiBack);
             // Buttons sit side by side, starting at x 34. Sign-in is at 34 + 150 + 12 = 196 and
             // later is at 34, each passed through Kk.Dx with the 380 card width.
             _signIn.Abs(Kk.Dx(startX + bw + gap, bw, 380), top, bw, bh);

@@ -97,7 +97,7 @@ namespace Fenverel.Shell
             // The clamp keeps the key lookup within 0–5. A negative title shows key 0 and one
             // above 5 shows key 5; both use the default colours.
             var label = Kk.Text(Loc.Tr(Data.LevelConfig.TitleKeys[Mathf.Clamp(title, 0, 5)]), fontSize,
-                title >= 3 ? KkFont.Black : KkFont.Heading, text, TextAnchor.MiddleCenter);
+                title >= 3 ? KkFont.BodyBlack : KkFont.Title, text, TextAnchor.MiddleCenter);
             d.Add(label);
             return d;
         }

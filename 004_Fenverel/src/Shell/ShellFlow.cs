@@ -53,7 +53,7 @@ namespace Fenverel.Shell
             {
                 // Reset rather than Push, so the permission screen replaces the whole stack
                 // instead of sitting on top of it.
-                R.Reset(AppRoutes.Permissions(fromOnboarding: true));
+                R.Reset(AppRoutes.Permissions(returning: true));
                 return;
             }
             GoHome();

@@ -59,17 +59,17 @@ namespace Fenverel.Shell
             if (header == null) return;
             KkMotion.Drop(header, delay);
             var back = header.Q("back");
-            if (back != null) KkMotion.Pop(back, delay + 0.12f, bounce: 0.5f, peak: 0.45f);
+            if (back != null) KkMotion.Pop(back, delay + 0.12f, from: 0.5f, duration: 0.45f);
             int i = 0;
             // Trailing actions are staggered after the back button's 0.12 offset: the first at
             // delay + 0.16, then + 0.21, then + 0.26.
-            foreach (var action in header.Trailing.Children()) KkMotion.Pop(action, delay + 0.16f + 0.05f * i++, bounce: 0.6f, peak: 0.45f);
+            foreach (var action in header.Trailing.Children()) KkMotion.Pop(action, delay + 0.16f + 0.05f * i++, from: 0.6f, duration: 0.45f);
         }
 
         public static KkButton Cta(string label, System.Action onTap, float width = 120,
-            ButtonStyle style = ButtonStyle.Mint)
+            ButtonStyle style = ButtonStyle.Success)
         {
-            return new KkButton(label, onTap, style, width, 48, 16, 17, KkFont.RajdhaniSemiBold, Cue.CtaTap);
+            return new KkButton(label, onTap, style, width, 48, 16, 17, KkFont.RajdhaniSemiBold, Cue.UiTap);
         }
 
         protected void Soon(string titleKey = null) => Router.Open(new SoonSheet(titleKey));

@@ -41,7 +41,7 @@ namespace Fenverel.Shell
             _glow.Abs(110, -10, 140, 110);
             _card.Add(_glow);
 
-            _sparkle = KkUi.Disc(58, strong: true, KkUi.Icon("icon_sparkle", 30));
+            _sparkle = KkUi.Disc(58, coral: true, KkUi.Icon("icon_sparkle", 30));
             _sparkle.Abs(151, 22, 58, 58);
             _card.Add(_sparkle);
 
@@ -52,13 +52,13 @@ namespace Fenverel.Shell
             Kk.Fit(title, 12);
             _card.Add(title);
 
-            var body = Kk.Text(Loc.Tr("soon_screen.body"), 13, KkFont.RajdhaniRegular,
+            var body = Kk.Text(Loc.Tr("soon_screen.body"), 13, KkFont.Rajdhani,
                 color: KkColors.TextSecondary);
             body.Abs(20, 120, 320, 24);
             Kk.Fit(body, 9);
             _card.Add(body);
 
-            _ok = new KkButton(Loc.Tr("guide.ok"), () => Close(), ButtonStyle.Mint, 160, 40, 14, 14, KkFont.RajdhaniSemiBold, Cue.Back);
+            _ok = new KkButton(Loc.Tr("guide.ok"), () => Close(), ButtonStyle.Success, 160, 40, 14, 14, KkFont.RajdhaniSemiBold, Cue.UiBack);
             _ok.Abs(100, 156, 160, 40);
             _card.Add(_ok);
         }
@@ -67,7 +67,7 @@ namespace Fenverel.Shell
         {
             base.OnEnter();
             KkMotion.Pop(_sparkle, 0.12f, 0.4f, 0.5f);
-            KkMotion.Glow(_glow, from: 0.6f, to: 1f, dip: 0.12f, period: 2f);
+            KkMotion.Glow(_glow, low: 0.6f, high: 1f, grow: 0.12f, period: 2f);
             // Each cycle takes 2.4 s as t goes from 0 to 1. The sine turns the sparkle between +6
             // and -6, passing zero at t = 0, 0.5 and 1. cycles: -1 repeats it indefinitely.
             Tween.Custom(_sparkle, 0f, 1f, 2.4f, (e, t) => KkUi.Rotate(e, Mathf.Sin(t * Mathf.PI * 2f) * 6f),

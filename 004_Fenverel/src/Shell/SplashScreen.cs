@@ -101,7 +101,7 @@ namespace Fenverel.Shell
                 Root.Add(_sparkles[i]);
             }
 
-            _tag = Kk.Text(Loc.Tr("splash.tagline"), 20, KkFont.Heading, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            _tag = Kk.Text(Loc.Tr("splash.tagline"), 20, KkFont.Title, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             _tag.Abs(0, 254, 844, 30);
             Root.Add(_tag);
 
@@ -115,7 +115,7 @@ namespace Fenverel.Shell
             _loader.Add(_percent);
             Root.Add(_loader);
 
-            _version = Kk.Text(Loc.Tr("splash.version", Application.version), 10, KkFont.Heading, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            _version = Kk.Text(Loc.Tr("splash.version", Application.version), 10, KkFont.Title, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             _version.Abs(0, 360, 844, 18);
             Root.Add(_version);
 

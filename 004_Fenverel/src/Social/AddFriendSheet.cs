@@ -45,7 +45,7 @@ namespace Fenverel.Social
             MakeCard(340, 214, 70);
             Title(T("progress.friends.add"), 18, 24);
 
-            var sub = Kk.Text(T("progress.friends.add_sub"), 12, KkFont.Ui, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
+            var sub = Kk.Text(T("progress.friends.add_sub"), 12, KkFont.Body, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
             Kk.Abs(sub, 20, 52, 300, 20);
             Kk.Fit(sub, 8);
             Card.Add(sub);
@@ -93,7 +93,7 @@ namespace Fenverel.Social
             row.style.justifyContent = Justify.Center;
             row.Add(new KkButton(T("progress.friends.cancel"), () => Close(), ButtonStyle.Ghost, 110, 40));
             row.Add(KkUi.Gap(12));
-            _send = new KkButton(T("progress.friends.add_send"), Submit, width: 160, height: 40, font: KkFont.Cta, cue: Cue.Confirm);
+            _send = new KkButton(T("progress.friends.add_send"), Submit, width: 160, height: 40, font: KkFont.BodyBold, cue: Cue.Confirm);
             row.Add(_send);
             Card.Add(row);
         }
@@ -130,7 +130,7 @@ namespace Fenverel.Social
                 if (!Open) return;
                 _busy = false;
                 _send.Enabled = true;
-                if (result.Ok) { Feedback.Play(Cue.Verify); Close(); _sent?.Invoke(); return; }
+                if (result.Ok) { Feedback.Play(Cue.Confirm); Close(); _sent?.Invoke(); return; }
                 // A NotFound failure gets its own message, and every other failure shares the
                 // generic one.
                 Refuse(result.Failure == ApiFailure.NotFound ? "progress.friends.not_found" : "progress.friends.failed");
@@ -144,7 +144,7 @@ namespace Fenverel.Social
         /// </summary>
         private void Refuse(string key = null)
         {
-            Feedback.Play(Cue.Error);
+            Feedback.Play(Cue.InvalidInput);
             Kk.Border(_box, KkColors.StateDanger, 1.5f);
             KkMotion.Shake(_box);
             if (key != null) Toast(T(key));

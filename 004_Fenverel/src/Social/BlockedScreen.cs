@@ -163,7 +163,7 @@ namespace Fenverel.Social
             // Removes the row before the server answers, and Paint updates the header count to
             // match.
             _players.Remove(p);
-            Feedback.Play(Cue.Toggle);
+            Feedback.Play(Cue.UiToggle);
             Paint(animate: false);
 
             // In fixture mode the removal stays local.

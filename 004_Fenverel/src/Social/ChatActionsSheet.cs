@@ -28,7 +28,7 @@ namespace Fenverel.Social
         protected override void Build()
         {
             MakeCard(340, 196);
-            Card.Add(Kk.Abs(Kk.Text(T("chat.actions_title", SocialUi.PlayerName(_m.Name)), 15, KkFont.Heading, KkColors.TextPrimary, TextAnchor.MiddleCenter), 18, 14, 304, 22).Fit(9));
+            Card.Add(Kk.Abs(Kk.Text(T("chat.actions_title", SocialUi.PlayerName(_m.Name)), 15, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter), 18, 14, 304, 22).Fit(9));
             // Long messages are cut so the preview fits. A 200-character message shows its first
             // 120 characters followed by an ellipsis. A message of 120 characters or fewer is
             // shown whole.
@@ -43,8 +43,8 @@ namespace Fenverel.Social
             row.style.justifyContent = Justify.SpaceBetween;
             row.Add(new KkButton(T("chat.report"), () => { Close(); _report(); }, ButtonStyle.Danger, 96f, 38));
             row.Add(new KkButton(T("chat.block"), () => { Close(); _block(); }, ButtonStyle.Secondary, 96f, 38));
-            // Cancel runs no callback and passes Cue.Tap as its sound, unlike the other buttons.
-            row.Add(new KkButton(T("chat.cancel"), () => Close(), ButtonStyle.Ghost, 96f, 38, sound: Cue.Tap));
+            // Cancel runs no callback and passes Cue.UiTap as its sound, unlike the other buttons.
+            row.Add(new KkButton(T("chat.cancel"), () => Close(), ButtonStyle.Ghost, 96f, 38, cue: Cue.UiTap));
             Card.Add(row);
         }
     }

@@ -140,7 +140,7 @@ namespace Fenverel.Social
             Kk.Abs(_empty, 0, 0, 756f, 262f);
             _listBox.Add(_empty);
             // The older page's loading hint sits at the top of the list.
-            _older = Kk.Text(T("chat.older"), 11f, KkFont.Heavy, KkColors.TextSecondary, anchor: TextAnchor.MiddleCenter);
+            _older = Kk.Text(T("chat.older"), 11f, KkFont.BodyHeavy, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
             Kk.Abs(_older, 0, 4f, 756f, 18f);
             _listBox.Add(_older);
             _body.Add(_listBox);
@@ -178,7 +178,7 @@ namespace Fenverel.Social
             _send.Enabled = false;
             _composer.Add(_send);
             _composer.Add(KkUi.Gap(8f, 0f));
-            _counter = Kk.Text(T("chat.counter", 0, 300), 11f, KkFont.Heavy, KkColors.TextSecondary, anchor: TextAnchor.MiddleCenter);
+            _counter = Kk.Text(T("chat.counter", 0, 300), 11f, KkFont.BodyHeavy, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
             // Keeps the count's digits in left-to-right order even under a right-to-left locale.
             _counter.languageDirection = LanguageDirection.LTR;
             _counter.style.width = 56f;
@@ -331,7 +331,7 @@ namespace Fenverel.Social
                 {
                     if (!Mine(m) && !_blocked.Contains(m.UserId)) { heard = true; break; }
                 }
-                if (heard) Feedback.Play(Cue.ChatReceive);
+                if (heard) Feedback.Play(Cue.Notice);
                 if (wasNearEnd) ScrollToEnd();
             }
             catch (Exception e) { Debug.LogWarning("[Chat] resync: " + e.Message); }
@@ -359,7 +359,7 @@ namespace Fenverel.Social
                 _list.contentContainer.Add(line);
                 KkMotion.Rise(line, 0f, 12f, 0.34f);
                 Kk.Show(_empty, false);
-                if (!Mine(m)) Feedback.Play(Cue.ChatReceive);
+                if (!Mine(m)) Feedback.Play(Cue.Notice);
             }
             // The player's own lines always scroll to the end; others do only if the reader was
             // already near the bottom.
@@ -523,8 +523,8 @@ namespace Fenverel.Social
             head.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
             head.style.alignItems = Align.Center;
             head.style.height = 18f;
-            var name = Kk.Text(SocialUi.PlayerName(m.Name), 12f, KkFont.Black,
-                mine ? KkColors.Coral : KkColors.Gold300, anchor: TextAnchor.MiddleRight);
+            var name = Kk.Text(SocialUi.PlayerName(m.Name), 12f, KkFont.BodyBlack,
+                mine ? KkColors.Coral : KkColors.Gold300, align: TextAnchor.MiddleRight);
             name.style.maxWidth = 220f; // a long name never crowds the line out
             if (!mine) Kk.Tap(name, () => OpenProfile(m));
             head.Add(name);
@@ -539,18 +539,18 @@ namespace Fenverel.Social
                 head.Add(ChampionLook.Badge(14f));
             }
             head.Add(KkUi.Gap(6f, 0f));
-            head.Add(Kk.Text(T("home.level", m.Level), 10f, KkFont.Heavy, KkColors.TextSecondary,
-                anchor: TextAnchor.MiddleRight));
+            head.Add(Kk.Text(T("home.level", m.Level), 10f, KkFont.BodyHeavy, KkColors.TextSecondary,
+                align: TextAnchor.MiddleRight));
             head.Add(KkUi.Gap(8f, 0f));
-            var when = Kk.Text(Time(m.CreatedAt), 10f, KkFont.Numeric, KkColors.TextSecondary,
-                anchor: TextAnchor.MiddleRight);
+            var when = Kk.Text(Time(m.CreatedAt), 10f, KkFont.Number, KkColors.TextSecondary,
+                align: TextAnchor.MiddleRight);
             // Times keep left-to-right digit order in every locale.
             when.languageDirection = LanguageDirection.LTR;
             head.Add(when);
             body.Add(head);
 
-            var text = Kk.Text(m.Text, 13f, KkFont.Numeric, KkColors.TextPrimary,
-                anchor: TextAnchor.UpperRight, wrap: true);
+            var text = Kk.Text(m.Text, 13f, KkFont.Number, KkColors.TextPrimary,
+                align: TextAnchor.UpperRight, wrap: true);
             text.style.marginTop = 2f;
             text.languageDirection = Loc.IsRtl ? LanguageDirection.RTL : LanguageDirection.LTR;
             body.Add(text);
@@ -610,7 +610,7 @@ namespace Fenverel.Social
                     Name = ProfileStore.DisplayName, AvatarId = ProfileStore.AvatarId,
                     Level = ProfileStore.Level.Level, Text = text, CreatedAt = DateTime.Now
                 });
-                Feedback.Play(Cue.ChatTap);
+                Feedback.Play(Cue.UiTap);
                 return;
             }
 
@@ -627,14 +627,14 @@ namespace Fenverel.Social
                 if (sent.Ok)
                 {
                     _field.value = "";
-                    Feedback.Play(Cue.ChatTap);
+                    Feedback.Play(Cue.UiTap);
                     // The echo is authoritative and does not wait on the
                     // socket — the socket may be down.
                     Arrived(sent.Value);
                 }
                 else
                 {
-                    Feedback.Play(Cue.Denied);
+                    Feedback.Play(Cue.Blocked);
                     // `SendError` turns the failure into a localized message key for the toast.
                     KkToast.Show(Root, T(SendError(sent)));
                 }
@@ -673,7 +673,7 @@ namespace Fenverel.Social
                 return;
             }
             // When the sheet cannot open for this user, the denied cue plays.
-            if (!PlayerCardSheet.Show(Router, m.UserId)) Feedback.Play(Cue.Denied);
+            if (!PlayerCardSheet.Show(Router, m.UserId)) Feedback.Play(Cue.Blocked);
         }
 
         /// <summary>

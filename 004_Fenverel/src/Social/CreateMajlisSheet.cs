@@ -52,13 +52,13 @@ namespace Fenverel.Social
             var row = KkUi.Row(0, Align.Center);
             row.Abs(20, 186, 320, 40);
             row.style.justifyContent = Justify.Center;
-            row.Add(new KkButton(T("social.create.cancel"), () => Close(false), ButtonStyle.Ghost, 110, 40, 14, 13, KkFont.Ui, Cue.UiBack));
+            row.Add(new KkButton(T("social.create.cancel"), () => Close(false), ButtonStyle.Ghost, 110, 40, 14, 13, KkFont.Body, Cue.UiBack));
             row.Add(KkUi.Gap(12, 0));
-            _submit = new KkButton(T("social.create.submit"), Submit, ButtonStyle.Primary, 160, 40, 14, 13, KkFont.Ui);
+            _submit = new KkButton(T("social.create.submit"), Submit, ButtonStyle.Primary, 160, 40, 14, 13, KkFont.Body);
             row.Add(_submit);
             Card.Add(row);
 
-            _error = Kk.Text(T("social.create.error"), 10, KkFont.Ui, KkColors.StateDanger, TextAnchor.MiddleCenter);
+            _error = Kk.Text(T("social.create.error"), 10, KkFont.Body, KkColors.StateDanger, TextAnchor.MiddleCenter);
             _error.Abs(20, 234, 320, 18);
             // Hidden until a Refuse call fades it in; nothing in this class fades it back out.
             _error.style.opacity = 0;
@@ -87,7 +87,7 @@ namespace Fenverel.Social
                 // A BadRequest marks the name field and shows the generic message; any other
                 // failure shows the key chosen by MajlisErrors.For and leaves the field unmarked.
                 if (!res.Ok) { if (res.Failure == Fenverel.Core.Net.ApiFailure.BadRequest) Refuse(); else Refuse(MajlisErrors.For(res, "social.create.error")); return; }
-                Feedback.Play(Cue.SheetOpen); Close(false); _opened(res.Value.Room.Id);
+                Feedback.Play(Cue.PanelOpen); Close(false); _opened(res.Value.Room.Id);
             }
             catch (Exception e)
             {
@@ -99,7 +99,7 @@ namespace Fenverel.Social
 
         void Refuse()
         {
-            Feedback.Play(Cue.CheckmarkError);
+            Feedback.Play(Cue.InvalidInput);
             _name.SetError(true);
             _error.text = T("social.create.error");
             KkMotion.Opacity(_error, _error.resolvedStyle.opacity, 1, .14f, 0, PrimeTween.Ease.OutCubic);
@@ -107,7 +107,7 @@ namespace Fenverel.Social
 
         void Refuse(string key)
         {
-            Feedback.Play(Cue.CheckmarkError);
+            Feedback.Play(Cue.InvalidInput);
             _name.SetError(false);
             _error.text = T(key);
             KkMotion.Opacity(_error, _error.resolvedStyle.opacity, 1, .14f, 0, PrimeTween.Ease.OutCubic);

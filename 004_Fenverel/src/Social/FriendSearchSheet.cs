@@ -64,7 +64,7 @@ namespace Fenverel.Social
             _field.textEdition.placeholder = T("progress.friends.search_hint");
             _field.textEdition.hidePlaceholderOnFocus = false;
             Kk.Abs(_field, 10, 0, 364, 42);
-            KkTextInput.StyleInput(_field, 15, align: false);
+            KkTextInput.StyleInput(_field, 15, ltr: false);
             _field.RegisterValueChangedCallback(e => Changed(e.newValue));
             box.Add(_field);
             Card.Add(box);
@@ -72,7 +72,7 @@ namespace Fenverel.Social
             _list = SocialUi.List(18, 104, 384, 212, 420);
             Card.Add(_list);
 
-            _status = SocialUi.Status(T("progress.friends.search_empty"), width: 384);
+            _status = SocialUi.Status(T("progress.friends.search_empty"), w: 384);
             Kk.Abs(_status, 18, 180, 384, 40);
             _status.style.fontSize = 12;
             Card.Add(_status);
@@ -155,7 +155,7 @@ namespace Fenverel.Social
                 if (!Open) return;
                 if (!result.Ok)
                 {
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     // NotFound and connection-type failures (NotAuthenticated or Transport) each
                     // get their own message. Every other failure falls back to the generic one.
                     Toast(T(result.Failure == ApiFailure.NotFound ? "progress.friends.not_found"
@@ -163,7 +163,7 @@ namespace Fenverel.Social
                             ? "social.unreachable" : "progress.friends.failed"));
                     return;
                 }
-                Feedback.Play(Cue.Verify);
+                Feedback.Play(Cue.Confirm);
                 Toast(T("progress.friends.request_sent"));
                 // Only a success notifies the owner.
                 _changed?.Invoke();
@@ -216,9 +216,9 @@ namespace Fenverel.Social
             {
                 string number = _number;
                 var row = SocialUi.Row(44);
-                row.Add(SocialUi.Pill(T("progress.friends.add_send"), () => RequestNumber(number), gold: true, cue: Cue.Confirm));
+                row.Add(SocialUi.Pill(T("progress.friends.add_send"), () => RequestNumber(number), filled: true, cue: Cue.Confirm));
                 row.Add(SocialUi.Spacer());
-                var label = Kk.Text(T("online.add_by_number", number), 13, KkFont.Cta, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
+                var label = Kk.Text(T("online.add_by_number", number), 13, KkFont.BodyBold, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
                 Kk.Fit(label, 9);
                 row.Add(label);
                 box.Add(row);
@@ -239,7 +239,7 @@ namespace Fenverel.Social
                 // The pill label key is built from the relation name, so Incoming reads
                 // "progress.friends.r_incoming".
                 row.Add(SocialUi.Pill(T("progress.friends.r_" + p.Relation.ToString().ToLowerInvariant()),
-                    actionable ? () => RequestPlayer(hit) : (Action)null, gold: actionable, cue: Cue.Confirm));
+                    actionable ? () => RequestPlayer(hit) : (Action)null, filled: actionable, cue: Cue.Confirm));
                 row.Add(SocialUi.Spacer());
 
                 var who = KkUi.Row();
@@ -279,7 +279,7 @@ namespace Fenverel.Social
             // Swaps in a copy that carries the new relation, found by reference within _results.
             int at = _results.IndexOf(p);
             if (at >= 0) _results[at] = p.With(next);
-            Feedback.Play(Cue.Verify);
+            Feedback.Play(Cue.Confirm);
             Toast(T(next == Relation.Friend ? "progress.friends.now_friends" : "progress.friends.request_sent"));
             // Only an accepted request changes the friend set, so only that path notifies the
             // owner.

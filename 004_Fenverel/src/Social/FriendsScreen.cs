@@ -257,7 +257,7 @@ namespace Fenverel.Social
                 130, 34, 12, 13);
             _bar.Add(_collect);
             var left = KkUi.Row(0, Align.Center);
-            _barText = Kk.Text("", 13, KkFont.Bold, null, TextAnchor.MiddleRight);
+            _barText = Kk.Text("", 13, KkFont.BodyBold, null, TextAnchor.MiddleRight);
             left.Add(_barText);
             left.Add(KkUi.Gap(8));
             _giftIcon = KkUi.Icon("gift", 26);
@@ -362,10 +362,10 @@ namespace Fenverel.Social
             // SocialRoutes.CanWatch agrees, and Join only when a room code exists. Otherwise the
             // pill gets no handler and highlighting marks only Join.
             var action = SocialUi.Pill(T(actionKey), canAct ? (Action)(() => Act(f)) : null,
-                highlight: joinable);
+                filled: joinable);
             // A pill without an action still answers taps with the denied sound instead of doing
             // nothing.
-            if (!canAct) Kk.Tap(action, () => Feedback.Play(Cue.Denied), Cue.None);
+            if (!canAct) Kk.Tap(action, () => Feedback.Play(Cue.Blocked), Cue.None);
             row.Add(action);
             row.Add(KkUi.Gap(6));
             // SendGift sets GiftSent before repainting, which replaces the send pill with this
@@ -379,10 +379,10 @@ namespace Fenverel.Social
                 sent.style.height = 28;
                 sent.style.paddingLeft = 10;
                 sent.style.paddingRight = 10;
-                sent.Add(Kk.Text(T("progress.friends.sent"), 12, KkFont.Bold,
+                sent.Add(Kk.Text(T("progress.friends.sent"), 12, KkFont.BodyBold,
                     KkColors.StateSuccess, TextAnchor.MiddleRight));
                 sent.Add(KkUi.Gap(4));
-                sent.Add(Kk.Text("✓", 12, KkFont.Bold, KkColors.StateSuccess,
+                sent.Add(Kk.Text("✓", 12, KkFont.BodyBold, KkColors.StateSuccess,
                     TextAnchor.MiddleRight));
                 row.Add(sent);
             }
@@ -410,7 +410,7 @@ namespace Fenverel.Social
                 tag.style.paddingRight = 6;
                 tag.style.height = 20;
                 tag.style.justifyContent = Justify.Center;
-                tag.Add(Kk.Text(T("progress.friends.buddy", "+" + 20 + "%"), 10, KkFont.Heavy,
+                tag.Add(Kk.Text(T("progress.friends.buddy", "+" + 20 + "%"), 10, KkFont.BodyHeavy,
                     KkColors.Gold300, TextAnchor.MiddleCenter));
             }
             // The VIP badge becomes the tag only when there is no buddy tag. ChampionLook.With
@@ -435,10 +435,10 @@ namespace Fenverel.Social
         {
             var row = SocialUi.Row(44);
             row.Add(new KkButton(T("progress.friends.block"),
-                () => BlockRequest(r), ButtonStyle.Nav, 70, 30, 10, 12));
+                () => BlockRequest(r), ButtonStyle.Secondary, 70, 30, 10, 12));
             row.Add(KkUi.Gap(6));
             row.Add(new KkButton(T("progress.friends.decline"),
-                () => Answer(r, false), ButtonStyle.Outline, 80, 30, 10, 12));
+                () => Answer(r, false), ButtonStyle.Ghost, 80, 30, 10, 12));
             row.Add(KkUi.Gap(6));
             row.Add(new KkButton(T("progress.friends.accept"),
                 () => Answer(r, true), ButtonStyle.Gold, 80, 30, 10, 12));
@@ -459,7 +459,7 @@ namespace Fenverel.Social
             var row = SocialUi.Row(42, rank <= 3 ? KkColors.WithAlpha(KkColors.Gold500, 0.14f) : (Color?)null);
 
             var left = KkUi.Row(0, Align.Center);
-            var pts = Kk.Text(Loc.Number(f.SeasonPoints), 14, KkFont.Heavy, KkColors.Gold300, TextAnchor.MiddleRight);
+            var pts = Kk.Text(Loc.Number(f.SeasonPoints), 14, KkFont.BodyHeavy, KkColors.Gold300, TextAnchor.MiddleRight);
             // Forces left-to-right so the formatted number keeps its digit order in right-to-left
             // layouts.
             pts.languageDirection = LanguageDirection.LTR;
@@ -478,7 +478,7 @@ namespace Fenverel.Social
             who.Add(KkUi.Gap(8));
             who.Add(SocialUi.Avatar(f.AvatarId, 30));
             who.Add(KkUi.Gap(10));
-            var rk = Kk.Text(rank.ToString(), 14, KkFont.Heavy,
+            var rk = Kk.Text(rank.ToString(), 14, KkFont.BodyHeavy,
                 rank <= 3 ? KkColors.Gold300 : KkColors.TextSecondary, TextAnchor.MiddleCenter);
             rk.style.width = 22;
             who.Add(rk);
@@ -543,7 +543,7 @@ namespace Fenverel.Social
             if (!Server)
             {
                 f.GiftSent = true;
-                Feedback.Play(Cue.TokenCollect);
+                Feedback.Play(Cue.Coins);
                 Paint(false);
                 return;
             }
@@ -551,9 +551,9 @@ namespace Fenverel.Social
             {
                 var res = await SocialApi.SendDailyGift(f.UserId);
                 if (!Alive) return;
-                if (!res.Ok) { Feedback.Play(Cue.Denied); Toast(T("progress.friends.failed")); return; }
+                if (!res.Ok) { Feedback.Play(Cue.Blocked); Toast(T("progress.friends.failed")); return; }
                 f.GiftSent = true;
-                Feedback.Play(Cue.TokenCollect);
+                Feedback.Play(Cue.Coins);
                 Paint(false);
             }
             catch (Exception ex) { Debug.LogWarning($"[Friends] gift: {ex.Message}"); }
@@ -562,14 +562,14 @@ namespace Fenverel.Social
         private async void Collect()
         {
             // With nothing pending, only the denied sound plays.
-            if (_gifts.Count == 0) { Feedback.Play(Cue.Denied); return; }
+            if (_gifts.Count == 0) { Feedback.Play(Cue.Blocked); return; }
             if (!Server)
             {
                 // The local total counts at least 1 coin per gift: 3 gifts give 3 at CoinsEach 0
                 // and 150 at CoinsEach 50.
                 var total = _gifts.Count * Math.Max(1, _gifts.CoinsEach);
                 _gifts = default;
-                Feedback.Play(Cue.TokenCollectLarge);
+                Feedback.Play(Cue.Reward);
                 Toast(T("progress.friends.collected", total));
                 Paint(false);
                 return;
@@ -588,7 +588,7 @@ namespace Fenverel.Social
                     // server reports a positive amount. A zero result just clears the bar.
                     if (res.Value > 0)
                     {
-                        Feedback.Play(Cue.TokenCollectLarge);
+                        Feedback.Play(Cue.Reward);
                         KkMotion.Bounce(_giftIcon, 0.25f, 0.5f);
                         Toast(T("progress.friends.collected", res.Value));
                     }
@@ -661,7 +661,7 @@ namespace Fenverel.Social
                 return;
             }
             if (!PlayerCardSheet.Show(Router, userId, known, () => { if (Alive) Load(); }))
-                Feedback.Play(Cue.Denied);   // без карточки что-то пошло не так — не молчать
+                Feedback.Play(Cue.Blocked);   // без карточки что-то пошло не так — не молчать
         }
 
         private string NameOf(string userId)

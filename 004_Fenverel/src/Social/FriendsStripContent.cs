@@ -69,7 +69,7 @@ namespace Fenverel.Social
                     cell.style.marginRight = 2;
                     cell.Add(SocialUi.Avatar(f.AvatarId, 30, online: f.Online));
                     var label = Kk.Text(SocialUi.PlayerName(f.Name), 10f,
-                        KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+                        KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
                     label.style.width = 58;
                     label.style.height = 14;
                     Kk.Fit(label, 7);

@@ -192,7 +192,7 @@ namespace Fenverel.Social
                     // After Dispose the token is left alone, since the whole layer has already
                     // been removed.
                     if (_disposed) return;
-                    if (sound) Feedback.Play(Cue.Like);
+                    if (sound) Feedback.Play(Cue.Confirm);
                     Land(to);
                     Receipt(giftId, to, quantity);
                     // The token shrinks to nothing and removes itself once that tween completes.
@@ -237,7 +237,7 @@ namespace Fenverel.Social
                 chip.style.paddingLeft = 6f; chip.style.paddingRight = 6f;
                 chip.style.height = 18f; chip.style.marginTop = -6f;
                 chip.style.justifyContent = Justify.Center;
-                var t = Kk.Text("×" + Loc.Number(quantity), 11f, KkFont.Display, KkColors.TextInverse);
+                var t = Kk.Text("×" + Loc.Number(quantity), 11f, KkFont.Title, KkColors.TextInverse);
                 // Forced LTR so "×n" keeps its symbol-then-number order in right-to-left locales.
                 t.languageDirection = LanguageDirection.LTR;
                 chip.Add(t);
@@ -310,7 +310,7 @@ namespace Fenverel.Social
             card.style.height = 48f;
             card.style.paddingLeft = 6f; card.style.paddingRight = 4f;
             // The placeholder text is overwritten by ComboFor straight after creation.
-            count = Kk.Text("×1", 24f, KkFont.Display, KkColors.Gold300);
+            count = Kk.Text("×1", 24f, KkFont.Title, KkColors.Gold300);
             count.languageDirection = LanguageDirection.LTR;
             count.style.minWidth = 54f;
             card.Add(count);
@@ -319,7 +319,7 @@ namespace Fenverel.Social
             var names = KkUi.Column(Align.FlexEnd);
             names.style.width = 130f;
             // A null sender still gets a display name via SocialUi.PlayerName(null).
-            var who = Kk.Text(SocialUi.PlayerName(s.Sender != null ? s.Sender.Name : null), 12f, KkFont.Label, null, TextAnchor.MiddleRight);
+            var who = Kk.Text(SocialUi.PlayerName(s.Sender != null ? s.Sender.Name : null), 12f, KkFont.Body, null, TextAnchor.MiddleRight);
             who.style.height = 18f; Kk.Fit(who, 8f);
             if (s.Sender != null) VipLook.Name(who, s.Sender.Vip);   // a VIP sender's name gets the VIP look
             names.Add(who);
@@ -473,7 +473,7 @@ namespace Fenverel.Social
             thrown.OnComplete(holder, h =>
             {
                 if (_disposed) return;
-                Feedback.Play(Cue.GiftGrand);
+                Feedback.Play(Cue.Reward);
                 _particles.Burst(new Vector2(cx, cy), grand ? 34 : 20, grand ? 420f : 300f, true);
                 if (grand) _particles.Rain(46, 844f, -10f);
                 // the art bobs gently while it is held
@@ -562,7 +562,7 @@ namespace Fenverel.Social
             // Centres the 440 px card across a span of 844, 14 px from the top.
             Kk.Abs(card, (844f - w) / 2f, 14f, w, 52f);
             var ink = grand ? KkColors.TextInverse : KkColors.TextPrimary;
-            var x = Kk.Text("×" + Loc.Number(s.Quantity), 22f, KkFont.Display,
+            var x = Kk.Text("×" + Loc.Number(s.Quantity), 22f, KkFont.Title,
                 grand ? KkColors.TextInverse : KkColors.Gold300);
             x.languageDirection = LanguageDirection.LTR;
             x.style.minWidth = 60f; card.Add(x);
@@ -573,7 +573,7 @@ namespace Fenverel.Social
             var nameRow = KkUi.Row(0f, Align.Center);
             nameRow.style.justifyContent = Loc.IsRtl ? Justify.FlexEnd : Justify.FlexStart;
             if (s.Sender != null && s.Sender.Vip) { nameRow.Add(VipLook.Badge(14f)); nameRow.Add(KkUi.Gap(5f)); }
-            var by = Kk.Text(Loc.Tr("majlis2.fx.banner", senderName, s.Gift.Name), 14f, KkFont.Label, ink, TextAnchor.MiddleRight);
+            var by = Kk.Text(Loc.Tr("majlis2.fx.banner", senderName, s.Gift.Name), 14f, KkFont.Body, ink, TextAnchor.MiddleRight);
             by.style.maxWidth = 290f; by.style.height = 22f; Kk.Fit(by, 8f);
             if (s.Sender != null && s.Sender.Vip && !grand) VipLook.Name(by, true);
             nameRow.Add(by);

@@ -118,18 +118,18 @@ namespace Fenverel.Social {
             wallet.style.paddingLeft = 4;
             wallet.style.paddingRight = 10;
             KkUi.Place(wallet, 22, 14, 150, 30, W);
-            var plus = KkUi.Disc(22, true, Kk.Text("+", 15, KkFont.Display, KkColors.TextPrimary, TextAnchor.MiddleCenter));
+            var plus = KkUi.Disc(22, true, Kk.Text("+", 15, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter));
             wallet.Add(plus);
             wallet.Add(SocialUi.Spacer());
             // Shows the balance as it is at build time; OnWallet keeps it current afterwards.
-            wallet.Add(_gems = Kk.Text(Loc.Number(WalletStore.Gems), 14, KkFont.DisplayBold, KkColors.TextPrimary, TextAnchor.MiddleCenter));
+            wallet.Add(_gems = Kk.Text(Loc.Number(WalletStore.Gems), 14, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter));
             // Forces left-to-right so the number keeps its digit order in RTL locales.
             _gems.languageDirection = LanguageDirection.Ltr;
             wallet.Add(KkUi.Gap(5));
             wallet.Add(KkUi.Icon("gem", 18));
             // Tapping the wallet goes through Recharge, which closes the sheet before invoking the
             // top-up callback.
-            Kk.Tap(wallet, Recharge, Cue.Button);
+            Kk.Tap(wallet, Recharge, Cue.UiTap);
             _sheet.Add(wallet);
 
             var tabs = new string[Gifts.Categories.Length];
@@ -166,12 +166,12 @@ namespace Fenverel.Social {
             var qseg = new KkSegmented(qlabels, qi, 250, 28, i => { _quantity = Gifts.Quantities[i]; PaintSend(); }, 12, false);
             KkUi.Place(qseg, 162, 214, 250, 34, W);
             _sheet.Add(qseg);
-            _info = Kk.Text("", 12, KkFont.DisplayMedium, KkColors.Gold300, TextAnchor.MiddleRight);
+            _info = Kk.Text("", 12, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
             KkUi.Place(_info, 424, 212, 396, 40, W);
             Kk.Fit(_info);
             _sheet.Add(_info);
 
-            _credit = Kk.Text("", 12, KkFont.DisplaySemiBold, KkColors.StateSuccess, TextAnchor.MiddleCenter);
+            _credit = Kk.Text("", 12, KkFont.Title, KkColors.StateSuccess, TextAnchor.MiddleCenter);
             KkUi.Place(_credit, 0, 182, 172, 22, W);
             _credit.style.opacity = 0;
             _sheet.Add(_credit);
@@ -242,7 +242,7 @@ namespace Fenverel.Social {
             pill.style.paddingLeft = 10;
             pill.style.paddingRight = 10;
             pill.style.flexShrink = 0;
-            pill.Add(Kk.Text(T("majlis2.gift.all_on_mic"), 11, KkFont.DisplayMedium, all ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleCenter));
+            pill.Add(Kk.Text(T("majlis2.gift.all_on_mic"), 11, KkFont.Title, all ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleCenter));
             Kk.Tap(pill, () => {
                 // When everyone is chosen and there is more than one recipient, the toggle
                 // collapses the choice to recipient 0; otherwise it selects everyone. With 3
@@ -251,7 +251,7 @@ namespace Fenverel.Social {
                 if (AllChosen && _recipients.Count > 1) { _chosen.Clear(); _chosen.Add(0); }
                 else for (int i = 0; i < _recipients.Count; i++) _chosen.Add(i);
                 PaintFaces(); PaintSend();
-            }, Cue.Tab);
+            }, Cue.UiToggle);
             _faces.Add(pill);
             // Only the first 10 recipients get a face, added in descending index order after the
             // pill in an end-justified row. Recipients past 10 can be chosen only through the
@@ -275,7 +275,7 @@ namespace Fenverel.Social {
                 var seat = Kk.Solid(picked ? KkColors.Gold500 : KkColors.BgSurface2, 7, KkColors.BgDeep, 1.5f);
                 Kk.Abs(seat, Loc.IsRtl ? 24 : -2, 24, 14, 14);
                 // Slot is shown plus one, so slot 0 is labelled 1.
-                seat.Add(Kk.Fill(Kk.Text((_recipients[i].Slot + 1).ToString(), 8, KkFont.Display, picked ? KkColors.TextInverse : KkColors.TextPrimary, TextAnchor.MiddleCenter)));
+                seat.Add(Kk.Fill(Kk.Text((_recipients[i].Slot + 1).ToString(), 8, KkFont.Title, picked ? KkColors.TextInverse : KkColors.TextPrimary, TextAnchor.MiddleCenter)));
                 gem.Add(seat);
                 Kk.Tap(gem, () => {
                     // A chosen face is removed only if another remains, so taps never leave the
@@ -283,13 +283,13 @@ namespace Fenverel.Social {
                     if (_chosen.Contains(index)) { if (_chosen.Count > 1) _chosen.Remove(index); }
                     else _chosen.Add(index);
                     PaintFaces(); PaintSend();
-                }, Cue.Tab);
+                }, Cue.UiToggle);
                 _faces.Add(gem);
                 // Picked faces bounce on every repaint, including the repaint after each tap.
                 if (picked) KkMotion.Bounce(gem, 0.08f, 0.3f);
             }
             _faces.Add(KkUi.Gap(8));
-            _faces.Add(Kk.Text(T("social.gift_to"), 12, KkFont.DisplayMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
+            _faces.Add(Kk.Text(T("social.gift_to"), 12, KkFont.Title, KkColors.TextSecondary, TextAnchor.MiddleRight));
         }
 
         /// <summary>Reel the shelf in; the chosen gift's plate is the one that glows.</summary>
@@ -338,14 +338,14 @@ namespace Fenverel.Social {
             Kk.Abs(art, 17, 6, 54, 54);
             art.style.opacity = locked ? 0.55f : 1;
             tile.Add(art);
-            var label = Kk.Text(g.Name, 11, KkFont.DisplayMedium, premium ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var label = Kk.Text(g.Name, 11, KkFont.Title, premium ? KkColors.Gold300 : KkColors.TextPrimary, TextAnchor.MiddleCenter);
             Kk.Abs(label, 3, 62, 82, 16);
             Kk.Fit(label, 7);
             tile.Add(label);
             var price = KkUi.Row(0, Align.Center);
             price.style.justifyContent = Justify.Center;
             Kk.Abs(price, 0, 80, 88, 18);
-            var pl = Kk.Text(Loc.Number(g.PriceGems), 11, KkFont.DisplayBold, KkColors.Gold300, TextAnchor.MiddleRight);
+            var pl = Kk.Text(Loc.Number(g.PriceGems), 11, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
             pl.languageDirection = LanguageDirection.Ltr;
             price.Add(pl);
             price.Add(KkUi.Gap(3));
@@ -380,7 +380,7 @@ namespace Fenverel.Social {
             }
             var pick = g;
             // Locked tiles can still be selected; Send then routes them to the VIP upsell.
-            Kk.Tap(tile, () => { _gift = pick; PaintTiles(false); }, Cue.Tab);
+            Kk.Tap(tile, () => { _gift = pick; PaintTiles(false); }, Cue.UiToggle);
             if (chosen) KkMotion.Breathe(art, 0.06f, 1.4f);
             return tile;
         }
@@ -425,7 +425,7 @@ namespace Fenverel.Social {
         private void Recharge() { Close(); _recharge?.Invoke(); }
 
         private void Upsell() {
-            Feedback.Play(Cue.NotAllowed);
+            Feedback.Play(Cue.Blocked);
             // Router is read before Close and then passed to Vip.Upsell.
             var router = Router;
             Close();
@@ -466,7 +466,7 @@ namespace Fenverel.Social {
                 // to the upsell.
                 if (res.Ok && res.Value.VipRequired) { Upsell(); return; }
                 if (!res.Ok) {
-                    Feedback.Play(Cue.NotAllowed);
+                    Feedback.Play(Cue.Blocked);
                     KkMotion.Shake(_send, 6, 3, 0.36f);
                     // MajlisErrors picks a message key for the failure, falling back to
                     // "social.failed".

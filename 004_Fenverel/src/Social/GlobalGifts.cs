@@ -216,7 +216,7 @@ namespace Fenverel.Social
             // In left-to-right layouts dir is -1. The banner starts at x = -844, settles at 0 and
             // later leaves toward +844. In right-to-left layouts this is mirrored.
             float dir = Loc.IsRtl ? 1f : -1f;
-            Feedback.Play(Cue.GlobalGift);
+            Feedback.Play(Cue.Reward);
             // Reduced motion shortens the entry from 0.6 s to 0.2 s.
             KkMotion.Translate(banner, new Vector2(dir * travel, 0), Vector2.zero,
                 KkMotion.Reduced ? 0.2f : 0.6f, 0f, Ease.OutBack);
@@ -268,14 +268,14 @@ namespace Fenverel.Social
             chip.style.paddingRight = 10;
             chip.Add(KkUi.Icon(Loc.IsRtl ? "forward" : "back", 12f));
             chip.Add(KkUi.Gap(4, 0));
-            chip.Add(Kk.Text(Loc.Tr("majlis2.banner.go"), 11, KkFont.Bold, KkColors.Gold300));
+            chip.Add(Kk.Text(Loc.Tr("majlis2.banner.go"), 11, KkFont.BodyBold, KkColors.Gold300));
             band.Add(chip);
             band.Add(KkUi.Gap(6, 0));
 
             VisualElement art = KkUi.Icon(Gifts.Art(gift.Id), 44f);
             band.Add(art);
 
-            Label count = Kk.Text("×" + Loc.Number(e.Quantity), 16, KkFont.Black, KkColors.TextPrimary);
+            Label count = Kk.Text("×" + Loc.Number(e.Quantity), 16, KkFont.BodyBlack, KkColors.TextPrimary);
             // Forced left-to-right so the "×" stays in front of the number in right-to-left
             // layouts too.
             count.languageDirection = LanguageDirection.LTR;
@@ -291,7 +291,7 @@ namespace Fenverel.Social
             // Example: RecipientCount 3 gives the "and_others" text with the first name and 2.
             if (e.RecipientCount > 1) to = Loc.Tr("majlis2.banner.and_others", to, e.RecipientCount - 1);
 
-            Label who1 = Kk.Text(Loc.Tr("majlis2.banner.line", who, topic, to), 13, KkFont.Bold, KkColors.TextPrimary);
+            Label who1 = Kk.Text(Loc.Tr("majlis2.banner.line", who, topic, to), 13, KkFont.BodyBold, KkColors.TextPrimary);
             who1.style.maxWidth = 300;
             who1.style.height = 20;
             Kk.Fit(who1, 8);
@@ -300,7 +300,7 @@ namespace Fenverel.Social
             // The second line shows only when the event names a room topic.
             if (!string.IsNullOrEmpty(e.MajlisTopic))
             {
-                Label room = Kk.Text(Loc.Tr("majlis2.banner.in", e.MajlisTopic), 10, KkFont.Medium, KkColors.Gold300);
+                Label room = Kk.Text(Loc.Tr("majlis2.banner.in", e.MajlisTopic), 10, KkFont.BodyMedium, KkColors.Gold300);
                 room.style.maxWidth = 300;
                 room.style.height = 15;
                 Kk.Fit(room, 7);

@@ -64,7 +64,7 @@ namespace Fenverel.Social
             Kk.Abs(_status, 18, 46, CardWidth - 36, 18);
             Kk.Fit(_status, 7);
             Card.Add(_status);
-            _list = SocialUi.List(18, 70, CardWidth - 36, CardHeight - 84, maxHeight: 420);
+            _list = SocialUi.List(18, 70, CardWidth - 36, CardHeight - 84);
             Card.Add(_list);
             _empty = SocialUi.Status("…", CardWidth - 36, 60);
             Kk.Abs(_empty, 18, 120, CardWidth - 36, 60);
@@ -117,7 +117,7 @@ namespace Fenverel.Social
                 if (_whenEmpty != null && _emptyActionKey != null && Card.Q("empty-action") == null)
                 {
                     var act = new KkButton(T(_emptyActionKey), () => { Close(); _whenEmpty(); },
-                        style: ButtonStyle.Ghost, width: 200, height: 40, labelSize: 13, cue: Cue.Open)
+                        kind: ButtonStyle.Ghost, width: 200, height: 40, fontSize: 13, cue: Cue.PanelOpen)
                     { name = "empty-action" };
                     // Centred horizontally: with a card 420 wide, x is (420 - 200) / 2 = 110.
                     Kk.Abs(act, (CardWidth - 200) / 2f, 196, 200, 40);
@@ -134,7 +134,7 @@ namespace Fenverel.Social
                 bool sent = _invited.Contains(f.UserId);
                 // Sent rows get no action, so their pill cannot send again.
                 row.Add(SocialUi.Pill(T(sent ? "progress.friends.sent" : "progress.friends.invite"),
-                    sent ? null : () => Invite(friend), primary: !sent, width: 28, fontSize: 12, cue: Cue.Open));
+                    sent ? null : () => Invite(friend), filled: !sent, height: 28, fontSize: 12, cue: Cue.PanelOpen));
                 row.Add(SocialUi.Spacer());
                 var who = KkUi.Row();
                 who.Add(SocialUi.Who(f.Name ?? "—",
@@ -144,7 +144,7 @@ namespace Fenverel.Social
                 row.Add(who);
                 content.Add(row);
                 // Rows rise one after another: the fifth row (made = 4) starts after 0.16 s.
-                if (animate) KkMotion.Rise(row, 0.04f * made, distance: 10f, duration: 0.34f);
+                if (animate) KkMotion.Rise(row, 0.04f * made, rise: 10f, duration: 0.34f);
                 made += 1;
             }
         }
@@ -170,7 +170,7 @@ namespace Fenverel.Social
                     Reached(f);
                     return;
                 }
-                Feedback.Play(Cue.DenyAlert);
+                Feedback.Play(Cue.Blocked);
                 _status.style.color = KkColors.StateDanger;
                 // A low title takes precedence; next, no network or an unreachable server shows
                 // the unreachable message, and anything else shows the generic failure.
@@ -188,7 +188,7 @@ namespace Fenverel.Social
             Feedback.Play(Cue.Confirm);
             _status.style.color = KkColors.Gold300;
             _status.text = T("progress.friends.invited", f.Name ?? "—");
-            KkMotion.Pop(_status, targetScale: 0.85f);
+            KkMotion.Pop(_status, from: 0.85f);
             // Repainting without animation swaps this friend's pill to sent without replaying the
             // row entrance.
             Paint(animate: false);

@@ -88,7 +88,7 @@ namespace Fenverel.Social
             if (_fixture != null || SocialApi.Available)
             {
                 _create = new KkIconButton("plus", 18, () => OpenCreate());
-                Place(_create, 44, 58, 40, 40, 844f);
+                KkUi.Place(_create, 44, 58, 40, 40, 844f);
                 Root.Add(_create);
             }
 
@@ -96,7 +96,7 @@ namespace Fenverel.Social
             Root.Add(_grid);
 
             _status = SocialUi.Status(T("social.rooms_loading"), 756, 120);
-            Place(_status, 44, 170, 756, 120, 844f);
+            KkUi.Place(_status, 44, 170, 756, 120, 844f);
             Root.Add(_status);
 
             // With a fixture the screen is complete at build time; without the API it starts in
@@ -244,7 +244,7 @@ namespace Fenverel.Social
                     heart.style.unityBackgroundImageTintColor = on ? new StyleColor(TextPrimary) : new StyleColor(KkColors.Coral);
                     chip.Add(heart);
                 }
-                Tap(chip, () => Select(id), Cue.Select);
+                Kk.Tap(chip, () => Select(id), Cue.CardSelect);
                 _filters.Add(chip);
             }
         }
@@ -290,7 +290,7 @@ namespace Fenverel.Social
             else if (_unreachable) state = _filter == Following ? "majlis2.unsupported" : "social.unreachable";
             else if (_rooms.Count == 0) state = _filter == Following ? "majlis2.filters.following_empty" : "social.rooms_empty";
             _status.text = state != null ? T(state) : "";
-            Show(_status, state != null);
+            Kk.Show(_status, state != null);
 
             VisualElement grid = Box("cards");
             // direction puts the first column on the right in a right-to-left build
@@ -345,21 +345,21 @@ namespace Fenverel.Social
 
         VisualElement Card(VoiceRoom room)
         {
-            KkBox card = new KkBox(Tints[room.TintIndex], BgDeep, 20, 74f, glossy: false)
+            KkBox card = new KkBox(Tints[room.TintIndex], BgDeep, 20, 74f, radial: false)
                 .Stroke(GlassStroke);
             // Clips the photo and the gradient layers to the card's rounded shape.
             card.style.overflow = Overflow.Hidden;
-            VisualElement photo = Fill(Image(KkUi.Tex(Cover(room)), ScaleMode.ScaleAndCrop));
+            VisualElement photo = Kk.Fill(Image(KkUi.Tex(Cover(room)), ScaleMode.ScaleAndCrop));
             photo.style.opacity = 0.85f;
             card.Add(photo);
             // transparent toward the outer edge in both directions, so the name block keeps
             // its text on the panel rather than on the picture
-            card.Add(Fill(new KkBox(WithAlpha(BgDeep, Loc.IsRtl ? 0.25f : 0.9f),
-                WithAlpha(BgDeep, Loc.IsRtl ? 0.9f : 0.25f), 0f, 90f, glossy: false)));
+            card.Add(Kk.Fill(new KkBox(KkColors.WithAlpha(BgDeep, Loc.IsRtl ? 0.25f : 0.9f),
+                KkColors.WithAlpha(BgDeep, Loc.IsRtl ? 0.9f : 0.25f), 0f, 90f, radial: false)));
             // Layers are stacked in order: tint, photo at 0.85 opacity, a side gradient, then one
             // darkening toward the bottom.
-            card.Add(Fill(new KkBox(WithAlpha(BgDeep, 0f), WithAlpha(BgDeep, 0.7f), 0f, 180f,
-                glossy: false)));
+            card.Add(Kk.Fill(new KkBox(KkColors.WithAlpha(BgDeep, 0f), KkColors.WithAlpha(BgDeep, 0.7f), 0f, 180f,
+                radial: false)));
 
             // live tag + dot, top corner
             VisualElement tag = Solid(StateDanger, 9f);
@@ -392,11 +392,11 @@ namespace Fenverel.Social
             // ---- name, host, topic ----
             VisualElement text = Column(Align.FlexEnd);
             // The text column takes 267 px next to the 70 px avatar placed at 288.
-            Place(text, 11, 13, 267, 84, CardW);
+            KkUi.Place(text, 11, 13, 267, 84, CardW);
             Label name = Text(room.Name, 20, KkFont.Neue, null, TextAnchor.MiddleRight);
             name.style.width = 267;
             name.style.height = 28;
-            Fit(name, 11);
+            Kk.Fit(name, 11);
             text.Add(name);
             VisualElement host = Row(0);
             host.style.justifyContent = Loc.IsRtl ? Justify.FlexEnd : Justify.FlexStart;
@@ -407,7 +407,7 @@ namespace Fenverel.Social
             // 223 px, leaving room for the VIP badge ahead of the name.
             hostName.style.maxWidth = 267 - 44;
             hostName.style.height = 16;
-            Fit(hostName, 7);
+            Kk.Fit(hostName, 7);
             VipLook.Name(hostName, room.Host != null && room.Host.Vip);
             host.Add(hostName);
             text.Add(host);
@@ -415,7 +415,7 @@ namespace Fenverel.Social
             // than the chip to allow for padding.
             if (!string.IsNullOrEmpty(room.Topic))
             {
-                VisualElement chip = Solid(WithAlpha(BgDeep, 0.5f), Gap, GlassStroke);
+                VisualElement chip = Solid(KkColors.WithAlpha(BgDeep, 0.5f), Gap, GlassStroke);
                 chip.style.marginTop = 4;
                 chip.style.height = 20;
                 chip.style.paddingLeft = 8;
@@ -430,19 +430,19 @@ namespace Fenverel.Social
             card.Add(text);
 
             // ---- host portrait in its round frame ----
-            KkBox avatarBg = new KkBox(Hex(0xFFF1C7), Hex(0xD9A441), 35f, 90f, glossy: false);
-            Place(avatarBg, 288, 13, 70, 70, CardW);
+            KkBox avatarBg = new KkBox(Hex(0xFFF1C7), Hex(0xD9A441), 35f, 90f, radial: false);
+            KkUi.Place(avatarBg, 288, 13, 70, 70, CardW);
             // A null host passes a null avatar id and a null name to SocialUi, so a card still
             // builds without a host.
             VisualElement portrait = AvatarImages.Face(room.Host != null ? room.Host.AvatarId : null, 64);
-            Abs(portrait, 3, 3, 64, 64);
+            Kk.Abs(portrait, 3, 3, 64, 64);
             avatarBg.Add(portrait);
             card.Add(avatarBg);
             if (room.Host != null && room.Host.Vip)
             {
                 // the VIP corner sits over the portrait's bottom
                 VisualElement vipm = VipLook.Badge(14);
-                Place(vipm, 305, 76, 36, 14, CardW);
+                KkUi.Place(vipm, 305, 76, 36, 14, CardW);
                 card.Add(vipm);
             }
 
@@ -452,7 +452,7 @@ namespace Fenverel.Social
             // 104 ends at 126, 10 px above the 136 px card bottom.
             PlaceLeft(meta, 11, GridY);
 
-            VisualElement users = Solid(WithAlpha(BgDeep, 0.6f), 11f, GlassStroke);
+            VisualElement users = Solid(KkColors.WithAlpha(BgDeep, 0.6f), 11f, GlassStroke);
             users.FigmaRow();
             users.style.alignItems = Align.Center;
             users.style.height = 22;
@@ -468,14 +468,14 @@ namespace Fenverel.Social
             if (room.LikeCount > 0)
             {
                 meta.Add(KkUi.Gap(6));
-                VisualElement hearts = Solid(WithAlpha(BgDeep, 0.6f), 11f, GlassStroke);
+                VisualElement hearts = Solid(KkColors.WithAlpha(BgDeep, 0.6f), 11f, GlassStroke);
                 hearts.FigmaRow();
                 hearts.style.alignItems = Align.Center;
                 hearts.style.height = 22;
                 hearts.style.paddingLeft = 8;
                 hearts.style.paddingRight = 8;
                 Label likes = Text(SocialUi.Compact(room.LikeCount),
-                    11, KkFont.Numeric, null, TextAnchor.MiddleRight);
+                    11, KkFont.Number, null, TextAnchor.MiddleRight);
                 // Forces left-to-right layout so the compact number reads correctly in a
                 // right-to-left build.
                 likes.languageDirection = LanguageDirection.Ltr;
@@ -490,7 +490,7 @@ namespace Fenverel.Social
 
             // Each card captures its own room, so a tap opens that room's id with the same
             // fixture.
-            Tap(card, () => Router.Push(SocialRoutes.Majlis(room.Id, _fixture)));
+            Kk.Tap(card, () => Router.Push(SocialRoutes.Majlis(room.Id, _fixture)));
             return card;
         }
 

@@ -23,7 +23,7 @@ namespace Fenverel.Social
             MakeCard(420, 200);
             Title(Loc.Tr("majlis2.announcement.title"), 14, 18);
 
-            var msg = Kk.Text(_text, 13, KkFont.SemiBold, KkColors.Gold300,
+            var msg = Kk.Text(_text, 13, KkFont.BodySemiBold, KkColors.Gold300,
                               TextAnchor.UpperRight, wrap: true);
             // Right edge 24+372=396 and bottom 50+130=180 both stay inside the 420×200 card.
             Kk.Abs(msg, 24, 50, 372, 130);

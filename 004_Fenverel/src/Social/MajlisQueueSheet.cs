@@ -55,7 +55,7 @@ namespace Fenverel.Social
             close.Place(14, 12, 32, 32, 460);
             Card.Add(close);
 
-            var vipNote = Kk.Text(Tr("majlis2.queue.vip_first", System.Array.Empty<object>()), 10, KkFont.SemiBold, KkColors.Gold300);
+            var vipNote = Kk.Text(Tr("majlis2.queue.vip_first", System.Array.Empty<object>()), 10, KkFont.BodySemiBold, KkColors.Gold300);
             vipNote.Abs(20, 46, 420, 16);
             Card.Add(vipNote);
 
@@ -88,10 +88,10 @@ namespace Fenverel.Social
                 row.Add(KkUi.Gap(8, 0));
                 // Built here but added after the avatar, so the position label ends up at the
                 // row's far end.
-                var pos = Kk.Text("#" + (++n), 11, KkFont.NumberSemiBold, KkColors.TextSecondary);
+                var pos = Kk.Text("#" + (++n), 11, KkFont.Number, KkColors.TextSecondary);
                 pos.languageDirection = LanguageDirection.LTR;      // a digit-first label
                 pos.style.width = 26;
-                row.Add(MajlisRoomScreen.Framed(req.Person, 32, native: false));
+                row.Add(MajlisRoomScreen.Framed(req.Person, 32, host: false));
                 row.Add(KkUi.Gap(4, 0));
                 row.Add(pos);
                 list.Add(row);
@@ -106,7 +106,7 @@ namespace Fenverel.Social
         {
             var b = Kk.Solid(fill, 10, KkColors.GlassStroke, 1f);
             b.style.width = 32; b.style.height = 32; b.style.justifyContent = Justify.Center;
-            b.Add(Kk.Text(glyph, 14, KkFont.Bold, KkColors.TextPrimary));
+            b.Add(Kk.Text(glyph, 14, KkFont.BodyBold, KkColors.TextPrimary));
             Kk.Tap(b, tap);
             return b;
         }
@@ -137,7 +137,7 @@ namespace Fenverel.Social
                 if (!Open) return;
                 if (!res.Ok)
                 {
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     // The toast key comes from MajlisErrors.For, falling back to "social.failed".
                     Toast(Tr(MajlisErrors.For(res, "social.failed")));
                     // The request is gone (someone decided it elsewhere):
@@ -201,7 +201,7 @@ namespace Fenverel.Social
             tabs.Abs(110, 42, 260, 34);
             Card.Add(tabs);
 
-            var note = Kk.Text(Tr("majlis2.rankings.window", System.Array.Empty<object>()), 10, KkFont.SemiBold, KkColors.TextSecondary);
+            var note = Kk.Text(Tr("majlis2.rankings.window", System.Array.Empty<object>()), 10, KkFont.BodySemiBold, KkColors.TextSecondary);
             note.Abs(20, 80, 440, 16);
             Card.Add(note);
 
@@ -262,7 +262,7 @@ namespace Fenverel.Social
                 // plain digits, laid out left to right.
                 var amount = KkUi.Row(0, Align.Center);
                 // Both tabs read row.Gems.
-                var gems = Kk.Text(Loc.Number(row.Gems), 13, KkFont.NumberSemiBold, KkColors.Gold300, TextAnchor.MiddleRight);
+                var gems = Kk.Text(Loc.Number(row.Gems), 13, KkFont.Number, KkColors.Gold300, TextAnchor.MiddleRight);
                 gems.languageDirection = LanguageDirection.LTR;
                 amount.Add(gems);
                 amount.Add(KkUi.Gap(4, 0));
@@ -271,7 +271,7 @@ namespace Fenverel.Social
                 r.Add(SocialUi.Spacer());
                 r.Add(MajlisUi.Name(row.Person, 200, 13));
                 r.Add(KkUi.Gap(8, 0));
-                r.Add(MajlisRoomScreen.Framed(row.Person, 34, native: false));
+                r.Add(MajlisRoomScreen.Framed(row.Person, 34, host: false));
                 r.Add(KkUi.Gap(8, 0));
                 // Rank is i + 1. Ranks 1 to 3 sit in a medal-coloured disc, and lower ranks are
                 // plain secondary text.
@@ -284,7 +284,7 @@ namespace Fenverel.Social
                 }
                 else
                 {
-                    rank = Kk.Text((i + 1).ToString(), 12, KkFont.NumberSemiBold, KkColors.TextSecondary);
+                    rank = Kk.Text((i + 1).ToString(), 12, KkFont.Number, KkColors.TextSecondary);
                     rank.style.width = 24;
                 }
                 r.Add(rank);
@@ -342,7 +342,7 @@ namespace Fenverel.Social
             _announcement.Place(24, 48, 252, 80, 560);
             Card.Add(_announcement);
 
-            var bgTitle = Kk.Text(Tr("majlis2.settings.background", System.Array.Empty<object>()), 12, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var bgTitle = Kk.Text(Tr("majlis2.settings.background", System.Array.Empty<object>()), 12, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight);
             bgTitle.Place(24, 140, 512, 18, 560);
             Card.Add(bgTitle);
             _bgRow = KkUi.Row(0, Align.Center);
@@ -360,7 +360,7 @@ namespace Fenverel.Social
             {
                 // Closes this sheet first and then runs the caller's delete action.
                 var del = new KkButton(Tr("majlis2.delete.action"), () => { Close(); _delete(); },
-                    ButtonStyle.Danger, 132, 42, 14, 13, KkFont.SemiBold);
+                    ButtonStyle.Danger, 132, 42, 14, 13, KkFont.BodySemiBold);
                 del.Place(24, 290, 132, 42, 560);
                 Card.Add(del);
             }
@@ -396,12 +396,12 @@ namespace Fenverel.Social
                     check.Abs(23, 32, 20, 20);
                     tile.Add(check);
                 }
-                var label = Kk.Text(Tr("majlis2.backgrounds." + id, System.Array.Empty<object>()), 9, KkFont.SemiBold,
+                var label = Kk.Text(Tr("majlis2.backgrounds." + id, System.Array.Empty<object>()), 9, KkFont.BodySemiBold,
                     on ? KkColors.Gold300 : KkColors.TextSecondary, TextAnchor.MiddleCenter);
                 label.Abs(0, 86, 66, 16);
                 Kk.Fit(label, 6);
                 tile.Add(label);
-                Kk.Tap(tile, () => { _background = id; PaintBackgrounds(); }, Cue.TapLight);
+                Kk.Tap(tile, () => { _background = id; PaintBackgrounds(); }, Cue.UiTap);
                 _bgRow.Add(tile);
             }
         }
@@ -442,7 +442,7 @@ namespace Fenverel.Social
                     _save.Enabled = true;
                     if (!res.Ok)
                     {
-                        Feedback.Play(Cue.Error);
+                        Feedback.Play(Cue.InvalidInput);
                         // On failure the button shakes and a toast shows, and the sheet stays open
                         // with the edits.
                         KkMotion.Shake(_save, 6, 3, 0.36f);
@@ -488,7 +488,7 @@ namespace Fenverel.Social
             Card.Add(icon);
             KkMotion.Glow(icon, 0.8f, 1f, 0.06f, 1.4f);
 
-            var q = Kk.Text(Tr("majlis2.invite.title", SocialUi.PlayerName(_by)), 15, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter, true);
+            var q = Kk.Text(Tr("majlis2.invite.title", SocialUi.PlayerName(_by)), 15, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter, true);
             q.Abs(20, 76, 320, 44);
             Card.Add(q);
 
@@ -496,7 +496,7 @@ namespace Fenverel.Social
             // reads 1.
             if (_seat >= 0)
             {
-                var s = Kk.Text(Tr("majlis2.seat.number", _seat + 1), 11, KkFont.SemiBold, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+                var s = Kk.Text(Tr("majlis2.seat.number", _seat + 1), 11, KkFont.BodySemiBold, KkColors.TextSecondary, TextAnchor.MiddleCenter);
                 s.Abs(20, 118, 320, 16);
                 Card.Add(s);
             }
@@ -504,7 +504,7 @@ namespace Fenverel.Social
             var row = KkUi.Row(0, Align.Center);
             row.style.justifyContent = Justify.Center;
             row.Abs(20, 142, 320, 42);
-            row.Add(new KkButton(Tr("majlis2.invite.later", System.Array.Empty<object>()), () => Close(), ButtonStyle.Secondary, 120, 40, 14, 13, KkFont.SemiBold, Cue.PanelClose));
+            row.Add(new KkButton(Tr("majlis2.invite.later", System.Array.Empty<object>()), () => Close(), ButtonStyle.Secondary, 120, 40, 14, 13, KkFont.BodySemiBold, Cue.PanelClose));
             row.Add(KkUi.Gap(12, 0));
             // Closes first and then runs the accept action, while "later" only closes.
             row.Add(new KkButton(Tr("majlis2.invite.accept", System.Array.Empty<object>()), () => { Close(); _accept?.Invoke(); }, ButtonStyle.Primary, 150, 40, 14, 13));
@@ -531,18 +531,18 @@ namespace Fenverel.Social
         {
             MakeCard(380, 196);
             Title(_title, 18, 20);
-            var q = Kk.Text(_body, 13, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
+            var q = Kk.Text(_body, 13, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
             q.Abs(24, 56, 332, 60);
             Card.Add(q);
 
             var row = KkUi.Row(0, Align.Center);
             row.style.justifyContent = Justify.Center;
             row.Abs(20, 138, 340, 42);
-            row.Add(new KkButton(_cancel, () => Close(), ButtonStyle.Secondary, 130, 40, 14, 13, KkFont.SemiBold, Cue.PanelClose));
+            row.Add(new KkButton(_cancel, () => Close(), ButtonStyle.Secondary, 130, 40, 14, 13, KkFont.BodySemiBold, Cue.PanelClose));
             row.Add(KkUi.Gap(12, 0));
             // The confirm button uses the destructive style and closes the sheet before running
             // the action.
-            row.Add(new KkButton(_confirm, () => { Close(); _yes?.Invoke(); }, ButtonStyle.Destructive, 150, 40, 14, 13));
+            row.Add(new KkButton(_confirm, () => { Close(); _yes?.Invoke(); }, ButtonStyle.Danger, 150, 40, 14, 13));
             Card.Add(row);
         }
     }

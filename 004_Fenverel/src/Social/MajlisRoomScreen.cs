@@ -263,7 +263,7 @@ namespace Fenverel.Social
             _statusView.style.justifyContent = Justify.Center;
             _statusText = SocialUi.Status("");
             _statusView.Add(_statusText);
-            _retry = new KkButton(T("majlis2.room.retry"), Retry, ButtonStyle.Secondary, 160f, 40f, 14f, 13f, KkFont.Semibold);
+            _retry = new KkButton(T("majlis2.room.retry"), Retry, ButtonStyle.Secondary, 160f, 40f, 14f, 13f, KkFont.BodySemiBold);
             _retry.style.marginTop = 10f;
             _statusView.Add(_retry);
             Root.Add(_statusView);
@@ -429,7 +429,7 @@ namespace Fenverel.Social
                 if (!Alive) { if (r.Ok) SocialApi.LeaveMajlis(_id); return; }
                 if (!r.Ok)
                 {
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     // Each known entry failure maps to its own message. Only Unreachable passes
                     // retry: true, so closed, full or missing rooms never offer a retry button.
                     switch (MajlisErrors.EntryFailure(r.Failure, r.Key))
@@ -979,7 +979,7 @@ namespace Fenverel.Social
             gift.style.alignItems = Align.Center;
             gift.style.justifyContent = Justify.Center;
             gift.Add(KkUi.Icon("gift", 32f));
-            Kk.Tap(gift, () => OpenGifts(null), Cue.Tap);
+            Kk.Tap(gift, () => OpenGifts(null), Cue.UiTap);
             _dock.Add(gift);
             _dock.Add(KkUi.Gap(8f, 0f));
 
@@ -1004,7 +1004,7 @@ namespace Fenverel.Social
             // The send arrow's icon is picked by text direction, so it points the same way in
             // either layout.
             var send = KkUi.Disc(32f, true, KkUi.Icon(Loc.IsRtl ? "forward" : "back", 16f));
-            Kk.Tap(send, Say, Cue.Tap);
+            Kk.Tap(send, Say, Cue.UiTap);
             input.Add(send);
             input.Add(KkUi.Gap(6f, 0f));
             // The 80-character limit matches Say, which also cuts text at 80 in case a longer
@@ -1046,7 +1046,7 @@ namespace Fenverel.Social
             var glyph = KkUi.Icon(icon, 20f);
             glyph.name = "icon";
             button.Add(glyph);
-            Kk.Tap(button, tap, Cue.Tap);
+            Kk.Tap(button, tap, Cue.UiTap);
             return button;
         }
 
@@ -1197,7 +1197,7 @@ namespace Fenverel.Social
                 if (!Alive) return;
                 if (!r.Ok)
                 {
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     MajlisToast(T(MajlisErrors.For(r, "social.failed")));
                     return;
                 }
@@ -1250,7 +1250,7 @@ namespace Fenverel.Social
                 cell.style.alignItems = Align.Center;
                 cell.style.justifyContent = Justify.Center;
                 cell.Add(KkUi.Icon(MajlisReactions.Art(id), 32f));
-                Kk.Tap(cell, () => React(id), Cue.Pop);
+                Kk.Tap(cell, () => React(id), Cue.UiTap);
                 _reactions.Add(cell);
             }
             Root.Add(_reactions);
@@ -1286,7 +1286,7 @@ namespace Fenverel.Social
             // 11.0 s is accepted. Starting from −99 means the first reaction is always accepted.
             if (now - _lastReaction < 1f)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 return;
             }
             _lastReaction = now;
@@ -1343,7 +1343,7 @@ namespace Fenverel.Social
         void TapHeart(Vector2 at)
         {
             _fx.Particles.Float(at, KkColors.Coral, "gfx_heart", 28f);
-            Feedback.Play(Cue.Pop);
+            Feedback.Play(Cue.UiTap);
             _pendingLikes++;
             if (_snap != null)
             {
@@ -1426,7 +1426,7 @@ namespace Fenverel.Social
             Kk.Abs(band, 242f, 250f, 360f, 44f);
             band.Add(KkUi.Icon("gfx_spark", 20f));
             band.Add(SocialUi.Spacer());
-            var text = Kk.Text(T("majlis2.entrance", SocialUi.PlayerName(who.Name)), 14f, KkFont.Bold, KkColors.TextInverse, TextAnchor.MiddleRight, false);
+            var text = Kk.Text(T("majlis2.entrance", SocialUi.PlayerName(who.Name)), 14f, KkFont.BodyBold, KkColors.TextInverse, TextAnchor.MiddleRight, false);
             text.style.maxWidth = 260f;
             Kk.Fit(text, 8f);
             band.Add(text);
@@ -1438,7 +1438,7 @@ namespace Fenverel.Social
 
             KkMotion.Translate(band, new Vector2(Loc.IsRtl ? 520f : -520f, 0f), Vector2.zero, 0.6f, 0f, Ease.OutBack);
             _fx.Particles.Burst(new Vector2(422f, 272f), 14, 220f, true);
-            Feedback.Play(Cue.Fanfare);
+            Feedback.Play(Cue.Reward);
             band.schedule.Execute(() =>
                 KkMotion.Opacity(band, 1f, 0f, 0.24f, 0f, Ease.OutCubic).OnComplete(band, b => b.RemoveFromHierarchy()))
                 .StartingIn(2800);
@@ -1494,7 +1494,7 @@ namespace Fenverel.Social
                 if (!Alive) return;
                 if (!r.Ok)
                 {
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     MajlisToast(T(MajlisErrors.For(r, "social.failed")));
                     // These three refusals mean our stage is out of date, so the snapshot is
                     // refreshed.
@@ -1521,7 +1521,7 @@ namespace Fenverel.Social
             }
             var r = await MajlisApi.AcceptMicInvite(_id);
             if (!Alive) return;
-            if (!r.Ok) Feedback.Play(Cue.Error);
+            if (!r.Ok) Feedback.Play(Cue.InvalidInput);
             MajlisToast(T(r.Ok ? "majlis2.invite.accepted" : MajlisErrors.For(r, "social.failed")));
             if (r.Ok) Refresh();
         }
@@ -1541,7 +1541,7 @@ namespace Fenverel.Social
             if (!Alive) return;
             if (!r.Ok)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 // Unsupported and not-found failures fall back to the unsupported message;
                 // everything else falls back to the generic failure.
                 MajlisToast(T(MajlisErrors.For(r, r.Failure == ApiFailure.Unsupported || r.Failure == ApiFailure.NotFound
@@ -1584,7 +1584,7 @@ namespace Fenverel.Social
             if (!Alive || _ending) return;
             if (!r.Ok)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 MajlisToast(T(MajlisErrors.For(r, "social.failed")));
                 return;
             }
@@ -1641,7 +1641,7 @@ namespace Fenverel.Social
                     // On failure the flag is cleared, so later seat changes are read normally
                     // again.
                     _deleting = false;
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     MajlisToast(T(MajlisErrors.For(r, "social.failed")));
                     return;
                 }
@@ -1684,7 +1684,7 @@ namespace Fenverel.Social
             }
             var r = await MajlisApi.InviteToMic(_id, person.UserId);
             if (!Alive) return;
-            if (!r.Ok) Feedback.Play(Cue.Error);
+            if (!r.Ok) Feedback.Play(Cue.InvalidInput);
             MajlisToast(r.Ok
                 ? T("majlis2.invite.sent", SocialUi.PlayerName(person.Name))
                 : T(MajlisErrors.For(r, "social.failed")));
@@ -1775,7 +1775,7 @@ namespace Fenverel.Social
                     new PlayerCard { UserId = p.UserId, Name = p.Name, AvatarId = p.AvatarId, PublicId = p.PublicId }, null, true));
                 return;
             }
-            if (!PlayerCardSheet.Show(Router, p.UserId, null, null)) Feedback.Play(Cue.Error);
+            if (!PlayerCardSheet.Show(Router, p.UserId, null, null)) Feedback.Play(Cue.InvalidInput);
         }
 
         // ---- Gifts ----
@@ -1797,7 +1797,7 @@ namespace Fenverel.Social
             var recipients = Recipients();
             if (recipients.Count == 0)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 MajlisToast(T("majlis2.gift.nobody"));
                 return;
             }
@@ -2030,19 +2030,19 @@ namespace Fenverel.Social
             _follow.style.height = 30f;
             _follow.style.paddingLeft = 10f;
             _follow.style.paddingRight = 10f;
-            _followLabel = Kk.Text("", 12f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
+            _followLabel = Kk.Text("", 12f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             _follow.Add(_followLabel);
-            Kk.Tap(_follow, ToggleFollow, Cue.Pop);
+            Kk.Tap(_follow, ToggleFollow, Cue.UiTap);
             pill.Add(_follow);
             pill.Add(KkUi.Gap(8f, 0f));
 
             var texts = KkUi.Column(Align.FlexEnd);
-            _title = Kk.Text("", 15f, KkFont.Bold, null, TextAnchor.MiddleRight, false);
+            _title = Kk.Text("", 15f, KkFont.BodyBold, null, TextAnchor.MiddleRight, false);
             _title.style.maxWidth = 200f;
             _title.style.height = 21f;
             Kk.Fit(_title, 9f);
             texts.Add(_title);
-            _meta = Kk.Text("", 10f, KkFont.Semibold, KkColors.TextSecondary, TextAnchor.MiddleRight, false);
+            _meta = Kk.Text("", 10f, KkFont.BodySemiBold, KkColors.TextSecondary, TextAnchor.MiddleRight, false);
             _meta.style.maxWidth = 200f;
             _meta.style.height = 15f;
             Kk.Fit(_meta, 7f);
@@ -2058,7 +2058,7 @@ namespace Fenverel.Social
             _header.Add(KkUi.Gap(8f, 0f));
             // The back button's arrow direction follows the text direction, and it leaves through
             // Leave like the system back.
-            _header.Add(new KkIconButton(Loc.IsRtl ? "back" : "forward", 18f, Leave, 36f, 12f, Cue.Back));
+            _header.Add(new KkIconButton(Loc.IsRtl ? "back" : "forward", 18f, Leave, 36f, 12f, Cue.UiBack));
             Root.Add(_header);
 
             // The people row on the opposite side holds owner and moderator tools and the listener
@@ -2121,12 +2121,12 @@ namespace Fenverel.Social
             _people.Clear();
             if (_snap.IAmRealOwner)
             {
-                _people.Add(new KkIconButton("settings", 17f, OpenSettings, 34f, 12f, Cue.Tap));
+                _people.Add(new KkIconButton("settings", 17f, OpenSettings, 34f, 12f, Cue.UiTap));
                 _people.Add(KkUi.Gap(6f, 0f));
             }
             if (_snap.CanModerate)
             {
-                _queueButton = new KkIconButton("hand", 18f, OpenQueue, 34f, 12f, Cue.Tap);
+                _queueButton = new KkIconButton("hand", 18f, OpenQueue, 34f, 12f, Cue.UiTap);
                 _people.Add(_queueButton);
                 _people.Add(KkUi.Gap(8f, 0f));
                 PaintTools();
@@ -2172,7 +2172,7 @@ namespace Fenverel.Social
             count.Add(KkUi.Gap(4f, 0f));
             count.Add(KkUi.Icon("people", 15f));
             row.Add(count);
-            Kk.Tap(row, OpenListeners, Cue.Tap);
+            Kk.Tap(row, OpenListeners, Cue.UiTap);
             _people.Add(row);
         }
 
@@ -2191,14 +2191,14 @@ namespace Fenverel.Social
             _strip.style.paddingLeft = 10f;
             _strip.style.paddingRight = 6f;
             KkUi.PlaceRight(_strip, ChatX, 60f);
-            _stripText = Kk.Text("", 11f, KkFont.Semibold, KkColors.Gold300, TextAnchor.MiddleRight, false);
+            _stripText = Kk.Text("", 11f, KkFont.BodySemiBold, KkColors.Gold300, TextAnchor.MiddleRight, false);
             _stripText.style.maxWidth = 350f;
             _stripText.style.height = 18f;
             Kk.Fit(_stripText, 8f);
             _strip.Add(_stripText);
             _strip.Add(KkUi.Gap(6f, 0f));
             _strip.Add(KkUi.Disc(20f, false, KkUi.Icon("bell", 12f)));
-            Kk.Tap(_strip, TapAnnouncement, Cue.Tap);
+            Kk.Tap(_strip, TapAnnouncement, Cue.UiTap);
             Root.Add(_strip);
 
             _shortcuts = KkUi.Row(0f, Align.Center);
@@ -2262,10 +2262,10 @@ namespace Fenverel.Social
                 rankings.Add(disc);
             }
             rankings.Add(KkUi.Gap(6f, 0f));
-            rankings.Add(Kk.Text(T("majlis2.rankings.short"), 11f, KkFont.Semibold, KkColors.Gold300, TextAnchor.MiddleRight, false));
+            rankings.Add(Kk.Text(T("majlis2.rankings.short"), 11f, KkFont.BodySemiBold, KkColors.Gold300, TextAnchor.MiddleRight, false));
             rankings.Add(KkUi.Gap(4f, 0f));
             rankings.Add(KkUi.Icon("trophy", 16f));
-            Kk.Tap(rankings, OpenRankings, Cue.Tap);
+            Kk.Tap(rankings, OpenRankings, Cue.UiTap);
             _shortcuts.Add(rankings);
             _shortcuts.Add(KkUi.Gap(6f, 0f));
 
@@ -2275,10 +2275,10 @@ namespace Fenverel.Social
             wall.style.height = 28f;
             wall.style.paddingLeft = 8f;
             wall.style.paddingRight = 8f;
-            wall.Add(Kk.Text(T("majlis2.wall.short"), 11f, KkFont.Semibold, KkColors.TextPrimary, TextAnchor.MiddleRight, false));
+            wall.Add(Kk.Text(T("majlis2.wall.short"), 11f, KkFont.BodySemiBold, KkColors.TextPrimary, TextAnchor.MiddleRight, false));
             wall.Add(KkUi.Gap(4f, 0f));
             wall.Add(KkUi.Icon("gift", 16f));
-            Kk.Tap(wall, OpenOwnerWall, Cue.Tap);
+            Kk.Tap(wall, OpenOwnerWall, Cue.UiTap);
             _shortcuts.Add(wall);
         }
 
@@ -2406,14 +2406,14 @@ namespace Fenverel.Social
                 glyph.style.opacity = s.Locked ? 0.9f : 0.7f;
                 empty.Add(glyph);
                 face.Add(empty);
-                var label = Kk.Text(s.Locked ? T("social.seat_locked") : (s.Index + 1).ToString(), 11f, KkFont.Semibold,
+                var label = Kk.Text(s.Locked ? T("social.seat_locked") : (s.Index + 1).ToString(), 11f, KkFont.BodySemiBold,
                     KkColors.TextSecondary, TextAnchor.MiddleCenter, false);
                 label.style.marginTop = 3f;
                 label.style.height = 16f;
                 view.Add(label);
                 // A locked seat plays the error cue for anyone but the owner, though moderators
                 // still reach the seat sheet through TapEmptySeat.
-                Kk.Tap(view, () => TapEmptySeat(s), s.Locked && (_snap == null || !_snap.IAmOwner) ? Cue.Error : Cue.Tap);
+                Kk.Tap(view, () => TapEmptySeat(s), s.Locked && (_snap == null || !_snap.IAmOwner) ? Cue.InvalidInput : Cue.UiTap);
                 return view;
             }
 
@@ -2460,7 +2460,7 @@ namespace Fenverel.Social
             nameRow.style.marginTop = 3f;
             nameRow.style.height = 16f;
             nameRow.style.width = 76f;
-            var name = Kk.Text(SocialUi.PlayerName(s.Person.Name), 11f, KkFont.Semibold,
+            var name = Kk.Text(SocialUi.PlayerName(s.Person.Name), 11f, KkFont.BodySemiBold,
                 s.Person.IsMe ? KkColors.CoralLight : KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             // A VIP name is narrowed to 52 px to leave room for the badge beside it.
             name.style.maxWidth = s.Person.Vip ? 52f : 74f;
@@ -2484,7 +2484,7 @@ namespace Fenverel.Social
             starRow.Add(KkUi.Icon("star", 10f));
             view.Add(starRow);
 
-            Kk.Tap(view, () => TapTakenSeat(s), Cue.Tap);
+            Kk.Tap(view, () => TapTakenSeat(s), Cue.UiTap);
             SocialUi.LongPress(view, () => OpenProfile(s.Person), 0.45f);
             return view;
         }
@@ -2651,7 +2651,7 @@ namespace Fenverel.Social
                 pill.style.paddingBottom = 3f;
                 pill.style.marginTop = 4f;
                 pill.style.flexShrink = 0f;
-                pill.Add(Kk.Text(l.Text, 10f, KkFont.Semibold, KkColors.Gold300, TextAnchor.MiddleCenter, true));
+                pill.Add(Kk.Text(l.Text, 10f, KkFont.BodySemiBold, KkColors.Gold300, TextAnchor.MiddleCenter, true));
                 return pill;
             }
 
@@ -2674,7 +2674,7 @@ namespace Fenverel.Social
             var head = KkUi.Row(0f, Align.Center);
             head.style.justifyContent = Loc.IsRtl ? Justify.FlexEnd : Justify.FlexStart;
             // A line with no person is drawn as ours, using the local profile's name and avatar.
-            var name = Kk.Text(l.Person != null ? SocialUi.PlayerName(l.Person.Name) : ProfileStore.DisplayName, 11f, KkFont.Bold,
+            var name = Kk.Text(l.Person != null ? SocialUi.PlayerName(l.Person.Name) : ProfileStore.DisplayName, 11f, KkFont.BodyBold,
                 l.Person != null && l.Person.IsMe ? KkColors.CoralLight : KkColors.TextSecondary, TextAnchor.MiddleRight, false);
             name.style.maxWidth = 200f;
             VipLook.Name(name, vip);
@@ -2700,14 +2700,14 @@ namespace Fenverel.Social
                 row.style.justifyContent = Loc.IsRtl ? Justify.FlexEnd : Justify.FlexStart;
                 row.Add(KkUi.Icon(Gifts.Art(gift.Id), 22f));
                 row.Add(KkUi.Gap(5f, 0f));
-                var giftText = Kk.Text(text, 12f, KkFont.Semibold, KkColors.Gold300, TextAnchor.MiddleRight, true);
+                var giftText = Kk.Text(text, 12f, KkFont.BodySemiBold, KkColors.Gold300, TextAnchor.MiddleRight, true);
                 giftText.style.maxWidth = 294f;
                 row.Add(giftText);
                 bubble.Add(row);
                 return bubble;
             }
 
-            var body = Kk.Text(l.Text, 12f, KkFont.Regular, vip ? KkColors.Hex(0xFFF1C7, 1f) : KkColors.TextPrimary, TextAnchor.MiddleRight, true);
+            var body = Kk.Text(l.Text, 12f, KkFont.Body, vip ? KkColors.Hex(0xFFF1C7, 1f) : KkColors.TextPrimary, TextAnchor.MiddleRight, true);
             body.style.maxWidth = 328f;
             bubble.Add(body);
             return bubble;

@@ -261,7 +261,7 @@ namespace Fenverel.Social
                     break;
                 case Relation.Requested:
                     actions.Add(KkUi.Gap(10f));
-                    actions.Add(Btn(T("progress.friends.cancel_request"), 150f, ButtonStyle.Warn,
+                    actions.Add(Btn(T("progress.friends.cancel_request"), 150f, ButtonStyle.DangerOutline,
                         () => Step(Relation.Requested, SocialApi.CancelRequest, Relation.None,
                             "progress.friends.request_cancelled")));
                     break;
@@ -295,7 +295,7 @@ namespace Fenverel.Social
                     // In confirm mode the button widens from 120 to 170 and switches style, so the
                     // second tap is visibly different.
                     actions.Add(Btn(T("progress.friends.remove"), _confirm ? 170 : 120,
-                        _confirm ? ButtonStyle.Primary : ButtonStyle.Warn,
+                        _confirm ? ButtonStyle.Primary : ButtonStyle.DangerOutline,
                         () =>
                         {
                             if (!_confirm) { _confirm = true; Paint(); return; }  // 第一下只要求确认
@@ -314,10 +314,10 @@ namespace Fenverel.Social
             // Report and Block are created directly as KkButtons rather than through Btn, so _busy
             // does not disable them.
             danger.Add(new KkButton(T("social.report"), Report, ButtonStyle.Danger,
-                110f, 30f, 12f, 12f, audio: Core.Audio.Cue.ButtonSoft));
+                110f, 30f, 12f, 12f, cue: Core.Audio.Cue.UiTap));
             danger.Add(KkUi.Gap(8f));
             danger.Add(new KkButton(T("social.block"), Block, ButtonStyle.Ghost,
-                110f, 30f, 12f, 12f, audio: Core.Audio.Cue.ButtonSoft));
+                110f, 30f, 12f, 12f, cue: Core.Audio.Cue.UiTap));
             _body.Add(danger);
         }
 
@@ -330,7 +330,7 @@ namespace Fenverel.Social
 
         // 忙的时候整排按钮哑掉：上一响没落地就再敲一次，会把请求发两遍。
         private KkButton Btn(string label, float width, ButtonStyle style, Action tap)
-            => new(label, tap, style, width, 38f, 14f, 13f, audio: Core.Audio.Cue.ButtonSoft) { Enabled = !_busy };
+            => new(label, tap, style, width, 38f, 14f, 13f, cue: Core.Audio.Cue.UiTap) { Enabled = !_busy };
 
         /// <summary>
         /// Shows the value through Loc.Number plus the suffix, e.g. 57 with "%" gives "57%", then
@@ -404,14 +404,14 @@ namespace Fenverel.Social
                     // The new relation is applied to the captured card; e.g. accepting an Incoming
                     // request turns it into Friend, so the next Paint offers chat and remove.
                     _card = card.With(to);
-                    Core.Audio.Feedback.Play(Core.Audio.Cue.Victory);  // 关系生效：一段小胜利
+                    Core.Audio.Feedback.Play(Core.Audio.Cue.MatchWin);  // 关系生效：一段小胜利
                     Toast(T(toast));
                     _changed?.Invoke();  // 面板里那排好友头像跟着刷新，不用重进
                     Paint();
                 }
                 else
                 {
-                    Core.Audio.Feedback.Play(Core.Audio.Cue.ErrorSoft);
+                    Core.Audio.Feedback.Play(Core.Audio.Cue.InvalidInput);
                     // Conflict gets its own message; any other failure gets the generic one.
                     Toast(T(r.Failure == Core.Net.ApiFailure.Conflict
                         ? "progress.friends.relation_changed" : "progress.friends.failed"));
@@ -468,7 +468,7 @@ namespace Fenverel.Social
                 _busy = false;
                 if (!r.Ok)
                 {
-                    Core.Audio.Feedback.Play(Core.Audio.Cue.ErrorSoft);
+                    Core.Audio.Feedback.Play(Core.Audio.Cue.InvalidInput);
                     Toast(T("progress.friends.failed"));
                     return;
                 }

@@ -85,7 +85,7 @@ namespace Fenverel.Social
             var head = KkUi.Row(0f);
             KkUi.Place(head, 292, 18, 250, 34, 564);
             head.style.justifyContent = Justify.FlexEnd;
-            var title = Kk.Text(T("social.report_title", SocialUi.PlayerName(_name)), 22f, KkFont.Bold, align: TextAnchor.MiddleRight);
+            var title = Kk.Text(T("social.report_title", SocialUi.PlayerName(_name)), 22f, KkFont.BodyBold, align: TextAnchor.MiddleRight);
             title.style.width = 206f;
             title.style.height = 32f;
             Kk.Fit(title, 11.0f);
@@ -106,7 +106,7 @@ namespace Fenverel.Social
                 row.style.alignItems = Align.Center;
                 row.style.paddingLeft = 10f;
                 row.style.paddingRight = 10f;
-                var label = Kk.Text(T(ReasonsKey + ReportReasons.Wire(r)), 12f, KkFont.Regular,
+                var label = Kk.Text(T(ReasonsKey + ReportReasons.Wire(r)), 12f, KkFont.Body,
                                     align: TextAnchor.MiddleRight);
                 label.style.flexGrow = 1f;
                 label.style.height = 30f;
@@ -134,7 +134,7 @@ namespace Fenverel.Social
                 slot++;
             }
 
-            var detailsLabel = Kk.Text(T("social.report_details"), 13f, KkFont.Medium, KkColors.TextSecondary,
+            var detailsLabel = Kk.Text(T("social.report_details"), 13f, KkFont.BodyMedium, KkColors.TextSecondary,
                                        align: TextAnchor.MiddleRight);
             // Left column at x 22 holds the note and the buttons, while the reason rows sit in the
             // right column at x 292; both are 250 wide.
@@ -147,12 +147,12 @@ namespace Fenverel.Social
             _details.textEdition.hidePlaceholderOnFocus = false;
             Kk.Abs(_details, 8f, 6f, 234, 84);
             _details.style.whiteSpace = WhiteSpace.Normal;
-            KkTextInput.StyleInput(_details, 12f, multiline: false);
+            KkTextInput.StyleInput(_details, 12f, ltr: false);
             details.Add(_details);
             Card.Add(details);
 
             float reviewY = 152f;
-            var review = Kk.Text(T("social.report_review"), 10f, KkFont.Medium, KkColors.TextSecondary,
+            var review = Kk.Text(T("social.report_review"), 10f, KkFont.BodyMedium, KkColors.TextSecondary,
                                  align: TextAnchor.MiddleRight);
             KkUi.Place(review, 22, reviewY, 250, 18, 564);
             Kk.Fit(review, 7.0f);
@@ -161,8 +161,8 @@ namespace Fenverel.Social
             var actions = KkUi.Row(0f);
             KkUi.Place(actions, 22, 226, 250, 40, 564);
             actions.style.justifyContent = Justify.SpaceBetween;
-            actions.Add(new KkButton(T("social.cancel"), () => Close(), width: 121, height: 40, sp: 14,
-                                     font: KkFont.Medium));
+            actions.Add(new KkButton(T("social.cancel"), () => Close(), width: 121, height: 40, fontSize: 14,
+                                     font: KkFont.BodyMedium));
             _send = new KkButton(T("social.report_send"), Send, ButtonStyle.DangerOutline, 121, 40, 14);
             // Send stays disabled until Pick is called, so a report always has a reason.
             _send.Enabled = false;
@@ -225,7 +225,7 @@ namespace Fenverel.Social
                     // Offline or Timeout shows the unreachable toast; anything else shows the
                     // generic failure toast.
                     _send.Enabled = true;
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     Toast(T(sent.IsNetwork() ? "social.unreachable" : "social.failed"));
                 }
             }
@@ -244,7 +244,7 @@ namespace Fenverel.Social
             // afterwards, and it goes on that screen's root.
             var router = Router;
             Close();
-            Feedback.Play(Cue.Reveal);
+            Feedback.Play(Cue.BintReveal);
             if (router.Top != null) KkToast.Show(router.Top.Root, T(key));
         }
     }

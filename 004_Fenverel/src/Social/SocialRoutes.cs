@@ -55,7 +55,7 @@ namespace Fenverel.Social
             // through to the room-id check, so a room of unknown privacy can still be watched.
             if (f.RoomPublic == false)
             {
-                Feedback.Play(Cue.Inv);
+                Feedback.Play(Cue.InvalidInput);
                 toast?.Invoke(Fenverel.Core.Loc.Loc.Tr("spectate.err_private"));
                 return;
             }
@@ -63,7 +63,7 @@ namespace Fenverel.Social
             // null toast only the sound cue plays.
             if (string.IsNullOrEmpty(f.RoomId) || WatchRoom == null)
             {
-                Feedback.Play(Cue.Inv);
+                Feedback.Play(Cue.InvalidInput);
                 toast?.Invoke(Fenverel.Core.Loc.Loc.Tr("spectate.unavailable"));
                 return;
             }
@@ -107,7 +107,7 @@ namespace Fenverel.Social
             // caller's button.
             if (SeatOfferOf(f) == SeatOffer.None || PlayRoom == null)
             {
-                Feedback.Play(Cue.Inv);
+                Feedback.Play(Cue.InvalidInput);
                 toast?.Invoke(Fenverel.Core.Loc.Loc.Tr("spectate.unavailable"));
                 return;
             }

@@ -44,7 +44,7 @@ namespace Fenverel.Social
 
         protected Label Title(string text, float y, float size = 22f)
         {
-            var t = Kk.Text(text, size, KkFont.ExtraBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var t = Kk.Text(text, size, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             // The title is inset 16 on each side and is 8 taller than its font size.
             Kk.Abs(t, 16f, y, CardWidth - 32f, size + 8f);
             Kk.Fit(t, 12);

@@ -23,9 +23,9 @@ namespace Fenverel.Social
         public static string T(string key, params object[] args) => Loc.Tr(key, args);
 
         /// <summary>필 버튼 — 채움(코랄)/테두리. onTap이 null이면 비활성(반투명).</summary>
-        public static VisualElement Pill(string label, Action onTap, bool filled,
+        public static VisualElement Pill(string label, Action onTap, bool filled = false,
             Color? border = null, float height = 28, float fontSize = 12, Color? text = null,
-            string icon = null, Cue cue = Cue.Tap)
+            string icon = null, Cue cue = Cue.UiTap)
         {
             // A corner radius of half the height rounds both ends fully; an outlined pill uses the
             // glass stroke unless a border colour is given.
@@ -38,7 +38,7 @@ namespace Fenverel.Social
             b.style.flexShrink = 0f;
             b.style.paddingLeft = 12;
             b.style.paddingRight = 12;
-            var l = Kk.Text(label, fontSize, KkFont.Bold, text ?? KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var l = Kk.Text(label, fontSize, KkFont.BodyBold, text ?? KkColors.TextPrimary, TextAnchor.MiddleCenter);
             b.Add(l);
             // The icon is placed after the label with a 5-wide gap.
             if (icon != null) { b.Add(KkUi.Gap(5)); b.Add(KkUi.Icon(icon, 14)); }
@@ -110,7 +110,7 @@ namespace Fenverel.Social
             head.style.justifyContent = Justify.FlexEnd;
             head.style.width = width;
             if (badge != null) { head.Add(badge); head.Add(KkUi.Gap(6)); }
-            var nm = Kk.Text(name, 13, KkFont.Bold, null);
+            var nm = Kk.Text(name, 13, KkFont.BodyBold, null);
             // With a badge, the name loses 90 of its maximum width to make room for the badge and
             // its gap.
             nm.style.maxWidth = width - (badge != null ? 90 : 0);
@@ -147,11 +147,11 @@ namespace Fenverel.Social
         }
 
         /// <summary>시트 상태줄 — 불러오는 중/없음.</summary>
-        public static Label Status(string text, float w, float h)
+        public static Label Status(string text, float w = 0f, float h = 0f)
         {
-            var l = Kk.Text(text, 14, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
-            l.style.width = w;
-            l.style.height = h;
+            var l = Kk.Text(text, 14, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
+            if (w > 0) l.style.width = w;
+            if (h > 0) l.style.height = h;
             return l;
         }
 
@@ -202,7 +202,7 @@ namespace Fenverel.Social
                     // The item is cleared before it fires, so a later release or leave event has
                     // nothing left to pause.
                     pending = null;
-                    Feedback.Play(Cue.Tap);
+                    Feedback.Play(Cue.UiTap);
                     KkMotion.Bounce(e);
                     onHold();
                 }).StartingIn((long)(seconds * 1000f));

@@ -68,7 +68,7 @@ namespace Fenverel.Store
             // 200px art block.
             pitch.Place(243f, 20, 300f, 203f, W);
             pitch.style.justifyContent = Justify.Center;
-            pitch.Add(Kk.Text(Loc.Tr("store.first.kicker"), 12f, KkFont.Bold, KkColors.Gold300,
+            pitch.Add(Kk.Text(Loc.Tr("store.first.kicker"), 12f, KkFont.BodyBold, KkColors.Gold300,
                 TextAnchor.MiddleRight));
             pitch.Add(KkUi.Gap(0f, 4f));
             var title = Kk.Text(Loc.Tr("store.first.title"), 34f, KkFont.Title, null, TextAnchor.MiddleRight);
@@ -79,7 +79,7 @@ namespace Fenverel.Store
             // The body receives the pack's gem total and its double, for example 300 and 600.
             pitch.Add(StoreUi.Paragraph(Loc.Tr("store.first.body",
                 StoreFormat.Amount(pack.TotalGems), StoreFormat.Amount(pack.TotalGems * 2)),
-                14f, 300f, KkFont.Medium, null, TextAnchor.UpperRight));
+                14f, 300f, KkFont.BodyMedium, null, TextAnchor.UpperRight));
             pitch.Add(KkUi.Gap(0f, 10f));
 
             var row = StoreUi.ReadingRow();
@@ -92,8 +92,8 @@ namespace Fenverel.Store
             _price.Tap(() => { Close(); _buy?.Invoke(pack); });
             row.Add(_price);
             row.Add(KkUi.Gap(8f, 0f));
-            row.Add(new KkButton(Loc.Tr("store.first.later"), () => Close(), ButtonStyle.Quiet,
-                minWidth: 120f, height: 40f, radius: 14f, fontSize: 13f, font: KkFont.Body, cue: Cue.Back));
+            row.Add(new KkButton(Loc.Tr("store.first.later"), () => Close(), ButtonStyle.Ghost,
+                width: 120f, height: 40f, radius: 14f, fontSize: 13f, font: KkFont.Body, cue: Cue.UiBack));
             pitch.Add(row);
             pitch.Add(KkUi.Gap(0f, 8f));
             pitch.Add(Kk.Text(Loc.Tr("store.first.caption"), 10f, KkFont.Body,
@@ -104,13 +104,13 @@ namespace Fenverel.Store
         protected override void OnEnter()
         {
             base.OnEnter();
-            Feedback.Play(Cue.Bonus);
+            Feedback.Play(Cue.Reward);
             // The crown and gem pop at 0.25s and 0.35s. The gem then floats from 0.2s, while the
             // glow pulses and the price breathes.
             KkMotion.Pop(_crown, 0.25f);
             KkMotion.Pop(_gem, 0.35f);
             KkMotion.Glow(_glow, 0.55f, 1f, 0.08f, 2.4f);
-            ShellArt.Float(_gem, delay: 0.2f);
+            ShellArt.Float(_gem, phase: 0.2f);
             KkMotion.Breathe(_price);
         }
     }

@@ -76,7 +76,7 @@ namespace Fenverel.Store
             // The title block.
             var col = KkUi.Column();
             KkUi.Place(col, 14f, 28f, 326f, 70f, W); // 326 at 14
-            var title = Kk.Text(Loc.Tr("store.frames.renewal_title", name), 26f, KkFont.Display,
+            var title = Kk.Text(Loc.Tr("store.frames.renewal_title", name), 26f, KkFont.Title,
                 null, TextAnchor.MiddleRight);
             title.style.height = 32f;
             title.style.width = 326f;
@@ -85,7 +85,7 @@ namespace Fenverel.Store
             // Spacer of 418 minus 416, a 2pt gap between title and body.
             col.Add(KkUi.Gap(0f, 418f - 416f));
             col.Add(StoreUi.Paragraph(Loc.Tr("store.frames.renewal_body"),
-                14f, 326f, KkFont.Regular, null, TextAnchor.UpperRight));
+                14f, 326f, KkFont.Body, null, TextAnchor.UpperRight));
             dialog.Add(col);
 
             // The 76pt frame preview at the top edge.
@@ -105,11 +105,11 @@ namespace Fenverel.Store
             // Let go only closes the sheet; OnClose then reports LetExpire because _keepReminder
             // is still false.
             var letGo = new KkButton(Loc.Tr("store.frames.let_expire"), LetExpire,
-                style: ButtonStyle.Ghost, w: 426f, h: 40f);
+                kind: ButtonStyle.Ghost, width: 426f, height: 40f);
             letGo.name = "renewal-let-expire";
             KkUi.Place(letGo, 17f, 227f, 426f, 40f, W);
             dialog.Add(letGo);
-            var note = Kk.Text(Loc.Tr("store.frames.one_reminder"), 10f, KkFont.Bold,
+            var note = Kk.Text(Loc.Tr("store.frames.one_reminder"), 10f, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleCenter);
             KkUi.Place(note, 17f, 277f, 426f, 16f, W);
             Kk.Fit(note, 7f);
@@ -138,18 +138,18 @@ namespace Fenverel.Store
             var column = KkUi.Column();
             column.style.flexGrow = 1f;
             column.style.justifyContent = Justify.Center;
-            var titleLabel = Kk.Text(title, 13f, KkFont.Bold, null, TextAnchor.MiddleRight);
+            var titleLabel = Kk.Text(title, 13f, KkFont.BodyBold, null, TextAnchor.MiddleRight);
             titleLabel.style.height = 18f;
             column.Add(titleLabel);
             column.Add(KkUi.Gap(0f, 4f));
-            var noteLabel = Kk.Text(note, 10f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var noteLabel = Kk.Text(note, 10f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight);
             noteLabel.style.height = 14f;
             column.Add(noteLabel);
             row.Add(column);
             // Rows without an action get no tap handler and half opacity, so disabled options stay
             // visible but inert.
             if (onTap != null)
-                Kk.Tap(row, onTap, Cue.Chip);
+                Kk.Tap(row, onTap, Cue.Coins);
             else
                 row.style.opacity = 0.5f;
             return row;
@@ -172,29 +172,29 @@ namespace Fenverel.Store
                 // Preserves the reminder across this close, so OnClose does not report it as let
                 // go before the recharge screen is pushed.
                 _keepReminder = true;
-                Close(animate: false);
+                Close(immediate: true);
                 Router.Push(StoreRoutes.Recharge());
             }
             else if (outcome == FrameOutcome.Offline || outcome == FrameOutcome.Refused)
             {
                 // Offline and refused outcomes keep the sheet open with a toast, so the user can
                 // retry.
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 KkToast.Show(Panel, Loc.Tr(outcome == FrameOutcome.Offline
                     ? "subscriptions.unreachable" : "subscriptions.failed"), 330f);
             }
             // Owned already: say so rather than failing in silence.
             else if (outcome == FrameOutcome.AlreadyOwned)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 KkToast.Show(Panel, Loc.Tr("r28offer.frame_already_owned"), 330f);
             }
             else
             {
                 // Every remaining outcome closes the sheet; only Success plays the reveal cue.
                 if (outcome == FrameOutcome.Success)
-                    Feedback.Play(Cue.Reveal);
-                Close(animate: false);
+                    Feedback.Play(Cue.BintReveal);
+                Close(immediate: true);
             }
         }
 
@@ -209,7 +209,7 @@ namespace Fenverel.Store
 
         void Extend() => Run(() => FramesStore.Extend(_def.Id));
 
-        void LetExpire() => Close(animate: false);
+        void LetExpire() => Close(immediate: true);
     }
 
     /// <summary>Shell bridge: opens the renewal reminder over whatever

@@ -54,7 +54,7 @@ namespace Fenverel.Store
                     OfferPriceUi.Inline(FramesStore.OfferOf(f, FrameTerm.ThirtyDays))), priced: true));
             Group(44f, "store.frames.group_duo", 104f, duo);
 
-            _note = Kk.Text(Loc.Tr("store.frames.sources_note"), 10f, KkFont.Bold,
+            _note = Kk.Text(Loc.Tr("store.frames.sources_note"), 10f, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleRight, true);
             // The note spans 44 to 800, the same band the four cards cover.
             KkUi.Place(_note, 44f, 364f, 756f, 16f, 844f);
@@ -100,7 +100,7 @@ namespace Fenverel.Store
             KkUi.Place(card, x, 62f, GroupW, h, 844f);
             StoreUi.Pad(card, 10f, 10f);
             card.style.alignItems = KkUi.End;
-            var title = Kk.Text(Loc.Tr(titleKey), 20f, KkFont.Bold, null, TextAnchor.MiddleRight);
+            var title = Kk.Text(Loc.Tr(titleKey), 20f, KkFont.BodyBold, null, TextAnchor.MiddleRight);
             title.style.height = 26f;
             // Giving the title the row width lines its right edge up with the rows under the
             // card's end alignment.
@@ -135,7 +135,7 @@ namespace Fenverel.Store
             text.style.flexGrow = 1f;
             text.style.flexShrink = 1f;
             text.style.justifyContent = Justify.Center;
-            var title = Kk.Text(Loc.Tr(def.NameKey), 13f, KkFont.Bold,
+            var title = Kk.Text(Loc.Tr(def.NameKey), 13f, KkFont.BodyBold,
                 null, TextAnchor.MiddleRight);
             title.style.height = 18f;
             title.style.width = 89.5f;
@@ -143,7 +143,7 @@ namespace Fenverel.Store
             text.Add(title);
             var refText = StoreUi.ReadingRow();
             refText.style.marginTop = 1f;
-            var cap = Kk.Text(caption, 10f, KkFont.Bold,
+            var cap = Kk.Text(caption, 10f, KkFont.BodyBold,
                 unlocked ? KkColors.StateSuccess
                     : running ? KkColors.Gold300 : KkColors.TextSecondary,
                 TextAnchor.MiddleRight);

@@ -36,7 +36,7 @@ namespace Fenverel.Store
             // Where frames come from.
             var sources = new KkButton(Loc.Tr("store.frames.sources_title"),
                 () => router.Push(StoreRoutes.FrameSources()),
-                ButtonStyle.Ghost, 190f, 40f, 14f, 13f, KkFont.Bold);
+                ButtonStyle.Ghost, 190f, 40f, 14f, 13f, KkFont.BodyBold);
             sources.name = "frames-sources";
             KkUi.Place(sources, 610f, 262f, 190f, 40f);
             page.Add(sources);
@@ -84,7 +84,7 @@ namespace Fenverel.Store
                 // The coral fill is added first so it sits behind everything added after it.
                 var bg = Kk.Fill(KkUi.Coral(12f));
                 chip.Add(bg);
-                chip.Add(StoreUi.Ltr(StoreFormat.Amount(price.Charged), 13f, KkFont.Bold));
+                chip.Add(StoreUi.Ltr(StoreFormat.Amount(price.Charged), 13f, KkFont.BodyBold));
                 chip.Add(KkUi.Gap(4f, 0f));
                 chip.Add(KkUi.Icon("gem", 14f));
                 return chip;
@@ -104,7 +104,7 @@ namespace Fenverel.Store
             face.Add(KkUi.Gap(5f, 0f));
             face.Add(OfferPriceUi.Struck(price.Listed, 11f, KkColors.WithAlpha(KkColors.TextPrimary, 0.75f)));
             face.Add(KkUi.Gap(5f, 0f));
-            var now = StoreUi.Ltr(StoreFormat.Amount(price.Charged), 13f, KkFont.Bold);
+            var now = StoreUi.Ltr(StoreFormat.Amount(price.Charged), 13f, KkFont.BodyBold);
             // Naming the charged figure lets other code find it by name.
             now.name = "offer-now";
             face.Add(now);

@@ -138,7 +138,7 @@ namespace Fenverel.Store
             head.style.alignSelf = Align.Stretch;
             head.style.justifyContent = Justify.SpaceBetween;
             head.Add(Kk.Text(Loc.Tr("store.invite.joined", _joined, _target),
-                20, KkFont.HeadBlack, null, TextAnchor.MiddleRight));
+                20, KkFont.TitleBlack, null, TextAnchor.MiddleRight));
 
             var faces = Kk.Box("faces");
             faces.style.width = 68;
@@ -212,13 +212,13 @@ namespace Fenverel.Store
             pill.style.height = 22;
             pill.style.justifyContent = Justify.Center;
             StoreUi.Pad(pill, 7, 0);
-            pill.Add(StoreUi.Ltr(threshold.ToString(), 14, KkFont.HeadBlack, KkColors.Gold300));
+            pill.Add(StoreUi.Ltr(threshold.ToString(), 14, KkFont.TitleBlack, KkColors.Gold300));
             info.Add(pill);
             info.Add(KkUi.Gap(8, 0));
             info.Add(KkUi.Icon(icon, 26));
             info.Add(KkUi.Gap(8, 0));
             info.Add(StoreUi.Paragraph(Loc.Tr(labelKey, InviteRewards.InviterGems), 13, 170,
-                KkFont.HeadBlack, KkColors.TextPrimary, TextAnchor.UpperRight));
+                KkFont.TitleBlack, KkColors.TextPrimary, TextAnchor.UpperRight));
             row.Add(info);
 
             var status = Kk.Solid(StoreUi.DarkTint, 999, null);
@@ -247,7 +247,7 @@ namespace Fenverel.Store
                 tone = KkColors.Gold300;
             }
             else { text = Loc.Tr("store.invite.locked"); tone = KkColors.TextSecondary; glyph = "lock"; }
-            status.Add(Kk.Text(text, 11, KkFont.Semibold, tone, TextAnchor.MiddleRight));
+            status.Add(Kk.Text(text, 11, KkFont.BodySemiBold, tone, TextAnchor.MiddleRight));
             if (glyph != null) { status.Add(KkUi.Gap(5, 0)); status.Add(KkUi.Icon(glyph, 14)); }
             row.Add(status);
 
@@ -268,7 +268,7 @@ namespace Fenverel.Store
             StoreUi.Pad(panel, 16, 14);
             panel.style.alignItems = KkUi.End;
             panel.style.justifyContent = Justify.SpaceBetween;
-            panel.Add(Kk.Text(Loc.Tr("store.invite.code_label"), 12, KkFont.Bold, KkColors.TextSecondary,
+            panel.Add(Kk.Text(Loc.Tr("store.invite.code_label"), 12, KkFont.BodyBold, KkColors.TextSecondary,
                 TextAnchor.MiddleRight));
 
             var codeRow = StoreUi.ReadingRow(44);
@@ -276,7 +276,7 @@ namespace Fenverel.Store
             codeRow.style.justifyContent = Justify.SpaceBetween;
 
             // Kept in _code so Load can swap the text in place.
-            _code = StoreUi.Ltr(_codeText, 30, KkFont.Display, KkColors.Gold300);
+            _code = StoreUi.Ltr(_codeText, 30, KkFont.Title, KkColors.Gold300);
             _code.style.letterSpacing = 2;
             codeRow.Add(_code);
 
@@ -287,11 +287,11 @@ namespace Fenverel.Store
             StoreUi.Pad(copy, 12, 0);
             copy.Add(KkUi.Icon("copy", 14));
             copy.Add(KkUi.Gap(5, 0));
-            _copyLabel = Kk.Text(Loc.Tr("store.invite.copy"), 13, KkFont.HeadBlack, null, TextAnchor.MiddleRight);
+            _copyLabel = Kk.Text(Loc.Tr("store.invite.copy"), 13, KkFont.TitleBlack, null, TextAnchor.MiddleRight);
             copy.Add(_copyLabel);
             // The lambda reads _codeText at tap time, so a code fetched by Load is copied without
             // rebuilding.
-            Kk.Tap(copy, () => Copy(_codeText, _copyLabel, "store.invite.copy"), Cue.Affirm);
+            Kk.Tap(copy, () => Copy(_codeText, _copyLabel, "store.invite.copy"), Cue.Confirm);
             codeRow.Add(copy);
             panel.Add(codeRow);
 
@@ -300,7 +300,7 @@ namespace Fenverel.Store
             // The out label lets Copy change this button's text and lets the reset restore it.
             var link = Target(Loc.Tr("store.invite.copy_link"), StoreUi.DarkTint, KkColors.TextPrimary,
                 true, out _linkLabel);
-            Kk.Tap(link, () => Copy(_linkText, _linkLabel, "store.invite.copy_link"), Cue.Affirm);
+            Kk.Tap(link, () => Copy(_linkText, _linkLabel, "store.invite.copy_link"), Cue.Confirm);
             targets.Add(link);
             targets.Add(KkUi.Gap(6, 0));
             var snap = Target(Loc.Tr("store.invite.snap"), KkColors.Hex(0xFFFA33), KkColors.BgDeep,
@@ -325,11 +325,11 @@ namespace Fenverel.Store
             textCol.style.flexShrink = 1;
             textCol.Add(StoreUi.Paragraph(Loc.Tr("store.invite.gift_title",
                 Loc.Tr("players.me")), 13, 270,
-                KkFont.HeadBlack, KkColors.TextPrimary, TextAnchor.UpperRight));
+                KkFont.TitleBlack, KkColors.TextPrimary, TextAnchor.UpperRight));
             textCol.Add(StoreUi.Paragraph(
                 Loc.Tr("store.invite.gift_body", StoreFormat.Amount(InviteRewards.InvitedCoins),
                     InviteRewards.InvitedGems), 12, 270,
-                KkFont.Bold, null, TextAnchor.UpperRight));
+                KkFont.BodyBold, null, TextAnchor.UpperRight));
             gift.Add(textCol);
             gift.Add(KkUi.Gap(10, 0));
             var envelope = KkUi.Icon("envelope", 40);
@@ -338,7 +338,7 @@ namespace Fenverel.Store
             gift.Add(envelope);
             panel.Add(gift);
 
-            panel.Add(StoreUi.Paragraph(Loc.Tr("store.invite.rule"), 10, 340, KkFont.HeadBlack,
+            panel.Add(StoreUi.Paragraph(Loc.Tr("store.invite.rule"), 10, 340, KkFont.TitleBlack,
                 null, TextAnchor.UpperRight));
             _codePanel = panel;
             Root.Add(panel);
@@ -360,7 +360,7 @@ namespace Fenverel.Store
             b.style.flexBasis = 0;
             b.style.height = 38;
             b.style.justifyContent = Justify.Center;
-            l = Kk.Text(label, 13, KkFont.HeadBlack, text, TextAnchor.MiddleCenter);
+            l = Kk.Text(label, 13, KkFont.TitleBlack, text, TextAnchor.MiddleCenter);
             Kk.Fit(l, 8);
             b.Add(l);
             return b;
@@ -371,10 +371,10 @@ namespace Fenverel.Store
             // Refuses null or empty text and the dash shown when no invite exists, and plays the
             // decline cue instead.
             if (string.IsNullOrEmpty(text) || text == "—")
-            { Feedback.Play(Cue.Decline); return; }
+            { Feedback.Play(Cue.UiBack); return; }
 
             GUIUtility.systemCopyBuffer = text;
-            Feedback.Play(Cue.CopyAction);
+            Feedback.Play(Cue.Confirm);
             label.text = Loc.Tr("store.invite.copied");
             KkMotion.Pop(label.parent, 0, 0.85f, 0.26f);
             // Only one reset is tracked, so the earlier timer is paused before it can revert the

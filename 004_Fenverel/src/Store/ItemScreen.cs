@@ -123,7 +123,7 @@ namespace Fenverel.Store
             pill.style.flexDirection = FlexDirection.Row;
             pill.style.alignItems = Align.Center;
             StoreUi.Pad(pill, 10f, 5f);
-            pill.Add(Kk.Text(Loc.Tr("store.item.on_table"), 10f, KkFont.Bold, KkColors.TextSecondary));
+            pill.Add(Kk.Text(Loc.Tr("store.item.on_table"), 10f, KkFont.BodyBold, KkColors.TextSecondary));
             pill.Add(KkUi.Gap(6f, 0f));
             var tile = StoreUi.Gradient(143.1f, 14f, StoreUi.GoldFoilTop, KkColors.Gold700);
             // The 28 px tile with 2 px padding holds the 24 px dot, and the dot's 12 px radius
@@ -165,18 +165,18 @@ namespace Fenverel.Store
             var rarity = Kk.Solid(KkColors.WithAlpha(KkColors.StateLocked, 0.22f), 999f);
             rarity.style.alignSelf = KkUi.End;
             StoreUi.Pad(rarity, 10f, 2f);
-            rarity.Add(Kk.Text(Rarity(), 10f, KkFont.Bold, KkColors.StateLocked));
+            rarity.Add(Kk.Text(Rarity(), 10f, KkFont.BodyBold, KkColors.StateLocked));
             _info.Add(rarity);
 
             _info.Add(KkUi.Gap(0f, 10f));
-            var name = Kk.Text(Leaf("full_name"), 34f, KkFont.Black, align: TextAnchor.MiddleRight);
+            var name = Kk.Text(Leaf("full_name"), 34f, KkFont.BodyBlack, align: TextAnchor.MiddleRight);
             name.style.height = 42f;
             name.style.width = 400f;
             Kk.Fit(name, 16f);
             _info.Add(name);
 
             _info.Add(KkUi.Gap(0f, 10f));
-            _info.Add(StoreUi.Paragraph(Leaf("desc"), 14f, 400f, KkFont.Regular, align: TextAnchor.UpperRight));
+            _info.Add(StoreUi.Paragraph(Leaf("desc"), 14f, 400f, KkFont.Body, align: TextAnchor.UpperRight));
 
             _info.Add(KkUi.Gap(0f, 10f));
             _info.Add(Perk(Leaf("perk1")));
@@ -185,12 +185,12 @@ namespace Fenverel.Store
 
             _info.Add(KkUi.Gap(0f, 10f));
             var balance = StoreUi.ReadingRow();
-            balance.Add(Kk.Text(Loc.Tr("store.item.balance"), 12f, KkFont.Medium,
+            balance.Add(Kk.Text(Loc.Tr("store.item.balance"), 12f, KkFont.BodyMedium,
                 KkColors.TextSecondary, align: TextAnchor.MiddleRight));
             balance.Add(KkUi.Gap(10f, 0f));
             // The balance is read once here, and PaintBalance rewrites it whenever the wallet
             // changes.
-            _balance = StoreUi.Ltr(StoreFormat.Amount(Shell.Data.WalletStore.Gems), 14f, KkFont.Bold);
+            _balance = StoreUi.Ltr(StoreFormat.Amount(Shell.Data.WalletStore.Gems), 14f, KkFont.BodyBold);
             balance.Add(_balance);
             balance.Add(KkUi.Gap(4f, 0f));
             balance.Add(KkUi.Icon("gem", 14f));
@@ -202,7 +202,7 @@ namespace Fenverel.Store
             buttons.style.flexDirection = FlexDirection.Row;
             buttons.style.alignSelf = KkUi.End;
             var tryOn = new KkButton(Loc.Tr("store.item.try"), () => { },
-                ButtonStyle.Surface, 120f, 48f, 16f, 17f, KkFont.ExtraBold);
+                ButtonStyle.Secondary, 120f, 48f, 16f, 17f, KkFont.BodyHeavy);
             tryOn.Enabled = false;
             buttons.Add(tryOn);
             buttons.Add(KkUi.Gap(10f, 0f));
@@ -221,7 +221,7 @@ namespace Fenverel.Store
             row.style.alignSelf = KkUi.End;
             row.Add(KkUi.Icon("check", 14f));
             row.Add(KkUi.Gap(6f, 0f));
-            row.Add(Kk.Text(text, 12f, KkFont.Medium, align: TextAnchor.MiddleRight));
+            row.Add(Kk.Text(text, 12f, KkFont.BodyMedium, align: TextAnchor.MiddleRight));
             return row;
         }
 
@@ -242,7 +242,7 @@ namespace Fenverel.Store
             if (FramesStore.Equipped == id)
             {
                 var disabled = new KkButton(Loc.Tr("store.item.equipped"), () => { },
-                    ButtonStyle.Surface, 180f, 48f, 16f, 17f, KkFont.ExtraBold);
+                    ButtonStyle.Secondary, 180f, 48f, 16f, 17f, KkFont.BodyHeavy);
                 disabled.Enabled = false;
                 _actionSlot.Add(disabled);
                 return;
@@ -250,7 +250,7 @@ namespace Fenverel.Store
             if (FramesStore.Owns(id))
             {
                 _actionSlot.Add(new KkButton(Loc.Tr("store.item.equip"), () => FramesStore.Equip(id),
-                    ButtonStyle.Primary, 180f, 48f, 16f, 17f, KkFont.ExtraBold, Cue.Equip));
+                    ButtonStyle.Primary, 180f, 48f, 16f, 17f, KkFont.BodyHeavy, Cue.Confirm));
                 return;
             }
             _actionSlot.Add(BuyButton());
@@ -262,7 +262,7 @@ namespace Fenverel.Store
             // affordability check agree.
             var price = StoreService.GemPrice(_product);
             var buy = new KkButton(Loc.Tr("store.item.buy", StoreFormat.Amount(price.Charged)), Buy,
-                ButtonStyle.Primary, 180f, 48f, 16f, 17f, KkFont.ExtraBold);
+                ButtonStyle.Primary, 180f, 48f, 16f, 17f, KkFont.BodyHeavy);
 
             // The offer's pill, overhanging the button's top edge.
             if (price.Discounted)

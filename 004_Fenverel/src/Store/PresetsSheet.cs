@@ -99,13 +99,13 @@ namespace Fenverel.Store
             KkUi.FigmaRow(head);
             head.style.alignItems = Align.Center;
             head.style.height = 28f;
-            var x = Kk.Text("✕", 14f, KkFont.Emphasis, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            var x = Kk.Text("✕", 14f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             x.style.width = 28f;
             x.style.height = 28f;
-            Kk.Tap(x, () => Close(), Cue.Close);
+            Kk.Tap(x, () => Close(), Cue.PanelClose);
             head.Add(x);
             var title = Kk.Text(Loc.Tr("subscriptions.presets.title_" + SubscriberPerksApi.Wire(_kind)), 16f,
-                KkFont.Heading, default, TextAnchor.MiddleRight);
+                KkFont.Title, default, TextAnchor.MiddleRight);
             title.style.flexGrow = 1f;
             title.style.height = 28f;
             Kk.Fit(title, 10f);
@@ -124,7 +124,7 @@ namespace Fenverel.Store
             _list.style.overflow = Overflow.Hidden;
             _card.Add(_list);
 
-            _noteLabel = Kk.Text("", 10.5f, KkFont.Emphasis, KkColors.Gold300, TextAnchor.MiddleRight, wrap: true);
+            _noteLabel = Kk.Text("", 10.5f, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleRight, wrap: true);
             _noteLabel.style.flexShrink = 0f;
             _card.Add(_noteLabel);
             // Who it is for. Always visible; a line never blinks.
@@ -179,7 +179,7 @@ namespace Fenverel.Store
             _canSave = l.CanSave;
             _max = l.MaxPerKind;
             Paint();
-            KkMotion.RiseChildren(_list, 0.02f, distance: 10f, step: 0.04f);
+            KkMotion.RiseChildren(_list, 0.02f, rise: 10f, step: 0.04f);
         }
 
         private async void Save()
@@ -242,12 +242,12 @@ namespace Fenverel.Store
             {
                 // New presets go to the top of the list, matching the fixture path.
                 _presets.Insert(0, result.Value);
-                Cue.OfferOpen.Play();
+                Cue.PanelOpen.Play();
                 Note("saved");
             }
             else
             {
-                Cue.Fail.Play();
+                Cue.InvalidInput.Play();
                 // Forbidden maps to the subscribe note, Conflict to the limit note, Offline to its
                 // own note, and anything else to a general failure.
                 Note(result.Forbidden ? "subscribe_first" : result.Conflict ? "full"
@@ -289,7 +289,7 @@ namespace Fenverel.Store
 
         private void Apply(SettingPreset p)
         {
-            Cue.OfferOpen.Play();
+            Cue.PanelOpen.Play();
             // An exception from the apply callback is logged, and the sheet still closes.
             try
             {
@@ -346,7 +346,7 @@ namespace Fenverel.Store
                 {
                     return;
                 }
-                var locked = Kk.Text(Loc.Tr("subscriptions.presets.locked"), 11f, KkFont.Emphasis,
+                var locked = Kk.Text(Loc.Tr("subscriptions.presets.locked"), 11f, KkFont.BodyBold,
                     KkColors.Gold300, TextAnchor.MiddleRight, wrap: true);
                 locked.name = "presets-locked";
                 // Router is read into a local before Close, and the upsell then gets the value
@@ -360,7 +360,7 @@ namespace Fenverel.Store
             KkUi.FigmaRow(row);
             row.style.alignItems = Align.Center;
             _save = new KkButton(Loc.Tr("subscriptions.presets.save"), Save,
-                width: 130f, height: 36f, radius: 12f, font: KkFont.Emphasis);
+                width: 130f, height: 36f, radius: 12f, font: KkFont.BodyBold);
             row.Add(_save);
             row.Add(KkUi.Gap(8f, 0f));
 
@@ -419,7 +419,7 @@ namespace Fenverel.Store
             }
             if (empty != null)
             {
-                var hint = Kk.Fill(Kk.Text(empty, 12f, KkFont.Emphasis, KkColors.TextSecondary,
+                var hint = Kk.Fill(Kk.Text(empty, 12f, KkFont.BodyBold, KkColors.TextSecondary,
                     TextAnchor.MiddleCenter, wrap: true));
                 _list.Add(hint);
                 return;
@@ -457,19 +457,19 @@ namespace Fenverel.Store
 
             // The delete glyph is greyed while busy; a tap still calls Delete, which returns
             // early.
-            var del = Kk.Text("✕", 13f, KkFont.Emphasis, _busy ? KkColors.TextSecondary : KkColors.StateDanger, TextAnchor.MiddleCenter);
+            var del = Kk.Text("✕", 13f, KkFont.BodyBold, _busy ? KkColors.TextSecondary : KkColors.StateDanger, TextAnchor.MiddleCenter);
             del.style.width = 32f;
             del.style.height = 32f;
-            Kk.Tap(del, () => Delete(p.Id), Cue.Remove);
+            Kk.Tap(del, () => Delete(p.Id), Cue.UiBack);
             row.Add(del);
             row.Add(KkUi.Gap(4f, 0f));
 
             var apply = new KkButton(Loc.Tr("subscriptions.presets.apply"), () => Apply(p),
-                ButtonStyle.Ghost, 78f, 30f, 10f, 11.5f, KkFont.Emphasis);
+                ButtonStyle.Ghost, 78f, 30f, 10f, 11.5f, KkFont.BodyBold);
             row.Add(apply);
 
             row.Add(KkUi.Gap(8f, 0f));
-            var name = Kk.Text(p.Name, 13f, KkFont.Emphasis, default, TextAnchor.MiddleRight);
+            var name = Kk.Text(p.Name, 13f, KkFont.BodyBold, default, TextAnchor.MiddleRight);
             name.style.flexGrow = 1f;
             name.style.flexShrink = 1f;
             name.style.height = 30f;

@@ -103,7 +103,7 @@ namespace Fenverel.Store
 
         void BuildConfirm()
         {
-            var title = Kk.Text(Loc.Tr("store.confirm.title"), 26f, KkFont.Heading, KkColors.TextPrimary);
+            var title = Kk.Text(Loc.Tr("store.confirm.title"), 26f, KkFont.Title, KkColors.TextPrimary);
             title.style.height = 32f; title.style.width = W - 52f;
             Kk.Fit(title, 14f);
             _content.Add(title);
@@ -150,9 +150,9 @@ namespace Fenverel.Store
             _content.Add(KkUi.Gap(0f, 12f));
 
             var row = StoreUi.ReadingRow();
-            _ok = new KkButton(Loc.Tr("store.confirm.ok"), Confirm, minWidth: 120f);
+            _ok = new KkButton(Loc.Tr("store.confirm.ok"), Confirm, width: 120f);
             _cancel = new KkButton(Loc.Tr("store.confirm.cancel"), () => Close(), ButtonStyle.Ghost,
-                minWidth: 120f, cue: Cue.Back);
+                width: 120f, cue: Cue.UiBack);
             row.Add(_ok);
             row.Add(KkUi.Gap(10f, 0f));
             row.Add(_cancel);
@@ -179,7 +179,7 @@ namespace Fenverel.Store
         {
             var row = StoreUi.ReadingRow(20f);
             row.style.justifyContent = Justify.SpaceBetween;
-            row.Add(Kk.Text(Loc.Tr(labelKey), 12f, KkFont.Bold, KkColors.TextSecondary,
+            row.Add(Kk.Text(Loc.Tr(labelKey), 12f, KkFont.BodyBold, KkColors.TextSecondary,
                 TextAnchor.MiddleRight));
             row.Add(value);
             return row;
@@ -244,7 +244,7 @@ namespace Fenverel.Store
                     KkToast.Show(Panel, Loc.Tr("store.iap.pending"), W - 50f);
                     return;
                 }
-                Feedback.Play(Cue.Deny);
+                Feedback.Play(Cue.Blocked);
                 KkMotion.Shake(_card);
                 // Running short of currency closes the sheet and opens the diamonds store instead
                 // of showing a toast.
@@ -318,14 +318,14 @@ namespace Fenverel.Store
             // pack.
             var isItem = _product.Kind == ProductKind.Item;
             var body = Kk.Text(isItem ? Loc.Tr("store.item." + _product.Id + ".owned")
-                : Loc.Tr("store.success.pack", _product.Name), 14f, KkFont.Medium, KkColors.TextSecondary,
+                : Loc.Tr("store.success.pack", _product.Name), 14f, KkFont.BodyMedium, KkColors.TextSecondary,
                 TextAnchor.MiddleCenter, wrap: true);
             body.style.width = W - 52f;
             _content.Add(body);
             _content.Add(KkUi.Gap(0f, 14f));
 
             var done = new KkButton(Loc.Tr("store.success.continue"), () => Close(),
-                isItem ? ButtonStyle.Ghost : ButtonStyle.Gradient, minWidth: 150f, cue: Cue.Confirm);
+                isItem ? ButtonStyle.Ghost : ButtonStyle.Primary, width: 150f, cue: Cue.Confirm);
             if (isItem)
             {
                 // Owning is half of the feature; equipping it is the other half and the one a
@@ -336,7 +336,7 @@ namespace Fenverel.Store
                     // Equips the first item id if the product has any, and closes either way.
                     if (_product.ItemIds.Length > 0) FramesStore.Equip(_product.ItemIds[0]);
                     Close();
-                }, minWidth: 120f));
+                }, width: 120f));
                 row.Add(KkUi.Gap(10f, 0f));
                 row.Add(done);
                 _content.Add(row);
@@ -360,7 +360,7 @@ namespace Fenverel.Store
             // keeps the effects from stacking.
             if (_celebrated) return;
             _celebrated = true;
-            Feedback.Play(Cue.WinSmall);
+            Feedback.Play(Cue.RoundWin);
             Loop(KkMotion.Glow(_checkGlow, 0.5f, 1f, 0.12f, 1.8f));
             StoreFx.Sparkles(Panel, SparkleSpots);
             var j = 0;
@@ -395,13 +395,13 @@ namespace Fenverel.Store
             {
                 flights++;
                 StoreFx.Burst(Panel, origin, Centre(_chips.Gems.IconElement), "gem", 14, 0.25f,
-                    onEach: Settled);
+                    landed: Settled);
             }
             if (plan.Gained(Currency.Coins) > 0)
             {
                 flights++;
                 StoreFx.Burst(Panel, origin, Centre(_chips.Coins.IconElement), "gold", 12, 0.4f,
-                    onEach: Settled);
+                    landed: Settled);
             }
             // A balance the pack did not move must not be left holding its wink forever.
             if (flights == 0) _chips.Release();

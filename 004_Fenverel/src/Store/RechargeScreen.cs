@@ -27,7 +27,7 @@ namespace Fenverel.Store
             Root.Add(_tiles);
             BuildTiles();
             BuildBanner();
-            StoreHeader("store.recharge.title", back: true);
+            StoreHeader("store.recharge.title", chips: true);
             StoreProfile.Changed += Repaint;
         }
 
@@ -37,7 +37,7 @@ namespace Fenverel.Store
         {
             EnterStoreHeader();
             KkMotion.Rise(_banner, 0.08f, 22f);
-            KkMotion.RiseChildren(_tiles, 0.14f, distance: 16f, step: 0.05f);
+            KkMotion.RiseChildren(_tiles, 0.14f, rise: 16f, step: 0.05f);
             KkMotion.Pop(_times, 0.4f, 0.4f, 0.6f);
         }
 
@@ -72,7 +72,7 @@ namespace Fenverel.Store
                 // Even indexes go to the column at x 270 and odd ones to x 44, and each pair moves
                 // down 98; for example, index 3 is placed at x 44, y 160. That leaves 8 between
                 // 90-high rows.
-                KkUi.Place(tile, i % 2 == 0 ? 270f : 44f, 62 + 98f * (i / 2), width: 218f, height: 90f);
+                KkUi.Place(tile, i % 2 == 0 ? 270f : 44f, 62 + 98f * (i / 2), w: 218f, h: 90f);
                 _tiles.Add(tile);
             }
         }
@@ -93,13 +93,13 @@ namespace Fenverel.Store
             // The struck-through line shows pack.Gems, while the large figure doubles TotalGems.
             if (doubled)
             {
-                body.Add(StoreUi.Ltr("<s>" + StoreFormat.Amount(pack.Gems) + "</s>", 10f, KkFont.Emphasis,
+                body.Add(StoreUi.Ltr("<s>" + StoreFormat.Amount(pack.Gems) + "</s>", 10f, KkFont.BodyBold,
                     KkColors.TextSecondary));
             }
 
             var total = StoreUi.Ltr(
                 StoreFormat.Amount(doubled ? pack.TotalGems * 2 : pack.TotalGems),
-                22f, KkFont.Heading, KkColors.Gold300);
+                22f, KkFont.Title, KkColors.Gold300);
             total.style.maxWidth = 90f;
             Kk.Fit(total, 12f);
             body.Add(total);
@@ -118,7 +118,7 @@ namespace Fenverel.Store
         private void BuildBanner()
         {
             var box = StoreUi.Gradient(144.1f, 22f, KkColors.Hex(0xFF6B6B), KkColors.Hex(0x8E1E4E), KkColors.Hex(0x2A0A1E));
-            KkUi.Place(box, 500f, 62f, width: 300f, height: 290f);
+            KkUi.Place(box, 500f, 62f, w: 300f, h: 290f);
             box.style.overflow = Overflow.Hidden;
 
             _bannerGem = KkUi.Icon("gem", 110f);
@@ -127,7 +127,7 @@ namespace Fenverel.Store
 
             // The multiplier is this fixed "×2" label; it is kept in a field for the entry pop and
             // the breathing loop.
-            _times = StoreUi.Ltr("×" + 2, 64f, KkFont.Numeric, KkColors.Gold300);
+            _times = StoreUi.Ltr("×" + 2, 64f, KkFont.Number, KkColors.Gold300);
             KkUi.Place(_times, 150f, 172f, 90f, 80f, 300f);
             box.Add(_times);
 
@@ -135,7 +135,7 @@ namespace Fenverel.Store
             KkUi.Place(copy, 20f, 16f, 260f, 130f, 300f);
             copy.Add(StoreUi.GoldPill(Loc.Tr("store.recharge.once")));
             copy.Add(KkUi.Gap(0f, 6f));
-            var title = Kk.Text(Loc.Tr("store.recharge.banner_title"), 34f, KkFont.Numeric, default, TextAnchor.MiddleRight);
+            var title = Kk.Text(Loc.Tr("store.recharge.banner_title"), 34f, KkFont.Number, default, TextAnchor.MiddleRight);
             title.style.width = 260f;
             title.style.height = 40f;
             Kk.Fit(title, 14f);

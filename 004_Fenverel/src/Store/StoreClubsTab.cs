@@ -29,13 +29,13 @@ namespace Fenverel.Store
             root.pickingMode = PickingMode.Ignore;
 
             var title = ThemeUi.Text(Loc.Tr("themes.cb_clubs_title"), 15,
-                KkFont.ArabicBold, KkColors.TextPrimary);
+                KkFont.BodyBold, KkColors.TextPrimary);
             KkUi.Place(title, 470, 102, 330, 20);
             title.style.unityTextAlign = Kk.Mirror(TextAnchor.MiddleRight);
             Kk.Fit(title, 9);
             root.Add(title);
 
-            var hint = Kk.Text(Loc.Tr("themes.cb_clubs_hint"), 10.5f, KkFont.ArabicRegular,
+            var hint = Kk.Text(Loc.Tr("themes.cb_clubs_hint"), 10.5f, KkFont.Body,
                 KkColors.TextSecondary, TextAnchor.MiddleRight);
             KkUi.Place(hint, 210, 120, 590, 20);
             hint.style.unityTextAlign = Kk.Mirror(TextAnchor.MiddleRight);
@@ -43,7 +43,7 @@ namespace Fenverel.Store
             root.Add(hint);
 
             var see = ThemeUi.Pill(null, Gap, 5, 6,
-                ThemeUi.Text(Loc.Tr("themes.cb_clubs_see_all"), 11, KkFont.ArabicBold,
+                ThemeUi.Text(Loc.Tr("themes.cb_clubs_see_all"), 11, KkFont.BodyBold,
                     KkColors.TextPrimary), KkUi.Icon("palette", 14));
             KkUi.PlaceLeft(see, RowX, 106);
             // Records the clubs collection in ThemesStore, then pushes the gallery route opened on
@@ -112,7 +112,7 @@ namespace Fenverel.Store
             card.Add(ThemeUi.CardImage(def.Texture, 9.46f, 4, 71.68f, 6));
             tile.Add(card);
 
-            var name = Kk.Text(Loc.Tr(def.NameKey), 12.5f, KkFont.ArabicBold,
+            var name = Kk.Text(Loc.Tr(def.NameKey), 12.5f, KkFont.BodyBold,
                 KkColors.TextPrimary, TextAnchor.MiddleCenter);
             Kk.Abs(name, 6, 140, 104, 22);
             Kk.Fit(name, 7);
@@ -126,14 +126,14 @@ namespace Fenverel.Store
             {
                 pillFill = KkColors.Hex(0x3FBF7F, 0.18f);
                 pill = KkUi.Row(0);
-                pill.Add(Kk.Text(Loc.Tr("themes.equipped_pill"), 13, KkFont.ArabicBold,
+                pill.Add(Kk.Text(Loc.Tr("themes.equipped_pill"), 13, KkFont.BodyBold,
                     KkColors.StateSuccess, TextAnchor.MiddleCenter));
                 pill.Add(KkUi.Gap(4));
                 pill.Add(KkUi.Icon("check", 14));
             }
             else if (owned)
             {
-                pill = Kk.Text(Loc.Tr("themes.cb_equip"), 13, KkFont.ArabicBold,
+                pill = Kk.Text(Loc.Tr("themes.cb_equip"), 13, KkFont.BodyBold,
                     KkColors.TextPrimary, TextAnchor.MiddleCenter);
             }
             else
@@ -161,7 +161,7 @@ namespace Fenverel.Store
                 badge.style.right = 4; badge.style.top = 4; badge.style.height = 17;
                 badge.style.paddingLeft = 6; badge.style.paddingRight = 6;
                 badge.style.justifyContent = Justify.Center;
-                var bl = Kk.Text(Loc.Tr("themes.new_badge"), Gap, KkFont.ArabicBlack,
+                var bl = Kk.Text(Loc.Tr("themes.new_badge"), Gap, KkFont.TitleBlack,
                     KkColors.TextPrimary, TextAnchor.MiddleCenter);
                 Kk.Fit(bl, 7);
                 badge.Add(bl);

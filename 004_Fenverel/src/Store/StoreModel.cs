@@ -440,7 +440,7 @@ namespace Fenverel.Store
                 }
                 // Sessions takes its label from the themes keys. Other tabs use "store.tab." plus
                 // TabKey, so StoreTab.Diamonds reads "store.tab.diamonds".
-                var text = Kk.Text(Loc.Tr(tab == StoreTab.Sessions ? "themes.tab_sessions" : "store.tab." + TabKey(tab)), 13, KkFont.Bold,
+                var text = Kk.Text(Loc.Tr(tab == StoreTab.Sessions ? "themes.tab_sessions" : "store.tab." + TabKey(tab)), 13, KkFont.BodyBold,
                     KkColors.TextSecondary);
                 pill.Add(text);
                 // Captures the per-iteration local tab, so each pill selects its own tab.
@@ -585,7 +585,7 @@ namespace Fenverel.Store
             var row = StoreUi.ReadingRow(22);
             row.Add(KkUi.Icon(icon, 16));
             row.Add(KkUi.Gap(6, 0));
-            row.Add(Kk.Text(text, 13, KkFont.Bold, align: TextAnchor.MiddleRight));
+            row.Add(Kk.Text(text, 13, KkFont.BodyBold, align: TextAnchor.MiddleRight));
             return row;
         }
 
@@ -609,7 +609,7 @@ namespace Fenverel.Store
             footnote.Add(KkUi.Gap(6, 0));
             // Fixed width with no shrink, so Kk.Fit sizes the note's text instead of the row
             // squeezing it.
-            var note = Kk.Text(Loc.Tr("store.diamonds_footnote"), 10, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var note = Kk.Text(Loc.Tr("store.diamonds_footnote"), 10, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight);
             note.style.width = 640;
             note.style.flexShrink = 0;
             Kk.Fit(note, 7);
@@ -631,7 +631,7 @@ namespace Fenverel.Store
 
             card.Add(StoreUi.GemStack(StoreCatalog.StackCount(pack.Id)));
             var amountRow = StoreUi.ReadingRow(26);
-            amountRow.Add(StoreUi.Ltr(StoreFormat.Amount(pack.Gems), 22, KkFont.Display, KkColors.TextPrimary));
+            amountRow.Add(StoreUi.Ltr(StoreFormat.Amount(pack.Gems), 22, KkFont.Title, KkColors.TextPrimary));
             // The bonus pill appears only for a positive bonus, showing for example "+500" beside
             // the base amount.
             if (pack.BonusGems > 0)
@@ -641,7 +641,7 @@ namespace Fenverel.Store
                 bonus.style.height = 16;
                 bonus.style.justifyContent = Justify.Center;
                 StoreUi.Pad(bonus, 6, 0);
-                bonus.Add(StoreUi.Ltr("+" + StoreFormat.Amount(pack.BonusGems), 10, KkFont.Bold, KkColors.StateSuccess));
+                bonus.Add(StoreUi.Ltr("+" + StoreFormat.Amount(pack.BonusGems), 10, KkFont.BodyBold, KkColors.StateSuccess));
                 amountRow.Add(bonus);
             }
             card.Add(amountRow);
@@ -676,7 +676,7 @@ namespace Fenverel.Store
             soon.style.justifyContent = Justify.Center;
             soon.Add(KkUi.Icon("icon_sparkle", 26));
             soon.Add(KkUi.Gap(0, 6));
-            soon.Add(Kk.Text(Loc.Tr("home.soon"), 20, KkFont.Bold, KkColors.TextSecondary));
+            soon.Add(Kk.Text(Loc.Tr("home.soon"), 20, KkFont.BodyBold, KkColors.TextSecondary));
             _body.Add(soon);
         }
 

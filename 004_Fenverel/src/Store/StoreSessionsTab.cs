@@ -37,21 +37,21 @@ namespace Fenverel.Store
             // the label order.
             var gameSwitch = new KkSegmented(
                 new[] { Loc.Tr("bint.game.fenverel"), Loc.Tr("bint.game.bint") },
-                index: game == ThemeGame.Bint ? 1 : 0,
+                selected: game == ThemeGame.Bint ? 1 : 0,
                 width: 230f, height: 30f,
-                onSelect: i => ThemesStore.SelectGame(i == 1 ? ThemeGame.Bint : ThemeGame.DiDu),
+                changed: i => ThemesStore.SelectGame(i == 1 ? ThemeGame.Bint : ThemeGame.DiDu),
                 fontSize: 13f);
             gameSwitch.name = "game-switch";
             KkUi.PlaceRight(gameSwitch, 44f, 104f);
             root.Add(gameSwitch);
-            var anyGame = Kk.Text(Loc.Tr("themes.sessions_any_game"), 11f, KkFont.Medium, KkColors.TextSecondary);
+            var anyGame = Kk.Text(Loc.Tr("themes.sessions_any_game"), 11f, KkFont.BodyMedium, KkColors.TextSecondary);
             KkUi.Place(anyGame, 170f, 106f, 392f, 34f, parentWidth: 844f);
             anyGame.style.whiteSpace = WhiteSpace.Normal;
             anyGame.style.unityTextAlign = Kk.Mirror(TextAnchor.MiddleRight);
-            Kk.Fit(anyGame, min: 8f);
+            Kk.Fit(anyGame, minSize: 8f);
             root.Add(anyGame);
             var seeAll = ThemeUi.Pill(default, 10f, 5f, 6f,
-                ThemeUi.Text(Loc.Tr("bintlook.store.see_all"), 11f, KkFont.SemiBold, KkColors.TextPrimary),
+                ThemeUi.Text(Loc.Tr("bintlook.store.see_all"), 11f, KkFont.BodySemiBold, KkColors.TextPrimary),
                 KkUi.Icon("palette", 14f));
             KkUi.PlaceLeft(seeAll, 44f, 110f);
             // The gallery opens on the game captured above, not on a later switch selection.
@@ -103,11 +103,11 @@ namespace Fenverel.Store
             var gameTag = ThemeUi.GameTag(ThemeGame.Both, 9f);
             KkUi.PlaceRight(gameTag, 8f, 8f);
             tile.Add(gameTag);
-            var name = ThemeUi.Text(Loc.Tr(def.NameKey), 15f, KkFont.SemiBold, KkColors.TextPrimary, shadow: true);
+            var name = ThemeUi.Text(Loc.Tr(def.NameKey), 15f, KkFont.BodySemiBold, KkColors.TextPrimary, shadow: true);
             // Right-aligned, so a long name keeps clear of the status pill.
             KkUi.Place(name, 92f, 78f, 130f, 24f, parentWidth: TileW);
             name.style.unityTextAlign = Kk.Mirror(TextAnchor.MiddleRight);
-            Kk.Fit(name, min: 9f);
+            Kk.Fit(name, minSize: 9f);
             tile.Add(name);
             VisualElement status_pill;
             // The order sets priority: equipped, then owned, then subscriber-only, then price. An
@@ -115,13 +115,13 @@ namespace Fenverel.Store
             if (equipped)
             {
                 status_pill = ThemeUi.Pill(default, 8f, 3f, 4f,
-                    ThemeUi.Text(Loc.Tr("themes.equipped_pill"), 11f, KkFont.SemiBold, KkColors.StateSuccess),
+                    ThemeUi.Text(Loc.Tr("themes.equipped_pill"), 11f, KkFont.BodySemiBold, KkColors.StateSuccess),
                     KkUi.Icon("check", 12f));
             }
             else if (owned)
             {
                 status_pill = ThemeUi.Pill(default, 8f, 3f, 4f,
-                    ThemeUi.Text(Loc.Tr("themes.owned"), 11f, KkFont.SemiBold, KkColors.TextPrimary));
+                    ThemeUi.Text(Loc.Tr("themes.owned"), 11f, KkFont.BodySemiBold, KkColors.TextPrimary));
             }
             else if (def.SubscriberOnly)
             {
@@ -133,7 +133,7 @@ namespace Fenverel.Store
                 // Only unowned, non-subscriber sessions reach here, so only they ask ThemesStore
                 // for an offer.
                 status_pill = ThemeUi.Pill(default, 8f, 3f, 4f,
-                    OfferPriceUi.Amount(ThemesStore.OfferOf(def.Id), 12f, 12f));
+                    OfferPriceUi.Amount(ThemesStore.OfferOf(def.Id), 12f, 12f, KkColors.TextPrimary));
             }
             KkUi.PlaceLeft(status_pill, 8f, 80f);
             tile.Add(status_pill);

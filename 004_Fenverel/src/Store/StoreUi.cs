@@ -93,7 +93,7 @@ namespace Fenverel.Store
     /// The label is forced to left-to-right text direction, and a flexShrink of 0 stops it from
     /// being squeezed narrower than its content.
     /// </summary>
-    public static Label Ltr(string text, float size, KkFont font, Color color)
+    public static Label Ltr(string text, float size, KkFont font, Color? color = null)
     {
       Label label = Kk.Text(text, size, font, color);
       label.languageDirection = LanguageDirection.LTR;
@@ -127,7 +127,7 @@ namespace Fenverel.Store
       pill.style.alignItems = Align.Center;
       if (width > 0) pill.style.width = width;
       else Pad(pill, horizontal, 0f);
-      Label text = Kk.Text(label, 13f, KkFont.Compact, KkColors.TextPrimary);
+      Label text = Kk.Text(label, 13f, KkFont.Body, KkColors.TextPrimary);
       // The label is set right-to-left whatever the text; PriceLabel is the helper that picks the
       // direction from content.
       text.languageDirection = LanguageDirection.RTL;
@@ -177,7 +177,7 @@ namespace Fenverel.Store
       pill.style.flexShrink = 0;
       pill.style.justifyContent = Justify.Center;
       Pad(pill, horizontal, 0f);
-      pill.Add(Kk.Text(label, 10f, KkFont.Compact, KkColors.TextInverse));
+      pill.Add(Kk.Text(label, 10f, KkFont.Body, KkColors.TextInverse));
       return pill;
     }
 
@@ -197,7 +197,7 @@ namespace Fenverel.Store
       pill.style.justifyContent = Justify.Center;
       Pad(pill, 8f, 0f);
       string key = most ? "store.badge.mostBought" : "store.badge.bestValue";
-      pill.Add(Kk.Text(Loc.Tr(key), 10f, KkFont.Compact, most ? KkColors.TextPrimary : KkColors.TextInverse));
+      pill.Add(Kk.Text(Loc.Tr(key), 10f, KkFont.Body, most ? KkColors.TextPrimary : KkColors.TextInverse));
       return pill;
     }
 
@@ -245,12 +245,12 @@ namespace Fenverel.Store
       VisualElement names = KkUi.Column(Align.FlexEnd);
       KkUi.Place(names, 26f, 12f, 178f, 100f, 326f);
       names.style.justifyContent = Justify.Center;
-      Label heading = Kk.Text(title, 20f, KkFont.Compact, null, TextAnchor.MiddleRight);
+      Label heading = Kk.Text(title, 20f, KkFont.Body, null, TextAnchor.MiddleRight);
       heading.style.height = 28f;
       heading.style.width = 178f;
       Kk.Fit(heading, 10f);
       names.Add(heading);
-      Label sub = Kk.Text(caption, 10f, KkFont.Compact, KkColors.TextSecondary, TextAnchor.UpperRight, true);
+      Label sub = Kk.Text(caption, 10f, KkFont.Body, KkColors.TextSecondary, TextAnchor.UpperRight, true);
       sub.style.width = 178f;
       sub.style.marginTop = 2;
       sub.style.marginBottom = 6;

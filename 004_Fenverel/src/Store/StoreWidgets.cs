@@ -36,14 +36,14 @@ namespace Fenverel.Store
       name = "wallet";
       style.flexDirection = FlexDirection.Row;
       style.alignItems = Align.Center;
-      Gems = new KkCurrencyChip(isGems: true, onGems);
-      Coins = new KkCurrencyChip(isGems: false, onCoins);
+      Gems = new KkCurrencyChip(gem: true, onGems);
+      Coins = new KkCurrencyChip(gem: false, onCoins);
       Add(Gems);
       Add(KkUi.Gap(8));
       Add(Coins);
       // Initial values are set without animation so the chips open at the current balance.
-      Gems.Set(WalletStore.Gems, animate: false);
-      Coins.Set(WalletStore.Coins, animate: false);
+      Gems.Set(WalletStore.Gems, roll: false);
+      Coins.Set(WalletStore.Coins, roll: false);
       // Subscribed at construction, before any attach. Attach removes and re-adds the handler to
       // avoid a double subscription, and detach unsubscribes.
       WalletStore.Changed += Repaint;
@@ -66,8 +66,8 @@ namespace Fenverel.Store
         _dirty = true;
         return;
       }
-      Gems.Set(WalletStore.Gems, animate: true);
-      Coins.Set(WalletStore.Coins, animate: true);
+      Gems.Set(WalletStore.Gems, roll: true);
+      Coins.Set(WalletStore.Coins, roll: true);
     }
 
     /// <summary>
@@ -180,7 +180,7 @@ namespace Fenverel.Store
         }, ease: Ease.Linear, startDelay: d).OnComplete(icon_, delegate (VisualElement el)
         {
           el.RemoveFromHierarchy();
-          if (n % 4 == 0) Feedback.Play(Cue.CoinLand);
+          if (n % 4 == 0) Feedback.Play(Cue.Coins);
         });
       }
       // Fires 0.05 after the latest disc's end time, removing the container with any remaining

@@ -43,8 +43,8 @@ namespace Fenverel.Store
             chip.style.flexShrink   = 0;
             chip.Add(Fenverel.Core.UI.Kk.Text(Loc.Tr("subscriptions.presets.button"), 12f, KkFont.BodyBold,
                 KkColors.Gold300, TextAnchor.MiddleCenter, false));
-            // A new sheet is built on every tap, and the Cue.Tap cue accompanies it.
-            chip.Tap(() => FenverelApp.Instance.Router.Open(new PresetsSheet(kind, current, apply)), Cue.Tap);
+            // A new sheet is built on every tap, and the Cue.UiTap cue accompanies it.
+            chip.Tap(() => FenverelApp.Instance.Router.Open(new PresetsSheet(kind, current, apply)), Cue.UiTap);
             return chip;
         }
     }

@@ -355,7 +355,7 @@ namespace Fenverel.Store
             card.style.alignItems = Align.Stretch;
 
             card.Add(Kk.Text(T("subscriptions.stats.locked_title"), 12.5f,
-                KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleRight, true));
+                KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleRight, true));
             card.Add(Kk.Text(T("subscriptions.stats.locked_body"), 10.5f,
                 KkFont.Body, KkColors.TextSecondary, TextAnchor.UpperRight, true));
             // The whole card is the tap target; it passes the router and the source tag stats to
@@ -396,7 +396,7 @@ namespace Fenverel.Store
             if (CanLoadMore)
             {
                 Label more = Kk.Text(T(_loadingMore ? "subscriptions.loading" : "subscriptions.stats.more"),
-                    11.5f, KkFont.Bold, KkColors.Gold300);
+                    11.5f, KkFont.BodyBold, KkColors.Gold300);
                 more.name = "history-more";
                 more.style.height = 32;
                 Kk.Tap(more, LoadMore);
@@ -459,7 +459,7 @@ namespace Fenverel.Store
 
         static VisualElement Heading(string text)
         {
-            Label head = Kk.Text(text, 13f, KkFont.Bold,
+            Label head = Kk.Text(text, 13f, KkFont.BodyBold,
                 KkColors.Gold300, TextAnchor.MiddleRight, true);
             head.style.marginBottom = 4;
             head.style.flexShrink = 0;
@@ -476,7 +476,7 @@ namespace Fenverel.Store
             line.style.marginBottom = 3;
             line.style.flexShrink = 0;
 
-            Label v = Kk.Text(value, Gap, KkFont.Bold, KkColors.TextPrimary,
+            Label v = Kk.Text(value, Gap, KkFont.BodyBold, KkColors.TextPrimary,
                 TextAnchor.UpperLeft, false);
             // A value containing any character the Arabic pattern matches is laid out right to
             // left, and every other value left to right.

@@ -69,7 +69,7 @@ namespace Fenverel.Store
             titleRow.style.alignSelf = Align.Center;
             titleRow.Add(VipLook.Crown(28f));
             titleRow.Add(KkUi.Gap(8f, 0f));
-            var confirmTitle = Kk.Text(Loc.Tr("subscriptions.confirm_title"), 21f, KkFont.Heavy, VipLook.FoilMid, TextAnchor.MiddleCenter);
+            var confirmTitle = Kk.Text(Loc.Tr("subscriptions.confirm_title"), 21f, KkFont.BodyHeavy, VipLook.FoilMid, TextAnchor.MiddleCenter);
             confirmTitle.style.maxWidth = 340f;
             confirmTitle.style.height = 28f;
             Kk.Fit(confirmTitle, 12f);
@@ -83,7 +83,7 @@ namespace Fenverel.Store
             box.Add(KkUi.Gap(0f, 4f));
             box.Add(Line("subscriptions.confirm_price", SubscriptionFormat.Price(_plan), VipLook.FoilMid));
             box.Add(KkUi.Gap(0f, 8f));
-            box.Add(Kk.Text(Loc.Tr("subscriptions.perks_now"), 12f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight));
+            box.Add(Kk.Text(Loc.Tr("subscriptions.perks_now"), 12f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
             box.Add(KkUi.Gap(0f, 4f));
             // The perk list scrolls inside a fixed height instead of growing the sheet.
             var perks = new ScrollView(ScrollViewMode.Vertical);
@@ -101,9 +101,9 @@ namespace Fenverel.Store
                 var row = StoreUi.ReadingRow(0f);
                 row.style.alignItems = Align.FlexStart;
                 row.style.marginBottom = 3f;
-                row.Add(Kk.Text("✓", 12f, KkFont.Bold, VipLook.FoilMid, TextAnchor.MiddleRight));
+                row.Add(Kk.Text("✓", 12f, KkFont.BodyBold, VipLook.FoilMid, TextAnchor.MiddleRight));
                 row.Add(KkUi.Gap(6f, 0f));
-                row.Add(StoreUi.Paragraph(VipPerks.Title(def.Key), 12f, 360f, KkFont.Medium, KkColors.TextPrimary, TextAnchor.UpperRight));
+                row.Add(StoreUi.Paragraph(VipPerks.Title(def.Key), 12f, 360f, KkFont.BodyMedium, KkColors.TextPrimary, TextAnchor.UpperRight));
                 perks.Add(row);
             }
             box.Add(perks);
@@ -111,7 +111,7 @@ namespace Fenverel.Store
             // Iap.Enabled chooses the store caption over the demo one; when _extends is set, the
             // extend note is appended after a middle dot.
             string legal = Loc.Tr(Iap.Enabled ? "subscriptions.iap_caption" : "subscriptions.demo_caption");
-            var demo = Kk.Text(_extends ? legal + " · " + Loc.Tr("subscriptions.extend") : legal, 10f, KkFont.Medium, KkColors.Coral, TextAnchor.MiddleRight);
+            var demo = Kk.Text(_extends ? legal + " · " + Loc.Tr("subscriptions.extend") : legal, 10f, KkFont.BodyMedium, KkColors.Coral, TextAnchor.MiddleRight);
             demo.style.width = 380f;
             Kk.Fit(demo, 7f);
             box.Add(demo);
@@ -121,8 +121,8 @@ namespace Fenverel.Store
 
             var buttons = StoreUi.ReadingRow(0f);
             buttons.style.alignSelf = Align.Center;
-            _ok = new KkButton(Loc.Tr("subscriptions.confirm"), Confirm, ButtonStyle.Primary, 190f, 40f, 14f, 13f, KkFont.Medium, Cue.Ok);
-            _cancel = new KkButton(Loc.Tr("subscriptions.cancel"), () => Close(false), ButtonStyle.Secondary, 120f, 40f, 14f, 13f, KkFont.Medium, Cue.Back);
+            _ok = new KkButton(Loc.Tr("subscriptions.confirm"), Confirm, ButtonStyle.Primary, 190f, 40f, 14f, 13f, KkFont.BodyMedium, Cue.Confirm);
+            _cancel = new KkButton(Loc.Tr("subscriptions.cancel"), () => Close(false), ButtonStyle.Secondary, 120f, 40f, 14f, 13f, KkFont.BodyMedium, Cue.UiBack);
             buttons.Add(_ok); buttons.Add(KkUi.Gap(10f, 0f)); buttons.Add(_cancel);
             box.Add(buttons);
         }
@@ -135,9 +135,9 @@ namespace Fenverel.Store
         {
             var row = StoreUi.ReadingRow(22f);
 
-            row.Add(Kk.Text(Loc.Tr(labelKey), 12f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight));
+            row.Add(Kk.Text(Loc.Tr(labelKey), 12f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
             row.Add(KkUi.Gap(8f, 0f));
-            var value2 = Kk.Text(value, 15f, KkFont.Bold, color, TextAnchor.MiddleRight);
+            var value2 = Kk.Text(value, 15f, KkFont.BodyBold, color, TextAnchor.MiddleRight);
             value2.style.maxWidth = 300f;
             Kk.Fit(value2, 9f);
             row.Add(value2);

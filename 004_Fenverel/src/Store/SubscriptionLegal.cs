@@ -50,7 +50,7 @@ namespace Fenverel.Store
             // Terms and privacy sit on either side of a middle dot, and the terms target is chosen
             // for the running platform.
             row.Add(Link("legal-terms", "vip.legal.terms", TermsUrl(Application.platform), size, height));
-            row.Add(Kk.Text("·", size, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight, false));
+            row.Add(Kk.Text("·", size, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight, false));
             row.Add(Link("legal-privacy", "vip.legal.privacy", Privacy, size, height));
             return row;
         }
@@ -97,7 +97,7 @@ namespace Fenverel.Store
             // hit area, not just the glyphs.
             link.pickingMode = PickingMode.Position;
 
-            Label label = Kk.Text(text, size, KkFont.Bold, VipLook.FoilMid, TextAnchor.MiddleRight, false);
+            Label label = Kk.Text(text, size, KkFont.BodyBold, VipLook.FoilMid, TextAnchor.MiddleRight, false);
             label.pickingMode = PickingMode.Ignore;
             // The underline is a 1-unit bottom border in the same gold at 60% alpha.
             label.style.borderBottomWidth = 1f;

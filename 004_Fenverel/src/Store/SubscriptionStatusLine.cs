@@ -37,12 +37,12 @@ namespace Fenverel.Store
             _badgeSlot = Kk.Box("badge");
             Add(_badgeSlot);
 
-            _line = Kk.Text("", 10f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            _line = Kk.Text("", 10f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             _line.style.width = width;
             _line.style.height = 15f;
             Kk.Fit(_line, 6f);
             // The handler itself checks for tone 2, so only the expiry warning opens the plans.
-            Kk.Tap(_line, () => { if (_tone == 2) _openPlans?.Invoke(); }, Cue.Tap);
+            Kk.Tap(_line, () => { if (_tone == 2) _openPlans?.Invoke(); }, Cue.UiTap);
             Add(_line);
 
             RegisterCallback<AttachToPanelEvent>(_ =>

@@ -38,7 +38,7 @@ namespace Fenverel.Store
             KkUi.Place(_view, 44f, 62f, 756f, 318f, 844f);
             Root.Add(_view);
             // The header is added after the view, so it comes later among Root's children.
-            StoreHeader("subscriptions.title", back: true);
+            StoreHeader("subscriptions.title", chips: true);
         }
 
         public override void OnEnter()

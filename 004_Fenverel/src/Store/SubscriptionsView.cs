@@ -337,7 +337,7 @@ public sealed class SubscriptionsView : VisualElement {
       glass.Add(icon);
       glass.Add(KkUi.Gap(0, 6));
     }
-    var msg = Kk.Text(VipText.T(key), 13, KkFont.Medium, KkColors.TextSecondary,
+    var msg = Kk.Text(VipText.T(key), 13, KkFont.BodyMedium, KkColors.TextSecondary,
       TextAnchor.MiddleCenter, true);
     msg.style.width = 380;
     glass.Add(msg);
@@ -353,7 +353,7 @@ public sealed class SubscriptionsView : VisualElement {
       glass.Add(KkUi.Gap(0, CardGap));
       // Retry reruns Reload, which shows the loading message again because the state is not Ready.
       glass.Add(new KkButton(VipText.T("subscriptions.retry"), Reload, ButtonStyle.Secondary,
-        150, 36, 14, 13, KkFont.Medium, Cue.Tap));
+        150, 36, 14, 13, KkFont.BodyMedium, Cue.UiTap));
     }
     return glass;
   }
@@ -422,7 +422,7 @@ public sealed class SubscriptionsView : VisualElement {
     else {
       // Without the artwork the word is drawn as text, forced left-to-right so it does not flip in
       // right-to-left languages.
-      var text = Kk.Text("VIP", h * 0.8f, KkFont.Comedy, PriceGold, TextAnchor.MiddleCenter);
+      var text = Kk.Text("VIP", h * 0.8f, KkFont.Comic, PriceGold, TextAnchor.MiddleCenter);
       text.languageDirection = LanguageDirection.LTR;
       word = text;
     }
@@ -439,7 +439,7 @@ public sealed class SubscriptionsView : VisualElement {
     // A lapsed member gets the come-back line and an ended pill; anyone else gets the tagline and
     // the perk count.
     var line = Kk.Text(VipText.T(ended ? "vippay.back" : "vippay.tagline"), Tall ? 15f : 12.5f,
-      KkFont.Bold, Cream, TextAnchor.MiddleCenter);
+      KkFont.BodyBold, Cream, TextAnchor.MiddleCenter);
     line.name = "hero-line";
     line.style.width = w; line.style.height = Tall ? 21 : 17; Kk.Fit(line, 8f);
     col.Add(line);
@@ -462,7 +462,7 @@ public sealed class SubscriptionsView : VisualElement {
     pill.style.justifyContent = Justify.Center;
     pill.style.alignItems = Align.Center;
     pill.style.paddingLeft = pill.style.paddingRight = Tall ? 22 : 16;
-    var copy = Kk.Text(text, Tall ? 12.5f : 10.5f, KkFont.Bold,
+    var copy = Kk.Text(text, Tall ? 12.5f : 10.5f, KkFont.BodyBold,
       KkColors.Hex(0xFFE6B3), TextAnchor.MiddleCenter);
     copy.style.height = h; copy.style.maxWidth = maxW - 40; Kk.Fit(copy, 7f);
     pill.Add(copy);
@@ -473,7 +473,7 @@ public sealed class SubscriptionsView : VisualElement {
   void PaintMember(VisualElement col, SubscriptionStatus s, float w) {
     col.Add(Word());
     string left = Left(s, out bool lastDay);
-    var line = Kk.Text(left, Tall ? 15f : 12.5f, KkFont.Bold,
+    var line = Kk.Text(left, Tall ? 15f : 12.5f, KkFont.BodyBold,
       lastDay ? KkColors.Coral : Cream, TextAnchor.MiddleCenter);
     line.name = "hero-line";
     line.style.width = w; line.style.height = Tall ? 22 : 17; Kk.Fit(line, 8f);
@@ -553,14 +553,14 @@ public sealed class SubscriptionsView : VisualElement {
     col.style.paddingTop = tall ? 12 : 9;
     tile.Add(col);
 
-    var word = Kk.Text(VipText.T($"vippay.{key}"), tall ? 14.5f : 12.5f, KkFont.Bold,
+    var word = Kk.Text(VipText.T($"vippay.{key}"), tall ? 14.5f : 12.5f, KkFont.BodyBold,
       Cream, TextAnchor.MiddleCenter);
     word.style.width = w - CardGap; word.style.height = tall ? 18 : 15;
     Kk.Fit(word, 8f);
     col.Add(word);
 
     var price = StoreUi.PriceLabel(VipText.Riyal(SubscriptionFormat.Price(plan)), tall ? 19 : 16,
-      KkFont.Bold, PriceGold);
+      KkFont.BodyBold, PriceGold);
     price.name = "price";
     price.style.unityTextAlign = TextAnchor.MiddleCenter;
     price.style.maxWidth = w - 2 * 6f;
@@ -578,19 +578,19 @@ public sealed class SubscriptionsView : VisualElement {
     // instead.
     if (SubscriptionFormat.Saved(_catalog, plan, out string saved, out int percent)) {
       var earns = Kk.Text(VipText.T("vippay.saved", VipText.Riyal(saved)), tall ? 10.5f : 9f,
-        KkFont.Medium, Cream, TextAnchor.MiddleCenter);
+        KkFont.BodyMedium, Cream, TextAnchor.MiddleCenter);
       earns.name = "saved"; earns.style.width = w - 8; earns.style.height = tall ? 14 : 12;
       Kk.Fit(earns, 6.5f);
       col.Add(earns);
       // The percent is formatted with invariant culture and kept left-to-right so digits and sign
       // stay together in any locale.
-      var off = Kk.Text(percent.ToString(CultureInfo.InvariantCulture) + "%", tall ? 14f : 11.5f, KkFont.Comedy,
+      var off = Kk.Text(percent.ToString(CultureInfo.InvariantCulture) + "%", tall ? 14f : 11.5f, KkFont.Comic,
         PriceGold, TextAnchor.MiddleCenter);
       off.name = "percent"; off.languageDirection = LanguageDirection.LTR;
       off.style.height = tall ? 17 : 14;
       col.Add(off);
     } else {
-      var days = Kk.Text(VipText.T($"vippay.one_{key}"), tall ? 12 : 10, KkFont.Medium,
+      var days = Kk.Text(VipText.T($"vippay.one_{key}"), tall ? 12 : 10, KkFont.BodyMedium,
         Mauve, TextAnchor.MiddleCenter);
       days.name = "duration";
       days.style.width = w - 8; days.style.height = tall ? 26 : 20; Kk.Fit(days, 7f);
@@ -617,7 +617,7 @@ public sealed class SubscriptionsView : VisualElement {
     if (selected) tile.Add(Check(w, h));
 
     // A tap only selects; buying goes through the CTA.
-    Kk.Tap(tile, () => Select(plan.Id), Cue.Tick);
+    Kk.Tap(tile, () => Select(plan.Id), Cue.UiToggle);
     return tile;
   }
 
@@ -643,7 +643,7 @@ public sealed class SubscriptionsView : VisualElement {
       badge.Add(KkUi.Icon(icon, h * 0.62f));
       badge.Add(KkUi.Gap(4, 0));
     }
-    var label = Kk.Text(text, Tall ? 10.5f : 9f, KkFont.Bold,
+    var label = Kk.Text(text, Tall ? 10.5f : 9f, KkFont.BodyBold,
       gold ? VipLook.Ink : KkColors.TextInverse, TextAnchor.MiddleCenter);
     label.style.height = h; label.style.maxWidth = w - 18 - LinksH; Kk.Fit(label, 6f);
     badge.Add(label);
@@ -662,7 +662,7 @@ public sealed class SubscriptionsView : VisualElement {
     check.style.top = h - d / 2f + 1f;
     check.style.left = (w - d) / 2f;
     check.style.justifyContent = Justify.Center;
-    var glyph = Kk.Text("✓", d * 0.62f, KkFont.Bold,
+    var glyph = Kk.Text("✓", d * 0.62f, KkFont.BodyBold,
       VipLook.Ink, TextAnchor.MiddleCenter);
     glyph.style.height = d; check.Add(glyph);
     if (!KkMotion.Reduced) KkMotion.Pop(check, 0.05f, 0.4f, 0.32f);
@@ -735,7 +735,7 @@ public sealed class SubscriptionsView : VisualElement {
     crown.style.marginTop = -3f;
     row.Add(crown);
     row.Add(KkUi.Gap(8, 0));
-    var label = Kk.Text(text, fontSize, KkFont.Bold,
+    var label = Kk.Text(text, fontSize, KkFont.BodyBold,
       KkColors.Hex(0x1E0C03), TextAnchor.MiddleCenter);
     label.name = "label";
     label.style.flexShrink = 1f;
@@ -751,7 +751,7 @@ public sealed class SubscriptionsView : VisualElement {
       return box;
     }
     VipLook.Shine(face, r, 2.8f, 0.8f, 0.7f);
-    Kk.Tap(box, onTap, Cue.Purchase);
+    Kk.Tap(box, onTap, Cue.Reward);
     return box;
   }
 
@@ -767,7 +767,7 @@ public sealed class SubscriptionsView : VisualElement {
     // purchases have their own captions.
     var caption = Kk.Text(
       VipText.T(!canBuy ? "vippay.not_available" : Iap.Enabled ? "vippay.caption" : "vippay.demo_caption"),
-      9.5f, KkFont.Medium, canBuy ? KkColors.Hex(0xD8C6CC) : KkColors.Coral,
+      9.5f, KkFont.BodyMedium, canBuy ? KkColors.Hex(0xD8C6CC) : KkColors.Coral,
       TextAnchor.MiddleCenter);
     caption.name = "caption"; caption.style.width = w; caption.style.height = CaptionH;
     Kk.Fit(caption, 6f);

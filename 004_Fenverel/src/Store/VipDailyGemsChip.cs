@@ -76,7 +76,7 @@ namespace Fenverel.Store
             locked.Add(KkUi.Icon("gem", _h * .56f));
             locked.Add(KkUi.Gap(4, 0));
 
-            var text = Kk.Text(Loc.Tr("vip.daily.locked_short", VipDailyGems.Gems), _h * .4f, KkFont.Medium, VipLook.FoilMid, TextAnchor.MiddleRight, false);
+            var text = Kk.Text(Loc.Tr("vip.daily.locked_short", VipDailyGems.Gems), _h * .4f, KkFont.BodyMedium, VipLook.FoilMid, TextAnchor.MiddleRight, false);
             text.style.flexShrink = 1;
             // Leaves room for the icons, gaps and padding: for a 160 by 30 chip, the text may take
             // at most 160 - 30 - 30 = 100.
@@ -84,7 +84,7 @@ namespace Fenverel.Store
             Kk.Fit(text, 7);
             locked.Add(text);
 
-            if (_onLocked != null) Kk.Tap(locked, _onLocked, Cue.Tap);
+            if (_onLocked != null) Kk.Tap(locked, _onLocked, Cue.UiTap);
             Add(locked);
         }
 
@@ -97,7 +97,7 @@ namespace Fenverel.Store
             _busy = false;
             // If the chip was detached during the await, it plays no cue and does not repaint.
             if (panel == null) return;
-            Feedback.Play(outcome == VipGemsClaim.Granted ? Cue.Success : Cue.Error);
+            Feedback.Play(outcome == VipGemsClaim.Granted ? Cue.Confirm : Cue.InvalidInput);
             Paint();
         }
     }

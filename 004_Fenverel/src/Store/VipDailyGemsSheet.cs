@@ -39,17 +39,17 @@ namespace Fenverel.Store
             heading.Add(Kk.Text(Loc.Tr("vip.card.title"), 17, KkFont.Comic, VipLook.FoilMid, TextAnchor.MiddleRight, false));
             card.Add(heading);
 
-            var close = new KkIconButton("close", 13, () => Close(), 28, 14, Cue.Cancel);
+            var close = new KkIconButton("close", 13, () => Close(), 28, 14, Cue.UiBack);
             KkUi.PlaceLeft(close, 12, 14);
             card.Add(close);
 
             // Spans 20 to 400 of the 420-wide card, leaving 20 on each side. Its third argument is
             // null, and its callback ignores what it receives and only plays the gem cue.
-            var gems = new VipDailyGemsCard(380, 60, null, at => Feedback.Play(Cue.Gem));
+            var gems = new VipDailyGemsCard(380, 60, null, at => Feedback.Play(Cue.Coins));
             Kk.Abs(gems, 20, 58, 380, 60);
             card.Add(gems);
 
-            var all = Kk.Text(Loc.Tr("vip.see_all"), 12, KkFont.Medium, VipLook.FoilMid, TextAnchor.MiddleCenter, false);
+            var all = Kk.Text(Loc.Tr("vip.see_all"), 12, KkFont.BodyMedium, VipLook.FoilMid, TextAnchor.MiddleCenter, false);
             // A width of 200 placed at 110 centres the link on 210, half of W.
             Kk.Abs(all, 110, 132, 200, 28);
             all.pickingMode = PickingMode.Position;
@@ -58,7 +58,7 @@ namespace Fenverel.Store
                 var router = Router;
                 Close();
                 Vip.OpenPlans(router, "daily_gems");
-            }, Cue.Tap);
+            }, Cue.UiTap);
             card.Add(all);
         }
     }

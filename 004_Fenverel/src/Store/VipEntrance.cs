@@ -95,7 +95,7 @@ namespace Fenverel.Store
                     KkColors.Hex(0x2A1408, 0.96f),
                     KkColors.WithAlpha(VipLook.CardTop, 0f)
                 }, new[] { 0f, 0.3f, 0.7f, 1f });
-            Abs(band, 0f, bandY, width, BandH);
+            Kk.Abs(band, 0f, bandY, width, BandH);
             band.style.transformOrigin = new StyleTransformOrigin(
                 new TransformOrigin(Length.Percent(50), Length.Percent(50)));
             host.Add(band);
@@ -106,7 +106,7 @@ namespace Fenverel.Store
                 var edge = new KkBox(Color.clear, Color.clear, 0f, 0f, false)
                     .Stops(new[] { KkColors.WithAlpha(VipLook.FoilLow, 0f), VipLook.FoilTop, KkColors.WithAlpha(VipLook.FoilLow, 0f) },
                            new[] { 0f, 0.5f, 1f });
-                Abs(edge, 0f, 0f, width, 1.5f);
+                Kk.Abs(edge, 0f, 0f, width, 1.5f);
                 edge.style.top = y - bandY;
                 band.Add(edge);
             }
@@ -118,7 +118,7 @@ namespace Fenverel.Store
             var content = Box("content");
             content.pickingMode = PickingMode.Ignore;
             // The 110-tall content starts 18 above the band, so the crown and rays overhang it.
-            Abs(content, (width - contentW) / 2f, bandY - 18f, contentW, 110f);
+            Kk.Abs(content, (width - contentW) / 2f, bandY - 18f, contentW, 110f);
             KkUi.FigmaRow(content);
             content.style.alignItems = Align.Center;
             content.style.justifyContent = Justify.Center;
@@ -130,7 +130,7 @@ namespace Fenverel.Store
             crownBox.style.flexShrink = 0;
             crownBox.Add(VipLook.SpinningRays(42f, 42f, 150f, 10f));
             var crown = VipLook.Crown(56f);
-            Abs(crown, 14f, 12f, 56f, 56f);
+            Kk.Abs(crown, 14f, 12f, 56f, 56f);
             crownBox.Add(crown);
             content.Add(crownBox);
             content.Add(KkUi.Gap(10f));
@@ -138,11 +138,11 @@ namespace Fenverel.Store
             var column = KkUi.Column(Align.FlexEnd);
             column.style.alignItems = KkUi.End;
             var nameLabel = Text(string.IsNullOrEmpty(name) ? Loc.Tr("vip.member") : name,
-                                 24f, KkFont.Black, VipLook.FoilMid, TextAnchor.MiddleRight);
+                                 24f, KkFont.BodyBlack, VipLook.FoilMid, TextAnchor.MiddleRight);
             nameLabel.style.height = 32f;
             // Leaves about 100 pixels of the row for the crown box and gap.
             nameLabel.style.maxWidth = contentW - 100f;
-            Fit(nameLabel, 12f);
+            Kk.Fit(nameLabel, 12f);
             VipLook.Name(nameLabel, true);
             column.Add(nameLabel);
 
@@ -150,12 +150,12 @@ namespace Fenverel.Store
             KkUi.FigmaRow(tagRow);
             tagRow.Add(VipLook.Badge(15f));
             tagRow.Add(KkUi.Gap(6f));
-            tagRow.Add(Text(Loc.Tr("vip.entrance.arrived"), 12f, KkFont.Medium,
+            tagRow.Add(Text(Loc.Tr("vip.entrance.arrived"), 12f, KkFont.BodyMedium,
                             KkColors.Hex(0xFFF4D6), TextAnchor.MiddleRight));
             column.Add(tagRow);
             content.Add(column);
 
-            Feedback.Play(Cue.Fanfare);
+            Feedback.Play(Cue.Reward);
 
             // Slides in from the reading side and leaves the other way.
             float dir = Loc.IsRtl ? 1f : -1f;
@@ -206,7 +206,7 @@ namespace Fenverel.Store
                 float size = 9f + i % 3 * 4f;
                 var spark = KkUi.Icon("sparkle", size);
                 spark.pickingMode = PickingMode.Ignore;
-                Abs(spark, at.x - size / 2f, at.y - size / 2f, size, size);
+                Kk.Abs(spark, at.x - size / 2f, at.y - size / 2f, size, size);
                 spark.style.opacity = 0f;
                 holder.Add(spark);
 

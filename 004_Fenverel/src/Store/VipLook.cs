@@ -69,7 +69,7 @@ namespace Fenverel.Store
             badge.Add(KkUi.Gap(height * 0.14f));
 
             // Latin "VIP" reads in every language, so it stays left-to-right.
-            var mark = Text("VIP", height * 0.62f, KkFont.Wordmark, Ink, TextAnchor.MiddleCenter);
+            var mark = Text("VIP", height * 0.62f, KkFont.Title, Ink, TextAnchor.MiddleCenter);
             mark.languageDirection = LanguageDirection.LTR;
             mark.style.height = height;
             badge.Add(mark);
@@ -183,7 +183,7 @@ namespace Fenverel.Store
             var rays = Rays();
             // Places a size-by-size square centred on (cx, cy); the entrance passes 42, 42 and
             // 150, so the square starts at -33, -33 and spills past its 84-pixel box.
-            Abs(rays, cx - size / 2f, cy - size / 2f, size, size);
+            Kk.Abs(rays, cx - size / 2f, cy - size / 2f, size, size);
             // A centred origin makes the rotation spin the rays in place rather than around a
             // corner.
             rays.style.transformOrigin = new StyleTransformOrigin(
@@ -261,14 +261,14 @@ namespace Fenverel.Store
             row.style.paddingLeft = row.style.paddingRight = 5f * 2; // button padding 10px
             row.Add(Crown(height * 0.48f, flat: true));
             row.Add(KkUi.Gap(6f));                      // gap = 6px
-            var label = Text(text, fontSize, KkFont.Bold, Ink, TextAnchor.MiddleCenter);
+            var label = Text(text, fontSize, KkFont.BodyBold, Ink, TextAnchor.MiddleCenter);
             label.name = "label";
             label.style.flexShrink = 1;
             // Keeps room for the crown and padding: with width 200 and height 44 the label may
             // take at most 200 − 21.12 − 30 = 148.88.
             label.style.maxWidth = width - height * 0.48f - 30;
             label.style.height = height;
-            Fit(label, 8f);
+            Kk.Fit(label, 8f);
             row.Add(label);
             cta.Add(row);
 
@@ -276,7 +276,7 @@ namespace Fenverel.Store
             if (onTap == null) { cta.style.opacity = 0.45f; return cta; }
             Shine(foil, height / 2.6f, 2.8f, 0.8f, 0.7f);
             // Only enabled buttons get the shine and the tap with its sound cue.
-            cta.Tap(onTap, Cue.Tap);
+            cta.Tap(onTap, Cue.UiTap);
             return cta;
         }
 

@@ -99,7 +99,7 @@ namespace Fenverel.Store
             c.style.alignItems = KkUi.End;
             Add(_sv);
 
-            var title = Kk.Text(VipText.T("subscriptions.perks_title"), 17f, KkFont.Bold, KkColors.TextPrimary);
+            var title = Kk.Text(VipText.T("subscriptions.perks_title"), 17f, KkFont.BodyBold, KkColors.TextPrimary);
             title.style.height = 24f;
             title.style.width = _inner;
             Kk.Fit(title, 10f);
@@ -108,7 +108,7 @@ namespace Fenverel.Store
 
             // The daily gems card, always shown first.
             var gem = new VipDailyGemsCard(_inner, _inner < 360 ? 64 : 54, null,
-                _ => Feedback.Play(Cue.Locked))
+                _ => Feedback.Play(Cue.Blocked))
             {
                 PlainText = true
             };
@@ -134,7 +134,7 @@ namespace Fenverel.Store
             c.Add(KkUi.Gap(0, 10f));
             c.Add(Fairness());
             c.Add(KkUi.Gap(0, 8f));
-            c.Add(StoreUi.Paragraph(VipText.T("vip.terms"), 9.5f, _inner, KkFont.Regular, KkColors.TextSecondary));
+            c.Add(StoreUi.Paragraph(VipText.T("vip.terms"), 9.5f, _inner, KkFont.Body, KkColors.TextSecondary));
 
             // Returns at its first await, so the reward row is painted later, if at all.
             LoadReward();
@@ -215,7 +215,7 @@ namespace Fenverel.Store
             rule.style.height = Pad;
             head.Add(rule);
             head.Add(KkUi.Gap(6f, 0));
-            head.Add(Kk.Text(VipText.T(VipPerks.GroupKey(g)), 13f, KkFont.Semi, VipLook.FoilMid));
+            head.Add(Kk.Text(VipText.T(VipPerks.GroupKey(g)), 13f, KkFont.BodySemiBold, VipLook.FoilMid));
             head.Add(KkUi.Gap(6f, 0));
             var count = Kk.Solid(KkColors.WithAlpha(VipLook.FoilLow, 0.20f), 8f);
             count.style.height = 16f;
@@ -223,7 +223,7 @@ namespace Fenverel.Store
             count.style.justifyContent = Justify.Center;
             // Invariant culture keeps the perk count's digits the same in every locale.
             count.Add(Kk.Text(perks.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                9.5f, KkFont.NumericBold, VipLook.FoilMid, TextAnchor.MiddleCenter));
+                9.5f, KkFont.NumberBold, VipLook.FoilMid, TextAnchor.MiddleCenter));
             head.Add(count);
             c.Add(head);
             c.Add(KkUi.Gap(0, 6f));
@@ -301,8 +301,8 @@ namespace Fenverel.Store
             tl.style.justifyContent = Justify.SpaceBetween;
             // Read once at build time. OnCatalogue updates the tag and title width later.
             bool avail = VipPerks.Available(p.Key);
-            var title = Kk.Text(VipText.Plain(VipPerks.Title(p.Key)), 11.5f, KkFont.Semi,
-                focus ? VipLook.FoilMid : KkColors.TextPrimary, TextAnchor.UpperRight, fit: true);
+            var title = Kk.Text(VipText.Plain(VipPerks.Title(p.Key)), 11.5f, KkFont.BodySemiBold,
+                focus ? VipLook.FoilMid : KkColors.TextPrimary, TextAnchor.UpperRight, wrap: true);
             title.name = "title";
             title.style.flexShrink = 1f;
             // Leave room for the "soon" tick when there is one; otherwise the
@@ -319,14 +319,14 @@ namespace Fenverel.Store
             soon.style.height = Pad;
             soon.style.paddingLeft = soon.style.paddingRight = 5f;
             soon.style.justifyContent = Justify.Center;
-            soon.Add(Kk.Text(VipText.T("vip.status.soon"), 8f, KkFont.Semi, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+            soon.Add(Kk.Text(VipText.T("vip.status.soon"), 8f, KkFont.BodySemiBold, KkColors.TextSecondary, TextAnchor.MiddleCenter));
             // Shown with a "soon" tick until the perk is available.
             Kk.Show(soon, !avail);
             tl.Add(soon);
             text.Add(tl);
 
-            var body = Kk.Text(VipText.Plain(VipPerks.Body(p.Key)), 9.5f, KkFont.Regular,
-                KkColors.TextSecondary, KkUi.End == Align.FlexEnd ? TextAnchor.UpperRight : TextAnchor.UpperLeft, fit: true);
+            var body = Kk.Text(VipText.Plain(VipPerks.Body(p.Key)), 9.5f, KkFont.Body,
+                KkColors.TextSecondary, KkUi.End == Align.FlexEnd ? TextAnchor.UpperRight : TextAnchor.UpperLeft, wrap: true);
             body.name = "body";
             body.style.width = textW;
             text.Add(body);
@@ -338,7 +338,7 @@ namespace Fenverel.Store
                 // The constructor uses this after the sections are built to scroll to and bounce
                 // the tile.
                 _focusTile = tile;
-                VipLook.Shine(tile, 12f, sweep: 2.4f, wait: 0.9f, angle: 0.35f);
+                VipLook.Shine(tile, 12f, every: 2.4f, delay: 0.9f, strength: 0.35f);
             }
             return tile;
         }
@@ -354,7 +354,7 @@ namespace Fenverel.Store
             wrap.style.width = _inner;
             wrap.style.overflow = Overflow.Hidden;
 
-            var ttl = Kk.Text(VipText.T("vip.compare.title"), 13f, KkFont.Semi, KkColors.TextPrimary);
+            var ttl = Kk.Text(VipText.T("vip.compare.title"), 13f, KkFont.BodySemiBold, KkColors.TextPrimary);
             ttl.style.height = 26f;
             ttl.style.paddingLeft = ttl.style.paddingRight = 10f;
             ttl.style.alignSelf = KkUi.End;
@@ -392,7 +392,7 @@ namespace Fenverel.Store
             row.style.height = header ? 24 : 26;
             if (striped) row.style.backgroundColor = KkColors.Faint(0.04f);
 
-            var f = Kk.Text(feature, header ? 9.5f : 10.5f, header ? KkFont.Semi : KkFont.Medium,
+            var f = Kk.Text(feature, header ? 9.5f : 10.5f, header ? KkFont.BodySemiBold : KkFont.BodyMedium,
                 header ? KkColors.TextSecondary : KkColors.TextPrimary);
             // The feature column takes what remains after the 64 free column, the 72 VIP column
             // and 20 more: 428 − 64 − 72 − 20 = 272.
@@ -402,7 +402,7 @@ namespace Fenverel.Store
             Kk.Fit(f, 7f);
             row.Add(f);
 
-            var fr = Kk.Text(free, header ? 9.5f : 11f, header ? KkFont.Semi : KkFont.Numeric,
+            var fr = Kk.Text(free, header ? 9.5f : 11f, header ? KkFont.BodySemiBold : KkFont.Number,
                 KkColors.TextSecondary, TextAnchor.MiddleCenter);
             fr.style.width = 64;
             fr.style.height = row.style.height;
@@ -415,7 +415,7 @@ namespace Fenverel.Store
             col.style.width = 72;
             col.style.height = row.style.height;
             col.style.justifyContent = Justify.Center;
-            var vv = Kk.Text(vip, header ? 10f : 11.5f, KkFont.NumericBold,
+            var vv = Kk.Text(vip, header ? 10f : 11.5f, KkFont.NumberBold,
                 header ? VipLook.Ink : VipLook.FoilMid, TextAnchor.MiddleCenter);
             vv.style.height = row.style.height;
             Kk.Fit(vv, 7f);
@@ -434,12 +434,12 @@ namespace Fenverel.Store
             box.style.width = _inner;
             StoreUi.Pad(box, 10f, 6f);
             box.style.alignItems = KkUi.End;
-            box.Add(Kk.Text(VipText.T("subscriptions.fairness_title"), 11.5f, KkFont.Semi));
+            box.Add(Kk.Text(VipText.T("subscriptions.fairness_title"), 11.5f, KkFont.BodySemiBold));
             // Paragraph width is _inner minus twice 10, the same 10 passed to StoreUi.Pad for this
             // box.
             box.Add(StoreUi.Paragraph(VipText.T("subscriptions.fairness"), 10.5f, _inner - 2 * 10));
             box.Add(StoreUi.Paragraph(VipText.T("subscriptions.no_rank"), 10.5f, _inner - 2 * 10,
-                KkFont.Medium, null));
+                KkFont.BodyMedium, null));
             return box;
         }
 
@@ -486,7 +486,7 @@ namespace Fenverel.Store
             copy.style.width = textW;
             copy.Add(StoreUi.Paragraph(VipText.T("subscriptions.reward.title"
                     , Fenverel.Core.Loc.Loc.Number(_reward.Coins), SubscriptionFormat.Days(_reward.PeriodDays)),
-                12f, textW, KkFont.Semi, VipLook.FoilMid));
+                12f, textW, KkFont.BodySemiBold, VipLook.FoilMid));
             // Not a subscriber gives the locked text, claimable gives ready, and a known next time
             // gives the next date. Otherwise the string is empty and no line is added.
             string detail = !_reward.Subscriber ? VipText.T("subscriptions.reward.locked")
@@ -497,7 +497,7 @@ namespace Fenverel.Store
             // Only the claimed note is shown in the success colour. Every other note uses the
             // warning colour.
             if (_note != null)
-                copy.Add(StoreUi.Paragraph(VipText.T(_note), 10f, textW, KkFont.Medium,
+                copy.Add(StoreUi.Paragraph(VipText.T(_note), 10f, textW, KkFont.BodyMedium,
                     _note == "subscriptions.reward.note_claimed" ? KkColors.StateSuccess : KkColors.StateWarning));
             row.Add(copy);
 
@@ -505,7 +505,7 @@ namespace Fenverel.Store
             if (_reward.Subscriber)
             {
                 var claim = new KkButton(VipText.T(_claiming ? "subscriptions.loading" : "subscriptions.reward.claim"),
-                    Claim, ButtonStyle.Primary, 96, 32, 12f, 12f, KkFont.Medium, Cue.Confirm);
+                    Claim, ButtonStyle.Primary, 96, 32, 12f, 12f, KkFont.BodyMedium, Cue.Confirm);
                 // Disabled while a claim is running or when the reward is not yet claimable.
                 claim.Enabled = !_claiming && _reward.CanClaim;
                 row.Add(claim);
@@ -572,7 +572,7 @@ namespace Fenverel.Store
             {
                 // On failure the wallet is released at once, because no coins will arrive.
                 chips?.Release();
-                Feedback.Play(Cue.Wrong);
+                Feedback.Play(Cue.InvalidInput);
                 // Re-check from the server: if two devices raced, the panel should say
                 // "already claimed" rather than letting a second tap look possible.
                 if (a.result == RewardClaim.NotDue || a.result == RewardClaim.SubscribeFirst)

@@ -44,11 +44,11 @@ namespace Fenverel.Store
             row.style.alignItems = Align.Center;
             row.style.justifyContent = Justify.Center;
 
-            var mark = VipLook.Crown(height * 0.62f, foil: false);
+            var mark = VipLook.Crown(height * 0.62f, flat: true);
             row.Add(mark);
             row.Add(KkUi.Gap(5, 0));
 
-            _label = Kk.Text(Loc.Tr("vip.pill"), height * 0.42f, KkFont.Bold, VipLook.FoilMid,
+            _label = Kk.Text(Loc.Tr("vip.pill"), height * 0.42f, KkFont.BodyBold, VipLook.FoilMid,
                 TextAnchor.MiddleCenter);
             // Forced left-to-right so the label lays out the same way in Arabic and English.
             _label.languageDirection = LanguageDirection.LTR;

@@ -54,7 +54,7 @@ namespace Fenverel.Store
             Kk.Fit(title, 11);
             card.Add(title);
 
-            var body = Kk.Text(Loc.Tr("vip.soft.body"), 12, KkFont.Game, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
+            var body = Kk.Text(Loc.Tr("vip.soft.body"), 12, KkFont.Title, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
             Kk.Abs(body, 30, 104, W - 60, 40);
             card.Add(body);
 
@@ -64,10 +64,10 @@ namespace Fenverel.Store
             Kk.Abs(cta, (W - 200) / 2, 152, 200, 42);
             card.Add(cta);
 
-            var later = Kk.Text(Loc.Tr("vip.later"), 11, KkFont.Huge, KkColors.TextSecondary, TextAnchor.MiddleCenter, false);
+            var later = Kk.Text(Loc.Tr("vip.later"), 11, KkFont.Title, KkColors.TextSecondary, TextAnchor.MiddleCenter, false);
             Kk.Abs(later, (W - 120) / 2, 200, 120, 24);
             later.pickingMode = PickingMode.Position;
-            Kk.Tap(later, () => Close(), Cue.Cancel);
+            Kk.Tap(later, () => Close(), Cue.UiBack);
             card.Add(later);
         }
 

@@ -115,7 +115,7 @@ namespace Fenverel.Store
             _card.Add(hero);
             hero.Add(VipLook.SpinningRays(88f, 112f, 250f, 18f));
 
-            var badge = new KkBox(KkColors.Hex(0x5A3416), KkColors.Hex(0x24100A), r: 46f)
+            var badge = new KkBox(KkColors.Hex(0x5A3416), KkColors.Hex(0x24100A), radius: 46f)
                 .Stroke(VipLook.FoilLow, 2f)
                 .Highlight(VipLook.FoilTop.WithAlpha(0.5f));
             badge.name = "perk-disc";
@@ -230,7 +230,7 @@ namespace Fenverel.Store
             row.Add(join);
             row.Add(KkUi.Gap(12f, 0f));
             // "Later" just closes the sheet, with the close sound cue.
-            var later = new KkButton(Loc.Tr("vip.later"), () => Close(), ButtonStyle.Ghost, 110f, 46f, 16f, 13f, KkFont.NunitoSemi, Cue.Close);
+            var later = new KkButton(Loc.Tr("vip.later"), () => Close(), ButtonStyle.Ghost, 110f, 46f, 16f, 13f, KkFont.NunitoSemi, Cue.PanelClose);
             row.Add(later);
             content.Add(row);
         }
@@ -438,7 +438,7 @@ namespace Fenverel.Store
             row.style.paddingLeft = row.style.paddingRight = 10f;
             card.Add(row);
 
-            var disc = new KkBox(KkColors.Hex(0x5A3416), KkColors.Hex(0x24100A), r: (_h - 14f) / 2f)
+            var disc = new KkBox(KkColors.Hex(0x5A3416), KkColors.Hex(0x24100A), radius: (_h - 14f) / 2f)
                 .Stroke(VipLook.FoilLow, 1.2f);
             disc.style.width = disc.style.height = _h - 14f;
             disc.style.flexShrink = 0f;
@@ -550,11 +550,11 @@ namespace Fenverel.Store
                     // say the same true thing "before first claim" says, and do not celebrate gems
                     // that did not move (verify-before-celebrate).
                     _note = "vip.daily.claimed";
-                    Feedback.Play(Cue.Invalid);
+                    Feedback.Play(Cue.InvalidInput);
                     break;
                 default:
                     _note = "vip.daily.failed";
-                    Feedback.Play(Cue.Invalid);
+                    Feedback.Play(Cue.InvalidInput);
                     break;
             }
             Paint();

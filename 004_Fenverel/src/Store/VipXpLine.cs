@@ -62,7 +62,7 @@ namespace Fenverel.Store
                 badge.style.paddingLeft = badge.style.paddingRight = 10;
                 badge.Add(VipLook.Crown(16, true));
                 badge.Add(KkUi.Gap(5, 0));
-                badge.Add(Kk.Text(Loc.Tr("vip.xp.double"), 12, KkFont.Medium, VipLook.Ink, TextAnchor.MiddleRight, false));
+                badge.Add(Kk.Text(Loc.Tr("vip.xp.double"), 12, KkFont.BodyMedium, VipLook.Ink, TextAnchor.MiddleRight, false));
                 Add(badge);
                 VipLook.Shine(badge, 12, 2.6f, .4f, .55f);
                 KkMotion.Pop(badge, .2f, .6f, .45f);
@@ -79,11 +79,11 @@ namespace Fenverel.Store
             teaser.style.paddingLeft = teaser.style.paddingRight = 10;
             teaser.Add(VipLook.Badge(15));
             teaser.Add(KkUi.Gap(6, 0));
-            teaser.Add(Kk.Text(Loc.Tr("vip.xp.teaser"), 11.5f, KkFont.Huge, KkColors.Hex(0xFFF4D6, 1), TextAnchor.MiddleRight, false));
+            teaser.Add(Kk.Text(Loc.Tr("vip.xp.teaser"), 11.5f, KkFont.Title, KkColors.Hex(0xFFF4D6, 1), TextAnchor.MiddleRight, false));
             teaser.Add(KkUi.Gap(6, 0));
-            teaser.Add(Kk.Text(Loc.Tr("vip.xp.teaser_cta"), 11, KkFont.Medium, VipLook.FoilMid, TextAnchor.MiddleRight, false));
+            teaser.Add(Kk.Text(Loc.Tr("vip.xp.teaser_cta"), 11, KkFont.BodyMedium, VipLook.FoilMid, TextAnchor.MiddleRight, false));
             teaser.pickingMode = PickingMode.Position;
-            Kk.Tap(teaser, () => Vip.Upsell(_router?.Invoke(), "double_xp"), Cue.Tap);
+            Kk.Tap(teaser, () => Vip.Upsell(_router?.Invoke(), "double_xp"), Cue.UiTap);
             Add(teaser);
             KkMotion.Enter(teaser, 1.1f, 8, .24f);
         }

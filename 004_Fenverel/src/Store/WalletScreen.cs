@@ -164,7 +164,7 @@ namespace Fenverel.Store
 
             // Starts at "0". The first PaintAmounts counts up from zero because the shown values
             // begin at -1.
-            var amount = StoreUi.Ltr("0", 28f, KkFont.Display,
+            var amount = StoreUi.Ltr("0", 28f, KkFont.Title,
                 gems ? KkColors.TextPrimary : KkColors.Gold300);
             amount.style.height = 38f;
             card.Add(amount);
@@ -214,7 +214,7 @@ namespace Fenverel.Store
             {
                 var icon = card.Q("icon");
                 if (icon != null) KkMotion.ScaleTo(icon, 1.35f, 1f, 0.40f);
-                Feedback.Play(Cue.Award);
+                Feedback.Play(Cue.Reward);
             }
         }
 

@@ -5,8 +5,6 @@
  * be copied there.
  */
 using UnityEngine;
-using Fenverel.Domain.Rules;
-using Fenverel.UI.View;
 
 namespace Fenverel.Table
 {

@@ -110,7 +110,7 @@ namespace Fenverel.Table
                 Kk.Abs(av, 24, 4, photo - 8, photo - 8);
                 holder.Add(av);
                 var tag = H.Glass(999); H.Pad(tag, 8, 3, 9, 4);
-                var nm = H.Text(seats[i].DisplayName, 11, KkFont.Bold, KkColors.TextPrimary);
+                var nm = H.Text(seats[i].DisplayName, 11, KkFont.BodyBold, KkColors.TextPrimary);
                 nm.style.fontSize = H.FitSize(seats[i].DisplayName, 11, 64, 7);
                 tag.Add(nm);
                 var tagWrap = H.CenterAt(ring, tag);
@@ -148,12 +148,12 @@ namespace Fenverel.Table
             _dealerTag.style.width = 42;
             H.Pad(_dealerTag, 0, 1, 0, 2);
             _dealerTag.style.position = Position.Absolute;
-            _dealerTag.Add(H.Text(H.T("game.dealer_tag"), 10, KkFont.Bold, KkColors.TextInverse));
+            _dealerTag.Add(H.Text(H.T("game.dealer_tag"), 10, KkFont.BodyBold, KkColors.TextInverse));
             // Stays hidden until Refresh finds the last stage, then moves under the dealer's card.
             Kk.Show(_dealerTag, false);
             content.Add(_dealerTag);
 
-            var title = Kk.Text(H.T("game.dealer_pick"), 26, KkFont.Heading, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
+            var title = Kk.Text(H.T("game.dealer_pick"), 26, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             Kk.Abs(title, 0, 252, 844, 40);
             title.style.textShadow = new TextShadow
                 { offset = new Vector2(0, 2), blurRadius = 8, color = new Color(0.07f, 0.02f, 0.05f, 0.5f) };
@@ -163,16 +163,16 @@ namespace Fenverel.Table
             var note = H.Glass(999, KkColors.GlassDark, KkColors.Gold500, 1.5f);
             H.Pad(note, 15, 5, 15, 6);
             note.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
-            note.Add(H.Text(H.T("game.dealer_rule"), 11, KkFont.Regular, KkColors.TextSecondary));
-            _dot = H.Text("·", 11, KkFont.Regular, KkColors.TextSecondary);
+            note.Add(H.Text(H.T("game.dealer_rule"), 11, KkFont.Body, KkColors.TextSecondary));
+            _dot = H.Text("·", 11, KkFont.Body, KkColors.TextSecondary);
             _dot.style.marginLeft = 6; _dot.style.marginRight = 6;
             Kk.Show(_dot, false);
             note.Add(_dot);
             _resultRow = H.Row();
             _resultRow.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
-            _result = H.Text("", 12, KkFont.Bold, KkColors.Gold300);
+            _result = H.Text("", 12, KkFont.BodyBold, KkColors.Gold300);
             _resultRow.Add(_result);
-            _glyph = H.Text("", 12, KkFont.Bold, KkColors.Gold300);
+            _glyph = H.Text("", 12, KkFont.BodyBold, KkColors.Gold300);
             _resultRow.Add(_glyph);
             note.Add(_resultRow);
             var pill = H.CenterAt(300, note);
@@ -294,7 +294,7 @@ namespace Fenverel.Table
                 Ease.InQuad, 1, CycleMode.Restart, delay);
             down.OnComplete(face, f =>
             {
-                Feedback.Play(Cue.DealerRevealCard);
+                Feedback.Play(Cue.BintReveal);
                 // The face opens over 0.18 s and swells up to 8% taller at the halfway point,
                 // since sin(π·0.5) = 1.
                 Tween.Custom(f, 0f, 1f, 0.18f,

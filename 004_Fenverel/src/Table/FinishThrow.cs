@@ -1,7 +1,7 @@
 /*
  * Picks the card to animate as the throw that ends a hand, and sets how long that throw lasts.
  * Card reads the events of the state after the move and finds the last seat whose hand declaration
- * is one of the four ending kinds. It returns that seat's last discard. Failing that, and only
+ * is an ending (Kan, Hand or Shofoh, of any tier). It returns that seat's last discard. Failing that, and only
  * with afterDeclare, it returns the discard pile's top card when that seat put it there.
  */
 using Fenverel.Core.UI;
@@ -23,8 +23,8 @@ public static class FinishThrow {
     public static float Seconds => KkMotion.Reduced ? Short : Full;
 
     static bool Ends(HandEnding e) =>
-        e == HandEnding.Rummy || e == HandEnding.Sevenfold ||
-        e == HandEnding.Shofoh || e == HandEnding.Timeout;
+        e == HandEnding.Kan || e == HandEnding.Hand || e == HandEnding.HandColor || e == HandEnding.HandSuit ||
+        e == HandEnding.Shofoh || e == HandEnding.ShofohColor || e == HandEnding.ShofohSuit;
 
     /// <summary>
     /// The card thrown to end the hand in `next`, or -1: the ending seat's
@@ -36,8 +36,8 @@ public static class FinishThrow {
             return -1;
         }
         // Only a finished or declared hand throws.
-        bool completed = next.Phase == TurnPhase.RoundScored ||
-            next.Phase == TurnPhase.MatchEnd || next.Phase == TurnPhase.Declare;
+        bool completed = next.Phase == TurnPhase.RoundOver ||
+            next.Phase == TurnPhase.MatchOver || next.Phase == TurnPhase.Greed;
         if (!completed) {
             return -1;
         }

@@ -38,7 +38,7 @@ namespace Fenverel.Table
             Root = Kk.Fill(Kk.Box("floor"));
             // Tapping the backdrop plays the close cue before closing, while the header close
             // button closes without a cue.
-            VisualElement scrim = H.Scrim(new Color(0.043f, 0.012f, 0.027f, 0.55f), () => { Feedback.Play(Cue.UiClose); _onClose(); });
+            VisualElement scrim = H.Scrim(new Color(0.043f, 0.012f, 0.027f, 0.55f), () => { Feedback.Play(Cue.PanelClose); _onClose(); });
             Root.Add(scrim);
             KkMotion.Opacity(scrim, 0f, 1f, 0.14f);
 
@@ -51,7 +51,7 @@ namespace Fenverel.Table
             header.style.alignSelf = Align.Stretch;
             header.style.justifyContent = Justify.SpaceBetween;
             header.Add(new KkIconButton("close", 16f, () => _onClose()));
-            header.Add(H.Text(H.T("game.floor_title"), 26f, KkFont.Display, KkColors.TextPrimary));
+            header.Add(H.Text(H.T("game.floor_title"), 26f, KkFont.Title, KkColors.TextPrimary));
             inner.Add(header);
             inner.Add(H.Gap(0f, 12f));
 
@@ -135,11 +135,11 @@ namespace Fenverel.Table
                 SeatProfile prof = SeatCast.At(n, seat);
                 tag.Add(H.Avatar(prof.Avatar, 40f));
                 tag.Add(H.Gap(0f, 4f));
-                tag.Add(H.Text(prof.DisplayName, 11f, KkFont.Ui, KkColors.TextPrimary));
+                tag.Add(H.Text(prof.DisplayName, 11f, KkFont.Body, KkColors.TextPrimary));
                 tag.Add(H.Gap(0f, 4f));
                 VisualElement scoreTag = H.Capsule(KkColors.Gold500);
                 H.Pad(scoreTag, 7f, 1f, 7f, 2f);
-                scoreTag.Add(H.Text(s.DescentValues[seat].ToString(), 11f, KkFont.UiBold, KkColors.TextInverse));
+                scoreTag.Add(H.Text(s.DescentValues[seat].ToString(), 11f, KkFont.BodyBold, KkColors.TextInverse));
                 tag.Add(scoreTag);
                 line.Add(tag);
                 _rows.Add(line);
@@ -156,7 +156,7 @@ namespace Fenverel.Table
                 hint.style.alignItems = Align.Center;
                 hint.style.marginTop = 8f;
                 H.Pad(hint, 10f, 4f, 10f, 5f);
-                hint.Add(H.Text(text, 12f, KkFont.UiMedium, KkColors.TextPrimary));
+                hint.Add(H.Text(text, 12f, KkFont.BodyMedium, KkColors.TextPrimary));
                 hint.Add(H.Gap(6f, 0f));
                 hint.Add(KkUi.Icon("info", 14f));
                 _hint.Add(hint);
@@ -213,7 +213,7 @@ namespace Fenverel.Table
             {
                 if (_c.PlayAids && !fits)
                 {
-                    Feedback.Play(Cue.Wrong);
+                    Feedback.Play(Cue.InvalidInput);
                     return;
                 }
                 // The panel closes only when the extension succeeds. A refused extension leaves it

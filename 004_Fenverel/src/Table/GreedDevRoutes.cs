@@ -39,7 +39,7 @@ namespace Fenverel.Table
             {
                 var s = TableDevRoutes.Simulate(
                     new FenverelConfig(seats), seed,
-                    p => p.Phase == TurnPhase.StealDecide && p.CurrentSeat == 0, out bool ok);
+                    p => p.Phase == TurnPhase.Greed && p.CurrentSeat == 0, out bool ok);
                 if (!ok) continue;
                 int t = s.GreedTargets.Count;
                 if (t >= seats - 2) return Open(seats, seed, s);

@@ -113,14 +113,14 @@ namespace Fenverel.Table
             var card = Panel(142f, Mathf.Max(4f, (390f - panelH) / 2f), PanelW, panelH);
             var surface = Surface(card);
             surface.style.alignItems = Align.Center;
-            Pad(surface, 20, 12, 20, 12);
+            H.Pad(surface, 20, 12, 20, 12);
 
-            var title = Kk.Text(T("game.greed_title"), 24f, KkFont.Demibold, TextPrimary);
+            var title = Kk.Text(T("game.greed_title"), 24f, KkFont.BodySemiBold, TextPrimary);
             title.style.width = Inner; title.style.height = 28f;
             surface.Add(title);
             surface.Add(Gap(0f, 2f));
             // overline: how greed works, with the bonus amount
-            var line = Kk.Text(T(g.ShofohSeat == null ? "report23.greed.line" : "report23.greed.line_shofoh", _amount), 13f, KkFont.Medium, TextSecondary);
+            var line = Kk.Text(T(g.ShofohSeat == null ? "report23.greed.line" : "report23.greed.line_shofoh", _amount), 13f, KkFont.BodyMedium, TextSecondary);
             line.style.width = Inner; line.style.height = 18f; Kk.Fit(line, 8f);
             surface.Add(line);
             surface.Add(Gap(0f, 4f));
@@ -128,11 +128,11 @@ namespace Fenverel.Table
             var linkRow = H.Row();
             linkRow.style.width = Inner; linkRow.style.height = 16f;
             linkRow.style.justifyContent = Justify.SpaceBetween;
-            var viewLink = Kk.Text(T("report23.greed.view_ledger"), 10.5f, KkFont.Medium, Gold300, TextAnchor.MiddleLeft);
+            var viewLink = Kk.Text(T("report23.greed.view_ledger"), 10.5f, KkFont.BodyMedium, Gold300, TextAnchor.MiddleLeft);
             viewLink.style.height = 16f; viewLink.style.paddingLeft = 4f; viewLink.style.paddingRight = 4f;
-            Kk.Tap(viewLink, OpenLedger, Cue.ToggleOn);
+            Kk.Tap(viewLink, OpenLedger, Cue.UiToggle);
             linkRow.Add(viewLink);
-            var before = Kk.Text(T("report23.greed.before_note"), 10f, KkFont.Regular, TextSecondary, TextAnchor.MiddleRight);
+            var before = Kk.Text(T("report23.greed.before_note"), 10f, KkFont.Body, TextSecondary, TextAnchor.MiddleRight);
             before.style.height = 16f; before.style.maxWidth = 400f; Kk.Fit(before, 7f);
             linkRow.Add(before);
             surface.Add(linkRow);
@@ -158,16 +158,16 @@ namespace Fenverel.Table
             }
             surface.Add(_scroll);
             surface.Add(Gap(0f, 6f));
-            _review = Kk.Text("", 11f, KkFont.Medium, TextSecondary);
+            _review = Kk.Text("", 11f, KkFont.BodyMedium, TextSecondary);
             _review.style.width = Inner; _review.style.height = 16f; Kk.Fit(_review, 7f);
             surface.Add(_review);
             surface.Add(Gap(0f, 6f));
 
             var actions = H.Row();
-            _waive = new KkButton(T("report23.greed.waive"), Waive, ButtonStyle.Ghost, 196f, RowH, 16f, 14f, KkFont.Semibold, Cue.Decline);
+            _waive = new KkButton(T("report23.greed.waive"), Waive, ButtonStyle.Ghost, 196f, RowH, 16f, 14f, KkFont.BodySemiBold, Cue.UiBack);
             actions.Add(_waive);
             actions.Add(Gap(12f, 0f));
-            _apply = new KkButton(T("report23.greed.confirm"), Apply, ButtonStyle.Primary, 232f, RowH, 16f, 15f, KkFont.Semibold, Cue.Ask);
+            _apply = new KkButton(T("report23.greed.confirm"), Apply, ButtonStyle.Primary, 232f, RowH, 16f, 15f, KkFont.BodySemiBold, Cue.UiTap);
             actions.Add(_apply);
             surface.Add(actions);
 
@@ -206,11 +206,11 @@ namespace Fenverel.Table
             head.style.paddingLeft = 10 + (Loc.IsRtl ? 8 : 0);
             head.style.paddingRight = 10 + (Loc.IsRtl ? 0 : 8);
             var secondary = KkColors.TextSecondary;
-            head.Add(Cell(T("report23.greed.col_pick"), ColPick, 10f, KkFont.Medium, secondary));
-            head.Add(Cell(T("report23.greed.col_status"), ColStatus, 10f, KkFont.Medium, secondary));
-            head.Add(Cell(T("report23.greed.col_qaid"), ColQaid, 10f, KkFont.Medium, secondary));
-            head.Add(Cell(T("report23.greed.col_player"), ColPlayer, 10f, KkFont.Medium, secondary, TextAnchor.MiddleRight));
-            head.Add(Cell(T("report23.greed.col_place"), ColPlace, 10f, KkFont.Medium, secondary));
+            head.Add(Cell(T("report23.greed.col_pick"), ColPick, 10f, KkFont.BodyMedium, secondary));
+            head.Add(Cell(T("report23.greed.col_status"), ColStatus, 10f, KkFont.BodyMedium, secondary));
+            head.Add(Cell(T("report23.greed.col_qaid"), ColQaid, 10f, KkFont.BodyMedium, secondary));
+            head.Add(Cell(T("report23.greed.col_player"), ColPlayer, 10f, KkFont.BodyMedium, secondary, TextAnchor.MiddleRight));
+            head.Add(Cell(T("report23.greed.col_place"), ColPlace, 10f, KkFont.BodyMedium, secondary));
             return head;
         }
 
@@ -223,14 +223,14 @@ namespace Fenverel.Table
             // This 8 sits on the side opposite the reading direction and is part of the 520 total
             // that matches Inner.
             if (Loc.IsRtl) row.style.marginLeft = 8f; else row.style.marginRight = 8f;
-            Pad(row, 10, 0, 10, 0);
+            H.Pad(row, 10, 0, 10, 0);
 
             // pick column: filled with a radio on selection for eligible rows, a dash otherwise
             var check = Kk.Box("pick");
             check.style.width = ColPick; check.style.alignItems = Align.Center; check.style.justifyContent = Justify.Center;
             // Ineligible rows keep this dash for good; Select only rebuilds the pick box of
             // eligible rows.
-            if (!eligible) check.Add(Cell("—", ColPick, 13f, KkFont.Medium, KkColors.TextSecondary));
+            if (!eligible) check.Add(Cell("—", ColPick, 13f, KkFont.BodyMedium, KkColors.TextSecondary));
             row.Add(check);
 
             // status pill: descended or not, in StateSuccess/StateDanger
@@ -239,26 +239,26 @@ namespace Fenverel.Table
             status.style.width = ColStatus; status.style.alignItems = Align.Center;
             var statusTint = down ? KkColors.StateSuccess : KkColors.StateDanger;
             var statusPill = Capsule(KkColors.WithAlpha(statusTint, 0.16f), KkColors.WithAlpha(statusTint, 0.55f));
-            Pad(statusPill, 9, 1, 9, 2);
+            H.Pad(statusPill, 9, 1, 9, 2);
             // The status text key is chosen by the descended flag and gets who.G appended.
-            statusPill.Add(Text(T(down ? "report23.greed.down_" + who.G : "report23.greed.not_down_" + who.G), 10.5f, KkFont.Medium, statusTint));
+            statusPill.Add(Text(T(down ? "report23.greed.down_" + who.G : "report23.greed.not_down_" + who.G), 10.5f, KkFont.BodyMedium, statusTint));
             status.Add(statusPill);
             row.Add(status);
 
             // Qaid: the seat's running total
-            row.Add(Cell(Num(g.Totals[seat]), ColQaid, 15f, KkFont.Credits, TextPrimary));
+            row.Add(Cell(Num(g.Totals[seat]), ColQaid, 15f, KkFont.Body, TextPrimary));
 
             // Player (name, plus why an ineligible row can't be picked, then avatar)
             var player = H.Row(); player.style.width = ColPlayer; player.style.justifyContent = Justify.FlexEnd;
             var names = H.Column(Align.FlexEnd); names.style.flexShrink = 1f;
-            var nameLabel = Kk.Text(who.DisplayName, 13f, KkFont.Medium, TextPrimary, TextAnchor.MiddleRight);
+            var nameLabel = Kk.Text(who.DisplayName, 13f, KkFont.BodyMedium, TextPrimary, TextAnchor.MiddleRight);
             nameLabel.style.maxWidth = 154; nameLabel.style.height = 18f; Kk.Fit(nameLabel, 8f);
             names.Add(nameLabel);
             if (!eligible)
             {
                 // In a shofoh round the round winner gets its own reason.
                 bool folded = g.ShofohSeat != null && seat == g.RoundWinner;
-                var why = Kk.Text(T(folded ? "game.greed_ineligible_hand" : (who.Female ? "report23.greed.ineligible_f" : "report23.greed.ineligible_m")), 9f, KkFont.Medium, TextSecondary, TextAnchor.MiddleRight);
+                var why = Kk.Text(T(folded ? "game.greed_ineligible_hand" : (who.Female ? "report23.greed.ineligible_f" : "report23.greed.ineligible_m")), 9f, KkFont.BodyMedium, TextSecondary, TextAnchor.MiddleRight);
                 why.style.maxWidth = 154; Kk.Fit(why, 6.5f);
                 names.Add(why);
             }
@@ -269,7 +269,7 @@ namespace Fenverel.Table
 
             // Place (crown for 1 — also on non-eligible rows)
             var placeCell = H.Row(); placeCell.style.width = ColPlace; placeCell.style.justifyContent = Justify.Center;
-            placeCell.Add(Text(place.ToString(), 15f, KkFont.CreditsBold, place == 1 ? Gold300 : TextPrimary));
+            placeCell.Add(Text(place.ToString(), 15f, KkFont.BodyBold, place == 1 ? Gold300 : TextPrimary));
             // The crown is added on place 1 whether or not the row is eligible.
             if (place == 1) { placeCell.Add(Gap(3f, 0f)); placeCell.Add(KkUi.Icon("crown", 14f)); }
             row.Add(placeCell);
@@ -281,9 +281,9 @@ namespace Fenverel.Table
             {
                 // Ineligible rows, and every row once answered, only play the disabled cue and
                 // leave the pick unchanged.
-                if (!eligible || _answered) { Feedback.Play(Cue.Disabled); return; }
+                if (!eligible || _answered) { Feedback.Play(Cue.Blocked); return; }
                 Select(s);
-            }, eligible ? Cue.Select : Cue.TabIn);
+            }, eligible ? Cue.CardSelect : Cue.UiToggle);
             return row;
         }
 

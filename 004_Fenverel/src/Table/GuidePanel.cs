@@ -36,18 +36,18 @@ namespace Fenverel.Table
             Root.Add(scrim);
             KkMotion.Opacity(scrim, 0, 1, 0.14f);
 
-            var card = H.Panel(width: 700, height: 354, border: KkColors.Gold500, borderWidth: 1.2f);
+            var card = H.Panel(72, 18, 700, 354, KkColors.Gold500, 1.2f);
             var surface = H.Surface(card);
             Kk.Radius(surface, 22);
             H.Pad(surface, 18, 12, 18, 12);
             surface.style.alignItems = Align.Stretch;
 
-            var title = Kk.Text(H.T("guide.title"), 24, KkFont.Display, KkColors.TextPrimary, anchor: TextAnchor.MiddleRight);
+            var title = Kk.Text(H.T("guide.title"), 24, KkFont.Title, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
             title.style.height = 30;
             Kk.Fit(title, 12);
             surface.Add(title);
 
-            var status = Kk.Text(Standing(), 12, KkFont.Body, KkColors.TextSecondary, anchor: TextAnchor.MiddleRight);
+            var status = Kk.Text(Standing(), 12, KkFont.Body, KkColors.TextSecondary, align: TextAnchor.MiddleRight);
             status.style.height = 18;
             Kk.Fit(status, 7);
             surface.Add(status);
@@ -56,7 +56,7 @@ namespace Fenverel.Table
             // built either way.
             if (guide.Open.Count == 0)
             {
-                var none = Kk.Text(H.T("guide.no_way"), 12, KkFont.Label, KkColors.StateWarning, anchor: TextAnchor.MiddleRight, wrap: true);
+                var none = Kk.Text(H.T("guide.no_way"), 12, KkFont.Body, KkColors.StateWarning, align: TextAnchor.MiddleRight, wrap: true);
                 surface.Add(none);
             }
 
@@ -87,7 +87,7 @@ namespace Fenverel.Table
             var foot = H.Row(Align.Center);
             foot.Add(new KkButton(H.T("guide.ok"), onClose, width: 120, height: 40));
             foot.Add(H.Gap(12, 0));
-            var footNote = Kk.Text(H.T("r22table.guide_foot"), 9.5f, KkFont.Body, KkColors.TextSecondary, anchor: TextAnchor.MiddleRight, wrap: true);
+            var footNote = Kk.Text(H.T("r22table.guide_foot"), 9.5f, KkFont.Body, KkColors.TextSecondary, align: TextAnchor.MiddleRight, wrap: true);
             footNote.style.flexGrow = 1;
             footNote.style.flexShrink = 1;
             foot.Add(footNote);
@@ -144,8 +144,8 @@ namespace Fenverel.Table
         private List<string> Lines(GuideWay w)
         {
             var lines = new List<string>();
-            // Open ways get no bullet lines, only the header and chip.
-            if (w.Verdict == GuideVerdict.Open) return lines;
+            // NotEnough ways get no bullet lines, only the header and chip.
+            if (w.Verdict == GuideVerdict.NotEnough) return lines;
             // At most one lead line: the owner's ways show MyTotal. Other ways show the
             // even-without text, or MaxLeft when it has a value, or nothing.
             if (w.Mine)
@@ -194,7 +194,7 @@ namespace Fenverel.Table
             // A zero basis with grow 1 splits the row equally between both columns whatever their
             // content.
             col.style.flexBasis = 0;
-            col.Add(Kk.Text(title, 12, KkFont.Label, KkColors.Gold300, anchor: TextAnchor.MiddleRight));
+            col.Add(Kk.Text(title, 12, KkFont.Body, KkColors.Gold300, align: TextAnchor.MiddleRight));
             col.Add(H.Gap(0, 5));
 
             var scroll = new ScrollView(ScrollViewMode.Vertical);
@@ -218,9 +218,9 @@ namespace Fenverel.Table
                 _ => (H.T("guide.not_enough"), KkColors.TextSecondary),
             };
 
-            // Open ways get the neutral glass stroke instead of a border tinted by the accent.
+            // NotEnough ways get the neutral glass stroke instead of a border tinted by the accent.
             var item = Kk.Solid(KkColors.Faint(0.06f), 10,
-                w.Verdict == GuideVerdict.Open ? KkColors.GlassStroke : KkColors.WithAlpha(accent, 0.6f), 1);
+                w.Verdict == GuideVerdict.NotEnough ? KkColors.GlassStroke : KkColors.WithAlpha(accent, 0.6f), 1);
             item.style.marginBottom = 5;
             H.Pad(item, 10, 5, 10, 6);
 
@@ -230,16 +230,16 @@ namespace Fenverel.Table
             head.style.flexDirection = FlexDirection.RowReverse;
             head.style.justifyContent = Justify.SpaceBetween;
             head.style.alignItems = Align.Center;
-            head.Add(H.Text(EndingName(w.Ending), 13, KkFont.Heading, KkColors.TextPrimary));
+            head.Add(H.Text(EndingName(w.Ending), 13, KkFont.Title, KkColors.TextPrimary));
             var chip = H.Capsule(KkColors.WithAlpha(accent, 0.18f));
             H.Pad(chip, 8, 1, 8, 2);
-            chip.Add(H.Text(label, 10, KkFont.Label, accent));
+            chip.Add(H.Text(label, 10, KkFont.Body, accent));
             head.Add(chip);
             item.Add(head);
 
             // Bullets keep the order from Lines: lead line, then conditions, then penalty room.
             foreach (var l in Lines(w))
-                item.Add(Kk.Text("• " + l, 10.5f, KkFont.Body, KkColors.TextSecondary, anchor: TextAnchor.MiddleRight, wrap: true));
+                item.Add(Kk.Text("• " + l, 10.5f, KkFont.Body, KkColors.TextSecondary, align: TextAnchor.MiddleRight, wrap: true));
             return item;
         }
     }

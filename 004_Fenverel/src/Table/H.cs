@@ -72,7 +72,7 @@ public static class H
         return box;
     }
 
-    public static void Pad(VisualElement e, float l, float t, float r, float b)
+    public static void Pad(this VisualElement e, float l, float t, float r, float b)
     {
         e.style.paddingLeft = l;
         e.style.paddingTop = t;
@@ -137,7 +137,7 @@ public static class H
     // ── Texts ──
 
     /// <summary>Centred text with wrapping off.</summary>
-    public static Label Text(string text, float size, KkFont font, Color color)
+    public static Label Text(string text, float size, KkFont font = KkFont.Body, Color? color = null)
     {
         var l = Kk.Text(text, size, font, color, TextAnchor.MiddleCenter, false);
         l.style.flexShrink = 0;
@@ -300,7 +300,7 @@ public static class H
     }
 
     /// <summary>Display with a guard: skips the write when the inline value already matches.</summary>
-    public static void Display(VisualElement e, bool on)
+    public static void Display(this VisualElement e, bool on)
     {
         var want = on ? DisplayStyle.Flex : DisplayStyle.None;
         // Undefined keyword means an inline value is set; if it already equals the wanted one,
@@ -329,7 +329,7 @@ public static class H
         e.style.opacity = a;
     }
 
-    public static void BorderColor(VisualElement e, Color c, float w)
+    public static void BorderColor(this VisualElement e, Color c, float w = 1f)
     {
         // Only the top edge's colour and width are checked, taken as standing for all four edges.
         if (
@@ -341,14 +341,14 @@ public static class H
         Kk.Border(e, c, w);
     }
 
-    public static void Background(VisualElement e, Color c)
+    public static void Background(this VisualElement e, Color c)
     {
         if (e.style.backgroundColor.keyword == StyleKeyword.Undefined && e.style.backgroundColor.value == c)
             return;
         e.style.backgroundColor = c;
     }
 
-    public static void TextColor(TextElement e, Color c)
+    public static void TextColor(this TextElement e, Color c)
     {
         if (e.style.color.keyword == StyleKeyword.Undefined && e.style.color.value == c)
             return;
@@ -366,7 +366,7 @@ public static class H
 
     /// <summary>Pop-in motion, forwarded to <see cref="KkMotion.Pop"/>.</summary>
     public static PrimeTween.Tween Pop(
-        VisualElement e,
+        this VisualElement e,
         float delay = 0,
         float from = 0.90f,
         float duration = 0.24f
@@ -461,7 +461,7 @@ public static class H
     // Localization key of the title that goes with a level.
     public static string LevelTitleKey(int level) => Shell.Data.LevelConfig.TitleKeys[Shell.Data.PlayerLevel.TitleFor(level)];
 
-    public static int SeatLevel(int seat, Fenverel.Domain.BotLevel bots)
+    public static int SeatLevel(int seat, Fenverel.Domain.BotLevel bots = Fenverel.Domain.BotLevel.Normal)
     {
         // Seat 0 shows the stored profile level, at least 1.
         if (seat == 0)

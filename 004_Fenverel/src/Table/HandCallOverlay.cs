@@ -29,29 +29,29 @@ namespace Fenverel.Table
             Root = Kk.Box("hand-call").Fill();
 
             var cfg = g.Config;
-            bool shofoh = ending is HandEnding.Shofoh or HandEnding.ShofohLon or HandEnding.ShofohZat;
+            bool shofoh = ending is HandEnding.Shofoh or HandEnding.ShofohColor or HandEnding.ShofohSuit;
             // Shofoh endings credit the seat that called Shofoh, and every other ending credits
             // the round winner. If that seat is null, GetValueOrDefault falls back to seat 0.
             int winner = (shofoh ? g.ShofohSeat : g.RoundWinner).GetValueOrDefault();
             var caller = SeatCast.At(cfg.SeatCount, winner);
-            var tier = g.ShofohTier ?? HandTier.Normal;
-            // t is the tier implied by a Hand ending (Lon, Zat, otherwise Normal). It is used only
+            var tier = g.ShofohTier ?? HandTier.Plain;
+            // t is the tier implied by a Hand ending (Color, Suit, otherwise Plain). It is used only
             // by the branch below where a Shofoh was called but the hand ended otherwise.
-            var t = ending == HandEnding.HandLon ? HandTier.Lon
-                : ending == HandEnding.HandZat ? HandTier.Zat : HandTier.Normal;
+            var t = ending == HandEnding.HandColor ? HandTier.Color
+                : ending == HandEnding.HandSuit ? HandTier.Suit : HandTier.Plain;
             int credit, penalty;
             // When a Shofoh seat exists but the ending is not Shofoh, the amounts use the Shofoh
-            // tables at tier t and the credit is doubled. For example, HandLon gives credit = 2 ×
-            // ShofohCredit(Lon). Every other case reads the table for its own ending.
+            // tables at tier t and the credit is doubled. For example, HandColor gives credit = 2 ×
+            // ShofohCredit(Color). Every other case reads the table for its own ending.
             if (!shofoh && g.ShofohSeat != null) { credit = 2 * cfg.ShofohCredit(t); penalty = cfg.ShofohNeverDescendedPenalty(t); }
             else switch (ending)
                 {
                     case HandEnding.Kan: credit = cfg.KanCredit; penalty = cfg.KanNeverDescendedPenalty; break;
-                    case HandEnding.Hand: credit = cfg.HandCredit(HandTier.Normal); penalty = cfg.HandNeverDescendedPenalty(HandTier.Normal); break;
-                    case HandEnding.HandLon: credit = cfg.HandCredit(HandTier.Lon); penalty = cfg.HandNeverDescendedPenalty(HandTier.Lon); break;
-                    case HandEnding.HandZat: credit = cfg.HandCredit(HandTier.Zat); penalty = cfg.HandNeverDescendedPenalty(HandTier.Zat); break;
+                    case HandEnding.Hand: credit = cfg.HandCredit(HandTier.Plain); penalty = cfg.HandNeverDescendedPenalty(HandTier.Plain); break;
+                    case HandEnding.HandColor: credit = cfg.HandCredit(HandTier.Color); penalty = cfg.HandNeverDescendedPenalty(HandTier.Color); break;
+                    case HandEnding.HandSuit: credit = cfg.HandCredit(HandTier.Suit); penalty = cfg.HandNeverDescendedPenalty(HandTier.Suit); break;
                     // Only Shofoh endings reach this branch. They use the recorded ShofohTier,
-                    // which defaults to Normal when null.
+                    // which defaults to Plain when null.
                     default: credit = cfg.ShofohCredit(tier); penalty = cfg.ShofohNeverDescendedPenalty(tier); break;
                 }
 
@@ -59,10 +59,10 @@ namespace Fenverel.Table
             {
                 HandEnding.Kan => "kan",
                 HandEnding.Hand => "hand",
-                HandEnding.HandLon => "hand_lon",
-                HandEnding.HandZat => "hand_zat",
+                HandEnding.HandColor => "hand_lon",
+                HandEnding.HandSuit => "hand_zat",
                 HandEnding.Shofoh => "shofoh",
-                HandEnding.ShofohLon => "shofoh_lon",
+                HandEnding.ShofohColor => "shofoh_lon",
                 _ => "shofoh_zat",
             };
             // kind keeps the tier suffix for the large word's text key. name folds all three
@@ -81,7 +81,7 @@ namespace Fenverel.Table
 
             // The fan takes its suit from the winner's first laid card, so it needs at least one
             // laid card. The Count check skips the fan when there is none.
-            if (ending == HandEnding.HandZat && g.Laid[winner].Count > 0)
+            if (ending == HandEnding.HandSuit && g.Laid[winner].Count > 0)
             {
                 int suit = (int)Kc.Suit(g.Laid[winner][0]);
                 // fan the suit's cards out in an arc above the name
@@ -150,7 +150,7 @@ namespace Fenverel.Table
             var v = H.Text(value, 22, KkFont.RoundedBold, color);
             // Forcing left-to-right keeps the sign in front of the digits even when the UI
             // language is right-to-left.
-            v.languageDirection = LanguageDirection.Ltr;
+            v.languageDirection = LanguageDirection.LTR;
             chip.Add(v);
             chip.Add(H.Gap(6));
             chip.Add(H.Text(label, 12, KkFont.BodyBold, KkColors.TextSecondary));
@@ -184,10 +184,10 @@ namespace Fenverel.Table
             var g = c.Game;
             var cfg = g.Config;
             var tier = g.EndingTier;
-            string suffix = tier == HandTier.Lon ? "_lon" : tier == HandTier.Zat ? "_zat" : "";
-            // This line decides the suffix: Lon gives "_lon", Normal gives "", and any other tier
+            string suffix = tier == HandTier.Color ? "_lon" : tier == HandTier.Suit ? "_zat" : "";
+            // This line decides the suffix: Color gives "_lon", Plain gives "", and any other tier
             // gives "_zat".
-            suffix = tier == HandTier.Lon ? "_lon" : tier == HandTier.Normal ? "" : "_zat";
+            suffix = tier == HandTier.Color ? "_lon" : tier == HandTier.Plain ? "" : "_zat";
 
             Root = Kk.Box("finish").Fill();
             var scrim = H.Scrim(H.ScrimColor, null);
@@ -214,7 +214,7 @@ namespace Fenverel.Table
             sheet.Add(options);
             sheet.Add(H.Gap(0, 10));
             _confirm = new KkButton(H.T("game.finish_declare_kan"), Confirm, ButtonStyle.Primary, 508, 48, 16, 17,
-                KkFont.RoundedBold, Cue.SwapConfirm);
+                KkFont.RoundedBold, Cue.Confirm);
             sheet.Add(_confirm);
 
             // countdown badge, shown while the local seat's clock runs
@@ -284,7 +284,7 @@ namespace Fenverel.Table
             // Numbers larger than 20 pt, here the player's own value at 22, use the rounded face.
             // The 14 pt value for others uses the body face.
             var num = H.Text(v, size, size > 20 ? KkFont.RoundedBold : KkFont.BodyBlack, c);
-            num.languageDirection = LanguageDirection.Ltr;
+            num.languageDirection = LanguageDirection.LTR;
             r.Add(num);
             r.Add(H.Gap(8, 0));
             r.Add(H.Text(label, 12, KkFont.BodyBold, KkColors.TextSecondary));

@@ -40,7 +40,7 @@ namespace Fenverel.Table
 		{
 			// For Layers the front row hangs at 390 − 72/2 − 3 = 351.
 			if (s == HandStyle.Layers) return 390f - H(s) / 2f - 3f;
-			if (s == HandStyle.Fan) return 383f - H(s) / 2f;
+			if (s == HandStyle.Straight) return 383f - H(s) / 2f;
 			// An arced hand is raised so that its lowest, most rotated corner stays on screen.
 			return 383f - LowestBelowCentre(ArcAngle, ArcDrop, W(s), H(s));
 		}

@@ -32,11 +32,11 @@ namespace Fenverel.Table
         // on-device "no play" guard before anything is declared.
         private static readonly (Suit s, int r)[] ReportHand =
         {
-            (Suit.Hearts, 1), (Suit.Hearts, 2), (Suit.Hearts, 3),     // מספר 15
-            (Suit.Spades, 6), (Suit.Clubs, 6), (Suit.Diamonds, 6),    // שליש
-            (Suit.Clubs, 11), (Suit.Clubs, 12), (Suit.Clubs, 13),    // סדרה
-            (Suit.Diamonds, 2), (Suit.Diamonds, 3), (Suit.Diamonds, 4), // סדרה
-            (Suit.Hearts, 1), (Suit.Hearts, 2), (Suit.Hearts, 3),     // two decks
+            (Suit.Heart, 1), (Suit.Heart, 2), (Suit.Heart, 3),     // מספר 15
+            (Suit.Spade, 6), (Suit.Club, 6), (Suit.Diamond, 6),    // שליש
+            (Suit.Club, 11), (Suit.Club, 12), (Suit.Club, 13),    // סדרה
+            (Suit.Diamond, 2), (Suit.Diamond, 3), (Suit.Diamond, 4), // סדרה
+            (Suit.Heart, 1), (Suit.Heart, 2), (Suit.Heart, 3),     // two decks
         };
 
         /// <summary>
@@ -45,34 +45,34 @@ namespace Fenverel.Table
         /// </summary>
         private static readonly (Suit s, int r)[] ValidHand =
         {
-            (Suit.Hearts, 1), (Suit.Hearts, 2), (Suit.Hearts, 3), (Suit.Hearts, 4),
-            (Suit.Spades, 6), (Suit.Clubs, 6), (Suit.Diamonds, 6),    // שליש
-            (Suit.Clubs, 11), (Suit.Clubs, 12), (Suit.Clubs, 13),
-            (Suit.Diamonds, 2), (Suit.Diamonds, 3), (Suit.Diamonds, 4),
-            (Suit.Spades, 9), (Suit.Diamonds, 5),
+            (Suit.Heart, 1), (Suit.Heart, 2), (Suit.Heart, 3), (Suit.Heart, 4),
+            (Suit.Spade, 6), (Suit.Club, 6), (Suit.Diamond, 6),    // שליש
+            (Suit.Club, 11), (Suit.Club, 12), (Suit.Club, 13),
+            (Suit.Diamond, 2), (Suit.Diamond, 3), (Suit.Diamond, 4),
+            (Suit.Spade, 9), (Suit.Diamond, 5),
         };
 
         /// <summary>A seat inside the روغان, with the كان in hand and
         /// one card to throw (18.5.83) [prior.md §1.4.17, report.md §22.2.1].</summary>
         private static readonly (Suit s, int r)[] DirectHand =
         {
-            (Suit.Hearts, 3), (Suit.Hearts, 4), (Suit.Hearts, 6),     // الهند
-            (Suit.Spades, 6), (Suit.Hearts, 6), (Suit.Diamonds, 6),   // roghan
-            (Suit.Clubs, 4), (Suit.Clubs, 5), (Suit.Clubs, 6), (Suit.Clubs, 7), // run
-            (Suit.Diamonds, 2), (Suit.Diamonds, 3), (Suit.Diamonds, 4), // run
-            (Suit.Clubs, 2),
-            (Suit.Hearts, 5),
+            (Suit.Heart, 3), (Suit.Heart, 4), (Suit.Heart, 6),     // الهند
+            (Suit.Spade, 6), (Suit.Heart, 6), (Suit.Diamond, 6),   // roghan
+            (Suit.Club, 4), (Suit.Club, 5), (Suit.Club, 6), (Suit.Club, 7), // run
+            (Suit.Diamond, 2), (Suit.Diamond, 3), (Suit.Diamond, 4), // run
+            (Suit.Club, 2),
+            (Suit.Heart, 5),
         };
 
         /// <summary>The forty-five form, one card short — the deal's final
         /// card puts a nineteenth in the draw (18.6.57-58).</summary>
         private static readonly (Suit s, int r)[] AddFourHand =
         {
-            (Suit.Diamonds, 10), (Suit.Diamonds, 11), (Suit.Diamonds, 12), (Suit.Diamonds, 13), // run
-            (Suit.Spades, 1), (Suit.Spades, 2), (Suit.Spades, 3), // run
-            (Suit.Hearts, 13), (Suit.Clubs, 13), (Suit.Spades, 4),
-            (Suit.Clubs, 9), (Suit.Hearts, 7), (Suit.Diamonds, 5),
-            (Suit.Clubs, 2), (Suit.Spades, 13),
+            (Suit.Diamond, 10), (Suit.Diamond, 11), (Suit.Diamond, 12), (Suit.Diamond, 13), // run
+            (Suit.Spade, 1), (Suit.Spade, 2), (Suit.Spade, 3), // run
+            (Suit.Heart, 13), (Suit.Club, 13), (Suit.Spade, 4),
+            (Suit.Club, 9), (Suit.Heart, 7), (Suit.Diamond, 5),
+            (Suit.Club, 2), (Suit.Spade, 13),
         };
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace Fenverel.Table
         }
 
         /// <summary>
-        /// Starts from a state where another seat holds a Normal-tier shofoh and sets HoldResult.
+        /// Starts from a state where another seat holds a Plain-tier shofoh and sets HoldResult.
         /// It lays out the hand with the last requested card moved one place earlier, then declares
         /// without selecting or laying down.
         /// </summary>
@@ -317,7 +317,7 @@ namespace Fenverel.Table
             for (int attempt = 0; attempt < 400; attempt++)
             {
                 int seed = attempt;
-                // The predicate stops at seat 0's ChooseAction with fourteen cards, not descended
+                // The predicate stops at seat 0's Draw with fourteen cards, not descended
                 // and owing no settle throw. With shofoh, another seat must hold a Normal-tier
                 // shofoh. Without it, there must be no shofoh, round 1, more than eight moves and,
                 // when nobodyDown is set, no seat descended.
@@ -326,10 +326,10 @@ namespace Fenverel.Table
                         400, null, null, 800, null, null, 200, null, 400, null, 800, null, null, null, null,
                         null, null, false, 15, 45, false),
                     seed,
-                    s => s.Phase == TurnPhase.ChooseAction && s.CurrentSeat == 0 && !s.Descended[0] && !s.SettleThrowDue
+                    s => s.Phase == TurnPhase.Draw && s.CurrentSeat == 0 && !s.Descended[0] && !s.SettleThrowDue
                       && s.Hands[0].Count == 14
                       && (shofoh ? s.ShofohSeat.HasValue && s.ShofohSeat.Value != 0
-                                  && s.ShofohTier.GetValueOrDefault() == HandTier.Normal
+                                  && s.ShofohTier.GetValueOrDefault() == HandTier.Plain
                                 : s.ShofohSeat == null && s.Round == 1 && s.MoveIndex > 8
                                   && (!nobodyDown || NobodyDown(s))),
                     out bool reached);

@@ -49,25 +49,25 @@ public static class HudWarmup
 			// gd is appended to each key prefix, so every seat loads its own variant of each
 			// seat-keyed string.
 			string name = seat.DisplayName, gd = seat.G;
-			strs.Add((name, 11f, Fenverel.Core.UI.KkFont.Bold));
-			strs.Add((name, 13f, Fenverel.Core.UI.KkFont.Bold));
+			strs.Add((name, 11f, Fenverel.Core.UI.KkFont.BodyBold));
+			strs.Add((name, 13f, Fenverel.Core.UI.KkFont.BodyBold));
 			foreach (string key in new[] { "feed_draw_", "feed_take_", "feed_discard_", "feed_lay_" })
 			{
-				strs.Add((H.T("game." + key + gd, name), 12f, Fenverel.Core.UI.KkFont.Bold));
+				strs.Add((H.T("game." + key + gd, name), 12f, Fenverel.Core.UI.KkFont.BodyBold));
 			}
-			strs.Add((H.T("game.feed_descend_" + gd, name, 97), 12f, Fenverel.Core.UI.KkFont.Bold));
-			strs.Add((H.T("game.notice_take_" + gd, name, cards.ToString()), 14f, Fenverel.Core.UI.KkFont.Medium));
-			strs.Add((H.T("game.notice_descent_" + gd, name, 105), 14f, Fenverel.Core.UI.KkFont.Medium));
-			strs.Add((H.T("game.notice_settle_" + gd, name), 14f, Fenverel.Core.UI.KkFont.Medium));
+			strs.Add((H.T("game.feed_descend_" + gd, name, 97), 12f, Fenverel.Core.UI.KkFont.BodyBold));
+			strs.Add((H.T("game.notice_take_" + gd, name, cards.ToString()), 14f, Fenverel.Core.UI.KkFont.BodyMedium));
+			strs.Add((H.T("game.notice_descent_" + gd, name, 105), 14f, Fenverel.Core.UI.KkFont.BodyMedium));
+			strs.Add((H.T("game.notice_settle_" + gd, name), 14f, Fenverel.Core.UI.KkFont.BodyMedium));
 			// Several keys are joined with spaces into one label, which builds fewer elements
 			// while still covering the same text.
 			strs.Add((
 				H.T("game.notice_two_left_" + gd, name) + " " + H.T("game.notice_one_left_" + gd, name)
-				+ " " + H.T("game.notice_hand_descent_" + gd, name), 14f, Fenverel.Core.UI.KkFont.Medium));
+				+ " " + H.T("game.notice_hand_descent_" + gd, name), 14f, Fenverel.Core.UI.KkFont.BodyMedium));
 			strs.Add((
 				H.T("game.from_seat", name) + " " + H.T("game.hint_wait", name) + " "
-				+ H.T("game.descent_of", name) + " " + H.T("game.hand_of", name), 10f, Fenverel.Core.UI.KkFont.Light));
-			strs.Add((H.T("game.hint_draw_from", name), 12f, Fenverel.Core.UI.KkFont.Light));
+				+ H.T("game.descent_of", name) + " " + H.T("game.hand_of", name), 10f, Fenverel.Core.UI.KkFont.BodyLight));
+			strs.Add((H.T("game.hint_draw_from", name), 12f, Fenverel.Core.UI.KkFont.BodyLight));
 		}
 		foreach (string key in new[]
 		{
@@ -76,7 +76,7 @@ public static class HudWarmup
 			"selection_total", "groups_total", "bar_label", "my_score", "round",
 		})
 		{
-			strs.Add((H.T("game." + key), 12f, Fenverel.Core.UI.KkFont.Light));
+			strs.Add((H.T("game." + key), 12f, Fenverel.Core.UI.KkFont.BodyLight));
 		}
 		foreach (string key in new[]
 		{
@@ -91,20 +91,20 @@ public static class HudWarmup
 		{
 			// Every key in this list gets the same two arguments, 1 and the first seat's name,
 			// whether or not that key's text uses them.
-			strs.Add((H.T("game." + key, 1, seats[0].DisplayName), 13f, Fenverel.Core.UI.KkFont.Bold));
+			strs.Add((H.T("game." + key, 1, seats[0].DisplayName), 13f, Fenverel.Core.UI.KkFont.BodyBold));
 		}
 		foreach (string key in new[] { "call_kan", "call_hand", "call_hand_lon", "call_hand_zat", "call_shofoh" })
 		{
-			strs.Add((H.T("game." + key), 30f, Fenverel.Core.UI.KkFont.Display));
+			strs.Add((H.T("game." + key), 30f, Fenverel.Core.UI.KkFont.Title));
 		}
 		strs.Add(((H.T("game.round_result", 1) + " " + H.T("game.ledger_title") + " "
-			+ H.T("game.greed_title")), 26f, Fenverel.Core.UI.KkFont.Header));
+			+ H.T("game.greed_title")), 26f, Fenverel.Core.UI.KkFont.Title));
 		foreach (Fenverel.Core.UI.KkFont face in new[]
 		{
-			Fenverel.Core.UI.KkFont.Regular, Fenverel.Core.UI.KkFont.Light, Fenverel.Core.UI.KkFont.Bold,
-			Fenverel.Core.UI.KkFont.Medium, Fenverel.Core.UI.KkFont.Card, Fenverel.Core.UI.KkFont.CardBig,
-			Fenverel.Core.UI.KkFont.CardSmall, Fenverel.Core.UI.KkFont.CardTiny, Fenverel.Core.UI.KkFont.Counter,
-			Fenverel.Core.UI.KkFont.Header,
+			Fenverel.Core.UI.KkFont.Body, Fenverel.Core.UI.KkFont.BodyLight, Fenverel.Core.UI.KkFont.BodyBold,
+			Fenverel.Core.UI.KkFont.BodyMedium, Fenverel.Core.UI.KkFont.Body, Fenverel.Core.UI.KkFont.BodyBold,
+			Fenverel.Core.UI.KkFont.Body, Fenverel.Core.UI.KkFont.Body, Fenverel.Core.UI.KkFont.Number,
+			Fenverel.Core.UI.KkFont.Title,
 		})
 		{
 			// One identical line is added for each listed face. It includes the typographic minus

@@ -36,7 +36,7 @@ public sealed class KashoBar
 			new Color(0.086f, 0.027f, 0.059f, 0.92f), KkColors.Gold300, 1.5f);
 		bar.style.flexDirection = FlexDirection.Row;
 		H.Pad(bar, 14f, 5f, 14f, 6f);
-		_count = H.Text("", 14f, KkFont.Medium, KkColors.Gold300);
+		_count = H.Text("", 14f, KkFont.BodyMedium, KkColors.Gold300);
 		bar.Add(_count);
 		wrap.Add(bar);
 		VisualElement button = Kk.Box("kasho-btn");
@@ -48,8 +48,8 @@ public sealed class KashoBar
 		KkBox @base = KkUi.Coral(19f).Stroke(KkColors.Gold300, 2f);
 		Kk.Fill(@base);
 		button.Add(@base);
-		button.Add(H.Text(H.T("game.kasho_btn"), 18f, KkFont.Medium, KkColors.TextPrimary));
-		Kk.Tap(button, () => { _c.CallKasho(); }, Fenverel.Core.Audio.Cue.Kasho);
+		button.Add(H.Text(H.T("game.kasho_btn"), 18f, KkFont.BodyMedium, KkColors.TextPrimary));
+		Kk.Tap(button, () => { _c.CallKasho(); }, Fenverel.Core.Audio.Cue.HandCall);
 		_button = button;
 		wrap.Add(button);
 		Root = H.CenterAt(232f, wrap);

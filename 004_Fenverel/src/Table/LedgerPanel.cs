@@ -39,16 +39,16 @@ namespace Fenverel.Table
         public LedgerPanel(FenverelState g, Action onClose, TeamLayout teams = null)
         {
             Root = Kk.Fill(Kk.Box("ledger"));
-            // Tapping the backdrop plays Cue.Back itself before calling onClose, while the close
-            // button at the header hands Cue.Back to KkIconButton, so both exits use the same cue.
-            var scrim = H.Scrim(H.ScrimColor, () => { Feedback.Play(Cue.Back); onClose(); });
+            // Tapping the backdrop plays Cue.UiBack itself before calling onClose, while the close
+            // button at the header hands Cue.UiBack to KkIconButton, so both exits use the same cue.
+            var scrim = H.Scrim(H.ScrimColor, () => { Feedback.Play(Cue.UiBack); onClose(); });
             Root.Add(scrim);
             KkMotion.Opacity(scrim, 0f, 1f, 0.14f);
 
             int rounds = g.Config.Rounds;
-            // live holds in every phase except Reveal and GameOver, and only then does the header
+            // live holds in every phase except RoundOver and MatchOver, and only then does the header
             // carry the tag showing the current round.
-            bool live = g.Phase != TurnPhase.Reveal && g.Phase != TurnPhase.GameOver;
+            bool live = g.Phase != TurnPhase.RoundOver && g.Phase != TurnPhase.MatchOver;
 
             VisualElement panel = H.Panel(68, 27, 708, 336);
             VisualElement inner = H.Surface(panel);
@@ -57,7 +57,7 @@ namespace Fenverel.Table
 
             VisualElement header = H.Row(Align.Center);
             header.style.justifyContent = Justify.SpaceBetween;
-            header.Add(new KkIconButton("close", 16, () => onClose(), 32, 10, Cue.Back));
+            header.Add(new KkIconButton("close", 16, () => onClose(), 32, 10, Cue.UiBack));
             VisualElement titleRow = H.Row(Align.Center);
             if (live)
             {
@@ -67,7 +67,7 @@ namespace Fenverel.Table
                 titleRow.Add(tag);
                 titleRow.Add(H.Gap(10, 0));
             }
-            titleRow.Add(H.Text(H.T(teams != null ? "pairs.ledger_title" : "game.ledger_title"), 26, KkFont.Wordmark, TextPrimary));
+            titleRow.Add(H.Text(H.T(teams != null ? "pairs.ledger_title" : "game.ledger_title"), 26, KkFont.Title, TextPrimary));
             header.Add(titleRow);
             inner.Add(header);
             inner.Add(H.Gap(0, 10));
@@ -79,7 +79,7 @@ namespace Fenverel.Table
             // rounds descending, player, rank.
             VisualElement top = H.Row(Align.FlexStart);
             H.Pad(top, 14, 0, 14, 0);
-            top.Add(Center(H.T("game.ledger_total"), 84, 10, KkFont.Num, TextSecondary));
+            top.Add(Center(H.T("game.ledger_total"), 84, 10, KkFont.Number, TextSecondary));
             // Rounds run from last to first so the newest round sits beside the total; the row
             // loops for seats and for teams iterate the same way and must stay in step with this
             // one.
@@ -87,7 +87,7 @@ namespace Fenverel.Table
             {
                 VisualElement cell = H.Column(Align.Center);
                 cell.style.width = roundW;
-                cell.Add(Center(H.T("game.ledger_round", r), roundW, 10, KkFont.Num, TextSecondary));
+                cell.Add(Center(H.T("game.ledger_round", r), roundW, 10, KkFont.Number, TextSecondary));
                 // RoundEndings can be shorter than the configured rounds; unplayed rounds get a
                 // heading with no caption, and round r reads index r - 1.
                 if (r <= g.RoundEndings.Count)
@@ -96,16 +96,16 @@ namespace Fenverel.Table
                     // EndingName returns null for a Cash ending, in which case no caption line is
                     // added.
                     if (ending != null)
-                        cell.Add(Center(ending, roundW, 9, KkFont.Num, Gold300));
+                        cell.Add(Center(ending, roundW, 9, KkFont.Number, Gold300));
                 }
                 top.Add(cell);
             }
             // Right-anchored so the heading lines up with the name cells, which justify their
             // content to the end.
-            var playerHead = Kk.Text(H.T("game.ledger_player"), 10, KkFont.Num, TextSecondary, TextAnchor.MiddleRight, wordWrap: false);
+            var playerHead = Kk.Text(H.T("game.ledger_player"), 10, KkFont.Number, TextSecondary, TextAnchor.MiddleRight, wrap: false);
             playerHead.style.width = 150;
             top.Add(playerHead);
-            top.Add(Center(H.T("game.ledger_rank"), 44, 10, KkFont.Num, TextSecondary));
+            top.Add(Center(H.T("game.ledger_rank"), 44, 10, KkFont.Number, TextSecondary));
             inner.Add(top);
             inner.Add(H.Gap(0, 4));
 
@@ -149,7 +149,7 @@ namespace Fenverel.Table
                 row.style.marginBottom = 4;
                 H.Pad(row, 13, 0, 13, 0);
 
-                var totalLabel = Center(H.Signed(total), 84, 18, KkFont.NumBold, total < 0 ? StateSuccess : total > 0 ? StateDanger : TextPrimary);
+                var totalLabel = Center(H.Signed(total), 84, 18, KkFont.NumberBold, total < 0 ? StateSuccess : total > 0 ? StateDanger : TextPrimary);
                 // The total animates from 0 up to its final value over 0.70 s, each step cast to
                 // int and formatted the same way as the static text.
                 KkMotion.CountUp(totalLabel, 0, total, 0.70f, v => H.Signed((int)v));
@@ -163,7 +163,7 @@ namespace Fenverel.Table
                         int delta = g.RoundHistory[r - 1][seat];
                         // Unlike the total, a round result is coloured only when negative;
                         // positive results stay in the primary text colour.
-                        row.Add(Center(H.Signed(delta), roundW, 12, KkFont.Num, delta < 0 ? StateSuccess : TextPrimary));
+                        row.Add(Center(H.Signed(delta), roundW, 12, KkFont.Number, delta < 0 ? StateSuccess : TextPrimary));
                     }
                     else
                         row.Add(Center("—", roundW, 12, KkFont.Mane, TextSecondary));
@@ -172,7 +172,7 @@ namespace Fenverel.Table
                 VisualElement nameCell = H.Row(Align.Center);
                 nameCell.style.width = 150;
                 nameCell.style.justifyContent = Justify.FlexEnd;
-                var name = H.Text(profile.DisplayName, 13, KkFont.Num, TextPrimary);
+                var name = H.Text(profile.DisplayName, 13, KkFont.Number, TextPrimary);
                 name.style.flexShrink = 1;
                 Kk.Fit(name, 7);
                 nameCell.Add(name);
@@ -180,7 +180,7 @@ namespace Fenverel.Table
                 nameCell.Add(H.Avatar(profile.Avatar, 24));
                 row.Add(nameCell);
                 // Placing is 1-based, and only first place is drawn in gold.
-                row.Add(Center((rank + 1).ToString(), 44, 15, KkFont.NumBold, rank == 0 ? Gold300 : TextSecondary));
+                row.Add(Center((rank + 1).ToString(), 44, 15, KkFont.NumberBold, rank == 0 ? Gold300 : TextSecondary));
 
                 stack.Add(row);
             }
@@ -190,7 +190,7 @@ namespace Fenverel.Table
             // dashes in every round column.
             if (g.RoundHistory.Count == 0)
             {
-                var none = Kk.Text(H.T("game.ledger_empty"), 12, KkFont.Mane, TextSecondary, TextAnchor.MiddleCenter, wordWrap: false);
+                var none = Kk.Text(H.T("game.ledger_empty"), 12, KkFont.Mane, TextSecondary, TextAnchor.MiddleCenter, wrap: false);
                 none.style.marginTop = 6;
                 inner.Add(none);
             }
@@ -258,9 +258,9 @@ namespace Fenverel.Table
                 nameCell.style.justifyContent = Justify.FlexEnd;
                 var idCol = H.Column(Align.FlexEnd);
                 idCol.style.flexShrink = 1;
-                var name = H.Text(TeamLook.Name(team), 12, KkFont.NumBold, TeamLook.Color(team));
+                var name = H.Text(TeamLook.Name(team), 12, KkFont.NumberBold, TeamLook.Color(team));
                 idCol.Add(name);
-                var partners = H.Text(TeamLook.Partners(teams, team, n), 10, KkFont.Num, TextPrimary);
+                var partners = H.Text(TeamLook.Partners(teams, team, n), 10, KkFont.Number, TextPrimary);
                 partners.style.flexShrink = 1;
                 Kk.Fit(partners, 6);
                 idCol.Add(partners);
@@ -268,7 +268,7 @@ namespace Fenverel.Table
                 nameCell.Add(H.Gap(6, 0));
                 nameCell.Add(TeamLook.Faces(teams, team, n, 20));
                 row.Add(nameCell);
-                row.Add(Center((placed + 1).ToString(), colRank, 15, KkFont.NumBold, placed == 0 ? Gold300 : TextSecondary));
+                row.Add(Center((placed + 1).ToString(), colRank, 15, KkFont.NumberBold, placed == 0 ? Gold300 : TextSecondary));
 
                 stack.Add(row);
             }
@@ -284,7 +284,7 @@ namespace Fenverel.Table
             var stack = H.Column(Align.Center);
             stack.style.width = w;
             stack.style.flexShrink = 0;
-            stack.Add(Center(big, w, size, KkFont.NumBold, color));
+            stack.Add(Center(big, w, size, KkFont.NumberBold, color));
             stack.Add(Center(small, w, 9, KkFont.Mane, TextSecondary));
             return stack;
         }
@@ -295,7 +295,7 @@ namespace Fenverel.Table
         /// </summary>
         private static Label Center(string text, float w, float size, KkFont font, Color color)
         {
-            var label = Kk.Text(text, size, font, color, TextAnchor.MiddleCenter, wordWrap: false);
+            var label = Kk.Text(text, size, font, color, TextAnchor.MiddleCenter, wrap: false);
             label.style.width = w;
             label.style.flexShrink = 0;
             // The text direction is forced left-to-right so that signs and digits keep their order
@@ -306,26 +306,26 @@ namespace Fenverel.Table
         }
 
         /// <summary>
-        /// Lepu and Clean each map to their own key suffix; every other tier shares a third one.
+        /// Color and Plain each map to their own key suffix; every other tier shares a third one.
         /// </summary>
-        private static string Suffix(HandTier t) => t switch { HandTier.Lepu => "_lon", HandTier.Clean => "", _ => "_zat" };
+        private static string Suffix(HandTier t) => t switch { HandTier.Color => "_lon", HandTier.Plain => "", _ => "_zat" };
 
         /// <summary>
-        /// Cash endings yield null (no caption); Kan yields a fixed name; Knock yields the hand
+        /// Dead endings yield null (no caption); Kan yields a fixed name; Hand yields the hand
         /// name; any other ending joins a tiered name to the hand name with " · ".
         /// </summary>
         public static string EndingName(RoundSummary r)
         {
-            // The Clean case gives the bare key; since Suffix returns an empty string for Clean,
+            // The Plain case gives the bare key; since Suffix returns an empty string for Plain,
             // both branches agree.
-            string hand = r.Tier == HandTier.Clean ? "game.status_hand" : "game.status_hand" + Suffix(r.Tier);
+            string hand = r.Tier == HandTier.Plain ? "game.status_hand" : "game.status_hand" + Suffix(r.Tier);
             switch (r.Ending)
             {
-                case RoundEnding.Cash: return null;
+                case RoundEnding.Dead: return null;
                 case RoundEnding.Kan: return H.T("game.status_kan");
-                case RoundEnding.Knock: return H.T(hand);
-                // A missing ShofohTier is treated as Clean, so that key gets no suffix.
-                default: return H.T("game.status_shofoh" + Suffix(r.ShofohTier ?? HandTier.Clean)) + " · " + H.T(hand);
+                case RoundEnding.Hand: return H.T(hand);
+                // A missing ShofohTier is treated as Plain, so that key gets no suffix.
+                default: return H.T("game.status_shofoh" + Suffix(r.ShofohTier ?? HandTier.Plain)) + " · " + H.T(hand);
             }
         }
     }

@@ -1,6 +1,6 @@
 /*
  * Parses a match-end route name into a pairs flag, a ledger flag, a seat count and a ledger kind,
- * then builds a table that plays until the turn transition and shows that ledger. The rewards
+ * then builds a table that plays until the match is over and shows that ledger. The rewards
  * factory is chosen first as a closure over the live game state. It runs only when the table asks
  * for rewards, and its result is cached so every later request gets the same object. Settled
  * builds a server-style match dictionary with one row per seat. It settles that dictionary at
@@ -16,7 +16,7 @@ using UnityEngine;
 namespace Fenverel.Table
 {
     /// <summary>
-    /// Match-end routes: a table run to the turn transition with a given
+    /// Match-end routes: a table run to the match's end with a given
     /// rewards ledger, reached through <see cref="TableDevRoutes"/>.
     /// </summary>
     internal static class MatchEndRoutes
@@ -86,7 +86,7 @@ namespace Fenverel.Table
             // The cache makes repeated Rewards calls return one ledger. For "pending", that also
             // means only one delayed Settle is ever scheduled.
             MatchRewards made = null;
-            return TableDevRoutes.FromState(seats, 7, s => s.Phase == TurnPhase.TurnTransition, a =>
+            return TableDevRoutes.FromState(seats, 7, s => s.Phase == TurnPhase.MatchOver, a =>
             {
                 if (pairs)
                 {
@@ -99,7 +99,7 @@ namespace Fenverel.Table
                     // This step opens the ledger 2.2 seconds into the run.
                     a.Steps.Add((2.2f, (c, b) => c.OpenLedger()));
                 }
-            }, hold: 3);
+            }, rounds: 3);
         }
 
         /// <summary>

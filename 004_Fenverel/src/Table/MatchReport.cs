@@ -19,7 +19,6 @@ using Fenverel.Progress;
 using Fenverel.Shell.Data;
 using Fenverel.Store;
 using UnityEngine;
-using H = Fenverel.Core.Loc.Loc;
 
 namespace Fenverel.Table
 {
@@ -251,20 +250,20 @@ namespace Fenverel.Table
         }
 
         /// <summary>
-        /// Zat and Lon tiers add a suffix to hand and shofoh endings; a null ShofohTier counts as
+        /// Suit and Color tiers add a suffix to hand and shofoh endings, Kan is "normal"; a null ShofohTier counts as
         /// Plain. Any other ending is reported as "abandoned".
         /// </summary>
         static string EndingOf(FenverelState s)
         {
             switch (s.Ending)
             {
-                case RoundEnding.Exhausted: return "normal";
+                case RoundEnding.Kan: return "normal";
                 case RoundEnding.Hand:
-                    return s.EndingTier == HandTier.Zat ? "handZat"
-                         : s.EndingTier == HandTier.Lon ? "handLon" : "hand";
+                    return s.EndingTier == HandTier.Suit ? "handZat"
+                         : s.EndingTier == HandTier.Color ? "handLon" : "hand";
                 case RoundEnding.Shofoh:
                     var t = s.ShofohTier ?? HandTier.Plain;
-                    return t == HandTier.Zat ? "shofohZat" : t == HandTier.Lon ? "shofohLon" : "shofoh";
+                    return t == HandTier.Suit ? "shofohZat" : t == HandTier.Color ? "shofohLon" : "shofoh";
             }
             return "abandoned";
         }
@@ -720,7 +719,7 @@ namespace Fenverel.Table
         /// </summary>
         public static string T(string key, params object[] args)
         {
-            return H.Tr("matchend." + key, args);
+            return Loc.Tr("matchend." + key, args);
         }
 
         /// <summary>
@@ -732,7 +731,7 @@ namespace Fenverel.Table
         {
             var kind = rewards?.Mode ?? Kind.Practice;
             var podium = Podium;
-            string N(int v) => H.Number(v);
+            string N(int v) => Loc.Number(v);
             switch (kind)
             {
                 case Kind.Friendly:

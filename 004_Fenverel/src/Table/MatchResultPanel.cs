@@ -171,12 +171,12 @@ namespace Fenverel.Table
 			if (onLedger != null)
 			{
 				row2.Add(new KkButton(T("kkend.ledger"), onLedger, ButtonStyle.Ghost, 110, 40, 14, 14,
-					KkFont.Medium, Fenverel.Core.Audio.Cue.ButtonGhost));
+					KkFont.BodyMedium, Fenverel.Core.Audio.Cue.UiTap));
 				row2.Add(Gap(10));
 			}
 			int btnW = onLedger != null ? 110 : 120;
 			row2.Add(new KkButton(T("game.match_lobby"), onLobby, ButtonStyle.Ghost, btnW, 40, 14, 14,
-				KkFont.Medium, Fenverel.Core.Audio.Cue.ButtonNav));
+				KkFont.BodyMedium, Fenverel.Core.Audio.Cue.UiTap));
 			row2.Add(Gap(10));
 			// Declared before assignment so the click handler can pass the share button itself to
 			// TextOrCopy.
@@ -193,11 +193,11 @@ namespace Fenverel.Table
 						TeamScoring.Totals(teams, g.Totals)[teams.TeamOf(0)])
 					: T("game.match_share_text", place, g.Totals[0]),
 					share, Root, T("game.match_share"), 330f);
-			}, ButtonStyle.Secondary, btnW, 40, 14, 14, KkFont.Medium, Fenverel.Core.Audio.Cue.ButtonNav);
+			}, ButtonStyle.Secondary, btnW, 40, 14, 14, KkFont.BodyMedium, Fenverel.Core.Audio.Cue.UiTap);
 			row2.Add(share);
 			row2.Add(Gap(10));
 			row2.Add(new KkButton(T("game.match_again"), onAgain, ButtonStyle.Primary, btnW, 40, 14, 14,
-				KkFont.Medium, Fenverel.Core.Audio.Cue.Confirm));
+				KkFont.BodyMedium, Fenverel.Core.Audio.Cue.Confirm));
 			// The reward explanation line, above the XP row.
 			Label why = Kk.Text("", 11f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleCenter, false);
 			// Starts empty; Apply sets its text and hides it whenever WhyLine returns null.
@@ -230,10 +230,10 @@ namespace Fenverel.Table
 				foreach (RewardPill pill in _pills) pill.Paint(rewards);
 				string line = MatchRewards.WhyLine(rewards, podiumSeats);
 				why.text = line ?? "";
-				Display(why, line != null);
+				H.Display(why, line != null);
 				int xp = rewards != null ? rewards.MyXp : -1;
 				xpChip.Set(xp);
-				Display(xpGap, xp > 0);
+				H.Display(xpGap, xp > 0);
 			}
 
 			// Runs before any event, so the first frame already reflects whatever the rewards
@@ -303,13 +303,13 @@ namespace Fenverel.Table
 
 			VisualElement banner = Capsule(TeamLook.Color(team), null, 1f);
 			banner.style.flexDirection = FlexDirection.Row;
-			Pad(banner, 8, 1f, 8, 2f);
-			banner.Add(Text(place + " · " + TeamLook.Name(team), 11f, KkFont.Strong, KkColors.BgDeep));
+			H.Pad(banner, 8, 1f, 8, 2f);
+			banner.Add(Text(place + " · " + TeamLook.Name(team), 11f, KkFont.BodyBold, KkColors.BgDeep));
 			card.Add(banner);
 			card.Add(Gap(0, 5));
 
 			Label who = Text(MatchSummary.MembersLine(teams, team, g.Totals, names),
-				winner ? 15f : 12f, KkFont.Medium, KkColors.TextPrimary);
+				winner ? 15f : 12f, KkFont.BodyMedium, KkColors.TextPrimary);
 			who.style.maxWidth = winner ? 240 : 200;
 			who.Fit();
 			card.Add(who);
@@ -396,13 +396,13 @@ namespace Fenverel.Table
 				goldBanner.Fill();
 				banner.Add(goldBanner);
 			}
-			Pad(banner, 8, 1f, 8, 2f);
-			banner.Add(Text(place.ToString(), 11f, KkFont.Strong,
+			H.Pad(banner, 8, 1f, 8, 2f);
+			banner.Add(Text(place.ToString(), 11f, KkFont.BodyBold,
 				winner ? KkColors.TextInverse : KkColors.TextPrimary));
 			card.Add(banner);
 			card.Add(Gap(0, 4));
 
-			Label name = Text(seatOf.DisplayName, winner ? 18 : 13, KkFont.Medium, KkColors.TextPrimary);
+			Label name = Text(seatOf.DisplayName, winner ? 18 : 13, KkFont.BodyMedium, KkColors.TextPrimary);
 			name.style.maxWidth = winner ? 170 : 140;
 			name.Fit();
 			card.Add(name);
@@ -429,24 +429,24 @@ namespace Fenverel.Table
 			row.style.height = 34;
 			// Keeps every row at full size instead of letting a crowded line squeeze it.
 			row.style.flexShrink = 0f;
-			Pad(row, 6, 0, 10, 0);
+			H.Pad(row, 6, 0, 10, 0);
 
 			VisualElement badge = Capsule(KkColors.GlassFillStrong, null, 1f);
-			Pad(badge, 7, 1f, 7, 2f);
-			badge.Add(Text(place.ToString(), 11f, KkFont.Strong, KkColors.TextPrimary));
+			H.Pad(badge, 7, 1f, 7, 2f);
+			badge.Add(Text(place.ToString(), 11f, KkFont.BodyBold, KkColors.TextPrimary));
 			row.Add(badge);
 			row.Add(Gap(6, 0));
 
 			row.Add(Avatar(seatOf.Avatar, 26));
 			row.Add(Gap(6, 0));
-			Label name = Text(seatOf.DisplayName, 13f, KkFont.Medium, KkColors.TextPrimary);
+			Label name = Text(seatOf.DisplayName, 13f, KkFont.BodyMedium, KkColors.TextPrimary);
 			name.style.maxWidth = compact ? 84 : 110;
 			name.Fit();
 			row.Add(name);
 			row.Add(Gap(8, 0));
 
 			VisualElement stats = Column(Loc.IsRtl ? Align.FlexEnd : Align.FlexStart);
-			stats.Add(Text(T("game.match_points", MatchSummary.Num(g.Totals[seat])), 12f, KkFont.Medium, KkColors.TextSecondary));
+			stats.Add(Text(T("game.match_points", MatchSummary.Num(g.Totals[seat])), 12f, KkFont.BodyMedium, KkColors.TextSecondary));
 			int gap = MatchSummary.Gap(g.Totals, seat);
 			// The gap line shows only for a positive gap, so a row with no gap keeps a single
 			// line.
@@ -498,8 +498,8 @@ namespace Fenverel.Table
 			Root = Glass(999f, RowFill);
 			Root.name = "reward-pill";
 			// Pills at size 14 or larger get 10 of side padding, smaller ones 8.
-			Pad(Root, size >= 14 ? 10 : 8, 3f, size >= 14 ? 10 : 8, 4f);
-			_amount = Text("+0", size, KkFont.Medium, KkColors.Gold300);
+			H.Pad(Root, size >= 14 ? 10 : 8, 3f, size >= 14 ? 10 : 8, 4f);
+			_amount = Text("+0", size, KkFont.BodyMedium, KkColors.Gold300);
 			// Keeps the plus sign before the digits in right-to-left layouts.
 			_amount.languageDirection = LanguageDirection.LTR;
 			Root.Add(_amount);
@@ -558,7 +558,7 @@ namespace Fenverel.Table
 			// The suffix label is added to Root only when suffixOf was given; without one its text
 			// stays empty.
 			_suffix.text = _suffixOf != null ? _suffixOf(rewards) ?? "" : "";
-			Display(_suffix, _suffix.text.Length > 0);
+			H.Display(_suffix, _suffix.text.Length > 0);
 			// Counts from 0 to the amount over 1.2s, for example +0 up to +50, with the number
 			// formatted by Loc.Number.
 			KkMotion.CountUp(_amount, 0, show, 1.2f, n => "+" + Fenverel.Core.Loc.Loc.Number(n));
@@ -571,8 +571,8 @@ namespace Fenverel.Table
 			if (_keepsRoom) { Root.style.visibility = on ? Visibility.Visible : Visibility.Hidden; return; }
 			// Otherwise the pill and its spacer are toggled together through Display, so the
 			// spacer never lingers without the pill.
-			Display(Root, on);
-			Display(Gap, on);
+			H.Display(Root, on);
+			H.Display(Gap, on);
 		}
 	}
 }

@@ -5,8 +5,6 @@
  */
 using PrimeTween;
 using UnityEngine;
-using Fenverel.Domain.Rules;
-using Fenverel.UI.View;
 
 namespace Fenverel.Table
 {

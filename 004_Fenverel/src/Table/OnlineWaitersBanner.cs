@@ -110,7 +110,7 @@ namespace Fenverel.Table
         {
             var now = _online.Waiting;
             var ids = new HashSet<string>();
-            foreach (var w in now) ids.Add(w.Id);
+            foreach (var w in now) ids.Add(w.uid);
             // Example: with A and B announced, B leaves and the set becomes {A}; when B returns,
             // Add succeeds below and B counts as fresh again.
             _announced.IntersectWith(ids);
@@ -118,7 +118,7 @@ namespace Fenverel.Table
             var fresh = new List<(int Seat, string Id, string Name)>();
             foreach (var w in now)
             {
-                if (_announced.Add(w.Id)) fresh.Add(w);
+                if (_announced.Add(w.uid)) fresh.Add(w);
             }
 
             // A new batch replaces the old names rather than adding to them and restarts the
@@ -135,7 +135,7 @@ namespace Fenverel.Table
             for (int s = 1; s < _badges.Length; s++)
             {
                 bool has = false;
-                foreach (var w in now) if (w.Seat == s) has = true;
+                foreach (var w in now) if (w.seat == s) has = true;
                 bool lit = _badges[s].style.display != DisplayStyle.None;
                 Kk.Show(_badges[s], has);
                 // Only when the badge first appears.

@@ -26,7 +26,7 @@ namespace Fenverel.Table
             b.style.height = 26;
             // Keeps its 26-by-26 size when the row it sits in runs short of room.
             b.style.flexShrink = 0;
-            var q = Kk.Text("?", 14, KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleCenter);
+            var q = Kk.Text("?", 14, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleCenter);
             Kk.Fill(q);
             b.Add(q);
             Kk.Tap(b, () => Show(frameRoot));
@@ -43,7 +43,7 @@ namespace Fenverel.Table
             // whole overlay.
             void close()
             {
-                Feedback.Play(Cue.Cancel);
+                Feedback.Play(Cue.UiBack);
                 root.RemoveFromHierarchy();
             }
             root.Add(H.Scrim(H.ScrimColor, close));
@@ -56,7 +56,7 @@ namespace Fenverel.Table
             var head = H.Row();
             head.style.justifyContent = Justify.SpaceBetween;
             head.Add(new KkIconButton("close", 16, close, 30));
-            head.Add(H.Text(H.T("pairs.help_title"), 20, KkFont.Display, KkColors.TextPrimary));
+            head.Add(H.Text(H.T("pairs.help_title"), 20, KkFont.Title, KkColors.TextPrimary));
             sheet.Add(head);
             sheet.Add(H.Gap(0, 8));
 
@@ -64,7 +64,7 @@ namespace Fenverel.Table
             // adding its key.
             for (int i = 1; i <= Lines; i++)
             {
-                var line = Kk.Text("• " + H.T("pairs.help_" + i), 12, KkFont.Medium, KkColors.TextSecondary, TextAnchor.UpperRight, wrap: true);
+                var line = Kk.Text("• " + H.T("pairs.help_" + i), 12, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.UpperRight, wrap: true);
                 line.style.marginBottom = 6;
                 sheet.Add(line);
             }

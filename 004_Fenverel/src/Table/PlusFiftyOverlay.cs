@@ -32,9 +32,9 @@ namespace Fenverel.Table
             ic.Add(KkUi.Icon("hand", 28f));
             body.Add(ic); body.Add(H.Gap(0, 12));
 
-            body.Add(H.Text(H.T("game.plus_fifty.title"), 26, KkFont.Heading, KkColors.TextPrimary));
+            body.Add(H.Text(H.T("game.plus_fifty.title"), 26, KkFont.Title, KkColors.TextPrimary));
             body.Add(H.Gap(0, 12));
-            var sub = Kk.Text(H.T("game.plus_fifty.body"), 13, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
+            var sub = Kk.Text(H.T("game.plus_fifty.body"), 13, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
             // The 340 px body fits inside the 348 px left by the 400 px panel minus 26 px of
             // padding on each side.
             sub.style.width = 340;
@@ -44,25 +44,25 @@ namespace Fenverel.Table
             var counts = H.Capsule(new Color(0.95f, 0.64f, 0.24f, 0.18f));
             counts.style.flexDirection = FlexDirection.Row;
             H.Pad(counts, 12, 4, 12, 5);
-            counts.Add(H.Text("+50", 14, KkFont.Bold, KkColors.StateWarning));
+            counts.Add(H.Text("+50", 14, KkFont.BodyBold, KkColors.StateWarning));
             counts.Add(H.Gap(6, 0));
-            counts.Add(H.Text(H.T("game.plus_fifty.counted"), 13, KkFont.Bold, KkColors.StateWarning));
+            counts.Add(H.Text(H.T("game.plus_fifty.counted"), 13, KkFont.BodyBold, KkColors.StateWarning));
             body.Add(counts);
             body.Add(H.Gap(0, 12));
 
             var row = H.Row();
             // The throw button comes first and is wider, with the action style. Both buttons call
             // the controller directly, and the overlay does not close itself.
-            row.Add(new KkButton(H.T("game.plus_fifty.throw"), c.ConfirmPendingDiscard, ButtonStyle.Action, 150, 40, 14, 13, KkFont.Bold, Cue.SelectPrimary));
+            row.Add(new KkButton(H.T("game.plus_fifty.throw"), c.ConfirmPendingDiscard, ButtonStyle.Primary, 150, 40, 14, 13, KkFont.BodyBold, Cue.UiTap));
             row.Add(H.Gap(10, 0));
-            row.Add(new KkButton(H.T("game.plus_fifty.undo"), c.CancelPendingDiscard, ButtonStyle.Secondary, 120, 40, 14, 13, KkFont.Bold, Cue.SelectPrimary));
+            row.Add(new KkButton(H.T("game.plus_fifty.undo"), c.CancelPendingDiscard, ButtonStyle.Secondary, 120, 40, 14, 13, KkFont.BodyBold, Cue.UiTap));
             body.Add(row);
 
             Root.Add(card);
             KkMotion.Pop(card, 0f, 0.9f, 0.26f);
             // Shakes only the warning icon, so the text stays still and readable.
             KkMotion.Shake(ic, 4f, 3, 0.4f);
-            Feedback.Play(Cue.PlusFiftyPrompt);
+            Feedback.Play(Cue.Notice);
         }
     }
 }

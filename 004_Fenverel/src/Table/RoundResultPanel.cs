@@ -78,12 +78,12 @@ namespace Fenverel.Table
                 KkBox dot = KkUi.Coral(999f);
                 Kk.Fill(dot);
                 stamp.Add(dot);
-                stamp.Add(H.Text(H.T(StatusKey(g, stampSeat)) + " · " + seats[stampSeat].DisplayName, 13, KkFont.UiMedium, KkColors.TextPrimary));
+                stamp.Add(H.Text(H.T(StatusKey(g, stampSeat)) + " · " + seats[stampSeat].DisplayName, 13, KkFont.BodyMedium, KkColors.TextPrimary));
                 header.Add(stamp);
                 header.Add(H.Gap(10f, 0f));
                 KkMotion.Pop(stamp, .30f, .6f, .24f);
             }
-            header.Add(H.Text(H.T("game.round_result", g.Round), 26, KkFont.SerifDisplay, KkColors.TextPrimary));
+            header.Add(H.Text(H.T("game.round_result", g.Round), 26, KkFont.Serif, KkColors.TextPrimary));
             // The team strip is inserted at index 0, ahead of the stamp, and `SpaceBetween` on the
             // stretched header pushes it away from the stamp and title.
             if (c.Teams != null)
@@ -103,13 +103,13 @@ namespace Fenverel.Table
             H.Pad(heading, 12f, 4f, 12f, 6f);
             // Heading cells are added in the same order `Row` adds its cells, so each label sits
             // over its column.
-            heading.Add(Cell(H.T("game.col_total"), ColTotal, 10f, KkFont.UiMedium));
-            heading.Add(Cell(H.T("game.col_sharra"), ColSharra, 10f, KkFont.UiMedium));
-            heading.Add(Cell(H.T("game.col_penalties"), ColPenalties, 10f, KkFont.UiMedium));
-            heading.Add(Cell(H.T("game.col_multiplier"), ColMultiplier, 10f, KkFont.UiMedium));
-            heading.Add(Cell(H.T("game.col_cards"), ColCards, 10f, KkFont.UiMedium));
-            heading.Add(Cell(H.T("game.col_status"), ColStatus, 10f, KkFont.UiMedium));
-            heading.Add(Cell(H.T("game.col_player"), ColPlayer, 10f, KkFont.UiMedium));
+            heading.Add(Cell(H.T("game.col_total"), ColTotal, 10f, KkFont.BodyMedium));
+            heading.Add(Cell(H.T("game.col_sharra"), ColSharra, 10f, KkFont.BodyMedium));
+            heading.Add(Cell(H.T("game.col_penalties"), ColPenalties, 10f, KkFont.BodyMedium));
+            heading.Add(Cell(H.T("game.col_multiplier"), ColMultiplier, 10f, KkFont.BodyMedium));
+            heading.Add(Cell(H.T("game.col_cards"), ColCards, 10f, KkFont.BodyMedium));
+            heading.Add(Cell(H.T("game.col_status"), ColStatus, 10f, KkFont.BodyMedium));
+            heading.Add(Cell(H.T("game.col_player"), ColPlayer, 10f, KkFont.BodyMedium));
             container.Add(heading);
             container.Add(H.Gap(0f, 4f));
 
@@ -141,10 +141,10 @@ namespace Fenverel.Table
             // Spectators get no Continue button; the ledger button is always present.
             if (!c.Spectator)
             {
-                footer.Add(new KkButton(H.T("game.continue"), Continue, ButtonStyle.Primary, 120f, 40f, 14f, 14f, KkFont.UiMedium, Cue.Confirm));
+                footer.Add(new KkButton(H.T("game.continue"), Continue, ButtonStyle.Primary, 120f, 40f, 14f, 14f, KkFont.BodyMedium, Cue.Confirm));
                 footer.Add(H.Gap(10f, 0f));
             }
-            footer.Add(new KkButton(H.T("game.ledger"), OpenLedger, ButtonStyle.Ghost, 130f, 40f, 14f, 13f, KkFont.UiMedium, Cue.Tap));
+            footer.Add(new KkButton(H.T("game.ledger"), OpenLedger, ButtonStyle.Ghost, 130f, 40f, 14f, 13f, KkFont.BodyMedium, Cue.UiTap));
             footer.Add(H.Gap(10f, 0f));
             VisualElement progress = Kk.Solid(KkColors.GlassFillStrong, 2f, null);
             progress.style.width = 162f;
@@ -161,7 +161,7 @@ namespace Fenverel.Table
             footer.Add(H.Gap(10f, 0f));
             // Seeded with 10 to match the divisor in `Tick`; the named seat comes from
             // `NextDealer`.
-            _next = Kk.Text(H.T("game.next_in", 10, seats[NextDealer(g)].DisplayName), 12, KkFont.UiRegular, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            _next = Kk.Text(H.T("game.next_in", 10, seats[NextDealer(g)].DisplayName), 12, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
             _next.style.flexGrow = 1; _next.style.flexShrink = 1;
             Kk.Fit(_next, 7f);
             footer.Add(_next);
@@ -276,15 +276,15 @@ namespace Fenverel.Table
         }
 
         /// <summary>
-        /// Maps `Grande` to "_lon", `Normal` to no suffix, and every other tier to "_zat".
+        /// Maps `Color` to "_lon", `Plain` to no suffix, and every other tier to "_zat".
         /// </summary>
         static string Suffix(HandTier t)
         {
             switch (t)
             {
-                case HandTier.Grande:
+                case HandTier.Color:
                     return "_lon";
-                case HandTier.Normal:
+                case HandTier.Plain:
                     return "";
                 default:
                     return "_zat";
@@ -315,7 +315,7 @@ namespace Fenverel.Table
         /// <summary>
         /// Fixed-width, right-aligned label whose height tracks the font size: size 12 gives 22.
         /// </summary>
-        static Label Cell(string text, float w, float size = 10, KkFont font = KkFont.UiMedium, Color? color = null)
+        static Label Cell(string text, float w, float size = 10, KkFont font = KkFont.BodyMedium, Color? color = null)
         {
             Label label = Kk.Text(text, size, font, color ?? KkColors.TextSecondary, TextAnchor.MiddleRight);
             H.Direction(label, text);
@@ -361,7 +361,7 @@ namespace Fenverel.Table
 
             // Negative totals take the success colour, while zero and positive totals take the
             // danger colour.
-            Label centi = Cell(H.Signed(total), ColTotal, compact ? 15f : 20f, KkFont.UiBold, total < 0 ? KkColors.StateSuccess : KkColors.StateDanger);
+            Label centi = Cell(H.Signed(total), ColTotal, compact ? 15f : 20f, KkFont.BodyBold, total < 0 ? KkColors.StateSuccess : KkColors.StateDanger);
             // Forced left-to-right so the sign stays in front of the digits.
             centi.languageDirection = LanguageDirection.LTR;
             centi.style.unityTextAlign = TextAnchor.MiddleRight;
@@ -369,15 +369,15 @@ namespace Fenverel.Table
             // step.
             KkMotion.CountUp(centi, 0, total, .9f, v => H.Signed((int)v));
             row.Add(centi);
-            row.Add(Cell(greed == 0 ? "—" : H.Signed(greed), ColSharra, 12f, greed == 0 ? KkFont.UiRegular : KkFont.UiMedium, greed == 0 ? KkColors.TextSecondary : KkColors.StateDanger));
-            row.Add(Cell(penalty == 0 ? "—" : H.Signed(penalty), ColPenalties, 12f, penalty == 0 ? KkFont.UiRegular : KkFont.UiMedium, penalty == 0 ? KkColors.TextSecondary : KkColors.StateDanger));
-            row.Add(Cell(marked ? "×" + n : "—", ColMultiplier, 12f, marked ? KkFont.UiMedium : KkFont.UiRegular, marked ? KkColors.Gold300 : KkColors.TextSecondary));
-            row.Add(Cell(cards, ColCards, 12f, KkFont.UiMedium, KkColors.TextPrimary));
-            row.Add(Cell(H.T(status), ColStatus, 12f, KkFont.UiRegular, KkColors.TextSecondary));
+            row.Add(Cell(greed == 0 ? "—" : H.Signed(greed), ColSharra, 12f, greed == 0 ? KkFont.Body : KkFont.BodyMedium, greed == 0 ? KkColors.TextSecondary : KkColors.StateDanger));
+            row.Add(Cell(penalty == 0 ? "—" : H.Signed(penalty), ColPenalties, 12f, penalty == 0 ? KkFont.Body : KkFont.BodyMedium, penalty == 0 ? KkColors.TextSecondary : KkColors.StateDanger));
+            row.Add(Cell(marked ? "×" + n : "—", ColMultiplier, 12f, marked ? KkFont.BodyMedium : KkFont.Body, marked ? KkColors.Gold300 : KkColors.TextSecondary));
+            row.Add(Cell(cards, ColCards, 12f, KkFont.BodyMedium, KkColors.TextPrimary));
+            row.Add(Cell(H.T(status), ColStatus, 12f, KkFont.Body, KkColors.TextSecondary));
 
             // Narrower than `ColPlayer` because the avatar and a 12 margin follow it in the same
             // row.
-            Label name = Cell(p.DisplayName, 130f, 13f, KkFont.UiMedium, KkColors.TextPrimary);
+            Label name = Cell(p.DisplayName, 130f, 13f, KkFont.BodyMedium, KkColors.TextPrimary);
             name.style.marginRight = 12f;
             row.Add(name);
             row.Add(H.Avatar(p.Avatar, compact ? 24 : 28));

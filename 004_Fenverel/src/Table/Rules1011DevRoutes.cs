@@ -298,7 +298,7 @@ namespace Fenverel.Table
             int nextId = 1;
             foreach (int[] team in teams)
             {
-                melds.Add(new Meld(nextId++, MeldRules.Classify(team).Kind, MeldRules.Classify(team).Cards, ownerSeat: 2));
+                melds.Add(new Meld(nextId++, MeldRules.Classify(team).Kind, MeldRules.Classify(team).Cards, owner: 2));
             }
 
             a.Initial = s.With(b =>

@@ -132,19 +132,19 @@ namespace Fenverel.Table
                 var active = KkUi.Coral(10);
                 Kk.Fill(active);
                 tile.Add(active);
-                var l = Kk.Text(label, 12, KkFont.ArabicBody, KkColors.TextSecondary, align: TextAnchor.MiddleRight);
+                var l = Kk.Text(label, 12, KkFont.Body, KkColors.TextSecondary, align: TextAnchor.MiddleRight);
                 l.style.height = 20;
                 Kk.Fit(l, 7);
                 tile.Add(l);
                 var secId = s;
-                Kk.Tap(tile, () => Show(secId, true), Cue.Tap);
+                Kk.Tap(tile, () => Show(secId, true), Cue.UiTap);
                 _index.Add(tile);
                 _tiles[s] = tile;
             }
             // When the filter removes every section, a no-match message stands in for the list.
             if (!any)
             {
-                var none = Kk.Text(H.T("rules.no_match"), 12, KkFont.ArabicBody, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
+                var none = Kk.Text(H.T("rules.no_match"), 12, KkFont.Body, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
                 none.style.marginTop = 10;
                 _index.Add(none);
             }
@@ -174,7 +174,7 @@ namespace Fenverel.Table
             _section = section;
             Mark();
             _content.Clear();
-            var title = Kk.Text(H.T("rules.sections." + section), 20, KkFont.ArabicHeading, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
+            var title = Kk.Text(H.T("rules.sections." + section), 20, KkFont.Title, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
             title.style.height = 28;
             _content.Add(title);
             _content.Add(H.Gap(0, 6));
@@ -186,14 +186,14 @@ namespace Fenverel.Table
             // Only endings gets the scoring table, placed above its body text with a 10-point gap.
             if (section == "endings") scroll.Add(EndingsTable());
             string body = RuleNumbers.Tr("rules.body." + section);
-            var text = Kk.Text(body, 13, KkFont.ArabicBody, KkColors.TextPrimary, align: TextAnchor.UpperRight, wrap: true);
+            var text = Kk.Text(body, 13, KkFont.Body, KkColors.TextPrimary, align: TextAnchor.UpperRight, wrap: true);
             text.style.marginTop = section == "endings" ? 10 : 0;
             scroll.Add(text);
             _content.Add(scroll);
             if (animate)
             {
-                KkMotion.Enter(title, delaySeconds: 0, offsetY: 8, seconds: 0.14f);
-                KkMotion.Enter(scroll, delaySeconds: 0.03f, offsetY: 8, seconds: 0.14f);
+                KkMotion.Enter(title, delay: 0, rise: 8, duration: 0.14f);
+                KkMotion.Enter(scroll, delay: 0.03f, rise: 8, duration: 0.14f);
             }
         }
 
@@ -207,7 +207,7 @@ namespace Fenverel.Table
             var note = H.Glass(12, H.RowFill);
             H.Pad(note, 12, 8, 12, 9);
             note.style.flexDirection = FlexDirection.Row;
-            var noteLabel = Kk.Text(H.T("rules.endings_note"), 12, KkFont.ArabicBody, KkColors.TextSecondary, align: TextAnchor.MiddleRight, wrap: true);
+            var noteLabel = Kk.Text(H.T("rules.endings_note"), 12, KkFont.Body, KkColors.TextSecondary, align: TextAnchor.MiddleRight, wrap: true);
             noteLabel.style.flexShrink = 1;
             note.Add(noteLabel);
             note.Add(H.Gap(8, 0));
@@ -227,7 +227,7 @@ namespace Fenverel.Table
                     i % 2 == 0, false));
             }
             box.Add(H.Gap(0, 6));
-            box.Add(Kk.Text(H.T("rules.endings_foot"), 10, KkFont.ArabicHeading, KkColors.TextSecondary, align: TextAnchor.MiddleRight));
+            box.Add(Kk.Text(H.T("rules.endings_foot"), 10, KkFont.Title, KkColors.TextSecondary, align: TextAnchor.MiddleRight));
             return box;
         }
 
@@ -248,7 +248,7 @@ namespace Fenverel.Table
             {
                 // Data rows use the size 14 heading font for the three value cells and the size 12
                 // body font for the name cell.
-                var l = Kk.Text(cells[i], head ? 10 : i == 3 ? 12 : 14, !head && i == 3 ? KkFont.ArabicBody : KkFont.ArabicHeading,
+                var l = Kk.Text(cells[i], head ? 10 : i == 3 ? 12 : 14, !head && i == 3 ? KkFont.Body : KkFont.Title,
                     head || colors == null ? KkColors.TextSecondary : colors[i], align: TextAnchor.MiddleRight);
                 H.Direction(l, cells[i]);
                 l.style.unityTextAlign = TextAnchor.MiddleRight;
@@ -265,7 +265,7 @@ namespace Fenverel.Table
         /// </summary>
         public override bool OnBack()
         {
-            if (Router.Depth > 1) { Feedback.Play(Cue.Back); Router.Pop(); }
+            if (Router.Depth > 1) { Feedback.Play(Cue.UiBack); Router.Pop(); }
             return true;
         }
     }

@@ -313,7 +313,7 @@ namespace Fenverel.Table
             if (view == null) return new Info();
             // Players and waiters come from the session, while the ending and match-end checks
             // read the controller's view.
-            var info = Decide(link.Players, link.Waiting, Rooms.SpectateFlow.IsQuick(link.RoomId), BintEnding(view), view.Phase == Domain.Bint.BintPhase.MatchEnd);
+            var info = Decide(link.Players, link.Waiting, Rooms.SpectateFlow.IsQuick(link.RoomId), BintEnding(view), view.Phase == Domain.Bint.BintPhase.GameOver);
             info.RoomId = link.RoomId;
             return info;
         }

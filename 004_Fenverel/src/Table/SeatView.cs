@@ -8,6 +8,7 @@
  * sentinel. SetClock only draws a clock after SetActive(true).
  */
 using Fenverel.Core;
+using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
 using Fenverel.Shell.Data;
 using Fenverel.Tournaments;
@@ -137,7 +138,7 @@ namespace Fenverel.Table
 
             // Every seat but the player's own shows its card count.
             _countBox = H.Row(Align.Center);
-            _count = H.Text("14", 10f, KkFont.NunitoSemiBold, KkColors.TextPrimary);
+            _count = H.Text("14", 10f, KkFont.NunitoSemi, KkColors.TextPrimary);
             _countBox.Add(_count);
             _countBox.Add(H.Gap(3f, 0f));
             VisualElement cardBack = KkUi.Coral(4f);
@@ -153,7 +154,7 @@ namespace Fenverel.Table
             _countBox.Add(H.Gap(6f, 0f));
             _capsule.Add(_countBox);
             // The player's own seat never shows a count; SetCount still updates the hidden label.
-            Show(_countBox, !isMe);
+            Kk.Show(_countBox, !isMe);
 
             _name = H.Text(profile.DisplayName, 11f, KkFont.NunitoBold, KkColors.TextPrimary);
             // The 11 passed to H.Text is replaced at once by the fitted size; SetProfile repeats
@@ -171,7 +172,7 @@ namespace Fenverel.Table
             _secondsText = Kk.Text("15", 15f, KkFont.Mono, KkColors.BgDeep);
             Kk.Fill(_secondsText);
             _seconds.Add(_secondsText);
-            Show(_seconds, false);
+            Kk.Show(_seconds, false);
             Add(_seconds);
 
             // ----- the standing capsule ---------------------------------------------------
@@ -195,11 +196,11 @@ namespace Fenverel.Table
             _standing.Add(_placeDisc);
             _standing.Add(H.Gap(4f, 0f));
 
-            _total = H.Text("0", 9.5f, KkFont.JetMono, KkColors.Gold300);
+            _total = H.Text("0", 9.5f, KkFont.Mono, KkColors.Gold300);
             _standing.Add(_total);
             standingHolder.Add(_standing);
             // Hidden on the player's own seat.
-            Show(standingHolder, !isMe);
+            Kk.Show(standingHolder, !isMe);
             Add(standingHolder);
 
             var levelCapsule = H.Glass(999f, KkColors.GlassDark, KkColors.WithAlpha(KkColors.Gold700, 0.8f), 1f);
@@ -271,11 +272,11 @@ namespace Fenverel.Table
             _descent.style.alignItems = Align.Center;
             _descentLock = KkUi.Icon("lock", 10f);
             _descentLock.style.marginRight = 3f;
-            Show(_descentLock, false);
+            Kk.Show(_descentLock, false);
             _descent.Add(_descentLock);
             _descentText = H.Text("", 11f, KkFont.MontBold, KkColors.TextInverse);
             _descent.Add(_descentText);
-            Show(_descent, false);
+            Kk.Show(_descent, false);
             Add(_descent);
             // Stops the breathing tween when the seat leaves its panel; otherwise the endless yoyo
             // would keep driving a detached ring.
@@ -288,8 +289,8 @@ namespace Fenverel.Table
             _dealerTag.style.left = isMe ? 28f : 82f;
             _dealerTag.style.top = isMe ? -19f : -4f;
             _dealerTag.Pad(8f, 1f, 8f, 2f);
-            _dealerTag.Add(H.Text("game.dealer_tag".T(), 10, KkFont.NunitoSemiBold, KkColors.TextInverse));
-            Show(_dealerTag, false);
+            _dealerTag.Add(H.Text("game.dealer_tag".T(), 10, KkFont.NunitoSemi, KkColors.TextInverse));
+            Kk.Show(_dealerTag, false);
             Add(_dealerTag);
         }
 
@@ -447,7 +448,7 @@ namespace Fenverel.Table
                 // Ending the turn hides the seconds badge and resets _secs to -1, so the next turn
                 // redraws the badge from scratch.
                 _ring.style.scale = new Scale(Vector2.one);
-                Show(_seconds, false);
+                Kk.Show(_seconds, false);
                 _secs = -1;
             }
         }
@@ -528,7 +529,7 @@ namespace Fenverel.Table
             {
                 _locked = locked;
                 _descent.Background(locked ? KkColors.StateLocked : KkColors.Gold500);
-                Show(_descentLock, locked);
+                Kk.Show(_descentLock, locked);
                 // The lock switch only pops a marker that was already visible.
                 if (wasShown) _descent.Pop(0, 1.3f, .24f);
             }

@@ -57,7 +57,7 @@ public sealed class SoakScreen : KkScreen {
         // The [TableSoak] prefix is stripped from every line, the FAIL lines included, before
         // display.
         var lines = Kk.Text(result.ToString().Replace("[TableSoak] ", string.Empty),
-            13, KkFont.Ui, KkColors.TextPrimary, TextAnchor.UpperLeft, true);
+            13, KkFont.Body, KkColors.TextPrimary, TextAnchor.UpperLeft, true);
         // Wrapped Latin — pin LTR and left alignment.
         lines.languageDirection = LanguageDirection.LTR;
         lines.style.unityTextAlign = TextAnchor.UpperLeft;

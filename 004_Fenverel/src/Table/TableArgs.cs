@@ -20,7 +20,7 @@ namespace Fenverel.Table
     public sealed class TableArgs
     {
         public int Seats = 4;
-        public BotLevel Level = BotLevel.Club;
+        public BotLevel Level = BotLevel.Normal;
         public int Rounds = 5;
         public bool DealerPick = true;
         public bool AnimateDeal = true;

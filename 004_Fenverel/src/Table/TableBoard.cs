@@ -290,7 +290,7 @@ namespace Fenverel.Table
         {
             // FinishThrow.Card is told whether the previous state was going out; a result below 0
             // or past the last id means there is no finishing card.
-            _finishCard = FinishThrow.Card(next, before != null && before.Phase == TurnPhase.GoingOut);
+            _finishCard = FinishThrow.Card(next, before != null && before.Phase == TurnPhase.Declare);
             Apply(next, true);
             // Transitions only somersaults a card that changed zone. A finishing card already
             // lying on the discard before this move is caught here and flipped where it lies.
@@ -322,7 +322,7 @@ namespace Fenverel.Table
             Fx.Sparkle(v.X, v.Y, 22, 120);
             Fx.Sparkle(v.X, v.Y, 8, 50);
             Fx.Flash(0.14f, 0.45f);
-            Feedback.Play(Cue.FinishDrop);
+            Feedback.Play(Cue.FinishSlam);
         }
 
         /// <summary>Fold the current state in without animating. For first paint and after anything off-script.</summary>
@@ -343,7 +343,7 @@ namespace Fenverel.Table
             bool aids = _c.PlayAids;
             // The replay cue is on only for the player in seat 0, in the drawing phase, with
             // autoplay off, and only when the rules allow taking the discard.
-            bool canReplay = !_c.Spectator && g.CurrentSeat == 0 && g.Phase == TurnPhase.Drawing && !_c.AutoPlay
+            bool canReplay = !_c.Spectator && g.CurrentSeat == 0 && g.Phase == TurnPhase.Draw && !_c.AutoPlay
                 && FenverelRules.Instance.CanTakeDiscard(g, 0);
             // The addable hints are passed only while play aids are on; otherwise null goes in.
             _layout.Update(g, _c.Selected, _c.HandRows, _c.HandStyle, _c.GroupColors,
@@ -607,7 +607,7 @@ namespace Fenverel.Table
             _stockShadow.enabled = g.Stock.Count > 0;
             // The bob runs only on my own draw turn, with autoplay off and the controller not
             // frozen.
-            if (g.Stock.Count > 0 && !_c.Spectator && g.CurrentSeat == 0 && g.Phase == TurnPhase.Drawing && !_c.AutoPlay && !_c.Frozen)
+            if (g.Stock.Count > 0 && !_c.Spectator && g.CurrentSeat == 0 && g.Phase == TurnPhase.Draw && !_c.AutoPlay && !_c.Frozen)
             {
                 // bobs the stock's top card, so you can see where the next one comes off
                 var stock = _hidden.Display?.Stock.Count == g.Stock.Count ? _hidden.Display.Stock : g.Stock;

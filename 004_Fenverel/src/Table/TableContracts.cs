@@ -33,10 +33,10 @@ namespace Fenverel.Table
         event Action CastChanged;
         void Attach(TableController controller);
         /// <summary>
-        /// Each waiting entry is an unnamed triple of an int and two strings; WaitingChanged is
-        /// raised alongside changes to it.
+        /// Each waiting entry is a seat, a user id and a name; WaitingChanged is raised alongside
+        /// changes to it.
         /// </summary>
-        IReadOnlyList<(int, string, string)> Waiting { get; }
+        IReadOnlyList<(int seat, string uid, string name)> Waiting { get; }
         event Action WaitingChanged;
         void LeaveRoom();
         void Close();

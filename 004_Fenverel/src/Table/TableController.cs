@@ -37,7 +37,7 @@ namespace Fenverel.Table
         public const int Me = 0;
 
         /// <summary>
-        /// Seconds ScheduleBot waits before a bot moves outside FirstStep when the last move
+        /// Seconds ScheduleBot waits before a bot moves outside Act when the last move
         /// neither took a discard nor made a descent.
         /// </summary>
         const float MeldFlightHold = 0.75f;
@@ -138,7 +138,7 @@ namespace Fenverel.Table
         /// </summary>
         public bool GroupsReady { get; private set; }
         /// <summary>
-        /// Null except on the player's own FirstStep. It comes from the rules' plan for the
+        /// Null except on the player's own Act. It comes from the rules' plan for the
         /// arranged groups, or from the cached whole-hand search when that gives nothing.
         /// </summary>
         public HandPlan HandPlan { get; private set; }
@@ -243,7 +243,7 @@ namespace Fenverel.Table
         public void MarkServerGone() => ServerGone = true;
 
         /// <summary>
-        /// True when the move being handled started from SecondStep. Speak then holds non-hand
+        /// True when the move being handled started from Declare. Speak then holds non-hand
         /// lines, and StartAnnouncement waits longer before showing the declaration.
         /// </summary>
         bool _callAfterThrow;
@@ -309,7 +309,7 @@ namespace Fenverel.Table
         /// </summary>
         public float NextRoundLeft => _result.On ? _result.Left : 0f;
 
-        public bool KashoOpen => Game.Phase == TurnPhase.RoundWaiver && !Dealing && !DealerPick;
+        public bool KashoOpen => Game.Phase == TurnPhase.Kasho && !Dealing && !DealerPick;
 
         /// <summary>
         /// Also false while a waiver call is waiting for the server, so the call cannot be sent
@@ -335,7 +335,7 @@ namespace Fenverel.Table
         /// player's own throw has been shown.
         /// </summary>
         public bool DeclareShown => !Spectator && !AutoPlay && !Paused && Announcing == null
-            && Game.Phase == TurnPhase.SecondStep && Game.CurrentSeat == Me && !_declareReveal.On;
+            && Game.Phase == TurnPhase.Declare && Game.CurrentSeat == Me && !_declareReveal.On;
 
         /// <summary>
         /// Any of these stops player moves and bots. A discard waiting for confirmation counts
@@ -435,7 +435,7 @@ namespace Fenverel.Table
         /// Sets up bots and timers before the first state, because Recompute, the dealer timer and
         /// ScheduleBot below all depend on them.
         /// </summary>
-        public TableController(int seed, FenverelConfig config, BotLevel level = BotLevel.Heuristic,
+        public TableController(int seed, FenverelConfig config, BotLevel level = BotLevel.Normal,
             State initial = null, bool dealerPick = false, bool animateDeal = false,
             bool turnClock = false, HandStyle handStyle = HandStyle.Straight,
             IRemoteTable remote = null, bool spectator = false)
@@ -448,7 +448,7 @@ namespace Fenverel.Table
             _animateDeal = animateDeal;
             _turnClock = turnClock;
             HandStyle = handStyle;
-            _stand = new FenverelBot(BotLevel.Strong, seed + 97);
+            _stand = new FenverelBot(BotLevel.Hard, seed + 97);
             _bots = new FenverelBot[config.SeatCount];
             // Offline only: seats 1 and up each get their own bot, seeded seed + seat.
             if (remote == null)
@@ -609,7 +609,7 @@ namespace Fenverel.Table
             SyncClock();
             // One cue fewer than the cards dealt, because the first cue plays right away below.
             _dealSoundLeft = Game.Config.HandSize * Game.Config.SeatCount + Game.Config.DealerExtraCards - 1;
-            PlayCue(Cue.CardShuffle);
+            PlayCue(Cue.Shuffle);
             // The shuffle cue repeats every 0.045 s, the same pace DealDuration allows per card.
             _dealSound.Period = 0.045f;
             _dealSound.Start(0.045f);
@@ -621,7 +621,7 @@ namespace Fenverel.Table
             // Cancels itself when the count runs out; FireDealDone also cancels it in case the
             // deal ends first.
             if (--_dealSoundLeft < 0) { _dealSound.Cancel(); return; }
-            PlayCue(Cue.CardShuffle);
+            PlayCue(Cue.Shuffle);
         }
 
         void FireDealDone()
@@ -734,7 +734,7 @@ namespace Fenverel.Table
             if (!ResumePending) return;
             ResumePending = false;
             Emit();
-            PlayCue(Cue.MistakeSnap);
+            PlayCue(Cue.InvalidInput);
         }
         public void DrawStock() => Play(new DrawStock(Me));
         public void TakeDiscard() => Play(new TakeDiscard(Me));
@@ -747,7 +747,7 @@ namespace Fenverel.Table
             if (Spectator) return;
             if (Online)
             {
-                if (Game.Phase != TurnPhase.RoundEnded || Continued) return;
+                if (Game.Phase != TurnPhase.RoundOver || Continued) return;
                 Continued = true;            // only shades Continue until the next state lands
                 Emit();
                 Send(new NextRound(Me));
@@ -757,7 +757,7 @@ namespace Fenverel.Table
             // held by it.
             if (Paused) { Paused = false; Emit(); }
             var move = new NextRound(Me);
-            if (!_rules.IsLegal(Game, move)) { Reject(Cue.MistakeSnap); return; }
+            if (!_rules.IsLegal(Game, move)) { Reject(Cue.InvalidInput); return; }
             Apply(move);
         }
         public void ChargeGreed(int target)
@@ -789,9 +789,9 @@ namespace Fenverel.Table
             // Checks both the table's gate and the rules. Offline the call applies at once; online
             // it waits for the server.
             if (Spectator) return;
-            if (!CanCallKasho) { Reject(Cue.MistakeSnap); return; }
+            if (!CanCallKasho) { Reject(Cue.InvalidInput); return; }
             var move = new CallKasho(Me, Game.KashoDeal);
-            if (!_rules.IsLegal(Game, move)) { Reject(Cue.MistakeSnap); return; }
+            if (!_rules.IsLegal(Game, move)) { Reject(Cue.InvalidInput); return; }
             if (Online)
             {
                 _kashoSent = true;            // only shades the button until the server answers
@@ -868,7 +868,7 @@ namespace Fenverel.Table
             if (!_rules.IsLegal(Game, new DiscardCard(Me, id)))
             {
                 Recompute(pending);
-                Reject(Cue.MistakeSnap);
+                Reject(Cue.InvalidInput);
                 return;
             }
             // A legal throw removes the card from the selection first. Discard may still hold it
@@ -928,7 +928,7 @@ namespace Fenverel.Table
             if (Spectator) return;
             if (!Contains(Game.Hands[Me], id)) return;
             // Asks only when the rules put a penalty on throwing the card, and only on the
-            // player's own Take or FirstStep while nothing is frozen.
+            // player's own Draw or Act while nothing is frozen.
             if (WarnBeforeAddableThrow && _rules.PenaltyFor(Game, Me, id) > 0
                 && IsMyTurn && !Frozen)
             {
@@ -988,9 +988,9 @@ namespace Fenverel.Table
         public bool LayDownLit => !Spectator && (Selected.Count > 0 ? SelectionPlayable : GroupsReady);
 
         /// <summary>
-        /// Needs a plan, which Recompute builds only on the player's own FirstStep.
+        /// Needs a plan, which Recompute builds only on the player's own Act.
         /// </summary>
-        public bool HandButtonShown => IsMyTurn && Game.Phase == TurnPhase.FirstStep && HandPlan != null;
+        public bool HandButtonShown => IsMyTurn && Game.Phase == TurnPhase.Act && HandPlan != null;
 
         public bool CanLayDown
         {
@@ -1014,22 +1014,22 @@ namespace Fenverel.Table
         public void LayDown()
         {
             if (Spectator) return;
-            // Laying is only possible in the player's own FirstStep.
-            if (!IsMyTurn || Game.Phase != TurnPhase.FirstStep) { Reject(Cue.MistakeSnap); return; }
+            // Laying is only possible in the player's own Act.
+            if (!IsMyTurn || Game.Phase != TurnPhase.Act) { Reject(Cue.InvalidInput); return; }
             // Without play aids, only an explicit selection or the arranged groups are laid, and
             // cards are never added by themselves.
             if (!PlayAids)
             {
                 if (Selected.Count > 0) { LaySelection(); return; }
                 if (GroupsReady) { LayGroups(Layable); return; }
-                Reject(Cue.MistakeSnap);
+                Reject(Cue.InvalidInput);
                 return;
             }
             if (!CanLayDown)
             {
                 // An empty selection is refused as a plain mistake; a selection that does not fit
                 // is refused as an invalid meld.
-                Reject(Selected.Count == 0 ? Cue.MistakeSnap : Cue.InvalidMeld);
+                Reject(Selected.Count == 0 ? Cue.InvalidInput : Cue.RejectDescent);
                 return;
             }
             if (Selected.Count == 0)
@@ -1055,7 +1055,7 @@ namespace Fenverel.Table
         {
             // Tries the selection as melds first: a descent before the seat has descended, later
             // melds. When the rules refuse, it falls through to adds.
-            if (Selected.Count == 0) { Reject(Cue.MistakeSnap); return; }
+            if (Selected.Count == 0) { Reject(Cue.InvalidInput); return; }
             var pending = PartitionFor(Game, Selected);
             if (pending != null)
             {
@@ -1067,7 +1067,7 @@ namespace Fenverel.Table
             {
                 // One selected card without exactly one target refuses the whole selection before
                 // anything is added.
-                if (!Addable.TryGetValue(id, out var into) || into.Count != 1) { Reject(Cue.InvalidMeld); return; }
+                if (!Addable.TryGetValue(id, out var into) || into.Count != 1) { Reject(Cue.RejectDescent); return; }
                 adds.Add((id, into[0]));
             }
             AddAll(adds);
@@ -1079,7 +1079,7 @@ namespace Fenverel.Table
             // Descend before the seat has descended, LayMelds after. Only the groups passed in are
             // tried.
             Move move = Game.Descended[Me] ? new LayMelds(Me, groups) : (Move)new Descend(Me, groups);
-            if (!_rules.IsLegal(Game, move)) { Reject(Cue.InvalidMeld); return; }
+            if (!_rules.IsLegal(Game, move)) { Reject(Cue.RejectDescent); return; }
             Play(move);
         }
 
@@ -1089,20 +1089,20 @@ namespace Fenverel.Table
             if (Spectator) return;
             var plan = HandPlan;
             // Needs the player's own turn and a plan from Recompute.
-            if (!IsMyTurn || plan == null) { Reject(Cue.MistakeSnap); return; }
+            if (!IsMyTurn || plan == null) { Reject(Cue.InvalidInput); return; }
             var move = new Descend(Me, plan.Groups);
             // Frozen is checked here as well, because the offline path applies moves directly
             // rather than through Play.
             if (Frozen || !_rules.IsLegal(Game, move))
             {
-                Reject(Cue.InvalidMeld);
+                Reject(Cue.RejectDescent);
                 return;
             }
             if (plan.Leftover is int drop)
             {
                 // The leftover has to be a legal discard once the hand is down.
                 if (!_rules.IsLegal(_rules.Apply(Game, move), new DiscardCard(Me, drop)))
-                { Reject(Cue.InvalidMeld); return; }
+                { Reject(Cue.RejectDescent); return; }
             }
             if (Online)
             {
@@ -1136,7 +1136,7 @@ namespace Fenverel.Table
                 var ms = new List<Move>(adds.Count);
                 foreach (var (card, mid) in adds) ms.Add(new ExtendMeld(Me, card, mid));
                 // Online, nothing is sent when the list ends up empty.
-                if (ms.Count == 0) { Reject(Cue.InvalidMeld); return; }
+                if (ms.Count == 0) { Reject(Cue.RejectDescent); return; }
                 Run(ms);
                 return;
             }
@@ -1150,7 +1150,7 @@ namespace Fenverel.Table
                 if (_rules.IsLegal(Game, extend)) { Apply(extend); any = true; }
             }
             // Refuses only when not one add went through; partial success is silent.
-            if (!any) Reject(Cue.InvalidMeld);
+            if (!any) Reject(Cue.RejectDescent);
         }
 
         /// <summary>Adds one card to a meld on the table.</summary>
@@ -1159,23 +1159,23 @@ namespace Fenverel.Table
             if (Spectator) return;
             // Checks the turn and Frozen before the rules, so a frozen table is refused as a plain
             // mistake.
-            if (!IsMyTurn || Frozen) { Reject(Cue.MistakeSnap); return; }
+            if (!IsMyTurn || Frozen) { Reject(Cue.InvalidInput); return; }
             var move = new ExtendMeld(Me, card, meldId);
-            if (!_rules.IsLegal(Game, move)) { Reject(Cue.InvalidMeld); return; }
+            if (!_rules.IsLegal(Game, move)) { Reject(Cue.RejectDescent); return; }
             Play(move);
         }
 
         /// <summary>Extends an existing meld with the selected card, if that is legal.</summary>
         public bool Extend(int meldId)
         {
-            if (!IsMyTurn || Frozen) { Reject(Cue.MistakeSnap); return false; }
+            if (!IsMyTurn || Frozen) { Reject(Cue.InvalidInput); return false; }
             // Plays the first selected card the rules accept for this meld.
             foreach (var id in Selected)
             {
                 var extend = new ExtendMeld(Me, id, meldId);
                 if (_rules.IsLegal(Game, extend)) { Play(extend); return true; }
             }
-            Reject(Cue.InvalidMeld);
+            Reject(Cue.RejectDescent);
             return false;
         }
 
@@ -1191,7 +1191,7 @@ namespace Fenverel.Table
         /// <summary>
         /// Also needs the rules to allow taking the top discard, and is false under auto-play.
         /// </summary>
-        public bool CanTake => !Spectator && Game.CurrentSeat == Me && Game.Phase == TurnPhase.Take && !AutoPlay &&
+        public bool CanTake => !Spectator && Game.CurrentSeat == Me && Game.Phase == TurnPhase.Draw && !AutoPlay &&
                                _rules.CanTakeDiscard(Game, Me);
 
         // ----- display derivation -------------------------------------------
@@ -1220,10 +1220,10 @@ namespace Fenverel.Table
             var order = HandArrangement.Flat(rows);
             var groups = HandArrangement.Groups(rows, HandStyle);
             // After a deal the old colours are dropped, so every group takes a fresh one.
-            var colors = HandArrangement.Colours(groups, dealt ? null : GroupColors, refresh: 6);
+            var colors = HandArrangement.Colours(groups, dealt ? null : GroupColors, palette: 6);
 
-            // Laying is only evaluated on the player's own FirstStep.
-            bool myMove = !Spectator && g.CurrentSeat == Me && g.Phase == TurnPhase.FirstStep;
+            // Laying is only evaluated on the player's own Act.
+            bool myMove = !Spectator && g.CurrentSeat == Me && g.Phase == TurnPhase.Act;
             bool canGroup = false;
             // The groups as arranged are tried as a descent, or as extra melds once the seat has
             // descended.
@@ -1378,7 +1378,7 @@ namespace Fenverel.Table
             RejectNonce++;
             // Only InvalidMeld marks a rejection of the cards themselves; any other cue leaves the
             // flag false.
-            Rejected = cue == Cue.InvalidMeld;
+            Rejected = cue == Cue.RejectDescent;
             Emit();
             PlayCue(cue);
         }
@@ -1387,10 +1387,10 @@ namespace Fenverel.Table
         {
             if (Spectator) return;
             // A frozen table plays the cue without counting a refusal.
-            if (Frozen) { PlayCue(Cue.MistakeSnap); return; }
+            if (Frozen) { PlayCue(Cue.InvalidInput); return; }
             // A hand on the machine is the machine's while it is the player's move.
-            if (AutoPlay && MyMove(Game)) { Reject(Cue.MistakeSnap); return; }
-            if (!_rules.IsLegal(Game, move)) { Reject(Cue.MistakeSnap); return; }
+            if (AutoPlay && MyMove(Game)) { Reject(Cue.InvalidInput); return; }
+            if (!_rules.IsLegal(Game, move)) { Reject(Cue.InvalidInput); return; }
             Apply(move);
         }
 
@@ -1416,10 +1416,10 @@ namespace Fenverel.Table
 
             try
             {
-                bool ended = next.Phase == TurnPhase.RoundEnded ||
-                             next.Phase == TurnPhase.MatchEnded;
-                bool endedBefore = before.Phase == TurnPhase.RoundEnded ||
-                                   before.Phase == TurnPhase.MatchEnded;
+                bool ended = next.Phase == TurnPhase.RoundOver ||
+                             next.Phase == TurnPhase.MatchOver;
+                bool endedBefore = before.Phase == TurnPhase.RoundOver ||
+                                   before.Phase == TurnPhase.MatchOver;
                 // Fires only on the step into an ended phase, not on later states that are still
                 // ended.
                 if (ended && !endedBefore) RoundEnded?.Invoke(next);
@@ -1453,7 +1453,7 @@ namespace Fenverel.Table
             // Online, nothing changes locally; the server's reply arrives through Receive.
             if (Online) { Send(move); return; }
             var before = Game;
-            _callAfterThrow = before.Phase == TurnPhase.SecondStep;
+            _callAfterThrow = before.Phase == TurnPhase.Declare;
             double prof0 = Profile ? _watch.Elapsed.TotalMilliseconds : 0;
             // Builds the next state; the current one is not changed.
             var next = _rules.Apply(Game, move);
@@ -1537,9 +1537,9 @@ namespace Fenverel.Table
             if (turnChanged) TurnNonce++;
             // The declaration stands alone before the throw; once it is seen, what
             // follows it stays out of the way until something actually lands.
-            bool offers = !Spectator && next.Phase == TurnPhase.SecondStep
+            bool offers = !Spectator && next.Phase == TurnPhase.Declare
                           && next.CurrentSeat == Me
-                          && !(before.Phase == TurnPhase.SecondStep);
+                          && !(before.Phase == TurnPhase.Declare);
             bool discarded = false;
             bool laidFirst = false;
             if (offers) foreach (var e in next.Events)
@@ -1550,7 +1550,7 @@ namespace Fenverel.Table
             // The reveal waits 1.15 s when the player also laid or extended in this move, 0.4 s
             // for a bare throw, and then only raises Dirty.
             if (discarded) _declareReveal.Start(laidFirst ? 1.15f : 0.4f);
-            else if (next.Phase != TurnPhase.SecondStep) _declareReveal.Cancel();
+            else if (next.Phase != TurnPhase.Declare) _declareReveal.Cancel();
             // A new deal frees the waiver button after a call.
             if (dealt) _kashoSent = false;
             // A resume that was owed is granted once the player's move is done.
@@ -1598,9 +1598,9 @@ namespace Fenverel.Table
             var game = Game;
             // Nothing the player can act on: the clock is out of the picture.
             bool frozen = Dealing || DealerPick ||
-                          !((game.Phase == TurnPhase.Take || game.Phase == TurnPhase.FirstStep)
+                          !((game.Phase == TurnPhase.Draw || game.Phase == TurnPhase.Act)
                             || (game.CurrentSeat == Me
-                                && (game.Phase == TurnPhase.SecondStep || game.Phase == TurnPhase.Declare)));
+                                && (game.Phase == TurnPhase.Declare || game.Phase == TurnPhase.Greed)));
             if (frozen)
             {
                 StopClock();
@@ -1609,15 +1609,15 @@ namespace Fenverel.Table
                 SetClock(null);
                 return;
             }
-            bool declaring = game.Phase == TurnPhase.Declare;
-            bool taking = game.Phase == TurnPhase.SecondStep;
-            // Grace applies in FirstStep after a taken discard went back, or in Take/FirstStep on
+            bool declaring = game.Phase == TurnPhase.Greed;
+            bool taking = game.Phase == TurnPhase.Declare;
+            // Grace applies in Act after a taken discard went back, or in Draw/Act on
             // a turn that ClockOut already granted grace.
-            bool grace = game.Phase == TurnPhase.FirstStep && game.TakeReturned
-                         || _graceTurn == TurnNonce && (game.Phase == TurnPhase.Take || game.Phase == TurnPhase.FirstStep);
+            bool grace = game.Phase == TurnPhase.Act && game.TakeReturned
+                         || _graceTurn == TurnNonce && (game.Phase == TurnPhase.Draw || game.Phase == TurnPhase.Act);
             // Online, the server names the stage.
             if (Online && _serverStage != null) grace = _serverStage == "grace";
-            // Declare and SecondStep get 10 s, grace 5 s, and a normal move TurnSeconds.
+            // Greed and Declare get 10 s, grace 5 s, and a normal move TurnSeconds.
             float total = declaring ? 10f
                          : taking ? 10f
                          : grace ? 5f : TurnSeconds;
@@ -1749,7 +1749,7 @@ namespace Fenverel.Table
                 // Five seconds on a grace clock marks its start and takes the long sting, like the
                 // last second.
                 bool starting = second == 5 && c.Grace;
-                PlayCue(second == 1 || starting ? Cue.WarnClockZero : Cue.WarnClockTick);
+                PlayCue(second == 1 || starting ? Cue.ClockWarnLast : Cue.ClockWarn);
                 if (starting) GraceStarted++;
             }
             // Re-aimed at the next lower whole second, never sooner than 0.05 s.
@@ -1778,7 +1778,7 @@ namespace Fenverel.Table
             if (!MyMove(Game) || AutoPlay) return;
             _warn.Cancel();
             var g = Game;
-            if (g.Phase == TurnPhase.SecondStep || g.Phase == TurnPhase.Declare)
+            if (g.Phase == TurnPhase.Declare || g.Phase == TurnPhase.Greed)
             {
                 if (Frozen) return;
                 FenverelMove pick = null;
@@ -1792,17 +1792,17 @@ namespace Fenverel.Table
             // A hand that can go out is finished first.
             if (FinishForMe()) return;
             // First time-out this turn: grace is granted and a taken discard goes back, or the
-            // stock is drawn. From Take, the draw leads to FirstStep on the same turn, so the key
+            // stock is drawn. From Draw, the draw leads to Act on the same turn, so the key
             // changes and a 5 s grace clock starts.
-            if (!(g.Phase == TurnPhase.FirstStep && g.TakeReturned || _graceTurn == TurnNonce))
+            if (!(g.Phase == TurnPhase.Act && g.TakeReturned || _graceTurn == TurnNonce))
             {
                 _graceTurn = TurnNonce;
-                if (g.Phase == TurnPhase.FirstStep && g.PendingTake.HasValue)
+                if (g.Phase == TurnPhase.Act && g.PendingTake.HasValue)
                 {
                     var ret = new ReturnTake(Me);
                     if (SafeLegal(g, ret)) { Recompute(new HashSet<int>()); PendingDiscard = null; Apply(ret); FinishForMe(); return; }
                 }
-                if (g.Phase == TurnPhase.Take)
+                if (g.Phase == TurnPhase.Draw)
                 {
                     var skip = new DrawStock(Me);
                     if (SafeLegal(g, skip)) { Apply(skip); FinishForMe(); return; }
@@ -1933,10 +1933,10 @@ namespace Fenverel.Table
         {
             // Each of these holds the countdown back. A countdown already running is cancelled
             // only once the round is no longer ended.
-            if (HoldResult || Paused || Game.Phase != TurnPhase.RoundEnded
+            if (HoldResult || Paused || Game.Phase != TurnPhase.RoundOver
                 || Announcing != null || Settling)
             {
-                if (Game.Phase != TurnPhase.RoundEnded) _result.Cancel();
+                if (Game.Phase != TurnPhase.RoundOver) _result.Cancel();
                 return;
             }
             // A countdown already running is not restarted, so repeated calls never extend it.
@@ -1947,7 +1947,7 @@ namespace Fenverel.Table
         void FireResultCountdown()
         {
             // Offline only; a pause holds it, and Unstick re-arms it after Resume.
-            if (Game.Phase != TurnPhase.RoundEnded || Online) return;
+            if (Game.Phase != TurnPhase.RoundOver || Online) return;
             if (Paused) return;
             NextRound();
         }
@@ -1961,9 +1961,9 @@ namespace Fenverel.Table
             // Online, the server has already decided the machine's move.
             if (Online || Frozen) return;
             var g = Game;
-            if (g.Phase == TurnPhase.RoundEnded || g.Phase == TurnPhase.MatchEnded) return;
+            if (g.Phase == TurnPhase.RoundOver || g.Phase == TurnPhase.MatchOver) return;
             // The waiver phase uses its own window timers instead of a bot turn.
-            if (g.Phase == TurnPhase.RoundWaiver)
+            if (g.Phase == TurnPhase.Kasho)
             {
                 ArmKasho();
                 return;
@@ -1973,7 +1973,7 @@ namespace Fenverel.Table
                 : _bots[g.CurrentSeat];
             if (bot == null) return;                    // it is the human's move
             // Give the last move's animation time to be seen.
-            float pause = g.Phase == TurnPhase.FirstStep ? 0.5f : MeldFlightHold;
+            float pause = g.Phase == TurnPhase.Act ? 0.5f : MeldFlightHold;
             bool tookDiscard = false, ranDescent = false;
             foreach (var e in g.Events)
             {
@@ -1981,7 +1981,7 @@ namespace Fenverel.Table
                 else if (e is DescendedEvent) ranDescent = true;
             }
             // A taken discard holds the next bot for 1.8 s and a descent for 1.5 s; otherwise 0.5
-            // s in FirstStep and MeldFlightHold elsewhere.
+            // s in Act and MeldFlightHold elsewhere.
             if (tookDiscard) pause = 1.8f;
             else if (ranDescent) pause = 1.5f;
             _botPending = bot;
@@ -2000,7 +2000,7 @@ namespace Fenverel.Table
 
         void FireKashoBots()
         {
-            if (Online || Game.Phase != TurnPhase.RoundWaiver) return;
+            if (Online || Game.Phase != TurnPhase.Kasho) return;
             // A frozen table retries the bots every half second.
             if (Frozen) { _kashoBots.Start(0.5f); return; }
             var g = Game;
@@ -2022,7 +2022,7 @@ namespace Fenverel.Table
 
         void FireKashoEnd()
         {
-            if (Online || Game.Phase != TurnPhase.RoundWaiver) return;
+            if (Online || Game.Phase != TurnPhase.Kasho) return;
             // A frozen table pushes the close back by half a second; otherwise the bots stop and
             // the window is closed in the current seat's name.
             if (Frozen) { _kasho.Start(0.5f); return; }
@@ -2083,9 +2083,9 @@ namespace Fenverel.Table
                 for (int i = legal.Count - 1; i >= 0; i--) if (legal[i] is DiscardCard) return legal[i];
                 return legal[0];
             }
-            // With no legal moves listed and a taken discard pending in FirstStep, the best melds
+            // With no legal moves listed and a taken discard pending in Act, the best melds
             // that use it are built, counting the twins rule before the seat's descent.
-            if (g.PendingTake is int take && g.Phase == TurnPhase.FirstStep)
+            if (g.PendingTake is int take && g.Phase == TurnPhase.Act)
             {
                 int s = g.CurrentSeat;
                 var hand = g.Hands[s];
@@ -2113,12 +2113,12 @@ namespace Fenverel.Table
             if (Settling && !_settle.On) { Settling = false; Emit(); }
             if (Dealing && !_deal.On) { Dealing = false; Emit(); }
             if (Guide != null && !_guide.On) _guide.Start(12f);
-            if (Game.Phase == TurnPhase.RoundEnded) ArmResult();
-            if (!Online && Game.Phase == TurnPhase.RoundWaiver && !Frozen && !_kasho.On) ArmKasho();
+            if (Game.Phase == TurnPhase.RoundOver) ArmResult();
+            if (!Online && Game.Phase == TurnPhase.Kasho && !Frozen && !_kasho.On) ArmKasho();
             // No bot is scheduled while something is frozen or a bot is already waiting.
             if (Frozen || _bot.On) return;
             var g = Game;
-            if (g.Phase == TurnPhase.RoundEnded || g.Phase == TurnPhase.MatchEnded) return;
+            if (g.Phase == TurnPhase.RoundOver || g.Phase == TurnPhase.MatchOver) return;
             if (g.CurrentSeat != Me || AutoPlay) ScheduleBot();
         }
 
@@ -2140,7 +2140,7 @@ namespace Fenverel.Table
             {
                 // A non-null key is a refusal, shown as an invalid meld; done receives true only
                 // for acceptance.
-                if (key != null) Reject(Cue.InvalidMeld);
+                if (key != null) Reject(Cue.RejectDescent);
                 done?.Invoke(key == null);
             }));
         }
@@ -2158,7 +2158,7 @@ namespace Fenverel.Table
             if (!_rules.IsLegal(Game, moves[index]))
             {
                 // Only a refusal of the first move is shown; later ones end silently.
-                if (index == 0) Reject(Cue.InvalidMeld);
+                if (index == 0) Reject(Cue.RejectDescent);
                 finished?.Invoke(); return;
             }
             Send(moves[index], ok => { if (ok) Run(moves, index + 1, finished); else finished?.Invoke(); });
@@ -2184,7 +2184,7 @@ namespace Fenverel.Table
             var before = Game;
             // A new state resets the resync backoff to its shortest gap.
             _resyncGap = 5f;                   // it worked: be quick the next time
-            _callAfterThrow = before.Phase == TurnPhase.SecondStep;
+            _callAfterThrow = before.Phase == TurnPhase.Declare;
             var carried = new HashSet<int>();
             foreach (var id in Selected) if (Contains(next.Hands[Me], id)) carried.Add(id);
             bool hadGuide = Guide != null;
@@ -2192,7 +2192,7 @@ namespace Fenverel.Table
             HandOver(before, next);
             ArmGuideTimeout(hadGuide);
             // The Continue shading lasts only while the round stays ended.
-            if (next.Phase != TurnPhase.RoundEnded) Continued = false;
+            if (next.Phase != TurnPhase.RoundOver) Continued = false;
             // Auto-play is applied before side effects, so cues and observers see the settled seat
             // ownership.
             ServerAuto(auto);
@@ -2259,7 +2259,7 @@ namespace Fenverel.Table
             {
                 // With no server deadline, 20 s without a message triggers a resync, except after
                 // the match has ended.
-                if (Game.Phase != TurnPhase.MatchEnded && now - _lastViewReal >= 20d) RequestResync();
+                if (Game.Phase != TurnPhase.MatchOver && now - _lastViewReal >= 20d) RequestResync();
                 return;
             }
             // With a deadline, a resync is asked 4.5 s after the server's clock should have run
@@ -2309,17 +2309,17 @@ namespace Fenverel.Table
         }
 
         /// <summary>
-        /// Only the Take and FirstStep phases count, for the player alone.
+        /// Only the Draw and Act phases count, for the player alone.
         /// </summary>
         public bool IsMyTurn => !Spectator && Game.CurrentSeat == Me && !AutoPlay
-            && (Game.Phase == TurnPhase.Take || Game.Phase == TurnPhase.FirstStep);
+            && (Game.Phase == TurnPhase.Draw || Game.Phase == TurnPhase.Act);
 
         /// <summary>
-        /// Also counts SecondStep and Declare, and ignores auto-play and spectator status.
+        /// Also counts Declare and Greed, and ignores auto-play and spectator status.
         /// </summary>
         public static bool MyMove(State g) => g.CurrentSeat == Me
-            && (g.Phase == TurnPhase.Take || g.Phase == TurnPhase.FirstStep
-                || g.Phase == TurnPhase.SecondStep || g.Phase == TurnPhase.Declare);
+            && (g.Phase == TurnPhase.Draw || g.Phase == TurnPhase.Act
+                || g.Phase == TurnPhase.Declare || g.Phase == TurnPhase.Greed);
 
         /// <summary>
         /// One timer: when it passes zero it fires once and goes silent, unless it

@@ -96,7 +96,7 @@ namespace Fenverel.Table
                     // Searches seeds 0 to 199 for the first state where seat 0 awaits, the discard
                     // is not locked and the rules allow seat 0 to take it.
                     return FromFirst(
-                        s => s.CurrentSeat == 0 && s.Phase == TurnPhase.Await &&
+                        s => s.CurrentSeat == 0 && s.Phase == TurnPhase.Draw &&
                              !s.DiscardLocked && FenverelRules.Instance.CanTakeDiscard(s, 0));
                 case "table": return Table(4);
                 case "table5": return Table(5);
@@ -164,7 +164,7 @@ namespace Fenverel.Table
                         a.Steps.Add((0.6f, (c, b) => b.DevDragDrop(c.HandOrder[0], 480, 337))));
                 case "table_plus50":
                     return FromFirst(
-                        s => s.CurrentSeat == 0 && s.Phase == TurnPhase.MeldLocked && !s.PendingTake.HasValue &&
+                        s => s.CurrentSeat == 0 && s.Phase == TurnPhase.Act && !s.PendingTake.HasValue &&
                              PlusFiftyCard(s) >= 0,
                         a => a.Script = (c, _) =>
                         {
@@ -177,7 +177,7 @@ namespace Fenverel.Table
                 case "table_shofoh":
                     // Another seat holds the Shofoh and seat 0 is to play.
                     return FromFirst(
-                        s => s.ShofohSeat is int d && d != 0 && s.Phase == TurnPhase.Await && s.CurrentSeat == 0,
+                        s => s.ShofohSeat is int d && d != 0 && s.Phase == TurnPhase.Draw && s.CurrentSeat == 0,
                         a => a.TurnClock = false);
                 case "table_menu": return Table(4, edit: a => a.OpenMenu = true);
                 // R37 — the hand's colour rule.
@@ -190,16 +190,16 @@ namespace Fenverel.Table
                     // Seed 11, stopping at the first awaiting state from round 3 onward, with the
                     // ledger open.
                     return FromState(4, 11,
-                        s => s.Round >= 3 && s.Phase == TurnPhase.Await,
+                        s => s.Round >= 3 && s.Phase == TurnPhase.Draw,
                         a => a.OpenLedger = true, rounds: 5);
                 case "table_melds":
                     // Needs at least six melds on the floor with seat 0 to play.
                     return FromState(4, 5,
-                        s => s.Melds.Count >= 6 && s.Phase == TurnPhase.Await && s.CurrentSeat == 0,
+                        s => s.Melds.Count >= 6 && s.Phase == TurnPhase.Draw && s.CurrentSeat == 0,
                         rounds: 5);
                 case "table_melds7":
                     return FromState(7, 5,
-                        s => s.Melds.Count >= 6 && s.Phase == TurnPhase.Await && s.CurrentSeat == 0,
+                        s => s.Melds.Count >= 6 && s.Phase == TurnPhase.Draw && s.CurrentSeat == 0,
                         rounds: 5);
                 // The crafted floors without a clock, under the older route names.
                 case "table_melds_full": return Crafted(4, null);
@@ -212,7 +212,7 @@ namespace Fenverel.Table
                     // The same search as r28_take. At 1.2 one tap lands on a fixed point; at 2.6
                     // the same point is tapped twice.
                     return FromFirst(
-                        s => s.CurrentSeat == 0 && s.Phase == TurnPhase.Await &&
+                        s => s.CurrentSeat == 0 && s.Phase == TurnPhase.Draw &&
                              !s.DiscardLocked && FenverelRules.Instance.CanTakeDiscard(s, 0),
                         a =>
                         {
@@ -224,10 +224,10 @@ namespace Fenverel.Table
                             }));
                         });
                 case "r22_addable":
-                    // Seat 0 must already have descended, in MeldLocked, and hold a penalised card
+                    // Seat 0 must already have descended, in Act, and hold a penalised card
                     // it may legally throw.
                     return FromFirst(
-                        s => s.CurrentSeat == 0 && s.Phase == TurnPhase.MeldLocked &&
+                        s => s.CurrentSeat == 0 && s.Phase == TurnPhase.Act &&
                              s.Descended[0] && PlusFiftyCard(s) >= 0);
                 case "r22_shofoh_other":
                     // Searches for a Shofoh-type ending declared by another seat; the next route
@@ -237,19 +237,19 @@ namespace Fenverel.Table
                     return FromCallBy(4, h => IsShofoh(h.Ending) && h.Seat == 0);
                 case "table_result":
                     // Opens on the first finished hand and holds the result on screen.
-                    return FromState(4, 3, s => s.Phase == TurnPhase.HandOver,
+                    return FromState(4, 3, s => s.Phase == TurnPhase.RoundOver,
                         a => a.HoldResult = true, rounds: 5);
                 case "table_result_win":
                     // Searched over four seats: the first finished hand that seat 0 won.
                     return FromFirst(
-                        s => s.Phase == TurnPhase.HandOver && s.RoundWinner == 0,
+                        s => s.Phase == TurnPhase.RoundOver && s.RoundWinner == 0,
                         a => a.HoldResult = true);
                 case "table_next_round":
                     // The same finished hand as table_result, but the deal is animated instead of
                     // the result being held.
-                    return FromState(4, 3, s => s.Phase == TurnPhase.HandOver,
+                    return FromState(4, 3, s => s.Phase == TurnPhase.RoundOver,
                         a => a.AnimateDeal = true, rounds: 5);
-                case "table_result7": return FromState(7, 3, s => s.Phase == TurnPhase.HandOver,
+                case "table_result7": return FromState(7, 3, s => s.Phase == TurnPhase.RoundOver,
                     a => a.HoldResult = true, rounds: 5);
                 // Three rounds let the simulated match reach MatchOver. Simulate tests stop before
                 // it breaks on MatchOver, so this predicate can match.
@@ -258,23 +258,23 @@ namespace Fenverel.Table
                 case "table_pairs":
                     // Pairs runs as the edit before FromState reads args.Config, so anything in
                     // Config that follows Mode also shapes the simulated game.
-                    return FromState(4, 5, s => s.Round >= 2 && s.Phase == TurnPhase.Await && s.CurrentSeat == 0,
+                    return FromState(4, 5, s => s.Round >= 2 && s.Phase == TurnPhase.Draw && s.CurrentSeat == 0,
                         Pairs, rounds: 5);
                 case "table_pairs6":
-                    return FromState(6, 5, s => s.Round >= 2 && s.Phase == TurnPhase.Await && s.CurrentSeat == 0,
+                    return FromState(6, 5, s => s.Round >= 2 && s.Phase == TurnPhase.Draw && s.CurrentSeat == 0,
                         Pairs, rounds: 5);
                 case "table_pairs_result":
                     // A finished hand from round 2 onward, in Pairs mode, with the result held.
-                    return FromState(4, 3, s => s.Phase == TurnPhase.HandOver && s.Round >= 2,
+                    return FromState(4, 3, s => s.Phase == TurnPhase.RoundOver && s.Round >= 2,
                         a => { Pairs(a); a.HoldResult = true; }, rounds: 5);
                 case "table_pairs_result6":
-                    return FromState(6, 3, s => s.Phase == TurnPhase.HandOver && s.Round >= 2,
+                    return FromState(6, 3, s => s.Phase == TurnPhase.RoundOver && s.Round >= 2,
                         a => { Pairs(a); a.HoldResult = true; }, rounds: 5);
                 case "table_pairs_ledger":
-                    return FromState(4, 11, s => s.Round >= 3 && s.Phase == TurnPhase.Await,
+                    return FromState(4, 11, s => s.Round >= 3 && s.Phase == TurnPhase.Draw,
                         a => { Pairs(a); a.OpenLedger = true; }, rounds: 5);
                 case "table_pairs_ledger6":
-                    return FromState(6, 11, s => s.Round >= 3 && s.Phase == TurnPhase.Await,
+                    return FromState(6, 11, s => s.Round >= 3 && s.Phase == TurnPhase.Draw,
                         a => { Pairs(a); a.OpenLedger = true; }, rounds: 5);
                 case "table_pairs_match":
                     return FromState(4, 7, s => s.Phase == TurnPhase.MatchOver, Pairs, rounds: 3);
@@ -288,16 +288,16 @@ namespace Fenverel.Table
                     // Stops in the final round (Round equals Config.Rounds), after at least one
                     // move, while someone awaits; the script opens the guide.
                     return FromState(4, 9,
-                        s => s.Round == s.Config.Rounds && s.MoveIndex > 0 && s.Phase == TurnPhase.Await,
+                        s => s.Round == s.Config.Rounds && s.MoveIndex > 0 && s.Phase == TurnPhase.Draw,
                         a => a.Script = (c, _) => c.DevGuide(), rounds: 3);
-                // The first seat-0 turn in MandatoryDiscard; the next route wants
-                // AdditionalAction.
-                case "table_finish": return FromSeatZero(TurnPhase.MandatoryDiscard);
-                case "table_greed": return FromSeatZero(TurnPhase.AdditionalAction);
+                // The first seat-0 turn in Declare; the next route wants
+                // Greed.
+                case "table_finish": return FromSeatZero(TurnPhase.Declare);
+                case "table_greed": return FromSeatZero(TurnPhase.Greed);
                 case "table_floor":
                     // Needs four or more melds with seat 0 to play, and opens the floor view.
                     return FromState(4, 5,
-                        s => s.Melds.Count >= 4 && s.Phase == TurnPhase.Await && s.CurrentSeat == 0,
+                        s => s.Melds.Count >= 4 && s.Phase == TurnPhase.Draw && s.CurrentSeat == 0,
                         a => a.OpenFloor = true, rounds: 5);
                 // The string picks the section the rules screen opens on.
                 case "table_rules": return new RulesScreen("endings");
@@ -307,10 +307,10 @@ namespace Fenverel.Table
                 case "table_en":
                     // Switches the app language before the screen is built. The change is global
                     // and stays in force for later routes.
-                    FenverelApp.Instance.ApplyLanguage(AppLanguage.En);
+                    FenverelApp.Instance.ApplyLanguage(AppLanguage.English);
                     return Table(4);
                 case "table_ar":
-                    FenverelApp.Instance.ApplyLanguage(AppLanguage.Ar);
+                    FenverelApp.Instance.ApplyLanguage(AppLanguage.Arabic);
                     return Table(4);
                 // Passes seat counts 4, 5 and 7 and the number 20 to SoakScreen; the quick route
                 // uses only four seats and 3.
@@ -337,49 +337,49 @@ namespace Fenverel.Table
         {
             new (Suit, int, int, int, Suit[])[]
             {
-                (Suit.Diamonds, 1, 3, 0, null),
-                (Suit.Spades, 3, 3, 0, null),
-                (Suit.Hearts, 10, 4, 0, null),
-                (Suit.Clubs, 0, 0, 12, new[] { Suit.Clubs, Suit.Hearts, Suit.Diamonds }),
+                (Suit.Diamond, 1, 3, 0, null),
+                (Suit.Spade, 3, 3, 0, null),
+                (Suit.Heart, 10, 4, 0, null),
+                (Suit.Club, 0, 0, 12, new[] { Suit.Club, Suit.Heart, Suit.Diamond }),
             },
             new (Suit, int, int, int, Suit[])[]
             {
-                (Suit.Clubs, 4, 3, 0, null),
-                (Suit.Clubs, 0, 0, 7, new[] { Suit.Clubs, Suit.Hearts, Suit.Spades }),
-                (Suit.Hearts, 7, 4, 0, null),
-                (Suit.Clubs, 0, 0, 13, new[] { Suit.Clubs, Suit.Spades, Suit.Diamonds }),
+                (Suit.Club, 4, 3, 0, null),
+                (Suit.Club, 0, 0, 7, new[] { Suit.Club, Suit.Heart, Suit.Spade }),
+                (Suit.Heart, 7, 4, 0, null),
+                (Suit.Club, 0, 0, 13, new[] { Suit.Club, Suit.Spade, Suit.Diamond }),
             },
             new (Suit, int, int, int, Suit[])[]
             {
-                (Suit.Spades, 9, 4, 0, null),
-                (Suit.Clubs, 0, 0, 5, new[] { Suit.Hearts, Suit.Spades, Suit.Diamonds }),
-                (Suit.Diamonds, 6, 3, 0, null),
-                (Suit.Clubs, 10, 3, 0, null),
+                (Suit.Spade, 9, 4, 0, null),
+                (Suit.Club, 0, 0, 5, new[] { Suit.Heart, Suit.Spade, Suit.Diamond }),
+                (Suit.Diamond, 6, 3, 0, null),
+                (Suit.Club, 10, 3, 0, null),
             },
             new (Suit, int, int, int, Suit[])[]
             {
-                (Suit.Hearts, 2, 4, 0, null),
-                (Suit.Clubs, 0, 0, 9, new[] { Suit.Clubs, Suit.Hearts, Suit.Diamonds }),
-                (Suit.Diamonds, 11, 3, 0, null),
-                (Suit.Clubs, 0, 0, 3, new[] { Suit.Clubs, Suit.Hearts, Suit.Diamonds, Suit.Spades }),
+                (Suit.Heart, 2, 4, 0, null),
+                (Suit.Club, 0, 0, 9, new[] { Suit.Club, Suit.Heart, Suit.Diamond }),
+                (Suit.Diamond, 11, 3, 0, null),
+                (Suit.Club, 0, 0, 3, new[] { Suit.Club, Suit.Heart, Suit.Diamond, Suit.Spade }),
             },
             new (Suit, int, int, int, Suit[])[]
             {
-                (Suit.Spades, 5, 3, 0, null),
-                (Suit.Clubs, 0, 0, 10, new[] { Suit.Hearts, Suit.Spades, Suit.Diamonds }),
-                (Suit.Clubs, 1, 3, 0, null),
+                (Suit.Spade, 5, 3, 0, null),
+                (Suit.Club, 0, 0, 10, new[] { Suit.Heart, Suit.Spade, Suit.Diamond }),
+                (Suit.Club, 1, 3, 0, null),
             },
             new (Suit, int, int, int, Suit[])[]
             {
-                (Suit.Diamonds, 2, 4, 0, null),
-                (Suit.Clubs, 0, 0, 6, new[] { Suit.Clubs, Suit.Hearts, Suit.Diamonds }),
-                (Suit.Hearts, 4, 3, 0, null),
+                (Suit.Diamond, 2, 4, 0, null),
+                (Suit.Club, 0, 0, 6, new[] { Suit.Club, Suit.Heart, Suit.Diamond }),
+                (Suit.Heart, 4, 3, 0, null),
             },
             new (Suit, int, int, int, Suit[])[]
             {
-                (Suit.Clubs, 7, 3, 0, null),
-                (Suit.Clubs, 0, 0, 11, new[] { Suit.Clubs, Suit.Spades, Suit.Diamonds }),
-                (Suit.Spades, 11, 3, 0, null),
+                (Suit.Club, 7, 3, 0, null),
+                (Suit.Club, 0, 0, 11, new[] { Suit.Club, Suit.Spade, Suit.Diamond }),
+                (Suit.Spade, 11, 3, 0, null),
             },
         };
 
@@ -476,7 +476,7 @@ namespace Fenverel.Table
                 b.Descended = descended;
                 b.DescentValues = values;
                 b.CurrentSeat = current;
-                b.Phase = TurnPhase.Await;
+                b.Phase = TurnPhase.Draw;
                 b.DealerOwesThrow = false;
                 b.HasPlayed = descended;
                 // Clears the event list, so the screen starts with no events replayed from the
@@ -502,7 +502,7 @@ namespace Fenverel.Table
                 Simulate(new TableArgs { Seats = seats, Seed = seed, Rounds = 5 }.Config, seed,
                     s =>
                     {
-                        if (s.Phase != TurnPhase.Await || s.CurrentSeat != 0) return false;
+                        if (s.Phase != TurnPhase.Draw || s.CurrentSeat != 0) return false;
                         int cards = 0;
                         foreach (var m in s.Melds) cards += m.Cards.Count;
                         int seated = 0;
@@ -541,10 +541,10 @@ namespace Fenverel.Table
         {
             // Fifteen cards: the king of diamonds first, then diamonds 11 down to 7, clubs 13 down
             // to 8, and clubs 5 to 7.
-            var order = new List<int> { Kc.Make(Suit.Diamonds, 13) };
-            for (int r = 11; r >= 7; r--) order.Add(Kc.Make(Suit.Diamonds, r));
-            for (int r = 13; r >= 8; r--) order.Add(Kc.Make(Suit.Clubs, r));
-            for (int i = 5; i <= 7; i++) order.Add(Kc.Make(Suit.Clubs, i));
+            var order = new List<int> { Kc.Make(Suit.Diamond, 13) };
+            for (int r = 11; r >= 7; r--) order.Add(Kc.Make(Suit.Diamond, r));
+            for (int r = 13; r >= 8; r--) order.Add(Kc.Make(Suit.Club, r));
+            for (int i = 5; i <= 7; i++) order.Add(Kc.Make(Suit.Club, i));
             // The args carry seed 3, and the base deal is built for four seats on the same seed.
             var args = new TableArgs { Seats = 4, Seed = 3, Rounds = 5, DealerPick = false, AnimateDeal = false, TurnClock = false };
             var b0 = FenverelRules.Instance.Initial(new FenverelConfig(4), 3);
@@ -563,10 +563,10 @@ namespace Fenverel.Table
                 // Starts with an empty discard, with -1 as the seat it came from.
                 b.DiscardFromSeat = -1;
                 b.CurrentSeat = finisher;
-                b.Phase = TurnPhase.MeldLocked;
+                b.Phase = TurnPhase.Act;
                 b.DealerOwesThrow = false;
                 b.ShofohSeat = 1;
-                b.ShofohTier = HandTier.Shafii;
+                b.ShofohTier = HandTier.Color;
                 b.Descended = new[] { false, true, false, false };
                 b.DescentValues = new[] { 0, 119, 0, 0 };
                 b.HasPlayed = new[] { true, true, true, true };
@@ -606,9 +606,9 @@ namespace Fenverel.Table
             int C(Suit su, int r) => Kc.Make(su, r);
             var order = new List<int>
             {
-                C(Suit.Clubs, 3), C(Suit.Clubs, 4), C(Suit.Clubs, 5), C(Suit.Clubs, 6), C(Suit.Clubs, 7),
-                C(Suit.Hearts, 3), C(Suit.Hearts, 4), C(Suit.Hearts, 5), C(Suit.Hearts, 6), C(Suit.Hearts, 7), C(Suit.Hearts, 8),
-                C(Suit.Clubs, 9), C(Suit.Hearts, 9), C(Suit.Spades, 9), C(Suit.Diamonds, 13),
+                C(Suit.Club, 3), C(Suit.Club, 4), C(Suit.Club, 5), C(Suit.Club, 6), C(Suit.Club, 7),
+                C(Suit.Heart, 3), C(Suit.Heart, 4), C(Suit.Heart, 5), C(Suit.Heart, 6), C(Suit.Heart, 7), C(Suit.Heart, 8),
+                C(Suit.Club, 9), C(Suit.Heart, 9), C(Suit.Spade, 9), C(Suit.Diamond, 13),
             };
             // Seed 21's deal, with the fifteen crafted cards removed from the other hands and the
             // stock.
@@ -623,12 +623,12 @@ namespace Fenverel.Table
                 b.Discard = new int[0];
                 b.DiscardFromSeat = -1;
                 b.CurrentSeat = 0;
-                b.Phase = TurnPhase.MeldLocked;
+                b.Phase = TurnPhase.Act;
                 b.DealerOwesThrow = false;
                 b.HasPlayed = new[] { true, true, true, true };
                 b.Events = new FenverelEvent[0];
             });
-            // Seat 0 starts in MeldLocked, and the opening script arranges the hand in the listed
+            // Seat 0 starts in Act, and the opening script arranges the hand in the listed
             // order.
             return new TableScreen(new TableArgs
             {
@@ -648,19 +648,19 @@ namespace Fenverel.Table
             // of them a second-copy king of spades.
             var order = hand ? new List<int>
             {
-                Kc.Make(Suit.Clubs, 3), Kc.Make(Suit.Hearts, 5), Kc.Make(Suit.Clubs, 9),
-                Kc.Make(Suit.Hearts, 3), Kc.Make(Suit.Spades, 9), Kc.Make(Suit.Clubs, 5),
-                Kc.Make(Suit.Hearts, 7), Kc.Make(Suit.Clubs, 4), Kc.Make(Suit.Hearts, 9),
-                Kc.Make(Suit.Clubs, 6), Kc.Make(Suit.Hearts, 4), Kc.Make(Suit.Clubs, 7),
-                Kc.Make(Suit.Hearts, 6), Kc.Make(Suit.Diamonds, 13), Kc.Make(Suit.Hearts, 8),
+                Kc.Make(Suit.Club, 3), Kc.Make(Suit.Heart, 5), Kc.Make(Suit.Club, 9),
+                Kc.Make(Suit.Heart, 3), Kc.Make(Suit.Spade, 9), Kc.Make(Suit.Club, 5),
+                Kc.Make(Suit.Heart, 7), Kc.Make(Suit.Club, 4), Kc.Make(Suit.Heart, 9),
+                Kc.Make(Suit.Club, 6), Kc.Make(Suit.Heart, 4), Kc.Make(Suit.Club, 7),
+                Kc.Make(Suit.Heart, 6), Kc.Make(Suit.Diamond, 13), Kc.Make(Suit.Heart, 8),
             } : new List<int>
             {
-                Kc.Make(Suit.Clubs, 9), Kc.Make(Suit.Clubs, 10), Kc.Make(Suit.Clubs, 11),
-                Kc.Make(Suit.Clubs, 12), Kc.Make(Suit.Clubs, 13),
-                Kc.Make(Suit.Hearts, 10), Kc.Make(Suit.Hearts, 11), Kc.Make(Suit.Hearts, 12),
-                Kc.Make(Suit.Hearts, 13), Kc.Make(Suit.Diamonds, 2),
-                Kc.Make(Suit.Spades, 4), Kc.Make(Suit.Diamonds, 6), Kc.Make(Suit.Spades, 8),
-                Kc.Make(Suit.Diamonds, 10), Kc.Make(Suit.Spades, 13, 1),
+                Kc.Make(Suit.Club, 9), Kc.Make(Suit.Club, 10), Kc.Make(Suit.Club, 11),
+                Kc.Make(Suit.Club, 12), Kc.Make(Suit.Club, 13),
+                Kc.Make(Suit.Heart, 10), Kc.Make(Suit.Heart, 11), Kc.Make(Suit.Heart, 12),
+                Kc.Make(Suit.Heart, 13), Kc.Make(Suit.Diamond, 2),
+                Kc.Make(Suit.Spade, 4), Kc.Make(Suit.Diamond, 6), Kc.Make(Suit.Spade, 8),
+                Kc.Make(Suit.Diamond, 10), Kc.Make(Suit.Spade, 13, 1),
             };
 
             var args = new TableArgs
@@ -673,7 +673,7 @@ namespace Fenverel.Table
             int[] Pool(IEnumerable<int> ids) => ids.Where(id => !used.Contains(id)).ToArray();
             // The grouped hand deals seat 0 fourteen cards, with this card on the discard as
             // thrown by seat 3.
-            var left = Kc.Make(Suit.Clubs, 13);   // K♣ — on the discard for the grouped hand
+            var left = Kc.Make(Suit.Club, 13);   // K♣ — on the discard for the grouped hand
             var initial = b0.With(b =>
             {
                 b.Hands = Enumerable.Range(0, 4)
@@ -683,9 +683,9 @@ namespace Fenverel.Table
                 b.Discard = hand ? new int[0] : new[] { left };
                 b.DiscardFromSeat = hand ? -1 : 3;
                 b.CurrentSeat = 0;
-                // Only the grouped hand starts in Await, the phase in which the script takes the
+                // Only the grouped hand starts in Draw, the phase in which the script takes the
                 // discard.
-                b.Phase = hand ? TurnPhase.MeldLocked : TurnPhase.Await;
+                b.Phase = hand ? TurnPhase.Act : TurnPhase.Draw;
                 b.DealerOwesThrow = false;
                 b.HasPlayed = new[] { true, true, true, true };
                 b.Events = new FenverelEvent[0];
@@ -785,7 +785,7 @@ namespace Fenverel.Table
         /// These three endings all count as a Shofoh for the r22 routes.
         /// </summary>
         static bool IsShofoh(HandEnding e) =>
-            e == HandEnding.Shofoh || e == HandEnding.LastCardTier || e == HandEnding.PitBorn;
+            e == HandEnding.Shofoh || e == HandEnding.ShofohColor || e == HandEnding.ShofohSuit;
 
         static KkScreen FromCallBy(int seats, Func<HandDeclaredEvent, bool> which)
         {
@@ -844,7 +844,7 @@ namespace Fenverel.Table
                 if (stop(state)) { found = true; return state; }
                 if (state.Phase == TurnPhase.MatchOver) break;
                 FenverelMove move;
-                if (state.Phase == TurnPhase.HandOver)
+                if (state.Phase == TurnPhase.RoundOver)
                 {
                     // Between hands the loop plays NextRound for the current seat without asking
                     // the bots.

@@ -10,7 +10,6 @@
 using System;
 using PrimeTween;
 using UnityEngine;
-using Fenverel.UI.View;
 
 namespace Fenverel.Table
 {

@@ -340,7 +340,7 @@ namespace Fenverel.Table
             // otherwise. Refresh fills the matching value format.
             VisualElement score = Chip("0", H.T(c.Teams != null ? "pairs.my_team" : "game.my_place"),
                 out _scoreValue);
-            Kk.Tap(score, () => _c.OpenLedger(), Cue.Open);       // match standings
+            Kk.Tap(score, () => _c.OpenLedger(), Cue.PanelOpen);       // match standings
             right.Add(score);
             right.Add(H.Gap(8));
             // A spectator has no standing of its own, so the score chip and the gap that follows
@@ -361,7 +361,7 @@ namespace Fenverel.Table
             // stock chip and the "from" chip over the piles
             _stockPill = H.Glass(999, null, null);
             H.Pad(_stockPill, 6, 1, 6, 1);
-            _stockCount = H.Text("0", 10, KkFont.Display, KkColors.TextPrimary);
+            _stockCount = H.Text("0", 10, KkFont.Title, KkColors.TextPrimary);
             _stockPill.Add(_stockCount);
             // A fixed 56-wide holder centres the stock pill over the pile whatever the digit
             // count. Refresh moves it up when the hand is in layers style.
@@ -373,7 +373,7 @@ namespace Fenverel.Table
 
             _fromPill = H.Glass(999, null, null);
             H.Pad(_fromPill, 7, 0, 7, 1);
-            _fromText = H.Text("", 10, KkFont.DisplayMedium, KkColors.TextPrimary);
+            _fromText = H.Text("", 10, KkFont.Title, KkColors.TextPrimary);
             _fromPill.Add(_fromText);
             VisualElement fromHolder = _fromHolder = Kk.At(Kk.Box(), 444, 198);
             fromHolder.style.flexDirection = FlexDirection.Row;
@@ -409,13 +409,13 @@ namespace Fenverel.Table
             counterRow.Add(H.Gap(8));
             _counterPill = H.Glass(999, KkColors.GlassDark, KkColors.GlassStroke, 1.5f);
             H.Pad(_counterPill, 14, 5, 14, 6);
-            _counterBar = H.Text("", 11, KkFont.Medium, KkColors.TextSecondary);
+            _counterBar = H.Text("", 11, KkFont.BodyMedium, KkColors.TextSecondary);
             _counterPill.Add(_counterBar);
             _counterPill.Add(H.Gap(8));
-            _counterValue = H.Text("0", 20, KkFont.Bold, KkColors.TextPrimary);
+            _counterValue = H.Text("0", 20, KkFont.BodyBold, KkColors.TextPrimary);
             _counterPill.Add(_counterValue);
             _counterPill.Add(H.Gap(8));
-            _counterPill.Add(H.Text(H.T("game.selection_total"), 13, KkFont.SemiBold, KkColors.TextPrimary));
+            _counterPill.Add(H.Text(H.T("game.selection_total"), 13, KkFont.BodySemiBold, KkColors.TextPrimary));
             _counterPill.Add(H.Gap(8));
             _counterDot = Kk.Solid(KkColors.GlassStroke, 4);
             _counterDot.style.width = _counterDot.style.height = 8;
@@ -428,7 +428,7 @@ namespace Fenverel.Table
             VisualElement taken = H.Capsule(KkColors.Coral, null, 1);
             taken.style.flexDirection = FlexDirection.Row;
             H.Pad(taken, 7, 1, 7, 2);
-            _takenText = H.Text("", 10, KkFont.Medium, KkColors.TextPrimary);
+            _takenText = H.Text("", 10, KkFont.BodyMedium, KkColors.TextPrimary);
             taken.Add(_takenText);
             _takenTag = H.CenterAt(261, taken);
             _hud.Add(_takenTag);
@@ -442,8 +442,8 @@ namespace Fenverel.Table
             KkBox shape = KkUi.Coral(19).Stroke(KkColors.Gold300, 2);
             Kk.Fill(shape);
             hand.Add(shape);
-            hand.Add(H.Text(H.T("game.hand_btn"), 17, KkFont.Bold, KkColors.TextPrimary));
-            Kk.Tap(hand, () => _c.DeclareHand(), Cue.Reveal);
+            hand.Add(H.Text(H.T("game.hand_btn"), 17, KkFont.BodyBold, KkColors.TextPrimary));
+            Kk.Tap(hand, () => _c.DeclareHand(), Cue.BintReveal);
             _handBtn = H.CenterAt(220, hand); _hud.Add(_handBtn);
             // The breathe loop starts at once and keeps running whether or not the button is
             // shown. Dispose stops it.
@@ -452,7 +452,7 @@ namespace Fenverel.Table
             // the hint banner
             VisualElement hintPill = H.Glass(999, null, null);
             H.Pad(hintPill, 12, 2, 12, 3);
-            _hintText = H.Text("", 12, KkFont.Medium, KkColors.TextSecondary);
+            _hintText = H.Text("", 12, KkFont.BodyMedium, KkColors.TextSecondary);
             hintPill.Add(_hintText);
             _hint = H.CenterAt(264, hintPill);
             _hud.Add(_hint);
@@ -466,12 +466,12 @@ namespace Fenverel.Table
             _nozoolCoral = KkUi.Coral(16).Stroke(KkColors.Gold300, 2);          // the free look
             Kk.Fill(_nozoolCoral);
             _nozool.Add(_nozoolCoral);
-            Label nozoolCap = Kk.Text(H.T("game.descend"), 16, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            Label nozoolCap = Kk.Text(H.T("game.descend"), 16, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             Kk.Fill(nozoolCap);
             _nozool.Add(nozoolCap);
             // The tap is wired whatever the lit state. Refresh shakes the button whenever the
             // controller's RejectNonce changes.
-            Kk.Tap(_nozool, () => _c.LayDown(), Cue.Thud);
+            Kk.Tap(_nozool, () => _c.LayDown(), Cue.Place);
             _hud.Add(_nozool);
 
             // Spectators never lay down, so the lay-down button is hidden. They get a leave
@@ -497,7 +497,7 @@ namespace Fenverel.Table
             _sort = H.Plate(new KkIconButton("sort", 20, () =>
             {
                 _c.ToggleSort();
-                Feedback.Play(Cue.ButtonTap);
+                Feedback.Play(Cue.UiTap);
             }));
             Kk.At(_sort, NozoolX, 336);
             _hud.Add(_sort);
@@ -522,7 +522,7 @@ namespace Fenverel.Table
             _autoResume = CoralPill(H.T("game.auto_resume"), () => _c.ResumeControl());
             auto.Add(_autoResume);
             auto.Add(H.Gap(10));
-            _autoText = H.Text("", 12, KkFont.SemiBold, KkColors.TextPrimary);
+            _autoText = H.Text("", 12, KkFont.BodySemiBold, KkColors.TextPrimary);
             auto.Add(_autoText);
             _autoBar = H.CenterAt(246, auto);
             _hud.Add(_autoBar);
@@ -534,10 +534,10 @@ namespace Fenverel.Table
             // deal progress
             VisualElement deal = H.Glass(999, null, null);
             H.Pad(deal, 14, 5, 14, 6);
-            _dealCount = H.Text("", 14, KkFont.SemiBold, KkColors.Gold300);
+            _dealCount = H.Text("", 14, KkFont.BodySemiBold, KkColors.Gold300);
             deal.Add(_dealCount);
             deal.Add(H.Gap(8));
-            _dealText = H.Text("", 13, KkFont.SemiBold, KkColors.TextPrimary);
+            _dealText = H.Text("", 13, KkFont.BodySemiBold, KkColors.TextPrimary);
             deal.Add(_dealText);
             _dealPill = H.CenterAt(236, deal);
             _hud.Add(_dealPill);
@@ -659,11 +659,11 @@ namespace Fenverel.Table
         {
             VisualElement chip = H.Glass(999, KkColors.GlassDark, accent ?? KkColors.GlassStroke, 1);
             H.Pad(chip, 12, 6, 12, 7);
-            valueLabel = H.Text(value, 14, KkFont.SemiBold, KkColors.Gold300);
+            valueLabel = H.Text(value, 14, KkFont.BodySemiBold, KkColors.Gold300);
             valueLabel.languageDirection = LanguageDirection.LTR;
             chip.Add(valueLabel);
             chip.Add(H.Gap(6));
-            chip.Add(H.Text(label, 12, KkFont.Medium, KkColors.TextSecondary));
+            chip.Add(H.Text(label, 12, KkFont.BodyMedium, KkColors.TextSecondary));
             return chip;
         }
 
@@ -674,7 +674,7 @@ namespace Fenverel.Table
             H.Pad(badge, 10, 5, 12, 6);
             badge.Add(KkUi.Icon("eye", 15));
             badge.Add(H.Gap(5));
-            badge.Add(H.Text(H.T(waiter ? "r28turn.waiter.pill" : "spectate.badge"), 12, KkFont.SemiBold, KkColors.Gold300));
+            badge.Add(H.Text(H.T(waiter ? "r28turn.waiter.pill" : "spectate.badge"), 12, KkFont.BodySemiBold, KkColors.Gold300));
             return badge;
         }
 
@@ -689,11 +689,11 @@ namespace Fenverel.Table
             row.style.justifyContent = Justify.Center;
             row.Add(KkUi.Icon("logout", 15));
             row.Add(H.Gap(6));
-            Label text = H.Text(H.T("spectate.leave"), 13, KkFont.SemiBold, KkColors.TextPrimary);
+            Label text = H.Text(H.T("spectate.leave"), 13, KkFont.BodySemiBold, KkColors.TextPrimary);
             Kk.Fit(text, 8);
             row.Add(text);
             button.Add(row);
-            Kk.Tap(button, () => _onLeave?.Invoke(), Cue.Thud);
+            Kk.Tap(button, () => _onLeave?.Invoke(), Cue.Place);
             return button;
         }
 
@@ -709,11 +709,11 @@ namespace Fenverel.Table
             row.style.justifyContent = Justify.Center;
             row.Add(KkUi.Icon("cards", 15));
             row.Add(H.Gap(6));
-            _watchSeatLabel = H.Text(H.T("spectate.take_seat_hud"), 13, KkFont.SemiBold, KkColors.TextPrimary);
+            _watchSeatLabel = H.Text(H.T("spectate.take_seat_hud"), 13, KkFont.BodySemiBold, KkColors.TextPrimary);
             Kk.Fit(_watchSeatLabel, 8);
             row.Add(_watchSeatLabel);
             button.Add(row);
-            Kk.Tap(button, OnWatchSeat, Cue.Reveal);
+            Kk.Tap(button, OnWatchSeat, Cue.BintReveal);
             return button;
         }
 
@@ -801,14 +801,14 @@ namespace Fenverel.Table
                     KkBox back = KkUi.Coral(13).Stroke(KkColors.Gold300, 1.5f);
                     Kk.Fill(back);
                     tag.Add(back);
-                    Label text = Kk.Text(H.T("spectate.seat_here"), 12, KkFont.SemiBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+                    Label text = Kk.Text(H.T("spectate.seat_here"), 12, KkFont.BodySemiBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
                     Kk.Fill(text);
                     Kk.Fit(text, 7);
                     tag.Add(text);
                     StageZones.Pin(tag, photo.y);
                     _seatLayer.Add(tag);
                     _seatHere[s] = tag;
-                    Kk.Tap(tag, () => TakeShownSeat(display), Cue.Reveal);
+                    Kk.Tap(tag, () => TakeShownSeat(display), Cue.BintReveal);
                 }
                 Kk.Show(_seatHere[s], true);
             }
@@ -826,7 +826,7 @@ namespace Fenverel.Table
             StopPicking();
             if (free == null || info.RoomId == null)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 KkToast.Show(_root, H.T("spectate.seat_taken"), 330);
                 return;
             }
@@ -848,8 +848,8 @@ namespace Fenverel.Table
             VisualElement pill = H.Capsule(KkColors.CardFace, KkColors.Gold700, 1.5f);
             pill.style.flexDirection = FlexDirection.Row;
             H.Pad(pill, 16, 4, 16, 5);
-            pill.Add(H.Text(label, 13, KkFont.Bold, KkColors.TextInverse));
-            Kk.Tap(pill, onTap, Cue.Thud);
+            pill.Add(H.Text(label, 13, KkFont.BodyBold, KkColors.TextInverse));
+            Kk.Tap(pill, onTap, Cue.Place);
             return pill;
         }
 
@@ -862,8 +862,8 @@ namespace Fenverel.Table
             VisualElement pill = H.Capsule(PlayPalette.Take, KkColors.Gold700, 1.5f);
             pill.style.flexDirection = FlexDirection.Row;
             H.Pad(pill, 16, 4, 16, 5);
-            pill.Add(H.Text(label, 13, KkFont.Bold, KkColors.TextInverse));
-            Kk.Tap(pill, onTap, Cue.Thud);
+            pill.Add(H.Text(label, 13, KkFont.BodyBold, KkColors.TextInverse));
+            Kk.Tap(pill, onTap, Cue.Place);
             return pill;
         }
 
@@ -878,8 +878,8 @@ namespace Fenverel.Table
             KkBox back = KkUi.Coral(999);
             Kk.Fill(back);
             pill.Add(back);
-            pill.Add(H.Text(label, 13, KkFont.SemiBold, KkColors.TextPrimary));
-            Kk.Tap(pill, onTap, Cue.Thud);
+            pill.Add(H.Text(label, 13, KkFont.BodySemiBold, KkColors.TextPrimary));
+            Kk.Tap(pill, onTap, Cue.Place);
             return pill;
         }
 
@@ -951,12 +951,12 @@ namespace Fenverel.Table
             SeatProfile[] cast = SeatCast.Seats(seatCount);
             // Play controls count only outside a deal and only in the Draw or Play phases. Every
             // later flag builds on this one.
-            bool playing = !c.Dealing && (g.Phase == TurnPhase.Draw || g.Phase == TurnPhase.Play);
+            bool playing = !c.Dealing && (g.Phase == TurnPhase.Draw || g.Phase == TurnPhase.Act);
             // It is the local turn only for a seated, non-auto player whose seat 0 is current.
             // drawing and acting then split that turn by phase.
             bool myTurn = playing && g.CurrentSeat == 0 && !c.AutoPlay && !c.Spectator;
             bool drawing = myTurn && g.Phase == TurnPhase.Draw;
-            bool acting = myTurn && g.Phase == TurnPhase.Play;
+            bool acting = myTurn && g.Phase == TurnPhase.Act;
             // A seat still throwing takes precedence over the current seat. The highlight and
             // arrow then stay on the thrower until its throw settles.
             int active = c.ThrowingSeat ?? g.CurrentSeat;
@@ -1069,7 +1069,7 @@ namespace Fenverel.Table
 
             // With play aids on, the button lights from the real CanLayDown check. Without aids it
             // follows LayDownLit, so the hint of legality is not given away.
-            bool lit = g.CurrentSeat == 0 && g.Phase == TurnPhase.Play && !c.AutoPlay && !c.Spectator
+            bool lit = g.CurrentSeat == 0 && g.Phase == TurnPhase.Act && !c.AutoPlay && !c.Spectator
                 && (c.PlayAids ? c.CanLayDown : c.LayDownLit);
             H.Opacity(_nozool, lit ? 1f : NozoolDim);
             H.Opacity(_nozoolCoral, lit ? 1f : 0f);
@@ -1147,7 +1147,7 @@ namespace Fenverel.Table
         }
 
         /// <summary>
-        /// Rebuilds only on a tier change. Plain, Lon and any other tier each pick their own rules
+        /// Rebuilds only on a tier change. Plain, Color and any other tier each pick their own rules
         /// key, Plain also has its own title, and null just empties the slot.
         /// </summary>
         private void ShofohBanner(HandTier? tier)
@@ -1157,15 +1157,15 @@ namespace Fenverel.Table
             _shofohSlot.Clear();
             if (!tier.HasValue) return;
             string rules = tier == HandTier.Plain ? "game.shofoh_rules"
-                : tier == HandTier.Lon ? "game.shofoh_rules_lon" : "game.shofoh_rules_zat";
+                : tier == HandTier.Color ? "game.shofoh_rules_lon" : "game.shofoh_rules_zat";
             string title = tier == HandTier.Plain ? "game.shofoh_banner_plain" : "game.shofoh_banner";
             VisualElement banner = H.Glass(14, KkColors.GlassDark, KkColors.Gold500, 1.5f);
             H.Pad(banner, 10, 1, 10, 2);
             banner.style.alignSelf = Align.FlexStart;
             banner.style.marginTop = -4;
             VisualElement text = H.Column(Align.FlexEnd);
-            text.Add(H.Text(H.T(title), 12, KkFont.SemiBold, KkColors.Gold300));
-            text.Add(H.Text(H.T(rules), 10, KkFont.Medium, KkColors.TextSecondary));
+            text.Add(H.Text(H.T(title), 12, KkFont.BodySemiBold, KkColors.Gold300));
+            text.Add(H.Text(H.T(rules), 10, KkFont.BodyMedium, KkColors.TextSecondary));
             text.style.maxWidth = 360;
             text.style.flexShrink = 1;
             banner.Add(text);
@@ -1285,7 +1285,7 @@ namespace Fenverel.Table
                 pill.Add(H.CardFace(n.Card, 32, false));
                 pill.Add(H.Gap(8));
             }
-            Label label = Kk.Text(text, 14, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter, true);
+            Label label = Kk.Text(text, 14, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter, true);
             label.style.maxWidth = 360;
             pill.Add(label);
             _notice.Add(pill);
@@ -1330,7 +1330,7 @@ namespace Fenverel.Table
             VisualElement pill = H.Capsule(KkColors.WithAlpha(KkColors.BgDeep, 0.85f), color, 1.5f);
             pill.style.flexDirection = FlexDirection.Row;
             H.Pad(pill, 8, 2, 8, 3);
-            pill.Add(H.Text(text, 14, KkFont.Bold, color));
+            pill.Add(H.Text(text, 14, KkFont.BodyBold, color));
             VisualElement holder = Kk.Abs(Kk.Box(), at.x - 80, at.y - 20, 160, 30);
             holder.style.flexDirection = FlexDirection.Row;
             holder.style.justifyContent = Justify.Center;
@@ -1484,7 +1484,7 @@ namespace Fenverel.Table
 
             // The floor only belongs to the Draw and Play phases. Pausing also closes it, and it
             // is not refreshed on the same pass.
-            if (_floor != null && (g.Phase != TurnPhase.Draw && g.Phase != TurnPhase.Play || c.Paused))
+            if (_floor != null && (g.Phase != TurnPhase.Draw && g.Phase != TurnPhase.Act || c.Paused))
             {
                 Close(ref _floor, _floor.Root);
                 return;
@@ -1529,14 +1529,14 @@ namespace Fenverel.Table
         {
             FenverelState g = _c.Game;
             if (_floor != null || _c.Paused) return;
-            if (g.Phase != TurnPhase.Draw && g.Phase != TurnPhase.Play) return;
+            if (g.Phase != TurnPhase.Draw && g.Phase != TurnPhase.Act) return;
             bool anyDown = false;
             foreach (bool down in g.Descended)
             {
                 if (down) anyDown = true;
             }
             if (!anyDown) return;
-            Feedback.Play(Cue.Open);
+            Feedback.Play(Cue.PanelOpen);
             _floor = new FloorPanel(_c, () =>
             {
                 if (_floor != null) Close(ref _floor, _floor.Root);
@@ -1547,9 +1547,9 @@ namespace Fenverel.Table
         private void CallFx(HandEnding ending, FenverelState g)
         {
             TableFx fx = _board.Fx;
-            // Every ending except Normal and ShofohPlain counts as big. It gets a 0.24 flash and
+            // Every ending except Kan and plain Shofoh counts as big. It gets a 0.24 flash and
             // 80 pieces of shower instead of 0.12 and 30.
-            bool big = ending != HandEnding.Normal && ending != HandEnding.ShofohPlain;
+            bool big = ending != HandEnding.Kan && ending != HandEnding.Shofoh;
             fx.Flash(big ? 0.24f : 0.12f, big ? 1.1f : 0.7f);
             fx.Shower(big ? 80 : 30);
             if (CallerOf(g, ending) == 0 && !_c.Spectator) fx.Confetti(140);
@@ -1563,7 +1563,7 @@ namespace Fenverel.Table
         /// </summary>
         private static int? CallerOf(FenverelState g, HandEnding ending)
         {
-            if (ending != HandEnding.ShofohPlain && ending != HandEnding.ShofohLon && ending != HandEnding.ShofohZat)
+            if (ending != HandEnding.Shofoh && ending != HandEnding.ShofohColor && ending != HandEnding.ShofohSuit)
                 return g.RoundWinner;
             return g.ShofohSeat;
         }
@@ -1582,7 +1582,7 @@ namespace Fenverel.Table
                 bool ours = g.RoundWinner.HasValue && (_c.Teams == null
                     ? g.Config.TeamOf(g.RoundWinner.Value) == g.Config.TeamOf(0)
                     : _c.Teams.SameTeam(g.RoundWinner.Value, 0));
-                Feedback.Play(ours || _c.Spectator ? Cue.HandWin : Cue.HandLose);
+                Feedback.Play(ours || _c.Spectator ? Cue.RoundWin : Cue.RoundLose);
             }
             Duck(0.55f, 0.3f);
         }

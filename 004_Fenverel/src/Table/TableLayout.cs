@@ -97,10 +97,10 @@ namespace Fenverel.Table
             var present = new bool[4];
             foreach (var id in ids) present[(int)Kc.Suit(id)] = true;
             var black = new List<Suit>();
-            foreach (var suit in new[] { Suit.Clubs, Suit.Spades })
+            foreach (var suit in new[] { Suit.Club, Suit.Spade })
                 if (present[(int)suit]) black.Add(suit);
             var red = new List<Suit>();
-            foreach (var suit in new[] { Suit.Diamonds, Suit.Hearts })
+            foreach (var suit in new[] { Suit.Diamond, Suit.Heart })
                 if (present[(int)suit]) red.Add(suit);
             // The colour with more suits present leads; on a tie black leads, because the test is
             // strict.

@@ -25,7 +25,7 @@ public sealed class TableMenu
 	{
 		_c = c;
 		Root = Kk.Fill(Kk.Box("table-menu"));
-		VisualElement scrim = H.Scrim(new UnityEngine.Color(0.043f, 0.012f, 0.027f, .5f), () => { Fenverel.Core.Audio.Feedback.Play(Fenverel.Core.Audio.Cue.TapSoft); _c.Resume(); });
+		VisualElement scrim = H.Scrim(new UnityEngine.Color(0.043f, 0.012f, 0.027f, .5f), () => { Fenverel.Core.Audio.Feedback.Play(Fenverel.Core.Audio.Cue.UiTap); _c.Resume(); });
 		Root.Add(scrim);
 		KkMotion.Opacity(scrim, 0f, 1f, .14f, 0f, Ease.OutCubic);
 		VisualElement sheet = Kk.Abs(Kk.Box("sheet"), 544f, 0f, 300f, 390f);
@@ -47,8 +47,8 @@ public sealed class TableMenu
 		sheet.Add(Kk.Shadow(-40f, 0f, 300f, 390f, 40f, 0f, .5f, 0f));
 		VisualElement head = H.Row(Align.Center);
 		head.style.justifyContent = Justify.SpaceBetween;
-		head.Add(new KkIconButton("close", 16f, () => _c.Resume(), 32f, 10f, Fenverel.Core.Audio.Cue.TapSoft));
-		head.Add(H.Text(H.T("game.menu_title"), 26f, KkFont.Header, KkColors.TextPrimary));
+		head.Add(new KkIconButton("close", 16f, () => _c.Resume(), 32f, 10f, Fenverel.Core.Audio.Cue.UiTap));
+		head.Add(H.Text(H.T("game.menu_title"), 26f, KkFont.Title, KkColors.TextPrimary));
 		sheet.Add(head);
 		sheet.Add(H.Gap(0f, 6f));
 		VisualElement col = H.Column(Align.Stretch);
@@ -72,8 +72,8 @@ public sealed class TableMenu
 		col.Add(RowItem("cards", H.T("settings.hand_style_short"),
 			new KkSegmented(labels, UnityEngine.Mathf.Clamp(Fenverel.Core.Settings.AppSettings.HandStyle, 0, 2),
 				width: 150f, height: 26f,
-				pick: i => { Fenverel.Core.Settings.AppSettings.HandStyle = i; },
-				textPx: 11f, shrink: true)));
+				changed: i => { Fenverel.Core.Settings.AppSettings.HandStyle = i; },
+				fontSize: 11f, readingOrder: true)));
 		col.Add(RowItem("icon_phone", H.T("settings.haptics"),
 			new KkSwitch(Fenverel.Core.Settings.AppSettings.Haptics, v => { Fenverel.Core.Settings.AppSettings.Haptics = v; })));
 		col.Add(RowItem("info", H.T("game.menu_rules"), null, onRules));
@@ -89,7 +89,7 @@ public sealed class TableMenu
 		// FitColumn runs after col is added to the sheet and before the warning line is added.
 		TableReportPicker.FitColumn(sheet, col);
 		// A small warning line under the leave row.
-		Label warn = Kk.Text(H.T("game.menu_leave_warning"), 10f, KkFont.Light,
+		Label warn = Kk.Text(H.T("game.menu_leave_warning"), 10f, KkFont.BodyLight,
 			KkColors.TextSecondary, TextAnchor.UpperRight, true);
 		warn.style.marginTop = 6f;
 		sheet.Add(warn);
@@ -100,7 +100,7 @@ public sealed class TableMenu
 		// stagger are not tracked.
 		TableTweens.Track(seq.Group(KkMotion.Opacity(sheet, 0f, 1f, .14f, 0f, Ease.OutCubic)));
 		KkMotion.StaggerChildren(col, .08f, 0f);
-		Fenverel.Core.Audio.Feedback.Play(Fenverel.Core.Audio.Cue.MenuOpen);
+		Fenverel.Core.Audio.Feedback.Play(Fenverel.Core.Audio.Cue.PanelOpen);
 	}
 
 	/// <summary>A menu row: the given control (or a forward chevron) first, then the label, then the
@@ -125,7 +125,7 @@ public sealed class TableMenu
 		}
 		row.Add(leading);
 		row.Add(H.Gap(12f, 0f));
-		Label l = Kk.Text(label, 13f, KkFont.Bold,
+		Label l = Kk.Text(label, 13f, KkFont.BodyBold,
 			danger ? KkColors.StateDanger : KkColors.TextPrimary, TextAnchor.MiddleRight, false);
 		// The label grows and shrinks to fill the space between the two gaps, so the leading
 		// control and the icon stay at the two ends of the row.
@@ -136,7 +136,7 @@ public sealed class TableMenu
 		row.Add(KkUi.Icon(icon, 20f));
 		// Rows that carry a switch or segmented control get no onTap, so only the control itself
 		// reacts to input.
-		if (onTap != null) { Kk.Tap(row, onTap, Fenverel.Core.Audio.Cue.Tap); }
+		if (onTap != null) { Kk.Tap(row, onTap, Fenverel.Core.Audio.Cue.UiTap); }
 		return row;
 	}
 }

@@ -33,13 +33,13 @@ namespace Fenverel.Table
             // Descended is checked first, so a seat that never descended is never a hand descent,
             // whatever the round's winner or ending.
             if (!g.Descended[seat]) return false;
-            if (g.RoundWinner == seat && g.Ending == RoundEnding.Descent) return true;
+            if (g.RoundWinner == seat && g.Ending == RoundEnding.Hand) return true;
             // Example: the current seat descended this turn without taking and holds one card in
             // the Discard phase, so it counts; the same seat after a take, or holding two cards,
             // does not.
             return g.CurrentSeat == seat && g.DescendedThisTurn && !g.TookThisTurn &&
                 g.Hands[seat].Count <= 1 &&
-                (g.Phase == TurnPhase.Meld || g.Phase == TurnPhase.Discard);
+                g.Phase == TurnPhase.Act;
         }
     }
 
@@ -101,14 +101,14 @@ namespace Fenverel.Table
             if (hand != null || (ended != null && !greedShot))
             {
                 if (hand != null && IsHand(hand.Ending))
-                    into.Add(Cue.GameFanfareHand);
+                    into.Add(Cue.HandCall);
                 else
                 {
                     // The hand declaration's seat is used before the round end's. A negative seat
                     // never counts as our side, so it plays the lose fanfare.
                     int seat = hand != null ? hand.Seat : ended.Seat;
                     bool ourSide = seat >= 0 && config.TeamOf(seat) == config.TeamOf(me);
-                    into.Add(ourSide ? Cue.GameFanfareWin : Cue.GameFanfareLose);
+                    into.Add(ourSide ? Cue.RoundWin : Cue.RoundLose);
                 }
                 return;
             }
@@ -117,7 +117,7 @@ namespace Fenverel.Table
                 // Greed's verdict outranks the step cues the way the round's
                 // does; a waived charge plays nothing.
                 if (greed != null)
-                    into.Add(greed.Target == me ? Cue.TableMistake : Cue.TableShotWon);
+                    into.Add(greed.Target == me ? Cue.Penalty : Cue.BotPenalty);
                 return;
             }
             // Step cues follow log order, one for each matching event, so a shot that draws and
@@ -126,22 +126,22 @@ namespace Fenverel.Table
             {
                 FenverelEvent ev = events[i];
                 bool mine = ev.Seat == me;
-                if (ev is DrewStockEvent) into.Add(mine ? Cue.ActShot : Cue.ActShotOpp);
-                else if (ev is TookDiscardEvent) into.Add(mine ? Cue.ActShotAlt : Cue.ActShotOppAlt);
-                else if (ev is DescendedEvent) into.Add(mine ? Cue.ActDescend : Cue.ActDescendOpp);
+                if (ev is DrewStockEvent) into.Add(mine ? Cue.DrawStock : Cue.BotDraw);
+                else if (ev is TookDiscardEvent) into.Add(mine ? Cue.TakeDiscard : Cue.BotTake);
+                else if (ev is DescendedEvent) into.Add(mine ? Cue.Descend : Cue.BotDescend);
                 else if (ev is LaidEvent lay)
                 {
                     // A descent lays its melds in one turn; that turn's
                     // Descended stinger says it, so the lays stay quiet. The
                     // swoosh returns the moment a meld merely grows.
                     if (!Descended(events, lay.Seat))
-                        into.Add(mine ? Cue.ActLay : Cue.ActLayOpp);
+                        into.Add(mine ? Cue.Place : Cue.BotPlace);
                 }
-                else if (ev is ExtendedEvent) into.Add(mine ? Cue.ActLay : Cue.ActLayOpp);
-                else if (ev is DiscardedEvent) into.Add(mine ? Cue.ActDraw : Cue.ActDrawOpp);
-                else if (ev is TakeReturnedEvent) into.Add(mine ? Cue.ActDraw : Cue.ActDrawOpp);
-                else if (ev is PenaltyChargedEvent) into.Add(mine ? Cue.TableMistake : Cue.TableShotWon);
-                else if (ev is StockReshuffledEvent) into.Add(Cue.ActReshuffle);
+                else if (ev is ExtendedEvent) into.Add(mine ? Cue.Place : Cue.BotPlace);
+                else if (ev is DiscardedEvent) into.Add(mine ? Cue.Discard : Cue.BotDiscard);
+                else if (ev is TakeReturnedEvent) into.Add(mine ? Cue.Discard : Cue.BotDiscard);
+                else if (ev is PenaltyChargedEvent) into.Add(mine ? Cue.Penalty : Cue.BotPenalty);
+                else if (ev is StockReshuffledEvent) into.Add(Cue.Reshuffle);
             }
         }
 
@@ -153,13 +153,13 @@ namespace Fenverel.Table
         {
             switch (cue)
             {
-                case Cue.ActShot: return Cue.ActShotOpp;
-                case Cue.ActShotAlt: return Cue.ActShotOppAlt;
-                case Cue.ActDescend: return Cue.ActDescendOpp;
-                case Cue.ActLay: return Cue.ActLayOpp;
-                case Cue.ActDraw: return Cue.ActDrawOpp;
-                case Cue.TableMistake: return Cue.TableShotWon;
-                case Cue.GameFanfareLose: return Cue.GameFanfareWin;
+                case Cue.DrawStock: return Cue.BotDraw;
+                case Cue.TakeDiscard: return Cue.BotTake;
+                case Cue.Descend: return Cue.BotDescend;
+                case Cue.Place: return Cue.BotPlace;
+                case Cue.Discard: return Cue.BotDiscard;
+                case Cue.Penalty: return Cue.BotPenalty;
+                case Cue.RoundLose: return Cue.RoundWin;
                 default: return cue;
             }
         }
@@ -168,7 +168,7 @@ namespace Fenverel.Table
         {
             // Only these three endings get the hand fanfare; any other ending of a declared hand
             // falls back to a win or lose fanfare chosen by team.
-            return e == HandEnding.Round || e == HandEnding.Live || e == HandEnding.CollarGame;
+            return e == HandEnding.Hand || e == HandEnding.HandColor || e == HandEnding.HandSuit;
         }
 
         // Whether the log holds a descent by that seat.

@@ -64,7 +64,7 @@ namespace Fenverel.Table
                 chip.style.marginBottom = 4f;
                 chip.Add(H.Avatar(cast[s].Avatar, 24f));
                 chip.Add(H.Gap(6f));
-                chip.Add(H.Text(cast[s].DisplayName, 12f, KkFont.Bold, KkColors.TextPrimary));
+                chip.Add(H.Text(cast[s].DisplayName, 12f, KkFont.BodyBold, KkColors.TextPrimary));
                 Kk.Tap(chip, () =>
                 {
                     ITableSocial soc = TableSocialHook.Current;

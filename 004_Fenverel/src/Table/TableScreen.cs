@@ -137,7 +137,7 @@ namespace Fenverel.Table
                 if (RoomMusic.RoomId == null)
                 {
                     _ownMusic = true;
-                    RoomMusic.Attach("local-table", true);
+                    RoomMusic.Attach("local-table", true, false);
                 }
                 Music.Play("music_majlis_evening");
             }
@@ -240,9 +240,9 @@ namespace Fenverel.Table
             // An online room supplies the layout only when it implements ITeamedTable; otherwise
             // there is none.
             if (_args.Online != null) return (_args.Online as ITeamedTable)?.Teams;
-            // Offline, Teams mode pairs opposite seats and any other mode gets null, which Start
+            // Offline, Pairs mode pairs opposite seats and any other mode gets null, which Start
             // reports to DeviceGameActivity as not teamed.
-            return _args.Mode == TableMode.Teams ? TeamLayout.Opposite(seats) : null;
+            return _args.Mode == TableMode.Pairs ? TeamLayout.Opposite(seats) : null;
         }
 
         /// The equipped table photo, or the default room when none is equipped.
@@ -317,7 +317,7 @@ namespace Fenverel.Table
             // reaching 2.0, both run that frame.
             while (_step < _args.Steps.Count && _args.Steps[_step].at <= _age)
             {
-                try { _args.Steps[_step].act(_c, _board); }
+                try { _args.Steps[_step].run(_c, _board); }
                 catch (Exception e) { Debug.LogException(e); }
                 _step++;
             }
@@ -413,7 +413,7 @@ namespace Fenverel.Table
 
         void Leave()
         {
-            Feedback.Play(Cue.Tap);
+            Feedback.Play(Cue.UiTap);
             if (_args.Online != null)
             {
                 try { _args.Online.LeaveRoom(); }
@@ -449,7 +449,7 @@ namespace Fenverel.Table
 
         void Lobby()
         {
-            Feedback.Play(Cue.Tap);
+            Feedback.Play(Cue.UiTap);
             Router.Reset(AppRoutes.Home());
         }
 

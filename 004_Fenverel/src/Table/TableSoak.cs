@@ -61,7 +61,7 @@ public static class TableSoak {
         // seed % 3 picks the bot level, so seed 7 casts 1.
         var table = new TableController(seed, new FenverelConfig(seats,
             rounds: rounds), (BotLevel)(seed % 3), null,
-            joined: true, person: true, reduceMotion: true);
+            dealerPick: true, animateDeal: true, turnClock: true);
         if (person) {
             // The soak routes cues nowhere.
             table.CuePlayer = _ => { };
@@ -74,7 +74,7 @@ public static class TableSoak {
         // Every draw below comes from this one generator in a fixed order; adding, removing or
         // reordering a draw changes every later choice for the same seed.
         var random = new Random(seed);
-        var bot = new FenverelBot(BotLevel.Regular, random.Next(1000));
+        var bot = new FenverelBot(BotLevel.Normal, random.Next(1000));
         var rules = FenverelRules.Instance;
         table.ConfirmDealer();
         // fingerprint and idle feed the stall detector, nonce holds a TurnNonce the soak chose to
@@ -91,14 +91,14 @@ public static class TableSoak {
                 moves++;
             }
             // Checked after the move count, so the final move is counted before returning.
-            if (s.Phase == TurnPhase.MatchEnd) {
+            if (s.Phase == TurnPhase.MatchOver) {
                 return null;
             }
             // Dismiss the guide now and then, as a tap would.
             if (table.Guide != null && random.Next(2) == 0) {
                 table.DismissGuide();
             }
-            if (s.Phase == TurnPhase.RoundScored) {
+            if (s.Phase == TurnPhase.RoundOver) {
                 // Advances only when no announcement is showing, and then on one tick in four, so
                 // scoring stays up for a random number of ticks.
                 if (!table.Announcing.HasValue && random.Next(4) == 0) {
@@ -130,7 +130,7 @@ public static class TableSoak {
             // Seat 0 is driven only in the person half, and only while it is not on autoplay, not
             // frozen and not in round scoring.
             var myTurn = person && s.CurrentSeat == 0 && !table.AutoPlay
-                && !table.Frozen && s.Phase != TurnPhase.RoundScored;
+                && !table.Frozen && s.Phase != TurnPhase.RoundOver;
             // Once nonce equals the current TurnNonce, no move is tried for the rest of that turn;
             // each tick before then has a one-in-twelve chance of marking the turn this way.
             if (myTurn && nonce != table.TurnNonce) {
@@ -175,7 +175,7 @@ public static class TableSoak {
             var fp = s.MoveIndex * 10 + (int)s.Phase;
             // Round scoring waits on NextRound, which this loop calls only on some ticks, so time
             // spent there is not counted as idle.
-            if (fp == fingerprint && s.Phase != TurnPhase.RoundScored) {
+            if (fp == fingerprint && s.Phase != TurnPhase.RoundOver) {
                 // Fails on the 91st unchanged tick in a row; Run counts a stall by the "stalled"
                 // prefix of this text.
                 if (++idle > 90) {

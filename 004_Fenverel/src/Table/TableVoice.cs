@@ -49,7 +49,7 @@ namespace Fenverel.Table
             var name = NameVoice.Cached(SeatCast.At(seats, line.Seat).DisplayName);
             if (name == null) return new[] { call };            // still being fetched: the call goes
                                                                 // without the name this time
-            return new[] { VoicePart.Played(name, gap: 0.1f), call };
+            return new[] { VoicePart.Played(name, rest: 0.1f), call };
         }
 
         /// <summary>The recorded clip an event speaks, or null when it has no recorded voice.</summary>
@@ -57,7 +57,7 @@ namespace Fenverel.Table
         {
             switch (line.Kind)
             {
-                case VoiceLineKind.Decline: return "vo_descent";
+                case VoiceLineKind.Descent: return "vo_descent";
                 case VoiceLineKind.Kan: return "vo_kan";
                 case VoiceLineKind.Hand: return "vo_hand";
                 case VoiceLineKind.HandColor: return "vo_hand_color";

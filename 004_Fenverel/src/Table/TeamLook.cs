@@ -47,7 +47,7 @@ namespace Fenverel.Table
             d.style.width = size;
             d.style.height = size;
             d.style.flexShrink = 0;
-            var l = Kk.Text(Letter(team), size * 0.55f, KkFont.Bold, KkColors.BgDeep, TextAnchor.MiddleCenter);
+            var l = Kk.Text(Letter(team), size * 0.55f, KkFont.BodyBold, KkColors.BgDeep, TextAnchor.MiddleCenter);
             Kk.Fill(l);
             d.Add(l);
             return d;
@@ -75,7 +75,7 @@ namespace Fenverel.Table
             var tag = H.Capsule(Color(team));
             H.Pad(tag, 6, 0, 6, 1);
             tag.style.flexDirection = FlexDirection.Row;
-            tag.Add(H.Text(H.T("pairs.partner"), 8.5f, KkFont.Bold, KkColors.BgDeep));
+            tag.Add(H.Text(H.T("pairs.partner"), 8.5f, KkFont.BodyBold, KkColors.BgDeep));
             // The strip spans 0 to 100 and centres the tag at 50, the same centre as the ring,
             // which spans 20 to 80.
             var strip = Kk.Box(null);
@@ -107,11 +107,11 @@ namespace Fenverel.Table
                 pill.Add(Disc(t, 16));
                 pill.Add(H.Gap(5, 0));
                 // A negative round score is worth a colour.
-                var current = H.Text(H.Signed(round[t]), 13, KkFont.Bold,
+                var current = H.Text(H.Signed(round[t]), 13, KkFont.BodyBold,
                     round[t] < 0 ? KkColors.StateSuccess : KkColors.TextPrimary);
                 pill.Add(current);
                 pill.Add(H.Gap(5, 0));
-                pill.Add(H.Text("(" + H.Num(game[t]) + ")", 10, KkFont.Medium, KkColors.TextSecondary));
+                pill.Add(H.Text("(" + H.Num(game[t]) + ")", 10, KkFont.BodyMedium, KkColors.TextSecondary));
                 row.Add(pill);
             }
             return row;

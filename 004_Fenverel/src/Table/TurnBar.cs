@@ -35,7 +35,7 @@ namespace Fenverel.Table
             generateVisualContent += Paint;
         }
 
-        public void Set(float share, Color color, bool burning, float heat, bool fast = false)
+        public void Set(float share, Color color, bool burning = false, float heat = 0f, bool fast = false)
         {
             _fast = fast;
             bool dirty = Mathf.Abs(share - _share) > 0.001f || color != _color;

@@ -26,11 +26,11 @@ namespace Fenverel.Table
             H.Pad(Root, 10, 3, 10, 4);
             Root.Add(KkUi.Icon("star", 14));
             Root.Add(H.Gap(4, 0));
-            _amount = H.Text("+0", 12, KkFont.Bold, KkColors.TextPrimary);
+            _amount = H.Text("+0", 12, KkFont.BodyBold, KkColors.TextPrimary);
             _amount.languageDirection = LanguageDirection.LTR;  // the number is LTR inside RTL prose
             Root.Add(_amount);
             Root.Add(H.Gap(4, 0));
-            Root.Add(H.Text(MatchRewards.T("xp_word"), 12, KkFont.Bold, KkColors.TextPrimary));
+            Root.Add(H.Text(MatchRewards.T("xp_word"), 12, KkFont.BodyBold, KkColors.TextPrimary));
         }
 
         public void Set(int xp)

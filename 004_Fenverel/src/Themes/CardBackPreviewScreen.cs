@@ -67,7 +67,7 @@ namespace Fenverel.Themes
             Root.Add(ThemeUi.ReadGradient());
 
             // PREVIEW badge.
-            VisualElement badge = ThemeUi.Pill(KkColors.GlassFillStrong, 10, 3, 0, ThemeUi.Text(T("themes.cb_preview_title"), 11, KkFont.Semibold, KkColors.TextPrimary));
+            VisualElement badge = ThemeUi.Pill(KkColors.GlassFillStrong, 10, 3, 0, ThemeUi.Text(T("themes.cb_preview_title"), 11, KkFont.BodySemiBold, KkColors.TextPrimary));
             KkUi.PlaceLeft(badge, 44, 62);
             Root.Add(badge);
 
@@ -119,7 +119,7 @@ namespace Fenverel.Themes
             // shrinks by 2 per copy, and the last argument runs -4, 0, 4.
             for (int i = 0; i < 3; i++)
                 _stage.Add(ThemeUi.CardImage(_def.Texture, Kk.Dx(120 + i * 3f, 64, 440), 18 - i * 2, 64, -4 + i * 4));
-            Label pick = Kk.Abs(ThemeUi.Text(T("themes.cb_preview_stock"), 11, KkFont.Semibold, KkColors.TextPrimary, true), Kk.Dx(112, 80, 440), 116, 80, 18);
+            Label pick = Kk.Abs(ThemeUi.Text(T("themes.cb_preview_stock"), 11, KkFont.BodySemiBold, KkColors.TextPrimary, true), Kk.Dx(112, 80, 440), 116, 80, 18);
             _stage.Add(pick);
 
             bool premium = _def.PremiumDeck;
@@ -186,13 +186,13 @@ namespace Fenverel.Themes
                 dm.style.paddingRight = 10;
                 dm.style.height = 22;
                 dm.style.justifyContent = Justify.Center;
-                dm.Add(Kk.Text(T("themes.deck_badge"), 11, KkFont.Semibold, KkColors.Gold300, TextAnchor.MiddleCenter));
+                dm.Add(Kk.Text(T("themes.deck_badge"), 11, KkFont.BodySemiBold, KkColors.Gold300, TextAnchor.MiddleCenter));
                 _info.Add(dm);
             }
             // This gap is added even without the premium chip, so the name sits at the same offset
             // in both cases.
             _info.Add(KkUi.Gap(0, 6));
-            Label name = ThemeUi.Text(T(def.NameKey), 26, KkFont.Extrabold, KkColors.TextPrimary, true);
+            Label name = ThemeUi.Text(T(def.NameKey), 26, KkFont.BodyHeavy, KkColors.TextPrimary, true);
             name.style.unityTextAlign = Kk.Mirror(TextAnchor.MiddleRight);
             name.style.width = 296;
             name.style.height = 34;
@@ -201,7 +201,7 @@ namespace Fenverel.Themes
             if (def.DescriptionKey != null)
             {
                 _info.Add(KkUi.Gap(0, 4));
-                Label desc = Kk.Text(T(def.DescriptionKey), 11.5f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.UpperRight, true);
+                Label desc = Kk.Text(T(def.DescriptionKey), 11.5f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.UpperRight, true);
                 desc.style.width = 296;
                 desc.style.maxHeight = 72;
                 _info.Add(desc);
@@ -209,7 +209,7 @@ namespace Fenverel.Themes
             if (def.IsClub)
             {
                 _info.Add(KkUi.Gap(0, 6));
-                Label note = Kk.Text(T("themes.cb_club_note"), 10, KkFont.Medium, KkColors.Gold300, TextAnchor.UpperRight, true);
+                Label note = Kk.Text(T("themes.cb_club_note"), 10, KkFont.BodyMedium, KkColors.Gold300, TextAnchor.UpperRight, true);
                 note.style.width = 296;
                 note.style.maxHeight = 40;
                 _info.Add(note);
@@ -226,7 +226,7 @@ namespace Fenverel.Themes
                     VisualElement fr = KkUi.Row(0, Align.Center);
                     fr.style.justifyContent = Justify.FlexEnd;
                     fr.style.marginBottom = 3;
-                    Label ft = Kk.Text(T(key), 11.5f, KkFont.Semibold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                    Label ft = Kk.Text(T(key), 11.5f, KkFont.BodySemiBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
                     ft.style.width = 280;
                     ft.style.flexShrink = 0;
                     Kk.Fit(ft, 8);
@@ -238,7 +238,7 @@ namespace Fenverel.Themes
                     _info.Add(fr);
                 }
                 _info.Add(KkUi.Gap(0, 4));
-                Label fair = Kk.Text(T("themes.deck_fair"), 10, KkFont.Medium, KkColors.Gold300, TextAnchor.UpperRight, true);
+                Label fair = Kk.Text(T("themes.deck_fair"), 10, KkFont.BodyMedium, KkColors.Gold300, TextAnchor.UpperRight, true);
                 fair.style.width = 296;
                 _info.Add(fair);
             }
@@ -252,7 +252,7 @@ namespace Fenverel.Themes
             _info.Add(Action(def, status));
             _info.Add(KkUi.Gap(0, 4));
             // Premium decks get their own footnote key; all other decks share the card-back one.
-            Label forever = Kk.Text(T(def.PremiumDeck ? "themes.deck_forever" : "themes.cb_forever"), 10, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            Label forever = Kk.Text(T(def.PremiumDeck ? "themes.deck_forever" : "themes.cb_forever"), 10, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight);
             forever.style.width = 296;
             Kk.Fit(forever, 7);
             _info.Add(forever);
@@ -269,21 +269,21 @@ namespace Fenverel.Themes
             switch (status)
             {
                 case ThemeStatus.Worn:
-                    return new KkButton(T("themes.equipped_pill"), null, ButtonStyle.Cream, 296, 44, 14, 13, KkFont.Semibold, Cue.Tap) { Enabled = false };
+                    return new KkButton(T("themes.equipped_pill"), null, ButtonStyle.White, 296, 44, 14, 13, KkFont.BodySemiBold, Cue.UiTap) { Enabled = false };
                 case ThemeStatus.Owned:
                 case ThemeStatus.Contentful:
                     return new KkButton(T("themes.cb_equip"), () =>
                     {
                         // The button's own cue is None, so the toggle sound plays once, from this
                         // handler.
-                        Feedback.Play(Cue.Toggle);
+                        Feedback.Play(Cue.UiToggle);
                         ThemesStore.EquipCardBack(def.Id);
-                    }, ButtonStyle.Cream, 296, 44, 14, 13, KkFont.Semibold, Cue.None);
+                    }, ButtonStyle.White, 296, 44, 14, 13, KkFont.BodySemiBold, Cue.None);
             }
             // A subscriber-only deck that is not owned never shows a price; it routes to the plans
             // screen instead.
             if (def.SubscriberOnly)
-                return new KkButton(T("themes.subscribe_to_wear"), ThemesRoutes.OpenPlans, ButtonStyle.Cream, 296, 44, 14, 13, KkFont.Semibold, Cue.Tap);
+                return new KkButton(T("themes.subscribe_to_wear"), ThemesRoutes.OpenPlans, ButtonStyle.White, 296, 44, 14, 13, KkFont.BodySemiBold, Cue.UiTap);
 
             var buy = new KkBox(KkColors.Hex(0xF6D79B), KkColors.Hex(0x9C7030), 14, 90);
             buy.style.width = 296;
@@ -296,7 +296,7 @@ namespace Fenverel.Themes
             // The price comes from the store's offer for this definition; the flag compares the
             // deck's currency with Gold.
             buy.Add(OfferPriceUi.Amount(ThemesStore.CardBackOffer(def), 16, 15, KkColors.PlumDark, def.Currency == CardBackPrice.Gold, true, 5f, KkColors.WithAlpha(KkColors.PlumDark, 0.6f)));
-            buy.Add(Kk.Text(T("themes.cb_buy"), 15, KkFont.Bold, KkColors.PlumDark, TextAnchor.MiddleRight));
+            buy.Add(Kk.Text(T("themes.cb_buy"), 15, KkFont.BodyBold, KkColors.PlumDark, TextAnchor.MiddleRight));
             // The box itself is passed in, so the failure branches can shake the control that was
             // tapped.
             Kk.Tap(buy, () => Buy(def, buy));
@@ -323,7 +323,7 @@ namespace Fenverel.Themes
                     ThemesRoutes.OpenStore();
                     break;
                 case PurchaseOutcome.Purchased:
-                    Feedback.Play(Cue.UnlockDing); break;
+                    Feedback.Play(Cue.Reward); break;
                 case PurchaseOutcome.Offline:
                     KkMotion.Shake(button);               // retriable, room stays open
                     Toast(T("music.error_offline"));

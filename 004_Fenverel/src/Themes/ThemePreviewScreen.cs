@@ -110,13 +110,13 @@ namespace Fenverel.Themes
             Root.Add(_decor);
 
             _live = ThemeUi.Pill(null, 14, 5, 6,
-                ThemeUi.Text(T("themes.live_preview"), 11, KkFont.SemiBold, KkColors.TextPrimary),
+                ThemeUi.Text(T("themes.live_preview"), 11, KkFont.BodySemiBold, KkColors.TextPrimary),
                 Icon("eye", 16));
             PlaceLeft(_live, 44, 352);
             Root.Add(_live);
 
             _info = Column(Align.FlexEnd);
-            Place(_info, 510, 64, InfoW, 316, 844);
+            KkUi.Place(_info, 510, 64, InfoW, 316, 844);
             Root.Add(_info);
             PaintInfo();
 
@@ -153,10 +153,10 @@ namespace Fenverel.Themes
             })
             {
                 var card = Box("trick-card");
-                Abs(card, Dx(sx, 64, 844), sy, 64, 90);
+                Kk.Abs(card, Dx(sx, 64, 844), sy, 64, 90);
                 card.Add(Shadow(0, 0, 64, 90, 12, 5, 0.45f, 8));
                 var face = new KkCardFace(rank, suit, 64);
-                Abs(face, 0, 0, 64, 90);
+                Kk.Abs(face, 0, 0, 64, 90);
                 card.Add(face);
                 KkUi.Rotate(card, Loc.Loc.IsRtl ? tilt : -tilt);
                 into.Add(card);
@@ -232,7 +232,7 @@ namespace Fenverel.Themes
             // actions are built.
             var status = ThemesStore.StatusOf(_def.Id, _game);
 
-            var tag = Row(chain: Align.Center);
+            var tag = Row(align: Align.Center);
             tag.style.justifyContent = Justify.FlexEnd;
             tag.Add(ThemeUi.GameTag(ThemeGame.Both));
             _info.Add(tag);
@@ -241,7 +241,7 @@ namespace Fenverel.Themes
             if (_def.KindKey != null)
             {
                 _info.Add(ThemeUi.Pill(ThemeUi.GoldChipFill, 10, 4, 6,
-                    ThemeUi.Text(T(_def.KindKey), 11, KkFont.SemiBold, KkColors.Gold300),
+                    ThemeUi.Text(T(_def.KindKey), 11, KkFont.BodySemiBold, KkColors.Gold300),
                     Icon("palette", 16)));
                 _info.Add(Gap(0, 9));
             }
@@ -256,12 +256,12 @@ namespace Fenverel.Themes
 
             // Text falls back from the description to the subtitle and then to the name key.
             var blurb = Kk.Text(T(_def.DescriptionKey ?? _def.SubtitleKey ?? _def.NameKey), 14,
-                KkFont.Regular, KkColors.TextSecondary, textAlign: TextAnchor.UpperRight, wrap: true);
+                KkFont.Body, KkColors.TextSecondary, align: TextAnchor.UpperRight, wrap: true);
             blurb.style.width = InfoW;
             _info.Add(blurb);
             _info.Add(Gap(0, 9));
 
-            var chips = Row(chain: Align.Center);
+            var chips = Row(align: Align.Center);
             chips.style.justifyContent = Justify.FlexEnd;
             // Tiles are added from the last include to the first, with a gap before each tile but
             // the first added: [Session, CardBack] gives CardBack, gap, Session.
@@ -313,7 +313,7 @@ namespace Fenverel.Themes
             };
             tile.Add(Icon(icon, 24));
             tile.Add(Gap(0, 4));
-            var label = Kk.Text(Loc.Loc.Tr(IncludeKey(include)), 10, KkFont.Bold,
+            var label = Kk.Text(Loc.Loc.Tr(IncludeKey(include)), 10, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleCenter);
             // The label fills the tile's 68 width less its 4 padding on each side.
             label.style.width = 60;
@@ -325,14 +325,14 @@ namespace Fenverel.Themes
 
         private static VisualElement PriceRow(OfferPrice price)
         {
-            var row = Row(chain: Align.Center);
+            var row = Row(align: Align.Center);
             row.name = "theme-price";
             row.style.justifyContent = Justify.FlexEnd;
-            row.Add(OfferPriceUi.Amount(price, 20, 22, KkColors.Gold300, shrink: 8));
+            row.Add(OfferPriceUi.Amount(price, 20, 22, KkColors.Gold300, gap: 8));
             row.Add(Gap(6, 0));
-            row.Add(Kk.Text("·", 12, KkFont.Medium, KkColors.TextSecondary));
+            row.Add(Kk.Text("·", 12, KkFont.BodyMedium, KkColors.TextSecondary));
             row.Add(Gap(6, 0));
-            row.Add(Kk.Text(Loc.Loc.Tr("themes.forever"), 12, KkFont.Medium, KkColors.TextSecondary));
+            row.Add(Kk.Text(Loc.Loc.Tr("themes.forever"), 12, KkFont.BodyMedium, KkColors.TextSecondary));
             return row;
         }
 
@@ -341,28 +341,28 @@ namespace Fenverel.Themes
             // Equipped gives a disabled button with no action, shown only as a status pill.
             if (status == ThemeStatus.Equipped)
                 return new KkButton(T("themes.equipped_pill"), null, ButtonStyle.Primary,
-                    InfoW, 40, 14, 13, KkFont.Bold, Cue.Open) { Enabled = false };
+                    InfoW, 40, 14, 13, KkFont.BodyBold, Cue.PanelOpen) { Enabled = false };
 
             if (status == ThemeStatus.Owned)
                 return new KkButton(T("themes.equip"),
-                    () => { ThemesStore.Equip(_def.Id, _game); Feedback.Play(Cue.Select); },
-                    ButtonStyle.Primary, InfoW, 40, 14, 13, KkFont.Bold, Cue.Primary);
+                    () => { ThemesStore.Equip(_def.Id, _game); Feedback.Play(Cue.CardSelect); },
+                    ButtonStyle.Primary, InfoW, 40, 14, 13, KkFont.BodyBold, Cue.UiTap);
 
             //A subscriber gift never sells, so there is no price.
             if (_def.SubscriberOnly)
                 return new KkButton(T("themes.subscribe_to_wear"), Upsell,
-                    ButtonStyle.Primary, InfoW, 40, 14, 13, KkFont.Bold, Cue.Open);
+                    ButtonStyle.Primary, InfoW, 40, 14, 13, KkFont.BodyBold, Cue.PanelOpen);
 
             // When a trial is allowed, buy shrinks to 141 and is paired with a try button of equal
             // width; otherwise it spans the full InfoW.
             bool canTry = ThemesStore.CanTry(_def.Id, _game);
             var buy = new KkButton(T("themes.buy_now"), OpenConfirm, ButtonStyle.Primary,
-                canTry ? 141 : InfoW, 40, 14, 13, KkFont.Bold, Cue.Open);
+                canTry ? 141 : InfoW, 40, 14, 13, KkFont.BodyBold, Cue.PanelOpen);
             // Only the buy button is kept, so StartAmbient can shimmer it.
             _buy = buy;
             if (!canTry) return buy;
-            return ThemeUi.Pair(new KkButton(T("themes.try_free"), StartTrial, ButtonStyle.Neutral,
-                141, 40, 14, 13, KkFont.Bold, Cue.Open), buy);
+            return ThemeUi.Pair(new KkButton(T("themes.try_free"), StartTrial, ButtonStyle.Secondary,
+                141, 40, 14, 13, KkFont.BodyBold, Cue.PanelOpen), buy);
         }
 
         private void Upsell()

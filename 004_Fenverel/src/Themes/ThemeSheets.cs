@@ -72,7 +72,7 @@ namespace Fenverel.Themes
             // is also true.
             bool trialOffer = offer.Discounted && !founders;
 
-            var title = Kk.Text(Loc.Tr("themes.confirm_title", name), 26, KkFont.Display, KkColors.TextPrimary);
+            var title = Kk.Text(Loc.Tr("themes.confirm_title", name), 26, KkFont.Title, KkColors.TextPrimary);
             title.style.height = 34;
             Kk.Fit(title);
             card.Add(title);
@@ -86,13 +86,13 @@ namespace Fenverel.Themes
             var priceValue = KkUi.Row(align: Align.Center);
             if (trialOffer)
             {
-                priceValue.Add(Kk.Text(Loc.Tr("themes.row_after_trial"), 10, KkFont.Label, KkColors.TextSecondary, TextAnchor.MiddleRight));
+                priceValue.Add(Kk.Text(Loc.Tr("themes.row_after_trial"), 10, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight));
                 priceValue.Add(KkUi.Gap(4, 0));
             }
             // Named so the price element can be found with a Q("confirm-price") query.
             priceValue.name = "confirm-price";
             // A founders' price strikes the whole amount.
-            priceValue.Add(founders ? OfferPriceUi.Amount(offer, 16, 14, KkColors.Gold300, strikeAll: true) : ThemeUi.Amount(price, 16, 14, KkColors.Gold300));
+            priceValue.Add(founders ? OfferPriceUi.Amount(offer, 16, 14, KkColors.Gold300, badge: true) : ThemeUi.Amount(price, 16, 14, KkColors.Gold300));
             rows.Add(DetailRow(Loc.Tr("themes.row_price"), priceValue));
             rows.Add(KkUi.Gap(0, 8));
 
@@ -102,7 +102,7 @@ namespace Fenverel.Themes
             // Clamped at zero so an unaffordable charge never shows a negative balance: with 150
             // gems and a price of 300 this shows 0, not -150. The sheet still lets Confirm run,
             // and the store answers with InsufficientGems.
-            var afterCoins = Kk.Text(Loc.Number(Math.Max(0, balance - price)), 14, KkFont.Label, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var afterCoins = Kk.Text(Loc.Number(Math.Max(0, balance - price)), 14, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleRight);
             // Forced left-to-right so the digits keep their order under a right-to-left locale.
             afterCoins.languageDirection = LanguageDirection.LTR;
             afterValue.Add(afterCoins);
@@ -136,11 +136,11 @@ namespace Fenverel.Themes
             card.Add(KkUi.Gap(0, 10));
 
             // Cancel closes without touching the store or raising Purchased.
-            var cancel = new KkButton(Loc.Tr("themes.cancel"), () => Close(false), ButtonStyle.Ghost, 179, 40, 14, 13, KkFont.Label, Cue.Dismiss);
-            _ok = new KkButton(Loc.Tr("themes.confirm_buy"), Confirm, ButtonStyle.Primary, 179, 40, 14, 13, KkFont.Label, Cue.Confirm);
+            var cancel = new KkButton(Loc.Tr("themes.cancel"), () => Close(false), ButtonStyle.Ghost, 179, 40, 14, 13, KkFont.Body, Cue.UiBack);
+            _ok = new KkButton(Loc.Tr("themes.confirm_buy"), Confirm, ButtonStyle.Primary, 179, 40, 14, 13, KkFont.Body, Cue.Confirm);
             card.Add(ThemeUi.Pair(cancel, _ok));
             card.Add(KkUi.Gap(0, 10));
-            card.Add(Kk.Text(Loc.Tr("themes.final_note"), 10, KkFont.Label, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+            card.Add(Kk.Text(Loc.Tr("themes.final_note"), 10, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleCenter));
         }
 
         /// <summary>A value and its label on one row, spread to both edges.</summary>
@@ -152,7 +152,7 @@ namespace Fenverel.Themes
             // edge and the label at the right. Sizes above 12 switch the label from the body font
             // to the label font.
             row.Add(value);
-            row.Add(Kk.Text(label, size, size > 12 ? KkFont.Label : KkFont.Body, color ?? KkColors.TextSecondary, TextAnchor.MiddleRight));
+            row.Add(Kk.Text(label, size, size > 12 ? KkFont.Body : KkFont.Body, color ?? KkColors.TextSecondary, TextAnchor.MiddleRight));
             return row;
         }
 
@@ -177,7 +177,7 @@ namespace Fenverel.Themes
             switch (outcome)
             {
                 case PurchaseOutcome.Purchased:
-                    Feedback.Play(Cue.Unlock);
+                    Feedback.Play(Cue.Reward);
                     // The sheet closes before Purchased fires, so listeners act after it is gone;
                     // they get the toggle state the purchase was made with.
                     Close(false);
@@ -186,7 +186,7 @@ namespace Fenverel.Themes
                 // On insufficient gems the sheet stays open and the gem store is opened on top of
                 // it.
                 case PurchaseOutcome.InsufficientGems:
-                    Feedback.Play(Cue.Locked);
+                    Feedback.Play(Cue.Blocked);
                     KkMotion.Shake(_ok);
                     ThemesRoutes.OpenStore();
                     break;
@@ -260,10 +260,10 @@ namespace Fenverel.Themes
             _check = KkUi.Icon("check_large", 60);
             _block.Add(_check);
             _block.Add(KkUi.Gap(0, 10));
-            var title = ThemeUi.Text(Loc.Tr("themes.equipped_title"), 34, KkFont.Hero, KkColors.TextPrimary, true);
+            var title = ThemeUi.Text(Loc.Tr("themes.equipped_title"), 34, KkFont.Title, KkColors.TextPrimary, true);
             _block.Add(title);
             _block.Add(KkUi.Gap(0, 10));
-            var body = ThemeUi.Text(Loc.Tr("themes.equipped_body", Loc.Tr(_def.NameKey)), 16, KkFont.Paragraph, KkColors.TextPrimary, true);
+            var body = ThemeUi.Text(Loc.Tr("themes.equipped_body", Loc.Tr(_def.NameKey)), 16, KkFont.Body, KkColors.TextPrimary, true);
             body.style.whiteSpace = WhiteSpace.Normal;
             body.style.maxWidth = 480;
             _block.Add(body);
@@ -272,8 +272,8 @@ namespace Fenverel.Themes
                 ThemeUi.Text(Loc.Tr("themes.entry_effect"), 11, KkFont.Mono, KkColors.Gold300),
                 KkUi.Icon("sparkle", 16)));
             _block.Add(KkUi.Gap(0, 10));
-            _shareButton = new KkButton(Loc.Tr("themes.share"), Share, ButtonStyle.Glass, 156, 40, 14, 13, KkFont.Label, Cue.Tap);
-            _play = new KkButton(Loc.Tr("themes.play_now"), Play, ButtonStyle.Primary, 156, 40, 14, 13, KkFont.Label, Cue.Tap);
+            _shareButton = new KkButton(Loc.Tr("themes.share"), Share, ButtonStyle.Secondary, 156, 40, 14, 13, KkFont.Body, Cue.UiTap);
+            _play = new KkButton(Loc.Tr("themes.play_now"), Play, ButtonStyle.Primary, 156, 40, 14, 13, KkFont.Body, Cue.UiTap);
             _block.Add(ThemeUi.Pair(_shareButton, _play));
             // The block picks by position, so taps on it or its buttons target them and fall
             // outside the dismiss check below.
@@ -293,7 +293,7 @@ namespace Fenverel.Themes
         protected override void OnEnter()
         {
             // The sheet fades in as soon as it is active (the celebration is a beat, not a wait).
-            Feedback.Play(Cue.Success);
+            Feedback.Play(Cue.Confirm);
             // The panel fades from 0 to 1 over 0.36s, while the glow, check, block and sparkles
             // run their own tweens in parallel.
             KkMotion.Opacity(Panel, 0, 1, 0.36f);
@@ -321,7 +321,7 @@ namespace Fenverel.Themes
             // open a four-player competitive quick play.
             App.FenverelApp.Instance.Router.Push(_game == ThemeGame.Bint
                 ? Fenverel.Bint.BintRoutes.QuickPlay(4, Domain.BotLevel.Easy, null)
-                : AppRoutes.QuickPlay(players: 4, mode: Domain.Pairs.TableMode.Competitive));
+                : AppRoutes.QuickPlay(players: 4, mode: Domain.Pairs.TableMode.Solo));
         }
     }
 
@@ -388,7 +388,7 @@ namespace Fenverel.Themes
             capsule.Add(buyPill);
             capsule.Add(KkUi.Gap(8, 0));
             // Formatted with the computed round number and a total of one.
-            capsule.Add(ThemeUi.Text(Loc.Tr("themes.trial_banner", roundNo, 1), 13, KkFont.Label, KkColors.TextPrimary));
+            capsule.Add(ThemeUi.Text(Loc.Tr("themes.trial_banner", roundNo, 1), 13, KkFont.Body, KkColors.TextPrimary));
             capsule.Add(KkUi.Gap(8, 0));
             var spark = KkUi.Icon("sparkle", 18);
             capsule.Add(spark);
@@ -426,12 +426,12 @@ namespace Fenverel.Themes
             thumb.Add(photo);
             card.Add(thumb);
             card.Add(KkUi.Gap(0, 10));
-            var title = Kk.Text(Loc.Tr("themes.retention_title", Loc.Tr(def.NameKey)), 26, KkFont.Display, KkColors.TextPrimary);
+            var title = Kk.Text(Loc.Tr("themes.retention_title", Loc.Tr(def.NameKey)), 26, KkFont.Title, KkColors.TextPrimary);
             title.style.height = 32;
             Kk.Fit(title);
             card.Add(title);
             card.Add(KkUi.Gap(0, 6));
-            var countdown = Kk.Text("", 14, KkFont.Paragraph, KkColors.TextSecondary);
+            var countdown = Kk.Text("", 14, KkFont.Body, KkColors.TextSecondary);
             countdown.style.height = 22;
             Kk.Fit(countdown, 9);
             card.Add(countdown);
@@ -448,7 +448,7 @@ namespace Fenverel.Themes
             cue.Add(KkUi.Gap(8, 0));
             // The catalogue gem price is shown beside the price ThemesStore.PriceFor returns,
             // which is also the price named on the keep button.
-            cue.Add(Kk.Text(Loc.Number(def.PriceGems), 14, KkFont.Label, KkColors.TextSecondary));
+            cue.Add(Kk.Text(Loc.Number(def.PriceGems), 14, KkFont.Body, KkColors.TextSecondary));
             cue.Add(KkUi.Gap(8, 0));
             int price = ThemesStore.PriceFor(def.Id);
             cue.Add(ThemeUi.Amount(price, 22, 22, KkColors.Gold300));
@@ -461,7 +461,7 @@ namespace Fenverel.Themes
                 // round end.
                 ThemesStore.MarkOfferShown();
                 FenverelApp.Instance.Router.Pop();
-            }, ButtonStyle.Ghost, 199, 40, 14, 13, KkFont.Label, Cue.Dismiss);
+            }, ButtonStyle.Ghost, 199, 40, 14, 13, KkFont.Body, Cue.UiBack);
             // Does what Not now does, but also leaves the theme id in ConfirmRequest before
             // popping the table.
             void Keep()
@@ -470,13 +470,13 @@ namespace Fenverel.Themes
                 ThemesStore.ConfirmRequest = def.Id;
                 FenverelApp.Instance.Router.Pop();
             }
-            var keep = new KkButton(Loc.Tr("themes.keep_for", price), Keep, ButtonStyle.Primary, 199, 40, 14, 13, KkFont.Label, Cue.Tap);
+            var keep = new KkButton(Loc.Tr("themes.keep_for", price), Keep, ButtonStyle.Primary, 199, 40, 14, 13, KkFont.Body, Cue.UiTap);
             card.Add(ThemeUi.Pair(notNow, keep));
             card.Add(KkUi.Gap(0, 8));
-            card.Add(Kk.Text(Loc.Tr("themes.retention_note"), 10, KkFont.Label, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+            card.Add(Kk.Text(Loc.Tr("themes.retention_note"), 10, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleCenter));
 
             root.Add(scrim);
-            Feedback.Play(Cue.Reveal);
+            Feedback.Play(Cue.BintReveal);
             // The fade waits 1.2s after the round ends, then runs 0.14s.
             KkMotion.Opacity(scrim, 0, 1, 0.14f, 1.2f);
             KkMotion.Pop(card, 1.25f, 0.96f, 0.5f);

@@ -86,7 +86,7 @@ namespace Fenverel.Themes
             // Paint from store state, which keeps both in step.
             _tabs = new KkSegmented(new[] { T("themes.tab_sessions"), T("themes.tab_card_backs") },
                 TabIndex(ThemesStore.Tab), 240f, 32f, i =>
-                    ThemesStore.SelectTab(i == 1 ? ThemeTab.CardBacks : ThemeTab.Sessions), weighted: true);
+                    ThemesStore.SelectTab(i == 1 ? ThemeTab.CardBacks : ThemeTab.Sessions), readingOrder: true);
             KkUi.PlaceRight(_tabs, ColumnLeft, 60f);
             Root.Add(_tabs);
 
@@ -94,7 +94,7 @@ namespace Fenverel.Themes
             _games = new KkSegmented(new[] { T("bint.game.fenverel"), T("bint.game.bint") },
                 ThemesStore.Game == ThemeGame.Bint ? 1 : 0, 230f, 32f, i =>
                     ThemesStore.SelectGame(i == 1 ? ThemeGame.Bint : ThemeGame.Fenverel),
-                weighted: true);
+                readingOrder: true);
             _games.name = "game-switch";
             KkUi.PlaceLeft(_games, ColumnLeft, 60f);
             Root.Add(_games);
@@ -107,7 +107,7 @@ namespace Fenverel.Themes
                     T("themes.cb_clubs_title"),
                 }, ThemesStore.BackCollection == "clubs" ? 1 : 0, 230f, 32f,
                 i => ThemesStore.SelectBackCollection(i == 1 ? "clubs" : null),
-                weighted: true);
+                readingOrder: true);
             _backFilter.name = "back-filter";
             KkUi.PlaceLeft(_backFilter, ColumnLeft, 60f);
             Root.Add(_backFilter);
@@ -205,12 +205,12 @@ namespace Fenverel.Themes
             _shownTab = ThemesStore.Tab;
             _shownGame = ThemesStore.Game;
             _shownCollection = ThemesStore.BackCollection;
-            _tabs.Select(TabIndex(_shownTab), animate: false);
+            _tabs.Select(TabIndex(_shownTab), notify: false);
             // The label of tab 0 follows the game: the tables key for Bint, the sessions key
             // otherwise.
             _tabs.SetLabel(0, T(_shownGame == ThemeGame.Bint ? "r22home.tab_tables" : "themes.tab_sessions"));
-            _games.Select(_shownGame == ThemeGame.Bint ? 1 : 0, animate: false);
-            _backFilter.Select(_shownCollection == "clubs" ? 1 : 0, animate: false);
+            _games.Select(_shownGame == ThemeGame.Bint ? 1 : 0, notify: false);
+            _backFilter.Select(_shownCollection == "clubs" ? 1 : 0, notify: false);
             Kk.Show(_games, _shownTab != ThemeTab.CardBacks);
             Kk.Show(_backFilter, _shownTab == ThemeTab.CardBacks);
 
@@ -326,7 +326,7 @@ namespace Fenverel.Themes
             card.Add(Kk.Fill(fade));
 
             // Название и подпись — 20/12, выравнивание по правому краю через Kk.Mirror.
-            Label name = ThemeUi.Text(T(def.NameKey), 20f, KkFont.Bold, KkColors.TextPrimary, center: true);
+            Label name = ThemeUi.Text(T(def.NameKey), 20f, KkFont.BodyBold, KkColors.TextPrimary, shadow: true);
             KkUi.Place(name, 160f, 78f, 200f, 28f, CardW);
             name.style.unityTextAlign = Kk.Mirror(TextAnchor.MiddleRight);
             Kk.Fit(name, BackGap);
@@ -336,7 +336,7 @@ namespace Fenverel.Themes
             // back to the generic owned text when the theme has none.
             Label sub = ThemeUi.Text(equipped ? T("themes.equipped_sub")
                     : def.SubtitleKey == null ? T("themes.owned") : T(def.SubtitleKey),
-                12f, KkFont.Regular, KkColors.TextSecondary, center: true);
+                12f, KkFont.Body, KkColors.TextSecondary, shadow: true);
             KkUi.Place(sub, 120f, 106f, 240f, 20f, CardW);
             sub.style.unityTextAlign = Kk.Mirror(TextAnchor.MiddleRight);
             Kk.Fit(sub, 8f);
@@ -351,7 +351,7 @@ namespace Fenverel.Themes
             {
                 badge = ThemeUi.Pill(null, BackGap, 4f, 6f, new VisualElement[]
                 {
-                    ThemeUi.Text(T("themes.equipped_pill"), 13f, KkFont.Bold, KkColors.StateSuccess, center: false),
+                    ThemeUi.Text(T("themes.equipped_pill"), 13f, KkFont.BodyBold, KkColors.StateSuccess, shadow: false),
                     KkUi.Icon("check", 14f),
                 });
             }
@@ -379,7 +379,7 @@ namespace Fenverel.Themes
             {
                 VisualElement action = ThemeUi.Pill(null, BackGap, 4f, 6f, new VisualElement[]
                 {
-                    ThemeUi.Text(T("themes.try_free"), 11f, KkFont.Black, KkColors.Gold300, center: false),
+                    ThemeUi.Text(T("themes.try_free"), 11f, KkFont.BodyBlack, KkColors.Gold300, shadow: false),
                     KkUi.Icon("play", 14f),
                 });
                 KkUi.PlaceRight(action, 20f, BackGap);
@@ -396,7 +396,7 @@ namespace Fenverel.Themes
             if (def.IsNew && !owned)
             {
                 VisualElement newTag = ThemeUi.Pill(KkColors.Coral, BackGap, 4f, 6f,
-                    ThemeUi.Text(T("themes.new_badge"), 11f, KkFont.Black, KkColors.TextPrimary, center: false));
+                    ThemeUi.Text(T("themes.new_badge"), 11f, KkFont.BodyBlack, KkColors.TextPrimary, shadow: false));
                 KkUi.PlaceRight(newTag, BackGap, BackGap);
                 card.Add(newTag);
                 // Мерцание бейджа со случайной фазой.
@@ -429,7 +429,7 @@ namespace Fenverel.Themes
             spark.style.opacity = 0.7f;
             _content.Add(spark);
             _content.Add(KkUi.Gap(0f, BackGap));
-            _content.Add(ThemeUi.Text(T("themes.tab_empty"), 14f, KkFont.Bold, KkColors.TextSecondary, center: false));
+            _content.Add(ThemeUi.Text(T("themes.tab_empty"), 14f, KkFont.BodyBold, KkColors.TextSecondary, shadow: false));
             _area.Add(_content);
         }
 
@@ -525,14 +525,14 @@ namespace Fenverel.Themes
                 tag.style.paddingRight = 6f;
                 tag.style.justifyContent = Justify.Center;
                 Label tagLabel = Kk.Text(T(def.PremiumDeck ? "themes.deck_badge" : "themes.new_badge"),
-                    10f, KkFont.Black, def.PremiumDeck ? KkColors.PlumDark : KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
+                    10f, KkFont.BodyBlack, def.PremiumDeck ? KkColors.PlumDark : KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
                 Kk.Fit(tagLabel, 7f);
                 tag.Add(tagLabel);
                 art.Add(tag);
             }
             card.Add(art);
 
-            Label name = Kk.Text(T(def.NameKey), 13f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
+            Label name = Kk.Text(T(def.NameKey), 13f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             Kk.Abs(name, 8f, 144f, 100f, 22f);
             Kk.Fit(name, 8f);
             card.Add(name);
@@ -549,15 +549,15 @@ namespace Fenverel.Themes
             if (equipped)
             {
                 status_fill = KkColors.Hex(4177791, 0.18f);
-                status_pill = KkUi.Row(spacing: 0f, align: Align.Center);
-                status_pill.Add(Kk.Text(T("themes.equipped_pill"), 13f, KkFont.Bold, KkColors.StateSuccess,
+                status_pill = KkUi.Row(gap: 0f, align: Align.Center);
+                status_pill.Add(Kk.Text(T("themes.equipped_pill"), 13f, KkFont.BodyBold, KkColors.StateSuccess,
                     TextAnchor.MiddleCenter, false));
                 status_pill.Add(KkUi.Gap(4f, 0f));
                 status_pill.Add(KkUi.Icon("check", 14f));
             }
             else if (owned)
             {
-                status_pill = Kk.Text(T("themes.cb_equip"), 13f, KkFont.Bold, KkColors.TextPrimary,
+                status_pill = Kk.Text(T("themes.cb_equip"), 13f, KkFont.BodyBold, KkColors.TextPrimary,
                     TextAnchor.MiddleCenter, false);
             }
             else if (def.SubscriberOnly)
@@ -585,7 +585,7 @@ namespace Fenverel.Themes
                 // Only backs that are not owned and not subscriber-only get a sticker, and it is
                 // added only when CornerBadge returns one.
                 VisualElement sticker = OfferPriceUi.CornerBadge(ThemesStore.CardBackOffer(def),
-                    bottom: 4f, top: 185f, textTop: 9f);
+                    right: 4f, top: 185f, fontSize: 9f);
                 if (sticker != null) card.Add(sticker);
             }
 
@@ -617,7 +617,7 @@ namespace Fenverel.Themes
                     // Both owned and already equipped backs call EquipCardBack and play the equip
                     // cue.
                     ThemesStore.EquipCardBack(def.Id);
-                    Feedback.Play(Cue.Equip);
+                    Feedback.Play(Cue.Confirm);
                     return;
                 // Reached for Available and any other status not listed above.
                 default:
@@ -636,7 +636,7 @@ namespace Fenverel.Themes
                         // Too few gems opens the currency store; offline and refused purchases
                         // show their own toasts.
                         case PurchaseOutcome.InsufficientGems: ThemesRoutes.OpenStore(); break;
-                        case PurchaseOutcome.Purchased: Feedback.Play(Cue.Purchase); break;
+                        case PurchaseOutcome.Purchased: Feedback.Play(Cue.Reward); break;
                         case PurchaseOutcome.Offline: Toast(T("music.error_offline")); break;
                         case PurchaseOutcome.UnknownTheme:
                         case PurchaseOutcome.Refused: Toast(T("themes.cb_unavailable")); break;

@@ -52,10 +52,10 @@ namespace Fenverel.Tournaments
         protected override void Build()
         {
             MakeCard(T("r22comp.partner.host_title"));
-            _hint = CompUi.Line("", 11, KkFont.Bold, KkColors.Gold300, 18, TextAnchor.MiddleCenter, 7);
+            _hint = CompUi.Line("", 11, KkFont.BodyBold, KkColors.Gold300, 18, TextAnchor.MiddleCenter, 7);
             Card.Add(_hint);
             var toggle = R22Views.Row(28);
-            var tl = Kk.Text(T("r22comp.partner.fallback_label"), 11, KkFont.Bold,
+            var tl = Kk.Text(T("r22comp.partner.fallback_label"), 11, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleLeft);
             tl.style.flexGrow = 1; Kk.Fit(tl, 7); toggle.Add(tl);
             _switch = new KkSwitch(false, on => _fallback = on);
@@ -64,11 +64,11 @@ namespace Fenverel.Tournaments
             _list = new KkScroll { ThumbAtRest = true };
             _list.style.flexGrow = 1;
             Card.Add(_list);
-            _problem = Kk.Text("", 10.5f, KkFont.Bold, KkColors.StateDanger, TextAnchor.MiddleCenter);
+            _problem = Kk.Text("", 10.5f, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleCenter);
             Kk.Show(_problem, false);
             Card.Add(_problem);
             Card.Add(Buttons(new KkButton(T("r22comp.close"), () => Close(), ButtonStyle.Ghost,
-                W - 36, 36, 14, 12, KkFont.Bold, Cue.Close)));
+                W - 36, 36, 14, 12, KkFont.BodyBold, Cue.PanelClose)));
             Paint();
         }
 
@@ -99,7 +99,7 @@ namespace Fenverel.Tournaments
                 if (mine) Kk.Border(cellRow, KkColors.Coral);
                 var name = Kk.Text(
                     (e.Queue.HasValue ? e.Queue.Value + " · " : "") + R22Labels.Name(e.Person), 12,
-                    KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleLeft);
+                    KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleLeft);
                 name.style.flexGrow = 1; Kk.Fit(name, 7); cellRow.Add(name);
                 // The arrow and colour of the chip depend on the fellBack flag that PartnerOf
                 // returns. The chip is capped at 45% of the cell so the name keeps room.
@@ -107,7 +107,7 @@ namespace Fenverel.Tournaments
                 if (who != null)
                 {
                     var chip = Kk.Text((fellBack ? "⇄ " : "→ ") + R22Labels.Name(who.Person),
-                        10, KkFont.Medium,
+                        10, KkFont.BodyMedium,
                         fellBack ? KkColors.StateSuccess : KkColors.TextSecondary,
                         TextAnchor.MiddleLeft);
                     chip.style.maxWidth = cell * 0.45f;
@@ -140,7 +140,7 @@ namespace Fenverel.Tournaments
             _busy = false;
             if (r.Ok)
             {
-                Feedback.Play(Cue.Success);
+                Feedback.Play(Cue.Confirm);
                 KkToast.Show(Card, T("r22comp.partner.saved"), H - 40);
                 // Non-fallback pairings are written into both local entries right away, so the
                 // repaint below shows them. Fallback pairings are not written here, so their chips
@@ -158,7 +158,7 @@ namespace Fenverel.Tournaments
                 Paint();
                 return;
             }
-            Feedback.Play(Cue.Danger);
+            Feedback.Play(Cue.Notice);
             _problem.text = R22Labels.Problem(r.Key);
             Kk.Show(_problem, true);
         }

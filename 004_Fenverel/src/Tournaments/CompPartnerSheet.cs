@@ -45,7 +45,7 @@ namespace Fenverel.Tournaments
             MakeCard(T("r22comp.partner.sheet_title"));
             Card.Add(Kk.Text(
                 T("r22comp.partner.sheet_hint"),
-                10.5f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, true));
+                10.5f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, true));
 
             var list = new KkScroll { ThumbAtRest = true };
             list.style.flexGrow = 1; list.style.marginTop = 6;
@@ -62,7 +62,7 @@ namespace Fenverel.Tournaments
                 bool chosen = mine != null && e.Person.Is(mine);
                 row.style.backgroundColor = chosen ? KkColors.GlassFillStrong : KkColors.GlassFill;
                 if (chosen) Kk.Border(row, KkColors.Coral);
-                var name = Kk.Text(R22Labels.Name(e.Person, _me), 13, KkFont.Bold,
+                var name = Kk.Text(R22Labels.Name(e.Person, _me), 13, KkFont.BodyBold,
                     KkColors.TextPrimary, TextAnchor.MiddleLeft);
                 name.style.flexGrow = 1; Kk.Fit(name, 8); row.Add(name);
                 // The asked-you chip wins over taken, and my own current partner never gets the
@@ -78,16 +78,16 @@ namespace Fenverel.Tournaments
                 list.Add(row);
             }
             Card.Add(list);
-            _problem = Kk.Text("", 10.5f, KkFont.Bold, KkColors.StateDanger, TextAnchor.MiddleCenter);
+            _problem = Kk.Text("", 10.5f, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleCenter);
             Kk.Show(_problem, false);
             Card.Add(_problem);
 
             var clear = new KkButton(T("r22comp.partner.clear"), () => Pick(null),
-                ButtonStyle.Ghost, (W - 46) / 2, 36, 14, 12, KkFont.Bold, Cue.Deny)
+                ButtonStyle.Ghost, (W - 46) / 2, 36, 14, 12, KkFont.BodyBold, Cue.Blocked)
             { Enabled = mine != null };
             Card.Add(Buttons(
                 new KkButton(T("r22comp.close"), () => Close(), ButtonStyle.Ghost,
-                    (W - 46) / 2, 36, 14, 12, KkFont.Bold, Cue.Close),
+                    (W - 46) / 2, 36, 14, 12, KkFont.BodyBold, Cue.PanelClose),
                 clear
             ));
         }
@@ -106,12 +106,12 @@ namespace Fenverel.Tournaments
             _busy = false;
             if (r.Ok)
             {
-                Feedback.Play(Cue.Success);
+                Feedback.Play(Cue.Confirm);
                 // Closes first, so done runs with the sheet already dismissed.
                 Close(); _done?.Invoke();
                 return;
             }
-            Feedback.Play(Cue.Danger);
+            Feedback.Play(Cue.Notice);
             _problem.text = R22Labels.Problem(r.Key);
             Kk.Show(_problem, true);
             KkMotion.Shake(Card);

@@ -62,7 +62,7 @@ namespace Fenverel.Tournaments
         /// </summary>
         public static Label Message(string text, float size = 13f)
         {
-            return Kk.Text(text, size, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
+            return Kk.Text(text, size, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
         }
 
         /// <summary>A pill that holds one line — sized by height and padding, never a fixed width
@@ -78,7 +78,7 @@ namespace Fenverel.Tournaments
             pill.style.paddingLeft = 8;
             pill.style.paddingRight = 8;
             pill.style.justifyContent = Justify.Center;
-            pill.Add(Kk.Text(text, size, KkFont.Bold, color, TextAnchor.MiddleCenter, wrap: false));
+            pill.Add(Kk.Text(text, size, KkFont.BodyBold, color, TextAnchor.MiddleCenter, wrap: false));
             return pill;
         }
 
@@ -104,7 +104,7 @@ namespace Fenverel.Tournaments
             pill[0].style.width = 6;
             pill[0].style.height = 6;
             pill.Add(KkUi.Gap(5));
-            pill.Add(Kk.Text(CompetitionLabels.Phase(p), 10f, KkFont.Bold, color, TextAnchor.MiddleCenter, wrap: false));
+            pill.Add(Kk.Text(CompetitionLabels.Phase(p), 10f, KkFont.BodyBold, color, TextAnchor.MiddleCenter, wrap: false));
             return pill;
         }
 
@@ -149,12 +149,12 @@ namespace Fenverel.Tournaments
                 var r = KkUi.Row(0f, Align.Center);
                 r.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
                 r.style.height = rowHeight;
-                var key = Kk.Text(row.Key, 11f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight, wrap: false);
+                var key = Kk.Text(row.Key, 11f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight, wrap: false);
                 key.style.width = labelWidth;
                 key.style.flexShrink = 0;
                 Kk.Fit(key, 7f);
                 r.Add(key);
-                var value = Kk.Text(row.Value, 12f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight, wrap: false);
+                var value = Kk.Text(row.Value, 12f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight, wrap: false);
                 value.style.flexGrow = 1;
                 value.style.flexShrink = 1;
                 value.style.height = rowHeight;
@@ -178,7 +178,7 @@ namespace Fenverel.Tournaments
             row.style.minHeight = 34;
             row.style.flexShrink = 0;
             row.style.marginBottom = 10;
-            var name = Kk.Text(label, 13f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight, wrap: false);
+            var name = Kk.Text(label, 13f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight, wrap: false);
             name.style.width = 96;
             name.style.height = 24;
             name.style.flexShrink = 0;
@@ -221,7 +221,7 @@ namespace Fenverel.Tournaments
                 chip.style.marginRight = 3;
                 chip.style.marginBottom = 3;
                 chip.style.marginTop = 3;
-                var text = Kk.Text(label(value), 12f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: false);
+                var text = Kk.Text(label(value), 12f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: false);
                 chip.Add(text);
                 chips[i] = chip;
                 var index = i;
@@ -233,7 +233,7 @@ namespace Fenverel.Tournaments
                     for (var j = 0; j < chips.Length; j++) PaintChip(chips[j], j == index);
                     KkMotion.Bounce(chips[index], 0.1f, 0.4f);
                     onTap(value);
-                }, Cue.Popup);
+                }, Cue.PanelOpen);
                 PaintChip(chip, value == selected);
                 row.Add(chip);
             }
@@ -304,7 +304,7 @@ namespace Fenverel.Tournaments
                 var next = value + delta;
                 // A read-only picker or an out-of-range step, such as 5 plus 1 giving 6, plays the
                 // deny cue and leaves the value and callback untouched.
-                if (onChanged == null || next < 0 || next > 5) { Feedback.Play(Cue.Deny); return; }
+                if (onChanged == null || next < 0 || next > 5) { Feedback.Play(Cue.Blocked); return; }
                 // The value changes before the redraw and the callback comes last, so the listener
                 // sees the new badge already drawn.
                 value = next;
@@ -322,7 +322,7 @@ namespace Fenverel.Tournaments
             if (caption)
             {
                 // Starts empty; the first Redraw fills it with the friendly title name.
-                meaning = Kk.Text("", 10f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: false);
+                meaning = Kk.Text("", 10f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: false);
                 meaning.style.width = 172;
                 meaning.style.height = 16;
                 meaning.style.marginTop = 2;
@@ -355,8 +355,8 @@ namespace Fenverel.Tournaments
             // leaves.
             words.style.flexGrow = 1;
             words.style.flexShrink = 1;
-            words.Add(Line(T("title_gate.form_label_long"), 11f, KkFont.Bold, KkColors.TextPrimary, 15f, TextAnchor.MiddleRight));
-            words.Add(Line(T("title_gate.lock_hint"), 9.5f, KkFont.Medium, KkColors.TextSecondary, 13f, TextAnchor.MiddleRight));
+            words.Add(Line(T("title_gate.form_label_long"), 11f, KkFont.BodyBold, KkColors.TextPrimary, 15f, TextAnchor.MiddleRight));
+            words.Add(Line(T("title_gate.lock_hint"), 9.5f, KkFont.BodyMedium, KkColors.TextSecondary, 13f, TextAnchor.MiddleRight));
             bar.Add(words);
             bar.Add(KkUi.Gap(8));
             bar.Add(MinTitlePicker(value, busy ? null : onChanged, caption: false));
@@ -380,7 +380,7 @@ namespace Fenverel.Tournaments
             // Filled by the loop further down before the first Redraw, which reads each pill's
             // first child as its label.
             var pills = new VisualElement[3];
-            var label = Kk.Text("", 12f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter, wrap: false);
+            var label = Kk.Text("", 12f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter, wrap: false);
             label.style.width = 150;
             label.style.height = 26;
             Kk.Fit(label, 8f);
@@ -420,7 +420,7 @@ namespace Fenverel.Tournaments
                 dot.style.width = 26;
                 dot.style.height = 26;
                 dot.style.justifyContent = Justify.Center;
-                dot.Add(Kk.Text(text, 16f, KkFont.Heavy, KkColors.Gold300, TextAnchor.MiddleCenter, wrap: false));
+                dot.Add(Kk.Text(text, 16f, KkFont.BodyHeavy, KkColors.Gold300, TextAnchor.MiddleCenter, wrap: false));
                 Kk.Tap(dot, () =>
                 {
                     // A step is floored at one minute from now, e.g. now 14:05 and current 14:10
@@ -430,7 +430,7 @@ namespace Fenverel.Tournaments
                     var floor = DateTime.Now.AddMinutes(1);
                     if (next < floor) next = floor;
                     Set(next);
-                }, Cue.Popup);
+                }, Cue.PanelOpen);
                 return dot;
             }
 
@@ -446,7 +446,7 @@ namespace Fenverel.Tournaments
                 pill.style.marginLeft = 3;
                 pill.style.marginRight = 3;
                 pill.style.justifyContent = Justify.Center;
-                pill.Add(Kk.Text(T("tournaments.day_" + offset), 11f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: false));
+                pill.Add(Kk.Text(T("tournaments.day_" + offset), 11f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: false));
                 Kk.Tap(pill, () =>
                 {
                     var now = DateTime.Now;
@@ -458,7 +458,7 @@ namespace Fenverel.Tournaments
                     // Today at a time already behind us gets the default start instead.
                     if (target < now.AddMinutes(1)) target = CompetitionChecks.DefaultStart(now);
                     Set(target);
-                }, Cue.Popup);
+                }, Cue.PanelOpen);
                 pills[i] = pill;
                 days.Add(pill);
             }
@@ -506,12 +506,12 @@ namespace Fenverel.Tournaments
                 pill.Add(KkUi.Icon(icon, fontSize + 1f));
                 pill.Add(KkUi.Gap(6));
             }
-            var text = Kk.Text(label, fontSize, KkFont.Heavy, KkColors.TextPrimary, TextAnchor.MiddleCenter, wrap: false);
+            var text = Kk.Text(label, fontSize, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleCenter, wrap: false);
             text.style.flexShrink = 1;
             text.style.height = height;
             Kk.Fit(text, 8f);
             pill.Add(text);
-            Kk.Tap(pill, onTap, Cue.Tap);
+            Kk.Tap(pill, onTap, Cue.UiTap);
             return pill;
         }
 
@@ -534,7 +534,7 @@ namespace Fenverel.Tournaments
                     button.SetStyle(ButtonStyle.Secondary);
                     button.SetText(T(copyKey), true);
                 }).StartingIn(1600);
-            }, ButtonStyle.Secondary, 58f, 28f, 14f, 11f, KkFont.Bold, Cue.Copy);
+            }, ButtonStyle.Secondary, 58f, 28f, 14f, 11f, KkFont.BodyBold, Cue.Confirm);
             return button;
         }
 
@@ -568,7 +568,7 @@ namespace Fenverel.Tournaments
                 // onGo receives the cleaned value, which can be empty or shorter than six; nothing
                 // here checks its length or calls ShowMissing(true).
                 var go = new KkButton(T(goKey), () => onGo(Value), ButtonStyle.Secondary, 104f, 26f, 13f, 11f,
-                                      KkFont.Bold, Cue.Tap);
+                                      KkFont.BodyBold, Cue.UiTap);
                 _pill.Add(go);
                 _pill.Add(KkUi.Gap(8));
 
@@ -594,7 +594,7 @@ namespace Fenverel.Tournaments
                 {
                     input.style.unityTextAlign = TextAnchor.MiddleCenter;
                     input.style.color = KkColors.Gold300;
-                    input.style.unityFontDefinition = KkFonts.Get(KkFont.Heavy);
+                    input.style.unityFontDefinition = KkFonts.Get(KkFont.BodyHeavy);
                 }
 
                 Field.RegisterValueChangedCallback(e =>
@@ -616,7 +616,7 @@ namespace Fenverel.Tournaments
                 Field.RegisterCallback<FocusInEvent>(_ => Kk.Border(_pill, KkColors.Coral, 1.5f));
                 Field.RegisterCallback<FocusOutEvent>(_ => Kk.Border(_pill, KkColors.GlassStroke, 1f));
 
-                _missing = Kk.Text(T(missingKey), 10f, KkFont.Bold, KkColors.StateDanger, TextAnchor.MiddleRight, wrap: false);
+                _missing = Kk.Text(T(missingKey), 10f, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleRight, wrap: false);
                 KkUi.Place(_missing, 0f, 38f, 276f, 14f, 280f);
                 Kk.Fit(_missing, 7f);
                 // Hidden at first; ShowMissing compares against Flex, so this starting state

@@ -121,7 +121,7 @@ namespace Fenverel.Tournaments
             if (nameIn != null)
             {
                 nameIn.style.unityTextAlign = TextAnchor.MiddleCenter;
-                nameIn.style.unityFontDefinition = KkFonts.Get(KkFont.TextBold);
+                nameIn.style.unityFontDefinition = KkFonts.Get(KkFont.BodyBold);
             }
             // A null value is passed on as an empty name.
             _name.RegisterValueChangedCallback(e => { SetName(e.newValue ?? ""); ShowProblem(null); });
@@ -132,12 +132,12 @@ namespace Fenverel.Tournaments
 
             Notes(_card);
 
-            _problem = Kk.Text("", 11, KkFont.TextBold, KkColors.StateDanger, TextAnchor.MiddleCenter, true);
+            _problem = Kk.Text("", 11, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleCenter, true);
             _problem.style.marginTop = 10; _problem.style.maxWidth = 258;
             Kk.Show(_problem, false);
             _card.Add(_problem);
 
-            _submit = new KkButton(T(SubmitKey), OnSubmit, ButtonStyle.Primary, 258, 48, 16, 17, KkFont.TextHeavy, Cue.PrimaryButton);
+            _submit = new KkButton(T(SubmitKey), OnSubmit, ButtonStyle.Primary, 258, 48, 16, 17, KkFont.BodyHeavy, Cue.UiTap);
             _submit.style.marginTop = 14;
             _card.Add(_submit);
 
@@ -229,12 +229,12 @@ namespace Fenverel.Tournaments
             _busy = false; _submit.Enabled = true; _submit.SetText(T(SubmitKey), true);
             if (r.Ok)
             {
-                Feedback.Play(Cue.Success);
+                Feedback.Play(Cue.Confirm);
                 Created(r.Value);
             }
             else
             {
-                Feedback.Play(Cue.Loss);
+                Feedback.Play(Cue.MatchLose);
                 // A failure without a key shows as "FAILED", so ProblemText must handle that key
                 // as well as the form's own.
                 ShowProblem(r.Key ?? "FAILED");

@@ -98,11 +98,11 @@ namespace Fenverel.Tournaments
             _extra.style.height = 24;
             _extra.style.paddingLeft = 12; _extra.style.paddingRight = 12;
             _extra.style.justifyContent = Justify.Center;
-            _extra.Add(Kk.Text(Loc.Tr("r22comp.match.extra"), 11.5f, KkFont.Bold,
+            _extra.Add(Kk.Text(Loc.Tr("r22comp.match.extra"), 11.5f, KkFont.BodyBold,
                 KkColors.TextPrimary, TextAnchor.MiddleCenter));
             // The row is placed on the 844-wide layout, and End alignment pushes the chip to the
             // row's far edge.
-            var extraRow = Kk.Box(null); KkUi.Place(extraRow, 444, 50, 356, 24, layoutWidth: 844);
+            var extraRow = Kk.Box(null); KkUi.Place(extraRow, 444, 50, 356, 24, parentWidth: 844);
             extraRow.style.alignItems = KkUi.End; extraRow.pickingMode = PickingMode.Ignore;
             extraRow.Add(_extra);
             Root.Add(extraRow);
@@ -119,14 +119,14 @@ namespace Fenverel.Tournaments
             _mine.pickingMode = PickingMode.Position;
             _mine.Add(KkUi.Icon("clock", 18));
             _mine.Add(KkUi.Gap(8, 0));
-            _mineText = Kk.Text("", 13, KkFont.Bold, KkColors.TextPrimary,
+            _mineText = Kk.Text("", 13, KkFont.BodyBold, KkColors.TextPrimary,
                 TextAnchor.MiddleLeft, wrap: true);
             _mineText.style.flexGrow = 1; _mineText.style.flexShrink = 1;
             _mine.Add(_mineText);
             _mine.Add(KkUi.Gap(8, 0));
             // Resume is wired here and then guarded by ResumePending and a short disable in
             // Resume.
-            _mineButton = new KkButton(Loc.Tr("r22comp.match.return_button"), Resume, ButtonStyle.Primary, 128, 36, 14, 13, audio: Cue.Confirm);
+            _mineButton = new KkButton(Loc.Tr("r22comp.match.return_button"), Resume, ButtonStyle.Primary, 128, 36, 14, 13, cue: Cue.Confirm);
             _mineButton.name = "competition-resume";
             _mine.Add(_mineButton);
             Root.Add(_mine);
@@ -148,7 +148,7 @@ namespace Fenverel.Tournaments
                 badge.style.height = 18;
                 badge.style.justifyContent = Justify.Center;
                 badge.pickingMode = PickingMode.Ignore;
-                var label = Kk.Text("", 10, KkFont.Bold, KkColors.StateWarning, TextAnchor.MiddleCenter);
+                var label = Kk.Text("", 10, KkFont.BodyBold, KkColors.StateWarning, TextAnchor.MiddleCenter);
                 label.style.height = 18;
                 Kk.Fit(label, 6.5f);
                 badge.Add(label);
@@ -182,7 +182,7 @@ namespace Fenverel.Tournaments
         /// </summary>
         private void Refused(string key)
         {
-            Feedback.Play(Cue.Locked);
+            Feedback.Play(Cue.Blocked);
             KkToast.Show(Root, R22Labels.Problem(key), 200f);
         }
 
@@ -266,7 +266,7 @@ namespace Fenverel.Tournaments
             {
                 Kk.Show(_extra, extra);
                 if (extra)
-                    KkMotion.Pop(_extra, fromScale: 0.8f);
+                    KkMotion.Pop(_extra, from: 0.8f);
             }
 
             for (int p = 0; p < _t.Players; p++)
@@ -316,7 +316,7 @@ namespace Fenverel.Tournaments
             {
                 Kk.Show(_mine, want);
                 if (want)
-                    KkMotion.Pop(_mine, fromScale: 0.9f);
+                    KkMotion.Pop(_mine, from: 0.9f);
             }
             // Tells the host whether this layer currently shows the return or lost bar.
             OwnsReturn = want;
@@ -329,7 +329,7 @@ namespace Fenverel.Tournaments
                 if (!_lostToast)
                 {
                     _lostToast = true;
-                    Feedback.Play(Cue.Locked);
+                    Feedback.Play(Cue.Blocked);
                 }
             }
             else

@@ -128,7 +128,7 @@ namespace Fenverel.Tournaments
             }
             banner = Banner(n, Dismiss);
             Layer().Add(banner);
-            Feedback.Play(Cue.Toast);
+            Feedback.Play(Cue.Notice);
             KkMotion.Opacity(banner, 0, 1, 0.14f, ease: PrimeTween.Ease.OutCubic);
             KkMotion.Translate(banner, new Vector2(0, -70), Vector2.zero,
                 KkMotion.Reduced ? 0.2f : 0.5f, ease: PrimeTween.Ease.OutBack);
@@ -161,7 +161,7 @@ namespace Fenverel.Tournaments
             banner.Add(KkUi.Disc(34, !bad, KkUi.Icon(bad ? "info" : "trophy", 17)));
             banner.Add(KkUi.Gap(10, 0));
             var body = Kk.Box(null); body.style.flexGrow = 1; body.style.flexShrink = 1;
-            var t = Kk.Text(TextOf(n) ?? "", 13, KkFont.Bold,
+            var t = Kk.Text(TextOf(n) ?? "", 13, KkFont.BodyBold,
                 KkColors.TextPrimary, TextAnchor.MiddleLeft, wrap: false);
             t.style.height = 20;
             Kk.Fit(t, 8);
@@ -169,7 +169,7 @@ namespace Fenverel.Tournaments
             // Only next-ready notices with a known time get the live countdown line.
             if (n.Kind == "nextReady" && n.ReadyAtUtc.HasValue)
             {
-                var count = Kk.Text("", 11, KkFont.Regular,
+                var count = Kk.Text("", 11, KkFont.Body,
                     KkColors.Gold300, TextAnchor.MiddleLeft, wrap: false);
                 count.style.height = 16; Kk.Fit(count, 7);
                 body.Add(count);
@@ -188,7 +188,7 @@ namespace Fenverel.Tournaments
             if (n.Kind == "nextReady" || n.Kind == "started" || n.Kind == "extraRound")
             {
                 banner.Add(KkUi.Gap(8, 0));
-                banner.Add(new KkButton(Loc.Tr("r22comp.notice.open"), () => { done(); Open(n); }, ButtonStyle.Ghost, 70, 30, 15, 12, audio: Cue.Tap));
+                banner.Add(new KkButton(Loc.Tr("r22comp.notice.open"), () => { done(); Open(n); }, ButtonStyle.Ghost, 70, 30, 15, 12, cue: Cue.UiTap));
             }
             Kk.Tap(banner, done, Cue.None);
             return banner;

@@ -492,7 +492,7 @@ namespace Fenverel.Tournaments
                 // §C10: an official League names its organiser, the app.
                 var organiser = W.Text(
                     T("r1203.official.organiser_line", T("leagues.organiser_app")),
-                    11f, KkFont.Bold, KkColors.Gold300);
+                    11f, KkFont.BodyBold, KkColors.Gold300);
                 organiser.name = "organiser";
                 organiser.style.height = 18f;
                 organiser.style.flexShrink = 1f;
@@ -508,7 +508,7 @@ namespace Fenverel.Tournaments
                 : T("r22comp.left.money", R22Labels.PrizeText(c), R22Labels.Fee(c.EntryFee));
             if (prize != null)
             {
-                var prizeLine = W.Text(prize, 11f, KkFont.Bold,
+                var prizeLine = W.Text(prize, 11f, KkFont.BodyBold,
                     KkColors.TextSecondary);
                 prizeLine.name = "prize-line";
                 prizeLine.style.height = 18f;
@@ -518,7 +518,7 @@ namespace Fenverel.Tournaments
             }
             // The counts line is built in every state but added only while registration is open.
             var counts = W.Text(R22Labels.Counts(c.Shape), 11f,
-                KkFont.Bold, KkColors.TextSecondary);
+                KkFont.BodyBold, KkColors.TextSecondary);
             counts.style.height = 18f;
             W.Fit(counts, 7f);
             if (c.Open)
@@ -534,7 +534,7 @@ namespace Fenverel.Tournaments
                 var warn = c.Me.Status == EntryStatus.Excluded
                     || c.Me.Status == EntryStatus.Withdrawn
                     || c.Me.Status == EntryStatus.NotSeated;
-                var myl = W.Text(my, 12.5f, KkFont.Heavy,
+                var myl = W.Text(my, 12.5f, KkFont.BodyHeavy,
                     warn ? KkColors.StateWarning
                         : c.Me.Role == "waiting" ? KkColors.StateWarning : KkColors.TextPrimary,
                     TextAnchor.MiddleRight, true);
@@ -551,7 +551,7 @@ namespace Fenverel.Tournaments
             if (c.PayWarning && !StoreEconomy.NoStakes)
             {
                 var warn = W.Text(T("r22comp.reg.cant_pay", R22Labels.Coins(c.EntryFee)),
-                    11f, KkFont.Bold, KkColors.StateDanger, TextAnchor.MiddleRight, true);
+                    11f, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleRight, true);
                 warn.style.marginTop = 4f;
                 warn.name = "pay-warning";
                 card.Add(warn);
@@ -572,7 +572,7 @@ namespace Fenverel.Tournaments
             if (c.Cancelled)
             {
                 var reason = W.Text(R22Labels.CancelText(c.CancelReason), 11.5f,
-                    KkFont.Bold, KkColors.StateDanger, TextAnchor.MiddleRight, true);
+                    KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleRight, true);
                 reason.style.marginTop = 6f;
                 card.Add(reason);
             }
@@ -580,7 +580,7 @@ namespace Fenverel.Tournaments
             var refusal = Refusal();
             if (refusal != null)
             {
-                var why = W.Text(refusal, 11f, KkFont.Bold, KkColors.StateDanger,
+                var why = W.Text(refusal, 11f, KkFont.BodyBold, KkColors.StateDanger,
                     TextAnchor.MiddleRight, true);
                 why.style.marginTop = 6f;
                 card.Add(why);
@@ -657,7 +657,7 @@ namespace Fenverel.Tournaments
                 row.Add(R22Views.StateChip(T("r22comp.reg.present"), KkColors.StateSuccess, 22f));
                 row.Add(KkUi.Gap(8f, 0f));
                 var note = W.Text(T("r22comp.reg.present_ok"),
-                    10f, KkFont.Light, KkColors.TextSecondary,
+                    10f, KkFont.BodyLight, KkColors.TextSecondary,
                     TextAnchor.MiddleRight, false);
                 note.style.flexShrink = 1f;
                 W.Fit(note, 7f);
@@ -667,12 +667,12 @@ namespace Fenverel.Tournaments
             // Otherwise a button reports presence through ImPresent, next to a hint in the warning
             // colour.
             var button = new KkButton(T("r22comp.reg.i_am_present"), ImPresent,
-                ButtonStyle.Watch, 110f, 28f, 14f, 12f, KkFont.Heavy, Cue.Confirm);
+                ButtonStyle.Secondary, 110f, 28f, 14f, 12f, KkFont.BodyHeavy, Cue.Confirm);
             button.name = "present-button";
             row.Add(button);
             row.Add(KkUi.Gap(8f, 0f));
             var hint = W.Text(T("r22comp.reg.present_hint"),
-                10f, KkFont.Light, KkColors.StateWarning,
+                10f, KkFont.BodyLight, KkColors.StateWarning,
                 TextAnchor.MiddleRight, true);
             hint.style.flexGrow = 1f;
             hint.style.flexShrink = 1f;
@@ -701,7 +701,7 @@ namespace Fenverel.Tournaments
             _busy = false;
             // A failure without a key still stores FAILED, so the problem line appears.
             _problem = r.Ok ? null : r.Key ?? "FAILED";
-            Feedback.Play(r.Ok ? Cue.Confirm : Cue.Invalid);
+            Feedback.Play(r.Ok ? Cue.Confirm : Cue.InvalidInput);
             // The page is refetched either way, so the presence row shows the server's answer.
             Load(true);
         }
@@ -745,7 +745,7 @@ namespace Fenverel.Tournaments
                     ? "r22comp.partner.organiser_note" : "r22comp.partner.none");
                 color = KkColors.TextSecondary;
             }
-            var line = W.Text(text, 11.5f, KkFont.Bold, color,
+            var line = W.Text(text, 11.5f, KkFont.BodyBold, color,
                 TextAnchor.MiddleRight, true);
             box.Add(line);
             // In choice mode every player who asked the viewer adds a line of their own.
@@ -754,7 +754,7 @@ namespace Fenverel.Tournaments
                 foreach (var asker in c.AskedBy(_me))
                 {
                     box.Add(W.Text(T("r22comp.partner.asked", R22Labels.Name(asker.Person)),
-                        10.5f, KkFont.Light, KkColors.Gold300,
+                        10.5f, KkFont.BodyLight, KkColors.Gold300,
                         TextAnchor.MiddleRight, true));
                 }
             }
@@ -779,7 +779,7 @@ namespace Fenverel.Tournaments
                         : T("r22comp.run.my_match", t.Stage, c.LeagueMatches))
                     : T("r22comp.run.my_stage",
                         R22Labels.StageName(c.Bracket, t.Stage), mine != null ? mine.TableNo : 1),
-                12f, KkFont.Heavy, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
+                12f, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
             line.style.marginTop = 6f;
             line.style.height = 20f;
             W.Fit(line, 7f);
@@ -787,13 +787,13 @@ namespace Fenverel.Tournaments
             // A table in play shows a "playing" note and no countdown.
             if (t.Status == TableStatus.Playing)
             {
-                card.Add(W.Text(T("r22comp.run.playing"), 11f, KkFont.Bold,
+                card.Add(W.Text(T("r22comp.run.playing"), 11f, KkFont.BodyBold,
                     KkColors.Gold300, TextAnchor.MiddleRight, false));
                 return;
             }
             // Otherwise the countdown label starts empty, and the Tick call just after it fills it
             // at once.
-            _countdown = W.Text(string.Empty, 13f, KkFont.Heavy, KkColors.Gold300,
+            _countdown = W.Text(string.Empty, 13f, KkFont.BodyHeavy, KkColors.Gold300,
                 TextAnchor.MiddleRight, false);
             _countdown.style.height = 20f;
             _countdown.name = "next-countdown";
@@ -813,7 +813,7 @@ namespace Fenverel.Tournaments
             {
                 var line = W.Text(T("r22comp.res.champion",
                         ch ?? R22Labels.Name(win.Person, _me)),
-                    12.5f, KkFont.Heavy, KkColors.Gold300, TextAnchor.MiddleRight, false);
+                    12.5f, KkFont.BodyHeavy, KkColors.Gold300, TextAnchor.MiddleRight, false);
                 line.name = "champion";
                 line.style.marginTop = 6f;
                 line.style.height = 20f;
@@ -825,13 +825,13 @@ namespace Fenverel.Tournaments
             if (me != null && me.PrizeShare.HasValue && me.PrizeShare.Value > 0 && !StoreEconomy.NoStakes)
             {
                 card.Add(W.Text(T("r22comp.res.my_share", R22Labels.Coins(me.PrizeShare.Value)),
-                    11.5f, KkFont.Bold, KkColors.StateSuccess, TextAnchor.MiddleRight, false));
+                    11.5f, KkFont.BodyBold, KkColors.StateSuccess, TextAnchor.MiddleRight, false));
             }
             // Returned prize coins show whenever their amount is above zero.
             if (c.PrizeReturned > 0)
             {
                 card.Add(W.Text(T("r22comp.res.returned", R22Labels.Coins(c.PrizeReturned)),
-                    11f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight, true));
+                    11f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight, true));
             }
         }
 
@@ -849,7 +849,7 @@ namespace Fenverel.Tournaments
                     _problem == "TITLE_TOO_LOW"
                         ? CompetitionLabels.TitleRefusal(c.IsLeague, c.MinTitle, _d.Card.Eligibility?.MyTitle)
                         : R22Labels.Problem(_problem),
-                    11f, KkFont.Bold, KkColors.StateDanger, TextAnchor.MiddleCenter, true);
+                    11f, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleCenter, true);
                 problem.style.marginTop = 4f;
                 problem.name = "problem";
                 col.Add(problem);
@@ -869,14 +869,14 @@ namespace Fenverel.Tournaments
             // while busy, with any reason below it.
             if (me.IsHost && c.Open)
             {
-                var start = Button(T("r22comp.lobby.start"), ButtonStyle.Watch, 40f, () =>
+                var start = Button(T("r22comp.lobby.start"), ButtonStyle.Secondary, 40f, () =>
                     Act(() => _g.Start(_id)), "start");
                 start.Enabled = me.CanStart && !_busy;
                 col.Add(start);
                 var why = StartReason();
                 if (why != null)
                 {
-                    var hint = CompUi.Line(why, 10.5f, KkFont.Bold, KkColors.TextSecondary,
+                    var hint = CompUi.Line(why, 10.5f, KkFont.BodyBold, KkColors.TextSecondary,
                         16f, TextAnchor.MiddleCenter, 7f);
                     hint.style.marginTop = 3f;
                     col.Add(hint);
@@ -898,12 +898,12 @@ namespace Fenverel.Tournaments
                     var live = c.LiveTables().Count;
                     spectate.Add(SmallButton(live > 0
                         ? T("comp_watch.live_button_n", live)
-                        : T("comp_watch.live_button"), ButtonStyle.Watch,
+                        : T("comp_watch.live_button"), ButtonStyle.Secondary,
                         () => Router.Open(new LiveMatchesSheet(Info())), halfSpectate));
                 }
                 if (c.Me.CanInviteSpectators && c.Running)
                 {
-                    spectate.Add(SmallButton(T("r22comp.watch.invite"), ButtonStyle.Watch,
+                    spectate.Add(SmallButton(T("r22comp.watch.invite"), ButtonStyle.Secondary,
                         InviteWatcher, halfSpectate));
                 }
                 col.Add(spectate);
@@ -987,8 +987,8 @@ namespace Fenverel.Tournaments
             // Full-width button: the primary style plays the confirm cue and the others the tap
             // cue, and it starts disabled while busy.
             var b = new KkButton(text, onTap, style, LeftW, h,
-                14f, 14f, KkFont.Heavy,
-                style == ButtonStyle.Primary ? Cue.Confirm : Cue.Tap)
+                14f, 14f, KkFont.BodyHeavy,
+                style == ButtonStyle.Primary ? Cue.Confirm : Cue.UiTap)
             {
                 style = { marginTop = 6f },
                 Enabled = !_busy,
@@ -1001,7 +1001,7 @@ namespace Fenverel.Tournaments
         {
             // Small buttons are 36 high at the given width, for example 146 when two share a row.
             return new KkButton(text, onTap, style, w, 36f,
-                14f, 12.5f, KkFont.Bold, Cue.Tap)
+                14f, 12.5f, KkFont.BodyBold, Cue.UiTap)
             {
                 Enabled = !_busy,
             };
@@ -1146,7 +1146,7 @@ namespace Fenverel.Tournaments
             // On failure the old detail is repainted so that the problem line shows and the
             // buttons come back, then the new action column shakes.
             _problem = r.Key ?? "FAILED";
-            Feedback.Play(Cue.Invalid);
+            Feedback.Play(Cue.InvalidInput);
             Show(_d);
             KkMotion.Shake(_left.Q("actions"));
             // Title errors also refetch, since the minimum title or the viewer's title may have
@@ -1178,7 +1178,7 @@ namespace Fenverel.Tournaments
             // every case; on failure the old page is repainted first to show the problem and
             // re-enable the buttons.
             _problem = r.Ok ? null : r.Key ?? "FAILED";
-            Feedback.Play(r.Ok ? Cue.Confirm : Cue.Invalid);
+            Feedback.Play(r.Ok ? Cue.Confirm : Cue.InvalidInput);
             if (!r.Ok)
             {
                 Show(_d);
@@ -1323,7 +1323,7 @@ namespace Fenverel.Tournaments
             bar.Add(gap);
             bar.Add(CompUi.CopyButton(c.Code, "tournaments.copy", "tournaments.copied"));
             bar.Add(KkUi.Gap(8f, 0f));
-            var code = W.Text(c.Code, 15f, KkFont.SubMedium,
+            var code = W.Text(c.Code, 15f, KkFont.BodyMedium,
                 KkColors.Gold300, TextAnchor.MiddleCenter);
             // LTR-forced (§2.7.5): the code reads left to right under
             // an Arabic label, with tracking drawn on the glyph advance.
@@ -1333,7 +1333,7 @@ namespace Fenverel.Tournaments
             bar.Add(KkUi.Gap(8f, 0f));
             // The suffix key differs between league and knockout codes.
             bar.Add(W.Text(T(c.IsLeague ? "r22comp.code_league" : "r22comp.code_ko"),
-                11f, KkFont.Bold, KkColors.TextSecondary));
+                11f, KkFont.BodyBold, KkColors.TextSecondary));
             return bar;
         }
 
@@ -1367,7 +1367,7 @@ namespace Fenverel.Tournaments
                     ? T("r22comp.seat.pick_hint")
                     : asking ? T("r22comp.seat.for", R22Labels.Name(entry.Person, _me))
                         : T("r22comp.seat.mine"),
-                11.5f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                11.5f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
             note.style.flexGrow = 1f;
             note.style.flexShrink = 1f;
             W.Fit(note, 7f);
@@ -1398,7 +1398,7 @@ namespace Fenverel.Tournaments
                 // Tables with no free seat are dimmed to 0.4, except the one the player already
                 // sits at.
                 chip.style.opacity = free != null || mine ? 1f : 0.4f;
-                chip.Add(W.Text(T("r22comp.seat.table", t), 11f, KkFont.Bold,
+                chip.Add(W.Text(T("r22comp.seat.table", t), 11f, KkFont.BodyBold,
                     KkColors.TextPrimary, TextAnchor.MiddleCenter));
                 // A host sends the player's id; a viewer sends null for their own seat.
                 var uid2 = asking ? entry.Person.UserId : null;
@@ -1408,7 +1408,7 @@ namespace Fenverel.Tournaments
                     // current table.
                     if (free == null)
                     {
-                        Feedback.Play(Cue.Invalid);
+                        Feedback.Play(Cue.InvalidInput);
                         return;
                     }
                     // The seat found at paint time is sent, and SetSeat's result is reduced to
@@ -1429,7 +1429,7 @@ namespace Fenverel.Tournaments
             draw.style.paddingRight = 9f;
             draw.style.marginLeft = 3f;
             draw.style.justifyContent = Justify.Center;
-            draw.Add(W.Text(T("r22comp.seat.draw"), 11f, KkFont.Bold,
+            draw.Add(W.Text(T("r22comp.seat.draw"), 11f, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleCenter));
             var drawFor = asking ? entry.Person.UserId : (string)null;
             Kk.Tap(draw, () =>
@@ -1455,7 +1455,7 @@ namespace Fenverel.Tournaments
             box.Add(R22Views.Heading(T("r22comp.partner.mode_line",
                 R22Labels.Partner(c.Shape.Partner.GetValueOrDefault()))));
             box.Add(R22Views.Para(T("r22comp.partner.rules"), 10.5f,
-                KkColors.TextSecondary, KkFont.Light));
+                KkColors.TextSecondary, KkFont.BodyLight));
             var row = R22Views.Row(36f);
             row.style.marginBottom = 6f;
             // Choose shows for joined players allowed to set a partner in choice mode, manage for
@@ -1463,7 +1463,7 @@ namespace Fenverel.Tournaments
             if (c.Me.CanSetPartner && c.Shape.Partner == PartnerMode.Choice && c.MeBase.Joined)
             {
                 var choose = new KkButton(T("r22comp.partner.choose"), ChoosePartner,
-                    ButtonStyle.Primary, 150f, 34f, 14f, 13f, KkFont.Heavy, Cue.Open);
+                    ButtonStyle.Primary, 150f, 34f, 14f, 13f, KkFont.BodyHeavy, Cue.PanelOpen);
                 choose.name = "choose-partner";
                 row.Add(choose);
                 row.Add(KkUi.Gap(8f, 0f));
@@ -1471,7 +1471,7 @@ namespace Fenverel.Tournaments
             if (c.MeBase.IsHost && c.Me.CanSetPartner)
             {
                 var manage = new KkButton(T("r22comp.partner.manage"), HostPartners,
-                    ButtonStyle.Watch, 150f, 34f, 14f, 13f, KkFont.Bold, Cue.Open);
+                    ButtonStyle.Secondary, 150f, 34f, 14f, 13f, KkFont.BodyBold, Cue.PanelOpen);
                 manage.name = "manage-partners";
                 row.Add(manage);
             }
@@ -1506,7 +1506,7 @@ namespace Fenverel.Tournaments
                 pair.style.borderBottomColor = KkColors.GlassStroke;
                 var who = W.Text(R22Labels.Unit(
                         new List<CompPerson> { e.Person, other.Person }, _me),
-                    12f, KkFont.Bold, KkColors.TextPrimary,
+                    12f, KkFont.BodyBold, KkColors.TextPrimary,
                     TextAnchor.MiddleRight, false);
                 who.style.flexGrow = 1f;
                 W.Fit(who, 7f);

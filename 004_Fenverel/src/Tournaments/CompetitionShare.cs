@@ -77,7 +77,7 @@ namespace Fenverel.Tournaments
             if (matchId != null && context != null) Contexts[matchId] = context;
             // No App answered, or it refused: play the soft cue.
             if (Handler == null || matchId == null || roomId == null || !Handler(matchId, roomId)) {
-                Feedback.Play(Cue.Soft);
+                Feedback.Play(Cue.UiTap);
             }
         }
 
@@ -89,7 +89,7 @@ namespace Fenverel.Tournaments
             // cue when an id is missing.
             if (call?.MatchId == null || call.RoomId == null) return;
             if (LeagueHandler != null) {
-                if (!LeagueHandler(call)) Feedback.Play(Cue.Soft);
+                if (!LeagueHandler(call)) Feedback.Play(Cue.UiTap);
                 // A wired League handler is final: on refusal only the cue plays and the plain
                 // table door is not tried.
                 return;
@@ -178,12 +178,12 @@ namespace Fenverel.Tournaments
             _card.pickingMode = PickingMode.Position;
             Panel.Add(_card);
 
-            var title = Kk.Text(Loc.Tr(_titleKey), 22, KkFont.Display, KkColors.TextPrimary);
+            var title = Kk.Text(Loc.Tr(_titleKey), 22, KkFont.Title, KkColors.TextPrimary);
             Kk.Abs(title, 18, 14, 384, 30);
             Kk.Fit(title, 12);
             _card.Add(title);
 
-            _status = Kk.Text("", 11, KkFont.UiBold, KkColors.Gold300);
+            _status = Kk.Text("", 11, KkFont.BodyBold, KkColors.Gold300);
             Kk.Abs(_status, 18, 46, 384, 16);
             Kk.Fit(_status, 7);
             _card.Add(_status);
@@ -226,7 +226,7 @@ namespace Fenverel.Tournaments
                 var empty = _whenEmpty?.Invoke(this, !r.Ok);
                 if (empty == null) {
                     var text = Kk.Text(Loc.Tr("progress.friends.invite_empty"),
-                        12, KkFont.UiBold, KkColors.TextSecondary, align: TextAnchor.MiddleCenter, wrap: true);
+                        12, KkFont.BodyBold, KkColors.TextSecondary, align: TextAnchor.MiddleCenter, wrap: true);
                     text.style.height = 200;
                     empty = text;
                 }
@@ -246,7 +246,7 @@ namespace Fenverel.Tournaments
 
         private static VisualElement Dots()
         {
-            var d = Kk.Text("…", 20, KkFont.UiBold, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
+            var d = Kk.Text("…", 20, KkFont.BodyBold, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
             d.style.height = 200;
             return d;
         }
@@ -272,7 +272,7 @@ namespace Fenverel.Tournaments
 
             row.Add(AvatarImages.Face(f.AvatarId, 30));
             row.Add(KkUi.Gap(8));
-            var name = Kk.Text(f.Name, 13, KkFont.UiBold, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
+            var name = Kk.Text(f.Name, 13, KkFont.BodyBold, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
             name.style.flexGrow = 1;
             name.style.height = 24;
             Kk.Fit(name, 8);
@@ -291,7 +291,7 @@ namespace Fenverel.Tournaments
             // assigned button when it runs.
             KkButton btn = null;
             btn = new KkButton(Loc.Tr(_invited.Contains(f.UserId) ? "progress.friends.sent" : "progress.friends.invite"),
-                () => Invite(f, btn), w: 76, h: 28, pad: 14, radius: 12);
+                () => Invite(f, btn), width: 76, height: 28, radius: 14, fontSize: 12);
             if (_invited.Contains(f.UserId)) btn.SetStyle(ButtonStyle.Ghost);
             row.Add(btn);
             return row;
@@ -313,24 +313,24 @@ namespace Fenverel.Tournaments
             if (!r.Ok && r.Key == "TOURNAMENT_FRIEND_TITLE_TOO_LOW") {
                 Status(Loc.Tr("title_gate.friend_low"), true);
                 KkMotion.Shake(button);
-                Feedback.Play(Cue.Soft);
+                Feedback.Play(Cue.UiTap);
                 return;
             }
             // Any other failure shows the generic error and leaves the friend uninvited, so the
             // button can be pressed again.
             if (!r.Ok && !AlreadyDone.Contains(r.Key)) {
                 Status(Loc.Tr("progress.friends.failed"), true);
-                Feedback.Play(Cue.Soft);
+                Feedback.Play(Cue.UiTap);
                 return;
             }
             // Reached on success or on an AlreadyDone key; the friend is recorded and the button
             // turns ghost with the sent text.
             _invited.Add(f.UserId);
             button.SetStyle(ButtonStyle.Ghost);
-            button.SetText(Loc.Tr("progress.friends.sent"), silent: true);
+            button.SetText(Loc.Tr("progress.friends.sent"), crossfade: false);
             KkMotion.Bounce(button);
             Status(Loc.Tr("progress.friends.invited", f.Name), false);
-            Feedback.Play(Cue.Select);
+            Feedback.Play(Cue.CardSelect);
         }
     }
 }

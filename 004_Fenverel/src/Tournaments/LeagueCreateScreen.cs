@@ -69,7 +69,7 @@ namespace Fenverel.Tournaments
             // The points line is built from the values 3, 2 and 1.
             card.Add(R22Form.Note(R22Labels.PointsLine(new[] { 3, 2, 1 }), KkColors.TextSecondary));
             card.Add(R22Form.Note(ShellScreen.T("r22comp.form.computer_note"), KkColors.TextSecondary));
-            var hostingNote = CompUi.Line(ShellScreen.T("leagues.form.hosting_note"), 10, KkFont.UiBlack, KkColors.Gold300, 16,
+            var hostingNote = CompUi.Line(ShellScreen.T("leagues.form.hosting_note"), 10, KkFont.BodyBlack, KkColors.Gold300, 16,
                 TextAnchor.MiddleCenter, 7);
             hostingNote.style.marginTop = 4;
             hostingNote.style.width = 258;
@@ -86,7 +86,7 @@ namespace Fenverel.Tournaments
             var vis = new[] { LeagueVisibility.Public, LeagueVisibility.Private };
             form.Add(Row("r22comp.form.visibility",
                 CompUi.Tabs(new[] { ShellScreen.T("r22comp.set.public"), ShellScreen.T("r22comp.set.private") },
-                    Array.IndexOf(vis, d.Visibility), i => { d.Visibility = vis[i]; Changed(); }, w: 70)));
+                    Array.IndexOf(vis, d.Visibility), i => { d.Visibility = vis[i]; Changed(); }, perTab: 70)));
             form.Add(Row("r22comp.form.game", R22Form.Game(r, () =>
             {
                 // A game change recomputes rounds per match from the current value through the
@@ -112,11 +112,11 @@ namespace Fenverel.Tournaments
             var seats = new[] { SeatMode.Random, SeatMode.Assigned };
             form.Add(Row("r22comp.form.distribution",
                 CompUi.Tabs(new[] { ShellScreen.T("r22comp.form.dist_draw"), ShellScreen.T("r22comp.form.dist_organiser") },
-                    Math.Max(0, Array.IndexOf(seats, d.SeatMode)), i => { d.SeatMode = seats[i]; Changed(); }, w: 90)));
+                    Math.Max(0, Array.IndexOf(seats, d.SeatMode)), i => { d.SeatMode = seats[i]; Changed(); }, perTab: 90)));
             form.Add(Row("r22comp.form.matches",
                 CompUi.Tabs(R22Form.Numbers(CompOptions.LeagueMatches, null),
                     Array.IndexOf(CompOptions.LeagueMatches, d.Matches),
-                    i => { d.Matches = CompOptions.LeagueMatches[i]; Changed(); }, w: 52)));
+                    i => { d.Matches = CompOptions.LeagueMatches[i]; Changed(); }, perTab: 52)));
             // The match's own length, read from its game.
             form.Add(Row(MatchLength.FormLabelKey(r.Game),
                 R22Form.Length(r, d.RoundsPerMatch, n => { d.RoundsPerMatch = n; Changed(); })));

@@ -211,14 +211,14 @@ namespace Fenverel.Tournaments
                     // Picking is set to Position so the label receives the tap that opens the
                     // upsell.
                     blocked.pickingMode = PickingMode.Position;
-                    Kk.Tap<Label>(blocked, () => Vip.Upsell(Router, "badge"), Cue.Tap);
+                    Kk.Tap<Label>(blocked, () => Vip.Upsell(Router, "badge"), Cue.UiTap);
                 }
                 scroll.Add(blocked);
             }
             var winner = d.WinnerName();
             if (winner != null)
             {
-                var champ = CompUi.Line(CompetitionLabels.Winner(d, winner), 12, KkFont.TitleBold, KkColors.Gold300, 20, TextAnchor.MiddleRight, 7);
+                var champ = CompUi.Line(CompetitionLabels.Winner(d, winner), 12, KkFont.Title, KkColors.Gold300, 20, TextAnchor.MiddleRight, 7);
                 champ.style.marginTop = 4;
                 scroll.Add(champ);
                 if (animate) KkMotion.Pop(champ, 0.35f, 0.7f, 0.5f);
@@ -267,7 +267,7 @@ namespace Fenverel.Tournaments
             {
                 // The call carries the table's stage as the match number, along with the league's
                 // total matches and rounds per match.
-                box.Add(Button(T("leagues.play"), ButtonStyle.Inverse, 42, () => CompetitionPlay.EnterLeague(new LeagueMatchCall
+                box.Add(Button(T("leagues.play"), ButtonStyle.White, 42, () => CompetitionPlay.EnterLeague(new LeagueMatchCall
                 {
                     LeagueId = _id, MatchId = mineTable.MatchId, RoomId = mineTable.RoomId,
                     Match = mineTable.Stage, Matches = d.League.LeagueMatches, Rounds = d.League.RoundsPerMatch,
@@ -286,16 +286,16 @@ namespace Fenverel.Tournaments
                 // "LIVE · n" while matches are playing.
                 var live = d.LiveTables();
                 string watchLabel = live.Count > 0 ? T("comp_watch.live_button_n", live.Count) : T("comp_watch.live_button");
-                box.Add(Button(watchLabel, ButtonStyle.Outlined, 36,
+                box.Add(Button(watchLabel, ButtonStyle.Ghost, 36,
                     () => Router.Open(new LiveMatchesSheet(new CompetitionTableInfo(_id, true, _g)))));
             }
             // Join, Start and Cancel go through Act, whose returned detail replaces the current
             // one.
-            if (me.CanJoin) box.Add(Button(T("leagues.join"), ButtonStyle.Inverse, 42, () =>
+            if (me.CanJoin) box.Add(Button(T("leagues.join"), ButtonStyle.White, 42, () =>
                 Act(() => _g.JoinLeague(_id))));
             if (d.ShowsStart)
             {
-                var start = Button(T("leagues.start"), ButtonStyle.Outlined, 42, () => Act(() => _g.StartLeague(_id)));
+                var start = Button(T("leagues.start"), ButtonStyle.Ghost, 42, () => Act(() => _g.StartLeague(_id)));
                 // The Start button shows whenever ShowsStart is true but is enabled only when the
                 // caller can start and nothing is running.
                 start.Enabled = me.CanStart && !_busy;
@@ -313,8 +313,8 @@ namespace Fenverel.Tournaments
             }
             // Leave has its own handler because the gateway returns only a success flag, not a new
             // detail.
-            if (me.CanLeave) box.Add(Button(T("leagues.leave"), ButtonStyle.Destructive, 36, Leave));
-            if (me.CanCancel) box.Add(Button(T("leagues.cancel"), ButtonStyle.Destructive, 36, () =>
+            if (me.CanLeave) box.Add(Button(T("leagues.leave"), ButtonStyle.Danger, 36, Leave));
+            if (me.CanCancel) box.Add(Button(T("leagues.cancel"), ButtonStyle.Danger, 36, () =>
                 Act(() => _g.CancelLeague(_id))));
             return box;
         }
@@ -322,8 +322,8 @@ namespace Fenverel.Tournaments
         private KkButton Button(string text, ButtonStyle style, float h, Action onTap)
         {
             // Inverse buttons play the Confirm cue and all others play Tap.
-            var b = new KkButton(text, onTap, style, LeftW, h, 14, 14, KkFont.TitleBold,
-                                 style == ButtonStyle.Inverse ? Cue.Confirm : Cue.Tap);
+            var b = new KkButton(text, onTap, style, LeftW, h, 14, 14, KkFont.Title,
+                                 style == ButtonStyle.White ? Cue.Confirm : Cue.UiTap);
             b.style.marginTop = 6;
             // A button built during a running call starts out disabled.
             b.Enabled = !_busy;
@@ -352,7 +352,7 @@ namespace Fenverel.Tournaments
             {
                 // A failure without a key is still shown, as FAILED.
                 _problem = done.Key ?? "FAILED";
-                Feedback.Play(Cue.Deny);
+                Feedback.Play(Cue.Blocked);
                 // _d is set here: Act is reached only from controls that Show has already drawn
                 // from a loaded detail.
                 Show(_d);
@@ -380,7 +380,7 @@ namespace Fenverel.Tournaments
             _problem = done.Ok ? null : done.Key ?? "FAILED";
             // After a successful leave the detail is fetched again, because the call returns no
             // detail.
-            if (done.Ok) Load(true); else { Feedback.Play(Cue.Deny); Show(_d); }
+            if (done.Ok) Load(true); else { Feedback.Play(Cue.Blocked); Show(_d); }
         }
 
         private void PaintRight(bool animate)
@@ -440,7 +440,7 @@ namespace Fenverel.Tournaments
             bar.Add(spring);
             bar.Add(CompUi.CopyButton(lg.Code, "leagues.copy", "leagues.copied"));
             bar.Add(KkUi.Gap());
-            var code = Kk.Text(lg.Code, 15, KkFont.Code, KkColors.Gold300, TextAnchor.MiddleCenter);
+            var code = Kk.Text(lg.Code, 15, KkFont.Mono, KkColors.Gold300, TextAnchor.MiddleCenter);
             code.languageDirection = LanguageDirection.LTR; // the code reads left to right in every language
             code.style.letterSpacing = 2;
             bar.Add(code);
@@ -491,16 +491,16 @@ namespace Fenverel.Tournaments
             bar.style.paddingLeft = 6;
             bar.style.paddingRight = 12;
             // Draw sends no seat number, while Save sends the draft.
-            var draw = new KkButton(T("leagues.seat_draw"), () => SaveSeat(true), ButtonStyle.Outlined, PointsW, 28, 14, 11, KkFont.Mono, Cue.Tap);
+            var draw = new KkButton(T("leagues.seat_draw"), () => SaveSeat(true), ButtonStyle.Ghost, PointsW, 28, 14, 11, KkFont.Mono, Cue.UiTap);
             draw.Enabled = live;
             bar.Add(draw);
             bar.Add(KkUi.Gap(6));
-            var save = new KkButton(T("leagues.seat_save"), () => SaveSeat(false), ButtonStyle.Inverse, 60, 28, 14, 11, KkFont.Mono, Cue.Confirm);
+            var save = new KkButton(T("leagues.seat_save"), () => SaveSeat(false), ButtonStyle.White, 60, 28, 14, 11, KkFont.Mono, Cue.Confirm);
             save.Enabled = live && !clash;
             bar.Add(save);
             bar.Add(KkUi.Gap(10));
             // The seat spinbox: the number between two arrows, in a fixed width so it stays put.
-            var seatNum = Kk.Text(_seatDraft.ToString(), 15, KkFont.TitleBold, clash ? KkColors.StateDanger : KkColors.Gold300, TextAnchor.MiddleCenter);
+            var seatNum = Kk.Text(_seatDraft.ToString(), 15, KkFont.Title, clash ? KkColors.StateDanger : KkColors.Gold300, TextAnchor.MiddleCenter);
             seatNum.style.width = 34;
             seatNum.languageDirection = LanguageDirection.LTR;
             // In right-to-left languages the +1 and -1 steppers swap places, and each keeps its
@@ -521,13 +521,13 @@ namespace Fenverel.Tournaments
             var b = Kk.Solid(KkColors.GlassFill, 10, KkColors.GlassStroke, 1);
             b.style.width = 28; b.style.height = 28;
             b.style.justifyContent = Justify.Center;
-            b.Add(Kk.Text(glyph, 16, KkFont.TitleBold, KkColors.TextPrimary, TextAnchor.MiddleCenter));
+            b.Add(Kk.Text(glyph, 16, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter));
             Kk.Tap(b, () =>
             {
                 // For example, with capacity 6 and a draft of 6, +1 clamps back to 6, plays the
                 // deny cue and skips the repaint. Only the right pane is redrawn on a change.
                 int v = Mathf.Clamp(_seatDraft + delta, 1, Mathf.Max(1, _d.League.Capacity));
-                if (v == _seatDraft) { Feedback.Play(Cue.Deny); return; }
+                if (v == _seatDraft) { Feedback.Play(Cue.Blocked); return; }
                 _seatDraft = v;
                 PaintRight(false);
             });
@@ -611,11 +611,11 @@ namespace Fenverel.Tournaments
 
                 // The server's place is used when present; otherwise the rank is the 1-based
                 // position in the list.
-                SeasonBoardSheet.Cell(row, (e.Place ?? i + 1).ToString(), RankW, 12, KkFont.TitleBold, KkColors.Gold300);
+                SeasonBoardSheet.Cell(row, (e.Place ?? i + 1).ToString(), RankW, 12, KkFont.Title, KkColors.Gold300);
                 SeasonBoardSheet.Cell(row, e.Person.Name, -1, 13, KkFont.Mono, KkColors.TextPrimary);
                 SeasonBoardSheet.Cell(row, e.Played.ToString(), PlayedW, 12, KkFont.Mono, KkColors.TextSecondary);
                 SeasonBoardSheet.Cell(row, e.Wins.ToString(), WinsW, 12, KkFont.Mono, KkColors.TextSecondary);
-                Label pts = SeasonBoardSheet.Cell(row, e.Points.ToString(), PointsW, 14, KkFont.TitleBold, KkColors.TextPrimary);
+                Label pts = SeasonBoardSheet.Cell(row, e.Points.ToString(), PointsW, 14, KkFont.Title, KkColors.TextPrimary);
                 // Only positive points count up, each row 0.04 s after the one above; zero is
                 // shown as it is.
                 if (animate && e.Points > 0) KkMotion.CountUp(pts, 0, e.Points, 0.8f, v => v.ToString(), 0.3f + 0.04f * i);

@@ -142,7 +142,7 @@ namespace Fenverel.Tournaments
         {
             EnterHeader();
             KkMotion.Opacity(_message, 0f, 1f, 0.24f, 0.1f, Ease.OutCubic);
-            Feedback.Play(Cue.Transition);
+            Feedback.Play(Cue.SceneWhoosh);
             // Loads at once instead of waiting for the first 2-second poll.
             Load();
         }
@@ -269,7 +269,7 @@ namespace Fenverel.Tournaments
             _shownSeconds = int.MinValue;
             // The victory cue plays only when the first painted state is already finished.
             if (animate && d.Finished)
-                Feedback.Play(Cue.Victory);
+                Feedback.Play(Cue.MatchWin);
             TryJoin();
         }
 
@@ -322,7 +322,7 @@ namespace Fenverel.Tournaments
                     : d.League.Status == TournamentStatus.Cancelled
                         ? T("league_flow.cancelled")
                         : T("league_flow.subtitle", _finished, Matches),
-                14, KkFont.Bold, d.Finished ? KkColors.Gold300 : KkColors.TextPrimary,
+                14, KkFont.BodyBold, d.Finished ? KkColors.Gold300 : KkColors.TextPrimary,
                 TextAnchor.MiddleRight);
             sub.style.flexGrow = 1;
             sub.style.flexShrink = 1;
@@ -382,10 +382,10 @@ namespace Fenverel.Tournaments
             head.style.flexShrink = 0;
             // The header uses the same widths as the rows (64, -1, 60, 96), so the columns line
             // up.
-            SeasonBoardSheet.Cell(head, T("league_flow.col_place"), 64, 10, KkFont.Semi, KkColors.TextSecondary);
-            SeasonBoardSheet.Cell(head, T("league_flow.col_player"), -1, 10, KkFont.Semi, KkColors.TextSecondary);
-            SeasonBoardSheet.Cell(head, T("league_flow.col_wins"), 60, 10, KkFont.Semi, KkColors.TextSecondary);
-            SeasonBoardSheet.Cell(head, T("league_flow.col_points"), 96, 10, KkFont.Semi, KkColors.TextSecondary);
+            SeasonBoardSheet.Cell(head, T("league_flow.col_place"), 64, 10, KkFont.BodySemiBold, KkColors.TextSecondary);
+            SeasonBoardSheet.Cell(head, T("league_flow.col_player"), -1, 10, KkFont.BodySemiBold, KkColors.TextSecondary);
+            SeasonBoardSheet.Cell(head, T("league_flow.col_wins"), 60, 10, KkFont.BodySemiBold, KkColors.TextSecondary);
+            SeasonBoardSheet.Cell(head, T("league_flow.col_points"), 96, 10, KkFont.BodySemiBold, KkColors.TextSecondary);
             table.Add(head);
 
             var list = new KkScroll();
@@ -412,15 +412,15 @@ namespace Fenverel.Tournaments
                 // Falls back to the list position when the entry has no place.
                 var place = e.Place ?? i + 1;
                 SeasonBoardSheet.Cell(row, place.ToString(), 64, 13,
-                    KkFont.Bold, place == 1 ? KkColors.Gold300 : KkColors.TextPrimary);
+                    KkFont.BodyBold, place == 1 ? KkColors.Gold300 : KkColors.TextPrimary);
                 var youName = Loc.Tr("league_flow.you");
                 // Adds the "you" label to the player's row unless the name already equals it.
                 var who = mine && e.Person.Name != youName ? e.Person.Name + " · " + youName : e.Person.Name;
-                SeasonBoardSheet.Cell(row, who, -1, 13, KkFont.Semi,
+                SeasonBoardSheet.Cell(row, who, -1, 13, KkFont.BodySemiBold,
                     mine ? KkColors.Gold300 : KkColors.TextPrimary);
-                SeasonBoardSheet.Cell(row, e.Wins.ToString(), 60, 12, KkFont.Semi, KkColors.TextSecondary);
+                SeasonBoardSheet.Cell(row, e.Wins.ToString(), 60, 12, KkFont.BodySemiBold, KkColors.TextSecondary);
                 // On reveal the points count up.
-                var ptsCell = SeasonBoardSheet.Cell(row, e.Points.ToString(), 96, 14, KkFont.Bold, KkColors.Gold300);
+                var ptsCell = SeasonBoardSheet.Cell(row, e.Points.ToString(), 96, 14, KkFont.BodyBold, KkColors.Gold300);
                 // Points count up with a 0.04-second stagger per row: row 0 starts at 0.30 seconds
                 // and row 5 at 0.50.
                 if (animate && e.Points > 0)
@@ -450,7 +450,7 @@ namespace Fenverel.Tournaments
             count.style.flexShrink = 0;
             count.style.justifyContent = Justify.Center;
             // Stored so PaintCount can update it; it stays empty until the next Tick.
-            _count = Kk.Text("", 17, KkFont.Black, KkColors.Gold300, TextAnchor.MiddleCenter);
+            _count = Kk.Text("", 17, KkFont.BodyBlack, KkColors.Gold300, TextAnchor.MiddleCenter);
             // Kept left-to-right so the digits render normally in right-to-left languages.
             _count.languageDirection = LanguageDirection.LTR;
             count.Add(_count);
@@ -461,13 +461,13 @@ namespace Fenverel.Tournaments
             var column = Kk.Box();
             column.style.flexGrow = 1;
             column.style.flexShrink = 1;
-            _countLine = Kk.Text(T("league_flow.next_auto", _finished + 1), 13, KkFont.Bold,
+            _countLine = Kk.Text(T("league_flow.next_auto", _finished + 1), 13, KkFont.BodyBold,
                 KkColors.TextPrimary, TextAnchor.MiddleRight);
             _countLine.style.height = 22;
             Kk.Fit(_countLine, 8f);
             column.Add(_countLine);
             var format = Kk.Text(MatchLength.StandingNext(d.League.Shape, 1, Rounds), 11,
-                KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleRight);
+                KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
             format.style.height = 18;
             Kk.Fit(format, 7f);
             column.Add(format);
@@ -511,7 +511,7 @@ namespace Fenverel.Tournaments
             var winner = d.WinnerName();
             // When WinnerName returns null, a generic ended line is shown instead of a champion.
             var line = Kk.Text(winner != null ? T("league_flow.champion", winner) : T("league_flow.ended_short"),
-                14, KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleRight);
+                14, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleRight);
             line.style.flexGrow = 1;
             line.style.flexShrink = 1;
             Kk.Fit(line, 8f);
@@ -520,7 +520,7 @@ namespace Fenverel.Tournaments
                 128, 38, 14, 13f));
             bar.Add(KkUi.Gap(8, 0));
             bar.Add(new KkButton(T("league_flow.home"), () => ShellFlow.GoHome(), ButtonStyle.Ghost,
-                112, 38, 14, 13f, KkFont.Semi, Cue.Victory));
+                112, 38, 14, 13f, KkFont.BodySemiBold, Cue.MatchWin));
             return bar;
         }
 

@@ -72,7 +72,7 @@ namespace Fenverel.Tournaments
             // The initially highlighted tab comes from the constructor scope, and the callback
             // turns the tab index back into a scope.
             _tabs = new KkSegmented(names, Array.IndexOf(Order, _scope), 312f, 28f,
-                i => SetScope(Order[i]), 12.5f, pulse: true);
+                i => SetScope(Order[i]), 12.5f, readingOrder: true);
             KkUi.Place(_tabs, 488f, 62f, 312f, 34f, 844f);
             Root.Add(_tabs);
             // A null initial code becomes an empty string, so the box always starts with a text
@@ -222,7 +222,7 @@ namespace Fenverel.Tournaments
                 var mine = Kk.Text(me == null
                         ? T("leagues.season_unranked")
                         : T("leagues.season_mine", me.Rank, me.Points),
-                    11f, KkFont.P2, KkColors.Gold300);
+                    11f, KkFont.Body, KkColors.Gold300);
                 row.Add(mine);
                 row.Add(KkUi.Gap(10f));
             }
@@ -230,7 +230,7 @@ namespace Fenverel.Tournaments
             var info = CompUi.Line(season == null
                 ? T("leagues.season_none")
                 : T("leagues.season_line", season.Name, CompetitionLabels.DayMonth(season.EndsAt)),
-                12f, KkFont.P3, KkColors.TextPrimary, 44f, TextAnchor.MiddleRight, 7f);
+                12f, KkFont.Body, KkColors.TextPrimary, 44f, TextAnchor.MiddleRight, 7f);
             info.style.flexGrow = 1; info.style.flexShrink = 1;
             row.Add(info);
             _banner.Add(row);
@@ -245,7 +245,7 @@ namespace Fenverel.Tournaments
         {
             if (_board == null || _board.Season == null)
             {
-                Feedback.Play(Cue.Refused);
+                Feedback.Play(Cue.Blocked);
                 return;
             }
             Router.Open(new SeasonBoardSheet(_board));
@@ -312,7 +312,7 @@ namespace Fenverel.Tournaments
             action.style.minWidth = 64f; action.style.maxWidth = 88f; action.style.height = 28f;
             action.style.paddingLeft = 10f; action.style.paddingRight = 10f;
             action.style.justifyContent = Justify.Center; action.style.flexShrink = 0f;
-            var actionText = Kk.Text(CompetitionLabels.Action(l, scope, now), 11f, KkFont.P3, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var actionText = Kk.Text(CompetitionLabels.Action(l, scope, now), 11f, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             Kk.Fit(actionText);
             action.Add(actionText);
             tile.Add(action);
@@ -338,15 +338,15 @@ namespace Fenverel.Tournaments
                     KkColors.Gold300));
                 tile.Add(KkUi.Gap(8f));
             }
-            tile.Add(Kk.Text(T("leagues.players_of", l.Joined, l.Capacity), 11f, KkFont.P2, KkColors.TextPrimary));
+            tile.Add(Kk.Text(T("leagues.players_of", l.Joined, l.Capacity), 11f, KkFont.Body, KkColors.TextPrimary));
             tile.Add(KkUi.Gap(12f));
             var texts = Kk.Box();
             texts.style.flexGrow = 1; texts.style.flexShrink = 1;   // يُقتطع لا يتراكب عند منفذ ضيّق
-            texts.Add(CompUi.Line(l.Name, 13f, KkFont.P3, KkColors.TextPrimary, 18f, TextAnchor.MiddleRight, 7f));
+            texts.Add(CompUi.Line(l.Name, 13f, KkFont.Body, KkColors.TextPrimary, 18f, TextAnchor.MiddleRight, 7f));
             var noStakes = StoreEconomy.NoStakes;
-            texts.Add(CompUi.Line(CardLine(l, noStakes), 10f, KkFont.P2, KkColors.TextSecondary,
+            texts.Add(CompUi.Line(CardLine(l, noStakes), 10f, KkFont.Body, KkColors.TextSecondary,
                 15f, TextAnchor.MiddleRight, 7f));
-            if (gate != null) texts.Add(CompUi.Line(gate, 10f, KkFont.P3,
+            if (gate != null) texts.Add(CompUi.Line(gate, 10f, KkFont.Body,
                 blocked ? KkColors.StateDanger : KkColors.StateSuccess, 15f, TextAnchor.MiddleRight, 7f));
             tile.Add(texts);
             // Id and kind are copied into locals, so the tap handler keeps these two values rather
@@ -398,7 +398,7 @@ namespace Fenverel.Tournaments
             var clean = (code ?? "").Trim().ToUpperInvariant();
             if (_g == null || clean.Length == 0)
             {
-                Feedback.Play(Cue.Refused);
+                Feedback.Play(Cue.Blocked);
                 // The shake only happens for an empty code. A missing gateway refuses with sound
                 // alone.
                 if (clean.Length == 0) KkMotion.Shake(_code, 6f, 3);   // رفض بالهزّ: لا مقصد فارغاً
@@ -412,7 +412,7 @@ namespace Fenverel.Tournaments
             if (!Alive) return;
             // A failed lookup shows the missing hint in the box; a successful one clears it before
             // navigating.
-            if (!r.Ok) { _code.ShowMissing(true); Feedback.Play(Cue.NetFail); return; }
+            if (!r.Ok) { _code.ShowMissing(true); Feedback.Play(Cue.InvalidInput); return; }
             _code.ShowMissing(false);
             Router.Push(r.Value.IsLeague ? LeaguesRoutes.Detail(r.Value.Id, _g) : TournamentsRoutes.Detail(r.Value.Id, _g));
         }
@@ -449,9 +449,9 @@ namespace Fenverel.Tournaments
             Panel.Add(panel);
 
             var s = _board.Season;
-            panel.Add(CompUi.Line(Loc.Tr("leagues.season_table") + " · " + s.Name, 22f, KkFont.P5,
+            panel.Add(CompUi.Line(Loc.Tr("leagues.season_table") + " · " + s.Name, 22f, KkFont.Body,
                 KkColors.TextPrimary, 30f, TextAnchor.MiddleCenter, 12f));
-            panel.Add(CompUi.Line(Loc.Tr("leagues.qualify_note", s.QualifyTop), 10f, KkFont.P2,
+            panel.Add(CompUi.Line(Loc.Tr("leagues.qualify_note", s.QualifyTop), 10f, KkFont.Body,
                 KkColors.Gold300, 16f, TextAnchor.MiddleCenter, 7f));
             panel.Add(KkUi.Gap(0f, 8f));
             panel.Add(Head());
@@ -508,11 +508,11 @@ namespace Fenverel.Tournaments
             head.style.paddingRight = 4f;
             // These widths (28, stretch, 56, 44, 48, then a 64 gap) must match the cells in Line,
             // or the headers drift out of line with the row values.
-            Cell(head, "#", 28f, 10f, KkFont.P2, KkColors.TextSecondary);
-            Cell(head, Loc.Tr("leagues.col_player"), -1f, 10f, KkFont.P2, KkColors.TextSecondary);
-            Cell(head, Loc.Tr("leagues.col_leagues"), 56f, 10f, KkFont.P2, KkColors.TextSecondary);
-            Cell(head, Loc.Tr("leagues.col_wins"), 44f, 10f, KkFont.P2, KkColors.TextSecondary);
-            Cell(head, Loc.Tr("leagues.col_points"), 48f, 10f, KkFont.P2, KkColors.TextSecondary);
+            Cell(head, "#", 28f, 10f, KkFont.Body, KkColors.TextSecondary);
+            Cell(head, Loc.Tr("leagues.col_player"), -1f, 10f, KkFont.Body, KkColors.TextSecondary);
+            Cell(head, Loc.Tr("leagues.col_leagues"), 56f, 10f, KkFont.Body, KkColors.TextSecondary);
+            Cell(head, Loc.Tr("leagues.col_wins"), 44f, 10f, KkFont.Body, KkColors.TextSecondary);
+            Cell(head, Loc.Tr("leagues.col_points"), 48f, 10f, KkFont.Body, KkColors.TextSecondary);
             head.Add(KkUi.Gap(64f));   // حجز عرض العلامة لمحاذاة أعمدة الرأس والصفوف
             return head;
         }
@@ -533,14 +533,14 @@ namespace Fenverel.Tournaments
                 row.style.backgroundColor = KkColors.GlassFillStrong;
                 Kk.Radius(row, 8f);
             }
-            Cell(row, r.Rank.ToString(), 28f, 12f, KkFont.P3, KkColors.Gold300);
-            Cell(row, r.Name, -1f, 12f, KkFont.P2, color);
-            Cell(row, r.Leagues.ToString(), 56f, 12f, KkFont.P2, color);
-            Cell(row, r.Wins.ToString(), 44f, 12f, KkFont.P2, color);
-            Cell(row, r.Points.ToString(), 48f, 13f, KkFont.P3, color);
+            Cell(row, r.Rank.ToString(), 28f, 12f, KkFont.Body, KkColors.Gold300);
+            Cell(row, r.Name, -1f, 12f, KkFont.Body, color);
+            Cell(row, r.Leagues.ToString(), 56f, 12f, KkFont.Body, color);
+            Cell(row, r.Wins.ToString(), 44f, 12f, KkFont.Body, color);
+            Cell(row, r.Points.ToString(), 48f, 13f, KkFont.Body, color);
             // A row that did not qualify still gets an empty 64-pixel label, so its columns stay
             // aligned with qualified rows and the header gap.
-            var q = Kk.Text(r.Qualified ? Loc.Tr("leagues.qualified") : "", 10f, KkFont.P3,
+            var q = Kk.Text(r.Qualified ? Loc.Tr("leagues.qualified") : "", 10f, KkFont.Body,
                 KkColors.StateSuccess, TextAnchor.MiddleCenter);
             q.style.width = 64f;
             Kk.Fit(q);

@@ -86,12 +86,12 @@ namespace Fenverel.Tournaments
             panel.style.paddingBottom = 12f;
             Panel.Add(panel);
 
-            panel.Add(CompUi.Line(Loc.Tr("comp_watch.live_title"), 22f, KkFont.DisplayBold, KkColors.TextPrimary,
+            panel.Add(CompUi.Line(Loc.Tr("comp_watch.live_title"), 22f, KkFont.Title, KkColors.TextPrimary,
                 30f, TextAnchor.MiddleCenter, 12f));
 
             // Starts as the rule text and is replaced in Watch when a full table is tapped.
             _status = CompUi.Line(Loc.Tr("comp_watch.live_rule", 5), 10.5f,
-                KkFont.DisplayMedium, KkColors.Gold300, 16f, TextAnchor.MiddleCenter, 7f);
+                KkFont.Title, KkColors.Gold300, 16f, TextAnchor.MiddleCenter, 7f);
             panel.Add(_status);
 
             panel.Add(KkUi.Gap(0, 8));
@@ -102,7 +102,7 @@ namespace Fenverel.Tournaments
 
             panel.Add(KkUi.Gap(0, 6));
             panel.Add(new KkButton(Loc.Tr("leagues.close"), () => Close(false), ButtonStyle.Ghost, width: 524f, height: 34f,
-                fontSize: 14f, labelSize: 13f, font: KkFont.DisplayMedium, cue: Cue.Cancel));
+                radius: 14f, fontSize: 13f, font: KkFont.Title, cue: Cue.UiBack));
 
             // الجاري الآن: تحديث من الخادم فور أن تتبدّل مباراة.
             if (Competitions.IsLive(Gateway))
@@ -236,10 +236,10 @@ namespace Fenverel.Tournaments
             // League rows show only the match number from Stage; other competitions show stage and
             // table number.
             string head = _info.IsLeague ? Loc.Tr("comp_watch.match_n", t.Stage) : Loc.Tr("comp_watch.stage_table", t.Stage, t.TableNo);
-            text.Add(CompUi.Line(head, 13f, KkFont.DisplaySemi, KkColors.TextPrimary, 22f, TextAnchor.MiddleRight, 7f));
+            text.Add(CompUi.Line(head, 13f, KkFont.Title, KkColors.TextPrimary, 22f, TextAnchor.MiddleRight, 7f));
             var names = new List<string>();
             foreach (var p in t.Players) names.Add(p.Name);
-            text.Add(CompUi.Line(string.Join(" · ", names), 11f, KkFont.DisplayRegular, KkColors.TextSecondary, 18f, TextAnchor.MiddleRight, 7f));
+            text.Add(CompUi.Line(string.Join(" · ", names), 11f, KkFont.Title, KkColors.TextSecondary, 18f, TextAnchor.MiddleRight, 7f));
             row.Add(text);
 
             var right = KkUi.Row(0f, Align.Center);
@@ -264,7 +264,7 @@ namespace Fenverel.Tournaments
             // report the error.
             button = new KkButton(Loc.Tr(mine ? "comp_watch.mine" : full ? "comp_watch.full" : "comp_watch.watch"),
                 () => Watch(t, button), full || mine ? ButtonStyle.Ghost : ButtonStyle.Primary, width: 92f, height: 34f,
-                fontSize: 14f, labelSize: 13f, font: KkFont.DisplaySemi, cue: Cue.Tap);
+                radius: 14f, fontSize: 13f, font: KkFont.Title, cue: Cue.UiTap);
             button.Enabled = !mine;
             row.Add(button);
             return row;
@@ -279,7 +279,7 @@ namespace Fenverel.Tournaments
             var router = Router;
             if (t.Watch.Full)
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 KkMotion.Shake(button);
                 if (_status != null) _status.text = Loc.Tr("comp_watch.err_full");
                 Load();

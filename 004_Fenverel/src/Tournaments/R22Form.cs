@@ -123,7 +123,7 @@ namespace Fenverel.Tournaments
 
         public static VisualElement Value(string text)
         {
-            var box = (VisualElement)Kk.Text(text, 14, KkFont.Numbers, KkColors.Gold300, TextAnchor.MiddleRight, false);
+            var box = (VisualElement)Kk.Text(text, 14, KkFont.Number, KkColors.Gold300, TextAnchor.MiddleRight, false);
             box.style.height = 26;
             box.name = "computed";
             return box;
@@ -138,14 +138,14 @@ namespace Fenverel.Tournaments
             box.style.paddingBottom = 5;
             box.style.marginBottom = 10;
             box.name = "pending-note";
-            box.Add(Kk.Text(T("r22comp.problem.TOURNAMENT_OPTION_PENDING"), 10.5f, KkFont.Bold, KkColors.TextPrimary,
+            box.Add(Kk.Text(T("r22comp.problem.TOURNAMENT_OPTION_PENDING"), 10.5f, KkFont.BodyBold, KkColors.TextPrimary,
                 TextAnchor.MiddleRight, true));
             return box;
         }
 
         public static Label Note(string text, Color color, float size = 10f)
         {
-            var note = Kk.Text(text, size, KkFont.Bold, color, TextAnchor.MiddleCenter, true);
+            var note = Kk.Text(text, size, KkFont.BodyBold, color, TextAnchor.MiddleCenter, true);
             note.style.marginTop = 6;
             note.style.maxWidth = 258;
             return note;

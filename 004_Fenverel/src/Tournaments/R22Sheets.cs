@@ -33,7 +33,7 @@ namespace Fenverel.Tournaments
             var x = (designW - W) / 2f;
             var y = (designH - H) / 2f;
             Panel.Add(Kk.Shadow(x, y, W, H, 24, 10, 0.6f));
-            Card = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, 22, pickShape: false)
+            Card = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, 22, radial: false)
                 .Stroke(KkColors.GlassStroke).Highlight(KkColors.Faint(0.12f));
             Kk.Abs(Card, x, y, W, H);
             Card.pickingMode = PickingMode.Position;
@@ -42,7 +42,7 @@ namespace Fenverel.Tournaments
             Card.style.paddingTop = 12;
             Card.style.paddingBottom = 12;
             Panel.Add(Card);
-            Card.Add(CompUi.Line(title, 19, KkFont.Display, KkColors.TextPrimary, 28, TextAnchor.MiddleCenter, 10));
+            Card.Add(CompUi.Line(title, 19, KkFont.Title, KkColors.TextPrimary, 28, TextAnchor.MiddleCenter, 10));
         }
 
         protected VisualElement Buttons(params KkButton[] buttons)
@@ -76,7 +76,7 @@ namespace Fenverel.Tournaments
             // own title. Otherwise it only shows the rules.
             MakeCard(T(_agree != null ? "r22comp.rules.before_title" : "r22comp.rules.title"));
             var head = CompUi.Line(_c.Name + " · " + R22Labels.Mode(_c.Shape) + " · " + R22Labels.Format(_c.Format), 11,
-                KkFont.Bold, KkColors.Gold300, 16, TextAnchor.MiddleCenter, 7);
+                KkFont.BodyBold, KkColors.Gold300, 16, TextAnchor.MiddleCenter, 7);
             Card.Add(head);
 
             var scroll = new KkScroll();
@@ -91,11 +91,11 @@ namespace Fenverel.Tournaments
             // that is 277 each.
             if (_agree == null)
                 Card.Add(Buttons(new KkButton(T("r22comp.close"), () => Close(), ButtonStyle.Secondary,
-                    W - 36, 36, 14, 13, KkFont.Bold, Cue.Cancel)));
+                    W - 36, 36, 14, 13, KkFont.BodyBold, Cue.UiBack)));
             else
                 Card.Add(Buttons(
-                    new KkButton(T("r22comp.cancel"), () => Close(), ButtonStyle.Secondary, (W - 46) / 2, 38, 14, 13, KkFont.Bold, Cue.Cancel),
-                    new KkButton(T("r22comp.rules.agree"), () => { Close(); _agree(); }, ButtonStyle.Gold, (W - 46) / 2, 38, 14, 14, KkFont.Numbers, Cue.Confirm) { name = "rules-agree" }));
+                    new KkButton(T("r22comp.cancel"), () => Close(), ButtonStyle.Secondary, (W - 46) / 2, 38, 14, 13, KkFont.BodyBold, Cue.UiBack),
+                    new KkButton(T("r22comp.rules.agree"), () => { Close(); _agree(); }, ButtonStyle.Gold, (W - 46) / 2, 38, 14, 14, KkFont.Number, Cue.Confirm) { name = "rules-agree" }));
         }
     }
 
@@ -127,8 +127,8 @@ namespace Fenverel.Tournaments
             body.style.flexGrow = 1;
             Card.Add(body);
             Card.Add(Buttons(
-                new KkButton(T("r22comp.cancel"), () => Close(), ButtonStyle.Secondary, (W - 46) / 2, 40, 14, 13, KkFont.Bold, Cue.Cancel),
-                new KkButton(_yes, () => { Close(); _confirm(); }, _danger ? ButtonStyle.Danger : ButtonStyle.Gold, (W - 46) / 2, 40, 14, 14, KkFont.Numbers, Cue.Confirm) { name = "confirm-yes" }));
+                new KkButton(T("r22comp.cancel"), () => Close(), ButtonStyle.Secondary, (W - 46) / 2, 40, 14, 13, KkFont.BodyBold, Cue.UiBack),
+                new KkButton(_yes, () => { Close(); _confirm(); }, _danger ? ButtonStyle.Danger : ButtonStyle.Gold, (W - 46) / 2, 40, 14, 14, KkFont.Number, Cue.Confirm) { name = "confirm-yes" }));
         }
     }
 }

@@ -107,7 +107,7 @@ namespace Fenverel.Tournaments
         {
             // A single-line gold section title with a fixed 20-pixel height and small vertical
             // margins.
-            var l = Kk.Text(text, 12.5f, KkFont.Headline, KkColors.Gold300, TextAnchor.MiddleRight);
+            var l = Kk.Text(text, 12.5f, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
             l.style.height = 20f;
             l.style.flexShrink = 0f;
             l.style.marginTop = 2f;
@@ -133,7 +133,7 @@ namespace Fenverel.Tournaments
             dot.style.height = 6f;
             chip.Add(dot);
             chip.Add(KkUi.Gap(5f));
-            var l = Kk.Text(text, 10f, KkFont.Strong, color);
+            var l = Kk.Text(text, 10f, KkFont.BodyBold, color);
             chip.Add(l);
             return chip;
         }
@@ -165,7 +165,7 @@ namespace Fenverel.Tournaments
             tag.style.paddingRight = 5f;
             tag.style.flexShrink = 0;
             tag.style.justifyContent = Justify.Center;
-            tag.Add(Kk.Text(T("r22comp.computer"), 8.5f, KkFont.Strong, KkColors.StateLocked));
+            tag.Add(Kk.Text(T("r22comp.computer"), 8.5f, KkFont.BodyBold, KkColors.StateLocked));
             return tag;
         }
 
@@ -191,7 +191,7 @@ namespace Fenverel.Tournaments
             string text = R22Labels.Unit(people, me);
             // An explicit colour wins over the gold viewer highlight. UnitLine relies on this to
             // grey out eliminated units, even the viewer's own.
-            var l = Kk.Text(text, size, KkFont.Strong, color ?? (mine ? KkColors.Gold300 : KkColors.TextPrimary), TextAnchor.MiddleRight);
+            var l = Kk.Text(text, size, KkFont.BodyBold, color ?? (mine ? KkColors.Gold300 : KkColors.TextPrimary), TextAnchor.MiddleRight);
             l.style.height = height;
             l.style.flexShrink = 1f;
             Kk.Fit(l, 7f);
@@ -228,20 +228,20 @@ namespace Fenverel.Tournaments
             float per = Mathf.Clamp((width - 16f - 22f - 24f - 46f - name) / cols, 22f, 42f);
 
             var head = Row(18f);
-            Cell(head, "#", 22f, 9.5f, KkFont.Strong, KkColors.TextSecondary, height: 0f);
+            Cell(head, "#", 22f, 9.5f, KkFont.BodyBold, KkColors.TextSecondary, height: 0f);
             // The name header is a flexible column (width -1f), so it takes up whatever the fixed
             // columns leave.
-            Cell(head, T(team ? "r22comp.lt.col_team" : "r22comp.lt.col_player"), -1f, 9.5f, KkFont.Strong, KkColors.TextSecondary, TextAnchor.MiddleRight, 0f);
-            Cell(head, T("r22comp.lt.col_group"), 24f, 9.5f, KkFont.Strong, KkColors.TextSecondary, height: 0f);
+            Cell(head, T(team ? "r22comp.lt.col_team" : "r22comp.lt.col_player"), -1f, 9.5f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight, 0f);
+            Cell(head, T("r22comp.lt.col_group"), 24f, 9.5f, KkFont.BodyBold, KkColors.TextSecondary, height: 0f);
             for (int i = 0; i < cols; i++)
             {
                 // Columns past table.Matches are extra columns, numbered from 1 and shown in
                 // coral. With Matches = 4, index 4 is labelled extra 1 and index 5 extra 2.
                 bool extra = i >= table.Matches;
                 Cell(head, extra ? T("r22comp.lt.col_extra", i - table.Matches + 1) : T("r22comp.lt.col_match", i + 1),
-                    per, 9.5f, KkFont.Strong, extra ? KkColors.Coral : KkColors.TextSecondary, height: 0f);
+                    per, 9.5f, KkFont.BodyBold, extra ? KkColors.Coral : KkColors.TextSecondary, height: 0f);
             }
-            Cell(head, T("r22comp.lt.col_total"), 46f, 9.5f, KkFont.Strong, KkColors.Gold300, height: 0f);
+            Cell(head, T("r22comp.lt.col_total"), 46f, 9.5f, KkFont.BodyBold, KkColors.Gold300, height: 0f);
             box.Add(head);
 
             var scroll = new KkScroll();
@@ -263,23 +263,23 @@ namespace Fenverel.Tournaments
                 // Rows for which the table reports IsLeader get a gold rank number.
                 bool lead = table.IsLeader(rowData);
 
-                Cell(row, rowData.Rank.ToString(), 22f, 12f, KkFont.Headline,
+                Cell(row, rowData.Rank.ToString(), 22f, 12f, KkFont.Title,
                     lead ? KkColors.Gold300 : KkColors.TextPrimary, height: 0f);
                 row.Add(NameCell(rowData.Players, me, 26f, 12f));
                 // A group of 0 or less shows a dash instead of a number.
                 Cell(row, rowData.Group > 0 ? rowData.Group.ToString() : "—", 24f, 10.5f,
-                    KkFont.Strong, KkColors.TextSecondary, height: 0f);
+                    KkFont.BodyBold, KkColors.TextSecondary, height: 0f);
                 for (int i = 0; i < cols; i++)
                 {
                     // A per-match array shorter than the column count, or a null entry, renders as
                     // a dash. Scores of 3 or more are drawn in gold.
                     int? pts = i < rowData.PerMatch.Length ? rowData.PerMatch[i] : (int?)null;
                     Cell(row, pts.HasValue ? pts.Value.ToString() : "—", per, 11.5f,
-                        pts.HasValue ? KkFont.Headline : KkFont.Strong,
+                        pts.HasValue ? KkFont.Title : KkFont.BodyBold,
                         pts.HasValue ? (pts.Value >= 3 ? KkColors.Gold300 : KkColors.TextPrimary) : KkColors.TextSecondary,
                         height: 0f);
                 }
-                var total = Cell(row, rowData.Points.ToString(), 46f, 13.5f, KkFont.Numeral, KkColors.Gold300, height: 0f);
+                var total = Cell(row, rowData.Points.ToString(), 46f, 13.5f, KkFont.Number, KkColors.Gold300, height: 0f);
                 // The total is forced left-to-right so the digits keep their order in
                 // right-to-left layouts.
                 total.languageDirection = LanguageDirection.LTR;
@@ -314,7 +314,7 @@ namespace Fenverel.Tournaments
                 warn.style.paddingTop = 4f;
                 warn.style.paddingBottom = 4f;
                 warn.style.flexShrink = 0f;
-                warn.Add(Kk.Text(T("r22comp.lt.lead_tie"), 11f, KkFont.Headline, KkColors.TextPrimary));
+                warn.Add(Kk.Text(T("r22comp.lt.lead_tie"), 11f, KkFont.Title, KkColors.TextPrimary));
                 warn.Add(Kk.Text(T("r22comp.lt.lead_tie_how"), 9.5f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleCenter, true));
                 box.Add(warn);
                 // The warning pops in only when animating, after the rows have begun to appear.
@@ -351,7 +351,7 @@ namespace Fenverel.Tournaments
                 if (c.Shape.Pairs && entry.PartnerUserId != null && c.EntryOf(entry.PartnerUserId) != null)
                     people.Add(c.EntryOf(entry.PartnerUserId).Person);
             }
-            var l = Kk.Text(T("r22comp.br.champion", R22Labels.Unit(people, me)), 12f, KkFont.Headline, KkColors.Gold300, TextAnchor.MiddleRight);
+            var l = Kk.Text(T("r22comp.br.champion", R22Labels.Unit(people, me)), 12f, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
             l.style.flexGrow = 1f;
             Kk.Fit(l, 7f);
             strip.Add(l);
@@ -521,7 +521,7 @@ namespace Fenverel.Tournaments
             // The arguments are seats, registered, registered capped at seats, and waiting. With
             // 16 seats and 20 registered, the third value is 16.
             var head = Kk.Text(T("r22comp.reg.counts", c.Shape.Seats, c.Shape.Registered,
-                Math.Min(c.Shape.Registered, c.Shape.Seats), c.Shape.Waiting), 11f, KkFont.Strong, KkColors.Gold300,
+                Math.Min(c.Shape.Registered, c.Shape.Seats), c.Shape.Waiting), 11f, KkFont.BodyBold, KkColors.Gold300,
                 TextAnchor.MiddleRight);
             head.style.height = 18f;
             head.style.flexShrink = 0;
@@ -559,12 +559,12 @@ namespace Fenverel.Tournaments
             box.style.paddingBottom = 4f;
 
             var head = Row(18f);
-            var t = Kk.Text(title, 11f, KkFont.Headline, waiting ? KkColors.StateWarning : KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var t = Kk.Text(title, 11f, KkFont.Title, waiting ? KkColors.StateWarning : KkColors.TextPrimary, TextAnchor.MiddleRight);
             t.style.flexGrow = 1f;
             Kk.Fit(t, 7f);
             head.Add(t);
             // The count shown is the number of rows passed in, not a shape field.
-            head.Add(Kk.Text(rows.Count.ToString(), 11f, KkFont.Numeral, KkColors.Gold300, TextAnchor.MiddleRight));
+            head.Add(Kk.Text(rows.Count.ToString(), 11f, KkFont.Number, KkColors.Gold300, TextAnchor.MiddleRight));
             box.Add(head);
 
             // An empty list shows a message and returns before the scroll view is created.
@@ -591,7 +591,7 @@ namespace Fenverel.Tournaments
                 // list: 16 seats and queue 17 shows 1. Main rows show Queue as it is, and any row
                 // without a Queue shows 0.
                 int queue = waiting && e.Queue.HasValue ? e.Queue.Value - c.Shape.Seats : e.Queue ?? 0;
-                Cell(row, queue.ToString(), 20f, 10.5f, KkFont.Headline, waiting ? KkColors.StateWarning : KkColors.TextSecondary, height: 0f);
+                Cell(row, queue.ToString(), 20f, 10.5f, KkFont.Title, waiting ? KkColors.StateWarning : KkColors.TextSecondary, height: 0f);
                 var names = new List<CompPerson> { e.Person };
                 row.Add(NameCell(names, me, 24f, 11.5f));
 
@@ -717,11 +717,11 @@ namespace Fenverel.Tournaments
             card.style.marginBottom = 6f;
             card.style.justifyContent = Justify.Center;
             card.style.flexShrink = 0;
-            var v = Kk.Text(value, 15f, KkFont.Numeral, color ?? KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var v = Kk.Text(value, 15f, KkFont.Number, color ?? KkColors.TextPrimary, TextAnchor.MiddleCenter);
             v.style.height = 20f;
             Kk.Fit(v, 8f);
             card.Add(v);
-            var l = Kk.Text(label, 9.5f, KkFont.Strong, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            var l = Kk.Text(label, 9.5f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             l.style.height = 14f;
             Kk.Fit(l, 6.5f);
             card.Add(l);
@@ -740,7 +740,7 @@ namespace Fenverel.Tournaments
             chip.style.marginBottom = 4f;
             chip.style.justifyContent = Justify.Center;
             chip.style.flexShrink = 0;
-            chip.Add(Kk.Text(text, 11f, KkFont.Headline, KkColors.TextPrimary));
+            chip.Add(Kk.Text(text, 11f, KkFont.Title, KkColors.TextPrimary));
             // The element name encodes the amount, such as prize-600, or prize-keep for the full
             // prize.
             chip.name = amount.HasValue ? "prize-" + amount.Value : "prize-keep";
@@ -749,7 +749,7 @@ namespace Fenverel.Tournaments
                 // busy and on are captured when the chip is built. Tapping while busy, on the
                 // current choice or without a callback only plays the tap cue, so the view must be
                 // rebuilt for the new state to show.
-                if (busy || on || decide == null) { Feedback.Play(Cue.Tap); return; }
+                if (busy || on || decide == null) { Feedback.Play(Cue.UiTap); return; }
                 // A null amount means keeping the full prize.
                 decide(amount);
             });
@@ -791,14 +791,14 @@ namespace Fenverel.Tournaments
                 var row = Row(24f);
                 row.style.borderBottomWidth = 1f;
                 row.style.borderBottomColor = KkColors.GlassStroke;
-                Cell(row, e.Place.HasValue ? e.Place.Value.ToString() : "—", 22f, 12f, KkFont.Headline,
+                Cell(row, e.Place.HasValue ? e.Place.Value.ToString() : "—", 22f, 12f, KkFont.Title,
                     e.Place == 1 ? KkColors.Gold300 : KkColors.TextPrimary, height: 0f);
                 row.Add(NameCell(new List<CompPerson> { e.Person }, me, 24f, 12f));
                 // A winnings cell appears only for a positive share in stakes mode, drawn
                 // left-to-right so the plus sign and digits keep their order.
                 if (e.PrizeShare.HasValue && e.PrizeShare.Value > 0 && !NoStakes)
                 {
-                    var won = Cell(row, "+" + R22Labels.Coins(e.PrizeShare.Value), 70f, 11.5f, KkFont.Numeral, KkColors.Gold300,
+                    var won = Cell(row, "+" + R22Labels.Coins(e.PrizeShare.Value), 70f, 11.5f, KkFont.Number, KkColors.Gold300,
                         height: 0f);
                     won.languageDirection = LanguageDirection.LTR;
                 }
@@ -881,7 +881,7 @@ namespace Fenverel.Tournaments
                     // An arrow between pills points in the reading direction.
                     if (i > 0)
                     {
-                        var arrow = Kk.Text(Loc.IsRtl ? "←" : "→", 12f, KkFont.Strong, KkColors.TextSecondary);
+                        var arrow = Kk.Text(Loc.IsRtl ? "←" : "→", 12f, KkFont.BodyBold, KkColors.TextSecondary);
                         arrow.style.width = 16f;
                         _stages.Add(arrow);
                     }
@@ -923,7 +923,7 @@ namespace Fenverel.Tournaments
                 dot.style.height = 6f;
                 pill.Add(dot);
                 pill.Add(KkUi.Gap(5f));
-                pill.Add(Kk.Text(R22Labels.StageName(_c.Bracket, stage), 11f, KkFont.Strong,
+                pill.Add(Kk.Text(R22Labels.StageName(_c.Bracket, stage), 11f, KkFont.BodyBold,
                     on ? KkColors.TextPrimary : KkColors.TextSecondary, TextAnchor.MiddleRight));
                 Kk.Tap(pill, () =>
                 {
@@ -947,7 +947,7 @@ namespace Fenverel.Tournaments
 
                 // The progress line reads as done tables out of the total for the stage.
                 var head = Kk.Text(T("r22comp.br.progress", R22Labels.StageName(_c.Bracket, stage), done, tables.Count),
-                    10.5f, KkFont.Strong, KkColors.TextSecondary, TextAnchor.MiddleRight);
+                    10.5f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight);
                 head.style.height = 16f;
                 Kk.Fit(head, 7f);
                 holder.Add(head);
@@ -980,7 +980,7 @@ namespace Fenverel.Tournaments
                     bye.style.paddingTop = 4f;
                     bye.style.paddingBottom = 4f;
                     bye.style.marginTop = 4f;
-                    bye.Add(Kk.Text(T("r22comp.br.bye_title"), 11f, KkFont.Headline, KkColors.StateInfo, TextAnchor.MiddleRight));
+                    bye.Add(Kk.Text(T("r22comp.br.bye_title"), 11f, KkFont.Title, KkColors.StateInfo, TextAnchor.MiddleRight));
                     foreach (var b in bracket.Byes)
                         bye.Add(Kk.Text(T("r22comp.br.bye_line", R22Labels.Ordinal(b.Place), b.Table, b.Stage), 10.5f,
                             KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleRight, true));
@@ -1011,7 +1011,7 @@ namespace Fenverel.Tournaments
                 card.style.flexShrink = 0;
 
                 var head = Row(20f);
-                var no = Kk.Text(T("r22comp.br.faceoff", t.TableNo), 11.5f, KkFont.Headline, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                var no = Kk.Text(T("r22comp.br.faceoff", t.TableNo), 11.5f, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleRight);
                 no.style.flexGrow = 1f;
                 Kk.Fit(no, 7f);
                 head.Add(no);
@@ -1019,7 +1019,7 @@ namespace Fenverel.Tournaments
                 card.Add(head);
                 // A coral note shows how many extra rounds the table has played.
                 if (t.ExtraRounds > 0)
-                    card.Add(Kk.Text(T("r22comp.br.extra", t.ExtraRounds), 9.5f, KkFont.Strong, KkColors.Coral, TextAnchor.MiddleRight));
+                    card.Add(Kk.Text(T("r22comp.br.extra", t.ExtraRounds), 9.5f, KkFont.BodyBold, KkColors.Coral, TextAnchor.MiddleRight));
 
                 var units = Units(t);
                 // With no units built and slots present, the card lists only the slots and
@@ -1103,7 +1103,7 @@ namespace Fenverel.Tournaments
 
                 var row = Row(21f);
                 // Units without a placement show a dot; first place is drawn in gold.
-                var place = Kk.Text(pl != null ? pl.Place.ToString() : "·", 11f, KkFont.Headline,
+                var place = Kk.Text(pl != null ? pl.Place.ToString() : "·", 11f, KkFont.Title,
                     pl != null && pl.Place == 1 ? KkColors.Gold300 : KkColors.TextSecondary, TextAnchor.MiddleCenter);
                 place.style.width = 16f;
                 row.Add(place);
@@ -1111,7 +1111,7 @@ namespace Fenverel.Tournaments
                 if (pl != null)
                 {
                     // The team total is shown when present, otherwise the individual total.
-                    var points = Kk.Text(T("r22comp.br.qaid", pl.TeamTotal ?? pl.Total), 9.5f, KkFont.Strong,
+                    var points = Kk.Text(T("r22comp.br.qaid", pl.TeamTotal ?? pl.Total), 9.5f, KkFont.BodyBold,
                         KkColors.TextSecondary, TextAnchor.MiddleCenter);
                     points.style.width = 50f;
                     Kk.Fit(points, 6.5f);

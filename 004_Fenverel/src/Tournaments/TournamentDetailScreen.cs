@@ -177,7 +177,7 @@ namespace Fenverel.Tournaments
             // says the title is too low; a null eligibility shows nothing.
             if (!d.Me.Joined && e != null && e.TitleTooLow)
             {
-                var note = Kk.Text(CompetitionLabels.TitleRefusal(false, d.Card.MinTitle, e.MyTitle), 11f, KkFont.Medium, KkColors.StateDanger, TextAnchor.UpperRight, wrap: true);
+                var note = Kk.Text(CompetitionLabels.TitleRefusal(false, d.Card.MinTitle, e.MyTitle), 11f, KkFont.BodyMedium, KkColors.StateDanger, TextAnchor.UpperRight, wrap: true);
                 note.style.marginTop = 6f;
                 card.Add(note);
             }
@@ -202,7 +202,7 @@ namespace Fenverel.Tournaments
                     win.style.alignItems = Align.Center;
                     win.Add(KkUi.Icon("trophy", 18f));
                     win.Add(KkUi.Gap(8f, 0f));
-                    Label ln = CompUi.Line(receipt, 12f, KkFont.Bold, KkColors.Gold300, 34f, TextAnchor.MiddleCenter);
+                    Label ln = CompUi.Line(receipt, 12f, KkFont.BodyBold, KkColors.Gold300, 34f, TextAnchor.MiddleCenter);
                     ln.style.flexGrow = 1;
                     win.Add(ln);
                     card.Add(win);
@@ -236,7 +236,7 @@ namespace Fenverel.Tournaments
             // A failure from the last action goes first, above every button.
             if (_problem != null)
             {
-                var why = Kk.Text(CompetitionLabels.TournamentProblem(d, _problem), 11f, KkFont.Medium, KkColors.StateDanger, TextAnchor.MiddleCenter, wrap: true);
+                var why = Kk.Text(CompetitionLabels.TournamentProblem(d, _problem), 11f, KkFont.BodyMedium, KkColors.StateDanger, TextAnchor.MiddleCenter, wrap: true);
                 why.style.marginBottom = 6f;
                 box.Add(why);
             }
@@ -274,7 +274,7 @@ namespace Fenverel.Tournaments
                                                               d.Card.ScheduleMode == ScheduleMode.Scheduled);
                 if (reason != null)
                 {
-                    Label why = CompUi.Line(reason, 10.5f, KkFont.Medium, KkColors.TextSecondary, 16f, TextAnchor.MiddleCenter, 7f);
+                    Label why = CompUi.Line(reason, 10.5f, KkFont.BodyMedium, KkColors.TextSecondary, 16f, TextAnchor.MiddleCenter, 7f);
                     why.style.marginTop = 3f;
                     box.Add(why);
                 }
@@ -305,8 +305,8 @@ namespace Fenverel.Tournaments
         private KkButton Button(string text, ButtonStyle style, float h, Action onTap, float w = 300f)
         {
             // Coin cue for the primary buttons, Tap for the rest.
-            var b = new KkButton(text, onTap, style, w, h, padX: 14f, padY: 14f, font: KkFont.Bold,
-                cue: style == ButtonStyle.Primary ? Cue.ButtonCoin : Cue.ButtonTap) { Enabled = !_busy };
+            var b = new KkButton(text, onTap, style, w, h, radius: 14f, fontSize: 14f, font: KkFont.BodyBold,
+                cue: style == ButtonStyle.Primary ? Cue.Coins : Cue.UiTap) { Enabled = !_busy };
             if (style == ButtonStyle.Primary) b.style.marginTop = 6f;
             return b;
         }
@@ -328,13 +328,13 @@ namespace Fenverel.Tournaments
             _busy = false;
             // On success the returned detail replaces _d, so the page reflects the action without
             // another fetch.
-            if (r.Ok) { _problem = null; Feedback.Play(Cue.ButtonCoin); Show(r.Value); }
+            if (r.Ok) { _problem = null; Feedback.Play(Cue.Coins); Show(r.Value); }
             else
             {
                 // A missing key still counts as a failure, under "FAILED", so the problem line
                 // always appears.
                 _problem = r.Key ?? "FAILED";
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 // Repainting from the last detail is what shows the new problem line and
                 // re-enables the buttons.
                 Show(_d);
@@ -359,7 +359,7 @@ namespace Fenverel.Tournaments
             // Leave keeps the same problem rules as Act, but on success it reloads, because its
             // result carries no detail to show.
             _problem = r.Ok ? null : (r.Key ?? "FAILED");
-            if (r.Ok) Load(true); else { Feedback.Play(Cue.Error); Show(_d); }
+            if (r.Ok) Load(true); else { Feedback.Play(Cue.InvalidInput); Show(_d); }
         }
 
         private void SetBusy(bool busy)
@@ -429,13 +429,13 @@ namespace Fenverel.Tournaments
             code.style.letterSpacing = 2f;
             codeRow.Add(code);
             codeRow.Add(KkUi.Gap(6f, 0f));
-            codeRow.Add(Kk.Text(T("tournaments.code_label"), 11, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight));
+            codeRow.Add(Kk.Text(T("tournaments.code_label"), 11, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
             codeRow.Add(KkUi.Gap(10f, 0f));
             // Inviting hosts with at most one player joined get the new-tournament heading, other
             // inviters the invite heading, and everyone else the share heading.
             Label head = CompUi.Line(d.CanInvite ? (d.Me.IsHost && c.Joined <= 1 ? T("tournaments.invite_heading_new") : T("tournaments.invite_heading"))
                                                  : T("tournaments.share_heading"),
-                14f, KkFont.Bold, KkColors.TextPrimary, 30f, TextAnchor.MiddleRight, 7f);
+                14f, KkFont.BodyBold, KkColors.TextPrimary, 30f, TextAnchor.MiddleRight, 7f);
             head.style.flexGrow = 1;
             head.style.flexShrink = 1;
             codeRow.Add(head);
@@ -443,7 +443,7 @@ namespace Fenverel.Tournaments
             // The seats line gets joined, capacity and the difference: 3 joined of 8 gives 5 seats
             // left.
             Label seats = CompUi.Line(T("tournaments.seats_left", c.Joined, c.Capacity, c.Capacity - c.Joined),
-                11f, KkFont.Medium, KkColors.Gold300, 18f, TextAnchor.MiddleRight, 7f);
+                11f, KkFont.BodyMedium, KkColors.Gold300, 18f, TextAnchor.MiddleRight, 7f);
             card.Add(seats);
 
             // Filler pushes the actions to the bottom while the content stays at the top.
@@ -458,12 +458,12 @@ namespace Fenverel.Tournaments
             // of 205 leave an 8 gap.
             bool twin = d.CanInvite && _g != null;          // two actions → each takes half the width
             float pillW = twin ? 205f : 418f;
-            VisualElement leftPill = CompUi.Pill(T("tournaments.share"), "share", false, () => CompetitionShare.Share(Root, CompetitionLabels.ShareText(c)), w: pillW);
+            VisualElement leftPill = CompUi.Pill(T("tournaments.share"), "share", false, () => CompetitionShare.Share(Root, CompetitionLabels.ShareText(c)), maxWidth: pillW);
             leftPill.style.width = pillW;
             acts.Add(leftPill);
             if (twin)
             {
-                VisualElement rightPill = CompUi.Pill(T("tournaments.invite"), "user", true, OpenInvite, w: pillW);
+                VisualElement rightPill = CompUi.Pill(T("tournaments.invite"), "user", true, OpenInvite, maxWidth: pillW);
                 rightPill.style.width = pillW;
                 acts.Add(rightPill);
             }
@@ -494,7 +494,7 @@ namespace Fenverel.Tournaments
             empty.style.alignItems = Align.Center;
             empty.style.justifyContent = Justify.Center;
             Label hint = Kk.Text(T(failed ? "tournaments.no_friends_failed" : "tournaments.no_friends"),
-                                 13f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
+                                 13f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
             hint.style.maxWidth = 360f;
             empty.Add(hint);
             var row = Kk.Box(null);
@@ -503,13 +503,13 @@ namespace Fenverel.Tournaments
             // Add friends closes the picker before invoking OpenFriends, and does nothing more if
             // no handler is set.
             row.Add(CompUi.Pill(T("tournaments.add_friends"), null, false,
-                                () => { sheet.Close(false); TournamentsRoutes.OpenFriends?.Invoke(); }, f: 14f));
+                                () => { sheet.Close(false); TournamentsRoutes.OpenFriends?.Invoke(); }, fontSize: 14f));
             row.Add(KkUi.Gap(10f, 0f));
             // The Share pill needs a loaded card, so before any detail arrives only Add friends is
             // offered.
             TournamentCard c = _d != null ? _d.Card : null;
             if (c != null)
-                row.Add(CompUi.Pill(T("tournaments.share"), null, true, () => CompetitionShare.Share(Root, CompetitionLabels.ShareText(c)), f: 14f));
+                row.Add(CompUi.Pill(T("tournaments.share"), null, true, () => CompetitionShare.Share(Root, CompetitionLabels.ShareText(c)), fontSize: 14f));
             empty.Add(row);
             return empty;
         }
@@ -556,27 +556,27 @@ namespace Fenverel.Tournaments
                     Kk.Radius(row, 8f);
                 }
                 // Ranks share a gold column; an eliminated player gets a red ✕.
-                Label rk = Kk.Text((e.Place ?? i + 1).ToString(), 12, KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleRight);
+                Label rk = Kk.Text((e.Place ?? i + 1).ToString(), 12, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleRight);
                 rk.style.width = 24f;          // digits stay put whatever the glyph widths
                 rk.languageDirection = LanguageDirection.LTR;
                 row.Add(rk);
                 if (e.EliminatedAtStage != null)
                 {
-                    Label cut = Kk.Text("✕", 11, KkFont.Medium, KkColors.StateDanger, TextAnchor.MiddleRight);
+                    Label cut = Kk.Text("✕", 11, KkFont.BodyMedium, KkColors.StateDanger, TextAnchor.MiddleRight);
                     cut.style.marginLeft = cut.style.marginRight = 6f;
                     row.Add(cut);
                 }
-                Label name = CompUi.Line(e.Person.Name, 13, KkFont.Medium, e.EliminatedAtStage != null ? KkColors.TextSecondary : KkColors.TextPrimary,
+                Label name = CompUi.Line(e.Person.Name, 13, KkFont.BodyMedium, e.EliminatedAtStage != null ? KkColors.TextSecondary : KkColors.TextPrimary,
                                          32f, TextAnchor.MiddleRight, 7f);
                 name.style.flexGrow = 1;
                 name.style.flexShrink = 1;
                 row.Add(name);
                 row.Add(KkUi.Gap(10f, 0f));
-                row.Add(Kk.Text(e.Wins.ToString(), 11, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight));
+                row.Add(Kk.Text(e.Wins.ToString(), 11, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
                 row.Add(KkUi.Gap(4f, 0f));
-                row.Add(Kk.Text(T("tournaments.wins_short"), 10, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleRight));
+                row.Add(Kk.Text(T("tournaments.wins_short"), 10, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight));
                 row.Add(KkUi.Gap(10f, 0f));
-                Label total = Kk.Text(e.Total.ToString(), 13, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                Label total = Kk.Text(e.Total.ToString(), 13, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
                 total.style.minWidth = 30f;
                 total.languageDirection = LanguageDirection.LTR;
                 row.Add(total);

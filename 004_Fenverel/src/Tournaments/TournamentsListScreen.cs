@@ -178,7 +178,7 @@ namespace Fenverel.Tournaments
                 _list.Add(tile);
                 // Stagger delay 0.02 + 0.05 * min(i, 6): the first tile waits 0.02s, and the
                 // seventh and every later tile wait 0.32s, so long lists do not keep rising.
-                if (!quiet) KkMotion.Rise(tile, 0.02f + 0.05f * Mathf.Min(i, 6), distance: 16);
+                if (!quiet) KkMotion.Rise(tile, 0.02f + 0.05f * Mathf.Min(i, 6), rise: 16);
                 i++;
             }
         }
@@ -248,7 +248,7 @@ namespace Fenverel.Tournaments
             dot.style.flexShrink = 0;
             tile.Add(dot);
             tile.Add(KkUi.Gap(8));
-            tile.Add(Kk.Text(CompetitionLabels.Status(c.Status), 10, KkFont.Cairo600, tint));
+            tile.Add(Kk.Text(CompetitionLabels.Status(c.Status), 10, KkFont.Cairo, tint));
             tile.Add(KkUi.Gap(14));
 
             // A known shape shows its mode badge followed by a second format badge; otherwise a
@@ -266,7 +266,7 @@ namespace Fenverel.Tournaments
             }
             tile.Add(KkUi.Gap(14));
 
-            var joined = Kk.Text(T("tournaments.players_of", c.Joined, c.Capacity), 12, KkFont.Cairo600, KkColors.TextPrimary);
+            var joined = Kk.Text(T("tournaments.players_of", c.Joined, c.Capacity), 12, KkFont.Cairo, KkColors.TextPrimary);
             // Forced left-to-right so the joined and capacity numbers keep their order in a
             // right-to-left UI.
             joined.languageDirection = LanguageDirection.LTR;
@@ -276,11 +276,11 @@ namespace Fenverel.Tournaments
             var words = Kk.Box(null);
             words.style.flexGrow = 1;
             words.style.flexShrink = 1;
-            words.Add(CompUi.Line(c.Name, 13, KkFont.Cairo600, KkColors.TextPrimary, 20, TextAnchor.MiddleRight, 7));
+            words.Add(CompUi.Line(c.Name, 13, KkFont.Cairo, KkColors.TextPrimary, 20, TextAnchor.MiddleRight, 7));
             // A known shape uses CardLine. Otherwise a no-stakes economy shows the match line, and
             // any other economy shows the prize line.
             words.Add(CompUi.Line(c.Shape.Known ? CardLine(c) : NoStakes ? CompetitionLabels.MatchLine(c) : CompetitionLabels.PrizeLine(c),
-                10, KkFont.Cairo600, KkColors.TextSecondary, 16, TextAnchor.MiddleRight, 7));
+                10, KkFont.Cairo, KkColors.TextSecondary, 16, TextAnchor.MiddleRight, 7));
             tile.Add(words);
 
             // The lock appears only on open tournaments whose eligibility says the title is too
@@ -293,7 +293,7 @@ namespace Fenverel.Tournaments
 
             // The closure captures only the id, not the card.
             var id = c.Id;
-            Kk.Tap(tile, () => Router.Push(TournamentsRoutes.Detail(id, _g)), Cue.Tap);
+            Kk.Tap(tile, () => Router.Push(TournamentsRoutes.Detail(id, _g)), Cue.UiTap);
             return tile;
         }
 
@@ -351,7 +351,7 @@ namespace Fenverel.Tournaments
             // null gateway alone gives just the cue.
             if (_g == null || trimmed.Length == 0)
             {
-                Feedback.Play(Cue.Lock);
+                Feedback.Play(Cue.Blocked);
                 if (trimmed.Length == 0) KkMotion.Shake(_code);
                 return;
             }
@@ -361,7 +361,7 @@ namespace Fenverel.Tournaments
             if (!Alive) return;
             // A failed lookup marks the box as missing. On success the flag is cleared and the
             // detail opens with the id of the returned card.
-            if (!r.Ok) { _code.ShowMissing(true); Feedback.Play(Cue.Lose); return; }
+            if (!r.Ok) { _code.ShowMissing(true); Feedback.Play(Cue.MatchLose); return; }
             _code.ShowMissing(false);
             Router.Push(TournamentsRoutes.Detail(r.Value.Card.Id, _g));
         }

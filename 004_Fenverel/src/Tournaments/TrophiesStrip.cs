@@ -51,7 +51,7 @@ namespace Fenverel.Tournaments
             // The panel itself ignores pointer events.
             pickingMode = PickingMode.Ignore;
 
-            Add(CompUi.Line(Loc.Tr("profile.trophies_title"), 11, KkFont.Cairo600, KkColors.TextSecondary, 16,
+            Add(CompUi.Line(Loc.Tr("profile.trophies_title"), 11, KkFont.Cairo, KkColors.TextSecondary, 16,
                 TextAnchor.MiddleRight, 7));
 
             _row = Kk.Box("trophies");
@@ -85,7 +85,7 @@ namespace Fenverel.Tournaments
             _row.Clear();
             if (won == null || won.Count == 0)
             {
-                var empty = Kk.Text(Loc.Tr("profile.no_trophies"), 11, KkFont.Cairo500, KkColors.TextSecondary,
+                var empty = Kk.Text(Loc.Tr("profile.no_trophies"), 11, KkFont.Cairo, KkColors.TextSecondary,
                     TextAnchor.MiddleRight);
                 _row.Add(empty);
                 KkMotion.Enter(empty, 0.05f, 6);
@@ -127,8 +127,8 @@ namespace Fenverel.Tournaments
             var copy = Kk.Box(null);
             copy.style.flexGrow = 1;
             copy.style.flexShrink = 1;
-            copy.Add(CompUi.Line(t.Name, 11, KkFont.Cairo600, KkColors.TextPrimary, 16, TextAnchor.MiddleRight, 7));
-            copy.Add(CompUi.Line(CompetitionLabels.Format(t.Format), 9, KkFont.Cairo600, KkColors.TextSecondary,
+            copy.Add(CompUi.Line(t.Name, 11, KkFont.Cairo, KkColors.TextPrimary, 16, TextAnchor.MiddleRight, 7));
+            copy.Add(CompUi.Line(CompetitionLabels.Format(t.Format), 9, KkFont.Cairo, KkColors.TextSecondary,
                 12, TextAnchor.MiddleRight, 7));
             chip.Add(copy);
             return chip;

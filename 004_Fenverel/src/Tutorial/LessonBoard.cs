@@ -165,7 +165,7 @@ namespace Fenverel.Tutorial
         /// </summary>
         VisualElement Tappable(VisualElement e, Action onTap)
         {
-            e.Tap(onTap, Cue.Tap);
+            e.Tap(onTap, Cue.UiTap);
             return e;
         }
 
@@ -177,7 +177,7 @@ namespace Fenverel.Tutorial
             var pos = LessonLayout.Seats[seat];
             var profile = SeatCast.At(4, seat);
             var turn = game.CurrentSeat == seat && game.Phase !=
-                TurnPhase.DiscardTaken && game.Phase != TurnPhase.Finished;
+                TurnPhase.RoundOver && game.Phase != TurnPhase.MatchOver;
             var holder = Kk.Box("seat" + seat);
             // The holder is 80 wide and centred on the seat position; for a seat at (200, 100) it
             // spans x 160–240 and y 74–148.
@@ -223,7 +223,7 @@ namespace Fenverel.Tutorial
             chip.style.height = size + 6f;
             chip.style.maxWidth = 100f;
             chip.style.justifyContent = Justify.Center;
-            var label = Kk.Text(text, size, KkFont.Semibold, color,
+            var label = Kk.Text(text, size, KkFont.BodySemiBold, color,
                 TextAnchor.MiddleCenter, false);
             label.Fit(7);
             chip.Add(label);
@@ -322,7 +322,7 @@ namespace Fenverel.Tutorial
             card.style.justifyContent = Justify.Center;
             card.style.paddingLeft = 10f;
             card.style.paddingRight = 10f;
-            var label = Kk.Text(text, 12f, KkFont.Semibold, KkColors.Gold300,
+            var label = Kk.Text(text, 12f, KkFont.BodySemiBold, KkColors.Gold300,
                 TextAnchor.MiddleCenter, false);
             label.Fit(8);
             card.Add(label);
@@ -385,7 +385,7 @@ namespace Fenverel.Tutorial
             // owner's name, which is why the cards are placed at y 14.
             group.Abs(r.x, r.y - 14f, r.width, r.height + 14f);
             var owner = Kk.Text(TutorialUi.SeatName(m.Owner), 9f,
-                KkFont.Semibold, KkColors.TextSecondary, TextAnchor.MiddleLeft,
+                KkFont.BodySemiBold, KkColors.TextSecondary, TextAnchor.MiddleLeft,
                 false);
             owner.Abs(0, 0, r.width, 13f);
             owner.Fit(6);
@@ -472,7 +472,7 @@ namespace Fenverel.Tutorial
             // The buttons appear only during an unfinished MoveStep, after seat 0 has drawn on its
             // own turn.
             if (game == null || _s.Step is not MoveStep || _s.StepDone) return;
-            if (game.Phase != TurnPhase.AfterDraw || game.CurrentSeat != 0)
+            if (game.Phase != TurnPhase.Act || game.CurrentSeat != 0)
                 return;
             // The hand button is offered only when HandPlanFor finds a plan for the current hand
             // order and the learner has not yet descended.
@@ -499,7 +499,7 @@ namespace Fenverel.Tutorial
                     KkColors.GlassStroke, 1f);
             Abs(card, r);
             card.style.justifyContent = Justify.Center;
-            var text = Kk.Text(label, 17f, KkFont.Bold,
+            var text = Kk.Text(label, 17f, KkFont.BodyBold,
                 KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             text.Fit(10);
             card.Add(text);

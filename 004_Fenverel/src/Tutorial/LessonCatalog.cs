@@ -142,7 +142,7 @@ namespace Fenverel.Tutorial {
       new[] {
         new TableMeld(0, Cs("6H 6D 6S")), new TableMeld(0, Cs("7H 7D 7S")),
         new TableMeld(1, Cs("JS QS KS")) },
-      null, null, null, 0, TurnPhase.Main, 3, null);
+      null, null, null, 0, TurnPhase.Act, 3, null);
 
     private static Lesson Add() => new Lesson("add", TutorialUnit.Turn, new LessonStep[] {
       new InfoStep("intro") { Focus = Spots(TableSpot.MyMelds) },
@@ -159,7 +159,7 @@ namespace Fenverel.Tutorial {
         new TableMeld(0, Cs("JC JH JS")) };
       if (othersDown) { ms.Add(new TableMeld(1, Cs("5H 5D 5S"))); ms.Add(new TableMeld(1, Cs("6D 7D"))); }
       return Scenario.Build(Scenario.Sorted(Cs("8D 3C")), null, null, null, -1, ms,
-        null, null, null, 0, TurnPhase.Main, 3, null);
+        null, null, null, 0, TurnPhase.Act, 3, null);
     }
 
     /// <summary>KAN: add onto your own meld, then throw the last card and the round ends there.
@@ -175,7 +175,7 @@ namespace Fenverel.Tutorial {
 
     public static FenverelState HandScene() => Scenario.Build(
       Scenario.Sorted(Cs("5H 6H 7H 2D 2S 5C 7C 9H 3S 9S")), null, null, null, -1, null,
-      new bool[4], null, null, 0, TurnPhase.Main, 3, null);
+      new bool[4], null, null, 0, TurnPhase.Act, 3, null);
 
     private static Lesson Hand() => new Lesson("hand", TutorialUnit.Scoring, new LessonStep[] {
       new InfoStep("what") {
@@ -185,7 +185,7 @@ namespace Fenverel.Tutorial {
         OkArgs = after => A(N(after.Hands[0].Count)) },
       new MoveStep("throw") {
         Expect = Kinds(MoveKind.Discard),
-        Skip = g => g.Phase != TurnPhase.Main,
+        Skip = g => g.Phase != TurnPhase.Act,
         OkArgs = _ => A(N(Cfg.GoOutCredit)) },
       new MoveStep("greed") { Expect = Kinds(MoveKind.Greed), Args = A(N(Cfg.GreedPlainBonus)) },
       new ResultStep("result") { Args = A(N(Cfg.GoOutCredit), N(Cfg.NeverDescendedPenalty),

@@ -118,7 +118,7 @@ namespace Fenverel.Tutorial {
         }
 
         public override void OnEnter() {
-            KkMotion.Rise(_coach, from: 0.05f, up: 18f, dur: 0.5f);
+            KkMotion.Rise(_coach, delay: 0.05f, rise: 18f, duration: 0.5f);
             KkMotion.Opacity(_boardLayer, 0f, 1f, 0.36f, 0.10f, Ease.OutCubic);
         }
 
@@ -153,15 +153,15 @@ namespace Fenverel.Tutorial {
             // Feedback counts as fresh when the object reference differs, even if its text is the
             // same.
             bool fresh = before.Feedback != next.Feedback;
-            if (fresh && tone == FeedbackTone.Error) { Feedback.Play(Cue.PressRefused); return; }
-            if (fresh && tone == FeedbackTone.Success) { Feedback.Play(next.Finished ? Cue.Victory : Cue.Seal); return; }
+            if (fresh && tone == FeedbackTone.Error) { Feedback.Play(Cue.Blocked); return; }
+            if (fresh && tone == FeedbackTone.Success) { Feedback.Play(next.Finished ? Cue.MatchWin : Cue.Confirm); return; }
             if (next.Selected.Count != before.Selected.Count) {
                 // For example, going from 2 to 3 selected cards plays Select; going from 3 to 2
                 // plays Deselect.
-                Feedback.Play(next.Selected.Count > before.Selected.Count ? Cue.Select : Cue.Deselect);
+                Feedback.Play(next.Selected.Count > before.Selected.Count ? Cue.CardSelect : Cue.CardDeselect);
                 return;
             }
-            if (next.Game != null && before.Game != null && next.Game != before.Game) Feedback.Play(Cue.Seal);
+            if (next.Game != null && before.Game != null && next.Game != before.Game) Feedback.Play(Cue.Confirm);
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace Fenverel.Tutorial {
             // steps and StepIndex 2 the label reads step 3 of 5.
             int at = s.Finished ? total : s.StepIndex + 1;
 
-            var title = Kk.Text(Loc.Tr(_lesson.TitleKey), 20, KkFont.Heading, KkColors.Gold300, TextAnchor.MiddleRight);
+            var title = Kk.Text(Loc.Tr(_lesson.TitleKey), 20, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
             title.style.height = 24f;
             Kk.Fit(title, 11f);
             _coach.Add(title);
@@ -216,7 +216,7 @@ namespace Fenverel.Tutorial {
                 var say = TutorialUi.Rich(new TutorialText(_lesson.StepKey(step, "do"), step.Args),
                     13, KkFont.Body, KkColors.TextPrimary, Inner);
                 _coach.Add(say);
-                if (animate) KkMotion.Enter(say, from: 0.05f, dur: 0.24f);
+                if (animate) KkMotion.Enter(say, delay: 0.05f, duration: 0.24f);
             }
 
             // ответ: что произошло и почему
@@ -226,8 +226,8 @@ namespace Fenverel.Tutorial {
                 _coach.Add(box);
                 // The feedback box pops in on every repaint that has feedback, whether or not the
                 // step changed.
-                KkMotion.Pop(box, from: 0f, over: 0.92f, dur: 0.32f);
-                if (s.Feedback.Tone == FeedbackTone.Error) KkMotion.Shake(box, px: 4f, times: 2);
+                KkMotion.Pop(box, delay: 0f, from: 0.92f, duration: 0.32f);
+                if (s.Feedback.Tone == FeedbackTone.Error) KkMotion.Shake(box, amplitude: 4f, times: 2);
             }
 
             // A growing spacer pushes the action buttons to the bottom of the coach card.
@@ -299,15 +299,15 @@ namespace Fenverel.Tutorial {
                         Pair(Main("tutorial.lesson.check", () => Go(_s.Check()), ButtonStyle.Primary, true), HintButton(true))
                     };
                 case MoveStep:
-                    // In the PostDraw phase a move step offers both declarations side by side plus
-                    // a hint; in GreedWindow it offers waiving.
-                    if (s.Game != null && s.Game.Phase == TurnPhase.PostDraw)
+                    // In the Declare phase a move step offers both declarations side by side plus
+                    // a hint; in Greed it offers waiving.
+                    if (s.Game != null && s.Game.Phase == TurnPhase.Declare)
                         return new VisualElement[] {
                             Pair(Main("tutorial.lesson.kan", () => Go(_s.Play(new DeclareKan(0))), ButtonStyle.Primary, true),
                                  Main("tutorial.lesson.shofoh", () => Go(_s.Play(new DeclareShofoh(0))), ButtonStyle.Secondary, true)),
                             KkUi.Gap(0f, 6f), HintButton(false)
                         };
-                    if (s.Game != null && s.Game.Phase == TurnPhase.GreedWindow)
+                    if (s.Game != null && s.Game.Phase == TurnPhase.Greed)
                         return new VisualElement[] {
                             Pair(Main("tutorial.lesson.waive", () => Go(_s.Play(new WaiveGreed(0))), ButtonStyle.Secondary, true), HintButton(true))
                         };
@@ -386,7 +386,7 @@ namespace Fenverel.Tutorial {
             // the heading.
             Kk.Abs(medal, 90f, -40f, 200f, 140f);
             panel.Add(medal);
-            var h1 = Kk.Text(Loc.Tr("tutorial.lesson.complete_title"), 34, KkFont.Display, KkColors.Gold300, TextAnchor.MiddleCenter);
+            var h1 = Kk.Text(Loc.Tr("tutorial.lesson.complete_title"), 34, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleCenter);
             h1.style.height = 40f;
             panel.Add(h1);
             panel.Add(KkUi.Gap(0f, 6f));
@@ -413,7 +413,7 @@ namespace Fenverel.Tutorial {
             row.style.justifyContent = Justify.SpaceBetween;
             row.style.width = 336f;
             row.Add(new KkButton(Loc.Tr("tutorial.lesson.to_map"), () => Back(),
-                ButtonStyle.Secondary, 164f, 40f, 14f, 13f, KkFont.Body, Cue.Back));
+                ButtonStyle.Secondary, 164f, 40f, 14f, 13f, KkFont.Body, Cue.UiBack));
             // Replays the same lesson from its start on this screen.
             row.Add(new KkButton(Loc.Tr("tutorial.redo"), () => Open(_lesson, animate: true),
                 ButtonStyle.Ghost, 164f, 40f, 14f, 13f, KkFont.Body));
@@ -422,11 +422,11 @@ namespace Fenverel.Tutorial {
             Root.Add(_complete);
 
             KkMotion.Opacity(_complete, 0f, 1f, 0.24f, 0f, Ease.OutCubic);
-            KkMotion.Pop(panel, from: 0.10f, over: 0.85f, dur: 0.50f);
-            KkMotion.Pop(h1, from: 0.25f, over: 0.5f, dur: 0.5f);
-            KkMotion.Glow(medal, low: 0.6f, high: 1.0f, peak: 0.06f, period: 2.2f);
+            KkMotion.Pop(panel, delay: 0.10f, from: 0.85f, duration: 0.50f);
+            KkMotion.Pop(h1, delay: 0.25f, from: 0.5f, duration: 0.5f);
+            KkMotion.Glow(medal, low: 0.6f, high: 1.0f, grow: 0.06f, period: 2.2f);
             primary.Shimmer(2.4f, 0.8f);
-            Feedback.Play(Cue.Fanfare);
+            Feedback.Play(Cue.Reward);
         }
 
         /// <summary>Прогоняет сессию до шага <paramref name="index"/>, решая шаги автоматически.</summary>

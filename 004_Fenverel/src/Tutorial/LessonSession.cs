@@ -256,9 +256,9 @@ namespace Fenverel.Tutorial
 				var seat = TableSpots.Seat(spot);
 				if (spot == TableSpot.Stock) return Play(new DrawStock(Me));
 				if (spot == TableSpot.Discard) return Play(new TakeDiscard(Me));
-				// Another seat can be charged only in the Descend phase; in any other phase the
+				// Another seat can be charged only in the Greed phase; in any other phase the
 				// tap just explains the seat.
-				if (seat >= 0 && seat != Me && g.Phase == TurnPhase.Descend)
+				if (seat >= 0 && seat != Me && g.Phase == TurnPhase.Greed)
 					return Play(new ChargeGreed(Me, seat));
 			}
 			// Any other tap only teaches, so it neither passes the step nor counts as a mistake.
@@ -569,8 +569,8 @@ namespace Fenverel.Tutorial
 		private BoardMarks MoveHint(MoveStep s, FenverelState g)
 		{
 			var hand = g.Hands[Me];
-			// In the Descend phase the hint points at the seats listed in GreedTargets.
-			if (g.Phase == TurnPhase.Descend)
+			// In the Greed phase the hint points at the seats listed in GreedTargets.
+			if (g.Phase == TurnPhase.Greed)
 				return new BoardMarks
 				{
 					GoodSpots = new HashSet<TableSpot>(g.GreedTargets.Select(TableSpots.SeatAt)),
@@ -584,8 +584,8 @@ namespace Fenverel.Tutorial
 				var toDiscard = s.Expect.Contains(MoveKind.Take) && R.CanTakeDiscard(g, Me);
 				return new BoardMarks { GoodSpots = new HashSet<TableSpot> { toDiscard ? TableSpot.Discard : TableSpot.Stock } };
 			}
-			// Phases other than Descend, Draw and Play get no marks.
-			if (g.Phase != TurnPhase.Play) return BoardMarks.None;
+			// Phases other than Greed, Draw and Act get no marks.
+			if (g.Phase != TurnPhase.Act) return BoardMarks.None;
 
 			if (s.Expect.Contains(MoveKind.Hand) || s.Expect.Contains(MoveKind.Descend))
 			{

@@ -185,8 +185,8 @@ namespace Fenverel.Tutorial
             // after the game has finished or ended, always names the seat whose turn it is.
             int seat = move.Seat;
             if (s.CurrentSeat != seat
-                || s.Phase == TurnPhase.Finished
-                || s.Phase == TurnPhase.GameOver)
+                || s.Phase == TurnPhase.RoundOver
+                || s.Phase == TurnPhase.MatchOver)
             {
                 return new MoveVerdict(
                     "tutorial.move.not_your_turn",

@@ -62,18 +62,18 @@ namespace Fenverel.Tutorial
         {
             switch (g.Phase)
             {
-                // Nothing is said once the match is over or while an announcement runs.
-                case TurnPhase.Over: case TurnPhase.InAnnounce: return null;
-                case TurnPhase.Settling:
+                // Nothing is said once the match is over or while the kasho window is open.
+                case TurnPhase.MatchOver: case TurnPhase.Kasho: return null;
+                case TurnPhase.RoundOver:
                     return new CoachAdvice(CoachTopic.RoundOver,
                         new TutorialText("tutorial.coach.round_over", Array.Empty<TutorialArg>()), null, null);
                 // The greed text carries the bonus the config gives for the current ending tier,
                 // and only the player's own turn gets it.
-                case TurnPhase.AwaitPower: return g.CurrentSeat == Me
+                case TurnPhase.Greed: return g.CurrentSeat == Me
                     ? new CoachAdvice(CoachTopic.Greed,
                         new TutorialText("tutorial.coach.greed", new TutorialArg[] { new NumArg(g.Config.GreedBonus(g.EndingTier)) }), null, null)
                     : null;
-                case TurnPhase.AwaitDeclare: return g.CurrentSeat == Me
+                case TurnPhase.Declare: return g.CurrentSeat == Me
                     ? new CoachAdvice(CoachTopic.Declare,
                         new TutorialText("tutorial.coach.declare", Array.Empty<TutorialArg>()), null, null)
                     : null;
@@ -95,7 +95,7 @@ namespace Fenverel.Tutorial
                         var d = MoveDiagnosis.SuggestedThrow(hand, null);
                         return new CoachAdvice(CoachTopic.Settle, new TutorialText("tutorial.coach.settle", CardArgs(d)), null, Cards(d));
                     }
-                    if (g.Phase == TurnPhase.AwaitDraw)
+                    if (g.Phase == TurnPhase.Draw)
                     {
                         // Taking the discard is preferred whenever the rules allow it, with the
                         // discard pile ringed.

@@ -103,7 +103,7 @@ namespace Fenverel.Tutorial
             }
             // While an announcement is still showing, control falls through; Advise returns null
             // for a finished match, so the coach just clears until the card can appear.
-            if (g.Phase == TurnPhase.Over)
+            if (g.Phase == TurnPhase.MatchOver)
             {
                 // Wait for an announcement to drain, so the graduation card does not cover it.
                 if (_c.Announcing == null)
@@ -166,7 +166,7 @@ namespace Fenverel.Tutorial
                 _hidden = false;
                 _drawnKey = int.MinValue;
             }
-            if (g.Phase == TurnPhase.Over && !_finished)
+            if (g.Phase == TurnPhase.MatchOver && !_finished)
             {
                 _finished = true;
                 // Reported once, on the first frame the phase is Over.
@@ -246,7 +246,7 @@ namespace Fenverel.Tutorial
             var halo = Kk.Abs(KkUi.Glow(KkColors.WithAlpha(KkColors.Gold500, 0.55f)), -16, -16, r.width + 32, r.height + 32);
             ring.Add(halo);
             ring.Add(Kk.Fill(Kk.Solid(Color.clear, 12f, KkColors.Gold500, 3f)));
-            KkMotion.Pop(ring, from: 0f, settle: 0.86f, seconds: 0.3f);
+            KkMotion.Pop(ring, delay: 0f, from: 0.86f, duration: 0.3f);
             KkMotion.Glow(halo, 0.5f, 1f, 0.06f, 1.6f);
             return ring;
         }
@@ -258,12 +258,12 @@ namespace Fenverel.Tutorial
             b.name = "coach-help";
             b.style.alignItems = Align.Center;
             b.style.justifyContent = Justify.Center;
-            var lbl = Kk.Text("؟", 18f, KkFont.BoldNumber, KkColors.Gold300, TextAnchor.MiddleCenter);
+            var lbl = Kk.Text("؟", 18f, KkFont.NumberBold, KkColors.Gold300, TextAnchor.MiddleCenter);
             b.Add(lbl);
             // Tapping brings the bubble back, forced past any help level, and resets the drawn key
             // so the next Tick redraws.
-            Kk.Tap(b, () => { _forced = true; _hidden = false; _drawnKey = int.MinValue; }, Cue.UiOpen);
-            KkMotion.Pop(b, from: 0f, settle: 0.7f, seconds: 0.3f);
+            Kk.Tap(b, () => { _forced = true; _hidden = false; _drawnKey = int.MinValue; }, Cue.PanelOpen);
+            KkMotion.Pop(b, delay: 0f, from: 0.7f, duration: 0.3f);
             return b;
         }
 
@@ -285,7 +285,7 @@ namespace Fenverel.Tutorial
             b.style.alignItems = KkUi.End;
             // The title reads on its own line, so the body can use the whole width under it.
             b.pickingMode = PickingMode.Position;
-            var mark = Kk.Text(Loc.Tr("tutorial.coach.title"), 10f, KkFont.Text, KkColors.Gold300, TextAnchor.MiddleRight);
+            var mark = Kk.Text(Loc.Tr("tutorial.coach.title"), 10f, KkFont.Body, KkColors.Gold300, TextAnchor.MiddleRight);
             mark.style.height = 14;
             mark.style.alignSelf = Align.Stretch;
             b.Add(mark);
@@ -301,12 +301,12 @@ namespace Fenverel.Tutorial
             // Hiding only sets the flag and forces a redraw; Arm clears the flag when the advice
             // changes.
             buttons.Add(new KkButton(Loc.Tr("tutorial.coach.hide"), () => { _hidden = true; _drawnKey = int.MinValue; },
-                ButtonStyle.Quiet, width: 76, height: 28, fontPixels: 10, radius: 12, skin: KkFont.Text, cue: Cue.UiMiss));
+                ButtonStyle.Ghost, width: 76, height: 28, fontSize: 10, radius: 12, font: KkFont.Body, cue: Cue.InvalidInput));
             if (canShow)
                 buttons.Add(new KkButton(Loc.Tr("tutorial.coach.show"), () => Show(a),
-                    ButtonStyle.Accent, width: 96, height: 28, fontPixels: 10, radius: 12, skin: KkFont.Text, cue: Cue.UiTap));
+                    ButtonStyle.Primary, width: 96, height: 28, fontSize: 10, radius: 12, font: KkFont.Body, cue: Cue.UiTap));
             b.Add(buttons);
-            KkMotion.Pop(b, from: 0f, settle: 0.9f, seconds: 0.28f);
+            KkMotion.Pop(b, delay: 0f, from: 0.9f, duration: 0.28f);
             return b;
         }
 
@@ -351,7 +351,7 @@ namespace Fenverel.Tutorial
             card.style.paddingRight = 22;
             veil.Add(card);
 
-            var title = Kk.Text(Loc.Tr("tutorial.coach.done_title"), 34f, KkFont.Display, KkColors.Gold300, TextAnchor.MiddleCenter);
+            var title = Kk.Text(Loc.Tr("tutorial.coach.done_title"), 34f, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleCenter);
             title.style.height = 40;
             title.style.width = 356;
             Kk.Fit(title, 14f);
@@ -369,9 +369,9 @@ namespace Fenverel.Tutorial
             // Back pops the current route, while play replaces it with the game setup route rather
             // than pushing.
             var back = new KkButton(Loc.Tr("tutorial.coach.back_lessons"), () => FenverelApp.Instance.Router.Pop(),
-                ButtonStyle.Quiet, width: 172, height: 42, fontPixels: 14, radius: 15, skin: KkFont.Text, cue: Cue.UiMiss);
+                ButtonStyle.Ghost, width: 172, height: 42, fontSize: 14, radius: 15, font: KkFont.Body, cue: Cue.InvalidInput);
             var play = new KkButton(Loc.Tr("tutorial.coach.play_real"), () => FenverelApp.Instance.Router.Replace(AppRoutes.SetupFenverel()),
-                ButtonStyle.Accent, width: 172, height: 42, fontPixels: 14, radius: 15, skin: KkFont.Text, cue: Cue.UiConfirm);
+                ButtonStyle.Primary, width: 172, height: 42, fontSize: 14, radius: 15, font: KkFont.Body, cue: Cue.Confirm);
             row.Add(back);
             row.Add(play);
             card.Add(row);
@@ -382,7 +382,7 @@ namespace Fenverel.Tutorial
             KkMotion.Opacity(veil, 0f, 1f, 0.24f, 0f, Ease.OutCubic);
             KkMotion.Pop(card, 0.08f, 0.88f, 0.4f);
             play.Shimmer(2.6f, 0.8f);
-            Feedback.Play(Cue.UiOpen);
+            Feedback.Play(Cue.PanelOpen);
         }
 
         public void Dispose()

@@ -20,7 +20,7 @@ namespace Fenverel.Tutorial {
       card.style.paddingTop = 10f;
       card.style.paddingBottom = 10f;
       var title = Kk.Text(Loc.Tr(ledger ? "tutorial.lesson.ledger_title" : "tutorial.lesson.result_title"), 22,
-        KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleCenter);
+        KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleCenter);
       title.style.height = 28f;
       card.Add(title);
       card.Add(KkUi.Gap(0, 6));
@@ -71,7 +71,7 @@ namespace Fenverel.Tutorial {
       row.style.borderBottomWidth = 1f;
       row.style.borderBottomColor = head ? KkColors.Hex(15318638, 0.5f) : KkColors.GlassStroke;
       for (var i = 0; i < cells.Count; i++) {
-        var cell = Kk.Text(cells[i], head ? 11 : 14, head ? KkFont.SemiBold : KkFont.Medium,
+        var cell = Kk.Text(cells[i], head ? 11 : 14, head ? KkFont.BodySemiBold : KkFont.BodyMedium,
             head ? KkColors.TextSecondary : KkColors.TextPrimary, TextAnchor.MiddleCenter);
         if (i >= numeric && !head) cell.languageDirection = LanguageDirection.LTR;
         cell.style.flexGrow = i == 0 ? 3f : 2f;

@@ -16,7 +16,7 @@ namespace Fenverel.Tutorial
             var state = s;
             // Each Apply result replaces state, and the loop re-reads the seat and phase from it.
             while (state.CurrentSeat != 0 &&
-                   (state.Phase == TurnPhase.AwaitDraw || state.Phase == TurnPhase.AwaitDiscard))
+                   (state.Phase == TurnPhase.Draw || state.Phase == TurnPhase.Act))
             {
                 var seat = state.CurrentSeat;
                 // The last Stock entry is read before the draw, and that same id is the card

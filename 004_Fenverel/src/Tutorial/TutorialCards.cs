@@ -32,10 +32,10 @@ namespace Fenverel.Tutorial
             // The suit is always the last character, so "10S" leaves "10" as the rank text.
             switch (s[s.Length - 1])
             {
-                case 'S': suit = Suit.Spades; break;
-                case 'H': suit = Suit.Hearts; break;
-                case 'D': suit = Suit.Diamonds; break;
-                case 'C': suit = Suit.Clubs; break;
+                case 'S': suit = Suit.Spade; break;
+                case 'H': suit = Suit.Heart; break;
+                case 'D': suit = Suit.Diamond; break;
+                case 'C': suit = Suit.Club; break;
                 default: throw new ArgumentException(face);
             }
 

@@ -72,7 +72,7 @@ namespace Fenverel.Tutorial
             _progressPill.style.paddingRight = 12f;
             _progressPill.style.height = 28f;
             _progressPill.style.justifyContent = Justify.Center;
-            _progress = Kk.Text("", 12f, KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleCenter, false);
+            _progress = Kk.Text("", 12f, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleCenter, false);
             _progressPill.Add(_progress);
             header.Trailing.Add(_progressPill);
 
@@ -162,7 +162,7 @@ namespace Fenverel.Tutorial
             // Unit values are shown one-based, so value 0 reads as unit 1.
             var head = Kk.Text(
                 Loc.Tr("tutorial.unit_n", (int)unit + 1) + " · " + Loc.Tr("tutorial.units." + Lesson.UnitName(unit)),
-                11f, KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleRight, false);
+                11f, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleRight, false);
             head.style.height = 20f;
             Kk.Fit(head, 7f);
             col.Add(head);
@@ -222,7 +222,7 @@ namespace Fenverel.Tutorial
             globe.style.alignItems = Align.Center;
             globe.style.justifyContent = Justify.Center;
             // The lesson number is drawn only on globes without the check.
-            if (!done) globe.Add(Kk.Text(number.ToString(), 12f, KkFont.TitleBold, KkColors.TextPrimary, TextAnchor.MiddleCenter, false));
+            if (!done) globe.Add(Kk.Text(number.ToString(), 12f, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter, false));
             box.Add(globe);
 
             box.Add(KkUi.Gap(8f));
@@ -231,7 +231,7 @@ namespace Fenverel.Tutorial
             body.style.flexGrow = 1f;
             body.style.flexShrink = 1f;
             body.style.justifyContent = Justify.Center;
-            var title = Kk.Text(Loc.Tr(lesson.TitleKey), 12.5f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
+            var title = Kk.Text(Loc.Tr(lesson.TitleKey), 12.5f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
             title.style.height = 18f;
             Kk.Fit(title, 8f);
             body.Add(title);
@@ -274,7 +274,7 @@ namespace Fenverel.Tutorial
             var t = Kk.Text(done
                     ? Loc.Tr("tutorial.practice.title") + " · " + Loc.Tr("tutorial.badge_done")
                     : Loc.Tr("tutorial.practice.title"),
-                20f, KkFont.Display, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
+                20f, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
             t.style.height = 24f;
             Kk.Fit(t, 11f);
             body.Add(t);

@@ -93,8 +93,8 @@ namespace Fenverel.Tutorial
             for (var seat = 0; seat < 4; seat++)
                 bots[seat] = new FenverelBot(BotLevel.Easy, 3 + seat);
             // The guard stops after 2000 moves, and the state is returned as it stands even if
-            // Result was not reached.
-            for (var guard = 0; guard < 2000 && s.Phase != TurnPhase.Result; guard++)
+            // MatchOver was not reached.
+            for (var guard = 0; guard < 2000 && s.Phase != TurnPhase.MatchOver; guard++)
                 s = FenverelRules.Instance.Apply(s, bots[s.CurrentSeat].Choose(s, null, false));
             return s;
         }
@@ -223,14 +223,14 @@ namespace Fenverel.Tutorial
                 Close(false);
                 FenverelApp.Instance.Router.Push(TutorialRoutes.Home());
             }, ButtonStyle.Primary, 172f, 40f, 14f, 13f,
-                KkFont.Display, Fenverel.Core.Audio.Cue.Confirm);
+                KkFont.Title, Fenverel.Core.Audio.Cue.Confirm);
             row.Add(_start);
             row.Add(new KkButton(Loc.Tr("tutorial.offer.later"), () =>
             {
                 TutorialProgress.OfferAnswered();
                 Close(false);
             }, ButtonStyle.Secondary, 120f, 40f, 14f, 13f,
-                KkFont.Display, Fenverel.Core.Audio.Cue.Back));
+                KkFont.Title, Fenverel.Core.Audio.Cue.UiBack));
             body.Add(row);
         }
 

@@ -55,13 +55,13 @@ namespace Fenverel.Updates
             Kk.Abs(_badge, cardW / 2 - 27, 18f, 54f, 54f);
             card.Add(_badge);
 
-            var title = Kk.Text(Loc.Tr("update.available.title"), 20, KkFont.Heading, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
+            var title = Kk.Text(Loc.Tr("update.available.title"), 20, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             Kk.Abs(title, 20, 78, cardW - 40, 30);
             Kk.Fit(title, 12);
             card.Add(title);
             // The server's message is used when one exists, and otherwise the localized default
             // text.
-            var body = Kk.Text(_message ?? Loc.Tr("update.available.body"), 12, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
+            var body = Kk.Text(_message ?? Loc.Tr("update.available.body"), 12, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
             Kk.Abs(body, 24, 108, cardW - 48, 44);
             Kk.Fit(body, 9);
             card.Add(body);
@@ -75,8 +75,8 @@ namespace Fenverel.Updates
             {
                 StoreLink.Open(_storeUrl);
                 Close(false);
-            }, ButtonStyle.Primary, ctaW, ctaH, 14f, 14f, KkFont.Bold, Cue.Confirm);
-            var later = new KkButton(Loc.Tr("update.available.later"), () => Close(false), ButtonStyle.Ghost, ctaW, ctaH, 14f, 14f, KkFont.SemiBold, Cue.Back);
+            }, ButtonStyle.Primary, ctaW, ctaH, 14f, 14f, KkFont.BodyBold, Cue.Confirm);
+            var later = new KkButton(Loc.Tr("update.available.later"), () => Close(false), ButtonStyle.Ghost, ctaW, ctaH, 14f, 14f, KkFont.BodySemiBold, Cue.UiBack);
             Kk.Abs(_update, ctaX, ctaY, ctaW, ctaH);
             Kk.Abs(later, Kk.Dx(34f, ctaW, cardW), ctaY, ctaW, ctaH);
             card.Add(_update);

@@ -54,7 +54,7 @@ namespace Fenverel.Updates
             // first, so it sits directly beneath the panel.
             Root.Add(FenverelCore.UI.Kk.Shadow(202, 140, 440, 206, 24, 10, 0.6f));
             var panel = new FenverelCore.UI.KkBox(FenverelCore.UI.KkColors.BgSurface2, FenverelCore.UI.KkColors.BgDeep,
-                    22, 90, paint: false)
+                    22, 90, radial: false)
                 .Stroke(FenverelCore.UI.KkColors.GlassStroke).Highlight(FenverelCore.UI.KkColors.Faint(0.12f));
             FenverelCore.UI.Kk.Abs(panel, 202, 140, 440, 206);
             // With Position picking, pointer events over the panel's area land on the panel
@@ -68,7 +68,7 @@ namespace Fenverel.Updates
             FenverelCore.UI.Kk.Abs(_badge, 197, -23, 46, 46);
             panel.Add(_badge);
 
-            var title = FenverelCore.UI.Kk.Text(FenverelCore.Loc.Loc.Tr("update.required.title"), 22, FenverelCore.UI.KkFont.Display, FenverelCore.UI.KkColors.TextPrimary);
+            var title = FenverelCore.UI.Kk.Text(FenverelCore.Loc.Loc.Tr("update.required.title"), 22, FenverelCore.UI.KkFont.Title, FenverelCore.UI.KkColors.TextPrimary);
             FenverelCore.UI.Kk.Abs(title, 24, 30, 392, 32);
             FenverelCore.UI.Kk.Fit(title, 12);
             panel.Add(title);
@@ -82,7 +82,7 @@ namespace Fenverel.Updates
             _update = new FenverelCore.UI.KkButton(
                 FenverelCore.Loc.Loc.Tr("update.required.cta"),
                 () => StoreLink.Open(_storeUrl),
-                FenverelCore.UI.ButtonStyle.Primary, 220, 44, 14, 15, FenverelCore.UI.KkFont.Cta, FenverelCore.Audio.Cue.PrimaryTap);
+                FenverelCore.UI.ButtonStyle.Primary, 220, 44, 14, 15, FenverelCore.UI.KkFont.BodyBold, FenverelCore.Audio.Cue.UiTap);
             // An x of 110 is (440 - 220) / 2, which centres the 220-wide button in the panel.
             FenverelCore.UI.Kk.Abs(_update, 110, 142, 220, 44);
             panel.Add(_update);
@@ -91,18 +91,18 @@ namespace Fenverel.Updates
         public override void OnEnter()
         {
             FenverelCore.UI.KkMotion.Opacity(_glow, 0f, 1f, 1, delay: 0.05f);
-            FenverelCore.UI.KkMotion.Pop(_logo, delay: 0.05f, from: 0.7f, ms: 0.6f);
+            FenverelCore.UI.KkMotion.Pop(_logo, delay: 0.05f, from: 0.7f, duration: 0.6f);
             // The button was added to the panel in Build, so its parent is the panel and the whole
             // panel animates in, not just the button.
-            FenverelCore.UI.KkMotion.Enter(_update.parent, delay: 0.15f, ms: 0.24f);
-            FenverelCore.UI.KkMotion.Pop(_badge, delay: 0.35f, from: 0.4f, ms: 0.5f);
-            FenverelCore.Audio.Feedback.Play(FenverelCore.Audio.Cue.Immediate);
+            FenverelCore.UI.KkMotion.Enter(_update.parent, delay: 0.15f, duration: 0.24f);
+            FenverelCore.UI.KkMotion.Pop(_badge, delay: 0.35f, from: 0.4f, duration: 0.5f);
+            FenverelCore.Audio.Feedback.Play(FenverelCore.Audio.Cue.Notice);
         }
 
         protected override void StartAmbient()
         {
-            Loop(FenverelCore.UI.KkMotion.Breathe(_glow, 0.06f, sec: 2.6f));
-            Loop(_update.Shimmer(sec: 2.6f));
+            Loop(FenverelCore.UI.KkMotion.Breathe(_glow, 0.06f, period: 2.6f));
+            Loop(_update.Shimmer(every: 2.6f));
 
             // Centring the transform origin makes the rotation below pivot around the middle of
             // the badge instead of a corner.

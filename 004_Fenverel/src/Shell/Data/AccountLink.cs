@@ -230,7 +230,7 @@ namespace Fenverel.Shell.Data
                 ? (DateTime?)null : d;
 
         public static async Awaitable<LinkOutcome> LinkPhone(
-            Fenverel.Core.Platform.PhoneNumber phone, string code, bool replace = false)
+            PhoneNumber phone, string code, bool replace = false)
         {
             var body = new System.Collections.Generic.Dictionary<string, object>
             { { "phone", phone.E164 }, { "code", code } };
@@ -273,7 +273,7 @@ namespace Fenverel.Shell.Data
         {
             if (result.Ok)
             {
-                ProfileStore.Absorb(result.Map, selfAccount: false);
+                ProfileStore.Absorb(result.Map, false);
                 // The session is saved again with the same user id and the newly linked method.
                 if (Session.HasSession) Session.Save(Session.UserId, method, true); // we linked ourselves, the session did not change
                 _justLinked = true;
@@ -296,7 +296,7 @@ namespace Fenverel.Shell.Data
             if (key == "OAUTH_DENIED") return LinkOutcome.Cancelled;
             // A refusal that matches no key or listed failure kind ends as Refused.
             if (result.Failure == ApiFailure.RateLimited) return LinkOutcome.RateLimited;
-            if (result.Failure == ApiFailure.Unauthorized || result.Failure == ApiFailure.ServerError)
+            if (result.Failure == ApiFailure.Unauthorized || result.Failure == ApiFailure.Server)
                 return LinkOutcome.Unavailable;
             return LinkOutcome.Refused;
         }

@@ -68,11 +68,9 @@ namespace Fenverel.Shell.Data
             if (result.IsNetwork) return AuthFailure.Unavailable;
             switch (result.Failure)
             {
-                case ApiFailure.Throttled: return AuthFailure.RateLimited;
-                case ApiFailure.ServerError:
-                case ApiFailure.Gateway: return AuthFailure.ServerError;
-                // Unlike Open, Gateway here counts as ServerError, and BadRequest, Unauthorized or
-                // any other failure becomes Refused.
+                case ApiFailure.RateLimited: return AuthFailure.RateLimited;
+                case ApiFailure.Server: return AuthFailure.ServerError;
+                // Validation, Unauthorized or any other failure becomes Refused.
                 default: return AuthFailure.Refused;
             }
         }
@@ -155,12 +153,12 @@ namespace Fenverel.Shell.Data
                     case ApiFailure.Unauthorized:
                     case ApiFailure.Forbidden:
                         return AuthOutcome.Fail(AuthFailure.InvalidCode);
-                    case ApiFailure.Throttled:
+                    case ApiFailure.RateLimited:
                         return AuthOutcome.Fail(AuthFailure.RateLimited);
-                    case ApiFailure.ServerError:
+                    case ApiFailure.Server:
                         return AuthOutcome.Fail(AuthFailure.ServerError);
-                    case ApiFailure.BadRequest:
-                    case ApiFailure.Gone:
+                    case ApiFailure.Validation:
+                    case ApiFailure.NotFound:
                     case ApiFailure.Conflict:
                         return AuthOutcome.Fail(AuthFailure.Refused);
                     default:
@@ -183,7 +181,7 @@ namespace Fenverel.Shell.Data
             // listeners see the new session.
             Tokens.Save(access, refresh);
             Session.Save(id, method, true);
-            ProfileStore.Absorb(user);
+            ProfileStore.Absorb(user, false);
 
             Debug.Log("[Auth] signed in (" + method + ")");
             SignedIn?.Invoke();
@@ -198,7 +196,7 @@ namespace Fenverel.Shell.Data
             // The naming path leaves OnboardingDone untouched and does not adopt the server name.
             if (needsNaming) return new AuthOutcome(AuthFailure.None, returning: false);
 
-            ProfileStore.Absorb(user, adoptName: true);
+            ProfileStore.Absorb(user, adoptProfile: true);
             Session.OnboardingDone = true;
             return new AuthOutcome(AuthFailure.None, returning: true);
         }

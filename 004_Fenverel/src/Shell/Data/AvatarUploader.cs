@@ -36,10 +36,9 @@ namespace Fenverel.Shell.Data
         {
             // The file goes up as the form field "file".
             var r = await Api.Upload(Path, "file", filePath);
-            // The server's own key wins. Without one, the subscription failure maps to the public
-            // constant, since the upper-cased enum name would be "SUBSCRIPTIONREQUIRED" without
-            // the underscore; any other failure uses its upper-cased enum name.
-            if (!r.Ok) return new AvatarUpload(null, string.IsNullOrEmpty(r.Key) ? r.Failure == ApiFailure.SubscriptionRequired ? SubscriptionRequired : r.Failure.ToString().ToUpperInvariant() : r.Key);
+            // The server's own key wins. Without one, a 403 (Forbidden) maps to the subscription
+            // constant; any other failure uses its upper-cased enum name.
+            if (!r.Ok) return new AvatarUpload(null, string.IsNullOrEmpty(r.Key) ? r.Failure == ApiFailure.Forbidden ? SubscriptionRequired : r.Failure.ToString().ToUpperInvariant() : r.Key);
             var id = JsonRead.Str(r.Map, "avatarId");
             // A reply without an acceptable avatarId reads as MALFORMED, not as success.
             return AvatarImages.IsCustom(id) || AvatarCatalog.IsKnown(id) ? new AvatarUpload(id, null) : new AvatarUpload(null, "MALFORMED");

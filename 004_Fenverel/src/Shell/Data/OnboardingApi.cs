@@ -23,7 +23,7 @@ namespace Fenverel.Shell.Data
     /// grant), so it travels the same sign-in route as the others but asks the server
     /// for the guest branch.
     /// </summary>
-    public enum AuthMethod { Guest, Phone, Apple, Google, Email, X, Facebook }
+    public enum AuthMethod { Guest, Phone, Apple, Google, Email, X, Facebook, None }
 
 
     public enum LinkKind { Phone, Apple, Google, Email, X, Facebook }

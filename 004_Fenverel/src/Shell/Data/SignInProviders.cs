@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using Fenverel.Core.Json;
 using Fenverel.Core.Net;
-using Fenverel.Core.Text;
 using UnityEngine;
 
 namespace Fenverel.Shell.Data

@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Fenverel.Core.Game;
 using Fenverel.Core.Json;
 using Fenverel.Core.Net;
 using Fenverel.Domain;
@@ -58,7 +57,7 @@ namespace Fenverel.Shell.Data
             // Same counts: nothing is written and Changed does not fire.
             if (coins == _coins && gems == _gems) return;
             _coins = coins; _gems = gems;
-            PlayerPrefs.SetString(PrefsKey, Json.Write(new Dictionary<string, object> { { "coins", coins }, { "gems", gems } }));
+            PlayerPrefs.SetString(PrefsKey, Fenverel.Core.Json.Json.Write(new Dictionary<string, object> { { "coins", coins }, { "gems", gems } }));
             PlayerPrefs.Save();
             Changed?.Invoke();
         }

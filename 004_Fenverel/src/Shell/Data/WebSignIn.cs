@@ -45,15 +45,15 @@ namespace Fenverel.Shell.Data
             if (url == null)
             {
                 Debug.LogWarning("[WebSignIn] start → " + r.Status + " " + r.Key);
-                // Only a transport failure counts as Network; a server reply that lacks a url is
-                // reported as Unknown.
-                return AuthOutcome.Fail(r.IsNetwork ? AuthFailure.Network : AuthFailure.Unknown);
+                // Only a transport failure counts as Unavailable; a server reply that lacks a url is
+                // reported as Refused.
+                return AuthOutcome.Fail(r.IsNetwork ? AuthFailure.Unavailable : AuthFailure.Refused);
             }
             var outcome = await Browser(url);
             // Closing the browser is reported the same way as a provider denial, and any other
             // browser failure is treated as a network failure.
             if (!outcome.Ok) return AuthOutcome.Fail(outcome.Cancelled
-                ? AuthFailure.OAuthDenied : AuthFailure.Network);
+                ? AuthFailure.Cancelled : AuthFailure.Unavailable);
             var ticket = WebAuth.Param(outcome.Url, "ticket");
             if (string.IsNullOrEmpty(ticket))
             {
@@ -62,7 +62,7 @@ namespace Fenverel.Shell.Data
                 // OAUTH_DENIED (the user backed out on the provider's page) is a
                 // cancel; any other error is a provider failure.
                 return AuthOutcome.Fail(err == "OAUTH_DENIED"
-                    ? AuthFailure.OAuthDenied : AuthFailure.BackendOAuth);
+                    ? AuthFailure.Cancelled : AuthFailure.Refused);
             }
             return await AuthService.RedeemWebSignIn(ticket, method);
         }
@@ -81,13 +81,13 @@ namespace Fenverel.Shell.Data
             var outcome = await Browser(url);
             if (!outcome.Ok)
             {
-                return outcome.Cancelled ? LinkOutcome.Cancelled : LinkOutcome.NetworkError;
+                return outcome.Cancelled ? LinkOutcome.Cancelled : LinkOutcome.Unavailable;
             }
             var ticket = WebAuth.Param(outcome.Url, "ticket");
             if (string.IsNullOrEmpty(ticket))
             {
                 var err = WebAuth.Param(outcome.Url, "error");
-                return err == "OAUTH_DENIED" ? LinkOutcome.Cancelled : LinkOutcome.ProviderError;
+                return err == "OAUTH_DENIED" ? LinkOutcome.Cancelled : LinkOutcome.Refused;
             }
             return AccountLink.Finish(await Api.Post("/users/me/link/oauth/redeem",
                                                     new Dictionary<string, object> { ["ticket"] = ticket }),

@@ -54,7 +54,7 @@ namespace Fenverel.Shell.Home {
         static string T(string key, params object[] args) => Loc.Tr(key, args);
 
         protected override void Build() {
-            _x = (KkUi.W - W) / 2f;
+            _x = (Stage.DesignWidth - W) / 2f;
             _y = 53;
 
             Panel.Add(Kk.Shadow(_x, _y, W, H, 26, 12, 0.7f));
@@ -69,7 +69,7 @@ namespace Fenverel.Shell.Home {
             Kk.Abs(_glow, 170, -40, 220, 150);
             _card.Add(_glow);
 
-            var close = new KkIconButton("close", 14, () => Close(), 30, 15, Cue.Close);
+            var close = new KkIconButton("close", 14, () => Close(), 30, 15, Cue.PanelClose);
             KkUi.PlaceLeft(close, 12, 12);
             _card.Add(close);
 
@@ -78,7 +78,7 @@ namespace Fenverel.Shell.Home {
             Kk.Fit(title, 12);
             _card.Add(title);
 
-            var sub = Kk.Text(T("home.daily_sub"), 12, KkFont.Medium, KkColors.TextSecondary);
+            var sub = Kk.Text(T("home.daily_sub"), 12, KkFont.BodyMedium, KkColors.TextSecondary);
             Kk.Abs(sub, 40, 72, 480, 22);
             Kk.Fit(sub, 8);
             _card.Add(sub);
@@ -86,14 +86,14 @@ namespace Fenverel.Shell.Home {
             var s = DailyRewardStore.State;
             for (int n = 1; n <= 7; n++) BuildTile(n, s);
 
-            _button = new KkButton("", OnButton, ButtonStyle.Gold, 200, 44, 16, 15, KkFont.Black, Cue.Coin);
+            _button = new KkButton("", OnButton, ButtonStyle.Gold, 200, 44, 16, 15, KkFont.BodyBlack, Cue.Coins);
             Kk.Abs(_button, 180, 218, 200, 44);
             _card.Add(_button);
 
-            var later = Kk.Text(T("home.daily_later"), 11, KkFont.Bold, KkColors.TextSecondary);
+            var later = Kk.Text(T("home.daily_later"), 11, KkFont.BodyBold, KkColors.TextSecondary);
             Kk.Abs(later, 220, 266, 120, 24);
             later.pickingMode = PickingMode.Position;
-            Kk.Tap(later, () => Close(), Cue.Back);
+            Kk.Tap(later, () => Close(), Cue.UiBack);
             _card.Add(later);
 
             // A chip that leads to the VIP upsell for daily gems.
@@ -154,7 +154,7 @@ namespace Fenverel.Shell.Home {
             stamp.style.opacity = 0;
             tile.Add(stamp);
 
-            var day = Kk.Text(T("home.daily_day", n), 10, KkFont.Bold, today ? KkColors.TextInverse : KkColors.TextSecondary);
+            var day = Kk.Text(T("home.daily_day", n), 10, KkFont.BodyBold, today ? KkColors.TextInverse : KkColors.TextSecondary);
             day.name = "label";
             Kk.Abs(day, 2, 6, w - 4, 16);
             Kk.Fit(day, 7);
@@ -236,7 +236,7 @@ namespace Fenverel.Shell.Home {
             KkMotion.Pop(_gift, 0.12f, 0.30f, 0.55f);
             // The gift swings upright as it lands.
             PrimeTween.Tween.Custom(_gift, -30f, 0f, 0.6f, (e, r) => KkUi.Rotate(e, r), PrimeTween.Ease.OutBack, startDelay: 0.12f);
-            KkMotion.Glow(_glow, 0.55f, 1f, 0.10f, cycle: 2.4f);
+            KkMotion.Glow(_glow, 0.55f, 1f, 0.10f, period: 2.4f);
             // Tiles pop in 45 ms apart: index 0 at 0.18 s, index 6 at 0.45 s.
             for (int n = 0; n < 7; n++) KkMotion.Pop(_tiles[n], 0.18f + 0.045f * n, 0.5f, 0.42f);
             KkMotion.PopButton(_button, 0.5f);

@@ -224,7 +224,7 @@ namespace Fenverel.Shell.Home
             title.pickingMode = PickingMode.Ignore;
             _content.Add(title);
 
-            var line = Kk.Text(s.TournamentName ?? "", 9.5f, KkFont.RegularKufam, KkColors.Hex(0xB9C4DA), anchor);
+            var line = Kk.Text(s.TournamentName ?? "", 9.5f, KkFont.Kufam, KkColors.Hex(0xB9C4DA), anchor);
             KkUi.Place(line, textLeft, PairStep, textRight - textLeft, 13, _width);
             line.Fit(7);
             line.pickingMode = PickingMode.Ignore;

@@ -252,7 +252,7 @@ namespace Fenverel.Shell.Home
         /// </summary>
         private void ShowNotice(string text)
         {
-            var l = Kk.Text(text, 11f, KkFont.RegularKufam, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var l = Kk.Text(text, 11f, KkFont.Kufam, KkColors.TextSecondary, TextAnchor.MiddleRight);
             l.style.position = Position.Absolute;
             l.style.left = 0;
             l.style.right = 0;
@@ -313,7 +313,7 @@ namespace Fenverel.Shell.Home
             bubble.style.paddingLeft = 12;
             bubble.style.paddingRight = 12;
             bubble.style.overflow = Overflow.Hidden;
-            var text = Kk.Text(m.Text ?? "", 11.5f, KkFont.RegularKufam, KkColors.TextPrimary,
+            var text = Kk.Text(m.Text ?? "", 11.5f, KkFont.Kufam, KkColors.TextPrimary,
                 TextAnchor.MiddleRight);
             text.style.flexShrink = 1;
             text.style.overflow = Overflow.Hidden;

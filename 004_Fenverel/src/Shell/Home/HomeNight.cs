@@ -208,7 +208,7 @@ namespace Fenverel.Shell.Home
             pickingMode = PickingMode.Position;
 
             // Plate gradient stops: a lighter cyan at 0, Cyan at 0.45, CyanDeep at 1.
-            var plate = new KkBox(HomeNight.Cyan, HomeNight.CyanDeep, height / 2f, 90f, force: false)
+            var plate = new KkBox(HomeNight.Cyan, HomeNight.CyanDeep, height / 2f, 90f, radial: false)
                 .Stops(new[]
                 {
                     KkColors.Hex(0x6BEBFF),
@@ -231,7 +231,7 @@ namespace Fenverel.Shell.Home
             // A strip 30 px wide, clear at both edges and half white in the middle. It starts at
             // left -60, fully off the pill.
             _shine = new KkBox(KkColors.WithAlpha(Color.white, 0f),
-                               KkColors.WithAlpha(Color.white, 0f), 0f, 0f, force: false)
+                               KkColors.WithAlpha(Color.white, 0f), 0f, 0f, radial: false)
                 .Stops(new[]
                 {
                     KkColors.WithAlpha(Color.white, 0f),
@@ -252,7 +252,7 @@ namespace Fenverel.Shell.Home
             Add(chev);
 
             // fontSize 0.42·h, white, with a 0 1.2px 2px dark-teal .55 shadow.
-            var label = Kk.Text(text, height * 0.42f, KkFont.Bold, Color.white, TextAnchor.MiddleCenter);
+            var label = Kk.Text(text, height * 0.42f, KkFont.BodyBold, Color.white, TextAnchor.MiddleCenter);
             // The label leaves 14+14+6 px on the right for the chevron and a gap. With width 200
             // it spans x=12–166, ending 6 px before the chevron.
             label.Abs(12f, 0f, width - 12f - 14f - 14f - 6f, height);
@@ -266,7 +266,7 @@ namespace Fenverel.Shell.Home
             Add(label);
 
             // Routes taps through KkPress with the Play cue, the press sound.
-            this.AddManipulator(new KkPress(onTap, Cue.Play));
+            this.AddManipulator(new KkPress(onTap, Cue.UiTap));
         }
 
         /// <summary>The sweep: left -60 → right+30px over 700ms, repeating after `every` seconds, first after `delay`.</summary>

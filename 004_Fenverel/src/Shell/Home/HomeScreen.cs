@@ -501,7 +501,7 @@ namespace Fenverel.Shell.Home
             _chip = HomeNight.Glass(21f);
             _chip.name = "player-card";
             KkUi.Place(_chip, 558f, TopY, ChipW, TopH, 844f);
-            Kk.Tap(_chip, () => Router.Push(AppRoutes.Profile()), Cue.ButtonSoft);
+            Kk.Tap(_chip, () => Router.Push(AppRoutes.Profile()), Cue.UiTap);
 
             var faceWrap = Kk.Solid(KkColors.Hex(0x0B1428), 20f, KkColors.Faint(0.5f), 1.2f);
             // The 40px avatar well starts at x 171 of the 214px chip, leaving 3px at the trailing
@@ -520,10 +520,10 @@ namespace Fenverel.Shell.Home
             head.style.height = 19f;
             head.style.maxWidth = ChipW - textRight - 10f;
             _titleSlot = Kk.Box("title");
-            Kk.Tap(_titleSlot, () => Router.Push(ProgressRoutes.Titles()), Cue.ButtonSoft);
+            Kk.Tap(_titleSlot, () => Router.Push(ProgressRoutes.Titles()), Cue.UiTap);
             head.Add(_titleSlot);
             head.Add(KkUi.Gap(5f, 0f));
-            _name = Kk.Text("", 13.5f, KkFont.Bold, null, TextAnchor.MiddleRight, false);
+            _name = Kk.Text("", 13.5f, KkFont.BodyBold, null, TextAnchor.MiddleRight, false);
             // The name may shrink and is clipped at 104px, so a long name cannot push the title
             // badge out of the header.
             _name.style.flexShrink = 1;
@@ -589,7 +589,7 @@ namespace Fenverel.Shell.Home
 
             // Row order inside the bar: bell, gap, gift, gap, wallet. OnEnter's pop stagger
             // follows that order.
-            var bell = new KkIconButton("bell", 22f, () => Router.Push(NotificationsRoutes.Inbox()), 40f, 13f, Cue.ButtonSoft);
+            var bell = new KkIconButton("bell", 22f, () => Router.Push(NotificationsRoutes.Inbox()), 40f, 13f, Cue.UiTap);
             NightButton(bell);
             _topBar.Add(bell);
             // Unread dot driven by the notifications inbox.
@@ -597,7 +597,7 @@ namespace Fenverel.Shell.Home
             _topBar.Add(KkUi.Gap(8f, 0f));
 
             // The gift opens the same daily sheet as the entrance popup, with no auto-claim.
-            var gift = new KkIconButton("gift", 24f, () => OpenDaily(), 40f, 13f, Cue.ButtonSoft);
+            var gift = new KkIconButton("gift", 24f, () => OpenDaily(), 40f, 13f, Cue.UiTap);
             NightButton(gift);
             _giftDot = Kk.Solid(KkColors.Coral, 5f, HomeNight.Sky, 1.5f);
             Kk.Abs(_giftDot, 28f, 2f, 10f, 10f);
@@ -635,7 +635,7 @@ namespace Fenverel.Shell.Home
             // card at 558.
             _subscription = VipLook.Pill(VipW, 36f);
             KkUi.Place(_subscription, 444f, 11f, VipW, 36f, 844f);
-            Kk.Tap(_subscription, () => VipPill.Open(Router), Cue.ButtonSoft);
+            Kk.Tap(_subscription, () => VipPill.Open(Router), Cue.UiTap);
             Root.Add(_subscription);
         }
 
@@ -673,7 +673,7 @@ namespace Fenverel.Shell.Home
                 if (!Alive) return paid;
                 // On a refused claim the hold is dropped at once and the chips repaint with
                 // whatever the store now holds.
-                if (!paid.Paid) { _holdWallet = false; PaintWallet(roll: true); Feedback.Play(Cue.Error); return default; }
+                if (!paid.Paid) { _holdWallet = false; PaintWallet(roll: true); Feedback.Play(Cue.InvalidInput); return default; }
                 Feedback.Play(Cue.Reward);
                 // The wallet catches up when the last flight lands — not at claim time, when the coins are still in the air.
                 Root.schedule.Execute(() =>
@@ -748,7 +748,7 @@ namespace Fenverel.Shell.Home
                 flight.OnComplete(coin, e =>
                 {
                     e.RemoveFromHierarchy();
-                    Feedback.Play(Cue.Coin);
+                    Feedback.Play(Cue.Coins);
                     if (gems) _gems.Bump();
                     else _coins.Bump();
                     done++;
@@ -877,12 +877,12 @@ namespace Fenverel.Shell.Home
             // Width is set both in the style and in Place so the chip stays 98px whatever its
             // label fits to.
             KkUi.Place(rules, 10f, 13f, 98f, 26f, GameW);
-            Kk.Tap(rules, s.Rules, Cue.ButtonTap);
+            Kk.Tap(rules, s.Rules, Cue.UiTap);
             card.Add(rules);
             gc.Rules = rules;
 
             // The title takes x 116 to 247 beside the rules chip and fits its text down to 16pt.
-            var title = Kk.Text(T(s.TitleKey), 30f, KkFont.Display, KkColors.TextPrimary, TextAnchor.MiddleLeft, false);
+            var title = Kk.Text(T(s.TitleKey), 30f, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleLeft, false);
             title.style.textShadow = new TextShadow { offset = new Vector2(0f, 2f), blurRadius = 6f, color = new Color(0f, 0f, 0f, 0.6f) };
             KkUi.Place(title, 116f, 4f, 131f, 44f, GameW);
             Kk.Fit(title, 16f);
@@ -976,7 +976,7 @@ namespace Fenverel.Shell.Home
             lt.style.maxWidth = 51f; Kk.Fit(lt, 7f);
             learn.Add(lt);
             KkUi.PlaceLeft(learn, 10f, 238f);
-            Kk.Tap(learn, s.Learn, Cue.ButtonTap);
+            Kk.Tap(learn, s.Learn, Cue.UiTap);
             card.Add(learn);
             gc.Learn = learn;
 
@@ -1076,7 +1076,7 @@ namespace Fenverel.Shell.Home
             KkUi.Place(label, 3f, 38f, w - 6f, 17f, w);
             Kk.Fit(label, 7f);
             tile.Add(label);
-            Kk.Tap(tile, onTap, Cue.ButtonSoft);
+            Kk.Tap(tile, onTap, Cue.UiTap);
             return tile;
         }
 
@@ -1119,7 +1119,7 @@ namespace Fenverel.Shell.Home
             KkUi.Place(_micDisc, 14f, discY, 48f, 48f, w);
             _majalis.Add(_micDisc);
 
-            var t = Kk.Text(T("home.majalis_title"), 18f, KkFont.Display, null, TextAnchor.MiddleRight, false);
+            var t = Kk.Text(T("home.majalis_title"), 18f, KkFont.Title, null, TextAnchor.MiddleRight, false);
             // The text starts at x 72, after the disc, and is 126px wide, leaving room for the
             // chevron at the far edge.
             KkUi.Place(t, 72f, h / 2f - 20f, w - 72f - 12f - 12f - 4f, 26f, w);
@@ -1145,7 +1145,7 @@ namespace Fenverel.Shell.Home
             // The LIVE pill sits 10px from the top, above the title.
             KkUi.PlaceLeft(pill, 72f, h / 2f - 34f);
             _majalis.Add(pill);
-            Kk.Tap(_majalis, () => Router.Push(SocialRoutes.Majalis()), Cue.ButtonSoft);
+            Kk.Tap(_majalis, () => Router.Push(SocialRoutes.Majalis()), Cue.UiTap);
             Root.Add(_majalis);
             // With the majalis flag off the row is still built and animated, only hidden.
             if (!RemoteContent.Flag("majalis", true)) Kk.Show(_majalis, false);
@@ -1277,13 +1277,13 @@ namespace Fenverel.Shell.Home
             Kk.Radius(item, 14f);
             item.Add(KkUi.Icon(icon, active ? 24f : 28f));
             item.Add(KkUi.Gap(0f, 3f));
-            var text = Kk.Text(Loc.Tr(key), 10.5f, active ? KkFont.Bold : KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
+            var text = Kk.Text(Loc.Tr(key), 10.5f, active ? KkFont.BodyBold : KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             text.style.width = 48f; text.style.height = 15f;
             Kk.Fit(text, 7.5f);
             item.Add(text);
             // Items without an action still get a tap handler, but it does nothing and plays no
             // cue.
-            if (onTap != null) Kk.Tap(item, onTap, Cue.ButtonSoft);
+            if (onTap != null) Kk.Tap(item, onTap, Cue.UiTap);
             else Kk.Tap(item, () => { }, Cue.None);
             return item;
         }

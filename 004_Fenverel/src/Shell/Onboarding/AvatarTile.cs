@@ -46,8 +46,8 @@ namespace Fenverel.Shell.Onboarding {
             Add(_check);
 
             Kk.Tap(this, () => {
-                // A tap on the tile already chosen plays Cue.Tap; any other tap plays Cue.Select.
-                Feedback.Play(_selected ? Cue.Tap : Cue.Select);
+                // A tap on the tile already chosen plays Cue.UiTap; any other tap plays Cue.CardSelect.
+                Feedback.Play(_selected ? Cue.UiTap : Cue.CardSelect);
                 onTap();
             });
         }
@@ -97,7 +97,7 @@ namespace Fenverel.Shell.Onboarding {
 
         protected override void Build() {
             const float cardW = 520, cardH = 300;
-            float x = (KkUi.W - cardW) / 2f, y = 45;
+            float x = (Stage.DesignWidth - cardW) / 2f, y = 45;
             Panel.Add(Kk.Shadow(x, y, cardW, cardH, 24, 10, 0.6f));
             var card = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, 22, 90).Stroke(KkColors.GlassStroke);
             Kk.Abs(card, x, y, cardW, cardH);
@@ -108,18 +108,18 @@ namespace Fenverel.Shell.Onboarding {
             KkUi.Place(title, 140, 14, 360, 30, cardW);
             card.Add(title);
 
-            var close = new KkIconButton("close", 14, () => Close(), 32, 11, Cue.Back);
+            var close = new KkIconButton("close", 14, () => Close(), 32, 11, Cue.UiBack);
             KkUi.Place(close, 16, 14, 32, 32, cardW);
             card.Add(close);
 
             var labels = new string[AvatarCatalog.Shelves.Length];
-            for (int i = 0; i < labels.Length; i++) labels[i] = Loc.Loc.Tr(AvatarCatalog.Shelves[i].labelKey);
+            for (int i = 0; i < labels.Length; i++) labels[i] = Loc.Loc.Tr(AvatarCatalog.Shelves[i].tagKey);
             // Changing the segment rebuilds the grid with the pop animation. The first Fill, in
             // Build, runs without it.
             var seg = new KkSegmented(labels, _shelf, 300, 30, i => {
                 _shelf = i;
                 Fill(animate: true);
-            }, 12, listScroll: true);
+            }, 12, readingOrder: true);
             KkUi.Place(seg, 110, 54, 300, 36, cardW);
             card.Add(seg);
 

@@ -5,7 +5,6 @@
 using Fenverel.App;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Loc;
-using Fenverel.Core.State;
 using Fenverel.Core.UI;
 using Fenverel.Shell;
 using PrimeTween;
@@ -66,7 +65,7 @@ namespace Fenverel.Shell.Onboarding
 			_artLayer = Kk.Fill(Kk.Box("intro-art"));
 			_artLayer.style.overflow = Overflow.Hidden;
 			Backdrop.Add(_artLayer);
-			OnboardingArt.Scrims(Backdrop, light: true);
+			OnboardingArt.Scrims(Backdrop, darkRight: true);
 
 			// Swipe surface: sits over the plate but under every control, so the logo, text and the
 			// buttons are added after it and win the pick for taps; drags on bare art land here.
@@ -96,14 +95,14 @@ namespace Fenverel.Shell.Onboarding
 			Root.Add(_logo);
 
 			// Skip goes straight to Finish from any page.
-			_skip = new KkButton(Loc.Tr("onboarding.skip"), Finish, ButtonStyle.Ghost, 92f, 36f, pill: 18f,
-				cue: Cue.Soft);
+			_skip = new KkButton(Loc.Tr("onboarding.skip"), Finish, ButtonStyle.Ghost, 92f, 36f, radius: 18f,
+				cue: Cue.UiTap);
 			_skip.name = "skip";
 			Kk.Abs(_skip, 28f, 26f, 92f, 36f);
 			Root.Add(_skip);
 
 			// Rule: a short gold tick just above the headline, mirrored in Arabic.
-			_rule = Kk.Abs(Kk.Solid(KkColors.Gold500, 1.5f), Col(740f, 48f), 122f, 48f, height: 3f);
+			_rule = Kk.Abs(Kk.Solid(KkColors.Gold500, 1.5f), Col(740f, 48f), 122f, 48f, h: 3f);
 			Root.Add(_rule);
 
 			_textSlot = Kk.Abs(Kk.Box("text"), ColX, TitleY, ColW, 158f);
@@ -205,7 +204,7 @@ namespace Fenverel.Shell.Onboarding
 		void Previous()
 		{
 			if (_page == 0) return;
-			Feedback.Play(Cue.Back);
+			Feedback.Play(Cue.UiBack);
 			Go(_page - 1, -1);
 		}
 
@@ -261,7 +260,7 @@ namespace Fenverel.Shell.Onboarding
 			// leaving it.
 			_next.SetText(Loc.Tr(IsLast ? "onboarding.start" : "onboarding.next"), true);
 			PaintDots(true);
-			Feedback.Play(Cue.PageTurn);
+			Feedback.Play(Cue.SceneWhoosh);
 		}
 
 		// Outgoing copy: in its original position, fading and sliding out behind the new copy.
@@ -310,7 +309,7 @@ namespace Fenverel.Shell.Onboarding
 			// Title over body.
 			col.style.flexDirection = FlexDirection.Column;
 			// Headline on one line at 36, fitted to the column width.
-			var title = Kk.Text(Loc.Tr("onboarding.intro." + s + "_title"), 36f, KkFont.Black,
+			var title = Kk.Text(Loc.Tr("onboarding.intro." + s + "_title"), 36f, KkFont.BodyBlack,
 				KkColors.TextPrimary, TextAnchor.MiddleRight);
 			title.style.height = 48f;
 			title.style.width = ColW;
@@ -321,7 +320,7 @@ namespace Fenverel.Shell.Onboarding
 			col.Add(title);
 			col.Add(KkUi.Gap(0f, 12f));
 			var body = Kk.Text(LiveContent.RuleNumbers.Tr("onboarding.intro." + s + "_body"), 16f,
-				KkFont.Regular, KkColors.WithAlpha(KkColors.TextPrimary, 0.86f),
+				KkFont.Body, KkColors.WithAlpha(KkColors.TextPrimary, 0.86f),
 				TextAnchor.UpperRight, wrap: true);
 			body.style.width = ColW;
 			OnboardingArt.Shade(body, 8f, 0.6f);

@@ -140,7 +140,7 @@ namespace Fenverel.Shell.Onboarding
             var back = Kk.Text(T("common.back"), 13, KkFont.NotoBold, KkColors.CoralLight, TextAnchor.MiddleCenter);
             back.style.height = 30;
             back.style.paddingLeft = back.style.paddingRight = 8;
-            Kk.Tap(back, ShowOptions, Cue.Back);
+            Kk.Tap(back, ShowOptions, Cue.UiBack);
             _phoneStep.Add(back);
             // The phone step starts hidden; ShowPhone swaps it in and ShowOptions swaps it out.
             Kk.Show(_phoneStep, false);
@@ -216,8 +216,8 @@ namespace Fenverel.Shell.Onboarding
             secondary.style.alignItems = Align.Center;
             // _guest is created again on every paint, so SetBusy always reaches the button
             // currently on screen.
-            _guest = new KkButton(T("onboarding.login.guest"), Guest, ButtonStyle.Outline,
-                                  150, dense ? 36 : 40, 14, 13, KkFont.NotoBold, Cue.Primary);
+            _guest = new KkButton(T("onboarding.login.guest"), Guest, ButtonStyle.Ghost,
+                                  150, dense ? 36 : 40, 14, 13, KkFont.NotoBold, Cue.UiTap);
             _guest.name = "login-guest";
             var more = KkUi.Row(0, Align.Center);
             more.name = "login-more";
@@ -228,7 +228,7 @@ namespace Fenverel.Shell.Onboarding
             more.Add(KkUi.Caret(false, KkColors.Gold300, 6f));
             more.Add(KkUi.Gap(5, 0));
             more.Add(Kk.Text(T("link1123.more"), 13, KkFont.NotoBold, KkColors.Gold300, TextAnchor.MiddleCenter));
-            Kk.Tap(more, MoreOptions, Cue.Tab);
+            Kk.Tap(more, MoreOptions, Cue.UiToggle);
             secondary.Add(Loc.Loc.IsRtl ? more : _guest);
             secondary.Add(Loc.Loc.IsRtl ? _guest : more);
             _options.Add(secondary);
@@ -236,7 +236,7 @@ namespace Fenverel.Shell.Onboarding
             var terms = Kk.Text(T("onboarding.login.terms"), 10, KkFont.NotoBold, KkColors.TextSecondary, TextAnchor.MiddleRight);
             terms.style.width = ColW;
             terms.pickingMode = PickingMode.Position;
-            Kk.Tap(terms, () => Router.Push(AppRoutes.Terms()), Cue.Primary);
+            Kk.Tap(terms, () => Router.Push(AppRoutes.Terms()), Cue.UiTap);
             _options.Add(terms);
             // _problem is created hidden on every paint, so a repaint also clears an error that
             // was showing.
@@ -301,7 +301,7 @@ namespace Fenverel.Shell.Onboarding
             row.Add(Loc.Loc.IsRtl ? label : (VisualElement)icon);
             row.Add(KkUi.Gap(compact ? 8 : 10, 0));
             row.Add(Loc.Loc.IsRtl ? icon : (VisualElement)label);
-            Kk.Tap(row, () => StartMethod(method), Cue.Primary);
+            Kk.Tap(row, () => StartMethod(method), Cue.UiTap);
             return row;
         }
 
@@ -355,7 +355,7 @@ namespace Fenverel.Shell.Onboarding
                     if (outcome.Failure != AuthFailure.Cancelled) ShowProblem();
                     return;
                 }
-                Feedback.Play(Cue.Arrived);
+                Feedback.Play(Cue.Notice);
                 ShellFlow.AfterSignIn(outcome);
             }
             catch (Exception ex) { UnityEngine.Debug.LogException(ex); if (Alive) SetBusy(false); }
@@ -456,7 +456,7 @@ namespace Fenverel.Shell.Onboarding
             Kk.Show(_problem, true);
             KkMotion.Opacity(_problem, 0, 1, 0.14f, 0, Ease.OutCubic);
             KkMotion.Shake(_problem, 5, 3, 0.34f);
-            Feedback.Play(Cue.Error);
+            Feedback.Play(Cue.InvalidInput);
         }
 
         async void Guest()
@@ -471,7 +471,7 @@ namespace Fenverel.Shell.Onboarding
                 if (!Alive) return;
                 SetBusy(false);
                 if (!outcome.Ok) { ShowProblem(); return; }
-                Feedback.Play(Cue.Arrived);
+                Feedback.Play(Cue.Notice);
                 ShellFlow.AfterSignIn(outcome);
             }
             catch (Exception ex) { UnityEngine.Debug.LogException(ex); if (Alive) SetBusy(false); }
@@ -506,7 +506,7 @@ namespace Fenverel.Shell.Onboarding
                 if (!Alive) return;
                 SetBusy(false);
                 if (!outcome.Ok) { ShowProblem(); return; }
-                Feedback.Play(Cue.Arrived);
+                Feedback.Play(Cue.Notice);
                 ShellFlow.AfterSignIn(outcome);
             }
             catch (Exception ex) { UnityEngine.Debug.LogException(ex); if (Alive) SetBusy(false); }
@@ -535,7 +535,7 @@ namespace Fenverel.Shell.Onboarding
             var phone = PhoneNumber.TryParse(_phone.Value);
             if (phone == null)
             {
-                Feedback.Play(Cue.Denied);
+                Feedback.Play(Cue.Blocked);
                 _phone.SetError(true, T("onboarding.login.phone_invalid"));
                 return;
             }
@@ -549,7 +549,7 @@ namespace Fenverel.Shell.Onboarding
                 // card.
                 if (failure != AuthFailure.None)
                 {
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     _phone.SetError(true, T(PhoneProblemKey(failure)));
                     return;
                 }

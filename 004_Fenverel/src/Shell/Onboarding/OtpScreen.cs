@@ -91,8 +91,8 @@ namespace Fenverel.Shell.Onboarding
             _art = Kk.Box("art");
             _art.Fill();
             Root.Add(_art);
-            var disc = Kk.Solid(KkColors.GlassFillStrong, 75f, border: KkColors.GlassStroke, width: 1f);
-            KkUi.Place(disc, 130f, 110f, 150f, 150f, design: 844f);
+            var disc = Kk.Solid(KkColors.GlassFillStrong, 75f, stroke: KkColors.GlassStroke, strokeWidth: 1f);
+            KkUi.Place(disc, 130f, 110f, 150f, 150f, parentWidth: 844f);
             disc.style.alignItems = Align.Center;
             disc.style.justifyContent = Justify.Center;
             disc.Add(KkUi.Icon(_email != null ? "icon_mail" : "icon_phone", 64f));
@@ -101,31 +101,31 @@ namespace Fenverel.Shell.Onboarding
             disc.name = "disc";
             _art.Add(disc);
             var badgeGlow = KkUi.Glow(KkColors.WithAlpha(KkColors.Coral, 0.35f));
-            KkUi.Place(badgeGlow, 215f, 180f, 96f, 96f, design: 844f);
+            KkUi.Place(badgeGlow, 215f, 180f, 96f, 96f, parentWidth: 844f);
             badgeGlow.name = "badge-glow";
             _art.Add(badgeGlow);
             var badge = KkUi.Disc(54f, true, KkUi.Icon("shield", 26f));
-            KkUi.Place(badge, 236f, 200f, 54f, 54f, design: 844f);
+            KkUi.Place(badge, 236f, 200f, 54f, 54f, parentWidth: 844f);
             badge.name = "badge";
             _art.Add(badge);
 
             _form = KkUi.Column(Align.Stretch);
-            KkUi.Place(_form, FormX, 72f, FormW, 300f, design: 844f);
-            var title = Kk.Text(T("onboarding.otp.title"), 34f, KkFont.Display, null, TextAnchor.MiddleRight);
+            KkUi.Place(_form, FormX, 72f, FormW, 300f, parentWidth: 844f);
+            var title = Kk.Text(T("onboarding.otp.title"), 34f, KkFont.Title, null, TextAnchor.MiddleRight);
             title.style.width = FormW;
             title.style.height = 42f;
             title.Fit(18f);
             _form.Add(title);
             _form.Add(KkUi.Gap(0f, 10f));
             var dest = KkUi.Row(0f, Align.Center);
-            var number = Kk.Text(_email ?? _phone.Display, 14f, KkFont.SemiBold, KkColors.Gold300, TextAnchor.MiddleCenter);
+            var number = Kk.Text(_email ?? _phone.Display, 14f, KkFont.BodySemiBold, KkColors.Gold300, TextAnchor.MiddleCenter);
             number.Fit(9f);
             // Forced left-to-right so the digits or address keep their order even though nearby
             // text is right-anchored.
             number.languageDirection = LanguageDirection.LTR;
             dest.Add(number);
             dest.Add(KkUi.Gap(6f, 0f));
-            dest.Add(Kk.Text(T("onboarding.otp.sent", 6), 14f, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleRight));
+            dest.Add(Kk.Text(T("onboarding.otp.sent", 6), 14f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight));
             _form.Add(dest);
             _form.Add(KkUi.Gap(0f, 12f));
 
@@ -135,13 +135,13 @@ namespace Fenverel.Shell.Onboarding
             _boxes.style.flexShrink = 0f;
             for (int i = 0; i < 6; i++)
             {
-                var box = Kk.Solid(KkColors.GlassFill, 12f, border: KkColors.GlassStroke, width: 1f);
+                var box = Kk.Solid(KkColors.GlassFill, 12f, stroke: KkColors.GlassStroke, strokeWidth: 1f);
                 // Box i starts at i * (46 + 8). For example, box 5 starts at 270 and ends at 316,
                 // which is exactly BoxesW.
                 Kk.Abs(box, i * (BoxW + BoxGap), 0f, BoxW, 56f);
                 box.style.alignItems = Align.Center;
                 box.style.justifyContent = Justify.Center;
-                var digit = Kk.Text("", 22f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+                var digit = Kk.Text("", 22f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
                 digit.languageDirection = LanguageDirection.LTR;
                 digit.Fill();
                 box.Add(digit);
@@ -177,29 +177,29 @@ namespace Fenverel.Shell.Onboarding
             _form.Add(_boxes);
             _form.Add(KkUi.Gap(0f, 12f));
 
-            _problem = Kk.Text("", 12f, KkFont.Medium, KkColors.CoralLight, TextAnchor.MiddleRight);
+            _problem = Kk.Text("", 12f, KkFont.BodyMedium, KkColors.CoralLight, TextAnchor.MiddleRight);
             _problem.style.marginBottom = 6f;
             Kk.Show(_problem, false);
             _form.Add(_problem);
 
             var linkRow = KkUi.Row(0f, Align.Center);
-            var editNumber = Kk.Text(T(_email != null ? "link1123.edit_email" : "onboarding.otp.edit_number"), 13f, KkFont.SemiBold, KkColors.CoralLight, TextAnchor.MiddleCenter);
+            var editNumber = Kk.Text(T(_email != null ? "link1123.edit_email" : "onboarding.otp.edit_number"), 13f, KkFont.BodySemiBold, KkColors.CoralLight, TextAnchor.MiddleCenter);
             editNumber.style.height = 24f;
-            editNumber.Tap(Back, Cue.NavBack);
+            editNumber.Tap(Back, Cue.UiBack);
             linkRow.Add(editNumber);
             linkRow.Add(KkUi.Gap(16f, 0f));
-            _countdown = Kk.Text("", 12f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            _countdown = Kk.Text("", 12f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             linkRow.Add(_countdown);
-            _resend = Kk.Text(T("onboarding.otp.resend"), 12f, KkFont.SemiBold, KkColors.Gold300, TextAnchor.MiddleCenter);
+            _resend = Kk.Text(T("onboarding.otp.resend"), 12f, KkFont.BodySemiBold, KkColors.Gold300, TextAnchor.MiddleCenter);
             _resend.style.height = 24f;
-            _resend.Tap(Resend, Cue.Select);
+            _resend.Tap(Resend, Cue.CardSelect);
             Kk.Show(_resend, false);
             linkRow.Add(_resend);
             _form.Add(linkRow);
             _form.Add(KkUi.Gap(0f, 12f));
 
             // Starts disabled; PaintBoxes switches it to Primary once CanConfirm holds.
-            _confirm = Cta(T("onboarding.otp.confirm"), Confirm, FormW, ButtonStyle.Disabled);
+            _confirm = Cta(T("onboarding.otp.confirm"), Confirm, FormW, ButtonStyle.Secondary);
             _form.Add(_confirm);
             Root.Add(_form);
 
@@ -217,8 +217,8 @@ namespace Fenverel.Shell.Onboarding
             Tween.Custom(disc, -25f, 0f, 0.7f, (e, a) => e.style.rotate = new Rotate(new Angle(a, AngleUnit.Degree)), Ease.OutBack, startDelay: 0.05f);
             KkMotion.Pop(_art.Q("badge"), 0.32f, 0.3f, 0.5f);
             EnterHeader(0f);
-            KkMotion.RiseChildren(_form, 0.08f, travel: 12f, stagger: 0.05f);
-            for (int i = 0; i < _box.Length; i++) KkMotion.Pop(_box[i], 0.20f + 0.045f * i, overshoot: 0.5f, punch: 0.45f);
+            KkMotion.RiseChildren(_form, 0.08f, rise: 12f, step: 0.05f);
+            for (int i = 0; i < _box.Length; i++) KkMotion.Pop(_box[i], 0.20f + 0.045f * i, from: 0.5f, duration: 0.45f);
             // Focus waits 350 ms, which is after the box pop-ins have started, then raises the
             // keyboard.
             _input.schedule.Execute(() => _input.Focus()).StartingIn(350);
@@ -285,7 +285,7 @@ namespace Fenverel.Shell.Onboarding
             {
                 int idx = _code.Length - 1;
                 KkMotion.ScaleTo(_digit[idx], 0.6f, 1f, 0.24f, ease: Ease.OutBack);
-                Feedback.Play(Cue.Key);
+                Feedback.Play(Cue.UiTap);
             }
             // Auto-submit on the sixth digit. Confirm's _busy guard drops it if a request is still
             // running.
@@ -310,7 +310,7 @@ namespace Fenverel.Shell.Onboarding
                 // _error can colour the borders.
                 Kk.Border(_box[i], active || _error ? KkColors.Coral : KkColors.GlassStroke, active || _error ? 1.5f : 1f);
             }
-            _confirm.SetStyle(CanConfirm ? ButtonStyle.Primary : ButtonStyle.Disabled);
+            _confirm.SetStyle(CanConfirm ? ButtonStyle.Primary : ButtonStyle.Secondary);
         }
 
         async void Confirm()
@@ -332,7 +332,7 @@ namespace Fenverel.Shell.Onboarding
                 _confirm.Enabled = true;
                 if (outcome.Ok)
                 {
-                    Feedback.Play(Cue.SelectConfirm);
+                    Feedback.Play(Cue.Confirm);
                     for (int i = 0; i < _box.Length; i++)
                     {
                         Kk.Border(_box[i], KkColors.StateSuccess, 1.5f);
@@ -352,10 +352,10 @@ namespace Fenverel.Shell.Onboarding
                 {
                     _error = true;
                     PaintBoxes();
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     KkMotion.Shake(_boxes, 6f, 3, 0.4f);
                 }
-                else Feedback.Play(Cue.Warning);
+                else Feedback.Play(Cue.Notice);
             }
             catch (Exception ex) { Debug.LogException(ex); if (!Alive) return; _busy = false; _confirm.Enabled = true; }
         }
@@ -373,9 +373,9 @@ namespace Fenverel.Shell.Onboarding
             if (!Alive) return;
             _busy = false;
             _confirm.Enabled = true;
-            if (outcome == LinkOutcome.Ok)
+            if (outcome == LinkOutcome.Linked)
             {
-                Feedback.Play(Cue.SelectConfirm);
+                Feedback.Play(Cue.Confirm);
                 for (int i = 0; i < _box.Length; i++)
                 {
                     Kk.Border(_box[i], KkColors.StateSuccess, 1.5f);
@@ -388,17 +388,17 @@ namespace Fenverel.Shell.Onboarding
             }
             // ProblemKey picks the message from the outcome and whether this is the email or the
             // phone variant.
-            _problem.text = T(AccountLink.ProblemKey(outcome, _email != null ? AuthMethod.EmailOtp : AuthMethod.PhoneOtp));
+            _problem.text = T(AccountLink.ProblemKey(outcome, _email != null ? AuthMethod.Email : AuthMethod.Phone));
             Kk.Show(_problem, true);
             KkMotion.Enter(_problem, rise: 6f, duration: 0.24f);
             if (outcome == LinkOutcome.InvalidCode)
             {
                 _error = true;
                 PaintBoxes();
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 KkMotion.Shake(_boxes, 6f, 3, 0.4f);
             }
-            else Feedback.Play(Cue.Warning);
+            else Feedback.Play(Cue.Notice);
         }
 
         async void Resend()
@@ -425,7 +425,7 @@ namespace Fenverel.Shell.Onboarding
                 _secondsLeft = 60f;
                 PaintBoxes();
                 PaintCountdown();
-                Feedback.Play(Cue.OverlayOpen);
+                Feedback.Play(Cue.PanelOpen);
             }
             catch (Exception ex) { Debug.LogException(ex); }
         }

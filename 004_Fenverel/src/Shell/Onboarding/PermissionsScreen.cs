@@ -11,7 +11,6 @@ using System;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Platform;
 using Fenverel.Core.UI;
-using Fenverel.Domain.Onboarding;
 using PrimeTween;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -54,7 +53,7 @@ namespace Fenverel.Shell.Onboarding
             _buttons = KkUi.Row(0, Align.Center);
             KkUi.PlaceLeft(_buttons, 296, 318);
             _buttons.Add(new KkButton(T("onboarding.permissions.later"), Finish,
-                                      ButtonStyle.Secondary, 120, 40, 14, 13, KkFont.Semibold, Cue.Tap));
+                                      ButtonStyle.Secondary, 120, 40, 14, 13, KkFont.BodySemiBold, Cue.UiTap));
             _buttons.Add(KkUi.Gap(12, 0));
             _continue = Cta(T("onboarding.continue"), Finish, 120);
             _buttons.Add(_continue);
@@ -96,23 +95,23 @@ namespace Fenverel.Shell.Onboarding
                 // Ghost means already granted; Busy stops a second request while one is still
                 // running.
                 if (located.Style == ButtonStyle.Ghost || Fenverel.Prayer.PrayerLocation.Busy) return;
-                if (denied) { Router.Open(new Fenverel.Prayer.PrayerCitySheet()); return; }
+                if (denied) { Router.Open(new Fenverel.Prayer.PrayerCitySheet(null)); return; }
                 var result = await Fenverel.Prayer.PrayerLocation.Request();
                 // The await can finish after the screen is gone; Alive keeps the handler from
                 // touching detached elements.
                 if (!Alive) return;
-                if (result == Fenverel.Prayer.PrayerLocationResult.Granted) {
+                if (result == Fenverel.Prayer.PrayerLocationResult.Found) {
                     located.SetStyle(ButtonStyle.Ghost);
                     located.SetText(T("onboarding.permissions.allowed"));
                     KkMotion.ScaleTo(card.Q("disc"), 1.25f, 1, .36f, 0, Ease.OutBack);
-                    Feedback.Play(Cue.Success);
+                    Feedback.Play(Cue.Confirm);
                 } else {
                     denied = true;
                     located.SetText(T("permissions_r28.pick_city"));
                     KkMotion.Shake(located, 6, 3, .36f);
-                    Feedback.Play(Cue.Denied);
+                    Feedback.Play(Cue.Blocked);
                 }
-            }, had ? ButtonStyle.Ghost : ButtonStyle.Primary, 120, 40, ThreeCardGap, 13, KkFont.Semibold, Cue.Tap);
+            }, had ? ButtonStyle.Ghost : ButtonStyle.Primary, 120, 40, ThreeCardGap, 13, KkFont.BodySemiBold, Cue.UiTap);
             // The auto top margin pushes the button to the bottom of the column, so buttons line
             // up across cards with bodies of different length.
             located.style.marginTop = StyleKeyword.Auto;
@@ -161,9 +160,9 @@ namespace Fenverel.Shell.Onboarding
             disc.name = "disc";
             card.Add(disc);
             card.Add(KkUi.Gap(0, 8));
-            card.Add(Kk.Text(T(titleKey), 20, KkFont.Semibold));
+            card.Add(Kk.Text(T(titleKey), 20, KkFont.BodySemiBold));
             card.Add(KkUi.Gap(0, 8));
-            var body = Kk.Text(T(bodyKey), 14, KkFont.Medium, KkColors.TextSecondary,
+            var body = Kk.Text(T(bodyKey), 14, KkFont.BodyMedium, KkColors.TextSecondary,
                                TextAnchor.UpperRight, wrap: true);
             body.style.width = 286;
             card.Add(body);
@@ -180,15 +179,15 @@ namespace Fenverel.Shell.Onboarding
                         allow.SetStyle(ButtonStyle.Ghost);
                         allow.SetText(T("onboarding.permissions.allowed"));
                         KkMotion.ScaleTo(disc, 1.25f, 1, .36f, 0, Ease.OutBack);
-                        Feedback.Play(Cue.Success);
+                        Feedback.Play(Cue.Confirm);
                     } else {
                         denied = true;
                         allow.SetText(T("onboarding.permissions.open_settings"));
                         KkMotion.Shake(allow, 6, 3, .36f);
-                        Feedback.Play(Cue.Denied);
+                        Feedback.Play(Cue.Blocked);
                     }
                 });
-            }, ButtonStyle.Primary, 120, 40, 14, 13, KkFont.Semibold, Cue.Tap);
+            }, ButtonStyle.Primary, 120, 40, 14, 13, KkFont.BodySemiBold, Cue.UiTap);
             // A card whose permission is already granted starts as ghost, so taps on it do
             // nothing.
             bool already = mic ? AppPermissions.Microphone
@@ -201,7 +200,7 @@ namespace Fenverel.Shell.Onboarding
 
         /// <summary>
         /// Being async void, Ask is never awaited, and the result comes back through done. A
-        /// notification state still at Prompt after the 240 × 0.25 s = 60 s timeout is reported as
+        /// notification state still undecided after the 240 × 0.25 s = 60 s timeout is reported as
         /// not granted.
         /// </summary>
         private async void Ask(bool mic, Action<bool> done)
@@ -219,7 +218,7 @@ namespace Fenverel.Shell.Onboarding
                 return;
             }
             AppPermissions.RequestNotifications();
-            var state = PermissionState.Prompt;
+            var state = PermissionState.NotAsked;
             for (int i = 0; i < 240 && Alive; i++)
             {
                 await Awaitable.WaitForSecondsAsync(0.25f);
@@ -236,7 +235,7 @@ namespace Fenverel.Shell.Onboarding
         /// </summary>
         private void Finish()
         {
-            Feedback.Play(Cue.Success);
+            Feedback.Play(Cue.Confirm);
             if (!_returning) Fenverel.Tutorial.TutorialProgress.MarkNewPlayer();
             ShellFlow.GoHome();
         }

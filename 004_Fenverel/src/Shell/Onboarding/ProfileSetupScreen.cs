@@ -56,7 +56,7 @@ namespace Fenverel.Shell.Onboarding
 
             _picker = Kk.Box("picker");
             KkUi.Place(_picker, 60, 90, 324, 200, 844);
-            var prompt = Kk.Text(T("onboarding.profile.pick_avatar"), 13, KkFont.Semibold);
+            var prompt = Kk.Text(T("onboarding.profile.pick_avatar"), 13, KkFont.BodySemiBold);
             Kk.Abs(prompt, 0, 0, 324, 20);
             _picker.Add(prompt);
             for (int i = 0; i < FirstRow.Length; i++) AddTile(FirstRow[i], i, 0);
@@ -109,7 +109,7 @@ namespace Fenverel.Shell.Onboarding
             var p = Kk.Solid(KkColors.GlassFill, Tile / 2, KkColors.Faint(.22f), 1.5f);
             p.style.alignItems = Align.Center;
             p.style.justifyContent = Justify.Center;
-            var label = Kk.Text("+", 30, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            var label = Kk.Text("+", 30, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             p.Add(label);
             return p;
         }
@@ -120,18 +120,18 @@ namespace Fenverel.Shell.Onboarding
             var f = Kk.Box("country");
             f.style.width = w; f.style.height = 80; f.style.flexShrink = 0;
             // The constant Gap (12) is passed as this label's size.
-            var lbl = Kk.Text(T("onboarding.profile.country_label"), Gap, KkFont.Regular, KkColors.TextSecondary);
+            var lbl = Kk.Text(T("onboarding.profile.country_label"), Gap, KkFont.Body, KkColors.TextSecondary);
             Kk.Abs(lbl, 0, 0, w, 20);
             f.Add(lbl);
             var tile = Kk.Solid(KkColors.GlassFill, Gap, KkColors.GlassStroke, 1);
             Kk.Abs(tile, 0, 23, w, 44);
             // The country shows one fixed string and has no tap handler, so it cannot be changed
             // here.
-            var txt = Kk.Text(T("onboarding.profile.country_sa"), 14, KkFont.Medium);
+            var txt = Kk.Text(T("onboarding.profile.country_sa"), 14, KkFont.BodyMedium);
             Kk.Abs(txt, 14, 0, w - 28, 44);
             tile.Add(txt);
             f.Add(tile);
-            var help = Kk.Text(T("onboarding.profile.country_helper"), 10, KkFont.Semibold, KkColors.TextSecondary);
+            var help = Kk.Text(T("onboarding.profile.country_helper"), 10, KkFont.BodySemiBold, KkColors.TextSecondary);
             Kk.Abs(help, 0, 71, w, 16);
             f.Add(help);
             return f;
@@ -179,11 +179,11 @@ namespace Fenverel.Shell.Onboarding
         private void Submit()
         {
             // An invalid name plays the Portal cue and flags the input without saving.
-            if (!NameRules.IsValid(_name.Value)) { Feedback.Play(Cue.Portal); _name.SetError(true); return; }
+            if (!NameRules.IsValid(_name.Value)) { Feedback.Play(Cue.SceneWhoosh); _name.SetError(true); return; }
             var current = ProfileStore.Current;
             if (!ProfileStore.Save(new PlayerProfile(_name.Value, _avatar, current != null ? current.CountryCode : "SA"), true))
             { _name.SetError(true); return; }
-            Feedback.Play(Cue.Success);
+            Feedback.Play(Cue.Confirm);
             // Onboarding marks Session.OnboardingDone before pushing the permissions screen.
             if (_edit) Back(); else { Fenverel.Shell.Data.Session.OnboardingDone = true; Router.Push(Fenverel.App.AppRoutes.Permissions()); }
         }

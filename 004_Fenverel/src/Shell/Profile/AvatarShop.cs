@@ -119,8 +119,8 @@ namespace Fenverel.Shell.Profile
 
             // The local path charges the current _price. A failed Spend leaves ownership unchanged
             // and returns Insufficient.
-            if (!WalletStore.Spend(wallet: true, amount: _price, "purchase",
-                    nameKey: "themes.tx_buy", nameArgs: new[] { id }))
+            if (!WalletStore.Spend(gems: true, amount: _price, "purchase",
+                    titleKey: "themes.tx_buy", args: new[] { id }))
                 return AvatarBuy.Insufficient;
             Add(id);
             return AvatarBuy.Bought;

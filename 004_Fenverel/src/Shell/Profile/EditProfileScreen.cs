@@ -232,13 +232,13 @@ namespace Fenverel.Shell.Profile
             var frame = ProfileFrames.ById(_frame);
             // Renders as a subscriber here, while the small frame tiles go through FramedAvatar
             // with subscriber: false.
-            var framed = FrameTextures.Framed(frame.Id, AvatarImages.Face(_avatar, 78), 78, subscriber: true);
+            var framed = FrameTextures.Framed(frame.Id, AvatarImages.Face(_avatar, 78), 78, animate: true);
             // When FrameTextures has no art for this frame, the fallback stacks a two-colour ring,
             // a surface disc and the face.
             if (framed != null) { Kk.Abs(framed, 16.5f, -13.5f, 117, 117); _preview.Add(framed); }
             else
             {
-                var ring = new KkBox(frame.Light, frame.Dark, 45, radialSweep: false);
+                var ring = new KkBox(frame.Light, frame.Dark, 45, radial: false);
                 Kk.Abs(ring, 30, 0, 90, 90);
                 _preview.Add(ring);
                 // The avatar sits in a BgSurface disc so a transparent-backed face artwork
@@ -259,7 +259,7 @@ namespace Fenverel.Shell.Profile
             strip.style.left = 0; strip.style.right = 0; strip.style.top = 96;
             strip.style.flexDirection = FlexDirection.Row; strip.style.justifyContent = Justify.Center;
             strip.Add(badge);
-            badge.Add(Kk.Text(new FenverelConfig().HandSize.ToString(), 15, KkFont.Numeric, KkColors.TextPrimary));
+            badge.Add(Kk.Text(new Fenverel.Domain.FenverelConfig().HandSize.ToString(), 15, KkFont.Number, KkColors.TextPrimary));
             badge.Add(KkUi.Gap(4.5f));
             badge.Add(CardBackArt(ProfileCardBacks.ById(_back), 14));
             badge.Add(KkUi.Gap(9));
@@ -271,7 +271,7 @@ namespace Fenverel.Shell.Profile
             // the "players.me" text instead.
             var live = NameRules.Normalize(_name != null ? _name.Value : "");
             var name = Kk.Text(string.IsNullOrEmpty(live) ? T("players.me") : live,
-                               16, KkFont.Medium, KkColors.TextPrimary).Anchor(TextAnchor.MiddleRight);
+                               16, KkFont.BodyMedium, KkColors.TextPrimary, TextAnchor.MiddleRight);
             name.style.maxWidth = 88;
             Kk.Fit(name, 9);
             badge.Add(name);
@@ -284,8 +284,8 @@ namespace Fenverel.Shell.Profile
         /// </summary>
         static Label SectionLabel(string key, float y)
         {
-            var l = Kk.Text(Loc.Tr(key), 12, Fenverel.Core.UI.KkFont.Body, KkColors.TextSecondary)
-                      .Anchor(TextAnchor.MiddleRight);
+            var l = Kk.Text(Loc.Tr(key), 12, Fenverel.Core.UI.KkFont.Body, KkColors.TextSecondary,
+                      TextAnchor.MiddleRight);
             KkUi.Place(l, 680, y, 120, 17);
             return l;
         }
@@ -295,7 +295,7 @@ namespace Fenverel.Shell.Profile
         /// </summary>
         static Label Note(float y)
         {
-            var n = Kk.Text("", 10, KkFont.Medium, KkColors.Gold300).Anchor(TextAnchor.MiddleRight);
+            var n = Kk.Text("", 10, KkFont.BodyMedium, KkColors.Gold300, TextAnchor.MiddleRight);
             KkUi.Place(n, ColX, y, 250, 17);
             Kk.Fit(n, 7);
             return n;
@@ -386,7 +386,7 @@ namespace Fenverel.Shell.Profile
                 pill.style.height = 24; pill.style.alignItems = Align.Center;
                 pill.style.justifyContent = Justify.Center;
                 if (i > 0) pill.style.marginRight = 6;
-                var label = Kk.Text(T(Shelves[i].Item1), 10, KkFont.Medium, sel ? KkColors.TextPrimary : KkColors.TextSecondary);
+                var label = Kk.Text(T(Shelves[i].Item1), 10, KkFont.BodyMedium, sel ? KkColors.TextPrimary : KkColors.TextSecondary);
                 Kk.Fit(label, 7);
                 pill.Add(label);
                 Kk.Tap(pill, () =>
@@ -396,7 +396,7 @@ namespace Fenverel.Shell.Profile
                     _shelf = index;
                     PaintShelves();
                     PaintPhotos();
-                }, Cue.Select);
+                }, Cue.CardSelect);
                 _shelfTabs.Add(pill);
             }
         }
@@ -412,7 +412,7 @@ namespace Fenverel.Shell.Profile
             var widths = new List<float>();
             bool custom = AvatarCatalog.IsCustom(_avatar);
             VisualElement content;
-            if (_uploading) content = Kk.Text("…", 16, KkFont.SemiBold, KkColors.Gold300);
+            if (_uploading) content = Kk.Text("…", 16, KkFont.BodySemiBold, KkColors.Gold300);
             else if (custom) content = AvatarImages.Face(_avatar, 36);
             else content = KkUi.Icon("plus", 18);
             // gallery, camera and remove
@@ -449,7 +449,7 @@ namespace Fenverel.Shell.Profile
             chip.style.flexDirection = FlexDirection.Row;
             chip.style.alignItems = Align.Center; chip.style.justifyContent = Justify.Center;
             chip.Add(KkUi.Icon("gem", 9));
-            var figure = Kk.Text(AvatarShop.Price.ToString(), 8, KkFont.SemiBold, KkColors.Gold300);
+            var figure = Kk.Text(AvatarShop.Price.ToString(), 8, KkFont.BodySemiBold, KkColors.Gold300);
             figure.pickingMode = PickingMode.Ignore;
             figure.style.marginLeft = 2;
             chip.Add(figure);
@@ -483,14 +483,14 @@ namespace Fenverel.Shell.Profile
             more.name = "more-in-store";
             more.style.height = Tile;
             more.style.alignItems = Align.Center; more.style.justifyContent = Justify.Center;
-            var open = Kk.Text(T("profile.editor.more_in_store"), 10, KkFont.Medium, KkColors.CoralLight, wrap: true);
+            var open = Kk.Text(T("profile.editor.more_in_store"), 10, KkFont.BodyMedium, KkColors.CoralLight, wrap: true);
             open.style.paddingLeft = 4; open.style.paddingRight = 4;
             Kk.Fit(open, 7);
             more.Add(open);
             Kk.Tap(more, () =>
             {
                 OpenStore?.Invoke();
-            }, Cue.Tap);
+            }, Cue.UiTap);
             tiles.Add(more); widths.Add(60);
             // An unknown _frame gives −1, which becomes focus 0.
             Fill(_frameStrip, tiles, widths, Mathf.Max(0, shown.FindIndex(f => f.Id == _frame)));
@@ -560,7 +560,7 @@ namespace Fenverel.Shell.Profile
             // flex-shrink 0: the tile keeps its size and the row scrolls sideways for what does not fit.
             tile.style.flexShrink = 0;
             tile.Add(child);
-            Kk.Tap(tile, onTap, selected ? Cue.Tap : Cue.Select);
+            Kk.Tap(tile, onTap, selected ? Cue.UiTap : Cue.CardSelect);
             return tile;
         }
 
@@ -572,7 +572,7 @@ namespace Fenverel.Shell.Profile
         public static VisualElement FramedAvatar(ProfileFrame frame, string avatarId, float size)
         {
             var file = FrameTextures.Framed(frame.Id,
-                                            AvatarImages.Face(avatarId, size / 1.5f), size / 1.5f, subscriber: false);
+                                            AvatarImages.Face(avatarId, size / 1.5f), size / 1.5f, animate: false);
             if (file != null) return file;
             var fallback = new KkBox(frame.Light, frame.Dark, size / 2f);
             fallback.style.width = size; fallback.style.height = size;
@@ -607,7 +607,7 @@ namespace Fenverel.Shell.Profile
                 else if (!Subscribed)
                 {
                     _photoProblem = "SUBSCRIPTION_REQUIRED";
-                    Feedback.Play(Cue.Warn);
+                    Feedback.Play(Cue.Notice);
                     PaintNotes();
                     KkMotion.Shake(_photoNote, 4f, 3, 0.36f);
                     Vip.Upsell(Router, "avatars_frames");
@@ -621,7 +621,7 @@ namespace Fenverel.Shell.Profile
                 // Preview only: nothing is spent until the price note is tapped.
                 _buyId = id; _buyProblem = null;
                 _photoProblem = null;
-                Feedback.Play(Cue.Tap);
+                Feedback.Play(Cue.UiTap);
                 PaintNotes();
                 return;
             }
@@ -644,7 +644,7 @@ namespace Fenverel.Shell.Profile
             // AlreadyOwned counts as success and is worn just like a fresh purchase.
             if (verdict == AvatarBuy.Bought || verdict == AvatarBuy.AlreadyOwned)
             {
-                Feedback.Play(Cue.Earn);
+                Feedback.Play(Cue.Coins);
                 _buyId = null; _buyProblem = null;
                 _avatar = id;   // it is wearing it now
                 PaintPhotos(); PaintFrames(); PaintNotes(); PaintPreview();
@@ -654,7 +654,7 @@ namespace Fenverel.Shell.Profile
             _buyProblem = verdict == AvatarBuy.Offline ? "profile.editor.buy_offline"
                         : verdict == AvatarBuy.Insufficient ? "profile.editor.buy_short"
                         : "profile.editor.buy_refused";
-            Feedback.Play(Cue.Warn);
+            Feedback.Play(Cue.Notice);
             PaintNotes();
             KkMotion.Shake(_photoNote, 4f, 3, 0.36f);
         }
@@ -672,7 +672,7 @@ namespace Fenverel.Shell.Profile
             if (frame.Subscriber && id != ProfileStore.FrameId && !Subscribed)
             {
                 _frameLocked = true;
-                Feedback.Play(Cue.Warn);
+                Feedback.Play(Cue.Notice);
                 PaintNotes();
                 KkMotion.Shake(_frameNote, 4f, 3, 0.36f);
                 Vip.Upsell(Router, "avatars_frames");
@@ -732,7 +732,7 @@ namespace Fenverel.Shell.Profile
             };
             // Only a custom photo can be removed.
             if (AvatarCatalog.IsCustom(_avatar))
-                choices.Add(new ChoiceSheet.Choice(T("profile_photo.remove"), "trash", RemovePhoto, destructive: true));
+                choices.Add(new ChoiceSheet.Choice(T("profile_photo.remove"), "trash", RemovePhoto, danger: true));
             Router.Open(new ChoiceSheet(T("profile_photo.title"), null, T("link.cancel"), choices));
         }
 
@@ -754,7 +754,7 @@ namespace Fenverel.Shell.Profile
         void OwnPhotoLocked()
         {
             _photoProblem = "SUBSCRIPTION_REQUIRED";
-            Feedback.Play(Cue.Warn);
+            Feedback.Play(Cue.Notice);
             PaintNotes();
             KkMotion.Shake(_photoNote, 4f, 3, 0.36f);
             if (Session.SignedInRemote) Vip.Upsell(Router, "photo");
@@ -774,7 +774,7 @@ namespace Fenverel.Shell.Profile
             if (!Alive) return;
             if (picked.Status == PickStatus.Failed && camera)
             {
-                Feedback.Play(Cue.Warn);
+                Feedback.Play(Cue.Notice);
                 Toast(T("profile_photo.camera_failed"));
                 return;
             }
@@ -799,9 +799,9 @@ namespace Fenverel.Shell.Profile
                 _avatar = result.AvatarId;
                 var p = ProfileStore.Current;
                 if (p != null) ProfileStore.Save(new PlayerProfile(p.Name, result.AvatarId, p.CountryCode, p.FrameId, p.CardBackId));
-                Feedback.Play(Cue.Earn);
+                Feedback.Play(Cue.Coins);
             }
-            else { _photoProblem = result.Key; Feedback.Play(Cue.Warn); }
+            else { _photoProblem = result.Key; Feedback.Play(Cue.Notice); }
             PaintPhotos(); PaintFrames(); PaintNotes(); PaintPreview();
         }
 
@@ -814,7 +814,7 @@ namespace Fenverel.Shell.Profile
             if (_saving) return;
             // An invalid name never reaches the server; the error stays until the next keystroke
             // clears it.
-            if (!NameRules.IsValid(_name.Value)) { Feedback.Play(Cue.Invalid); _name.SetError(true); return; }
+            if (!NameRules.IsValid(_name.Value)) { Feedback.Play(Cue.InvalidInput); _name.SetError(true); return; }
             var current = ProfileStore.Current;
             _saving = true;
             _save.Enabled = false;
@@ -839,8 +839,8 @@ namespace Fenverel.Shell.Profile
                 if (Alive) _save.Enabled = true;
             }
             if (!Alive) return;
-            if (verdict == ProfileSave.Written) { Feedback.Play(Cue.Earn); Back(); return; }
-            Feedback.Play(Cue.Warn);
+            if (verdict == ProfileSave.Saved) { Feedback.Play(Cue.Coins); Back(); return; }
+            Feedback.Play(Cue.Notice);
             // A server rejection for renaming too soon shows the next allowed date and disables
             // the field like PaintNameLock does; without a date it falls through to the plain
             // text.
@@ -885,12 +885,12 @@ namespace Fenverel.Shell.Profile
                 // shows.
                 if (_buyId != null) { BuyPending(); }
                 else if (_photoProblem == "SUBSCRIPTION_REQUIRED")
-                { Feedback.Play(Cue.Tap); Vip.Upsell(Router, "photo"); }
+                { Feedback.Play(Cue.UiTap); Vip.Upsell(Router, "photo"); }
             });
             _frameNote.RegisterCallback<PointerUpEvent>(_ =>
             {
                 if (!_frameLocked) return;
-                Feedback.Play(Cue.Tap);
+                Feedback.Play(Cue.UiTap);
                 Vip.Upsell(Router, "avatars_frames");
             });
         }

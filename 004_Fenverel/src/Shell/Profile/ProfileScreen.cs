@@ -11,7 +11,6 @@ using System;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Content;
 using Fenverel.Core.Loc;
-using Fenverel.Core.Persistence;
 using Fenverel.Core.UI;
 using Fenverel.Shell.Data;
 using Fenverel.Social;
@@ -124,7 +123,7 @@ namespace Fenverel.Shell.Profile
             // The trailing slot fills in order: settings button, gift wall entry, a gap, then the
             // wallet pair.
             heading.Trailing.Add(new KkIconButton("settings", 18,
-                () => Router.Push(App.AppRoutes.Settings()), cue: Cue.ButtonSecondary));
+                () => Router.Push(App.AppRoutes.Settings()), cue: Cue.UiTap));
             heading.Trailing.Add(SocialRoutes.GiftWallEntry());
             heading.Trailing.Add(KkUi.Gap(8, 0));
             // Tapping the gem chip opens the diamond store; the coin chip opens the wallet.
@@ -291,9 +290,9 @@ namespace Fenverel.Shell.Profile
                 badge.Add(_frameArt);
             }
             // The badge, the name and the edit button all push the same profile setup route with
-            // fromProfile set.
-            Kk.Tap(badge, () => Router.Push(App.AppRoutes.ProfileSetup(fromProfile: true)),
-                Cue.ButtonSecondary);
+            // edit set.
+            Kk.Tap(badge, () => Router.Push(App.AppRoutes.ProfileSetup(edit: true)),
+                Cue.UiTap);
             _card.Add(badge);
 
             // Rides above the badge, like an icon installed on it.
@@ -308,12 +307,12 @@ namespace Fenverel.Shell.Profile
             _card.Add(_champion);
 
             // Empty until PaintIdentity writes the display name.
-            _name = Kk.Text("", 30, KkFont.Display, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            _name = Kk.Text("", 30, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             _name.style.width = 234;
             _name.style.height = 38;
             // Fit, never ellipsis - a name arrives from an OAuth provider.
             Kk.Fit(_name, 14);
-            Kk.Tap(_name, () => Router.Push(App.AppRoutes.ProfileSetup(fromProfile: true)), Cue.ButtonSecondary);
+            Kk.Tap(_name, () => Router.Push(App.AppRoutes.ProfileSetup(edit: true)), Cue.UiTap);
             _card.Add(_name);
 
             _card.Add(Kk.Text(T("profile.country"), 10, KkFont.Body,
@@ -339,7 +338,7 @@ namespace Fenverel.Shell.Profile
                 nudge.Add(KkUi.Gap(6, 0));
                 nudge.Add(Loc.IsRtl ? arrow : words);
                 Kk.Tap(nudge, () => Router.Push(App.AppRoutes.Settings(3)),
-                    Cue.Open);
+                    Cue.PanelOpen);
                 _card.Add(nudge);
             }
 
@@ -359,17 +358,17 @@ namespace Fenverel.Shell.Profile
             // and ends up on the right with the emotes button to its left.
             actions.style.flexDirection = FlexDirection.RowReverse;
             actions.Add(new KkButton(T("profile.edit"), () =>
-                Router.Push(App.AppRoutes.ProfileSetup(fromProfile: true)), width: 128,
-                labelSize: 13));
+                Router.Push(App.AppRoutes.ProfileSetup(edit: true)), width: 128,
+                fontSize: 13));
             // The R6203 view toggle sits behind a remote flag, on by default.
-            if (RemoteContent.Flag("emotes", def: true))
+            if (RemoteContent.Flag("emotes", fallback: true))
             {
                 actions.Add(KkUi.Gap(8, 0));
                 // OpenEmotes is a static hook set from outside; ?.Invoke makes the tap do nothing
                 // while it is unset.
                 var view = new KkButton(T("emotes.entry"), () => OpenEmotes?.Invoke(),
-                    style: ButtonStyle.Secondary, width: 98,
-                    labelSize: 13, cue: Cue.ButtonSecondary);
+                    kind: ButtonStyle.Secondary, width: 98,
+                    fontSize: 13, cue: Cue.UiTap);
                 view.name = "profile-emotes";
                 actions.Add(view);
             }
@@ -395,7 +394,7 @@ namespace Fenverel.Shell.Profile
             pill.style.height = 18;
             pill.style.justifyContent = Justify.Center;
             pill.Add(_copy);
-            Kk.Tap(pill, CopyId, Cue.ButtonSecondary);
+            Kk.Tap(pill, CopyId, Cue.UiTap);
             row.Add(pill);
             row.Add(KkUi.Gap(6, 0));
 
@@ -418,7 +417,7 @@ namespace Fenverel.Shell.Profile
         private void CopyId()
         {
             var id = ProfileStore.PublicId;
-            if (string.IsNullOrEmpty(id)) { Feedback.Play(Cue.Error); return; }
+            if (string.IsNullOrEmpty(id)) { Feedback.Play(Cue.InvalidInput); return; }
             GUIUtility.systemCopyBuffer = id;
             _copy.text = T("profile.player_id_copied");
             // Pops the pill, the label's parent, not the label itself.
@@ -448,7 +447,7 @@ namespace Fenverel.Shell.Profile
             // formatted with it.
             var caption = Kk.Text(string.IsNullOrEmpty(of) ? T("r1203.champion.badge")
                                                             : T("r1203.champion.of", of),
-                10, KkFont.Bold, ChampionLook.Rim, TextAnchor.UpperCenter, wrap: true);
+                10, KkFont.BodyBold, ChampionLook.Rim, TextAnchor.UpperCenter, wrap: true);
             caption.name = "champion-of";
             caption.style.width = 74;
             caption.style.height = 58;
@@ -496,9 +495,9 @@ namespace Fenverel.Shell.Profile
             // direction on both languages, like the XP plate.
             var meta = KkUi.Row(0, Align.Center);
             // The rank taps through to the whole ladder (R1800).
-            var title = ShellArt.TitleBadge(level.Title, 10.5f, width: 124);
+            var title = ShellArt.TitleBadge(level.Title, 10.5f, maxWidth: 124);
             // The title badge taps through to the titles route.
-            Kk.Tap(title, () => Router.Push(Progress.ProgressRoutes.Titles()), Cue.ButtonSecondary);
+            Kk.Tap(title, () => Router.Push(Progress.ProgressRoutes.Titles()), Cue.UiTap);
             meta.Add(title);
             meta.Add(KkUi.Gap(6, 0));
             _levelLabel = Kk.Text(T("profile.level", level.Level), 12, KkFont.Body,
@@ -570,7 +569,7 @@ namespace Fenverel.Shell.Profile
             _stats.Add(Stat(3, "profile.avg", "profile.avg_sub", KkColors.StateSuccess));
             // The detail behind these four figures, one tap away.
             Kk.Tap(_stats, () => Router.Push(Progress.ProgressRoutes.Stats()),
-                Cue.ButtonSecondary);
+                Cue.UiTap);
             Root.Add(_stats);
         }
 
@@ -589,10 +588,10 @@ namespace Fenverel.Shell.Profile
             cell.style.paddingTop = 8;
             cell.style.paddingBottom = 8;
             cell.style.alignItems = KkUi.End;
-            var label = Kk.Text(T(labelKey), 11, KkFont.Light, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var label = Kk.Text(T(labelKey), 11, KkFont.BodyLight, KkColors.TextSecondary, TextAnchor.MiddleRight);
             label.style.height = 16;
             cell.Add(label);
-            var value = Kk.Text("—", 22, KkFont.Bold, color, TextAnchor.MiddleRight);
+            var value = Kk.Text("—", 22, KkFont.BodyBold, color, TextAnchor.MiddleRight);
             value.style.height = 28;
             value.languageDirection = LanguageDirection.LTR;
             cell.Add(value);
@@ -653,7 +652,7 @@ namespace Fenverel.Shell.Profile
             var row = KkUi.Glass(18);
             KkUi.Place(row, 44, y, 466, 78, 844);
             var title = Kk.Text(T(titleKey), 13, KkFont.Body,
-                anchor: TextAnchor.MiddleRight);
+                align: TextAnchor.MiddleRight);
             KkUi.Place(title, 14, 10, 438, 20, 466);
             row.Add(title);
             // A named figure hangs under the title; the figure-less strip is unchanged.
@@ -668,7 +667,7 @@ namespace Fenverel.Shell.Profile
             {
                 var body = KkUi.Row(0, Align.Center);
                 KkUi.PlaceRight(body, 14, 38);
-                body.Add(Kk.Text(T(emptyKey), 12, KkFont.Light,
+                body.Add(Kk.Text(T(emptyKey), 12, KkFont.BodyLight,
                     KkColors.TextSecondary, TextAnchor.MiddleRight));
                 body.Add(KkUi.Gap(8, 0));
                 var avatar = KkUi.Icon(icon, 22);
@@ -676,7 +675,7 @@ namespace Fenverel.Shell.Profile
                 body.Add(avatar);
                 row.Add(body);
             }
-            Kk.Tap(row, onTap, Cue.ButtonSecondary);
+            Kk.Tap(row, onTap, Cue.UiTap);
             Root.Add(row);
             return row;
         }

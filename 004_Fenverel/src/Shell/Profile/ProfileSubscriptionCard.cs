@@ -62,26 +62,26 @@ namespace Fenverel.Shell.Profile
 
             // ── 区块标题：徽章 +「订阅」+ vip图标，整行靠右摆放
             var header = KkUi.Row(0f, Align.Center);
-            KkUi.PlaceRight(header, inset: 14f, top: 8f);
+            KkUi.PlaceRight(header, right: 14f, y: 8f);
             header.style.height = 22f;
             _badgeSlot = Kk.Box("badge");
             header.Add(_badgeSlot);
             header.Add(KkUi.Gap(6f));
-            header.Add(Kk.Text(Loc.Tr("report23.sub.title"), 14f, KkFont.Bold, KkColors.TextPrimary, anchor: TextAnchor.MiddleRight));
+            header.Add(Kk.Text(Loc.Tr("report23.sub.title"), 14f, KkFont.BodyBold, KkColors.TextPrimary, align: TextAnchor.MiddleRight));
             header.Add(KkUi.Gap(6f));
             header.Add(VipLook.Crown(20f));
             Add(header);
 
-            _line = Kk.Text("", 10.5f, KkFont.Medium, KkColors.TextSecondary, anchor: TextAnchor.MiddleRight);
+            _line = Kk.Text("", 10.5f, KkFont.BodyMedium, KkColors.TextSecondary, align: TextAnchor.MiddleRight);
             KkUi.Place(_line, 300f, 34f, 152f, 20f, Width);
             Kk.Fit(_line, 7f);
             Add(_line);
 
-            _big = Kk.Text("", 24f, KkFont.UrbanistBlack, KkColors.Gold300, anchor: TextAnchor.MiddleCenter);
+            _big = Kk.Text("", 24f, KkFont.UrbanistBlack, KkColors.Gold300, align: TextAnchor.MiddleCenter);
             KkUi.Place(_big, 184f, 6f, 112f, 34f, Width);
             Kk.Fit(_big, 11f);
             Add(_big);
-            _tag = Kk.Text("", 9.5f, KkFont.Medium, KkColors.Coral, anchor: TextAnchor.MiddleCenter);
+            _tag = Kk.Text("", 9.5f, KkFont.BodyMedium, KkColors.Coral, align: TextAnchor.MiddleCenter);
             KkUi.Place(_tag, 172f, 40f, 136f, 16f, Width);
             Kk.Fit(_tag, 6.5f);
             Add(_tag);
@@ -92,18 +92,18 @@ namespace Fenverel.Shell.Profile
             var calendar = KkUi.Icon("calendar", 15f);
             KkUi.Place(calendar, 151f, 2.5f, 15f, 15f, 166f);
             _dateRow.Add(calendar);
-            _date = Kk.Text("", 9.5f, KkFont.Medium, KkColors.TextPrimary, anchor: TextAnchor.MiddleRight);
+            _date = Kk.Text("", 9.5f, KkFont.BodyMedium, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
             KkUi.Place(_date, 0f, 0f, 146f, 20f, 166f);
             Kk.Fit(_date, 6.5f);
             _dateRow.Add(_date);
             Add(_dateRow);
 
-            _note = Kk.Text(Loc.Tr("report23.sub.auto_note"), 8.5f, KkFont.Regular, KkColors.TextSecondary, TextAnchor.UpperRight, true);
+            _note = Kk.Text(Loc.Tr("report23.sub.auto_note"), 8.5f, KkFont.Body, KkColors.TextSecondary, TextAnchor.UpperRight, true);
             KkUi.Place(_note, 14f, 30f, 166f, 26f, Width);
             Kk.Fit(_note, 6f);
             Add(_note);
 
-            _action = new KkButton(Loc.Tr("report23.sub.plans"), Open, ButtonStyle.Glass, 128f, 36f, 12f, 12.5f, KkFont.Bold);
+            _action = new KkButton(Loc.Tr("report23.sub.plans"), Open, ButtonStyle.Secondary, 128f, 36f, 12f, 12.5f, KkFont.BodyBold);
             KkUi.Place(_action, 14f, 14f, 128f, 36f, Width);
             Add(_action);
 

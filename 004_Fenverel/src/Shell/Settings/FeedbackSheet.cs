@@ -68,7 +68,7 @@ namespace Fenverel.Shell.Settings
 
             var title = Kk.Text(Loc.Tr("feedback.title"), 19, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             Kk.Abs(title, 20, 12, W - 40, 28); Kk.Fit(title, 11); panel.Add(title);
-            var sub = Kk.Text(Loc.Tr("feedback.sub"), 11, KkFont.Caption, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            var sub = Kk.Text(Loc.Tr("feedback.sub"), 11, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             Kk.Abs(sub, 20, 40, W - 40, 18); Kk.Fit(sub, 8); panel.Add(sub);
 
             var kind = new KkSegmented(new[] { Loc.Tr("feedback.idea"), Loc.Tr("feedback.problem"), Loc.Tr("feedback.other") },
@@ -101,9 +101,9 @@ namespace Fenverel.Shell.Settings
             float bw = 150, gap = 12, by = 246;
             float x0 = 54;
             _send = new KkButton(Loc.Tr("feedback.send"), Send,
-                fontSize: 14, font: KkFont.Label, cue: Cue.CtaTap);
+                fontSize: 14, font: KkFont.Body, cue: Cue.UiTap);
             var cancel = new KkButton(Loc.Tr("link.cancel"), () => Close(),
-                ButtonStyle.Ghost, fontSize: 14, font: KkFont.Body, cue: Cue.Back);
+                ButtonStyle.Ghost, fontSize: 14, font: KkFont.Body, cue: Cue.UiBack);
             // Send sits at x0 + bw + gap = 216 and cancel at 54, both given to Kk.Dx before
             // placement.
             Kk.Abs(_send, Kk.Dx(x0 + bw + gap, bw, W), by, bw, 40); Kk.Abs(cancel, Kk.Dx(x0, bw, W), by, bw, 40);
@@ -117,7 +117,7 @@ namespace Fenverel.Shell.Settings
         private void Problem(string key)
         {
             _problem.text = Loc.Tr(key); Kk.Show(_problem, true);
-            KkMotion.Shake(_problem); Feedback.Play(Cue.NoticeDismissWarning);
+            KkMotion.Shake(_problem); Feedback.Play(Cue.Notice);
         }
 
         private async void Send()
@@ -144,10 +144,10 @@ namespace Fenverel.Shell.Settings
                                  : Application.platform == RuntimePlatform.Android ? "android" : "other",
                 });
             }
-            catch (Exception e) { Debug.LogException(e); r = new ApiResult(ApiFailure.Network, 0); }
+            catch (Exception e) { Debug.LogException(e); r = new ApiResult(ApiFailure.Offline, 0); }
             // The button is re-enabled before branching, so the user can retry after any failure.
             _busy = false; _send.Enabled = true;
-            if (r.Ok) { Feedback.Play(Cue.CtaTap); Close(); _toast?.Invoke(Loc.Tr("feedback.sent")); }
+            if (r.Ok) { Feedback.Play(Cue.UiTap); Close(); _toast?.Invoke(Loc.Tr("feedback.sent")); }
             else
             {
                 Debug.LogWarning("[Feedback] → " + r.Status + " " + r.Key);

@@ -75,7 +75,7 @@ namespace Fenverel.Shell.Settings
                 disc.Add(KkUi.Icon("social_" + key, 22));    // vendored brand mark, centered on its brand color
                 string target = url;                         // one closure per icon — never share the loop variable
                 // Each disc opens its own captured URL through the system browser.
-                Kk.Tap(disc, () => Application.OpenURL(target), Cue.ToggleOff);
+                Kk.Tap(disc, () => Application.OpenURL(target), Cue.UiToggle);
                 row.Add(disc);
             }
             return row;

@@ -62,11 +62,11 @@ namespace Fenverel.Shell.Settings
             void Draw()
             {
                 c.Clear();
-                var title = Kk.Text(Loc.Tr("link.title"), 15f, KkFont.Bold, null, TextAnchor.MiddleRight);
+                var title = Kk.Text(Loc.Tr("link.title"), 15f, KkFont.BodyBold, null, TextAnchor.MiddleRight);
                 title.style.height = 24f;
                 c.Add(title);
                 var linked = AccountLink.LinkedCount > 0;
-                var sub = Kk.Text(Loc.Tr(linked ? "link.linked_note" : "link.sub"), 11f, KkFont.Regular,
+                var sub = Kk.Text(Loc.Tr(linked ? "link.linked_note" : "link.sub"), 11f, KkFont.Body,
                                   linked ? KkColors.StateSuccess : KkColors.Gold300,
                                   TextAnchor.UpperRight, wrap: true);
                 sub.style.width = RowW; sub.style.marginBottom = 8f;
@@ -85,17 +85,17 @@ namespace Fenverel.Shell.Settings
                 if (secondary.Count == 0) return;
 
                 // The disclosure caret between the methods above and the rows below.
-                var more = KkUi.Row(spacing: 0f, Align.Center);
+                var more = KkUi.Row(gap: 0f, Align.Center);
                 more.name = "link-more"; more.style.height = 30f; more.style.marginTop = 4f;
                 // Pins the caret row to the reading-start side: FlexEnd in right-to-left locales,
                 // FlexStart otherwise.
                 more.style.alignSelf = Loc.IsRtl ? Align.FlexEnd : Align.FlexStart;
                 more.Add(KkUi.Caret(_othersOpen, KkColors.TextSecondary, 6f));
                 more.Add(KkUi.Gap(6f, 0f));
-                more.Add(Kk.Text(Loc.Tr("link1123.more"), 11f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight));
+                more.Add(Kk.Text(Loc.Tr("link1123.more"), 11f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
                 // The flag is static, so an opened caret stays open for any later Section built in
                 // the same session.
-                Kk.Tap(more, () => { _othersOpen = !_othersOpen; Draw(); }, Cue.Toggle);
+                Kk.Tap(more, () => { _othersOpen = !_othersOpen; Draw(); }, Cue.UiToggle);
                 c.Add(more);
                 if (!_othersOpen) return;
 
@@ -195,18 +195,18 @@ namespace Fenverel.Shell.Settings
             // the trailing end.
             if (linked)
             {
-                row.Add(new KkButton(Loc.Tr("link1123.change"), () => Change(kind, router, toast), ButtonStyle.Secondary, 64f, 30f, 14f, 12f, KkFont.Medium, Cue.Tap));
+                row.Add(new KkButton(Loc.Tr("link1123.change"), () => Change(kind, router, toast), ButtonStyle.Secondary, 64f, 30f, 14f, 12f, KkFont.BodyMedium, Cue.UiTap));
                 row.Add(KkUi.Gap(8f, 0f));
-                var tick = Kk.Text(Loc.Tr("link.linked"), 12f, KkFont.Bold, KkColors.StateSuccess, TextAnchor.MiddleCenter);
+                var tick = Kk.Text(Loc.Tr("link.linked"), 12f, KkFont.BodyBold, KkColors.StateSuccess, TextAnchor.MiddleCenter);
                 tick.style.width = 56f; tick.style.height = 22f; Kk.Fit(tick, 8f);
                 row.Add(tick);
             }
-            else row.Add(new KkButton(Loc.Tr("link.link"), () => Start(kind, false, router, toast), ButtonStyle.Primary, 74f, 32f, 16f, 13f, KkFont.Bold, Cue.Tap));
+            else row.Add(new KkButton(Loc.Tr("link.link"), () => Start(kind, false, router, toast), ButtonStyle.Primary, 74f, 32f, 16f, 13f, KkFont.BodyBold, Cue.UiTap));
             row.Add(KkUi.Gap(10f, 0f));
             var detail = Detail(kind);
             if (detail != null)
             {
-                var d = Kk.Text(detail, 12f, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleRight);
+                var d = Kk.Text(detail, 12f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
                 // Forced left-to-right so phone numbers, emails and handles keep their character
                 // order in right-to-left locales.
                 d.languageDirection = LanguageDirection.Ltr;
@@ -214,7 +214,7 @@ namespace Fenverel.Shell.Settings
                 Kk.Fit(d, 8f);
                 row.Add(d);
             }
-            var name = Kk.Text(Name(kind), 14f, KkFont.Medium, null, TextAnchor.MiddleRight);
+            var name = Kk.Text(Name(kind), 14f, KkFont.BodyMedium, null, TextAnchor.MiddleRight);
             // The name grows into the space left after the button, the detail and the icon, and
             // shrinks first when space runs out.
             name.style.flexGrow = 1f; name.style.flexShrink = 1f; name.style.height = 22f;
@@ -275,7 +275,7 @@ namespace Fenverel.Shell.Settings
             // deny cue and the last-method toast.
             if (AccountLink.LinkedCount <= 1)
             {
-                Feedback.Play(Cue.Deny);
+                Feedback.Play(Cue.Blocked);
                 toast?.Invoke(Loc.Tr("link1123.problem.last"));
                 return;
             }
@@ -296,14 +296,14 @@ namespace Fenverel.Shell.Settings
             try
             {
                 var outcome = await AccountLink.Unlink(kind);
-                if (outcome == LinkOutcome.Success)
+                if (outcome == LinkOutcome.Linked)
                 {
-                    Feedback.Play(Cue.Claim);
+                    Feedback.Play(Cue.Reward);
                     toast?.Invoke(Loc.Tr("link1123.unlinked", Name(kind)));
                 }
                 else
                 {
-                    Feedback.Play(Cue.Deny);
+                    Feedback.Play(Cue.Blocked);
                     // Failures pass AuthMethod.Guest as the method when looking up the problem
                     // text.
                     toast?.Invoke(Loc.Tr(AccountLink.ProblemKey(outcome, AuthMethod.Guest)));
@@ -373,16 +373,16 @@ namespace Fenverel.Shell.Settings
         {
             // A cancelled link returns here with no sound and no toast.
             if (outcome == LinkOutcome.Cancelled) return;
-            if (outcome == LinkOutcome.Success)
+            if (outcome == LinkOutcome.Linked)
             {
-                Feedback.Play(Cue.Claim);
+                Feedback.Play(Cue.Reward);
                 // On success, TakeJustLinked is called after the claim cue and before the done
                 // toast.
                 AccountLink.TakeJustLinked();
                 toast?.Invoke(Loc.Tr("link.done"));
                 return;
             }
-            Feedback.Play(Cue.Deny);
+            Feedback.Play(Cue.Blocked);
             // The problem text key depends on both the outcome and the method that was attempted.
             toast?.Invoke(Loc.Tr(AccountLink.ProblemKey(outcome, method)));
         }

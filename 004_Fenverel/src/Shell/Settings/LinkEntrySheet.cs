@@ -80,11 +80,11 @@ namespace Fenverel.Shell.Settings
             // pad with a 15-character cap; both fields start in the valid state.
             _input = _email
                 ? new KkTextInput(Loc.Tr("link1123.email_label"), Loc.Tr("link1123.email_helper"),
-                      "name@example.com", W - 60f, valid: true, maxLength: 190,
-                      keyboardType: TouchScreenKeyboardType.EmailAddress)
+                      "name@example.com", W - 60f, ltrInput: true, maxLength: 190,
+                      keyboard: TouchScreenKeyboardType.EmailAddress)
                 : new KkTextInput(Loc.Tr("onboarding.login.phone_label"), Loc.Tr("onboarding.login.phone_helper"),
-                      Loc.Tr("onboarding.login.phone_placeholder"), W - 60f, valid: true, maxLength: 15,
-                      keyboardType: TouchScreenKeyboardType.PhonePad);
+                      Loc.Tr("onboarding.login.phone_placeholder"), W - 60f, ltrInput: true, maxLength: 15,
+                      keyboard: TouchScreenKeyboardType.PhonePad);
             // Any edit clears the error left by a failed Send, so a stale message never sits over
             // corrected input.
             _input.Changed += () => _input.SetError(false);
@@ -94,10 +94,10 @@ namespace Fenverel.Shell.Settings
 
             float w = (150f);
             float bx = 34f;
-            _send = new KkButton(Loc.Tr("link.send_code"), Send, ButtonStyle.Filled, w, 40f, font: KkFont.BodyB,
-                audioCue: Cue.Tap);
-            var cancel = new KkButton(Loc.Tr("link.cancel"), () => Close(), ButtonStyle.Ghost, w, 40f, font: KkFont.BodyM,
-                audioCue: Cue.Back);
+            _send = new KkButton(Loc.Tr("link.send_code"), Send, ButtonStyle.Primary, w, 40f, font: KkFont.BodyBold,
+                cue: Cue.UiTap);
+            var cancel = new KkButton(Loc.Tr("link.cancel"), () => Close(), ButtonStyle.Ghost, w, 40f, font: KkFont.BodyMedium,
+                cue: Cue.UiBack);
             Kk.Abs(_send, Kk.Dx(bx + w + 12f, w, W), 180f, w, 40f);
             Kk.Abs(cancel, Kk.Dx(bx, w, W), 180f, w, 40f);
             box.Add(_send);
@@ -119,12 +119,12 @@ namespace Fenverel.Shell.Settings
             if (_email)
             {
                 email = EmailRules.Normalize(_input.Value);
-                if (email == null) { Feedback.Play(Cue.Error); _input.SetError(true, Loc.Tr("link1123.email_invalid")); return; }
+                if (email == null) { Feedback.Play(Cue.InvalidInput); _input.SetError(true, Loc.Tr("link1123.email_invalid")); return; }
             }
             else
             {
                 phone = PhoneNumber.TryParse(_input.Value);
-                if (phone == null) { Feedback.Play(Cue.Error); _input.SetError(true, Loc.Tr("onboarding.login.phone_invalid")); return; }
+                if (phone == null) { Feedback.Play(Cue.InvalidInput); _input.SetError(true, Loc.Tr("onboarding.login.phone_invalid")); return; }
             }
 
             _busy = true;
@@ -140,7 +140,7 @@ namespace Fenverel.Shell.Settings
                 // from LoginScreen.PhoneProblemKey in both email and phone mode.
                 if (failure != AuthFailure.None)
                 {
-                    Feedback.Play(Cue.Failure);
+                    Feedback.Play(Cue.InvalidInput);
                     _input.SetError(true, Loc.Tr(LoginScreen.PhoneProblemKey(failure)));
                     return;
                 }
@@ -148,8 +148,8 @@ namespace Fenverel.Shell.Settings
                 var router = Router;
                 Close();
                 router?.Push(_email
-                    ? OtpScreen.ForEmail(email, signIn: !_signIn, replace: _replace)
-                    : new OtpScreen(phone.Digits, fromLogin: true, replace: _replace));
+                    ? OtpScreen.ForEmail(email, link: !_signIn, replace: _replace)
+                    : new OtpScreen(phone.Digits, link: true, replace: _replace));
             }
             catch (Exception e) { Debug.LogException(e); _busy = false; _send.Enabled = true; }
         }

@@ -114,7 +114,7 @@ namespace Fenverel.Shell.Settings
             {
                 // A null list means the request failed, and an empty one means the user has no
                 // messages yet.
-                var empty = Kk.Text(T(list == null ? "social.unreachable" : "support.mine_empty"), 13f, KkFont.SemiBold, KkColors.TextSecondary, TextAnchor.MiddleCenter, richText: true);
+                var empty = Kk.Text(T(list == null ? "social.unreachable" : "support.mine_empty"), 13f, KkFont.BodySemiBold, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
                 empty.style.marginTop = 110f;
                 empty.style.alignSelf = Align.Stretch;
                 _content.Add(empty);
@@ -131,7 +131,7 @@ namespace Fenverel.Shell.Settings
                 card.style.paddingBottom = 8f;
                 var head = KkUi.Row(0f, Align.Center);
                 KkUi.FigmaRow(head);
-                head.Add(Kk.Text(Fenverel.Shell.Profile.EditProfileScreen.NameDate(m.At), 10f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight));
+                head.Add(Kk.Text(Fenverel.Shell.Profile.EditProfileScreen.NameDate(m.At), 10f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
                 // This spacer grows to fill the row, which pushes the kind pill to the far end
                 // away from the date.
                 var spring = new VisualElement();
@@ -144,11 +144,11 @@ namespace Fenverel.Shell.Settings
                 pill.style.paddingRight = 8f;
                 pill.style.height = 20f;
                 pill.style.justifyContent = Justify.Center;
-                pill.Add(Kk.Text(m.Label, 10f, KkFont.SemiBold, KkColors.TextPrimary, TextAnchor.MiddleCenter));
+                pill.Add(Kk.Text(m.Label, 10f, KkFont.BodySemiBold, KkColors.TextPrimary, TextAnchor.MiddleCenter));
                 head.Add(pill);
                 card.Add(head);
                 // For right-to-left languages the text is anchored to the right.
-                var msg = Kk.Text(m.Text, 12f, KkFont.Medium, KkColors.TextPrimary, Loc.IsRtl ? TextAnchor.UpperRight : TextAnchor.UpperLeft, richText: true);
+                var msg = Kk.Text(m.Text, 12f, KkFont.BodyMedium, KkColors.TextPrimary, Loc.IsRtl ? TextAnchor.UpperRight : TextAnchor.UpperLeft, wrap: true);
                 msg.style.marginTop = 6f;
                 msg.style.alignSelf = Align.Stretch;
                 card.Add(msg);
@@ -159,14 +159,14 @@ namespace Fenverel.Shell.Settings
                 reply.style.paddingRight = 10f;
                 reply.style.paddingTop = 6f;
                 reply.style.paddingBottom = 6f;
-                var h2 = Kk.Text(T(m.Reply != null ? "support.reply_from" : "support.waiting"), 10f, KkFont.SemiBold, m.Reply != null ? KkColors.StateSuccess : KkColors.TextSecondary, Loc.IsRtl ? TextAnchor.UpperRight : TextAnchor.UpperLeft);
+                var h2 = Kk.Text(T(m.Reply != null ? "support.reply_from" : "support.waiting"), 10f, KkFont.BodySemiBold, m.Reply != null ? KkColors.StateSuccess : KkColors.TextSecondary, Loc.IsRtl ? TextAnchor.UpperRight : TextAnchor.UpperLeft);
                 h2.style.alignSelf = Align.Stretch;
                 reply.Add(h2);
                 // The reply body is added only when a reply exists; otherwise the box holds just
                 // the waiting heading.
                 if (m.Reply != null)
                 {
-                    var body = Kk.Text(m.Reply, 12f, KkFont.Medium, KkColors.TextPrimary, Loc.IsRtl ? TextAnchor.UpperRight : TextAnchor.UpperLeft, richText: true);
+                    var body = Kk.Text(m.Reply, 12f, KkFont.BodyMedium, KkColors.TextPrimary, Loc.IsRtl ? TextAnchor.UpperRight : TextAnchor.UpperLeft, wrap: true);
                     body.style.marginTop = 3f;
                     body.style.alignSelf = Align.Stretch;
                     reply.Add(body);

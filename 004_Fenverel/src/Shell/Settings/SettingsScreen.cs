@@ -173,7 +173,7 @@ namespace Fenverel.Shell.Settings
 
                 row.Add(line);
                 // Every row, including the three that push other screens, goes through Select.
-                Kk.Tap(row, () => Select(index), Cue.Tab);
+                Kk.Tap(row, () => Select(index), Cue.UiToggle);
                 _navRows[i] = row; _navLabels[i] = label;
                 _navList.Add(row);
             }
@@ -365,7 +365,7 @@ namespace Fenverel.Shell.Settings
         {
             // Headings localize their key here, whereas Row takes strings that are already
             // translated.
-            var l = Kk.Text(Loc.Tr(key), 20f, KkFont.Arabic, color);
+            var l = Kk.Text(Loc.Tr(key), 20f, KkFont.Body, color);
             l.style.height = 30f;   // Figma title box: 30 div
             l.style.flexShrink = 0f;
             l.style.marginBottom = 5f;
@@ -390,9 +390,9 @@ namespace Fenverel.Shell.Settings
             row.Add(KkUi.Gap(12f));
             var col = KkUi.Column(Align.FlexEnd);
             col.style.flexGrow = 1f; col.style.flexShrink = 1f;
-            var titleLabel = Kk.Text(title, 13f, KkFont.Arabic);
+            var titleLabel = Kk.Text(title, 13f, KkFont.Body);
             col.Add(titleLabel);
-            if (sub != null) col.Add(Kk.Text(sub, 10f, KkFont.Arabic, KkColors.TextSecondary));
+            if (sub != null) col.Add(Kk.Text(sub, 10f, KkFont.Body, KkColors.TextSecondary));
             row.Add(col);
             // Dim sets each child's opacity rather than the row's, so a later Dim(row, false)
             // restores every child to full.
@@ -421,7 +421,7 @@ namespace Fenverel.Shell.Settings
                 // Turning sound off disables and dims the volume row; turning it on plays a tap
                 // cue, after Sound has already been set true.
                 AppSettings.Sound = on; effects.Enabled = on; Dim(effectsRow, !on)
-                ; if (on) Feedback.Play(Cue.Tap); }),
+                ; if (on) Feedback.Play(Cue.UiTap); }),
                 T("settings.game_sounds"), T("settings.game_sounds_sub")));
             // Initial Enabled and dim follow the stored setting, so the slider row matches its
             // switch when built.
@@ -444,7 +444,7 @@ namespace Fenverel.Shell.Settings
 
             content.Add(Row(new KkSwitch(AppSettings.Haptics, on =>
             {
-                AppSettings.Haptics = on; if (on) Feedback.Play(Cue.Tap); }), T("settings.haptics")));
+                AppSettings.Haptics = on; if (on) Feedback.Play(Cue.UiTap); }), T("settings.haptics")));
 
             content.Add(Heading("settings.play"));
             // The segment index is stored directly as HandStyle, so the three labels' order must
@@ -466,7 +466,7 @@ namespace Fenverel.Shell.Settings
             // The whole row is the tap target; there is no picker, and a tap flips to the other
             // language.
             var langRow = Row(lang, T("settings.language"));
-            Kk.Tap(langRow, SwitchLanguage, Cue.Tab);
+            Kk.Tap(langRow, SwitchLanguage, Cue.UiToggle);
             content.Add(langRow);
 
             return box;
@@ -486,7 +486,7 @@ namespace Fenverel.Shell.Settings
         {
             var box = PanelBox(true, out var content);
             var name = KkUi.Row(0f);
-            name.Add(Kk.Text(ProfileStore.DisplayName, 20f, KkFont.Arabic));
+            name.Add(Kk.Text(ProfileStore.DisplayName, 20f, KkFont.Body));
             name.Add(KkUi.Gap(10f));
             name.Add(AvatarImages.Face(ProfileStore.AvatarId, 44f));   // the player's chosen face
             name.style.height = 48f;   // Figma title box: 48 div
@@ -508,14 +508,14 @@ namespace Fenverel.Shell.Settings
                 content.Add(KkUi.Gap(0, 14));
             }
             content.Add(new KkButton(T("settings.account_profile"), () => Router.Push(AppRoutes.Profile()),
-                ButtonStyle.Ghost, w: 260, h: 44));
+                ButtonStyle.Ghost, width: 260, height: 44));
 
             // Sign-out confirms in place: the button gives way to a confirm row.
             content.Add(KkUi.Gap(0, 10));
             // Declared first because signOut's handler captures it before it is assigned below; it
             // is set before the page can be tapped.
             Action ask = null;
-            var signOut = new KkButton(T("settings.sign_out"), () => ask(), ButtonStyle.Secondary, w: 260, h: 44);
+            var signOut = new KkButton(T("settings.sign_out"), () => ask(), ButtonStyle.Secondary, width: 260, height: 44);
             var confirm = KkUi.Column(Align.FlexEnd); Kk.Show(confirm, false);
             var lbl = Kk.Text(T("settings.sign_out_confirm"), 12f, KkFont.Body, KkColors.TextPrimary, TextAnchor.UpperRight, wrap: true);
             lbl.style.width = 380; confirm.Add(lbl);
@@ -523,7 +523,7 @@ namespace Fenverel.Shell.Settings
             var yesno = KkUi.Row(0f);
             KkButton yes = null;
             // Cancel hides the confirm row and brings the sign-out button back with a pop.
-            yesno.Add(new KkButton(T("settings.g5.cancel"), () => { Kk.Show(confirm, false); Kk.Show(signOut, true); KkMotion.Pop(signOut, 0f, .92f, .26f); }, ButtonStyle.Secondary, 120, 44, 14f, 13f, KkFont.Arabic, Cue.Back));
+            yesno.Add(new KkButton(T("settings.g5.cancel"), () => { Kk.Show(confirm, false); Kk.Show(signOut, true); KkMotion.Pop(signOut, 0f, .92f, .26f); }, ButtonStyle.Secondary, 120, 44, 14f, 13f, KkFont.Body, Cue.UiBack));
             yesno.Add(KkUi.Gap(10f));
             yes = new KkButton(T("settings.sign_out"), async () =>
             {
@@ -534,7 +534,7 @@ namespace Fenverel.Shell.Settings
                 catch (Exception e) { Debug.LogException(e); }
                 // Only the scene flow takes over from here.
                 ShellFlow.SignedOut();
-            }, w: 160, h: 44); yesno.Add(yes);
+            }, width: 160, height: 44); yesno.Add(yes);
             confirm.Add(yesno);
             ask = () => { Kk.Show(signOut, false); Kk.Show(confirm, true); KkMotion.Enter(confirm, 0f, 8f, .24f); };
             content.Add(signOut); content.Add(confirm);
@@ -598,8 +598,8 @@ namespace Fenverel.Shell.Settings
                                               : "privacy1123.saved")); return; }
             // On failure the switch is set back to the value AccountLink now holds for whichever
             // preference was sent.
-            sw.Apply(online.HasValue ? AccountLink.AppearOnline : AccountLink.MarketingEmails, notify: true);
-            Feedback.Play(Cue.Error);
+            sw.Apply(online.HasValue ? AccountLink.AppearOnline : AccountLink.MarketingEmails, animate: true);
+            Feedback.Play(Cue.InvalidInput);
             Toast(T("social.unreachable"));
         }
 
@@ -628,13 +628,13 @@ namespace Fenverel.Shell.Settings
             if (follow != null)
             {
                 c.Add(KkUi.Gap(0, 10));
-                c.Add(Kk.Text(T("follow.title"), 13f, KkFont.Arabic, KkColors.TextSecondary,
+                c.Add(Kk.Text(T("follow.title"), 13f, KkFont.Body, KkColors.TextSecondary,
                               TextAnchor.MiddleCenter));
                 c.Add(KkUi.Gap(0, 6));
                 c.Add(follow);
             }
             c.Add(KkUi.Gap(0, 6));
-            c.Add(Kk.Text(T("settings.g7.copyright"), 10f, KkFont.Arabic, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+            c.Add(Kk.Text(T("settings.g7.copyright"), 10f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleCenter));
             return box;
         }
 
@@ -649,7 +649,7 @@ namespace Fenverel.Shell.Settings
             row.style.width = 508;
             row.Add(KkUi.Gap(10f));
             row.Add(KkUi.Icon(icon, 18f));
-            Kk.Tap(row, onTap, Cue.Tab);
+            Kk.Tap(row, onTap, Cue.UiToggle);
             return row;
         }
 
@@ -662,7 +662,7 @@ namespace Fenverel.Shell.Settings
             badge.style.width = badge.style.height = 36f;
             badge.style.alignItems = Align.Center; badge.style.justifyContent = Justify.Center;
             badge.Add(KkUi.Icon("trash", 18f));
-            head.Add(Kk.Text(T("settings.g5.title"), 20f, KkFont.Arabic, KkColors.StateDanger));
+            head.Add(Kk.Text(T("settings.g5.title"), 20f, KkFont.Body, KkColors.StateDanger));
             head.Add(KkUi.Gap(10f)); head.Add(badge);
             content.Add(head);
 
@@ -674,12 +674,12 @@ namespace Fenverel.Shell.Settings
                 p.style.marginTop = 5f;
                 p.Add(Kk.Text(T("settings.g5." + line), 12f, KkFont.Body));
                 p.Add(KkUi.Gap(8f));
-                p.Add(Kk.Text("×", 14f, KkFont.Display, KkColors.StateDanger));
+                p.Add(Kk.Text("×", 14f, KkFont.Title, KkColors.StateDanger));
                 content.Add(p);
             }
 
             content.Add(KkUi.Gap(0, 6));
-            var field = new KkTextInput(T("settings.g5.confirm_label"), "", "", w: 320);
+            var field = new KkTextInput(T("settings.g5.confirm_label"), "", "", width: 320);
             content.Add(field);
 
             var row = KkUi.Row(0f);
@@ -697,16 +697,16 @@ namespace Fenverel.Shell.Settings
                 // The account is gone — over every account-aware screen, back to the splash.
                 if (ok) { Router.Reset(AppRoutes.Splash()); return; }
                 delete.Enabled = true;
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 Toast(T("settings.g5.failed"));
-            }, ButtonStyle.Danger, w: 120, h: 40);
+            }, ButtonStyle.Danger, width: 120, height: 40);
             // Starts disabled; only the Changed handler enables it, once the field holds the
             // confirmation word.
             delete.Enabled = false;
             row.Add(delete);
             row.Add(KkUi.Gap(10f));
             // Cancel goes through Select, so it rebuilds the g1 page and glides the pill to Sound.
-            row.Add(new KkButton(T("settings.g5.cancel"), () => Select(Sound), ButtonStyle.Ghost, 120, 40, 14f, 13f, KkFont.Arabic, Cue.Back));
+            row.Add(new KkButton(T("settings.g5.cancel"), () => Select(Sound), ButtonStyle.Ghost, 120, 40, 14f, 13f, KkFont.Body, Cue.UiBack));
             content.Add(row);
 
             field.Changed += () =>

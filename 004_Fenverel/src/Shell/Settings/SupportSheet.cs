@@ -78,7 +78,7 @@ namespace Fenverel.Shell.Settings
             var main = 194f;
             // Shadow first so it lands BEHIND the panel (added later).
             Panel.Add(Kk.Shadow(main, 12f, W, H, 24f, 10f, 0.6f, 0));
-            var panel = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, radius: 22f, shadow: 90f, shadowUp: false)
+            var panel = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, radius: 22f, angleDegrees: 90f, radial: false)
                 .Stroke(KkColors.GlassStroke, 1f).Highlight(KkColors.Faint(0.12f));
             Kk.Abs(panel, main, 12f, W, H);
             // Position picking lets the panel itself take pointer events, so taps inside it hit
@@ -86,19 +86,19 @@ namespace Fenverel.Shell.Settings
             panel.pickingMode = PickingMode.Position;
             Panel.Add(panel);
 
-            var title = Kk.Text(Loc.Tr("support.title"), 19, KkFont.Black, KkColors.TextPrimary, anchor: TextAnchor.MiddleCenter);
+            var title = Kk.Text(Loc.Tr("support.title"), 19, KkFont.BodyBlack, KkColors.TextPrimary, align: TextAnchor.MiddleCenter);
             Kk.Abs(title, 20, 10, 416, 28);
             Kk.Fit(title, 11);
             panel.Add(title);
 
-            var mine = Kk.Text(Loc.Tr("support.mine"), 11, KkFont.Bold, KkColors.Gold300, anchor: TextAnchor.MiddleCenter);
+            var mine = Kk.Text(Loc.Tr("support.mine"), 11, KkFont.BodyBold, KkColors.Gold300, align: TextAnchor.MiddleCenter);
             Kk.Abs(mine, Kk.Dx(14, 80, W), 14, 80, 22);
             // The router is copied before Close() and the push goes through that copy after
             // closing; router?. skips the push when there is no router.
-            Kk.Tap(mine, () => { var router = Router; Close(); router?.Push(new MySupportScreen()); }, Cue.TabSwitch);
+            Kk.Tap(mine, () => { var router = Router; Close(); router?.Push(new MySupportScreen()); }, Cue.UiToggle);
             panel.Add(mine);
 
-            var pick = Kk.Text(Loc.Tr("support.pick"), 11, KkFont.Medium, KkColors.TextSecondary, anchor: TextAnchor.MiddleCenter);
+            var pick = Kk.Text(Loc.Tr("support.pick"), 11, KkFont.BodyMedium, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
             Kk.Abs(pick, 20, 38, 416, 18);
             Kk.Fit(pick, 8);
             panel.Add(pick);
@@ -120,7 +120,7 @@ namespace Fenverel.Shell.Settings
                 chip.style.paddingLeft = 12; chip.style.paddingRight = 12;
                 chip.style.marginLeft = 3; chip.style.marginRight = 3; chip.style.marginBottom = 6;
                 chip.style.justifyContent = Justify.Center;
-                var csub = Kk.Text(Loc.Tr("support.topic." + Topics[i]), 12, KkFont.Bold, KkColors.TextPrimary, anchor: TextAnchor.MiddleCenter);
+                var csub = Kk.Text(Loc.Tr("support.topic." + Topics[i]), 12, KkFont.BodyBold, KkColors.TextPrimary, align: TextAnchor.MiddleCenter);
                 chip.Add(csub);
                 // Each chip passes its own index, so tapping the third chip calls Pick(2) and
                 // later sends Topics[2], "vip".
@@ -137,7 +137,7 @@ namespace Fenverel.Shell.Settings
             var well = Kk.Solid(KkColors.GlassFill, 14, KkColors.GlassStroke, 1f);
             Kk.Abs(well, 24, 140, 408, 100);
             Kk.Fill(_text);
-            KkTextInput.StyleInput(_text, 14, isSecret: false);
+            KkTextInput.StyleInput(_text, 14, ltr: false);
             // The inner input element is looked up by its USS class. If the query finds nothing,
             // the alignment and padding tweaks are skipped and the field keeps its default
             // styling.
@@ -158,7 +158,7 @@ namespace Fenverel.Shell.Settings
             panel.Add(well);
 
             // The label starts empty and hidden; Problem fills in its text and shows it.
-            _problem = Kk.Text("", 11, KkFont.Bold, KkColors.CoralLight, anchor: TextAnchor.MiddleCenter);
+            _problem = Kk.Text("", 11, KkFont.BodyBold, KkColors.CoralLight, align: TextAnchor.MiddleCenter);
             Kk.Abs(_problem, 20, 244, 416, 18);
             Kk.Show(_problem, false);
             panel.Add(_problem);
@@ -166,9 +166,9 @@ namespace Fenverel.Shell.Settings
             // Cancel is placed at bx = 62, and Send at 62 + 160 + 12 = 234, one button width plus
             // the gap further along. Both positions go through Kk.Dx with the panel width.
             const float bw = 160f, gap = 12f, bx = 62f;
-            _send = new KkButton(Loc.Tr("support.send"), Send, ButtonStyle.Primary, bw, 40f, font: KkFont.ExtraBold,
-                cue: Cue.UiPrimaryTap);
-            var cancel = new KkButton(Loc.Tr("link.cancel"), () => Close(), ButtonStyle.Subtle, bw, 40f, cue: Cue.UiBack);
+            _send = new KkButton(Loc.Tr("support.send"), Send, ButtonStyle.Primary, bw, 40f, font: KkFont.BodyHeavy,
+                cue: Cue.UiTap);
+            var cancel = new KkButton(Loc.Tr("link.cancel"), () => Close(), ButtonStyle.Ghost, bw, 40f, cue: Cue.UiBack);
             Kk.Abs(_send, Kk.Dx(bx + bw + gap, bw, W), 266, bw, 40f);
             Kk.Abs(cancel, Kk.Dx(bx, bw, W), 266, bw, 40f);
             panel.Add(_send);
@@ -203,8 +203,8 @@ namespace Fenverel.Shell.Settings
         {
             _problem.text = Loc.Tr(key);
             Kk.Show(_problem, true);
-            KkMotion.Shake(_problem, 4f, cycles: 3);
-            Feedback.Play(Cue.SheetWarn);
+            KkMotion.Shake(_problem, 4f, times: 3);
+            Feedback.Play(Cue.Notice);
         }
 
         async void Send()
@@ -237,14 +237,14 @@ namespace Fenverel.Shell.Settings
                                  : Application.platform == RuntimePlatform.Android ? "android" : "other"
                 }, default);
             }
-            catch (Exception e) { Debug.LogException(e); result = new ApiResult(ApiFailure.Network, 0, null, null); }
+            catch (Exception e) { Debug.LogException(e); result = new ApiResult(ApiFailure.Offline, 0, null, null); }
 
             // This runs after both paths, because a thrown exception is logged and turned into a
             // Network failure result, so the button is always enabled again.
             _busy = false; _send.Enabled = true;
             if (result.Ok)
             {
-                Feedback.Play(Cue.UiPrimaryTap);
+                Feedback.Play(Cue.UiTap);
                 Close();
                 // The toast is raised after Close, so it is shown after the sheet is closed.
                 _toast?.Invoke(Loc.Tr("support.sent"));

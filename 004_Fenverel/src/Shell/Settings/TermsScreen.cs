@@ -50,16 +50,16 @@ namespace Fenverel.Shell.Settings
             // The content is cleared first, so switching tabs replaces the text instead of adding
             // to it.
             pad.Clear();
-            pad.Add(Kk.Text(T("settings.g3.updated"), 10, KkFont.Bold, KkColors.TextSecondary, anchor: TextAnchor.MiddleRight));
+            pad.Add(Kk.Text(T("settings.g3.updated"), 10, KkFont.BodyBold, KkColors.TextSecondary, align: TextAnchor.MiddleRight));
             // Tab 0 builds the sections with suffixes 1, 2 and 3, and any other tab builds only
             // section 3. Each section is a heading key "settings.g3.h"+i followed by a wrapped
             // paragraph key "settings.g3.p"+i.
             foreach (int i in tab == 0 ? new[] { 1, 2, 3 } : new[] { 3 })
             {
-                var h = Kk.Text(T("settings.g3.h" + i), 13, KkFont.Bold, anchor: TextAnchor.MiddleRight);
+                var h = Kk.Text(T("settings.g3.h" + i), 13, KkFont.BodyBold, align: TextAnchor.MiddleRight);
                 h.style.marginTop = 10;
                 pad.Add(h);
-                var p = Kk.Text(T("settings.g3.p" + i), 14, KkFont.Regular, KkColors.TextSecondary, anchor: TextAnchor.UpperRight, wrap: true);
+                var p = Kk.Text(T("settings.g3.p" + i), 14, KkFont.Body, KkColors.TextSecondary, align: TextAnchor.UpperRight, wrap: true);
                 p.style.marginTop = 6;
                 pad.Add(p);
             }

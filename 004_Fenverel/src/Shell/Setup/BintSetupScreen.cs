@@ -98,7 +98,7 @@ namespace Fenverel.Shell.Setup
             Kk.Show(_seatsRow, BintQuickSeats.ShowPicker(_offline));
 
             _card.Add(KkUi.Gap(0, 14));
-            _start = new KkButton(T("quick.search"), Search, width: 220, height: 48, fontSize: 16, icon: 17)
+            _start = new KkButton(T("quick.search"), Search, width: 220, height: 48, radius: 16, fontSize: 17)
             {
                 style = { alignSelf = Align.Center },
                 name = "start"
@@ -112,7 +112,7 @@ namespace Fenverel.Shell.Setup
 
         Label Caption(string key)
         {
-            var t = Kk.Text(T(key), 13, KkFont.Heading, align: TextAnchor.MiddleRight);
+            var t = Kk.Text(T(key), 13, KkFont.Title, align: TextAnchor.MiddleRight);
             t.style.height = 20;
             t.style.marginBottom = 6;
             return t;
@@ -161,7 +161,7 @@ namespace Fenverel.Shell.Setup
         void Search() => QuickSearch.Go(
             Router, _start, Toast,
             game: "bint",
-            mode: TableMode.Casual,
+            mode: TableMode.Solo,
             seats: BintQuickSeats.Resolve(Connectivity.IsOffline, BintQuickSeats.Options(offline: true)[_seats.Selected]),
             level: _level.Selected);
     }

@@ -265,7 +265,7 @@ namespace Fenverel.Shell.Setup {
             row.style.justifyContent = Justify.SpaceBetween;
             row.style.alignItems = Align.Center;
             row.Add(control);
-            var label = Fenverel.Core.UI.Kk.Text(T(labelKey), 13f, KkFont.Inter, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var label = Fenverel.Core.UI.Kk.Text(T(labelKey), 13f, KkFont.Number, KkColors.TextPrimary, TextAnchor.MiddleRight);
             label.style.width = LabelW;
             label.Fit(8f);
             row.Add(label);
@@ -636,7 +636,7 @@ namespace Fenverel.Shell.Setup {
             title.style.width = widthText;
             title.Fit(14f);
             text.Add(title);
-            var sub = Fenverel.Core.UI.Kk.Text(T(pairs ? "setupx.pairs_sub" : "setupx.solo_sub"), 11.5f, KkFont.Inter, KkColors.TextSecondary, TextAnchor.MiddleRight); sub.style.width = widthText; sub.style.height = 17f; sub.Fit(8f);
+            var sub = Fenverel.Core.UI.Kk.Text(T(pairs ? "setupx.pairs_sub" : "setupx.solo_sub"), 11.5f, KkFont.Number, KkColors.TextSecondary, TextAnchor.MiddleRight); sub.style.width = widthText; sub.style.height = 17f; sub.Fit(8f);
             text.Add(sub);
             text.Add(KkUi.Gap(0f, 8f));
             var meta = KkUi.Row(0f, Align.Center); meta.style.justifyContent = Justify.FlexEnd; meta.style.width = widthText;
@@ -670,7 +670,7 @@ namespace Fenverel.Shell.Setup {
             column.Add(KkUi.Gap(0f, 3f));
             var name = Fenverel.Core.UI.Kk.Text(T(Levels[level]), 15f, KkFont.Schluber, Color.white, TextAnchor.MiddleCenter); name.style.height = 20f;
             column.Add(name);
-            var hint = Fenverel.Core.UI.Kk.Text(T(LevelHints[level]), 9.5f, KkFont.Inter, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            var hint = Fenverel.Core.UI.Kk.Text(T(LevelHints[level]), 9.5f, KkFont.Number, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             // The hint gets 5 of padding on each side.
             hint.style.width = w - 10f; hint.style.height = 13f; hint.Fit(7f);
             column.Add(hint);
@@ -726,7 +726,7 @@ namespace Fenverel.Shell.Setup {
             tag.style.paddingLeft = tag.style.paddingRight = 8f;
             tag.style.justifyContent = Justify.Center;
             tag.style.flexShrink = 0f;
-            tag.Add(Fenverel.Core.UI.Kk.Text(text, 10f, KkFont.Inter, KkColors.Gold300, TextAnchor.MiddleCenter));
+            tag.Add(Fenverel.Core.UI.Kk.Text(text, 10f, KkFont.Number, KkColors.Gold300, TextAnchor.MiddleCenter));
             return tag;
         }
 
@@ -873,7 +873,7 @@ namespace Fenverel.Shell.Setup {
             _designRoot.Add(_tableHost);
 
             // Starts empty; RefreshTable writes it.
-            _tableCaption = Fenverel.Core.UI.Kk.Text("", 12f, KkFont.Inter, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            _tableCaption = Fenverel.Core.UI.Kk.Text("", 12f, KkFont.Number, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             KkUi.Place(_tableCaption, BTableX, 336f, BTableW, 18f, 844f);
             _designRoot.Add(_tableCaption);
             // Called after both the table host and the caption exist, so the preview and caption
@@ -950,7 +950,7 @@ namespace Fenverel.Shell.Setup {
             var name = Fenverel.Core.UI.Kk.Text(T(pairs ? "pairs.mode_pairs" : "pairs.mode_solo"), 16f, KkFont.Schluber, Color.white, TextAnchor.MiddleRight);
             name.style.height = 21f;
             text.Add(name);
-            var sub = Fenverel.Core.UI.Kk.Text(pairs ? T("setupx.players_pairs") : T("setupx.players", FixedSoloSeats), 10f, KkFont.Inter, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var sub = Fenverel.Core.UI.Kk.Text(pairs ? T("setupx.players_pairs") : T("setupx.players", FixedSoloSeats), 10f, KkFont.Number, KkColors.TextSecondary, TextAnchor.MiddleRight);
             sub.style.height = 14f;
             sub.style.maxWidth = w - 70f;
             sub.Fit(7f);
@@ -989,7 +989,7 @@ namespace Fenverel.Shell.Setup {
             var text = KkUi.Column(Align.FlexEnd);
             var name = Fenverel.Core.UI.Kk.Text(T(Levels[level]), 14f, KkFont.Schluber, Color.white, TextAnchor.MiddleRight); name.style.height = 19f;
             text.Add(name);
-            var hint = Fenverel.Core.UI.Kk.Text(T(LevelHints[level]), 9f, KkFont.Inter, KkColors.TextSecondary, TextAnchor.MiddleRight); hint.style.height = 13f;
+            var hint = Fenverel.Core.UI.Kk.Text(T(LevelHints[level]), 9f, KkFont.Number, KkColors.TextSecondary, TextAnchor.MiddleRight); hint.style.height = 13f;
             // The hint keeps 50 of the width free for the chip and gap.
             hint.style.maxWidth = w - 50f; hint.Fit(6f);
             text.Add(hint);
@@ -1030,7 +1030,7 @@ namespace Fenverel.Shell.Setup {
                 var number = Fenverel.Core.UI.Kk.Text(seats.ToString(System.Globalization.CultureInfo.InvariantCulture), 24f, KkFont.Nunito,
                     KkColors.Gold300, TextAnchor.MiddleCenter); number.languageDirection = LanguageDirection.LTR; number.style.height = 28f;
                 column.Add(number);
-                var text = Fenverel.Core.UI.Kk.Text(T(seats == FixedSoloSeats ? "setupx.teams_2" : "setupx.teams_3"), 10f, KkFont.Inter,
+                var text = Fenverel.Core.UI.Kk.Text(T(seats == FixedSoloSeats ? "setupx.teams_2" : "setupx.teams_3"), 10f, KkFont.Number,
                     KkColors.TextSecondary, TextAnchor.MiddleCenter); text.style.height = 14f;
                 column.Add(text);
             }

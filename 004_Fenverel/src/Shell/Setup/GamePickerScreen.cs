@@ -81,11 +81,11 @@ namespace Fenverel.Shell.Setup
             else if (bint) Kk.Border(card, KkColors.WithAlpha(BintPalette.Accent, 0.35f), 1f);
 
             // The player count first, in the card's top-right corner.
-            var players = Kk.Text(T(playersKey), 10.5f, KkFont.Semibold, bint ? BintPalette.AccentLight : KkColors.TextSecondary, TextAnchor.MiddleCenter, false);
+            var players = Kk.Text(T(playersKey), 10.5f, KkFont.BodySemiBold, bint ? BintPalette.AccentLight : KkColors.TextSecondary, TextAnchor.MiddleCenter, false);
             KkUi.PlaceRight(players, 14f, 10f);
             card.Add(players);
 
-            var mark = KkUi.Disc(64f, !bint, Kk.Text(glyph, 22f, KkFont.Bold, KkColors.TextPrimary));
+            var mark = KkUi.Disc(64f, !bint, Kk.Text(glyph, 22f, KkFont.BodyBold, KkColors.TextPrimary));
             if (bint) { mark.style.backgroundColor = BintPalette.Deep; Kk.Border(mark, BintPalette.Accent, 1.5f); }
             // Centres the 64-wide disc within the card: (300 - 64) / 2 = 118.
             KkUi.Place(mark, (CardW - 64f) / 2f, 18f, 64f, 64f, CardW);
@@ -93,18 +93,18 @@ namespace Fenverel.Shell.Setup
 
             // Title in its own place and the description right under it, rather
             // than the description wrapping into the title's line.
-            var title = Kk.Text(T(titleKey), 24f, KkFont.Heavy, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
+            var title = Kk.Text(T(titleKey), 24f, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             KkUi.Place(title, 16f, 94f, CardW - 32f, 34f, CardW);
             Kk.Fit(title, 12f);
             card.Add(title);
 
-            var sub = Kk.Text(T(subKey), 12.5f, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
+            var sub = Kk.Text(T(subKey), 12.5f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
             KkUi.Place(sub, 22f, 132f, CardW - 44f, 40f, CardW);
             Kk.Fit(sub, 9f);
             card.Add(sub);
 
             var play = new KkButton(T("bint.picker.play"), onTap,
-                bint ? ButtonStyle.Gold : ButtonStyle.Primary, 150f, 40f, 14f, 15f, KkFont.Bold);
+                bint ? ButtonStyle.Gold : ButtonStyle.Primary, 150f, 40f, 14f, 15f, KkFont.BodyBold);
             KkUi.Place(play, (CardW - 150f) / 2f, 184f, 150f, 40f, CardW);
             card.Add(play);
 
@@ -112,19 +112,19 @@ namespace Fenverel.Shell.Setup
             // descriptions above don't reach it.
             if (onRules != null)
             {
-                var rules = Kk.Text(T("bint.picker.rules"), 12f, KkFont.Semibold, bint ? BintPalette.AccentLight : KkColors.Gold300, TextAnchor.MiddleCenter, false);
+                var rules = Kk.Text(T("bint.picker.rules"), 12f, KkFont.BodySemiBold, bint ? BintPalette.AccentLight : KkColors.Gold300, TextAnchor.MiddleCenter, false);
                 KkUi.Place(rules, CardW * 0.1f, 233f, CardW * 0.8f, 18f, CardW);
                 // Lets the plain text label take pointer input, so the tap handler attached below
                 // can fire on it.
                 rules.pickingMode = PickingMode.Position;
-                Kk.Tap(rules, () => onRules(), Core.Audio.Cue.Tick);
+                Kk.Tap(rules, () => onRules(), Core.Audio.Cue.UiToggle);
                 card.Add(rules);
             }
 
             // The badge sits top-left, across from the player count in the top-right corner.
             if (last)
             {
-                var badge = Kk.Text(T("bint.picker.last"), 10f, KkFont.Semibold, KkColors.Gold500, TextAnchor.MiddleCenter, false);
+                var badge = Kk.Text(T("bint.picker.last"), 10f, KkFont.BodySemiBold, KkColors.Gold500, TextAnchor.MiddleCenter, false);
                 KkUi.PlaceLeft(badge, 14f, 10f);
                 card.Add(badge);
             }

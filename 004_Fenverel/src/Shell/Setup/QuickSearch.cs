@@ -189,7 +189,7 @@ namespace Fenverel.Shell.Setup
                     PlayOffline(router, game, mode, seats, rounds, level, "r42net.offline_vs_computer");
                     return;
                 }
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 // For UNAUTHORIZED the toast is skipped when SessionExpiry shows its own prompt.
                 if (error == "UNAUTHORIZED" && SessionExpiry.ShowIfNeeded())
                     return;
@@ -265,7 +265,7 @@ namespace Fenverel.Shell.Setup
                 router.Pop();
                 if (LiveSeatPost.Silent(error))
                     return;
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 KkScreen top = router.Top;
                 if (top != null)
                     KkToast.Show(top.Root, Problem(error), 330f);

@@ -35,12 +35,12 @@ namespace Fenverel.Social.Emotes
             foreach (var (caption, row) in shelves)
             {
                 var label = Kk.Text(T(caption), 14f, KkFont.NunitoSans, KkColors.Gold300, TextAnchor.MiddleRight);
-                Place(label, 44f, rowY, 756f, 20f);
+                KkUi.Place(label, 44f, rowY, 756f, 20f);
                 Root.Add(label);
                 var faces = Row(0f, Align.Center);
                 // In right-to-left languages the faces run from the right.
                 faces.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
-                Place(faces, 44f, rowY + 22f, 756f, 56f);
+                KkUi.Place(faces, 44f, rowY + 22f, 756f, 56f);
                 foreach (var id in row)
                 {
                     var face = Avatar(AvatarCatalog.Texture(id), 54f);
@@ -96,7 +96,7 @@ namespace Fenverel.Social.Emotes
                 // the 75-wide frame in its 84-wide cell.
                 var col = i / 9; var r = i % 9;
                 var x = 44f + r * 84f + 84f / 2f - 75f / 2f;
-                Place(framed, x, 64f + col * 98f, 75f, 75f);
+                KkUi.Place(framed, x, 64f + col * 98f, 75f, 75f);
                 Root.Add(framed);
             }
         }

@@ -64,18 +64,18 @@ namespace Fenverel.Social.Emotes
             stage.style.alignItems = Align.Center;
             stage.style.justifyContent = Justify.Center;
 
-            _now = Kk.Text("", 54f, KkFont.Arabic, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            _now = Kk.Text("", 54f, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             _now.style.width = 560f;
             _now.style.height = 100f;
             Kk.Fit(_now);
             stage.Add(_now);
 
-            _count = Kk.Text("", 14f, KkFont.Latin, KkColors.Gold300, TextAnchor.MiddleCenter);
+            _count = Kk.Text("", 14f, KkFont.Number, KkColors.Gold300, TextAnchor.MiddleCenter);
             _count.languageDirection = UnityEngine.UIElements.LanguageDirection.LTR;
             stage.Add(_count);
             Root.Add(stage);
 
-            var note = Kk.Text(T("emotes.voice_tour_note"), 13f, KkFont.Latin, KkColors.TextSecondary, TextAnchor.MiddleCenter);
+            var note = Kk.Text(T("emotes.voice_tour_note"), 13f, KkFont.Number, KkColors.TextSecondary, TextAnchor.MiddleCenter);
             KkUi.Place(note, 122f, 320f, 600f, 30f);
             Root.Add(note);
 

@@ -69,8 +69,8 @@ namespace Fenverel.Social.Emotes
             card.Add(KkUi.Gap(0, 12));
 
             var cancel = new KkButton(Loc.Tr("themes.cancel"), () => Close(), ButtonStyle.Ghost, 146, 40, 14, 13,
-                KkFont.RajdhaniMedium, Cue.Back);
-            _ok = new KkButton(Loc.Tr("emotes.confirm"), Confirm, ButtonStyle.Mint, 146, 40, 14, 13,
+                KkFont.RajdhaniMedium, Cue.UiBack);
+            _ok = new KkButton(Loc.Tr("emotes.confirm"), Confirm, ButtonStyle.Success, 146, 40, 14, 13,
                 KkFont.RajdhaniMedium);
             _ok.name = "emote-buy-confirm";
             card.Add(ThemeUi.Pair(cancel, _ok, 8));

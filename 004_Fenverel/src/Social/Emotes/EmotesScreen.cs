@@ -113,12 +113,12 @@ namespace Fenverel.Social.Emotes
             _coins = new KkCurrencyChip(false);
             // The starting count appears without animation; later wallet changes animate through
             // OnWallet.
-            _coins.Set(WalletStore.Coins, animate: false);
+            _coins.Set(WalletStore.Coins, roll: false);
             header.Trailing.Add(_coins);
             header.Trailing.Add(KkUi.Gap(8, 0));
             // Saving is explicit here; leaving with unsaved edits saves through OnDispose instead.
             KkButton save = new KkButton(T("emotes.save"), Save, ButtonStyle.Primary,
-                76, 34, 12, 13, KkFont.Display, Cue.TapSoft);
+                76, 34, 12, 13, KkFont.Title, Cue.UiTap);
             save.name = "emotes-save";
             header.Trailing.Add(save);
 
@@ -147,7 +147,7 @@ namespace Fenverel.Social.Emotes
             Root.Add(_action);
 
             // The slots row: one caption, six tiles.
-            Label slotsCaption = Kk.Text(T("emotes.mine", 6), 13, KkFont.Display,
+            Label slotsCaption = Kk.Text(T("emotes.mine", 6), 13, KkFont.Title,
                 KkColors.TextPrimary, align: TextAnchor.MiddleRight);
             KkUi.Place(slotsCaption, SideX, 258, SideW, 20, 844f);
             Root.Add(slotsCaption);
@@ -164,7 +164,7 @@ namespace Fenverel.Social.Emotes
             motionRow.style.flexDirection = FlexDirection.RowReverse;
             motionRow.style.alignItems = Align.Center;
             motionRow.style.justifyContent = Justify.SpaceBetween;
-            motionRow.Add(Kk.Text(T("emotes.show_motion"), 13, KkFont.Display,
+            motionRow.Add(Kk.Text(T("emotes.show_motion"), 13, KkFont.Title,
                 KkColors.TextPrimary, align: TextAnchor.MiddleRight));
             // A toggle marks the loadout dirty and rebuilds the preview without voice, because a
             // bubble takes its motion flag only when it is created.
@@ -214,8 +214,8 @@ namespace Fenverel.Social.Emotes
         public override void OnEnter()
         {
             EnterHeader(delay: 0);
-            KkMotion.Pop(_stage, delay: 0.05f, from: 0.9f, scale: 0.40f);
-            KkMotion.StaggerChildren(_grid, delay: 0.02f, rise: 6);
+            KkMotion.Pop(_stage, delay: 0.05f, from: 0.9f, duration: 0.40f);
+            KkMotion.StaggerChildren(_grid, startDelay: 0.02f, rise: 6);
             // The first preview is silent when the buy sheet is set to open automatically.
             Preview(voice: !_devBuy);
             // Delayed 60 ms so it runs after the freshly built grid has been laid out.
@@ -258,7 +258,7 @@ namespace Fenverel.Social.Emotes
         private void OnWallet()
         {
             if (!Alive) return;
-            _coins.Set(WalletStore.Coins, animate: true);
+            _coins.Set(WalletStore.Coins, roll: true);
         }
 
         // ---------------------------------------------------------------- paint
@@ -288,7 +288,7 @@ namespace Fenverel.Social.Emotes
                 foreach (EmoteDef e in EmoteDef.All) if (e.Game == game) items.Add(e);
                 if (items.Count == 0) continue;
 
-                Label strap = Kk.Text(T(EmoteDef.GameKey(game)), 12, KkFont.Display, KkColors.Gold300,
+                Label strap = Kk.Text(T(EmoteDef.GameKey(game)), 12, KkFont.Title, KkColors.Gold300,
                     align: TextAnchor.MiddleRight);
                 strap.style.height = 22;
                 strap.style.marginTop = 4;
@@ -392,7 +392,7 @@ namespace Fenverel.Social.Emotes
                 tile.Add(check);
             }
 
-            Label label = Kk.Text(T(e.LabelKey), 10, KkFont.Display, KkColors.TextPrimary,
+            Label label = Kk.Text(T(e.LabelKey), 10, KkFont.Title, KkColors.TextPrimary,
                 align: TextAnchor.MiddleCenter);
             label.style.width = 80;
             label.style.height = 28;
@@ -413,7 +413,7 @@ namespace Fenverel.Social.Emotes
             if (EmoteStore.Owns(e.Id))
             {
                 Label label = Kk.Text(Loc.Tr(e.Free ? "emotes.free" : "emotes.owned"), 10,
-                    KkFont.Display, KkColors.StateSuccess, align: TextAnchor.MiddleCenter);
+                    KkFont.Title, KkColors.StateSuccess, align: TextAnchor.MiddleCenter);
                 label.style.height = ArrowW;
                 return label;
             }
@@ -448,7 +448,7 @@ namespace Fenverel.Social.Emotes
                     remove.pickingMode = PickingMode.Position;
                     // The remove disc takes its own tap with the back cue, while the rest of the
                     // frame selects the emote.
-                    Kk.Tap(remove, () => RemoveSlot(def.Id), Cue.TapBack);
+                    Kk.Tap(remove, () => RemoveSlot(def.Id), Cue.UiBack);
                     slot.Add(remove);
                     Kk.Tap(slot, () => Select(def.Id));
                 }
@@ -517,7 +517,7 @@ namespace Fenverel.Social.Emotes
             // Without a relation the line falls back to the game name in the secondary colour,
             // with no tap handler.
             Label game = Kk.Text(related != null ? related.text : T(EmoteDef.GameKey(def.Game)),
-                11, KkFont.Display,
+                11, KkFont.Title,
                 related != null ? KkColors.Gold300 : KkColors.TextSecondary,
                 align: Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft);
             game.name = "emote-relation";
@@ -527,7 +527,7 @@ namespace Fenverel.Social.Emotes
             if (related != null) Kk.Tap(game, () => Select(related.id));
             _caption.Add(game);
             KkButton replay = new KkButton(T("emotes.play"), () => Preview(voice: true),
-                ButtonStyle.Ghost, 96, 28, 14, 11, KkFont.Display, Cue.TapSoft);
+                ButtonStyle.Ghost, 96, 28, 14, 11, KkFont.Title, Cue.UiTap);
             replay.name = "emote-replay";
             _caption.Add(KkUi.Gap(0, 4));
             _caption.Add(replay);
@@ -540,17 +540,17 @@ namespace Fenverel.Social.Emotes
                 action = new KkButton(
                     T("emotes.buy", Loc.Number(def.PriceCoins)),
                     () => Buy(def), ButtonStyle.Primary,
-                    122, 38, 14, 12, KkFont.Display, Cue.Tap);
+                    122, 38, 14, 12, KkFont.Title, Cue.UiTap);
             }
             else if (_slots.Contains(def.Id))
             {
                 action = new KkButton(T("emotes.remove"), () => RemoveSlot(def.Id),
-                    ButtonStyle.Secondary, 122, 38, 14, 12, KkFont.Display, Cue.TapSoft);
+                    ButtonStyle.Secondary, 122, 38, 14, 12, KkFont.Title, Cue.UiTap);
             }
             else
             {
                 action = new KkButton(T("emotes.add"), () => AddSlot(def.Id), ButtonStyle.Primary,
-                    122, 38, 14, 12, KkFont.Display, Cue.TapSoft);
+                    122, 38, 14, 12, KkFont.Title, Cue.UiTap);
             }
             action.name = "emote-action";
             _action.Add(action);
@@ -586,13 +586,13 @@ namespace Fenverel.Social.Emotes
             if (_slots.Contains(id) || !EmoteStore.Owns(id)) return;
             if (_slots.Count >= 6)
             {
-                Feedback.Play(Cue.Miss);
-                KkToast.Show(Root, T("emotes.slots_full"), bottom: 330);
+                Feedback.Play(Cue.InvalidInput);
+                KkToast.Show(Root, T("emotes.slots_full"), y: 330);
                 return;
             }
             _slots.Add(id);
             _dirty = true;
-            Feedback.Play(Cue.ConfirmSoft);
+            Feedback.Play(Cue.Confirm);
             PaintAll();
         }
 
@@ -607,7 +607,7 @@ namespace Fenverel.Social.Emotes
             // Size and motion are fixed when the bubble is created, which is why the motion switch
             // calls Preview to rebuild it.
             _playing = new EmoteBubble(def, 150f, motion: _motion,
-                fill: KkColors.Gold300);
+                ring: KkColors.Gold300);
             _playing.style.left = 0;
             _playing.style.top = 0;
             // The stage never goes still: an emote replays until another one is
@@ -625,14 +625,14 @@ namespace Fenverel.Social.Emotes
             // signed in get the sign-in message whatever their balance.
             if (WalletStore.Coins < def.PriceCoins && Session.SignedInRemote)
             {
-                Feedback.Play(Cue.Miss);
-                KkToast.Show(Root, T("emotes.no_coins"), bottom: 330);
+                Feedback.Play(Cue.InvalidInput);
+                KkToast.Show(Root, T("emotes.no_coins"), y: 330);
                 return;
             }
             if (!Session.SignedInRemote)
             {
-                Feedback.Play(Cue.Miss);
-                KkToast.Show(Root, T("emotes.sign_in"), bottom: 330);
+                Feedback.Play(Cue.InvalidInput);
+                KkToast.Show(Root, T("emotes.sign_in"), y: 330);
                 return;
             }
 
@@ -650,7 +650,7 @@ namespace Fenverel.Social.Emotes
                 {
                     case EmoteBuy.Bought:
                     case EmoteBuy.AlreadyOwned:
-                        Feedback.Play(Cue.Purchase);
+                        Feedback.Play(Cue.Reward);
                         // AlreadyOwned counts as success; the emote joins the loadout only when it
                         // is absent and a slot is free, so with six slots full it stays owned but
                         // unslotted.
@@ -661,19 +661,19 @@ namespace Fenverel.Social.Emotes
                         }
                         PaintAll();
                         Preview(voice: true);
-                        KkToast.Show(Root, T("emotes.bought"), bottom: 330);
+                        KkToast.Show(Root, T("emotes.bought"), y: 330);
                         break;
                     case EmoteBuy.NotEnoughCoins:
-                        KkToast.Show(Root, T("emotes.no_coins"), bottom: 330);
+                        KkToast.Show(Root, T("emotes.no_coins"), y: 330);
                         break;
                     case EmoteBuy.Offline:
-                        KkToast.Show(Root, T("net.no_internet"), bottom: 330);
+                        KkToast.Show(Root, T("net.no_internet"), y: 330);
                         break;
                     case EmoteBuy.SignIn:
-                        KkToast.Show(Root, T("emotes.sign_in"), bottom: 330);
+                        KkToast.Show(Root, T("emotes.sign_in"), y: 330);
                         break;
                     default:
-                        KkToast.Show(Root, T("emotes.buy_failed"), bottom: 330);
+                        KkToast.Show(Root, T("emotes.buy_failed"), y: 330);
                         break;
                 }
                 return result;
@@ -709,8 +709,8 @@ namespace Fenverel.Social.Emotes
             // _dirty clears whatever ok is, so later store changes can replace the local loadout
             // again; ok only chooses which toast to show.
             _dirty = false;
-            Feedback.Play(Cue.Save);
-            KkToast.Show(Root, T(ok ? "emotes.saved" : "emotes.saved_device"), bottom: 330);
+            Feedback.Play(Cue.Confirm);
+            KkToast.Show(Root, T(ok ? "emotes.saved" : "emotes.saved_device"), y: 330);
         }
     }
 }

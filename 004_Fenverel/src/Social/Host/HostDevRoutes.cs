@@ -130,7 +130,7 @@ namespace Fenverel.Social.Host
             RoomRights.DevSeating(4, true, computers, true);
             // Unlike the other waiting routes, this room is free, in Friends mode and names its
             // host. Occupied counts only the two humans.
-            var room = new Room { Game = "fenverel", Mode = TableMode.Friends, Id = "dev.room", Name = Loc.Tr("rooms.default_name"), HostUserId = Host, HostedByMe = asHost, Seats = 4, Occupied = 2, Fee = 0, Privacy = RoomPrivacy.Private, TurnSeconds = RoomsConfig.DefaultTurnSeconds, Code = "K7Q2M9" };
+            var room = new Room { Game = "fenverel", Mode = TableMode.Solo, Id = "dev.room", Name = Loc.Tr("rooms.default_name"), HostUserId = Host, HostedByMe = asHost, Seats = 4, Occupied = 2, Fee = 0, Privacy = RoomPrivacy.Private, TurnSeconds = RoomsConfig.DefaultTurnSeconds, Code = "K7Q2M9" };
             // IsMe compares against the same viewer id given to DevFixture, so exactly one of the
             // two members is marked as the local player.
             foreach (var g in guests)
@@ -203,7 +203,7 @@ namespace Fenverel.Social.Host
         {
             // Only the seat count varies; every other setup value is fixed. The initial state is
             // then cut down to seat 0's view.
-            FenverelConfig config = new GameSetup(BotLevel.Medium, 5, seats, null, null, 0, 0, false, true).Config;
+            FenverelConfig config = new GameSetup(BotLevel.Normal, 5, seats, null, null, 0, 0, false, true).Config;
             var view = FenverelView.ForSeat(FenverelRules.Instance.Initial(config, 7), 0);
             var players = new System.Collections.Generic.List<OnlineSeat>();
             // Worked for seats = 4: seat 0 is the local player, seats 1 and 2 are the guests at

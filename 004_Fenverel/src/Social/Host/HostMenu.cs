@@ -27,7 +27,7 @@ namespace Fenverel.Social.Host
         /// <summary>The full-width waiting-room row that opens the host menu. Shown only while the room's rights are held; recomputes on attach and on every rights change.</summary>
         public static VisualElement Entry()
         {
-            var row = Kk.Solid(KkColors.WithAlpha(KkColors.Gold500, 0.16f), r: 14f, border: KkColors.Gold500, borderWidth: 1.5f);
+            var row = Kk.Solid(KkColors.WithAlpha(KkColors.Gold500, 0.16f), radius: 14f, stroke: KkColors.Gold500, strokeWidth: 1.5f);
             row.name = "host-entry";
             row.style.flexDirection = FlexDirection.Row;
             row.style.alignItems = Align.Center;
@@ -50,12 +50,12 @@ namespace Fenverel.Social.Host
             text.style.flexGrow = 1;
             // The RTL row's wide gap squeezes its stretching text column instead of overflowing the label.
             text.style.flexShrink = 1;
-            var title = Kk.Text(T("host.menu_title"), 14, KkFont.BoldStatic, KkColors.Gold300, TextAnchor.MiddleRight);
+            var title = Kk.Text(T("host.menu_title"), 14, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleRight);
             // Fit lets the title shrink to 9 points, and the subtitle below to 7, instead of
             // clipping long translations.
             Kk.Fit(title, minSize: 9f);
             text.Add(title);
-            var sub = Kk.Text(T("host.menu_sub"), 10, KkFont.Regular, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var sub = Kk.Text(T("host.menu_sub"), 10, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
             Kk.Fit(sub, minSize: 7f);
             text.Add(sub);
             row.Add(text);
@@ -88,7 +88,7 @@ namespace Fenverel.Social.Host
         {
             // A radius of 999 is more than half of any badge height, which gives fully rounded
             // ends.
-            var badge = Kk.Solid(KkColors.WithAlpha(KkColors.Gold500, 0.20f), r: 999f, border: KkColors.Gold500, borderWidth: 1f);
+            var badge = Kk.Solid(KkColors.WithAlpha(KkColors.Gold500, 0.20f), radius: 999f, stroke: KkColors.Gold500, strokeWidth: 1f);
             badge.name = "host-badge";
             badge.style.flexDirection = FlexDirection.Row;
             badge.style.alignItems = Align.Center;
@@ -97,7 +97,7 @@ namespace Fenverel.Social.Host
             badge.style.paddingRight = 8;
             badge.style.paddingTop = 2;
             badge.style.paddingBottom = 3;
-            badge.Add(Kk.Text(T("host.badge"), font, KkFont.Bold, KkColors.Gold300));
+            badge.Add(Kk.Text(T("host.badge"), font, KkFont.BodyBold, KkColors.Gold300));
             badge.Add(KkUi.Gap(4, 0));
             // The crown is 4 points larger than the text, so a 10-point badge gets a 14-point
             // crown.
@@ -109,7 +109,7 @@ namespace Fenverel.Social.Host
         public static void Invite()
         {
             // A dev fixture or a missing room id ends with the denied cue and opens no invite.
-            if (RoomRights.Dev || string.IsNullOrEmpty(RoomRights.RoomId)) { Feedback.Play(Cue.Denied); return; }
+            if (RoomRights.Dev || string.IsNullOrEmpty(RoomRights.RoomId)) { Feedback.Play(Cue.Blocked); return; }
             SocialRoutes.OpenInviteFriends(RoomRights.RoomId, null, null, null, null);
         }
 

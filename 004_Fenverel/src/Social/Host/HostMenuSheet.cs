@@ -79,7 +79,7 @@ namespace Fenverel.Social.Host
         /// </summary>
         protected override void Build()
         {
-            MakeCard(W, H, anchorY: null);
+            MakeCard(W, H, y: null);
             Card.name = "host-menu-sheet";
 
             var head = Row(0f);
@@ -106,16 +106,16 @@ namespace Fenverel.Social.Host
             // One row: invite on the start side, then copy and the room code in an inset well at the
             // far end — so the code and the button that works on it read as one control.
             var share = Row(0f);
-            FigmaRow(share);
+            KkUi.FigmaRow(share);
             share.style.alignItems = Align.Center;
             // The share row spans x 20 to 560, giving equal 20-unit margins in the card.
-            Place(share, 20f, 72f, 540f, 40f, W);
+            KkUi.Place(share, 20f, 72f, 540f, 40f, W);
             share.Add(SocialUi.Pill(T("host.invite_friends"), HostMenu.Invite,
-                accent: true, icon: "people", cue: Cue.PopupOpen));
+                filled: true, icon: "people", cue: Cue.PanelOpen));
             share.Add(SocialUi.Spacer());
 
             var copy = SocialUi.Pill(T("host.copy"), Copy, false, KkColors.Gold500, 36f, 12f,
-                KkColors.Gold300, "copy", Cue.Primary);
+                KkColors.Gold300, "copy", Cue.UiTap);
             copy.name = "host-copy";
             // Holds the whole copy pill, which is the element Copy pops.
             _copyIcon = copy;
@@ -138,23 +138,23 @@ namespace Fenverel.Social.Host
             // Start + seats: Paint shows seats only when a seat count is known, and start only while
             // the room is still in the lobby with a start action to call.
             var control = Row(0f);
-            FigmaRow(control);
+            KkUi.FigmaRow(control);
             control.style.alignItems = Align.Center;
-            Place(control, 20f, 118f, 540f, 38f, W);
+            KkUi.Place(control, 20f, 118f, 540f, 38f, W);
             _startPill = SocialUi.Pill(T("rooms_seating.start"), StartMatch,
-                accent: true, icon: "play", cue: Cue.Primary);
+                filled: true, icon: "play", cue: Cue.UiTap);
             _startPill.name = "host-start";
             control.Add(_startPill);
             control.Add(SocialUi.Spacer());
             _seatsPill = SocialUi.Pill(T("rooms_seating.title"), () => Router.Open(new Rooms.RoomSeatsSheet()),
-                false, KkColors.Gold500, 36f, 13f, KkColors.Gold300, "people", Cue.PopupOpen);
+                false, KkColors.Gold500, 36f, 13f, KkColors.Gold300, "people", Cue.PanelOpen);
             _seatsPill.name = "host-seats";
             control.Add(_seatsPill);
             Card.Add(control);
 
             var list = Kk.Text(T("host.manage_players"), 14f, KkFont.Nunito, KkColors.TextPrimary,
                 Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft);
-            Place(list, 20f, 164f, W - 40f, 22f, W);
+            KkUi.Place(list, 20f, 164f, W - 40f, 22f, W);
             _section = list;
             Card.Add(_section);
 
@@ -207,7 +207,7 @@ namespace Fenverel.Social.Host
             // Checks the same conditions again that Paint uses to show the pill, because a tap can
             // land after the state changed but before the next repaint.
             var go = RoomRights.StartMatch;
-            if (go == null || !RoomRights.InLobby) { Feedback.Play(Cue.Invalid); return; }
+            if (go == null || !RoomRights.InLobby) { Feedback.Play(Cue.InvalidInput); return; }
             // The sheet closes before the start action runs.
             Close();
             go();
@@ -224,7 +224,7 @@ namespace Fenverel.Social.Host
         {
             var code = RoomRights.Code;
             // With no code there is nothing to copy, so the tap only plays the invalid cue.
-            if (string.IsNullOrEmpty(code)) { Feedback.Play(Cue.Invalid); return; }
+            if (string.IsNullOrEmpty(code)) { Feedback.Play(Cue.InvalidInput); return; }
             GUIUtility.systemCopyBuffer = code;
             // A pop on the copy pill confirms the write (the toast then says so in words).
             KkMotion.Pop(_copyIcon, 0f, 0.8f, 0.3f);
@@ -367,7 +367,7 @@ namespace Fenverel.Social.Host
             // guest row leaves at their defaults.
             var kick = SocialUi.Pill(T("spectate.kick"), () =>
                 Router.Open(new KickConfirmSheet(uid, name, null, true)),
-                false, KkColors.StateDanger, 32f, 12f, KkColors.StateDanger, "logout", Cue.PopupOpen);
+                false, KkColors.StateDanger, 32f, 12f, KkColors.StateDanger, "logout", Cue.PanelOpen);
             kick.name = "host-spectator-kick";
             row.Add(kick);
             row.Add(Gap(10f));
@@ -411,8 +411,8 @@ namespace Fenverel.Social.Host
                 // If the sheet closed during the await, no cue or toast is given; the finally
                 // block still clears the busy mark.
                 if (!Open) return;
-                if (error == null) { Feedback.Play(Cue.Primary); return; }
-                Feedback.Play(Cue.Invalid);
+                if (error == null) { Feedback.Play(Cue.UiTap); return; }
+                Feedback.Play(Cue.InvalidInput);
                 Toast(HostMenu.Failure(error));
             }
             catch (System.Exception ex) { Debug.LogWarning($"[Host] spectator {(mic ? "mic" : "chat")}: {ex.Message}"); }
@@ -440,7 +440,7 @@ namespace Fenverel.Social.Host
 
             // Remove first — so Chat and Voice sit together as one control.
             var kick = SocialUi.Pill(T("host.kick_player"), () => Router.Open(new KickConfirmSheet(uid, name)),
-                false, KkColors.StateDanger, 32f, 12f, KkColors.StateDanger, "logout", Cue.PopupOpen);
+                false, KkColors.StateDanger, 32f, 12f, KkColors.StateDanger, "logout", Cue.PanelOpen);
             kick.name = "host-kick";
             row.Add(kick);
             row.Add(Gap(10f));
@@ -506,8 +506,8 @@ namespace Fenverel.Social.Host
                 // turns into toast text.
                 var error = await RoomRights.SetRights(userId, mic, chat);
                 if (!Open) return;
-                if (error == null) { Feedback.Play(Cue.Primary); return; }
-                Feedback.Play(Cue.Invalid);
+                if (error == null) { Feedback.Play(Cue.UiTap); return; }
+                Feedback.Play(Cue.InvalidInput);
                 Toast(HostMenu.Failure(error));
             }
             catch (System.Exception ex) { Debug.LogWarning($"[Host] rights: {ex.Message}"); }

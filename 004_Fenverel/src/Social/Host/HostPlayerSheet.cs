@@ -48,7 +48,7 @@ namespace Fenverel.Social.Host
 
             // At x 394 with width 28 the button ends at 422, which leaves 18 px inside the
             // 440-wide card.
-            Card.Add(new KkIconButton("close", 14f, () => Close(preview: false), 28f, 9f, Cue.Close)
+            Card.Add(new KkIconButton("close", 14f, () => Close(immediate: false), 28f, 9f, Cue.PanelClose)
                 .Abs(394f, 14f, 28f, 28f));
 
             VisualElement head = KkUi.Row(0f, Align.Center);
@@ -61,13 +61,13 @@ namespace Fenverel.Social.Host
             who.style.flexDirection = FlexDirection.Column;
             who.style.alignItems = Align.FlexEnd;
             who.style.flexShrink = 1f;
-            Label title = Kk.Text(name, 16, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            Label title = Kk.Text(name, 16, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
             Kk.Fit(title, 10f);
             who.Add(title);
 
             VisualElement tag = KkUi.Row(0f, Align.Center);
             tag.style.marginTop = 4f;
-            Label note = Kk.Text(T("host.only_you"), 10, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            Label note = Kk.Text(T("host.only_you"), 10, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight);
             note.style.flexShrink = 1f;
             Kk.Fit(note, 7f);
             tag.Add(note);
@@ -144,12 +144,12 @@ namespace Fenverel.Social.Host
             spine.style.flexGrow = 1f;
             spine.style.flexShrink = 1f;
 
-            Label title = Kk.Text(label, 14, KkFont.Semibold,
+            Label title = Kk.Text(label, 14, KkFont.BodySemiBold,
                 danger ? KkColors.StateDanger : KkColors.TextPrimary, TextAnchor.MiddleRight);
             Kk.Fit(title, 9f);
             spine.Add(title);
 
-            Label note = Kk.Text(sub, 10, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            Label note = Kk.Text(sub, 10, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight);
             Kk.Fit(note, 7f);
             spine.Add(note);
             o.Add(spine);
@@ -175,12 +175,12 @@ namespace Fenverel.Social.Host
             // If the guest has left the room there is nothing to edit, so the sheet closes.
             if (guest == null)
             {
-                Close(preview: false);
+                Close(immediate: false);
                 return;
             }
             // Only a switch that differs from the room's value is applied.
-            if (_mic.Value != guest.MicBlocked) _mic.Apply(guest.MicBlocked, moved: true);
-            if (_chat.Value != guest.ChatBlocked) _chat.Apply(guest.ChatBlocked, moved: true);
+            if (_mic.Value != guest.MicBlocked) _mic.Apply(guest.MicBlocked, animate: true);
+            if (_chat.Value != guest.ChatBlocked) _chat.Apply(guest.ChatBlocked, animate: true);
         }
 
         /// <summary>Changes one right; the one left null stays as it is.</summary>
@@ -202,7 +202,7 @@ namespace Fenverel.Social.Host
                     Feedback.Play(Cue.Confirm);
                     return;
                 }
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 Toast(HostMenu.Failure(failed));
                 // After a refusal, Sync realigns the switches with what RoomRights reports.
                 Sync();
@@ -223,7 +223,7 @@ namespace Fenverel.Social.Host
             RoomGuest guest = RoomRights.Find(_userId);
             if (guest == null) return;
             Router.Open(new KickConfirmSheet(guest.UserId, SocialUi.PlayerName(guest.Name),
-                () => Close(preview: false)));
+                () => Close(immediate: false)));
         }
     }
 
@@ -262,18 +262,18 @@ namespace Fenverel.Social.Host
             Title(T(_spectator ? "spectate.kick_confirm_title" : "host.kick_confirm_title", _name), 20f);
 
             Label body = Kk.Text(T(_spectator ? "spectate.kick_confirm_body" : "host.kick_confirm_body", _name),
-                12, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
+                12, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter, wrap: true);
             body.Abs(24f, 58f, 332f, 54f);
             Card.Add(body);
 
             // Cancel spans x 30 to 180 and kick spans 200 to 350 in the 380-wide card: 30 px
             // margins and a 20 px gap.
-            Card.Add(new KkButton(T("host.cancel"), () => Close(preview: false), ButtonStyle.Neutral, 150f, 42f,
-                pillWidth: 14f, pillHeight: 14f)
+            Card.Add(new KkButton(T("host.cancel"), () => Close(immediate: false), ButtonStyle.Secondary, 150f, 42f,
+                radius: 14f, fontSize: 14f)
                 .Abs(30f, 130f, 150f, 42f));
 
             _kick = new KkButton(T("host.kick_confirm"), Kick, ButtonStyle.Danger, 150f, 42f,
-                pillWidth: 14f, pillHeight: 14f);
+                radius: 14f, fontSize: 14f);
             _kick.name = "host-kick-confirm";
             _kick.Abs(200f, 130f, 150f, 42f);
             Card.Add(_kick);
@@ -296,7 +296,7 @@ namespace Fenverel.Social.Host
 
                 if (failed != null)
                 {
-                    Feedback.Play(Cue.Error);
+                    Feedback.Play(Cue.InvalidInput);
                     Toast(HostMenu.Failure(failed));
                     // Only the refusal path re-enables the button, which allows a retry.
                     _kick.Enabled = true;
@@ -307,7 +307,7 @@ namespace Fenverel.Social.Host
                 string name = _name;
                 // This sheet closes first, then _done may close the sheet that opened it, so
                 // Router.Top is whatever screen is left beneath both.
-                Close(preview: false);
+                Close(immediate: false);
                 _done?.Invoke();
 
                 // This sheet has closed by now — say it on the screen that is left.

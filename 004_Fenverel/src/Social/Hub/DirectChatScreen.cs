@@ -137,8 +137,8 @@ namespace Fenverel.Social.Hub
             _statusView.Add(_statusText);
             // Retry reloads the first page; PaintState shows this button only in the Unreachable
             // state.
-            _retry = new KkButton(T("friends_hub.dm.retry"), () => LoadPage(), variant: ButtonStyle.Teal,
-                width: 160f, height: 40f, radius: 14f, fontSize: 13f, font: KkFont.Bold);
+            _retry = new KkButton(T("friends_hub.dm.retry"), () => LoadPage(), kind: ButtonStyle.Success,
+                width: 160f, height: 40f, radius: 14f, fontSize: 13f, font: KkFont.BodyBold);
             _retry.style.marginTop = 12f;
             _statusView.Add(_retry);
             Root.Add(_statusView);
@@ -160,7 +160,7 @@ namespace Fenverel.Social.Hub
             _empty.style.fontSize = 14f;
             Kk.Abs(_empty, 0f, 0f, W, ListH);
             _listBox.Add(_empty);
-            _older = Kk.Text(T("friends_hub.dm.older"), 11f, KkFont.Bold, KkColors.TextSecondary);
+            _older = Kk.Text(T("friends_hub.dm.older"), 11f, KkFont.BodyBold, KkColors.TextSecondary);
             Kk.Abs(_older, 0f, 4f, W, 18f);
             _listBox.Add(_older);
             Root.Add(_listBox);
@@ -217,8 +217,8 @@ namespace Fenverel.Social.Hub
             // Animates whichever panel PaintState made visible: the list when Ready, the status
             // panel otherwise.
             KkMotion.Rise(_state == Load.Ready ? _listBox : _statusView, 0.08f);
-            KkMotion.Rise(_chips, 0.14f, travel: 12f);
-            KkMotion.Rise(_composer, 0.18f, travel: 12f);
+            KkMotion.Rise(_chips, 0.14f, rise: 12f);
+            KkMotion.Rise(_composer, 0.18f, rise: 12f);
             // Marks this peer's conversation as the open one in FriendsLive while the screen is in
             // front.
             FriendsLive.OpenConversation = _peerId;
@@ -252,7 +252,7 @@ namespace Fenverel.Social.Hub
             // The title box is limited to 660 wide, and long names are fitted down from the 20
             // size toward 11.
             Kk.Fit(_title, 11f);
-            _presence = Kk.Text("", 11f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            _presence = Kk.Text("", 11f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight);
             KkUi.Place(_presence, 300f, 27f, 360f, 16f, W);
             header.Add(_presence);
 
@@ -266,7 +266,7 @@ namespace Fenverel.Social.Hub
 
             header.Trailing.Add(new KkIconButton("menu", 18f, OpenMenu));
             header.Trailing.Add(KkUi.Gap(8f));
-            var invite = HubLook.Pill(T("friends_hub.dm.invite"), "cards", Invite, rtl: true);
+            var invite = HubLook.Pill(T("friends_hub.dm.invite"), "cards", Invite);
             invite.style.marginTop = 4f;
             header.Trailing.Add(invite);
         }
@@ -306,10 +306,10 @@ namespace Fenverel.Social.Hub
                 chip.style.marginRight = 3f;
                 chip.style.justifyContent = Justify.Center;
                 chip.style.flexShrink = 0f;
-                chip.Add(Kk.Text(reply, 12f, KkFont.Bold, HubLook.Mint));
+                chip.Add(Kk.Text(reply, 12f, KkFont.BodyBold, HubLook.Mint));
                 // The chip sends its own reply text directly, bypassing the composer field, so
                 // anything typed in the field is kept.
-                Kk.Tap(chip, () => Send(reply), Cue.Success);
+                Kk.Tap(chip, () => Send(reply), Cue.Confirm);
                 content.Add(chip);
             }
             Root.Add(_chips);
@@ -326,13 +326,13 @@ namespace Fenverel.Social.Hub
             _composer.style.paddingLeft = 4f;
             _composer.style.paddingRight = 14f;
 
-            _send = new KkButton(T("friends_hub.dm.send"), () => Send(_field.value), variant: ButtonStyle.Primary,
-                width: 96f, height: 38f, radius: 13f, fontSize: 13f, font: KkFont.Black);
+            _send = new KkButton(T("friends_hub.dm.send"), () => Send(_field.value), kind: ButtonStyle.Primary,
+                width: 96f, height: 38f, radius: 13f, fontSize: 13f, font: KkFont.BodyBlack);
             // Disabled until Changed sees non-blank text.
             _send.Enabled = false;
             _composer.Add(_send);
             _composer.Add(KkUi.Gap(8f));
-            _counter = Kk.Text(T("friends_hub.dm.counter", 0, 300), 11f, KkFont.Bold, KkColors.TextSecondary);
+            _counter = Kk.Text(T("friends_hub.dm.counter", 0, 300), 11f, KkFont.BodyBold, KkColors.TextSecondary);
             // Forced left-to-right so the numeric counter reads the same in right-to-left
             // languages.
             _counter.languageDirection = LanguageDirection.LTR;
@@ -345,7 +345,7 @@ namespace Fenverel.Social.Hub
             _field.textEdition.hidePlaceholderOnFocus = false;
             _field.style.flexGrow = 1f;
             _field.style.height = 44f;
-            KkTextInput.StyleInput(_field, 14f, multiline: false);
+            KkTextInput.StyleInput(_field, 14f, ltr: false);
             _field.RegisterValueChangedCallback(_ => Changed());
             // Registered in the trickle-down phase so the handler sees Return before the field
             // itself handles the key; Send then clears the field if its text was sent.
@@ -363,9 +363,9 @@ namespace Fenverel.Social.Hub
             _locked.style.justifyContent = Justify.SpaceBetween;
             _locked.style.paddingLeft = 6f;
             _locked.style.paddingRight = 16f;
-            _locked.Add(new KkButton(T("friends_hub.dm.add_back"), AddBack, variant: ButtonStyle.Primary,
-                width: 110f, height: 36f, radius: 12f, fontSize: 13f, font: KkFont.Black));
-            _locked.Add(Kk.Text(T("friends_hub.dm.ex_friend"), 13f, KkFont.Bold, KkColors.TextSecondary, TextAnchor.MiddleRight));
+            _locked.Add(new KkButton(T("friends_hub.dm.add_back"), AddBack, kind: ButtonStyle.Primary,
+                width: 110f, height: 36f, radius: 12f, fontSize: 13f, font: KkFont.BodyBlack));
+            _locked.Add(Kk.Text(T("friends_hub.dm.ex_friend"), 13f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight));
             Root.Add(_locked);
         }
 
@@ -418,7 +418,7 @@ namespace Fenverel.Social.Hub
                 }
                 PaintState();
                 Rebuild();
-                KkMotion.Rise(_listBox, 0f, travel: 12f);
+                KkMotion.Rise(_listBox, 0f, rise: 12f);
                 ScrollToEnd();
                 MarkRead();
             }
@@ -597,7 +597,7 @@ namespace Fenverel.Social.Hub
             Rebuild();
             if (m.SenderId == _peerId)
             {
-                Feedback.Play(Cue.MatchFound);
+                Feedback.Play(Cue.Notice);
                 MarkRead();
             }
             if (nearEnd || m.SenderId == _me) ScrollToEnd();
@@ -719,7 +719,7 @@ namespace Fenverel.Social.Hub
             pill.style.paddingLeft = 10f;
             pill.style.paddingRight = 10f;
             pill.style.justifyContent = Justify.Center;
-            var text = Kk.Text(label, 10f, KkFont.Bold, KkColors.TextSecondary);
+            var text = Kk.Text(label, 10f, KkFont.BodyBold, KkColors.TextSecondary);
             text.languageDirection = LanguageDirection.LTR;
             pill.Add(text);
             wrap.Add(pill);
@@ -756,7 +756,7 @@ namespace Fenverel.Social.Hub
             bubble.style.alignItems = Loc.IsRtl ? Align.FlexEnd : Align.FlexStart;
             // Pending bubbles are dimmed until Deliver confirms or fails them.
             if (m.Pending) bubble.style.opacity = 0.6f;
-            var text = Kk.Text(m.Text, 14f, KkFont.Medium, KkColors.TextPrimary, TextAnchor.UpperRight, wrap: true);
+            var text = Kk.Text(m.Text, 14f, KkFont.BodyMedium, KkColors.TextPrimary, TextAnchor.UpperRight, wrap: true);
             text.languageDirection = Loc.IsRtl ? LanguageDirection.RTL : LanguageDirection.LTR;
             bubble.Add(text);
 
@@ -764,7 +764,7 @@ namespace Fenverel.Social.Hub
             meta.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
             meta.style.alignItems = Align.Center;
             meta.style.marginTop = 2f;
-            var stamp = Kk.Text(m.CreatedAt.ToString("HH:mm", CultureInfo.InvariantCulture), 9.5f, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            var stamp = Kk.Text(m.CreatedAt.ToString("HH:mm", CultureInfo.InvariantCulture), 9.5f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight);
             stamp.languageDirection = LanguageDirection.LTR;
             meta.Add(stamp);
             if (mine)
@@ -784,7 +784,7 @@ namespace Fenverel.Social.Hub
                 if (receipt != null)
                 {
                     meta.Add(KkUi.Gap(6f));
-                    meta.Add(Kk.Text(receipt, 9.5f, KkFont.Bold, receiptColor, TextAnchor.MiddleRight));
+                    meta.Add(Kk.Text(receipt, 9.5f, KkFont.BodyBold, receiptColor, TextAnchor.MiddleRight));
                 }
             }
             bubble.Add(meta);
@@ -845,7 +845,7 @@ namespace Fenverel.Social.Hub
                 m.Pending = false;
                 m.Id = "local-" + _localIds;
                 _ids.Add(m.Id);
-                Feedback.Play(Cue.Success);
+                Feedback.Play(Cue.Confirm);
                 Rebuild();
                 return;
             }
@@ -855,7 +855,7 @@ namespace Fenverel.Social.Hub
                 if (!Alive) return;
                 if (result.Ok)
                 {
-                    Feedback.Play(Cue.Success);
+                    Feedback.Play(Cue.Confirm);
                     // The pending copy is swapped for the server message, unless that id was
                     // already adopted from a push echo.
                     _messages.Remove(m);
@@ -865,7 +865,7 @@ namespace Fenverel.Social.Hub
                 }
                 m.Pending = false;
                 m.Failed = true;
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 // These keys mean the friendship is gone, so the composer is replaced with the
                 // add-back bar as well as the toast.
                 if (result.Key == "NOT_FRIENDS" || result.Key == "BLOCKED") { _friend = false; PaintState(); }
@@ -921,7 +921,7 @@ namespace Fenverel.Social.Hub
             }
             // In live mode, changes made on the card reload the peer, and a failed open only plays
             // the error cue.
-            if (!PlayerCardSheet.Show(Router, _peerId, onChange: () => LoadPeer())) Feedback.Play(Cue.Error);
+            if (!PlayerCardSheet.Show(Router, _peerId, onChange: () => LoadPeer())) Feedback.Play(Cue.InvalidInput);
         }
 
         private void OpenMenu()
@@ -978,7 +978,7 @@ namespace Fenverel.Social.Hub
             {
                 var result = await SocialApi.RequestByUserId(_peerId);
                 if (!Alive) return;
-                Feedback.Play(result.Ok ? Cue.Success : Cue.Error);
+                Feedback.Play(result.Ok ? Cue.Confirm : Cue.InvalidInput);
                 Toast(T(result.Ok ? "progress.friends.request_sent" : "friends_hub.failed"));
             }
             catch (Exception ex) { Debug.LogWarning("[DM] add: " + ex.Message); }

@@ -31,7 +31,7 @@ namespace Fenverel.Social.Hub
             // Online, the display name is put into a localized title format; offline, the bare
             // display name is shown.
             var name = Kk.Text(_onLine ? T("friends_hub.dm.actions_title", SocialUi.PlayerName(_name)) : SocialUi.PlayerName(_name),
-                15, KkFont.RoundExt, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
+                15, KkFont.Rounded, KkColors.TextPrimary, TextAnchor.MiddleCenter, false);
             Kk.Abs(name, 18, 14, 304, 22);
             Kk.Fit(name, 9);
             Card.Add(name);
@@ -42,7 +42,7 @@ namespace Fenverel.Social.Hub
                 // Lines over 120 characters keep their first 120 and gain an ellipsis, so a
                 // 150-character line shows as 121.
                 var preview = Kk.Text(_line.Length > 120 ? _line.Substring(0, 120) + "…" : _line,
-                    12, KkFont.RoundDefault, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
+                    12, KkFont.Rounded, KkColors.TextSecondary, TextAnchor.MiddleCenter, true);
                 Kk.Abs(preview, 18, 38, 304, 42); Kk.Fit(preview, 8);
                 Card.Add(preview);
             }
@@ -56,10 +56,10 @@ namespace Fenverel.Social.Hub
             // Three 96-wide buttons in a 300-wide row leave 12 pixels, split into two 6-pixel
             // gaps.
             row.style.justifyContent = Justify.SpaceBetween;
-            row.Add(new KkButton(T("friends_hub.dm.report"), () => { Close(); _report(); }, ButtonStyle.Text, 96, 38));
+            row.Add(new KkButton(T("friends_hub.dm.report"), () => { Close(); _report(); }, ButtonStyle.Ghost, 96, 38));
             row.Add(new KkButton(T("friends_hub.dm.block"), () => { Close(); _block(); }, ButtonStyle.Primary, 96, 38));
             row.Add(new KkButton(T("friends_hub.dm.cancel"), () => Close(), ButtonStyle.Ghost, 96, 38,
-                14, 13, KkFont.RoundBold, Cue.Back));
+                14, 13, KkFont.RoundedBold, Cue.UiBack));
             Card.Add(row);
         }
     }

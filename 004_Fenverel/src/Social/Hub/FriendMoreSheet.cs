@@ -25,11 +25,11 @@ namespace Fenverel.Social.Hub
 
             // The friend's name, bounded in width, beside their avatar.
             var head = KkUi.Row(0, Align.Center);
-            Abs(head, 20, 16, 300, 44);
+            Kk.Abs(head, 20, 16, 300, 44);
             head.style.justifyContent = Justify.Center;
-            var name = Text(SocialUi.PlayerName(_f.Name), 18, KkFont.UiBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            var name = Text(SocialUi.PlayerName(_f.Name), 18, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             name.style.maxWidth = 230;
-            Fit(name, 10);
+            Kk.Fit(name, 10);
             head.Add(name);
             head.Add(KkUi.Gap(10, 0));
             head.Add(SocialUi.Avatar(_f.AvatarId, 40, _f.Online, 1));            // with their presence, as on the row
@@ -38,7 +38,7 @@ namespace Fenverel.Social.Hub
             float y = 70;
             Card.Add(Item(ref y, T("friends_hub.more.card"), ButtonStyle.Secondary, () => { Close(); _card(); }));
             Card.Add(Item(ref y, _f.GiftSent ? T("friends_hub.more.gift_sent") : T("friends_hub.more.gift"), ButtonStyle.Secondary,
-                () => { if (_f.GiftSent) Fenverel.Core.Audio.Feedback.Play(Fenverel.Core.Audio.Cue.Error); else { Close(); _gift(); } }));
+                () => { if (_f.GiftSent) Fenverel.Core.Audio.Feedback.Play(Fenverel.Core.Audio.Cue.InvalidInput); else { Close(); _gift(); } }));
             if (_join != null)
                 Card.Add(Item(ref y, T("friends_hub.more.join"), ButtonStyle.Primary, () => { Close(); _join(); })); // primary among these: the shortcut
             KkButton remove = null;
@@ -48,7 +48,7 @@ namespace Fenverel.Social.Hub
                 {                                                                // confirm in place
                     _confirm = true;
                     remove.SetText(T("friends_hub.more.remove_confirm", SocialUi.PlayerName(_f.Name)), true);
-                    remove.SetStyle(ButtonStyle.DangerText);
+                    remove.SetStyle(ButtonStyle.DangerOutline);
                     KkMotion.Bounce(remove, 0.08f);
                 }
                 else { Close(); _remove(); }
@@ -58,8 +58,8 @@ namespace Fenverel.Social.Hub
 
         private static KkButton Item(ref float y, string label, ButtonStyle style, System.Action tap)
         {
-            var b = new KkButton(label, tap, style, 300, 38, 14, 13, KkFont.UiLine, Fenverel.Core.Audio.Cue.Tap);
-            Abs(b, 20, y, 300, 38);
+            var b = new KkButton(label, tap, style, 300, 38, 14, 13, KkFont.Body, Fenverel.Core.Audio.Cue.UiTap);
+            Kk.Abs(b, 20, y, 300, 38);
             y += 46;
             return b;
         }

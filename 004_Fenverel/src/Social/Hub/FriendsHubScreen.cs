@@ -291,7 +291,7 @@ namespace Fenverel.Social.Hub
             // control moves without its own animation and the body repaints with the row rise.
             if (_tab == tab) return;
             _tab = tab;
-            _tabs?.Select((int)tab, animate: false);
+            _tabs?.Select((int)tab, notify: false);
             Paint(animate: true);
         }
 
@@ -310,7 +310,7 @@ namespace Fenverel.Social.Hub
                                          40, radius: 14);
             Kk.Abs(gifts, 0, 0, 40, 40);
             _giftsButton.Add(gifts);
-            _giftsBadge = HubLook.Badge(0, size: 16, outline: false);
+            _giftsBadge = HubLook.Badge(0, size: 16, onCoral: false);
             Kk.Abs(_giftsBadge, 26, -4, 16, 16);
             _giftsBadge.pickingMode = PickingMode.Ignore;
             _giftsButton.Add(_giftsBadge);
@@ -339,7 +339,7 @@ namespace Fenverel.Social.Hub
             var me = MyNumber;
             _numberChip.Clear();
             var label = Kk.Text(me == null ? T("friends_hub.add_cta") : T("friends_hub.my_number", me),
-                                12, KkFont.Caption, HubLook.Mint, TextAnchor.MiddleRight);
+                                12, KkFont.Body, HubLook.Mint, TextAnchor.MiddleRight);
             _numberChip.Add(label);
             _numberChip.Add(KkUi.Gap(5));
             _numberChip.Add(KkUi.Icon("user", 14));
@@ -408,7 +408,7 @@ namespace Fenverel.Social.Hub
             _tabsSlot.Clear();
             // A tap on the control sets _tab directly and repaints with motion. The initial
             // selection is the current tab's enum value.
-            _tabs = new KkSegmented(labels, IndexOf(_tab), width: 470, height: 32, onSelect: i =>
+            _tabs = new KkSegmented(labels, IndexOf(_tab), width: 470, height: 32, changed: i =>
             {
                 _tab = (HubTab)i;
                 Paint(animate: true);
@@ -424,7 +424,7 @@ namespace Fenverel.Social.Hub
 
         void ShowTabByHand(HubTab tab)
         {
-            Feedback.Play(Cue.CursorCommit);
+            Feedback.Play(Cue.Confirm);
             ShowTab(tab);
         }
 
@@ -802,7 +802,7 @@ namespace Fenverel.Social.Hub
             _body.Add(box);
 
             var add = HubLook.Pill(T("friends_hub.add_cta"), "plus",
-                                   () => ShowTab(HubTab.Add), solid: true, height: 34, textSize: 12);
+                                   () => ShowTab(HubTab.Add), filled: true, height: 34, fontSize: 12);
             KkUi.PlaceLeft(add, 0, 1);
             _body.Add(add);
 
@@ -880,7 +880,7 @@ namespace Fenverel.Social.Hub
             strip.style.justifyContent = Justify.FlexEnd;
             strip.style.paddingRight = 6;
             strip.style.paddingLeft = 6;
-            strip.Add(Kk.Text(text, 11.5f, KkFont.Caption,
+            strip.Add(Kk.Text(text, 11.5f, KkFont.Body,
                               online ? HubLook.Mint : KkColors.TextSecondary, TextAnchor.MiddleRight));
             if (online)
             {
@@ -914,7 +914,7 @@ namespace Fenverel.Social.Hub
             if (f.Action == FriendAction.Join && f.RoomCode != null)
             {
                 row.Add(HubLook.Pill(T("friends_hub.act.join"), "cards", () => JoinRoom(f),
-                                     height: 32, textSize: 12, tint: KkColors.Gold500));
+                                     height: 32, fontSize: 12, border: KkColors.Gold500));
                 row.Add(KkUi.Gap(6));
             }
             else if (f.Action == FriendAction.Watch)
@@ -923,7 +923,7 @@ namespace Fenverel.Social.Hub
                 {
                     var watch = HubLook.Pill(T("spectate.watch"), "eye",
                                              () => SocialRoutes.Watch(f, Toast),
-                                             height: 32, textSize: 12, tint: KkColors.Gold500);
+                                             height: 32, fontSize: 12, border: KkColors.Gold500);
                     watch.name = "friend-watch";
                     row.Add(watch);
                     row.Add(KkUi.Gap(6));
@@ -937,7 +937,7 @@ namespace Fenverel.Social.Hub
                     var seat = HubLook.Pill(T(live ? "spectate.take_seat" : "spectate.reserve_next"),
                                             live ? "cards" : "clock",
                                             () => SocialRoutes.Play(f, Toast),
-                                            height: 32, textSize: 12, tint: KkColors.Coral);
+                                            height: 32, fontSize: 12, border: KkColors.Coral);
                     seat.name = live ? "friend-take-seat" : "friend-reserve";
                     row.Add(seat);
                     row.Add(KkUi.Gap(6));
@@ -947,11 +947,11 @@ namespace Fenverel.Social.Hub
             // Invite and Chat appear on every row. The chat pill carries the friend's unread count
             // as its badge.
             row.Add(HubLook.Pill(T("friends_hub.act.invite"), "cards", () => Invite(f),
-                                 height: 32, textSize: 12));
+                                 height: 32, fontSize: 12));
             row.Add(KkUi.Gap(6));
             row.Add(HubLook.Pill(T("friends_hub.act.chat"), "chat",
                                  () => OpenChat(f.UserId, f.Name, f.AvatarId),
-                                 solid: true, badge: f.Unread, height: 32, textSize: 12));
+                                 filled: true, count: f.Unread, height: 32, fontSize: 12));
 
             row.Add(SocialUi.Spacer());
 
@@ -969,7 +969,7 @@ namespace Fenverel.Social.Hub
             var avatar = SocialUi.Avatar(f.AvatarId, 40, f.Online, 1f);
             identity.Add(avatar);
             // Only the name and avatar open the player card. The pills keep their own actions.
-            Kk.Tap(identity, () => OpenCard(f.UserId), Cue.Tap);
+            Kk.Tap(identity, () => OpenCard(f.UserId), Cue.UiTap);
             row.Add(identity);
             return row;
         }
@@ -1018,7 +1018,7 @@ namespace Fenverel.Social.Hub
             when.languageDirection = LanguageDirection.LTR;
             stamp.Add(when);
             stamp.Add(KkUi.Gap(0, 4));
-            stamp.Add(HubLook.Badge(t.Unread, outline: false));
+            stamp.Add(HubLook.Badge(t.Unread, onCoral: false));
             row.Add(stamp);
 
             row.Add(SocialUi.Spacer());
@@ -1034,7 +1034,7 @@ namespace Fenverel.Social.Hub
             // end-aligned.
             var meta = KkUi.Column(Align.FlexEnd);
             meta.style.width = 520;
-            var line = Kk.Text(SocialUi.PlayerName(t.Peer.Name), 14, KkFont.Caption, null,
+            var line = Kk.Text(SocialUi.PlayerName(t.Peer.Name), 14, KkFont.Body, null,
                                TextAnchor.MiddleRight);
             line.style.height = 21;
             line.style.maxWidth = 520;
@@ -1056,7 +1056,7 @@ namespace Fenverel.Social.Hub
             row.Add(identity);
 
             // The whole row, not just the name, opens the conversation.
-            Kk.Tap(row, () => OpenChat(t.Peer.UserId, t.Peer.Name, t.Peer.AvatarId), Cue.ScreenForward);
+            Kk.Tap(row, () => OpenChat(t.Peer.UserId, t.Peer.Name, t.Peer.AvatarId), Cue.UiTap);
             return row;
         }
 
@@ -1123,7 +1123,7 @@ namespace Fenverel.Social.Hub
                                  ButtonStyle.Secondary, 76, 32, 12, 12));
             row.Add(KkUi.Gap(6));
             row.Add(new KkButton(T("friends_hub.requests.accept"), () => Answer(r, true),
-                                 ButtonStyle.Primary, 96, 32, 12, 13, KkFont.Caption, Cue.PartyJoin));
+                                 ButtonStyle.Primary, 96, 32, 12, 13, KkFont.Body, Cue.Confirm));
             row.Add(SocialUi.Spacer());
 
             var whoRow = KkUi.Row(0, Align.Center);
@@ -1148,7 +1148,7 @@ namespace Fenverel.Social.Hub
             var row = SocialUi.Row(50);
 
             row.Add(new KkButton(T("friends_hub.requests.cancel"), () => CancelRequest(r),
-                                 ButtonStyle.Destructive, 80, 30, 12, 12, KkFont.BodyMedium, Cue.CursorBack));
+                                 ButtonStyle.Danger, 80, 30, 12, 12, KkFont.BodyMedium, Cue.UiBack));
             row.Add(KkUi.Gap(8));
             var pending = Kk.Solid(KkColors.GlassFill, 11, KkColors.GlassStroke);
             pending.style.height = 22;
@@ -1164,7 +1164,7 @@ namespace Fenverel.Social.Hub
             whoRow.Add(SocialUi.Who(SocialUi.PlayerName(r.Name),
                                     string.IsNullOrEmpty(r.PublicId) ? null : "#" + r.PublicId, 260));
             whoRow.Add(KkUi.Gap(10));
-            whoRow.Add(SocialUi.Avatar(r.AvatarId, 34, alpha: 0.85f));
+            whoRow.Add(SocialUi.Avatar(r.AvatarId, 34, opacity: 0.85f));
             Kk.Tap(whoRow, () => OpenCard(r.UserId));
             row.Add(whoRow);
             return row;
@@ -1176,7 +1176,7 @@ namespace Fenverel.Social.Hub
         {
             // Search column on the right, at x 276 and 480 wide. The own-number card sits at x 0
             // and is 256 wide, both starting 26 px down.
-            var title = Kk.Text(T("friends_hub.add.title"), 15, KkFont.Caption, null, TextAnchor.MiddleRight);
+            var title = Kk.Text(T("friends_hub.add.title"), 15, KkFont.Body, null, TextAnchor.MiddleRight);
             KkUi.Place(title, 276, 0, 480, 22, W);
             _body.Add(title);
 
@@ -1239,7 +1239,7 @@ namespace Fenverel.Social.Hub
             Kk.Abs(glow, w / 2f - 110, 20, 220, 120);
             card.Add(glow);
 
-            var kicker = Kk.Text(T("friends_hub.add.my_number"), 13, KkFont.Caption, HubLook.Mint,
+            var kicker = Kk.Text(T("friends_hub.add.my_number"), 13, KkFont.Body, HubLook.Mint,
                                  TextAnchor.MiddleCenter);
             Kk.Abs(kicker, 12, 16, w - 24, 20);
             card.Add(kicker);
@@ -1247,7 +1247,7 @@ namespace Fenverel.Social.Hub
             var me = MyNumber;
             // Shown with a leading # and forced left-to-right. A dash and the number_none note
             // replace it when no number is known.
-            var number = Kk.Text(me == null ? "—" : "#" + me, 34, KkFont.Numeric, KkColors.Gold300,
+            var number = Kk.Text(me == null ? "—" : "#" + me, 34, KkFont.Number, KkColors.Gold300,
                                  TextAnchor.MiddleCenter);
             number.languageDirection = LanguageDirection.LTR;
             Kk.Abs(number, 12, 42, w - 24, 48);
@@ -1276,8 +1276,8 @@ namespace Fenverel.Social.Hub
                 share = new KkButton(T("friends_hub.add.share"), () =>
                 {
                     NativeShare.TextOrCopy(T("friends_hub.add.share_text", me), share, Root,
-                                           T("friends_hub.add.copied"), yAbove: 330f);
-                }, ButtonStyle.Gold, third, 38, 14, 13, KkFont.Caption, Cue.PartyJoin);
+                                           T("friends_hub.add.copied"), toastY: 330f);
+                }, ButtonStyle.Gold, third, 38, 14, 13, KkFont.Body, Cue.Confirm);
                 var copy = new KkButton(T("friends_hub.add.copy"), () =>
                 {
                     // Copy puts the bare number, without "#", on the clipboard.
@@ -1394,7 +1394,7 @@ namespace Fenverel.Social.Hub
                 case Relation.Friend:
                     row.Add(HubLook.Pill(T("friends_hub.add.rel_friend"), "chat",
                                          () => OpenChat(p0.UserId, p0.Name, p0.AvatarId),
-                                         solid: true, height: 32, textSize: 12));
+                                         filled: true, height: 32, fontSize: 12));
                     break;
                 case Relation.Requested:
                     // "تم الإرسال" — a muted state, not actionable
@@ -1409,18 +1409,18 @@ namespace Fenverel.Social.Hub
                     break;
                 case Relation.Incoming:
                     row.Add(HubLook.Pill(T("friends_hub.add.rel_accept"), "user", () => RequestPlayer(p0),
-                                         solid: true, height: 32, textSize: 12));
+                                         filled: true, height: 32, fontSize: 12));
                     break;
                 default:
                     row.Add(HubLook.Pill(T("friends_hub.add.rel_add"), "plus", () => RequestPlayer(p0),
-                                         solid: true, height: 32, textSize: 12));
+                                         filled: true, height: 32, fontSize: 12));
                     break;
             }
 
             if (numberHit)
             {
                 row.Add(KkUi.Gap(8));
-                var tag = Kk.Text(T("friends_hub.add.number_hit"), 10, KkFont.Caption, HubLook.Mint,
+                var tag = Kk.Text(T("friends_hub.add.number_hit"), 10, KkFont.Body, HubLook.Mint,
                                   TextAnchor.MiddleRight);
                 row.Add(tag);
             }
@@ -1434,7 +1434,7 @@ namespace Fenverel.Social.Hub
             identity.Add(SocialUi.Avatar(p.AvatarId, 38));
             // The search card is handed to OpenCard, so the card opens with what the search
             // already knows.
-            Kk.Tap(identity, () => OpenCard(p0.UserId, p0), Cue.Tap);
+            Kk.Tap(identity, () => OpenCard(p0.UserId, p0), Cue.UiTap);
             row.Add(identity);
             return row;
         }
@@ -1458,7 +1458,7 @@ namespace Fenverel.Social.Hub
                     if (!Alive) return;
                     if (!reply.Ok)
                     {
-                        Feedback.Play(Cue.UiError);
+                        Feedback.Play(Cue.InvalidInput);
                         // A BLOCKED error key gets its own message. Any other failure gets the
                         // generic one, and the row is left unchanged.
                         Toast(T(reply.Key == "BLOCKED" ? "friends_hub.dm.blocked" : "friends_hub.failed"));
@@ -1477,7 +1477,7 @@ namespace Fenverel.Social.Hub
             // shown directly.
             var i = _results.IndexOf(p);
             if (i >= 0) _results[i] = p.With(to);
-            Feedback.Play(Cue.PartyJoin);
+            Feedback.Play(Cue.Confirm);
             Toast(T(accept ? "progress.friends.now_friends" : "progress.friends.request_sent"));
             PaintResults(animate: false);
             // Reload then brings friends and requests in line with the server.
@@ -1545,7 +1545,7 @@ namespace Fenverel.Social.Hub
             // A false return from Show plays the error cue. Its callback reloads the hub, but only
             // while this screen is still alive.
             if (!PlayerCardSheet.Show(Router, userId, known, () => { if (Alive) Reload(); }))
-                Feedback.Play(Cue.UiError);
+                Feedback.Play(Cue.InvalidInput);
         }
 
         void OpenMore(FriendEntry f)
@@ -1567,7 +1567,7 @@ namespace Fenverel.Social.Hub
             if (!Server)
             {
                 f.GiftSent = true;
-                Feedback.Play(Cue.ShardGained);
+                Feedback.Play(Cue.Coins);
                 Toast(T("friends_hub.more.gift_sent"));
                 return;
             }
@@ -1580,12 +1580,12 @@ namespace Fenverel.Social.Hub
                 if (reply.Ok || reply.Failure == Fenverel.Core.Net.ApiFailure.Conflict)
                 {
                     f.GiftSent = true;
-                    Feedback.Play(Cue.ShardGained);
+                    Feedback.Play(Cue.Coins);
                     Toast(T("friends_hub.more.gift_sent"));
                 }
                 else
                 {
-                    Feedback.Play(Cue.UiError);
+                    Feedback.Play(Cue.InvalidInput);
                     Toast(T("friends_hub.failed"));
                 }
             }
@@ -1614,7 +1614,7 @@ namespace Fenverel.Social.Hub
                 if (!Alive) return;
                 if (!reply.Ok)
                 {
-                    Feedback.Play(Cue.UiError);
+                    Feedback.Play(Cue.InvalidInput);
                     Toast(T("friends_hub.failed"));
                     return;
                 }
@@ -1647,7 +1647,7 @@ namespace Fenverel.Social.Hub
                 if (!reply.Ok) Toast(T("friends_hub.failed"));
                 else if (accept)
                 {
-                    Feedback.Play(Cue.PartyStart);
+                    Feedback.Play(Cue.Confirm);
                     Toast(T("progress.friends.now_friends"));
                 }
                 // The row is removed and the count pushed whether or not the call succeeded. The

@@ -300,7 +300,7 @@ namespace Fenverel.Social.Hub
             banner = waiting(Gone);
             float life = banner.userData is float secs ? secs : 4.2f;
             Layer().Add(banner);
-            Feedback.Play(Cue.SocialPing);
+            Feedback.Play(Cue.Notice);
             KkMotion.Opacity(banner, 0, 1, 0.14f, 0, PrimeTween.Ease.OutCubic);
             KkMotion.Translate(banner, new Vector2(0, -70), Vector2.zero, KkMotion.Reduced ? 0.20f : 0.5f, 0, PrimeTween.Ease.OutBack);
             banner.schedule.Execute(Gone).StartingIn((long)(life * 1000));
@@ -314,7 +314,7 @@ namespace Fenverel.Social.Hub
             banner.style.alignItems = Align.Center;
             banner.style.paddingLeft = 8;
             banner.style.paddingRight = 8;
-            Abs(banner, (844 - w) / 2, 8, w, h);                                   // centred in the 844 frame
+            Kk.Abs(banner, (844 - w) / 2, 8, w, h);                                   // centred in the 844 frame
             banner.pickingMode = PickingMode.Position;
             return banner;
         }
@@ -325,25 +325,25 @@ namespace Fenverel.Social.Hub
         {
             var banner = Card(420, 56);
             var replyBtn = new KkButton(Tr("friends_hub.banner.reply"), () => { done(); OpenChat(m.SenderId, m.SenderName, m.SenderAvatar); },
-                ButtonStyle.Accent, 74, 32, 16, 12, KkFont.UiMedium, Cue.TapSoft);
+                ButtonStyle.Primary, 74, 32, 16, 12, KkFont.BodyMedium, Cue.UiTap);
             banner.Add(replyBtn);
             banner.Add(KkUi.Gap(8, 0));
             var lines = KkUi.Column(Align.FlexEnd);                              // name over message
             lines.style.flexGrow = 1;
             lines.style.flexShrink = 1;
-            var name = Text(SocialUi.PlayerName(m.SenderName), 13, KkFont.UiMedium, KkColors.Hex(0x9DF5CF), TextAnchor.MiddleRight);
+            var name = Text(SocialUi.PlayerName(m.SenderName), 13, KkFont.BodyMedium, KkColors.Hex(0x9DF5CF), TextAnchor.MiddleRight);
             name.style.height = 19;
-            Fit(name, 8);
+            Kk.Fit(name, 8);
             lines.Add(name);
-            var preview = Text(Preview(m.Text, 60), 12, KkFont.UiRegular, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var preview = Text(Preview(m.Text, 60), 12, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleRight);
             preview.style.height = 18;
-            Fit(preview, 8);
+            Kk.Fit(preview, 8);
             lines.Add(preview);
             banner.Add(lines);
             banner.Add(KkUi.Gap(8, 0));
             var av = SocialUi.Avatar(m.SenderAvatar, 40, true);
             banner.Add(av);
-            Tap(banner, () => { done(); OpenChat(m.SenderId, m.SenderName, m.SenderAvatar); }, Cue.TapSoft);
+            Kk.Tap(banner, () => { done(); OpenChat(m.SenderId, m.SenderName, m.SenderAvatar); }, Cue.UiTap);
             return banner;
         }
 
@@ -354,26 +354,26 @@ namespace Fenverel.Social.Hub
             var banner = Card(500, 64);
             banner.userData = 12f;                                             // longer-lived than a message notice
             banner.Add(new KkButton(Tr("friends_hub.banner.join"), () => { done(); Join(inv); },
-                ButtonStyle.Primary, 86, 36, 18, 13, KkFont.UiMedium, Cue.Submit));
+                ButtonStyle.Primary, 86, 36, 18, 13, KkFont.BodyMedium, Cue.Confirm));
             banner.Add(KkUi.Gap(6, 0));
             banner.Add(new KkButton(Tr("friends_hub.banner.later"), done,
-                ButtonStyle.Ghost, 66, 36, 18, 12, KkFont.UiLine, Cue.Drawer));
+                ButtonStyle.Ghost, 66, 36, 18, 12, KkFont.Body, Cue.PanelOpen));
             banner.Add(KkUi.Gap(8, 0));
             var lines = KkUi.Column(Align.FlexEnd);
             lines.style.flexGrow = 1;
             lines.style.flexShrink = 1;
-            var t = Text(Tr("friends_hub.banner.invite", SocialUi.PlayerName(inv.FromName), inv.RoomName), 13, KkFont.UiMedium, null, TextAnchor.MiddleRight);
+            var t = Text(Tr("friends_hub.banner.invite", SocialUi.PlayerName(inv.FromName), inv.RoomName), 13, KkFont.BodyMedium, null, TextAnchor.MiddleRight);
             t.style.height = 20;
-            Fit(t, 8);
+            Kk.Fit(t, 8);
             lines.Add(t);
-            var sub = Text(Tr("friends_hub.banner.invite_sub"), 11, KkFont.UiLine, KkColors.Hex(0x9DF5CF), TextAnchor.MiddleRight);
+            var sub = Text(Tr("friends_hub.banner.invite_sub"), 11, KkFont.Body, KkColors.Hex(0x9DF5CF), TextAnchor.MiddleRight);
             sub.style.height = 16;
-            Fit(sub, 7);
+            Kk.Fit(sub, 7);
             lines.Add(sub);
             banner.Add(lines);
             banner.Add(KkUi.Gap(8, 0));
             banner.Add(SocialUi.Avatar(inv.FromAvatar, 44, true));
-            Tap(banner, done, Cue.None);
+            Kk.Tap(banner, done, Cue.None);
             return banner;
         }
 
@@ -383,23 +383,23 @@ namespace Fenverel.Social.Hub
             var banner = Card(440, 52);
             banner.userData = 7f;
             banner.Add(new KkButton(Tr("friends_hub.banner.invite_ok"), done,
-                ButtonStyle.Ghost, 66, 32, 16, 12, KkFont.UiLine, Cue.Drawer));
+                ButtonStyle.Ghost, 66, 32, 16, 12, KkFont.Body, Cue.PanelOpen));
             banner.Add(KkUi.Gap(8, 0));
             var lines = KkUi.Column(Align.FlexEnd);
             lines.style.flexGrow = 1;
             lines.style.flexShrink = 1;
-            var t = Text(Tr("friends_hub.banner.invite", SocialUi.PlayerName(inv.FromName), inv.RoomName), 13, KkFont.UiMedium, null, TextAnchor.MiddleRight);
+            var t = Text(Tr("friends_hub.banner.invite", SocialUi.PlayerName(inv.FromName), inv.RoomName), 13, KkFont.BodyMedium, null, TextAnchor.MiddleRight);
             t.style.height = 19;
-            Fit(t, 8);
+            Kk.Fit(t, 8);
             lines.Add(t);
-            var sub = Text(Tr("friends_hub.banner.invite_table_sub"), 11, KkFont.UiLine, KkColors.Hex(0x9DF5CF), TextAnchor.MiddleRight);
+            var sub = Text(Tr("friends_hub.banner.invite_table_sub"), 11, KkFont.Body, KkColors.Hex(0x9DF5CF), TextAnchor.MiddleRight);
             sub.style.height = 16;
-            Fit(sub, 7);
+            Kk.Fit(sub, 7);
             lines.Add(sub);
             banner.Add(lines);
             banner.Add(KkUi.Gap(8, 0));
             banner.Add(SocialUi.Avatar(inv.FromAvatar, 38, true));
-            Tap(banner, done, Cue.None);
+            Kk.Tap(banner, done, Cue.None);
             return banner;
         }
 
@@ -407,14 +407,14 @@ namespace Fenverel.Social.Hub
         private static VisualElement NoticeBanner(string icon, string text, System.Action open, System.Action done)
         {
             var banner = Card(360, 48);
-            var msg = Text(text, 13, KkFont.UiMedium, null, TextAnchor.MiddleRight);
+            var msg = Text(text, 13, KkFont.BodyMedium, null, TextAnchor.MiddleRight);
             msg.style.flexGrow = 1;
             msg.style.height = 20;
-            Fit(msg, 8);
+            Kk.Fit(msg, 8);
             banner.Add(msg);
             banner.Add(KkUi.Gap(8, 0));
             banner.Add(KkUi.Disc(32, false, KkUi.Icon(icon)));
-            Tap(banner, () => { done(); open(); }, Cue.TapSoft);
+            Kk.Tap(banner, () => { done(); open(); }, Cue.UiTap);
             return banner;
         }
 

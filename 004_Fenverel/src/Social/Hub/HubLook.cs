@@ -69,7 +69,7 @@ namespace Fenverel.Social.Hub {
          // A filled pill draws its badge in the onCoral style, so the badge stays visible against
          // the coral. A count of zero adds neither the badge nor its gap.
          if (count > 0) { pill.Add(Badge(count, 16f, filled)); pill.Add(KkUi.Gap(5)); }
-         var text = Kk.Text(label, fontSize, KkFont.Meta, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+         var text = Kk.Text(label, fontSize, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleCenter);
          Kk.Fit(text, 7);
          pill.Add(text);
          if (icon != null) { pill.Add(KkUi.Gap(5)); pill.Add(KkUi.Icon(icon, 14)); }
@@ -229,7 +229,7 @@ namespace Fenverel.Social.Hub {
          _body.Add(Option(y, "plus", T("friends_hub.invite.new"), T("friends_hub.invite.new_sub", 4),
             T("friends_hub.invite.create_send"), enabled: true, primary: _room == null, tap: CreateAndInvite));
          y += 78;
-         var close = new KkButton(T("friends_hub.invite.close"), () => Close(), ButtonStyle.Ghost, 120, 34, 12, 13, KkFont.Meta, Cue.Back);
+         var close = new KkButton(T("friends_hub.invite.close"), () => Close(), ButtonStyle.Ghost, 120, 34, 12, 13, KkFont.Body, Cue.UiBack);
          Kk.Abs(close, 170, y + 2, 120, 34);
          _body.Add(close);
       }
@@ -246,7 +246,7 @@ namespace Fenverel.Social.Hub {
          KkUi.FigmaRow(row);
          row.style.alignItems = Align.Center;
          row.style.paddingLeft = 10; row.style.paddingRight = 12;
-         var button = new KkButton(action, tap, primary ? ButtonStyle.Primary : ButtonStyle.Soft, 126, 40, 14, 13, cue: Cue.CtaJoin);
+         var button = new KkButton(action, tap, primary ? ButtonStyle.Primary : ButtonStyle.Secondary, 126, 40, 14, 13, cue: Cue.UiTap);
          // Buttons are rebuilt on every Paint, so setting _busy and then repainting is what
          // disables them during a request.
          button.Enabled = enabled && !_busy; row.Add(button);
@@ -254,17 +254,17 @@ namespace Fenverel.Social.Hub {
          var text = KkUi.Column(Align.FlexEnd);
          text.style.flexGrow = 1;
          text.style.flexShrink = 1;
-         var name = Kk.Text(title, 14, KkFont.Semibold, null, TextAnchor.MiddleRight);
+         var name = Kk.Text(title, 14, KkFont.BodySemiBold, null, TextAnchor.MiddleRight);
          name.style.height = 21;
          Kk.Fit(name, 9);
          text.Add(name);
-         var detail = Kk.Text(sub, 11, KkFont.Meta, primary ? HubLook.Mint : KkColors.TextSecondary, TextAnchor.MiddleRight);
+         var detail = Kk.Text(sub, 11, KkFont.Body, primary ? HubLook.Mint : KkColors.TextSecondary, TextAnchor.MiddleRight);
          detail.style.height = 17;
          Kk.Fit(detail, 7);
          text.Add(detail);
          row.Add(text);
          row.Add(KkUi.Gap(10));
-         row.Add(KkUi.Disc(38, primary, inner: KkUi.Icon(icon, 18)));
+         row.Add(KkUi.Disc(38, primary, child: KkUi.Icon(icon, 18)));
          return row;
       }
 
@@ -294,7 +294,7 @@ namespace Fenverel.Social.Hub {
          if (_fixture) { Done(true); return; }
          _busy = true;
          _body.Clear();
-         var status = SocialUi.Status(T("friends_hub.invite.creating"), 420, height: 60);
+         var status = SocialUi.Status(T("friends_hub.invite.creating"), 420, h: 60);
          Kk.Abs(status, 20, 70, 420, 60);
          _body.Add(status);
          try {
@@ -316,7 +316,7 @@ namespace Fenverel.Social.Hub {
             }
             if (room == null || !room.IsRemote) {
                _busy = false; Paint();
-               Feedback.Play(Cue.Error); Toast(T("friends_hub.invite.create_failed")); return;
+               Feedback.Play(Cue.InvalidInput); Toast(T("friends_hub.invite.create_failed")); return;
             }
             var r = await SocialApi.Invite(_friendId, room.Id);
             if (!Open) return;
@@ -326,7 +326,7 @@ namespace Fenverel.Social.Hub {
             var router = Router; Close();
             FriendsLive.Refresh(true);
             router.Push(Fenverel.Rooms.RoomsRoutes.Waiting(room));
-            Feedback.Play(r.Ok ? Cue.PaySent : Cue.Error);
+            Feedback.Play(r.Ok ? Cue.Coins : Cue.InvalidInput);
             if (router.Top != null) KkToast.Show(router.Top.Root, r.Ok
                 ? T("friends_hub.invite.sent", SocialUi.PlayerName(_name)) : T("friends_hub.invite.failed"), 330);
          } catch (Exception e) { _busy = false; Debug.LogWarning("[Invite] create: " + e.Message); if (Open) Paint(); }
@@ -338,9 +338,9 @@ namespace Fenverel.Social.Hub {
       /// on whichever page is then on top, if any.
       /// </summary>
       void Done(bool ok, string errorKey = null) {
-         if (!ok) { Feedback.Play(Cue.Error); Toast(T(errorKey ?? "friends_hub.invite.failed")); Paint(); return; }
+         if (!ok) { Feedback.Play(Cue.InvalidInput); Toast(T(errorKey ?? "friends_hub.invite.failed")); Paint(); return; }
          var router = Router; Close();
-         Feedback.Play(Cue.PaySent);
+         Feedback.Play(Cue.Coins);
          if (router.Top != null) KkToast.Show(router.Top.Root, T("friends_hub.invite.sent", SocialUi.PlayerName(_name)), 330);
       }
    }

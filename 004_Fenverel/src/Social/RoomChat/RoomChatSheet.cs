@@ -102,7 +102,7 @@ namespace Fenverel.Social.RoomChat
             }
             else
             {
-                var title = Kk.Text(T("room_chat.title"), 17, KkFont.HeadlineSemibold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                var title = Kk.Text(T("room_chat.title"), 17, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleRight);
                 title.style.flexGrow = 1;
                 head.Add(title);
                 head.Add(Gap(8));
@@ -181,7 +181,7 @@ namespace Fenverel.Social.RoomChat
             _field.textEdition.hidePlaceholderOnFocus = false;
             _field.style.flexGrow = 1;
             _field.style.height = 40;
-            KkTextInput.StyleInput(_field, Pad, singleLine: false);
+            KkTextInput.StyleInput(_field, Pad, ltr: false);
             _field.RegisterValueChangedCallback(_ => PaintComposer());
             // TrickleDown lets the panel see Return or keypad Enter before the multi-line field
             // handles the key, so Enter sends. Send ignores empty or blank text.
@@ -480,7 +480,7 @@ namespace Fenverel.Social.RoomChat
             if (pick != null)
             {
                 pill.name = "tab-quick";
-                Kk.Tap(pill, pick, Cue.ButtonTap);
+                Kk.Tap(pill, pick, Cue.UiTap);
             }
             else pill.name = "tab-chat";
             return pill;
@@ -494,7 +494,7 @@ namespace Fenverel.Social.RoomChat
             if (_sending || text.Length == 0) return;
             if (RoomChatStore.Blocked(_roomId))
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 KkToast.Show(Panel, T("room_chat.blocked"));
                 return;
             }
@@ -518,11 +518,11 @@ namespace Fenverel.Social.RoomChat
                 // The text is cleared only on success. After a failure the field keeps it so the
                 // player can send again.
                 _field.value = "";
-                Feedback.Play(Cue.Check);
+                Feedback.Play(Cue.UiToggle);
             }
             else
             {
-                Feedback.Play(Cue.Error);
+                Feedback.Play(Cue.InvalidInput);
                 KkToast.Show(Panel, T(issue));
             }
             PaintComposer();
@@ -539,7 +539,7 @@ namespace Fenverel.Social.RoomChat
             var context = new ChatMessage { Id = m.Id, UserId = m.UserId, Name = m.Name,
                 AvatarId = m.AvatarId, Level = m.Level, Text = m.Text, CreatedAt = m.CreatedAt };
             router.Open(new ChatActionsSheet(context,
-                view: () => { if (!PlayerCardSheet.Show(router, m.UserId)) Feedback.Play(Cue.Error); },
+                view: () => { if (!PlayerCardSheet.Show(router, m.UserId)) Feedback.Play(Cue.InvalidInput); },
                 report: () => router.Open(new ReportSheet(m.UserId, m.Name, m.AvatarId,
                     ReportSheet.Kind.RoomChatLine, m.Id, _fixtureReport)),
                 block: () => Block(m)));

@@ -128,7 +128,7 @@ namespace Fenverel.Social.TableSocial
 				// on when it is absent.
 				if (args.AddBarButton != null && RemoteContent.Flag("tableMic", true))
 				{
-					_micButton = H.Plate(new KkIconButton("mic", 20f, OpenVoice, 44f, 16f, Cue.Tap));
+					_micButton = H.Plate(new KkIconButton("mic", 20f, OpenVoice, 44f, 16f, Cue.UiTap));
 					_micButton.name = "table-voice";
 					args.AddBarButton(_micButton);
 				}
@@ -144,7 +144,7 @@ namespace Fenverel.Social.TableSocial
 					BintChat.WatcherAt, () => _open is RoomChatSheet, BintChat.WatcherWidth(seats));
 				if (args.AddBarButton != null)
 				{
-					_chatButton = H.Plate(new KkIconButton("chat", 20f, OpenChat, 44f, 16f, Cue.Tap));
+					_chatButton = H.Plate(new KkIconButton("chat", 20f, OpenChat, 44f, 16f, Cue.UiTap));
 					_chatButton.name = "table-chat";
 					_chat.Badge.style.left = 30f; _chat.Badge.style.top = -5f; // corner of the new plate instead of the seat card's
 					_chatButton.Add(_chat.Badge);
@@ -157,7 +157,7 @@ namespace Fenverel.Social.TableSocial
 			_root = Kk.Box("bint-social").Fill();
 			args.Root.Add(_root);
 
-			var button = H.Plate(new KkIconButton("chat", 22f, OpenPanel, 48f, 16f, Cue.Tap));
+			var button = H.Plate(new KkIconButton("chat", 22f, OpenPanel, 48f, 16f, Cue.UiTap));
 			button.name = "bint-social";
 			var rect = BintLayout.ChatButton;
 			button.Abs(rect.x, rect.y, rect.width, rect.height);
@@ -379,8 +379,8 @@ namespace Fenverel.Social.TableSocial
 			card.style.flexDirection = FlexDirection.Row; card.style.alignItems = Align.Center;
 			// The content is chosen in order: message text first, then the emote's localized
 			// label, then the reaction icon.
-			if (b.Message != null) card.Add(Kk.Text(b.Message.Label, 13f, KkFont.Medium, KkColors.TextInverse, TextAnchor.MiddleCenter, false));
-			else if (b.Emote != null) card.Add(Kk.Text(Loc.Tr(b.Emote.LabelKey), 13f, KkFont.Medium, KkColors.TextInverse, TextAnchor.MiddleCenter, false));
+			if (b.Message != null) card.Add(Kk.Text(b.Message.Label, 13f, KkFont.BodyMedium, KkColors.TextInverse, TextAnchor.MiddleCenter, false));
+			else if (b.Emote != null) card.Add(Kk.Text(Loc.Tr(b.Emote.LabelKey), 13f, KkFont.BodyMedium, KkColors.TextInverse, TextAnchor.MiddleCenter, false));
 			else card.Add(KkUi.Icon(Reactions.Art(b.Reaction.Value), 22f));
 			return card;
 		}

@@ -112,7 +112,7 @@ namespace Fenverel.Social.TableSocial
                 pill.style.paddingRight = 10;
                 pill.style.marginBottom = 8;
                 var hintText = Kk.Text(T("host.chat_blocked_input"), 12,
-                    KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                    KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
                 hintText.style.flexShrink = 1;
                 Kk.Fit(hintText, 8);
                 pill.Add(hintText);
@@ -163,14 +163,14 @@ namespace Fenverel.Social.TableSocial
                 // text and becomes tappable.
                 var sub = S.Subscriber();
                 var lock_ = Kk.Text(T(sub ? "social.pack_title" : "social.pack_locked"),
-                    11, KkFont.Bold, KkColors.Gold300, TextAnchor.MiddleRight);
+                    11, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleRight);
                 lock_.style.height = 18;
                 if (!sub)
                 {
                     lock_.pickingMode = PickingMode.Position;
                     // Router is read into a local before the sheet closes, then passed to
                     // Vip.Upsell with the "voice_packs" source.
-                    Kk.Tap(lock_, () => { var router = Router; Close(instant: false); Vip.Upsell(router, "voice_packs"); }, Cue.Tap);
+                    Kk.Tap(lock_, () => { var router = Router; Close(immediate: false); Vip.Upsell(router, "voice_packs"); }, Cue.UiTap);
                 }
                 content.Add(lock_);
                 content.Add(Gap(0, 6));
@@ -220,9 +220,9 @@ namespace Fenverel.Social.TableSocial
                 grid.Add(Gap(0, 10));
                 var editButton = new KkButton(T("emotes.edit"), () =>
                 {
-                    Close(instant: false);
+                    Close(immediate: false);
                     _editEmotes();
-                }, ButtonStyle.Secondary, 282, 34f, 12, fontSize: 12, weight: KkFont.Bold);
+                }, ButtonStyle.Secondary, 282, 34f, 12, fontSize: 12, font: KkFont.BodyBold);
                 editButton.name = "emotes-edit";
                 grid.Add(editButton);
             }
@@ -239,7 +239,7 @@ namespace Fenverel.Social.TableSocial
             tile.style.paddingTop = 6;
             var bubble = EmoteBubble.Still(e, 58f);
             tile.Add(bubble);
-            var label = Kk.Text(T(e.LabelKey), 10, KkFont.Bold,
+            var label = Kk.Text(T(e.LabelKey), 10, KkFont.BodyBold,
                 KkColors.TextPrimary, TextAnchor.MiddleCenter);
             label.style.width = 82;
             label.style.height = 26;
@@ -248,7 +248,7 @@ namespace Fenverel.Social.TableSocial
             tile.Add(label);
             // _emote is non-null whenever the Emotes tab can be opened, since both the initial tab
             // and the enabled flag depend on it.
-            Kk.Tap(tile, () => _emote(e), Cue.Tap);
+            Kk.Tap(tile, () => _emote(e), Cue.UiTap);
             return tile;
         }
 
@@ -287,12 +287,12 @@ namespace Fenverel.Social.TableSocial
             button.style.justifyContent = Justify.Center;
             button.style.paddingLeft = 10;
             button.style.paddingRight = 10;
-            var label = Kk.Text(m.Label, 13, KkFont.Bold,
+            var label = Kk.Text(m.Label, 13, KkFont.BodyBold,
                 KkColors.TextPrimary, TextAnchor.MiddleCenter);
             label.style.height = 32;
             Kk.Fit(label, 8);
             button.Add(label);
-            Kk.Tap(button, () => _say(m), Cue.Tap);
+            Kk.Tap(button, () => _say(m), Cue.UiTap);
             return button;
         }
 
@@ -316,7 +316,7 @@ namespace Fenverel.Social.TableSocial
                 button.Add(KkUi.Icon(Reactions.Art(r), 20f));
                 // r is declared inside the loop body, so each closure captures its own reaction
                 // rather than the last one.
-                Kk.Tap(button, () => _react(r), Cue.Tap);
+                Kk.Tap(button, () => _react(r), Cue.UiTap);
                 row.Add(button);
             }
             return row;
@@ -395,7 +395,7 @@ namespace Fenverel.Social.TableSocial
                 Kk.At(_relation, 64, 24);
                 _relation.style.height = 28;
                 _relationText = Kk.Text(T("progress.friends.add_friend"), 12,
-                    KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+                    KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleCenter);
                 _relation.Add(_relationText);
                 // Tapping the pill closes this card and opens the full player sheet for the seat's
                 // user id; if Show returns false, the deny cue plays instead.
@@ -404,12 +404,12 @@ namespace Fenverel.Social.TableSocial
                     var router = Router;
                     Close();
                     if (!PlayerCardSheet.Show(router, me.UserId))
-                        Feedback.Play(Cue.Deny);
-                }, Cue.Tap);
+                        Feedback.Play(Cue.Blocked);
+                }, Cue.UiTap);
                 _panel.Add(_relation);
             }
 
-            var name = Kk.Text(SocialUi.PlayerName(me.Name), 34, KkFont.Display,
+            var name = Kk.Text(SocialUi.PlayerName(me.Name), 34, KkFont.Title,
                 KkColors.TextPrimary, TextAnchor.MiddleRight);
             // With the pill present, the name starts at x 200 and is 240 wide, otherwise at x 64
             // and 376 wide, so it ends at 440 either way.
@@ -436,22 +436,22 @@ namespace Fenverel.Social.TableSocial
             // The action row sits at y 205 (52 + 153), below the stat boxes that start at y 104.
             Kk.Abs(actions, 24, 52 + 153, 504, 40);
             actions.Add(new KkButton(T("social.report"), () => _report(_seat), ButtonStyle.Ghost,
-                120, 40, 14, 13, weight: KkFont.Bold));
+                120, 40, 14, 13, font: KkFont.BodyBold));
             actions.Add(Gap(8, 0));
             actions.Add(new KkButton(T("social.block"), () => _block(_seat), ButtonStyle.Secondary,
-                120, 40, 14, 13, weight: KkFont.Bold));
+                120, 40, 14, 13, font: KkFont.BodyBold));
             actions.Add(Gap(8, 0));
             // The mute label reflects the seat's current mute state.
             _muteButton = new KkButton(T(S.Muted.Contains(_seat) ? "social.unmute" : "social.mute"),
                 () => _mute(_seat), ButtonStyle.Secondary,
-                120, 40, 14, 13, weight: KkFont.Bold);
+                120, 40, 14, 13, font: KkFont.BodyBold);
             actions.Add(_muteButton);
             // Send Gift only when table gifts are enabled; otherwise the row is centered.
             if (Fenverel.Core.Content.RemoteContent.Flag("tableGifts", true))
             {
                 actions.Add(Gap(8, 0));
                 actions.Add(new KkButton(T("social.send_gift"), () => _gift(_seat),
-                    ButtonStyle.Primary, 120, 40, 14, 13, weight: KkFont.Bold));
+                    ButtonStyle.Primary, 120, 40, 14, 13, font: KkFont.BodyBold));
             }
             else actions.style.justifyContent = Justify.Center;
             _panel.Add(actions);
@@ -466,7 +466,7 @@ namespace Fenverel.Social.TableSocial
             // The panel rises 10 units from 0.96 scale, then its children enter staggered 0.04
             // apart.
             Reveal(_panel, new UnityEngine.Vector2(0, 10), 0.96f);
-            KkMotion.StaggerChildren(_panel, interval: 0.04f, lift: 6);
+            KkMotion.StaggerChildren(_panel, startDelay: 0.04f, rise: 6);
         }
 
         /// <summary>
@@ -477,11 +477,11 @@ namespace Fenverel.Social.TableSocial
         {
             var box = Kk.Solid(KkColors.GlassFill, 14, KkColors.GlassStroke);
             Kk.Abs(box, x, 104, 120, 60);
-            var l = Kk.Text(label, 10, KkFont.Bold, KkColors.TextSecondary, TextAnchor.UpperRight);
+            var l = Kk.Text(label, 10, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.UpperRight);
             Kk.Abs(l, 12, 8, 96, 16);
             Kk.Fit(l, 7);
             box.Add(l);
-            value = Kk.Text("—", 22, KkFont.DisplayBold, color, TextAnchor.MiddleRight);
+            value = Kk.Text("—", 22, KkFont.Title, color, TextAnchor.MiddleRight);
             value.languageDirection = UnityEngine.UIElements.LanguageDirection.LTR; // numbers stay LTR
             Kk.Abs(value, 12, 24, 96, 30);
             Kk.Fit(value, 10);

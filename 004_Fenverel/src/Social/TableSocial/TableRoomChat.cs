@@ -150,7 +150,7 @@ namespace Fenverel.Social.TableSocial
             bubble.style.flexDirection = FlexDirection.Row;
             bubble.style.alignItems = Align.Center;
             bubble.pickingMode = PickingMode.Ignore;
-            var label = Kk.Text(text, 12f, KkFont.Disclaimer, KkColors.TextInverse,
+            var label = Kk.Text(text, 12f, KkFont.Body, KkColors.TextInverse,
                 TextAnchor.MiddleRight, true);
             label.languageDirection = Loc.IsRtl ? LanguageDirection.RTL : LanguageDirection.LTR;
             label.style.flexShrink = 1f;
@@ -198,10 +198,10 @@ namespace Fenverel.Social.TableSocial
             var align = Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft;
             // A small dimmed header names the sender above the text.
             var who = Kk.Text(Loc.Tr("spectate.line_from", SocialUi.PlayerName(name)),
-                9f, KkFont.Disclaimer, KkColors.WithAlpha(KkColors.TextInverse, 0.6f), align, false);
+                9f, KkFont.Body, KkColors.WithAlpha(KkColors.TextInverse, 0.6f), align, false);
             who.languageDirection = Loc.IsRtl ? LanguageDirection.RTL : LanguageDirection.LTR;
             bubble.Add(who);
-            var label = Kk.Text(text, 12f, KkFont.Disclaimer, KkColors.TextInverse, align, true);
+            var label = Kk.Text(text, 12f, KkFont.Body, KkColors.TextInverse, align, true);
             label.languageDirection = Loc.IsRtl ? LanguageDirection.RTL : LanguageDirection.LTR;
             label.style.flexShrink = 1f;
             bubble.Add(label);

@@ -127,7 +127,7 @@ namespace Fenverel.Social.TableSocial
             // Kicks are ignored after dispose, in dev, or when they name another room.
             if (_disposed || _dev || roomId != _roomId) return;
             var router = FenverelApp.Instance.Router;
-            Feedback.Play(Cue.Kicked);
+            Feedback.Play(Cue.Notice);
             // The router is reset to home first, so the toast lands on the new top page.
             router.Reset(AppRoutes.Home());
             var top = router.Top;

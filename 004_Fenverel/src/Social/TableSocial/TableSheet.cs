@@ -106,13 +106,13 @@ namespace Fenverel.Social.TableSocial
         protected VisualElement Surface(float x, float y, float w, float h, float tl, float tr, float br, float bl)
         {
             VisualElement card = Box("surface");
-            Abs(card, x, y, w, h);
+            Kk.Abs(card, x, y, w, h);
             card.style.backgroundColor = BgSurface;
             card.style.borderTopLeftRadius = tl;
             card.style.borderTopRightRadius = tr;
             card.style.borderBottomRightRadius = br;
             card.style.borderBottomLeftRadius = bl;
-            Border(card, GlassStroke);
+            Kk.Border(card, GlassStroke);
             // Picking by position makes the card a hit target itself, so the handler below sees
             // taps anywhere on it.
             card.pickingMode = PickingMode.Position;
@@ -175,19 +175,19 @@ namespace Fenverel.Social.TableSocial
                 field.style.paddingTop = 5;
                 field.style.paddingBottom = 6;
                 field.style.opacity = on ? 1f : 0.5f;
-                field.Add(Text(labels[i], font, H4, sel ? TextPrimary : TextSecondary));
+                field.Add(Text(labels[i], font, KkFont.Title, sel ? TextPrimary : TextSecondary));
                 // A per-iteration copy, so each tap closure picks its own index rather than the
                 // loop's final value.
                 int i2 = i;
                 if (on)
                 {
-                    Tap(field, () => pick(i2));
+                    Kk.Tap(field, () => pick(i2));
                 }
                 else
                 {
-                    // Disabled tabs still register a tap, with a no-op action and Cue.Invalid
+                    // Disabled tabs still register a tap, with a no-op action and Cue.InvalidInput
                     // instead of the pick callback.
-                    Tap(field, () => { }, Cue.Invalid);
+                    Kk.Tap(field, () => { }, Cue.InvalidInput);
                 }
 
                 group.Add(field);

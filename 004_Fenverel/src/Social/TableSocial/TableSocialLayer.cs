@@ -282,7 +282,7 @@ namespace Fenverel.Social.TableSocial
 
         void LeaveSpectating(string toast)
         {
-            Feedback.Play(Cue.MenuBack);
+            Feedback.Play(Cue.UiBack);
             // Closes with the screen, so this lands on whoever opened them.
             var router = FenverelApp.Instance.Router;
             if (router.Depth > 1) router.Pop();
@@ -325,7 +325,7 @@ namespace Fenverel.Social.TableSocial
             get
             {
                 var s = _c.Game;
-                return !_c.Dealing && (s.Phase == TurnPhase.InHand || s.Phase == TurnPhase.Deal)
+                return !_c.Dealing && (s.Phase == TurnPhase.Act || s.Phase == TurnPhase.Draw)
                        && !_c.Paused && !_c.DealerPick && !_c.LedgerOpen && _c.Guide == null
                        && (_hud == null || !_hud.FloorOpen);
             }
@@ -487,7 +487,7 @@ namespace Fenverel.Social.TableSocial
             KkToast.Show(_root, Loc.Tr(key), 60, Loc.Tr("social.voice_open_settings"), AppPermissions.OpenSettings);
         }
 
-        void Unavailable() { Feedback.Play(Cue.MenuBack); Notice("social.demo_toast"); }
+        void Unavailable() { Feedback.Play(Cue.UiBack); Notice("social.demo_toast"); }
 
         static Router Router { get { return FenverelApp.Instance.Router; } }
 
@@ -500,7 +500,7 @@ namespace Fenverel.Social.TableSocial
         {
             if (_disposed) return;
             // Only while the table takes input; a new sheet replaces the open one.
-            if (!Interactive) { Feedback.Play(Cue.MenuBack); return; }
+            if (!Interactive) { Feedback.Play(Cue.UiBack); return; }
             CloseOpen();
             _open = sheet;
             sheet.Closed += () => { if (_open == sheet) _open = null; };
@@ -511,7 +511,7 @@ namespace Fenverel.Social.TableSocial
         {
             var s = _open;
             _open = null;
-            if (s != null) s.Close(animate: false);
+            if (s != null) s.Close(immediate: true);
         }
 
         public void OpenChat()
@@ -580,7 +580,7 @@ namespace Fenverel.Social.TableSocial
             {
                 var ok = await SocialApi.Block(p.UserId);
                 if (_disposed) return;
-                if (ok.Ok) Feedback.Play(Cue.ButtonConfirm);
+                if (ok.Ok) Feedback.Play(Cue.Confirm);
                 Notice(ok.Ok ? "social.blocked_done" : "social.unreachable");
             }
             catch (Exception e) { Debug.LogWarning($"[TableBlock] {e.Message}"); }

@@ -136,19 +136,19 @@ namespace Fenverel.Social.TableSocial
                 header.Add(Gap(14f));
             }
 
-            _note = Kk.Text(string.Empty, 10, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            _note = Kk.Text(string.Empty, 10, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight);
             _note.style.flexGrow = 1f;
             _note.style.flexShrink = 1f;
             _note.style.height = 20f;
             Kk.Fit(_note, 7f);
             header.Add(_note);
             header.Add(Gap(14f));
-            header.Add(Kk.Text(T("social.voice_title"), 26, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight));
+            header.Add(Kk.Text(T("social.voice_title"), 26, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight));
             _panel.Add(header);
 
             var master = Row(Justify.FlexEnd);
             Kk.Abs(master, 22f, 70f, 800f, 26f);
-            _master = Kk.Text(TableVoiceMath.Percent(S.Master), 14, KkFont.Medium, KkColors.TextSecondary, TextAnchor.MiddleRight);
+            _master = Kk.Text(TableVoiceMath.Percent(S.Master), 14, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight);
             // Keeps the percentage in left-to-right order even when the surrounding layout runs
             // right to left.
             _master.languageDirection = LanguageDirection.LTR;
@@ -161,7 +161,7 @@ namespace Fenverel.Social.TableSocial
                 _master.text = TableVoiceMath.Percent(volume);
             }));
             master.Add(Gap(12f));
-            master.Add(Kk.Text(T("social.master_volume"), 13, KkFont.Medium, KkColors.TextPrimary, TextAnchor.MiddleRight));
+            master.Add(Kk.Text(T("social.master_volume"), 13, KkFont.BodyMedium, KkColors.TextPrimary, TextAnchor.MiddleRight));
             master.Add(Gap(12f));
             master.Add(KkUi.Icon("volume", 18f));
             _panel.Add(master);
@@ -259,7 +259,7 @@ namespace Fenverel.Social.TableSocial
             // switch and S can only match if they started in step.
             var toggle = new KkSwitch(!S.Muted.Contains(seat), _ => S.ToggleMute(seat));
             top.Add(toggle);
-            var name = Kk.Text(SocialUi.PlayerName(person.Name), 13, KkFont.Medium, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var name = Kk.Text(SocialUi.PlayerName(person.Name), 13, KkFont.BodyMedium, KkColors.TextPrimary, TextAnchor.MiddleRight);
             name.style.flexGrow = 1f;
             name.style.height = 24f;
             Kk.Fit(name, 8f);
@@ -301,7 +301,7 @@ namespace Fenverel.Social.TableSocial
             // mutes and volumes stay apart from seat settings.
             var toggle = new KkSwitch(!S.MutedWatchers.Contains(id), _ => S.ToggleWatcherMute(id));
             top.Add(toggle);
-            var name = Kk.Text(SocialUi.PlayerName(person.Name), 13, KkFont.Medium, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var name = Kk.Text(SocialUi.PlayerName(person.Name), 13, KkFont.BodyMedium, KkColors.TextPrimary, TextAnchor.MiddleRight);
             name.style.flexGrow = 1f;
             name.style.height = 24f;
             Kk.Fit(name, 8f);
@@ -353,7 +353,7 @@ namespace Fenverel.Social.TableSocial
                     // Capturing the pointer sends the release to this button even when it is
                     // lifted outside it.
                     button.CapturePointer(_pointer);
-                    Feedback.Play(Cue.Tap);
+                    Feedback.Play(Cue.UiTap);
                     KkMotion.ScaleTo(button, 1f, 1.12f);
                     S.HoldToTalk(true);
                     pressed.StopPropagation();

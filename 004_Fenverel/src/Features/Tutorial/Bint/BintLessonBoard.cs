@@ -195,7 +195,7 @@ namespace Fenverel.Features.Tutorial.Bint
             {
                 if (row.childCount > 0) row.Add(Dot());
                 row.Add(mark);
-                var number = Kk.Text(n.ToString(), 13f, KkFont.DigitsBold,
+                var number = Kk.Text(n.ToString(), 13f, KkFont.NumberBold,
                     doubled ? KkColors.Gold300 : KkColors.TextPrimary);
                 number.style.marginLeft = 3f;
                 number.style.marginRight = 3f;
@@ -246,7 +246,7 @@ namespace Fenverel.Features.Tutorial.Bint
             chip.style.justifyContent = Justify.Center;
             chip.style.paddingLeft = 10f;
             chip.style.paddingRight = 10f;
-            chip.Tap(() => _a.TapSpot(spot), cue: Cue.ButtonSoft);
+            chip.Tap(() => _a.TapSpot(spot), cue: Cue.UiTap);
             _root.Add(chip);
             return chip;
         }
@@ -262,7 +262,7 @@ namespace Fenverel.Features.Tutorial.Bint
             var word = Kk.Text(text, 12f, KkFont.MusticaSemibold, BintPalette.AccentLight);
             row.Add(word);
             row.Add(KkUi.Gap(6f));
-            var value = Kk.Text(number, 14f, KkFont.DigitsBold, KkColors.TextPrimary);
+            var value = Kk.Text(number, 14f, KkFont.NumberBold, KkColors.TextPrimary);
             // Forced left to right so a value like "3 / 13" keeps its order in right-to-left
             // languages.
             value.languageDirection = LanguageDirection.LTR;
@@ -280,7 +280,7 @@ namespace Fenverel.Features.Tutorial.Bint
             // anywhere over them reach this slot.
             var slot = Kk.Box("trick");
             Abs(slot, BintLessonLayout.Spot(BintSpot.Trick));
-            slot.Tap(() => _a.TapSpot(BintSpot.Trick), cue: Cue.ButtonSoft);
+            slot.Tap(() => _a.TapSpot(BintSpot.Trick), cue: Cue.UiTap);
             _root.Add(slot);
 
             if (step is { Cards: { Count: > 0 } })
@@ -494,7 +494,7 @@ namespace Fenverel.Features.Tutorial.Bint
             var text = Kk.Text(label, 12.5f, KkFont.MusticaBold, KkColors.TextPrimary);
             text.Fit(8f);
             button.Add(text);
-            button.Tap(() => _a.TapSpot(spot), cue: Cue.ButtonPrimary);
+            button.Tap(() => _a.TapSpot(spot), cue: Cue.UiTap);
             _root.Add(button);
             // Only a button that is both hot and enabled breathes.
             if (hot && enabled) KkMotion.Breathe(button, 0.03f, 1.4f);
@@ -543,7 +543,7 @@ namespace Fenverel.Features.Tutorial.Bint
                 // Unlike trick and tray cards, hand cards take picking so each tap reports its
                 // card id.
                 card.pickingMode = PickingMode.Position;
-                card.Tap(() => _a.TapCard(id), cue: Cue.ButtonPrimary);
+                card.Tap(() => _a.TapCard(id), cue: Cue.UiTap);
                 _root.Add(card);
             }
         }

@@ -102,12 +102,12 @@ namespace Fenverel.Features.Tutorial.Bint
             _coach.style.paddingBottom = 12;
             Root.Add(_coach);
 
-            _crumb = Kk.Text("", 12, KkFont.RegularId, KkColors.TextSecondary);
+            _crumb = Kk.Text("", 12, KkFont.Body, KkColors.TextSecondary);
             Kk.Abs(_crumb, 12, 12, 222, 22);
             Kk.Fit(_crumb, 8);
             Root.Add(_crumb);
 
-            var back = new KkIconButton("back", 18, () => Back(), 38, 12, Cue.Back);
+            var back = new KkIconButton("back", 18, () => Back(), 38, 12, Cue.UiBack);
             Kk.Abs(back, 796, 6, 38, 38);
             Root.Add(back);
 
@@ -175,13 +175,13 @@ namespace Fenverel.Features.Tutorial.Bint
             // Cues are chosen in priority order and at most one plays: new error feedback, then a
             // replaced game, then new success feedback, then a change in the number of selected
             // cards.
-            if (fresh && tone == FeedbackTone.Error) { Feedback.Play(Cue.Error); return; }
+            if (fresh && tone == FeedbackTone.Error) { Feedback.Play(Cue.InvalidInput); return; }
             if (next.Game != null && before.Game != null && !ReferenceEquals(next.Game, before.Game))
-            { Feedback.Play(Cue.BintStart); return; }
+            { Feedback.Play(Cue.Deal); return; }
             if (fresh && tone == FeedbackTone.Success)
-            { Feedback.Play(next.Finished ? Cue.Success : Cue.Soft); return; }
+            { Feedback.Play(next.Finished ? Cue.Confirm : Cue.UiTap); return; }
             if (next.Selected.Count != before.Selected.Count)
-                Feedback.Play(next.Selected.Count > before.Selected.Count ? Cue.FieldSelect : Cue.FieldDeselect);
+                Feedback.Play(next.Selected.Count > before.Selected.Count ? Cue.CardSelect : Cue.CardDeselect);
         }
 
         public void TapSpot(BintSpot spot) => Go(_s.TapSpot(spot));
@@ -202,13 +202,13 @@ namespace Fenverel.Features.Tutorial.Bint
             // is one-based. With 5 steps and StepIndex 2 the label reads 3 of 5.
             int number = s.Finished ? total : s.StepIndex + 1;
 
-            var title = Kk.Text(Loc.Tr(_lesson.TitleKey), 20, KkFont.Black, BintPalette.AccentLight);
+            var title = Kk.Text(Loc.Tr(_lesson.TitleKey), 20, KkFont.BodyBlack, BintPalette.AccentLight);
             title.style.height = 24;
             Kk.Fit(title, 11);
             _coach.Add(title);
             _coach.Add(KkUi.Gap(0, 2));
             _coach.Add(Kk.Text(Loc.Tr(K + "lesson.step", number, total),
-                10, KkFont.RegularId, KkColors.TextSecondary));
+                10, KkFont.Body, KkColors.TextSecondary));
 
             _coach.Add(KkUi.Gap(0, 4));
             var bar = KkUi.Bar(Inner, 4, out var fill);
@@ -225,7 +225,7 @@ namespace Fenverel.Features.Tutorial.Bint
             // Instruction text appears only while a step exists and the session supplies one.
             if (step != null && s.Instruction != null)
             {
-                var prose = BintTutorialUi.Rich(s.Instruction, 13, KkFont.RegularId, KkColors.TextPrimary, Inner);
+                var prose = BintTutorialUi.Rich(s.Instruction, 13, KkFont.Body, KkColors.TextPrimary, Inner);
                 _coach.Add(prose);
                 if (animate) KkMotion.Enter(prose, 0.05f, 8f, 0.24f);
             }
@@ -265,7 +265,7 @@ namespace Fenverel.Features.Tutorial.Bint
             box.style.paddingTop = 7;
             box.style.paddingBottom = 8;
             foreach (var line in f.Lines)
-                box.Add(BintTutorialUi.Rich(line, 12, KkFont.RegularId, KkColors.TextPrimary, Inner - 23));
+                box.Add(BintTutorialUi.Rich(line, 12, KkFont.Body, KkColors.TextPrimary, Inner - 23));
             return box;
         }
 
@@ -287,7 +287,7 @@ namespace Fenverel.Features.Tutorial.Bint
                 return new VisualElement[]
                 {
                     Pair(Main(K + "lesson.retry", () => Go(_s.Retry()), ButtonStyle.Primary, true),
-                         Main(K + "lesson.hint", () => Go(_s.Hint()), ButtonStyle.Outline, true)),
+                         Main(K + "lesson.hint", () => Go(_s.Hint()), ButtonStyle.Ghost, true)),
                 };
 
             if (step is BintQuizStep quiz)
@@ -312,7 +312,7 @@ namespace Fenverel.Features.Tutorial.Bint
             return new VisualElement[] { HintButton() };
         }
 
-        private KkButton HintButton() => Main(K + "lesson.hint", () => Go(_s.Hint()), ButtonStyle.Outline, false);
+        private KkButton HintButton() => Main(K + "lesson.hint", () => Go(_s.Hint()), ButtonStyle.Ghost, false);
 
         private static KkButton Main(string key, Action onTap, ButtonStyle style, bool half)
             => new KkButton(Loc.Tr(key), onTap, style, half ? Half : Inner, 36, 12, 13);
@@ -340,8 +340,8 @@ namespace Fenverel.Features.Tutorial.Bint
             // Options already answered wrong are dimmed and get no tap handler, so they cannot be
             // chosen again.
             box.style.opacity = wrong ? 0.6f : 1f;
-            box.Add(BintTutorialUi.Rich(label, 12.5f, KkFont.RegularId,
-                wrong ? KkColors.TextSecondary : KkColors.TextPrimary, width - 8, center: true));
+            box.Add(BintTutorialUi.Rich(label, 12.5f, KkFont.Body,
+                wrong ? KkColors.TextSecondary : KkColors.TextPrimary, width - 8, centre: true));
             // Each box captures its own index i, so a tap chooses the option it shows.
             if (!wrong) Kk.Tap(box, () => Go(_s.Choose(i)));
             return box;
@@ -368,18 +368,18 @@ namespace Fenverel.Features.Tutorial.Bint
             var glow = KkUi.Glow(KkColors.WithAlpha(BintPalette.AccentLight, 0.3f));
             Kk.Abs(glow, 90, -40, 200, 140);
             card.Add(glow);
-            var emblem = Kk.Text(Loc.Tr(K + "lesson.complete_title"), 34, KkFont.ExtraBold, KkColors.Gold300,
+            var emblem = Kk.Text(Loc.Tr(K + "lesson.complete_title"), 34, KkFont.BodyHeavy, KkColors.Gold300,
                 TextAnchor.MiddleCenter);
             emblem.style.height = 40;
             card.Add(emblem);
             card.Add(KkUi.Gap(0, 6));
             var body = Kk.Text(Loc.Tr(K + "lesson.complete_body", Loc.Tr(_lesson.TitleKey)),
-                14, KkFont.RegularId, KkColors.TextPrimary, TextAnchor.MiddleCenter, true);
+                14, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleCenter, true);
             body.style.width = 336;
             card.Add(body);
             card.Add(KkUi.Gap(0, 2));
             card.Add(Kk.Text(Loc.Tr(K + "lesson.complete_stats", _s.Mistakes, _s.Hints),
-                11, KkFont.MediumId, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+                11, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleCenter));
             card.Add(KkUi.Gap(0, 14));
 
             // The onward button opens the next lesson on this screen, or else leaves this screen
@@ -395,11 +395,11 @@ namespace Fenverel.Features.Tutorial.Bint
             row.style.justifyContent = Justify.SpaceBetween;
             row.style.width = 336;
             row.Add(new KkButton(Loc.Tr(K + "lesson.to_map"), () => Back(),
-                ButtonStyle.Secondary, 164, 40, 14, 13, KkFont.RegularId, Cue.Back));
+                ButtonStyle.Secondary, 164, 40, 14, 13, KkFont.Body, Cue.UiBack));
             // Redo reopens the same lesson, and Open removes this overlay and starts a new
             // session.
             row.Add(new KkButton(Loc.Tr(K + "lesson.redo"), () => Open(_lesson, true),
-                ButtonStyle.Outline, 164, 40, 14, 13));
+                ButtonStyle.Ghost, 164, 40, 14, 13));
             card.Add(row);
 
             _complete.Add(card);
@@ -409,7 +409,7 @@ namespace Fenverel.Features.Tutorial.Bint
             KkMotion.Pop(emblem, 0.25f, 0.5f, 0.5f);
             KkMotion.Glow(glow, 0.6f, 1f, 0.06f, 2.2f);
             onward.Shimmer(2.4f, 0.8f);
-            Feedback.Play(Cue.LessonComplete);
+            Feedback.Play(Cue.Reward);
         }
 
         private void DevAdvance(int index)

@@ -264,8 +264,8 @@ namespace Fenverel.Features.Tutorial.Bint
             var line = Kk.Fill<VisualElement>(Kk.Solid(UnityEngine.Color.clear, 12, KkColors.Gold500, 3));
             line.pickingMode = PickingMode.Ignore;
             g.Add(line);
-            KkMotion.Pop(g, from: 0.86f, dur: 0.3f);
-            KkMotion.Glow(halo, 0.5f, low: 0.06f, period: 1.6f);
+            KkMotion.Pop(g, from: 0.86f, duration: 0.3f);
+            KkMotion.Glow(halo, 0.5f, grow: 0.06f, period: 1.6f);
             return g;
         }
 
@@ -282,7 +282,7 @@ namespace Fenverel.Features.Tutorial.Bint
                 cx - gw / 2 - 3, cy - gh / 2 - 3, gw + 6, gh + 6);
             g.pickingMode = PickingMode.Ignore;
             KkMotion.Pop(g, from: 0.9f);
-            KkMotion.Breathe(g, amp: 0.04f);
+            KkMotion.Breathe(g, amount: 0.04f);
             return g;
         }
 
@@ -293,10 +293,10 @@ namespace Fenverel.Features.Tutorial.Bint
             b.name = "coach-help";
             b.style.alignItems = Align.Center;
             b.style.justifyContent = Justify.Center;
-            b.Add(Kk.Text("؟", 18, KkFont.HeadMedium, BintPalette.AccentLight));
+            b.Add(Kk.Text("؟", 18, KkFont.Title, BintPalette.AccentLight));
             // Forcing the bubble and clearing _hidden, then invalidating the key, makes the next
             // Tick draw the bubble.
-            Kk.Tap(b, () => { _forced = true; _hidden = false; _drawnKey = int.MinValue; }, Cue.Chime);
+            Kk.Tap(b, () => { _forced = true; _hidden = false; _drawnKey = int.MinValue; }, Cue.Notice);
             KkMotion.Pop(b, from: .7f);
             return b;
         }
@@ -314,7 +314,7 @@ namespace Fenverel.Features.Tutorial.Bint
             box.style.alignItems = KkUi.End;
             // Unlike the rest of the overlay, the bubble takes clicks so its buttons work.
             box.pickingMode = PickingMode.Position;
-            box.Add(BintTutorialUi.Rich(a.Text, 11f, KkFont.Body, KkColors.TextPrimary, w: BubbleW - 20));
+            box.Add(BintTutorialUi.Rich(a.Text, 11f, KkFont.Body, KkColors.TextPrimary, width: BubbleW - 20));
             box.Add(KkUi.Gap(0, 5));
             var row = Kk.Box("coach-buttons");
             // Row direction flips with text direction so the hide and show buttons keep the same
@@ -325,12 +325,12 @@ namespace Fenverel.Features.Tutorial.Bint
             // Hiding only invalidates the key; the next Tick redraws with blocking false, which
             // puts the help button in the bubble's place.
             row.Add(new KkButton(Loc.Tr(K + "hide"), () => { _hidden = true; _drawnKey = int.MinValue; },
-                    ButtonStyle.Secondary, 76, 24, 9, 11, KkFont.BodySemiBold, Cue.Soft));
+                    ButtonStyle.Secondary, 76, 24, 9, 11, KkFont.BodySemiBold, Cue.UiTap));
             if (canShow)
                 row.Add(new KkButton(Loc.Tr(K + "show"), () => Show(a),
-                        ButtonStyle.Primary, 96, 24, 9, 11, KkFont.BodySemiBold, Cue.Tap));
+                        ButtonStyle.Primary, 96, 24, 9, 11, KkFont.BodySemiBold, Cue.UiTap));
             box.Add(row);
-            KkMotion.Pop(box, from: .9f, dur: .28f);
+            KkMotion.Pop(box, from: .9f, duration: .28f);
             return box;
         }
 
@@ -380,10 +380,10 @@ namespace Fenverel.Features.Tutorial.Bint
             box.style.paddingLeft = 22;
             box.style.paddingRight = 22;
             card.Add(box);
-            var title = Kk.Text(Loc.Tr(K + "done_title"), 34f, KkFont.Display, KkColors.Gold300);
+            var title = Kk.Text(Loc.Tr(K + "done_title"), 34f, KkFont.Title, KkColors.Gold300);
             title.style.height = 40;
             title.style.width = cw - 44;
-            Kk.Fit(title, min: 14);
+            Kk.Fit(title, minSize: 14);
             box.Add(title);
             box.Add(KkUi.Gap(0, 6));
             var body = Kk.Text(Loc.Tr(K + "done_body"), 14f, KkFont.Body, KkColors.TextPrimary,
@@ -398,7 +398,7 @@ namespace Fenverel.Features.Tutorial.Bint
             // One button pops back to the previous route; the other replaces this screen with game
             // setup, so going back does not return to practice.
             var cont = new KkButton(Loc.Tr(K + "back_lessons"), () => FenverelApp.Instance.Router.Pop(),
-                ButtonStyle.Secondary, 172, 42, 14, 15, KkFont.BodySemiBold, Cue.Soft);
+                ButtonStyle.Secondary, 172, 42, 14, 15, KkFont.BodySemiBold, Cue.UiTap);
             var again = new KkButton(Loc.Tr(K + "play_real"),
                 () => FenverelApp.Instance.Router.Replace(AppRoutes.BintSetup()),
                 ButtonStyle.Primary, 172, 42, 14, 15, KkFont.BodySemiBold, Cue.Confirm);
@@ -409,7 +409,7 @@ namespace Fenverel.Features.Tutorial.Bint
             KkMotion.Opacity(card, 0, 1, 0.24f);
             KkMotion.Pop(box, 0.08f, 0.88f, 0.4f);
             again.Shimmer();
-            Feedback.Play(Cue.Chime);
+            Feedback.Play(Cue.Notice);
         }
 
         public void Dispose()

@@ -37,7 +37,7 @@ namespace Fenverel.Features.Tutorial.Bint
             panel.style.paddingLeft = panel.style.paddingRight = 14;
             panel.style.paddingTop = panel.style.paddingBottom = 8;
 
-            var head = Kk.Text(Loc.Tr(K + "result_title"), 20, KkFont.Display, KkColors.Gold300, TextAnchor.MiddleCenter);
+            var head = Kk.Text(Loc.Tr(K + "result_title"), 20, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleCenter);
             head.style.height = 26;
             panel.Add(head);
 
@@ -51,13 +51,13 @@ namespace Fenverel.Features.Tutorial.Bint
                 banner = Loc.Tr(K + "fasl_next");
             if (banner != null)
             {
-                var second = Kk.Text(banner, 11, KkFont.Medium, BintPalette.AccentLight, TextAnchor.MiddleCenter);
+                var second = Kk.Text(banner, 11, KkFont.BodyMedium, BintPalette.AccentLight, TextAnchor.MiddleCenter);
                 second.style.height = 16;
                 Kk.Fit(second, 7);
                 panel.Add(second);
             }
 
-            panel.Add(KkUi.Gap(height: 4));
+            panel.Add(KkUi.Gap(h: 4));
             panel.Add(Row(new[] { Loc.Tr(K + "col_player"), Loc.Tr(K + "col_tricks"), Loc.Tr(K + "col_points"),
                 Loc.Tr(K + "col_line"), Loc.Tr(K + "col_round"), Loc.Tr(K + "col_total") }, true, null));
             // Cells follow the header order. The round delta is formatted with its sign, and the
@@ -72,10 +72,10 @@ namespace Fenverel.Features.Tutorial.Bint
         {
             switch (sr.Kind)
             {
-                case RoundKind.MinusPenaltyPassed: return Loc.Tr(K + "line_minus_ok");
+                case RoundKind.MinusSuccess: return Loc.Tr(K + "line_minus_ok");
                 // Only the failed case passes sr.MinusPenalty as a format argument.
-                case RoundKind.MinusPenaltyFailed: return Loc.Tr(K + "line_minus_fail", sr.MinusPenalty);
-                case RoundKind.NoTricksPenalty: return Loc.Tr(K + "line_no_tricks");
+                case RoundKind.MinusFail: return Loc.Tr(K + "line_minus_fail", sr.MinusPenalty);
+                case RoundKind.NoTrickBonus: return Loc.Tr(K + "line_no_tricks");
                 case RoundKind.Collector: return Loc.Tr(K + "line_collector");
                 case RoundKind.Collected: return Loc.Tr(K + "line_collected");
                 // Any kind not listed above falls back to the line_none text.
@@ -103,7 +103,7 @@ namespace Fenverel.Features.Tutorial.Bint
                 var c = head ? KkColors.TextSecondary
                     : (i == 4 ? BintPanelUi.Good(sr.Delta) : KkColors.TextPrimary);
                 var l = Kk.Text(cells[i], head ? 10.5f : 13.5f,
-                    head ? KkFont.Bold : KkFont.Medium, c, TextAnchor.MiddleCenter);
+                    head ? KkFont.BodyBold : KkFont.BodyMedium, c, TextAnchor.MiddleCenter);
                 // Keeps digits and signs in the numeric columns left-to-right even when the row is
                 // mirrored.
                 if (!head && (i == 1 || i == 2 || i == 4 || i == 5))

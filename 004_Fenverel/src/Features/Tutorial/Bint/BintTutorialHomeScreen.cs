@@ -49,7 +49,7 @@ namespace Fenverel.Features.Tutorial.Bint
             pill.style.paddingLeft = pill.style.paddingRight = 12;
             pill.style.height = 28;
             pill.style.justifyContent = Justify.Center;
-            _progress = Kk.Text("", 12f, KkFont.Bold, BintPalette.AccentLight, TextAnchor.MiddleCenter);
+            _progress = Kk.Text("", 12f, KkFont.BodyBold, BintPalette.AccentLight, TextAnchor.MiddleCenter);
             // The progress text is forced left-to-right so its two counts keep their order under
             // an RTL layout.
             _progress.languageDirection = LanguageDirection.LTR;
@@ -133,7 +133,7 @@ namespace Fenverel.Features.Tutorial.Bint
             // The shown unit number is the enum value plus one, so a unit whose value is 0
             // displays as 1.
             var label = Kk.Text(Loc.Tr(K + "unit_n", (int)unit + 1) + " · " + Loc.Tr(K + "units." + BintLesson.UnitName(unit)),
-                11f, KkFont.Bold, BintPalette.AccentLight, TextAnchor.MiddleRight);
+                11f, KkFont.BodyBold, BintPalette.AccentLight, TextAnchor.MiddleRight);
             label.style.height = 20;
             Kk.Fit(label, 7f);
             col.Add(label);
@@ -184,7 +184,7 @@ namespace Fenverel.Features.Tutorial.Bint
             badge.style.flexShrink = 0f;
             badge.style.alignItems = Align.Center;
             badge.style.justifyContent = Justify.Center;
-            if (!done) badge.Add(Kk.Text(number.ToString(), 12f, KkFont.Black, KkColors.TextPrimary, TextAnchor.MiddleCenter));
+            if (!done) badge.Add(Kk.Text(number.ToString(), 12f, KkFont.BodyBlack, KkColors.TextPrimary, TextAnchor.MiddleCenter));
             tile.Add(badge);
             tile.Add(KkUi.Gap(8f));
 
@@ -192,13 +192,13 @@ namespace Fenverel.Features.Tutorial.Bint
             col.style.flexGrow = 1f;
             col.style.flexShrink = 1f;
             col.style.justifyContent = Justify.Center;
-            var title = Kk.Text(Loc.Tr(lesson.TitleKey), 12.5f, KkFont.Bold, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var title = Kk.Text(Loc.Tr(lesson.TitleKey), 12.5f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
             title.style.height = 18;
             Kk.Fit(title, 8f);
             col.Add(title);
             // On the next-lesson tile the lesson's own blurb is replaced by the "next" label.
             var blurb = Kk.Text(next ? Loc.Tr(K + "badge_next") : Loc.Tr(lesson.BlurbKey), 9.5f,
-                KkFont.Regular, next ? BintPalette.AccentLight : KkColors.TextSecondary, TextAnchor.MiddleRight, true);
+                KkFont.Body, next ? BintPalette.AccentLight : KkColors.TextSecondary, TextAnchor.MiddleRight, true);
             blurb.style.height = 28;
             Kk.Fit(blurb, 7f);
             col.Add(blurb);
@@ -230,18 +230,18 @@ namespace Fenverel.Features.Tutorial.Bint
             col.style.flexShrink = 1f;
             // After practice is done, the done badge is appended to the title.
             var title = Kk.Text(done ? Loc.Tr(K + "practice.title") + " · " + Loc.Tr(K + "badge_done") : Loc.Tr(K + "practice.title"),
-                20f, KkFont.Display, KkColors.TextPrimary, TextAnchor.MiddleRight);
+                20f, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleRight);
             title.style.height = 24;
             Kk.Fit(title, 11f);
             col.Add(title);
-            var blurb = Kk.Text(Loc.Tr(K + "practice.blurb"), 10.5f, KkFont.Regular, KkColors.TextPrimary, TextAnchor.MiddleRight);
+            var blurb = Kk.Text(Loc.Tr(K + "practice.blurb"), 10.5f, KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleRight);
             blurb.style.height = 16;
             Kk.Fit(blurb, 7f);
             col.Add(blurb);
             card.Add(col);
             card.Add(KkUi.Gap(10f));
             var start = new KkButton(Loc.Tr(K + "practice.start"), BintTutorialRoutes.StartPractice,
-                ButtonStyle.Light, 128f, 38f, 14f, 13f, KkFont.Bold);
+                ButtonStyle.White, 128f, 38f, 14f, 13f, KkFont.BodyBold);
             card.Add(start);
             // StartAmbient shimmers this button, and it is replaced on every Paint.
             _start = start;

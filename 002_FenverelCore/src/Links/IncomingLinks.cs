@@ -1,0 +1,54 @@
+/*
+ * Links that open the app (fenverel://…, a launch URL, an attribution deep link). A link is held
+ * until the lobby has shown once, then handed to the handler Start was given; later links go
+ * straight through. Only the newest held link is kept.
+ */
+using System;
+using UnityEngine;
+
+namespace Fenverel.Core.Links
+{
+    public static class IncomingLinks
+    {
+        static Func<string, bool> _open;
+        static string _held;
+        static bool _ready;
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics()
+        {
+            if (_open != null) Application.deepLinkActivated -= Receive;
+            _open = null; _held = null; _ready = false;
+        }
+
+        /// <summary>Starts listening; a link the app was launched with is held like any other.</summary>
+        public static void Start(Func<string, bool> open)
+        {
+            if (_open == null) Application.deepLinkActivated += Receive;
+            _open = open;
+            if (!string.IsNullOrEmpty(Application.absoluteURL)) Receive(Application.absoluteURL);
+        }
+
+        public static void Receive(string link)
+        {
+            if (string.IsNullOrWhiteSpace(link)) return;
+            _held = link.Trim();
+            if (_ready) Release();
+        }
+
+        /// <summary>The lobby is on screen: held links may open now.</summary>
+        public static void LobbyReady()
+        {
+            _ready = true;
+            Release();
+        }
+
+        static void Release()
+        {
+            var link = _held;
+            if (link == null || _open == null) return;
+            _held = null;
+            if (!_open(link)) Debug.Log("[Links] not handled: " + link);
+        }
+    }
+}

@@ -1,0 +1,113 @@
+// Stand-in for the player's screen and fingers: prints the visible UI Toolkit tree and taps, types and presses keys on it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using InputKey = UnityEngine.InputSystem.Key;
+using UnityEngine.UIElements;
+
+namespace Fenverel.Player
+{
+    public static class Ui
+    {
+        static IEnumerable<VisualElement> Roots() =>
+            UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.InstanceID)
+                .Where(d => d.isActiveAndEnabled && d.rootVisualElement != null)
+                .OrderBy(d => d.sortingOrder)
+                .Select(d => d.rootVisualElement);
+
+        static bool Shown(VisualElement e) =>
+            e.visible && e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.opacity > 0.01f;
+
+        // Visible elements in paint order (a later one draws over an earlier one), with their depth.
+        static IEnumerable<(VisualElement element, int depth)> Visible()
+        {
+            foreach (var root in Roots())
+                foreach (var item in Walk(root, 0)) yield return item;
+        }
+
+        static IEnumerable<(VisualElement, int)> Walk(VisualElement e, int depth)
+        {
+            if (!Shown(e)) yield break;
+            yield return (e, depth);
+            foreach (var child in e.hierarchy.Children())
+                foreach (var item in Walk(child, depth + 1)) yield return item;
+        }
+
+        static string TextOf(VisualElement e) => e switch
+        {
+            TextField field => field.value,
+            TextElement text => text.text,
+            _ => null,
+        };
+
+        /// <summary>One line an element: type, name and text, indented by depth.</summary>
+        public static string Screen()
+        {
+            var sb = new StringBuilder();
+            foreach (var (e, depth) in Visible())
+            {
+                sb.Append(' ', depth * 2).Append(e.GetType().Name);
+                if (!string.IsNullOrEmpty(e.name)) sb.Append(" #").Append(e.name);
+                var text = TextOf(e);
+                if (!string.IsNullOrEmpty(text)) sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
+                sb.Append('\n');
+            }
+            return sb.ToString();
+        }
+
+        static bool Shows(VisualElement e, string what) =>
+            (TextOf(e)?.IndexOf(what, StringComparison.OrdinalIgnoreCase) ?? -1) >= 0
+            || e.name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>Clicks the topmost visible element whose text or name contains the given text.</summary>
+        public static string Tap(string what)
+        {
+            if (what.Length == 0) return null;
+            var target = Visible().Select(v => v.element).LastOrDefault(e => Shows(e, what));
+            if (target == null) return null;
+            StubInput.Tap(target);
+            return "tapped " + Describe(target);
+        }
+
+        /// <summary>Fills the focused text field, else the first visible one.</summary>
+        public static string Type(string text)
+        {
+            var visible = Visible().Select(v => v.element).ToList();
+            TextField field = null;
+            foreach (var root in Roots())
+                for (var f = root.panel?.focusController?.focusedElement as VisualElement; f != null && field == null; f = f.parent)
+                    field = f as TextField;
+            field ??= visible.OfType<TextField>().FirstOrDefault(f => f.enabledInHierarchy);
+            if (field == null) return null;
+            StubInput.TypeText(field, text);
+            return "typed into " + Describe(field);
+        }
+
+        static readonly Dictionary<string, (KeyCode code, InputKey key)> keys = new Dictionary<string, (KeyCode, InputKey)>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["escape"] = (KeyCode.Escape, InputKey.Escape), ["esc"] = (KeyCode.Escape, InputKey.Escape), ["back"] = (KeyCode.Escape, InputKey.Escape),
+            ["enter"] = (KeyCode.Return, InputKey.Enter), ["return"] = (KeyCode.Return, InputKey.Enter),
+            ["tab"] = (KeyCode.Tab, InputKey.Tab), ["backspace"] = (KeyCode.Backspace, InputKey.Backspace), ["space"] = (KeyCode.Space, InputKey.Space),
+            ["up"] = (KeyCode.UpArrow, InputKey.UpArrow), ["down"] = (KeyCode.DownArrow, InputKey.DownArrow),
+            ["left"] = (KeyCode.LeftArrow, InputKey.LeftArrow), ["right"] = (KeyCode.RightArrow, InputKey.RightArrow),
+        };
+
+        /// <summary>Presses a key: on the Input System keyboard and on the focused UI element.</summary>
+        public static string Key(string name)
+        {
+            if (!keys.TryGetValue(name, out var k)) return null;
+            Keyboard.current?.Press(k.key);
+            StubInput.Key(k.code);
+            return "pressed " + name.ToLowerInvariant();
+        }
+
+        static string Describe(VisualElement e)
+        {
+            var text = TextOf(e);
+            return e.GetType().Name + (string.IsNullOrEmpty(e.name) ? "" : " #" + e.name) + (string.IsNullOrEmpty(text) ? "" : " \"" + text + "\"");
+        }
+    }
+}

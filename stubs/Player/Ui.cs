@@ -15,7 +15,6 @@ namespace Fenverel.Player
         static IEnumerable<VisualElement> Roots() =>
             UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.InstanceID)
                 .Where(d => d.isActiveAndEnabled && d.rootVisualElement != null)
-                .OrderBy(d => d.sortingOrder)
                 .Select(d => d.rootVisualElement);
 
         static bool Shown(VisualElement e) =>

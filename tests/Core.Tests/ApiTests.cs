@@ -32,8 +32,8 @@ public sealed class LocalServer : IDisposable
 
         StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("KK_API", "http://127.0.0.1:" + port);
-        // The player's start reads KK_API through this load-time method; only it is run here.
-        typeof(ApiConfig).GetMethod("ReadDevBase", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        // The player's start runs the load-time methods, which read KK_API.
+        StubLoop.RunStartupBeforeScene();
     }
 
     void Serve()

@@ -36,7 +36,7 @@ namespace Fenverel.Server.Tests
             StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-server-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("KK_API", url);
             // What the player runs at start for the client's address ([RuntimeInitializeOnLoadMethod]).
-            typeof(ApiConfig).GetMethod("ReadDevBase", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            StubLoop.RunStartupBeforeScene();
         }
 
         /// <summary>The last code the server texted to <paramref name="phone"/> (its console).</summary>
@@ -44,8 +44,6 @@ namespace Fenverel.Server.Tests
         {
             return Regex.Matches(_console.ToString(), Regex.Escape(phone) + ": your Fenverel code is (\\d{6})").Last().Groups[1].Value;
         }
-
-        public string Logged => _console.ToString();
 
         public void Dispose()
         {
@@ -62,11 +60,11 @@ namespace Fenverel.Server.Tests
         {
             _server = server;
             _server.Shift = TimeSpan.Zero;
-            DebugOut = () => server.Logged;
             Tokens.Clear();
         }
 
-        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames until it ends.</summary>
+        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames (and sockets, as the app's
+        /// Update does) until it ends.</summary>
         static T Frames<T>(Func<Awaitable<T>> body)
         {
             T result = default;
@@ -80,6 +78,7 @@ namespace Fenverel.Server.Tests
                 while (!done && DateTime.UtcNow < until)
                 {
                     StubLoop.RunFrame();
+                    SocketIo.PumpAll();
                     Thread.Sleep(2);
                 }
                 async void Start()
@@ -92,11 +91,9 @@ namespace Fenverel.Server.Tests
             thread.Start();
             thread.Join();
             if (error != null) ExceptionDispatchInfo.Throw(error);
-            Assert.True(done, "no answer within 20 s" + Environment.NewLine + DebugOut());
+            Assert.True(done, "no answer within 20 s");
             return result;
         }
-
-        internal static Func<string> DebugOut = () => "";
 
         static Dictionary<string, object> Body(params (string key, object value)[] pairs)
         {

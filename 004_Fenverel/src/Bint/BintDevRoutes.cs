@@ -187,7 +187,7 @@ namespace Fenverel.Bint
                         (c, b, h) => h.OpenLedger()));
                 case "bint_ledger_history":
                     // The ledger on its History tab with several round lines.
-                    return Screen(4, 0, Opt(BintFixtures.Play(4, 0, 5, 1, history: 3),
+                    return Screen(4, 0, Opt(BintFixtures.Play(4, 0, 5, 1, round: 3),
                         (c, b, h) => h.OpenLedger(BintLedger.Tab.History)));
                 case "bint_ledger_between":
                     // The round just ended but the next has not been dealt yet.
@@ -204,10 +204,10 @@ namespace Fenverel.Bint
                     // DevSpecial is given a card and a winning seat; the two routes also fire at
                     // different times, 2.1 s and 1.85 s.
                     return Screen(4, 0, Opt(BintFixtures.Play(4, 0, 2, 2),
-                        (c, b, h) => h.DevSpecial(Bc.QueenOfSpades, winner: 1), at: 2.1f));
+                        (c, b, h) => h.DevSpecial(Bc.QueenOfSpades, seat: 1), at: 2.1f));
                 case "bint_special_ten":
                     return Screen(4, 0, Opt(BintFixtures.Play(4, 0, 2, 2),
-                        (c, b, h) => h.DevSpecial(Bc.TenOfDiamonds, winner: 2), at: 1.85f));
+                        (c, b, h) => h.DevSpecial(Bc.TenOfDiamonds, seat: 2), at: 1.85f));
                 case "bint_sawa_ready":
                     return Sawa(say: false);
                 case "bint_sawa_demo":
@@ -220,7 +220,7 @@ namespace Fenverel.Bint
                         // At 0.3 s the step replaces InviteGate.AskHook with a hook that records
                         // the go callback and opens an InviteLeaveSheet on the router instead of
                         // asking normally.
-                        var demo = Opt(BintFixtures.Play(4, 0, 6, 1, history: 1),
+                        var demo = Opt(BintFixtures.Play(4, 0, 6, 1, round: 1),
                             (c, b, h) => InviteGate.AskHook =
                                 (stack, online, stay, go) =>
                                 {

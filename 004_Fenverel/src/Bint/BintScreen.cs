@@ -167,7 +167,7 @@ public sealed class BintScreen : KkScreen, IOnlineScreen
         // This uses the same condition as DeviceTable and is paired with DeviceGameActivity.Ended
         // in Dispose.
         if (DeviceTable)
-            DeviceGameActivity.Began(PlayingGame.Bint);
+            DeviceGameActivity.Began(PlayingGame.Bint, false);
         _board = new BintBoard(_c, TableSprite());
         _hud = new BintHud(_c, _board, Root, Leave, Rules, Again, RewardsOf(report));
         if (_args.Competition != null)

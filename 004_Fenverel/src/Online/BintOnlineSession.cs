@@ -442,7 +442,7 @@ namespace Fenverel.Online
                     ? JsonRead.Int(p, "title") - 1 : null;                              // SC2/SC3 wire
                 var champ = JsonRead.Bool(p, "champion");
                 cast[s] = new Table.SeatProfile("players.me", drawable, female,
-                    string.IsNullOrEmpty(nm) ? null : nm, rec, ownPro: pro, ownTitle: title, ownChampion: champ);
+                    string.IsNullOrEmpty(nm) ? null : nm, rec, vip: pro, title: title, champion: champ);
                 key.Append(s).Append('|').Append(nm).Append('|').Append(drawable).Append('|')
                     .Append(rec).Append('|').Append(title).Append('|').Append(pro).Append('|')
                     .Append(champ).Append(';');

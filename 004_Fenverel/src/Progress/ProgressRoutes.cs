@@ -53,7 +53,7 @@ namespace Fenverel.Progress
         public static KkScreen? Named(string name) => name switch
         {
             "daily_tasks" => DailyTasks(),
-            "daily_tasks_dev" => new DailyTasksScreen(dev: true),
+            "daily_tasks_dev" => new DailyTasksScreen(fixture: true),
             "season" => Season(),
             "season_dev" => new SeasonScreen(SeasonScreen.DevFixture()),
             "honor" => Honor(),

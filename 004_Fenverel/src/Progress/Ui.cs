@@ -232,7 +232,7 @@ namespace Fenverel.Progress
         /// </summary>
         int _selected;
 
-        public PillTabs(string[] labels, int selected, System.Action<int> onSelect)
+        public PillTabs(string[] labels, int selected, System.Action<int> onSelect = null)
         {
             _onSelect = onSelect;
             _selected = selected;

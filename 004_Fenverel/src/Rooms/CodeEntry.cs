@@ -206,7 +206,7 @@ public sealed class CodeEntry : VisualElement
                 return;
             }
 
-            var join = await RoomsService.Join(room, true, codeTyped: code);
+            var join = await RoomsService.Join(room, true, code: code);
             if (!Alive()) return;
             // Failed results whose key LiveSeatPost.Silent accepts end here, with no message.
             if (join.Check == JoinCheck.Failed && Online.LiveSeatPost.Silent(join.Key)) return;

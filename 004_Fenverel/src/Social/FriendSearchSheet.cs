@@ -261,7 +261,7 @@ namespace Fenverel.Social
         {
             // Works out the relation to show after success: Incoming becomes Friend, and anything
             // else becomes Outgoing. Offline, the step is applied with no call.
-            Relation next = p.Relation == Relation.Incoming ? Relation.Friend : Relation.Outgoing;
+            Relation next = p.Relation == Relation.Incoming ? Relation.Friend : Relation.Requested;
             if (_server)
             {
                 try

@@ -9,15 +9,11 @@
 using System;
 using System.Collections.Generic;
 using Fenverel.Core.Audio;
-using Fenverel.Core.Http;
 using Fenverel.Core.Json;
 using Fenverel.Core.Loc;
-using Fenverel.Core.Log;
 using Fenverel.Core.UI;
 using Fenverel.Shell;
-using Fenverel.Shell.Api;
 using Fenverel.Shell.Data;
-using Fenverel.Shell.Nav;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -165,7 +165,7 @@ namespace Fenverel.Social
             {
                 bool following = _filter == Following;
                 Res<List<VoiceRoom>> res = following
-                    ? await MajlisApi.Majalis(true) : await SocialApi.Majalis();
+                    ? await MajlisApi.Majalis(true) : await MajlisApi.Majalis(false);
                 if (!Alive || ask != _ask) return;
                 _loading = false;
                 _unreachable = !res.Ok;

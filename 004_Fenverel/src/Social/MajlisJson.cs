@@ -8,7 +8,6 @@
  */
 using System.Collections.Generic;
 using UnityEngine;
-using Fenverel.Core.Api;
 using Fenverel.Core.Json;
 using Fenverel.Store;
 

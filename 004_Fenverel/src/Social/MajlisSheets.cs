@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Fenverel.Core.Api;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Loc;
 using Fenverel.Core.Net;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using Fenverel.App;
 using Fenverel.Core.Audio;
-using Fenverel.Core.Auth;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
 using Fenverel.Shell;

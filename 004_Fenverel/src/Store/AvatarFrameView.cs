@@ -7,6 +7,7 @@
  * Children added later draw on top of earlier ones.
  */
 using System;
+using UnityEngine;
 using UnityEngine.UIElements;
 using Fenverel.Core.UI;
 using Fenverel.Shell.Data;

@@ -48,7 +48,7 @@ namespace Fenverel.Store
             // Apple's body carries only the signed transaction, while Google's needs the product
             // id beside the purchase token; the object cast lets the two dictionary shapes share
             // one conditional.
-            var body = receipt.Platform == IapStore.Apple
+            var body = receipt.Platform == IapPlatform.Apple
                 ? (object)new Dictionary<string, object> { ["signedTransaction"] = receipt.Token }
                 : new Dictionary<string, object>
                 {
@@ -56,7 +56,7 @@ namespace Fenverel.Store
                     ["purchaseToken"] = receipt.Token,
                 };
 
-            var r = await Api.Post(receipt.Platform == IapStore.Apple ? PathApple : PathGoogle, body);
+            var r = await Api.Post(receipt.Platform == IapPlatform.Apple ? PathApple : PathGoogle, body);
             if (r.Ok && r.Map != null)
             {
                 // A receipt bound to ANOTHER account: the grant went to the account that paid,
@@ -77,9 +77,9 @@ namespace Fenverel.Store
                 Apply(receipt.ProductId, g);
                 return (IapVerdict.Granted, g, null);
             }
-            // Network, server and request failures count as Offline: the purchase stays
+            // Network and server failures count as Offline: the purchase stays
             // unconfirmed and the store can redeliver it for another try.
-            if (r.IsNetwork || r.Failure == ApiFailure.ServerError || r.Failure == ApiFailure.RequestFailed)
+            if (r.IsNetwork || r.Failure == ApiFailure.Server)
                 return (IapVerdict.Offline, null, r.Key);
 
             if (r.Failure == ApiFailure.Forbidden)

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Cysharp.Threading.Tasks;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
@@ -228,7 +227,7 @@ namespace Fenverel.Store
             // nothing more is touched.
             if (_closed) return;
 
-            if (result != PurchaseOutcome.Success)
+            if (result != PurchaseOutcome.Done)
             {
                 _chips?.Release();
                 // Stopping the breathing can leave the button part-way scaled, so the scale is
@@ -374,7 +373,7 @@ namespace Fenverel.Store
             // Without a flight or without chips there is nothing to land, so any hold is released
             // right away.
             if (!fly || _chips == null) { _chips?.Release(); return; }
-            var plan = new PurchasePlan(_product);
+            var plan = PurchasePlan.For(_product);
             // Coins start near the top of the card, at (422, 117).
             var origin = new Vector2(X + W / 2f, Y + 48f);
             int flights = 0;

@@ -38,9 +38,6 @@ namespace Fenverel.Store
 
     public enum BeadShape { Circle, Diamond }
 
-    /// <summary>Where a shown price comes from.</summary>
-    public enum PriceState { Store, Reference, Loading, Hidden }
-
     public enum ProductKind { GemPack, GoldPack, Bundle, Item }
 
     /// <summary>Every answer a store purchase can end in.</summary>

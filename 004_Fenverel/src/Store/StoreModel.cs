@@ -184,8 +184,8 @@ namespace Fenverel.Store
                 case "subscriber_stats": return SubscriberStats();
                 case "subscriber_stats_dev": return new SubscriberStatsScreen(fixture: SubscriberStatsScreen.DevFixture(false));
                 case "subscriber_stats_locked_dev": return new SubscriberStatsScreen(fixture: SubscriberStatsScreen.DevFixture(true));
-                case "presets_dev": return new PresetsDevScreen(unlocked: true);
-                case "presets_locked_dev": return new PresetsDevScreen(unlocked: false);
+                case "presets_dev": return new PresetsDevScreen(canSave: true);
+                case "presets_locked_dev": return new PresetsDevScreen(canSave: false);
                 case "store_item": return Item("frame_hilal");
                 case "store_item_confirm": return new ItemScreen(StoreCatalog.HilalFrame) { DevOpenConfirm = true };
                 case "frame_sources": return FrameSources();
@@ -221,8 +221,8 @@ namespace Fenverel.Store
                 // A tap on the diamonds chip pushes the Diamonds tab, and a tap on the gold chip
                 // pushes the wallet screen.
                 Chips = new StoreWalletChips(
-                    onDiamonds: () => Router.Push(StoreRoutes.Diamonds()),
-                    onGold: () => Router.Push(StoreRoutes.Wallet()));
+                    onGems: () => Router.Push(StoreRoutes.Diamonds()),
+                    onCoins: () => Router.Push(StoreRoutes.Wallet()));
                 header.Trailing.Add(Chips);
             }
             return header;
@@ -377,7 +377,7 @@ namespace Fenverel.Store
                         Router.Open(new PurchaseSheet(StoreCatalog.GemPacks[2], Chips));
                         break;
                     case "success":
-                        Router.Open(new PurchaseSheet(StoreCatalog.StarterBundle, Chips, starterPack: true));
+                        Router.Open(new PurchaseSheet(StoreCatalog.StarterBundle, Chips, startSuccess: true));
                         break;
                     case "first":
                         // Forced, so the once-ever gate doesn't block the dev preview.

@@ -64,10 +64,10 @@ namespace Fenverel.Store
                 if (!result.Ok || result.Map == null)
                 {
                     // A network failure is told apart from a refusal: the demo-disabled key
-                    // becomes PaymentRequired and any other error Unavailable.
+                    // becomes DemoDisabled and any other error Unavailable.
                     if (result.IsNetwork) return PurchaseOutcome.Offline;
                     return result.Key == DemoDisabled
-                        ? PurchaseOutcome.PaymentRequired : PurchaseOutcome.Unavailable;
+                        ? PurchaseOutcome.DemoDisabled : PurchaseOutcome.Unavailable;
                 }
 
                 // The server's balances are already final; mirror without pushing them back.

@@ -91,7 +91,7 @@ namespace Fenverel.Store
     /// <summary>
     /// Counts both chips up to the current balance, coins a beat after gems.
     /// </summary>
-    public void Intro(float delay)
+    public void Intro(float delay = 0f)
     {
       Gems.Intro(WalletStore.Gems, delay);
       Coins.Intro(WalletStore.Coins, delay + 0.05f);

@@ -70,9 +70,9 @@ namespace Fenverel.Tournaments
                 TournamentName = JsonRead.Str(m, "tournamentName", ""),
                 Format = Wire.Format(Wire.Get(m, "format")),
                 Game = JsonRead.Str(m, "game", null) == "bint"
-                    ? CompGame.Bint : CompGame.Okey,
+                    ? CompGame.Bint : CompGame.Fenverel,
                 TeamMode = JsonRead.Str(m, "teamMode", null) == "pairs"
-                    ? TeamMode.Pairs : TeamMode.Single,
+                    ? TeamMode.Pairs : TeamMode.Solo,
                 FinishedAt = Wire.Date(m, "finishedAt"),
                 ShowUntil = Wire.Date(m, "showUntil"),
             };

@@ -88,7 +88,7 @@ namespace Fenverel.Tournaments
             foreach (var e in _c.Entries)
             {
                 // The host sees every Ok human entry, including players who are already paired.
-                if (e.Person.IsComputer || e.Status != CompStatus.Ok) continue;
+                if (e.Person.IsComputer || e.Out) continue;
                 var cellRow = R22Views.Row(32);
                 cellRow.style.width = cell; cellRow.style.marginBottom = 4;
                 cellRow.style.paddingLeft = 8; cellRow.style.paddingRight = 8;

@@ -55,7 +55,7 @@ namespace Fenverel.Tournaments
             {
                 // Rows are skipped for computers, for myself and for any entry whose status is not
                 // Ok.
-                if (e.Person.IsComputer || e.Person.Is(_me) || e.Status != CompStatus.Ok) continue;
+                if (e.Person.IsComputer || e.Person.Is(_me) || e.Out) continue;
                 var row = R22Views.Row(34);
                 Kk.Radius(row, 10); row.style.paddingLeft = 8; row.style.paddingRight = 8;
                 row.style.marginBottom = 4;

@@ -1,4 +1,3 @@
-using Fenverel.Backend;
 using Fenverel.Core.Audio;
 using Fenverel.Core.UI;
 using Fenverel.Domain.Bint;

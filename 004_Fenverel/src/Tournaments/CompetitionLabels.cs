@@ -275,9 +275,9 @@ namespace Fenverel.Tournaments
         {
             if (!l.PrizeEnabled) return T("tournaments.no_prize");
             int pot = l.PrizePotMax > 0 ? l.PrizePotMax : l.PrizePot;
-            // An official league paid by the platform names the app as its source, using the
-            // organiser word, rather than the generic platform source label.
-            string source = l.Official && l.PrizeSource == PrizeSource.Platform
+            // An official league is hosted by the app, so its host-paid prize names the app, using the
+            // organiser word, rather than the generic host source label.
+            string source = l.Official && l.PrizeSource == PrizeSource.Host
                 ? T("leagues.organiser_app") : Source(l.PrizeSource);
             return T("tournaments.prize_line", Coins(pot), source);
         }

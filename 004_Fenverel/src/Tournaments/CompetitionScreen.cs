@@ -368,7 +368,7 @@ namespace Fenverel.Tournaments
             // one.
             switch (_open)
             {
-                case DevOpen.Rules: Router.Open(new CompRulesSheet(_c)); break;
+                case DevOpen.Rules: Router.Open(new CompRulesSheet(_c, null)); break;
                 case DevOpen.Join: Join(); break;
                 case DevOpen.Partner: ChoosePartner(); break;
                 case DevOpen.HostPartners: HostPartners(); break;

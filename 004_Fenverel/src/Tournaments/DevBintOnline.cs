@@ -3,24 +3,23 @@
  * acknowledgement and a resume counter, with updates arriving only through Push.
  */
 using System;
-using Online = Fenverel.Bint;
 using Fenverel.Table;
 
 namespace Fenverel.Tournaments
 {
     // Stub online provider so the bint format can be exercised without a server.
     // Sends are dropped and only acknowledged.
-    public sealed class DevBintOnline : Online.IBintOnline
+    public sealed class DevBintOnline : Bint.IBintOnline
     {
         public string MatchId => "dev.bint.match";
-        public Online.BintOnlineUpdate First { get; set; }
+        public Bint.BintOnlineUpdate First { get; set; }
         /// <summary>
         /// Starts as four null entries; the setter accepts any array, including null.
         /// </summary>
         public SeatProfile[] Cast { get; set; } = new SeatProfile[4];
         public int Resumed;
 
-        public event Action<Online.BintOnlineUpdate> Updated;
+        public event Action<Bint.BintOnlineUpdate> Updated;
         public event Action CastChanged;
 
         public void Attach() { }
@@ -33,6 +32,6 @@ namespace Fenverel.Tournaments
         public void Close() { }
 
         // Test hook: deliver an update and a cast change without a server.
-        public void Push(Online.BintOnlineUpdate u) { Updated?.Invoke(u); CastChanged?.Invoke(); }
+        public void Push(Bint.BintOnlineUpdate u) { Updated?.Invoke(u); CastChanged?.Invoke(); }
     }
 }

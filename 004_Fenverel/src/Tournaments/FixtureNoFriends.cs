@@ -4,7 +4,6 @@
  * other method keeps the inner fixture's results, failures and timing, so only the invite-friends
  * list differs from FixtureCompetitions.
  */
-using Fenverel.Core.Aj;
 using UnityEngine;
 
 namespace Fenverel.Tournaments

@@ -94,8 +94,8 @@ namespace Fenverel.Tournaments
                 d.RoundsPerMatch = r.RoundsFor(d.RoundsPerMatch);
                 Changed();
             })));
-            // The team row exists only for Stones.
-            if (r.Game == CompGame.Stones)
+            // The team row exists only for Fenverel.
+            if (r.Game == CompGame.Fenverel)
                 form.Add(Row("r22comp.form.team", R22Form.Team(r, Changed)));
             form.Add(Row("r22comp.form.tables",
                 CompUi.Chips(CompOptions.LeagueTables, r.LeagueTables, n => n.ToString(),
@@ -136,7 +136,7 @@ namespace Fenverel.Tournaments
             form.Add(Row("r22comp.form.schedule", R22Form.Schedule(d.ScheduleMode, m =>
             {
                 d.ScheduleMode = m;
-                d.StartMode = m == ScheduleMode.Scheduled ? StartMode.Scheduled : StartMode.Immediate;
+                d.StartMode = m == ScheduleMode.Scheduled ? StartMode.Manual : StartMode.Auto;
                 // Switching to Scheduled keeps an existing start time or takes the default from
                 // now; any other mode clears it.
                 d.StartAt = m == ScheduleMode.Scheduled ? d.StartAt ?? CompetitionChecks.DefaultStart(DateTime.Now) : null;

@@ -70,7 +70,7 @@ namespace Fenverel.Tournaments
             // Name is trimmed on the way out. roundsPerMatch goes through MatchLength.WireRounds,
             // so a Bint league sends Bint's default round count instead of RoundsPerMatch.
             // prizeHostAmount is 0 unless the prize is on and its source is not Fees. startMode
-            // follows ScheduleMode: Scheduled only for a scheduled league, Manual otherwise.
+            // is always manual: the host or the scheduled time starts a league.
             var b = new Dictionary<string, object>
             {
                 { "name", Name.Trim() },
@@ -84,7 +84,7 @@ namespace Fenverel.Tournaments
                 { "prizeSource", Wire.Name(PrizeSource) },
                 { "prizeHostAmount", PrizeEnabled && PrizeSource != PrizeSource.Fees ? PrizeHostAmount : 0 },
                 { "scheduleMode", Wire.Name(ScheduleMode) },
-                { "startMode", Wire.Name(ScheduleMode == ScheduleMode.Scheduled ? StartMode.Scheduled : StartMode.Manual) },
+                { "startMode", Wire.Name(StartMode.Manual) },
                 { "minTitle", TitleGate.Rank(MinTitle) },
                 { "subscribersOnly", SubscribersOnly },
                 { "seatMode", LeagueWire.Name(SeatMode) },

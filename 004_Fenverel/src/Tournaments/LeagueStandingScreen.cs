@@ -12,7 +12,6 @@ using Fenverel.Core.Audio;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
 using Fenverel.Shell;
-using Fenverel.Sheets.Leaderboard;
 using PrimeTween;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -565,7 +564,7 @@ namespace Fenverel.Tournaments
                 Match = m.Stage,
                 Matches = Matches,
                 Rounds = Rounds,
-                Game = _d.R22 != null ? _d.R22.Shape.Game : CompGame.Hokm,
+                Game = _d.R22 != null ? _d.R22.Shape.Game : CompGame.Fenverel,
                 Replace = true,
                 Failed = () =>
                 {

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using Fenverel.Core.UI;
 using Fenverel.App;
 using Fenverel.Core.Loc;
-using Fenverel.Core.Services;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Fenverel.Table;
@@ -36,9 +35,9 @@ namespace Fenverel.Tournaments
         /// LeagueDetailScreen for the same id.
         /// </summary>
         public static KkScreen Detail(string id) =>
-            new CompetitionScreen(id, Competitions.Gateway, readOnly: true);
+            new CompetitionScreen(id, Competitions.Gateway, league: true);
         
-        internal static KkScreen Detail(string id, ICompetitionsGateway g) => new CompetitionScreen(id, g, readOnly: true);
+        internal static KkScreen Detail(string id, ICompetitionsGateway g) => new CompetitionScreen(id, g, league: true);
         
         internal static KkScreen Legacy(string id, ICompetitionsGateway g) => new LeagueDetailScreen(id, g);
         
@@ -68,7 +67,7 @@ namespace Fenverel.Tournaments
             "leagues_private" => new LeaguesListScreen(new FixtureCompetitions(), scope: LeagueScope.Private),
             "leagues_official" => new LeaguesListScreen(new FixtureCompetitions(), scope: LeagueScope.Official),
             "leagues_offline" => new LeaguesListScreen(null),
-            "season_board" => new LeaguesListScreen(new FixtureCompetitions(), scope: LeagueScope.Official, board: true),
+            "season_board" => new LeaguesListScreen(new FixtureCompetitions(), scope: LeagueScope.Official, openBoard: true),
             "league_create" => new LeagueCreateScreen(new FixtureCompetitions()),
             
             "league_seat" => new LeagueDetailScreen("l-pub", new FixtureCompetitions()),
@@ -76,9 +75,9 @@ namespace Fenverel.Tournaments
             "league_running" => new LeagueDetailScreen("l-run", new FixtureCompetitions()),
             "league_gated" => new LeagueDetailScreen("l-gate", new FixtureCompetitions()),
             "league_official" => new LeagueDetailScreen("l-off", new FixtureCompetitions()),
-            "league_interim" => new LeagueStandingScreen("l-mid", 1, 2, 5, new FixtureCompetitions(), loop: false),
-            "league_final" => new LeagueStandingScreen("l-end", 2, 2, 5, new FixtureCompetitions(), loop: false),
-            "league_computing" => new LeagueStandingScreen("l-mid", 2, 2, 5, new FixtureCompetitions(), loop: false),
+            "league_interim" => new LeagueStandingScreen("l-mid", 1, 2, 5, new FixtureCompetitions(), autoJoin: false),
+            "league_final" => new LeagueStandingScreen("l-end", 2, 2, 5, new FixtureCompetitions(), autoJoin: false),
+            "league_computing" => new LeagueStandingScreen("l-mid", 2, 2, 5, new FixtureCompetitions(), autoJoin: false),
             
             "league_table" =>
                 AppRoutes.Table(new TableArgs {

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Cysharp.Threading.Tasks;
 using Fenverel.App;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;

@@ -147,7 +147,7 @@ namespace Fenverel.Tournaments
             form.Add(Row("r22comp.form.schedule", R22Form.Schedule(d.ScheduleMode, (ScheduleMode m) =>
             {
                 d.ScheduleMode = m;
-                d.StartMode = m == ScheduleMode.Scheduled ? StartMode.Scheduled : StartMode.Now;
+                d.StartMode = m == ScheduleMode.Scheduled ? StartMode.Manual : StartMode.Auto;
                 d.StartAt = m != ScheduleMode.Scheduled ? null : d.StartAt ?? CompetitionChecks.DefaultStart(DateTime.Now);
                 Changed();
             })));

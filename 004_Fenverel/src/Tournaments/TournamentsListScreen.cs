@@ -14,8 +14,6 @@ using Fenverel.Core.Audio;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
 using Fenverel.Shell;
-using Fenverel.Tournaments.Localization;
-using CompUi = Fenverel.Tournaments.Localization.TournamentUi;
 
 namespace Fenverel.Tournaments
 {
@@ -285,7 +283,7 @@ namespace Fenverel.Tournaments
 
             // The lock appears only on open tournaments whose eligibility says the title is too
             // low; null eligibility shows no lock.
-            if (c.Status == LeagueStatus.Open && c.Eligibility != null && c.Eligibility.TitleTooLow)
+            if (c.Status == TournamentStatus.Open && c.Eligibility != null && c.Eligibility.TitleTooLow)
             {
                 tile.Add(KkUi.Gap(6));
                 tile.Add(KkUi.Icon("lock", 14f));

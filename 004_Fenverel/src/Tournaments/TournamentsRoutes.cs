@@ -124,11 +124,11 @@ namespace Fenverel.Tournaments
         /// </summary>
         public static KkScreen List(string code = null) => new TournamentsListScreen(Competitions.Gateway, code, TournamentScope.Open);
         public static KkScreen Create(string roomId = null) => new TournamentCreateScreen(Competitions.Gateway, roomId);
-        public static KkScreen Detail(string id) => new CompetitionScreen(id, Competitions.Gateway);
+        public static KkScreen Detail(string id) => new CompetitionScreen(id, Competitions.Gateway, false);
         public static VisualElement Trophies() => new TrophiesStrip(Competitions.Gateway);
 
         // Injection points for tests.
-        internal static KkScreen Detail(string id, ICompetitionsGateway g) => new CompetitionScreen(id, g);
+        internal static KkScreen Detail(string id, ICompetitionsGateway g) => new CompetitionScreen(id, g, false);
         internal static KkScreen Legacy(string id, ICompetitionsGateway g) => new TournamentDetailScreen(id, g, false);
         // A host-side create: the screen opens around an online room that already exists, and
         // the host is brought back to that room once the tournament is made.

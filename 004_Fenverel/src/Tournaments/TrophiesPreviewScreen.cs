@@ -5,7 +5,6 @@
 using UnityEngine.UIElements;
 using Fenverel.Core.UI;
 using Fenverel.Shell;
-using CompUi = Fenverel.Tournaments.Localization.TournamentUi;
 
 namespace Fenverel.Tournaments
 {

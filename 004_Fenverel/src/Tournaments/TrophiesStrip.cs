@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
-using CompUi = Fenverel.Tournaments.Localization.TournamentUi;
 
 namespace Fenverel.Tournaments
 {

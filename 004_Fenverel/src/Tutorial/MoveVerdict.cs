@@ -110,7 +110,7 @@ namespace Fenverel.Tutorial
             floors.Add(0);
             foreach (int runFloor in floors)
             {
-                SolvedMelds found = MeldSolver.Best(list, runFloor: runFloor);
+                SolvedMelds found = MeldSolver.Best(list, minRuns: runFloor);
                 // A solution counts only if its group sizes add up to the whole selection;
                 // otherwise the next floor is tried, and after the last one the result is null.
                 if (found != null
@@ -130,7 +130,7 @@ namespace Fenverel.Tutorial
         {
             SolvedMelds best = MeldSolver.Best(
                 selection.ToList(),
-                leftoverExact: true);
+                preferCoverage: true);
 
             // A null solver result leaves every selected card ungrouped.
             var grouped = new HashSet<int>(
@@ -544,7 +544,7 @@ namespace Fenverel.Tutorial
             avoid = avoid ?? new HashSet<int>();
             // Cards outside the solver's best split are the candidates, since throwing them breaks
             // no group.
-            SolvedMelds best = MeldSolver.Best(hand, leftoverExact: true);
+            SolvedMelds best = MeldSolver.Best(hand, preferCoverage: true);
             var used = new HashSet<int>(
                 best == null ? Enumerable.Empty<int>() : best.Groups.SelectMany(g => g));
             var loose = hand.Where(c => !used.Contains(c) && !avoid.Contains(c)).ToList();

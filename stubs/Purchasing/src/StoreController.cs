@@ -68,8 +68,10 @@ namespace UnityEngine.Purchasing
             return _products.Find(p => p.definition.id == productId);
         }
 
-        public void PurchaseProduct(Product product)
+        public async void PurchaseProduct(Product product)
         {
+            // Like a real store, the answer comes after the call, on a later frame.
+            await Awaitable.NextFrameAsync();
             var cart = new Cart(new CartItem(product));
             var token = _paidToken;
             _paidToken = null;

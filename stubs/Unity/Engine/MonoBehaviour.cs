@@ -13,29 +13,27 @@ namespace UnityEngine
         internal bool awoken, started, startQueued;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
-        static readonly ConcurrentDictionary<(Type, string), MethodInfo> messages = new ConcurrentDictionary<(Type, string), MethodInfo>();
+        static readonly ConcurrentDictionary<(Type, string, int), MethodInfo> messages = new ConcurrentDictionary<(Type, string, int), MethodInfo>();
 
-        static MethodInfo Find(Type type, string name) => messages.GetOrAdd((type, name), key =>
+        static MethodInfo Find(Type type, string name, int argc) => messages.GetOrAdd((type, name, argc), key =>
         {
             for (var t = key.Item1; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
-                // A message takes no parameters, or the one value it carries (OnApplicationPause/Focus); other overloads are not messages.
-                var m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(x => x.Name == key.Item2 && !x.IsGenericMethod && x.GetParameters().Length <= 1)
-                    .OrderByDescending(x => x.GetParameters().Length).FirstOrDefault();
+                // A message takes the value it carries (OnApplicationPause/Focus) or no parameters; other overloads are not messages.
+                var candidates = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .Where(x => x.Name == key.Item2 && !x.IsGenericMethod).ToList();
+                var m = candidates.FirstOrDefault(x => x.GetParameters().Length == key.Item3) ?? candidates.FirstOrDefault(x => x.GetParameters().Length == 0);
                 if (m != null) return m;
             }
             return null;
         });
 
-        internal bool Has(string message) => Find(GetType(), message) != null;
-
         internal object Send(string message, params object[] args)
         {
-            var m = Find(GetType(), message);
+            var m = Find(GetType(), message, args.Length);
             if (m == null) return null;
             var wanted = m.GetParameters();
-            if (wanted.Length == 1 && (args.Length == 0 || !wanted[0].ParameterType.IsInstanceOfType(args[0]))) return null;
+            if (wanted.Length == 1 && !wanted[0].ParameterType.IsInstanceOfType(args[0])) return null;
             try { return m.Invoke(this, wanted.Length == 0 ? null : args); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, this); return null; }
         }

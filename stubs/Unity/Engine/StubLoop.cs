@@ -66,14 +66,17 @@ namespace UnityEngine
         {
             LoadReferencedAssemblies();
             var found = new List<(RuntimeInitializeLoadType type, MethodInfo method)>();
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+            var engine = typeof(StubLoop).Assembly.GetName().Name;
+            // Only an assembly that references the engine can carry the attribute.
+            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(n => n.Name == engine)))
             {
                 Type[] types;
                 try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 foreach (var t in types)
                     foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        var attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                        RuntimeInitializeOnLoadMethodAttribute attr;
+                        try { attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>(); } catch (Exception) { continue; }
                         if (attr != null && which(attr.loadType)) found.Add((attr.loadType, m));
                     }
             }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PrimeTween
 {
-    public enum Ease { Default, Linear, InSine, OutSine, InOutSine, InQuad, OutQuad, InOutQuad, InCubic, OutCubic, InOutCubic, OutQuint, OutExpo, InBack, OutBack }
+    public enum Ease { Default, Linear, OutSine, InOutSine, InQuad, OutQuad, InOutQuad, InCubic, OutCubic, InOutCubic, OutQuint, OutExpo, InBack, OutBack }
 
     public enum CycleMode { Restart, Yoyo }
 
@@ -26,7 +26,6 @@ namespace PrimeTween
             switch (ease)
             {
                 case Ease.Linear: return t;
-                case Ease.InSine: return 1f - MathF.Cos(t * MathF.PI / 2f);
                 case Ease.OutSine: return MathF.Sin(t * MathF.PI / 2f);
                 case Ease.InOutSine: return -(MathF.Cos(MathF.PI * t) - 1f) / 2f;
                 case Ease.InQuad: return t * t;
@@ -61,7 +60,7 @@ namespace PrimeTween
         internal bool alive = true;
         internal object target;
         internal Runner owner;
-        internal float elapsed, timeScale = 1f;
+        internal float elapsed;
         internal bool unscaled;
         internal Action onComplete;
         internal Action<float> setter;
@@ -89,7 +88,7 @@ namespace PrimeTween
                 if (!r.alive || r.owner != null) continue;
                 if (r.target is UnityEngine.Object o && !o) { r.alive = false; continue; }
                 float dt = r.unscaled ? Time.unscaledDeltaTime : Time.deltaTime;
-                r.Seek(r.elapsed + dt * r.timeScale);
+                r.Seek(r.elapsed + dt);
             }
             Active.RemoveAll(r => !r.alive);
         }
@@ -134,13 +133,6 @@ namespace PrimeTween
             try { cb?.Invoke(); }
             catch (Exception ex) { Debug.LogException(ex); }
         }
-
-        internal void Complete()
-        {
-            if (!alive) return;
-            if (cycles < 0) cycles = Math.Max(1, (int)(elapsed / Math.Max(CycleLength, 1e-6f)) + 1);
-            Seek(Total);
-        }
     }
 
     public struct Tween
@@ -151,12 +143,8 @@ namespace PrimeTween
         internal Tween(Runner r) { runner = r; id = r.id; }
 
         public bool isAlive => runner != null && runner.id == id && runner.alive;
-        public float duration => runner?.Total ?? 0f;
-        public float progress => isAlive && runner.Total > 0f && !float.IsInfinity(runner.Total) ? Math.Clamp(runner.elapsed / runner.Total, 0f, 1f) : 0f;
-        public float timeScale { get => runner?.timeScale ?? 1f; set { if (isAlive) runner.timeScale = value; } }
 
         public void Stop() { if (isAlive) runner.alive = false; }
-        public void Complete() { if (isAlive) runner.Complete(); }
 
         public Tween OnComplete(Action onComplete)
         {
@@ -225,9 +213,9 @@ namespace PrimeTween
 
         public bool isAlive => runner != null && runner.id == id && runner.alive;
 
-        public static Sequence Create(int cycles = 1, CycleMode cycleMode = CycleMode.Restart, bool useUnscaledTime = false)
+        public static Sequence Create()
         {
-            var r = new Runner { duration = -1f, cycles = cycles == 0 ? 1 : cycles, mode = cycleMode, unscaled = useUnscaledTime };
+            var r = new Runner { duration = -1f };
             Runner.Start(r);
             return new Sequence { runner = r, id = r.id };
         }
@@ -264,7 +252,6 @@ namespace PrimeTween
             foreach (var (child, _) in runner.children) child.alive = false;
         }
 
-        public void Complete() { if (isAlive) runner.Complete(); }
 
         public Sequence OnComplete(Action onComplete)
         {

@@ -19,14 +19,13 @@ namespace UnityEngine.UIElements
             set { if (textField == (value ?? "")) return; textField = value ?? ""; FlexLayout.Version++; MarkDirtyRepaint(); }
         }
 
-        public bool enableRichText { get; set; } = true;
         public Action<GlyphsEnumerable> PostProcessTextVertices { get; set; }
 
         public void MarkDirtyText() => MarkDirtyRepaint();
 
         public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode)
         {
-            var size = EstimateSize(textToMeasure, width, widthMode);
+            var size = EstimateSize(textToMeasure, width, widthMode == MeasureMode.Exactly, widthMode == MeasureMode.Exactly);
             if (heightMode == MeasureMode.Exactly) size.y = height;
             return size;
         }
@@ -34,12 +33,12 @@ namespace UnityEngine.UIElements
         static readonly Regex Tags = new Regex("<[^>]*>");
 
         // Monospaced estimate: each character is 0.55 em wide and each line 1.2 em tall; text wraps when a width is given.
-        internal Vector2 EstimateSize(string s, float width, MeasureMode widthMode)
+        internal Vector2 EstimateSize(string s, float width, bool bounded, bool exact)
         {
             s = s ?? "";
-            if (enableRichText && s.IndexOf('<') >= 0) s = Tags.Replace(s, "");
+            if (s.IndexOf('<') >= 0) s = Tags.Replace(s, "");
             float fontSize = resolvedStyle.fontSize, charW = fontSize * 0.55f, lineH = fontSize * 1.2f;
-            bool wrap = resolvedStyle.whiteSpace == WhiteSpace.Normal && widthMode != MeasureMode.Undefined && !float.IsNaN(width) && width > 0f;
+            bool wrap = resolvedStyle.whiteSpace == WhiteSpace.Normal && bounded && !float.IsNaN(width) && width > 0f;
             float maxW = 0f; int lines = 0;
             foreach (var line in s.Split('\n'))
             {
@@ -48,7 +47,7 @@ namespace UnityEngine.UIElements
                 lines += n;
                 maxW = MathF.Max(maxW, n > 1 ? width : w);
             }
-            if (widthMode == MeasureMode.Exactly) maxW = width;
+            if (exact) maxW = width;
             return new Vector2(maxW, MathF.Max(1, lines) * lineH);
         }
 
@@ -57,11 +56,10 @@ namespace UnityEngine.UIElements
             public Vertex[] vertices;
         }
 
+        // The glyphs of the laid-out text; nothing is rasterised here, so there are none.
         public struct GlyphsEnumerable : IEnumerable<Glyph>
         {
-            readonly List<Glyph> glyphs;
-            internal GlyphsEnumerable(List<Glyph> glyphs) { this.glyphs = glyphs; }
-            public IEnumerator<Glyph> GetEnumerator() => (glyphs ?? new List<Glyph>()).GetEnumerator();
+            public IEnumerator<Glyph> GetEnumerator() { yield break; }
             System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
         }
     }
@@ -79,7 +77,6 @@ namespace UnityEngine.UIElements
         public VectorImage vectorImage { get; set; }
         public Rect sourceRect { get; set; }
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-        public Color tintColor { get; set; } = Color.white;
     }
 
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
@@ -93,9 +90,8 @@ namespace UnityEngine.UIElements
             set
             {
                 if (EqualityComparer<TValueType>.Default.Equals(valueField, value)) return;
-                var previous = valueField;
                 SetValueWithoutNotify(value);
-                if (panel != null) EventDispatch.Send(this, ChangeEvent<TValueType>.GetPooled(previous, valueField));
+                if (panel != null) EventDispatch.Send(this, new ChangeEvent<TValueType> { newValue = valueField });
             }
         }
 
@@ -129,8 +125,6 @@ namespace UnityEngine.UIElements
         }
 
         public int maxLength { get; set; } = -1;
-        public bool isPasswordField { get; set; }
-        public bool isReadOnly { get; set; }
         public bool multiline { get; set; }
         public TouchScreenKeyboardType keyboardType { get; set; }
         public ITextEdition textEdition => this;
@@ -164,14 +158,13 @@ namespace UnityEngine.UIElements
         {
             base.SetValueWithoutNotify(Clip(newValue));
             string v = base.value;
-            textView.text = v.Length == 0 ? ((ITextEdition)this).placeholder ?? "" : isPasswordField ? new string('*', v.Length) : v;
+            textView.text = v.Length == 0 ? ((ITextEdition)this).placeholder ?? "" : v;
         }
     }
 
     public class Scroller : VisualElement
     {
         float valueField;
-        public float lowValue { get; set; }
         public float highValue { get; set; }
         public event Action<float> valueChanged;
 
@@ -180,7 +173,7 @@ namespace UnityEngine.UIElements
             get => valueField;
             set
             {
-                float v = Math.Clamp(value, lowValue, MathF.Max(lowValue, highValue));
+                float v = Math.Clamp(value, 0f, MathF.Max(0f, highValue));
                 if (v == valueField) return;
                 valueField = v;
                 valueChanged?.Invoke(v);
@@ -277,6 +270,6 @@ namespace UnityEngine.UIElements
             horizontalScroller.value = horizontalScroller.value;
         }
 
-        void Apply() => content.transform.position = new Vector3(-horizontalScroller.value, -verticalScroller.value, 0f);
+        void Apply() => content.transformPosition = new Vector2(-horizontalScroller.value, -verticalScroller.value);
     }
 }

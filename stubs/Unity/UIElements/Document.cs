@@ -29,7 +29,6 @@ namespace UnityEngine.UIElements
         VisualElement root;
         Panel panel;
         public PanelSettings panelSettings { get; set; }
-        public float sortingOrder { get; set; }
 
         public VisualElement rootVisualElement
         {

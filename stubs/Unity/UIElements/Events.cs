@@ -12,31 +12,20 @@ namespace UnityEngine.UIElements
     {
         public IEventHandler target { get; internal set; }
         public IEventHandler currentTarget { get; internal set; }
-        public bool isPropagationStopped { get; private set; }
+        internal bool isPropagationStopped { get; private set; }
         internal bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
-        public long timestamp { get; } = (long)(Time.unscaledTime * 1000f);
         internal virtual bool bubbles => true;
         internal virtual bool tricklesDown => true;
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public void Dispose() { }
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; internal set; }
-        public string pointerType { get; internal set; } = "touch";
-        public bool isPrimary { get; internal set; } = true;
-        public int button { get; internal set; }
         public Vector3 position { get; internal set; }
-        public Vector3 deltaPosition { get; internal set; }
         public Vector3 localPosition => currentTarget is VisualElement ve ? (Vector3)ve.WorldToLocal((Vector2)position) : position;
     }
 
@@ -53,13 +42,11 @@ namespace UnityEngine.UIElements
     public sealed class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent>
     {
         public int pointerId { get; internal set; }
-        public IEventHandler relatedTarget { get; internal set; }
     }
 
     public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
         public KeyCode keyCode { get; internal set; }
-        public char character { get; internal set; }
     }
 
     public sealed class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
@@ -67,12 +54,10 @@ namespace UnityEngine.UIElements
     public sealed class WheelEvent : EventBase<WheelEvent>
     {
         public Vector3 delta { get; internal set; }
-        public Vector2 mousePosition { get; internal set; }
     }
 
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
-        public Rect oldRect { get; internal set; }
         public Rect newRect { get; internal set; }
         internal override bool bubbles => false;
         internal override bool tricklesDown => false;
@@ -80,28 +65,22 @@ namespace UnityEngine.UIElements
 
     public sealed class AttachToPanelEvent : EventBase<AttachToPanelEvent>
     {
-        public IPanel originPanel { get; internal set; }
-        public IPanel destinationPanel { get; internal set; }
         internal override bool bubbles => false;
         internal override bool tricklesDown => false;
     }
 
     public sealed class DetachFromPanelEvent : EventBase<DetachFromPanelEvent>
     {
-        public IPanel originPanel { get; internal set; }
-        public IPanel destinationPanel { get; internal set; }
         internal override bool bubbles => false;
         internal override bool tricklesDown => false;
     }
 
-    public sealed class FocusInEvent : EventBase<FocusInEvent> { public Focusable relatedTarget { get; internal set; } }
-    public sealed class FocusOutEvent : EventBase<FocusOutEvent> { public Focusable relatedTarget { get; internal set; } }
+    public sealed class FocusInEvent : EventBase<FocusInEvent> { }
+    public sealed class FocusOutEvent : EventBase<FocusOutEvent> { }
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
-        public T newValue { get; private set; }
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) => new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
+        public T newValue { get; internal set; }
     }
 
     public interface INotifyValueChanged<T>
@@ -119,12 +98,6 @@ namespace UnityEngine.UIElements
             return true;
         }
 
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (!(control is CallbackEventHandler h)) return false;
-            h.UnregisterCallback(callback);
-            return true;
-        }
     }
 
     // Trickles from the root down to the target, runs the target's callbacks, then bubbles back up its parents.

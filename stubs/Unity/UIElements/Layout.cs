@@ -33,7 +33,7 @@ namespace UnityEngine.UIElements
             var old = Captured(pointerId);
             if (old == e) return;
             if (e == null) captures.Remove(pointerId); else captures[pointerId] = e;
-            if (old != null) EventDispatch.Send(old, new PointerCaptureOutEvent { pointerId = pointerId, relatedTarget = e });
+            if (old != null) EventDispatch.Send(old, new PointerCaptureOutEvent { pointerId = pointerId });
         }
 
         internal void ReleaseAll(VisualElement e)
@@ -80,7 +80,7 @@ namespace UnityEngine.UIElements
                     if (Same(kv.Value, e.layoutRect) || e.panel != p) continue;
                     changed = true;
                     e.repaintDirty = true;
-                    EventDispatch.Send(e, new GeometryChangedEvent { oldRect = kv.Value, newRect = e.layoutRect });
+                    EventDispatch.Send(e, new GeometryChangedEvent { newRect = e.layoutRect });
                 }
                 if (!changed) break;
             }
@@ -158,7 +158,7 @@ namespace UnityEngine.UIElements
                 float innerW = float.IsNaN(w) ? availW - pad.l - pad.r : w - pad.l - pad.r;
                 float innerH = float.IsNaN(h) ? availH - pad.t - pad.b : h - pad.t - pad.b;
                 Vector2 content;
-                if (e is TextElement te) content = te.EstimateSize(te.text, float.IsNaN(w) ? innerW : w - pad.l - pad.r, float.IsNaN(w) ? VisualElement.MeasureMode.AtMost : VisualElement.MeasureMode.Exactly);
+                if (e is TextElement te) content = te.EstimateSize(te.text, float.IsNaN(w) ? innerW : w - pad.l - pad.r, true, !float.IsNaN(w));
                 else content = Content(e, innerW, innerH);
                 if (float.IsNaN(w)) w = content.x + pad.l + pad.r;
                 if (float.IsNaN(h)) h = content.y + pad.t + pad.b;
@@ -170,6 +170,8 @@ namespace UnityEngine.UIElements
 
         Vector2 Content(VisualElement e, float innerW, float innerH)
         {
+            // A scroll view with no size of its own is as large as what it holds.
+            if (e is ScrollView sv) return Measure(sv.contentContainer, float.NaN, float.NaN, innerW, innerH);
             bool row = e.inline.flexDirection.keyword == StyleKeyword.Undefined && e.inline.flexDirection.value != FlexDirection.Column;
             float main = 0f, cross = 0f;
             foreach (var c in e.children)
@@ -207,7 +209,7 @@ namespace UnityEngine.UIElements
                 if (c.resolvedStyle.display == DisplayStyle.None) { c.layoutRect = new Rect(0f, 0f, 0f, 0f); continue; }
                 if (!Flow(c)) continue;
                 var it = new Item { c = c, m = Margins(c, iw), grow = Fl(cs.flexGrow, 0f), shrink = Fl(cs.flexShrink, 1f) };
-                var align = cs.alignSelf.keyword == StyleKeyword.Undefined && cs.alignSelf.value != Align.Auto ? cs.alignSelf.value : alignItems;
+                var align = cs.alignSelf.keyword == StyleKeyword.Undefined ? cs.alignSelf.value : alignItems;
                 float mainM = row ? it.m.l + it.m.r : it.m.t + it.m.b, crossM = row ? it.m.t + it.m.b : it.m.l + it.m.r;
                 float crossFixed = Len(row ? cs.height : cs.width, innerCross);
                 it.crossAuto = float.IsNaN(crossFixed);
@@ -240,7 +242,7 @@ namespace UnityEngine.UIElements
                     if (it.crossAuto)
                     {
                         var sz = row ? Measure(it.c, it.main, float.NaN, iw, ih) : Measure(it.c, float.NaN, it.main, iw, ih);
-                        var align = cs.alignSelf.keyword == StyleKeyword.Undefined && cs.alignSelf.value != Align.Auto ? cs.alignSelf.value : alignItems;
+                        var align = cs.alignSelf.keyword == StyleKeyword.Undefined ? cs.alignSelf.value : alignItems;
                         float crossM = row ? it.m.t + it.m.b : it.m.l + it.m.r;
                         it.cross = align == Align.Stretch && !wrap ? innerCross - crossM : (row ? sz.y : sz.x);
                         it.cross = row ? Clamp(it.cross, cs.minHeight, cs.maxHeight, ih) : Clamp(it.cross, cs.minWidth, cs.maxWidth, iw);
@@ -258,7 +260,7 @@ namespace UnityEngine.UIElements
                 foreach (var it in line)
                 {
                     var cs = it.c.inline;
-                    var align = cs.alignSelf.keyword == StyleKeyword.Undefined && cs.alignSelf.value != Align.Auto ? cs.alignSelf.value : alignItems;
+                    var align = cs.alignSelf.keyword == StyleKeyword.Undefined ? cs.alignSelf.value : alignItems;
                     float mStart = row ? it.m.l : it.m.t, mEnd = row ? it.m.r : it.m.b, cStart = row ? it.m.t : it.m.l, cEnd = row ? it.m.b : it.m.r;
                     float lc = float.IsNaN(lineCross) ? it.cross + cStart + cEnd : lineCross;
                     float off = align == Align.Center ? (lc - it.cross - cStart - cEnd) / 2f : align == Align.FlexEnd ? lc - it.cross - cEnd - cStart : 0f;

@@ -10,10 +10,10 @@ namespace UnityEngine.UIElements
         const int TouchId = 1;
 
         // The panels that are live, topmost (last made) first.
-        public static IEnumerable<VisualElement> Roots => Panel.All.Select(p => p.visualTree).Reverse().ToArray();
+        static IEnumerable<VisualElement> Roots => Panel.All.Select(p => p.visualTree).Reverse().ToArray();
 
         // The element a touch at this panel point lands on: the last-drawn pickable visible element under it.
-        public static VisualElement Pick(VisualElement root, Vector2 point)
+        static VisualElement Pick(VisualElement root, Vector2 point)
         {
             if (root == null || !root.visible || root.resolvedStyle.display == DisplayStyle.None) return null;
             for (int i = root.hierarchy.childCount - 1; i >= 0; i--)
@@ -44,19 +44,6 @@ namespace UnityEngine.UIElements
             for (var e = hit; e != null; e = e.parent) EventDispatch.Send(e, new PointerLeaveEvent { pointerId = TouchId, position = at });
         }
 
-        // A drag from one panel point to another in a few moves.
-        public static void Drag(VisualElement element, Vector2 delta, int steps = 5)
-        {
-            var panel = element?.panelImpl;
-            if (panel == null) return;
-            var at = element.worldBound.center;
-            Pointer(panel, element, new PointerDownEvent { pointerId = TouchId, position = at });
-            for (int i = 1; i <= steps; i++)
-                Pointer(panel, element, new PointerMoveEvent { pointerId = TouchId, position = at + delta * i / steps, deltaPosition = delta / steps });
-            Pointer(panel, element, new PointerUpEvent { pointerId = TouchId, position = at + delta });
-            panel.Capture(TouchId, null);
-        }
-
         static void Pointer<T>(Panel panel, VisualElement hit, PointerEventBase<T> e) where T : PointerEventBase<T>, new()
         {
             var target = panel.Captured(e.pointerId) ?? hit;
@@ -79,13 +66,6 @@ namespace UnityEngine.UIElements
             if (root == null) return;
             var target = root.panelImpl.focusController.focusedElement as VisualElement ?? root;
             EventDispatch.Send(target, new KeyDownEvent { keyCode = key });
-        }
-
-        // Scrolling the wheel over an element.
-        public static void Wheel(VisualElement element, Vector2 delta)
-        {
-            if (element?.panel == null) return;
-            EventDispatch.Send(element, new WheelEvent { delta = delta, mousePosition = element.worldBound.center });
         }
     }
 }

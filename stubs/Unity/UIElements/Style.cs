@@ -7,7 +7,7 @@ namespace UnityEngine.UIElements
     public enum StyleKeyword { Undefined, Null, Auto, None }
     public enum LengthUnit { Pixel, Percent }
     public enum AngleUnit { Degree }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
+    public enum Align { FlexStart, Center, FlexEnd, Stretch }
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround }
     public enum FlexDirection { Column, Row, RowReverse }
     public enum Wrap { NoWrap, Wrap }
@@ -58,7 +58,6 @@ namespace UnityEngine.UIElements
         public float z;
         public Translate(Length x, Length y) { this.x = x; this.y = y; z = 0f; }
         public Translate(Length x, Length y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Translate None() => new Translate(0f, 0f);
     }
 
     public struct Rotate
@@ -66,7 +65,6 @@ namespace UnityEngine.UIElements
         public Angle angle;
         public Vector3 axis;
         public Rotate(Angle angle) { this.angle = angle; axis = new Vector3(0f, 0f, 1f); }
-        public static Rotate None() => new Rotate(0f);
     }
 
     public struct Scale
@@ -99,11 +97,6 @@ namespace UnityEngine.UIElements
         public Sprite sprite;
         public RenderTexture renderTexture;
         public VectorImage vectorImage;
-        public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
-        public static Background FromSprite(Sprite s) => new Background { sprite = s };
-        public static Background FromRenderTexture(RenderTexture t) => new Background { renderTexture = t };
-        public static Background FromVectorImage(VectorImage v) => new Background { vectorImage = v };
-        public bool IsEmpty() => texture == null && sprite == null && renderTexture == null && vectorImage == null;
     }
 
     public sealed class VectorImage : Object { }
@@ -141,7 +134,6 @@ namespace UnityEngine.UIElements
         public TextAutoSizeMode mode;
         public Length minSize, maxSize;
         public TextAutoSize(TextAutoSizeMode mode, Length minSize, Length maxSize) { this.mode = mode; this.minSize = minSize; this.maxSize = maxSize; }
-        public static TextAutoSize None() => new TextAutoSize(TextAutoSizeMode.None, 0f, 0f);
     }
 
     // The Style* wrappers: a value, or a keyword when none was given.
@@ -200,9 +192,8 @@ namespace UnityEngine.UIElements
     {
         public Background value; public StyleKeyword keyword;
         public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
-        public StyleBackground(Sprite v) : this(Background.FromSprite(v)) { }
-        public StyleBackground(VectorImage v) : this(Background.FromVectorImage(v)) { }
+        public StyleBackground(Texture2D v) : this(new Background { texture = v }) { }
+        public StyleBackground(Sprite v) : this(new Background { sprite = v }) { }
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
         public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);

@@ -9,10 +9,7 @@ namespace UnityEngine.UIElements
     public enum PickingMode { Position, Ignore }
     public enum LanguageDirection { Inherit, LTR, RTL }
 
-    public interface IEventHandler
-    {
-        void SendEvent(EventBase e);
-    }
+    public interface IEventHandler { }
 
     public abstract class CallbackEventHandler : IEventHandler
     {
@@ -33,8 +30,6 @@ namespace UnityEngine.UIElements
             if (i >= 0) callbacks.RemoveAt(i);
         }
 
-        public virtual void SendEvent(EventBase e) => EventDispatch.Send(this as VisualElement, e);
-
         internal void Invoke(EventBase e, bool trickle)
         {
             if (callbacks.Count == 0) return;
@@ -51,9 +46,8 @@ namespace UnityEngine.UIElements
     public abstract class Focusable : CallbackEventHandler
     {
         public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
         public FocusController focusController => (this as VisualElement)?.panelImpl?.focusController;
-        public virtual bool canGrabFocus => focusable && this is VisualElement ve && ve.panel != null && ve.enabledInHierarchy && ve.visibleInHierarchy;
+        internal bool canGrabFocus => focusable && this is VisualElement ve && ve.panel != null && ve.enabledInHierarchy && ve.visibleInHierarchy;
         public virtual void Focus() { if (this is VisualElement ve && canGrabFocus) ve.panelImpl.focusController.SetFocus(ve); }
         public virtual void Blur() { if (this is VisualElement ve && ve.panelImpl?.focusController.focusedElement == ve) ve.panelImpl.focusController.SetFocus(null); }
     }
@@ -67,8 +61,8 @@ namespace UnityEngine.UIElements
             var old = focusedElement as VisualElement;
             if (old == e) return;
             focusedElement = e;
-            if (old != null) EventDispatch.Send(old, new FocusOutEvent { relatedTarget = e });
-            if (e != null) EventDispatch.Send(e, new FocusInEvent { relatedTarget = old });
+            if (old != null) EventDispatch.Send(old, new FocusOutEvent());
+            if (e != null) EventDispatch.Send(e, new FocusInEvent());
         }
     }
 
@@ -80,13 +74,10 @@ namespace UnityEngine.UIElements
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
         void Resume();
         void Pause();
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
     }
 
     public interface IVisualElementScheduler
@@ -102,9 +93,8 @@ namespace UnityEngine.UIElements
 
         readonly Action action;
         long delay, interval = -1, start, last = -1;
-        Func<bool> until;
-        public VisualElement element { get; }
-        public bool isActive { get; private set; }
+        readonly VisualElement element;
+        bool isActive;
 
         internal ScheduledItem(VisualElement element, Action action) { this.element = element; this.action = action; Resume(); }
 
@@ -119,13 +109,11 @@ namespace UnityEngine.UIElements
         public void Pause() { if (!isActive) return; isActive = false; All.Remove(this); }
         public IVisualElementScheduledItem StartingIn(long delayMs) { delay = delayMs; return this; }
         public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs; return this; }
-        public IVisualElementScheduledItem Until(Func<bool> stopCondition) { until = stopCondition; return this; }
 
         internal void Update()
         {
             if (!isActive || element.panel == null) return;
             long now = Now;
-            if (until != null && until()) { Pause(); return; }
             if (last < 0 ? now < start + delay : interval < 0 || now < last + Math.Max(interval, 0)) return;
             last = now;
             if (interval < 0) Pause();
@@ -134,15 +122,9 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public interface ITransform
+    public class VisualElement : Focusable
     {
-        Vector3 position { get; set; }
-        Vector3 scale { get; set; }
-    }
-
-    public class VisualElement : Focusable, ITransform
-    {
-        public enum MeasureMode { Undefined, Exactly, AtMost }
+        public enum MeasureMode { Undefined, Exactly }
 
         internal readonly List<VisualElement> children = new List<VisualElement>();
         readonly HashSet<string> classes = new HashSet<string>();
@@ -165,17 +147,12 @@ namespace UnityEngine.UIElements
 
         public string name { get => nameField ?? ""; set => nameField = value; }
         public object userData { get; set; }
-        public string tooltip { get; set; }
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
         public LanguageDirection languageDirection { get; set; }
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
         public IStyle style => inline;
         public IResolvedStyle resolvedStyle => resolved;
-        public ITransform transform => this;
-        Vector3 ITransform.position { get; set; }
-        Vector3 ITransform.scale { get; set; } = Vector3.one;
-        internal Vector3 transformPosition => ((ITransform)this).position;
+        internal Vector2 transformPosition;   // the scroll shift a ScrollView gives its content
         public IVisualElementScheduler schedule => new Scheduler(this);
 
         public bool visible
@@ -251,26 +228,8 @@ namespace UnityEngine.UIElements
             parent.children.Add(this); FlexLayout.Version++;
         }
 
-        public void SendToBack()
-        {
-            if (parent == null) return;
-            parent.children.Remove(this);
-            parent.children.Insert(0, this); FlexLayout.Version++;
-        }
 
-        public void PlaceBehind(VisualElement sibling)
-        {
-            if (parent == null || sibling?.parent != parent) return;
-            parent.children.Remove(this);
-            parent.children.Insert(parent.children.IndexOf(sibling), this); FlexLayout.Version++;
-        }
 
-        public void PlaceInFront(VisualElement sibling)
-        {
-            if (parent == null || sibling?.parent != parent) return;
-            parent.children.Remove(this);
-            parent.children.Insert(parent.children.IndexOf(sibling) + 1, this); FlexLayout.Version++;
-        }
 
         public struct Hierarchy
         {
@@ -341,7 +300,7 @@ namespace UnityEngine.UIElements
             foreach (var e in SelfAndDescendants())
             {
                 old.ReleaseAll(e);
-                EventDispatch.Send(e, new DetachFromPanelEvent { originPanel = old });
+                EventDispatch.Send(e, new DetachFromPanelEvent());
             }
         }
 
@@ -350,7 +309,7 @@ namespace UnityEngine.UIElements
             foreach (var e in SelfAndDescendants())
             {
                 e.repaintDirty = true;
-                EventDispatch.Send(e, new AttachToPanelEvent { destinationPanel = p });
+                EventDispatch.Send(e, new AttachToPanelEvent());
             }
         }
 
@@ -372,16 +331,12 @@ namespace UnityEngine.UIElements
         public void AddToClassList(string className) => classes.Add(className);
         public void RemoveFromClassList(string className) => classes.Remove(className);
         public bool ClassListContains(string className) => classes.Contains(className);
-        public void ToggleInClassList(string className) { if (!classes.Remove(className)) classes.Add(className); }
-        public void EnableInClassList(string className, bool enable) { if (enable) classes.Add(className); else classes.Remove(className); }
-        public IEnumerable<string> GetClasses() => classes.ToArray();
 
         // ---- drawing
         public void MarkDirtyRepaint() => repaintDirty = true;
 
         // ---- manipulators and pointer capture
         public void AddManipulator(IManipulator manipulator) { if (manipulator != null) manipulator.target = this; }
-        public void RemoveManipulator(IManipulator manipulator) { if (manipulator != null && manipulator.target == this) manipulator.target = null; }
 
         public void CapturePointer(int pointerId) => panelImpl?.Capture(pointerId, this);
         public bool HasPointerCapture(int pointerId) => panelImpl != null && panelImpl.Captured(pointerId) == this;
@@ -401,8 +356,6 @@ namespace UnityEngine.UIElements
             }
         }
         float Pad(StyleLength v) => v.keyword == StyleKeyword.Undefined ? v.value.Resolve(layoutRect.width) : 0f;
-
-        public Rect localBound => new Rect(layoutRect.x, layoutRect.y, layoutRect.width, layoutRect.height);
 
         public Rect worldBound
         {
@@ -454,20 +407,9 @@ namespace UnityEngine.UIElements
             return p;
         }
 
-        public Rect LocalToWorld(Rect r)
-        {
-            var a = LocalToWorld(r.min); var b = LocalToWorld(r.max);
-            return Rect.MinMaxRect(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Max(a.x, b.x), MathF.Max(a.y, b.y));
-        }
 
-        public Rect WorldToLocal(Rect r)
-        {
-            var a = WorldToLocal(r.min); var b = WorldToLocal(r.max);
-            return Rect.MinMaxRect(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Max(a.x, b.x), MathF.Max(a.y, b.y));
-        }
 
         public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(LocalToWorld(point));
-        public Rect ChangeCoordinatesTo(VisualElement dest, Rect rect) => dest.WorldToLocal(LocalToWorld(rect));
 
         public virtual bool ContainsPoint(Vector2 localPoint) => localPoint.x >= 0f && localPoint.y >= 0f && localPoint.x <= layoutRect.width && localPoint.y <= layoutRect.height;
 

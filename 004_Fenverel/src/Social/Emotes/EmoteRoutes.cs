@@ -43,10 +43,10 @@ namespace Fenverel.Social.Emotes
                 case "emotes_tour_demo":
                     // Tour mode on the default slots, with the paid fixture.
                     EmoteStore.UseFixture(PaidFixture, EmoteDef.DefaultSlots(), true);
-                    return new EmotesScreen("g_salam", tourMode: true);
+                    return new EmotesScreen("g_salam", devTour: true);
                 case "emotes_demo": Fixture(true); return new EmotesScreen("g_salam");
                 case "emotes_still_demo": Fixture(false); return new EmotesScreen("g_fman_r");
-                case "emotes_buy_demo": Fixture(true); return new EmotesScreen("b_double", buy: true);
+                case "emotes_buy_demo": Fixture(true); return new EmotesScreen("b_double", devBuy: true);
                 case "emotes_pairs_demo": Fixture(true); return new EmotesScreen("g_welcome_r");
                 case "emotes_fenverel_demo": Fixture(true); return new EmotesScreen("k_kafu");
                 case "emotes_bint_demo": Fixture(true); return new EmotesScreen("b_play_r");

@@ -14,7 +14,6 @@ using System.Globalization;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Loc;
 using Fenverel.Core.Net;
-using Fenverel.Core.Persistence;
 using Fenverel.Core.UI;
 using Fenverel.Shell.Data;
 using Fenverel.Social;
@@ -916,12 +915,12 @@ namespace Fenverel.Social.Hub
             {
                 Router.Open(new PlayerCardSheet(_peerId,
                     new PlayerCard { UserId = _peerId, Name = _name, AvatarId = _avatar, Level = 9, Relation = _friend ? Relation.Friend : Relation.None },
-                    onChange: null, preview: true));
+                    changed: null, fixture: true));
                 return;
             }
             // In live mode, changes made on the card reload the peer, and a failed open only plays
             // the error cue.
-            if (!PlayerCardSheet.Show(Router, _peerId, onChange: () => LoadPeer())) Feedback.Play(Cue.InvalidInput);
+            if (!PlayerCardSheet.Show(Router, _peerId, changed: () => LoadPeer())) Feedback.Play(Cue.InvalidInput);
         }
 
         private void OpenMenu()
@@ -944,7 +943,7 @@ namespace Fenverel.Social.Hub
             // a profile report instead.
             Router.Open(new ReportSheet(_peerId, _name, _avatar,
                 m != null ? ReportSheet.Kind.Dm : ReportSheet.Kind.Profile,
-                messageId: m?.Id, preview: _fixture != null));
+                chatMessageId: m?.Id, fixture: _fixture != null));
         }
 
         private async void Block()

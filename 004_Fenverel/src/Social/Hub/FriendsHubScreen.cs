@@ -1499,9 +1499,9 @@ namespace Fenverel.Social.Hub
             // already shows it.
             if (_fixture != null)
                 Router.Push(new DirectChatScreen(userId, name, avatar, DmFixture.Sample(userId, name, avatar),
-                                                 isOnline: online).PlayingKey(playingKey));
+                                                 online: online).PlayingKey(playingKey));
             else
-                Router.Push(new DirectChatScreen(userId, name, avatar, isOnline: online).PlayingKey(playingKey));
+                Router.Push(new DirectChatScreen(userId, name, avatar, online: online).PlayingKey(playingKey));
         }
 
         void Invite(FriendEntry f)
@@ -1538,7 +1538,7 @@ namespace Fenverel.Social.Hub
                     Relation = Relation.Friend,
                     PublicId = friend != null ? friend.PublicId : null,
                 };
-                Router.Open(new PlayerCardSheet(userId, card, null, editable: true));
+                Router.Open(new PlayerCardSheet(userId, card, null, fixture: true));
                 return;
             }
 
@@ -1556,7 +1556,7 @@ namespace Fenverel.Social.Hub
                                             card: () => OpenCard(f.UserId),
                                             gift: () => SendGift(f),
                                             join: f.RoomCode != null ? () => JoinRoom(f) : null,
-                                            unfriend: () => Unfriend(f)));
+                                            remove: () => Unfriend(f)));
         }
 
         async void SendGift(FriendEntry f)

@@ -8,7 +8,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using Fenverel.Core.Json;
-using Fenverel.Core.Log;
 using Fenverel.Core.Net;
 using UnityEngine;
 
@@ -79,7 +78,7 @@ namespace Fenverel.Social.Hub
         /// الصف الفاسد يُسقَط لا تُسقَط القائمة — وحمولة ليست قائمة
         /// تُرفَض ولا تُعامَل قائمة فارغة.
         /// </summary>
-        private static Res<List<T>> Rows<T>(ApiResult r, System.Collections.Generic.List<object> rows, System.Func<object, T> parse)
+        internal static Res<List<T>> Rows<T>(ApiResult r, System.Collections.Generic.List<object> rows, System.Func<object, T> parse)
             where T : class
         {
             if (!r.Ok) return Res<List<T>>.From(r);

@@ -95,7 +95,7 @@ namespace Fenverel.Social.Hub {
             if (key != null) return Loc.Tr(key);
             return f.Presence == Presence.InRoom
                 ? (f.RoomSeatsFree is > 0 ? Loc.Tr(FriendPlaying.InRoomKey(f.Game, true), f.RoomSeatsFree.Value)
-                                          : Loc.Tr(FriendPlaying.InRoomKey(f.Game)))
+                                          : Loc.Tr(FriendPlaying.InRoomKey(f.Game, false)))
                 : Loc.Tr("friends_hub.status.online");
          }
          // An offline friend shows the last-seen line measured against now, or the long-absence

@@ -1,5 +1,3 @@
-using Fenverel.Domain.Notifications;
-using Fenverel.Domain.Social;
 using Fenverel.Shell.Data;
 
 namespace Fenverel.Social.Hub

@@ -2,10 +2,7 @@
  * Limits for a room's chat, and the states its screen can be in. It keeps the same length and page
  * size as ChatConfig but holds 200 rows instead of 500.
  */
-using Fenverel.Backend;
-using Fenverel.Domain.Social;
 using Fenverel.Rooms;
-using Fenverel.Social.ChatScreen;
 using Fenverel.Core.Loc;
 
 namespace Fenverel.Social.RoomChat

@@ -539,7 +539,7 @@ namespace Fenverel.Social.RoomChat
             var context = new ChatMessage { Id = m.Id, UserId = m.UserId, Name = m.Name,
                 AvatarId = m.AvatarId, Level = m.Level, Text = m.Text, CreatedAt = m.CreatedAt };
             router.Open(new ChatActionsSheet(context,
-                view: () => { if (!PlayerCardSheet.Show(router, m.UserId)) Feedback.Play(Cue.InvalidInput); },
+                profile: () => { if (!PlayerCardSheet.Show(router, m.UserId)) Feedback.Play(Cue.InvalidInput); },
                 report: () => router.Open(new ReportSheet(m.UserId, m.Name, m.AvatarId,
                     ReportSheet.Kind.RoomChatLine, m.Id, _fixtureReport)),
                 block: () => Block(m)));

@@ -101,7 +101,7 @@ namespace Fenverel.Social.TableSocial
 			// "voice_blocked" installs a room fixture where the local user's mic is blocked; any
 			// other dev voice state clears dev room rights left by an earlier preview.
 			if (args.DevState == "voice_blocked") DevBlocked();
-			else if (_devVoice && RoomRights.Dev) RoomRights.Clear();
+			else if (_devVoice && RoomRights.Dev) RoomRights.Clear(null);
 			// A null engine means no voice: no seat marks and no mic button are built, and Join is
 			// never called.
 			var engine = _devVoice ? (IVoiceEngine)DevEngine(seats) : TableRoomVoice.EngineFor(_session != null, roomId);

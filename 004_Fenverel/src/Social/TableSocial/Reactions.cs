@@ -7,16 +7,6 @@ using Fenverel.Core.Json;
 
 namespace Fenverel.Social.TableSocial
 {
-    [System.Serializable]
-    public enum Reaction
-    {
-        Hand,
-        Trophy,
-        Sparkle,
-        Star,
-        Crown
-    }
-
     public static class Reactions
     {
         /// <summary>A reaction's wire id — the same string sticker JSON carries.</summary>

@@ -557,7 +557,7 @@ namespace Fenverel.Social.TableSocial
             {
                 _s.ToggleMute(seat2);
                 CloseOpen();
-            }, Block, OpenReport, canOpenProfile: !_dev));
+            }, Block, OpenReport, load: !_dev));
         }
 
         // A bot has no account to report, so it gets the demo notice instead.
@@ -567,7 +567,7 @@ namespace Fenverel.Social.TableSocial
             var p = _s.PersonAt(seat);
             if (!p.IsRemote && !_dev) { CloseOpen(); Unavailable(); return; }
             Show(new ReportSheet(p.UserId, p.Name, p.AvatarId, ReportSheet.Kind.Table, null,
-                initialBlocked: _dev || !p.IsRemote));
+                fixture: _dev || !p.IsRemote));
         }
 
         // Not a filing: you are deciding you do not want to see this person

@@ -154,7 +154,7 @@ namespace Fenverel.Features.Tutorial.Bint
                 return;
             }
 
-            var a = BintPracticeCoach.Advise(v, _c.PassWaiting, now: 1L);
+            var a = BintPracticeCoach.Advise(v, _c.PassWaiting, rngSeed: 1L);
             if (a == null)
             {
                 Draw(null, 2, false, false);

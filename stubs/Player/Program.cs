@@ -56,6 +56,9 @@ namespace Fenverel.Player
             if (started) return;
             started = true;
             UnityEngine.Debug.isDebugBuild = true;
+            // The voice engine (001) and the store (003) register themselves at startup; naming their types loads them.
+            _ = typeof(Fenverel.Core.Voice.LiveKitVoiceEngine);
+            _ = typeof(Fenverel.Store.UnityIapStore);
             StubLoop.Install();
             StubLoop.RunStartupBeforeScene();
             Scene.Build();

@@ -25,7 +25,7 @@ public class TableMatchTests
 
         Assert.Equal(2, c.Game.RoundEndings.Count);
         var outcome = FenverelRules.Instance.Outcome(c.Game);
-        Assert.Equal(c.Game.Totals[outcome.Winner], System.Linq.Enumerable.Min(c.Game.Totals));
+        Assert.Equal(c.Game.Totals[outcome.Ranking[0]], System.Linq.Enumerable.Min(c.Game.Totals));
     }
 
     [Fact]
@@ -37,7 +37,7 @@ public class TableMatchTests
         var outcome = FenverelRules.Instance.Outcome(c.Game);
         Assert.Equal(outcome.Ranking, TeamScoring.SeatRanking(c.Teams, c.Game.Totals));
         int[] team = TeamScoring.Totals(c.Teams, c.Game.Totals);
-        Assert.True(team[c.Teams.TeamOf(outcome.Winner)] <= team[1 - c.Teams.TeamOf(outcome.Winner)]);
+        Assert.True(team[c.Teams.TeamOf(outcome.Ranking[0])] <= team[1 - c.Teams.TeamOf(outcome.Ranking[0])]);
     }
 
     [Fact]

@@ -202,8 +202,8 @@ namespace Fenverel.App {
                 TurnSeconds = 15,
             };
             var made = await RoomsService.Create(ask);
-            Room room = made.Room;
-            var code = made.Key;
+            Room room = made.room;
+            var code = made.error;
             Log("create → remote=" + (room != null && room.IsRemote) + " code=" + room?.Code + " key=" + code + " id=" + room?.Id);
             if (room == null || !room.IsRemote) {
                 return;

@@ -304,7 +304,7 @@ namespace Fenverel.Bint {
                 var legal = play ? _c.Legal : null;
                 // Received cards are flagged during Reveal, and during Play while LogCards holds
                 // fewer than N entries.
-                bool fresh = v.Phase == BintPhase.Reveal || play && v.LogCards.Length < v.N;
+                bool fresh = v.Phase == BintPhase.Window || play && v.LogCards.Length < v.N;
 
                 int[] hand = v.Hand;
                 for (int i = 0; i < hand.Length; i++) {
@@ -386,14 +386,14 @@ namespace Fenverel.Bint {
         }
 
         /// <summary>
-        /// Order matters here. First the taken trick is found (the last TrickTaken event wins),
+        /// Order matters here. First the taken trick is found (the last TrickWon event wins),
         /// then the sawa, then Pose runs, and only then the flights start. Before the first Refresh
         /// it only poses.
         /// </summary>
         void OnMoved(BintView prev, BintView next) {
             int winner = -1;
             foreach (BintEvent e in next.Events) {
-                if (e.Kind == BintEventKind.TrickTaken) {
+                if (e.Kind == BintEventKind.TrickWon) {
                     winner = e.Aux;
                 }
             }
@@ -408,7 +408,7 @@ namespace Fenverel.Bint {
             }
             bool laid = false;
             foreach (BintEvent e in next.Events) {
-                if (e.Kind == BintEventKind.SawaLaid && next.SawaHands != null) {
+                if (e.Kind == BintEventKind.Sawa && next.SawaHands != null) {
                     laid = true;
                 }
             }
@@ -438,12 +438,12 @@ namespace Fenverel.Bint {
             }
 
             foreach (BintEvent e in next.Events) {
-                if (e.Kind == BintEventKind.CardPlayed) {
+                if (e.Kind == BintEventKind.Played) {
                     FlyPlay(e.Seat, e.Card);
                     if (BintSpecialFx.IsSpecial(e.Card)) {
                         SpecialThrown?.Invoke(e.Seat, e.Card);
                     }
-                } else if (e.Kind == BintEventKind.PassSent && prev != null) {
+                } else if (e.Kind == BintEventKind.PassDone && prev != null) {
                     FlyPass(prev, next);
                 }
             }

@@ -201,7 +201,7 @@ namespace Fenverel.Bint
         private void BeginDeal()
         {
             // Relies on the phase order: any phase after Declare skips the animation.
-            if (!_animateDeal || View.Phase > BintPhase.Declare) return;
+            if (!_animateDeal || View.Phase > BintPhase.Window) return;
             Dealing = true;
             DealNonce++;
             // Max keeps a longer hold already running from being cut short.
@@ -240,7 +240,7 @@ namespace Fenverel.Bint
         /// caught up.
         /// </summary>
         public bool PassWaiting => !Spectator && (View.PassConfirmed[Me] || _sentPass);
-        public bool CanDeclare => !Spectator && View.Phase == BintPhase.Declare && !View.Ready[Me] && !MeAuto && !Dealing && !Picking;
+        public bool CanDeclare => !Spectator && View.Phase == BintPhase.Window && !View.Ready[Me] && !MeAuto && !Dealing && !Picking;
         public bool MyTurn => !Spectator && View.Phase == BintPhase.Play && View.Turn == Me && !Busy && !MeAuto;
         /// <summary>
         /// Empty whenever it is not the human's turn, so a renderer can highlight from it directly.
@@ -321,7 +321,7 @@ namespace Fenverel.Bint
         public bool Next()
         {
             // Returns false without a rejection sound, because this is a plain advance.
-            if (Spectator || View.Phase != BintPhase.RoundEnd || Busy)
+            if (Spectator || View.Phase != BintPhase.RoundOver || Busy)
                 return false;
             return Submit(BintMove.Next(Me));
         }
@@ -482,28 +482,27 @@ namespace Fenverel.Bint
             {
                 switch (e.Kind)
                 {
-                    case BintEventKind.Deal:
+                    case BintEventKind.Dealt:
                         deal = true;
                         hold = Math.Max(hold, DealTime(v));
                         break;
                     case BintEventKind.PassDone:
                         if (e.Seat == Me) Sound(Cue.BintPass);
                         hold = Math.Max(hold, 0.15f); break;
-                    case BintEventKind.DealerChosen: Sound(Cue.BintPass); hold = Math.Max(hold, 0.85f); break;
                     // The human's own reveal adds no pause; another seat's reveal holds 0.4
                     // seconds.
                     case BintEventKind.Revealed: Sound(e.Seat == Me ? Cue.BintReveal : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
-                    case BintEventKind.Minused: Sound(e.Seat == Me ? Cue.BintMinus : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
+                    case BintEventKind.MinusRequested: Sound(e.Seat == Me ? Cue.BintMinus : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
                     case BintEventKind.Ready: if (e.Seat == Me) Sound(Cue.BintReady); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.25f); break;
-                    case BintEventKind.TrickTaken: Sound(e.Seat == Me ? Cue.BintTrickWin : Cue.BintTrickCollect); hold = Math.Max(hold, 0.22f); break;
-                    case BintEventKind.TrickReview: hold = Math.Max(hold, 1.9f); break;
+                    // The taken trick stays on the table to be read before the next lead.
+                    case BintEventKind.TrickWon: Sound(e.Seat == Me ? Cue.BintTrickWin : Cue.BintTrickCollect); hold = Math.Max(hold, 1.9f); break;
                     case BintEventKind.Sawa:
                         Sound(Cue.BintCollectAll);
                         hold += 4.1000004f; // its own reveal + re-score rest, past the shared hold
                         SawaCalled?.Invoke(e.Seat, e.Aux);
                         break;
-                    case BintEventKind.RoundEnd: hold = Math.Max(hold, 0.35f); RoundFinished?.Invoke(v); break;
-                    case BintEventKind.GameEnd: GameFinished?.Invoke(v); break;
+                    case BintEventKind.RoundEnded: hold = Math.Max(hold, 0.35f); RoundFinished?.Invoke(v); break;
+                    case BintEventKind.GameEnded: GameFinished?.Invoke(v); break;
                 }
             }
             // Dealing stays true until Tick runs this hold out.
@@ -524,7 +523,7 @@ namespace Fenverel.Bint
             switch (v.Phase)
             {
                 case BintPhase.Pass: return Between(0.6f, 1.5f);
-                case BintPhase.Declare: return (Me >= 0 && v.Ready[Me]) ? 0.25f : Between(0.4f, 0.75f);
+                case BintPhase.Window: return (Me >= 0 && v.Ready[Me]) ? 0.25f : Between(0.4f, 0.75f);
                 case BintPhase.Play: return v.Turn == Me && MeAuto ? Between(0.45f, 0.8f) : Between(0.7f, 1.1f);
                 default: return 0;
             }
@@ -541,7 +540,7 @@ namespace Fenverel.Bint
             switch (v.Phase)
             {
                 case BintPhase.Pass: return v.Round * 10L + 1;
-                case BintPhase.Declare: return v.Round * 10L + 2;
+                case BintPhase.Window: return v.Round * 10L + 2;
                 case BintPhase.Play: return ((v.Round * 100L + v.TrickNo) * 10 + v.TrickCards.Length) * 10 + 3;
                 default: return -2;
             }
@@ -561,7 +560,7 @@ namespace Fenverel.Bint
             switch (v.Phase)
             {
                 case BintPhase.Pass: ClockSeat = Me < 0 || v.PassConfirmed[Me] ? -1 : Me; ClockTotal = cfg.PassSeconds; break;
-                case BintPhase.Declare: ClockSeat = Me < 0 || v.Ready[Me] ? -1 : Me; ClockTotal = cfg.WindowSeconds; break;
+                case BintPhase.Window: ClockSeat = Me < 0 || v.Ready[Me] ? -1 : Me; ClockTotal = cfg.WindowSeconds; break;
                 case BintPhase.Play: ClockSeat = v.Turn; ClockTotal = LiveContent.TurnLength.Seconds; break;
                 default: ClockSeat = -1; ClockTotal = 0; break;
             }
@@ -586,7 +585,7 @@ namespace Fenverel.Bint
         /// </summary>
         private void StepOffline()
         {
-            if (_s.Phase == BintPhase.RoundEnd || _s.Phase == BintPhase.GameOver) return;
+            if (_s.Phase == BintPhase.RoundOver || _s.Phase == BintPhase.GameOver) return;
             for (int seat = 0; seat < Seats; seat++)
             {
                 // In Play the actor is always the seat to move; in Pass and Declare the loop walks
@@ -596,7 +595,7 @@ namespace Fenverel.Bint
                 // them.
                 if (actor == Me && !Auto) { if (_s.Phase == BintPhase.Play) return; /* the human acts */ }
                 else if ((_s.Phase != BintPhase.Pass || _s.PassChoice[actor] == null)
-                    && (_s.Phase != BintPhase.Declare || !_s.Ready[actor]))
+                    && (_s.Phase != BintPhase.Window || !_s.Ready[actor]))
                 {
                     BintMove bot = BintBot.Choose(BintView.From(_s, actor), _level, _rng[actor]);
                     if (bot != null) ApplyOffline(bot);
@@ -618,11 +617,11 @@ namespace Fenverel.Bint
                 BintMove move = BintBot.Choose(BintView.From(_s, Me), _level, _rng[Me]);
                 if (move != null) ApplyOffline(move);
             }
-            else if (_s.Phase == BintPhase.Declare)
+            else if (_s.Phase == BintPhase.Window)
             {
                 // Every seat's bot finishes the declare window, with a bounded number of moves each.
                 for (int seat = 0; seat < Seats; seat++)
-                    for (int safety = 0; safety < 6 && _s.Phase == BintPhase.Declare && !_s.Ready[seat]; safety++)
+                    for (int safety = 0; safety < 6 && _s.Phase == BintPhase.Window && !_s.Ready[seat]; safety++)
                     {
                         BintMove bot = BintBot.Choose(BintView.From(_s, seat), _level, _rng[seat]);
                         if (bot == null) break;
@@ -671,7 +670,7 @@ namespace Fenverel.Bint
 
         /// Who receives your pass, and whose pass reaches you. Only a client knows its
         /// own seat, so this lives here, not in the view.
-        public int PassTo => View.Dir == PassDir.Hold || Spectator ? -1 : BintRules.PassTarget(Seats, Me, View.Dir);
+        public int PassTo => View.Dir == PassDir.None || Spectator ? -1 : BintRules.PassTarget(Seats, Me, View.Dir);
         /// <summary>
         /// Searches every seat for the one whose pass target is the human; -1 when none matches.
         /// </summary>
@@ -679,7 +678,7 @@ namespace Fenverel.Bint
         {
             get
             {
-                if (View.Dir == PassDir.Hold || Spectator) return -1;
+                if (View.Dir == PassDir.None || Spectator) return -1;
                 for (int seat = 0; seat < Seats; seat++)
                     if (BintRules.PassTarget(Seats, seat, View.Dir) == Me) return seat;
                 return -1;

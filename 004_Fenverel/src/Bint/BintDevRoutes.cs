@@ -254,11 +254,11 @@ namespace Fenverel.Bint
             for (long seed = 0; seed < 400; seed++)
             {
                 var announced = BintFixtures.Until(4, seed, x =>
-                    x.Phase == BintPhase.Playing && x.TrickCards.Count == 0 && x.Turn == 0
+                    x.Phase == BintPhase.Play && x.TrickCards.Count == 0 && x.Turn == 0
                         && x.TrickNo >= 7 && BintRules.SawaSeatOf(x) == 0);
                 // The result is tested again rather than trusted, so a seed whose run never meets
                 // the condition is skipped.
-                if (announced.Phase == BintPhase.Playing && announced.Turn == 0
+                if (announced.Phase == BintPhase.Play && announced.Turn == 0
                     && BintRules.SawaSeatOf(announced) == 0 && announced.TrickNo >= 7)
                 {
                     var o = Opt(announced, clock: false);
@@ -336,11 +336,11 @@ namespace Fenverel.Bint
             for (long seed = 0; seed < 80 && before == null; seed++)
             {
                 var x = BintFixtures.Until(seats, seed, s =>
-                    s.Phase == BintPhase.Playing && s.TrickNo == 2 && s.TrickCards.Count >= 1
+                    s.Phase == BintPhase.Play && s.TrickNo == 2 && s.TrickCards.Count >= 1
                         && s.Turn == seat);
                 // The check is repeated on the returned state, so a run that stops short of the
                 // condition is not used.
-                if (x.Phase == BintPhase.Playing && x.TrickNo == 2 && x.Turn == seat)
+                if (x.Phase == BintPhase.Play && x.TrickNo == 2 && x.Turn == seat)
                     before = x;
             }
             if (before == null) return null;
@@ -505,7 +505,7 @@ namespace Fenverel.Bint
             for (long seed = 0; seed < 60; seed++)
             {
                 var s = BintFixtures.GameEnd(seats, seed);
-                if (s.Phase != BintPhase.Finished) continue;
+                if (s.Phase != BintPhase.GameOver) continue;
                 if (won ? s.Winner == 0 : Array.IndexOf(s.Losers, 0) >= 0)
                     return seed;
             }

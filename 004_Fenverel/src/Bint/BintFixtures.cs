@@ -62,9 +62,9 @@ namespace Fenverel.Bint
         /// </summary>
         public static BintState Window(int seats, long seed, int round = 1)
             => Until(seats, seed,
-                s => s.Round == round && s.Phase == BintPhase.Declare
+                s => s.Round == round && s.Phase == BintPhase.Window
                      && AllReadyButMe(s),
-                s => s.Round == round && s.Phase == BintPhase.Declare);
+                s => s.Round == round && s.Phase == BintPhase.Window);
 
         /// <summary>
         /// Tries up to 400 seeds from first. If none qualifies, it falls back to the Window at
@@ -222,10 +222,10 @@ namespace Fenverel.Bint
 
         public static BintState RoundEnd(int seats, long seed, int round = 3)
             => Until(seats, seed,
-                s => s.Round == round && s.Phase == BintPhase.RoundEnd);
+                s => s.Round == round && s.Phase == BintPhase.RoundOver);
 
         public static BintState GameEnd(int seats, long seed)
-            => Until(seats, seed, s => s.Phase == BintPhase.GameEnd);
+            => Until(seats, seed, s => s.Phase == BintPhase.GameOver);
 
         /// <summary>
         /// Uses 15 as the BintConfig limit and needs more than one Fasl seat at round end. Unlike
@@ -236,9 +236,9 @@ namespace Fenverel.Bint
             for (long seed = first; seed < first + 600; seed++)
             {
                 var s = Until(seats, seed,
-                    x => x.Phase == BintPhase.RoundEnd && x.FaslSeats != null
+                    x => x.Phase == BintPhase.RoundOver && x.FaslSeats != null
                          && x.FaslSeats.Length > 1, limit: 15);
-                if (s.Phase == BintPhase.RoundEnd && s.FaslSeats != null
+                if (s.Phase == BintPhase.RoundOver && s.FaslSeats != null
                     && s.FaslSeats.Length > 1) return s;
             }
             return null;
@@ -270,9 +270,9 @@ namespace Fenverel.Bint
             public bool Step(Func<BintState, bool> skipMe)
             {
                 BintState s = S;
-                if (s.Phase == BintPhase.GameEnd) return false;
-                if (s.Phase == BintPhase.RoundEnd)
-                    return Do(BintMove.Next());
+                if (s.Phase == BintPhase.GameOver) return false;
+                if (s.Phase == BintPhase.RoundOver)
+                    return Do(BintMove.Next(0));
                 for (int k = 0; k < s.Seats; k++)
                 {
                     int seat = s.Phase == BintPhase.Play ? s.Turn : k;
@@ -284,7 +284,7 @@ namespace Fenverel.Bint
                         continue;
                     }
                     if (s.Phase == BintPhase.Pass && s.PassChoice[seat] != null) continue;
-                    if (s.Phase == BintPhase.Declare && s.Ready[seat]) continue;
+                    if (s.Phase == BintPhase.Window && s.Ready[seat]) continue;
                     var v = BintView.From(s, seat);
                     BintMove m = BintBot.Choose(v, Level, Rng[seat]);
                     return m != null && Do(m);

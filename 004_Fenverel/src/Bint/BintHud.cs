@@ -695,7 +695,7 @@ namespace Fenverel.Bint
         /// </summary>
         string HintText(BintView v)
         {
-            if (v.Phase != BintPhase.Trick || _c.Dealing) return null;
+            if (v.Phase != BintPhase.Play || _c.Dealing) return null;
             var led = v.LedSuit;
             if (v.Turn == _c.Me && !_c.IsAuto(_c.Me))
             {
@@ -753,7 +753,7 @@ namespace Fenverel.Bint
         public static int TurnArrowRel(BintController c)
         {
             var v = c.View;
-            if (v.Phase != BintPhase.Trick || c.Dealing || c.Picking) return -1;
+            if (v.Phase != BintPhase.Play || c.Dealing || c.Picking) return -1;
             if (v.Turn < 0 || v.Turn >= c.Seats) return -1;
             int rel = c.RelOf(v.Turn);
             return rel == 0 ? -1 : rel;
@@ -778,13 +778,13 @@ namespace Fenverel.Bint
             var places = Places(v.Totals);
             // Play counts as under way only in the trick phase, and never while dealing or while
             // the dealer is being picked.
-            bool playing = v.Phase == BintPhase.Trick && !c.Dealing && !c.Picking;
+            bool playing = v.Phase == BintPhase.Play && !c.Dealing && !c.Picking;
 
             // Only a seated player has a place to show. With no local seat, the ledger value is
             // left as it is.
             if (me >= 0) SetNum(_ledgerValue, H.Num(Places(v.Totals)[me]));
             SetNum(_roundValue, v.Fasl ? H.T("bint.table.fasl_round") : v.Round.ToString());
-            H.Display(_trickChip, v.Phase == BintPhase.Trick);
+            H.Display(_trickChip, v.Phase == BintPhase.Play);
             // The trick number is capped at the hand size, so TrickNo 13 with HandSize 13 shows
             // "13 / 13" rather than "14 / 13".
             SetNum(_trickValue, System.Math.Min(v.TrickNo + 1, v.HandSize) + " / " + v.HandSize);
@@ -798,7 +798,7 @@ namespace Fenverel.Bint
                 // In the trick phase the seat on turn is marked active unless the controller is
                 // busy. In other phases the clock seat is marked instead. No seat is marked while
                 // dealing or picking the dealer.
-                bool clock = !c.Dealing && !c.Picking && (v.Phase == BintPhase.Trick ? (!c.Busy && v.Turn == s) : c.ClockSeat == s);
+                bool clock = !c.Dealing && !c.Picking && (v.Phase == BintPhase.Play ? (!c.Busy && v.Turn == s) : c.ClockSeat == s);
                 e.SetActive(clock);
                 _badges[s].Set(v, s, c.IsAuto(s), c.IsAway(s));
                 // Pile counters read 0 while dealing, whatever the board holds.
@@ -858,8 +858,8 @@ namespace Fenverel.Bint
             _minus.Enabled = v.CanMinus;
             H.Display(_minusBox, v.Options.Minus);
 
-            // The auto bar is never shown to spectators, or in the Fen and GameEnd phases.
-            bool auto = !c.Spectator && c.IsAuto(me) && v.Phase != BintPhase.Fen && v.Phase != BintPhase.GameEnd;
+            // The auto bar is never shown to spectators, or in the RoundOver and GameOver phases.
+            bool auto = !c.Spectator && c.IsAuto(me) && v.Phase != BintPhase.RoundOver && v.Phase != BintPhase.GameOver;
             H.Display(_autoBar, auto && (HideAutoBar == null || !HideAutoBar()));
 
             // Any change in the counter counts as a new rejection. The confirm button shakes only
@@ -889,12 +889,12 @@ namespace Fenverel.Bint
                 _dealer = BintPanels.DealerPick(v, c.Cast, () => { Close(ref _dealer); c.ConfirmDealer(); });
                 _panels.Add(_dealer);
             }
-            if (v.Phase == BintPhase.Fen && !c.Busy && _resultRound != v.Round && _result == null && _fasl == null)
+            if (v.Phase == BintPhase.RoundOver && !c.Busy && _resultRound != v.Round && _result == null && _fasl == null)
             { _resultRound = v.Round; OpenResult(v); }
-            if (v.Phase != BintPhase.Fen && v.Phase != BintPhase.GameEnd) _resultRound = -1;
-            if (v.Phase == BintPhase.GameEnd && !c.Busy && !_gameShown)
+            if (v.Phase != BintPhase.RoundOver && v.Phase != BintPhase.GameOver) _resultRound = -1;
+            if (v.Phase == BintPhase.GameOver && !c.Busy && !_gameShown)
             { _gameShown = true; OpenGame(v); }
-            if (v.Phase != BintPhase.GameEnd) _gameShown = false;
+            if (v.Phase != BintPhase.GameOver) _gameShown = false;
             if (v.Round != _lastReceivedRound && v.Phase == BintPhase.Window && v.Received.Length > 0 && !c.Dealing)
             { _lastReceivedRound = v.Round; KkToast.Show(_root, H.T("bint.table.received", v.Received.Length), 318); }
         }

@@ -232,6 +232,14 @@ namespace Fenverel.Bint
         }
 
         public static readonly Rect TurnArrow = new(520f, 196f, 32f, 32f);
+
+        /// <summary>The turn arrow's tilt in degrees (its glyph points right at 0), towards the
+        /// photo of the seat on turn.</summary>
+        public static float TurnArrowAngle(int n, int rel)
+        {
+            Vector2 d = Photo(n, rel) - TurnArrow.center;
+            return Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg;
+        }
         public const float PileScale = 0.46f;
         /// <summary>
         /// Nothing here limits the layer passed to PileLayer to this count.

@@ -135,7 +135,7 @@ namespace Fenverel.Bint
                     // The totals are copied because Finish may run later from the queue.
                     var totals = (int[])view.Totals.Clone();
                     if (_broken) _rewards?.Fail();
-                    else Enqueue(() => Finish(totals));
+                    else Enqueue(() => Finish(totals, view.Me));
                 }
                 else if (_roomName != null)
                 {
@@ -239,7 +239,7 @@ namespace Fenverel.Bint
             _reported++;
         }
 
-        async Awaitable Finish(int[] totals)
+        async Awaitable Finish(int[] totals, int me)
         {
             // With no match id, no round was ever posted, so rewards fail without a request.
             if (_matchId == null) { _rewards?.Fail(); return; }
@@ -254,7 +254,7 @@ namespace Fenverel.Bint
             {
                 // Settled rewards share their multiplier; rewards still pending after a failed
                 // settle are marked failed.
-                if (_rewards.Settle(res.Map, _userId))
+                if (_rewards.Settle(res.Map, _userId, me))
                 {
                     _rewards.ShareMultiplier();
                 }

@@ -100,7 +100,7 @@ namespace Fenverel.Bint
             s.Last = rr;
             s.History.Add(rr);
             for (var k = 0; k < s.Seats; k++) s.Totals[k] += rr.Seats[k].Delta;
-            s.Phase = BintPhase.Result;
+            s.Phase = BintPhase.RoundOver;
             return BintView.From(s, 0);
         }
 
@@ -111,7 +111,7 @@ namespace Fenverel.Bint
             {
                 Limit = 101,
                 PassCount = 3,
-                Cycle = PassCycle.Repeat,
+                Cycle = PassCycle.LeftOnly,
                 DoubleHearts = false,
                 MinusReward = 15,
                 MinusPenalty = 20,
@@ -171,7 +171,7 @@ namespace Fenverel.Bint
         private static BintView Finish(BintView v)
         {
             // Only the flags change; winner, losers and totals are set by the caller.
-            v.Phase = BintPhase.Game;
+            v.Phase = BintPhase.GameOver;
             v.GameEnds = true;
             return v;
         }
@@ -218,7 +218,7 @@ namespace Fenverel.Bint
             v.Round = pending ? rounds2.Length : rounds2.Length + 1;
             if (pending)
             {
-                v.Phase = BintPhase.Result;
+                v.Phase = BintPhase.RoundOver;
                 v.Fasl = false;
                 v.FaslSeats = new[] { 0, 1 };
                 return v;
@@ -349,7 +349,7 @@ namespace Fenverel.Bint
             v.History[v.History.Count - 1] = rr;
             v.Last = rr;
             // Turned back into a result still in progress: no winner, no losers, game not ended.
-            v.Phase = BintPhase.Result;
+            v.Phase = BintPhase.RoundOver;
             v.GameEnds = false;
             v.Fasl = true;
             v.Winner = -1;

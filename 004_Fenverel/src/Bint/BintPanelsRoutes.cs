@@ -32,7 +32,7 @@ namespace Fenverel.Bint
                 case "bint_round_result_fasl": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.FaslRound(), null, 8, null, null));
                 case "bint_game_result": return Host(() => BintPanels.GameResult(BintPanelsFixtures.Game(false), null, null, null, null, null));
                 case "bint_game_result_fasl": return Host(() => BintPanels.GameResult(BintPanelsFixtures.Game(true), null, null, null, null, null));
-                case "bint_ledger": return Host(() => BintPanels.Ledger(BintPanelsFixtures.Game(true), null, null));
+                case "bint_game_ledger": return Host(() => BintPanels.Ledger(BintPanelsFixtures.Game(true), null, null));
                 case "bint_standing": return Host(() => BintPanels.Ledger(BintPanelsFixtures.Standing(false), BintPanelsFixtures.StandingCast(), null));
                 case "bint_standing_tie": return Host(() => BintPanels.Ledger(BintPanelsFixtures.Standing(true), BintPanelsFixtures.StandingCast(), null));
                 // The history tab opens scrolled to 60, while the _top variant opens at scroll 0
@@ -47,7 +47,7 @@ namespace Fenverel.Bint
                 case "bint_round_result_standing_tie": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.Standing(true), BintPanelsFixtures.StandingCast(), 0, null, null));
                 // The fasl notice uses the pending game, stopped at round 5 with seats 0 and 1
                 // tied at 60.
-                case "bint_fasl": return Host(() => BintPanels.FaslNotice(BintPanelsFixtures.Game(true, pending: true), null, null));
+                case "bint_fasl_notice": return Host(() => BintPanels.FaslNotice(BintPanelsFixtures.Game(true, pending: true), null, null));
                 case "bint_rules": return BintPanels.RulesScreen(null, 0);
                 case "bint_rules_custom": return BintPanels.RulesScreen(BintPanelsFixtures.CustomRules(), 4);
                 case "bint_rules_editor": return BintRoutes.RulesEditor(BintPanelsFixtures.CustomRules(), 4, null);

@@ -64,7 +64,7 @@ public sealed class BintRulesEditorScreen : ShellScreen
     /// </summary>
     static readonly int[] Limits = { 41, 51, 61, 71, 81 };
     static readonly int[] PassCounts = { 0, 1, 2, 3, 4 };
-    static readonly PassCycle[] Cycles = { PassCycle.Hold, PassCycle.Left, PassCycle.Right, PassCycle.Across };
+    static readonly PassCycle[] Cycles = { PassCycle.Standard, PassCycle.LeftOnly, PassCycle.RightOnly, PassCycle.NoHold };
     static readonly int[] MinusPoints = { 10, 15, 20, 25, 30 };
     static readonly int[] NoTrick = { 0, 5, 10, 15, 20 };
     static readonly int[] Collection = { 20, 30, 40, 50 };

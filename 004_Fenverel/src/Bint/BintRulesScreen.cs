@@ -414,7 +414,7 @@ namespace Fenverel.Bint
             else Say(body, RT("pass_count", _o.PassCount));
 
             // The cycles: both seat counts from the intro, only the table's own from a live table.
-            bool clockwise = _o.Cycle == PassCycle.Clockwise;
+            bool clockwise = _o.Cycle == PassCycle.Standard;
             // _seats of 0 shows both cycles; 4 skips the five-seat one and 5 skips the four-seat
             // one. The clockwise cycle keeps its book label, and any other cycle uses the screen's
             // own label.
@@ -436,8 +436,8 @@ namespace Fenverel.Bint
             // Hands per cycle: clockwise gives 4 at four seats and 3 at five; counter-clockwise
             // gives 3 and 2; any other cycle gives a single hand.
             int n = seats == 4 ? 4 : 3; // clockwise
-            if (_o.Cycle == PassCycle.CounterClockwise) n = seats == 4 ? 3 : 2;
-            else if (_o.Cycle != PassCycle.Clockwise) n = 1;
+            if (_o.Cycle == PassCycle.NoHold) n = seats == 4 ? 3 : 2;
+            else if (_o.Cycle != PassCycle.Standard) n = 1;
 
             var steps = new PassDir[n];
             // Hands are numbered from 1, so entry hand-1 holds BintRules.Direction for that hand;
@@ -467,7 +467,7 @@ namespace Fenverel.Bint
                 // cycle starting again.
                 var chip = BintPanelUi.Chip((i + 1) + " · " + BintPanelUi.T(BintPanelUi.DirKey(steps[i])),
                     KkColors.GlassFillStrong,
-                    steps[i] == PassDir.Keep ? KkColors.TextSecondary : KkColors.TextPrimary, 12f, KkColors.GlassStroke);
+                    steps[i] == PassDir.None ? KkColors.TextSecondary : KkColors.TextPrimary, 12f, KkColors.GlassStroke);
                 row.Add(chip);
                 row.Add(H.Gap(6f, 0f));
                 // An arrow between hands, RTL-mirrored, and a return mark after the last.

@@ -152,7 +152,7 @@ public sealed class BintSawaFx
         // The title fades over its last 0.4 s, from 2.7 s to 3.1 s.
         KkMotion.Opacity(word, 1, 0, 0.4f, Total - 0.4f, Ease.OutCubic);
 
-        Feedback.Buzz(Haptic.Levelup);
+        Feedback.Buzz(Haptic.Success);
 
         // The stage is removed 80 ms after Total, at 3180 ms, once every tween above has ended.
         _layer.schedule.Execute(() =>

@@ -246,7 +246,7 @@ public sealed class BintScreen : KkScreen, IOnlineScreen
         {
             if (fetched != null) return fetched;
             fetched = MatchRewards.Server(
-                competition ? MatchRewards.Kind.Competition : MatchRewards.Kind.Online, v.N);
+                competition ? MatchRewards.Kind.Competition : MatchRewards.Kind.Room, v.N);
             fetched.FetchOnline(a.MatchId, v.Me);
             return fetched;
         };

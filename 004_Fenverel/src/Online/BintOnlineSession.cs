@@ -379,7 +379,7 @@ namespace Fenverel.Online
             ReadSeats(raw);
             // Only a player's session marks a finished match as done; a spectator never touches
             // LiveMatch here.
-            if (!Spectator && update.View != null && update.View.Phase == BintPhase.Finished)
+            if (!Spectator && update.View != null && update.View.Phase == BintPhase.GameOver)
                 LiveMatch.NoteDone(MatchId);
             // The seat profiles moved (§3.1): the feed is told.
             if (ck != _castKey) { _castKey = ck; _cast = cast; CastChanged?.Invoke(); }

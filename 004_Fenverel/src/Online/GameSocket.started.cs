@@ -83,8 +83,8 @@ namespace Fenverel.Online
                 ApiFailure.NotFound => "NOT_FOUND",
                 ApiFailure.Conflict => "CONFLICT",
                 ApiFailure.RateLimited => "RATE_LIMITED",
-                ApiFailure.Invalid => "VALIDATION_ERROR",
-                ApiFailure.MalformedResponse => "MALFORMED_RESPONSE",
+                ApiFailure.Validation => "VALIDATION_ERROR",
+                ApiFailure.Malformed => "MALFORMED_RESPONSE",
                 _ => "INTERNAL_ERROR"
             }
         };

@@ -264,7 +264,7 @@ namespace Fenverel.Online
             string answer = await LiveMatchFlow.Resolve(fresh);
             // A non-null answer ends the request as a failed result whose key is that answer,
             // which callers can pass to Silent to decide whether a message is needed.
-            if (answer != null) return new ApiResult(ApiFailure.HttpError, 409, null, answer);
+            if (answer != null) return new ApiResult(ApiFailure.Conflict, 409, null, answer);
             // The POST is retried only once, and its result is returned as is even if the server
             // refuses again.
             return await Api.Post(path, body);

@@ -11,19 +11,13 @@ using System.Collections.Generic;
 using Fenverel.App;
 using Fenverel.Core.Json;
 using Fenverel.Core.Net;
-using Fenverel.Core.Security;
 using Fenverel.Core.UI;
-using Fenverel.Core.Util;
 using Fenverel.Domain;
 using Fenverel.Shell;
 using Fenverel.Shell.Data;
-using Fenverel.Shell.Rewards;
-using Fenverel.Shell.UI;
-using Fenverel.UI;
 using PrimeTween;
 using UnityEngine;
 using UnityEngine.UIElements;
-using static Fenverel.Core.UI.FenverelPop;
 
 namespace Fenverel.Progress
 {
@@ -197,10 +191,10 @@ namespace Fenverel.Progress
                 ClaimRemote(r.Id, before);
                 return true;
             }
-            // Offline rewards go straight to the wallet. RewardKind.None credits Amount as the
+            // Offline rewards go straight to the wallet. RewardKind.Coins credits Amount as the
             // first argument and Gems as the second. A Chest reward credits nothing here and only
             // raises the chest count in AfterClaim.
-            if (t.Reward == RewardKind.None) WalletStore.CreditOffline(t.Amount, 0);
+            if (t.Reward == RewardKind.Coins) WalletStore.CreditOffline(t.Amount, 0);
             else if (t.Reward == RewardKind.Gems) WalletStore.CreditOffline(0, t.Amount);
             AfterClaim(t);
             return true;
@@ -246,7 +240,7 @@ namespace Fenverel.Progress
             var cl = new List<object>();
             foreach (var c in Claimed) cl.Add(c);
             // Server task data is not stored here and exists only in memory until the next Sync.
-            PlayerPrefs.SetString(PrefsKey, Json.Write(new Dictionary<string, object>
+            PlayerPrefs.SetString(PrefsKey, Fenverel.Core.Json.Json.Write(new Dictionary<string, object>
             {
                 { "day", _day }, { "base", _baseline.ToJson() },
                 { "claimed", cl }, { "points", _points }, { "chests", _chests },

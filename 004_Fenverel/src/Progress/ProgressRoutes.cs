@@ -6,10 +6,8 @@
  */
 using System;
 using Fenverel.Core.UI;
-using Fenverel.Design;
 using Fenverel.Shell;
 using Fenverel.Shell.Data;
-using Fenverel.Shell.UI;
 using UnityEngine.UIElements;
 
 namespace Fenverel.Progress

@@ -180,7 +180,7 @@ namespace Fenverel.Progress
         public static Label Number(string text, float size, Color color, KkFont font = KkFont.BodyMedium)
         {
             Label l = Kk.Text(text, size, font, color, wrap: false);
-            l.languageDirection = LanguageDirection.Ltr;
+            l.languageDirection = LanguageDirection.LTR;
             l.style.flexShrink = 0f;
             return l;
         }

@@ -7,7 +7,6 @@
  */
 using Fenverel.Core.Audio;
 using Fenverel.Core.App;
-using Fenverel.Core.GameCenter;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
 using Fenverel.Online;

@@ -2,7 +2,6 @@
  * Enums for the room browser and room creation: code lookups, join checks, row actions, draft
  * errors, privacy, row status, list filters and seat positions.
  */
-using Fenverel.Domain.Rooms;
 
 namespace Fenverel.Rooms
 {

@@ -692,7 +692,7 @@ namespace Fenverel.Rooms
         public static JoinPreview BintLateJoinFixture(bool cap = false, bool ending = false) => new JoinPreview
         {
             InMatch = true, Round = 7, Rounds = 5, Game = "bint",
-            When = ending ? JoinPreview.JoinsAt.RoundEnd : JoinPreview.JoinsAt.NextMatch,
+            When = ending ? JoinPreview.JoinsAt.NextRound : JoinPreview.JoinsAt.NextMatch,
             Fee = 500, Seat = 1,
             Participants =
             {
@@ -739,7 +739,7 @@ namespace Fenverel.Rooms
                 InMatch = true,
                 Round = last ? 5 : 3,
                 Rounds = 5,
-                When = last ? JoinPreview.JoinsAt.RoundEnd : JoinPreview.JoinsAt.NextMatch,
+                When = last ? JoinPreview.JoinsAt.NextRound : JoinPreview.JoinsAt.NextMatch,
                 Pairs = pairs, Fee = 500, Seat = 1, Team = pairs ? 1 : null,
             };
             // Team totals match the per-team sums: team 0 is 140 + 110 = 250, and team 1 is 210 +

@@ -201,12 +201,11 @@ namespace Fenverel.Rooms
             // Network failures are checked before the failure kind, so a lost connection always
             // reads as Offline.
             if (result.IsNetwork) return (null, CodeLookup.Offline);
-            // NotFound and Gone are both shown as NotFound; rate limiting has its own outcome;
+            // NotFound is shown as NotFound; rate limiting has its own outcome;
             // anything else goes through LogFail.
             return result.Failure switch
             {
                 ApiFailure.NotFound => (null, CodeLookup.NotFound),
-                ApiFailure.Gone => (null, CodeLookup.NotFound),
                 ApiFailure.RateLimited => (null, CodeLookup.RateLimited),
                 _ => LogFail(result),
             };
@@ -356,11 +355,11 @@ namespace Fenverel.Rooms
                 if (room.IsPairs) body["pairs"] = true;
                 if (seatIndex != null) body["seatIndex"] = seatIndex.Value;
                 var result = await LiveSeatPost.Send($"/rooms/{room.Id}/join", body);
-                // A failure kind wins over the key: Auth means no session, and rate limiting is
+                // A failure kind wins over the key: Unauthorized means no session, and rate limiting is
                 // reported as Failed with RATE_LIMITED. Only then is the key read.
                 if (!result.Ok) return result.Failure switch
                 {
-                    ApiFailure.Auth => new JoinResult(JoinCheck.NoSession, room, 0),
+                    ApiFailure.Unauthorized => new JoinResult(JoinCheck.NoSession, room, 0),
                     ApiFailure.RateLimited => new JoinResult(JoinCheck.Failed, room, 0, "RATE_LIMITED"),
                     _ => result.Key switch
                     {
@@ -374,13 +373,13 @@ namespace Fenverel.Rooms
                         _ => ShapeLog(result),
                     }
                 };
-                // Unknown keys reach the screen as they are; a network failure reads as Offline,
-                // anything else as Unavailable.
+                // Unknown keys reach the screen as they are; a network failure or anything else
+                // reads as Unavailable.
                 JoinResult ShapeLog(ApiResult r)
                 {
                     // The raw key goes to the screen as it is.
                     Debug.LogWarning($"[Rooms] join → {r.Status} {r.Failure} {r.Key}");
-                    return new JoinResult(r.IsNetwork ? JoinCheck.Offline : JoinCheck.Unavailable, room, 0, r.Key);
+                    return new JoinResult(JoinCheck.Unavailable, room, 0, r.Key);
                 }
                 // Awaited here, unlike in Create, so the screen sees the charge as soon as Join
                 // returns.
@@ -389,7 +388,7 @@ namespace Fenverel.Rooms
                 // reported is the listing fee worked out above, not a figure from the server.
                 return new JoinResult(JoinCheck.Ok, Parse(result.Map) ?? room, fee);
             }
-            else if (fee > 0 && !WalletStore.Spend(false, fee, "roomEntry", "rooms.ledger_entry", room.Name ?? ""))
+            else if (fee > 0 && !WalletStore.Spend(false, fee, "roomEntry", "rooms.ledger_entry", new[] { room.Name ?? "" }))
                 return new JoinResult(JoinCheck.Insufficient, room, 0);
             return new JoinResult(JoinCheck.Ok, room, fee);
         }

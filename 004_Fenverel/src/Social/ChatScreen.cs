@@ -653,9 +653,8 @@ namespace Fenverel.Social
                 case ApiFailure.Validation: return "chat.text_invalid";
                 case ApiFailure.Forbidden: return "chat.forbidden";
                 case ApiFailure.Unauthorized: return "chat.sign_in";
-                case ApiFailure.NoSession:
-                // A missing session and a transport failure share the unreachable message.
-                case ApiFailure.Transport: return "chat.unreachable";
+                // A transport failure gets the unreachable message.
+                case ApiFailure.Offline: return "chat.unreachable";
                 default: return "chat.failed";
             }
         }

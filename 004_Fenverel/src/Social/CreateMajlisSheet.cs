@@ -86,7 +86,7 @@ namespace Fenverel.Social
                 _busy = false; _submit.Enabled = true;
                 // A BadRequest marks the name field and shows the generic message; any other
                 // failure shows the key chosen by MajlisErrors.For and leaves the field unmarked.
-                if (!res.Ok) { if (res.Failure == Fenverel.Core.Net.ApiFailure.BadRequest) Refuse(); else Refuse(MajlisErrors.For(res, "social.create.error")); return; }
+                if (!res.Ok) { if (res.Failure == Fenverel.Core.Net.ApiFailure.Validation) Refuse(); else Refuse(MajlisErrors.For(res, "social.create.error")); return; }
                 Feedback.Play(Cue.PanelOpen); Close(false); _opened(res.Value.Room.Id);
             }
             catch (Exception e)

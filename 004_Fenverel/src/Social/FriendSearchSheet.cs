@@ -156,10 +156,10 @@ namespace Fenverel.Social
                 if (!result.Ok)
                 {
                     Feedback.Play(Cue.InvalidInput);
-                    // NotFound and connection-type failures (NotAuthenticated or Transport) each
+                    // NotFound and connection-type failures (Unauthorized or Offline) each
                     // get their own message. Every other failure falls back to the generic one.
                     Toast(T(result.Failure == ApiFailure.NotFound ? "progress.friends.not_found"
-                        : result.Failure == ApiFailure.NotAuthenticated || result.Failure == ApiFailure.Transport
+                        : result.Failure == ApiFailure.Unauthorized || result.Failure == ApiFailure.Offline
                             ? "social.unreachable" : "progress.friends.failed"));
                     return;
                 }
@@ -218,7 +218,7 @@ namespace Fenverel.Social
                 var row = SocialUi.Row(44);
                 row.Add(SocialUi.Pill(T("progress.friends.add_send"), () => RequestNumber(number), filled: true, cue: Cue.Confirm));
                 row.Add(SocialUi.Spacer());
-                var label = Kk.Text(T("online.add_by_number", number), 13, KkFont.BodyBold, KkColors.TextPrimary, align: TextAnchor.MiddleRight);
+                var label = Kk.Text(T("online.add_by_number", number), 13, KkFont.BodyBold, KkColors.TextPrimary, align: UnityEngine.TextAnchor.MiddleRight);
                 Kk.Fit(label, 9);
                 row.Add(label);
                 box.Add(row);

@@ -524,10 +524,10 @@ namespace Fenverel.Social
             {
                 var res = await SocialApi.Nudge(f.UserId, kind);
                 if (!Alive) return;
-                // Success and Busy (already nudged) get their own messages; any other failure
+                // Success and Conflict (already nudged) get their own messages; any other failure
                 // shows the general failure toast.
                 Toast(T(res.Ok ? "progress.friends.nudged"
-                    : res.Failure == Core.Net.ApiFailure.Busy ? "progress.friends.nudged_already"
+                    : res.Failure == Core.Net.ApiFailure.Conflict ? "progress.friends.nudged_already"
                     : "progress.friends.failed"));
             }
             catch (Exception ex) { Debug.LogWarning($"[Friends] nudge: {ex.Message}"); }

@@ -124,7 +124,7 @@ namespace Fenverel.Social {
             // Shows the balance as it is at build time; OnWallet keeps it current afterwards.
             wallet.Add(_gems = Kk.Text(Loc.Number(WalletStore.Gems), 14, KkFont.Title, KkColors.TextPrimary, TextAnchor.MiddleCenter));
             // Forces left-to-right so the number keeps its digit order in RTL locales.
-            _gems.languageDirection = LanguageDirection.Ltr;
+            _gems.languageDirection = LanguageDirection.LTR;
             wallet.Add(KkUi.Gap(5));
             wallet.Add(KkUi.Icon("gem", 18));
             // Tapping the wallet goes through Recharge, which closes the sheet before invoking the
@@ -346,7 +346,7 @@ namespace Fenverel.Social {
             price.style.justifyContent = Justify.Center;
             Kk.Abs(price, 0, 80, 88, 18);
             var pl = Kk.Text(Loc.Number(g.PriceGems), 11, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
-            pl.languageDirection = LanguageDirection.Ltr;
+            pl.languageDirection = LanguageDirection.LTR;
             price.Add(pl);
             price.Add(KkUi.Gap(3));
             price.Add(KkUi.Icon("gem", 12));
@@ -494,9 +494,9 @@ namespace Fenverel.Social {
                 KkMotion.Opacity(_credit, 1, 0, 0.4f, 1.3f, Ease.OutCubic);
             }
             KkMotion.Bounce(_send, 0.1f, 0.3f);
-            // The sheet stays open after a Common gift so it can be sent again; any other tier
+            // The sheet stays open after a Small gift so it can be sent again; any other tier
             // closes it. The callback runs in both cases, after the close.
-            if (sent.Gift.Tier != GiftTier.Common) Close();
+            if (sent.Gift.Tier != GiftTier.Small) Close();
             _sent?.Invoke(sent);
         }
     }

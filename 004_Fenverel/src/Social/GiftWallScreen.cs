@@ -128,7 +128,7 @@ namespace Fenverel.Social
                     // A closed screen or a newer Load leaves the list untouched.
                     if (!Alive || ask != _ask) return;
                     _list.Clear();
-                    if (!wall.Ok) { Fail(wall.Failure); return; }
+                    if (!wall.Ok) { Fail(wall.Key); return; }
                     Wall(wall.Value);
                 }
                 else
@@ -137,7 +137,7 @@ namespace Fenverel.Social
                     var rows = await MajlisApi.History(sent);
                     if (!Alive || ask != _ask) return;
                     _list.Clear();
-                    if (!rows.Ok) { Fail(rows.Failure); return; }
+                    if (!rows.Ok) { Fail(rows.Key); return; }
                     History(rows.Value, sent);
                 }
             }
@@ -145,9 +145,9 @@ namespace Fenverel.Social
         }
 
         /// <summary>
-        /// Only Unsupported gets its own message. Every other failure reads as unreachable.
+        /// Only the server's NOT_IMPLEMENTED gets its own message. Every other failure reads as unreachable.
         /// </summary>
-        void Fail(ApiFailure f) => _list.Add(SocialUi.Status(T(f == ApiFailure.Unsupported ? "majlis2.unsupported" : "social.unreachable"), 756));
+        void Fail(string key) => _list.Add(SocialUi.Status(T(key == "NOT_IMPLEMENTED" ? "majlis2.unsupported" : "social.unreachable"), 756));
 
         void Wall(GiftWall w)
         {

@@ -175,7 +175,7 @@ namespace Fenverel.Social
                 // A low title takes precedence; next, no network or an unreachable server shows
                 // the unreachable message, and anything else shows the generic failure.
                 _status.text = T(res.Key == "TITLE_TOO_LOW" ? "title_gate.friend_low"
-                    : res.Failure == ApiFailure.NoNetwork || res.Failure == ApiFailure.Unreachable
+                    : res.IsNetwork
                     ? "social.unreachable" : "progress.friends.failed");
                 KkMotion.Shake(_status);
             }

@@ -478,7 +478,7 @@ namespace Fenverel.Social
                     11, KkFont.Number, null, TextAnchor.MiddleRight);
                 // Forces left-to-right layout so the compact number reads correctly in a
                 // right-to-left build.
-                likes.languageDirection = LanguageDirection.Ltr;
+                likes.languageDirection = LanguageDirection.LTR;
                 hearts.Add(likes);
                 hearts.Add(KkUi.Gap(4));
                 VisualElement heart = Icon("gfx_heart", 12);

@@ -2,7 +2,7 @@
  * Thin static wrappers over the shared Api client for voice-room endpoints under M and gift
  * endpoints under G. Each call awaits one HTTP request. A non-Ok result is passed straight back
  * through From, keeping the original failure. Otherwise the body is parsed by SocialJson or
- * MajlisJson, and a null parse becomes ApiFailure.BadResponse. Calls that only change state
+ * MajlisJson, and a null parse becomes ApiFailure.Malformed. Calls that only change state
  * collapse their result to Res<bool> through Done, so callers check success the same way
  * everywhere.
  */
@@ -38,7 +38,7 @@ namespace Fenverel.Social
             // Accepts either an object holding a "majalis" array or a bare top-level array, trying
             // the object form first.
             var list = (JsonRead.List(r.Map, "majalis") ?? r.List);
-            if (list == null) return new Res<List<VoiceRoom>>(ApiFailure.BadResponse);
+            if (list == null) return new Res<List<VoiceRoom>>(ApiFailure.Malformed, null);
             var out_ = new List<VoiceRoom>(list.Count);
             // Entries that SocialJson.Room returns null for are skipped, so the result can be
             // shorter than the response, or empty, and still succeed.
@@ -85,7 +85,7 @@ namespace Fenverel.Social
             if (!r.Ok) return Res<List<RankingRow>>.From(r);
             // Parses the raw Body, not Map, and an empty list still counts as success.
             var list = MajlisJson.Rankings(r.Body);
-            return list == null ? new Res<List<RankingRow>>(ApiFailure.BadResponse) : new Res<List<RankingRow>>(list);
+            return list == null ? new Res<List<RankingRow>>(ApiFailure.Malformed, null) : new Res<List<RankingRow>>(list);
         }
 
         public static async Awaitable<Res<List<MajlisListener>>> Listeners(string id)
@@ -93,7 +93,7 @@ namespace Fenverel.Social
             var r = await Api.Get($"{M}/{id}/listeners", null);
             if (!r.Ok) return Res<List<MajlisListener>>.From(r);
             var list = MajlisJson.Listeners(r.Body);
-            return list == null ? new Res<List<MajlisListener>>(ApiFailure.BadResponse) : new Res<List<MajlisListener>>(list);
+            return list == null ? new Res<List<MajlisListener>>(ApiFailure.Malformed, null) : new Res<List<MajlisListener>>(list);
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace Fenverel.Social
             var r = await Api.Get($"{G}/wall/{userId}", null);
             if (!r.Ok) return Res<GiftWall>.From(r);
             var w = MajlisJson.Wall(r.Map);
-            return w == null ? new Res<GiftWall>(ApiFailure.BadResponse) : new Res<GiftWall>(w);
+            return w == null ? new Res<GiftWall>(ApiFailure.Malformed, null) : new Res<GiftWall>(w);
         }
 
         public static async Awaitable<Res<List<GiftHistoryRow>>> History(bool sent)
@@ -122,7 +122,7 @@ namespace Fenverel.Social
             });
             if (!r.Ok) return Res<List<GiftHistoryRow>>.From(r);
             var list = MajlisJson.History(r.Body);
-            return list == null ? new Res<List<GiftHistoryRow>>(ApiFailure.BadResponse) : new Res<List<GiftHistoryRow>>(list);
+            return list == null ? new Res<List<GiftHistoryRow>>(ApiFailure.Malformed, null) : new Res<List<GiftHistoryRow>>(list);
         }
     }
 }

@@ -169,7 +169,6 @@ namespace Fenverel.Social
                 case ApiFailure.Conflict:
                 case ApiFailure.Validation:
                 case ApiFailure.RateLimited: // the API says how long — the host waits
-                case ApiFailure.Generic:     // a real refusal we had no code for
                     return true;
                 default:                     // Offline, Timeout, Server
                     return false;

@@ -232,9 +232,9 @@ namespace Fenverel.Social
                 var res = await MajlisApi.Rankings(_id, _charm);
                 if (!Open || ask != _ask) return;
                 _list.Clear();
-                // NotAvailable shows the unsupported message; every other failure shows
+                // NOT_IMPLEMENTED shows the unsupported message; every other failure shows
                 // unreachable.
-                if (!res.Ok) { _list.Add(SocialUi.Status(Tr(res.Failure == Fenverel.Core.Net.ApiFailure.NotAvailable ? "majlis2.unsupported" : "social.unreachable", System.Array.Empty<object>()), CardWidth - 32, 80)); return; }
+                if (!res.Ok) { _list.Add(SocialUi.Status(Tr(res.Key == "NOT_IMPLEMENTED" ? "majlis2.unsupported" : "social.unreachable", System.Array.Empty<object>()), CardWidth - 32, 80)); return; }
                 Fill(res.Value);
             }
             catch (Exception ex) { Debug.LogWarning("[Rankings] " + ex.Message); }
@@ -446,7 +446,7 @@ namespace Fenverel.Social
                         // On failure the button shakes and a toast shows, and the sheet stays open
                         // with the edits.
                         KkMotion.Shake(_save, 6, 3, 0.36f);
-                        Toast(Tr(MajlisErrors.For(res, res.Failure == Fenverel.Core.Net.ApiFailure.NotAvailable ? "majlis2.unsupported" : "social.failed")));
+                        Toast(Tr(MajlisErrors.For(res, res.Key == "NOT_IMPLEMENTED" ? "majlis2.unsupported" : "social.failed")));
                         return;
                     }
                 }

@@ -1099,7 +1099,7 @@ namespace Fenverel.Social
                 if (!Alive) return;
                 // A disconnect or a cancelled request ends quietly, because the voice state
                 // already tells the user.
-                if (_voice == null || _voice.LastMicFailure == MicFailure.Disconnected || _voice.LastMicFailure == MicFailure.Cancelled) return;
+                if (_voice == null || _voice.LastMicFailure == MicFailure.NotConnected || _voice.LastMicFailure == MicFailure.Cancelled) return;
                 // A missing platform permission, or a denial from the engine, gets the denied
                 // toast instead of retries.
                 if (!AppPermissions.Microphone || _voice.LastMicFailure == MicFailure.Denied)
@@ -1542,9 +1542,9 @@ namespace Fenverel.Social
             if (!r.Ok)
             {
                 Feedback.Play(Cue.InvalidInput);
-                // Unsupported and not-found failures fall back to the unsupported message;
+                // NOT_IMPLEMENTED and not-found failures fall back to the unsupported message;
                 // everything else falls back to the generic failure.
-                MajlisToast(T(MajlisErrors.For(r, r.Failure == ApiFailure.Unsupported || r.Failure == ApiFailure.NotFound
+                MajlisToast(T(MajlisErrors.For(r, r.Key == "NOT_IMPLEMENTED" || r.Failure == ApiFailure.NotFound
                     ? "majlis2.unsupported" : "social.failed")));
                 Refresh();
                 return;
@@ -1718,7 +1718,7 @@ namespace Fenverel.Social
             room.Following = !want;
             room.Followers = Mathf.Max(0, room.Followers + (want ? -1 : 1));
             PaintHeader();
-            MajlisToast(T(MajlisErrors.For(r, r.Failure == ApiFailure.Unsupported ? "majlis2.unsupported" : "social.failed")));
+            MajlisToast(T(MajlisErrors.For(r, r.Key == "NOT_IMPLEMENTED" ? "majlis2.unsupported" : "social.failed")));
         }
 
         // ---- Sheets ----

@@ -223,9 +223,9 @@ namespace Fenverel.Social
                 // longer touched.
                 if (!Open) return;
                 // A failed fetch replaces the list only when there is no cache, so cached rows
-                // stay visible. NotImplemented shows the unsupported message, and any other
+                // stay visible. NOT_IMPLEMENTED shows the unsupported message, and any other
                 // failure shows the unreachable message.
-                if (!res.Ok) { if (_room.CachedListeners == null) { _list.Clear(); _list.Add(SocialUi.Status(Loc.Tr(res.Failure == ApiFailure.NotImplemented ? "majlis2.unsupported" : "social.unreachable"), CardWidth - 32f, 80f)); } return; }
+                if (!res.Ok) { if (_room.CachedListeners == null) { _list.Clear(); _list.Add(SocialUi.Status(Loc.Tr(res.Key == "NOT_IMPLEMENTED" ? "majlis2.unsupported" : "social.unreachable"), CardWidth - 32f, 80f)); } return; }
                 // The room keeps the fresh rows, so the next sheet it opens starts from them.
                 _room.ListenersLoaded(res.Value);
                 Fill(res.Value);

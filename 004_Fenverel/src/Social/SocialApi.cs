@@ -153,7 +153,7 @@ namespace Fenverel.Social
         /// <summary>The newest page, or the page just before <paramref name="beforeId"/>.</summary>
         public static async Awaitable<Res<List<ChatMessage>>> ChatPage(string beforeId)
         {
-            var q = Body("limit", 50);
+            var q = Body("limit", ChatConfig.PageSize);
             if (beforeId != null) q["before"] = beforeId;
             var r = await Api.Get("/chat/messages", q);
             return One(r, SocialJson.ChatPage(r.Body));

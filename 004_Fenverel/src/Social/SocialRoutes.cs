@@ -153,9 +153,9 @@ namespace Fenverel.Social
         public static void OpenReport(string userId, string name, string avatarId,
                                       bool inMajlis = false)
         {
-            // inMajlis chooses the report kind: MajlisRoom inside a room, Player otherwise.
+            // inMajlis chooses the report kind: Majlis inside a room, Player otherwise.
             R.Open(new ReportSheet(userId, name, avatarId,
-                inMajlis ? ReportSheet.Kind.MajlisRoom : ReportSheet.Kind.Player));
+                inMajlis ? ReportSheet.Kind.Majlis : ReportSheet.Kind.Player));
         }
 
         /// <summary>S2-CLAIM: invite friends to a room.</summary>

@@ -191,8 +191,8 @@ namespace Fenverel.Store
             }
             else
             {
-                // Every remaining outcome closes the sheet; only Success plays the reveal cue.
-                if (outcome == FrameOutcome.Success)
+                // Every remaining outcome closes the sheet; only Bought plays the reveal cue.
+                if (outcome == FrameOutcome.Bought)
                     Feedback.Play(Cue.BintReveal);
                 Close(immediate: true);
             }

@@ -4,7 +4,6 @@
  * parse methods return null for any string they don't recognise, and matching is exact and
  * case-sensitive.
  */
-using Fenverel.Data;
 
 namespace Fenverel.Store
 {

@@ -302,7 +302,7 @@ namespace Fenverel.Store
             var price = Flow.UpgradePrice(Owned, id);
             // Null means either no copy is held or the copy is already permanent, and the two are
             // told apart here.
-            if (price == null) return Flow.Find(Owned, id) == null ? FrameOutcome.NotHeld : FrameOutcome.AlreadyPermanent;
+            if (price == null) return Flow.Find(Owned, id) == null ? FrameOutcome.NotHeld : FrameOutcome.AlreadyOwned;
             // A price of 0 skips the wallet and still makes the frame permanent.
             if (price > 0 && !WalletStore.Spend(true, price.Value, "purchase",
                     "wallet.tx.frame_permanent", new[] { Loc.Tr(def.NameKey) }))

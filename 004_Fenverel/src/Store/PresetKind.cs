@@ -1,5 +1,4 @@
 using Fenverel.Rooms;
-using Fenverel.Store.Presets;
 using Fenverel.Core.Loc;
 
 namespace Fenverel.Store

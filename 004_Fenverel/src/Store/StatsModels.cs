@@ -150,34 +150,34 @@ namespace Fenverel.Store
     public readonly bool Offline;
 
     /// <summary>
-    /// Success sets Ok to true but leaves Failure at Unknown, so callers should check Ok before
+    /// Success sets Ok to true but leaves Failure at None, so callers should check Ok before
     /// reading Failure.
     /// </summary>
     public PerkResult(T value)
     {
       Value = value;
       Ok = true;
-      Failure = ApiFailure.Unknown;
+      Failure = ApiFailure.None;
       Offline = false;
     }
 
     /// <summary>
     /// Value is always default here. An ApiResult that itself reports Ok still yields a failed
-    /// result marked MalformedBody, since no value came with it. Offline copies IsNetwork.
+    /// result marked Malformed, since no value came with it. Offline copies IsNetwork.
     /// </summary>
     public PerkResult(ApiResult r)
     {
       Value = default;
       Ok = false;
-      Failure = r.Ok ? ApiFailure.MalformedBody : r.Failure;
+      Failure = r.Ok ? ApiFailure.Malformed : r.Failure;
       Offline = r.IsNetwork;
     }
 
     /// <summary>
-    /// Both checks read only Failure. After a success Failure is Unknown, so both are false.
+    /// Both checks read only Failure. After a success Failure is None, so both are false.
     /// </summary>
     public bool Forbidden => Failure == ApiFailure.Forbidden;
 
-    public bool Conflict => Failure == ApiFailure.ConflictStale;
+    public bool Conflict => Failure == ApiFailure.Conflict;
   }
 }

@@ -26,7 +26,7 @@ namespace Fenverel.Store
         AlreadyOwned,
     }
 
-    public enum FrameRarity { Common, Rare, Epic, Legendary, Silver, GoldEmerald, Diamond, Seasonal, Gold, Bronze }
+    public enum FrameRarity { Common, Rare, Epic, Legendary, Silver, GoldEmerald, Diamond, Seasonal, Gold, Bronze, Uncommon, Plaque, Faz3aivBest, FalconsGolden, Iktashafna }
 
     /// <summary>How long a bought frame lasts.</summary>
     public enum FrameTerm { SevenDays, ThirtyDays, Permanent }

@@ -92,9 +92,9 @@ namespace Fenverel.Store
         public const int ServerHistoryLimit = 20;
 
         /// <summary>
-        /// Purchases are simulated whenever in-app purchasing is not enabled.
+        /// Purchases are simulated only when the server's plan list says demoPurchases:true.
         /// </summary>
-        public static bool DemoPurchases => !Iap.Enabled;
+        public static bool DemoPurchases => SubscriptionService.Cached?.DemoPurchases == true;
 
         public static bool DesktopPlayer => !Fenverel.Core.Platform.DevBuild.Allowed;
     }
@@ -103,7 +103,15 @@ namespace Fenverel.Store
     {
         const string GemTx = "wallet.tx.buy_gems";
 
-        public static readonly StoreProduct[] GemPacks;
+        public static readonly StoreProduct[] GemPacks =
+        {
+            Pack("gems_100", 399, 100, "100"),
+            Pack("gems_300", 999, 300, "300", 30),
+            Pack("gems_650", 1999, 650, "650", 65, StoreBadge.MostBought),
+            Pack("gems_1400", 3999, 1400, "1,400", 200),
+            Pack("gems_3000", 7999, 3000, "3,000", 500, StoreBadge.BestValue),
+            Pack("gems_7000", 17999, 7000, "7,000", 1500),
+        };
 
         /// <summary>
         /// Builds a gem pack with no coins; the same label goes into both the display-name args and
@@ -114,10 +122,17 @@ namespace Fenverel.Store
             => new StoreProduct(id, ProductKind.GemPack, "store.product.gems", GemTx, price, gems, bonus, 0,
                 new[] { label }, new[] { label }, badge: badge);
 
-        public static StoreProduct StarterBundle { get; private set; }
-        public static StoreProduct MajlisBundle { get; private set; }
-        public static StoreProduct WeeklyGold { get; private set; }
-        public static StoreProduct HilalFrame { get; private set; }
+        public static StoreProduct StarterBundle { get; private set; } = new StoreProduct("bundle_starter",
+            ProductKind.Bundle, "store.product.starter", GemTx, 1499, gems: 500, coins: 5000,
+            originalPriceHalalas: 2999, discountPercent: 50, oncePerAccount: true);
+        public static StoreProduct MajlisBundle { get; private set; } = new StoreProduct("bundle_majlis",
+            ProductKind.Bundle, "store.product.majlis", GemTx, 3999, gems: 1000,
+            itemIds: new[] { "frame_hilal" }, oncePerAccount: true);
+        public static StoreProduct WeeklyGold { get; private set; } = new StoreProduct("gold_weekly",
+            ProductKind.GoldPack, "store.product.weekly_gold", "wallet.tx.buy_gold", 1299, coins: 20000);
+        public static StoreProduct HilalFrame { get; private set; } = new StoreProduct("frame_hilal",
+            ProductKind.Item, "store.frames.frame_hilal", "wallet.tx.frame", 0,
+            txArgs: new[] { "store.frames.frame_hilal" }, itemIds: new[] { "frame_hilal" }, priceGems: 900);
 
         /// <summary>
         /// The first-charge offer is whichever pack occupies the first slot, including after Absorb

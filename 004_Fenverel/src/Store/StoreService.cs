@@ -1,8 +1,8 @@
 /*
  * Routes a catalog purchase to one of four paths and reports a PurchaseOutcome instead of
  * throwing. Gem-priced products go straight to BuyWithGems. Everything else must pass the
- * once-per-account check and the dev-build gate. It then goes to the platform store when Iap is
- * enabled, to the server's demo purchase when signed in, or to local credits otherwise. The server
+ * once-per-account check and the dev-build gate. It then goes to the platform store unless the
+ * server says demoPurchases, to its demo purchase when signed in, else to local credits. The server
  * paths mirror returned balances, grant items into StoreProfile and start refreshes of the wallet
  * and history, while Invite caches the last good invite summary that InviteRewards reads.
  */
@@ -51,8 +51,9 @@ namespace Fenverel.Store
             // included.
             if (!DevBuild.Allowed) return PurchaseOutcome.DesktopOnly;
 
-            // A store account charges through the platform, not through this endpoint.
-            if (Iap.Enabled) return await BuyInStore(product);
+            // Only a server that says demoPurchases lets a purchase skip the platform store.
+            if (SubscriptionService.Cached == null) await SubscriptionService.Load();
+            if (!StoreConfig.DemoPurchases) return await BuyInStore(product);
 
             // The plan is computed only once the demo or local path is certain, and before either
             // charges anything.

@@ -30,16 +30,16 @@ namespace Fenverel.Store
         {
             var root = Kk.Fill(Kk.Box("sessions-tab"));
             root.pickingMode = PickingMode.Ignore;
-            // Any value other than Bint falls back to DiDu, so the switch always starts on one of
+            // Any value other than Bint falls back to Fenverel, so the switch always starts on one of
             // its two segments.
-            var game = ThemesStore.Game == ThemeGame.Bint ? ThemeGame.Bint : ThemeGame.DiDu;
-            // Segment index 0 is DiDu and 1 is Bint in both index and onSelect, which must match
+            var game = ThemesStore.Game == ThemeGame.Bint ? ThemeGame.Bint : ThemeGame.Fenverel;
+            // Segment index 0 is Fenverel and 1 is Bint in both index and onSelect, which must match
             // the label order.
             var gameSwitch = new KkSegmented(
                 new[] { Loc.Tr("bint.game.fenverel"), Loc.Tr("bint.game.bint") },
                 selected: game == ThemeGame.Bint ? 1 : 0,
                 width: 230f, height: 30f,
-                changed: i => ThemesStore.SelectGame(i == 1 ? ThemeGame.Bint : ThemeGame.DiDu),
+                changed: i => ThemesStore.SelectGame(i == 1 ? ThemeGame.Bint : ThemeGame.Fenverel),
                 fontSize: 13f);
             gameSwitch.name = "game-switch";
             KkUi.PlaceRight(gameSwitch, 44f, 104f);

@@ -2,7 +2,6 @@
  * Limits that a subscription sets or raises: presets per kind, the length of a preset name, and
  * how deep history goes.
  */
-using Fenverel.Backend;
 using Fenverel.Core.UI;
 using Fenverel.Core.Loc;
 

@@ -93,8 +93,8 @@ namespace Fenverel.Store
             }
             // Failures are checked in order: not subscribed, then not yet due, then network
             // against any other error. Every refusal returns a null status.
-            if (res.Failure == ApiFailure.NotSubscribed) return (RewardClaim.SubscribeFirst, null);
-            if (res.Failure == ApiFailure.NotDue) return (RewardClaim.NotDue, null);
+            if (Vip.IsVipError(res.Key)) return (RewardClaim.SubscribeFirst, null);
+            if (res.Failure == ApiFailure.Conflict) return (RewardClaim.NotDue, null);
             return (res.IsNetwork ? RewardClaim.Offline : RewardClaim.Failed, null);
         }
 

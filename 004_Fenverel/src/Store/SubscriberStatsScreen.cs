@@ -12,7 +12,6 @@ using System.Globalization;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
-using Fenverel.Domain.Net;
 using Fenverel.Shell;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -81,13 +81,11 @@ namespace Fenverel.Store
             // kept.
             if (!Session.SignedInRemote)
                 return (SubscriptionsLoad.SignedOut, null);
-            // Plans are fetched first because the screen cannot be drawn without them; a NotFound
-            // reply maps to Gone and every other failure to Offline.
+            // Plans are fetched first because the screen cannot be drawn without them; any failure
+            // leaves them Unreachable.
             var cat = await Api.Get("/subscriptions/plans");
             if (!cat.Ok || cat.Map == null)
-                return (cat.Failure == ApiFailure.NotFound
-                    ? SubscriptionsLoad.Gone : SubscriptionsLoad.Offline,
-                    null);
+                return (SubscriptionsLoad.Unreachable, null);
             // A failed status read does not fail the load: the plans still come back as Ready and
             // the previous status stays.
             var me = await Api.Get("/subscriptions/me");
@@ -127,9 +125,9 @@ namespace Fenverel.Store
         public static async Awaitable<(SubscribeOutcome, SubscriptionStatus)>
             Buy(SubscriptionPlan plan)
         {
-            // With no store enabled the demo endpoint is used instead, and its outcome is returned
-            // unchanged.
-            if (!Iap.Enabled) return await BuyDemo(plan.Id);
+            // With no store enabled, or when the server says demoPurchases, the demo endpoint is
+            // used instead, and its outcome is returned unchanged.
+            if (!Iap.Enabled || StoreConfig.DemoPurchases) return await BuyDemo(plan.Id);
             var r = await Iap.Buy(IapProducts.ForPlan(plan.Period));
             switch (r.Outcome)
             {
@@ -203,7 +201,7 @@ namespace Fenverel.Store
             }
             // 503 is the whole store off (ADR-055/069): sorry and return —
             // 'failed' says a receipt went wrong, which it did not.
-            if (r.Failure == ApiFailure.Unavailable) return (SubscribeOutcome.Disabled, null);
+            if (r.Status == 503) return (SubscribeOutcome.Disabled, null);
             return (r.IsNetwork ? SubscribeOutcome.Offline : SubscribeOutcome.Failed,
                 null);
         }

@@ -86,11 +86,11 @@ namespace Fenverel.Store
             try
             {
                 var r = await Api.Get("/subscriptions/daily-gems");
-                // Unauthorized or OutOfSeason clears the reading; any other failure, such as a
+                // Unauthorized or a VIP refusal clears the reading; any other failure, such as a
                 // network error, keeps the previous one.
                 if (r.Ok && r.Map != null) Set(Parse(r.Map, null));
                 else if (r.Failure == ApiFailure.Unauthorized
-                         || r.Failure == ApiFailure.OutOfSeason)
+                         || Vip.IsVipError(r.Key))
                     Set(null);
             }
             catch (Exception e)
@@ -150,10 +150,10 @@ namespace Fenverel.Store
                 return (VipGemsClaim.Claimed, credited);
             }
 //@cover:off defensive-fallbacks
-            if (r.Failure == ApiFailure.OutOfSeason)
+            if (Vip.IsVipError(r.Key))
                 return (VipGemsClaim.NotVip, 0);
 //@cover:on
-            if (r.Failure == ApiFailure.TooEarly)
+            if (r.Failure == ApiFailure.Conflict)
             {
                 // The device thought it was due; the server's reading knows
                 // the honest answer.

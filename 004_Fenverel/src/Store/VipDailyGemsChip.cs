@@ -97,7 +97,7 @@ namespace Fenverel.Store
             _busy = false;
             // If the chip was detached during the await, it plays no cue and does not repaint.
             if (panel == null) return;
-            Feedback.Play(outcome == VipGemsClaim.Granted ? Cue.Confirm : Cue.InvalidInput);
+            Feedback.Play(outcome == VipGemsClaim.Claimed ? Cue.Confirm : Cue.InvalidInput);
             Paint();
         }
     }

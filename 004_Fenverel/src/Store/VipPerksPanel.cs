@@ -556,7 +556,7 @@ namespace Fenverel.Store
             if (a.next != null) _reward = a.next;
             PaintReward();
 
-            if (a.result == RewardClaim.Ok)
+            if (a.result == RewardClaim.Claimed)
             {
                 Feedback.Play(Cue.Reward);
                 var root = _host.Root;

@@ -291,7 +291,7 @@ namespace Fenverel.Store
             // copy.
             if (c == null || c.Plans.Count == 0) return null;
             // The first monthly plan in list order wins regardless of price.
-            foreach (var p in c.Plans) if (p.Period == SubscriptionPeriod.Monthly) return p;
+            foreach (var p in c.Plans) if (p.Period == SubscriptionPeriod.Month) return p;
             var best = c.Plans[0];
             // Strict less-than keeps the earliest plan on ties. With plans priced 30, 20 and 20
             // and no monthly one, the first 20 is returned.

@@ -82,7 +82,7 @@ namespace Fenverel.Themes
             PaintInfo();
 
             // Currencies in the top bar — they must stay visible next to the Buy button.
-            ShellHeader hd = Header("themes.tab_card_backs");
+            KkHeader hd = Header("themes.tab_card_backs");
             hd.Trailing.Add(ThemeUi.WalletChips(out _gems, out _coins));
             _gems.style.backgroundColor = KkColors.WithAlpha(KkColors.BgDeep, 0.7f);
             _coins.style.backgroundColor = KkColors.WithAlpha(KkColors.BgDeep, 0.7f);
@@ -264,11 +264,11 @@ namespace Fenverel.Themes
         /// </summary>
         private VisualElement Action(CardBackDef def, ThemeStatus status)
         {
-            // Worn shows a disabled pill, and Owned or Contentful equip. Every other status falls
+            // Equipped shows a disabled pill, and Owned or Contentful equip. Every other status falls
             // through to the subscriber check and then to the buy box.
             switch (status)
             {
-                case ThemeStatus.Worn:
+                case ThemeStatus.Equipped:
                     return new KkButton(T("themes.equipped_pill"), null, ButtonStyle.White, 296, 44, 14, 13, KkFont.BodySemiBold, Cue.UiTap) { Enabled = false };
                 case ThemeStatus.Owned:
                 case ThemeStatus.Contentful:

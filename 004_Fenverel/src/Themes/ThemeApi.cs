@@ -4,7 +4,6 @@
  * on.
  */
 using Fenverel.Domain.Bint;
-using Fenverel.Domain.Cards;
 
 namespace Fenverel.Themes
 {
@@ -31,7 +30,7 @@ namespace Fenverel.Themes
     public enum ThemeInclude { Session, CardBack, EntryEffect, Sticker }
 
     /// <summary>Where a theme stands for this account: in use, on trial, owned, or for sale.</summary>
-    public enum ThemeStatus { Equipped, Trialing, Owned, Available }
+    public enum ThemeStatus { Equipped, Trialing, Owned, Available, Contentful, Locked }
 
 
     /// <summary>

@@ -158,7 +158,7 @@ namespace Fenverel.Themes
                 var face = new KkCardFace(rank, suit, 64);
                 Kk.Abs(face, 0, 0, 64, 90);
                 card.Add(face);
-                KkUi.Rotate(card, Loc.Loc.IsRtl ? tilt : -tilt);
+                KkUi.Rotate(card, Fenverel.Core.Loc.Loc.IsRtl ? tilt : -tilt);
                 into.Add(card);
             }
         }
@@ -313,7 +313,7 @@ namespace Fenverel.Themes
             };
             tile.Add(Icon(icon, 24));
             tile.Add(Gap(0, 4));
-            var label = Kk.Text(Loc.Loc.Tr(IncludeKey(include)), 10, KkFont.BodyBold,
+            var label = Kk.Text(Fenverel.Core.Loc.Loc.Tr(IncludeKey(include)), 10, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleCenter);
             // The label fills the tile's 68 width less its 4 padding on each side.
             label.style.width = 60;
@@ -332,7 +332,7 @@ namespace Fenverel.Themes
             row.Add(Gap(6, 0));
             row.Add(Kk.Text("·", 12, KkFont.BodyMedium, KkColors.TextSecondary));
             row.Add(Gap(6, 0));
-            row.Add(Kk.Text(Loc.Loc.Tr("themes.forever"), 12, KkFont.BodyMedium, KkColors.TextSecondary));
+            row.Add(Kk.Text(Fenverel.Core.Loc.Loc.Tr("themes.forever"), 12, KkFont.BodyMedium, KkColors.TextSecondary));
             return row;
         }
 

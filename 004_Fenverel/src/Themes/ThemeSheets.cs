@@ -321,7 +321,7 @@ namespace Fenverel.Themes
             // open a four-player competitive quick play.
             App.FenverelApp.Instance.Router.Push(_game == ThemeGame.Bint
                 ? Fenverel.Bint.BintRoutes.QuickPlay(4, Domain.BotLevel.Easy, null)
-                : AppRoutes.QuickPlay(players: 4, mode: Domain.Pairs.TableMode.Solo));
+                : AppRoutes.QuickPlay(seats: 4, level: (int)Domain.BotLevel.Easy, rounds: 5, mode: Domain.Pairs.TableMode.Solo));
         }
     }
 

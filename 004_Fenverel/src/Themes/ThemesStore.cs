@@ -20,9 +20,6 @@ using Fenverel.Table;
 
 namespace Fenverel.Themes {
 
-    /// How a buy went — one value the screens pick their copy from.
-    public enum PurchaseOutcome { Purchased, AlreadyOwned, InsufficientGems, Offline, UnknownTheme, Refused }
-
     /// Themes and card backs. When the player is signed in remotely, the catalogue, the
     /// prices and what this account owns come from the server, and a buy goes through
     /// the server. Otherwise everything below uses the local catalogue and the local book.
@@ -326,7 +323,7 @@ namespace Fenverel.Themes {
             // priceGems 30 gives 30 in gems. A subscriber-only back is priced 0, but its currency
             // still follows the coin price.
             card.Price = local.SubscriberOnly ? 0 : coins > 0 ? coins : (int)JsonRead.Long(row, "priceGems", 0);
-            card.Currency = coins > 0 ? CardBackPrice.Gold : CardBackPrice.InGems;
+            card.Currency = coins > 0 ? CardBackPrice.Gold : CardBackPrice.Gems;
             card.IsNew = JsonRead.Str(row, "badge") == "new" || local.IsNew;
             // A row without a collection keeps the shipped collection.
             card.Collection = JsonRead.Str(meta, "collection") ?? local.Collection;
@@ -517,7 +514,7 @@ namespace Fenverel.Themes {
                 return server;
             }
             bool inGold = def.Currency == CardBackPrice.Gold;
-            int balance = inGold ? WalletStore.Coins : WalletStore.Gems;
+            long balance = inGold ? WalletStore.Coins : WalletStore.Gems;
             // A shortfall in either currency is reported as InsufficientGems.
             if (balance < def.Price) return PurchaseOutcome.InsufficientGems;
             if (inGold) WalletStore.Absorb(WalletStore.Coins - def.Price, WalletStore.Gems);

@@ -42,7 +42,7 @@ namespace Fenverel.Tutorial {
     // ------------------------------------------------------------------ 1. table
 
     private static Lesson Table() => new Lesson("table", TutorialUnit.Basics, new LessonStep[] {
-      new InfoStep("hand") { Focus = Spots(TableSpot.MyHand),
+      new InfoStep("hand") { Focus = Spots(TableSpot.Hand),
         Args = A(N(Cfg.HandSize)) },
       new TapSpotStep("stock", TableSpot.Stock),
       new TapSpotStep("discard", TableSpot.Discard),
@@ -87,7 +87,7 @@ namespace Fenverel.Tutorial {
     }
 
     private static Lesson Arrange() => new Lesson("arrange", TutorialUnit.Melds, new LessonStep[] {
-      new InfoStep("intro") { Focus = Spots(TableSpot.MyHand) },
+      new InfoStep("intro") { Focus = Spots(TableSpot.Hand) },
       new ArrangeStep("arrange", Cs("5S 6S 7S JC JH JD"), Cs("KH QH AH 2C 4C 9D")),
       new InfoStep("values"),
       ValueQuiz("q1", "AS 2S 3S 4S", new[] { 19, 10, 20 }),

@@ -86,6 +86,7 @@ namespace UnityEngine.UIElements
             }
             foreach (var e in new List<VisualElement>(Repaint))
             {
+                if (e.panel == null) Repaint.Remove(e);
                 if (e.panel != p) continue;
                 Repaint.Remove(e);
                 e.repaintDirty = false;

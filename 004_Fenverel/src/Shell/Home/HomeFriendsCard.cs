@@ -58,7 +58,11 @@ namespace Fenverel.Shell.Home
         private void Paint()
         {
             var s = FriendsLive.Summary;
-            _count.text = Loc.Tr("friends_hub.status.online") + " · " + Loc.Number(s?.Online ?? 0);
+            int online = s?.Online ?? 0;
+            _count.text = (s?.Friends ?? 0) == 0 ? Loc.Tr("friends_hub.home.no_friends")
+                        : online == 0 ? Loc.Tr("friends_hub.home.online_none")
+                        : online == 1 ? Loc.Tr("friends_hub.home.online_one")
+                        : Loc.Tr("friends_hub.home.online", Loc.Number(online));
             _dot.Show(s != null && s.Requests > 0);
             _faces.Clear();
             if (s?.Faces == null) return;

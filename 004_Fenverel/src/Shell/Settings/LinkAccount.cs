@@ -209,7 +209,7 @@ namespace Fenverel.Shell.Settings
                 var d = Kk.Text(detail, 12f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
                 // Forced left-to-right so phone numbers, emails and handles keep their character
                 // order in right-to-left locales.
-                d.languageDirection = LanguageDirection.Ltr;
+                d.languageDirection = LanguageDirection.LTR;
                 d.style.height = 20f; d.style.maxWidth = 170f;
                 Kk.Fit(d, 8f);
                 row.Add(d);

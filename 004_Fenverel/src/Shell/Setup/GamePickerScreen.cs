@@ -38,9 +38,9 @@ namespace Fenverel.Shell.Setup
         public override void Build()
         {
             string last = PlayerPrefs.GetString(PrefsGame, "fenverel");
-            // Centres the pair. With Width 1000, left = (1000 - 600 - 24) / 2 = 188, and the bint
-            // card then starts at 188 + 300 + 24 = 512.
-            float left = (Width - CardW * 2 - Gap) / 2f;
+            // Centres the pair. On the 844 design width, left = (844 - 600 - 24) / 2 = 110, and the bint
+            // card then starts at 110 + 300 + 24 = 434.
+            float left = (Stage.DesignWidth - CardW * 2 - Gap) / 2f;
 
             _fenverel = Card(left, "fenverel", "♥ ♦", "bint.picker.fenverel", "bint.picker.fenverel_sub",
                 "bintlook.picker.players_fenverel",
@@ -55,12 +55,12 @@ namespace Fenverel.Shell.Setup
             Root.Add(_fenverel);
             Root.Add(_bint);
             // The flag defaults to true, so the bint card shows unless remote content turns it
-            // off; the fenverel card is then moved to (Width - CardW) / 2, for example 350 on a
-            // width of 1000.
+            // off; the fenverel card is then moved to (Stage.DesignWidth - CardW) / 2, 272 on the
+            // 844 design width.
             if (!RemoteContent.Flag("bint", true))
             {
                 Kk.Show(_bint, false);
-                KkUi.Place(_fenverel, (Width - CardW) / 2f, CardY, CardW, CardH, Width);
+                KkUi.Place(_fenverel, (Stage.DesignWidth - CardW) / 2f, CardY, CardW, CardH, Stage.DesignWidth);
             }
             Header("bint.picker.title");
         }
@@ -72,7 +72,7 @@ namespace Fenverel.Shell.Setup
             // styling.
             bool bint = id == "bint";
             var card = KkUi.Glass();
-            KkUi.Place(card, x, CardY, CardW, CardH, Width);
+            KkUi.Place(card, x, CardY, CardW, CardH, Stage.DesignWidth);
             card.name = id;
             if (bint) card.style.backgroundColor = KkColors.WithAlpha(BintPalette.Glass, 0.7f);
             // The last-chosen card gets a 1.5 border in its accent colour; an unchosen bint card

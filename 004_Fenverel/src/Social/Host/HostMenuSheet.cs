@@ -439,7 +439,7 @@ namespace Fenverel.Social.Host
             var row = SocialUi.Row(RowH);
 
             // Remove first — so Chat and Voice sit together as one control.
-            var kick = SocialUi.Pill(T("host.kick_player"), () => Router.Open(new KickConfirmSheet(uid, name)),
+            var kick = SocialUi.Pill(T("host.kick_player"), () => Router.Open(new KickConfirmSheet(uid, name, null)),
                 false, KkColors.StateDanger, 32f, 12f, KkColors.StateDanger, "logout", Cue.PanelOpen);
             kick.name = "host-kick";
             row.Add(kick);

@@ -401,7 +401,7 @@ namespace Fenverel.Social.Hub
                     // the composer. Any other failure stops here on the sign-in or unreachable
                     // status, and the retry button shows only for unreachable.
                     if (page.Key == "BLOCKED") { _state = Load.Ready; _friend = false; }
-                    else { _state = page.Failure == ApiFailure.Unauthenticated ? Load.SignedOut : Load.Unreachable; PaintState(); return; }
+                    else { _state = page.Failure == ApiFailure.Unauthorized ? Load.SignedOut : Load.Unreachable; PaintState(); return; }
                 }
                 else
                 {
@@ -894,10 +894,10 @@ namespace Fenverel.Social.Hub
             switch (r.Failure)
             {
                 case ApiFailure.RateLimited: return "friends_hub.dm.rate_limited";
-                case ApiFailure.Invalid: return "friends_hub.dm.text_invalid";
+                case ApiFailure.Validation: return "friends_hub.dm.text_invalid";
                 case ApiFailure.Forbidden: return "friends_hub.dm.forbidden";
-                case ApiFailure.Unauthenticated: return "friends_hub.dm.sign_in";
-                case ApiFailure.NoInternet:
+                case ApiFailure.Unauthorized: return "friends_hub.dm.sign_in";
+                case ApiFailure.Offline:
                 case ApiFailure.Server: return "friends_hub.dm.unreachable";
             }
             return "friends_hub.failed";
@@ -942,7 +942,7 @@ namespace Fenverel.Social.Hub
             // A message report carries that message's id; the header menu passes null, which files
             // a profile report instead.
             Router.Open(new ReportSheet(_peerId, _name, _avatar,
-                m != null ? ReportSheet.Kind.Dm : ReportSheet.Kind.Profile,
+                m != null ? ReportSheet.Kind.DirectMessage : ReportSheet.Kind.Player,
                 chatMessageId: m?.Id, fixture: _fixture != null));
         }
 

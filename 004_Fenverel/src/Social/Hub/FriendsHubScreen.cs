@@ -445,7 +445,7 @@ namespace Fenverel.Social.Hub
                 if (!Alive) return;
                 if (!reply.Ok)
                 {
-                    _state = reply.Failure == Fenverel.Core.Net.ApiFailure.SignedOut ? Load.SignedOut : Load.Unreachable;
+                    _state = reply.Failure == Fenverel.Core.Net.ApiFailure.Unauthorized ? Load.SignedOut : Load.Unreachable;
                     PaintAll(animate: true);
                     return;
                 }

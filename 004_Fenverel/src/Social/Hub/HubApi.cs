@@ -1,7 +1,7 @@
 /*
  * Wraps the friends hub and direct-message endpoints. Each method sends one GET or POST through
  * Api and passes a failed request back unchanged through Res.From. A successful JSON payload is
- * turned into typed results by HubJson or SocialJson. Single-object replies become a Parse failure
+ * turned into typed results by HubJson or SocialJson. Single-object replies become a Malformed failure
  * when the parser yields null, and list replies go through Rows. The methods share no state and
  * can be awaited in any order.
  */
@@ -25,10 +25,10 @@ namespace Fenverel.Social.Hub
         {
             var r = await Api.Get("/friends/hub");
             // Because a failed request is returned as is, callers see the original transport or
-            // server failure instead of Parse.
+            // server failure instead of Malformed.
             if (!r.Ok) return Res<HubSummary>.From(r);
             var s = HubJson.Summary(r.Map);
-            return s == null ? new Res<HubSummary>(ApiFailure.Parse, null) : new Res<HubSummary>(s);
+            return s == null ? new Res<HubSummary>(ApiFailure.Malformed, null) : new Res<HubSummary>(s);
         }
 
         public static async Awaitable<Res<List<FriendRequestRow>>> Outgoing()
@@ -64,7 +64,7 @@ namespace Fenverel.Social.Hub
             var r = await Api.Post(PathDm + "/with/" + userId, new Dictionary<string, object> { { "text", text } });
             if (!r.Ok) return Res<DirectMessage>.From(r);
             var m = HubJson.Message(r.Map);
-            return m == null ? new Res<DirectMessage>(ApiFailure.Parse, null) : new Res<DirectMessage>(m);
+            return m == null ? new Res<DirectMessage>(ApiFailure.Malformed, null) : new Res<DirectMessage>(m);
         }
 
         public static async Awaitable<Res<int>> MarkRead(string userId)
@@ -82,7 +82,7 @@ namespace Fenverel.Social.Hub
             where T : class
         {
             if (!r.Ok) return Res<List<T>>.From(r);
-            if (rows == null) return new Res<List<T>>(ApiFailure.Parse, null);
+            if (rows == null) return new Res<List<T>>(ApiFailure.Malformed, null);
             var list = new List<T>(rows.Count);
             foreach (var o in rows)
             {

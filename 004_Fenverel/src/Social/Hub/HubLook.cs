@@ -39,7 +39,7 @@ namespace Fenverel.Social.Hub {
          var label = Kk.Text(count > 99 ? "99+" : count.ToString(), size * 0.6f, KkFont.Number, KkColors.TextPrimary, TextAnchor.MiddleCenter);
          // Forces left-to-right so the digits and "99+" keep their order inside right-to-left
          // layouts.
-         label.languageDirection = LanguageDirection.Ltr;
+         label.languageDirection = LanguageDirection.LTR;
          label.style.minWidth = size; label.style.height = size; label.style.paddingLeft = 4; label.style.paddingRight = 4;
          label.style.backgroundColor = onCoral ? Color.white : KkColors.Coral;
          if (onCoral) label.style.color = KkColors.CoralDark;

@@ -369,6 +369,20 @@ namespace Fenverel.Social.TableSocial
 			KkMotion.Translate(bubble, new Vector2(0f, 6f), Vector2.zero, 0.14f, 0f, Ease.OutCubic);
 		}
 
+		// Emotes play over the table's centre. A second one from the same seat replaces the first.
+		void PlayEmote(int rel, EmoteDef def)
+		{
+			if (_disposed) return;
+			if (_emotes[rel] != null) _emotes[rel].Stop();
+			var v = new EmoteBubble(def, EmoteSize, EmoteStore.ShowMotion, KkColors.Gold300);
+			v.style.left = BintLayout.Centre.x - EmoteSize / 2f;
+			v.style.top = BintLayout.Centre.y - EmoteSize / 2f;
+			_root.Add(v);
+			_emotes[rel] = v;
+			v.Finished += () => { if (_emotes[rel] == v) _emotes[rel] = null; };
+			v.Play();
+		}
+
 		static VisualElement Bubble(SeatBubble b)
 		{
 			var card = Kk.Box("bubble");

@@ -278,9 +278,9 @@ namespace Fenverel.Social.TableSocial
         {
             switch (failure)
             {
-                case MicFailure.PermissionDenied: return "social.voice_mic_denied";
-                case MicFailure.Unavailable: return "social.voice_offline";
-                case MicFailure.DeviceUnavailable: return "social.voice_mic_failed";
+                case MicFailure.Denied: return "social.voice_mic_denied";
+                case MicFailure.NotConnected: return "social.voice_offline";
+                case MicFailure.Failed: return "social.voice_mic_failed";
                 // Unknown failures map to null, and MicRefused then shows nothing.
                 default: return null;
             }
@@ -294,7 +294,7 @@ namespace Fenverel.Social.TableSocial
             if (key == null) return;
             // A permission denial goes to MicDenied when it has a listener; otherwise it falls
             // back to the Notice toast like other failures.
-            if (Engine.LastMicFailure == MicFailure.PermissionDenied && MicDenied != null) MicDenied(key);
+            if (Engine.LastMicFailure == MicFailure.Denied && MicDenied != null) MicDenied(key);
             else Notice?.Invoke(key);
         }
 

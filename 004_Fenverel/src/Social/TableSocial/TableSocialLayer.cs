@@ -532,7 +532,7 @@ namespace Fenverel.Social.TableSocial
                 // Watchers get no emote tray, unless they are waiting for a seat.
                 _spectator && !_waiter ? null : (Action<EmoteDef>)(e => { CloseOpen(); _s.PlayEmote(e, Time.realtimeSinceStartup); }),
                 // Team tables get the pairs emotes.
-                _c.Teams != null ? EmoteGame.Pairs : EmoteGame.Keeper,
+                _c.Teams != null ? EmoteGame.Pairs : EmoteGame.Fenverel,
                 EmoteRoutes.OpenEditor));
         }
 

@@ -120,7 +120,7 @@ namespace Fenverel.Social.TableSocial
                     // A mode change rebuilds the whole sheet, since MicButton registers press,
                     // release and capture handlers for push-to-talk but only a tap handler for
                     // open mic.
-                    S.SetMicMode(index == 0 ? MicMode.PushToTalk : MicMode.OpenMic);
+                    S.SetMicMode(index == 0 ? MicMode.PushToTalk : MicMode.Open);
                     Rebuild();
                 },
                 13f,
@@ -447,7 +447,7 @@ namespace Fenverel.Social.TableSocial
                 ? T("host.mic_blocked_toast")
                 : S.Engine == null
                     ? T("social.demo_note")
-                    : voice.Link == VoiceLink.Open
+                    : voice.Link == VoiceLink.Connected
                         ? T("social.voice_live", voice.Peers.Count)
                         : voice.Link == VoiceLink.Failed
                             ? T("social.voice_offline")

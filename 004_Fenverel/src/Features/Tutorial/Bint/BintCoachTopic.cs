@@ -5,7 +5,6 @@
 using System;
 using Fenverel.Core.UI;
 using Fenverel.Domain.Bint;
-using Fenverel.Features.Fenverel.Tutorial;
 using Fenverel.Table;
 using Fenverel.Core.Loc;
 using UnityEngine;

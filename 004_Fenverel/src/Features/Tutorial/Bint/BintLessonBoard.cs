@@ -140,16 +140,16 @@ namespace Fenverel.Features.Tutorial.Bint
             row.style.flexDirection = Loc.IsRtl
                 ? FlexDirection.RowReverse : FlexDirection.Row;
             row.style.alignItems = Align.Center;
-            // The trick count appears only in the Play and Score phases.
-            if (g.Phase == BintPhase.Play || g.Phase == BintPhase.Score)
+            // The trick count appears only in the Play and RoundOver phases.
+            if (g.Phase == BintPhase.Play || g.Phase == BintPhase.RoundOver)
                 Sep(BintPanelUi.Chip(Loc.Tr(K + "tricks", g.TricksWon[seat]),
                         BintPalette.Glass, KkColors.TextPrimary, 9));
             if (g.Minus[seat])
                 Sep(BintPanelUi.Chip(Loc.Tr(K + "minus"), KkColors.Hex(0x51121a),
                     KkColors.CoralLight, 9, KkColors.Coral));
-            // Ready shows only during Reveal, and passed only during Pass once that seat's
+            // Ready shows only during the Window, and passed only during Pass once that seat's
             // PassChoice is set.
-            if (g.Phase == BintPhase.Reveal && g.Ready[seat])
+            if (g.Phase == BintPhase.Window && g.Ready[seat])
                 Sep(BintPanelUi.Chip(Loc.Tr(K + "ready"), BintPalette.Deep,
                     BintPalette.AccentLight, 9));
             if (g.Phase == BintPhase.Pass && g.PassChoice[seat] != null)
@@ -328,7 +328,7 @@ namespace Fenverel.Features.Tutorial.Bint
                                 BintRules.PassTarget(g.Seats, 0, g.Dir)),
                                 _s.Selected.Count, g.Config.PassCount));
                     return;
-                case BintPhase.Reveal:
+                case BintPhase.Window:
                     if (!g.Ready[0] && Asking(step))
                         Banner(Loc.Tr(K + "window_title"), Loc.Tr(K + "window_sub"));
                     return;
@@ -460,7 +460,7 @@ namespace Fenverel.Features.Tutorial.Bint
                 return;
             }
 
-            if (g.Phase == BintPhase.Reveal && !g.Ready[0])
+            if (g.Phase == BintPhase.Window && !g.Ready[0])
             {
                 var mine = g.Hands[0];
                 // Queen and ten buttons look enabled only if the user holds that card and nobody

@@ -80,7 +80,7 @@ namespace Fenverel.Features.Tutorial.Bint
         {
             return BintScenario.Build(
                 new IReadOnlyList<int>[] { Cs(""), null, null, null },
-                BintPhase.Playing, 0, 1, 1, Cs("7C"),
+                BintPhase.Play, 0, 1, 1, Cs("7C"),
                 new IReadOnlyList<int>[] { Cs(""), null, null, Cs("") },
                 null, null, -1, -1, null, null, null, 7);
         }
@@ -247,7 +247,7 @@ namespace Fenverel.Features.Tutorial.Bint
         {
             return BintScenario.Build(
                 new IReadOnlyList<int>[] { Cs(""), Cs(""), null, null },
-                BintPhase.Playing, 1, 1, 2, Cs("9C 10D"), null, new[] { 2, 2, 2, 2 },
+                BintPhase.Play, 1, 1, 2, Cs("9C 10D"), null, new[] { 2, 2, 2, 2 },
                 null, -1, -1, null, null, null, 7);
         }
 
@@ -288,7 +288,7 @@ namespace Fenverel.Features.Tutorial.Bint
         {
             return BintScenario.Build(
                 new IReadOnlyList<int>[] { Cs(""), null, null, null },
-                BintPhase.Playing, 0, 1, 1, Cs("5D KD 7D"), null, new[] { 2, 3, 2, 2 },
+                BintPhase.Play, 0, 1, 1, Cs("5D KD 7D"), null, new[] { 2, 3, 2, 2 },
                 null, -1, -1, null, null, null, 7);
         }
 
@@ -321,7 +321,7 @@ namespace Fenverel.Features.Tutorial.Bint
         {
             return BintScenario.Build(
                 new IReadOnlyList<int>[] { Cs(""), null, null, null },
-                BintPhase.Passing, 3, 1, -1, null, null, null,
+                BintPhase.Pass, 3, 1, -1, null, null, null,
                 null, -1, -1, null, new bool[4], null, 7);
         }
 
@@ -338,7 +338,7 @@ namespace Fenverel.Features.Tutorial.Bint
 
         static BintLesson Pass()
         {
-            const string scene = "pass"; const BintUnit unit = BintUnit.Calls;
+            const string scene = "pass"; const BintUnit unit = BintUnit.Before;
             return new BintLesson(scene, unit, new BintStep[]
             {
                 new BintInfoStep("what") { Focus = Spots(BintSpot.Hand),
@@ -380,7 +380,7 @@ namespace Fenverel.Features.Tutorial.Bint
         {
             return BintScenario.Build(
                 new IReadOnlyList<int>[] { Cs(""), null, null, null },
-                BintPhase.Revealing, 2, 4, -1, null, null, null,
+                BintPhase.Window, 2, 4, -1, null, null, null,
                 null, -1, -1, new[] { 18, 31, 22, 9 }, new bool[4], null, 7);
         }
 
@@ -409,7 +409,7 @@ namespace Fenverel.Features.Tutorial.Bint
 
         static BintLesson Double()
         {
-            const string scene = "double"; const BintUnit unit = BintUnit.Calls;
+            const string scene = "double"; const BintUnit unit = BintUnit.Before;
             return new BintLesson(scene, unit, new BintStep[]
             {
                 new BintInfoStep("what") { Focus = Spots(BintSpot.Values),
@@ -445,7 +445,7 @@ namespace Fenverel.Features.Tutorial.Bint
         {
             return BintScenario.Build(
                 new IReadOnlyList<int>[] { Cs(""), null, null, null },
-                BintPhase.Revealing, 2, 4, -1, null, null, null,
+                BintPhase.Window, 2, 4, -1, null, null, null,
                 null, -1, -1, new[] { 18, 31, 22, 9 }, new bool[4], null, 7);
         }
 
@@ -459,7 +459,7 @@ namespace Fenverel.Features.Tutorial.Bint
 
         static BintLesson Minus()
         {
-            const string scene = "minus"; const BintUnit unit = BintUnit.Calls;
+            const string scene = "minus"; const BintUnit unit = BintUnit.Before;
             return new BintLesson(scene, unit, new BintStep[]
             {
                 new BintInfoStep("what") { Args = A(N(-Book.MinusReward), N(Book.MinusPenalty)) },
@@ -491,7 +491,7 @@ namespace Fenverel.Features.Tutorial.Bint
             var m = wonBy2.Concat(plain.Take(24 - wonBy2.Count)).ToList();
             var rest = wonBy3.Concat(plain.Skip(24 - wonBy2.Count).Take(20 - wonBy3.Count)).ToList();
             return BintScenario.Build(
-                hands, BintPhase.Playing, 1, 3, 2, null,
+                hands, BintPhase.Play, 1, 3, 2, null,
                 new IReadOnlyList<int>[] { null, null, m, rest },
                 null, new[] { true, false, false, false }, 3, -1, new[] { 24, 40, 51, 33 }, null, null, 7);
         }
@@ -540,7 +540,7 @@ namespace Fenverel.Features.Tutorial.Bint
             var m = points.Concat(loose.Take(24 - points.Count)).ToList();
             var rest = loose.Skip(24 - points.Count).ToList();
             return BintScenario.Build(
-                hands, BintPhase.Playing, 3, 5, 0, null,
+                hands, BintPhase.Play, 3, 5, 0, null,
                 new IReadOnlyList<int>[] { m,
                     rest.Take(8).ToList(),
                     rest.Skip(8).Take(8).ToList(),
@@ -593,7 +593,7 @@ namespace Fenverel.Features.Tutorial.Bint
             var cuc = pad(Cs("10D"), 19);
             var hls = pad(Cs("10H JH QH KH AH 8H"), 30);
             return BintScenario.Build(
-                hands, BintPhase.Playing, 2, 9, 3, null,
+                hands, BintPhase.Play, 2, 9, 3, null,
                 new IReadOnlyList<int>[] { fasl, nonfas, cuc, hls },
                 null, null, -1, -1, totals ?? new[] { 120, 141, 96, 105 }, null, null, 7);
         }

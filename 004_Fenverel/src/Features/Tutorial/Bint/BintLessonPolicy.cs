@@ -64,9 +64,9 @@ namespace Fenverel.Features.Tutorial.Bint
         // Whether the game is waiting on the student's seat.
         public static bool AwaitsMe(BintState s) => s.Phase switch
         {
-            BintPhase.Passing => s.PassChoice[Me] == null,
-            BintPhase.DealerReveal => !s.Ready[Me],
-            BintPhase.Playing => s.Turn == Me,
+            BintPhase.Pass => s.PassChoice[Me] == null,
+            BintPhase.Window => !s.Ready[Me],
+            BintPhase.Play => s.Turn == Me,
             _ => false,
         };
 
@@ -80,17 +80,17 @@ namespace Fenverel.Features.Tutorial.Bint
                 BintMove m = null;
                 switch (s.Phase)
                 {
-                    case BintPhase.Passing:
+                    case BintPhase.Pass:
                         // Only the lowest-numbered seat that hasn't passed moves on this pass; the
                         // others follow on later passes.
                         for (int p = 1; p < s.Seats && m == null; p++)
                             if (s.PassChoice[p] == null) m = BintMove.Pass(p, Pass(s, p));
                         break;
-                    case BintPhase.DealerReveal:
+                    case BintPhase.Window:
                         for (int p = 1; p < s.Seats && m == null; p++)
                             if (!s.Ready[p]) m = BintMove.Ready(p);
                         break;
-                    case BintPhase.Playing:
+                    case BintPhase.Play:
                         if (s.Turn != Me) m = BintMove.Play(s.Turn, Play(s, s.Turn));
                         break;
                 }
@@ -111,11 +111,11 @@ namespace Fenverel.Features.Tutorial.Bint
         // Plays a whole round through, the student's seat included.
         public static BintState PlayRound(BintState s)
         {
-            // The round ends at RoundScored or GameOver, or after 400 steps.
-            for (int guard = 0; guard < 400 && s.Phase != BintPhase.RoundScored && s.Phase != BintPhase.GameOver; guard++)
+            // The round ends at RoundOver or GameOver, or after 400 steps.
+            for (int guard = 0; guard < 400 && s.Phase != BintPhase.RoundOver && s.Phase != BintPhase.GameOver; guard++)
             {
-                BintMove m = s.Phase == BintPhase.Passing ? (s.PassChoice[Me] == null ? BintMove.Pass(Me, Pass(s, Me)) : null)
-                    : s.Phase == BintPhase.DealerReveal ? (!s.Ready[Me] ? BintMove.Ready(Me) : null)
+                BintMove m = s.Phase == BintPhase.Pass ? (s.PassChoice[Me] == null ? BintMove.Pass(Me, Pass(s, Me)) : null)
+                    : s.Phase == BintPhase.Window ? (!s.Ready[Me] ? BintMove.Ready(Me) : null)
                     : s.Turn == Me ? BintMove.Play(Me, Play(s, Me)) : null;
                 // When the student owes nothing, Others runs the bots until the student's seat is
                 // awaited again.

@@ -127,13 +127,13 @@ namespace Fenverel.Features.Tutorial.Bint
 
             // Before a move step that does not yet wait for the student, the other seats are
             // played forward, so the step opens on a board that is the student's to act on; Play
-            // calls Others with automatic: true instead.
+            // calls Others with stopAtTrickEnd: true instead.
             if (i < Lesson.Steps.Count
                 && Lesson.Steps[i] is BintMoveStep
                 && Game != null
                 && !BintLessonPolicy.AwaitsMe(Game))
             {
-                a.Game = BintLessonPolicy.Others(Game, automatic: false);
+                a.Game = BintLessonPolicy.Others(Game, stopAtTrickEnd: false);
             }
 
             a.Instruction = null;
@@ -357,7 +357,7 @@ namespace Fenverel.Features.Tutorial.Bint
                     }
                     return toggled;
 
-                case BintPhase.Choose:
+                case BintPhase.Window:
                     // In the choose window a card tap never plays: the two revealable cards point
                     // to their reveal button, any other card gets an explanation, and neither
                     // counts as a mistake.
@@ -434,7 +434,7 @@ namespace Fenverel.Features.Tutorial.Bint
             bool tookTrick = move.Kind == BintMoveKind.Play;
             // The other seats move right after the student, so the returned session already shows
             // their replies.
-            after = BintLessonPolicy.Others(after, automatic: true);
+            after = BintLessonPolicy.Others(after, stopAtTrickEnd: true);
 
             var next = Copy();
             next.Game = after;

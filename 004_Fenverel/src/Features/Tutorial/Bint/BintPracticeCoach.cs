@@ -60,9 +60,9 @@ namespace Fenverel.Features.Tutorial.Bint
             }
             switch (e.Kind)
             {
-                case BintEventKind.Passed:
+                case BintEventKind.PassConfirmed:
                     return BintCoachTopic.Pass;
-                case BintEventKind.Readied:
+                case BintEventKind.Ready:
                     return BintCoachTopic.Window;
                 // Judged against the trick before the card joined it, which is why the view from
                 // before the event is passed in.
@@ -100,7 +100,7 @@ namespace Fenverel.Features.Tutorial.Bint
             var rng = GameRandom.Seeded(rngSeed + v.Round * 131 + v.TrickNo * 7 + v.TrickCards.Length);
             switch (v.Phase)
             {
-                case BintPhase.Report:
+                case BintPhase.GameOver:
                     return null;   // the scoreboard is on: a hand underneath it is deciding nothing
 
                 case BintPhase.RoundOver:
@@ -123,7 +123,7 @@ namespace Fenverel.Features.Tutorial.Bint
                         new[] { BintSpot.PassButton },
                         toward);
 
-                case BintPhase.Choose:
+                case BintPhase.Window:
                     // After this seat is ready, the window only asks it to wait.
                     if (v.Ready[me])
                     {

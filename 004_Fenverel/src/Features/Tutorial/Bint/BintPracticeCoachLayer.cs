@@ -127,14 +127,14 @@ namespace Fenverel.Features.Tutorial.Bint
                 }
             }
 
-            if (v.Phase == BintPhase.Finished || v.Phase == BintPhase.Defeated)
+            if (v.Phase == BintPhase.GameOver)
             {
                 // Progress is recorded exactly once, and the graduation card appears after
                 // GraduateDelay seconds of Ticks. _graduated stops Graduate from running twice.
                 if (!_finished)
                 {
                     _finished = true;
-                    Fenverel.App.BintTutorialProgress.PracticeFinished();
+                    BintTutorialProgress.PracticeFinished();
                     _over = GraduateDelay;
                 }
                 if (!_graduated)
@@ -210,7 +210,7 @@ namespace Fenverel.Features.Tutorial.Bint
             // Pass and its waiting state count how often they were seen, not how often practised.
             if (a.Topic == BintCoachTopic.Pass || a.Topic == BintCoachTopic.PassWait)
                 return BintPracticeCoach.Level(a.Topic,
-                    new() { { a.Topic, Mathf.Max(0, Get(_seen, a.Topic) - 1) } });
+                    new Dictionary<BintCoachTopic, int> { { a.Topic, Mathf.Max(0, Get(_seen, a.Topic) - 1) } });
             return BintPracticeCoach.Level(a.Topic, _done);
         }
 

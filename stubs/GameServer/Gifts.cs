@@ -134,6 +134,12 @@ namespace Fenverel.GameServer
             ["majlisId"] = s.MajlisId, ["createdAt"] = Http.Iso(s.At),
         };
 
+        /// <summary>Every send so far, one a recipient (the honor boards and daily tasks count them).</summary>
+        public List<(string From, string To, long Gems, DateTime At)> Sends()
+        {
+            lock (_gate) return _sent.Select(s => (s.From, s.To, s.Gems, s.At)).ToList();
+        }
+
         public void Map(WebApplication app)
         {
             _majalis = app.Services.GetRequiredService<Majalis>();

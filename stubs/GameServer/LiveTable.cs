@@ -94,6 +94,7 @@ namespace Fenverel.GameServer
             {
                 var options = r.BintRules == null ? new BintOptions() : BintOptions.FromJson(DomainJson.Decode(r.BintRules.ToJsonString()));
                 t.B = BintRules.NewGame(new BintConfig(t.N, options), seed);
+                t.TurnSeconds = t.B.Config.PlaySeconds;
                 t.BRng = Enumerable.Range(0, t.N).Select(s => GameRandom.Seeded(seed + s + 1)).ToArray();
             }
             else
@@ -227,7 +228,14 @@ namespace Fenverel.GameServer
         public Dictionary<string, object> View(Table t, int seat)
         {
             if (t.Bint)
-                return Frame(t, Wire(BintView.From(t.B, seat).ToJson()), Enumerable.Range(0, t.N).Select(s => Entry(t, s, s)).ToList());
+            {
+                var b = t.B;
+                var frame = Frame(t, Wire(BintView.From(b, seat).ToJson()), Enumerable.Range(0, t.N).Select(s => Entry(t, s, s)).ToList());
+                // The pass and the window run on one clock for every seat still to act.
+                if (!t.Over && !t.Auto[seat] && ((b.Phase == BintPhase.Pass && b.PassChoice[seat] == null) || (b.Phase == BintPhase.Window && !b.Ready[seat])))
+                    frame["turnDeadline"] = t.PhaseAt + (b.Phase == BintPhase.Pass ? b.Config.PassSeconds : b.Config.WindowSeconds) * 1000L;
+                return frame;
+            }
             var players = Enumerable.Range(0, t.N).Select(k => Entry(t, (seat + k) % t.N, k)).ToList();
             var view = Frame(t, Wire(FenverelCodec.State(FenverelView.ForSeat(t.F, seat))), players);
             if (t.Pairs) view["teams"] = Enumerable.Range(0, t.N).Select(k => PairRules.TeamOf((seat + k) % t.N, t.N)).ToList();

@@ -191,8 +191,11 @@ namespace Fenverel.GameServer
             if (refund && m.Paid > 0) _wallet.Credit(userId, m.Paid, 0);
             _tables.Vacate(r, userId);
             if (r.HostId == userId) r.HostId = r.Quick ? null : r.Members.FirstOrDefault()?.UserId;
-            if (r.Members.Count == 0 && (r.Table == null || r.Table.Over))
+            if (r.Members.Count == 0)
             {
+                // Nobody is left to play for: a running match is abandoned with the room.
+                if (r.Table != null) r.Table.Over = true;
+                r.Table = null;
                 Changed(r, "deleted");
                 foreach (var q in r.Queue) _io.EmitToUser(q.UserId, "/game", "seatOfferExpired", new { roomId = r.Id, reason = "roomClosed" });
                 All.Remove(r.Id);

@@ -70,7 +70,7 @@ namespace Fenverel.Tutorial {
     private static Lesson Sets() => new Lesson("sets", TutorialUnit.Melds, new LessonStep[] {
       new InfoStep("intro") { Cards = Cs("6C 6D 6S") },
       new JudgeStep("j1", Cs("6C 6D 6S"), true),
-      new JudgeStep("j2", Cs("6C 6D 6S 6H"), false),
+      new JudgeStep("j2", Cs("6C 6D 6S 6S#1"), false),
       new JudgeStep("j3", Cs("KS KH QD"), false),
       new BuildMeldStep("build", Cs("8C 8D 8H"), MeldKind.Set),
     });
@@ -88,7 +88,7 @@ namespace Fenverel.Tutorial {
 
     private static Lesson Arrange() => new Lesson("arrange", TutorialUnit.Melds, new LessonStep[] {
       new InfoStep("intro") { Focus = Spots(TableSpot.Hand) },
-      new ArrangeStep("arrange", Cs("5S 6S 7S JC JH JD"), Cs("KH QH AH 2C 4C 9D")),
+      new ArrangeStep("arrange", Cs("5S JC 6S JH 7S JD"), Cs("5S 6S 7S")),
       new InfoStep("values"),
       ValueQuiz("q1", "AS 2S 3S 4S", new[] { 19, 10, 20 }),
       ValueQuiz("q2", "QH KH AH", new[] { 21, 31, 30 }),
@@ -116,7 +116,7 @@ namespace Fenverel.Tutorial {
 
     /// <summary>Take the K heart from the discard pile and lay down.</summary>
     public static FenverelState DescentScene() =>
-      Scenario.Build(Scenario.Sorted(Cs("2H 3H 4D 8C 9D JD 6S JS 3C")), null,
+      Scenario.Build(Scenario.Sorted(Cs("2H 3H 4D 8C 9D 10D JD QD 6S 6C 6D JH QH 3C")), null,
         new[] { C("2S") }, new[] { C("KH") }, 3, null, null, null, null, 0, TurnPhase.Draw, 3, null);
 
     private static Lesson DescentLesson() => new Lesson("descent", TutorialUnit.Turn, new LessonStep[] {
@@ -138,10 +138,10 @@ namespace Fenverel.Tutorial {
 
     /// <summary>Main phase with melds already down: add two cards to them, then throw.</summary>
     public static FenverelState AddScene() => Scenario.Build(
-      Scenario.Sorted(Cs("8C 8H 8S 4H 4D 2C JC QC KC 5C")), null, null, null, -1,
+      Scenario.Sorted(Cs("6C 8H 8S 4H 4D 2C JC QC KC 5C")), null, null, null, -1,
       new[] {
         new TableMeld(0, Cs("6H 6D 6S")), new TableMeld(0, Cs("7H 7D 7S")),
-        new TableMeld(1, Cs("JS QS KS")) },
+        new TableMeld(1, Cs("8C 9C 10C")) },
       null, null, null, 0, TurnPhase.Act, 3, null);
 
     private static Lesson Add() => new Lesson("add", TutorialUnit.Turn, new LessonStep[] {
@@ -155,9 +155,9 @@ namespace Fenverel.Tutorial {
     // ------------------------------------------------------------------ 7. kan
 
     public static FenverelState LastCardsScene(bool othersDown) {
-      var ms = new List<TableMeld> { new TableMeld(0, Cs("6H 6D 6S 7H 7D 7S")),
+      var ms = new List<TableMeld> { new TableMeld(0, Cs("5D 6D 7D")),
         new TableMeld(0, Cs("JC JH JS")) };
-      if (othersDown) { ms.Add(new TableMeld(1, Cs("5H 5D 5S"))); ms.Add(new TableMeld(1, Cs("6D 7D"))); }
+      if (othersDown) { ms.Add(new TableMeld(1, Cs("5H 5C 5S"))); ms.Add(new TableMeld(1, Cs("6H 6C 6S"))); }
       return Scenario.Build(Scenario.Sorted(Cs("8D 3C")), null, null, null, -1, ms,
         null, null, null, 0, TurnPhase.Act, 3, null);
     }
@@ -174,7 +174,7 @@ namespace Fenverel.Tutorial {
     // ------------------------------------------------------------------ 8. hand
 
     public static FenverelState HandScene() => Scenario.Build(
-      Scenario.Sorted(Cs("5H 6H 7H 2D 2S 5C 7C 9H 3S 9S")), null, null, null, -1, null,
+      Scenario.Sorted(Cs("5H 6H 7H 8H 2D 2S 2C 5C 6C 7C 9H 3S 9S 9D")), null, null, null, -1, null,
       new bool[4], null, null, 0, TurnPhase.Act, 3, null);
 
     private static Lesson Hand() => new Lesson("hand", TutorialUnit.Scoring, new LessonStep[] {

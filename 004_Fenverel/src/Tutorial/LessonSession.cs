@@ -280,18 +280,19 @@ namespace Fenverel.Tutorial
 
 		public LessonSession AnswerJudge(bool valid)
 		{
-			// The learner's yes or no is compared with MeldDiagnosis of the step's cards.
+			// The learner's yes or no is compared with the step's claim; MeldDiagnosis of the
+			// step's cards explains it.
 			if (!(Step is JudgeStep j) || StepDone) return this;
 			var d = MeldDiagnosis.Of(j.Cards);
 			// A right answer about a valid meld lights all its cards; a right answer about an
 			// invalid one lights none.
-			if (valid == d.Valid)
+			if (valid == j.ClaimValid)
 				return Success(new BoardMarks { GoodCards = d.Valid ? new HashSet<int>(j.Cards) : new HashSet<int>() },
 					new TutorialText("tutorial.judge.right"), d.Text);
 			// A wrong answer marks the diagnosis's bad cards and states the true verdict before
 			// the diagnosis text.
 			return Error(new BoardMarks { BadCards = d.Bad },
-				new TutorialText(d.Valid ? "tutorial.judge.is_valid" : "tutorial.judge.is_invalid"), d.Text);
+				new TutorialText(j.ClaimValid ? "tutorial.judge.is_valid" : "tutorial.judge.is_invalid"), d.Text);
 		}
 
 		public LessonSession Choose(int option)

@@ -52,7 +52,9 @@ namespace Fenverel.Tutorial
                 var laid = hinted.LayDown();
                 if (laid.StepDone) return laid;
             }
-            var moves = FenverelRules.Instance.LegalMoves(g);
+            // Charging the greed and declaring shofoh are what the lessons teach, so the waive and
+            // the kan are tried last.
+            var moves = FenverelRules.Instance.LegalMoves(g).OrderBy(m => m is WaiveGreed || m is DeclareKan).ToList();
             foreach (var m in moves.Where(m => step.Expect.Contains(MoveKinds.Of(m))))
             {
                 var t = s.Play(m);

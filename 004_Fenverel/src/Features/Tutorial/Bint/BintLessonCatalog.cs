@@ -79,7 +79,7 @@ namespace Fenverel.Features.Tutorial.Bint
         public static BintState TableScene()
         {
             return BintScenario.Build(
-                new IReadOnlyList<int>[] { Cs(""), null, null, null },
+                new IReadOnlyList<int>[] { Cs("AS 9S 4S QH 8H 3H KD 10D 6D 2D AC JC 5C"), null, null, null },
                 BintPhase.Play, 0, 1, 1, Cs("7C"),
                 new IReadOnlyList<int>[] { Cs(""), null, null, Cs("") },
                 null, null, -1, -1, null, null, null, 7);
@@ -246,7 +246,7 @@ namespace Fenverel.Features.Tutorial.Bint
         public static BintState FollowScene()
         {
             return BintScenario.Build(
-                new IReadOnlyList<int>[] { Cs(""), Cs(""), null, null },
+                new IReadOnlyList<int>[] { Cs("KS 6D JC 7C 4C"), Cs("5S 2H 9D KC QC"), null, null },
                 BintPhase.Play, 1, 1, 2, Cs("9C 10D"), null, new[] { 2, 2, 2, 2 },
                 null, -1, -1, null, null, null, 7);
         }
@@ -287,7 +287,7 @@ namespace Fenverel.Features.Tutorial.Bint
         public static BintState VoidScene()
         {
             return BintScenario.Build(
-                new IReadOnlyList<int>[] { Cs(""), null, null, null },
+                new IReadOnlyList<int>[] { Cs("QS 3S 9H 6C"), null, null, null },
                 BintPhase.Play, 0, 1, 1, Cs("5D KD 7D"), null, new[] { 2, 3, 2, 2 },
                 null, -1, -1, null, null, null, 7);
         }
@@ -320,7 +320,7 @@ namespace Fenverel.Features.Tutorial.Bint
         public static BintState PassScene()
         {
             return BintScenario.Build(
-                new IReadOnlyList<int>[] { Cs(""), null, null, null },
+                new IReadOnlyList<int>[] { Cs("QS 7S 4S AH KH 9H 2H 10D JD 5D AC 8C 3C"), null, null, null },
                 BintPhase.Pass, 3, 1, -1, null, null, null,
                 null, -1, -1, null, new bool[4], null, 7);
         }
@@ -379,7 +379,7 @@ namespace Fenverel.Features.Tutorial.Bint
         public static BintState DoubleScene()
         {
             return BintScenario.Build(
-                new IReadOnlyList<int>[] { Cs(""), null, null, null },
+                new IReadOnlyList<int>[] { Cs("QS 6S 4S 2S 7H 3H 10D 5D 3D 2D 9C 5C 2C"), null, null, null },
                 BintPhase.Window, 2, 4, -1, null, null, null,
                 null, -1, -1, new[] { 18, 31, 22, 9 }, new bool[4], null, 7);
         }
@@ -395,8 +395,8 @@ namespace Fenverel.Features.Tutorial.Bint
         /// <summary>Who paid the queen on that deal — computed, so the quiz's answer is never one written down.</summary>
         public static int QueenPaidBy()
         {
-            var mine = Cs("");
-            var his = Cs("");
+            var mine = Cs("AC 9C 6C 4C KD 8D 5D 3D");
+            var his = Cs("KS QS 8S 5S JC 10C 7C 2C");
             var plain = Enumerable.Range(0, 52)
                 .Where(c => !mine.Contains(c) && !his.Contains(c) && !Bc.IsPoint(c)).ToList();
             var points = Enumerable.Range(0, 52)
@@ -444,14 +444,14 @@ namespace Fenverel.Features.Tutorial.Bint
         public static BintState MinusScene()
         {
             return BintScenario.Build(
-                new IReadOnlyList<int>[] { Cs(""), null, null, null },
+                new IReadOnlyList<int>[] { Cs("5S 4S 3S 2S 4H 3H 2H 6D 4D 3D 5C 3C 2C"), null, null, null },
                 BintPhase.Window, 2, 4, -1, null, null, null,
                 null, -1, -1, new[] { 18, 31, 22, 9 }, new bool[4], null, 7);
         }
 
         public static int MinusFailScore()
         {
-            var mine = Cs("");
+            var mine = Cs("JC 8H 5H 2H");
             var plain = Enumerable.Range(0, 52).Where(c => !mine.Contains(c)).ToList();
             return BintScenario.Score(new[] { mine, plain.Take(16).ToList(), plain.Skip(16).Take(16).ToList(),
                 plain.Skip(32).ToList() }, new[] { true, false, false, false }, -1, -1).Seats[Me].Delta;
@@ -468,7 +468,7 @@ namespace Fenverel.Features.Tutorial.Bint
                 new BintMoveStep("ready") { Expect = Kinds(BintMoveKind.Ready), Focus = Spots(BintSpot.ReadyButton) },
                 new BintQuizStep("fail")
                 {
-                    Cards = Cs(""), Options = Numbers(3, MinusFailScore(), -Book.MinusReward),
+                    Cards = Cs("JC 8H 5H 2H"), Options = Numbers(3, MinusFailScore(), -Book.MinusReward),
                     Answer = () => 1,
                     OkArgs = _ => A(N(3), N(Book.MinusPenalty), N(MinusFailScore())),
                 },
@@ -485,7 +485,7 @@ namespace Fenverel.Features.Tutorial.Bint
         {
             var hands = new IReadOnlyList<int>[] { Cs("2C 3D"), Cs("7C 8D"), Cs("KC 9H"), Cs("5C AD") };
             var inHands = hands.SelectMany(h => h).ToList();
-            var wonBy2 = Cs("");
+            var wonBy2 = Cs("QS 8H 7H 6H 5H 4H 3H 2H");
             var wonBy3 = Cs("10D 10H JH QH KH AH");
             var plain = Enumerable.Range(0, 52).Where(c => !Bc.IsPoint(c) && !inHands.Contains(c)).ToList();
             var m = wonBy2.Concat(plain.Take(24 - wonBy2.Count)).ToList();
@@ -588,7 +588,7 @@ namespace Fenverel.Features.Tutorial.Bint
                 var p = points.ToList();
                 return p.Concat(plain.Skip(skip).Take(12 - p.Count)).ToList();
             });
-            var fasl = pad(Cs(""), 0);
+            var fasl = pad(Cs("9H 7H 6H 3H"), 0);
             var nonfas = pad(Cs("QS"), 8);
             var cuc = pad(Cs("10D"), 19);
             var hls = pad(Cs("10H JH QH KH AH 8H"), 30);

@@ -292,7 +292,7 @@ namespace Fenverel.Features.Tutorial.Bint
             {
                 // The quiz step can build its explanation from live state. A step that doesn't
                 // pass OkArgs keeps using its plain <see cref="BintQuizStep.Args"/>.
-                var okArgs = s.OkArgs != null && Game != null ? s.OkArgs(Game) : s.Args;
+                var okArgs = s.OkArgs != null ? s.OkArgs(Game) : s.Args;
                 return Success(null, Text(s, "ok", okArgs));
             }
 

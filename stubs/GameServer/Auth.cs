@@ -130,7 +130,7 @@ namespace Fenverel.GameServer
         }
 
         /// <summary>True once for the right, unexpired code; the code is then spent.</summary>
-        bool Spend(string channel, string to, string code)
+        internal bool Spend(string channel, string to, string code)
         {
             lock (_gate)
             {

@@ -24,7 +24,8 @@ namespace Fenverel.GameServer
             public bool Trialable, SubscriberOnly, OncePerAccount;
             public string Category, Rarity;
             public bool Money => Kind == "product";
-            public bool Free => !Money && !SubscriberOnly && PriceGems == 0 && PriceCoins == 0 && TermPrices == null;
+            /// <summary>A look everyone wears without buying it (the default theme and card back).</summary>
+            public bool Free => (Kind == "theme" || Kind == "cardBack") && !SubscriberOnly && PriceGems == 0 && PriceCoins == 0;
         }
 
         public sealed class Holding

@@ -52,7 +52,7 @@ namespace Fenverel.GameServer
 
     public sealed class LiveTables : IArea
     {
-        const int BotMs = 900, RoundOverMinMs = 3000, RoundOverMaxMs = 20000, KashoBotsMs = 1500, KashoMs = 10000;
+        const int RoundOverMaxMs = 20000, KashoBotsMs = 1500, KashoMs = 10000;
 
         readonly Dictionary<string, Table> _byId = new Dictionary<string, Table>();
         /// <summary>Per user: the last match they sat at that has ended.</summary>
@@ -63,6 +63,9 @@ namespace Fenverel.GameServer
         Rooms _rooms;
         SocketIoServer _io;
         Timer _ticker;
+        ServerOptions _options;
+        int BotMs => _options.BotMoveMs;
+        int RoundOverMinMs => _options.RoundContinueMs;
 
         public LiveTables(Auth auth, Users users, Wallet wallet)
         {
@@ -487,6 +490,7 @@ namespace Fenverel.GameServer
         {
             _rooms = app.Services.GetRequiredService<Rooms>();
             _io = app.Services.GetRequiredService<SocketIoServer>();
+            _options = app.Services.GetRequiredService<ServerOptions>();
             _ticker = new Timer(_ => Tick(), null, 200, 200);
 
             _io.On("/game", "joinMatch", (c, data) =>

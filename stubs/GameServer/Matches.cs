@@ -33,6 +33,11 @@ namespace Fenverel.GameServer
         readonly Auth _auth;
         readonly Wallet _wallet;
 
+        /// <summary>Raised once a match is finished, with its reporter and the finished match (stats and history keep it).</summary>
+        public event System.Action<User, Dictionary<string, object>> MatchFinished;
+        /// <summary>Raised for each round a player reports (the daily tasks count them).</summary>
+        public event System.Action<User> RoundReported;
+
         public Matches(Auth auth, Wallet wallet)
         {
             _auth = auth;
@@ -113,6 +118,7 @@ namespace Fenverel.GameServer
                     played = m.Rounds.Count;
                     me.RoundsPlayed++;
                 }
+                RoundReported?.Invoke(me);
                 return Results.Json(new { roundsPlayed = played });
             }));
 
@@ -154,6 +160,7 @@ namespace Fenverel.GameServer
                     int coins = m.Mode == "room" ? Domain.MatchSettlement.Reward(places[s], Podium) : 0;
                     if (coins > 0) _wallet.Credit(me.Id, coins, 0);
                 }
+                MatchFinished?.Invoke(me, answer);
                 return Results.Json(answer);
             }));
 

@@ -28,6 +28,10 @@ namespace Fenverel.GameServer
         public int NameChangeDays = 30;
         /// <summary>Folder holding manifest.json and files/ (config <c>Content:Root</c>).</summary>
         public string ContentRoot;
+        /// <summary>How long the server waits before a bot (or a seat it plays) moves, in ms.</summary>
+        public int BotMoveMs = 900;
+        /// <summary>How long a finished round shows before the next one, once every person at the table continued, in ms.</summary>
+        public int RoundContinueMs = 3000;
         /// <summary>The server's clock; a test may move it.</summary>
         public Func<DateTime> UtcNow = () => DateTime.UtcNow;
     }

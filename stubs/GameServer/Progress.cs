@@ -1,7 +1,8 @@
 // Stands in for the game's server: daily tasks and their claims (GET /progress/tasks, POST /progress/tasks/{id}/claim),
-// the season pass (GET /progress/season), the honor boards, the points leaderboard and prestige, and lifetime match
-// stats (GET /matches/me/stats). Everything is counted from what the other areas hold: rounds and matches reported to
-// /matches, gifts sent, and the xp the client works its level from.
+// the season pass (GET /progress/season), the honor boards, the points leaderboard and prestige, lifetime and detailed
+// match stats with the match history (GET /matches/me/stats, /matches/me/stats/detailed, /matches/me), and the
+// subscriber's double xp. Everything is counted from what the other areas hold: rounds and matches reported to /matches,
+// gifts sent, and the xp the client works its level from.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +34,7 @@ namespace Fenverel.GameServer
         sealed class Day
         {
             public DateTime Date;
-            public int RoundsBase;
+            public int Rounds;
             public readonly HashSet<string> Claimed = new HashSet<string>();
             public int Points;
         }
@@ -44,7 +45,18 @@ namespace Fenverel.GameServer
             public long XpBase;
         }
 
+        /// <summary>One finished match as the player's history keeps it.</summary>
+        sealed class Played
+        {
+            public Dictionary<string, object> Match;
+            public DateTime At;
+            public int Place, Qaid, Rounds, Coins;
+        }
+
+        public const int RecentDays = 30, HistoryFree = 10, HistorySubscriber = 100, VipXpMultiplier = 2;
+
         readonly object _gate = new object();
+        readonly Dictionary<string, List<Played>> _played = new Dictionary<string, List<Played>>();
         readonly Dictionary<string, Day> _days = new Dictionary<string, Day>();
         readonly Dictionary<string, Season> _seasons = new Dictionary<string, Season>();
         readonly ServerOptions _options;
@@ -63,7 +75,7 @@ namespace Fenverel.GameServer
             _wallet = wallet;
             _catalog = catalog;
             _subscriptions = subscriptions;
-            users.Deleted += u => { lock (_gate) { _days.Remove(u.Id); _seasons.Remove(u.Id); } };
+            users.Deleted += u => { lock (_gate) { _days.Remove(u.Id); _seasons.Remove(u.Id); _played.Remove(u.Id); } };
         }
 
         DateTime Today => _options.UtcNow().ToLocalTime().Date;
@@ -80,17 +92,17 @@ namespace Fenverel.GameServer
 
         // ------------------------------------------------------------------ daily tasks
 
-        /// <summary>Today's record; a new day starts counting from the rounds played so far.</summary>
+        /// <summary>Today's record; a new day starts from nothing.</summary>
         Day DayOf(User me)
         {
             if (!_days.TryGetValue(me.Id, out var d) || d.Date != Today)
-                _days[me.Id] = d = new Day { Date = Today, RoundsBase = me.RoundsPlayed };
+                _days[me.Id] = d = new Day { Date = Today };
             return d;
         }
 
         int Count(User me, Day d, TaskDef t)
         {
-            if (t.Metric == "roundsPlayed") return me.RoundsPlayed - d.RoundsBase;
+            if (t.Metric == "roundsPlayed") return d.Rounds;
             return _gifts.Sends().Where(s => s.From == me.Id && s.At.ToLocalTime().Date == d.Date).Select(s => s.At).Distinct().Count();
         }
 
@@ -195,11 +207,84 @@ namespace Fenverel.GameServer
             };
         }
 
+        // ------------------------------------------------------------------ match stats
+
+        void Record(User me, Dictionary<string, object> match)
+        {
+            var players = (List<object>)match["players"];
+            var mine = players.Cast<Dictionary<string, object>>().FirstOrDefault(p => (string)p["userId"] == me.Id);
+            if (mine == null) return;
+            // Subscribers earn double xp: the match answer says so and the extra goes to the bonus xp.
+            if (_subscriptions.Active(me.Id))
+            {
+                int xp = (int)mine["xpAwarded"];
+                mine["xpAwarded"] = xp * VipXpMultiplier;
+                mine["xpMultiplier"] = VipXpMultiplier;
+                lock (_gate) me.BonusXp += xp * (VipXpMultiplier - 1);
+            }
+            var played = new Played
+            {
+                Match = match, At = _options.UtcNow(), Place = (int)mine["placement"], Qaid = (int)mine["finalQaid"],
+                Rounds = (int)match["roundsPlayed"], Coins = (int)mine["coinsAwarded"],
+            };
+            match["finishedAt"] = Http.Iso(played.At);
+            lock (_gate)
+            {
+                if (!_played.TryGetValue(me.Id, out var list)) _played[me.Id] = list = new List<Played>();
+                list.Insert(0, played);
+            }
+        }
+
+        List<Played> PlayedBy(string userId)
+        {
+            lock (_gate) return _played.TryGetValue(userId, out var list) ? list.ToList() : new List<Played>();
+        }
+
+        static int BestStreak(List<Played> newestFirst)
+        {
+            int best = 0, run = 0;
+            foreach (var p in Enumerable.Reverse(newestFirst))
+            {
+                run = p.Place == 1 ? run + 1 : 0;
+                best = Math.Max(best, run);
+            }
+            return best;
+        }
+
+        static double? Average(IEnumerable<Played> list) => list.Any() ? list.Average(p => (double)p.Qaid) : null;
+
+        Dictionary<string, object> Detailed(List<Played> all)
+        {
+            var recent = all.Where(p => p.At > _options.UtcNow().AddDays(-RecentDays)).ToList();
+            int rounds = all.Sum(p => p.Rounds);
+            return new Dictionary<string, object>
+            {
+                ["recentWindowDays"] = RecentDays, ["recentPlayed"] = recent.Count, ["recentWon"] = recent.Count(p => p.Place == 1),
+                ["averageRoundQaid"] = rounds > 0 ? all.Sum(p => p.Qaid) / (double)rounds : null,
+                // The lowest total is the best match.
+                ["bestMatchQaid"] = all.Count > 0 ? all.Min(p => p.Qaid) : null,
+                ["worstMatchQaid"] = all.Count > 0 ? all.Max(p => p.Qaid) : null,
+                ["coinsEarned"] = all.Sum(p => p.Coins),
+                ["byMode"] = all.GroupBy(p => (string)p.Match["mode"]).Select(g => new Dictionary<string, object>
+                {
+                    ["mode"] = g.Key, ["played"] = g.Count(), ["won"] = g.Count(p => p.Place == 1), ["averageQaid"] = Average(g),
+                }).ToList(),
+                ["bySeats"] = all.GroupBy(p => (int)p.Match["seatCount"]).Select(g => new Dictionary<string, object>
+                {
+                    ["seats"] = g.Key, ["played"] = g.Count(), ["won"] = g.Count(p => p.Place == 1),
+                }).ToList(),
+                ["placements"] = all.GroupBy(p => p.Place).ToDictionary(g => g.Key.ToString(), g => (object)g.Count()),
+            };
+        }
+
         // ------------------------------------------------------------------ paths
 
         public void Map(WebApplication app)
         {
             _gifts = app.Services.GetRequiredService<Gifts>();
+            var matches = app.Services.GetRequiredService<Matches>();
+            matches.MatchFinished += Record;
+            matches.RoundReported += me => { lock (_gate) DayOf(me).Rounds++; };
 
             app.MapGet("/progress/tasks", (HttpContext ctx) => _auth.With(ctx, (me, _) =>
             {
@@ -220,8 +305,8 @@ namespace Fenverel.GameServer
                     d.Points = Math.Min(ActivityCapacity, d.Points + t.Points);
                 }
                 _wallet.Credit(me.Id, t.Coins, t.Gems);
-                _catalog.Record(me.Id, "dailyReward", false, t.Coins, "progress.tasks.t_" + t.Key);
-                _catalog.Record(me.Id, "dailyReward", true, t.Gems, "progress.tasks.t_" + t.Key);
+                _catalog.Record(me.Id, "dailyReward", false, t.Coins, "progress.tasks.t_" + t.Key, t.Goal.ToString());
+                _catalog.Record(me.Id, "dailyReward", true, t.Gems, "progress.tasks.t_" + t.Key, t.Goal.ToString());
                 var (coins, gems) = _wallet.Balance(me.Id);
                 lock (_gate)
                 {
@@ -272,10 +357,32 @@ namespace Fenverel.GameServer
                 });
             }));
 
-            app.MapGet("/matches/me/stats", (HttpContext ctx) => _auth.With(ctx, (me, _) => Results.Json(new
+            app.MapGet("/matches/me/stats", (HttpContext ctx) => _auth.With(ctx, (me, _) =>
             {
-                matchesPlayed = me.MatchesPlayed, matchesWon = me.MatchesWon, roundsPlayed = me.RoundsPlayed,
-            })));
+                var all = PlayedBy(me.Id);
+                return Results.Json(new
+                {
+                    matchesPlayed = me.MatchesPlayed, matchesWon = me.MatchesWon, roundsPlayed = me.RoundsPlayed,
+                    averageQaid = Average(all), bestWinStreak = BestStreak(all),
+                });
+            }));
+
+            app.MapGet("/matches/me/stats/detailed", (HttpContext ctx) => _auth.With(ctx, (me, _) =>
+                _subscriptions.Active(me.Id) ? Results.Json(Detailed(PlayedBy(me.Id)))
+                    : Http.Fail(403, "SUBSCRIPTION_REQUIRED", "the detailed stats are for subscribers")));
+
+            app.MapGet("/matches/me", (HttpContext ctx, int? offset, int? limit) => _auth.With(ctx, (me, _) =>
+            {
+                // Subscribers keep a deeper history.
+                int depth = _subscriptions.Active(me.Id) ? HistorySubscriber : HistoryFree;
+                var all = PlayedBy(me.Id).Take(depth).ToList();
+                int from = Math.Max(0, offset ?? 0), take = Math.Clamp(limit ?? 20, 1, 100);
+                return Results.Json(new
+                {
+                    matches = all.Skip(from).Take(take).Select(p => p.Match).ToList(),
+                    total = all.Count, depth, more = from + take < all.Count,
+                });
+            }));
         }
     }
 }

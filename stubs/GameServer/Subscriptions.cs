@@ -128,7 +128,7 @@ namespace Fenverel.GameServer
             };
         }
 
-        Dictionary<string, object> Reward(string userId, Status s)
+        Dictionary<string, object> Reward(Status s)
         {
             bool subscriber = s.ExpiresAt > Now;
             bool due = s.RewardAt == null || s.RewardAt.Value.AddDays(RewardDays) <= Now;
@@ -183,7 +183,7 @@ namespace Fenverel.GameServer
 
             app.MapGet("/subscriptions/reward", (HttpContext ctx) => _auth.With(ctx, (me, _) =>
             {
-                lock (_gate) return Results.Json(Reward(me.Id, Of(me.Id)));
+                lock (_gate) return Results.Json(Reward(Of(me.Id)));
             }));
 
             app.MapPost("/subscriptions/reward/claim", (HttpContext ctx) => _auth.With(ctx, (me, _) =>
@@ -193,9 +193,9 @@ namespace Fenverel.GameServer
                 lock (_gate)
                 {
                     var s = Of(me.Id);
-                    if (!(bool)Reward(me.Id, s)["canClaim"]) return Http.Fail(409, "REWARD_NOT_DUE", "the next reward is not due yet");
+                    if (!(bool)Reward(s)["canClaim"]) return Http.Fail(409, "REWARD_NOT_DUE", "the next reward is not due yet");
                     s.RewardAt = Now;
-                    answer = Reward(me.Id, s);
+                    answer = Reward(s);
                 }
                 _wallet.Credit(me.Id, RewardCoins, 0);
                 _catalog.Record(me.Id, "other", false, RewardCoins, "subscriptions.reward.note_claimed");

@@ -15,6 +15,7 @@ using Fenverel.Domain.Bint;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using JsonObject = System.Text.Json.Nodes.JsonObject;
 
 namespace Fenverel.GameServer
 {
@@ -353,7 +354,7 @@ namespace Fenverel.GameServer
             map["leagueTable"] = c.League && c.Status != "open" ? LeagueTable(c) : null;
             map["bracket"] = Bracket(c);
             var champion = c.Champion == null ? null : Unit(c, c.Entry(c.Champion));
-            map["champions"] = champion?.Select(Person).ToList() ?? new List<Dictionary<string, object>>();
+            map["champions"] = champion?.Select(e => Person(e)).ToList() ?? new List<Dictionary<string, object>>();
             return map;
         }
 
@@ -535,7 +536,7 @@ namespace Fenverel.GameServer
                 r.Game = c.Game;
                 r.Mode = c.TeamMode;
                 r.Seats = c.TableSize;
-                r.Privacy = "private";
+                r.Privacy = c.Visibility == "private" ? "private" : "public";
                 r.Level = "hard";
                 if (c.TurnSeconds > 0) r.TurnSeconds = c.TurnSeconds;
             });
@@ -545,7 +546,6 @@ namespace Fenverel.GameServer
                 if (e.Computer || e.Status != "seated") room.Computers[s] = e.BotKey ?? Bots[s % Bots.Length];
                 else room.Members.Add(new RoomMember { UserId = e.UserId, Seat = s });
             }
-            room.Computers.Clear();
             t.Live = _tables.Start(room, c.RoundsPerMatch > 0 ? c.RoundsPerMatch : 5, BotLevel.Hard);
             t.RoomId = room.Id;
             t.MatchId = t.Live.Id;
@@ -775,7 +775,7 @@ namespace Fenverel.GameServer
                 RoundsPerMatch = (int)(Http.Long(body, "roundsPerMatch") ?? 5), LeagueMatches = league ? (int)(Http.Long(body, "leagueMatches") ?? 3) : 0,
                 TurnSeconds = (int)(Http.Long(body, "turnSeconds") ?? 0), MinTitle = (int)Math.Clamp(Http.Long(body, "minTitle") ?? 1, 1, 6),
                 SubscribersOnly = Http.Bool(body, "subscribersOnly") ?? false, HostId = me.Id, RoomId = Http.Str(body, "roomId"),
-                CreatedAt = Now, SeasonId = Leagues.SeasonOf(Now),
+                CreatedAt = Now, SeasonId = SeasonOf(Now),
             };
             if (league && (c.LeagueTables < 1 || c.LeagueMatches < 1)) return Http.Fail(400, "LEAGUE_SHAPE_INVALID", "a league needs tables and matches");
             if (c.PrizeEnabled && c.PrizeSource == "fees" && c.EntryFee <= 0) return Http.Fail(400, "TOURNAMENT_PRIZE_FEE", "a prize from fees needs a fee");

@@ -12,6 +12,8 @@ namespace Fenverel.Player
     {
         const double FrameSeconds = 1.0 / 60.0;
         static bool started, focused;
+        // The voice engine (001) and the store (003) register themselves at startup; naming their types loads them.
+        static readonly Type[] parts = { typeof(Fenverel.Core.Voice.LiveKitVoiceEngine), typeof(Fenverel.Store.UnityIapStore) };
 
         public static int Main(string[] args)
         {
@@ -56,9 +58,6 @@ namespace Fenverel.Player
             if (started) return;
             started = true;
             UnityEngine.Debug.isDebugBuild = true;
-            // The voice engine (001) and the store (003) register themselves at startup; naming their types loads them.
-            _ = typeof(Fenverel.Core.Voice.LiveKitVoiceEngine);
-            _ = typeof(Fenverel.Store.UnityIapStore);
             StubLoop.Install();
             StubLoop.RunStartupBeforeScene();
             Scene.Build();

@@ -20,8 +20,8 @@ namespace Fenverel.App.Tests
     {
         static string Do(string command) => PlayerProgram.Execute(command, out _);
 
-        /// <summary>Runs frames (with the real time the server needs to answer) until the screen shows the text.</summary>
-        static string Until(string text)
+        /// <summary>Runs frames (with the real time the server needs to answer) until the screen shows the text, then a second more.</summary>
+        static void Until(string text)
         {
             var clock = Stopwatch.StartNew();
             string screen;
@@ -31,13 +31,14 @@ namespace Fenverel.App.Tests
                 Thread.Sleep(2);
             }
             Assert.Contains(text, screen);
-            return screen;
+            PlayerProgram.Run(1f); // as a player's eye would, lets the screen settle before the next touch
         }
 
         [Fact]
         public void Phone_sign_in_from_the_intro_reaches_home_with_the_players_name()
         {
             var console = new StringWriter();
+            var stdout = Console.Out;
             Console.SetOut(TextWriter.Synchronized(console));
             var server = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
             server.StartAsync().GetAwaiter().GetResult();
@@ -73,13 +74,16 @@ namespace Fenverel.App.Tests
                 Do("tap " + Loc.Tr("onboarding.continue"));
                 Until(Loc.Tr("onboarding.permissions.title"));
                 Do("tap " + Loc.Tr("onboarding.continue"));
-                var home = Until("#player-card");
+                Until("#player-card");
+                var home = Do("screen");
                 Assert.Contains("Label \"Nasser\"", home);
                 Assert.Contains("#wallet", home);
             }
             finally
             {
-                server.StopAsync().GetAwaiter().GetResult();
+                // Off the player's main thread, whose posts only run in frames; the app's sockets are still open.
+                System.Threading.Tasks.Task.Run(() => server.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token)).GetAwaiter().GetResult();
+                Console.SetOut(stdout);
             }
         }
     }

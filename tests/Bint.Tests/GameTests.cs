@@ -1,21 +1,24 @@
-// Plays whole Bint games through the table's own controller, the player's own moves chosen by a bot.
+// Plays Bint games through the table's own controller, the player's moves chosen by a bot and made through the player's intents.
 using System.Linq;
 using Fenverel.Bint;
 using Fenverel.Domain;
 using Fenverel.Domain.Bint;
+using Fenverel.Features.Tutorial.Bint;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Fenverel.BintTests;
 
 public class GameTests
 {
-    /// Ticks the table a quarter second at a time and answers each of the player's turns through the controller's intents.
-    internal static BintController PlayOut(BintController c, int maxRounds = 60)
+    /// Ticks the table a quarter second at a time; whenever the player is asked, the Normal bot's choice is tapped in.
+    static BintController PlayOut(BintController c)
     {
         c.CuePlayer = _ => { };
         var mine = GameRandom.Seeded(99);
         c.ConfirmDealer();
-        for (int tick = 0; tick < 400000 && c.View.Phase != BintPhase.GameOver && c.View.Round <= maxRounds; tick++)
+        for (int tick = 0; tick < 400000 && c.View.Phase != BintPhase.GameOver; tick++)
         {
             c.Tick(0.25f);
             if (c.Busy) continue;
@@ -33,6 +36,7 @@ public class GameTests
             };
             Assert.True(ok, m.Kind + " refused: " + c.RejectKey);
         }
+        Assert.Equal(BintPhase.GameOver, c.View.Phase);
         return c;
     }
 
@@ -45,17 +49,26 @@ public class GameTests
         c.GameFinished += _ => ended++;
         Assert.True(c.Picking);
 
-        PlayOut(c);
+        var v = PlayOut(c).View;
 
-        var v = c.View;
-        Assert.Equal(BintPhase.GameOver, v.Phase);
         Assert.False(c.Auto);
         Assert.Equal(1, ended);
         Assert.Equal(v.History.Count, rounds);
-        Assert.True(v.Totals.Max() >= 151);
+        Assert.True(v.Totals.Max() >= v.Limit);
         Assert.Equal(v.Totals.Min(), v.Totals[v.Winner]);
-        Assert.Equal(v.Totals.Sum(), v.History.Sum(r => r.Seats.Where(s => !r.Fasl || v.History.Last() == r || true).Sum(s => s.Delta)) - FaslOnlyExcluded(v));
     }
 
-    static int FaslOnlyExcluded(BintView v) => 0;
+    [Fact]
+    public void TiedLowestTotalsPlayADecidingRoundOnlyAmongThemselves()
+    {
+        // The end lesson's last trick from 102, 141, 96, 105: seat 1 passes 151 while seats 0 and 2 tie at 106.
+        var c = new BintController(4, BotLevel.Normal, 5, initial: BintLessonCatalog.EndScene(new[] { 102, 141, 96, 105 }));
+
+        var v = PlayOut(c).View;
+
+        Assert.False(v.History[0].Fasl);
+        Assert.All(v.History.Skip(1), r => Assert.True(r.Fasl));
+        Assert.Equal(new[] { 157, 111 }, new[] { v.Totals[1], v.Totals[3] });
+        Assert.Contains(v.Winner, new[] { 0, 2 });
+    }
 }

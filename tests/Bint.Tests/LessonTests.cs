@@ -1,30 +1,40 @@
-// Walks every Bint lesson's scene to its end through the lesson session, as the solver does.
-using System;
+// Walks every Bint lesson's scene to its end through the lesson session, as the tutorial's own solver plays it.
+using System.Collections.Generic;
 using System.Linq;
+using Fenverel.Domain.Bint;
 using Fenverel.Features.Tutorial.Bint;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Fenverel.BintTests;
 
 public class LessonTests
 {
-    readonly ITestOutputHelper _out;
-    public LessonTests(ITestOutputHelper o) { _out = o; }
+    public static IEnumerable<object[]> Lessons => BintLessonCatalog.All.Select(l => new object[] { l.Id });
+
+    [Theory]
+    [MemberData(nameof(Lessons))]
+    public void EachLessonWalksToItsEndWithoutAMistake(string id)
+    {
+        var s = BintTutorialDev.Advance(BintLessonSession.Start(BintLessonCatalog.ById(id)));
+
+        Assert.True(s.Finished, id + " stopped at step " + s.StepIndex);
+        Assert.Equal(0, s.Mistakes);
+    }
 
     [Fact]
-    public void Probe()
+    public void ComputedAnswersAgreeWithTheLessonTexts()
     {
-        foreach (var id in new[] { "table", "points", "dealer", "trick", "follow", "void", "pass", "double", "minus", "score", "collect", "end" })
-        {
-            try
-            {
-                var m = typeof(BintLessonCatalog).GetMethod(char.ToUpper(id[0]) + id.Substring(1), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                var l = (BintLesson)m.Invoke(null, null);
-                var s = BintTutorialDev.Advance(BintLessonSession.Start(l));
-                _out.WriteLine(id + ": finished=" + s.Finished + " step=" + s.StepIndex + " mistakes=" + s.Mistakes);
-            }
-            catch (Exception e) { _out.WriteLine(id + ": " + (e.InnerException ?? e).GetType().Name + " " + (e.InnerException ?? e).Message); }
-        }
+        var book = new BintOptions();
+        // "Whoever takes the card pays": seat 2 took the queen the student showed.
+        Assert.Equal(2, BintLessonCatalog.QueenPaidBy());
+        // "3 hearts with minus": the three points plus the penalty.
+        Assert.Equal(3 + book.MinusPenalty, BintLessonCatalog.MinusFailScore());
+        // "The lowest total wins" once seat 1 passes the limit.
+        var end = BintLessonCatalog.EndAfter();
+        Assert.True(end.Totals[1] > book.Limit);
+        Assert.Equal(end.Totals.Min(), end.Totals[end.Winner]);
+        // "If they tie, they play a deciding round."
+        var fasl = BintLessonCatalog.FaslExample();
+        Assert.Equal(fasl.Totals[fasl.FaslSeats[0]], fasl.Totals[fasl.FaslSeats[1]]);
     }
 }

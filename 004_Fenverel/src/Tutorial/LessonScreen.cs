@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using Fenverel.App;
 using Fenverel.Core.Audio;
 using Fenverel.Core.Loc;
 using Fenverel.Core.UI;
@@ -62,6 +63,7 @@ namespace Fenverel.Tutorial {
         }
 
         public override void Build() {
+            CardSprites.Load(FenverelApp.Instance.Assets); // before the first card face
             // Доска поверх фотографии стола.
             var frame = Kk.Fill(Kk.Box("photo"));
             frame.style.overflow = Overflow.Hidden;

@@ -46,7 +46,7 @@ namespace Fenverel.Features.Tutorial.Bint
             }
             if (dealer)
             {
-                var chip = BintPanelUi.Chip(Loc.Tr(K + "dealer"), BintPalette.Deep, KkColors.Gold300, 8f, KkColors.Gold500);
+                var chip = BintPanelUi.Chip(Loc.Tr("bint.panels.dealer.tag"), BintPalette.Deep, KkColors.Gold300, 8f, KkColors.Gold500);
                 chip.Abs(34f, -4f, 40f, 16f);
                 avatar.Add(chip);
             }

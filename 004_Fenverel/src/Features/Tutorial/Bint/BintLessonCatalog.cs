@@ -246,7 +246,7 @@ namespace Fenverel.Features.Tutorial.Bint
         public static BintState FollowScene()
         {
             return BintScenario.Build(
-                new IReadOnlyList<int>[] { Cs("KS 6D JC 7C 4C"), Cs("5S 2H 9D KC QC"), null, null },
+                new IReadOnlyList<int>[] { Cs("KS 3H 8D JC 6C"), Cs("5S 2H 9D KC QC"), null, null },
                 BintPhase.Play, 1, 1, 2, Cs("9C 10D"), null, new[] { 2, 2, 2, 2 },
                 null, -1, -1, null, null, null, 7);
         }

@@ -1,0 +1,351 @@
+// Online play through the client's own RoomsService, GameSocket and match sessions against the GameServer stand-in,
+// in-process on a loopback port. Two users share the process: Tokens and Session are static, so REST calls go as
+// whoever As() made current; the client's one /game socket belongs to whoever Become() gave it to; another device of
+// a user is a second SocketIo of the project's own, opened with that user's token (Phone).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using Fenverel.Core.Net;
+using Fenverel.Domain;
+using Fenverel.Domain.Bint;
+using Fenverel.Domain.Pairs;
+using Fenverel.Online;
+using Fenverel.Rooms;
+using Fenverel.Shell.Data;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using UnityEngine;
+using Xunit;
+using Server = Fenverel.GameServer;
+
+namespace Fenverel.Online.Tests
+{
+    /// <summary>The server in-process with fast bots, and the client pointed at it (KK_API).</summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public readonly WebApplication App;
+
+        public ServerFixture()
+        {
+            App = Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => { o.BotMoveMs = 50; o.RoundContinueMs = 200; });
+            App.StartAsync().GetAwaiter().GetResult();
+            var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-online-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("KK_API", url);
+            StubLoop.RunStartupBeforeScene();
+        }
+
+        public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
+    }
+
+    public sealed class OnlineTests : IClassFixture<ServerFixture>
+    {
+        readonly ServerFixture _server;
+
+        public OnlineTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        sealed class User
+        {
+            public string Id, Access, Refresh;
+        }
+
+        /// <summary>Another device of a user: its own /game socket, keeping every push it hears.</summary>
+        sealed class Phone : IDisposable
+        {
+            public readonly SocketIo Io;
+            public readonly List<(string evt, Dictionary<string, object> data)> Heard = new List<(string, Dictionary<string, object>)>();
+
+            public Phone(User u, params string[] events)
+            {
+                Io = new SocketIo(ApiConfig.BaseUrl, GameSocket.Namespace,
+                    async () => new Dictionary<string, object> { ["token"] = u.Access, ["deviceId"] = "phone-" + u.Id });
+                foreach (var e in events) Io.On(e, raw => Heard.Add((e, raw as Dictionary<string, object>)));
+                Io.Connect();
+            }
+
+            public bool Has(string evt, string key, string value) => Heard.Any(h => h.evt == evt && h.data?[key] as string == value);
+
+            public void Dispose() => Io.Dispose();
+        }
+
+        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames and sockets as the app's Update does.</summary>
+        static void Frames(Func<Awaitable> body)
+        {
+            Exception error = null;
+            var done = false;
+            var thread = new Thread(() =>
+            {
+                StubLoop.Install();
+                Start();
+                var until = DateTime.UtcNow.AddSeconds(60);
+                while (!done && DateTime.UtcNow < until)
+                {
+                    StubLoop.RunFrame();
+                    SocketIo.PumpAll();
+                    Thread.Sleep(2);
+                }
+                async void Start()
+                {
+                    try { await body(); }
+                    catch (Exception e) { error = e; }
+                    finally { done = true; }
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null) ExceptionDispatchInfo.Throw(error);
+            Assert.True(done, "not done within 60 s");
+        }
+
+        static async Awaitable Until(Func<bool> condition, string what, double seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until) throw new TimeoutException(what);
+                await Awaitable.NextFrameAsync();
+            }
+        }
+
+        static async Awaitable<User> SignUp(string device)
+        {
+            var r = await Api.Post("/auth/guest", new Dictionary<string, object> { ["deviceId"] = device + Guid.NewGuid().ToString("N") });
+            return new User
+            {
+                Id = ((Dictionary<string, object>)r.Map["user"])["id"] as string,
+                Access = r.Map["accessToken"] as string, Refresh = r.Map["refreshToken"] as string,
+            };
+        }
+
+        /// <summary>The client's REST calls go as <paramref name="u"/>; the /game socket stays whose it was.</summary>
+        static void As(User u)
+        {
+            Tokens.UseInMemory(u.Access, u.Refresh);
+            Session.UseInMemory(u.Id, AuthMethod.Guest, true);
+        }
+
+        /// <summary>The device changes hands: the last user's /game socket and marks go.</summary>
+        static void Become(User u)
+        {
+            GameSocket.SignedOut();
+            As(u);
+        }
+
+        static async Awaitable<string> Send(OnlineMatchSession s, FenverelMove move)
+        {
+            string key = "PENDING";
+            s.Send(move, k => key = k);
+            await Until(() => key != "PENDING", "the move's ack");
+            return key;
+        }
+
+        static async Awaitable<string> Send(BintOnlineSession s, BintMove move)
+        {
+            string key = "PENDING";
+            s.Send(move, k => key = k);
+            await Until(() => key != "PENDING", "the move's ack");
+            return key;
+        }
+
+        static async Awaitable<Room> NewRoom(string game, RoomPrivacy privacy)
+        {
+            var (room, error) = await RoomsService.Create(new RoomDraft { Name = "Family", Game = game, Fee = 0, Privacy = privacy });
+            Assert.Null(error);
+            return room;
+        }
+
+        [Fact]
+        public void A_private_room_is_joined_by_its_code_not_a_wrong_one_and_the_start_opens_the_table_for_both()
+        {
+            Frames(async () =>
+            {
+                var host = await SignUp("host");
+                var guest = await SignUp("guest");
+                Become(host);
+                var room = await NewRoom("fenverel", RoomPrivacy.Private);
+                var heard = new List<(string room, string evt, string match)>();
+                void hear(string r, string e, string m) => heard.Add((r, e, m));
+                GameSocket.RoomEvent += hear;
+                try
+                {
+                    Assert.True((await GameSocket.WatchRoomAck(room.Id)).ok);
+                    using var guestPhone = new Phone(guest, "roomChanged", "matchStarted");
+
+                    As(guest);
+                    var wrong = room.Code.Substring(0, 5) + (room.Code[5] == 'A' ? 'B' : 'A');
+                    Assert.Equal(CodeLookup.NotFound, (await RoomsService.ByCode(wrong)).outcome);
+                    var row = (await RoomsService.All()).rooms.Single(r => r.Id == room.Id);
+                    // The screen shows rooms.code_wrong for NeedsCode.
+                    Assert.Equal(JoinCheck.NeedsCode, (await RoomsService.Join(row, true, code: wrong)).Check);
+                    var (found, lookup) = await RoomsService.ByCode(room.Code);
+                    Assert.Equal(CodeLookup.Found, lookup);
+                    Assert.Equal(JoinCheck.Ok, (await RoomsService.Join(found, true, code: room.Code)).Check);
+                    await Until(() => heard.Any(h => h.room == room.Id && h.evt == "roomChanged"), "the host hears the guest sit");
+
+                    As(host);
+                    var seen = await RoomsService.Detail(room);
+                    Assert.Equal(new[] { host.Id, guest.Id }.OrderBy(x => x), seen.Members.Select(m => m.UserId).OrderBy(x => x));
+                    var (matchId, failure) = await GameSocket.Start(room.Id, 1, BotLevel.Easy);
+                    Assert.Null(failure);
+                    await Until(() => heard.Contains((room.Id, "matchStarted", matchId)) && guestPhone.Has("matchStarted", "matchId", matchId),
+                        "both hear the match start");
+
+                    // Each sees the table from its own seat, the other at the table with it (closed before the
+                    // device changes hands, as this process's sessions hear every view its one socket gets).
+                    var (hostTable, hostError) = await OnlineMatchSession.Join(matchId, room.Id, null);
+                    Assert.Null(hostError);
+                    Assert.Equal(host.Id, hostTable.Seats[0].UserId);
+                    Assert.Contains(hostTable.Seats, s => s.UserId == guest.Id);
+                    hostTable.Close();
+                    Become(guest);
+                    var (guestTable, guestError) = await OnlineMatchSession.Join(matchId, room.Id, null);
+                    Assert.Null(guestError);
+                    Assert.Equal(guest.Id, guestTable.Seats[0].UserId);
+                    guestTable.Close();
+                }
+                finally { GameSocket.RoomEvent -= hear; }
+            });
+        }
+
+        [Fact]
+        public void Quick_play_meets_two_players_and_the_live_table_acks_refuses_resyncs_and_loses_to_another_device()
+        {
+            Frames(async () =>
+            {
+                var a = await SignUp("quick-a");
+                var b = await SignUp("quick-b");
+                Become(a);
+                var (room, error) = await RoomsService.Quick("fenverel", TableMode.Solo, 4, rounds: 1, level: 0);
+                Assert.Null(error);
+                As(b);
+                var (same, _) = await RoomsService.Quick("fenverel", TableMode.Solo, 4, rounds: 1, level: 0);
+                Assert.Equal(room.Id, same.Id);
+
+                As(a);
+                string matchId = null;
+                void started(string r, string e, string m) { if (r == room.Id && e == "matchStarted") matchId = m; }
+                GameSocket.RoomEvent += started;
+                try
+                {
+                    Assert.True((await GameSocket.WatchRoomAck(room.Id)).ok);
+                    Assert.Null((await RoomsService.QuickReady(room.Id)).error);
+                    As(b);
+                    Assert.Null((await RoomsService.QuickReady(room.Id)).error);
+                    await Until(() => matchId != null, "the quick match starts once both are ready");
+                }
+                finally { GameSocket.RoomEvent -= started; }
+
+                // B gives the seat up: the server plays it, and B has no live match to return to.
+                Assert.True(await LiveMatch.Leave(matchId));
+                var left = await LiveMatch.Read();
+                Assert.True(left.Ok);
+                Assert.Null(left.Live);
+
+                As(a);
+                Assert.Equal(matchId, (await LiveMatch.Read()).Live.MatchId);
+                var (table, joinError) = await OnlineMatchSession.Join(matchId, room.Id, null);
+                Assert.Null(joinError);
+                FenverelState state() => table.Latest.State;
+                await Until(() => state().CurrentSeat == 0 && (state().Phase == TurnPhase.Draw || state().Phase == TurnPhase.Act), "A's turn");
+
+                // While the table waits on A: a resync and a resume each bring the current view.
+                int applied = 0;
+                table.ViewApplied += _ => applied++;
+                GameSocket.Resync();
+                await Until(() => applied > 0, "the resynced view");
+                bool? resumed = null;
+                table.ResumeControl(ok => resumed = ok);
+                await Until(() => resumed != null, "the resume");
+                Assert.True(resumed);
+
+                if (state().Phase == TurnPhase.Draw)
+                {
+                    Assert.Null(await Send(table, new DrawStock(0)));
+                    await Until(() => state().Phase == TurnPhase.Act, "the drawn card");
+                }
+                var discard = FenverelRules.Instance.LegalMoves(state()).OfType<DiscardCard>().First(m => m.Seat == 0);
+                var t0 = DateTime.UtcNow;
+                Assert.Null(await Send(table, discard));
+                var t1 = DateTime.UtcNow;
+                var k2 = await Send(table, new DrawStock(0));
+                var srv = _server.App.Services.GetRequiredService<Server.Rooms>().All[room.Id].Table;
+                Assert.True(k2 == "NOT_YOUR_TURN", $"DBG {k2} {(t1 - t0).TotalMilliseconds} {(DateTime.UtcNow - t1).TotalMilliseconds} {srv.F.Phase} {srv.F.CurrentSeat} {srv.F.MoveIndex} {string.Join(",", srv.Users)} {discard.GetType().Name} {state().Phase} {state().MoveIndex}");
+
+                string lost = null;
+                table.Lost += key => lost = key;
+                using var phone = new Phone(a);
+                await Until(() => phone.Io.Connected, "the second device connects");
+                var taken = await phone.Io.EmitAck("joinMatch", new Dictionary<string, object> { ["matchId"] = matchId });
+                Assert.Equal(true, ((Dictionary<string, object>)taken)["success"]);
+                await Until(() => lost != null, "the first device loses the match");
+                Assert.Equal("MATCH_OPENED_ELSEWHERE", lost);
+                table.Close();
+            });
+        }
+
+        [Fact]
+        public void A_live_bint_match_takes_the_players_moves_against_the_servers_bots()
+        {
+            Frames(async () =>
+            {
+                var me = await SignUp("bint");
+                Become(me);
+                var room = await NewRoom("bint", RoomPrivacy.Public);
+                var (matchId, failure) = await GameSocket.StartBint(room.Id, BotLevel.Easy);
+                Assert.Null(failure);
+                var (table, key) = await BintOnlineSession.Join(matchId, room.Id, null);
+                Assert.Null(key);
+                table.Attach();
+
+                // Pass, then the window, then cards in turn: each acked, each followed by a view.
+                var rng = GameRandom.Seeded(7);
+                var phases = new HashSet<BintPhase>();
+                while (!phases.Contains(BintPhase.Play))
+                {
+                    var before = table.Latest;
+                    var move = BintBot.Choose(before.View, BotLevel.Easy, rng);
+                    if (move == null) { await Awaitable.NextFrameAsync(); continue; }
+                    Assert.Null(await Send(table, move));
+                    phases.Add(before.View.Phase);
+                    await Until(() => table.Latest != before, "the view after the move");
+                }
+                Assert.Contains(BintPhase.Pass, phases);
+                table.Close();
+            });
+        }
+
+        [Fact]
+        public void A_spectator_watches_a_public_match_without_seeing_the_hands()
+        {
+            Frames(async () =>
+            {
+                var host = await SignUp("watched");
+                var watcher = await SignUp("watcher");
+                Become(host);
+                var room = await NewRoom("fenverel", RoomPrivacy.Public);
+                var (matchId, failure) = await GameSocket.Start(room.Id, 1, BotLevel.Easy);
+                Assert.Null(failure);
+
+                Become(watcher);
+                var (table, error) = await OnlineMatchSession.Watch(room.Id, null, null);
+                Assert.Null(error);
+                Assert.True(table.Spectator);
+                Assert.Equal(matchId, table.MatchId);
+                // Every hand and the stock are refilled in card order from the cards nobody placed.
+                var seen = table.Latest.State.Hands.SelectMany(h => h).Concat(table.Latest.State.Stock).ToList();
+                Assert.Equal(seen.OrderBy(c => c), seen);
+                var real = _server.App.Services.GetRequiredService<Server.Rooms>().All[room.Id].Table.F.Hands[0];
+                Assert.NotEqual(real.OrderBy(c => c), table.Latest.State.Hands[0].OrderBy(c => c));
+                table.Close();
+            });
+        }
+    }
+}

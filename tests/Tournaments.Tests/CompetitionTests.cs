@@ -1,0 +1,268 @@
+// Drives the project's own ApiCompetitionsGateway, as Competitions.Gateway hands it to the screens, against the
+// GameServer stand-in on a free loopback port; several signed-in players take turns in one process.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using Fenverel.Core.Net;
+using Fenverel.GameServer;
+using Fenverel.Shell.Data;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using UnityEngine;
+using Xunit;
+
+namespace Fenverel.Tournaments.Tests
+{
+    /// <summary>The server in-process and the client pointed at it (KK_API).</summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public readonly WebApplication App;
+
+        public ServerFixture()
+        {
+            App = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
+            App.StartAsync().GetAwaiter().GetResult();
+            var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-tournament-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("KK_API", url);
+            StubLoop.RunStartupBeforeScene();
+        }
+
+        public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
+    }
+
+    public sealed class CompetitionTests : IClassFixture<ServerFixture>
+    {
+        sealed class Player
+        {
+            public string Id, Access, Refresh;
+        }
+
+        readonly ServerFixture _server;
+
+        public CompetitionTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames until it ends.</summary>
+        static T Frames<T>(Func<Awaitable<T>> body)
+        {
+            T result = default;
+            Exception error = null;
+            var done = false;
+            var thread = new Thread(() =>
+            {
+                StubLoop.Install();
+                Start();
+                var until = DateTime.UtcNow.AddSeconds(20);
+                while (!done && DateTime.UtcNow < until)
+                {
+                    StubLoop.RunFrame();
+                    SocketIo.PumpAll();
+                    Thread.Sleep(2);
+                }
+                async void Start()
+                {
+                    try { result = await body(); }
+                    catch (Exception e) { error = e; }
+                    finally { done = true; }
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null) ExceptionDispatchInfo.Throw(error);
+            Assert.True(done, "no answer within 20 s");
+            return result;
+        }
+
+        /// <summary>A new guest account, signed in through the Api as the onboarding does.</summary>
+        static Player Guest()
+        {
+            return Frames(async () =>
+            {
+                var r = await Api.Post("/auth/guest", new Dictionary<string, object> { ["deviceId"] = Guid.NewGuid().ToString("N") });
+                return new Player
+                {
+                    Id = ((Dictionary<string, object>)r.Map["user"])["id"] as string,
+                    Access = r.Map["accessToken"] as string, Refresh = r.Map["refreshToken"] as string,
+                };
+            });
+        }
+
+        /// <summary>Makes <paramref name="p"/> the signed-in player and answers the gateway the program would use.</summary>
+        static ICompetitionsGateway As(Player p)
+        {
+            Tokens.UseInMemory(p.Access, p.Refresh);
+            Session.UseInMemory(p.Id, AuthMethod.Guest, true);
+            return Competitions.Gateway;
+        }
+
+        /// <summary>A knockout by <paramref name="host"/> that <paramref name="others"/> join by its code.</summary>
+        static Res<TournamentDetail> Created(Player host, params Player[] others)
+        {
+            return Frames(async () =>
+            {
+                var created = await As(host).Create(new TournamentDraft { Name = " Cup " });
+                foreach (var p in others)
+                {
+                    var found = await As(p).ByCode(created.Value.Card.Code.ToLowerInvariant());
+                    await As(p).Join(found.Value.Card.Id);
+                }
+                return await As(host).Detail(created.Value.Card.Id);
+            });
+        }
+
+        static Res<TournamentDetail> Started(Player host, params Player[] others)
+        {
+            var id = Created(host, others).Value.Card.Id;
+            return Frames(() => As(host).Start(id));
+        }
+
+        static Res<TournamentDetail> Detail(Player p, string id) => Frames(() => As(p).Detail(id));
+
+        /// <summary>What the live table reports when a match ends: seats best first and their totals.</summary>
+        void Result(CompTable t, params int[] ranking)
+        {
+            Assert.True(_server.App.Services.GetRequiredService<GameServer.Tournaments>().Result(t.MatchId, ranking, ranking.Select(s => 10 * s).ToArray()));
+        }
+
+        [Fact]
+        public void A_tournament_is_created_and_others_join_it_by_its_code()
+        {
+            var host = Guest();
+            var d = Created(host, Guest(), Guest());
+
+            Assert.True(d.Ok);
+            Assert.Equal("Cup", d.Value.Card.Name);
+            Assert.True(d.Value.Me.IsHost);
+            Assert.Equal(3, d.Value.Card.Joined);
+            Assert.Equal(3, d.Value.R22.MainList().Count);
+        }
+
+        [Fact]
+        public void A_join_with_a_wrong_code_is_refused()
+        {
+            var r = Frames(() => As(Guest()).ByCode("Q0Q0Q0"));
+
+            Assert.False(r.Ok);
+            Assert.Equal("TOURNAMENT_NOT_FOUND", r.Key);
+        }
+
+        [Fact]
+        public void The_host_cannot_start_alone()
+        {
+            var host = Guest();
+            var id = Created(host).Value.Card.Id;
+
+            var r = Frames(() => As(host).Start(id));
+
+            Assert.Equal("TOURNAMENT_NOT_ENOUGH_PLAYERS", r.Key);
+        }
+
+        [Fact]
+        public void A_title_below_the_minimum_is_refused()
+        {
+            var host = Guest();
+            var id = Frames(async () => (await As(host).Create(new TournamentDraft { Name = "Gold", MinTitle = 2 })).Value.Card.Id);
+
+            var r = Frames(() => As(Guest()).Join(id));
+
+            Assert.Equal(TitleGate.RefusalKey, r.Key);
+        }
+
+        [Fact]
+        public void The_host_starts_it_and_the_first_round_opens_for_the_seated_players()
+        {
+            var host = Guest();
+            var others = new[] { Guest(), Guest(), Guest(), Guest() };
+            var d = Started(host, others);
+
+            Assert.True(d.Ok);
+            Assert.Equal(TournamentStatus.Running, d.Value.Card.Status);
+            Assert.Equal(2, d.Value.R22.StageTables(1).Count);
+            Assert.Equal(2, d.Value.R22.Bracket.FinalStage);
+            Assert.Equal(4, d.Value.R22.StageTables(2).Single().Slots.Count);
+            foreach (var p in others.Append(host))
+                Assert.True(Detail(p, d.Value.Card.Id).Value.Me.MyTable.Playable);
+            var mine = d.Value.Me.MyTable;
+            var (session, failure) = Frames(() => Online.OnlineMatchSession.Join(mine.MatchId, mine.RoomId, null));
+            Assert.Null(failure);
+            Assert.Equal(mine.MatchId, session.MatchId);
+        }
+
+        [Fact]
+        public void First_round_results_advance_the_bracket_to_the_final()
+        {
+            var host = Guest();
+            var d = Started(host, Guest(), Guest(), Guest(), Guest()).Value.R22;
+            var first = d.StageTables(1);
+
+            Result(first[0], 2, 0, 3, 1);
+            var after = Detail(host, d.Id).Value.R22;
+            var final = after.StageTables(2).Single();
+            var through = new[] { first[0].Players[2].EntryId, first[0].Players[0].EntryId };
+            Assert.Equal(through, after.Bracket.Stages[0].Tables[0].Through);
+            Assert.Equal(through, final.Slots.Where(s => s.Table == 1).Select(s => s.Players.Single().EntryId));
+            Assert.Equal(1, after.EntryOf(first[0].Players[3].EntryId).EliminatedAtStage);
+            Assert.Equal(TableStatus.Waiting, final.Status);
+
+            Result(first[1], 0, 1, 2, 3);
+            final = Detail(host, d.Id).Value.R22.StageTables(2).Single();
+            Assert.Equal(TableStatus.Pending, final.Status);
+            Assert.Equal(4, final.Players.Count);
+        }
+
+        [Fact]
+        public void A_watching_page_hears_that_someone_joined()
+        {
+            var host = Guest();
+            var joiner = Guest();
+            var id = Created(host).Value.Card.Id;
+
+            var heard = Frames(async () =>
+            {
+                As(host);
+                var changes = 0;
+                using (CompetitionWatch.Watch(id, () => changes++))
+                {
+                    // Its socket connects and sends the watch meanwhile (real time: the stand-in clock runs by frames).
+                    for (var until = DateTime.UtcNow.AddSeconds(0.5); DateTime.UtcNow < until;) await Awaitable.NextFrameAsync();
+                    await As(joiner).Join(id);
+                    for (var i = 0; i < 200 && changes == 0; i++) await Awaitable.NextFrameAsync();
+                }
+                return changes;
+            });
+
+            Assert.True(heard > 0);
+        }
+
+        [Fact]
+        public void A_league_shows_its_table_after_a_match()
+        {
+            var host = Guest();
+            var others = new[] { Guest(), Guest() };
+            var league = Frames(async () =>
+            {
+                var draft = new LeagueDraft { Name = "Family", Matches = 2 };
+                draft.R22.LeagueTables = 1;
+                var created = await As(host).CreateLeague(draft);
+                foreach (var p in others) await As(p).JoinLeague((await As(p).LeagueByCode(created.Value.League.Code)).Value.Id);
+                return await As(host).StartLeague(created.Value.League.Id);
+            }).Value;
+            var table = league.R22.StageTables(1).Single();
+
+            Result(table, 1, 0, 2, 3);
+            var board = Frames(() => As(host).League(league.League.Id)).Value.R22;
+
+            Assert.Equal(new[] { 3, 2, 1, 0 }, board.League.Rows.Select(r => r.Points));
+            Assert.True(board.League.Rows[0].Has(table.Players[1].UserId));
+            Assert.Equal(TableStatus.Pending, board.StageTables(2).Single().Status);
+        }
+    }
+}

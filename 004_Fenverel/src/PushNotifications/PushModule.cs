@@ -31,6 +31,9 @@ namespace Fenverel.PushNotifications
         /// </summary>
         public static Func<string, bool> OpenLink;
 
+        /// <summary>The device's push service where the host has one; the native bridge otherwise.</summary>
+        public static Func<IPushTokenSource> Factory;
+
         public static bool Started => _registrar != null;
 
         /// <summary>
@@ -63,7 +66,7 @@ namespace Fenverel.PushNotifications
 
             // Off Android and iPhone the platform string falls back to "ios"; the session check is
             // read live at each registrar step, so a sign-out elsewhere stops it.
-            _registrar = new PushRegistrar(gateway, _native,
+            _registrar = new PushRegistrar(gateway, Factory?.Invoke() ?? _native,
                 new OsPushPermission(), _scheduler, NativePush.Platform ?? "ios",
                 session: () => Session.SignedInRemote);
 

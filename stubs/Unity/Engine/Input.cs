@@ -18,6 +18,16 @@ namespace UnityEngine
     {
         float? lat, lon;
         float startedAt;
+
+        // The device's position may also be set before start: FENVEREL_LOCATION="latitude,longitude" (degrees).
+        public LocationService()
+        {
+            var set = System.Environment.GetEnvironmentVariable("FENVEREL_LOCATION")?.Split(',');
+            if (set != null && set.Length == 2
+                && float.TryParse(set[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var la)
+                && float.TryParse(set[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var lo))
+                SetPosition(la, lo);
+        }
         bool started;
 
         /// <summary>Gives the device a position fix (the player sets it; none by default).</summary>

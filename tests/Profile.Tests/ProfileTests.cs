@@ -1,0 +1,194 @@
+// The profile, settings and inbox jobs as a player reaches them: the GameServer in-process on a loopback port and the
+// player booted in-process (as stubs/Player runs it, with the host's stand-ins), driven by its own typed commands.
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using Fenverel.Core.Loc;
+using Fenverel.Core.Net;
+using Fenverel.GameServer;
+using Fenverel.Notifications;
+using Fenverel.Shell.Data;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using UnityEngine;
+using Xunit;
+using PlayerProgram = Fenverel.Player.Program;
+
+namespace Fenverel.Profile.Tests
+{
+    /// <summary>One server and one player for the class; the player lives on its own thread, as its main thread.</summary>
+    public sealed class AppFixture : IDisposable
+    {
+        public readonly WebApplication Server;
+        public readonly string Url;
+        readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
+
+        public AppFixture()
+        {
+            Server = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
+            Server.StartAsync().GetAwaiter().GetResult();
+            Url = Server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            // In-process the command line is the test host's, so the address goes by the app's KK_API.
+            Environment.SetEnvironmentVariable("KK_API", Url);
+            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-profile-tests-" + Guid.NewGuid().ToString("N"));
+            new Thread(() => { foreach (var a in _work.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
+            On(() => { _ = typeof(Host.DevicePush); PlayerProgram.Boot(); return 0; });
+
+            Until(Loc.Tr("onboarding.skip"));
+            Do("tap skip");
+            Until("#login-guest");
+            Do("tap login-guest");
+            Until(Loc.Tr("onboarding.profile.name_label"));
+            Do("type Nasser");
+            Do("tap " + Loc.Tr("onboarding.continue"));
+            Until(Loc.Tr("onboarding.permissions.title"));
+            Do("tap " + Loc.Tr("onboarding.continue"));
+            Until("#player-card");
+        }
+
+        /// <summary>Runs <paramref name="f"/> on the player's thread.</summary>
+        public T On<T>(Func<T> f)
+        {
+            T result = default;
+            Exception error = null;
+            using var done = new ManualResetEventSlim();
+            _work.Add(() => { try { result = f(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+            done.Wait();
+            if (error != null) throw new InvalidOperationException("on the player thread", error);
+            return result;
+        }
+
+        public string Do(string command) => On(() => PlayerProgram.Execute(command, out _));
+
+        public string Screen() => Do("screen");
+
+        /// <summary>Runs frames (with the real time the server needs) until the screen shows the text, then a second more.</summary>
+        public string Until(string text, bool shows = true)
+        {
+            var clock = Stopwatch.StartNew();
+            string screen;
+            while ((screen = Screen()).Contains(text) != shows && clock.Elapsed < TimeSpan.FromSeconds(30))
+                On(() => { PlayerProgram.Frame(); Thread.Sleep(2); return 0; });
+            Assert.True(screen.Contains(text) == shows, (shows ? "never showed " : "still shows ") + text + "\n" + screen);
+            On(() => { PlayerProgram.Run(1f); return 0; });
+            return screen;
+        }
+
+        /// <summary>Back to a fresh lobby, as after a language switch or sign-in.</summary>
+        public void Home()
+        {
+            On(() => { App.FenverelApp.Instance.Router.Reset(App.AppRoutes.Home()); return 0; });
+            Until("#player-card");
+        }
+
+        /// <summary>Profile → the link nudge (a guest's way in) → Settings.</summary>
+        public void Settings()
+        {
+            Home();
+            Do("tap " + On(() => ProfileStore.DisplayName));
+            Until("#link-nudge");
+            Do("tap link-nudge");
+            Until("#nav9");
+        }
+
+        public void Dispose()
+        {
+            System.Threading.Tasks.Task.Run(() => Server.StopAsync()).GetAwaiter().GetResult();
+        }
+    }
+
+    public sealed class ProfileTests : IClassFixture<AppFixture>
+    {
+        readonly AppFixture _app;
+
+        public ProfileTests(AppFixture app) { _app = app; }
+
+        User Me => _app.Server.Services.GetRequiredService<Users>().ById(_app.On(() => Session.UserId));
+
+        [Fact]
+        public void An_edited_name_comes_back_from_the_server_and_an_empty_one_is_refused()
+        {
+            _app.Home();
+            _app.Do("tap " + _app.On(() => ProfileStore.DisplayName));
+            _app.Until(Loc.Tr("profile.edit"));
+            _app.Do("tap " + Loc.Tr("profile.edit"));
+            _app.Until("#photo-strip");
+            var before = Me.Name;
+
+            _app.Do("type ");
+            _app.Do("tap " + Loc.Tr("onboarding.save"));
+            _app.On(() => { PlayerProgram.Run(1f); return 0; });
+            Assert.Contains("#photo-strip", _app.Screen());
+            Assert.Equal(before, Me.Name);
+
+            _app.Do("type Faisal");
+            _app.Do("tap " + Loc.Tr("onboarding.save"));
+            _app.Until("#photo-strip", shows: false);
+            Assert.Equal("Faisal", Me.Name);
+            Assert.Contains("Label \"Faisal\"", _app.Screen());
+        }
+
+        [Fact]
+        public void A_feedback_message_is_listed_in_my_messages_and_an_empty_one_is_refused()
+        {
+            _app.Settings();
+            _app.Do("tap nav8");
+            _app.Until(Loc.Tr("feedback.title"));
+            _app.Do("tap " + Loc.Tr("feedback.title"));
+            _app.Until(Loc.Tr("feedback.send"));
+            _app.Do("tap " + Loc.Tr("feedback.send"));
+            _app.Until(Loc.Tr("feedback.empty"));
+
+            _app.Do("type The cards look great");
+            _app.Do("tap " + Loc.Tr("feedback.send"));
+            _app.Until(Loc.Tr("feedback.send"), shows: false);
+            _app.Do("tap " + Loc.Tr("support.mine_title"));
+            _app.Until("The cards look great");
+        }
+
+        [Fact]
+        public void Reading_a_notification_lowers_the_bell_badge()
+        {
+            _app.Server.Services.GetRequiredService<GameServer.Notifications>()
+                .Add(Me.Id, "friendRequest", "notifications.friendRequest.title", null, new object[] { "Salem" }, "/friends");
+            _app.Home();
+            _app.Until("#unread");
+            _app.Do("tap unread");
+            _app.Until("Salem");
+            Assert.Equal(1, _app.On(() => NotificationsStore.Unread));
+
+            _app.Do("tap Salem");
+            _app.Home();
+            _app.Until("#unread", shows: false);
+            Assert.Equal(0, _app.On(() => NotificationsStore.Unread));
+        }
+
+        [Fact]
+        public void A_session_the_refresh_cannot_mend_asks_to_sign_in_again_and_leads_to_login()
+        {
+            // The server ends the session (as a sign-out elsewhere would); the app's next request gets 401.
+            using (var http = new HttpClient())
+            {
+                var logout = new HttpRequestMessage(HttpMethod.Post, _app.Url + "/auth/logout");
+                logout.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _app.On(() => Tokens.Access));
+                Assert.True(http.Send(logout).IsSuccessStatusCode);
+            }
+            _app.Home();
+            _app.Until(Loc.Tr("session.expired.title"));
+            Assert.False(_app.On(() => Tokens.SignedIn));
+
+            _app.Do("tap " + Loc.Tr("session.expired.sign_in"));
+            _app.Until("#login-guest");
+            // Back in as the same device's guest for the other tests.
+            _app.Do("tap login-guest");
+            _app.Until("#player-card");
+        }
+    }
+}

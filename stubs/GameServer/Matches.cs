@@ -109,7 +109,8 @@ namespace Fenverel.GameServer
             {
                 var refused = Own(me, id, out var m);
                 if (refused != null) return refused;
-                if (!(body["perSeatQaid"] is JsonArray qaid) || qaid.Count != m.Seats)
+                // The client sends one value a seat, keyed by the seat's number.
+                if (!(body["perSeatQaid"] is JsonObject qaid) || Enumerable.Range(0, m.Seats).Any(s => qaid[s.ToString()] == null))
                     return Http.Fail(400, "ROUND_INVALID", "perSeatQaid needs one value a seat");
                 int played;
                 lock (_gate)

@@ -105,7 +105,8 @@ namespace Fenverel.GameServer
 
             app.MapPost("/notifications/opened", (HttpContext ctx) => _auth.With(ctx, (me, body) =>
             {
-                var id = Http.Str(body, "notificationId");
+                // A push open names its send, which is the notification it carried.
+                var id = Http.Str(body, "notificationId") ?? Http.Str(body, "sendId");
                 lock (_gate)
                 {
                     var n = Of(me.Id).FirstOrDefault(x => x.Id == id);

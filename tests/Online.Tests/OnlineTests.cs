@@ -266,18 +266,16 @@ namespace Fenverel.Online.Tests
                 await Until(() => resumed != null, "the resume");
                 Assert.True(resumed);
 
-                if (state().Phase == TurnPhase.Draw)
+                // A plays the turn out (the dealer's owed throw keeps it): draw when due, then throw a card.
+                do
                 {
-                    Assert.Null(await Send(table, new DrawStock(0)));
-                    await Until(() => state().Phase == TurnPhase.Act, "the drawn card");
-                }
-                var discard = FenverelRules.Instance.LegalMoves(state()).OfType<DiscardCard>().First(m => m.Seat == 0);
-                var t0 = DateTime.UtcNow;
-                Assert.Null(await Send(table, discard));
-                var t1 = DateTime.UtcNow;
-                var k2 = await Send(table, new DrawStock(0));
-                var srv = _server.App.Services.GetRequiredService<Server.Rooms>().All[room.Id].Table;
-                Assert.True(k2 == "NOT_YOUR_TURN", $"DBG {k2} {(t1 - t0).TotalMilliseconds} {(DateTime.UtcNow - t1).TotalMilliseconds} {srv.F.Phase} {srv.F.CurrentSeat} {srv.F.MoveIndex} {string.Join(",", srv.Users)} {discard.GetType().Name} {state().Phase} {state().MoveIndex}");
+                    var before = table.Latest;
+                    var move = state().Phase == TurnPhase.Draw ? new DrawStock(0)
+                        : (FenverelMove)FenverelRules.Instance.LegalMoves(state()).OfType<DiscardCard>().First(m => m.Seat == 0);
+                    Assert.Null(await Send(table, move));
+                    await Until(() => table.Latest != before, "the view after the move");
+                } while (state().CurrentSeat == 0);
+                Assert.Equal("NOT_YOUR_TURN", await Send(table, new DrawStock(0)));
 
                 string lost = null;
                 table.Lost += key => lost = key;

@@ -266,7 +266,7 @@ namespace Fenverel.Store.Tests
             Assert.Equal("nakhla", worn);
         }
 
-        [Fact(Skip = "stubs/GameServer/Matches.cs takes perSeatQaid as an array; MatchReport sends an object keyed by seat (round 400)")]
+        [Fact]
         public void A_played_match_advances_the_rounds_task_whose_claim_pays_its_coins()
         {
             var table = new TableController(5, new GameSetup(BotLevel.Normal, 3).Config) { CuePlayer = _ => { }, Voice = null };

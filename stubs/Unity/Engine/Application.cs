@@ -46,7 +46,7 @@ namespace UnityEngine
         }
 
         public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) => AsyncOperation.Done();
-        public static bool HasUserAuthorization(UserAuthorization mode) => true;
+        public static bool HasUserAuthorization(UserAuthorization mode) => mode != UserAuthorization.Microphone || !StubLoop.MicrophoneRefused;
 
         internal static void RaiseQuitting() => quitting?.Invoke();
 

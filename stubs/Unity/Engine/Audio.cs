@@ -222,7 +222,7 @@ namespace UnityEngine
         }
     }
 
-    // The stand-in device has one microphone, and the user grants it (Application.HasUserAuthorization).
+    // The stand-in device has one microphone, and the user grants it unless StubLoop.MicrophoneRefused (Application.HasUserAuthorization).
     public static class Microphone
     {
         public static string[] devices { get; set; } = { "Stand-in microphone" };

@@ -33,6 +33,9 @@ namespace UnityEngine
         public static bool QuitRequested { get; internal set; }
         public static int ExitCode { get; internal set; }
 
+        /// <summary>The user refuses the microphone (Application.HasUserAuthorization); set by a test.</summary>
+        public static bool MicrophoneRefused { get; set; }
+
         /// <summary>Data folder holding persistentDataPath, temporaryCachePath and PlayerPrefs.</summary>
         public static string DataFolder { get; set; } = System.IO.Path.GetFullPath(Environment.GetEnvironmentVariable("FENVEREL_DATA") ?? System.IO.Path.Combine("out", "data"));
 

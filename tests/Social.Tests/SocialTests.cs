@@ -1,0 +1,369 @@
+// Drives SocialApi, HubApi and the live hub stores (FriendsLive, ChatLive, EmoteStore, table voice) as the program joins
+// them, against the GameServer stand-in on a free loopback port; two signed-in players take turns in one process.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using Fenverel.Core.Loc;
+using Fenverel.Core.Net;
+using Fenverel.Core.UI;
+using Fenverel.Core.Voice;
+using Fenverel.GameServer;
+using Fenverel.Rooms;
+using Fenverel.Shell.Data;
+using Fenverel.Social.Emotes;
+using Fenverel.Social.Hub;
+using Fenverel.Social.TableSocial;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace Fenverel.Social.Tests
+{
+    /// <summary>The server in-process and the client pointed at it (KK_API), with the voice engine registered as at start.</summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public readonly WebApplication App;
+
+        public ServerFixture()
+        {
+            App = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
+            App.StartAsync().GetAwaiter().GetResult();
+            var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-social-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("KK_API", url);
+            _ = typeof(LiveKitVoiceEngine);
+            StubLoop.RunStartupBeforeScene();
+        }
+
+        public void Dispose() => System.Threading.Tasks.Task.Run(() => App.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token)).GetAwaiter().GetResult();
+    }
+
+    public sealed class SocialTests : IClassFixture<ServerFixture>
+    {
+        sealed class Player
+        {
+            public string Id, Access, Refresh;
+        }
+
+        readonly ServerFixture _server;
+        static Stage _stage;
+
+        public SocialTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames and sockets until it ends.</summary>
+        static T Frames<T>(Func<Awaitable<T>> body)
+        {
+            T result = default;
+            Exception error = null;
+            var done = false;
+            var thread = new Thread(() =>
+            {
+                StubLoop.Install();
+                Start();
+                var until = DateTime.UtcNow.AddSeconds(20);
+                while (!done && DateTime.UtcNow < until)
+                {
+                    StubLoop.RunFrame();
+                    SocketIo.PumpAll();
+                    Thread.Sleep(2);
+                }
+                async void Start()
+                {
+                    try { result = await body(); }
+                    catch (Exception e) { error = e; }
+                    finally { done = true; }
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null) ExceptionDispatchInfo.Throw(error);
+            Assert.True(done, "no answer within 20 s");
+            return result;
+        }
+
+        /// <summary>Frames until <paramref name="seen"/> holds (at most 10 s).</summary>
+        static async Awaitable Until(Func<bool> seen)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!seen() && DateTime.UtcNow < end) await Awaitable.NextFrameAsync();
+        }
+
+        static Player Guest()
+        {
+            return Frames(async () =>
+            {
+                var r = await Api.Post("/auth/guest", new Dictionary<string, object> { ["deviceId"] = Guid.NewGuid().ToString("N") });
+                var p = new Player
+                {
+                    Id = ((Dictionary<string, object>)r.Map["user"])["id"] as string,
+                    Access = r.Map["accessToken"] as string, Refresh = r.Map["refreshToken"] as string,
+                };
+                As(p);
+                await Api.Patch("/users/me", new Dictionary<string, object> { ["name"] = "Guest " + p.Id.Substring(0, 4) });   // the onboarding's name step
+                return p;
+            });
+        }
+
+        /// <summary>Makes <paramref name="p"/> the signed-in player.</summary>
+        static void As(Player p)
+        {
+            Tokens.UseInMemory(p.Access, p.Refresh);
+            Session.UseInMemory(p.Id, AuthMethod.Guest, true);
+        }
+
+        /// <summary>Two players who are friends: one asked by public number, the other accepted.</summary>
+        static (Player a, Player b) Friends()
+        {
+            var (a, b) = (Guest(), Guest());
+            Frames(async () =>
+            {
+                As(b);
+                var number = (await HubApi.Summary()).Value.PublicId;
+                As(a);
+                await SocialApi.RequestByPublicId(number);
+                As(b);
+                return await SocialApi.Accept(a.Id);
+            });
+            return (a, b);
+        }
+
+        /// <summary>The app's /social link (FriendsLive, as AppWiring starts it) for <paramref name="p"/>, connected.</summary>
+        async Awaitable Live(Player p)
+        {
+            As(p);
+            if (_stage == null)
+            {
+                _stage = new Stage(new GameObject("ui").AddComponent<UIDocument>(), ScriptableObject.CreateInstance<PanelSettings>());
+                FriendsLive.Init(new Router(_stage), _stage);
+            }
+            FriendsLive.Paused(true);   // as the app does on pause and resume: the socket is redialled with this session
+            FriendsLive.Paused(false);
+            var io = _server.App.Services.GetRequiredService<SocketIoServer>();
+            await Until(() => io.Clients("/social", p.Id).Count > 0);
+        }
+
+        [Fact]
+        public void A_player_found_by_public_number_is_asked_and_accepts()
+        {
+            var (a, b) = (Guest(), Guest());
+            var (found, asked, incoming, accepted, friends) = Frames(async () =>
+            {
+                As(b);
+                var number = (await HubApi.Summary()).Value.PublicId;
+                As(a);
+                var found = await SocialApi.Search(number);
+                var asked = await SocialApi.RequestByPublicId("#" + number);
+                As(b);
+                var incoming = await SocialApi.Requests();
+                var accepted = await SocialApi.Accept(a.Id);
+                As(a);
+                return (found, asked, incoming, accepted, await SocialApi.Friends());
+            });
+
+            Assert.Equal(b.Id, found.Value.Single().UserId);
+            Assert.True(asked.Ok);
+            Assert.Equal(a.Id, incoming.Value.Single().UserId);
+            Assert.True(accepted.Ok);
+            Assert.Equal(b.Id, friends.Value.Single().UserId);
+        }
+
+        [Fact]
+        public void A_direct_message_arrives_live_and_is_marked_read()
+        {
+            var (a, b) = Friends();
+            var (arrived, read, thread) = Frames(async () =>
+            {
+                await Live(b);
+                DirectMessage arrived = null;
+                FriendsLive.MessageArrived += m => arrived = m;
+                As(a);
+                await HubApi.Send(b.Id, "salam");
+                await Until(() => arrived != null);
+                As(b);
+                var read = await HubApi.MarkRead(a.Id);
+                As(a);
+                return (arrived, read, await HubApi.Messages(b.Id));
+            });
+
+            Assert.Equal("salam", arrived.Text);
+            Assert.Equal(a.Id, arrived.SenderId);
+            Assert.Equal(1, read.Value);
+            Assert.NotNull(thread.Value.Single().ReadAt);
+        }
+
+        [Fact]
+        public void An_empty_message_is_refused()
+        {
+            var (a, b) = Friends();
+            var (sent, thread) = Frames(async () =>
+            {
+                As(a);
+                var sent = await HubApi.Send(b.Id, "   ");
+                return (sent, await HubApi.Messages(b.Id));
+            });
+
+            Assert.Equal(ApiFailure.Validation, sent.Failure);
+            Assert.Empty(thread.Value);
+        }
+
+        [Fact]
+        public void A_room_invite_arrives_and_its_code_opens_the_room()
+        {
+            var (a, b) = Friends();
+            string code = null;
+            SocialRoutes.JoinRoomByCode = c => code = c;
+            var (room, opened) = Frames(async () =>
+            {
+                await Live(b);
+                As(a);
+                var (room, _) = await RoomsService.Create(new RoomDraft { Name = "Diwaniya", Privacy = RoomPrivacy.Private, Fee = 0 });
+                await SocialApi.Invite(b.Id, room.Id);
+                var join = Loc.Tr("friends_hub.banner.join");
+                await Until(() => _stage.Toasts.Query<Label>().ToList().Any(l => l.text == join));
+                StubInput.Tap(_stage.Toasts.Query<Label>().ToList().Last(l => l.text == join));
+                await Until(() => code != null);
+                As(b);
+                return (room, code == null ? default : await RoomsService.ByCode(code));
+            });
+
+            Assert.Equal(room.Code, code);
+            Assert.Equal(room.Id, opened.room.Id);
+        }
+
+        [Fact]
+        public void A_blocked_player_can_no_longer_message()
+        {
+            var (a, b) = Friends();
+            var (blocked, sent) = Frames(async () =>
+            {
+                As(b);
+                var blocked = await SocialApi.Block(a.Id);
+                As(a);
+                return (blocked, await HubApi.Send(b.Id, "salam"));
+            });
+
+            Assert.True(blocked.Ok);
+            Assert.False(sent.Ok);
+        }
+
+        [Fact]
+        public void A_lobby_chat_line_arrives_at_another_player()
+        {
+            var (a, b) = (Guest(), Guest());
+            var heard = Frames(async () =>
+            {
+                As(b);
+                var live = new ChatLive();
+                ChatMessage heard = null;
+                live.Message += m => heard = m;
+                live.Start();
+                var io = _server.App.Services.GetRequiredService<SocketIoServer>();
+                await Until(() => io.Clients("/chat", b.Id).Count > 0);
+                As(a);
+                await SocialApi.ChatSend("masa al khair");
+                await Until(() => heard != null);
+                live.Dispose();
+                return heard;
+            });
+
+            Assert.Equal("masa al khair", heard?.Text);
+            Assert.Equal(a.Id, heard.UserId);
+        }
+
+        [Fact]
+        public void A_majlis_created_by_one_is_joined_by_another()
+        {
+            var (a, b) = (Guest(), Guest());
+            var (created, joined) = Frames(async () =>
+            {
+                As(a);
+                var created = await SocialApi.CreateMajlis("Diwan", 10);
+                As(b);
+                return (created, await SocialApi.JoinMajlis(created.Value.Room.Id));
+            });
+
+            Assert.True(created.Value.IAmOwner);
+            Assert.True(joined.Value.Joined);
+            Assert.False(joined.Value.IAmOwner);
+        }
+
+        [Fact]
+        public void An_emote_bought_with_coins_goes_into_the_loadout()
+        {
+            var a = Guest();
+            var (bought, saved, slots, coins) = Frames(async () =>
+            {
+                As(a);
+                await WalletStore.Refresh();
+                await EmoteStore.Refresh();
+                var before = WalletStore.Coins;
+                var bought = await EmoteStore.Buy("k_kafu");
+                var saved = await EmoteStore.SaveLoadout(EmoteStore.Slots.Take(5).Append("k_kafu").ToList(), true);
+                await EmoteStore.Refresh();
+                return (bought, saved, EmoteStore.Slots.ToList(), before - WalletStore.Coins);
+            });
+
+            Assert.Equal(EmoteBuy.Bought, bought);
+            Assert.True(saved);
+            Assert.Contains("k_kafu", slots);
+            Assert.Equal(EmoteDef.ById("k_kafu").PriceCoins, coins);
+        }
+
+        /// <summary>A room of <paramref name="p"/>'s and its table's voice joined through the registered engine.</summary>
+        static async Awaitable<TableSocialController> TableVoice(Player p)
+        {
+            As(p);
+            var (room, _) = await RoomsService.Create(new RoomDraft { Name = "Voice", Fee = 0 });
+            var engine = TableRoomVoice.EngineFor(true, room.Id);
+            var table = new TableSocialController(new List<SocialPerson>(), engine);
+            new TableRoomVoice(table, room.Id, false, false, false, null).Join(engine);
+            await Until(() => engine.Current.Connected);
+            return table;
+        }
+
+        [Fact]
+        public void Table_voice_joins_through_livekit_to_a_connected_link()
+        {
+            var (engine, link) = Frames(async () =>
+            {
+                var t = await TableVoice(Guest());
+                return (t.Engine, t.Voice.Link);
+            });
+
+            Assert.IsType<LiveKitVoiceEngine>(engine);
+            Assert.Equal(VoiceLink.Connected, link);
+        }
+
+        [Fact]
+        public void A_refused_microphone_shows_the_refusal()
+        {
+            var p = Guest();
+            StubLoop.MicrophoneRefused = true;
+            try
+            {
+                var shown = Frames(async () =>
+                {
+                    var t = await TableVoice(p);
+                    string shown = null;
+                    t.Notice = key => shown = key;
+                    t.ToggleMic();
+                    await Until(() => shown != null);
+                    return shown;
+                });
+
+                Assert.Equal("social.voice_mic_denied", shown);
+            }
+            finally { StubLoop.MicrophoneRefused = false; }
+        }
+    }
+}

@@ -33,7 +33,8 @@ namespace Fenverel.GameServer
         {
             var text = File.ReadAllText(Path.Combine(_options.ContentRoot, "manifest.json"));
             var manifest = JsonNode.Parse(text).AsObject();
-            var assets = new JsonArray();
+            // Rows manifest.json lists itself are served as written, ahead of the files' own.
+            var assets = manifest["assets"]?.DeepClone() as JsonArray ?? new JsonArray();
             var all = new StringBuilder(text);
             var names = Directory.Exists(Files) ? Directory.GetFiles(Files).OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>();
             foreach (var file in names)

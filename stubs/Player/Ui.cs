@@ -65,6 +65,11 @@ namespace Fenverel.Player
         public static string Tap(string what)
         {
             if (what.Length == 0) return null;
+            // Two numbers are a point of the screen, for what is drawn rather than laid out (the table's cards).
+            var xy = what.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (xy.Length == 2 && float.TryParse(xy[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x)
+                && float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var y))
+                return StubInput.TapAt(new Vector2(x, y)) ? "tapped at " + x + " " + y : null;
             var target = Visible().Select(v => v.element).LastOrDefault(e => Shows(e, what));
             if (target == null) return null;
             StubInput.Tap(target);

@@ -81,6 +81,14 @@ namespace Fenverel.Profile.Tests
             return screen;
         }
 
+        /// <summary>Runs frames until <paramref name="done"/> holds.</summary>
+        public void Until(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(30)) On(() => { PlayerProgram.Frame(); Thread.Sleep(2); return 0; });
+            Assert.True(done());
+        }
+
         /// <summary>Back to a fresh lobby, as after a language switch or sign-in.</summary>
         public void Home()
         {
@@ -133,6 +141,28 @@ namespace Fenverel.Profile.Tests
             _app.Until("#photo-strip", shows: false);
             Assert.Equal("Faisal", Me.Name);
             Assert.Contains("Label \"Faisal\"", _app.Screen());
+        }
+
+        [Fact]
+        public void A_subscribers_own_photo_goes_up_through_the_picker_and_becomes_the_avatar()
+        {
+            // The test's own call makes the subscription; the picker's dialog is the file KK_PICK_IMAGE names.
+            _app.Server.Services.GetRequiredService<Subscriptions>().Extend(Me.Id, "month", sandbox: true);
+            var photo = Path.Combine(StubLoop.DataFolder, "me.png");
+            File.WriteAllBytes(photo, new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+            Environment.SetEnvironmentVariable("KK_PICK_IMAGE", photo);
+            _app.Home();
+            _app.Do("tap " + _app.On(() => ProfileStore.DisplayName));
+            _app.Until(Loc.Tr("profile.edit"));
+            _app.Do("tap " + Loc.Tr("profile.edit"));
+            _app.Until("#photo-custom");
+            _app.Do("tap photo-custom");
+            _app.Until(Loc.Tr("profile_photo.gallery"));
+            _app.Do("tap " + Loc.Tr("profile_photo.gallery"));
+
+            _app.Until(() => Me.AvatarId.StartsWith("custom:", StringComparison.Ordinal));
+            using var http = new HttpClient();
+            Assert.Equal(8, http.GetByteArrayAsync(_app.Url + "/files/avatars/" + Me.AvatarId.Substring(7)).Result.Length);
         }
 
         [Fact]

@@ -35,6 +35,23 @@ namespace UnityEngine.UIElements
             var at = element.worldBound.center;
             var hit = Pick(panel.visualTree, at);
             if (hit == null || !element.Contains(hit) && !hit.Contains(element)) hit = element;
+            Touch(panel, hit, at);
+        }
+
+        // A finger put down and lifted at a point of the topmost panel, on whatever is drawn there.
+        public static bool TapAt(Vector2 at)
+        {
+            var root = Roots.FirstOrDefault();
+            if (root == null) return false;
+            UiLoop.UpdatePanel(root.panelImpl);
+            var hit = Pick(root, at);
+            if (hit == null) return false;
+            Touch(root.panelImpl, hit, at);
+            return true;
+        }
+
+        static void Touch(Panel panel, VisualElement hit, Vector2 at)
+        {
             Pointer(panel, hit, new PointerDownEvent { pointerId = TouchId, position = at });
             var focus = hit;
             while (focus != null && !focus.canGrabFocus) focus = focus.parent;

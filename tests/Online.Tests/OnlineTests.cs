@@ -290,6 +290,41 @@ namespace Fenverel.Online.Tests
         }
 
         [Fact]
+        public void A_whole_live_match_is_played_to_its_end_and_then_reads_as_ended()
+        {
+            Frames(async () =>
+            {
+                var me = await SignUp("whole");
+                Become(me);
+                var room = await NewRoom("fenverel", RoomPrivacy.Public);
+                var (matchId, failure) = await GameSocket.Start(room.Id, 1, BotLevel.Easy);
+                Assert.Null(failure);
+                var (table, error) = await OnlineMatchSession.Join(matchId, room.Id, null);
+                Assert.Null(error);
+
+                // The player's moves are the bot's choices on the player's own view.
+                var bot = new FenverelBot(BotLevel.Easy, 11);
+                FenverelState state() => table.Latest.State;
+                while (state().Phase != TurnPhase.MatchOver)
+                {
+                    var before = table.Latest;
+                    var s = state();
+                    var move = s.Phase == TurnPhase.RoundOver ? new NextRound(0)
+                        : s.CurrentSeat == 0 && s.Phase != TurnPhase.Kasho ? bot.Choose(s, null, forPerson: true) : null;
+                    if (move == null) { await Awaitable.NextFrameAsync(); continue; }
+                    Assert.Null(await Send(table, move));
+                    await Until(() => table.Latest != before, "the view after " + move.GetType().Name);
+                }
+                table.Close();
+
+                var (live, ended, ok) = await LiveMatch.Read();
+                Assert.True(ok);
+                Assert.Null(live);
+                Assert.Equal(matchId, ended.MatchId);
+            });
+        }
+
+        [Fact]
         public void A_live_bint_match_takes_the_players_moves_against_the_servers_bots()
         {
             Frames(async () =>

@@ -149,7 +149,7 @@ namespace Fenverel.Profile.Tests
             // The test's own call makes the subscription; the picker's dialog is the file KK_PICK_IMAGE names.
             _app.Server.Services.GetRequiredService<Subscriptions>().Extend(Me.Id, "month", sandbox: true);
             var photo = Path.Combine(StubLoop.DataFolder, "me.png");
-            File.WriteAllBytes(photo, new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+            File.WriteAllBytes(photo, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGM44KAAAALkASGBJcjIAAAAAElFTkSuQmCC"));
             Environment.SetEnvironmentVariable("KK_PICK_IMAGE", photo);
             _app.Home();
             _app.Do("tap " + _app.On(() => ProfileStore.DisplayName));
@@ -162,7 +162,8 @@ namespace Fenverel.Profile.Tests
 
             _app.Until(() => Me.AvatarId.StartsWith("custom:", StringComparison.Ordinal));
             using var http = new HttpClient();
-            Assert.Equal(8, http.GetByteArrayAsync(_app.Url + "/files/avatars/" + Me.AvatarId.Substring(7)).Result.Length);
+            var jpeg = http.GetByteArrayAsync(_app.Url + "/files/avatars/" + Me.AvatarId.Substring(7)).Result;
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg.Take(2));
         }
 
         [Fact]

@@ -54,6 +54,7 @@ namespace Fenverel.Social.Tests
 
         readonly ServerFixture _server;
         static Stage _stage;
+        static Router _router;
 
         public SocialTests(ServerFixture server)
         {
@@ -144,7 +145,8 @@ namespace Fenverel.Social.Tests
             if (_stage == null)
             {
                 _stage = new Stage(new GameObject("ui").AddComponent<UIDocument>(), ScriptableObject.CreateInstance<PanelSettings>());
-                FriendsLive.Init(new Router(_stage), _stage);
+                _router = new Router(_stage);
+                FriendsLive.Init(_router, _stage);
             }
             FriendsLive.Paused(true);   // as the app does on pause and resume: the socket is redialled with this session
             FriendsLive.Paused(false);
@@ -202,18 +204,25 @@ namespace Fenverel.Social.Tests
         }
 
         [Fact]
-        public void An_empty_message_is_refused()
+        public void A_blank_message_is_not_sent()
         {
             var (a, b) = Friends();
-            var (sent, thread) = Frames(async () =>
+            var (thread, draft) = Frames(async () =>
             {
-                As(a);
-                var sent = await HubApi.Send(b.Id, "   ");
-                return (sent, await HubApi.Messages(b.Id));
+                await Live(a);
+                var chat = new DirectChatScreen(b.Id, "B", null);
+                _router.Push(chat);
+                await Until(() => chat.Root.Query<TextField>().ToList().Any(f => f.panel != null));
+                await Awaitable.WaitForSecondsAsync(1f);
+                var field = chat.Root.Query<TextField>().First();
+                StubInput.TypeText(field, "   ");
+                StubInput.Key(KeyCode.Return);
+                await Awaitable.WaitForSecondsAsync(1f);
+                return (await HubApi.Messages(b.Id), field.value);
             });
 
-            Assert.Equal(ApiFailure.Validation, sent.Failure);
             Assert.Empty(thread.Value);
+            Assert.Equal("   ", draft);   // a sent line empties the field
         }
 
         [Fact]
@@ -355,7 +364,7 @@ namespace Fenverel.Social.Tests
                 {
                     var t = await TableVoice(p);
                     string shown = null;
-                    t.Notice = key => shown = key;
+                    t.MicDenied += key => shown = key;   // the table layer toasts it with a way to Settings
                     t.ToggleMic();
                     await Until(() => shown != null);
                     return shown;

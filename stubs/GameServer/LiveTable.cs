@@ -491,7 +491,7 @@ namespace Fenverel.GameServer
             _rooms = app.Services.GetRequiredService<Rooms>();
             _io = app.Services.GetRequiredService<SocketIoServer>();
             _options = app.Services.GetRequiredService<ServerOptions>();
-            _ticker = new Timer(_ => Tick(), null, 200, 200);
+            _ticker = new Timer(_ => Tick(), null, 200, Math.Min(200, BotMs));
 
             _io.On("/game", "joinMatch", (c, data) =>
             {

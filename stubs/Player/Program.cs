@@ -96,6 +96,8 @@ namespace Fenverel.Player
                     return Ui.Screen() + "--\n";
                 case "tap":
                     return (Ui.Tap(rest) ?? "tap: nothing visible shows \"" + rest + "\"") + "\n";
+                case "cards":
+                    return Ui.Cards() + "--\n";
                 case "type":
                     return (Ui.Type(rest) ?? "type: no visible text field") + "\n";
                 case "key":
@@ -108,7 +110,7 @@ namespace Fenverel.Player
                     Application.Quit();
                     return null;
                 default:
-                    return "commands: screen | tap TEXT | type TEXT | key escape | wait S | quit\n";
+                    return "commands: screen | cards | tap TEXT | type TEXT | key escape | wait S | quit\n";
             }
         }
     }

@@ -70,7 +70,11 @@ namespace Fenverel.Player
             if (xy.Length == 2 && float.TryParse(xy[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x)
                 && float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var y))
                 return StubInput.TapAt(new Vector2(x, y)) ? "tapped at " + x + " " + y : null;
-            var target = Visible().Select(v => v.element).LastOrDefault(e => Shows(e, what));
+            var shown = Visible().Select(v => v.element).ToList();
+            // A text that is the element's whole text or name wins over one that only contains it.
+            var target = shown.LastOrDefault(e => string.Equals(TextOf(e)?.Trim(), what, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(e.name, what, StringComparison.OrdinalIgnoreCase))
+                ?? shown.LastOrDefault(e => Shows(e, what));
             if (target == null) return null;
             StubInput.Tap(target);
             return "tapped " + Describe(target);
@@ -106,6 +110,21 @@ namespace Fenverel.Player
             Keyboard.current?.Press(k.key);
             StubInput.Key(k.code);
             return "pressed " + name.ToLowerInvariant();
+        }
+
+        /// <summary>The cards face up to the player, as the card art (which does not ship) would show them: the own hand
+        /// along the bottom and what lies face up on the table, each at its panel point.</summary>
+        public static string Cards()
+        {
+            var sb = new StringBuilder();
+            var shown = UnityEngine.Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.InstanceID)
+                .Select(r => r.transform.parent).Where(t => t != null && t.name.StartsWith("card-") && t.parent?.parent?.name == "Table")
+                .Select(t => (id: int.Parse(t.name.Substring(5)), x: t.localPosition.x, y: -t.localPosition.y))
+                .Where(c => !(c.x > 380f && c.x < 420f && c.y > 150f && c.y < 190f));   // the stock lies face down
+            foreach (var c in shown.OrderBy(c => c.y >= 250f).ThenBy(c => c.x))
+                sb.Append(Fenverel.Domain.Kc.RankLabel(c.id)).Append("♠♥♦♣"[(int)Fenverel.Domain.Kc.Suit(c.id)])
+                    .Append(' ').Append(c.x.ToString("0")).Append(' ').Append(c.y.ToString("0")).Append('\n');
+            return sb.ToString();
         }
 
         static string Describe(VisualElement e)

@@ -32,7 +32,7 @@ namespace Fenverel.Online.Tests
 
         public ServerFixture()
         {
-            App = Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => { o.BotMoveMs = 50; o.RoundContinueMs = 200; });
+            App = Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => { o.BotMoveMs = 20; o.RoundContinueMs = 200; });
             App.StartAsync().GetAwaiter().GetResult();
             var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
             StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-online-tests-" + Guid.NewGuid().ToString("N"));

@@ -70,6 +70,27 @@ namespace Fenverel.GameServer
             };
         }
 
+        /// <summary>Keeps a finished live-table match (LiveTables.End) under its id, so GET /matches/{id} settles its rewards;
+        /// a room match pays its podium as a reported one does.</summary>
+        public void Live(Table t, Room r)
+        {
+            var mode = r != null && r.Quick ? "quick" : "room";
+            var totals = t.Bint ? t.B.Totals.ToArray() : t.F.Totals.ToArray();
+            var ranking = t.Bint ? Domain.Bint.BintRules.Ranking(t.B) : null;
+            var teams = t.Pairs ? TeamLayout.Opposite(t.N) : TeamLayout.From(Enumerable.Range(0, t.N).ToArray());
+            var m = new Match
+            {
+                Id = t.Id, Mode = mode, RoomId = t.RoomId, Seats = t.N, Pairs = t.Pairs, Finished = true,
+                RoundsTarget = t.Bint ? t.B.Round : t.F.Config.Rounds, Users = t.Users.ToArray(), Totals = totals,
+                Places = Enumerable.Range(0, t.N).Select(s => t.Bint ? System.Array.IndexOf(ranking, s) : TeamScoring.PlaceOfSeat(teams, totals, s)).ToArray(),
+            };
+            for (int k = 0; k < (t.Bint ? t.B.Round : t.F.RoundEndings.Count); k++) m.Rounds.Add(new JsonObject { ["roundNumber"] = k + 1 });
+            lock (_gate) _byId[m.Id] = m;
+            for (int s = 0; s < t.N; s++)
+                if (m.Users[s] != null && mode == "room" && Domain.MatchSettlement.Reward(m.Places[s], Podium) is int coins && coins > 0)
+                    _wallet.Credit(m.Users[s], coins, 0);
+        }
+
         /// <summary>The caller's own match, or the refusal to answer with.</summary>
         IResult Own(User me, string id, out Match m)
         {

@@ -123,7 +123,7 @@ namespace Fenverel.Player
                 .Where(c => !(c.x > 380f && c.x < 420f && c.y > 150f && c.y < 190f));   // the stock lies face down
             foreach (var c in shown.OrderBy(c => c.y >= 250f).ThenBy(c => c.x))
                 sb.Append(Fenverel.Domain.Kc.RankLabel(c.id)).Append("♠♥♦♣"[(int)Fenverel.Domain.Kc.Suit(c.id)])
-                    .Append(' ').Append(c.x.ToString("0")).Append(' ').Append(c.y.ToString("0")).Append('\n');
+                    .Append(' ').Append(c.x.ToString("0")).Append(' ').Append(c.y.ToString("0")).Append(" #" + c.id).Append('\n');
             return sb.ToString();
         }
 

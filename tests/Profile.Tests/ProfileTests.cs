@@ -39,10 +39,10 @@ namespace Fenverel.Profile.Tests
             Environment.SetEnvironmentVariable("KK_API", Url);
             StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-profile-tests-" + Guid.NewGuid().ToString("N"));
             new Thread(() => { foreach (var a in _work.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
-            On(() => { _ = typeof(Host.DevicePush); PlayerProgram.Boot(); return 0; });
+            // The host's stand-ins register themselves at startup once their assembly is loaded.
+            _ = typeof(Host.DevicePush).Assembly;
+            On(() => { PlayerProgram.Boot(); return 0; });
 
-            System.Console.Error.WriteLine("DBG methods " + string.Join(",", typeof(Host.AttributionSdk).GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly).Select(m => m.Name + ":" + (m.GetCustomAttributes(false).Length))));
-            System.Console.Error.WriteLine("DBG factory " + On(() => Fenverel.Attribution.Attribution.Factory != null) + " " + On(() => Fenverel.Core.Platform.NativeConfig.Get("FenverelAppsFlyerDevKey", "kk_appsflyer_dev_key") ?? "null"));
             Until(Loc.Tr("onboarding.skip"));
             Do("tap skip");
             Until("#login-guest");

@@ -10,12 +10,15 @@ using Fenverel.Core.Loc;
 using Fenverel.Core.Net;
 using Fenverel.Core.UI;
 using Fenverel.Core.Voice;
+using Fenverel.Domain;
+using Fenverel.Online;
 using Fenverel.GameServer;
 using Fenverel.Rooms;
 using Fenverel.Shell.Data;
 using Fenverel.Social.Emotes;
 using Fenverel.Social.Hub;
 using Fenverel.Social.TableSocial;
+using Fenverel.Table;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -373,6 +376,97 @@ namespace Fenverel.Social.Tests
                 Assert.Equal("social.voice_mic_denied", shown);
             }
             finally { StubLoop.MicrophoneRefused = false; }
+        }
+
+        /// <summary>
+        /// A live table: <paramref name="a"/>'s room, <paramref name="b"/> sat in, bots in the other seats; opened at
+        /// <paramref name="b"/> (who holds the app's /game socket) with its social layer as TableScreen makes it.
+        /// </summary>
+        static async Awaitable<(string matchId, VisualElement root)> LiveTable(Player a, Player b)
+        {
+            As(a);
+            var (room, _) = await RoomsService.Create(new RoomDraft { Name = "Table", Fee = 0 });
+            As(b);
+            await RoomsService.Join(room, true);
+            As(a);
+            var (matchId, _) = await GameSocket.Start(room.Id, 1, BotLevel.Easy);
+            GameSocket.SignedOut();
+            As(b);
+            var (table, _) = await OnlineMatchSession.Join(matchId, room.Id, null);
+            var root = new VisualElement();
+            var c = new TableController(1, table.Latest.State.Config, initial: table.Latest.State, remote: table);
+            TableSocialLayer.Create(new TableSocialArgs { Controller = c, Root = root, Online = table });
+            return (matchId, root);
+        }
+
+        [Fact]
+        public void A_quick_phrase_and_a_reaction_at_a_live_table_show_at_the_other_seat()
+        {
+            var (a, b) = (Guest(), Guest());
+            var (phrase, reacted) = Frames(async () =>
+            {
+                var (matchId, root) = await LiveTable(a, b);
+                // A's own device: a /game socket of its own, saying what A's table layer says.
+                using var io = new SocketIo(ApiConfig.BaseUrl, GameSocket.Namespace,
+                    async () => new Dictionary<string, object> { ["token"] = a.Access, ["deviceId"] = "a-" + a.Id });
+                io.Connect();
+                await Until(() => io.Connected);
+                VisualElement Bubble() => root.Query<VisualElement>("bubble").ToList().LastOrDefault(e => e.parent != null);
+                await io.EmitAck("say", TableSay.Say(matchId, QuickMessage.All[0]));
+                await Until(() => Bubble()?.Q<Label>() != null);
+                var phrase = Bubble()?.Q<Label>()?.text;
+                await io.EmitAck("say", TableSay.Say(matchId, Reaction.Trophy));
+                await Until(() => Bubble() != null && Bubble().Q<Label>() == null);
+                return (phrase, Bubble()?.childCount == 1 && Bubble().Q<Label>() == null);   // the reaction's sticker
+            });
+
+            Assert.Equal(QuickMessage.All[0].Label, phrase);
+            Assert.True(reacted);
+        }
+
+        [Fact]
+        public void A_table_gift_charges_the_sender_and_flies_at_the_other_seat()
+        {
+            var (a, b) = (Guest(), Guest());
+            var (sent, spent, flying) = Frames(async () =>
+            {
+                var (matchId, root) = await LiveTable(a, b);
+                As(a);
+                await WalletStore.Refresh();
+                var before = WalletStore.Gems;
+                var sent = await SocialApi.SendGift("rose", 5, new List<string> { b.Id }, null, matchId, SocialApi.NewIdempotencyKey());
+                await Until(() => root.Query<VisualElement>("gift-fly").ToList().Count > 0);
+                var flying = root.Query<VisualElement>("gift-fly").ToList().Count;
+                await WalletStore.Refresh();
+                return (sent, before - WalletStore.Gems, flying);
+            });
+
+            Assert.True(sent.Ok);
+            Assert.Equal(5, spent);
+            Assert.Equal(1, flying);
+        }
+
+        [Fact]
+        public void A_grand_gift_shows_the_banner_to_another_player()
+        {
+            var (a, b) = (Guest(), Guest());
+            _server.App.Services.GetRequiredService<Wallet>().Credit(a.Id, 0, 1000);   // gems bought in the store
+            var line = Frames(async () =>
+            {
+                await Live(b);
+                GlobalGifts.Init(_router, _stage);
+                var io = _server.App.Services.GetRequiredService<SocketIoServer>();
+                await Until(() => io.Clients("/majlis", b.Id).Count > 0);
+                As(a);
+                var dbg = await SocialApi.SendGift("falcon", 1, new List<string> { b.Id }, null, null, SocialApi.NewIdempotencyKey());
+                await Awaitable.WaitForSecondsAsync(1f);
+                File.WriteAllText("/tmp/h28/dbg.txt", dbg.Ok + " " + dbg.Failure + " toasts:" + string.Join("|", _stage.Toasts.Query<VisualElement>().ToList().Select(e => e.name + ":" + (e as Label)?.text)));
+                Label Line() => _stage.Toasts.Q("global-gifts")?.Query<Label>().ToList().FirstOrDefault(l => l.text.Contains("Guest " + a.Id.Substring(0, 4)));
+                await Until(() => Line() != null);
+                return Line()?.text;
+            });
+
+            Assert.Contains("Guest " + b.Id.Substring(0, 4), line);
         }
     }
 }

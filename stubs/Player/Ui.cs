@@ -113,17 +113,17 @@ namespace Fenverel.Player
         }
 
         /// <summary>The cards face up to the player, as the card art (which does not ship) would show them: the own hand
-        /// along the bottom and what lies face up on the table, each at its panel point.</summary>
+        /// along the bottom and the discard pile, each at its panel point.</summary>
         public static string Cards()
         {
             var sb = new StringBuilder();
             var shown = UnityEngine.Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.InstanceID)
-                .Select(r => r.transform.parent).Where(t => t != null && t.name.StartsWith("card-") && t.parent?.parent?.name == "Table")
+                .Where(r => r.gameObject.name == "body").Select(r => r.transform.parent).Where(t => t != null && t.name.StartsWith("card-") && t.parent?.parent?.name == "Table")
                 .Select(t => (id: int.Parse(t.name.Substring(5)), x: t.localPosition.x, y: -t.localPosition.y))
-                .Where(c => !(c.x > 380f && c.x < 420f && c.y > 150f && c.y < 190f));   // the stock lies face down
+                .Where(c => c.y >= 250f || c.x > 440f && c.x < 500f && c.y > 130f && c.y < 200f);   // the own hand and the discard pile
             foreach (var c in shown.OrderBy(c => c.y >= 250f).ThenBy(c => c.x))
                 sb.Append(Fenverel.Domain.Kc.RankLabel(c.id)).Append("♠♥♦♣"[(int)Fenverel.Domain.Kc.Suit(c.id)])
-                    .Append(' ').Append(c.x.ToString("0")).Append(' ').Append(c.y.ToString("0")).Append(" #" + c.id).Append('\n');
+                    .Append(' ').Append(c.x.ToString("0")).Append(' ').Append(c.y.ToString("0")).Append('\n');
             return sb.ToString();
         }
 

@@ -158,7 +158,8 @@ public class CatalogueTests
                     j++;
                 }
                 j = Math.Min(j + 1, s.Length);
-                if (quote == '"') strings.Add((i, j));
+                // An interpolated string's holes are code, so keys called there count.
+                if (quote == '"' && (i == 0 || s[i - 1] != '$')) strings.Add((i, j));
                 sb.Append(s, i, j - i); i = j;
             }
             else sb.Append(s[i++]);

@@ -451,22 +451,21 @@ namespace Fenverel.Social.Tests
         {
             var (a, b) = (Guest(), Guest());
             _server.App.Services.GetRequiredService<Wallet>().Credit(a.Id, 0, 1000);   // gems bought in the store
-            var line = Frames(async () =>
+            var banner = Frames(async () =>
             {
                 await Live(b);
                 GlobalGifts.Init(_router, _stage);
                 var io = _server.App.Services.GetRequiredService<SocketIoServer>();
                 await Until(() => io.Clients("/majlis", b.Id).Count > 0);
                 As(a);
-                var dbg = await SocialApi.SendGift("falcon", 1, new List<string> { b.Id }, null, null, SocialApi.NewIdempotencyKey());
-                await Awaitable.WaitForSecondsAsync(1f);
-                File.WriteAllText("/tmp/h28/dbg.txt", dbg.Ok + " " + dbg.Failure + " toasts:" + string.Join("|", _stage.Toasts.Query<VisualElement>().ToList().Select(e => e.name + ":" + (e as Label)?.text)));
-                Label Line() => _stage.Toasts.Q("global-gifts")?.Query<Label>().ToList().FirstOrDefault(l => l.text.Contains("Guest " + a.Id.Substring(0, 4)));
-                await Until(() => Line() != null);
-                return Line()?.text;
+                await SocialApi.SendGift("falcon", 1, new List<string> { b.Id }, null, null, SocialApi.NewIdempotencyKey());
+                List<string> Banner() => _stage.Toasts.Q("global-gifts")?.Query<Label>().ToList().Select(l => l.text).ToList();
+                await Until(() => Banner()?.Count > 0);
+                return Banner();
             });
 
-            Assert.Contains("Guest " + b.Id.Substring(0, 4), line);
+            Assert.Contains("×1", banner);
+            Assert.Contains(Loc.Tr("majlis2.banner.line", "Guest " + a.Id.Substring(0, 4), GiftCatalog.Current.Resolve("falcon", null).Name, "Guest " + b.Id.Substring(0, 4)), banner);
         }
     }
 }

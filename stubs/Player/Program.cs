@@ -12,8 +12,8 @@ namespace Fenverel.Player
     {
         const double FrameSeconds = 1.0 / 60.0;
         static bool started, focused;
-        // The voice engine (001) and the store (003) register themselves at startup; naming their types loads them.
-        static readonly Type[] parts = { typeof(Fenverel.Core.Voice.LiveKitVoiceEngine), typeof(Fenverel.Store.UnityIapStore) };
+        // The voice engine (001), the store (003) and the host services register themselves at startup; naming their types loads them.
+        static readonly Type[] parts = { typeof(Fenverel.Core.Voice.LiveKitVoiceEngine), typeof(Fenverel.Store.UnityIapStore), typeof(Fenverel.Host.DevicePush) };
 
         public static int Main(string[] args)
         {

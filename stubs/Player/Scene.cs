@@ -32,7 +32,11 @@ namespace Fenverel.Player
             "logo logo_glint login_bg intro_a intro_b intro_c home_bint home_fenverel brand_apple_white brand_google " +
             "icon_mail icon_mic icon_phone icon_sparkle bell gift gem gold lock check_white close crown info palette shield store trophy " +
             "prayer_mosque daily_gems hm_book hm_bubble hm_chevron hm_home hm_mic hm_people hm_person hm_plus hm_smile " +
-            "social_facebook social_x p_free_01 p_free_02 p_free_03 p_free_04 p_free_05 p_free_06 p_free_07 p_free_08 p_free_09";
+            "social_facebook social_x p_free_01 p_free_02 p_free_03 p_free_04 p_free_05 p_free_06 p_free_07 p_free_08 p_free_09 " +
+            "back back_pattern calendar cards chat check check_large clock copy envelope eye fire forward fr_glowstar gfx_heart " +
+            "gfx_rays gfx_ring gfx_spark hand heart link logout majlis majlis_streak medal menu mic mic_off package people play " +
+            "plus plus_dim search settings setup_chip setup_felt sort sparkle star supporter trash user vip_crown vip_laurel " +
+            "vip_rays vip_waves vip_word volume wifi_off";
 
         /// <summary>Builds the scene: one GameObject with the world camera, the UI document and the app, whose
         /// serialized fields are filled before its Awake runs, as the serializer does on load.</summary>

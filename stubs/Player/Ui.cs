@@ -42,7 +42,14 @@ namespace Fenverel.Player
             _ => null,
         };
 
-        /// <summary>One line an element: type, name and text, indented by depth.</summary>
+        // The picture an element shows, by its asset name, as a player sees an icon.
+        static string ImageOf(VisualElement e)
+        {
+            var b = e.resolvedStyle.backgroundImage;
+            return b.texture?.name ?? b.sprite?.texture?.name;
+        }
+
+        /// <summary>One line an element: type, name, text and picture, indented by depth.</summary>
         public static string Screen()
         {
             var sb = new StringBuilder();
@@ -52,6 +59,8 @@ namespace Fenverel.Player
                 if (!string.IsNullOrEmpty(e.name)) sb.Append(" #").Append(e.name);
                 var text = TextOf(e);
                 if (!string.IsNullOrEmpty(text)) sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
+                var image = ImageOf(e);
+                if (!string.IsNullOrEmpty(image)) sb.Append(" [").Append(image).Append(']');
                 sb.Append('\n');
             }
             return sb.ToString();
@@ -59,7 +68,8 @@ namespace Fenverel.Player
 
         static bool Shows(VisualElement e, string what) =>
             (TextOf(e)?.IndexOf(what, StringComparison.OrdinalIgnoreCase) ?? -1) >= 0
-            || e.name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0;
+            || e.name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0
+            || string.Equals(ImageOf(e), what, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Clicks the topmost visible element whose text or name contains the given text.</summary>
         public static string Tap(string what)

@@ -467,5 +467,27 @@ namespace Fenverel.Social.Tests
             Assert.Contains("×1", banner);
             Assert.Contains(Loc.Tr("majlis2.banner.line", "Guest " + a.Id.Substring(0, 4), GiftCatalog.Current.Resolve("falcon", null).Name, "Guest " + b.Id.Substring(0, 4)), banner);
         }
+
+        [Fact]
+        public void The_emote_editor_saves_a_slot_taken_out()
+        {
+            var a = Guest();
+            var (removed, saved) = Frames(async () =>
+            {
+                await Live(a);
+                await EmoteStore.Refresh();
+                var removed = EmoteStore.Slots[0];   // the editor opens on the first slot
+                var screen = new EmotesScreen();
+                _router.Push(screen);
+                await Until(() => screen.Root.Q("emote-action")?.panel != null);
+                StubInput.Tap(screen.Root.Q("emote-action"));
+                StubInput.Tap(screen.Root.Q("emotes-save"));
+                await Until(() => screen.Root.Query<Label>().ToList().Any(l => l.text == Loc.Tr("emotes.saved")));
+                await EmoteStore.Refresh();
+                return (removed, EmoteStore.Slots.ToList());
+            });
+
+            Assert.DoesNotContain(removed, saved);
+        }
     }
 }

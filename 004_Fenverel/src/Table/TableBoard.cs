@@ -644,7 +644,6 @@ namespace Fenverel.Table
         public void PointerDown(Vector2 p)
         {
             _press = Hit(p.x, p.y);
-            UnityEngine.Debug.Log("H26DBG down " + p + " hit=" + (_press == null ? "none" : _press.Id + " " + _press.Zone + " at " + _press.X + "," + _press.Y) + " frozen=" + _c.Frozen + " phase=" + _c.Game.Phase + " seat=" + _c.Game.CurrentSeat);
             // A spectator can press only meld cards; any other hit is dropped.
             if (_c.Spectator && _press != null && _press.Zone != CardZone.Meld) _press = null;
             _pressAt = p;

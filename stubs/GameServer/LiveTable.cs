@@ -52,7 +52,7 @@ namespace Fenverel.GameServer
 
     public sealed class LiveTables : IArea
     {
-        const int RoundOverMaxMs = 20000, KashoBotsMs = 1500, KashoMs = 10000;
+        const int RoundOverMaxMs = 20000, KashoBotsMs = 1500;
 
         readonly Dictionary<string, Table> _byId = new Dictionary<string, Table>();
         /// <summary>Per user: the last match they sat at that has ended.</summary>
@@ -66,6 +66,7 @@ namespace Fenverel.GameServer
         ServerOptions _options;
         int BotMs => _options.BotMoveMs;
         int RoundOverMinMs => _options.RoundContinueMs;
+        int KashoMs => _options.KashoWindowMs;
 
         public LiveTables(Auth auth, Users users, Wallet wallet)
         {

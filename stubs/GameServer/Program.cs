@@ -32,6 +32,8 @@ namespace Fenverel.GameServer
         public int BotMoveMs = 900;
         /// <summary>How long a finished round shows before the next one, once every person at the table continued, in ms.</summary>
         public int RoundContinueMs = 3000;
+        /// <summary>How long a kasho window stays open while a person sits at the table, in ms.</summary>
+        public int KashoWindowMs = 10000;
         /// <summary>The server's clock; a test may move it.</summary>
         public Func<DateTime> UtcNow = () => DateTime.UtcNow;
     }

@@ -32,7 +32,7 @@ namespace Fenverel.Online.Tests
 
         public ServerFixture()
         {
-            App = Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => { o.BotMoveMs = 20; o.RoundContinueMs = 200; });
+            App = Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => { o.BotMoveMs = 20; o.RoundContinueMs = 200; o.KashoWindowMs = 300; });
             App.StartAsync().GetAwaiter().GetResult();
             var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
             StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-online-tests-" + Guid.NewGuid().ToString("N"));
@@ -221,29 +221,18 @@ namespace Fenverel.Online.Tests
             Frames(async () =>
             {
                 var a = await SignUp("quick-a");
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L223\n");
                 var b = await SignUp("quick-b");
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L224\n");
                 Become(a);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L225\n");
                 var (room, error) = await RoomsService.Quick("fenverel", TableMode.Solo, 4, rounds: 1, level: 0);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L226\n");
                 Assert.Null(error);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L227\n");
                 As(b);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L228\n");
                 var (same, _) = await RoomsService.Quick("fenverel", TableMode.Solo, 4, rounds: 1, level: 0);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L229\n");
                 Assert.Equal(room.Id, same.Id);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L230\n");
 
                 As(a);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L232\n");
                 string matchId = null;
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L233\n");
                 void started(string r, string e, string m) { if (r == room.Id && e == "matchStarted") matchId = m; }
                 GameSocket.RoomEvent += started;
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L235\n");
                 try
                 {
                     Assert.True((await GameSocket.WatchRoomAck(room.Id)).ok);
@@ -256,43 +245,26 @@ namespace Fenverel.Online.Tests
 
                 // B gives the seat up: the server plays it, and B has no live match to return to.
                 Assert.True(await LiveMatch.Leave(matchId));
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L247\n");
                 var left = await LiveMatch.Read();
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L248\n");
                 Assert.True(left.Ok);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L249\n");
                 Assert.Null(left.Live);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L250\n");
 
                 As(a);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L252\n");
                 Assert.Equal(matchId, (await LiveMatch.Read()).Live.MatchId);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L253\n");
                 var (table, joinError) = await OnlineMatchSession.Join(matchId, room.Id, null);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L254\n");
                 Assert.Null(joinError);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L255\n");
                 FenverelState state() => table.Latest.State;
                 await Until(() => state().CurrentSeat == 0 && (state().Phase == TurnPhase.Draw || state().Phase == TurnPhase.Act), "A's turn");
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L257\n");
 
                 // While the table waits on A: a resync and a resume each bring the current view.
                 int applied = 0;
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L260\n");
                 table.ViewApplied += _ => applied++;
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L261\n");
                 GameSocket.Resync();
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L262\n");
                 await Until(() => applied > 0, "the resynced view");
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L263\n");
                 bool? resumed = null;
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L264\n");
                 table.ResumeControl(ok => resumed = ok);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L265\n");
                 await Until(() => resumed != null, "the resume");
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L266\n");
                 Assert.True(resumed);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L267\n");
 
                 // A plays the turn out (the dealer's owed throw keeps it): draw when due, then throw a card.
                 do
@@ -303,28 +275,17 @@ namespace Fenverel.Online.Tests
                     Assert.Null(await Send(table, move));
                     await Until(() => table.Latest != before, "the view after the move");
                 } while (state().CurrentSeat == 0);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L277\n");
                 Assert.Equal("NOT_YOUR_TURN", await Send(table, new DrawStock(0)));
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L278\n");
 
                 string lost = null;
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L280\n");
                 table.Lost += key => lost = key;
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L281\n");
                 using var phone = new Phone(a);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L282\n");
                 await Until(() => phone.Io.Connected, "the second device connects");
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L283\n");
                 var taken = await phone.Io.EmitAck("joinMatch", new Dictionary<string, object> { ["matchId"] = matchId });
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L284\n");
                 Assert.Equal(true, ((Dictionary<string, object>)taken)["success"]);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L285\n");
                 await Until(() => lost != null, "the first device loses the match");
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L286\n");
                 Assert.Equal("MATCH_OPENED_ELSEWHERE", lost);
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L287\n");
                 table.Close();
-                System.IO.File.AppendAllText("/tmp/h22.log", DateTime.UtcNow.ToString("ss.fff") + " L288\n");
             });
         }
 

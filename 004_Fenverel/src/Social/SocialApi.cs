@@ -190,6 +190,8 @@ namespace Fenverel.Social
             var r = await Api.Post("/gifts/send", body);
             if (!r.Ok) return Res<GiftSendResult>.From(r);
             var sent = MajlisJson.Sent(r.Map);
+            // The purse after the gift, as the emote and frame purchases take it.
+            WalletStore.Absorb(JsonRead.Long(r.Map, "coins", WalletStore.Coins), JsonRead.Long(r.Map, "gems", WalletStore.Gems));
             sent.VipRequired = JsonRead.Bool(r.Map, "vipRequired");
             return new Res<GiftSendResult>(sent);
         }

@@ -485,7 +485,7 @@ namespace Fenverel.Store
             float textW = _inner - 2 * 10 - 26 - Gap - 104;
             copy.style.width = textW;
             copy.Add(StoreUi.Paragraph(VipText.T("subscriptions.reward.title"
-                    , Fenverel.Core.Loc.Loc.Number(_reward.Coins), SubscriptionFormat.Days(_reward.PeriodDays)),
+                    , Fenverel.Core.Loc.Loc.Number(_reward.Coins), Fenverel.Core.Loc.Loc.Number(_reward.PeriodDays)),
                 12f, textW, KkFont.BodySemiBold, VipLook.FoilMid));
             // Not a subscriber gives the locked text, claimable gives ready, and a known next time
             // gives the next date. Otherwise the string is empty and no line is added.

@@ -15,6 +15,7 @@ using Fenverel.Domain.Pairs;
 using Fenverel.Online;
 using Fenverel.Rooms;
 using Fenverel.Shell.Data;
+using Fenverel.Social.RoomChat;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -40,7 +41,12 @@ namespace Fenverel.Online.Tests
             StubLoop.RunStartupBeforeScene();
         }
 
-        public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
+        public void Dispose()
+        {
+            // The client's socket goes first, or the server's stop waits out its open connection.
+            GameSocket.SignedOut();
+            App.StopAsync().GetAwaiter().GetResult();
+        }
     }
 
     public sealed class OnlineTests : IClassFixture<ServerFixture>
@@ -216,6 +222,52 @@ namespace Fenverel.Online.Tests
         }
 
         [Fact]
+        public void In_the_waiting_room_a_guests_chat_line_reaches_the_host_who_then_kicks_the_guest()
+        {
+            Frames(async () =>
+            {
+                var host = await SignUp("chat-host");
+                var guest = await SignUp("chat-guest");
+                Become(host);
+                var room = await NewRoom("fenverel", RoomPrivacy.Public);
+                Assert.True((await GameSocket.WatchRoomAck(room.Id)).ok);
+                As(guest);
+                var row = (await RoomsService.All()).rooms.Single(r => r.Id == room.Id);
+                Assert.Equal(JoinCheck.Ok, (await RoomsService.Join(row)).Check);
+                using var guestPhone = new Phone(guest, "kicked");
+                await Until(() => guestPhone.Io.Connected, "the guest's socket");
+
+                As(host);
+                var owner = new object();
+                RoomChatStore.Follow(room.Id, owner);
+                string kicked = null;
+                void memberKicked(string r, string u) { if (r == room.Id) kicked = u; }
+                GameSocket.MemberKickedReceived += memberKicked;
+                try
+                {
+                    // The guest's line is written on its own device; the host's store gets it from the push.
+                    As(guest);
+                    Assert.True((await Api.Post("/rooms/" + room.Id + "/chat", new Dictionary<string, object> { ["text"] = "salam" })).Ok);
+                    As(host);
+                    await Until(() => RoomChatStore.Get(room.Id).Lines.Any(l => l.UserId == guest.Id && l.Text == "salam"), "the line at the host");
+
+                    RoomRightsSync.WaitingOpened(await RoomsService.Detail(room));
+                    Assert.Null(await RoomRights.Kick(guest.Id));
+                    await Until(() => kicked == guest.Id && guestPhone.Has("kicked", "reason", "adminKicked"), "both hear the kick");
+                    Assert.Null(RoomRights.Find(guest.Id));
+                    As(guest);
+                    Assert.Equal(JoinCheck.Kicked, (await RoomsService.Join(row)).Check);
+                }
+                finally
+                {
+                    GameSocket.MemberKickedReceived -= memberKicked;
+                    RoomChatStore.Unfollow(room.Id, owner);
+                    RoomRightsSync.WaitingClosed(room.Id);
+                }
+            });
+        }
+
+        [Fact]
         public void Quick_play_meets_two_players_and_the_live_table_acks_refuses_resyncs_and_loses_to_another_device()
         {
             Frames(async () =>
@@ -266,6 +318,9 @@ namespace Fenverel.Online.Tests
                 await Until(() => resumed != null, "the resume");
                 Assert.True(resumed);
 
+                // The bots hold their turns long enough for the out-of-turn move to land while they do.
+                var options = _server.App.Services.GetRequiredService<Server.ServerOptions>();
+                options.BotMoveMs = 1500;
                 // A plays the turn out (the dealer's owed throw keeps it): draw when due, then throw a card.
                 do
                 {
@@ -276,6 +331,7 @@ namespace Fenverel.Online.Tests
                     await Until(() => table.Latest != before, "the view after the move");
                 } while (state().CurrentSeat == 0);
                 Assert.Equal("NOT_YOUR_TURN", await Send(table, new DrawStock(0)));
+                options.BotMoveMs = 20;
 
                 string lost = null;
                 table.Lost += key => lost = key;

@@ -204,6 +204,19 @@ namespace Fenverel.Profile.Tests
         }
 
         [Fact]
+        public void A_fenverel_link_handed_over_by_a_second_launch_opens_its_screen()
+        {
+            _app.Home();
+            // The launch the registered fenverel:// handler makes: it leaves the link for the running app and exits.
+            var launch = new ProcessStartInfo("dotnet") { UseShellExecute = false };
+            foreach (var arg in new[] { typeof(PlayerProgram).Assembly.Location, "-kk-link", "fenverel://notifications" })
+                launch.ArgumentList.Add(arg);
+            launch.Environment["FENVEREL_DATA"] = StubLoop.DataFolder;
+            using (var handOff = Process.Start(launch)) Assert.True(handOff.WaitForExit(60000));
+            _app.Until(Loc.Tr("notifications.read_all"));
+        }
+
+        [Fact]
         public void A_session_the_refresh_cannot_mend_asks_to_sign_in_again_and_leads_to_login()
         {
             // The server ends the session (as a sign-out elsewhere would); the app's next request gets 401.

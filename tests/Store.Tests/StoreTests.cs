@@ -291,6 +291,77 @@ namespace Fenverel.Store.Tests
         }
 
         [Fact]
+        public void A_card_back_is_bought_with_coins_and_equipped()
+        {
+            var (outcome, worn, coins) = Frames(async () =>
+            {
+                await NewPlayer();
+                await ThemesStore.Refresh();
+                var outcome = await ThemesStore.PurchaseCardBack("rimal");
+                await WalletStore.Refresh();
+                return (outcome, ThemesStore.Progress.EquippedCardBack, WalletStore.Coins);
+            });
+            Assert.Equal(ThemePurchase.Purchased, outcome);
+            Assert.Equal("rimal", worn);
+            Assert.Equal(Wallet.StartCoins - 4000, coins);
+        }
+
+        [Fact]
+        public void The_wallet_history_shows_a_purchase_first()
+        {
+            var first = Frames(async () =>
+            {
+                await NewPlayer();
+                await ThemesStore.Refresh();
+                await ThemesStore.Purchase("bint_najdi");
+                await WalletLedger.Refresh();
+                return WalletLedger.Rows[0];
+            });
+            Assert.Equal(Currency.Gems, first.Currency);
+            Assert.Equal(-160, first.Amount);
+        }
+
+        [Fact]
+        public void The_invite_screen_reads_the_players_code_and_ladder()
+        {
+            var invite = Frames(async () => { await NewPlayer(); return await StoreService.Invite(); });
+            Assert.False(string.IsNullOrEmpty(invite.Code));
+            Assert.EndsWith(invite.Code, invite.Link);
+            Assert.Equal(Catalog.InviteTarget, invite.Target);
+        }
+
+        [Fact]
+        public void The_honor_board_ranks_the_players_prestige()
+        {
+            var board = Frames(async () =>
+            {
+                var id = await NewPlayer();
+                var u = _server.App.Services.GetRequiredService<Users>().ById(id);
+                u.Name = "Tester"; u.MatchesWon = 40;
+                return await ProgressApi.Honor(HonorCategory.Prestige);
+            });
+            Assert.Equal(4000, board.Me.Score);
+            Assert.Contains(board.Entries, e => e.Me && e.Score == 4000);
+        }
+
+        [Fact]
+        public void The_level_and_the_leaderboard_show_the_xp_the_server_holds()
+        {
+            var (level, board) = Frames(async () =>
+            {
+                var id = await NewPlayer();
+                var u = _server.App.Services.GetRequiredService<Users>().ById(id);
+                u.Name = "Tester"; u.RoundsPlayed = 60; u.MatchesPlayed = 12; u.MatchesWon = 5;
+                await ProfileStore.RefreshFromServer();
+                return (ProfileStore.Level, await ProgressApi.Leaderboard());
+            });
+            // 60 rounds · 20 + 12 matches · 100 + 5 wins · 150.
+            Assert.Equal(3150, level.TotalXp);
+            Assert.Equal(3150, board.Me.Score);
+            Assert.True(board.Me.Me);
+        }
+
+        [Fact]
         public void A_lapsed_membership_leaves_one_lobby_message_shown_once()
         {
             var (first, second) = Frames(async () =>

@@ -4,6 +4,7 @@
  * straight through. Only the newest held link is kept.
  */
 using System;
+using Fenverel.Core.Platform;
 using UnityEngine;
 
 namespace Fenverel.Core.Links
@@ -24,14 +25,21 @@ namespace Fenverel.Core.Links
         /// <summary>Starts listening; a link the app was launched with is held like any other.</summary>
         public static void Start(Func<string, bool> open)
         {
-            if (_open == null) Application.deepLinkActivated += Receive;
+            if (_open == null)
+            {
+                Application.deepLinkActivated += Receive;
+                // A desktop fenverel:// link arrives through DesktopLinks' pending file instead.
+                var go = new GameObject("FenverelIncomingLinks");
+                UnityEngine.Object.DontDestroyOnLoad(go);
+                go.AddComponent<DesktopPoll>();
+            }
             _open = open;
             if (!string.IsNullOrEmpty(Application.absoluteURL)) Receive(Application.absoluteURL);
         }
 
         public static void Receive(string link)
         {
-            if (string.IsNullOrWhiteSpace(link)) return;
+            if (string.IsNullOrWhiteSpace(link) || WebAuth.IsCallback(link)) return;
             _held = link.Trim();
             if (_ready) Release();
         }
@@ -49,6 +57,16 @@ namespace Fenverel.Core.Links
             if (link == null || _open == null) return;
             _held = null;
             if (!_open(link)) Debug.Log("[Links] not handled: " + link);
+        }
+
+        // A sign-in callback stays in the file for WebAuth.
+        sealed class DesktopPoll : MonoBehaviour
+        {
+            void Update()
+            {
+                var link = DesktopLinks.TakePending(l => !WebAuth.IsCallback(l));
+                if (link != null) Receive(link);
+            }
         }
     }
 }

@@ -103,7 +103,7 @@ namespace Fenverel.Core.Platform
         { try { if (File.Exists(PendingFile)) File.Delete(PendingFile); } catch (System.Exception) { } }
 
         // Polled every frame; only every 15th frame touches the disk.
-        public static string TakePending()
+        public static string TakePending(System.Func<string, bool> accept = null)
         {
             // At 60 frames per second this gives four disk checks a second. The frames in between
             // return null without touching the file.
@@ -112,6 +112,8 @@ namespace Fenverel.Core.Platform
             {
                 if (!File.Exists(PendingFile)) return null;
                 var line = File.ReadAllText(PendingFile).Trim();
+                // A link the reader does not accept stays in the file for the next reader.
+                if (accept != null && line.Length > 0 && !accept(line)) return null;
                 // The file is deleted right after reading, so each link is returned once. A blank
                 // file is still consumed and yields null.
                 File.Delete(PendingFile);

@@ -410,6 +410,10 @@ namespace Fenverel.App {
             // The local variable is replaced with Track's result, so every check below uses the
             // returned link.
             link = EngagementLinks.Track(link); // a tracked tap counts
+            // The app's own scheme names the area as its host: fenverel://support is /support.
+            if (link.StartsWith("fenverel://", StringComparison.OrdinalIgnoreCase)) {
+                link = "/" + link.Substring("fenverel://".Length);
+            }
             // A home link counts as handled without pushing anything.
             if (EngagementLinks.IsHome(link)) {
                 return true; // already here

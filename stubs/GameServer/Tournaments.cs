@@ -159,12 +159,12 @@ namespace Fenverel.GameServer
             return new Dictionary<string, object> { ["eligible"] = reason == null, ["reason"] = reason, ["title"] = Rank(u) };
         }
 
-        /// <summary>The viewer's newest table: one not done yet, else the last one they played.</summary>
+        /// <summary>The viewer's newest table: one not done yet, else the last one they played (none once knocked out).</summary>
         static CompTable TableOf(Competition c, Entrant e)
         {
             if (e == null) return null;
             var mine = c.Tables.Where(t => t.Seats != null && t.Seats.Contains(e.EntryId)).OrderBy(t => t.Stage).ToList();
-            return mine.FirstOrDefault(t => t.Status != "done") ?? mine.LastOrDefault();
+            return mine.FirstOrDefault(t => t.Status != "done") ?? (e.Eliminated == null ? mine.LastOrDefault() : null);
         }
 
         Dictionary<string, object> Me(Competition c, User u)

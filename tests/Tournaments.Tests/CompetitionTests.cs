@@ -219,6 +219,21 @@ namespace Fenverel.Tournaments.Tests
         }
 
         [Fact]
+        public void The_final_crowns_a_champion_shown_on_home_and_in_the_trophies()
+        {
+            var host = Guest();
+            var d = Started(host, Guest()).Value.R22;
+            var final = d.StageTables(1).Single();
+            int mine = final.Players.FindIndex(p => p.UserId == host.Id);
+
+            Result(final, new[] { mine }.Concat(Enumerable.Range(0, 4).Where(s => s != mine)).ToArray());
+            var (champions, won) = Frames(async () => (await ChampionsFeed.Load(), (await As(host).Won(host.Id)).Value));
+
+            Assert.Contains(champions, c => c.TournamentId == d.Id && c.Players.Single().UserId == host.Id);
+            Assert.Equal(d.Id, won.Single().Id);
+        }
+
+        [Fact]
         public void A_watching_page_hears_that_someone_joined()
         {
             var host = Guest();

@@ -7,6 +7,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using Fenverel.Domain;
 using System.Text;
 
 namespace Fenverel.Core.Json
@@ -23,17 +25,8 @@ namespace Fenverel.Core.Json
         {
             value = null;
             if (string.IsNullOrEmpty(text)) return false;
-            var reader = new Reader(text);
-            try
-            {
-                reader.Space();
-                var v = reader.Value();
-                reader.Space();
-                // Anything after the one value makes the whole text invalid.
-                if (!reader.AtEnd) return false;
-                value = v;
-                return true;
-            }
+            // Anything after the one value makes the whole text invalid.
+            try { value = Plain(Fenverel.Domain.Json.Decode(text)); return true; }
             catch (FormatException) { return false; }
         }
 
@@ -131,140 +124,12 @@ namespace Fenverel.Core.Json
             sb.Append('"');
         }
 
-        sealed class Reader
+        // The Domain reads the text; its ordered objects become the plain maps the app reads.
+        static object Plain(object v) => v switch
         {
-            readonly string _s;
-            int _i;
-
-            public Reader(string s) { _s = s; }
-
-            public bool AtEnd => _i >= _s.Length;
-
-            public void Space()
-            {
-                while (_i < _s.Length && (_s[_i] == ' ' || _s[_i] == '\t' || _s[_i] == '\n' || _s[_i] == '\r')) _i++;
-            }
-
-            char Next()
-            {
-                if (_i >= _s.Length) throw new FormatException("unexpected end");
-                return _s[_i++];
-            }
-
-            void Expect(string word)
-            {
-                if (string.CompareOrdinal(_s, _i, word, 0, word.Length) != 0) throw new FormatException("bad literal");
-                _i += word.Length;
-            }
-
-            public object Value()
-            {
-                if (_i >= _s.Length) throw new FormatException("unexpected end");
-                switch (_s[_i])
-                {
-                    case '{': return Object();
-                    case '[': return Array();
-                    case '"': return String();
-                    case 't': Expect("true"); return true;
-                    case 'f': Expect("false"); return false;
-                    case 'n': Expect("null"); return null;
-                    default: return Number();
-                }
-            }
-
-            Dictionary<string, object> Object()
-            {
-                var map = new Dictionary<string, object>();
-                _i++;
-                Space();
-                if (_i < _s.Length && _s[_i] == '}') { _i++; return map; }
-                while (true)
-                {
-                    Space();
-                    if (_i >= _s.Length || _s[_i] != '"') throw new FormatException("expected a key");
-                    var key = String();
-                    Space();
-                    if (Next() != ':') throw new FormatException("expected ':'");
-                    Space();
-                    // A repeated key keeps its last value.
-                    map[key] = Value();
-                    Space();
-                    var c = Next();
-                    if (c == '}') return map;
-                    if (c != ',') throw new FormatException("expected ',' or '}'");
-                }
-            }
-
-            List<object> Array()
-            {
-                var list = new List<object>();
-                _i++;
-                Space();
-                if (_i < _s.Length && _s[_i] == ']') { _i++; return list; }
-                while (true)
-                {
-                    Space();
-                    list.Add(Value());
-                    Space();
-                    var c = Next();
-                    if (c == ']') return list;
-                    if (c != ',') throw new FormatException("expected ',' or ']'");
-                }
-            }
-
-            string String()
-            {
-                _i++;
-                var sb = new StringBuilder();
-                while (true)
-                {
-                    var c = Next();
-                    if (c == '"') return sb.ToString();
-                    if (c < 0x20) throw new FormatException("control character in string");
-                    if (c != '\\') { sb.Append(c); continue; }
-                    var e = Next();
-                    switch (e)
-                    {
-                        case '"': sb.Append('"'); break;
-                        case '\\': sb.Append('\\'); break;
-                        case '/': sb.Append('/'); break;
-                        case 'b': sb.Append('\b'); break;
-                        case 'f': sb.Append('\f'); break;
-                        case 'n': sb.Append('\n'); break;
-                        case 'r': sb.Append('\r'); break;
-                        case 't': sb.Append('\t'); break;
-                        case 'u':
-                            if (_i + 4 > _s.Length || !int.TryParse(_s.Substring(_i, 4), NumberStyles.HexNumber,
-                                    CultureInfo.InvariantCulture, out var code))
-                                throw new FormatException("bad \\u escape");
-                            sb.Append((char)code);
-                            _i += 4;
-                            break;
-                        default: throw new FormatException("bad escape");
-                    }
-                }
-            }
-
-            object Number()
-            {
-                var start = _i;
-                var whole = true;
-                if (_i < _s.Length && _s[_i] == '-') _i++;
-                var digits = _i;
-                while (_i < _s.Length)
-                {
-                    var c = _s[_i];
-                    if (c >= '0' && c <= '9') { _i++; continue; }
-                    if (c == '.' || c == 'e' || c == 'E' || ((c == '+' || c == '-') && whole == false)) { whole = false; _i++; continue; }
-                    break;
-                }
-                if (_i == digits) throw new FormatException("bad value");
-                var text = _s.Substring(start, _i - start);
-                if (whole && long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var l))
-                    return l;
-                if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
-                throw new FormatException("bad number");
-            }
-        }
+            JsonObject o => o.ToDictionary(p => p.Key, p => Plain(p.Value)),
+            List<object> l => l.ConvertAll(Plain),
+            _ => v,
+        };
     }
 }

@@ -40,6 +40,12 @@ namespace Fenverel.GameServer
         public bool KashoAsked;
         public readonly HashSet<int> Continued = new HashSet<int>();
         public long Fee;
+        /// <summary>A competition's table: its block of the view (tournamentId, rounds, extraRounds, goal); null elsewhere.</summary>
+        public Func<Table, JsonObject> Competition;
+        /// <summary>Competition tables: how long a seat the server plays waits for its person before the seat is lost.</summary>
+        public int ReturnSeconds;
+        public long?[] ReturnBy;
+        public bool[] Lost;
 
         public int Seated(string userId)
         {
@@ -90,6 +96,7 @@ namespace Fenverel.GameServer
                 Id = "m_" + Http.NewId(), RoomId = r.Id, Bint = r.Game == "bint", Pairs = r.Mode == "pairs", N = r.Seats,
                 TurnSeconds = r.TurnSeconds, Level = level, Users = new string[r.Seats], BotKeys = new string[r.Seats],
                 Auto = new bool[r.Seats], Left = new bool[r.Seats], Holder = new string[r.Seats], Fee = r.Fee,
+                ReturnBy = new long?[r.Seats], Lost = new bool[r.Seats],
             };
             foreach (var m in r.Members) t.Users[m.Seat] = m.UserId;
             for (int s = 0; s < t.N; s++) if (t.Users[s] == null) t.BotKeys[s] = _rooms.BotKey(r, s);
@@ -238,12 +245,25 @@ namespace Fenverel.GameServer
                 // The pass and the window run on one clock for every seat still to act.
                 if (!t.Over && !t.Auto[seat] && ((b.Phase == BintPhase.Pass && b.PassChoice[seat] == null) || (b.Phase == BintPhase.Window && !b.Ready[seat])))
                     frame["turnDeadline"] = t.PhaseAt + (b.Phase == BintPhase.Pass ? b.Config.PassSeconds : b.Config.WindowSeconds) * 1000L;
+                Compete(t, frame, 0);
                 return frame;
             }
             var players = Enumerable.Range(0, t.N).Select(k => Entry(t, (seat + k) % t.N, k)).ToList();
             var view = Frame(t, Wire(FenverelCodec.State(FenverelView.ForSeat(t.F, seat))), players);
             if (t.Pairs) view["teams"] = Enumerable.Range(0, t.N).Select(k => PairRules.TeamOf((seat + k) % t.N, t.N)).ToList();
+            Compete(t, view, seat);
             return view;
+        }
+
+        /// <summary>A competition table's block, its per-seat returnBy and lost in the order of the view's players.</summary>
+        static void Compete(Table t, Dictionary<string, object> view, int first)
+        {
+            var block = t.Competition?.Invoke(t);
+            if (block == null) return;
+            var order = Enumerable.Range(0, t.N).Select(k => (first + k) % t.N).ToList();
+            block["returnBy"] = new JsonArray(order.Select(s => (JsonNode)(t.Auto[s] && !t.Lost[s] ? t.ReturnBy[s] : null)).ToArray());
+            block["lost"] = new JsonArray(order.Select(s => (JsonNode)t.Lost[s]).ToArray());
+            view["competition"] = block;
         }
 
         /// <summary>What a watcher sees: every hand and the stock hidden, the hand sizes given.</summary>
@@ -270,6 +290,7 @@ namespace Fenverel.GameServer
                 view["handCounts"] = s.Hands.Select(h => h.Count).ToList();
                 if (t.Pairs) view["teams"] = Enumerable.Range(0, t.N).Select(k => PairRules.TeamOf(k, t.N)).ToList();
             }
+            Compete(t, view, 0);
             view["spectator"] = true;
             return view;
         }
@@ -337,6 +358,7 @@ namespace Fenverel.GameServer
         /// <summary>One step of the server's own play: bots, run-out clocks, the end of a round, the kasho window.</summary>
         void Step(Table t, long now)
         {
+            Returns(t, now);
             bool roundOver = t.Bint ? t.B.Phase == BintPhase.RoundOver : t.F.Phase == TurnPhase.RoundOver;
             if (roundOver)
             {
@@ -369,6 +391,21 @@ namespace Fenverel.GameServer
                 t.Auto[actor] |= t.Users[actor] != null;
                 if (!ApplyFenverel(t, FenverelBotMove(t))) ApplyFenverel(t, FenverelRules.Instance.LegalMoves(t.F).Last());
             }
+        }
+
+        /// <summary>A competition seat the server plays waits ReturnSeconds for its person, then it is lost; a seat given up is lost at once.</summary>
+        void Returns(Table t, long now)
+        {
+            if (t.Competition == null) return;
+            bool changed = false;
+            for (int s = 0; s < t.N; s++)
+            {
+                if (t.Users[s] == null || t.Lost[s]) continue;
+                if (!t.Auto[s]) t.ReturnBy[s] = null;
+                else if (t.Left[s] || now >= t.ReturnBy[s]) { t.Lost[s] = true; t.ReturnBy[s] = null; changed = true; }
+                else if (t.ReturnBy[s] == null) { t.ReturnBy[s] = now + t.ReturnSeconds * 1000L; changed = true; }
+            }
+            if (changed) Broadcast(t);
         }
 
         void StepBint(Table t, long now)
@@ -470,7 +507,7 @@ namespace Fenverel.GameServer
             var r = _rooms.Find(t.RoomId);
             if (r != null && r.Kicked.Contains(c.UserId)) return "ROOM_KICKED";
             seat = t.Seated(c.UserId);
-            if (seat >= 0) return null;
+            if (seat >= 0) return t.Lost[seat] ? "COMPETITION_SEAT_LOST" : null;
             if (t.Over) return "MATCH_OVER";
             if (r?.Member(c.UserId) != null) return "MATCH_WAITING_NEXT_ROUND";
             return r == null ? "MATCH_FORBIDDEN" : "ROOM_NOT_MEMBER";

@@ -80,7 +80,7 @@ namespace Fenverel.GameServer
 
     public sealed partial class Tournaments : IArea
     {
-        public const int ReadySeconds = 10, ShowcaseDays = 3, MaxName = 40;
+        public const int ReadySeconds = 10, ShowcaseDays = 3, MaxName = 40, ReturnSeconds = 60;
         static readonly int[] PrizeOptions = { 500, 1000, 5000, 10000 };
         static readonly string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
         static readonly string[] Bots = { "salman", "nawal", "mashael", "nora", "sara", "fahd", "khaled" };
@@ -203,7 +203,7 @@ namespace Fenverel.GameServer
             ["leaguePoints"] = c.League ? PointsByPlace(c) : new int[0],
             ["faceoffUnits"] = c.League ? null : c.Units, ["qualifyPerFaceoff"] = c.League ? null : c.Qualify,
             ["minRealPerTable"] = MinPlayers(c), ["maxComputersPerTable"] = c.TableSize - MinPlayers(c),
-            ["returnWindowSeconds"] = 60, ["presentWindowSeconds"] = 120, ["checkInWindowSeconds"] = 600,
+            ["returnWindowSeconds"] = ReturnSeconds, ["presentWindowSeconds"] = 120, ["checkInWindowSeconds"] = 600,
             ["prizeFirstOnly"] = true, ["prizeOptions"] = PrizeOptions, ["feesAtStart"] = true, ["waitingClosesAtStart"] = true,
             ["computerLevel"] = "hard", ["matchQaidStartsAtZero"] = true, ["bintEndsAfterRounds"] = false,
             ["leagueMatches"] = c.League ? c.LeagueMatches : 0, ["roundsPerMatch"] = c.RoundsPerMatch,
@@ -546,7 +546,15 @@ namespace Fenverel.GameServer
                 if (e.Computer || e.Status != "seated") room.Computers[s] = e.BotKey ?? Bots[s % Bots.Length];
                 else room.Members.Add(new RoomMember { UserId = e.UserId, Seat = s });
             }
-            t.Live = _tables.Start(room, c.RoundsPerMatch > 0 ? c.RoundsPerMatch : 5, BotLevel.Hard);
+            int rounds = c.RoundsPerMatch > 0 ? c.RoundsPerMatch : 5;
+            t.Live = _tables.Start(room, rounds, BotLevel.Hard);
+            t.Live.ReturnSeconds = ReturnSeconds;
+            t.Live.Competition = _ => new JsonObject
+            {
+                ["tournamentId"] = c.Id, ["rounds"] = rounds, ["extraRounds"] = 0,
+                ["goal"] = c.League ? new JsonObject { ["kind"] = "league" }
+                    : new JsonObject { ["kind"] = "qualify", ["count"] = t.Stage == c.FinalStage ? 1 : c.Qualify },
+            };
             t.RoomId = room.Id;
             t.MatchId = t.Live.Id;
             t.Status = "playing";

@@ -191,7 +191,8 @@ namespace Fenverel.Tournaments.Tests
             foreach (var p in others.Append(host))
                 Assert.True(Detail(p, d.Value.Card.Id).Value.Me.MyTable.Playable);
             var mine = d.Value.Me.MyTable;
-            var (session, failure) = Frames(() => Online.OnlineMatchSession.Join(mine.MatchId, mine.RoomId, null));
+            // The device's one /game socket changes hands with the signed-in player, as at sign-out.
+            var (session, failure) = Frames(() => { Online.GameSocket.SignedOut(); return Online.OnlineMatchSession.Join(mine.MatchId, mine.RoomId, null); });
             Assert.Null(failure);
             Assert.Equal(mine.MatchId, session.MatchId);
         }
@@ -278,6 +279,54 @@ namespace Fenverel.Tournaments.Tests
             Assert.Equal(new[] { 3, 2, 1, 0 }, board.League.Rows.Select(r => r.Points));
             Assert.True(board.League.Rows[0].Has(table.Players[1].UserId));
             Assert.Equal(TableStatus.Pending, board.StageTables(2).Single().Status);
+        }
+
+        [Fact]
+        public void A_match_view_carries_the_competition_and_a_seat_left_to_the_computer_past_the_return_window_is_lost()
+        {
+            var host = Guest();
+            var absent = Guest();
+            var d = Started(host, absent).Value;
+            var live = _server.App.Services.GetRequiredService<GameServer.LiveTables>().SeatedAt(absent.Id);
+            int rel = (live.Seated(absent.Id) - live.Seated(host.Id) + live.N) % live.N;
+            var options = _server.App.Services.GetRequiredService<GameServer.ServerOptions>();
+            var ahead = 0;
+            options.UtcNow = () => DateTime.UtcNow.AddSeconds(ahead);
+            options.BotMoveMs = 20;
+            try
+            {
+                var (session, first) = Frames(async () =>
+                {
+                    // The /game socket is the signed-in account's: it goes with a switch, as at sign-out.
+                    Online.GameSocket.SignedOut();
+                    As(host);
+                    var (s, _) = await Online.OnlineMatchSession.Join(d.Me.MyTable.MatchId, d.Me.MyTable.RoomId, null);
+                    var seen = s.Latest.Competition;
+                    // The absent player's turns run out, so the computer plays the seat and its return countdown starts.
+                    for (var i = 0; i < 20 && s.Latest.Competition.ReturnAt(rel) == null; i++)
+                    {
+                        ahead += live.TurnSeconds + 1;
+                        for (var until = DateTime.UtcNow.AddSeconds(0.25); DateTime.UtcNow < until;) await Awaitable.NextFrameAsync();
+                    }
+                    Assert.NotNull(s.Latest.Competition.ReturnAt(rel));
+                    ahead += GameServer.Tournaments.ReturnSeconds + 1;
+                    for (var i = 0; i < 500 && !s.Latest.Competition.LostAt(rel); i++) await Awaitable.NextFrameAsync();
+                    return (s, seen);
+                });
+                var (_, key) = Frames(() => { Online.GameSocket.SignedOut(); As(absent); return Online.OnlineMatchSession.Join(d.Me.MyTable.MatchId, d.Me.MyTable.RoomId, null); });
+
+                Assert.Equal(d.Card.Id, first.TournamentId);
+                Assert.Equal("qualify", first.Goal);
+                Assert.False(first.LostAt(rel));
+                Assert.True(session.Latest.Competition.LostAt(rel));
+                Assert.Equal("COMPETITION_SEAT_LOST", key);
+            }
+            finally
+            {
+                Online.GameSocket.SignedOut();
+                options.UtcNow = () => DateTime.UtcNow;
+                options.BotMoveMs = 900;
+            }
         }
     }
 }

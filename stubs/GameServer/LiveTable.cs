@@ -66,6 +66,7 @@ namespace Fenverel.GameServer
         readonly Auth _auth;
         readonly Users _users;
         readonly Wallet _wallet;
+        Matches _matches;
         Rooms _rooms;
         SocketIoServer _io;
         Timer _ticker;
@@ -128,10 +129,13 @@ namespace Fenverel.GameServer
             t.Over = true;
             var ranking = t.Bint ? BintRules.Ranking(t.B) : FenverelRules.Instance.Outcome(t.F).Ranking.ToArray();
             var humans = Enumerable.Range(0, t.N).Where(s => t.Users[s] != null).ToList();
+            int rounds = t.Bint ? t.B.Round : t.F.RoundEndings.Count;
             foreach (var s in humans)
             {
                 var u = _users.ById(t.Users[s]);
                 if (u == null) continue;
+                // The server played the rounds, so it counts them as a reported match's rounds are counted.
+                for (int k = 0; k < rounds; k++) { u.RoundsPlayed++; _matches.RoundPlayed(u); }
                 u.MatchesPlayed++;
                 if (ranking[0] == s) u.MatchesWon++;
                 _ended[u.Id] = (t, s);
@@ -139,6 +143,8 @@ namespace Fenverel.GameServer
             // The stakes of the people who sat go to the winner when it is a person.
             if (t.Fee > 0 && t.Users[ranking[0]] != null) _wallet.Credit(t.Users[ranking[0]], t.Fee * humans.Count, 0);
             var r = _rooms.Find(t.RoomId);
+            // Kept as a finished match, so GET /matches/{id} settles its rewards.
+            _matches.Live(t, r);
             if (r == null) return;
             r.Table = null;
             if (r.Quick)
@@ -529,6 +535,7 @@ namespace Fenverel.GameServer
             _rooms = app.Services.GetRequiredService<Rooms>();
             _io = app.Services.GetRequiredService<SocketIoServer>();
             _options = app.Services.GetRequiredService<ServerOptions>();
+            _matches = app.Services.GetRequiredService<Matches>();
             _ticker = new Timer(_ => Tick(), null, 200, Math.Min(200, BotMs));
 
             _io.On("/game", "joinMatch", (c, data) =>

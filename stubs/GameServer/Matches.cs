@@ -38,6 +38,9 @@ namespace Fenverel.GameServer
         /// <summary>Raised for each round a player reports (the daily tasks count them).</summary>
         public event System.Action<User> RoundReported;
 
+        /// <summary>A round the server played at a live table, counted like a reported one.</summary>
+        public void RoundPlayed(User u) => RoundReported?.Invoke(u);
+
         public Matches(Auth auth, Wallet wallet)
         {
             _auth = auth;

@@ -377,6 +377,8 @@ namespace Fenverel.Online.Tests
                 Assert.True(ok);
                 Assert.Null(live);
                 Assert.Equal(matchId, ended.MatchId);
+                // The finished match is kept, so its rewards settle (GET /matches/{id}).
+                Assert.True((await Api.Get("/matches/" + matchId)).Ok);
             });
         }
 

@@ -2,15 +2,9 @@
 // and driven by its own typed commands from the intro to the home screen.
 using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Fenverel.Core.Loc;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
-using UnityEngine;
+using Fenverel.Tests;
 using Xunit;
 using PlayerProgram = Fenverel.Player.Program;
 
@@ -37,16 +31,9 @@ namespace Fenverel.App.Tests
         [Fact]
         public void Phone_sign_in_from_the_intro_reaches_home_with_the_players_name()
         {
-            var console = new StringWriter();
-            var stdout = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(console));
-            var server = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            server.StartAsync().GetAwaiter().GetResult();
+            var server = new GameServerFixture();
             try
             {
-                // In-process the command line is the test host's, so the address goes by the app's KK_API.
-                Environment.SetEnvironmentVariable("KK_API", server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First());
-                StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-app-tests-" + Guid.NewGuid().ToString("N"));
                 PlayerProgram.Boot();
 
                 Until(Loc.Tr("onboarding.skip"));
@@ -60,7 +47,7 @@ namespace Fenverel.App.Tests
                 Do("tap " + Loc.Tr("onboarding.continue"));
                 Until(Loc.Tr("onboarding.otp.title"));
 
-                var code = Regex.Matches(console.ToString(), @"\+966501234567: your Fenverel code is (\d{6})").Last().Groups[1].Value;
+                var code = server.LastCode("+966501234567");
                 Do("tap boxes");
                 Do("type " + code.Substring(0, 5) + (char)('0' + (code[5] - '0' + 1) % 10));
                 Do("tap " + Loc.Tr("onboarding.otp.confirm"));
@@ -81,9 +68,7 @@ namespace Fenverel.App.Tests
             }
             finally
             {
-                // Off the player's main thread, whose posts only run in frames; the app's sockets are still open.
-                System.Threading.Tasks.Task.Run(() => server.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token)).GetAwaiter().GetResult();
-                Console.SetOut(stdout);
+                server.Dispose();
             }
         }
     }

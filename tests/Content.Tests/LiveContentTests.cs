@@ -3,39 +3,27 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
-using System.Threading;
 using Fenverel.Core.Content;
 using Fenverel.Core.Loc;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
+using Fenverel.Tests;
 using UnityEngine;
 using Xunit;
 
 namespace Fenverel.Content.Tests
 {
     /// <summary>The server in-process on a free port, its content folder a fresh temp folder.</summary>
-    public sealed class ContentServer : IDisposable
+    public sealed class ContentServer : GameServerFixture
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "fenverel-content-" + Guid.NewGuid().ToString("N"));
-        public readonly WebApplication App;
-        public readonly string Url;
 
-        public ContentServer()
+        protected override void Configure(GameServer.ServerOptions o)
         {
             Directory.CreateDirectory(Path.Combine(Root, "files"));
-            App = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => o.ContentRoot = Root);
-            App.StartAsync().GetAwaiter().GetResult();
-            Url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-content-tests-" + Guid.NewGuid().ToString("N"));
+            o.ContentRoot = Root;
         }
 
         public void Manifest(string json) => File.WriteAllText(Path.Combine(Root, "manifest.json"), json);
-
-        public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
     }
 
     public sealed class LiveContentTests : IClassFixture<ContentServer>
@@ -48,29 +36,7 @@ namespace Fenverel.Content.Tests
             _server = server;
         }
 
-        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, one frame after another, until it ends.</summary>
-        static void Frames(Func<Awaitable> body)
-        {
-            Exception error = null;
-            var done = false;
-            var thread = new Thread(() =>
-            {
-                StubLoop.Install();
-                Start();
-                var until = DateTime.UtcNow.AddSeconds(30);
-                while (!done && DateTime.UtcNow < until) StubLoop.RunFrame();
-                async void Start()
-                {
-                    try { await body(); }
-                    catch (Exception e) { error = e; }
-                    finally { done = true; }
-                }
-            });
-            thread.Start();
-            thread.Join();
-            if (error != null) ExceptionDispatchInfo.Throw(error);
-            Assert.True(done, "not done within 30 s");
-        }
+        static void Frames(Func<Awaitable> body) => FrameLoop.Frames(body, 30);
 
         static async Awaitable Settled()
         {
@@ -123,6 +89,30 @@ namespace Fenverel.Content.Tests
             Assert.False(RemoteAssets.Has("bad_art"));
             Assert.False(RemoteContent.Complete);
             Assert.DoesNotContain(Directory.GetFiles(Path.Combine(_device, "files")), f => Path.GetFileName(f).StartsWith("bad_art", StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void The_served_catalogs_give_the_emotes_phrases_and_avatars_the_app_ships()
+        {
+            _server.Manifest(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "content", "manifest.json")));
+            Frames(async () =>
+            {
+                RemoteContent.BaseUrl = _server.Url;
+                RemoteContent.InitForTests(_device);
+                await RemoteContent.CheckNow();
+                await Settled();
+            });
+            static string Lists() => string.Join(",", Social.Emotes.EmoteDef.All.Select(e => e.Id + e.PriceCoins + e.Game))
+                + string.Join(",", Social.TableSocial.QuickMessage.All.Select(q => q.Wire + q.Pack))
+                + string.Join(",", Shell.Data.AvatarCatalog.PickerShelves.SelectMany(s => s.ids.Select(id => id + Shell.Data.AvatarCatalog.IsSubscriberOnly(id))));
+            LiveContent.ContentCatalogs.Apply();
+            var served = Lists();
+            Social.Emotes.EmoteDef.ApplyRemote(null);
+            Social.TableSocial.QuickMessage.ApplyRemote(null);
+            Shell.Data.AvatarCatalog.ApplyRemote(null);
+
+            Assert.Equal(new[] { 16, 48, 18 }, new[] { "emotes", "avatars", "quickPhrases" }.Select(n => RemoteContent.Catalog(n).Count));
+            Assert.Equal(Lists(), served);
         }
     }
 }

@@ -4,10 +4,7 @@
 // a user is a second SocketIo of the project's own, opened with that user's token (Phone).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
-using System.Threading;
 using Fenverel.Core.Net;
 using Fenverel.Domain;
 using Fenverel.Domain.Bint;
@@ -16,9 +13,7 @@ using Fenverel.Online;
 using Fenverel.Rooms;
 using Fenverel.Shell.Data;
 using Fenverel.Social.RoomChat;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
+using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
 using Xunit;
@@ -27,25 +22,17 @@ using Server = Fenverel.GameServer;
 namespace Fenverel.Online.Tests
 {
     /// <summary>The server in-process with fast bots, and the client pointed at it (KK_API).</summary>
-    public sealed class ServerFixture : IDisposable
+    public sealed class ServerFixture : GameServerFixture
     {
-        public readonly WebApplication App;
+        public ServerFixture() => StubLoop.RunStartupBeforeScene();
 
-        public ServerFixture()
-        {
-            App = Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => { o.BotMoveMs = 20; o.RoundContinueMs = 200; o.KashoWindowMs = 300; });
-            App.StartAsync().GetAwaiter().GetResult();
-            var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-online-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("KK_API", url);
-            StubLoop.RunStartupBeforeScene();
-        }
+        protected override void Configure(Server.ServerOptions o) { o.BotMoveMs = 20; o.RoundContinueMs = 200; o.KashoWindowMs = 300; }
 
-        public void Dispose()
+        public override void Dispose()
         {
             // The client's socket goes first, or the server's stop waits out its open connection.
             GameSocket.SignedOut();
-            App.StopAsync().GetAwaiter().GetResult();
+            base.Dispose();
         }
     }
 
@@ -82,34 +69,7 @@ namespace Fenverel.Online.Tests
             public void Dispose() => Io.Dispose();
         }
 
-        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames and sockets as the app's Update does.</summary>
-        static void Frames(Func<Awaitable> body)
-        {
-            Exception error = null;
-            var done = false;
-            var thread = new Thread(() =>
-            {
-                StubLoop.Install();
-                Start();
-                var until = DateTime.UtcNow.AddSeconds(60);
-                while (!done && DateTime.UtcNow < until)
-                {
-                    StubLoop.RunFrame();
-                    SocketIo.PumpAll();
-                    Thread.Sleep(2);
-                }
-                async void Start()
-                {
-                    try { await body(); }
-                    catch (Exception e) { error = e; }
-                    finally { done = true; }
-                }
-            });
-            thread.Start();
-            thread.Join();
-            if (error != null) ExceptionDispatchInfo.Throw(error);
-            Assert.True(done, "not done within 60 s");
-        }
+        static void Frames(Func<Awaitable> body) => FrameLoop.Frames(body, 60);
 
         static async Awaitable Until(Func<bool> condition, string what, double seconds = 20)
         {

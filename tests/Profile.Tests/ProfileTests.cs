@@ -13,9 +13,7 @@ using Fenverel.Core.Net;
 using Fenverel.GameServer;
 using Fenverel.Notifications;
 using Fenverel.Shell.Data;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
+using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
 using Xunit;
@@ -24,20 +22,12 @@ using PlayerProgram = Fenverel.Player.Program;
 namespace Fenverel.Profile.Tests
 {
     /// <summary>One server and one player for the class; the player lives on its own thread, as its main thread.</summary>
-    public sealed class AppFixture : IDisposable
+    public sealed class AppFixture : GameServerFixture
     {
-        public readonly WebApplication Server;
-        public readonly string Url;
         readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
 
         public AppFixture()
         {
-            Server = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            Server.StartAsync().GetAwaiter().GetResult();
-            Url = Server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            // In-process the command line is the test host's, so the address goes by the app's KK_API.
-            Environment.SetEnvironmentVariable("KK_API", Url);
-            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-profile-tests-" + Guid.NewGuid().ToString("N"));
             new Thread(() => { foreach (var a in _work.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
             // The host's stand-ins register themselves at startup once their assembly is loaded.
             _ = typeof(Host.DevicePush).Assembly;
@@ -94,7 +84,7 @@ namespace Fenverel.Profile.Tests
         /// <summary>Back to a fresh lobby, as after a language switch or sign-in.</summary>
         public void Home()
         {
-            On(() => { App.FenverelApp.Instance.Router.Reset(App.AppRoutes.Home()); return 0; });
+            On(() => { Fenverel.App.FenverelApp.Instance.Router.Reset(Fenverel.App.AppRoutes.Home()); return 0; });
             Until("#player-card");
         }
 
@@ -107,11 +97,6 @@ namespace Fenverel.Profile.Tests
             Do("tap link-nudge");
             Until("#nav9");
         }
-
-        public void Dispose()
-        {
-            System.Threading.Tasks.Task.Run(() => Server.StopAsync()).GetAwaiter().GetResult();
-        }
     }
 
     public sealed class ProfileTests : IClassFixture<AppFixture>
@@ -120,7 +105,7 @@ namespace Fenverel.Profile.Tests
 
         public ProfileTests(AppFixture app) { _app = app; }
 
-        User Me => _app.Server.Services.GetRequiredService<Users>().ById(_app.On(() => Session.UserId));
+        User Me => _app.App.Services.GetRequiredService<Users>().ById(_app.On(() => Session.UserId));
 
         [Fact]
         public void An_edited_name_comes_back_from_the_server_and_an_empty_one_is_refused()
@@ -149,7 +134,7 @@ namespace Fenverel.Profile.Tests
         public void A_subscribers_own_photo_goes_up_through_the_picker_and_becomes_the_avatar()
         {
             // The test's own call makes the subscription; the picker's dialog is the file KK_PICK_IMAGE names.
-            _app.Server.Services.GetRequiredService<Subscriptions>().Extend(Me.Id, "month", sandbox: true);
+            _app.App.Services.GetRequiredService<Subscriptions>().Extend(Me.Id, "month", sandbox: true);
             var photo = Path.Combine(StubLoop.DataFolder, "me.png");
             File.WriteAllBytes(photo, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGM44KAAAALkASGBJcjIAAAAAElFTkSuQmCC"));
             Environment.SetEnvironmentVariable("KK_PICK_IMAGE", photo);
@@ -189,7 +174,7 @@ namespace Fenverel.Profile.Tests
         [Fact]
         public void Reading_a_notification_lowers_the_bell_badge()
         {
-            _app.Server.Services.GetRequiredService<GameServer.Notifications>()
+            _app.App.Services.GetRequiredService<GameServer.Notifications>()
                 .Add(Me.Id, "friendRequest", "notifications.friendRequest.title", null, new object[] { "Salem" }, "/friends");
             _app.Home();
             _app.Until("#unread");

@@ -1,55 +1,23 @@
 // Drives the project's own Api, Tokens and SocketIo against the GameServer stand-in on a free loopback port.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Fenverel.Core.Net;
 using Fenverel.GameServer;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
+using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
 using Xunit;
+using static Fenverel.Tests.FrameLoop;
 
 namespace Fenverel.Server.Tests
 {
     /// <summary>The server in-process with a clock the tests can move, and the client pointed at it (KK_API).</summary>
-    public sealed class ServerFixture : IDisposable
+    public sealed class ServerFixture : GameServerFixture
     {
-        public readonly WebApplication App;
-        public TimeSpan Shift;
-        readonly StringWriter _console = new StringWriter();
-        readonly TextWriter _stdout = Console.Out;
-
-        public ServerFixture()
-        {
-            Console.SetOut(TextWriter.Synchronized(_console));
-            App = Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => o.UtcNow = () => DateTime.UtcNow + Shift);
-            App.StartAsync().GetAwaiter().GetResult();
-            var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-server-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("KK_API", url);
-            // What the player runs at start for the client's address ([RuntimeInitializeOnLoadMethod]).
-            StubLoop.RunStartupBeforeScene();
-        }
-
-        /// <summary>The last code the server texted to <paramref name="phone"/> (its console).</summary>
-        public string LastCode(string phone)
-        {
-            return Regex.Matches(_console.ToString(), Regex.Escape(phone) + ": your Fenverel code is (\\d{6})").Last().Groups[1].Value;
-        }
-
-        public void Dispose()
-        {
-            App.StopAsync().GetAwaiter().GetResult();
-            Console.SetOut(_stdout);
-        }
+        // What the player runs at start for the client's address ([RuntimeInitializeOnLoadMethod]).
+        public ServerFixture() => StubLoop.RunStartupBeforeScene();
     }
 
     public sealed class SignInTests : IClassFixture<ServerFixture>
@@ -61,38 +29,6 @@ namespace Fenverel.Server.Tests
             _server = server;
             _server.Shift = TimeSpan.Zero;
             Tokens.Clear();
-        }
-
-        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames (and sockets, as the app's
-        /// Update does) until it ends.</summary>
-        static T Frames<T>(Func<Awaitable<T>> body)
-        {
-            T result = default;
-            Exception error = null;
-            var done = false;
-            var thread = new Thread(() =>
-            {
-                StubLoop.Install();
-                Start();
-                var until = DateTime.UtcNow.AddSeconds(20);
-                while (!done && DateTime.UtcNow < until)
-                {
-                    StubLoop.RunFrame();
-                    SocketIo.PumpAll();
-                    Thread.Sleep(2);
-                }
-                async void Start()
-                {
-                    try { result = await body(); }
-                    catch (Exception e) { error = e; }
-                    finally { done = true; }
-                }
-            });
-            thread.Start();
-            thread.Join();
-            if (error != null) ExceptionDispatchInfo.Throw(error);
-            Assert.True(done, "no answer within 20 s");
-            return result;
         }
 
         static Dictionary<string, object> Body(params (string key, object value)[] pairs)

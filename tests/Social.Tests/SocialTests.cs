@@ -2,10 +2,7 @@
 // them, against the GameServer stand-in on a free loopback port; two signed-in players take turns in one process.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
-using System.Threading;
 using Fenverel.Core.Loc;
 using Fenverel.Core.Net;
 using Fenverel.Core.UI;
@@ -19,33 +16,23 @@ using Fenverel.Social.Emotes;
 using Fenverel.Social.Hub;
 using Fenverel.Social.TableSocial;
 using Fenverel.Table;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
+using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static Fenverel.Tests.FrameLoop;
 
 namespace Fenverel.Social.Tests
 {
     /// <summary>The server in-process and the client pointed at it (KK_API), with the voice engine registered as at start.</summary>
-    public sealed class ServerFixture : IDisposable
+    public sealed class ServerFixture : GameServerFixture
     {
-        public readonly WebApplication App;
-
         public ServerFixture()
         {
-            App = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            App.StartAsync().GetAwaiter().GetResult();
-            var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-social-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("KK_API", url);
             _ = typeof(LiveKitVoiceEngine);
             StubLoop.RunStartupBeforeScene();
         }
-
-        public void Dispose() => System.Threading.Tasks.Task.Run(() => App.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token)).GetAwaiter().GetResult();
     }
 
     public sealed class SocialTests : IClassFixture<ServerFixture>
@@ -62,37 +49,6 @@ namespace Fenverel.Social.Tests
         public SocialTests(ServerFixture server)
         {
             _server = server;
-        }
-
-        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames and sockets until it ends.</summary>
-        static T Frames<T>(Func<Awaitable<T>> body)
-        {
-            T result = default;
-            Exception error = null;
-            var done = false;
-            var thread = new Thread(() =>
-            {
-                StubLoop.Install();
-                Start();
-                var until = DateTime.UtcNow.AddSeconds(20);
-                while (!done && DateTime.UtcNow < until)
-                {
-                    StubLoop.RunFrame();
-                    SocketIo.PumpAll();
-                    Thread.Sleep(2);
-                }
-                async void Start()
-                {
-                    try { result = await body(); }
-                    catch (Exception e) { error = e; }
-                    finally { done = true; }
-                }
-            });
-            thread.Start();
-            thread.Join();
-            if (error != null) ExceptionDispatchInfo.Throw(error);
-            Assert.True(done, "no answer within 20 s");
-            return result;
         }
 
         /// <summary>Frames until <paramref name="seen"/> holds (at most 10 s).</summary>

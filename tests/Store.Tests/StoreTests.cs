@@ -1,10 +1,7 @@
 // The store, themes, daily tasks and lobby messages through the project's own code (StoreService, the installed
 // UnityIapStore, ThemesStore, DailyTasksStore, EngagementApi), against the GameServer stand-in in-process.
 using System;
-using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
-using System.Threading;
 using Fenverel.Core.Net;
 using Fenverel.Domain;
 using Fenverel.Engagement;
@@ -13,10 +10,8 @@ using Fenverel.Progress;
 using Fenverel.Shell.Data;
 using Fenverel.Store;
 using Fenverel.Table;
+using Fenverel.Tests;
 using Fenverel.Themes;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
 using UnityEngine.Purchasing;
@@ -30,24 +25,14 @@ namespace Fenverel.Store.Tests
 {
     /// <summary>The server in-process with a clock the tests can move; the client pointed at it (KK_API) with the
     /// project's platform store installed, as the player starts it.</summary>
-    public sealed class ServerFixture : IDisposable
+    public sealed class ServerFixture : GameServerFixture
     {
-        public readonly WebApplication App;
-        public TimeSpan Shift;
-
         public ServerFixture()
         {
-            App = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, o => o.UtcNow = () => DateTime.UtcNow + Shift);
-            App.StartAsync().GetAwaiter().GetResult();
-            var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-store-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("KK_API", url);
             // 003 is loaded so its [RuntimeInitializeOnLoadMethod] installs the platform store.
             GC.KeepAlive(typeof(UnityIapStore).Assembly);
             StubLoop.RunStartupBeforeScene();
         }
-
-        public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
     }
 
     public sealed class StoreTests : IClassFixture<ServerFixture>
@@ -60,36 +45,7 @@ namespace Fenverel.Store.Tests
             _server.Shift = TimeSpan.Zero;
         }
 
-        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames until it ends.</summary>
-        static T Frames<T>(Func<Awaitable<T>> body, Action eachFrame = null)
-        {
-            T result = default;
-            Exception error = null;
-            var done = false;
-            var thread = new Thread(() =>
-            {
-                StubLoop.Install();
-                Start();
-                var until = DateTime.UtcNow.AddSeconds(40);
-                while (!done && DateTime.UtcNow < until)
-                {
-                    eachFrame?.Invoke();
-                    StubLoop.RunFrame();
-                    Thread.Sleep(2);
-                }
-                async void Start()
-                {
-                    try { result = await body(); }
-                    catch (Exception e) { error = e; }
-                    finally { done = true; }
-                }
-            });
-            thread.Start();
-            thread.Join();
-            if (error != null) ExceptionDispatchInfo.Throw(error);
-            Assert.True(done, "no answer within 40 s");
-            return result;
-        }
+        static T Frames<T>(Func<Awaitable<T>> body, Action eachFrame = null) => FrameLoop.Frames(body, eachFrame, 40);
 
         /// <summary>A new guest account on a new device id, signed in as the app signs in, with its wallet read.</summary>
         static async Awaitable<string> NewPlayer()

@@ -2,38 +2,22 @@
 // GameServer stand-in on a free loopback port; several signed-in players take turns in one process.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
-using System.Threading;
 using Fenverel.Core.Net;
 using Fenverel.GameServer;
 using Fenverel.Shell.Data;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
+using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
 using Xunit;
+using static Fenverel.Tests.FrameLoop;
 
 namespace Fenverel.Tournaments.Tests
 {
     /// <summary>The server in-process and the client pointed at it (KK_API).</summary>
-    public sealed class ServerFixture : IDisposable
+    public sealed class ServerFixture : GameServerFixture
     {
-        public readonly WebApplication App;
-
-        public ServerFixture()
-        {
-            App = GameServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            App.StartAsync().GetAwaiter().GetResult();
-            var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            StubLoop.DataFolder = Path.Combine(Path.GetTempPath(), "fenverel-tournament-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("KK_API", url);
-            StubLoop.RunStartupBeforeScene();
-        }
-
-        public void Dispose() => App.StopAsync().GetAwaiter().GetResult();
+        public ServerFixture() => StubLoop.RunStartupBeforeScene();
     }
 
     public sealed class CompetitionTests : IClassFixture<ServerFixture>
@@ -48,37 +32,6 @@ namespace Fenverel.Tournaments.Tests
         public CompetitionTests(ServerFixture server)
         {
             _server = server;
-        }
-
-        /// <summary>Runs <paramref name="body"/> on a stand-in main thread, pumping frames until it ends.</summary>
-        static T Frames<T>(Func<Awaitable<T>> body)
-        {
-            T result = default;
-            Exception error = null;
-            var done = false;
-            var thread = new Thread(() =>
-            {
-                StubLoop.Install();
-                Start();
-                var until = DateTime.UtcNow.AddSeconds(20);
-                while (!done && DateTime.UtcNow < until)
-                {
-                    StubLoop.RunFrame();
-                    SocketIo.PumpAll();
-                    Thread.Sleep(2);
-                }
-                async void Start()
-                {
-                    try { result = await body(); }
-                    catch (Exception e) { error = e; }
-                    finally { done = true; }
-                }
-            });
-            thread.Start();
-            thread.Join();
-            if (error != null) ExceptionDispatchInfo.Throw(error);
-            Assert.True(done, "no answer within 20 s");
-            return result;
         }
 
         /// <summary>A new guest account, signed in through the Api as the onboarding does.</summary>

@@ -985,7 +985,7 @@ namespace Fenverel.Table
 
             // Places appear only from round 2 on, or once round 1 is over. Before that, a solo
             // player sees "—", and a team shows its total without a "#place" suffix.
-            bool ranked = g.Round > 1 || g.Phase == TurnPhase.RoundOver;
+            bool ranked = g.Round > 1 || g.Phase == TurnPhase.RoundOver || g.Phase == TurnPhase.MatchOver;
             if (c.Teams != null)
             {
                 int team = c.Teams.TeamOf(0);

@@ -1946,8 +1946,9 @@ namespace Fenverel.Table
 
         void FireResultCountdown()
         {
-            // Offline only; a pause holds it, and Unstick re-arms it after Resume.
-            if (Game.Phase != TurnPhase.RoundOver || Online) return;
+            // Offline only; a pause holds it, and Unstick re-arms it after Resume. A held result
+            // stays even when the constructor armed the countdown before HoldResult was set.
+            if (Game.Phase != TurnPhase.RoundOver || Online || HoldResult) return;
             if (Paused) return;
             NextRound();
         }

@@ -96,6 +96,8 @@ namespace Fenverel.Player
                     return Ui.Screen() + "--\n";
                 case "tap":
                     return (Ui.Tap(rest) ?? "tap: nothing visible shows \"" + rest + "\"") + "\n";
+                case "drag":
+                    return (Ui.Drag(rest) ?? "drag: give X1 Y1 X2 Y2, from a point where something is drawn") + "\n";
                 case "cards":
                     return Ui.Cards() + "--\n";
                 case "type":
@@ -110,7 +112,7 @@ namespace Fenverel.Player
                     Application.Quit();
                     return null;
                 default:
-                    return "commands: screen | cards | tap TEXT | type TEXT | key escape | wait S | quit\n";
+                    return "commands: screen | cards | tap TEXT | drag X1 Y1 X2 Y2 | type TEXT | key escape | wait S | quit\n";
             }
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for the player's screen and fingers: prints the visible UI Toolkit tree and taps, types and presses keys on it.
+// Stand-in for the player's screen and fingers: prints the visible UI Toolkit tree and taps, drags, types and presses keys on it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -88,6 +88,15 @@ namespace Fenverel.Player
             if (target == null) return null;
             StubInput.Tap(target);
             return "tapped " + Describe(target);
+        }
+
+        /// <summary>A finger put down at one point of the screen, moved over ten frames to another and lifted there.</summary>
+        public static string Drag(string points)
+        {
+            var n = points.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                .Select(s => float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : float.NaN).ToArray();
+            if (n.Length != 4 || n.Any(float.IsNaN)) return null;
+            return StubInput.DragAt(new Vector2(n[0], n[1]), new Vector2(n[2], n[3]), 10, Program.Frame) ? "dragged from " + n[0] + " " + n[1] + " to " + n[2] + " " + n[3] : null;
         }
 
         /// <summary>Fills the focused text field, else the first visible one.</summary>

@@ -266,6 +266,26 @@ namespace Fenverel.Social.Tests
         }
 
         [Fact]
+        public void A_majlis_line_said_before_the_room_opens_shows_in_its_chat()
+        {
+            var a = Guest();
+            var (said, opacity) = Frames(async () =>
+            {
+                await Live(a);
+                var created = await SocialApi.CreateMajlis("Diwan", 10);
+                await SocialApi.SayInMajlis(created.Value.Room.Id, "salam");
+                var room = new MajlisRoomScreen(created.Value.Room.Id);
+                _router.Push(room);
+                await Until(() => room.Root.Q("chat")?.Query<Label>().ToList().Any(l => l.text == "salam") == true);
+                await Awaitable.WaitForSecondsAsync(1f);
+                return (room.Root.Q("chat").Query<Label>().ToList().Any(l => l.text == "salam"), room.Root.Q("chat").resolvedStyle.opacity);
+            });
+
+            Assert.True(said);
+            Assert.Equal(1f, opacity);   // the box's own fade in ran on
+        }
+
+        [Fact]
         public void An_emote_bought_with_coins_goes_into_the_loadout()
         {
             var a = Guest();

@@ -157,19 +157,26 @@ namespace Fenverel.Core.UI
             };
         }
 
+        /// <summary>The text a crossfade under way swaps in, until it does.</summary>
+        private string _fadingTo;
+
         public void SetText(string text, bool crossfade = false)
         {
-            // The same text is a no-op in both modes, so repeated calls don't restart a fade.
-            if (_label.text == text) return;
-            if (!crossfade) { _label.text = text; return; }
+            // The text shown, or the one a crossfade under way swaps in, is a no-op in both modes,
+            // so repeated calls don't restart a fade.
+            if ((_fadingTo ?? _label.text) == text) return;
             // Stopping the label's tweens first means an interrupted crossfade never reaches its
-            // completion callback, so only the newest text is applied.
+            // completion callback, so only the newest text is applied, even the one still shown.
+            if (_fadingTo != null) { PrimeTween.Tween.StopAll(_label); _label.style.opacity = 1f; _fadingTo = null; }
+            if (!crossfade || _label.text == text) { _label.text = text; return; }
             PrimeTween.Tween.StopAll(_label);
+            _fadingTo = text;
             // Fades out over 0.098 s, swaps the text while the label is invisible, then fades back
             // in over 0.14 s.
             PrimeTween.Tween.Custom(_label, 1f, 0f, 0.098f,
                 (l, v) => l.style.opacity = v).OnComplete(_label, l =>
             {
+                _fadingTo = null;
                 l.text = text;
                 PrimeTween.Tween.Custom(l, 0f, 1f, 0.14f,
                     (x, v) => x.style.opacity = v);

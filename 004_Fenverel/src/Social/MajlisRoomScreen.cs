@@ -2621,7 +2621,8 @@ namespace Fenverel.Social
         /// </summary>
         void PaintChat(bool animate)
         {
-            KkMotion.StopTree(_chatBox);
+            // Stops the lines' own animations only; the box's entrance fade runs on.
+            foreach (var line in _chatBox.Children()) KkMotion.StopTree(line);
             _chatBox.Clear();
             int first = Mathf.Max(0, _chat.Count - 8);
             for (int i = first; i < _chat.Count; i++)

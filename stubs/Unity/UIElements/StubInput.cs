@@ -35,7 +35,7 @@ namespace UnityEngine.UIElements
             var at = element.worldBound.center;
             var hit = Pick(panel.visualTree, at);
             if (hit == null || !element.Contains(hit) && !hit.Contains(element)) hit = element;
-            Touch(panel, hit, at);
+            Touch(panel, hit, at, at);
         }
 
         // A finger put down and lifted at a point of the topmost panel, on whatever is drawn there.
@@ -46,19 +46,38 @@ namespace UnityEngine.UIElements
             UiLoop.UpdatePanel(root.panelImpl);
             var hit = Pick(root, at);
             if (hit == null) return false;
-            Touch(root.panelImpl, hit, at);
+            Touch(root.panelImpl, hit, at, at);
             return true;
         }
 
-        static void Touch(Panel panel, VisualElement hit, Vector2 at)
+        // A finger put down at a point of the topmost panel, moved to another over the given frames (running
+        // frame between moves) and lifted there; moves and the lift go to what holds the capture, else to what is under it.
+        public static bool DragAt(Vector2 from, Vector2 to, int moves, System.Action frame)
+        {
+            var root = Roots.FirstOrDefault();
+            if (root == null) return false;
+            UiLoop.UpdatePanel(root.panelImpl);
+            var hit = Pick(root, from);
+            if (hit == null) return false;
+            Touch(root.panelImpl, hit, from, to, moves, frame);
+            return true;
+        }
+
+        static void Touch(Panel panel, VisualElement hit, Vector2 at, Vector2 to, int moves = 0, System.Action frame = null)
         {
             Pointer(panel, hit, new PointerDownEvent { pointerId = TouchId, position = at });
             var focus = hit;
             while (focus != null && !focus.canGrabFocus) focus = focus.parent;
             if (focus != null) focus.Focus(); else (panel.focusController.focusedElement as VisualElement)?.Blur();
-            Pointer(panel, hit, new PointerUpEvent { pointerId = TouchId, position = at });
+            for (int i = 1; i <= moves; i++)
+            {
+                frame?.Invoke();
+                var p = Vector2.Lerp(at, to, (float)i / moves);
+                Pointer(panel, Pick(panel.visualTree, p) ?? hit, new PointerMoveEvent { pointerId = TouchId, position = p });
+            }
+            Pointer(panel, to == at ? hit : Pick(panel.visualTree, to) ?? hit, new PointerUpEvent { pointerId = TouchId, position = to });
             panel.Capture(TouchId, null);
-            for (var e = hit; e != null; e = e.parent) EventDispatch.Send(e, new PointerLeaveEvent { pointerId = TouchId, position = at });
+            for (var e = hit; e != null; e = e.parent) EventDispatch.Send(e, new PointerLeaveEvent { pointerId = TouchId, position = to });
         }
 
         static void Pointer<T>(Panel panel, VisualElement hit, PointerEventBase<T> e) where T : PointerEventBase<T>, new()

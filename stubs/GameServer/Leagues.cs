@@ -48,7 +48,7 @@ namespace Fenverel.GameServer
             return new Dictionary<string, object>
             {
                 ["matches"] = c.LeagueMatches, ["extraRounds"] = 0, ["pointsByPlace"] = PointsByPlace(c),
-                ["leaders"] = units.Where(u => u[0].Points == top).Select(u => "k-" + u[0].EntryId).ToList(), ["rows"] = rows,
+                ["leaders"] = units.Where(u => c.Champion != null ? u[0].EntryId == c.Champion : u[0].Points == top).Select(u => "k-" + u[0].EntryId).ToList(), ["rows"] = rows,
             };
         }
 

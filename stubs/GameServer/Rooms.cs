@@ -233,9 +233,12 @@ namespace Fenverel.GameServer
                     foreach (var q in dead)
                     {
                         r.Queue.Remove(q);
+                        q.OfferedSeat = -1;
                         _io.EmitToUser(q.UserId, "/game", "seatOfferExpired", new { roomId = r.Id, reason = "expired" });
                     }
                     Offer(r);
+                    // Those who let their offer run out keep a place, behind the others.
+                    r.Queue.AddRange(dead);
                     Changed(r);
                 }
         }
@@ -555,9 +558,13 @@ namespace Fenverel.GameServer
                 {
                     var r = Find(id);
                     if (r == null) return Http.Fail(404, "ROOM_NOT_FOUND", "no such room");
-                    if (r.Queue.RemoveAll(x => x.UserId == me.Id && x.OfferedSeat >= 0) == 0)
-                        return Http.Fail(404, "SEAT_OFFER_NOT_FOUND", "no seat is offered to you here");
+                    var q = r.Queue.FirstOrDefault(x => x.UserId == me.Id && x.OfferedSeat >= 0);
+                    if (q == null) return Http.Fail(404, "SEAT_OFFER_NOT_FOUND", "no seat is offered to you here");
+                    r.Queue.Remove(q);
                     Offer(r);
+                    // The decliner keeps a place, behind the others, for the next seat that frees up.
+                    q.OfferedSeat = -1;
+                    r.Queue.Add(q);
                     Changed(r);
                     return Results.Json(new { declined = true });
                 }

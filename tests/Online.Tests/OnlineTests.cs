@@ -228,6 +228,32 @@ namespace Fenverel.Online.Tests
         }
 
         [Fact]
+        public void A_player_who_declines_a_seat_offer_keeps_the_reservation_and_gets_the_next_free_seat()
+        {
+            Frames(async () =>
+            {
+                var host = await SignUp("full-host");
+                var guest = await SignUp("full-guest");
+                Become(host);
+                var room = await NewRoom("fenverel", RoomPrivacy.Public);
+                for (int s = 1; s < 4; s++) Assert.Null(await RoomsService.SetComputer(room.Id, s, true));
+                As(guest);
+                Assert.True((await RoomsService.Reserve(room)).ok);
+
+                As(host);
+                Assert.Null(await RoomsService.SetComputer(room.Id, 1, false));
+                As(guest);
+                Assert.NotNull((await RoomsService.Queue(room)).MyOffer);
+                Assert.Null(await RoomsService.DeclineOffer(room.Id));
+
+                As(host);
+                Assert.Null(await RoomsService.SetComputer(room.Id, 2, false));
+                As(guest);
+                Assert.NotNull((await RoomsService.Queue(room)).MyOffer);
+            });
+        }
+
+        [Fact]
         public void Quick_play_meets_two_players_and_the_live_table_acks_refuses_resyncs_and_loses_to_another_device()
         {
             Frames(async () =>

@@ -235,6 +235,29 @@ namespace Fenverel.Tournaments.Tests
         }
 
         [Fact]
+        public void A_finished_league_tied_on_points_names_its_champion_as_the_one_leader()
+        {
+            var host = Guest();
+            var others = new[] { Guest(), Guest(), Guest(), Guest() };
+            var league = Frames(async () =>
+            {
+                var draft = new LeagueDraft { Name = "Tie", Matches = 1 };
+                draft.R22.LeagueTables = 2;
+                var created = await As(host).CreateLeague(draft);
+                foreach (var p in others)
+                    await As(p).JoinLeague((await As(p).LeagueByCode(created.Value.League.Code)).Value.Id);
+                return await As(host).StartLeague(created.Value.League.Id);
+            }).Value;
+
+            // Both tables' winners take the same points.
+            foreach (var table in league.R22.StageTables(1)) Result(table, 0, 1, 2, 3);
+            var board = Frames(() => As(host).League(league.League.Id)).Value.R22;
+
+            Assert.Equal(TournamentStatus.Finished, board.Status);
+            Assert.False(board.League.LeadTie);
+        }
+
+        [Fact]
         public void A_match_view_carries_the_competition_and_a_seat_left_to_the_computer_past_the_return_window_is_lost()
         {
             var host = Guest();

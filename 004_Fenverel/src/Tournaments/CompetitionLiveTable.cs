@@ -17,7 +17,7 @@ namespace Fenverel.Tournaments
         public TableStatus Status;
         public string RoomId;
         public string MatchId;
-        public readonly List<TournamentPerson> Players = new List<TournamentPerson>();
+        public readonly List<CompPerson> Players = new List<CompPerson>();
         public TableWatch Watch = new TableWatch();
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace Fenverel.Tournaments
             };
             foreach (var raw2 in JsonRead.List(obj, "players") ?? new List<object>())
             {
-                var p = TournamentPerson.FromJson(raw2);
+                var p = CompPerson.FromJson(raw2);
                 if (p != null) t.Players.Add(p);
             }
 

@@ -228,7 +228,7 @@ namespace Fenverel.Tournaments
             var t = new CompetitionLiveTable
             { Id = id, Stage = stage, TableNo = no, Status = TableStatus.Playing, RoomId = "room-" + id, MatchId = "match-" + id,
                 Watch = new TableWatch { Open = true, Spectators = watchers, Max = 5 } };
-            foreach (var p in players) t.Players.Add(Person(p));
+            foreach (var p in players) { var q = Person(p); t.Players.Add(new CompPerson { UserId = q.UserId, Name = q.Name, AvatarId = q.AvatarId }); }
             return t;
         }
 

@@ -67,6 +67,19 @@ public class CatalogueTests
         Assert.True(problems.Count == 0, string.Join("\n", problems));
     }
 
+    /// <summary>The inbox shows a notification of every kind NotificationsStore.Kinds accepts, titled by a notifications.kind.* key.</summary>
+    [Fact]
+    public void EveryNotificationKindTheInboxAcceptsHasText()
+    {
+        var src = File.ReadAllText(Path.Combine(Root, "004_Fenverel", "src", "Notifications", "NotificationsStore.cs"));
+        var set = Regex.Match(src, @"HashSet<string> Kinds = new HashSet<string>\s*\{([^}]*)\}").Groups[1].Value;
+        var kinds = Regex.Matches(set, Lit).Select(m => m.Groups[1].Value).ToList();
+        Assert.Contains("friendRequest", kinds);
+        var both = Catalogue("ar").Keys.Intersect(Catalogue("en").Keys).ToList();
+        var bare = kinds.Where(k => !both.Any(key => key.StartsWith("notifications." + k + ".", StringComparison.Ordinal))).ToList();
+        Assert.True(bare.Count == 0, "notification kinds without text: " + string.Join(", ", bare));
+    }
+
     static IEnumerable<string> Marks(string text)
         => Placeholder.Matches(text).Select(m => m.Value).Distinct().OrderBy(s => s, StringComparer.Ordinal);
 

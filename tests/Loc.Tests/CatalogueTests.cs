@@ -39,6 +39,13 @@ public class CatalogueTests
     static readonly Regex ClassDecl = new(@"\b(?:class|struct|record)\s+([A-Za-z_]\w*)");
     static readonly Regex ConstPrefix = new(@"\bconst\s+string\s+(\w+)\s*=\s*""([a-z0-9_.]+\.)""\s*;");
     static readonly Regex Placeholder = new(@"\{[A-Za-z0-9_]+\}");
+    // Lesson texts: the lesson prefix, the lesson's id and a step's id joined with the part the
+    // screens build: "do" for every step, "hint" (the Hint button) for every step but info and result.
+    static readonly Dictionary<string, string> LessonPrefix = new()
+    {
+        ["LessonCatalog.cs"] = "tutorial.lessons.", ["BintLessonCatalog.cs"] = "bint_tutorial.lessons.",
+    };
+    static readonly Regex LessonOrStep = new(@"(?:const\s+string\s+scene\s*=\s*|\bnew\s+Lesson\s*\(\s*)""(\w+)""|\b(?:new\s+)?(\w+?)(?:Step|Quiz)\s*\(\s*""(\w+)""");
 
     [Fact]
     public void EveryLiteralKeyInTheCodeHasArabicAndEnglishText()
@@ -120,8 +127,20 @@ public class CatalogueTests
                 Add(m.Groups[3].Value, m.Index);
             }
             foreach (Match c in ConstPrefix.Matches(src))
-            foreach (Match u in new Regex(@"(?<![\w.])" + c.Groups[1].Value + @"\s*\+\s*" + Lit + @"(?=\s*[,)?:])").Matches(src))
-                Add(c.Groups[2].Value + u.Groups[1].Value, u.Index);
+            foreach (Match u in new Regex(@"(?<![\w.])" + c.Groups[1].Value + @"\s*\+\s*(?:" + Lit + @"|\([^;""()]*?\?\s*" + Lit + @"\s*:\s*" + Lit + @"\s*\))(?=\s*[,)?:])").Matches(src))
+            foreach (var g in new[] { 1, 2, 3 })
+                if (u.Groups[g].Success) Add(c.Groups[2].Value + u.Groups[g].Value, u.Index);
+            if (LessonPrefix.TryGetValue(Path.GetFileName(file), out var lp))
+            {
+                var lesson = "";
+                foreach (Match m in LessonOrStep.Matches(src))
+                {
+                    if (m.Groups[1].Success) { lesson = m.Groups[1].Value; continue; }
+                    Add(lp + lesson + "." + m.Groups[3].Value + ".do", m.Index);
+                    if (m.Groups[2].Value is not ("Info" or "BintInfo" or "Result" or "BintResult"))
+                        Add(lp + lesson + "." + m.Groups[3].Value + ".hint", m.Index);
+                }
+            }
         }
         return keys;
     }

@@ -54,6 +54,10 @@ namespace Fenverel.GameServer
         }
 
         public int Round => Bint ? B.Round : F.Round;
+
+        /// <summary>Whether a member who joins the room at this seat sits from the next round: a bot's seat at a room's
+        /// Fenverel match with rounds still to come.</summary>
+        public bool JoinsNextRound(int seat) => Competition == null && !Bint && F.Round < F.Config.Rounds && seat >= 0 && Users[seat] == null;
     }
 
     public sealed class LiveTables : IArea
@@ -127,7 +131,7 @@ namespace Fenverel.GameServer
         void End(Table t)
         {
             t.Over = true;
-            var ranking = t.Bint ? BintRules.Ranking(t.B) : FenverelRules.Instance.Outcome(t.F).Ranking.ToArray();
+            var ranking = Ranking(t);
             var humans = Enumerable.Range(0, t.N).Where(s => t.Users[s] != null).ToList();
             int rounds = t.Bint ? t.B.Round : t.F.RoundEndings.Count;
             foreach (var s in humans)
@@ -156,6 +160,10 @@ namespace Fenverel.GameServer
             if (r.Members.Count == 0) _rooms.All.Remove(r.Id);
             else _rooms.Changed(r);
         }
+
+        /// <summary>Seats best first; a seat that left the match has lost it, below every seat that stayed.</summary>
+        public static int[] Ranking(Table t) =>
+            (t.Bint ? BintRules.Ranking(t.B) : FenverelRules.Instance.Outcome(t.F).Ranking.ToArray()).OrderBy(s => t.Left[s]).ToArray();
 
         // ------------------------------------------------------------------ what others ask of a match
 
@@ -219,7 +227,7 @@ namespace Fenverel.GameServer
             {
                 ["seat"] = seat, ["userId"] = t.Users[real], ["name"] = u?.Name ?? "", ["avatarId"] = u?.AvatarId ?? t.BotKeys[real],
                 ["isBot"] = u == null, ["botKey"] = t.BotKeys[real], ["title"] = u == null || u.Title <= 0 ? null : u.Title,
-                ["frame"] = u?.AvatarFrame, ["auto"] = t.Auto[real], ["away"] = Away(t, real),
+                ["frame"] = u?.AvatarFrame, ["auto"] = t.Auto[real], ["away"] = Away(t, real), ["level"] = u == null ? null : Friends.Level(u),
             };
         }
 
@@ -255,7 +263,11 @@ namespace Fenverel.GameServer
                 return frame;
             }
             var players = Enumerable.Range(0, t.N).Select(k => Entry(t, (seat + k) % t.N, k)).ToList();
-            var view = Frame(t, Wire(FenverelCodec.State(FenverelView.ForSeat(t.F, seat))), players);
+            var seen = FenverelView.ForSeat(t.F, seat);
+            // Once the round is over each seat sees every leftover hand, as the round's result counts them.
+            if (t.F.Phase == TurnPhase.RoundOver || t.F.Phase == TurnPhase.MatchOver)
+                seen = seen.With(b => b.Hands = Enumerable.Range(0, t.N).Select(k => t.F.Hands[(seat + k) % t.N]).ToArray());
+            var view = Frame(t, Wire(FenverelCodec.State(seen)), players);
             if (t.Pairs) view["teams"] = Enumerable.Range(0, t.N).Select(k => PairRules.TeamOf((seat + k) % t.N, t.N)).ToList();
             Compete(t, view, seat);
             return view;
@@ -334,6 +346,8 @@ namespace Fenverel.GameServer
             var before = t.F.Phase;
             t.F = FenverelRules.Instance.Apply(t.F, move);
             if (t.F.Phase != before) { t.PhaseAt = Now; t.Continued.Clear(); }
+            if (before != TurnPhase.RoundOver && (t.F.Phase == TurnPhase.RoundOver || t.F.Phase == TurnPhase.MatchOver))
+                for (int s = 0; s < t.N; s++) if (t.Users[s] != null && t.F.Descended[s]) _matches.Descent(_users.ById(t.Users[s]));
             Changed(t);
             if (t.F.Phase == TurnPhase.MatchOver) End(t);
             return true;
@@ -372,7 +386,13 @@ namespace Fenverel.GameServer
                 if ((all && now >= t.PhaseAt + RoundOverMinMs) || now >= t.PhaseAt + RoundOverMaxMs)
                 {
                     if (t.Bint) ApplyBint(t, BintMove.Next(t.B.Dealer));
-                    else ApplyFenverel(t, new NextRound(t.F.CurrentSeat));
+                    else
+                    {
+                        // Members who joined during the match take their seats from the next round.
+                        foreach (var m in _rooms.Find(t.RoomId)?.Members.Where(m => t.JoinsNextRound(m.Seat)) ?? Enumerable.Empty<RoomMember>())
+                            (t.Users[m.Seat], t.BotKeys[m.Seat]) = (m.UserId, null);
+                        ApplyFenverel(t, new NextRound(t.F.CurrentSeat));
+                    }
                 }
                 return;
             }
@@ -599,7 +619,7 @@ namespace Fenverel.GameServer
                     object ended = null;
                     if (_ended.TryGetValue(me.Id, out var e))
                     {
-                        var ranking = e.table.Bint ? BintRules.Ranking(e.table.B) : FenverelRules.Instance.Outcome(e.table.F).Ranking.ToArray();
+                        var ranking = Ranking(e.table);
                         ended = new
                         {
                             matchId = e.table.Id, placement = Array.IndexOf(ranking, e.seat) + 1, finalQaid = Totals(e.table)[e.seat],
@@ -634,7 +654,7 @@ namespace Fenverel.GameServer
                         {
                             ["roomId"] = r.Id, ["matchId"] = r.Table.Id, ["game"] = r.Game, ["mode"] = r.Mode, ["seats"] = r.Seats,
                             ["level"] = LevelName(r.Table.Level), ["rounds"] = r.Table.Bint ? null : r.Table.F.Config.Rounds,
-                            ["round"] = r.Table.Round, ["joinable"] = !r.Quick && r.FreeSeat() >= 0, ["joinsNextMatch"] = true,
+                            ["round"] = r.Table.Round, ["joinable"] = !r.Quick && r.FreeSeat() >= 0, ["joinsNextMatch"] = !r.Table.JoinsNextRound(r.FreeSeat()),
                             ["spectators"] = r.Spectators.Count, ["maxSpectators"] = r.MaxSpectators,
                             ["players"] = Enumerable.Range(0, r.Seats).Where(s => r.Table.Users[s] != null).Select(s => new Dictionary<string, object>
                             {

@@ -32,19 +32,26 @@ namespace Fenverel.GameServer
         readonly Dictionary<string, Match> _byId = new Dictionary<string, Match>();
         readonly Auth _auth;
         readonly Wallet _wallet;
+        readonly Users _users;
 
         /// <summary>Raised once a match is finished, with its reporter and the finished match (stats and history keep it).</summary>
         public event System.Action<User, Dictionary<string, object>> MatchFinished;
         /// <summary>Raised for each round a player reports (the daily tasks count them).</summary>
         public event System.Action<User> RoundReported;
 
+        /// <summary>Raised for each descent the server sees at a live table (the daily tasks count them).</summary>
+        public event System.Action<User> Descended;
+
         /// <summary>A round the server played at a live table, counted like a reported one.</summary>
         public void RoundPlayed(User u) => RoundReported?.Invoke(u);
 
-        public Matches(Auth auth, Wallet wallet)
+        public void Descent(User u) { if (u != null) Descended?.Invoke(u); }
+
+        public Matches(Auth auth, Wallet wallet, Users users)
         {
             _auth = auth;
             _wallet = wallet;
+            _users = users;
         }
 
         Dictionary<string, object> Describe(Match m)
@@ -73,25 +80,29 @@ namespace Fenverel.GameServer
             };
         }
 
-        /// <summary>Keeps a finished live-table match (LiveTables.End) under its id, so GET /matches/{id} settles its rewards;
-        /// a room match pays its podium as a reported one does.</summary>
+        /// <summary>Keeps a finished live-table match (LiveTables.End) under its id, so GET /matches/{id} settles its rewards,
+        /// and records it for each person as a reported one is; a room match pays its podium, a competition's table what the
+        /// competition pays, and a seat that left is last and paid nothing.</summary>
         public void Live(Table t, Room r)
         {
-            var mode = r != null && r.Quick ? "quick" : "room";
+            var mode = t.Competition != null ? "tournament" : r != null && r.Quick ? "quick" : "room";
             var totals = t.Bint ? t.B.Totals.ToArray() : t.F.Totals.ToArray();
-            var ranking = t.Bint ? Domain.Bint.BintRules.Ranking(t.B) : null;
+            var ranking = LiveTables.Ranking(t);
             var teams = t.Pairs ? TeamLayout.Opposite(t.N) : TeamLayout.From(Enumerable.Range(0, t.N).ToArray());
             var m = new Match
             {
                 Id = t.Id, Mode = mode, RoomId = t.RoomId, Seats = t.N, Pairs = t.Pairs, Finished = true,
                 RoundsTarget = t.Bint ? t.B.Round : t.F.Config.Rounds, Users = t.Users.ToArray(), Totals = totals,
-                Places = Enumerable.Range(0, t.N).Select(s => t.Bint ? System.Array.IndexOf(ranking, s) : TeamScoring.PlaceOfSeat(teams, totals, s)).ToArray(),
+                Places = Enumerable.Range(0, t.N).Select(s => t.Left[s] ? t.N - 1 : t.Pairs ? TeamScoring.PlaceOfSeat(teams, totals, s) : System.Array.IndexOf(ranking, s)).ToArray(),
             };
             for (int k = 0; k < (t.Bint ? t.B.Round : t.F.RoundEndings.Count); k++) m.Rounds.Add(new JsonObject { ["roundNumber"] = k + 1 });
             lock (_gate) _byId[m.Id] = m;
             for (int s = 0; s < t.N; s++)
+            {
                 if (m.Users[s] != null && mode == "room" && Domain.MatchSettlement.Reward(m.Places[s], Podium) is int coins && coins > 0)
                     _wallet.Credit(m.Users[s], coins, 0);
+                if (m.Users[s] != null && _users.ById(m.Users[s]) is User u) MatchFinished?.Invoke(u, Describe(m));
+            }
         }
 
         /// <summary>The caller's own match, or the refusal to answer with.</summary>

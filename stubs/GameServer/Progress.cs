@@ -20,10 +20,11 @@ namespace Fenverel.GameServer
             public int Goal, Points, Coins, Gems;
         }
 
-        /// <summary>The tasks this server can count: rounds reported to /matches and gifts sent.</summary>
+        /// <summary>The tasks this server can count: rounds reported to /matches, descents at live tables and gifts sent.</summary>
         static readonly TaskDef[] Tasks =
         {
             new TaskDef { Key = "play_rounds", Metric = "roundsPlayed", Goal = 3, Points = 20, Coins = 300 },
+            new TaskDef { Key = "descend", Metric = "descents", Goal = 3, Points = 20, Gems = 10 },
             new TaskDef { Key = "gift", Metric = "giftsSent", Goal = 1, Points = 15, Coins = 200 },
         };
 
@@ -34,7 +35,7 @@ namespace Fenverel.GameServer
         sealed class Day
         {
             public DateTime Date;
-            public int Rounds;
+            public int Rounds, Descents;
             public readonly HashSet<string> Claimed = new HashSet<string>();
             public int Points;
         }
@@ -103,6 +104,7 @@ namespace Fenverel.GameServer
         int Count(User me, Day d, TaskDef t)
         {
             if (t.Metric == "roundsPlayed") return d.Rounds;
+            if (t.Metric == "descents") return d.Descents;
             return _gifts.Sends().Where(s => s.From == me.Id && s.At.ToLocalTime().Date == d.Date).Select(s => s.At).Distinct().Count();
         }
 
@@ -285,6 +287,7 @@ namespace Fenverel.GameServer
             var matches = app.Services.GetRequiredService<Matches>();
             matches.MatchFinished += Record;
             matches.RoundReported += me => { lock (_gate) DayOf(me).Rounds++; };
+            matches.Descended += me => { lock (_gate) DayOf(me).Descents++; };
 
             app.MapGet("/progress/tasks", (HttpContext ctx) => _auth.With(ctx, (me, _) =>
             {

@@ -318,7 +318,7 @@ namespace Fenverel.GameServer
                     {
                         x.Name = name; x.Seats = seats; x.Fee = fee; x.Game = game; x.Mode = mode; x.HostId = me.Id;
                         x.Privacy = Http.Str(body, "privacy") == "private" ? "private" : "public";
-                        x.TurnSeconds = (int)(Http.Long(body, "turnSeconds") ?? 30);
+                        x.TurnSeconds = (int)(Http.Long(body, "turnSeconds") ?? 45);
                         x.BintRules = game == "bint" ? body["bintRules"]?.DeepClone() as JsonObject : null;
                         x.Members.Add(new RoomMember { UserId = me.Id, Seat = 0, Paid = fee });
                     });
@@ -339,7 +339,7 @@ namespace Fenverel.GameServer
                     var answer = new Dictionary<string, object>
                     {
                         ["inMatch"] = t != null, ["game"] = r.Game, ["mode"] = r.Mode, ["fee"] = r.Fee,
-                        ["joinsAt"] = t != null ? "nextMatch" : "now", ["seat"] = seat >= 0 ? seat : null,
+                        ["joinsAt"] = t == null ? "now" : t.JoinsNextRound(seat) ? "nextRound" : "nextMatch", ["seat"] = seat >= 0 ? seat : null,
                         ["team"] = seat >= 0 && r.Mode == "pairs" ? PairRules.TeamOf(seat, r.Seats) : null,
                     };
                     if (t != null) _tables.Preview(t, answer);

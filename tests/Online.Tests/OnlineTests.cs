@@ -13,6 +13,8 @@ using Fenverel.Online;
 using Fenverel.Rooms;
 using Fenverel.Shell.Data;
 using Fenverel.Social.RoomChat;
+using Fenverel.Store;
+using Fenverel.Table;
 using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
@@ -119,6 +121,22 @@ namespace Fenverel.Online.Tests
             s.Send(move, k => key = k);
             await Until(() => key != "PENDING", "the move's ack");
             return key;
+        }
+
+        /// <summary>Plays the seat at 0 until <paramref name="done"/>: the player's moves are the bot's choices on the player's own view.</summary>
+        static async Awaitable Play(OnlineMatchSession table, Func<FenverelState, bool> done)
+        {
+            var bot = new FenverelBot(BotLevel.Easy, 11);
+            while (!done(table.Latest.State))
+            {
+                var before = table.Latest;
+                var s = before.State;
+                var move = s.Phase == TurnPhase.RoundOver ? new NextRound(0)
+                    : s.CurrentSeat == 0 && s.Phase != TurnPhase.Kasho ? bot.Choose(s, null, forPerson: true) : null;
+                if (move == null) { await Awaitable.NextFrameAsync(); continue; }
+                Assert.Null(await Send(table, move));
+                await Until(() => table.Latest != before, "the view after " + move.GetType().Name);
+            }
         }
 
         static async Awaitable<Room> NewRoom(string game, RoomPrivacy privacy)
@@ -306,7 +324,7 @@ namespace Fenverel.Online.Tests
         }
 
         [Fact]
-        public void A_whole_live_match_is_played_to_its_end_and_then_reads_as_ended()
+        public void A_whole_live_match_is_played_to_its_end_and_then_reads_as_ended_and_in_the_players_history()
         {
             Frames(async () =>
             {
@@ -318,27 +336,109 @@ namespace Fenverel.Online.Tests
                 var (table, error) = await OnlineMatchSession.Join(matchId, room.Id, null);
                 Assert.Null(error);
 
-                // The player's moves are the bot's choices on the player's own view.
-                var bot = new FenverelBot(BotLevel.Easy, 11);
-                FenverelState state() => table.Latest.State;
-                while (state().Phase != TurnPhase.MatchOver)
-                {
-                    var before = table.Latest;
-                    var s = state();
-                    var move = s.Phase == TurnPhase.RoundOver ? new NextRound(0)
-                        : s.CurrentSeat == 0 && s.Phase != TurnPhase.Kasho ? bot.Choose(s, null, forPerson: true) : null;
-                    if (move == null) { await Awaitable.NextFrameAsync(); continue; }
-                    Assert.Null(await Send(table, move));
-                    await Until(() => table.Latest != before, "the view after " + move.GetType().Name);
-                }
+                await Play(table, s => s.Phase == TurnPhase.MatchOver);
                 table.Close();
 
                 var (live, ended, ok) = await LiveMatch.Read();
                 Assert.True(ok);
                 Assert.Null(live);
                 Assert.Equal(matchId, ended.MatchId);
-                // The finished match is kept, so its rewards settle (GET /matches/{id}).
+                // The finished match is kept, so its rewards settle (GET /matches/{id}), and recorded: the history lists it
+                // and the profile's average shows.
                 Assert.True((await Api.Get("/matches/" + matchId)).Ok);
+                Assert.Equal(matchId, (await SubscriberPerksApi.History(0, 10)).Value.Matches.Single().Id);
+                Assert.NotNull((await StatsService.Fetch()).AverageQaid);
+            });
+        }
+
+        [Fact]
+        public void At_a_live_tables_round_end_the_view_shows_the_real_leftover_hands_hidden_during_play()
+        {
+            Frames(async () =>
+            {
+                var me = await SignUp("reveal");
+                Become(me);
+                var room = await NewRoom("fenverel", RoomPrivacy.Public);
+                var (matchId, failure) = await GameSocket.Start(room.Id, 2, BotLevel.Easy);
+                Assert.Null(failure);
+                var (table, error) = await OnlineMatchSession.Join(matchId, room.Id, null);
+                Assert.Null(error);
+                IReadOnlyList<IReadOnlyList<int>> real() => _server.App.Services.GetRequiredService<Server.Rooms>().All[room.Id].Table.F.Hands;
+                Assert.NotEqual(real()[1], table.Latest.State.Hands[1]);
+
+                // The round's result counts each seat's leftover cards (RoundResultPanel: Kc.Total of the hand).
+                await Play(table, s => s.Phase == TurnPhase.RoundOver);
+                Assert.Equal(real(), table.Latest.State.Hands);
+                table.Close();
+            });
+        }
+
+        [Fact]
+        public void A_partner_who_leaves_a_live_pairs_match_has_lost_it_and_gets_no_place_reward()
+        {
+            Frames(async () =>
+            {
+                var host = await SignUp("stays");
+                var partner = await SignUp("leaves");
+                Become(host);
+                var (room, error) = await RoomsService.Create(new RoomDraft
+                    { Name = "Pairs", Mode = TableMode.Pairs, Seats = 4, Fee = 0, Privacy = RoomPrivacy.Public });
+                Assert.Null(error);
+                As(partner);
+                var row = (await RoomsService.All()).rooms.Single(r => r.Id == room.Id);
+                // Seat 2 sits across from the host: one team.
+                Assert.Equal(JoinCheck.Ok, (await RoomsService.Join(row, seatIndex: 2)).Check);
+                As(host);
+                var (matchId, failure) = await GameSocket.Start(room.Id, 1, BotLevel.Easy);
+                Assert.Null(failure);
+                As(partner);
+                Assert.True(await LiveMatch.Leave(matchId));
+
+                As(host);
+                var (table, joinError) = await OnlineMatchSession.Join(matchId, room.Id, null);
+                Assert.Null(joinError);
+                await Play(table, s => s.Phase == TurnPhase.MatchOver);
+                table.Close();
+
+                As(partner);
+                Assert.Equal(4, (await LiveMatch.Read()).Ended.Placement);
+                var rewards = MatchRewards.Server(MatchRewards.Kind.Room, 4);
+                Assert.True(rewards.Settle((Dictionary<string, object>)(await Api.Get("/matches/" + matchId)).Map, partner.Id, -1));
+                Assert.Equal(0, rewards.Coins[2]);
+                Assert.True(rewards.Coins[0] > 0);
+            });
+        }
+
+        [Fact]
+        public void A_player_joining_a_running_table_with_rounds_left_is_seated_from_the_next_round()
+        {
+            Frames(async () =>
+            {
+                var host = await SignUp("running");
+                var late = await SignUp("late");
+                Become(host);
+                var room = await NewRoom("fenverel", RoomPrivacy.Public);
+                var (matchId, failure) = await GameSocket.Start(room.Id, 2, BotLevel.Easy);
+                Assert.Null(failure);
+
+                Become(late);
+                var row = (await RoomsService.All()).rooms.Single(r => r.Id == room.Id);
+                var asked = await RoomsService.Join(row);
+                Assert.Equal(JoinCheck.LateConfirm, asked.Check);
+                Assert.Equal(JoinPreview.JoinsAt.NextRound, asked.Preview.When);
+                Assert.Equal(JoinCheck.Ok, (await RoomsService.Join(row, lateConfirmed: true)).Check);
+
+                // The host gives the seat up, so the server plays the first round out; the joiner then holds a seat.
+                As(host);
+                Assert.True(await LiveMatch.Leave(matchId));
+                As(late);
+                var until = DateTime.UtcNow.AddSeconds(20);
+                while ((await LiveMatch.Read()).Live?.MatchId != matchId)
+                    if (DateTime.UtcNow > until) throw new TimeoutException("the joiner's seat");
+                var (table, error) = await OnlineMatchSession.Join(matchId, room.Id, null);
+                Assert.Null(error);
+                Assert.Equal(late.Id, table.Seats[0].UserId);
+                table.Close();
             });
         }
 

@@ -39,16 +39,7 @@ namespace UnityEngine.UIElements
         }
 
         // A finger put down and lifted at a point of the topmost panel, on whatever is drawn there.
-        public static bool TapAt(Vector2 at)
-        {
-            var root = Roots.FirstOrDefault();
-            if (root == null) return false;
-            UiLoop.UpdatePanel(root.panelImpl);
-            var hit = Pick(root, at);
-            if (hit == null) return false;
-            Touch(root.panelImpl, hit, at, at);
-            return true;
-        }
+        public static bool TapAt(Vector2 at) => DragAt(at, at, 0, null);
 
         // A finger put down at a point of the topmost panel, moved to another over the given frames (running
         // frame between moves) and lifted there; moves and the lift go to what holds the capture, else to what is under it.

@@ -182,13 +182,14 @@ namespace Fenverel.Features.Tutorial.Bint
 
         // One integer that changes whenever the moment does.
         static int Moment(BintView v) => (((v.Round * 8 + (int)v.Phase) * 16 + v.TrickNo) * 8
-            + v.TrickCards.Length) * 4 + (v.Ready.Length > v.Me && v.Ready[v.Me] ? 2 : 0)
+            + v.TrickCards.Length) * 32 + (v.QRev >= 0 ? 16 : 0) + (v.TRev >= 0 ? 8 : 0)
+            + (v.Minus.Length > v.Me && v.Minus[v.Me] ? 4 : 0) + (v.Ready.Length > v.Me && v.Ready[v.Me] ? 2 : 0)
             + (v.PassConfirmed.Length > v.Me && v.PassConfirmed[v.Me] ? 1 : 0);
 
         void Arm(BintCoachAdvice a, BintView v)
         {
-            // Example: Round 1, Phase 2, TrickNo 3, 4 trick cards, ready but pass not confirmed
-            // gives Moment ((((1*8+2)*16+3)*8+4)*4)+2 = 5234.
+            // Example: Round 1, Phase 2, TrickNo 3, 4 trick cards, nothing revealed, no minus, ready
+            // but pass not confirmed gives Moment ((((1*8+2)*16+3)*8+4)*32)+2 = 41858.
             var key = Moment(v) * 31 + (int)a.Topic;
             // Same topic at the same moment keeps the player's forced or hidden state; any change
             // rearms.

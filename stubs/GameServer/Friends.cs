@@ -38,6 +38,8 @@ namespace Fenverel.GameServer
         readonly Dictionary<(string, string), DateTime> _giftDay = new Dictionary<(string, string), DateTime>();
         readonly Dictionary<string, List<string>> _giftsWaiting = new Dictionary<string, List<string>>();
         readonly Dictionary<(string, string, string), DateTime> _invites = new Dictionary<(string, string, string), DateTime>();
+        /// <summary>(from, to, kind, day) of each nudge sent: one of a kind to a friend a day.</summary>
+        readonly HashSet<(string, string, string, DateTime)> _nudges = new HashSet<(string, string, string, DateTime)>();
         /// <summary>What each user's friends were last told about them (presence, room, match, claim).</summary>
         readonly Dictionary<string, string> _told = new Dictionary<string, string>();
         readonly ServerOptions _options;
@@ -498,6 +500,8 @@ namespace Fenverel.GameServer
                 var kind = Http.Str(body, "kind");
                 if (kind != "remind" && kind != "challenge") return Http.Fail(400, "NUDGE_INVALID", "kind is remind or challenge");
                 if (!AreFriends(me.Id, id)) return Http.Fail(403, "NOT_FRIENDS", "you are not friends");
+                lock (_gate)
+                    if (!_nudges.Add((me.Id, id, kind, Today))) return Http.Fail(409, "NUDGE_ALREADY_SENT", "today's " + kind + " to this friend has gone");
                 var k = kind == "remind" ? "friendRemind" : "friendChallenge";
                 _notes.Add(id, k, "notifications." + k + ".title", null, new object[] { me.Name }, "/friends");
                 return Results.Json(new { sent = true });

@@ -40,7 +40,7 @@ namespace Fenverel.GameServer
     public sealed class Room
     {
         public string Id, Name, Code, HostId, Game = "fenverel", Mode = "solo", Privacy = "public", Level = "normal";
-        public int Seats, Fee, TurnSeconds = 30, MaxSpectators = 5;
+        public int Seats, Fee, TurnSeconds = 45, MaxSpectators = 5;
         public JsonObject BintRules;
         public bool Quick;
         public DateTime? QuickStartsAt;

@@ -1027,7 +1027,7 @@ namespace Fenverel.GameServer
                 var u = _users.ById(Http.Str(body, "userId"));
                 if (u == null) return Http.Fail(404, "USER_NOT_FOUND", "no such player");
                 c.Spectators.Add(u.Id);
-                _notes.Add(u.Id, "tournamentWatch", "notifications.tournamentInvite.title", null, new object[] { me.Name, c.Name }, "/tournaments/" + c.Id);
+                _notes.Add(u.Id, "tournamentInvite", "notifications.tournamentInvite.title", null, new object[] { me.Name, c.Name }, "fenverel://tournaments/join?code=" + c.Code);
                 Changed(c);
                 return Results.Json(new { invited = true });
             }));

@@ -188,6 +188,30 @@ namespace Fenverel.Tournaments.Tests
         }
 
         [Fact]
+        public void A_friend_invited_to_watch_a_private_tournament_finds_it_in_the_inbox_and_its_link_opens_it()
+        {
+            var (host, friend) = (Guest(), Guest());
+            var (id, opened) = Frames(async () =>
+            {
+                As(friend);
+                var number = (await Social.Hub.HubApi.Summary()).Value.PublicId;
+                As(host);
+                await Social.SocialApi.RequestByPublicId(number);
+                As(friend);
+                await Social.SocialApi.Accept(host.Id);
+                var c = (await As(host).Create(new TournamentDraft { Name = "Family", IsPublic = false })).Value.Card;
+                await As(host).InviteSpectator(c.Id, (await As(host).Friends()).Value.Single().UserId);
+                As(friend);
+                await Notifications.NotificationsStore.Load();
+                var invite = Notifications.NotificationsStore.Items.Single(n => n.TitleKey == "notifications.tournamentInvite.title");
+                // Tapping it opens the list on the link's code, which looks the tournament up (TournamentsRoutes.FromLink).
+                return (c.Id, await As(friend).ByCode(CompetitionLinks.Parse(invite.DeepLink).Value.Code));
+            });
+
+            Assert.Equal(id, opened.Value.Card.Id);
+        }
+
+        [Fact]
         public void A_watching_page_hears_that_someone_joined()
         {
             var host = Guest();

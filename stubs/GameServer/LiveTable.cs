@@ -46,6 +46,8 @@ namespace Fenverel.GameServer
         public int ReturnSeconds;
         public long?[] ReturnBy;
         public bool[] Lost;
+        /// <summary>Each Fenverel round played, as a client reports it (MatchReport.RoundBody), for the player's stats.</summary>
+        public readonly List<JsonObject> Rounds = new List<JsonObject>();
 
         public int Seated(string userId)
         {
@@ -164,6 +166,17 @@ namespace Fenverel.GameServer
         /// <summary>Seats best first; a seat that left the match has lost it, below every seat that stayed.</summary>
         public static int[] Ranking(Table t) =>
             (t.Bint ? BintRules.Ranking(t.B) : FenverelRules.Instance.Outcome(t.F).Ranking.ToArray()).OrderBy(s => t.Left[s]).ToArray();
+
+        static JsonObject RoundBody(FenverelState f) => new JsonObject
+        {
+            ["roundNumber"] = f.Round,
+            ["endingKind"] = f.Ending == RoundEnding.Kan ? "normal" : f.Ending == RoundEnding.Hand ? "hand" + Tier(f.EndingTier)
+                : f.Ending == RoundEnding.Shofoh ? "shofoh" + Tier(f.ShofohTier ?? HandTier.Plain) : "abandoned",
+            ["perSeatQaid"] = new JsonObject(f.RoundScores.Select((q, s) => KeyValuePair.Create(s.ToString(), (JsonNode)q))),
+            ["endedBySeat"] = f.ShofohSeat ?? f.RoundWinner,
+        };
+
+        static string Tier(HandTier t) => t == HandTier.Suit ? "Zat" : t == HandTier.Color ? "Lon" : "";
 
         // ------------------------------------------------------------------ what others ask of a match
 
@@ -347,7 +360,10 @@ namespace Fenverel.GameServer
             t.F = FenverelRules.Instance.Apply(t.F, move);
             if (t.F.Phase != before) { t.PhaseAt = Now; t.Continued.Clear(); }
             if (before != TurnPhase.RoundOver && (t.F.Phase == TurnPhase.RoundOver || t.F.Phase == TurnPhase.MatchOver))
+            {
                 for (int s = 0; s < t.N; s++) if (t.Users[s] != null && t.F.Descended[s]) _matches.Descent(_users.ById(t.Users[s]));
+                t.Rounds.Add(RoundBody(t.F));
+            }
             Changed(t);
             if (t.F.Phase == TurnPhase.MatchOver) End(t);
             return true;

@@ -34,8 +34,8 @@ namespace Fenverel.GameServer
         readonly Wallet _wallet;
         readonly Users _users;
 
-        /// <summary>Raised once a match is finished, with its reporter and the finished match (stats and history keep it).</summary>
-        public event System.Action<User, Dictionary<string, object>> MatchFinished;
+        /// <summary>Raised once a match is finished, with its reporter, the finished match and its rounds (stats and history keep it).</summary>
+        public event System.Action<User, Dictionary<string, object>, List<JsonObject>> MatchFinished;
         /// <summary>Raised for each round a player reports (the daily tasks count them).</summary>
         public event System.Action<User> RoundReported;
 
@@ -95,13 +95,13 @@ namespace Fenverel.GameServer
                 RoundsTarget = t.Bint ? t.B.Round : t.F.Config.Rounds, Users = t.Users.ToArray(), Totals = totals,
                 Places = Enumerable.Range(0, t.N).Select(s => t.Left[s] ? t.N - 1 : t.Pairs ? TeamScoring.PlaceOfSeat(teams, totals, s) : System.Array.IndexOf(ranking, s)).ToArray(),
             };
-            for (int k = 0; k < (t.Bint ? t.B.Round : t.F.RoundEndings.Count); k++) m.Rounds.Add(new JsonObject { ["roundNumber"] = k + 1 });
+            for (int k = 0; k < (t.Bint ? t.B.Round : t.F.RoundEndings.Count); k++) m.Rounds.Add(k < t.Rounds.Count ? t.Rounds[k] : new JsonObject { ["roundNumber"] = k + 1 });
             lock (_gate) _byId[m.Id] = m;
             for (int s = 0; s < t.N; s++)
             {
                 if (m.Users[s] != null && mode == "room" && Domain.MatchSettlement.Reward(m.Places[s], Podium) is int coins && coins > 0)
                     _wallet.Credit(m.Users[s], coins, 0);
-                if (m.Users[s] != null && _users.ById(m.Users[s]) is User u) MatchFinished?.Invoke(u, Describe(m));
+                if (m.Users[s] != null && _users.ById(m.Users[s]) is User u) MatchFinished?.Invoke(u, Describe(m), m.Rounds);
             }
         }
 
@@ -196,7 +196,7 @@ namespace Fenverel.GameServer
                     int coins = m.Mode == "room" ? Domain.MatchSettlement.Reward(places[s], Podium) : 0;
                     if (coins > 0) _wallet.Credit(me.Id, coins, 0);
                 }
-                MatchFinished?.Invoke(me, answer);
+                MatchFinished?.Invoke(me, answer, m.Rounds);
                 return Results.Json(answer);
             }));
 

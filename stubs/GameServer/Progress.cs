@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -52,7 +53,16 @@ namespace Fenverel.GameServer
             public Dictionary<string, object> Match;
             public DateTime At;
             public int Place, Qaid, Rounds, Coins;
+            /// <summary>The player's score of each reported round, with its stats key when the player ended it.</summary>
+            public List<(string Ending, int Qaid)> Mine;
         }
+
+        /// <summary>A report's ending kinds under the stats keys: the one-colour hand (handLon) is handSuit, the one-suit hand handZat.</summary>
+        static readonly Dictionary<string, string> EndingKeys = new Dictionary<string, string>
+        {
+            ["normal"] = "kan", ["hand"] = "hand", ["handLon"] = "handSuit", ["handZat"] = "handZat",
+            ["shofoh"] = "shufuh", ["shofohLon"] = "shufuh", ["shofohZat"] = "shufuh",
+        };
 
         public const int RecentDays = 30, HistoryFree = 10, HistorySubscriber = 100, VipXpMultiplier = 2;
 
@@ -211,11 +221,12 @@ namespace Fenverel.GameServer
 
         // ------------------------------------------------------------------ match stats
 
-        void Record(User me, Dictionary<string, object> match)
+        void Record(User me, Dictionary<string, object> match, List<JsonObject> rounds)
         {
             var players = (List<object>)match["players"];
             var mine = players.Cast<Dictionary<string, object>>().FirstOrDefault(p => (string)p["userId"] == me.Id);
             if (mine == null) return;
+            int seat = (int)mine["seatIndex"];
             // Subscribers earn double xp: the match answer says so and the extra goes to the bonus xp.
             if (_subscriptions.Active(me.Id))
             {
@@ -228,6 +239,9 @@ namespace Fenverel.GameServer
             {
                 Match = match, At = _options.UtcNow(), Place = (int)mine["placement"], Qaid = (int)mine["finalQaid"],
                 Rounds = (int)match["roundsPlayed"], Coins = (int)mine["coinsAwarded"],
+                Mine = rounds.Where(r => r["perSeatQaid"]?[seat.ToString()] != null).Select(r => (
+                    (int?)r["endedBySeat"] == seat ? EndingKeys.GetValueOrDefault((string)r["endingKind"] ?? "") : null,
+                    (int)r["perSeatQaid"][seat.ToString()])).ToList(),
             };
             match["finishedAt"] = Http.Iso(played.At);
             lock (_gate)
@@ -363,10 +377,13 @@ namespace Fenverel.GameServer
             app.MapGet("/matches/me/stats", (HttpContext ctx) => _auth.With(ctx, (me, _) =>
             {
                 var all = PlayedBy(me.Id);
+                var rounds = all.SelectMany(p => p.Mine).ToList();
                 return Results.Json(new
                 {
                     matchesPlayed = me.MatchesPlayed, matchesWon = me.MatchesWon, roundsPlayed = me.RoundsPlayed,
                     averageQaid = Average(all), bestWinStreak = BestStreak(all),
+                    bestRoundQaid = rounds.Count > 0 ? rounds.Min(r => r.Qaid) : (int?)null,
+                    endings = rounds.Where(r => r.Ending != null).GroupBy(r => r.Ending).ToDictionary(g => g.Key, g => g.Count()),
                 });
             }));
 

@@ -2,6 +2,7 @@
 // player booted in-process (as stubs/Player runs it, with the host's stand-ins), driven by its own typed commands.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -10,9 +11,11 @@ using System.Net.Http.Headers;
 using System.Threading;
 using Fenverel.Core.Loc;
 using Fenverel.Core.Net;
+using Fenverel.Domain;
 using Fenverel.GameServer;
 using Fenverel.Notifications;
 using Fenverel.Shell.Data;
+using Fenverel.Table;
 using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
@@ -151,6 +154,30 @@ namespace Fenverel.Profile.Tests
             using var http = new HttpClient();
             var jpeg = http.GetByteArrayAsync(_app.Url + "/files/avatars/" + Me.AvatarId.Substring(7)).Result;
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg.Take(2));
+        }
+
+        [Fact]
+        public void The_stats_show_the_best_reported_round_and_the_rounds_won_by_each_ending()
+        {
+            var rounds = new List<(int Score, bool Won)>();
+            var played = Me.MatchesPlayed;
+            var table = _app.On(() =>
+            {
+                var t = new TableController(5, new GameSetup(BotLevel.Normal, 3).Config) { CuePlayer = _ => { }, Voice = null };
+                t.RoundEnded += s => rounds.Add((s.RoundScores[0], (s.ShofohSeat ?? s.RoundWinner) == 0 && s.Ending != RoundEnding.Dead));
+                new MatchReport(false, null, null).Attach(t);
+                t.DevAutoPlay();
+                return t;
+            });
+            _app.Until(() => _app.On(() => { table.Tick(0.25f); return 0; }) == 0 && Me.MatchesPlayed > played);
+
+            _app.Home();
+            _app.Do("tap " + _app.On(() => ProfileStore.DisplayName));
+            _app.Until(Loc.Tr("profile.edit"));
+            _app.Do("tap stats");
+            var best = rounds.Min(r => r.Score);
+            _app.Until(Loc.Tr("profile.stats.endings_total", Loc.Number(rounds.Count(r => r.Won))));
+            Assert.Contains("\"" + (best < 0 ? "−" : "") + Loc.Number(Math.Abs(best)) + "\"", _app.Screen());
         }
 
         [Fact]

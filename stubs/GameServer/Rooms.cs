@@ -321,7 +321,7 @@ namespace Fenverel.GameServer
                     {
                         x.Name = name; x.Seats = seats; x.Fee = fee; x.Game = game; x.Mode = mode; x.HostId = me.Id;
                         x.Privacy = Http.Str(body, "privacy") == "private" ? "private" : "public";
-                        x.TurnSeconds = (int)(Http.Long(body, "turnSeconds") ?? 45);
+                        x.TurnSeconds = (int)(Http.Long(body, "turnSeconds") ?? x.TurnSeconds);
                         x.BintRules = game == "bint" ? body["bintRules"]?.DeepClone() as JsonObject : null;
                         x.Members.Add(new RoomMember { UserId = me.Id, Seat = 0, Paid = fee });
                     });

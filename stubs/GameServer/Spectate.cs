@@ -17,6 +17,7 @@ namespace Fenverel.GameServer
         readonly Users _users;
         Rooms _rooms;
         LiveTables _tables;
+        Tournaments _tournaments;
 
         public Spectate(Auth auth, Users users)
         {
@@ -48,7 +49,7 @@ namespace Fenverel.GameServer
             if (s != null) return null;
             bool member = r.Member(userId) != null;
             if (!member && r.Kicked.Contains(userId)) return "ROOM_KICKED";
-            if (!member && r.Privacy != "public") return "ROOM_NOT_PUBLIC";
+            if (!member && r.Privacy != "public" && !_tournaments.MayWatch(r.Id, userId)) return "ROOM_NOT_PUBLIC";
             if (!member && r.Spectators.Count(x => r.Member(x.UserId) == null) >= r.MaxSpectators) return "SPECTATORS_FULL";
             s = new RoomSpectator { UserId = userId, JoinedAt = _rooms.Now };
             r.Spectators.Add(s);
@@ -62,6 +63,7 @@ namespace Fenverel.GameServer
         {
             _rooms = app.Services.GetRequiredService<Rooms>();
             _tables = app.Services.GetRequiredService<LiveTables>();
+            _tournaments = app.Services.GetRequiredService<Tournaments>();
             var io = app.Services.GetRequiredService<SocketIoServer>();
 
             app.MapPost("/rooms/{id}/spectate", (HttpContext ctx, string id) => _auth.With(ctx, (me, _) =>

@@ -123,6 +123,9 @@ namespace Fenverel.GameServer
         // ------------------------------------------------------------------ shapes
 
         static int Rank(User u) => Math.Clamp(u?.Title ?? 1, 1, 6);
+        static bool CanWatch(Competition c, string userId) => c.Status == "running"
+            && (c.Visibility != "private" || c.HostId == userId || c.Entries.Any(x => x.UserId == userId) || c.Spectators.Contains(userId));
+        public bool MayWatch(string roomId, string userId) => _byId.Values.Any(c => c.Tables.Any(t => t.RoomId == roomId) && CanWatch(c, userId));
 
         Dictionary<string, object> Person(string userId)
         {
@@ -193,7 +196,7 @@ namespace Fenverel.GameServer
                 ["canWithdraw"] = running && e != null && e.Status == "seated" && e.Eliminated == null,
                 ["canSetPartner"] = open && c.Pairs && (c.PartnerMode == "organiser" ? host : joined && c.PartnerMode == "choice"),
                 ["canDecidePrize"] = prize, ["prizeOptions"] = prize ? Options(c) : new int[0],
-                ["canWatch"] = running && (c.Visibility != "private" || host || joined || c.Spectators.Contains(u.Id)),
+                ["canWatch"] = CanWatch(c, u.Id),
                 ["canInviteSpectators"] = host && c.Visibility == "private" && c.Status != "finished" && c.Status != "cancelled",
             };
         }

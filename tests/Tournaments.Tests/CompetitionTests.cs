@@ -212,6 +212,27 @@ namespace Fenverel.Tournaments.Tests
         }
 
         [Fact]
+        public void A_spectator_invited_to_a_running_private_tournament_is_let_watch_its_table()
+        {
+            var (host, joiner, watcher, stranger) = (Guest(), Guest(), Guest(), Guest());
+            var (table, admitted, refused) = Frames(async () =>
+            {
+                var c = (await As(host).Create(new TournamentDraft { Name = "Family", IsPublic = false })).Value.Card;
+                await As(joiner).Join((await As(joiner).ByCode(c.Code)).Value.Card.Id);
+                await As(host).Start(c.Id);
+                await As(host).InviteSpectator(c.Id, watcher.Id);
+                // The live matches sheet's row; its watch (CompetitionSpectate → SpectateFlow) asks RoomsService for the slot first.
+                var t = CompetitionWire.Live((await As(watcher).Detail(c.Id)).Value.Tables).Single();
+                var admitted = await Rooms.RoomsService.Spectate(t.RoomId);
+                As(stranger);
+                return (t, admitted, await Rooms.RoomsService.Spectate(t.RoomId));
+            });
+
+            Assert.Equal(table.MatchId, admitted.list?.MatchId);
+            Assert.Equal("ROOM_NOT_PUBLIC", refused.error);
+        }
+
+        [Fact]
         public void A_watching_page_hears_that_someone_joined()
         {
             var host = Guest();

@@ -97,6 +97,7 @@ namespace Fenverel.Core.Audio
 
             _current = track;
             (_a, _b) = (_b, _a);
+            Tween.StopAll(_a);
             _a.clip = clip;
             _a.volume = 0f;
             _a.Play();

@@ -127,7 +127,7 @@ namespace Fenverel.Core.Net
             => Write(owner, pathAndQuery, body, _generation);
 
         /// <summary>Writes a response captured under <paramref name="generation"/>. A clear usually bumps
-        /// Generation first, but write and clear are not additionally locked — an explicit generation lets
+        /// Generation first, and the generation check itself runs before the lock — an explicit generation lets
         /// the Api client refuse a stale write that raced a concurrent sign-out.</summary>
         public bool Write(string owner, string pathAndQuery, string body, int generation)
         {
@@ -143,6 +143,7 @@ namespace Fenverel.Core.Net
             {
                 return false;
             }
+            lock (_dirBytes)
             try
             {
                 var ownerDir = OwnerDir(owner);
@@ -248,26 +249,32 @@ namespace Fenverel.Core.Net
             // Bumping first makes writes captured before the clear mismatch even if they finish
             // after the delete.
             _generation++;
-            _dirBytes.Clear();
-            try
+            lock (_dirBytes)
             {
-                if (Directory.Exists(_root))
+                _dirBytes.Clear();
+                try
                 {
-                    Directory.Delete(_root, true);
+                    if (Directory.Exists(_root))
+                    {
+                        Directory.Delete(_root, true);
+                    }
                 }
-            }
-            catch (Exception e)
-            {
-                Log($"clear: {e.Message}");
+                catch (Exception e)
+                {
+                    Log($"clear: {e.Message}");
+                }
             }
         }
 
         public long SizeOf(string owner)
         {
             var dir = OwnerDir(owner);
-            // Removing the cached total forces a fresh scan of the folder.
-            _dirBytes.Remove(dir);
-            return DirBytes(dir);
+            lock (_dirBytes)
+            {
+                // Removing the cached total forces a fresh scan of the folder.
+                _dirBytes.Remove(dir);
+                return DirBytes(dir);
+            }
         }
 
         public int CountOf(string owner)

@@ -218,7 +218,7 @@ namespace Fenverel.Core.UI
             Attach(screen);
             // First screen on the stack: only the backdrop fades in, and the method returns before
             // the pause and transition logic.
-            if (below == null) { EnterFade(screen); screen.ResumeAmbient(); SyncWorld(_stack); return; }
+            if (below == null) { EnterFade(screen); screen.ResumeAmbient(); SyncWorld(_stack); if (Changed != null) Changed(screen); return; }
 
             // A world screen on either side means a cut with a backdrop fade instead of a zoom or
             // slide.

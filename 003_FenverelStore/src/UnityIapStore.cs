@@ -279,6 +279,10 @@ namespace Fenverel.Store {
                 return new IapResult(IapOutcome.Unavailable);
             }
 
+            if (_buy != null) {
+                return new IapResult(IapOutcome.Busy);
+            }
+
             // The account the server grants to is written into the signed transaction
             // itself - what comes back cannot be switched afterwards, and a webhook for a
             // transaction bound elsewhere never finds this account.

@@ -553,7 +553,12 @@ namespace Fenverel.Bint
         private void RestartClock(BintView v)
         {
             long key = KeyOf(v);
-            if (key == _clockKey) return;
+            if (key == _clockKey)
+            {
+                // Within the same step, a human who has confirmed the pass or is ready leaves the clock.
+                if (Me >= 0 && ((v.Phase == BintPhase.Pass && v.PassConfirmed[Me]) || (v.Phase == BintPhase.Window && v.Ready[Me]))) ClockSeat = -1;
+                return;
+            }
             _clockKey = key;
             _lastWarn = -1;
             BintConfig cfg = new BintConfig(v.N, v.Options);

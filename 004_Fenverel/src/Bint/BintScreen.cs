@@ -389,7 +389,7 @@ public sealed class BintScreen : KkScreen, IOnlineScreen
     public override bool OnBack() => _hud != null && _hud.Back();
 
     void Rules()
-        => Router.Push(BintPanels.RulesScreen(_c?.View.Options ?? _args.Options, _c?.Seats ?? _args.Seats));
+        => Router.Push(BintPanels.RulesScreen(_c?.View?.Options ?? _args.Options, _c?.Seats ?? _args.Seats));
 
     /// <summary>المغادرة: مغادرة الغرفة ثم العودة إلى القائمة، والمشاهد يعود خطوة واحدة.</summary>
     void Leave()

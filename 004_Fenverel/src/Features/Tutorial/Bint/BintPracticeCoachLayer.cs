@@ -60,7 +60,7 @@ namespace Fenverel.Features.Tutorial.Bint
         /// Seconds left before the bubble is forced back; negative means no countdown.
         /// </summary>
         float _idle = -1;
-        bool _forced, _hidden, _graduated, _finished;
+        bool _forced, _hidden, _graduated, _finished, _shown;
         float _over = -1;
         /// <summary>
         /// Key of what is drawn now. Non-negative values come from advice, -1 and -2 mark a cleared
@@ -168,7 +168,7 @@ namespace Fenverel.Features.Tutorial.Bint
             // The bubble shows at Full help, or when forced by a rejection, the idle timer or the
             // help button, unless the player hid it.
             var blocking = !_hidden && (_forced || level == HelpLevel.Full);
-            var ringsOn = blocking || level == HelpLevel.Light;
+            var ringsOn = blocking || level == HelpLevel.Light || _shown;
             var canShow = a.Cards.Count > 0 && !_c.Auto;
             // Packs the moment, topic, display flags and pass-selection count into one int.
             // Example: Moment 10, topic 3, blocking, rings, canShow, 2 selected gives
@@ -198,6 +198,7 @@ namespace Fenverel.Features.Tutorial.Bint
             _armedKey = key;
             _forced = false;
             _hidden = false;
+            _shown = false;
             _seen[a.Topic] = Get(_seen, a.Topic) + 1;
             var terminal = a.Topic != BintCoachTopic.Pass && a.Topic != BintCoachTopic.PassWait
                 && a.Topic != BintCoachTopic.RoundOver;
@@ -353,6 +354,7 @@ namespace Fenverel.Features.Tutorial.Bint
             // Hides the bubble and rings the advised cards at once; setting _drawnKey makes the
             // next Tick redraw for the hidden state.
             _hidden = true;
+            _shown = true;
             _drawnKey = int.MinValue;
             KkMotion.StopTree(_rings);
             _rings.Clear();

@@ -433,7 +433,8 @@ namespace Fenverel.Online
             {
                 _seats = view.Players;
                 // 换人只刷新这一份真容表；座位、状态、手牌都不动。
-                _cast = CastFrom(view.Players, view.State.Config.SeatCount, Spectator);
+                _cast = CastFrom(view.Players,
+                    view.State != null ? view.State.Config.SeatCount : _cast.Length, Spectator);
                 CastChanged?.Invoke();
             }
             if (WaitersFrom(view.Waiting)) WaitingChanged?.Invoke();

@@ -83,6 +83,7 @@ namespace Fenverel.Progress
         {
             // The loading status is added to the list's parent box (ListW by TrackH), so it covers
             // the scroll area.
+            ClearStatus();
             _status = PUi.Status(_levels.parent, T("notifications.loading"), true, ListW, TrackH);
             try
             {

@@ -33,10 +33,10 @@ namespace Fenverel.PushNotifications
         /// </summary>
         IDisposable _retry, _timeout, _poll;
         /// <summary>
-        /// _generation counts token requests and stops, _attempt indexes RetryBackoff, and _polls
-        /// counts permission checks.
+        /// _generation counts token requests and stops, _sessions counts stops only, _attempt
+        /// indexes RetryBackoff, and _polls counts permission checks.
         /// </summary>
-        int _attempt, _polls, _generation;
+        int _attempt, _polls, _generation, _sessions;
         bool _signedIn, _listening;
 
         /// <summary>
@@ -186,10 +186,14 @@ namespace Fenverel.PushNotifications
         {
             // done still runs with false, so the caller's retry logic sees a failure.
             if (!Active || string.IsNullOrEmpty(token)) { done?.Invoke(false); return; }
+            int session = _sessions;
             try
             {
                 _gateway.Register(token, _platform, ok =>
                 {
+                    // A later session has begun: its own registration files this device's token
+                    // (a removal now would take that one out), so its state is left alone.
+                    if (session != _sessions && _signedIn) return;
                     // The session ended while the call was in flight: take the
                     // token back out rather than leave it registered.
                     if (ok && !_signedIn)
@@ -249,6 +253,7 @@ namespace Fenverel.PushNotifications
             _signedIn = false;
             _attempt = 0;
             _generation++;
+            _sessions++;
             Cancel(ref _retry);
             Cancel(ref _timeout);
             Cancel(ref _poll);

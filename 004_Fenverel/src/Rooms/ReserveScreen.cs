@@ -401,6 +401,7 @@ namespace Fenverel.Rooms
                 Kk.Show(_state.parent, true);
                 _state.text = T("social.unreachable");
             }
+            else Kk.Show(_state.parent, false);
         }
 
         private async void Cancel()

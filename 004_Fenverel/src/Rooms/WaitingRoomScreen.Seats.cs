@@ -79,7 +79,7 @@ namespace Fenverel.Rooms
         private string SeatKey(WaitingSeat s)
             => s.SeatIndex + (CanArrange ? "a" : "") + (s.Occupant == null ? "-"
             : (s.Occupant.IsComputer ? "c" : "") + (s.Occupant.IsMe ? "me" : "")
-            + "|" + s.Occupant.Name + "|" + s.Occupant.AvatarId + "|" + s.Occupant.IsHost + (s.Occupant.Ready ? "|r" : ""));
+            + "|" + s.Occupant.Name + "|" + s.Occupant.AvatarId + "|" + s.Occupant.IsHost + (s.Occupant.Pending ? "|p" : "") + (s.Occupant.Ready ? "|r" : ""));
 
         // The quick room's mark that this player has pressed play.
         private static VisualElement ReadyBadge()

@@ -160,9 +160,11 @@ namespace Fenverel.Shell.Data
             {
                 list = new List<WeakReference<VisualElement>>();
                 Waiting[id] = list;
+                list.Add(new WeakReference<VisualElement>(e));
                 // Only the first waiter for an Id starts the download; later ones join the same
                 // list.
                 Fetch(id);
+                return;
             }
             list.Add(new WeakReference<VisualElement>(e));
         }

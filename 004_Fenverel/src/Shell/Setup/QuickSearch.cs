@@ -51,6 +51,11 @@ namespace Fenverel.Shell.Setup
         /// it has changed.
         /// </summary>
         static int _generation;
+        /// <summary>
+        /// Id of the room the latest Go or Again found; Settle leaves a dropped room only when it
+        /// is not this one.
+        /// </summary>
+        static string _found;
 
         /// <summary>
         /// Rooms the player left behind to play offline; Settle leaves them once the link is back.
@@ -71,6 +76,7 @@ namespace Fenverel.Shell.Setup
             _listening = false;
             _generation = 0;
             _last = null;
+            _found = null;
             LeaveWhenBack.Clear();
         }
 
@@ -117,8 +123,17 @@ namespace Fenverel.Shell.Setup
             {
                 var (room, error) = await RoomsService.Quick(search.Game, search.Mode, search.Seats, search.Rounds, search.Level);
                 // If a newer Go or Again started, or one is running now, this result is dropped.
+                // Once that search ends a found room is left, unless the search found it too (a
+                // quick call gives up the caller's waiting table and may seat it there again) or
+                // its match has begun (the search meets that as a live match the player settles).
                 if (!SettleCurrent(generation, _generation) || _busy)
+                {
+                    while (_busy)
+                        await Awaitable.NextFrameAsync();
+                    if (room != null && room.Id != _found && !room.InMatch)
+                        await RoomsService.Leave(room);
                     return;
+                }
                 if (room == null)
                 {
                     // After another link failure the search is owed again, unless a newer one was
@@ -171,6 +186,7 @@ namespace Fenverel.Shell.Setup
             try
             {
                 var (room, error) = await RoomsService.Quick(game, mode, seats, rounds, level);
+                _found = room?.Id;
                 if (room != null)
                 {
                     Music.Stop();
@@ -243,6 +259,7 @@ namespace Fenverel.Shell.Setup
             try
             {
                 var (found, error) = await RoomsService.Quick(game, mode, seats, rounds, level);
+                _found = found?.Id;
                 // If the player left the waiting screen during the search, a found room is left at
                 // once and nothing else changes.
                 if (router.Top != waiting)

@@ -70,7 +70,8 @@ namespace Fenverel.Social.Hub
         private bool _settled;
 
         /// <summary>
-        /// Kept sorted by CreatedAt, oldest first, and capped at 400 entries by Adopt.
+        /// Kept sorted by CreatedAt, oldest first, and capped at 400 entries by Adopt except while
+        /// an older page is being adopted.
         /// </summary>
         private readonly List<DirectMessage> _messages = new List<DirectMessage>();
         /// <summary>
@@ -626,9 +627,9 @@ namespace Fenverel.Social.Hub
             // The whole list is sorted again on every adopt, so adoption order never affects
             // display order.
             _messages.Sort((a, b) => a.CreatedAt.CompareTo(b.CreatedAt));
-            // Trims from the oldest end down to 400, freeing each dropped id so it could be
-            // adopted again. For example, the 401st message drops index 0.
-            while (_messages.Count > 400)
+            // Outside older paging, trims from the oldest end down to 400, freeing each dropped id
+            // so it could be adopted again. For example, the 401st message drops index 0.
+            while (_messages.Count > 400 && !_loadingOlder)
             {
                 var dropped = _messages[0];
                 if (dropped.Id != null) _ids.Remove(dropped.Id);

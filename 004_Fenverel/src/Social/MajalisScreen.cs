@@ -166,7 +166,7 @@ namespace Fenverel.Social
                 bool following = _filter == Following;
                 Res<List<VoiceRoom>> res = following
                     ? await MajlisApi.Majalis(true) : await MajlisApi.Majalis(false);
-                if (!Alive || ask != _ask) return;
+                if (!Alive || ask != _ask || following != (_filter == Following)) return;
                 _loading = false;
                 _unreachable = !res.Ok;
                 // Only a full listing replaces _all, so the tag chips keep coming from all rooms

@@ -437,7 +437,7 @@ namespace Fenverel.Social.RoomChat
             t.languageDirection = LanguageDirection.LTR;
             head.Add(t);
             back.Add(head);
-            var body = Kk.Text(m.Text, 13, KkFont.Number, KkColors.TextPrimary,
+            var body = Kk.Text(m.Text, 13, KkFont.Body, KkColors.TextPrimary,
                 Loc.IsRtl ? TextAnchor.UpperRight : TextAnchor.UpperLeft, wrap: true);
             body.style.marginTop = 1;
             body.languageDirection = Loc.IsRtl ? LanguageDirection.RTL : LanguageDirection.LTR;

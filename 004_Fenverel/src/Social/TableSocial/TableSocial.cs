@@ -187,9 +187,9 @@ namespace Fenverel.Social.TableSocial
         public List<GiftRecipient> Recipients()
         {
             var all = new List<GiftRecipient>();
-            // Starts at seat 1 and includes empty seats as blank persons, with Slot holding the
+            // Starts at FirstOther and includes empty seats as blank persons, with Slot holding the
             // seat index.
-            for (int seat = 1; seat < People.Count; seat++) all.Add(new GiftRecipient { Person = PersonAt(seat), Slot = seat });
+            for (int seat = FirstOther; seat < People.Count; seat++) all.Add(new GiftRecipient { Person = PersonAt(seat), Slot = seat });
             return all;
         }
 
@@ -264,7 +264,7 @@ namespace Fenverel.Social.TableSocial
                 Notice?.Invoke("host.mic_blocked_toast");
                 return;
             }
-            if (!VoiceLive) { if (down) Notice?.Invoke("social.voice_offline"); return; }
+            if (!VoiceLive) { if (down) Notice?.Invoke("social.voice_offline"); else if (Talking) { Talking = false; Raise(); } return; }
             // Talking is set and announced before the await, so the UI reacts to the press at
             // once.
             Talking = down;

@@ -449,6 +449,7 @@ namespace Fenverel.Store
             var existing = Find(owned, def.Id);
             // A lapsed copy is treated as if absent: no extension and no carried-over gems.
             bool liveNow = existing != null && existing.IsActive(now);
+            if (liveNow && existing.IsPermanent) term = FrameTerm.Permanent;
             // Example: a live copy with 3 days left, re-bought for seven days, ends 10 days from
             // now. A lapsed one ends 7 days from now. A live permanent copy also falls back to
             // now, though a permanent grant ignores the start.

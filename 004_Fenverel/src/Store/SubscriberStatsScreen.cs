@@ -187,19 +187,28 @@ namespace Fenverel.Store
             // request runs.
             PaintHistory();
 
-            var r = await SubscriberPerksApi.History(_history.Count, 20);
-            if (!Alive) return;
-
-            // The flag clears whether or not the call succeeded; on failure the list is unchanged
-            // and the more row returns for another tap.
-            _loadingMore = false;
-            if (r.Ok)
+            try
             {
-                _history.AddRange(r.Value.Matches);
-                // An empty page caps the total at the held count: with 20 held and a reported
-                // total of 25, a page of zero gives a total of 20, so the more row goes away.
-                _total = r.Value.Matches.Count == 0 ? _history.Count : r.Value.Total;
-                _olderHidden = r.Value.More;
+                var r = await SubscriberPerksApi.History(_history.Count, 20);
+                if (!Alive) return;
+
+                // The flag clears whether or not the call succeeded; on failure the list is unchanged
+                // and the more row returns for another tap.
+                _loadingMore = false;
+                if (r.Ok)
+                {
+                    _history.AddRange(r.Value.Matches);
+                    // An empty page caps the total at the held count: with 20 held and a reported
+                    // total of 25, a page of zero gives a total of 20, so the more row goes away.
+                    _total = r.Value.Matches.Count == 0 ? _history.Count : r.Value.Total;
+                    _olderHidden = r.Value.More;
+                }
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning("[SubscriberStats] " + e.Message);
+                if (!Alive) return;
+                _loadingMore = false;
             }
             PaintHistory();
         }

@@ -76,8 +76,7 @@ namespace Fenverel.Store
 
             badge.style.flexDirection = FlexDirection.Row;
 
-            // The shine tween is not kept, so it runs for as long as PrimeTween keeps the badge's
-            // tweens alive.
+            // The shine tween is not kept; it runs while the badge is on a panel.
             if (shine) Shine(badge, height / 2f, 3.4f, 1.2f, 0.55f);
             return badge;
         }
@@ -225,7 +224,8 @@ namespace Fenverel.Store
             // Under reduced motion no tween starts and a default Tween is returned; the bar stays
             // parked at left -40, outside the clip.
             if (KkMotion.Reduced) return default;
-            return Tween.Custom(bar, 0f, 1f, 0.8f, (e, t) =>
+            Tween tween = default;
+            System.Func<Tween> start = () => Tween.Custom(bar, 0f, 1f, 0.8f, (e, t) =>
                 {
                     // Width is read on every frame because layout may not be resolved when the
                     // tween starts; 120 stands in until it is.
@@ -234,6 +234,10 @@ namespace Fenverel.Store
                     // 200, t = 0.5 puts the bar at left 90.
                     e.style.left = Mathf.Lerp(-40, w + 20, t);
                 }, Ease.InOutSine, -1, CycleMode.Restart, delay, every);
+            tween = start();
+            bar.RegisterCallback<DetachFromPanelEvent>(_ => tween.Stop());
+            bar.RegisterCallback<AttachToPanelEvent>(_ => { if (!tween.isAlive) tween = start(); });
+            return tween;
         }
 
         /// <summary>The gold foil call-to-action: foil, crown, label and shine.

@@ -160,7 +160,11 @@ namespace Fenverel.Store
             // Signed out, the shown rows are the local ones, which Load keeps current, so this
             // counts as success without a request.
             if (!Session.SignedInRemote) return true;
+            var owner = _for;
             var r = await Api.Get("/wallet/history", new Dictionary<string, object> { { "limit", 20 } });
+            // A reply that arrives after the owner changed belongs to the previous owner.
+            Load();
+            if (_for != owner) return _remoteLoaded;
             // On failure this returns whether an earlier refresh for this owner already filled
             // Remote, which is still what Rows shows.
             if (!r.Ok || r.List == null) return _remoteLoaded;

@@ -251,8 +251,10 @@ namespace Fenverel.Table
 
         public void Stop()
         {
-            // Cancels the flash tween only, so particles already in flight keep moving.
+            // Cancels the flash tween and hides the wash, so particles already in flight keep moving.
             Tween.StopAll(_flash);
+            var c = _flash.color; c.a = 0f; _flash.color = c;
+            _flash.gameObject.SetActive(false);
         }
 
         public void Clear()

@@ -157,13 +157,16 @@ namespace Fenverel.Tournaments
             }
 
             float now = Time.unscaledTime;
-            // Floored at 1 ms so two moves in the same frame don't divide by zero.
+            // Moves within the same frame are folded into the next frame's sample.
             float dt = Mathf.Max(0.001f, now - _lastT);
             // Each new sample is averaged half-and-half with the old velocity. A finger moving up
             // 20 px in 16 ms samples 1250 px/s toward the end.
-            _velocity = Mathf.Lerp(_velocity, -(y - _lastY) / dt, 0.5f);
-            _lastY = y;
-            _lastT = now;
+            if (now > _lastT)
+            {
+                _velocity = Mathf.Lerp(_velocity, -(y - _lastY) / dt, 0.5f);
+                _lastY = y;
+                _lastT = now;
+            }
             // Follows the total travel since the press. From offset 0, a finger pulled down 100 px
             // gives a raw offset of -100, stretched to -45.
             Apply(Stretch(_startOffset - (y - _startY)));

@@ -59,6 +59,22 @@ public class GameTests
     }
 
     [Fact]
+    public void ConfirmingThePassTakesTheClockOffThePlayersSeat()
+    {
+        var c = new BintController(4, BotLevel.Normal, 3, dealerPick: false);
+        c.CuePlayer = _ => { };
+        for (int tick = 0; tick < 400 && !c.CanSelectPass; tick++) c.Tick(0.25f);
+        Assert.Equal(0, c.ClockSeat);
+
+        var m = BintBot.Choose(c.View, BotLevel.Normal, GameRandom.Seeded(99));
+        Assert.True(m.Cards.All(c.TogglePass) && c.ConfirmPass());
+
+        // The bots are still choosing, so the step and its clock key stay the same.
+        Assert.Equal(BintPhase.Pass, c.View.Phase);
+        Assert.Equal(-1, c.ClockSeat);
+    }
+
+    [Fact]
     public void TiedLowestTotalsPlayADecidingRoundOnlyAmongThemselves()
     {
         // The end lesson's last trick from 102, 141, 96, 105: seat 1 passes 151 while seats 0 and 2 tie at 106.

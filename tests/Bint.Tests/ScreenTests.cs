@@ -11,6 +11,7 @@ using Fenverel.Domain.Bint;
 using Fenverel.Features.Tutorial.Bint;
 using Fenverel.Rooms;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 using PlayerProgram = Fenverel.Player.Program;
 
@@ -71,6 +72,17 @@ public class ScreenTests
 
         Assert.Equal(61, table.Controller.View.Limit);
         Assert.Equal(61, table.Controller.View.Options.Limit);
+    }
+
+    [Fact]
+    public void PracticeShowKeepsTheAdvisedCardRinged()
+    {
+        Open(BintTutorialRoutes.Named("bint_practice_follow"), 3f);
+        Assert.StartsWith("tapped", PlayerProgram.Execute("tap " + Loc.Tr("bint_tutorial.coach.show"), out _));
+        PlayerProgram.Run(1f);
+
+        Assert.Contains("#coach-help", Screen());
+        Assert.NotEqual(0, FenverelApp.Instance.Router.Top.Root.Q("coach-rings").childCount);
     }
 
     [Fact]

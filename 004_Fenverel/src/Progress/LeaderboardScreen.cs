@@ -64,6 +64,9 @@ namespace Fenverel.Progress {
             RankBoard b;
             if (_fixture != null) { b = _fixture; }
             else {
+                // A status line left by an earlier load (a failure, or a load still pending on a
+                // reconnect) is taken down first, so it never stays over the rows.
+                if (_status != null) { Tween.StopAll(_status); _status.RemoveFromHierarchy(); }
                 _status = PUi.Status(_rows, T("notifications.loading"), true, RowW);
                 try { b = await ProgressApi.Leaderboard(); }
                 catch (Exception e) { Debug.LogWarning("[Leaderboard] " + e.Message); b = null; }

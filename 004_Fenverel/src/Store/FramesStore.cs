@@ -434,8 +434,10 @@ namespace Fenverel.Store
 
                 // Adopt checks rows against whichever catalogue now stands, which is the server's
                 // when the step above succeeded.
+                var owner = StoreProfile.Owner;
                 var mine = await Api.Get("/catalog/mine");
-                if (mine.Ok && mine.Map != null) Adopt(JsonRead.List(mine.Map, "items"));
+                // A reply that lands after the owner changed holds the previous owner's frames.
+                if (mine.Ok && mine.Map != null && StoreProfile.Owner == owner) Adopt(JsonRead.List(mine.Map, "items"));
             }
             catch (System.Exception ex) { Debug.LogWarning("[Frames] " + ex.Message); }
             finally { _loading = false; }

@@ -1,6 +1,7 @@
 // The store, themes, daily tasks and lobby messages through the project's own code (StoreService, the installed
 // UnityIapStore, ThemesStore, DailyTasksStore, EngagementApi), against the GameServer stand-in in-process.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Fenverel.Core.Net;
 using Fenverel.Domain;
@@ -275,6 +276,37 @@ namespace Fenverel.Store.Tests
             });
             Assert.Equal(Currency.Gems, first.Currency);
             Assert.Equal(-160, first.Amount);
+        }
+
+        [Fact]
+        public void A_history_reply_that_lands_after_another_account_signed_in_is_not_shown_to_it()
+        {
+            var rows = Frames(async () =>
+            {
+                var other = await NewPlayer();
+                var (access, refresh) = (Tokens.Access, Tokens.Refresh);
+                await NewPlayer();
+                await ThemesStore.Refresh();
+                await ThemesStore.Purchase("bint_najdi");
+                var pending = WalletLedger.Refresh();
+                // The other account signs in while the first one's history is on its way.
+                Tokens.Save(access, refresh);
+                Session.Save(other, AuthMethod.Guest, true);
+                _ = WalletLedger.Rows;
+                await pending;
+                return WalletLedger.Rows.Count;
+            });
+            Assert.Equal(0, rows);
+        }
+
+        [Fact]
+        public void A_week_bought_for_a_frame_held_for_good_leaves_it_held_for_good()
+        {
+            var flow = new FrameFlow(() => 0L);
+            var nakhla = flow.Catalog.ById("nakhla");
+            var owned = flow.Grant(new List<OwnedFrame>(), nakhla, FrameTerm.Permanent, 450);
+            owned = flow.Grant(owned, nakhla, FrameTerm.SevenDays, 60);
+            Assert.True(owned.Single().IsPermanent);
         }
 
         [Fact]

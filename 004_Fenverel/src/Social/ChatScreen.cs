@@ -549,7 +549,7 @@ namespace Fenverel.Social
             head.Add(when);
             body.Add(head);
 
-            var text = Kk.Text(m.Text, 13f, KkFont.Number, KkColors.TextPrimary,
+            var text = Kk.Text(m.Text, 13f, KkFont.Body, KkColors.TextPrimary,
                 align: TextAnchor.UpperRight, wrap: true);
             text.style.marginTop = 2f;
             text.languageDirection = Loc.IsRtl ? LanguageDirection.RTL : LanguageDirection.LTR;

@@ -465,5 +465,78 @@ namespace Fenverel.Social.Tests
 
             Assert.DoesNotContain(removed, saved);
         }
+
+        [Fact]
+        public void A_spectator_can_gift_the_player_in_seat_zero()
+        {
+            var people = new List<SocialPerson> { new SocialPerson { UserId = "u0", Name = "Nora" }, new SocialPerson { UserId = "u1", Name = "Sara" } };
+            var table = new TableSocialController(people) { SeatZeroIsOther = true };
+
+            Assert.Equal(new[] { 0, 1 }, table.Recipients().Select(r => r.Slot));
+        }
+
+        [Fact]
+        public void Letting_go_of_push_to_talk_after_the_voice_dropped_stops_talking()
+        {
+            var engine = new FixtureVoiceEngine();
+            var table = new TableSocialController(new List<SocialPerson>(), engine);
+            Frames(async () =>
+            {
+                await engine.Connect(null, null);
+                table.HoldToTalk(true);
+                await Awaitable.NextFrameAsync();
+                engine.Disconnect();
+                table.HoldToTalk(false);
+            });
+
+            Assert.False(table.Talking);
+        }
+
+        [Fact]
+        public void The_followed_list_answering_after_popular_was_picked_leaves_popular_listed()
+        {
+            var a = Guest();
+            var name = "Diwan " + a.Id.Substring(0, 4);
+            var listed = Frames(async () =>
+            {
+                await Live(a);
+                await SocialApi.CreateMajlis(name, 10);
+                var screen = new MajalisScreen();
+                _router.Push(screen);
+                bool Listed() => screen.Root.Query<Label>().ToList().Any(l => l.text == name);
+                Label Chip(string key) => screen.Root.Query<Label>().ToList().First(l => l.text == Loc.Tr(key));
+                await Until(Listed);
+                StubInput.Tap(Chip("majlis2.filters.following"));
+                StubInput.Tap(Chip("social.filters.popular"));   // before the followed list answers
+                await Awaitable.WaitForSecondsAsync(1f);
+                return Listed();
+            });
+
+            Assert.True(listed);
+        }
+
+        [Fact]
+        public void Paging_back_past_four_hundred_messages_shows_the_first_one()
+        {
+            var (a, b) = Friends();
+            var shown = Frames(async () =>
+            {
+                As(a);
+                for (int i = 0; i <= 440; i++) await HubApi.Send(b.Id, "m" + i);
+                await Live(b);
+                var chat = new DirectChatScreen(a.Id, "A", null);
+                _router.Push(chat);
+                bool Shows(string text) => chat.Root.Query<Label>().ToList().Any(l => l.text == text);
+                await Until(() => Shows("m440"));
+                for (int page = 0; page < 12 && !Shows("m0"); page++)
+                {
+                    await Awaitable.WaitForSecondsAsync(0.3f);
+                    chat.Root.Q<ScrollView>().scrollOffset = Vector2.zero;   // scrolled to the top: the older page loads
+                }
+                return Shows("m0");
+            }, seconds: 60);
+
+            Assert.True(shown);
+        }
     }
 }

@@ -14,6 +14,7 @@ using Fenverel.Core.Net;
 using Fenverel.Domain;
 using Fenverel.GameServer;
 using Fenverel.Notifications;
+using Fenverel.PushNotifications;
 using Fenverel.Shell.Data;
 using Fenverel.Table;
 using Fenverel.Tests;
@@ -247,6 +248,39 @@ namespace Fenverel.Profile.Tests
             // Back in as the same device's guest for the other tests.
             _app.Do("tap login-guest");
             _app.Until("#player-card");
+        }
+    }
+
+    public sealed class PushRegistrarTests
+    {
+        /// <summary>The device and the server in one: a granted permission, one token, calls and timers kept for the test to answer.</summary>
+        sealed class Device : IPushGateway, IPushTokenSource, IPushPermission, IPushScheduler
+        {
+            public readonly List<Action<bool>> Registers = new List<Action<bool>>();
+            public readonly List<string> Unregistered = new List<string>();
+            public bool Available => true;
+            public Core.Platform.PermissionState State => Core.Platform.PermissionState.Granted;
+            public event Action<string> Refreshed { add { } remove { } }
+            public void Fetch(Action<string> done) => done("device-token");
+            public void Register(string token, string platform, Action<bool> done) => Registers.Add(done);
+            public void Unregister(string token, Action done) { Unregistered.Add(token); done(); }
+            public IDisposable After(float seconds, Action action) => new CancellationTokenSource();
+        }
+
+        [Fact]
+        public void A_registration_answered_after_signing_out_and_in_again_leaves_the_new_session_alone()
+        {
+            var device = new Device();
+            var push = new PushRegistrar(device, device, device, device, "android", null);
+            push.Register();
+            push.Forget();
+            push.Register();
+            device.Registers[1](false);   // the new session's own call fails and waits for its retry
+            device.Registers[0](true);    // the old session's call comes back late
+
+            Assert.True(push.RetryPending);
+            Assert.Null(push.FiledToken);
+            Assert.Empty(device.Unregistered);   // the device's one token is the new session's to file
         }
     }
 }

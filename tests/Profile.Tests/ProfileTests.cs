@@ -158,6 +158,23 @@ namespace Fenverel.Profile.Tests
         }
 
         [Fact]
+        public void Offline_a_custom_photo_saved_on_the_device_is_painted_on_its_face()
+        {
+            var id = "custom:kept" + Guid.NewGuid().ToString("N") + ".png";
+            var (painted, saved) = _app.On(() =>
+            {
+                var file = Path.Combine(Application.persistentDataPath, "avatars", id.Substring(7));
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllBytes(file, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGM44KAAAALkASGBJcjIAAAAAElFTkSuQmCC"));
+                Connectivity.Simulate(true);
+                try { return (AvatarImages.Face(id, 40).style.backgroundImage.value.texture, AvatarImages.Cached(id)); }
+                finally { Connectivity.Simulate(false); }
+            });
+            Assert.NotNull(saved);
+            Assert.Same(saved, painted);
+        }
+
+        [Fact]
         public void The_stats_show_the_best_reported_round_and_the_rounds_won_by_each_ending()
         {
             var rounds = new List<(int Score, bool Won)>();

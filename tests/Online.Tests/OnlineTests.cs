@@ -18,6 +18,7 @@ using Fenverel.Table;
 using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 using Server = Fenverel.GameServer;
 
@@ -268,6 +269,32 @@ namespace Fenverel.Online.Tests
                 Assert.Null(await RoomsService.SetComputer(room.Id, 2, false));
                 As(guest);
                 Assert.NotNull((await RoomsService.Queue(room)).MyOffer);
+            });
+        }
+
+        [Fact]
+        public void In_a_quick_waiting_room_a_player_who_turns_to_deciding_on_a_rematch_shows_as_deciding()
+        {
+            Frames(async () =>
+            {
+                var other = await SignUp("decides");
+                var me = await SignUp("waits");
+                Become(other);
+                var (room, error) = await RoomsService.Quick("fenverel", TableMode.Solo, 5, rounds: 3, level: 2);
+                Assert.Null(error);
+                Become(me);
+                var (same, _) = await RoomsService.Quick("fenverel", TableMode.Solo, 5, rounds: 3, level: 2);
+                Assert.Equal(room.Id, same.Id);
+                var router = new Core.UI.Router(new Core.UI.Stage(new GameObject("ui").AddComponent<UIDocument>(), ScriptableObject.CreateInstance<PanelSettings>()));
+                var waiting = RoomsRoutes.Waiting(same, 0);
+                router.Push(waiting);
+                await Until(() => waiting.Root.Query("seat").ToList().Count == 5, "the seats");
+
+                // As a finished match leaves the room: the other player has not yet said whether to play again.
+                var rooms = _server.App.Services.GetRequiredService<Server.Rooms>();
+                lock (Server.Rooms.Gate) { var r = rooms.All[room.Id]; r.Member(other.Id).QuickPending = true; rooms.Changed(r); }
+                await Until(() => waiting.Root.Q("quick-deciding") != null, "the deciding badge");
+                router.Pop();
             });
         }
 

@@ -299,6 +299,34 @@ namespace Fenverel.Online.Tests
         }
 
         [Fact]
+        public void A_reservation_queue_read_once_the_link_is_back_shows_its_rows_without_the_unreachable_line()
+        {
+            Frames(async () =>
+            {
+                var host = await SignUp("line-host");
+                var first = await SignUp("line-first");
+                Become(host);
+                var room = await NewRoom("fenverel", RoomPrivacy.Public);
+                for (int s = 1; s < 4; s++) Assert.Null(await RoomsService.SetComputer(room.Id, s, true));
+                As(first);
+                Assert.True((await RoomsService.Reserve(room)).ok);
+
+                Become(await SignUp("line-me"));
+                var router = new Core.UI.Router(new Core.UI.Stage(new GameObject("ui").AddComponent<UIDocument>(), ScriptableObject.CreateInstance<PanelSettings>()));
+                var reserve = RoomsRoutes.Reserve(room);
+                Connectivity.Simulate(true);
+                router.Push(reserve);
+                var unreachable = Core.Loc.Loc.Tr("social.unreachable");
+                try { await Until(() => reserve.Root.Query<Label>().ToList().Any(l => l.text == unreachable), "the first read fails"); }
+                finally { Connectivity.Simulate(false); }
+                // The app's frames tick the screen, which reads the queue again every 5 seconds.
+                await Until(() => { router.Tick(1f); return reserve.Root.Query<Label>().ToList().Any(l => l.text == "1"); }, "the queue's first row");
+                Assert.Equal(DisplayStyle.None, reserve.Root.Query<Label>().ToList().Single(l => l.text == unreachable).parent.style.display.value);
+                router.Pop();
+            });
+        }
+
+        [Fact]
         public void Quick_play_meets_two_players_and_the_live_table_acks_refuses_resyncs_and_loses_to_another_device()
         {
             Frames(async () =>

@@ -251,7 +251,7 @@ namespace Fenverel.Core.UI
         /// <summary>
         /// Delay of the first sweep after Attach, in milliseconds.
         /// </summary>
-        const long SweepSweepMs = 30;
+        const long FirstSweepMs = 30;
         const float Settle = 0.01f;
 
         // Marks an element placed by Pin, which the sweep leaves alone.
@@ -264,7 +264,7 @@ namespace Fenverel.Core.UI
             // Both sweeps check layer.panel, so a sweep that runs before the layer joins a panel
             // does nothing.
             layer.schedule.Execute(delegate () { Sweep(layer); }).Every(SweepMs);
-            layer.schedule.Execute(delegate () { Sweep(layer); }).StartingIn(SweepSweepMs);
+            layer.schedule.Execute(delegate () { Sweep(layer); }).StartingIn(FirstSweepMs);
         }
 
         // Shifts an element once by the warp at the given anchor and keeps

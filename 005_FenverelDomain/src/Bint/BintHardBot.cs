@@ -329,7 +329,7 @@ namespace Fenverel.Domain.Bint
                 Known++;
             }
 
-            bool Deal3(BintSim b, int n, int me, GameRandom rng, bool follow)
+            bool TryDeal(BintSim b, int n, int me, GameRandom rng, bool follow)
             {
                 // This seat gets 0 slots because its own cards are already placed in b.
                 for (int i = 0; i < n; i++) Need[i] = i == me ? 0 : Left[i];
@@ -402,7 +402,7 @@ namespace Fenverel.Domain.Bint
                 // known voids; the seventh ignores them and always succeeds.
                 for (int attempt = 0; attempt < 7; attempt++)
                 {
-                    if (Deal3(dst, n, me, rng, attempt < 6)) return;
+                    if (TryDeal(dst, n, me, rng, attempt < 6)) return;
                 }
             }
         }

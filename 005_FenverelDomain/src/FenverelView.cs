@@ -66,7 +66,7 @@ public static class FenverelView
         {
             var m = s.Melds[i];
             melds[i] = new Meld(m.Id, m.Kind, m.Cards,
-                s1(m.Owner));
+                toView(m.Owner));
         }
 
         // Puts the viewer's entry at index 0: for n = 4 and seat 2 the result is list[2], list[3],
@@ -80,35 +80,35 @@ public static class FenverelView
         }
         // This is the reverse of back in MoveFromView: with n = 4 and seat 2 it maps 3 to 1 and 2
         // to 0. Negative values are left as they are.
-        int s1(int x) => x < 0 ? x : (x - seat + n) % n;
+        int toView(int x) => x < 0 ? x : (x - seat + n) % n;
         // A null seat stays null.
-        int? s2(int? x) => x is int v ? s1(v) : null;
+        int? toViewOrNull(int? x) => x is int v ? toView(v) : null;
 
-        // Every seat index goes through s1 or s2 and every per-seat list through shift, so a new
-        // seat-based field needs the same treatment here. RngWords becomes a fresh array of the
-        // same length. HandBeforeDraw is forced to 1 in the Declare phase when DescendedThisTurn
-        // is false.
+        // Every seat index goes through toView or toViewOrNull and every per-seat list through
+        // shift, so a new seat-based field needs the same treatment here. RngWords becomes a fresh
+        // array of the same length. HandBeforeDraw is forced to 1 in the Declare phase when
+        // DescendedThisTurn is false.
         var b = new FenverelState.Builder
         {
             Config = s.Config,
             RngWords = new long[s.RngWords.Count],
             Stock = stock,
             Discard = s.Discard,
-            DiscardFromSeat = s1(s.DiscardFromSeat),
+            DiscardFromSeat = toView(s.DiscardFromSeat),
             Hands = shift(hands),
             Melds = melds,
             NextMeldId = s.NextMeldId,
             Laid = shift(s.Laid),
-            CurrentSeat = s1(s.CurrentSeat),
+            CurrentSeat = toView(s.CurrentSeat),
             Phase = s.Phase,
             // Nobody else's turn has pending draws.
             PendingTake = s.CurrentSeat == seat ? s.PendingTake : null,
             TookThisTurn = s.TookThisTurn,
-            TakenFrom = s2(s.TakenFrom),
+            TakenFrom = toViewOrNull(s.TakenFrom),
             RightCardCharged = shift(s.RightCardCharged),
             HasPlayed = shift(s.HasPlayed),
             DescentLocked = shift(s.DescentLocked),
-            ShofohSeat = s2(s.ShofohSeat),
+            ShofohSeat = toViewOrNull(s.ShofohSeat),
             ShofohTier = s.ShofohTier,
             Descended = shift(s.Descended),
             DealerOwesThrow = s.DealerOwesThrow,
@@ -123,21 +123,21 @@ public static class FenverelView
             RoundHistory =
                 [.. s.RoundHistory.Select(l => shift(l))],
             RoundEndings = s.RoundEndings,
-            RoundWinner = s2(s.RoundWinner),
+            RoundWinner = toViewOrNull(s.RoundWinner),
             Ending = s.Ending,
             EndingTier = s.EndingTier,
-            GreedTarget = s2(s.GreedTarget),
+            GreedTarget = toViewOrNull(s.GreedTarget),
             GreedAmount = s.GreedAmount,
-            Dealer = s1(s.Dealer),
+            Dealer = toView(s.Dealer),
             DealerCards = shift(s.DealerCards),
             DealerRedraws = [.. s.DealerRedraws.Select(l => shift(l))],
-            Dealers = [.. s.Dealers.Select(s1)],
+            Dealers = [.. s.Dealers.Select(toView)],
             HandBeforeDraw = s.Phase == TurnPhase.Declare && !s.DescendedThisTurn
                 ? 1 : s.HandBeforeDraw,
             KashoUsed = shift(s.KashoUsed),
             KashoDeal = s.KashoDeal,
             MoveIndex = s.MoveIndex,
-            Events = [.. s.Events.Select(e => TurnEvent(e, s1))],
+            Events = [.. s.Events.Select(e => TurnEvent(e, toView))],
         };
         return b.Build();
     }
@@ -149,7 +149,7 @@ public static class FenverelView
     public static FenverelMove MoveFromView(FenverelMove m, int seat, int seatCount)
     {
         // With seatCount 4 and seat 2, view seat 0 becomes 2 and view seat 1 becomes 3, which
-        // undoes s1.
+        // undoes toView.
         int back(int x) => (x + seat) % seatCount;
         // Only seats are rotated, including ChargeGreed's Target. Cards, meld ids, groups and the
         // deal pass through unchanged. An unknown move type or a null move reaches the last arm
@@ -176,8 +176,8 @@ public static class FenverelView
 
     /// <summary>
     /// Maps every seat field (Seat, FromSeat, By, Target) through t and passes the other fields
-    /// through; ForSeat passes s1 as t. An event type without an arm throws ArgumentException, so
-    /// each new event class needs an arm here.
+    /// through; ForSeat passes toView as t. An event type without an arm throws
+    /// ArgumentException, so each new event class needs an arm here.
     /// </summary>
     static FenverelEvent TurnEvent(FenverelEvent e, Func<int, int> t) => e switch
     {

@@ -57,7 +57,7 @@ namespace Fenverel.Core.Content
         /// The applied manifest; never null, because Swap replaces a null manifest with
         /// ContentManifest.Empty.
         /// </summary>
-        private static ContentManifest _m = ContentManifest.Empty;
+        private static ContentManifest _manifest = ContentManifest.Empty;
         private static string _root;
         /// <summary>
         /// Entity tag of the last committed manifest response; persisted in the state file and sent
@@ -110,7 +110,7 @@ namespace Fenverel.Core.Content
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStatics()
         {
-            _m = ContentManifest.Empty;
+            _manifest = ContentManifest.Empty;
             _root = null;
             _etag = null;
             _complete = true;
@@ -128,21 +128,21 @@ namespace Fenverel.Core.Content
             Changed = null;
         }
 
-        public static ContentManifest Current => _m;
-        public static string Rev => _m.Rev;
+        public static ContentManifest Current => _manifest;
+        public static string Rev => _manifest.Rev;
 
         /// <summary>Remote flag, or the built-in value.</summary>
         public static bool Flag(string key, bool fallback = true)
         {
             // A null key or an absent key gives the fallback, which defaults to true.
-            return key != null && _m.Flags.TryGetValue(key, out var v) ? v : fallback;
+            return key != null && _manifest.Flags.TryGetValue(key, out var v) ? v : fallback;
         }
 
         /// <summary>Remote value of the right type, or the built-in one.</summary>
         public static T Value<T>(string key, T fallback)
         {
             // A missing key and a stored null are treated alike and give the fallback.
-            if (key == null || !_m.Values.TryGetValue(key, out var v) || v == null)
+            if (key == null || !_manifest.Values.TryGetValue(key, out var v) || v == null)
                 return fallback;
             // A value already of type T is returned unchanged, so bool and other exact matches
             // need no conversion.
@@ -186,19 +186,19 @@ namespace Fenverel.Core.Content
         public static object Json(string key)
         {
             // Returns the raw object, or null when the key is null or absent.
-            return key != null && _m.Values.TryGetValue(key, out var v) ? v : null;
+            return key != null && _manifest.Values.TryGetValue(key, out var v) ? v : null;
         }
 
         /// <summary>How long a check stays fresh; held to the 30 - 3600 seconds a manifest may carry.</summary>
         public static int PollSeconds => Int("content.pollSeconds", DefaultPollSeconds, MinPollSeconds, MaxPollSeconds);
 
         /// <summary>The rules of the applied manifest.</summary>
-        public static string RulesVersion => _m.RulesVersion;
+        public static string RulesVersion => _manifest.RulesVersion;
         /// <summary>
         /// Picks the pairs rule table when pairs is true, the solo table otherwise.
         /// </summary>
-        public static IReadOnlyDictionary<string, object> Rules(bool pairs) => pairs ? _m.RulesPairs : _m.RulesSolo;
-        public static IReadOnlyList<Dictionary<string, object>> Catalog(string name) => _m.Catalog(name);
+        public static IReadOnlyDictionary<string, object> Rules(bool pairs) => pairs ? _manifest.RulesPairs : _manifest.RulesSolo;
+        public static IReadOnlyList<Dictionary<string, object>> Catalog(string name) => _manifest.Catalog(name);
 
         /// <summary>
         /// Requires _root, so only valid after Init or a test setup.
@@ -293,11 +293,11 @@ namespace Fenverel.Core.Content
             {
                 // An incomplete set sends no tag, so the full manifest comes
                 // back and the missing files are fetched again.
-                var (code, body, etag) = await FetchManifest(_complete ? (_etag ?? ManifestCheck.ETag(_m.Rev)) : null);
+                var (code, body, etag) = await FetchManifest(_complete ? (_etag ?? ManifestCheck.ETag(_manifest.Rev)) : null);
                 if (g != _generation) return false;
 
                 // An empty revision is passed as null, meaning nothing is kept.
-                var kept = string.IsNullOrEmpty(_m.Rev) ? null : _m.Rev;
+                var kept = string.IsNullOrEmpty(_manifest.Rev) ? null : _manifest.Rev;
                 // Only a New answer continues; the kept manifest stays for every other answer.
                 var answer = ManifestCheck.Decide(code, body, kept, _complete, out var m);
                 // Logged only when the server answered 200 but the body could not be used.
@@ -686,11 +686,11 @@ namespace Fenverel.Core.Content
 
         private static void Swap(ContentManifest m, Dictionary<string, RemoteAssets.Entry> entries, bool complete)
         {
-            _m = m ?? ContentManifest.Empty;
+            _manifest = m ?? ContentManifest.Empty;
             _complete = complete;
             // The test setup passes null entries here.
             RemoteAssets.Swap(entries);
-            Loc.Loc.SetRemoteTexts(_m.TextsAr, _m.TextsEn);
+            Loc.Loc.SetRemoteTexts(_manifest.TextsAr, _manifest.TextsEn);
             Raise();
         }
 

@@ -79,8 +79,7 @@ namespace UnityEngine.Networking
             base.Received(target, request);
             if (request.result != UnityWebRequest.Result.Success) return;
             var name = Path.GetFileNameWithoutExtension(new Uri(uri, UriKind.RelativeOrAbsolute).IsAbsoluteUri ? new Uri(uri).AbsolutePath : uri);
-            var bytesCopy = bytes;
-            clip = AudioClip.FromEncoded(name, bytesCopy, type);
+            clip = AudioClip.FromEncoded(name, bytes, type);
             if (clip == null) { error = "Failed to decode audio"; request.MarkDecodeError(error); }
         }
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.clip;
@@ -161,8 +160,7 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, System.Text.Encoding.UTF8.GetBytes(bodyData));
         public static UnityWebRequest PostWwwForm(string uri, string form)
         {
-            var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(form ?? "")) { contentType = "application/x-www-form-urlencoded" });
-            return r;
+            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(form ?? "")) { contentType = "application/x-www-form-urlencoded" });
         }
 
         public static string EscapeURL(string s) => s == null ? null : Uri.EscapeDataString(s).Replace("%20", "+");

@@ -53,7 +53,7 @@ namespace Fenverel.Core.UI
 			// Worked example: three choices with no subtitle give 64 + 0 + 3 × 56 + 52 = 284; y is
 			// then (390 − 284) / 2 = 53, never less than 10.
 			float h = 64 + subH + _choices.Count * (RowH + RowGap) + 52;
-			float x = (Stage.DesignWidth - W) * 0.5f, y = Mathf.Max(10, (390 - h) * 0.5f);
+			float x = (Stage.DesignWidth - W) * 0.5f, y = Mathf.Max(10, (Stage.DesignHeight - h) * 0.5f);
 
 			Panel.Add(Kk.Shadow(x, y, W, h, 24, 10, 0.6f));
 			var card = new KkBox(KkColors.BgSurface2, KkColors.BgDeep, 22f)

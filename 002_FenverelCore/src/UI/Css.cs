@@ -189,7 +189,7 @@ namespace Fenverel.Core.UI {
             }
         }
         /// <summary>A design x mirrored in a left-reading locale: x becomes width - x - w; right-reading keeps it.</summary>
-        public static float Dx(float x, float w, float parentWidth = 844f) =>
+        public static float Dx(float x, float w, float parentWidth = Stage.DesignWidth) =>
             !Loc.Loc.IsRtl ? parentWidth - x - w : x;
 
         /// <summary>A bitmap painted as the element's background.</summary>

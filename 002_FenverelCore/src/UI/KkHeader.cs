@@ -39,7 +39,7 @@ namespace Fenverel.Core.UI
         /// <param name="onBack">Called when the back button is tapped.</param>
         public KkHeader(string title, Action onBack)
         {
-            KkUi.Place(this, x: 44f, y: 10f, w: 756f, h: 44, parentWidth: 844f);
+            KkUi.Place(this, x: 44f, y: 10f, w: 756f, h: 44, parentWidth: Stage.DesignWidth);
 
             // The icon name flips with direction: "back" under RTL and "forward" otherwise.
             var back = new KkIconButton(Loc.Loc.IsRtl ? "back" : "forward", 20f, onBack, cue: Cue.UiBack);

@@ -83,7 +83,7 @@ namespace Fenverel.Core.UI
             pill.Add(label);
 
             var layer = Kk.Box("toast");
-            Kk.Abs(layer, 0, 0, 844f, 0);  // full width; height auto from the pill
+            Kk.Abs(layer, 0, 0, Stage.DesignWidth, 0);  // full width; height auto from the pill
             layer.style.alignItems = Align.Center;
             layer.Add(pill);
             frameRoot.Add(layer);

@@ -43,7 +43,7 @@ namespace Fenverel.Core.UI
         /// <c>Kk.Dx</c> against <paramref name="parentWidth"/>.
         /// </summary>
         public static T Place<T>(this T e, float x, float y, float w, float h,
-            float parentWidth = 844f) where T : VisualElement
+            float parentWidth = Stage.DesignWidth) where T : VisualElement
             => Kk.Abs(e, Kk.Dx(x, w, parentWidth), y, w, h);
 
         /// <summary>

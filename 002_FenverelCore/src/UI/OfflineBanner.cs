@@ -116,7 +116,7 @@ namespace Fenverel.Core.UI
             if (_layer != null && _layer.panel != null) return;
             _layer = Kk.Box("offline-banner");
             _layer.style.position = Position.Absolute;
-            _layer.style.width = 844f;
+            _layer.style.width = Stage.DesignWidth;
             _layer.style.height = Height;
             // Centred rather than pinned to a corner: a corner banner is exactly what the
             // lobby's cached coin balance hides behind.

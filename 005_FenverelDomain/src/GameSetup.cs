@@ -42,7 +42,7 @@ namespace Fenverel.Domain
         public FenverelConfig Config => new FenverelConfig(
             Seats, null, 14, null, Rounds, 85, 2, 1, true, 3, 200, null, 2, null, 100, null, 400, null, null,
             800, null, null, 200, null, 400, null, 800, null, null, null, null, null, null,
-            Teams, FenverelConfig.IsTurnSeconds(TurnSeconds) ? TurnSeconds : 45, 45, Kasho);
+            Teams, FenverelConfig.IsTurnSeconds(TurnSeconds) ? TurnSeconds : FenverelConfig.DefaultTurnSeconds, 45, Kasho);
 
         public bool Equals(GameSetup o) => o != null && Level == o.Level && Rounds == o.Rounds &&
             Seats == o.Seats && RoomName == o.RoomName && RoomId == o.RoomId &&

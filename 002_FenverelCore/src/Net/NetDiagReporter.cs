@@ -11,7 +11,7 @@ using UnityEngine;
 namespace Fenverel.Core.Net
 {
     /// <summary>
-    /// D137 #5 — POSTs accumulated NetDiag incidents to the backend. Coalesce ≤1 POST/min; best-effort; silent. Call NetDiagReporter.Init() at startup.
+    /// POSTs accumulated NetDiag incidents to the backend. Coalesce ≤1 POST/min; best-effort; silent. Call NetDiagReporter.Init() at startup.
     /// </summary>
     public static class NetDiagReporter
     {
@@ -53,7 +53,7 @@ namespace Fenverel.Core.Net
                 return;
             }
             _sending = true;
-            // D137 #2-D — success/failure race: debounce so a request that just failed can still requeue before we send.
+            // Success/failure race: debounce so a request that just failed can still requeue before we send.
             var sent = false;
             try
             {
@@ -81,7 +81,7 @@ namespace Fenverel.Core.Net
                 // gap.
                 _lastSentAt = Time.realtimeSinceStartup;
                 var result = await Api.Post(Path, new Dictionary<string, object> { { "incidents", arr } });
-                if (!result.Ok && result.IsNetwork) { NetDiag.Requeue(batch); return; } // D137 #2-D: offline — put them back for a later attempt
+                if (!result.Ok && result.IsNetwork) { NetDiag.Requeue(batch); return; } // offline — put them back for a later attempt
                 sent = true;
             }
             catch (System.Exception e)

@@ -29,7 +29,7 @@ public class CatalogueTests
         [("BintRulesScreen", "RT")] = "bint.rules.screen.",
         [("BintRulesEditorScreen", "R")] = "bint.rules.",
     };
-    static readonly HashSet<string> NotLoc = new() { "RemoteAssets", "AccountLink", "R22Wire" };
+    static readonly HashSet<string> NotLoc = new() { "RemoteAssets", "AccountLink", "CompWire" };
 
     const string Lit = "\"((?:[^\"\\\\\\n]|\\\\.)*)\"";
     static readonly Regex Qualified = new(@"\b([A-Za-z_]\w*)\s*\.\s*(Tr|T|TrNamed|Has|TryBundled|TryBundledArabic)\s*\(\s*" + Lit + @"(?=\s*[,)])");

@@ -95,7 +95,7 @@ namespace Fenverel.Tournaments.Tests
             Assert.Equal("Cup", d.Value.Card.Name);
             Assert.True(d.Value.Me.IsHost);
             Assert.Equal(3, d.Value.Card.Joined);
-            Assert.Equal(3, d.Value.R22.MainList().Count);
+            Assert.Equal(3, d.Value.Competition.MainList().Count);
         }
 
         [Fact]
@@ -138,9 +138,9 @@ namespace Fenverel.Tournaments.Tests
 
             Assert.True(d.Ok);
             Assert.Equal(TournamentStatus.Running, d.Value.Card.Status);
-            Assert.Equal(2, d.Value.R22.StageTables(1).Count);
-            Assert.Equal(2, d.Value.R22.Bracket.FinalStage);
-            Assert.Equal(4, d.Value.R22.StageTables(2).Single().Slots.Count);
+            Assert.Equal(2, d.Value.Competition.StageTables(1).Count);
+            Assert.Equal(2, d.Value.Competition.Bracket.FinalStage);
+            Assert.Equal(4, d.Value.Competition.StageTables(2).Single().Slots.Count);
             foreach (var p in others.Append(host))
                 Assert.True(Detail(p, d.Value.Card.Id).Value.Me.MyTable.Playable);
             var mine = d.Value.Me.MyTable;
@@ -154,11 +154,11 @@ namespace Fenverel.Tournaments.Tests
         public void First_round_results_advance_the_bracket_to_the_final()
         {
             var host = Guest();
-            var d = Started(host, Guest(), Guest(), Guest(), Guest()).Value.R22;
+            var d = Started(host, Guest(), Guest(), Guest(), Guest()).Value.Competition;
             var first = d.StageTables(1);
 
             Result(first[0], 2, 0, 3, 1);
-            var after = Detail(host, d.Id).Value.R22;
+            var after = Detail(host, d.Id).Value.Competition;
             var final = after.StageTables(2).Single();
             var through = new[] { first[0].Players[2].EntryId, first[0].Players[0].EntryId };
             Assert.Equal(through, after.Bracket.Stages[0].Tables[0].Through);
@@ -167,7 +167,7 @@ namespace Fenverel.Tournaments.Tests
             Assert.Equal(TableStatus.Waiting, final.Status);
 
             Result(first[1], 0, 1, 2, 3);
-            final = Detail(host, d.Id).Value.R22.StageTables(2).Single();
+            final = Detail(host, d.Id).Value.Competition.StageTables(2).Single();
             Assert.Equal(TableStatus.Pending, final.Status);
             Assert.Equal(4, final.Players.Count);
         }
@@ -176,7 +176,7 @@ namespace Fenverel.Tournaments.Tests
         public void The_final_crowns_a_champion_shown_on_home_and_in_the_trophies()
         {
             var host = Guest();
-            var d = Started(host, Guest()).Value.R22;
+            var d = Started(host, Guest()).Value.Competition;
             var final = d.StageTables(1).Single();
             int mine = final.Players.FindIndex(p => p.UserId == host.Id);
 
@@ -264,15 +264,15 @@ namespace Fenverel.Tournaments.Tests
             var league = Frames(async () =>
             {
                 var draft = new LeagueDraft { Name = "Family", Matches = 2 };
-                draft.R22.LeagueTables = 1;
+                draft.Settings.LeagueTables = 1;
                 var created = await As(host).CreateLeague(draft);
                 foreach (var p in others) await As(p).JoinLeague((await As(p).LeagueByCode(created.Value.League.Code)).Value.Id);
                 return await As(host).StartLeague(created.Value.League.Id);
             }).Value;
-            var table = league.R22.StageTables(1).Single();
+            var table = league.Competition.StageTables(1).Single();
 
             Result(table, 1, 0, 2, 3);
-            var board = Frames(() => As(host).League(league.League.Id)).Value.R22;
+            var board = Frames(() => As(host).League(league.League.Id)).Value.Competition;
 
             Assert.Equal(new[] { 3, 2, 1, 0 }, board.League.Rows.Select(r => r.Points));
             Assert.True(board.League.Rows[0].Has(table.Players[1].UserId));
@@ -287,7 +287,7 @@ namespace Fenverel.Tournaments.Tests
             var league = Frames(async () =>
             {
                 var draft = new LeagueDraft { Name = "Tie", Matches = 1 };
-                draft.R22.LeagueTables = 2;
+                draft.Settings.LeagueTables = 2;
                 var created = await As(host).CreateLeague(draft);
                 foreach (var p in others)
                     await As(p).JoinLeague((await As(p).LeagueByCode(created.Value.League.Code)).Value.Id);
@@ -295,8 +295,8 @@ namespace Fenverel.Tournaments.Tests
             }).Value;
 
             // Both tables' winners take the same points.
-            foreach (var table in league.R22.StageTables(1)) Result(table, 0, 1, 2, 3);
-            var board = Frames(() => As(host).League(league.League.Id)).Value.R22;
+            foreach (var table in league.Competition.StageTables(1)) Result(table, 0, 1, 2, 3);
+            var board = Frames(() => As(host).League(league.League.Id)).Value.Competition;
 
             Assert.Equal(TournamentStatus.Finished, board.Status);
             Assert.False(board.League.LeadTie);

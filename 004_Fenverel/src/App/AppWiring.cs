@@ -345,7 +345,7 @@ namespace Fenverel.App {
                 var top = R.Top;
                 if (top != null) {
                     KkToast.Show(top.Root,
-                        Tournaments.R22Labels.Problem("COMPETITION_SEAT_LOST"), 330f);
+                        Tournaments.CompLabels.Problem("COMPETITION_SEAT_LOST"), 330f);
                 }
                 if (!string.IsNullOrEmpty(roomId)) {
                     SpectateFlow.Start(R, roomId, a => a.Competition = context, true);

@@ -21,7 +21,7 @@ namespace Fenverel.Tournaments
     /// </summary>
     public sealed class CompHostPartnersSheet : CompCardSheet
     {
-        private readonly CompetitionR22 _c;
+        private readonly CompetitionDetail _c;
         /// <summary>
         /// Takes the first id, the second id and the fallback flag; only the Ok of its result is
         /// read.
@@ -43,7 +43,7 @@ namespace Fenverel.Tournaments
         private Label _hint, _problem;
         private KkSwitch _switch;
 
-        public CompHostPartnersSheet(CompetitionR22 c,
+        public CompHostPartnersSheet(CompetitionDetail c,
             Func<string, string, bool, Awaitable<Res<bool>>> pair, Action done)
         {
             _c = c; _pair = pair; _done = done; W = 560; H = 340;
@@ -54,7 +54,7 @@ namespace Fenverel.Tournaments
             MakeCard(T("r22comp.partner.host_title"));
             _hint = CompUi.Line("", 11, KkFont.BodyBold, KkColors.Gold300, 18, TextAnchor.MiddleCenter, 7);
             Card.Add(_hint);
-            var toggle = R22Views.Row(28);
+            var toggle = CompViews.Row(28);
             var tl = Kk.Text(T("r22comp.partner.fallback_label"), 11, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleLeft);
             tl.style.flexGrow = 1; Kk.Fit(tl, 7); toggle.Add(tl);
@@ -76,11 +76,11 @@ namespace Fenverel.Tournaments
         {
             _hint.text = _first == null
                 ? T("r22comp.partner.host_pick_first")
-                : T("r22comp.partner.host_pick_second", R22Labels.Name(_c.PersonOf(_first)));
+                : T("r22comp.partner.host_pick_second", CompLabels.Name(_c.PersonOf(_first)));
             // The whole grid is discarded and rebuilt on each call, so highlights and partner
             // chips reflect the competition as it is at this call.
             _list.Clear(true);
-            var grid = R22Views.Row(0);
+            var grid = CompViews.Row(0);
             grid.style.flexWrap = Wrap.Wrap; grid.style.justifyContent = Justify.SpaceBetween;
             // Fits two cells per row: with W at 560, (560 - 36 - 8) / 2 gives 258, and
             // SpaceBetween leaves the 8 between them.
@@ -89,7 +89,7 @@ namespace Fenverel.Tournaments
             {
                 // The host sees every Ok human entry, including players who are already paired.
                 if (e.Person.IsComputer || e.Out) continue;
-                var cellRow = R22Views.Row(32);
+                var cellRow = CompViews.Row(32);
                 cellRow.style.width = cell; cellRow.style.marginBottom = 4;
                 cellRow.style.paddingLeft = 8; cellRow.style.paddingRight = 8;
                 Kk.Radius(cellRow, 10);
@@ -98,7 +98,7 @@ namespace Fenverel.Tournaments
                     ? KkColors.GlassFillStrong : KkColors.GlassFill;
                 if (mine) Kk.Border(cellRow, KkColors.Coral);
                 var name = Kk.Text(
-                    (e.Queue.HasValue ? e.Queue.Value + " · " : "") + R22Labels.Name(e.Person), 12,
+                    (e.Queue.HasValue ? e.Queue.Value + " · " : "") + CompLabels.Name(e.Person), 12,
                     KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleLeft);
                 name.style.flexGrow = 1; Kk.Fit(name, 7); cellRow.Add(name);
                 // The arrow and colour of the chip depend on the fellBack flag that PartnerOf
@@ -106,7 +106,7 @@ namespace Fenverel.Tournaments
                 var (who, fellBack) = _c.PartnerOf(e.Person.UserId);
                 if (who != null)
                 {
-                    var chip = Kk.Text((fellBack ? "⇄ " : "→ ") + R22Labels.Name(who.Person),
+                    var chip = Kk.Text((fellBack ? "⇄ " : "→ ") + CompLabels.Name(who.Person),
                         10, KkFont.BodyMedium,
                         fellBack ? KkColors.StateSuccess : KkColors.TextSecondary,
                         TextAnchor.MiddleLeft);
@@ -159,7 +159,7 @@ namespace Fenverel.Tournaments
                 return;
             }
             Feedback.Play(Cue.Notice);
-            _problem.text = R22Labels.Problem(r.Key);
+            _problem.text = CompLabels.Problem(r.Key);
             Kk.Show(_problem, true);
         }
     }

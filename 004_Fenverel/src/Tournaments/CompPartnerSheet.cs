@@ -20,7 +20,7 @@ namespace Fenverel.Tournaments
     /// </summary>
     public sealed class CompPartnerSheet : CompCardSheet
     {
-        private readonly CompetitionR22 _c;
+        private readonly CompetitionDetail _c;
         private readonly string _me;
         /// <summary>
         /// Receives a user id to save as my partner, or null to clear it; only the Ok of its result
@@ -35,7 +35,7 @@ namespace Fenverel.Tournaments
         /// </summary>
         private bool _busy;
 
-        public CompPartnerSheet(CompetitionR22 c, string me, Func<string, Awaitable<Res<bool>>> choose, Action done)
+        public CompPartnerSheet(CompetitionDetail c, string me, Func<string, Awaitable<Res<bool>>> choose, Action done)
         {
             _c = c; _me = me; _choose = choose; _done = done; W = 480; H = 330;
         }
@@ -56,21 +56,21 @@ namespace Fenverel.Tournaments
                 // Rows are skipped for computers, for myself and for any entry whose status is not
                 // Ok.
                 if (e.Person.IsComputer || e.Person.Is(_me) || e.Out) continue;
-                var row = R22Views.Row(34);
+                var row = CompViews.Row(34);
                 Kk.Radius(row, 10); row.style.paddingLeft = 8; row.style.paddingRight = 8;
                 row.style.marginBottom = 4;
                 bool chosen = mine != null && e.Person.Is(mine);
                 row.style.backgroundColor = chosen ? KkColors.GlassFillStrong : KkColors.GlassFill;
                 if (chosen) Kk.Border(row, KkColors.Coral);
-                var name = Kk.Text(R22Labels.Name(e.Person, _me), 13, KkFont.BodyBold,
+                var name = Kk.Text(CompLabels.Name(e.Person, _me), 13, KkFont.BodyBold,
                     KkColors.TextPrimary, TextAnchor.MiddleLeft);
                 name.style.flexGrow = 1; Kk.Fit(name, 8); row.Add(name);
                 // The asked-you chip wins over taken, and my own current partner never gets the
                 // taken chip even though its PartnerUserId is set.
                 if (asked.Contains(e))
-                    row.Add(R22Views.StateChip(T("r22comp.partner.asked_you"), KkColors.StateSuccess, 18));
+                    row.Add(CompViews.StateChip(T("r22comp.partner.asked_you"), KkColors.StateSuccess, 18));
                 else if (e.PartnerUserId != null && !e.Person.Is(mine))
-                    row.Add(R22Views.StateChip(T("r22comp.partner.taken"), KkColors.TextSecondary, 18));
+                    row.Add(CompViews.StateChip(T("r22comp.partner.taken"), KkColors.TextSecondary, 18));
                 // Taken per row, so each tap passes this entry's id as it was when the sheet was
                 // built.
                 string id = e.Person.UserId;
@@ -112,7 +112,7 @@ namespace Fenverel.Tournaments
                 return;
             }
             Feedback.Play(Cue.Notice);
-            _problem.text = R22Labels.Problem(r.Key);
+            _problem.text = CompLabels.Problem(r.Key);
             Kk.Show(_problem, true);
             KkMotion.Shake(Card);
         }

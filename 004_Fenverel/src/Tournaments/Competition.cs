@@ -38,15 +38,15 @@ namespace Fenverel.Tournaments
             // null, so Me is never null after parsing.
             if (obj == null) return me;
 
-            me.Status = R22Wire.Status(Wire.Get(obj, "status"));
+            me.Status = CompWire.Status(Wire.Get(obj, "status"));
             me.Role = JsonRead.Str(obj, "role");
-            me.Queue = R22Wire.Int(obj, "queue");
+            me.Queue = CompWire.Int(obj, "queue");
             me.CanPay = JsonRead.Bool(obj, "canPay", true);
             me.Present = JsonRead.Bool(obj, "present");
             me.CanWithdraw = JsonRead.Bool(obj, "canWithdraw");
             me.CanSetPartner = JsonRead.Bool(obj, "canSetPartner");
             me.CanDecidePrize = JsonRead.Bool(obj, "canDecidePrize");
-            me.PrizeOptions = R22Wire.Ints(obj, "prizeOptions");
+            me.PrizeOptions = CompWire.Ints(obj, "prizeOptions");
             me.CanWatch = JsonRead.Bool(obj, "canWatch");
             me.CanInviteSpectators = JsonRead.Bool(obj, "canInviteSpectators");
             return me;
@@ -55,7 +55,7 @@ namespace Fenverel.Tournaments
 
     /// <summary>whats-new.md חלק 22. Separate from <see cref="Fenverel.Tournaments.Tournament"/>: a competition has stages, tables with seats,
     /// and a more specific lifecycle than a pairing, so it needs its own model instead of stretching the old one.</summary>
-    public sealed class CompetitionR22
+    public sealed class CompetitionDetail
     {
         // ── Registration ──
 
@@ -133,7 +133,7 @@ namespace Fenverel.Tournaments
         /// Returns null when raw is not an object or has no id, so callers must drop such results;
         /// every other missing field falls back to its reader's default.
         /// </summary>
-        public static CompetitionR22 FromJson(object raw)
+        public static CompetitionDetail FromJson(object raw)
         {
             var obj = raw as Dictionary<string, object>;
             var id = JsonRead.Str(obj, "id");
@@ -142,7 +142,7 @@ namespace Fenverel.Tournaments
             // Visibility counts as public unless the server says exactly "private", so a missing
             // field means public; the "me" object is parsed twice, once into Me and once into
             // MeBase.
-            var c = new CompetitionR22
+            var c = new CompetitionDetail
             {
                 Id = id,
                 Name = JsonRead.Str(obj, "name", ""),
@@ -172,14 +172,14 @@ namespace Fenverel.Tournaments
                 Bracket = BracketData.FromJson(Wire.Get(obj, "bracket")),
                 Me = CompMe.FromJson(Wire.Get(obj, "me")),
                 MeBase = CompetitionMe.FromJson(Wire.Get(obj, "me")),
-                CancelReason = R22Wire.Cancel(Wire.Get(obj, "cancelReason")),
+                CancelReason = CompWire.Cancel(Wire.Get(obj, "cancelReason")),
                 FeesCollected = JsonRead.Int(obj, "feesCollected"),
                 PrizeReturned = JsonRead.Int(obj, "prizeReturned"),
                 PrizeAwarded = JsonRead.Int(obj, "prizeAwarded"),
                 WinnerUserId = JsonRead.Str(obj, "winnerUserId"),
                 MatchesDone = JsonRead.Int(obj, "matchesDone"),
                 MinPlayersToStart = JsonRead.Int(obj, "minPlayersToStart"),
-                NextMatchAtUtc = R22Wire.Utc(obj, "nextMatchAt"),
+                NextMatchAtUtc = CompWire.Utc(obj, "nextMatchAt"),
                 Extras = PrizeExtras.FromJson(obj),
                 Host = TournamentPerson.FromJson(Wire.Get(obj, "host")),
                 Champions = CompPerson.List(Wire.Get(obj, "champions")),

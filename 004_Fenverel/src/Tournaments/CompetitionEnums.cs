@@ -1,5 +1,5 @@
 /*
- * The competition enums. Wire, LeagueWire and R22Wire map them to and from their wire strings; the
+ * The competition enums. Wire, LeagueWire and CompWire map them to and from their wire strings; the
  * first member of each is the value those readers fall back to.
  */
 namespace Fenverel.Tournaments

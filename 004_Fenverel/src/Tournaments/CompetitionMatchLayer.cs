@@ -183,7 +183,7 @@ namespace Fenverel.Tournaments
         private void Refused(string key)
         {
             Feedback.Play(Cue.Blocked);
-            KkToast.Show(Root, R22Labels.Problem(key), 200f);
+            KkToast.Show(Root, CompLabels.Problem(key), 200f);
         }
 
         private void Resume()
@@ -292,7 +292,7 @@ namespace Fenverel.Tournaments
                 }
                 else if (ret != null)
                 {
-                    _badgeText[rel].text = R22Labels.Clock(SecondsTo((long)ret));
+                    _badgeText[rel].text = CompLabels.Clock(SecondsTo((long)ret));
                     _badgeText[rel].style.color = KkColors.StateWarning;
                     Kk.Border(_badges[rel], KkColors.StateWarning, 1f);
                 }
@@ -337,7 +337,7 @@ namespace Fenverel.Tournaments
                 // Countdown is only chosen when ReturnAt has a value, so the cast of ev below
                 // always has a number; the button is hidden while a resume is pending.
                 Kk.Show(_mineButton, !_t.ResumePending);
-                _mineText.text = Loc.Tr("r22comp.match.return", R22Labels.Clock(SecondsTo((long)ev)));
+                _mineText.text = Loc.Tr("r22comp.match.return", CompLabels.Clock(SecondsTo((long)ev)));
             }
         }
 

@@ -33,11 +33,11 @@ namespace Fenverel.Tournaments
                 TournamentId = tournament,
                 Kind = kind,
                 TableId = JsonRead.Str(obj, "tableId"),
-                ReadyAtUtc = R22Wire.Utc(obj, "readyAt"),
+                ReadyAtUtc = CompWire.Utc(obj, "readyAt"),
                 UserId = JsonRead.Str(obj, "userId"),
                 Name = JsonRead.Str(obj, "name"),
                 Reason = JsonRead.Str(obj, "reason"),
-                Groups = R22Wire.Ints(obj, "groups"),
+                Groups = CompWire.Ints(obj, "groups"),
             };
         }
     }

@@ -61,11 +61,11 @@ namespace Fenverel.Tournaments
         /// Passes null as the name when the id was never remembered.
         /// </summary>
         public static string TextOf(CompetitionNotice n) =>
-            R22Labels.Notice(n, n != null && Names.TryGetValue(n.TournamentId, out var name) ? name : null);
+            CompLabels.Notice(n, n != null && Names.TryGetValue(n.TournamentId, out var name) ? name : null);
 
         static void Show(CompetitionNotice n)
         {
-            // Notices that R22Labels gives no text for are dropped before queueing.
+            // Notices that CompLabels gives no text for are dropped before queueing.
             if (_stage == null || n == null || TextOf(n) == null)
                 return;
             // When three are already waiting the oldest is discarded, so a burst keeps only the
@@ -178,7 +178,7 @@ namespace Fenverel.Tournaments
                     int left = Mathf.CeilToInt((float)(n.ReadyAtUtc.Value - DateTime.UtcNow).TotalSeconds);
                     // Rounds up the remaining seconds; at zero or below it switches to the
                     // starting-now text.
-                    count.text = left > 0 ? Loc.Tr("r22comp.notice.starts_in", R22Labels.Clock(left)) : Loc.Tr("r22comp.run.next_now");
+                    count.text = left > 0 ? Loc.Tr("r22comp.notice.starts_in", CompLabels.Clock(left)) : Loc.Tr("r22comp.run.next_now");
                 }
                 Tick();
                 count.schedule.Execute(Tick).Every(500);

@@ -150,13 +150,13 @@ namespace Fenverel.Tournaments
         {
             // Writes into the caller's dictionary, overwriting these keys; rounds and prize are
             // not written here. leagueTables goes only for leagues and partnerMode only for pairs.
-            j["game"] = R22Wire.Name(Game);
-            j["teamMode"] = R22Wire.Name(Team);
+            j["game"] = CompWire.Name(Game);
+            j["teamMode"] = CompWire.Name(Team);
             j["tableSize"] = TableSize;
             j["capacity"] = Capacity;
             j["joinAsPlayer"] = JoinAsPlayer;
             if (Format == TournamentFormat.League) j["leagueTables"] = LeagueTables;
-            if (Pairs) j["partnerMode"] = R22Wire.Name(Partner);
+            if (Pairs) j["partnerMode"] = CompWire.Name(Partner);
         }
     }
 }

@@ -2,7 +2,7 @@
  * Drives one competition page from first fetch to every action the viewer can take. Build lays out
  * a left column, a right column and a loading message over both. OnEnter calls Load, which fetches
  * the detail from the gateway and either replaces this screen with another route or calls Show.
- * Show stores the detail in _d and its R22 part in _c, which every painter reads, and repaints
+ * Show stores the detail in _d and its Competition part in _c, which every painter reads, and repaints
  * both columns: the left holds status lines and action buttons, the right a tab strip and the
  * chosen tab's body. Taps go through Act, Do or ImPresent, which share the _busy flag so that one
  * gateway call runs at a time, keep any error key in _problem, and repaint or reload.
@@ -102,11 +102,11 @@ namespace Fenverel.Tournaments
         /// loaded. <see cref="DevOpen.None"/> is production behaviour.</summary>
         readonly DevOpen _open;
         /// <summary>
-        /// _d is the full detail from the last successful fetch or action and _c its R22 part; both
+        /// _d is the full detail from the last successful fetch or action and _c its Competition part; both
         /// stay null until the first Show, and every painter assumes they are set.
         /// </summary>
         TournamentDetail _d;
-        CompetitionR22 _c;
+        CompetitionDetail _c;
         KkHeader _header;
         VisualElement _left;
         VisualElement _right;
@@ -259,10 +259,10 @@ namespace Fenverel.Tournaments
                 return;
             }
             _shownSeconds = s;
-            // A positive count becomes a clock through R22Labels.Clock, for example 75 seconds
+            // A positive count becomes a clock through CompLabels.Clock, for example 75 seconds
             // inside next_in; zero or below shows the "now" text.
             _countdown.text = s > 0
-                ? T("r22comp.run.next_in", R22Labels.Clock(s))
+                ? T("r22comp.run.next_in", CompLabels.Clock(s))
                 : T("r22comp.run.next_now");
         }
 
@@ -295,9 +295,9 @@ namespace Fenverel.Tournaments
                 }
                 return;
             }
-            // A detail with no known R22 part goes to a route picked by its card's format, league
+            // A detail with no known Competition part goes to a route picked by its card's format, league
             // or tournament, which replaces this screen.
-            if (r.Value.R22 == null || !r.Value.R22.Known)
+            if (r.Value.Competition == null || !r.Value.Competition.Known)
             {
                 // Rung 0 or R22.6: the legacy screen, which fetched the page
                 // first (§13.1, §16.3).
@@ -323,7 +323,7 @@ namespace Fenverel.Tournaments
         {
             // Both fields are set before anything paints, since every painter reads them.
             _d = d;
-            _c = d.R22;
+            _c = d.Competition;
             // Records this id's name with CompetitionNotices on every show.
             CompetitionNotices.Remember(_id, _c.Name);
             // first is true only on this screen's first Show; it gates the entry animations and
@@ -469,20 +469,20 @@ namespace Fenverel.Tournaments
             card.style.flexShrink = 0f;
             scroll.Add(card);
             // Three chips for play mode, format and state; the row wraps when they overflow.
-            var chips = R22Views.Row(24f);
+            var chips = CompViews.Row(24f);
             chips.style.flexWrap = Wrap.Wrap;
-            chips.Add(CompUi.Badge(R22Labels.Mode(c.Shape), KkColors.Gold300,
+            chips.Add(CompUi.Badge(CompLabels.Mode(c.Shape), KkColors.Gold300,
                 null, null, 10f));
             chips.Add(KkUi.Gap(6f, 0f));
-            chips.Add(CompUi.Badge(R22Labels.Format(c.Format), KkColors.TextPrimary,
+            chips.Add(CompUi.Badge(CompLabels.Format(c.Format), KkColors.TextPrimary,
                 null, null, 10f));
             chips.Add(KkUi.Gap(6f, 0f));
-            chips.Add(R22Views.StateChip(StateText(c), CompUi.StatusColor(c.Status), 20f));
+            chips.Add(CompViews.StateChip(StateText(c), CompUi.StatusColor(c.Status), 20f));
             card.Add(chips);
             // An official competition adds a badge and an organiser line naming the app.
             if (c.Official)
             {
-                var row = R22Views.Row(24f);
+                var row = CompViews.Row(24f);
                 row.style.marginTop = 4f;
                 var badge = CompUi.Badge(T("leagues.badge_official"), KkColors.Gold300,
                     null, null, 10f);
@@ -504,8 +504,8 @@ namespace Fenverel.Tournaments
             // With stakes off the prize text comes from its own label, otherwise prize and fee are
             // shown together; a null result adds no prize line.
             var prize = StoreEconomy.NoStakes
-                ? R22Labels.PrizeTextNoStakes(c)
-                : T("r22comp.left.money", R22Labels.PrizeText(c), R22Labels.Fee(c.EntryFee));
+                ? CompLabels.PrizeTextNoStakes(c)
+                : T("r22comp.left.money", CompLabels.PrizeText(c), CompLabels.Fee(c.EntryFee));
             if (prize != null)
             {
                 var prizeLine = W.Text(prize, 11f, KkFont.BodyBold,
@@ -517,7 +517,7 @@ namespace Fenverel.Tournaments
                 card.Add(prizeLine);
             }
             // The counts line is built in every state but added only while registration is open.
-            var counts = W.Text(R22Labels.Counts(c.Shape), 11f,
+            var counts = W.Text(CompLabels.Counts(c.Shape), 11f,
                 KkFont.BodyBold, KkColors.TextSecondary);
             counts.style.height = 18f;
             W.Fit(counts, 7f);
@@ -526,7 +526,7 @@ namespace Fenverel.Tournaments
                 card.Add(counts);
             }
             // A null status text means no status line.
-            var my = R22Labels.MyStatus(c, _me);
+            var my = CompLabels.MyStatus(c, _me);
             if (my != null)
             {
                 // An excluded, withdrawn or not-seated entry, and a "waiting" role, colour the
@@ -550,7 +550,7 @@ namespace Fenverel.Tournaments
             // The pay warning stays hidden when stakes are off, even if the page sets it.
             if (c.PayWarning && !StoreEconomy.NoStakes)
             {
-                var warn = W.Text(T("r22comp.reg.cant_pay", R22Labels.Coins(c.EntryFee)),
+                var warn = W.Text(T("r22comp.reg.cant_pay", CompLabels.Coins(c.EntryFee)),
                     11f, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleRight, true);
                 warn.style.marginTop = 4f;
                 warn.name = "pay-warning";
@@ -571,7 +571,7 @@ namespace Fenverel.Tournaments
             }
             if (c.Cancelled)
             {
-                var reason = W.Text(R22Labels.CancelText(c.CancelReason), 11.5f,
+                var reason = W.Text(CompLabels.CancelText(c.CancelReason), 11.5f,
                     KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleRight, true);
                 reason.style.marginTop = 6f;
                 card.Add(reason);
@@ -601,7 +601,7 @@ namespace Fenverel.Tournaments
             }
         }
 
-        static string StateText(CompetitionR22 c)
+        static string StateText(CompetitionDetail c)
         {
             // An open page reads as scheduled or open depending on its schedule mode; any status
             // other than the three named reads as cancelled.
@@ -648,13 +648,13 @@ namespace Fenverel.Tournaments
         /// own action like pressing join, never set for a viewer.</summary>
         VisualElement PresenceRow()
         {
-            var row = R22Views.Row(30f);
+            var row = CompViews.Row(30f);
             row.style.marginTop = 6f;
             row.name = "presence";
             // Once the viewer is present, a success chip and note replace the button.
             if (_c.Me.Present)
             {
-                row.Add(R22Views.StateChip(T("r22comp.reg.present"), KkColors.StateSuccess, 22f));
+                row.Add(CompViews.StateChip(T("r22comp.reg.present"), KkColors.StateSuccess, 22f));
                 row.Add(KkUi.Gap(8f, 0f));
                 var note = W.Text(T("r22comp.reg.present_ok"),
                     10f, KkFont.BodyLight, KkColors.TextSecondary,
@@ -726,14 +726,14 @@ namespace Fenverel.Tournaments
             }
             else if (other != null && mutual)
             {
-                text = T("r22comp.partner.mutual", R22Labels.Name(other.Person, _me));
+                text = T("r22comp.partner.mutual", CompLabels.Name(other.Person, _me));
                 color = KkColors.StateSuccess;
             }
             else if (other != null)
             {
                 text = T(c.Shape.Partner == PartnerMode.Organiser
                     ? "r22comp.partner.set_by_host"
-                    : "r22comp.partner.pending", R22Labels.Name(other.Person, _me));
+                    : "r22comp.partner.pending", CompLabels.Name(other.Person, _me));
                 // A host-set partner is shown in the success colour, a one-sided choice in the
                 // warning colour.
                 color = c.Shape.Partner == PartnerMode.Organiser
@@ -753,7 +753,7 @@ namespace Fenverel.Tournaments
             {
                 foreach (var asker in c.AskedBy(_me))
                 {
-                    box.Add(W.Text(T("r22comp.partner.asked", R22Labels.Name(asker.Person)),
+                    box.Add(W.Text(T("r22comp.partner.asked", CompLabels.Name(asker.Person)),
                         10.5f, KkFont.BodyLight, KkColors.Gold300,
                         TextAnchor.MiddleRight, true));
                 }
@@ -778,7 +778,7 @@ namespace Fenverel.Tournaments
                         ? T("r22comp.run.my_tiebreak")
                         : T("r22comp.run.my_match", t.Stage, c.LeagueMatches))
                     : T("r22comp.run.my_stage",
-                        R22Labels.StageName(c.Bracket, t.Stage), mine != null ? mine.TableNo : 1),
+                        CompLabels.StageName(c.Bracket, t.Stage), mine != null ? mine.TableNo : 1),
                 12f, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
             line.style.marginTop = 6f;
             line.style.height = 20f;
@@ -808,11 +808,11 @@ namespace Fenverel.Tournaments
             // The champion line uses the champions label when there is one, else the winner's
             // name; with neither, no line is added.
             var win = c.EntryOf(c.WinnerUserId);
-            var ch = R22Labels.Champions(c.Champions, _me);
+            var ch = CompLabels.Champions(c.Champions, _me);
             if (ch != null || win != null)
             {
                 var line = W.Text(T("r22comp.res.champion",
-                        ch ?? R22Labels.Name(win.Person, _me)),
+                        ch ?? CompLabels.Name(win.Person, _me)),
                     12.5f, KkFont.BodyHeavy, KkColors.Gold300, TextAnchor.MiddleRight, false);
                 line.name = "champion";
                 line.style.marginTop = 6f;
@@ -824,13 +824,13 @@ namespace Fenverel.Tournaments
             // The viewer's share shows only when it is above zero and stakes are on.
             if (me != null && me.PrizeShare.HasValue && me.PrizeShare.Value > 0 && !StoreEconomy.NoStakes)
             {
-                card.Add(W.Text(T("r22comp.res.my_share", R22Labels.Coins(me.PrizeShare.Value)),
+                card.Add(W.Text(T("r22comp.res.my_share", CompLabels.Coins(me.PrizeShare.Value)),
                     11.5f, KkFont.BodyBold, KkColors.StateSuccess, TextAnchor.MiddleRight, false));
             }
             // Returned prize coins show whenever their amount is above zero.
             if (c.PrizeReturned > 0)
             {
-                card.Add(W.Text(T("r22comp.res.returned", R22Labels.Coins(c.PrizeReturned)),
+                card.Add(W.Text(T("r22comp.res.returned", CompLabels.Coins(c.PrizeReturned)),
                     11f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight, true));
             }
         }
@@ -842,13 +842,13 @@ namespace Fenverel.Tournaments
             var col = W.Box("actions");
             col.style.flexShrink = 0f;
             // A TITLE_TOO_LOW key is turned back into text from the minimum title and the viewer's
-            // title; any other key goes to R22Labels.Problem.
+            // title; any other key goes to CompLabels.Problem.
             if (_problem != null)
             {
                 var problem = W.Text(
                     _problem == "TITLE_TOO_LOW"
                         ? CompetitionLabels.TitleRefusal(c.IsLeague, c.MinTitle, _d.Card.Eligibility?.MyTitle)
-                        : R22Labels.Problem(_problem),
+                        : CompLabels.Problem(_problem),
                     11f, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleCenter, true);
                 problem.style.marginTop = 4f;
                 problem.name = "problem";
@@ -887,7 +887,7 @@ namespace Fenverel.Tournaments
             var watching = WatchOffered();
             if (watching || c.Me.CanInviteSpectators && c.Running)
             {
-                var spectate = R22Views.Row(36f);
+                var spectate = CompViews.Row(36f);
                 spectate.style.marginTop = 6f;
                 spectate.style.justifyContent = Justify.SpaceBetween;
                 var halfSpectate = watching && c.Me.CanInviteSpectators && c.Running
@@ -915,7 +915,7 @@ namespace Fenverel.Tournaments
             var showCancel = me.CanCancel && c.Open;
             if (showLeave || showWithdraw || showCancel)
             {
-                var row = R22Views.Row(36f);
+                var row = CompViews.Row(36f);
                 row.style.marginTop = 6f;
                 row.style.justifyContent = Justify.SpaceBetween;
                 // Two buttons, for example leave and cancel, split the row at 146 each; one alone
@@ -1127,9 +1127,9 @@ namespace Fenverel.Tournaments
                 return;
             }
             _busy = false;
-            // A success carrying a known R22 detail is painted straight away, with no second
+            // A success carrying a known Competition detail is painted straight away, with no second
             // fetch.
-            if (r.Ok && r.Value != null && r.Value.R22 != null && r.Value.R22.Known)
+            if (r.Ok && r.Value != null && r.Value.Competition != null && r.Value.Competition.Known)
             {
                 _problem = null;
                 Feedback.Play(Cue.Confirm);
@@ -1232,7 +1232,7 @@ namespace Fenverel.Tournaments
                 case "start":
                     // The start preview receives Decide as its prize callback, along with the busy
                     // flag.
-                    return R22Views.StartPreview(c, RightW, Decide, _busy);
+                    return CompViews.StartPreview(c, RightW, Decide, _busy);
                 case "reg":
                     return RegistrationTab();
                 case "partners":
@@ -1240,13 +1240,13 @@ namespace Fenverel.Tournaments
                 case "table":
                     // Standings, bracket, results and rules are drawn 424 wide inside padded
                     // glass; only the league table takes the animate flag.
-                    return Glass(R22Views.LeagueTable(c, _me, 424f, animate));
+                    return Glass(CompViews.LeagueTable(c, _me, 424f, animate));
                 case "bracket":
-                    return Glass(new R22Views.BracketView(c, _me, 424f, _stage));
+                    return Glass(new CompViews.BracketView(c, _me, 424f, _stage));
                 case "results":
-                    return Glass(R22Views.Results(c, _me, 424f));
+                    return Glass(CompViews.Results(c, _me, 424f));
                 case "rules":
-                    return Glass(R22Views.Rules(c, 424f));
+                    return Glass(CompViews.Rules(c, 424f));
                 // Any key not listed, "settings" included, gets the settings tab.
                 default:
                     return SettingsTab();
@@ -1289,7 +1289,7 @@ namespace Fenverel.Tournaments
             }
             // Hosts who can assign seats get a row tap that stores the chosen user and repaints
             // the right column; for anyone else the callback is null.
-            var list = R22Views.Registration(c, _me, RightW,
+            var list = CompViews.Registration(c, _me, RightW,
                 c.MeBase.CanAssignSeats ? id => { _assignFor = id; PaintRight(false); } : (Action<string>)null,
                 _assignFor);
             list.style.marginTop = 6f;
@@ -1365,7 +1365,7 @@ namespace Fenverel.Tournaments
             bar.style.paddingRight = 10f;
             var note = W.Text(entry == null
                     ? T("r22comp.seat.pick_hint")
-                    : asking ? T("r22comp.seat.for", R22Labels.Name(entry.Person, _me))
+                    : asking ? T("r22comp.seat.for", CompLabels.Name(entry.Person, _me))
                         : T("r22comp.seat.mine"),
                 11.5f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
             note.style.flexGrow = 1f;
@@ -1452,11 +1452,11 @@ namespace Fenverel.Tournaments
             box.style.paddingTop = 8f;
             box.style.paddingBottom = 8f;
             // An unset partner mode is labelled as the enum's default value.
-            box.Add(R22Views.Heading(T("r22comp.partner.mode_line",
-                R22Labels.Partner(c.Shape.Partner.GetValueOrDefault()))));
-            box.Add(R22Views.Para(T("r22comp.partner.rules"), 10.5f,
+            box.Add(CompViews.Heading(T("r22comp.partner.mode_line",
+                CompLabels.Partner(c.Shape.Partner.GetValueOrDefault()))));
+            box.Add(CompViews.Para(T("r22comp.partner.rules"), 10.5f,
                 KkColors.TextSecondary, KkFont.BodyLight));
-            var row = R22Views.Row(36f);
+            var row = CompViews.Row(36f);
             row.style.marginBottom = 6f;
             // Choose shows for joined players allowed to set a partner in choice mode, manage for
             // hosts allowed to set partners; the row is added only if one of them exists.
@@ -1501,17 +1501,17 @@ namespace Fenverel.Tournaments
                 shown.Add(e.Person.UserId);
                 shown.Add(other.Person.UserId);
                 any = true;
-                var pair = R22Views.Row(26f);
+                var pair = CompViews.Row(26f);
                 pair.style.borderBottomWidth = 1f;
                 pair.style.borderBottomColor = KkColors.GlassStroke;
-                var who = W.Text(R22Labels.Unit(
+                var who = W.Text(CompLabels.Unit(
                         new List<CompPerson> { e.Person, other.Person }, _me),
                     12f, KkFont.BodyBold, KkColors.TextPrimary,
                     TextAnchor.MiddleRight, false);
                 who.style.flexGrow = 1f;
                 W.Fit(who, 7f);
                 pair.Add(who);
-                pair.Add(R22Views.StateChip(T("r22comp.partner.team"), KkColors.StateSuccess, 18f));
+                pair.Add(CompViews.StateChip(T("r22comp.partner.team"), KkColors.StateSuccess, 18f));
                 list.Add(pair);
             }
             // When no mutual pair exists, a no-teams message takes the list's place.
@@ -1541,7 +1541,7 @@ namespace Fenverel.Tournaments
             list.style.flexGrow = 1f;
             // The settings rows are built from the page, its minimum title and its subscriber
             // flag.
-            list.Add(CompUi.SettingsView(R22Views.SettingRows(c, c.MinTitle, c.SubscribersOnly),
+            list.Add(CompUi.SettingsView(CompViews.SettingRows(c, c.MinTitle, c.SubscribersOnly),
                 RightW, 96f, 20f));
             col.Add(list);
             return col;

@@ -4,7 +4,7 @@
  * caller lambdas to fresh objects, or through Put, which parses JSON-shaped rows. The public
  * methods read or change those stored objects and hand them to Res after a quarter-second wait
  * through Done or Refuse, so changes last for the fixture's lifetime. The actions on
- * CompetitionR22 objects log to Calls first, then find the competition and apply the same change
+ * CompetitionDetail objects log to Calls first, then find the competition and apply the same change
  * to its tournament copy and its league copy through Both.
  */
 using System;
@@ -210,7 +210,7 @@ namespace Fenverel.Tournaments
 
             // These rows go through Put, so each one can land in _tournaments and also, by its
             // format, in _leagues or _officialKnockouts.
-            PutR22();
+            PutDetails();
             foreach (var row in FixtureR1203.All()) Put(row);
 
             // The open official league, without a host.
@@ -554,55 +554,55 @@ namespace Fenverel.Tournaments
             }
         }
 
-        private void PutR22()
+        private void PutDetails()
         {
             // Joinable open leagues.
-            Put(FixtureR22.LeagueOpen(true));
+            Put(FixtureCompSnapshots.LeagueOpen(true));
             {
                 // The row's "id" is replaced before Put parses it.
-                var guest = FixtureR22.LeagueOpen(false);
+                var guest = FixtureCompSnapshots.LeagueOpen(false);
                 guest["id"] = "r22-l-guest"; // its own copy under a separate id.
                 Put(guest);
             }
-            Put(FixtureR22.LeagueHost());
-            Put(FixtureR22.LeagueRunning());
-            Put(FixtureR22.LeagueTie());
-            Put(FixtureR22.LeagueDone());
-            Put(FixtureR22.LeagueCancelled());
-            Put(FixtureR22.KnockoutPairs(false));
-            Put(FixtureR22.KnockoutPairs(true));
+            Put(FixtureCompSnapshots.LeagueHost());
+            Put(FixtureCompSnapshots.LeagueRunning());
+            Put(FixtureCompSnapshots.LeagueTie());
+            Put(FixtureCompSnapshots.LeagueDone());
+            Put(FixtureCompSnapshots.LeagueCancelled());
+            Put(FixtureCompSnapshots.KnockoutPairs(false));
+            Put(FixtureCompSnapshots.KnockoutPairs(true));
 
-            Put(FixtureR22.KnockoutRunning(false, false));
-            Put(FixtureR22.KnockoutRunning(true, false));
-            Put(FixtureR22.KnockoutRunning(false, true));
-            Put(FixtureR22.KnockoutDone());
+            Put(FixtureCompSnapshots.KnockoutRunning(false, false));
+            Put(FixtureCompSnapshots.KnockoutRunning(true, false));
+            Put(FixtureCompSnapshots.KnockoutRunning(false, true));
+            Put(FixtureCompSnapshots.KnockoutDone());
         }
 
         /// <summary>
         /// The tournament copy is preferred, so the permission checks in the actions read that
         /// copy's flags.
         /// </summary>
-        private CompetitionR22 R22Of(string id)
+        private CompetitionDetail DetailOf(string id)
         {
-            if (_tournaments.TryGetValue(id, out var t) && t.R22 != null) return t.R22;
-            if (_leagues.TryGetValue(id, out var l) && l.R22 != null) return l.R22;
+            if (_tournaments.TryGetValue(id, out var t) && t.Competition != null) return t.Competition;
+            if (_leagues.TryGetValue(id, out var l) && l.Competition != null) return l.Competition;
             return null;
         }
 
         // Applies the same change to the tournament and the league copy of a competition.
-        private void Both(string id, Action<CompetitionR22> change)
+        private void Both(string id, Action<CompetitionDetail> change)
         {
             // The change is applied to each copy that exists, so a competition stored in only one
             // dictionary changes once.
-            if (_tournaments.TryGetValue(id, out var t) && t.R22 != null) change(t.R22);
-            if (_leagues.TryGetValue(id, out var l) && l.R22 != null) change(l.R22);
+            if (_tournaments.TryGetValue(id, out var t) && t.Competition != null) change(t.Competition);
+            if (_leagues.TryGetValue(id, out var l) && l.Competition != null) change(l.Competition);
         }
 
         public Awaitable<Res<bool>> Present(string id)
         {
             // The call is logged before any check, so refused calls are recorded too.
             Calls.Add("present:" + id);
-            var r = R22Of(id);
+            var r = DetailOf(id);
             // Joining is read from MeBase, while the presence flag is written on Me.
             if (r == null || !r.MeBase.Joined) return Refuse<bool>("TOURNAMENT_NOT_JOINED");
             Both(id, x => x.Me.Present = true);
@@ -612,7 +612,7 @@ namespace Fenverel.Tournaments
         public Awaitable<Res<bool>> Withdraw(string id)
         {
             Calls.Add("withdraw:" + id);
-            var r = R22Of(id);
+            var r = DetailOf(id);
             // Withdrawing sets my status on both the Me block and my own entry row, and turns
             // watching on.
             if (r == null || !r.Me.CanWithdraw) return Refuse<bool>("TOURNAMENT_NOT_PLAYING");
@@ -633,7 +633,7 @@ namespace Fenverel.Tournaments
             // A null id is logged as "-", and the bool is logged as "True" or "False", for example
             // "partner:X:-:p4:False".
             Calls.Add("partner:" + id + ":" + (userId ?? "-") + ":" + (partnerUserId ?? "-") + ":" + fallback);
-            var r = R22Of(id);
+            var r = DetailOf(id);
             // The pairs check comes before the host check, so a non-pairs competition always gives
             // TOURNAMENT_NOT_PAIRS.
             if (r == null || !r.Shape.Pairs) return Refuse<bool>("TOURNAMENT_NOT_PAIRS");
@@ -664,7 +664,7 @@ namespace Fenverel.Tournaments
         {
             // A null amount is logged as "keep".
             Calls.Add("prize:" + id + ":" + (amount.HasValue ? amount.Value.ToString() : "keep"));
-            var r = R22Of(id);
+            var r = DetailOf(id);
             if (r == null || !r.Me.CanDecidePrize) return Refuse<bool>("TOURNAMENT_HOST_ONLY");
             Both(id, x =>
             {
@@ -683,7 +683,7 @@ namespace Fenverel.Tournaments
         public Awaitable<Res<bool>> InviteSpectator(string id, string userId)
         {
             Calls.Add("spectator:" + id + ":" + userId);
-            var r = R22Of(id);
+            var r = DetailOf(id);
             // A missing competition and a private one both give TOURNAMENT_HOST_ONLY. A successful
             // invite changes nothing beyond the Calls log.
             if (r == null || !r.Me.CanInviteSpectators) return Refuse<bool>(r != null && r.IsPublic ? "TOURNAMENT_PUBLIC" : "TOURNAMENT_HOST_ONLY");

@@ -1,6 +1,6 @@
 /*
  * Builds sample Official cups and leagues as loosely typed dictionaries, using helpers from
- * FixtureR22 and then overwriting fields through Official. Timestamps are taken from the current
+ * FixtureCompSnapshots and then overwriting fields through Official. Timestamps are taken from the current
  * clock when each builder runs, so repeated calls give fresh, moving values. Display names read
  * Loc.IsRtl on every access and follow the locale active at build time. Champions assembles the
  * champion-wall payload and reuses the same ids and names, so the wall lines up with the finished
@@ -34,10 +34,10 @@ namespace Fenverel.Tournaments
 
         /// <summary>
         /// O is called here with alternating keys and values, and A with the list items; both
-        /// forward to FixtureR22.
+        /// forward to FixtureCompSnapshots.
         /// </summary>
-        private static Dictionary<string, object> O(params object[] kv) { return FixtureR22.O(kv); }
-        private static List<object> A(params object[] items) { return FixtureR22.A(items); }
+        private static Dictionary<string, object> O(params object[] kv) { return FixtureCompSnapshots.O(kv); }
+        private static List<object> A(params object[] items) { return FixtureCompSnapshots.A(items); }
         /// <summary>
         /// InvariantCulture keeps the Gregorian calendar and ASCII digits when the current culture
         /// is right-to-left; the value is not converted, so callers pass times based on UtcNow.
@@ -77,14 +77,14 @@ namespace Fenverel.Tournaments
         public static Dictionary<string, object> KnockoutOpen()
         {
             Dictionary<string, object> d = Official(
-                FixtureR22.Base(KnockoutOpenId, CupName, "KNK116", false, "open",
+                FixtureCompSnapshots.Base(KnockoutOpenId, CupName, "KNK116", false, "open",
                     4, 4, 16, 9, 0, "solo", "fenverel", null),
                 5000, 300, 7);
             // The 9 and 16 repeat values given to Base above; keep both calls in step when
             // changing either.
-            d["entries"] = FixtureR22.Registered(9, 16, null, 0);
+            d["entries"] = FixtureCompSnapshots.Registered(9, 16, null, 0);
             // Me takes pairs of a flag name and its value.
-            d["me"] = FixtureR22.Me("canJoin", true, "isHost", true, "canCancel", true,
+            d["me"] = FixtureCompSnapshots.Me("canJoin", true, "isHost", true, "canCancel", true,
                 "canStart", true, "canEditMinTitle", true);
             d["createdAt"] = Iso(DateTime.UtcNow.AddMinutes(-40));
             return d;
@@ -94,9 +94,9 @@ namespace Fenverel.Tournaments
         // an active showcase and the extras booked.
         public static Dictionary<string, object> KnockoutDone()
         {
-            // Begins from FixtureR22's finished cup; Official then clears champions and showcase,
+            // Begins from FixtureCompSnapshots's finished cup; Official then clears champions and showcase,
             // which is why every override below comes after it.
-            Dictionary<string, object> d = FixtureR22.KnockoutDone();
+            Dictionary<string, object> d = FixtureCompSnapshots.KnockoutDone();
             Official(d, 10000, 500, 0);
             // id, name and code replace whatever the base fixture carried, so this dictionary
             // matches KnockoutDoneId and WinterCup in Champions.
@@ -107,7 +107,7 @@ namespace Fenverel.Tournaments
             d["prizeAwarded"] = 10000L;
             d["prizeReturned"] = 0L;
             // Must name the same user as winnerUserId.
-            d["champions"] = A(FixtureR22.P("p4"));
+            d["champions"] = A(FixtureCompSnapshots.P("p4"));
             // The showcase ends six days from now, inside the seven showcaseDays set by Official.
             d["showcase"] = O("until", Iso(DateTime.UtcNow.AddDays(6)), "endedAt", null, "active", true);
             d["extrasAwardedAt"] = Iso(DateTime.UtcNow.AddHours(-20));
@@ -120,11 +120,11 @@ namespace Fenverel.Tournaments
         public static Dictionary<string, object> LeagueOpen()
         {
             Dictionary<string, object> d = Official(
-                FixtureR22.Base(LeagueOpenId, LeagueName, "LKN204", true, "open",
+                FixtureCompSnapshots.Base(LeagueOpenId, LeagueName, "LKN204", true, "open",
                     4, 3, 12, 7, 0, "solo", "fenverel", null),
                 0, 1000, 3);
-            d["entries"] = FixtureR22.Registered(7, 12, null, 0);
-            d["me"] = FixtureR22.Me("canJoin", true);
+            d["entries"] = FixtureCompSnapshots.Registered(7, 12, null, 0);
+            d["me"] = FixtureCompSnapshots.Me("canJoin", true);
             d["createdAt"] = Iso(DateTime.UtcNow.AddHours(-3));
             return d;
         }
@@ -135,11 +135,11 @@ namespace Fenverel.Tournaments
             // With 0 XP and 0 VIP days, the showcase and extrasAwardedAt stay at the null values
             // Official set.
             Dictionary<string, object> d = Official(
-                FixtureR22.Base(LeagueDoneId, BintCup, "BNT305", true, "finished",
+                FixtureCompSnapshots.Base(LeagueDoneId, BintCup, "BNT305", true, "finished",
                     5, 1, 5, 5, 0, "solo", "bint", null),
                 2000, 0, 0);
             d["winnerUserId"] = "p2";                                           // Nora
-            d["champions"] = A(FixtureR22.P("p2"));
+            d["champions"] = A(FixtureCompSnapshots.P("p2"));
             d["createdAt"] = Iso(DateTime.UtcNow.AddDays(-2));
             return d;
         }

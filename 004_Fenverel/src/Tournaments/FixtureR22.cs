@@ -18,7 +18,7 @@ namespace Fenverel.Tournaments
     /// فكستر مرحلة 22 — لقطات الجدول المباشر والدوري.
     /// Every int is boxed as a `long` via V().
     /// </summary>
-    public static class FixtureR22
+    public static class FixtureCompSnapshots
     {
         /// <summary>
         /// P indexes this by the id's number modulo 16, so numbers from 16 up wrap around and reuse

@@ -223,7 +223,7 @@ namespace Fenverel.Tournaments
         /// </summary>
         public int MinPlayersToStart = 2;
         public CompetitionScoring Scoring = new CompetitionScoring();
-        public CompetitionR22 R22;
+        public CompetitionDetail Competition;
 
         /// <summary>The next match's time, in UTC.</summary>
         public DateTime? NextMatchAtUtc;
@@ -255,7 +255,7 @@ namespace Fenverel.Tournaments
 
         /// <summary>Running, and public, hosted by me, or watchable by me.</summary>
         public bool WatchOffered => League.Status == TournamentStatus.Running
-            && (League.Visibility == LeagueVisibility.Public || Me.IsHost || (R22 != null && R22.Me.CanWatch));
+            && (League.Visibility == LeagueVisibility.Public || Me.IsHost || (Competition != null && Competition.Me.CanWatch));
 
         /// The watchable tables, by stage and table.
         public List<CompetitionLiveTable> LiveTables() => CompetitionWire.Live(Tables);
@@ -340,7 +340,7 @@ namespace Fenverel.Tournaments
                 MatchesDone = JsonRead.Int(j, "matchesDone", 0),
                 Tables = CompetitionWire.Tables(j),
                 Scoring = CompetitionScoring.FromJson(Wire.Get(j, "scoring")),
-                R22 = CompetitionR22.FromJson(raw),
+                Competition = CompetitionDetail.FromJson(raw),
             };
             // Converted to UTC so SecondsToNext can compare it with a UTC now.
             DateTime? nextMatchAt = Wire.Date(j, "nextMatchAt");

@@ -27,8 +27,8 @@ namespace Fenverel.Tournaments
         {
             // Defaults: two tables of four seats, five matches, three rounds per match.
             _d = new LeagueDraft { Name = Loc.Tr("leagues.default_name") };
-            _d.R22.LeagueTables = 2;
-            _d.R22.TableSize = 4;
+            _d.Settings.LeagueTables = 2;
+            _d.Settings.TableSize = 4;
             _d.Matches = 5;
             _d.RoundsPerMatch = 3;
             // An optional setup hook may change the draft before the form is built.
@@ -52,23 +52,23 @@ namespace Fenverel.Tournaments
         /// </summary>
         protected override string Shape() =>
             _d.PrizeEnabled + Wire.Name(_d.PrizeSource) + Wire.Name(_d.ScheduleMode) + "|" +
-            R22Wire.Name(_d.R22.Game) + R22Wire.Name(_d.R22.Team) + _d.R22.TableSize + "x" +
-            _d.R22.LeagueTables + (_d.EntryFee > 0) + _d.R22.JoinAsPlayer;
+            CompWire.Name(_d.Settings.Game) + CompWire.Name(_d.Settings.Team) + _d.Settings.TableSize + "x" +
+            _d.Settings.LeagueTables + (_d.EntryFee > 0) + _d.Settings.JoinAsPlayer;
 
         /// <summary>
         /// These keys get League-specific text built from the leagues.form.problem_ prefix; every
-        /// other key is worded by R22Labels.
+        /// other key is worded by CompLabels.
         /// </summary>
         protected override string ProblemText(string key) =>
             key == "name" || key == "prize_amount" || key == "prize_fee" || key == "start_at" || key == "OFFLINE"
                 ? CompetitionLabels.Problem("leagues.form.problem_", key)
-                : R22Labels.Problem(key);
+                : CompLabels.Problem(key);
 
         protected override void Notes(VisualElement card)
         {
             // The points line is built from the values 3, 2 and 1.
-            card.Add(R22Form.Note(R22Labels.PointsLine(new[] { 3, 2, 1 }), KkColors.TextSecondary));
-            card.Add(R22Form.Note(ShellScreen.T("r22comp.form.computer_note"), KkColors.TextSecondary));
+            card.Add(CompForm.Note(CompLabels.PointsLine(new[] { 3, 2, 1 }), KkColors.TextSecondary));
+            card.Add(CompForm.Note(ShellScreen.T("r22comp.form.computer_note"), KkColors.TextSecondary));
             var hostingNote = CompUi.Line(ShellScreen.T("leagues.form.hosting_note"), 10, KkFont.BodyBlack, KkColors.Gold300, 16,
                 TextAnchor.MiddleCenter, 7);
             hostingNote.style.marginTop = 4;
@@ -79,7 +79,7 @@ namespace Fenverel.Tournaments
         protected override void Rows(VisualElement form)
         {
             var d = _d;
-            var r = d.R22;
+            var r = d.Settings;
             // The table settings are normalised before any control reads them, so the chips and
             // the seat total start from a consistent state.
             r.Normalize();
@@ -87,7 +87,7 @@ namespace Fenverel.Tournaments
             form.Add(Row("r22comp.form.visibility",
                 CompUi.Tabs(new[] { ShellScreen.T("r22comp.set.public"), ShellScreen.T("r22comp.set.private") },
                     Array.IndexOf(vis, d.Visibility), i => { d.Visibility = vis[i]; Changed(); }, perTab: 70)));
-            form.Add(Row("r22comp.form.game", R22Form.Game(r, () =>
+            form.Add(Row("r22comp.form.game", CompForm.Game(r, () =>
             {
                 // A game change recomputes rounds per match from the current value through the
                 // game's own rule.
@@ -96,30 +96,30 @@ namespace Fenverel.Tournaments
             })));
             // The team row exists only for Fenverel.
             if (r.Game == CompGame.Fenverel)
-                form.Add(Row("r22comp.form.team", R22Form.Team(r, Changed)));
+                form.Add(Row("r22comp.form.team", CompForm.Team(r, Changed)));
             form.Add(Row("r22comp.form.tables",
                 CompUi.Chips(CompOptions.LeagueTables, r.LeagueTables, n => n.ToString(),
                     n => { r.LeagueTables = n; Changed(); })));
             form.Add(Row("r22comp.form.table_size", CompUi.Chips(
                 CompOptions.TableSizes(r.Game, r.Team, TournamentFormat.League), r.TableSize,
-                n => R22Labels.TableSize(n, r.Pairs), n => { r.TableSize = n; Changed(); })));
+                n => CompLabels.TableSize(n, r.Pairs), n => { r.TableSize = n; Changed(); })));
             form.Add(Row("r22comp.form.total_seats",
-                R22Form.Value(ShellScreen.T("r22comp.form.total_seats_value",
-                    r.Capacity, r.LeagueTables, R22Labels.TableSize(r.TableSize, r.Pairs)))));
+                CompForm.Value(ShellScreen.T("r22comp.form.total_seats_value",
+                    r.Capacity, r.LeagueTables, CompLabels.TableSize(r.TableSize, r.Pairs)))));
             // The partners row appears only when the table plays in pairs.
             if (r.Pairs)
-                form.Add(Row("r22comp.form.partners", R22Form.Partners(r, Changed)));
+                form.Add(Row("r22comp.form.partners", CompForm.Partners(r, Changed)));
             var seats = new[] { SeatMode.Random, SeatMode.Assigned };
             form.Add(Row("r22comp.form.distribution",
                 CompUi.Tabs(new[] { ShellScreen.T("r22comp.form.dist_draw"), ShellScreen.T("r22comp.form.dist_organiser") },
                     Math.Max(0, Array.IndexOf(seats, d.SeatMode)), i => { d.SeatMode = seats[i]; Changed(); }, perTab: 90)));
             form.Add(Row("r22comp.form.matches",
-                CompUi.Tabs(R22Form.Numbers(CompOptions.LeagueMatches, null),
+                CompUi.Tabs(CompForm.Numbers(CompOptions.LeagueMatches, null),
                     Array.IndexOf(CompOptions.LeagueMatches, d.Matches),
                     i => { d.Matches = CompOptions.LeagueMatches[i]; Changed(); }, perTab: 52)));
             // The match's own length, read from its game.
             form.Add(Row(MatchLength.FormLabelKey(r.Game),
-                R22Form.Length(r, d.RoundsPerMatch, n => { d.RoundsPerMatch = n; Changed(); })));
+                CompForm.Length(r, d.RoundsPerMatch, n => { d.RoundsPerMatch = n; Changed(); })));
             // With no stakes the fee and prize are zeroed in the draft itself, so a value set
             // earlier, such as by the setup hook, is never submitted.
             if (StoreEconomy.NoStakes) {
@@ -130,10 +130,10 @@ namespace Fenverel.Tournaments
             } else {
                 form.Add(Row("r22comp.form.fee", CompUi.Chips(LeagueOptions.Fees, d.EntryFee, CompetitionLabels.Fee,
                     n => { d.EntryFee = n; Changed(); })));
-                form.Add(Row("r22comp.form.prize", R22Form.Prize(PrizePick.From(d.PrizeEnabled, d.PrizeHostAmount),
+                form.Add(Row("r22comp.form.prize", CompForm.Prize(PrizePick.From(d.PrizeEnabled, d.PrizeHostAmount),
                     n => { ApplyPrize(n); Changed(); })));
             }
-            form.Add(Row("r22comp.form.schedule", R22Form.Schedule(d.ScheduleMode, m =>
+            form.Add(Row("r22comp.form.schedule", CompForm.Schedule(d.ScheduleMode, m =>
             {
                 d.ScheduleMode = m;
                 d.StartMode = m == ScheduleMode.Scheduled ? StartMode.Manual : StartMode.Auto;
@@ -156,9 +156,9 @@ namespace Fenverel.Tournaments
             // Title gate: the minimum title a player needs to join.
             form.Add(Row("r22comp.form.min_title", CompUi.MinTitlePicker(d.MinTitle, t => { d.MinTitle = t; Changed(); }, true)));
             // Subscriber-only League.
-            form.Add(Row("r22comp.form.vip", R22Form.Switch(d.SubscribersOnly, null, on => { d.SubscribersOnly = on; Changed(); })));
+            form.Add(Row("r22comp.form.vip", CompForm.Switch(d.SubscribersOnly, null, on => { d.SubscribersOnly = on; Changed(); })));
             // Whether the host takes a seat as a player.
-            form.Add(Row("r22comp.form.play_myself", R22Form.Switch(r.JoinAsPlayer,
+            form.Add(Row("r22comp.form.play_myself", CompForm.Switch(r.JoinAsPlayer,
                 ShellScreen.T(r.JoinAsPlayer ? "r22comp.form.play_myself_on" : "r22comp.form.play_myself_off"),
                 on => { r.JoinAsPlayer = on; Changed(); })));
         }

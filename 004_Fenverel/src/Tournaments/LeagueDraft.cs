@@ -2,7 +2,7 @@
  * Holds the host's choices for a new league and writes them as the creation request. LeagueOptions
  * lists the values the form offers. LeagueDraft keeps what was picked and checks it through
  * CompetitionChecks.Problem. ToJson maps each field to its wire value through LeagueWire, Wire and
- * TitleGate, then has the R22 settings normalize themselves and add their own keys. LeagueWire
+ * TitleGate, then has the Settings normalize themselves and add their own keys. LeagueWire
  * also reads the league's string values back and sends any unknown value to a fixed default.
  */
 using System;
@@ -48,12 +48,12 @@ namespace Fenverel.Tournaments
         public SeatMode SeatMode;
 
         /// <summary>The game's own shape.</summary>
-        public readonly CompSettings R22;
+        public readonly CompSettings Settings;
         /// <summary>
-        /// The R22 settings are created for the league format and are readonly, so ToJson always
+        /// The Settings are created for the league format and are readonly, so ToJson always
         /// writes through this same instance.
         /// </summary>
-        public LeagueDraft() { R22 = new CompSettings(TournamentFormat.League); }
+        public LeagueDraft() { Settings = new CompSettings(TournamentFormat.League); }
 
         /// <summary>
         /// Passes the fields CompetitionChecks judges, with the caller's now, so a scheduled start
@@ -78,7 +78,7 @@ namespace Fenverel.Tournaments
                 { "visibility", LeagueWire.Name(Visibility) },
                 { "capacity", Capacity },
                 { "leagueMatches", Matches },
-                { "roundsPerMatch", MatchLength.WireRounds(R22.Game, RoundsPerMatch) },
+                { "roundsPerMatch", MatchLength.WireRounds(Settings.Game, RoundsPerMatch) },
                 { "entryFee", EntryFee },
                 { "prizeEnabled", PrizeEnabled },
                 { "prizeSource", Wire.Name(PrizeSource) },
@@ -92,9 +92,9 @@ namespace Fenverel.Tournaments
             // startAt is added only for a scheduled league with a time set; otherwise the key is
             // absent.
             if (ScheduleMode == ScheduleMode.Scheduled && StartAt.HasValue) b["startAt"] = Wire.Iso(StartAt.Value);
-            // Normalize runs before Write, so the R22 keys are written from the settled values.
-            R22.Normalize();
-            R22.Write(b);
+            // Normalize runs before Write, so the Settings keys are written from the settled values.
+            Settings.Normalize();
+            Settings.Write(b);
             return b;
         }
     }

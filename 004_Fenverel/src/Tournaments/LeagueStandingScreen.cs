@@ -132,8 +132,8 @@ namespace Fenverel.Tournaments
         static int SecondsToNext(LeagueDetail d, DateTime utcNow)
         {
             // The sheet publishes the player's clock itself -- use it first.
-            if (d.R22 != null && d.R22.Known)
-                return d.R22.SecondsTo(d.R22.MyNextReadyUtc, utcNow);
+            if (d.Competition != null && d.Competition.Known)
+                return d.Competition.SecondsTo(d.Competition.MyNextReadyUtc, utcNow);
             return d.SecondsToNext(utcNow);
         }
 
@@ -227,7 +227,7 @@ namespace Fenverel.Tournaments
             if (d.Me.MyTable is { Stage: var stage } && stage > _finished)
                 return true;
             // Any stage of the player's own sheet entry at or past the finished match also counts.
-            var own = d.R22?.EntryOf(_me);
+            var own = d.Competition?.EntryOf(_me);
             if (own != null)
                 foreach (var s in own.Stages)
                     if (s.Stage >= _finished)
@@ -281,7 +281,7 @@ namespace Fenverel.Tournaments
             var s = "";
             foreach (var e in d.Entries)
                 s += e.Person.UserId + ":" + e.Points + ":" + e.Place + ",";
-            if (d.R22 is { League: { } board })
+            if (d.Competition is { League: { } board })
                 foreach (var row in board.Rows)
                     s += row.Key + ":" + row.Points + ":" + row.Rank + ",";
             return s;
@@ -353,7 +353,7 @@ namespace Fenverel.Tournaments
         VisualElement Table(LeagueDetail d, bool animate)
         {
             // The sheet board is used only when the sheet is known and has a league board.
-            if (d.R22 != null && d.R22.Known && d.R22.League != null)
+            if (d.Competition != null && d.Competition.Known && d.Competition.League != null)
             {
                 var tableR = KkUi.Glass();
                 tableR.style.flexGrow = 1;
@@ -363,7 +363,7 @@ namespace Fenverel.Tournaments
                 tableR.style.paddingTop = 6;
                 tableR.style.paddingBottom = 6;
                 // 732 is the body width 756 minus the 12-pixel left and right padding.
-                tableR.Add(R22Views.LeagueTable(d.R22, _me, 732, animate));
+                tableR.Add(CompViews.LeagueTable(d.Competition, _me, 732, animate));
                 return tableR;
             }
             var table = KkUi.Glass();
@@ -564,7 +564,7 @@ namespace Fenverel.Tournaments
                 Match = m.Stage,
                 Matches = Matches,
                 Rounds = Rounds,
-                Game = _d.R22 != null ? _d.R22.Shape.Game : CompGame.Fenverel,
+                Game = _d.Competition != null ? _d.Competition.Shape.Game : CompGame.Fenverel,
                 Replace = true,
                 Failed = () =>
                 {

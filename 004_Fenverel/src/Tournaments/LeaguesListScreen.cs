@@ -321,13 +321,13 @@ namespace Fenverel.Tournaments
             tile.Add(KkUi.Gap(8f));
             if (l.Shape.Known)
             {
-                tile.Add(CompUi.Badge(R22Labels.Mode(l.Shape), KkColors.Gold300));
+                tile.Add(CompUi.Badge(CompLabels.Mode(l.Shape), KkColors.Gold300));
                 tile.Add(KkUi.Gap(8f));
             }
             if (!l.IsLeague)
             {
                 // Anything that is not a league gets a knockout format badge.
-                tile.Add(CompUi.Badge(R22Labels.Format(TournamentFormat.Knockout), KkColors.TextPrimary));
+                tile.Add(CompUi.Badge(CompLabels.Format(TournamentFormat.Knockout), KkColors.TextPrimary));
                 tile.Add(KkUi.Gap(8f));
             }
             if (l.Official || l.Visibility == LeagueVisibility.Private)
@@ -366,7 +366,7 @@ namespace Fenverel.Tournaments
             // no-stakes wording.
             if (l.Shape.Known)
             {
-                var counts = R22Labels.Counts(l.Shape);
+                var counts = CompLabels.Counts(l.Shape);
                 if (l.Official)
                     return CompetitionLabels.Organiser(l) + " · " + counts + PrizeLine.Then(PrizeLine.OfficialFor(noStakes,
                         l.PrizeEnabled, l.PrizeHostAmount > 0 ? l.PrizeHostAmount : l.PrizePotMax, l.Extras));
@@ -376,7 +376,7 @@ namespace Fenverel.Tournaments
                 // current pot.
                 var prize = !l.PrizeEnabled
                     ? T("r22comp.no_prize")
-                    : R22Labels.Prize(l.Shape.PrizeChosen ?? (l.PrizePotMax > 0 ? l.PrizePotMax : l.PrizePot));
+                    : CompLabels.Prize(l.Shape.PrizeChosen ?? (l.PrizePotMax > 0 ? l.PrizePotMax : l.PrizePot));
                 return counts + " · " + prize + PrizeLine.Extras(l.Extras);
             }
             var head = CompetitionLabels.Organiser(l) + " · " + CompetitionLabels.Gates(l);

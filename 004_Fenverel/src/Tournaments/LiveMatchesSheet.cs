@@ -238,7 +238,7 @@ namespace Fenverel.Tournaments
             string head = _info.IsLeague ? Loc.Tr("comp_watch.match_n", t.Stage) : Loc.Tr("comp_watch.stage_table", t.Stage, t.TableNo);
             text.Add(CompUi.Line(head, 13f, KkFont.Title, KkColors.TextPrimary, 22f, TextAnchor.MiddleRight, 7f));
             var names = new List<string>();
-            foreach (var p in t.Players) names.Add(R22Labels.Name(p));
+            foreach (var p in t.Players) names.Add(CompLabels.Name(p));
             text.Add(CompUi.Line(string.Join(" · ", names), 11f, KkFont.Title, KkColors.TextSecondary, 18f, TextAnchor.MiddleRight, 7f));
             row.Add(text);
 

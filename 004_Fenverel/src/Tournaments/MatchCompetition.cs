@@ -40,7 +40,7 @@ namespace Fenverel.Tournaments
                 // Without a goal object, or without a kind inside it, the goal stays "league" and
                 // IsLeague reads true.
                 m.Goal = JsonRead.Str(g, "kind", "league");
-                m.GoalCount = R22Wire.Int(g, "count");
+                m.GoalCount = CompWire.Int(g, "count");
             }
 
             var r = JsonRead.List(c, "returnBy");

@@ -54,8 +54,8 @@ namespace Fenverel.Tournaments
             if (m == null) return DefaultBintLimit;
             // The top-level key wins when present; the rules object is tried only when it is
             // absent.
-            int? v = R22Wire.Int(m, LimitKey);
-            if (!v.HasValue && JsonRead.Obj(m, "rules") is Dictionary<string, object> d) v = R22Wire.Int(d, LimitKey);
+            int? v = CompWire.Int(m, LimitKey);
+            if (!v.HasValue && JsonRead.Obj(m, "rules") is Dictionary<string, object> d) v = CompWire.Int(d, LimitKey);
             // A value outside 50 to 500 falls back to 151, so 40 gives 151 while 300 stays 300; a
             // missing value gives 151 too.
             return v.HasValue ? SaneLimit(v.Value) : DefaultBintLimit;

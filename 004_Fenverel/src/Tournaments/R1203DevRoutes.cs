@@ -37,9 +37,9 @@ namespace Fenverel.Tournaments
             "r1205_bint_league_settings" => Comp("0b7e5c1e-1203-4c0f-9a11-0000000c0004", true, "settings"),
             "r1205_bint_league_rules" => Comp("0b7e5c1e-1203-4c0f-9a11-0000000c0004", true, "rules"),
             "r1205_bint_league_create" => new LeagueCreateScreen(new FixtureCompetitions(), null,
-                d => d.R22.SetGame(CompGame.Bint)),
+                d => d.Settings.SetGame(CompGame.Bint)),
             "r1205_bint_ko_create" => new TournamentCreateScreen(new FixtureCompetitions(), null,
-                null, d => d.R22.SetGame(CompGame.Bint)),
+                null, d => d.Settings.SetGame(CompGame.Bint)),
 
             _ => null,
         };

@@ -20,7 +20,7 @@ using UnityEngine;
 
 namespace Fenverel.Tournaments
 {
-    public static class R22DevRoutes
+    public static class CompDevRoutes
     {
         /// <summary>
         /// Each call makes its own FixtureCompetitions. The league flag picks the league or
@@ -39,9 +39,9 @@ namespace Fenverel.Tournaments
                 case "r22_league_create_pairs":
                     return new LeagueCreateScreen(new FixtureCompetitions(), null, d =>
                     {
-                        d.R22.SetTeam(TeamMode.Pairs);
-                        d.R22.TableSize = 6;
-                        d.R22.Partner = PartnerMode.Choice;
+                        d.Settings.SetTeam(TeamMode.Pairs);
+                        d.Settings.TableSize = 6;
+                        d.Settings.Partner = PartnerMode.Choice;
                         d.EntryFee = 500;
                         d.PrizeEnabled = true;
                         d.PrizeHostAmount = 1000;
@@ -49,25 +49,25 @@ namespace Fenverel.Tournaments
                 case "r22_league_create_bint":
                     return new LeagueCreateScreen(new FixtureCompetitions(), null, d =>
                     {
-                        d.R22.SetGame(CompGame.Bint);
-                        d.R22.TableSize = 5;
-                        d.R22.LeagueTables = 3;
+                        d.Settings.SetGame(CompGame.Bint);
+                        d.Settings.TableSize = 5;
+                        d.Settings.LeagueTables = 3;
                         d.RoundsPerMatch = 4;
                         d.ScheduleMode = ScheduleMode.Scheduled;
                         // DefaultStart is given the local clock, so the preset start depends on
                         // when the preview is opened.
                         d.StartAt = CompetitionChecks.DefaultStart(DateTime.Now);
-                        d.R22.JoinAsPlayer = false;
+                        d.Settings.JoinAsPlayer = false;
                     });
                 // The last argument is null here, so the knockout form opens without presets.
                 case "r22_ko_create": return new TournamentCreateScreen(new FixtureCompetitions(), null, null, null);
                 case "r22_ko_create_pending":
                     return new TournamentCreateScreen(new FixtureCompetitions(), null, null, d =>
                     {
-                        d.R22.SetTeam(TeamMode.Pairs);
-                        d.R22.TableSize = 6;
-                        d.R22.KnockoutPlayers = 16;
-                        d.R22.Partner = PartnerMode.Organiser;
+                        d.Settings.SetTeam(TeamMode.Pairs);
+                        d.Settings.TableSize = 6;
+                        d.Settings.KnockoutPlayers = 16;
+                        d.Settings.Partner = PartnerMode.Organiser;
                     });
                 case "r22_league_guest": return Comp("r22-l-guest", true);
                 case "r22_league_rules_sheet": return Comp("r22-l-guest", true, CompetitionScreen.DevOpen.Join);

@@ -17,7 +17,7 @@ using static Fenverel.Core.Loc.Loc;
 namespace Fenverel.Tournaments
 {
     /// <summary>Fields the create and edit forms share.</summary>
-    public static class R22Form
+    public static class CompForm
     {
         static string T(string key, params object[] args) => Loc.Tr(key, args);
 
@@ -55,7 +55,7 @@ namespace Fenverel.Tournaments
         {
             var modes = new[] { PartnerMode.Choice, PartnerMode.Organiser, PartnerMode.Draw };
             var labels = new string[modes.Length];
-            for (var i = 0; i < modes.Length; i++) labels[i] = R22Labels.Partner(modes[i]);
+            for (var i = 0; i < modes.Length; i++) labels[i] = CompLabels.Partner(modes[i]);
             return CompUi.Tabs(labels, Array.IndexOf(modes, s.Partner), i => { s.Partner = modes[i]; changed(); }, 96f);
         }
 
@@ -106,7 +106,7 @@ namespace Fenverel.Tournaments
 
         public static VisualElement Switch(bool on, string line, Action<bool> set)
         {
-            var row = R22Views.Row();
+            var row = CompViews.Row();
             row.Add(new KkSwitch(on, set));
             // With a null line the row holds the switch alone. Otherwise the text may shrink and
             // is capped at 230 wide so it fits beside the switch.

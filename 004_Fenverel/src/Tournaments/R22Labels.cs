@@ -15,8 +15,8 @@ using static Fenverel.Core.Loc.Loc;
 
 namespace Fenverel.Tournaments
 {
-    /// <summary>Every visible word for R22.</summary>
-    public static class R22Labels
+    /// <summary>Every visible word for competitions.</summary>
+    public static class CompLabels
     {
         static string T(string key, params object[] args) => Loc.Tr(key, args);
 
@@ -39,7 +39,7 @@ namespace Fenverel.Tournaments
         /// The key is built from the partner mode's wire name, so each mode needs a matching
         /// localisation entry.
         /// </summary>
-        public static string Partner(PartnerMode m) => T("r22comp.partner_mode." + R22Wire.Name(m));
+        public static string Partner(PartnerMode m) => T("r22comp.partner_mode." + CompWire.Name(m));
 
         public static string Counts(CompShape s) => T("r22comp.card.counts", s.Seats, s.Registered, s.Waiting);
 
@@ -51,12 +51,12 @@ namespace Fenverel.Tournaments
         public static string Prize(int amount) => amount <= 0 ? T("r22comp.no_prize") : T("r22comp.card.prize", Coins(amount));
 
         /// <summary>Text for a competition that kept no stakes.</summary>
-        public static string PrizeTextNoStakes(CompetitionR22 c) => PrizeLine.NoStakes(c.Extras);
+        public static string PrizeTextNoStakes(CompetitionDetail c) => PrizeLine.NoStakes(c.Extras);
 
         /// <summary>
         /// What the card and the registration screen say about money, in one line.
         /// </summary>
-        public static string PrizeText(CompetitionR22 c) => !c.Official
+        public static string PrizeText(CompetitionDetail c) => !c.Official
             ? ((c.PrizeEnabled ? T("r22comp.card.prize", Coins(c.PrizeShown)) : T("r22comp.no_prize"))
                + PrizeLine.Extras(c.Extras))
             : PrizeLine.Official(c.PrizeEnabled, c.PrizeHostAmount, c.Extras);
@@ -159,7 +159,7 @@ namespace Fenverel.Tournaments
         /// The one line that says where the player stands, for card, hall and rules alike.
         /// Null when nothing of it is true, so the line is left out rather than left empty.
         /// </summary>
-        public static string MyStatus(CompetitionR22 c, string myUserId)
+        public static string MyStatus(CompetitionDetail c, string myUserId)
         {
             // A cancelled competition shows no status. `Me.Status` wins over the entry's status,
             // and the checks run from most to least serious.
@@ -238,7 +238,7 @@ namespace Fenverel.Tournaments
                 // Group numbers are joined with an Arabic comma, and an empty group list gives an
                 // empty string.
                 case "extraRound": var groups = n.Groups.Length == 0 ? "" : string.Join("، ", Array.ConvertAll(n.Groups, g => g.ToString())); return T("r22comp.notice.extra_round", groups);
-                case "cancelled": return T("r22comp.notice.cancelled", CancelText(R22Wire.Cancel(n.Reason)));
+                case "cancelled": return T("r22comp.notice.cancelled", CancelText(CompWire.Cancel(n.Reason)));
                 case "finished": return T("r22comp.notice.finished", name ?? "");
                 default: return null;
             }

@@ -47,7 +47,7 @@ namespace Fenverel.Tournaments
 
         protected VisualElement Buttons(params KkButton[] buttons)
         {
-            var row = R22Views.Row(40);
+            var row = CompViews.Row(40);
             // With space-between, two buttons go to the two edges and one button fills the row.
             row.style.justifyContent = Justify.SpaceBetween;
             row.style.marginTop = 8;
@@ -59,10 +59,10 @@ namespace Fenverel.Tournaments
     /// <summary>The full rules of one competition.</summary>
     public sealed class CompRulesSheet : CompCardSheet
     {
-        private readonly CompetitionR22 _c;
+        private readonly CompetitionDetail _c;
         private readonly System.Action _agree;
 
-        public CompRulesSheet(CompetitionR22 c, System.Action agree)
+        public CompRulesSheet(CompetitionDetail c, System.Action agree)
         {
             _c = c;
             _agree = agree;
@@ -75,7 +75,7 @@ namespace Fenverel.Tournaments
             // Given an agree callback, the sheet asks for agreement before joining and uses its
             // own title. Otherwise it only shows the rules.
             MakeCard(T(_agree != null ? "r22comp.rules.before_title" : "r22comp.rules.title"));
-            var head = CompUi.Line(_c.Name + " · " + R22Labels.Mode(_c.Shape) + " · " + R22Labels.Format(_c.Format), 11,
+            var head = CompUi.Line(_c.Name + " · " + CompLabels.Mode(_c.Shape) + " · " + CompLabels.Format(_c.Format), 11,
                 KkFont.BodyBold, KkColors.Gold300, 16, TextAnchor.MiddleCenter, 7);
             Card.Add(head);
 
@@ -83,7 +83,7 @@ namespace Fenverel.Tournaments
             scroll.style.flexGrow = 1;
             scroll.style.marginTop = 4;
             scroll.ThumbAtRest = true;
-            foreach (var line in R22Views.RuleLines(_c)) scroll.Add(R22Views.Bullet(line));
+            foreach (var line in CompViews.RuleLines(_c)) scroll.Add(CompViews.Bullet(line));
             Card.Add(scroll);
 
             // One button is `W - 36` wide, which is the card minus its 18 padding on each side.

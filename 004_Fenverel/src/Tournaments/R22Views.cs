@@ -1,5 +1,5 @@
 /*
- * Turns a CompetitionR22 snapshot into UI Toolkit element trees for the tournament screens. Small
+ * Turns a CompetitionDetail snapshot into UI Toolkit element trees for the tournament screens. Small
  * builders (Row, Cell, Bullet, Heading, StateChip, NameCell) are shared by the larger panel
  * builders: the league table, rules list, setting rows, registration lists, start preview and
  * results. Each panel builder reads the competition once and returns a fresh tree. BracketView is
@@ -20,7 +20,7 @@ using UnityEngine.UIElements;
 namespace Fenverel.Tournaments
 {
     /// <summary>Block 22 — league tables, the bracket tree and the registration lists, as VisualTrees.</summary>
-    public static class R22Views
+    public static class CompViews
     {
         /// <summary>
         /// Forwards a localisation key and its format arguments to Loc.Tr; every visible string
@@ -188,7 +188,7 @@ namespace Fenverel.Tournaments
                 if (me != null && p.Is(me)) mine = true;
                 if (p.IsComputer) computer = true;
             }
-            string text = R22Labels.Unit(people, me);
+            string text = CompLabels.Unit(people, me);
             // An explicit colour wins over the gold viewer highlight. UnitLine relies on this to
             // grey out eliminated units, even the viewer's own.
             var l = Kk.Text(text, size, KkFont.BodyBold, color ?? (mine ? KkColors.Gold300 : KkColors.TextPrimary), TextAnchor.MiddleRight);
@@ -203,7 +203,7 @@ namespace Fenverel.Tournaments
 
         // ── The league table ─────────────────────────────────────────────
 
-        public static VisualElement LeagueTable(CompetitionR22 c, string me, float width, bool animate = true)
+        public static VisualElement LeagueTable(CompetitionDetail c, string me, float width, bool animate = true)
         {
             // With no league data the box holds only an empty-state message.
             var table = c.League;
@@ -295,7 +295,7 @@ namespace Fenverel.Tournaments
             }
 
             // Footer legend.
-            var legend = Kk.Text(R22Labels.PointsLine(table.PointsByPlace.Length > 0 ? table.PointsByPlace : c.Rules.LeaguePoints),
+            var legend = Kk.Text(CompLabels.PointsLine(table.PointsByPlace.Length > 0 ? table.PointsByPlace : c.Rules.LeaguePoints),
                 10f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight, true);
             // The legend above uses the table's own PointsByPlace, falling back to
             // c.Rules.LeaguePoints when that array is empty.
@@ -325,7 +325,7 @@ namespace Fenverel.Tournaments
 
         // ── The bracket tree ─────────────────────────────────────────────
 
-        private static VisualElement Champion(CompetitionR22 c, string me)
+        private static VisualElement Champion(CompetitionDetail c, string me)
         {
             // A gold-bordered strip with a trophy icon and the champion's name. BracketView adds
             // it only when a champion exists.
@@ -340,7 +340,7 @@ namespace Fenverel.Tournaments
             strip.Add(KkUi.Icon("trophy", 16f));
             strip.Add(KkUi.Gap(6f));
             // If no entry matches the champion id, the people list stays empty and that empty list
-            // is what gets passed to R22Labels.Unit.
+            // is what gets passed to CompLabels.Unit.
             var entry = c.EntryOf(c.Bracket.Champion);
             var people = new List<CompPerson>();
             if (entry != null)
@@ -351,7 +351,7 @@ namespace Fenverel.Tournaments
                 if (c.Shape.Pairs && entry.PartnerUserId != null && c.EntryOf(entry.PartnerUserId) != null)
                     people.Add(c.EntryOf(entry.PartnerUserId).Person);
             }
-            var l = Kk.Text(T("r22comp.br.champion", R22Labels.Unit(people, me)), 12f, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
+            var l = Kk.Text(T("r22comp.br.champion", CompLabels.Unit(people, me)), 12f, KkFont.Title, KkColors.Gold300, TextAnchor.MiddleRight);
             l.style.flexGrow = 1f;
             Kk.Fit(l, 7f);
             strip.Add(l);
@@ -360,7 +360,7 @@ namespace Fenverel.Tournaments
 
         // ── Rules and settings ───────────────────────────────────────────
 
-        public static List<string> RuleLines(CompetitionR22 c)
+        public static List<string> RuleLines(CompetitionDetail c)
         {
             // Builds the rule lines in display order: a league or knockout block first, then a
             // tail shared by both formats.
@@ -369,11 +369,11 @@ namespace Fenverel.Tournaments
             var lines = new List<string>();
             if (c.IsLeague)
             {
-                lines.Add(T("r22comp.rules.shape_league", shape.TableCount, R22Labels.TableSize(shape.TableSize, shape.Pairs), shape.Seats));
+                lines.Add(T("r22comp.rules.shape_league", shape.TableCount, CompLabels.TableSize(shape.TableSize, shape.Pairs), shape.Seats));
                 lines.Add(MatchLength.RulesLeague(shape, c.LeagueMatches, c.RoundsPerMatch));
                 // An empty league points list falls back to 3, 2, 1 here. The league table legend
                 // falls back only to the rules list itself.
-                lines.Add(R22Labels.PointsLine(rules.LeaguePoints.Length > 0 ? rules.LeaguePoints : new[] { 3, 2, 1 }));
+                lines.Add(CompLabels.PointsLine(rules.LeaguePoints.Length > 0 ? rules.LeaguePoints : new[] { 3, 2, 1 }));
                 if (shape.Pairs) lines.Add(T("r22comp.rules.points_team"));
                 lines.Add(T("r22comp.rules.groups_fixed"));
                 lines.Add(T("r22comp.rules.tie_match"));
@@ -381,7 +381,7 @@ namespace Fenverel.Tournaments
             }
             else
             {
-                lines.Add(T("r22comp.rules.shape_ko", R22Labels.TableSize(shape.TableSize, shape.Pairs), R22Labels.KnockoutSize(shape.Seats, shape.Pairs)));
+                lines.Add(T("r22comp.rules.shape_ko", CompLabels.TableSize(shape.TableSize, shape.Pairs), CompLabels.KnockoutSize(shape.Seats, shape.Pairs)));
                 lines.Add(MatchLength.RulesKnockout(shape, c.RoundsPerMatch));
                 lines.Add(T(shape.Pairs ? "r22comp.rules.qualify_pairs" : "r22comp.rules.qualify_solo"));
                 lines.Add(T("r22comp.rules.ko_next"));
@@ -394,18 +394,18 @@ namespace Fenverel.Tournaments
             // All fee and prize lines are skipped in no-stakes mode.
             if (!NoStakes)
             {
-                lines.Add(c.PrizeEnabled ? T("r22comp.rules.prize_first", R22Labels.Coins(c.PrizeShown)) : T("r22comp.rules.no_prize"));
+                lines.Add(c.PrizeEnabled ? T("r22comp.rules.prize_first", CompLabels.Coins(c.PrizeShown)) : T("r22comp.rules.no_prize"));
                 // The prize cases line follows the first-prize line only when prizes are enabled.
                 if (c.PrizeEnabled) lines.Add(T("r22comp.rules.prize_cases"));
-                lines.Add(c.EntryFee > 0 ? T("r22comp.rules.fees", R22Labels.Coins(c.EntryFee)) : T("r22comp.rules.free"));
+                lines.Add(c.EntryFee > 0 ? T("r22comp.rules.fees", CompLabels.Coins(c.EntryFee)) : T("r22comp.rules.free"));
             }
             lines.Add(T("r22comp.rules.waiting"));
             // A configured minimum of 0 or less is replaced by CompOptions.MinReal for the table
             // size.
             lines.Add(T("r22comp.rules.min_real", rules.MinRealPerTable > 0 ? rules.MinRealPerTable : CompOptions.MinReal(shape.TableSize)));
-            // The return window in seconds is formatted through R22Labels.Clock before being
+            // The return window in seconds is formatted through CompLabels.Clock before being
             // placed in the text.
-            lines.Add(T("r22comp.rules.computer", R22Labels.Clock(rules.ReturnWindowSeconds)));
+            lines.Add(T("r22comp.rules.computer", CompLabels.Clock(rules.ReturnWindowSeconds)));
             lines.Add(T("r22comp.rules.withdraw"));
             lines.Add(T("r22comp.rules.turn", Fenverel.LiveContent.TurnLength.Of(c.TurnSeconds)));
             // The scheduled-start wording needs both Scheduled mode and a StartAt value; otherwise
@@ -419,7 +419,7 @@ namespace Fenverel.Tournaments
         /// <summary>
         /// A scrolling panel with a heading and one bullet per RuleLines entry.
         /// </summary>
-        public static VisualElement Rules(CompetitionR22 c, float width)
+        public static VisualElement Rules(CompetitionDetail c, float width)
         {
             var panel = new KkScroll();
             panel.style.flexGrow = 1f;
@@ -435,40 +435,40 @@ namespace Fenverel.Tournaments
         /// Returns label/value pairs for the settings summary. Labels are localised through Kv;
         /// values are already formatted text when they arrive.
         /// </summary>
-        public static List<KeyValuePair<string, string>> SettingRows(CompetitionR22 c, int minTitle, bool subscribersOnly)
+        public static List<KeyValuePair<string, string>> SettingRows(CompetitionDetail c, int minTitle, bool subscribersOnly)
         {
             var shape = c.Shape;
             var rows = new List<KeyValuePair<string, string>>
             {
-                Kv("r22comp.set.game", R22Labels.Mode(shape)),
-                Kv("r22comp.set.format", R22Labels.Format(c.Format)),
+                Kv("r22comp.set.game", CompLabels.Mode(shape)),
+                Kv("r22comp.set.format", CompLabels.Format(c.Format)),
             };
             // The organiser row appears only for official competitions.
             if (c.Official) rows.Add(Kv("r1203.official.organiser", T("leagues.organiser_app")));
             if (c.IsLeague)
             {
-                rows.Add(Kv("r22comp.set.tables", T("r22comp.set.tables_value", shape.TableCount, R22Labels.TableSize(shape.TableSize, shape.Pairs), shape.Seats)));
+                rows.Add(Kv("r22comp.set.tables", T("r22comp.set.tables_value", shape.TableCount, CompLabels.TableSize(shape.TableSize, shape.Pairs), shape.Seats)));
                 rows.Add(Kv("r22comp.set.matches", MatchLength.SettingMatches(shape, c.LeagueMatches, c.RoundsPerMatch)));
             }
             else
             {
-                rows.Add(Kv("r22comp.set.size", R22Labels.KnockoutSize(shape.Seats, shape.Pairs)));
-                rows.Add(Kv("r22comp.set.faceoff", R22Labels.TableSize(shape.TableSize, shape.Pairs)));
+                rows.Add(Kv("r22comp.set.size", CompLabels.KnockoutSize(shape.Seats, shape.Pairs)));
+                rows.Add(Kv("r22comp.set.faceoff", CompLabels.TableSize(shape.TableSize, shape.Pairs)));
                 rows.Add(Kv(MatchLength.SettingRoundsKey(shape), MatchLength.SettingRounds(shape, c.RoundsPerMatch)));
             }
             // The partner row needs both a pair event and a chosen partner mode.
             if (shape.Pairs && shape.Partner.HasValue)
-                rows.Add(Kv("r22comp.set.partners", R22Labels.Partner(shape.Partner.Value)));
+                rows.Add(Kv("r22comp.set.partners", CompLabels.Partner(shape.Partner.Value)));
             // With stakes, the fee and prize rows are always shown. Without stakes, the prize row
             // appears only when PrizeTextNoStakes returns text.
             if (!NoStakes)
             {
-                rows.Add(Kv("r22comp.set.fee", R22Labels.Fee(c.EntryFee)));
-                rows.Add(Kv("r22comp.set.prize", R22Labels.PrizeText(c)));
+                rows.Add(Kv("r22comp.set.fee", CompLabels.Fee(c.EntryFee)));
+                rows.Add(Kv("r22comp.set.prize", CompLabels.PrizeText(c)));
             }
             else
             {
-                string prize = R22Labels.PrizeTextNoStakes(c);
+                string prize = CompLabels.PrizeTextNoStakes(c);
                 if (prize != null) rows.Add(Kv("r22comp.set.prize", prize));
             }
             rows.Add(Kv("r22comp.set.visibility", T(c.IsPublic ? "r22comp.set.public" : "r22comp.set.private")));
@@ -509,7 +509,7 @@ namespace Fenverel.Tournaments
 
         // ── Registration ─────────────────────────────────────────────────
 
-        public static VisualElement Registration(CompetitionR22 c, string me, float width, Action<string> onRow = null, string selected = null)
+        public static VisualElement Registration(CompetitionDetail c, string me, float width, Action<string> onRow = null, string selected = null)
         {
             // A header with the counts, above the main list and the waiting list placed side by
             // side.
@@ -548,7 +548,7 @@ namespace Fenverel.Tournaments
         /// One titled glass column of entries. The waiting list uses the warning colour for its
         /// title and queue numbers.
         /// </summary>
-        private static VisualElement List(string title, List<CompEntry> rows, CompetitionR22 c, string me, float w, bool waiting,
+        private static VisualElement List(string title, List<CompEntry> rows, CompetitionDetail c, string me, float w, bool waiting,
             Action<string> onRow, string selected)
         {
             var box = KkUi.Glass(12f);
@@ -604,7 +604,7 @@ namespace Fenverel.Tournaments
                     // request shows →.
                     bool agreed = partner != null && c.EntryOf(e.PartnerUserId)?.PartnerUserId != null &&
                         e.Person.Is(c.EntryOf(e.PartnerUserId).PartnerUserId);
-                    var tag = Kk.Text((agreed ? "⇄ " : "→ ") + R22Labels.Name(partner, me), 9.5f, KkFont.Body,
+                    var tag = Kk.Text((agreed ? "⇄ " : "→ ") + CompLabels.Name(partner, me), 9.5f, KkFont.Body,
                         agreed ? KkColors.StateSuccess : KkColors.TextSecondary, TextAnchor.MiddleRight);
                     // The partner tag is capped at 42% of the column width so the name keeps room.
                     tag.style.maxWidth = w * 0.42f;
@@ -625,7 +625,7 @@ namespace Fenverel.Tournaments
 
         // ── Start preview ────────────────────────────────────────────────
 
-        public static VisualElement StartPreview(CompetitionR22 c, float width, Action<int?> decide, bool busy)
+        public static VisualElement StartPreview(CompetitionDetail c, float width, Action<int?> decide, bool busy)
         {
             // With no preview data, only a message is shown.
             var preview = c.Preview;
@@ -657,12 +657,12 @@ namespace Fenverel.Tournaments
             // The prize card is hidden in no-stakes mode, and a final prize of 0 shows the
             // no-prize text.
             if (!NoStakes)
-                stats.Add(Stat(T("r22comp.lobby.prize"), preview.Prize.Final > 0 ? R22Labels.Coins(preview.Prize.Final) : T("r22comp.no_prize"), cell,
+                stats.Add(Stat(T("r22comp.lobby.prize"), preview.Prize.Final > 0 ? CompLabels.Coins(preview.Prize.Final) : T("r22comp.no_prize"), cell,
                     KkColors.Gold300));
             content.Add(stats);
 
             if (preview.Substitutions > 0) content.Add(Bullet(T("r22comp.lobby.subs", preview.Substitutions)));
-            if (preview.AbsentKept > 0) content.Add(Bullet(T("r22comp.lobby.absent", preview.AbsentKept, R22Labels.Clock(c.Rules.ReturnWindowSeconds))));
+            if (preview.AbsentKept > 0) content.Add(Bullet(T("r22comp.lobby.absent", preview.AbsentKept, CompLabels.Clock(c.Rules.ReturnWindowSeconds))));
             if (preview.CancelledTables > 0) content.Add(Bullet(T("r22comp.lobby.cancelled_tables", preview.CancelledTables), KkColors.StateDanger));
             if (!preview.CanStart)
                 content.Add(Bullet(T("r22comp.lobby.cannot", c.MinPlayersToStart > 0 ? c.MinPlayersToStart : c.Rules.MinRealPerTable), KkColors.StateDanger));
@@ -686,13 +686,13 @@ namespace Fenverel.Tournaments
                         row.style.flexWrap = Wrap.Wrap;
                         // No chosen amount means the keep-full chip is the selected one.
                         var chosen = c.Shape.PrizeChosen;
-                        row.Add(PrizeOption(T("r22comp.lobby.keep", R22Labels.Coins(preview.Prize.Full)),
+                        row.Add(PrizeOption(T("r22comp.lobby.keep", CompLabels.Coins(preview.Prize.Full)),
                             (int?)null, !chosen.HasValue, decide, busy));
                         // Only options below the full prize get a chip. The label gives the lower
                         // amount and the difference: full 1000 with option 600 shows 600 and 400.
                         foreach (int o in options)
                             if (o < preview.Prize.Full)
-                                row.Add(PrizeOption(T("r22comp.lobby.lower", R22Labels.Coins(o), R22Labels.Coins(preview.Prize.Full - o)),
+                                row.Add(PrizeOption(T("r22comp.lobby.lower", CompLabels.Coins(o), CompLabels.Coins(preview.Prize.Full - o)),
                                     o, chosen == o, decide, busy));
                         content.Add(row);
                         content.Add(Para(T("r22comp.lobby.prize_note"), 10f, KkColors.TextSecondary, KkFont.Body));
@@ -702,7 +702,7 @@ namespace Fenverel.Tournaments
             // The amount going back is listed whenever it is positive and stakes are on, whether
             // or not tables were reduced.
             if (preview.Prize.Back > 0 && !NoStakes)
-                content.Add(Bullet(T("r22comp.lobby.back", R22Labels.Coins(preview.Prize.Back))));
+                content.Add(Bullet(T("r22comp.lobby.back", CompLabels.Coins(preview.Prize.Back))));
             return content;
         }
 
@@ -758,7 +758,7 @@ namespace Fenverel.Tournaments
 
         // ── Results ──────────────────────────────────────────────────────
 
-        public static VisualElement Results(CompetitionR22 c, string me, float width)
+        public static VisualElement Results(CompetitionDetail c, string me, float width)
         {
             // A scrolling results panel. A cancelled event shows only its reason and any returned
             // amount.
@@ -770,8 +770,8 @@ namespace Fenverel.Tournaments
             if (c.Cancelled)
             {
                 panel.Add(Heading(T("r22comp.res.cancelled")));
-                panel.Add(Para(R22Labels.CancelText(c.CancelReason)));
-                if (c.PrizeReturned > 0) panel.Add(Bullet(T("r22comp.res.returned", R22Labels.Coins(c.PrizeReturned))));
+                panel.Add(Para(CompLabels.CancelText(c.CancelReason)));
+                if (c.PrizeReturned > 0) panel.Add(Bullet(T("r22comp.res.returned", CompLabels.Coins(c.PrizeReturned))));
                 // The early return skips the placing list for cancelled events.
                 return panel;
             }
@@ -779,8 +779,8 @@ namespace Fenverel.Tournaments
             panel.Add(Heading(T("r22comp.res.title")));
             // The awarded line is hidden in no-stakes mode. The returned line below has no such
             // check.
-            if (c.PrizeAwarded > 0 && !NoStakes) panel.Add(Bullet(T("r22comp.res.awarded", R22Labels.Coins(c.PrizeAwarded)), KkColors.Gold300));
-            if (c.PrizeReturned > 0) panel.Add(Bullet(T("r22comp.res.returned", R22Labels.Coins(c.PrizeReturned))));
+            if (c.PrizeAwarded > 0 && !NoStakes) panel.Add(Bullet(T("r22comp.res.awarded", CompLabels.Coins(c.PrizeAwarded)), KkColors.Gold300));
+            if (c.PrizeReturned > 0) panel.Add(Bullet(T("r22comp.res.returned", CompLabels.Coins(c.PrizeReturned))));
             var placed = new List<CompEntry>();
             foreach (var e in c.Entries)
                 if (e.Place.HasValue || e.PrizeShare.HasValue) placed.Add(e);
@@ -798,7 +798,7 @@ namespace Fenverel.Tournaments
                 // left-to-right so the plus sign and digits keep their order.
                 if (e.PrizeShare.HasValue && e.PrizeShare.Value > 0 && !NoStakes)
                 {
-                    var won = Cell(row, "+" + R22Labels.Coins(e.PrizeShare.Value), 70f, 11.5f, KkFont.Number, KkColors.Gold300,
+                    var won = Cell(row, "+" + CompLabels.Coins(e.PrizeShare.Value), 70f, 11.5f, KkFont.Number, KkColors.Gold300,
                         height: 0f);
                     won.languageDirection = LanguageDirection.LTR;
                 }
@@ -813,14 +813,14 @@ namespace Fenverel.Tournaments
         /// </summary>
         public sealed class BracketView : VisualElement
         {
-            private readonly CompetitionR22 _c;
+            private readonly CompetitionDetail _c;
             private readonly string _me;
             private readonly float _w;
             private int _stage;
             private readonly VisualElement _stages;
             private readonly KkScroll _body;
 
-            public BracketView(CompetitionR22 c, string me, float width, int stage = 0)
+            public BracketView(CompetitionDetail c, string me, float width, int stage = 0)
             {
                 _c = c;
                 _me = me;
@@ -854,7 +854,7 @@ namespace Fenverel.Tournaments
             /// last stage once a champion exists, the first playing table's stage, the competition
             /// stage, and finally 1.
             /// </summary>
-            public static int DefaultStage(CompetitionR22 c, string me)
+            public static int DefaultStage(CompetitionDetail c, string me)
             {
                 var mine = c.MeBase.MyTable;
                 if (mine != null && mine.Stage > 0) return mine.Stage;
@@ -923,7 +923,7 @@ namespace Fenverel.Tournaments
                 dot.style.height = 6f;
                 pill.Add(dot);
                 pill.Add(KkUi.Gap(5f));
-                pill.Add(Kk.Text(R22Labels.StageName(_c.Bracket, stage), 11f, KkFont.BodyBold,
+                pill.Add(Kk.Text(CompLabels.StageName(_c.Bracket, stage), 11f, KkFont.BodyBold,
                     on ? KkColors.TextPrimary : KkColors.TextSecondary, TextAnchor.MiddleRight));
                 Kk.Tap(pill, () =>
                 {
@@ -946,7 +946,7 @@ namespace Fenverel.Tournaments
                 foreach (var t in tables) if (t.Status == TableStatus.Done) done++;
 
                 // The progress line reads as done tables out of the total for the stage.
-                var head = Kk.Text(T("r22comp.br.progress", R22Labels.StageName(_c.Bracket, stage), done, tables.Count),
+                var head = Kk.Text(T("r22comp.br.progress", CompLabels.StageName(_c.Bracket, stage), done, tables.Count),
                     10.5f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight);
                 head.style.height = 16f;
                 Kk.Fit(head, 7f);
@@ -982,7 +982,7 @@ namespace Fenverel.Tournaments
                     bye.style.marginTop = 4f;
                     bye.Add(Kk.Text(T("r22comp.br.bye_title"), 11f, KkFont.Title, KkColors.StateInfo, TextAnchor.MiddleRight));
                     foreach (var b in bracket.Byes)
-                        bye.Add(Kk.Text(T("r22comp.br.bye_line", R22Labels.Ordinal(b.Place), b.Table, b.Stage), 10.5f,
+                        bye.Add(Kk.Text(T("r22comp.br.bye_line", CompLabels.Ordinal(b.Place), b.Table, b.Stage), 10.5f,
                             KkFont.Body, KkColors.TextPrimary, TextAnchor.MiddleRight, true));
                     holder.Add(bye);
                 }
@@ -1015,7 +1015,7 @@ namespace Fenverel.Tournaments
                 no.style.flexGrow = 1f;
                 Kk.Fit(no, 7f);
                 head.Add(no);
-                head.Add(StateChip(R22Labels.TableStatus(t.Status), StatusColor(t.Status), 18f));
+                head.Add(StateChip(CompLabels.TableStatus(t.Status), StatusColor(t.Status), 18f));
                 card.Add(head);
                 // A coral note shows how many extra rounds the table has played.
                 if (t.ExtraRounds > 0)
@@ -1038,7 +1038,7 @@ namespace Fenverel.Tournaments
                 if (t.Slots != null && t.Status != TableStatus.Done)
                 {
                     var names = new List<string>();
-                    foreach (var s in t.Slots) names.Add(R22Labels.Slot(s) + (s.Bye ? " · " + T("r22comp.br.bye_short") : ""));
+                    foreach (var s in t.Slots) names.Add(CompLabels.Slot(s) + (s.Bye ? " · " + T("r22comp.br.bye_short") : ""));
                     var path = Kk.Text(T("r22comp.br.path", string.Join("، ", names)), 9f, KkFont.Body, KkColors.TextSecondary, TextAnchor.UpperRight, true);
                     path.style.marginTop = 2f;
                     card.Add(path);
@@ -1129,7 +1129,7 @@ namespace Fenverel.Tournaments
             }
 
             /// <summary>
-            /// A slot with players shows their names; an empty slot shows the R22Labels.Slot text,
+            /// A slot with players shows their names; an empty slot shows the CompLabels.Slot text,
             /// plus a bye chip when it is a bye.
             /// </summary>
             private VisualElement SlotLine(CompSlot s)
@@ -1139,7 +1139,7 @@ namespace Fenverel.Tournaments
                     row.Add(NameCell(s.Players, _me, 20f, 11.5f));
                 else
                 {
-                    var l = Kk.Text(R22Labels.Slot(s), 10.5f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
+                    var l = Kk.Text(CompLabels.Slot(s), 10.5f, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
                     l.style.flexGrow = 1f;
                     l.style.flexShrink = 1f;
                     Kk.Fit(l, 6.5f);

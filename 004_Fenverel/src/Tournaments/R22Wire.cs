@@ -1,6 +1,6 @@
 /*
  * Turns the loose dictionaries and lists of a parsed JSON response into typed competition records,
- * with one static FromJson per type, and maps enum values back to their wire strings. R22Wire is
+ * with one static FromJson per type, and maps enum values back to their wire strings. CompWire is
  * the shared layer: its decoders turn a raw value into an enum, a nullable int, an int array, a
  * string list or a UTC date, and every class below relies on it together with JsonRead and Wire.
  * Decoding runs top down: a table builds its people, placements and slots; a league board builds
@@ -19,7 +19,7 @@ namespace Fenverel.Tournaments
     /// CARDINAL RULE: a name the client does not know is treated as nothing, never as a
     /// player — so every decoder defaults to the conservative value.
     /// </summary>
-    public static class R22Wire
+    public static class CompWire
     {
         /// <summary>
         /// Each encoder is a chain of equality tests whose last branch is the fallback. Any enum
@@ -201,12 +201,12 @@ namespace Fenverel.Tournaments
             if (m == null) return s;
             // Known depends only on the key being present, so a tableSize of 0 still marks the
             // shape as known.
-            s.Known = R22Wire.Has(m, "tableSize");
-            s.Game = R22Wire.Game(Wire.Get(m, "game"));
-            s.Team = R22Wire.Team(Wire.Get(m, "teamMode"));
+            s.Known = CompWire.Has(m, "tableSize");
+            s.Game = CompWire.Game(Wire.Get(m, "game"));
+            s.Team = CompWire.Team(Wire.Get(m, "teamMode"));
             s.TableSize = JsonRead.Int(m, "tableSize", 0);
             s.TableCount = JsonRead.Int(m, "tableCount", 0);
-            s.Partner = R22Wire.Partner(Wire.Get(m, "partnerMode"));
+            s.Partner = CompWire.Partner(Wire.Get(m, "partnerMode"));
             int cap = JsonRead.Int(m, "capacity", 0);
             // Seats falls back to capacity, then to 0: {"capacity": 8} without "seats" gives 8.
             s.Seats = JsonRead.Int(m, "seats", cap);
@@ -216,7 +216,7 @@ namespace Fenverel.Tournaments
             s.RegistrationLimit = JsonRead.Int(m, "registrationLimit", 0);
             s.BintLimit = MatchLength.ParseLimit(m);
             // Kept nullable so an unchosen prize is null rather than 0.
-            s.PrizeChosen = R22Wire.Int(m, "prizeChosen");
+            s.PrizeChosen = CompWire.Int(m, "prizeChosen");
             return s;
         }
     }
@@ -258,17 +258,17 @@ namespace Fenverel.Tournaments
             CompRules r = new CompRules();
             if (m == null) return r;
             r.Known = true;
-            r.LeaguePoints = R22Wire.Ints(m, "leaguePoints");
+            r.LeaguePoints = CompWire.Ints(m, "leaguePoints");
             // These two stay null when absent, so a sent zero and a missing value remain distinct.
-            r.FaceoffUnits = R22Wire.Int(m, "faceoffUnits");
-            r.QualifyPerFaceoff = R22Wire.Int(m, "qualifyPerFaceoff");
+            r.FaceoffUnits = CompWire.Int(m, "faceoffUnits");
+            r.QualifyPerFaceoff = CompWire.Int(m, "qualifyPerFaceoff");
             r.MinRealPerTable = JsonRead.Int(m, "minRealPerTable", 0);
             r.MaxComputersPerTable = JsonRead.Int(m, "maxComputersPerTable", 0);
             r.ReturnWindowSeconds = JsonRead.Int(m, "returnWindowSeconds", 60);
             r.PresentWindowSeconds = JsonRead.Int(m, "presentWindowSeconds", 120);
             r.CheckInWindowSeconds = JsonRead.Int(m, "checkInWindowSeconds", 600);
             r.PrizeFirstOnly = JsonRead.Bool(m, "prizeFirstOnly", true);
-            r.PrizeOptions = R22Wire.Ints(m, "prizeOptions");
+            r.PrizeOptions = CompWire.Ints(m, "prizeOptions");
             r.FeesAtStart = JsonRead.Bool(m, "feesAtStart", true);
             r.WaitingClosesAtStart = JsonRead.Bool(m, "waitingClosesAtStart", true);
             r.ComputerLevel = JsonRead.Str(m, "computerLevel", "hard");
@@ -307,7 +307,7 @@ namespace Fenverel.Tournaments
             // 0.
             p.Final = JsonRead.Int(m, "final", p.Full);
             p.Back = JsonRead.Int(m, "back", Math.Max(0, p.Full - p.Final));
-            p.Options = R22Wire.Ints(m, "options");
+            p.Options = CompWire.Ints(m, "options");
             return p;
         }
     }
@@ -413,7 +413,7 @@ namespace Fenverel.Tournaments
                 : JsonRead.Int(m, "prize", 0);
             // PrizeBack comes only from the top-level prizeBack key.
             p.PrizeBack = JsonRead.Int(m, "prizeBack", 0);
-            p.FinalStage = R22Wire.Int(m, "finalStage");
+            p.FinalStage = CompWire.Int(m, "finalStage");
             return p;
         }
     }
@@ -513,21 +513,21 @@ namespace Fenverel.Tournaments
             return new CompEntry
             {
                 Person = p,
-                Status = R22Wire.Status(Wire.Get(m, "status")).GetValueOrDefault(),
+                Status = CompWire.Status(Wire.Get(m, "status")).GetValueOrDefault(),
                 Role = JsonRead.Str(m, "role", null),
-                Queue = R22Wire.Int(m, "queue"),
-                Team = R22Wire.Int(m, "team"),
-                GroupNo = R22Wire.Int(m, "groupNo"),
+                Queue = CompWire.Int(m, "queue"),
+                Team = CompWire.Int(m, "team"),
+                GroupNo = CompWire.Int(m, "groupNo"),
                 PartnerUserId = JsonRead.Str(m, "partnerUserId", null),
                 FromWaiting = JsonRead.Bool(m, "fromWaiting", false),
                 Points = JsonRead.Int(m, "points", 0),
                 Total = JsonRead.Int(m, "total", 0),
                 MatchesPlayed = JsonRead.Int(m, "matchesPlayed", 0),
                 Wins = JsonRead.Int(m, "wins", 0),
-                Place = R22Wire.Int(m, "place"),
-                PrizeShare = R22Wire.Int(m, "prizeShare"),
-                EliminatedAtStage = R22Wire.Int(m, "eliminatedAtStage"),
-                Seat = R22Wire.Int(m, "seat"),
+                Place = CompWire.Int(m, "place"),
+                PrizeShare = CompWire.Int(m, "prizeShare"),
+                EliminatedAtStage = CompWire.Int(m, "eliminatedAtStage"),
+                Seat = CompWire.Int(m, "seat"),
                 Stages = CompetitionWire.Stages(m),
             };
         }
@@ -560,12 +560,12 @@ namespace Fenverel.Tournaments
             {
                 EntryId = JsonRead.Str(m, "entryId", null),
                 UserId = JsonRead.Str(m, "userId", null),
-                Seat = R22Wire.Int(m, "seat"),
+                Seat = CompWire.Int(m, "seat"),
                 Place = JsonRead.Int(m, "place", 0),
                 Total = JsonRead.Int(m, "total", 0),
-                Team = R22Wire.Int(m, "team"),
-                TeamTotal = R22Wire.Int(m, "teamTotal"),
-                Points = R22Wire.Int(m, "points"),
+                Team = CompWire.Int(m, "team"),
+                TeamTotal = CompWire.Int(m, "teamTotal"),
+                Points = CompWire.Int(m, "points"),
                 Through = JsonRead.Bool(m, "through", false),
             };
         }
@@ -647,11 +647,11 @@ namespace Fenverel.Tournaments
                 Id = id,
                 Stage = JsonRead.Int(m, "stage", 0),
                 TableNo = JsonRead.Int(m, "tableNo", 0),
-                GroupNo = R22Wire.Int(m, "groupNo"),
-                Kind = R22Wire.Kind(Wire.Get(m, "kind")),
+                GroupNo = CompWire.Int(m, "groupNo"),
+                Kind = CompWire.Kind(Wire.Get(m, "kind")),
                 Status = Wire.Table(Wire.Get(m, "status")),
                 Players = CompPerson.List(Wire.Get(m, "players")),
-                ReadyAtUtc = R22Wire.Utc(m, "readyAt"),
+                ReadyAtUtc = CompWire.Utc(m, "readyAt"),
                 ExtraRounds = JsonRead.Int(m, "extraRounds", 0),
                 RoomId = JsonRead.Str(m, "roomId", null),
                 MatchId = JsonRead.Str(m, "matchId", null),
@@ -771,8 +771,8 @@ namespace Fenverel.Tournaments
             {
                 Matches = JsonRead.Int(m, "matches", 0),
                 ExtraRounds = JsonRead.Int(m, "extraRounds", 0),
-                PointsByPlace = R22Wire.Ints(m, "pointsByPlace"),
-                Leaders = R22Wire.Strings(m, "leaders"),
+                PointsByPlace = CompWire.Ints(m, "pointsByPlace"),
+                Leaders = CompWire.Strings(m, "leaders"),
             };
             List<object> rows = JsonRead.List(m, "rows");
             if (rows != null)
@@ -794,7 +794,7 @@ namespace Fenverel.Tournaments
             if (m == null) return null;
             // FinalStage and Champion stay null when absent, and a missing stages list returns the
             // bracket with no stages.
-            BracketData d = new BracketData { FinalStage = R22Wire.Int(m, "finalStage"), Champion = JsonRead.Str(m, "champion", null) };
+            BracketData d = new BracketData { FinalStage = CompWire.Int(m, "finalStage"), Champion = JsonRead.Str(m, "champion", null) };
             List<object> sl = JsonRead.List(m, "stages");
             if (sl == null) return d;
             foreach (object o in sl)
@@ -817,7 +817,7 @@ namespace Fenverel.Tournaments
                             TableNo = JsonRead.Int(tm, "tableNo", 0),
                             Status = Wire.Table(Wire.Get(tm, "status")),
                             ExtraRounds = JsonRead.Int(tm, "extraRounds", 0),
-                            Through = R22Wire.Strings(tm, "through"),
+                            Through = CompWire.Strings(tm, "through"),
                         });
                     }
                 List<object> bl = JsonRead.List(sm, "byes");

@@ -2,8 +2,8 @@
  * Builds a modal standings sheet for one competition and a small trophy button that opens it.
  * Build lays out a fixed-size card, subscribes to live updates and presence, then starts Load.
  * Load fetches league or tournament detail from the gateway, converts it to CompetitionStandings,
- * and keeps any known R22 payload. PaintBody rebuilds the body from scratch whenever data arrives
- * or the tab changes, showing either the R22 views or the generic table and rules. OnClose sets
+ * and keeps any known competition payload. PaintBody rebuilds the body from scratch whenever data arrives
+ * or the tab changes, showing either the competition views or the generic table and rules. OnClose sets
  * _closed so that a fetch finishing after the sheet is gone leaves the UI alone.
  */
 using System;
@@ -18,7 +18,7 @@ namespace Fenverel.Tournaments
 {
     /// <summary>
     /// A Sheet whose body is always a fresh copy of the current state. It is painted from _data,
-    /// _error, _r22 and _tab, so any change to them must be followed by PaintBody to become
+    /// _error, _competition and _tab, so any change to them must be followed by PaintBody to become
     /// visible.
     /// </summary>
     public sealed class TableStandingsPanel : Sheet
@@ -54,10 +54,10 @@ namespace Fenverel.Tournaments
         int _tab;                                       // 0 standings / 1 rules
         IDisposable _watch, _presence;
         /// <summary>
-        /// Set only when the response carries a Known R22 payload, and never cleared by later
+        /// Set only when the response carries a Known competition payload, and never cleared by later
         /// loads, so once present it keeps overriding the generic views.
         /// </summary>
-        CompetitionR22 _r22;                           // bracket + league standings
+        CompetitionDetail _competition;                           // bracket + league standings
         Label _title;
         /// <summary>
         /// Fixed widths of the rank and total columns; the player column takes whatever width
@@ -102,7 +102,7 @@ namespace Fenverel.Tournaments
             head.Add(KkUi.Gap(8f, 0f));
             var title = Kk.Text(Loc.Tr("comp_watch.st_title"), 20f, KkFont.Hebrew800, KkColors.TextPrimary,
                 TextAnchor.MiddleRight);
-            // Kept so PaintBody can swap in the R22 panel title.
+            // Kept so PaintBody can swap in the competition panel title.
             _title = title;
             title.style.flexGrow = 1f;
             title.style.flexShrink = 1f;
@@ -136,10 +136,10 @@ namespace Fenverel.Tournaments
             // fetch is already running.
             if (Competitions.IsLive(Gateway))
                 _watch = CompetitionWatch.Watch(_info.Id, Load);
-            // The predicate is evaluated by the tracker, so it sees whatever _r22 holds at that
+            // The predicate is evaluated by the tracker, so it sees whatever _competition holds at that
             // moment, not at subscription time.
             _presence = CompetitionPresence.Track(_info.Id, Gateway,
-                () => _r22 != null && _r22.MeBase.Joined && _r22.Running);
+                () => _competition != null && _competition.MeBase.Joined && _competition.Running);
             // Load runs synchronously up to its first await, so the PaintBody after it normally
             // draws the loading message while _data is still null.
             Load();
@@ -176,7 +176,7 @@ namespace Fenverel.Tournaments
                     if (res.Ok)
                     {
                         fresh = CompetitionStandings.FromLeague(res.Value);
-                        if (res.Value.R22 != null && res.Value.R22.Known) _r22 = res.Value.R22;
+                        if (res.Value.Competition != null && res.Value.Competition.Known) _competition = res.Value.Competition;
                     }
                 }
                 else
@@ -185,7 +185,7 @@ namespace Fenverel.Tournaments
                     if (res.Ok)
                     {
                         fresh = CompetitionStandings.FromTournament(res.Value);
-                        if (res.Value.R22 != null && res.Value.R22.Known) _r22 = res.Value.R22;
+                        if (res.Value.Competition != null && res.Value.Competition.Known) _competition = res.Value.Competition;
                     }
                 }
                 // Returning here still runs the finally block, which clears _loading, and skips
@@ -229,17 +229,17 @@ namespace Fenverel.Tournaments
                 return;
             }
             _sub.text = Subtitle(_data);
-            // R22 data takes priority over the generic table. The subtitle still comes from _data,
+            // Competition data takes priority over the generic table. The subtitle still comes from _data,
             // and the title is switched but never switched back.
-            if (_r22 != null)
+            if (_competition != null)
             {
                 _title.text = Loc.Tr("r22comp.match.panel_title");
                 float wr = W - 36f;
                 if (_tab == 0)
-                    _body.Add(_r22.IsLeague
-                        ? R22Views.LeagueTable(_r22, _me, wr, true)
-                        : (VisualElement)new R22Views.BracketView(_r22, _me, wr));
-                else _body.Add(R22Views.Rules(_r22, wr));
+                    _body.Add(_competition.IsLeague
+                        ? CompViews.LeagueTable(_competition, _me, wr, true)
+                        : (VisualElement)new CompViews.BracketView(_competition, _me, wr));
+                else _body.Add(CompViews.Rules(_competition, wr));
                 return;
             }
             _body.Add(_tab == 0 ? Table(_data) : Rules(_data));

@@ -2,7 +2,7 @@
  * Builds the form for a knockout tournament on top of CompetitionFormScreen, keeping every choice
  * in one TournamentDraft that the row callbacks change in place. The constructor seeds defaults,
  * Rows lays out controls from the draft's current state, and each callback calls Changed after
- * writing to it. Shape returns a string built from the format, prize, schedule and R22 choices.
+ * writing to it. Shape returns a string built from the format, prize, schedule and Settings choices.
  * Presets in the header can overwrite the draft and rebuild it through Refill. Submit checks for
  * pending options and draft problems before calling the gateway, and Created reports success and
  * then switches to the new event's detail route.
@@ -39,7 +39,7 @@ namespace Fenverel.Tournaments
             // bracket and the default rounds for Fenverel; devSetup runs after them, so it can
             // override any of these.
             _d = new TournamentDraft { Name = Loc.Tr("tournaments.default_name"), RoomId = roomId };
-            _d.R22.KnockoutPlayers = 8;
+            _d.Settings.KnockoutPlayers = 8;
             _d.RoundsPerMatch = CompOptions.DefaultRounds(CompGame.Fenverel);
             devSetup?.Invoke(_d);
             _onCreated = onCreated;
@@ -54,20 +54,20 @@ namespace Fenverel.Tournaments
 
         /// <summary>
         /// Fields are joined with no separators except one "|" between the draft-level part and the
-        /// R22 part; booleans print as True or False, so a free event with the host playing ends in
+        /// Settings part; booleans print as True or False, so a free event with the host playing ends in
         /// "FalseTrue".
         /// </summary>
         protected override string Shape()
         {
-            var r = _d.R22;
+            var r = _d.Settings;
             return Wire.Name(_d.Format) + _d.PrizeEnabled + Wire.Name(_d.PrizeSource) + Wire.Name(_d.ScheduleMode)
-                + "|" + R22Wire.Name(r.Game) + R22Wire.Name(r.Team) + r.TableSize + r.KnockoutPlayers
+                + "|" + CompWire.Name(r.Game) + CompWire.Name(r.Team) + r.TableSize + r.KnockoutPlayers
                 + (_d.EntryFee > 0) + r.JoinAsPlayer;
         }
 
         /// <summary>
         /// Only the name, prize and start-time keys get tournament wording; every other key falls
-        /// through to R22Labels.Problem.
+        /// through to CompLabels.Problem.
         /// </summary>
         protected override string ProblemText(string key) => key switch
         {
@@ -75,13 +75,13 @@ namespace Fenverel.Tournaments
             "prize_amount" => ShellScreen.T("tournaments.form.problem_prize_amount"),
             "prize_fee" => ShellScreen.T("tournaments.form.problem_prize_fee"),
             "start_at" => ShellScreen.T("tournaments.form.problem_start_at"),
-            _ => R22Labels.Problem(key)
+            _ => CompLabels.Problem(key)
         };
 
         protected override void Notes(VisualElement card)
         {
-            card.Add(R22Form.Note(ShellScreen.T("r22comp.form.computer_note"), KkColors.TextSecondary, 10f));
-            card.Add(R22Form.Note(ShellScreen.T("r22comp.form.ko_note"), KkColors.Gold300, 10f));
+            card.Add(CompForm.Note(ShellScreen.T("r22comp.form.computer_note"), KkColors.TextSecondary, 10f));
+            card.Add(CompForm.Note(ShellScreen.T("r22comp.form.ko_note"), KkColors.Gold300, 10f));
         }
 
         protected override void Rows(VisualElement form)
@@ -89,7 +89,7 @@ namespace Fenverel.Tournaments
             // Format is forced to Knockout every time the rows are built, so a league format set
             // by devSetup or a preset is overwritten here; Normalize then runs with the knockout
             // format already in place.
-            var d = _d; var r = d.R22;
+            var d = _d; var r = d.Settings;
             // Tournaments own the cup; the league form owns the table. Opening this
             // screen makes the event a cup.
             d.Format = TournamentFormat.Knockout;
@@ -99,7 +99,7 @@ namespace Fenverel.Tournaments
             // Tab 0 is always selected; picking League replaces this route with the league create
             // screen, passing only the gateway, so this draft's choices do not carry over.
             form.Add(Row("r22comp.form.format", CompUi.Tabs(
-                new[] { R22Labels.Format(TournamentFormat.Knockout), R22Labels.Format(TournamentFormat.League) }, 0,
+                new[] { CompLabels.Format(TournamentFormat.Knockout), CompLabels.Format(TournamentFormat.League) }, 0,
                 i => { if (i == 1) Router.Replace(LeaguesRoutes.Create(G, null)); }, 110f)));
             form.Add(Row("r22comp.form.visibility", CompUi.Tabs(
                 new[] { ShellScreen.T("r22comp.set.public"), ShellScreen.T("r22comp.set.private") },
@@ -107,27 +107,27 @@ namespace Fenverel.Tournaments
 
             // Changing the game recomputes RoundsPerMatch from its current value through
             // r.RoundsFor.
-            form.Add(Row("r22comp.form.game", R22Form.Game(r, () => { d.RoundsPerMatch = r.RoundsFor(d.RoundsPerMatch); Changed(); })));
-            if (r.Game == CompGame.Fenverel) form.Add(Row("r22comp.form.team", R22Form.Team(r, Changed)));
+            form.Add(Row("r22comp.form.game", CompForm.Game(r, () => { d.RoundsPerMatch = r.RoundsFor(d.RoundsPerMatch); Changed(); })));
+            if (r.Game == CompGame.Fenverel) form.Add(Row("r22comp.form.team", CompForm.Team(r, Changed)));
             form.Add(Row("r22comp.form.ko_size", CompUi.Chips(CompOptions.KnockoutPlayers, r.KnockoutPlayers,
-                n => R22Labels.KnockoutSize(n, r.Pairs), n => { r.KnockoutPlayers = n; Changed(); })));
+                n => CompLabels.KnockoutSize(n, r.Pairs), n => { r.KnockoutPlayers = n; Changed(); })));
             // With pairs, the face-off size can be picked from the sizes allowed for this game and
             // team in knockout; without pairs it is shown read-only.
             if (r.Pairs)
             {
                 var sizes = CompOptions.TableSizes(r.Game, r.Team, TournamentFormat.Knockout);
-                form.Add(Row("r22comp.form.faceoff", CompUi.Chips(sizes, r.TableSize, n => R22Labels.TableSize(n, true),
+                form.Add(Row("r22comp.form.faceoff", CompUi.Chips(sizes, r.TableSize, n => CompLabels.TableSize(n, true),
                     n => { r.TableSize = n; Changed(); })));
                 // While Pending is set, Submit returns TOURNAMENT_OPTION_PENDING before any other
                 // check.
-                if (r.Pending) form.Add(R22Form.Pending());
-                form.Add(Row("r22comp.form.partners", R22Form.Partners(r, Changed)));
+                if (r.Pending) form.Add(CompForm.Pending());
+                form.Add(Row("r22comp.form.partners", CompForm.Partners(r, Changed)));
             }
             else
             {
-                form.Add(Row("r22comp.form.faceoff", R22Form.Value(R22Labels.TableSize(r.TableSize, false))));
+                form.Add(Row("r22comp.form.faceoff", CompForm.Value(CompLabels.TableSize(r.TableSize, false))));
             }
-            form.Add(Row(MatchLength.FormLabelKey(r.Game), R22Form.Length(r, d.RoundsPerMatch, n => { d.RoundsPerMatch = n; Changed(); })));
+            form.Add(Row(MatchLength.FormLabelKey(r.Game), CompForm.Length(r, d.RoundsPerMatch, n => { d.RoundsPerMatch = n; Changed(); })));
             // Under NoStakes, no fee or prize rows are shown and both values are reset on every
             // rebuild, so values from a preset cannot survive.
             if (StoreEconomy.NoStakes)
@@ -139,12 +139,12 @@ namespace Fenverel.Tournaments
             {
                 form.Add(Row("r22comp.form.fee", CompUi.Chips(TournamentOptions.Fees, d.EntryFee, CompetitionLabels.Fee,
                     n => { d.EntryFee = n; Changed(); })));
-                form.Add(Row("r22comp.form.prize", R22Form.Prize(PrizePick.From(d.PrizeEnabled, d.PrizeHostAmount),
+                form.Add(Row("r22comp.form.prize", CompForm.Prize(PrizePick.From(d.PrizeEnabled, d.PrizeHostAmount),
                     n => { ApplyPrize(n); Changed(); })));
             }
             // Keeps ScheduleMode, StartMode and StartAt consistent: Scheduled keeps an existing
             // StartAt or fills in the default from now, and any other mode clears StartAt to null.
-            form.Add(Row("r22comp.form.schedule", R22Form.Schedule(d.ScheduleMode, (ScheduleMode m) =>
+            form.Add(Row("r22comp.form.schedule", CompForm.Schedule(d.ScheduleMode, (ScheduleMode m) =>
             {
                 d.ScheduleMode = m;
                 d.StartMode = m == ScheduleMode.Scheduled ? StartMode.Manual : StartMode.Auto;
@@ -163,8 +163,8 @@ namespace Fenverel.Tournaments
                 form.Add(when);
             }
             form.Add(Row("r22comp.form.min_title", CompUi.MinTitlePicker(d.MinTitle, t => { d.MinTitle = t; Changed(); }, true)));
-            form.Add(Row("r22comp.form.vip", R22Form.Switch(d.SubscribersOnly, null, on => { d.SubscribersOnly = on; Changed(); })));
-            form.Add(Row("r22comp.form.play_myself", R22Form.Switch(r.JoinAsPlayer, ShellScreen.T(r.JoinAsPlayer
+            form.Add(Row("r22comp.form.vip", CompForm.Switch(d.SubscribersOnly, null, on => { d.SubscribersOnly = on; Changed(); })));
+            form.Add(Row("r22comp.form.play_myself", CompForm.Switch(r.JoinAsPlayer, ShellScreen.T(r.JoinAsPlayer
                 ? "r22comp.form.play_myself_on" : "r22comp.form.play_myself_off"),
                 on => { r.JoinAsPlayer = on; Changed(); })));
         }
@@ -209,7 +209,7 @@ namespace Fenverel.Tournaments
         /// </summary>
         protected override async Awaitable<Res<string>> Submit()
         {
-            if (_d.R22.Pending) return new Res<string>("TOURNAMENT_OPTION_PENDING");
+            if (_d.Settings.Pending) return new Res<string>("TOURNAMENT_OPTION_PENDING");
             if (_d.Problem(DateTime.Now) is { } problem) return new Res<string>(problem);
             if (G == null) return new Res<string>("OFFLINE");
             var r = await G.Create(_d);

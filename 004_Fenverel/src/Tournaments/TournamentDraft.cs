@@ -2,7 +2,7 @@
  * Holds the creator's choices as plain public fields, checks them through
  * CompetitionChecks.Problem and turns them into the create-request dictionary. ToJson derives some
  * values instead of copying fields: prize amount, start mode and the league-only key depend on
- * other choices. R22 is a shared object that ToJson updates and normalises before it writes its
+ * other choices. Settings is a shared object that ToJson updates and normalises before it writes its
  * own keys into the same dictionary.
  */
 using System;
@@ -37,7 +37,7 @@ namespace Fenverel.Tournaments
             CompetitionChecks.Problem(Name, PrizeEnabled, PrizeSource, PrizeHostAmount,
                 EntryFee, ScheduleMode, StartAt, now);
 
-        public readonly CompSettings R22 = new CompSettings(TournamentFormat.Knockout);
+        public readonly CompSettings Settings = new CompSettings(TournamentFormat.Knockout);
         public bool IsPublic = true;
 
         /// <summary>Wire-name body for the create request.</summary>
@@ -57,7 +57,7 @@ namespace Fenverel.Tournaments
                 ["prizeSource"]    = Wire.Name(PrizeSource),
                 ["scheduleMode"]   = Wire.Name(ScheduleMode),
                 ["startMode"]      = Wire.Name(ScheduleMode == ScheduleMode.Scheduled ? StartMode.Manual : StartMode.Auto),
-                ["roundsPerMatch"] = MatchLength.WireRounds(R22.Game, RoundsPerMatch),
+                ["roundsPerMatch"] = MatchLength.WireRounds(Settings.Game, RoundsPerMatch),
                 ["minTitle"]       = TitleGate.Rank(MinTitle),
             };
             // roomId is sent only when one is set.
@@ -69,11 +69,11 @@ namespace Fenverel.Tournaments
             if (Format == TournamentFormat.League) m["leagueMatches"] = LeagueMatches;
             m["visibility"]      = IsPublic ? "public" : "private";
             m["subscribersOnly"] = SubscribersOnly;
-            // R22's keys are written last, after Format is copied into it and it is normalised, so
-            // ToJson also changes R22 itself.
-            R22.Format = Format;
-            R22.Normalize();
-            R22.Write(m);
+            // Settings' keys are written last, after Format is copied into it and it is normalised, so
+            // ToJson also changes Settings itself.
+            Settings.Format = Format;
+            Settings.Normalize();
+            Settings.Write(m);
             return m;
         }
     }

@@ -499,7 +499,7 @@ namespace Fenverel.Tournaments
         public CompetitionMe Me = new CompetitionMe();
 
         /// <summary>Live-table data; may be absent.</summary>
-        public CompetitionR22 R22;
+        public CompetitionDetail Competition;
 
         /// <summary>Fewest players needed to start.</summary>
         public int MinPlayersToStart = 2;
@@ -526,10 +526,10 @@ namespace Fenverel.Tournaments
             get
             {
                 // Only running competitions are watchable. A private one is offered to its host,
-                // or when R22 grants CanWatch; a null R22 fails that last test.
+                // or when Competition grants CanWatch; a null Competition fails that last test.
                 return Card.Status == TournamentStatus.Running
                        && (Card.IsPublic || Me.IsHost
-                           || (R22 != null && R22.Me.CanWatch));
+                           || (Competition != null && Competition.Me.CanWatch));
             }
         }
 
@@ -563,7 +563,7 @@ namespace Fenverel.Tournaments
                 MinPlayersToStart = JsonRead.Int(m, "minPlayersToStart", 2),
                 Tables = CompetitionWire.Tables(m),
                 Scoring = CompetitionScoring.FromJson(Wire.Get(m, "scoring")),
-                R22 = CompetitionR22.FromJson(raw),
+                Competition = CompetitionDetail.FromJson(raw),
             };
             // Entries whose person lacks a userId are skipped, which keeps Entries free of nulls.
             var list = JsonRead.List(m, "entries");

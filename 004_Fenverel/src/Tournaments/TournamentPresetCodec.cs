@@ -27,14 +27,14 @@ namespace Fenverel.Tournaments
             ["roundsPerMatch"] = d.RoundsPerMatch,
             ["leagueMatches"]  = d.LeagueMatches,
             ["minTitle"]       = TitleGate.Rank(d.MinTitle),
-            ["game"]           = R22Wire.Name(d.R22.Game),
-            ["teamMode"]       = R22Wire.Name(d.R22.Team),
-            ["tableSize"]      = d.R22.TableSize,
-            ["knockoutPlayers"] = d.R22.KnockoutPlayers,
-            ["partnerMode"]    = R22Wire.Name(d.R22.Partner),
+            ["game"]           = CompWire.Name(d.Settings.Game),
+            ["teamMode"]       = CompWire.Name(d.Settings.Team),
+            ["tableSize"]      = d.Settings.TableSize,
+            ["knockoutPlayers"] = d.Settings.KnockoutPlayers,
+            ["partnerMode"]    = CompWire.Name(d.Settings.Partner),
             ["visibility"]     = d.IsPublic ? "public" : "private",
             ["subscribersOnly"] = d.SubscribersOnly,
-            ["joinAsPlayer"]   = d.R22.JoinAsPlayer,
+            ["joinAsPlayer"]   = d.Settings.JoinAsPlayer,
         };
 
         /// <summary>Apply a saved setup. Each value is checked against its allowed list, and the result is normalised.</summary>
@@ -68,7 +68,7 @@ namespace Fenverel.Tournaments
             if (Str(s, "startMode") == "manual") d.StartMode = StartMode.Manual;
             if (Str(s, "startMode") == "auto") d.StartMode = StartMode.Auto;
             // This list is wider than TournamentOptions.Rounds; the value is passed through
-            // R22.RoundsFor at the end.
+            // Settings.RoundsFor at the end.
             d.RoundsPerMatch = Pick(s, "roundsPerMatch", new[] { 2, 3, 4, 5, 7 }) ?? d.RoundsPerMatch;
             d.LeagueMatches  = Pick(s, "leagueMatches", TournamentOptions.LeagueMatches) ?? d.LeagueMatches;
             // An unknown rank from OfRank keeps the current title.
@@ -76,22 +76,22 @@ namespace Fenverel.Tournaments
 
             // Game and team are set before the table size, because the allowed table sizes are
             // looked up from them.
-            if (Str(s, "game") is { } g) d.R22.SetGame(R22Wire.Game(g));
-            if (Str(s, "teamMode") is { } tm) d.R22.SetTeam(R22Wire.Team(tm));
-            d.R22.KnockoutPlayers = Pick(s, "knockoutPlayers", CompOptions.KnockoutPlayers) ?? d.R22.KnockoutPlayers;
+            if (Str(s, "game") is { } g) d.Settings.SetGame(CompWire.Game(g));
+            if (Str(s, "teamMode") is { } tm) d.Settings.SetTeam(CompWire.Team(tm));
+            d.Settings.KnockoutPlayers = Pick(s, "knockoutPlayers", CompOptions.KnockoutPlayers) ?? d.Settings.KnockoutPlayers;
             // The table size is always checked against the knockout list, whatever the draft's
             // format.
-            d.R22.TableSize       = Pick(s, "tableSize", CompOptions.TableSizes(d.R22.Game, d.R22.Team, TournamentFormat.Knockout)) ?? d.R22.TableSize;
-            if (R22Wire.Partner(Str(s, "partnerMode")) is { } p) d.R22.Partner = p;
+            d.Settings.TableSize       = Pick(s, "tableSize", CompOptions.TableSizes(d.Settings.Game, d.Settings.Team, TournamentFormat.Knockout)) ?? d.Settings.TableSize;
+            if (CompWire.Partner(Str(s, "partnerMode")) is { } p) d.Settings.Partner = p;
 
             // Any visibility string other than "private" makes the competition public.
             if (Str(s, "visibility") is { } vis) d.IsPublic = vis != "private";
             if (s.TryGetValue("subscribersOnly", out var subs) && subs is bool subsOnly) d.SubscribersOnly = subsOnly;
-            if (s.TryGetValue("joinAsPlayer", out var jp) && jp is bool joinAsPlayer) d.R22.JoinAsPlayer = joinAsPlayer;
+            if (s.TryGetValue("joinAsPlayer", out var jp) && jp is bool joinAsPlayer) d.Settings.JoinAsPlayer = joinAsPlayer;
             // These last two steps run after every key is applied, so they see the complete
             // restored state.
-            d.RoundsPerMatch = d.R22.RoundsFor(d.RoundsPerMatch);
-            d.R22.Normalize();
+            d.RoundsPerMatch = d.Settings.RoundsFor(d.RoundsPerMatch);
+            d.Settings.Normalize();
         }
 
         /// <summary>

@@ -251,11 +251,11 @@ namespace Fenverel.Tournaments
 
             // A known shape shows its mode badge followed by a second format badge; otherwise a
             // single badge shows the competition format.
-            tile.Add(CompUi.Badge(c.Shape.Known ? R22Labels.Mode(c.Shape) : CompetitionLabels.Format(c.Format), KkColors.Gold300));
+            tile.Add(CompUi.Badge(c.Shape.Known ? CompLabels.Mode(c.Shape) : CompetitionLabels.Format(c.Format), KkColors.Gold300));
             if (c.Shape.Known)
             {
                 tile.Add(KkUi.Gap(6));
-                tile.Add(CompUi.Badge(R22Labels.Format(c.Format), KkColors.TextPrimary));
+                tile.Add(CompUi.Badge(CompLabels.Format(c.Format), KkColors.TextPrimary));
             }
             if (c.Official)
             {
@@ -309,21 +309,21 @@ namespace Fenverel.Tournaments
             // extras, with no prize and no fee.
             if (noStakes)
                 return (c.Official ? T("leagues.organiser_app") + " · " : "") +
-                       R22Labels.Counts(c.Shape) + PrizeLine.Then(PrizeLine.NoStakes(c.Extras));
+                       CompLabels.Counts(c.Shape) + PrizeLine.Then(PrizeLine.NoStakes(c.Extras));
             // Official with stakes: organiser, counts, official prize and fee, joined with " · ".
             if (c.Official)
                 // R22.11 item 5 - the whole sentence, verbatim, instead of just the colour: an
                 // app prize with no mention that it is the app's is a misleading list line.
-                return T("leagues.organiser_app") + " · " + R22Labels.Counts(c.Shape) +
+                return T("leagues.organiser_app") + " · " + CompLabels.Counts(c.Shape) +
                        " · " + PrizeLine.Official(c.PrizeEnabled, c.PrizeHostAmount, c.Extras) +
-                       " · " + T("r22comp.card.fee", R22Labels.Fee(c.EntryFee));
+                       " · " + T("r22comp.card.fee", CompLabels.Fee(c.EntryFee));
             // Prize choice: a disabled prize shows no_prize; otherwise the shape's chosen prize,
             // else the pot maximum if it is above zero, else the host amount. Example: PrizeChosen
             // null, PrizePotMax 0 and PrizeHostAmount 500 give Prize(500).
             var prize = !c.PrizeEnabled ? T("r22comp.no_prize")
-                : R22Labels.Prize(c.Shape.PrizeChosen ?? (c.PrizePotMax > 0 ? c.PrizePotMax : c.PrizeHostAmount));
-            return R22Labels.Counts(c.Shape) + " · " + prize + PrizeLine.Extras(c.Extras) +
-                   " · " + T("r22comp.card.fee", R22Labels.Fee(c.EntryFee));
+                : CompLabels.Prize(c.Shape.PrizeChosen ?? (c.PrizePotMax > 0 ? c.PrizePotMax : c.PrizeHostAmount));
+            return CompLabels.Counts(c.Shape) + " · " + prize + PrizeLine.Extras(c.Extras) +
+                   " · " + T("r22comp.card.fee", CompLabels.Fee(c.EntryFee));
         }
 
         // ------------------------------------------------------------------ create / join

@@ -95,7 +95,7 @@ namespace Fenverel.App
         public static Core.UI.KkScreen Named(string name)
         {
             // Any `r1203_` route turns the champions flag on; it composes with the other routes.
-            Tournaments.R1203Dev.Champions = name != null && name.StartsWith("r1203_");
+            Tournaments.ChampionDev.Champions = name != null && name.StartsWith("r1203_");
             // The offer prefix installs the offer fixture, then resolves the rest of the name, so
             // "r28offer_home" becomes Install followed by Named("home"). A repeated prefix
             // installs again on each recursion.
@@ -148,7 +148,7 @@ namespace Fenverel.App
                 // ProfileStore state that outlives this screen.
                 case "r1203_profile":
                     // The signed-in member as champion of the winter cup fixture.
-                    Shell.Data.ProfileStore.DevChampion(true, Tournaments.FixtureR1203.WinterCup);
+                    Shell.Data.ProfileStore.DevChampion(true, Tournaments.FixtureOfficial.WinterCup);
                     return Profile();
                 case "r1203_bint_setup": return BintSetup();
 

@@ -218,7 +218,7 @@ namespace Fenverel.Notifications
                     Id = "dev-open", Kind = "competitionOpen",
                     TitleKey = "notifications.competitionOpen.title",
                     BodyKey = "notifications.competitionOpen.body",
-                    Args = new[] { Tournaments.FixtureR1203.CupName }, Read = false,
+                    Args = new[] { Tournaments.FixtureOfficial.CupName }, Read = false,
                     CreatedAt = DateTime.Now,
                     DeepLink = "/tournaments/0b7e5c1e-1203-4c0f-9a11-0000000c0001"
                 });

@@ -815,7 +815,7 @@ namespace Fenverel.Rooms
                     IsBot = i != 0 && i != 2 && !mine,
                     Level = i == 2 ? 14 : mine ? 9 : (int?)null,
                     Auto = lastRoundAuto && i == 0,
-                    Vip = R1203Dev.Champions && i == 2, Champion = R1203Dev.Champions && (i == 2 || i == 0),
+                    Vip = ChampionDev.Champions && i == 2, Champion = ChampionDev.Champions && (i == 2 || i == 0),
                 });
             }
             var view = new OnlineView

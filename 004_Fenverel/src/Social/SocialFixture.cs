@@ -54,7 +54,7 @@ namespace Fenverel.Social
             // The four friends each cover one presence/action pairing: in a room with seats free
             // to join, in a match to watch, seen hours ago to challenge, and absent for days to
             // remind. The Champion and VIP badges on the first and third friends follow
-            // R1203Dev.Champions.
+            // ChampionDev.Champions.
             f.Friends.Add(new FriendEntry
             {
                 UserId = "u-khaled", Name = N("left"), AvatarId = "khaled",
@@ -62,7 +62,7 @@ namespace Fenverel.Social
                 Action = FriendAction.Join, RoomCode = "KX42QP",
                 RoomSeatsFree = 2, Buddy = true, SeasonPoints = 1240,
                 RoomGame = "fenverel", LiveOnline = true,
-                Champion = R1203Dev.Champions,
+                Champion = ChampionDev.Champions,
             });
             f.Friends.Add(new FriendEntry
             {
@@ -75,8 +75,8 @@ namespace Fenverel.Social
             {
                 UserId = "u-fahd", Name = N("top"), AvatarId = "fahd",
                 Presence = Presence.SeenHoursAgo, Action = FriendAction.Challenge,
-                SeasonPoints = 860, Vip = R1203Dev.Champions,
-                Champion = R1203Dev.Champions,
+                SeasonPoints = 860, Vip = ChampionDev.Champions,
+                Champion = ChampionDev.Champions,
             });
             // Only this absent friend gets a LastSeenAt, four days before now.
             f.Friends.Add(new FriendEntry
@@ -104,7 +104,7 @@ namespace Fenverel.Social
                 t = t.AddMinutes(4);
                 // The viewer's own line (user me) takes the live profile name and avatar and
                 // ignores the key and avatar arguments. Champion is set only for two sample users,
-                // and only when R1203Dev.Champions is on.
+                // and only when ChampionDev.Champions is on.
                 f.Chat.Add(new ChatMessage
                 {
                     Id = id, UserId = user,
@@ -112,7 +112,7 @@ namespace Fenverel.Social
                     AvatarId = user == "me" ? ProfileStore.AvatarId : avatar,
                     Level = level, Text = text,
                     CreatedAt = t, Subscriber = sub,
-                    Champion = R1203Dev.Champions && (user == "u-nora" || user == "u-fahd"),
+                    Champion = ChampionDev.Champions && (user == "u-nora" || user == "u-fahd"),
                 });
             }
             Line("c1", "u-khaled", "left", "khaled", 12,

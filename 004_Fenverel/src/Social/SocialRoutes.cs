@@ -218,7 +218,7 @@ namespace Fenverel.Social
                 UserId = "u-sara", Name = Loc.Tr("players.right"), AvatarId = "sara",
                 Level = 18, PublicId = "20771", MatchesPlayed = 520, MatchesWon = 213,
                 Relation = Relation.Friend, Subscriber = true, Title = 3,
-                Champion = true, ChampionOf = FixtureR1203.WinterCup,
+                Champion = true, ChampionOf = FixtureOfficial.WinterCup,
             })),
             "r1203_chat" => new ChatScreen(SocialFixture.Sample()),
             "r1203_room_chat" => TableSocialDev("room_chat"),

@@ -42,6 +42,6 @@ namespace Fenverel.Tournaments
 
         // Fixture data, read through ChampionShowcase.List like the real feed.
         public static Func<List<ChampionShowcase>> Fixture(string kind) =>
-            () => ChampionShowcase.List(FixtureR1203.Champions(kind), DateTime.UtcNow);
+            () => ChampionShowcase.List(FixtureOfficial.Champions(kind), DateTime.UtcNow);
     }
 }

@@ -211,7 +211,7 @@ namespace Fenverel.Tournaments
             // These rows go through Put, so each one can land in _tournaments and also, by its
             // format, in _leagues or _officialKnockouts.
             PutDetails();
-            foreach (var row in FixtureR1203.All()) Put(row);
+            foreach (var row in FixtureOfficial.All()) Put(row);
 
             // The open official league, without a host.
             AddL("l-off", "منافسة الموسم الأوّل", LeagueVisibility.Public, true, 28, 19, TournamentStatus.Open,

@@ -12,7 +12,7 @@ using System.Globalization;
 using Fenverel.Core.Loc;
 namespace Fenverel.Tournaments
 {
-    public static class FixtureR1203
+    public static class FixtureOfficial
     {
         /// <summary>
         /// KnockoutDoneId and LeagueDoneId appear again as tournamentId values in Champions, which

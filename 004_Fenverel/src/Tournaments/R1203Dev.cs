@@ -8,7 +8,7 @@ namespace Fenverel.Tournaments
 {
     /// <summary>R12.13 dev toggle: a stand-in that claims a knockout for the local
     /// user. Cleared at the start of every play session.</summary>
-    public static class R1203Dev
+    public static class ChampionDev
     {
         public static bool Champions;
 

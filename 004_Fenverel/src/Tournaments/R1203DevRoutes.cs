@@ -11,7 +11,7 @@ namespace Fenverel.Tournaments
     /// browsers, competition details (optionally on a given tab) and the create flows
     /// preset to Bint.
     /// </summary>
-    public static class R1203DevRoutes
+    public static class OfficialDevRoutes
     {
         /// <summary>
         /// The league flag chooses between league and knockout, and tab optionally names the tab to

@@ -190,7 +190,7 @@ namespace Fenverel.Tournaments
                 // Names not matched here go to each table in turn, and the first non-null screen
                 // wins. A name handled here or earlier in the chain hides the same name further
                 // along.
-                default: return CompDevRoutes.Named(name) ?? R1203DevRoutes.Named(name) ?? LeaguesRoutes.Named(name);
+                default: return CompDevRoutes.Named(name) ?? OfficialDevRoutes.Named(name) ?? LeaguesRoutes.Named(name);
             }
         }
     }

@@ -671,7 +671,7 @@ namespace Fenverel.Social.TableSocial
                 UserId = seat == 0 ? "me" : people[seat].UserId,
                 Name = people[seat].Name, AvatarId = people[seat].AvatarId,
                 Text = text, CreatedAt = base_.AddMinutes(min), Vip = seat == 2,
-                Champion = R1203Dev.Champions && seat != 0,
+                Champion = ChampionDev.Champions && seat != 0,
             }; }
             var fx = new List<RoomChatLine>
             {

@@ -15,10 +15,10 @@ using Fenverel.Domain.Pairs;
 namespace Fenverel.Table
 {
     /// <summary>
-    /// Dev routes for the 1011 rules: the kasho hand, the declare flow and
+    /// Dev routes for the rules: the kasho hand, the declare flow and
     /// a pairs table with a descended partner.
     /// </summary>
-    public static class Rules1011DevRoutes
+    public static class RulesDevRoutes
     {
         private static readonly FenverelRules Rules = FenverelRules.Instance;
 

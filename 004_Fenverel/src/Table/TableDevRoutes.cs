@@ -318,7 +318,7 @@ namespace Fenverel.Table
                 case "table_soak_quick": return new SoakScreen(new[] { 4 }, 3);
                 // Any other name is tried on each fallback table in turn; the first non-null
                 // screen wins.
-                default: return MatchEndRoutes.Named(name) ?? Rules1011DevRoutes.Named(name)
+                default: return MatchEndRoutes.Named(name) ?? RulesDevRoutes.Named(name)
                     ?? HandReportRoutes.Named(name);
             }
         }

@@ -1,7 +1,7 @@
 /*
  * Maps a developer capture route name to the screen to show and first seeds the static account,
  * provider and support state that screen reads. Each case writes its data, through
- * AccountLink.Absorb via Fixture or Fixture1123 or through dev-only static fields. Only then does
+ * AccountLink.Absorb via Fixture or FixtureAllLinks or through dev-only static fields. Only then does
  * it call the route that builds the returned screen, so that screen is created after its data is
  * in place. Sheets and scrolling are deferred with OpenLater and ScrollLater, which act after a
  * fixed 1.2 second wait on whatever screen is on top of the app router at that moment.
@@ -98,11 +98,11 @@ namespace Fenverel.Shell.Settings
                     // page is built with all providers enabled.
                     SignInProviders.DevAll = true;
                     // All nulls and false seed an account with nothing linked.
-                    Fixture1123(null, null, false, false, null);
+                    FixtureAllLinks(null, null, false, false, null);
                     return AppRoutes.Settings(3);
                 case "r1123_link_more":
                     SignInProviders.DevAll = true;
-                    Fixture1123(null, null, false, false, null);
+                    FixtureAllLinks(null, null, false, false, null);
                     // DevOpenOthers is called after the data is seeded and before the settings
                     // screen is returned.
                     LinkAccount.DevOpenOthers();
@@ -110,11 +110,11 @@ namespace Fenverel.Shell.Settings
                 case "r1123_linked":
                     SignInProviders.DevAll = true;
                     // Seeds phone, email and the google flag as linked, with apple and x left off.
-                    Fixture1123("+9665•••••123", "ab•••@gmail.com", true, false, null);
+                    FixtureAllLinks("+9665•••••123", "ab•••@gmail.com", true, false, null);
                     return AppRoutes.Settings(3);
                 case "r1123_change":
                     SignInProviders.DevAll = true;
-                    Fixture1123("+9665•••••123", null, true, false, null);
+                    FixtureAllLinks("+9665•••••123", null, true, false, null);
                     // The change sheet offers a replace choice and an unlink choice whose last
                     // flag is true. r1123_unlink_last builds the same shape for the phone with a
                     // different subtitle key.
@@ -127,7 +127,7 @@ namespace Fenverel.Shell.Settings
                     return AppRoutes.Settings(3);
                 case "r1123_unlink_last":
                     SignInProviders.DevAll = true;
-                    Fixture1123("+9665•••••123", null, false, false, null);
+                    FixtureAllLinks("+9665•••••123", null, false, false, null);
                     OpenLater(() => new ChoiceSheet(Loc.Tr("link1123.change_title", Loc.Tr("link.phone")), Loc.Tr("link1123.change_sub_last"),
                         Loc.Tr("link.cancel"), new[]
                         {
@@ -137,7 +137,7 @@ namespace Fenverel.Shell.Settings
                     return AppRoutes.Settings(3);
                 case "r1123_email":
                     SignInProviders.DevAll = true;
-                    Fixture1123(null, null, false, false, null);
+                    FixtureAllLinks(null, null, false, false, null);
                     OpenLater(() => new LinkEntrySheet(true, false, false));
                     return AppRoutes.Settings(3);
                 case "r1123_otp_email":
@@ -147,7 +147,7 @@ namespace Fenverel.Shell.Settings
                 case "r1123_privacy":
                     // Unlike the other link routes, this one leaves the provider flags alone. It
                     // calls DevPrivacy after Absorb, so its values are applied last.
-                    Fixture1123("+9665•••••123", "ab•••@gmail.com", false, false, null);
+                    FixtureAllLinks("+9665•••••123", "ab•••@gmail.com", false, false, null);
                     AccountLink.DevPrivacy(true, true, "ab•••@gmail.com");
                     return AppRoutes.Settings(4);
                 case "r1123_support":
@@ -222,7 +222,7 @@ namespace Fenverel.Shell.Settings
                     return AppRoutes.Login();
                 case "r1124_link_all":
                     SignInProviders.DevAll = true;
-                    Fixture1123("+9665•••••123", null, true, false, null);
+                    FixtureAllLinks("+9665•••••123", null, true, false, null);
                     return AppRoutes.Settings(3);
                 // Two names share one case. Both seed the full follow link set, and only
                 // r1123_follow scrolls.
@@ -254,7 +254,7 @@ namespace Fenverel.Shell.Settings
         /// Sends explicit values for every provider key, a privacy block and a 30-day name change
         /// period. Unlike Fixture, it includes email and x and never sends nameChangeAvailableAt.
         /// </summary>
-        private static void Fixture1123(string phone, string email,
+        private static void FixtureAllLinks(string phone, string email,
             bool google, bool apple, string x)
             => AccountLink.Absorb(new Dictionary<string, object>
             {

@@ -79,19 +79,19 @@ namespace Fenverel.Table
                 case "r28_busy6": return Busiest(6, Clocked);
                 case "r28_busy7": return Busiest(7, Clocked);
                 // R31: the hand itself — grouped, with the discard to take back.
-                case "r28_hand_groups": return R28Hand(hand: false, press: false);
-                case "r28_hand_groups_done": return R28Hand(hand: false, press: true);
+                case "r28_hand_groups": return HandTable(hand: false, press: false);
+                case "r28_hand_groups_done": return HandTable(hand: false, press: true);
                 // Unarranged, then declared.
-                case "r28_hand_unarranged": return R28Hand(hand: true, press: false);
-                case "r28_hand_unarranged_done": return R28Hand(hand: true, press: true);
+                case "r28_hand_unarranged": return HandTable(hand: true, press: false);
+                case "r28_hand_unarranged_done": return HandTable(hand: true, press: true);
                 // Taps the first three cards of the scrambled order after the hand is arranged.
-                case "r28_hand_selected": return R28Hand(hand: true, press: false, select: 3);
-                case "r28_hand_selected_layers": return R28Hand(hand: true, press: false, select: 3, style: 2);
+                case "r28_hand_selected": return HandTable(hand: true, press: false, select: 3);
+                case "r28_hand_selected_layers": return HandTable(hand: true, press: false, select: 3, style: 2);
                 // The declaration runs as a step at 0.8 rather than inside the opening script.
-                case "r28_finish": return R37HandColor(false, declare: true, declareAt: 0.8f);
+                case "r28_finish": return HandColorTable(false, declare: true, declareAt: 0.8f);
                 // Seat 2 is the finisher, so the opening script returns at once and moves nothing
                 // for seat 0.
-                case "r28_finish_bot": return R37HandColor(false, declare: true, finisher: 2);
+                case "r28_finish_bot": return HandColorTable(false, declare: true, finisher: 2);
                 case "r28_take":
                     // Searches seeds 0 to 199 for the first state where seat 0 awaits, the discard
                     // is not locked and the rules allow seat 0 to take it.
@@ -181,11 +181,11 @@ namespace Fenverel.Table
                         a => a.TurnClock = false);
                 case "table_menu": return Table(4, edit: a => a.OpenMenu = true);
                 // R37 — the hand's colour rule.
-                case "r37_hand_color": return R37HandColor(selected: false);
-                case "r37_hand_color_selected": return R37HandColor(selected: true);
-                case "r37_hand_color_done": return R37HandColor(selected: false, declare: true);
+                case "r37_hand_color": return HandColorTable(selected: false);
+                case "r37_hand_color_selected": return HandColorTable(selected: true);
+                case "r37_hand_color_done": return HandColorTable(selected: false, declare: true);
                 // R37: the groups highlight.
-                case "r37_groups": return R37Groups();
+                case "r37_groups": return GroupsTable();
                 case "table_ledger":
                     // Seed 11, stopping at the first awaiting state from round 3 onward, with the
                     // ledger open.
@@ -537,7 +537,7 @@ namespace Fenverel.Table
         // ―――― R37: the hand's colour rule ――――
         // The finisher holds an all-diamonds run and an all-clubs run; seat 1 has
         // descended and holds the Shofoh with an empty hand.
-        static KkScreen R37HandColor(bool selected, bool declare = false, float declareAt = 0f, int finisher = 0)
+        static KkScreen HandColorTable(bool selected, bool declare = false, float declareAt = 0f, int finisher = 0)
         {
             // Fifteen cards: the king of diamonds first, then diamonds 11 down to 7, clubs 13 down
             // to 8, and clubs 5 to 7.
@@ -600,7 +600,7 @@ namespace Fenverel.Table
 
         // ―――― R37: find groups ――――
         // Seat 0 holds two runs and a set beside one odd card, arranged on open.
-        static KkScreen R37Groups()
+        static KkScreen GroupsTable()
         {
             // Shortcut for copy-default cards of a given suit and rank.
             int C(Suit su, int r) => Kc.Make(su, r);
@@ -641,9 +641,9 @@ namespace Fenverel.Table
         // ―――― R31: the hand ――――
         // Unarranged: fifteen cards to arrange and declare. Grouped: the king of clubs
         // waits on the discard, taken back before the hand is laid down.
-        static KkScreen R28Hand(bool hand, bool press, int select = 0, int style = 0)
+        static KkScreen HandTable(bool hand, bool press, int select = 0, int style = 0)
         {
-            // The unarranged hand holds the same fifteen cards as R37Groups, in scrambled order.
+            // The unarranged hand holds the same fifteen cards as GroupsTable, in scrambled order.
             // The grouped hand holds clubs 9 to king, hearts 10 to king and six loose cards, one
             // of them a second-copy king of spades.
             var order = hand ? new List<int>

@@ -71,9 +71,9 @@ namespace Fenverel.Shell.Settings
         float _navY;
         VisualElement _panel, _page;
         /// <summary>
-        /// Set by G1Page; ScrollG1To does nothing while it is null.
+        /// Set by SharedPage; ScrollSharedTo does nothing while it is null.
         /// </summary>
-        ScrollView _g1Scroll;
+        ScrollView _sharedScroll;
         VisualElement _notificationsHeading;
         VisualElement _languageHeading;
         /// <summary>
@@ -263,7 +263,7 @@ namespace Fenverel.Shell.Settings
             // to "4".
             var kind = KindOf(section);
             // Same kind with a live page means a move within g1, which only scrolls.
-            if (kind == _pageKind && _page != null) { ScrollG1To(section, animate); return; }
+            if (kind == _pageKind && _page != null) { ScrollSharedTo(section, animate); return; }
             // The old page fades and sinks, the new one rises.
             var old = _page;
             if (old != null)
@@ -286,7 +286,7 @@ namespace Fenverel.Shell.Settings
                 case Privacy: _page = PrivacyPage(); break;
                 case About:   _page = AboutPage(); break;
                 case Delete:  _page = DeletePage(); break;
-                default:      _page = G1Page(); break;
+                default:      _page = SharedPage(); break;
             }
             // The new page is added after the old one, so it sits above it while both are in the
             // panel.
@@ -300,7 +300,7 @@ namespace Fenverel.Shell.Settings
             // Deferred 30 ms so the headings have been laid out before their y is read.
             if (kind == "g1")
                 // After layout, so the headings have their positions
-                _page.schedule.Execute(() => ScrollG1To(section, false)).StartingIn(30);
+                _page.schedule.Execute(() => ScrollSharedTo(section, false)).StartingIn(30);
         }
 
         protected override void StartAmbient() => PageLoops();
@@ -314,25 +314,25 @@ namespace Fenverel.Shell.Settings
             if (_page?.Q("logo") is { } logo) LoopAfter(.8f, () => logo.panel != null ? ShellArt.Float(logo, 0f, 3f, 0f, 3.8f) : default);
         }
 
-        void ScrollG1To(int section, bool animate)
+        void ScrollSharedTo(int section, bool animate)
         {
-            if (_g1Scroll == null) return;
+            if (_sharedScroll == null) return;
             // Sound has no heading and scrolls to the top.
             var heading = section == Notifications ? _notificationsHeading
                         : section == Language ? _languageHeading : null;
             var y = heading == null ? 0f : heading.layout.y;
             // The scroll limit is content height minus viewport height, floored at 0; content 900
             // in a 318 viewport allows 582, so a heading at y 700 is clamped to 582.
-            var max = Mathf.Max(0f, _g1Scroll.contentContainer.layout.height
-                                     - _g1Scroll.contentViewport.layout.height);
+            var max = Mathf.Max(0f, _sharedScroll.contentContainer.layout.height
+                                     - _sharedScroll.contentViewport.layout.height);
             // Before layout the heights are NaN and Max passes NaN through; that case is treated
             // as no scroll.
             if (float.IsNaN(max)) max = 0f;
             y = Mathf.Clamp(y, 0f, max);
-            if (!animate) { _g1Scroll.scrollOffset = new Vector2(0f, y); return; }
-            var from = _g1Scroll.scrollOffset.y;
+            if (!animate) { _sharedScroll.scrollOffset = new Vector2(0f, y); return; }
+            var from = _sharedScroll.scrollOffset.y;
             // An animated scroll starts from the current offset.
-            Tween.Custom(_g1Scroll, from, y, .36f, (s, v) => s.scrollOffset = new Vector2(0f, v), Ease.OutCubic);
+            Tween.Custom(_sharedScroll, from, y, .36f, (s, v) => s.scrollOffset = new Vector2(0f, v), Ease.OutCubic);
         }
 
         static VisualElement PanelBox(bool scroll, out VisualElement content)
@@ -406,11 +406,11 @@ namespace Fenverel.Shell.Settings
             foreach (var c in row.Children()) c.style.opacity = dim ? .5f : 1f;
         }
 
-        VisualElement G1Page()
+        VisualElement SharedPage()
         {
-            // The scroll view and two headings are kept in fields so ScrollG1To can find them
+            // The scroll view and two headings are kept in fields so ScrollSharedTo can find them
             // after the page is built.
-            var box = PanelBox(true, out var content); _g1Scroll = box as ScrollView;
+            var box = PanelBox(true, out var content); _sharedScroll = box as ScrollView;
             content.Add(Heading("settings.sound_vibration"));
 
             // Declared before the switch so its callback can reach the slider and row created

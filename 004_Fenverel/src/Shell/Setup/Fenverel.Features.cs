@@ -24,7 +24,7 @@ using UnityEngine.UIElements;
 namespace Fenverel.Shell.Setup {
     /// <summary>
     /// Only one of the three layouts is built per instance, so several fields stay null depending
-    /// on _design: _card and the segmented controls belong to the classic layout, _lowerA to the
+    /// on _design: _card and the segmented controls belong to the classic layout, _cardsLower to the
     /// cards layout, and _tableHost, _tableCaption and the persistent _seatsGroup to the felt
     /// layout.
     /// </summary>
@@ -47,22 +47,22 @@ namespace Fenverel.Shell.Setup {
         private bool _ambientOn;
         private Label _tableCaption;
         /// <summary>
-        /// Cards layout column width, 640, centred on an 844-wide screen by AX = (844 - 640) / 2 =
+        /// Cards layout column width, 640, centred on an 844-wide screen by CardsX = (844 - 640) / 2 =
         /// 102.
         /// </summary>
-        private const float ACol = 320f * 2f;
-        private const float AX = (844f - ACol) / 2f;
-        private VisualElement _lowerA;
+        private const float CardsCol = 320f * 2f;
+        private const float CardsX = (844f - CardsCol) / 2f;
+        private VisualElement _cardsLower;
         /// <summary>
         /// Felt layout table preview rectangle: x 46 to 418, y 86 to 318; the control column starts
         /// at x 452, leaving a 34 gap.
         /// </summary>
-        private const float BTableX = 46f;
-        private const float BTableY = 86f;
-        private const float BTableW = 372f;
-        private const float BTableH = 232f;
-        private const float BColX = 452f;
-        private const float BColW = 358f;
+        private const float FeltTableX = 46f;
+        private const float FeltTableY = 86f;
+        private const float FeltTableW = 372f;
+        private const float FeltTableH = 232f;
+        private const float FeltColX = 452f;
+        private const float FeltColW = 358f;
         private readonly SetupDesign _design;
         /// <summary>
         /// When set, these override the saved mode and seat count (the mode override still yields
@@ -427,7 +427,7 @@ namespace Fenverel.Shell.Setup {
             if (mode != null) KkMotion.Bounce(mode, 0.06f, 0.4f);
             // The cards layout rebuilds its lower section because the level row width changes with
             // mode. The felt layout keeps its seats group and only shows or hides it.
-            if (_design == SetupDesign.Cards) BuildLowerA(true); else ShowSeats(true);
+            if (_design == SetupDesign.Cards) BuildCardsLower(true); else ShowSeats(true);
             // In the cards layout _tableHost is null, so this returns at once.
             RefreshTable(true);
         }
@@ -497,7 +497,7 @@ namespace Fenverel.Shell.Setup {
         /// <summary>Seats depend only on the mode, so they appear or go away instead of being rebuilt.</summary>
         private void ShowSeats(bool animate)
         {
-            // Null in the classic layout, and in the cards layout after BuildLowerA, so only the
+            // Null in the classic layout, and in the cards layout after BuildCardsLower, so only the
             // felt layout acts here.
             if (_seatsGroup == null) return;
             _seatsGroup.Show(_pairs);
@@ -512,16 +512,16 @@ namespace Fenverel.Shell.Setup {
             _designRoot.pickingMode = PickingMode.Ignore;
             _designRoot.style.flexDirection = FlexDirection.Column;
             _designRoot.style.alignItems = Align.Center;
-            KkUi.Place(_designRoot, AX, 60f, ACol, 322f, 844f);
+            KkUi.Place(_designRoot, CardsX, 60f, CardsCol, 322f, 844f);
             Root.Add(_designRoot);
 
             if (pairsOn)
             {
-                _designRoot.Add(Heading("pairs.mode_label", ACol, help: true));
+                _designRoot.Add(Heading("pairs.mode_label", CardsCol, help: true));
                 _designRoot.Add(KkUi.Gap(0f, 6f));
                 var group = KkUi.Row(0f, Align.Center);
                 group.name = "modes";
-                group.style.width = ACol;
+                group.style.width = CardsCol;
                 group.style.justifyContent = Justify.SpaceBetween;
                 // Pairs card first, then solo, each 312 wide; SpaceBetween spreads them across the
                 // 640 column with 16 between.
@@ -530,13 +530,13 @@ namespace Fenverel.Shell.Setup {
                 _designRoot.Add(group);
                 _designRoot.Add(KkUi.Gap(0f, 14f));
             }
-            _lowerA = Fenverel.Core.UI.Kk.Box("lower");
-            _lowerA.pickingMode = PickingMode.Ignore;
-            _lowerA.style.width = ACol;
-            _lowerA.style.height = 92f;
-            _designRoot.Add(_lowerA);
+            _cardsLower = Fenverel.Core.UI.Kk.Box("lower");
+            _cardsLower.pickingMode = PickingMode.Ignore;
+            _cardsLower.style.width = CardsCol;
+            _cardsLower.style.height = 92f;
+            _designRoot.Add(_cardsLower);
             // Built without animation here because OnEnter runs the entry sequence.
-            BuildLowerA(animate: false);
+            BuildCardsLower(animate: false);
 
             // With no mode row the gap before the button grows from 16 to 30.
             _designRoot.Add(KkUi.Gap(0f, pairsOn ? 16f : 30f));
@@ -545,12 +545,12 @@ namespace Fenverel.Shell.Setup {
         }
 
         /// <summary>Rebuilds the card design's level row and, in pairs mode, its seat tiles.</summary>
-        private void BuildLowerA(bool animate)
+        private void BuildCardsLower(bool animate)
         {
             // Tweens on the old tiles are stopped before they are cleared, so no animation keeps
             // running on removed elements.
-            KkMotion.StopTree(_lowerA);
-            _lowerA.Clear();
+            KkMotion.StopTree(_cardsLower);
+            _cardsLower.Clear();
             // Both lists are emptied because their tiles are about to be rebuilt; otherwise Mark
             // would keep re-facing detached tiles. _modeTiles is kept, since mode cards are not
             // rebuilt.
@@ -558,14 +558,14 @@ namespace Fenverel.Shell.Setup {
             _seatTiles.Clear();
             // In pairs the level row shrinks to 448 to leave room for seats; in solo it spans all
             // 640.
-            var width = _pairs ? 448f : ACol;
+            var width = _pairs ? 448f : CardsCol;
 
             var levels = KkUi.Column(Align.FlexEnd);
             levels.name = "levels";
             levels.pickingMode = PickingMode.Ignore;
             // The levels block sits at x 640 - width: 192 in pairs (leaving 16 past the 176-wide
             // seats block at x 0), 0 in solo.
-            KkUi.Place(levels, ACol - width, 0f, width, 92f, ACol);
+            KkUi.Place(levels, CardsCol - width, 0f, width, 92f, CardsCol);
             levels.Add(Heading("setup.play_level", width));
             levels.Add(KkUi.Gap(0f, 6f));
             var row = KkUi.Row(0f, Align.Center);
@@ -576,7 +576,7 @@ namespace Fenverel.Shell.Setup {
             // Tiles are added hard first, easy last; the same order fills _levelTiles.
             for (var i = 2; i >= 0; i--) row.Add(LevelTile(i, tileW, 64f));
             levels.Add(row);
-            _lowerA.Add(levels);
+            _cardsLower.Add(levels);
 
             // Cleared so ShowSeats never touches a seats group from an earlier build.
             _seatsGroup = null;
@@ -585,7 +585,7 @@ namespace Fenverel.Shell.Setup {
                 var seats = KkUi.Column(Align.FlexEnd);
                 seats.name = "seats";
                 seats.pickingMode = PickingMode.Ignore;
-                KkUi.Place(seats, 0f, 0f, 176f, 92f, ACol);
+                KkUi.Place(seats, 0f, 0f, 176f, 92f, CardsCol);
                 seats.Add(Heading("setup.seats", 176f));
                 seats.Add(KkUi.Gap(0f, 6f));
                 var seatRow = KkUi.Row(0f, Align.Center);
@@ -597,13 +597,13 @@ namespace Fenverel.Shell.Setup {
                 // them here.
                 for (var i = options.Length - 1; i >= 0; i--) seatRow.Add(SeatTile(options[i], seatW, 64f, chip: false));
                 seats.Add(seatRow);
-                _lowerA.Add(seats);
+                _cardsLower.Add(seats);
             }
 
             // Only mode changes animate the rebuilt rows, each rising 0.04 after the one before.
             if (!animate) return;
             var j = 0;
-            foreach (var child in _lowerA.Children()) KkMotion.Rise(child, 0.04f * j++, 10f, 0.3f);
+            foreach (var child in _cardsLower.Children()) KkMotion.Rise(child, 0.04f * j++, 10f, 0.3f);
         }
 
         private VisualElement ModeCard(bool pairs, float w, float h)
@@ -865,16 +865,16 @@ namespace Fenverel.Shell.Setup {
 
             // A soft warm glow sits behind the felt table.
             var glow = KkUi.Glow(KkColors.WithAlpha(KkColors.Hex(0xFF6A8A), 0.22f));
-            KkUi.Place(glow, -14f, 16f, 492f, BTableW, 844f);
+            KkUi.Place(glow, -14f, 16f, 492f, FeltTableW, 844f);
             _designRoot.Add(glow);
 
             _tableHost = Fenverel.Core.UI.Kk.Box("table"); _tableHost.pickingMode = PickingMode.Ignore;
-            KkUi.Place(_tableHost, BTableX, BTableY, BTableW, BTableH, 844f);
+            KkUi.Place(_tableHost, FeltTableX, FeltTableY, FeltTableW, FeltTableH, 844f);
             _designRoot.Add(_tableHost);
 
             // Starts empty; RefreshTable writes it.
             _tableCaption = Fenverel.Core.UI.Kk.Text("", 12f, KkFont.Number, KkColors.TextSecondary, TextAnchor.MiddleCenter);
-            KkUi.Place(_tableCaption, BTableX, 336f, BTableW, 18f, 844f);
+            KkUi.Place(_tableCaption, FeltTableX, 336f, FeltTableW, 18f, 844f);
             _designRoot.Add(_tableCaption);
             // Called after both the table host and the caption exist, so the preview and caption
             // are filled on first build.
@@ -883,15 +883,15 @@ namespace Fenverel.Shell.Setup {
             var col = KkUi.Column(Align.FlexEnd);
             col.name = "controls";
             col.pickingMode = PickingMode.Ignore;
-            KkUi.Place(col, BColX, 66f, BColW, 316f, 844f);
+            KkUi.Place(col, FeltColX, 66f, FeltColW, 316f, 844f);
             _designRoot.Add(col);
 
             if (pairsOn)
             {
-                col.Add(Heading("pairs.mode_label", BColW, help: true));
+                col.Add(Heading("pairs.mode_label", FeltColW, help: true));
                 col.Add(KkUi.Gap(0f, 6f));
                 var group = KkUi.Row(0f, Align.Center);
-                group.style.width = BColW;
+                group.style.width = FeltColW;
                 group.style.justifyContent = Justify.SpaceBetween;
                 // Two 174 chips in the 358 column leave a 10 gap.
                 var half = 174f;
@@ -901,10 +901,10 @@ namespace Fenverel.Shell.Setup {
                 col.Add(KkUi.Gap(0f, 10f));
             }
 
-            col.Add(Heading("setup.play_level", BColW));
+            col.Add(Heading("setup.play_level", FeltColW));
             col.Add(KkUi.Gap(0f, 6f));
             var levels = KkUi.Row(0f, Align.Center);
-            levels.style.width = BColW;
+            levels.style.width = FeltColW;
             levels.style.justifyContent = Justify.SpaceBetween;
             var third = 114f;
             // Levels are added hard first, easy last, three 114 chips with 16 spread between them.
@@ -916,10 +916,10 @@ namespace Fenverel.Shell.Setup {
             // layout.
             _seatsGroup = KkUi.Column(Align.FlexEnd);
             _seatsGroup.name = "seats";
-            _seatsGroup.Add(Heading("setup.seats", BColW));
+            _seatsGroup.Add(Heading("setup.seats", FeltColW));
             _seatsGroup.Add(KkUi.Gap(0f, 6f));
             var seatRow = KkUi.Row(0f, Align.Center);
-            seatRow.style.width = BColW;
+            seatRow.style.width = FeltColW;
             seatRow.style.justifyContent = Justify.SpaceBetween;
             var options = PairRules.SeatOptions;
             var seatW = 174f;
@@ -929,10 +929,10 @@ namespace Fenverel.Shell.Setup {
             // Hides the group at build time when solo is selected.
             ShowSeats(false);
 
-            _start = GoldStart(BColW, 50f);
+            _start = GoldStart(FeltColW, 50f);
             // The button is placed on the root, not inside the controls column, so the column's
             // staggered rise in EnterDesign leaves it out.
-            _start.Place(BColX, 330f, BColW, 50f, 844f);
+            _start.Place(FeltColX, 330f, FeltColW, 50f, 844f);
             _designRoot.Add(_start);
         }
 
@@ -1053,7 +1053,7 @@ namespace Fenverel.Shell.Setup {
 
             // Solo always previews four chairs; pairs previews the chosen count.
             var seats = _pairs ? _seatCount : FixedSoloSeats;
-            _tableHost.Add(TableArt(BTableW, BTableH, seats, _pairs, 44f, labelMe: true, animate));
+            _tableHost.Add(TableArt(FeltTableW, FeltTableH, seats, _pairs, 44f, labelMe: true, animate));
 
             var cards = Fenverel.Core.UI.Kk.Box("cards");
             cards.pickingMode = PickingMode.Ignore;
@@ -1086,7 +1086,7 @@ namespace Fenverel.Shell.Setup {
             // StartAmbient starts it.
             if (_ambientOn && !KkMotion.Reduced) LoopAfter(0.35f, () => ShellArt.Float(cards, 0f, 3f, 0.8f, 3.6f));
 
-            var x = Fenverel.Core.UI.Kk.Dx(256f, 38f, BTableW);
+            var x = Fenverel.Core.UI.Kk.Dx(256f, 38f, FeltTableW);
             var rounds = Chip(38f, KkColors.Hex(0x8A2E5C), FixedRounds.ToString(System.Globalization.CultureInfo.InvariantCulture));
             Fenverel.Core.UI.Kk.Abs(rounds, x, 90f, 38f, 38f);
             _tableHost.Add(rounds);

@@ -16,7 +16,6 @@ using Fenverel.Core.UI;
 using Fenverel.Shell;
 using UnityEngine;
 using UnityEngine.UIElements;
-using W = Fenverel.Core.UI.Kk;
 
 namespace Fenverel.Tournaments
 {
@@ -196,11 +195,11 @@ namespace Fenverel.Tournaments
             // The header starts with a generic title; Show replaces it with the competition's
             // name.
             _header = Header(_leagueHint ? "leagues.title" : "tournaments.title");
-            _left = W.Box("left");
+            _left = Kk.Box("left");
             KkUi.Place(_left, 44f, Top, LeftW, BodyH, 844f);
             _left.style.flexDirection = FlexDirection.Column;
             Root.Add(_left);
-            _right = W.Box("right");
+            _right = Kk.Box("right");
             KkUi.Place(_right, 356f, Top, RightW, BodyH, 844f);
             _right.style.flexDirection = FlexDirection.Column;
             Root.Add(_right);
@@ -330,7 +329,7 @@ namespace Fenverel.Tournaments
             // the development hook.
             var first = !_shown;
             _shown = true;
-            W.Show(_message, false);
+            Kk.Show(_message, false);
             // The title is rewritten only when the name differs, so a refresh with the same name
             // leaves it alone.
             if (_header.Title.text != _c.Name)
@@ -490,13 +489,13 @@ namespace Fenverel.Tournaments
                 row.Add(badge);
                 row.Add(KkUi.Gap(8f, 0f));
                 // §C10: an official League names its organiser, the app.
-                var organiser = W.Text(
+                var organiser = Kk.Text(
                     T("r1203.official.organiser_line", T("leagues.organiser_app")),
                     11f, KkFont.BodyBold, KkColors.Gold300);
                 organiser.name = "organiser";
                 organiser.style.height = 18f;
                 organiser.style.flexShrink = 1f;
-                W.Fit(organiser, 7f);
+                Kk.Fit(organiser, 7f);
                 row.Add(organiser);
                 card.Add(row);
             }
@@ -508,19 +507,19 @@ namespace Fenverel.Tournaments
                 : T("r22comp.left.money", CompLabels.PrizeText(c), CompLabels.Fee(c.EntryFee));
             if (prize != null)
             {
-                var prizeLine = W.Text(prize, 11f, KkFont.BodyBold,
+                var prizeLine = Kk.Text(prize, 11f, KkFont.BodyBold,
                     KkColors.TextSecondary);
                 prizeLine.name = "prize-line";
                 prizeLine.style.height = 18f;
                 prizeLine.style.marginTop = 4f;
-                W.Fit(prizeLine, 7f);
+                Kk.Fit(prizeLine, 7f);
                 card.Add(prizeLine);
             }
             // The counts line is built in every state but added only while registration is open.
-            var counts = W.Text(CompLabels.Counts(c.Shape), 11f,
+            var counts = Kk.Text(CompLabels.Counts(c.Shape), 11f,
                 KkFont.BodyBold, KkColors.TextSecondary);
             counts.style.height = 18f;
-            W.Fit(counts, 7f);
+            Kk.Fit(counts, 7f);
             if (c.Open)
             {
                 card.Add(counts);
@@ -534,7 +533,7 @@ namespace Fenverel.Tournaments
                 var warn = c.Me.Status == EntryStatus.Excluded
                     || c.Me.Status == EntryStatus.Withdrawn
                     || c.Me.Status == EntryStatus.NotSeated;
-                var myl = W.Text(my, 12.5f, KkFont.BodyHeavy,
+                var myl = Kk.Text(my, 12.5f, KkFont.BodyHeavy,
                     warn ? KkColors.StateWarning
                         : c.Me.Role == "waiting" ? KkColors.StateWarning : KkColors.TextPrimary,
                     TextAnchor.MiddleRight, true);
@@ -550,7 +549,7 @@ namespace Fenverel.Tournaments
             // The pay warning stays hidden when stakes are off, even if the page sets it.
             if (c.PayWarning && !StoreEconomy.NoStakes)
             {
-                var warn = W.Text(T("r22comp.reg.cant_pay", CompLabels.Coins(c.EntryFee)),
+                var warn = Kk.Text(T("r22comp.reg.cant_pay", CompLabels.Coins(c.EntryFee)),
                     11f, KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleRight, true);
                 warn.style.marginTop = 4f;
                 warn.name = "pay-warning";
@@ -571,7 +570,7 @@ namespace Fenverel.Tournaments
             }
             if (c.Cancelled)
             {
-                var reason = W.Text(CompLabels.CancelText(c.CancelReason), 11.5f,
+                var reason = Kk.Text(CompLabels.CancelText(c.CancelReason), 11.5f,
                     KkFont.BodyBold, KkColors.StateDanger, TextAnchor.MiddleRight, true);
                 reason.style.marginTop = 6f;
                 card.Add(reason);
@@ -580,7 +579,7 @@ namespace Fenverel.Tournaments
             var refusal = Refusal();
             if (refusal != null)
             {
-                var why = W.Text(refusal, 11f, KkFont.BodyBold, KkColors.StateDanger,
+                var why = Kk.Text(refusal, 11f, KkFont.BodyBold, KkColors.StateDanger,
                     TextAnchor.MiddleRight, true);
                 why.style.marginTop = 6f;
                 card.Add(why);
@@ -656,11 +655,11 @@ namespace Fenverel.Tournaments
             {
                 row.Add(CompViews.StateChip(T("r22comp.reg.present"), KkColors.StateSuccess, 22f));
                 row.Add(KkUi.Gap(8f, 0f));
-                var note = W.Text(T("r22comp.reg.present_ok"),
+                var note = Kk.Text(T("r22comp.reg.present_ok"),
                     10f, KkFont.BodyLight, KkColors.TextSecondary,
                     TextAnchor.MiddleRight, false);
                 note.style.flexShrink = 1f;
-                W.Fit(note, 7f);
+                Kk.Fit(note, 7f);
                 row.Add(note);
                 return row;
             }
@@ -671,7 +670,7 @@ namespace Fenverel.Tournaments
             button.name = "present-button";
             row.Add(button);
             row.Add(KkUi.Gap(8f, 0f));
-            var hint = W.Text(T("r22comp.reg.present_hint"),
+            var hint = Kk.Text(T("r22comp.reg.present_hint"),
                 10f, KkFont.BodyLight, KkColors.StateWarning,
                 TextAnchor.MiddleRight, true);
             hint.style.flexGrow = 1f;
@@ -709,7 +708,7 @@ namespace Fenverel.Tournaments
         VisualElement PartnerLine()
         {
             var c = _c;
-            var box = W.Box("partner");
+            var box = Kk.Box("partner");
             box.style.marginTop = 6f;
             // PartnerOf returns the partner paired with the viewer, if any, and whether the
             // pairing goes both ways.
@@ -745,7 +744,7 @@ namespace Fenverel.Tournaments
                     ? "r22comp.partner.organiser_note" : "r22comp.partner.none");
                 color = KkColors.TextSecondary;
             }
-            var line = W.Text(text, 11.5f, KkFont.BodyBold, color,
+            var line = Kk.Text(text, 11.5f, KkFont.BodyBold, color,
                 TextAnchor.MiddleRight, true);
             box.Add(line);
             // In choice mode every player who asked the viewer adds a line of their own.
@@ -753,7 +752,7 @@ namespace Fenverel.Tournaments
             {
                 foreach (var asker in c.AskedBy(_me))
                 {
-                    box.Add(W.Text(T("r22comp.partner.asked", CompLabels.Name(asker.Person)),
+                    box.Add(Kk.Text(T("r22comp.partner.asked", CompLabels.Name(asker.Person)),
                         10.5f, KkFont.BodyLight, KkColors.Gold300,
                         TextAnchor.MiddleRight, true));
                 }
@@ -773,7 +772,7 @@ namespace Fenverel.Tournaments
             // The full table record supplies kind and table number; when it is missing, a league
             // reads as a normal match and a knockout shows table 1.
             var mine = c.TableById(t.Id);
-            var line = W.Text(c.IsLeague
+            var line = Kk.Text(c.IsLeague
                     ? (mine != null && mine.Kind == TableKind.Tiebreak
                         ? T("r22comp.run.my_tiebreak")
                         : T("r22comp.run.my_match", t.Stage, c.LeagueMatches))
@@ -782,22 +781,22 @@ namespace Fenverel.Tournaments
                 12f, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
             line.style.marginTop = 6f;
             line.style.height = 20f;
-            W.Fit(line, 7f);
+            Kk.Fit(line, 7f);
             card.Add(line);
             // A table in play shows a "playing" note and no countdown.
             if (t.Status == TableStatus.Playing)
             {
-                card.Add(W.Text(T("r22comp.run.playing"), 11f, KkFont.BodyBold,
+                card.Add(Kk.Text(T("r22comp.run.playing"), 11f, KkFont.BodyBold,
                     KkColors.Gold300, TextAnchor.MiddleRight, false));
                 return;
             }
             // Otherwise the countdown label starts empty, and the Tick call just after it fills it
             // at once.
-            _countdown = W.Text(string.Empty, 13f, KkFont.BodyHeavy, KkColors.Gold300,
+            _countdown = Kk.Text(string.Empty, 13f, KkFont.BodyHeavy, KkColors.Gold300,
                 TextAnchor.MiddleRight, false);
             _countdown.style.height = 20f;
             _countdown.name = "next-countdown";
-            W.Fit(_countdown, 7f);
+            Kk.Fit(_countdown, 7f);
             card.Add(_countdown);
             Tick(0f);
         }
@@ -811,26 +810,26 @@ namespace Fenverel.Tournaments
             var ch = CompLabels.Champions(c.Champions, _me);
             if (ch != null || win != null)
             {
-                var line = W.Text(T("r22comp.res.champion",
+                var line = Kk.Text(T("r22comp.res.champion",
                         ch ?? CompLabels.Name(win.Person, _me)),
                     12.5f, KkFont.BodyHeavy, KkColors.Gold300, TextAnchor.MiddleRight, false);
                 line.name = "champion";
                 line.style.marginTop = 6f;
                 line.style.height = 20f;
-                W.Fit(line, 7f);
+                Kk.Fit(line, 7f);
                 card.Add(line);
             }
             var me = c.EntryOf(_me);
             // The viewer's share shows only when it is above zero and stakes are on.
             if (me != null && me.PrizeShare.HasValue && me.PrizeShare.Value > 0 && !StoreEconomy.NoStakes)
             {
-                card.Add(W.Text(T("r22comp.res.my_share", CompLabels.Coins(me.PrizeShare.Value)),
+                card.Add(Kk.Text(T("r22comp.res.my_share", CompLabels.Coins(me.PrizeShare.Value)),
                     11.5f, KkFont.BodyBold, KkColors.StateSuccess, TextAnchor.MiddleRight, false));
             }
             // Returned prize coins show whenever their amount is above zero.
             if (c.PrizeReturned > 0)
             {
-                card.Add(W.Text(T("r22comp.res.returned", CompLabels.Coins(c.PrizeReturned)),
+                card.Add(Kk.Text(T("r22comp.res.returned", CompLabels.Coins(c.PrizeReturned)),
                     11f, KkFont.BodyBold, KkColors.TextSecondary, TextAnchor.MiddleRight, true));
             }
         }
@@ -839,13 +838,13 @@ namespace Fenverel.Tournaments
         {
             var c = _c;
             var me = c.MeBase;
-            var col = W.Box("actions");
+            var col = Kk.Box("actions");
             col.style.flexShrink = 0f;
             // A TITLE_TOO_LOW key is turned back into text from the minimum title and the viewer's
             // title; any other key goes to CompLabels.Problem.
             if (_problem != null)
             {
-                var problem = W.Text(
+                var problem = Kk.Text(
                     _problem == "TITLE_TOO_LOW"
                         ? CompetitionLabels.TitleRefusal(c.IsLeague, c.MinTitle, _d.Card.Eligibility?.MyTitle)
                         : CompLabels.Problem(_problem),
@@ -1275,7 +1274,7 @@ namespace Fenverel.Tournaments
         VisualElement RegistrationTab()
         {
             var c = _c;
-            var col = W.Box("reg-tab");
+            var col = Kk.Box("reg-tab");
             col.style.flexDirection = FlexDirection.Column;
             if (c.Open)
             {
@@ -1318,12 +1317,12 @@ namespace Fenverel.Tournaments
             bar.Add(CompUi.Pill(T("r22comp.share"), "share", false,
                 () => CompetitionShare.Share(Root, ShareText()), 32f, 96f,
                 12f));
-            var gap = W.Box();
+            var gap = Kk.Box();
             gap.style.flexGrow = 1f;
             bar.Add(gap);
             bar.Add(CompUi.CopyButton(c.Code, "tournaments.copy", "tournaments.copied"));
             bar.Add(KkUi.Gap(8f, 0f));
-            var code = W.Text(c.Code, 15f, KkFont.BodyMedium,
+            var code = Kk.Text(c.Code, 15f, KkFont.BodyMedium,
                 KkColors.Gold300, TextAnchor.MiddleCenter);
             // LTR-forced (§2.7.5): the code reads left to right under
             // an Arabic label, with tracking drawn on the glyph advance.
@@ -1332,7 +1331,7 @@ namespace Fenverel.Tournaments
             bar.Add(code);
             bar.Add(KkUi.Gap(8f, 0f));
             // The suffix key differs between league and knockout codes.
-            bar.Add(W.Text(T(c.IsLeague ? "r22comp.code_league" : "r22comp.code_ko"),
+            bar.Add(Kk.Text(T(c.IsLeague ? "r22comp.code_league" : "r22comp.code_ko"),
                 11f, KkFont.BodyBold, KkColors.TextSecondary));
             return bar;
         }
@@ -1363,14 +1362,14 @@ namespace Fenverel.Tournaments
             bar.style.alignItems = Align.Center;
             bar.style.paddingLeft = 10f;
             bar.style.paddingRight = 10f;
-            var note = W.Text(entry == null
+            var note = Kk.Text(entry == null
                     ? T("r22comp.seat.pick_hint")
                     : asking ? T("r22comp.seat.for", CompLabels.Name(entry.Person, _me))
                         : T("r22comp.seat.mine"),
                 11.5f, KkFont.BodyBold, KkColors.TextPrimary, TextAnchor.MiddleRight);
             note.style.flexGrow = 1f;
             note.style.flexShrink = 1f;
-            W.Fit(note, 7f);
+            Kk.Fit(note, 7f);
             bar.Add(note);
             if (entry == null)
             {
@@ -1386,7 +1385,7 @@ namespace Fenverel.Tournaments
                 // A free seat at that table for this user, or null when there is none.
                 var free = c.FreeSeatAt(t, entry.Person.UserId);
                 var mine = t == here;
-                var chip = W.Solid(mine
+                var chip = Kk.Solid(mine
                         ? KkColors.WithAlpha(KkColors.Coral, 0.30f) : KkColors.GlassFill,
                     12f, mine ? KkColors.Coral : KkColors.GlassStroke, 1f);
                 chip.style.height = 26f;
@@ -1398,7 +1397,7 @@ namespace Fenverel.Tournaments
                 // Tables with no free seat are dimmed to 0.4, except the one the player already
                 // sits at.
                 chip.style.opacity = free != null || mine ? 1f : 0.4f;
-                chip.Add(W.Text(T("r22comp.seat.table", t), 11f, KkFont.BodyBold,
+                chip.Add(Kk.Text(T("r22comp.seat.table", t), 11f, KkFont.BodyBold,
                     KkColors.TextPrimary, TextAnchor.MiddleCenter));
                 // A host sends the player's id; a viewer sends null for their own seat.
                 var uid2 = asking ? entry.Person.UserId : null;
@@ -1423,13 +1422,13 @@ namespace Fenverel.Tournaments
                 bar.Add(chip);
             }
             // §A5.4: a seat may be put back to the draw.
-            var draw = W.Solid(KkColors.GlassFill, 12f, KkColors.GlassStroke, 1f);
+            var draw = Kk.Solid(KkColors.GlassFill, 12f, KkColors.GlassStroke, 1f);
             draw.style.height = 26f;
             draw.style.paddingLeft = 9f;
             draw.style.paddingRight = 9f;
             draw.style.marginLeft = 3f;
             draw.style.justifyContent = Justify.Center;
-            draw.Add(W.Text(T("r22comp.seat.draw"), 11f, KkFont.BodyBold,
+            draw.Add(Kk.Text(T("r22comp.seat.draw"), 11f, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleCenter));
             var drawFor = asking ? entry.Person.UserId : (string)null;
             Kk.Tap(draw, () =>
@@ -1504,12 +1503,12 @@ namespace Fenverel.Tournaments
                 var pair = CompViews.Row(26f);
                 pair.style.borderBottomWidth = 1f;
                 pair.style.borderBottomColor = KkColors.GlassStroke;
-                var who = W.Text(CompLabels.Unit(
+                var who = Kk.Text(CompLabels.Unit(
                         new List<CompPerson> { e.Person, other.Person }, _me),
                     12f, KkFont.BodyBold, KkColors.TextPrimary,
                     TextAnchor.MiddleRight, false);
                 who.style.flexGrow = 1f;
-                W.Fit(who, 7f);
+                Kk.Fit(who, 7f);
                 pair.Add(who);
                 pair.Add(CompViews.StateChip(T("r22comp.partner.team"), KkColors.StateSuccess, 18f));
                 list.Add(pair);
@@ -1526,7 +1525,7 @@ namespace Fenverel.Tournaments
         VisualElement SettingsTab()
         {
             var c = _c;
-            var col = W.Box("settings-tab");
+            var col = Kk.Box("settings-tab");
             col.style.flexDirection = FlexDirection.Column;
             // The minimum title bar appears only to viewers who may edit it, and a change goes
             // through Act.

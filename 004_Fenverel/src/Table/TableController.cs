@@ -15,7 +15,6 @@ using Fenverel.Core.Audio;
 using Fenverel.Domain;
 using Fenverel.Domain.Pairs;
 using UnityEngine;
-using KC = Fenverel.Domain.Kc;
 using Move = Fenverel.Domain.FenverelMove;
 using Rules = Fenverel.Domain.FenverelRules;
 using State = Fenverel.Domain.FenverelState;
@@ -1245,7 +1244,7 @@ namespace Fenverel.Table
             var pending = selected.Count == 0 ? null : PartitionFor(g, selected);
             int selectionValue = 0;
             if (pending != null) selectionValue = ArrangedMelds.Value(pending);
-            else foreach (var id in selected) selectionValue += KC.Value(id);
+            else foreach (var id in selected) selectionValue += Kc.Value(id);
             // Ready only when the selection partitions and the resulting move is legal now.
             bool selectionReady = pending != null && myMove &&
                 _rules.IsLegal(g, g.Descended[Me] ? new LayMelds(Me, pending) : (Move)new Descend(Me, pending));

@@ -291,11 +291,11 @@ namespace Fenverel.Social
             // Example: RecipientCount 3 gives the "and_others" text with the first name and 2.
             if (e.RecipientCount > 1) to = Loc.Tr("majlis2.banner.and_others", to, e.RecipientCount - 1);
 
-            Label who1 = Kk.Text(Loc.Tr("majlis2.banner.line", who, topic, to), 13, KkFont.BodyBold, KkColors.TextPrimary);
-            who1.style.maxWidth = 300;
-            who1.style.height = 20;
-            Kk.Fit(who1, 8);
-            text.Add(who1);
+            Label line = Kk.Text(Loc.Tr("majlis2.banner.line", who, topic, to), 13, KkFont.BodyBold, KkColors.TextPrimary);
+            line.style.maxWidth = 300;
+            line.style.height = 20;
+            Kk.Fit(line, 8);
+            text.Add(line);
 
             // The second line shows only when the event names a room topic.
             if (!string.IsNullOrEmpty(e.MajlisTopic))

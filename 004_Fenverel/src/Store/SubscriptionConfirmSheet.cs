@@ -137,10 +137,10 @@ namespace Fenverel.Store
 
             row.Add(Kk.Text(Loc.Tr(labelKey), 12f, KkFont.BodyMedium, KkColors.TextSecondary, TextAnchor.MiddleRight));
             row.Add(KkUi.Gap(8f, 0f));
-            var value2 = Kk.Text(value, 15f, KkFont.BodyBold, color, TextAnchor.MiddleRight);
-            value2.style.maxWidth = 300f;
-            Kk.Fit(value2, 9f);
-            row.Add(value2);
+            var valueLabel = Kk.Text(value, 15f, KkFont.BodyBold, color, TextAnchor.MiddleRight);
+            valueLabel.style.maxWidth = 300f;
+            Kk.Fit(valueLabel, 9f);
+            row.Add(valueLabel);
             return row;
         }
 

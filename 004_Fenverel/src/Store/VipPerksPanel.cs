@@ -514,16 +514,16 @@ namespace Fenverel.Store
             {
                 // Claiming is a subscriber right: a lock and the VIP badge instead
                 // of a button.
-                var lock0 = KkUi.Row(0f, Align.Center);
-                KkUi.FigmaRow(lock0);
+                var locked = KkUi.Row(0f, Align.Center);
+                KkUi.FigmaRow(locked);
                 // Same 96 width as the claim button, so the copy column keeps its width either
                 // way.
-                lock0.style.width = 96;
-                lock0.style.justifyContent = Justify.Center;
-                lock0.Add(KkUi.Icon("lock", Pad));
-                lock0.Add(KkUi.Gap(4f, 0));
-                lock0.Add(VipLook.Badge(16f));
-                row.Add(lock0);
+                locked.style.width = 96;
+                locked.style.justifyContent = Justify.Center;
+                locked.Add(KkUi.Icon("lock", Pad));
+                locked.Add(KkUi.Gap(4f, 0));
+                locked.Add(VipLook.Badge(16f));
+                row.Add(locked);
             }
             _rewardSlot.Add(row);
         }

@@ -497,14 +497,14 @@ namespace Fenverel.Store
             }
             else if (!entitled)
             {
-                var state2 = KkUi.Row(0f, Align.Center);
-                KkUi.FigmaRow(state2);
-                state2.style.width = right;
-                state2.style.justifyContent = Justify.Center;
-                state2.Add(KkUi.Icon("lock", 14f));
-                state2.Add(KkUi.Gap(4f, 0));
-                state2.Add(VipLook.Badge(16f));
-                row.Add(state2);
+                var locked = KkUi.Row(0f, Align.Center);
+                KkUi.FigmaRow(locked);
+                locked.style.width = right;
+                locked.style.justifyContent = Justify.Center;
+                locked.Add(KkUi.Icon("lock", 14f));
+                locked.Add(KkUi.Gap(4f, 0));
+                locked.Add(VipLook.Badge(16f));
+                row.Add(locked);
                 // The tap handler is added to the freshly built card on each repaint, since Clear
                 // discards the previous card.
                 if (_onLocked != null) Kk.Tap(card, _onLocked);

@@ -142,11 +142,11 @@ namespace Fenverel.Tournaments
         {
             _d = d;
             // Start the seat spinbox at the edited (or own) seat.
-            LeagueEntry mine0 = d.EntryOf(_seatFor ?? _me);
+            LeagueEntry mine = d.EntryOf(_seatFor ?? _me);
             // For example, with capacity 8 and the edited player in seat 5, the draft becomes 5.
             // An entry without a seat keeps the previous draft, clamped to range. Capacity 0 still
             // allows seat 1 through Max(1, 0).
-            _seatDraft = Mathf.Clamp(mine0?.Seat ?? _seatDraft, 1, Mathf.Max(1, d.League.Capacity));
+            _seatDraft = Mathf.Clamp(mine?.Seat ?? _seatDraft, 1, Mathf.Max(1, d.League.Capacity));
             bool first = !_shown;
             _shown = true;
             Kk.Show(_message, false);

@@ -29,14 +29,14 @@ namespace Fenverel.Shell
             rig.Place(left + (boxW - cardW) / 2, top + (boxH - cardH) / 2, cardW, cardH, parentWidth);
             // The inner wrapper fills the rig, so a translate set on it by Float never overwrites
             // the translate an entrance tween sets on the rig.
-            var float_ = Kk.Box("float");
-            Kk.Abs(float_, 0, 0, cardW, cardH);
-            rig.Add(float_);
+            var floater = Kk.Box("float");
+            Kk.Abs(floater, 0, 0, cardW, cardH);
+            rig.Add(floater);
             var card = new KkCardFace(rank, suit, cardW);
             // The angle is negated unless the layout is right-to-left, so the same argument tilts
             // the card the opposite way in each direction.
             card.Rotate(Loc.IsRtl ? degrees : -degrees);
-            float_.Add(card);
+            floater.Add(card);
             parent.Add(rig);
             return rig;
         }

@@ -361,12 +361,12 @@ namespace Fenverel.Social {
             // The lock icon takes the corner over the grand spark, so a locked grand gift shows
             // only the lock.
             if (locked) {
-                var lock_ = Kk.Solid(KkColors.WithAlpha(KkColors.BgDeep, 0.8f), 10, KkColors.Gold500, 1);
-                Kk.Abs(lock_, Loc.IsRtl ? 5 : 63, 40, 20, 20);
-                lock_.style.alignItems = Align.Center;
-                lock_.style.justifyContent = Justify.Center;
-                lock_.Add(KkUi.Icon("lock", 12));
-                tile.Add(lock_);
+                var lockBadge = Kk.Solid(KkColors.WithAlpha(KkColors.BgDeep, 0.8f), 10, KkColors.Gold500, 1);
+                Kk.Abs(lockBadge, Loc.IsRtl ? 5 : 63, 40, 20, 20);
+                lockBadge.style.alignItems = Align.Center;
+                lockBadge.style.justifyContent = Justify.Center;
+                lockBadge.Add(KkUi.Icon("lock", 12));
+                tile.Add(lockBadge);
             }
             else if (g.Tier == GiftTier.Grand) {
                 var shine = KkUi.Icon("gfx_spark", 16);

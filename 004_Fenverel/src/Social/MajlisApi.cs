@@ -39,11 +39,11 @@ namespace Fenverel.Social
             // the object form first.
             var list = (JsonRead.List(r.Map, "majalis") ?? r.List);
             if (list == null) return new Res<List<VoiceRoom>>(ApiFailure.Malformed, null);
-            var out_ = new List<VoiceRoom>(list.Count);
+            var rooms = new List<VoiceRoom>(list.Count);
             // Entries that SocialJson.Room returns null for are skipped, so the result can be
             // shorter than the response, or empty, and still succeed.
-            foreach (var it in list) { var rm = SocialJson.Room(it); if (rm != null) out_.Add(rm); }
-            return new Res<List<VoiceRoom>>(out_);
+            foreach (var it in list) { var rm = SocialJson.Room(it); if (rm != null) rooms.Add(rm); }
+            return new Res<List<VoiceRoom>>(rooms);
         }
 
         /// <summary>تحديث إعدادات القاعة.</summary>

@@ -271,8 +271,8 @@ namespace Fenverel.Shell.Settings
         {
             try
             {
-                var out_ = await AuthService.Guest();
-                Debug.Log($"[DevCapture] dev guest → {out_.Failure} remote={Session.SignedInRemote}");
+                var outcome = await AuthService.Guest();
+                Debug.Log($"[DevCapture] dev guest → {outcome.Failure} remote={Session.SignedInRemote}");
             }
             catch (Exception e) { Debug.LogException(e); }
         }

@@ -162,17 +162,17 @@ namespace Fenverel.Social.TableSocial
                 // For subscribers the label shows the pack title; otherwise it shows the locked
                 // text and becomes tappable.
                 var sub = S.Subscriber();
-                var lock_ = Kk.Text(T(sub ? "social.pack_title" : "social.pack_locked"),
+                var lockLabel = Kk.Text(T(sub ? "social.pack_title" : "social.pack_locked"),
                     11, KkFont.BodyBold, KkColors.Gold300, TextAnchor.MiddleRight);
-                lock_.style.height = 18;
+                lockLabel.style.height = 18;
                 if (!sub)
                 {
-                    lock_.pickingMode = PickingMode.Position;
+                    lockLabel.pickingMode = PickingMode.Position;
                     // Router is read into a local before the sheet closes, then passed to
                     // Vip.Upsell with the "voice_packs" source.
-                    Kk.Tap(lock_, () => { var router = Router; Close(immediate: false); Vip.Upsell(router, "voice_packs"); }, Cue.UiTap);
+                    Kk.Tap(lockLabel, () => { var router = Router; Close(immediate: false); Vip.Upsell(router, "voice_packs"); }, Cue.UiTap);
                 }
-                content.Add(lock_);
+                content.Add(lockLabel);
                 content.Add(Gap(0, 6));
                 // Non-subscribers see the Majlis phrases at 0.45 opacity; Messages only changes
                 // opacity and still attaches the _say taps.

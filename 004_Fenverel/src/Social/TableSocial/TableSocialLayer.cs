@@ -663,14 +663,14 @@ namespace Fenverel.Social.TableSocial
         void DevRoomChat(string state)
         {
             _chat.UseDevRoom("dev-room");
-            var base_ = DateTime.Now.AddMinutes(-6);
+            var start = DateTime.Now.AddMinutes(-6);
             var people = _s.People;
             RoomChatLine L(int seat, string text, int min) { return new RoomChatLine
             {
                 Id = "dev-" + min, RoomId = "dev-room",
                 UserId = seat == 0 ? "me" : people[seat].UserId,
                 Name = people[seat].Name, AvatarId = people[seat].AvatarId,
-                Text = text, CreatedAt = base_.AddMinutes(min), Vip = seat == 2,
+                Text = text, CreatedAt = start.AddMinutes(min), Vip = seat == 2,
                 Champion = ChampionDev.Champions && seat != 0,
             }; }
             var fx = new List<RoomChatLine>
@@ -704,10 +704,10 @@ namespace Fenverel.Social.TableSocial
         void DevSpectatorChat()
         {
             _chat.UseDevRoom("dev-room");
-            var base_ = DateTime.Now.AddMinutes(-4);
+            var start = DateTime.Now.AddMinutes(-4);
             RoomChatLine L(string userId, string name, string avatar, string text, int min)
                 => new() { Id = "dev-s" + min, RoomId = "dev-room", UserId = userId, Name = name,
-                    AvatarId = avatar, Text = text, CreatedAt = base_.AddMinutes(min) };
+                    AvatarId = avatar, Text = text, CreatedAt = start.AddMinutes(min) };
             var people = _s.People;
             RoomChatStore.DevFixture("dev-room", new List<RoomChatLine>
             {

@@ -138,7 +138,7 @@ namespace Fenverel.Social
             int attempt = ++_refusals;
             if (attempt > MaxRenewals)
             {
-                await Awaitable.WaitForSecondsAsync((float)MajlisErrors.RenewBackoff(attempt - MaxRenewals));
+                await Awaitable.WaitForSecondsAsync(MajlisErrors.RenewBackoff(attempt - MaxRenewals));
                 if (_socket != null || !SocialApi.Available) return;
             }
             // A failed renewal is only logged. The connect still goes ahead, and a new refusal

@@ -218,7 +218,7 @@ namespace Fenverel.Store
       for (int i = 0; i < count; i++)
       {
         VisualElement gem = KkUi.Icon("gem", icon);
-        Kk.At(gem, lead + 18f * i, (float)(i % 2 != 0 ? 4 : 10));
+        Kk.At(gem, lead + 18f * i, i % 2 != 0 ? 4 : 10);
         stage.Add(gem);
       }
       return stage;

@@ -1430,7 +1430,7 @@ namespace Fenverel.Tournaments
             draw.style.justifyContent = Justify.Center;
             draw.Add(Kk.Text(T("r22comp.seat.draw"), 11f, KkFont.BodyBold,
                 KkColors.TextSecondary, TextAnchor.MiddleCenter));
-            var drawFor = asking ? entry.Person.UserId : (string)null;
+            var drawFor = asking ? entry.Person.UserId : null;
             Kk.Tap(draw, () =>
                 Do(async () =>
                 {

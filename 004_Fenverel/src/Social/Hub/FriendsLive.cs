@@ -61,7 +61,7 @@ namespace Fenverel.Social.Hub
             // A restored connection starts the renewal tries afresh.
             Connectivity.Restored += () => { _refusals = 0; EnsureConnected(); };
             // A periodic check redials a socket that was dropped.
-            if (stage != null) _watch = stage.Toasts.schedule.Execute(EnsureConnected).Every((long)WatchMs);
+            if (stage != null) _watch = stage.Toasts.schedule.Execute(EnsureConnected).Every(WatchMs);
             EnsureConnected();
         }
 

@@ -124,9 +124,7 @@ namespace Fenverel.Social
                 // Nothing on a blocked entry but the way to lift it.
                 var row = SocialUi.Row(48f);
 
-                // Captured once per row, so each button unblocks its own player.
-                var p2 = p;
-                row.Add(new KkButton(T("settings.g6.unblock"), () => Unblock(p2),
+                row.Add(new KkButton(T("settings.g6.unblock"), () => Unblock(p),
                     ButtonStyle.Secondary, 120f, 32f, 12f, 12f));
                 row.Add(SocialUi.Spacer());
 

@@ -301,8 +301,7 @@ namespace Fenverel.Tutorial
 			// Answer is invoked on every choice rather than stored.
 			if (option == q.Answer())
 			{
-				var s = Success(null, Text(q, "ok"));
-				return s;
+				return Success(null, Text(q, "ok"));
 			}
 			// The wrong option joins a fresh copy of WrongOptions. Picking the same wrong option
 			// again still counts another mistake.
@@ -440,8 +439,7 @@ namespace Fenverel.Tutorial
 				// finding none is a mistake.
 				var all = ArrangedMelds.Find(HandOrder);
 				if (all.Count == 0) return Error(null, new TutorialText("tutorial.move.select_first"));
-				var all1 = descending ? new LayMelds(Me, all) : (FenverelMove)new Descend(Me, all);
-				return Play(all1);
+				return Play(descending ? new LayMelds(Me, all) : (FenverelMove)new Descend(Me, all));
 			}
 
 			// One card picked up, and it follows a meld on the table.

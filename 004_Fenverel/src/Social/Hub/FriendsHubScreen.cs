@@ -1386,14 +1386,13 @@ namespace Fenverel.Social.Hub
             var row = SocialUi.Row(rowH, numberHit ? KkColors.WithAlpha(HubLook.Emerald, 0.14f) : null,
                                    numberHit ? KkColors.WithAlpha(HubLook.Online, 0.50f) : null);
 
-            var p0 = p;
             // Friend rows offer chat, sent requests show an inert tag, incoming ones an accept
             // pill, and anyone else an add pill. The last two both go through RequestPlayer.
             switch (p.Relation)
             {
                 case Relation.Friend:
                     row.Add(HubLook.Pill(T("friends_hub.add.rel_friend"), "chat",
-                                         () => OpenChat(p0.UserId, p0.Name, p0.AvatarId),
+                                         () => OpenChat(p.UserId, p.Name, p.AvatarId),
                                          filled: true, height: 32, fontSize: 12));
                     break;
                 case Relation.Requested:
@@ -1408,11 +1407,11 @@ namespace Fenverel.Social.Hub
                     row.Add(sent);
                     break;
                 case Relation.Incoming:
-                    row.Add(HubLook.Pill(T("friends_hub.add.rel_accept"), "user", () => RequestPlayer(p0),
+                    row.Add(HubLook.Pill(T("friends_hub.add.rel_accept"), "user", () => RequestPlayer(p),
                                          filled: true, height: 32, fontSize: 12));
                     break;
                 default:
-                    row.Add(HubLook.Pill(T("friends_hub.add.rel_add"), "plus", () => RequestPlayer(p0),
+                    row.Add(HubLook.Pill(T("friends_hub.add.rel_add"), "plus", () => RequestPlayer(p),
                                          filled: true, height: 32, fontSize: 12));
                     break;
             }
@@ -1434,7 +1433,7 @@ namespace Fenverel.Social.Hub
             identity.Add(SocialUi.Avatar(p.AvatarId, 38));
             // The search card is handed to OpenCard, so the card opens with what the search
             // already knows.
-            Kk.Tap(identity, () => OpenCard(p0.UserId, p0), Cue.UiTap);
+            Kk.Tap(identity, () => OpenCard(p.UserId, p), Cue.UiTap);
             row.Add(identity);
             return row;
         }

@@ -48,7 +48,7 @@ namespace Fenverel.Social
         /// The ordered source of every rendered row; `Rebuild` regenerates the list from it, and
         /// blocked authors' lines stay in it but are filtered out when drawn.
         /// </summary>
-        private readonly ChatFeed _feed = new ChatFeed(500);
+        private readonly ChatFeed _feed = new ChatFeed(ChatConfig.KeepAtMost);
         /// <summary>
         /// Author ids whose lines `Rebuild` and `Arrived` skip; filled on `Load` from the server
         /// and by `Block`, and never emptied here.
@@ -178,14 +178,14 @@ namespace Fenverel.Social
             _send.Enabled = false;
             _composer.Add(_send);
             _composer.Add(KkUi.Gap(8f, 0f));
-            _counter = Kk.Text(T("chat.counter", 0, 300), 11f, KkFont.BodyHeavy, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
+            _counter = Kk.Text(T("chat.counter", 0, ChatConfig.MaxLength), 11f, KkFont.BodyHeavy, KkColors.TextSecondary, align: TextAnchor.MiddleCenter);
             // Keeps the count's digits in left-to-right order even under a right-to-left locale.
             _counter.languageDirection = LanguageDirection.LTR;
             _counter.style.width = 56f;
             _composer.Add(_counter);
             _composer.Add(KkUi.Gap(10f, 0f));
             // The 300 cap is shared with the counter in `Changed` and the length check in `Send`.
-            _field = new TextField { maxLength = 300 };
+            _field = new TextField { maxLength = ChatConfig.MaxLength };
             _field.textEdition.placeholder = T("chat.hint");
             _field.textEdition.hidePlaceholderOnFocus = false;
             _field.style.flexGrow = 1f;
@@ -257,7 +257,7 @@ namespace Fenverel.Social
                 _feed.Adopt(page.Value, false);
                 // For example, a full page of 50 keeps paging possible, while a page of 12 means
                 // the whole history is already shown.
-                _hasMore = page.Value.Count >= 50;
+                _hasMore = page.Value.Count >= ChatConfig.PageSize;
                 _status = Status.Ready;
                 PaintStatus();
                 Rebuild();
@@ -318,7 +318,7 @@ namespace Fenverel.Social
                 // Reconcile, never just Adopt: a line deleted on the first
                 // page since the signal must leave the screen, not linger next
                 // to newly adopted ones.
-                var change = _feed.Reconcile(page.Value, 50);
+                var change = _feed.Reconcile(page.Value, ChatConfig.PageSize);
                 if (!change.Any) return;
                 // A reset replaces the feed with the fresh page, so paging older lines must be
                 // possible again.
@@ -379,7 +379,7 @@ namespace Fenverel.Social
             // Only a player already reading the feed pages older lines in —
             // never while the screen settles after a load — and only once a
             // real channel has confirmed it has more.
-            if (_settled && value < 80f && _hasMore && !_loadingOlder && _status == Status.Ready
+            if (_settled && value < ChatConfig.LoadOlderEdge && _hasMore && !_loadingOlder && _status == Status.Ready
                 && _feed.Count > 0 && _fixture == null) LoadOlder();
         }
 
@@ -403,7 +403,7 @@ namespace Fenverel.Social
                     if (page.Failure == ApiFailure.NotFound) _hasMore = false;
                     return;
                 }
-                _hasMore = page.Value.Count >= 50;
+                _hasMore = page.Value.Count >= ChatConfig.PageSize;
                 // Keep what the player is reading in place: every height added
                 // at the top pushes the scroll down by exactly that much,
                 // measured once the rebuilt rows have been laid out.
@@ -582,9 +582,9 @@ namespace Fenverel.Social
             // The count uses the untrimmed value while `Send` trims, so "  hi  " shows 6 but sends
             // "hi".
             var n = (_field.value ?? "").Length;
-            _counter.text = T("chat.counter", n, 300);
+            _counter.text = T("chat.counter", n, ChatConfig.MaxLength);
             // Turns coral once the 300 cap is reached.
-            _counter.style.color = n >= 300 ? KkColors.Coral : (StyleColor)KkColors.TextSecondary;
+            _counter.style.color = n >= ChatConfig.MaxLength ? KkColors.Coral : (StyleColor)KkColors.TextSecondary;
             // Sending is allowed only with text present and no send in flight.
             _send.Enabled = n > 0 && !_sending;
         }
@@ -596,7 +596,7 @@ namespace Fenverel.Social
             var text = (_field.value ?? "").Trim();
             // Trimming only shortens text and the field already caps it at 300, so the last check
             // covers text set from elsewhere.
-            if (_status != Status.Ready || _sending || text.Length == 0 || text.Length > 300) return;
+            if (_status != Status.Ready || _sending || text.Length == 0 || text.Length > ChatConfig.MaxLength) return;
 
             if (_fixture != null)
             {

@@ -332,7 +332,7 @@ namespace Fenverel.Social.Hub
             _send.Enabled = false;
             _composer.Add(_send);
             _composer.Add(KkUi.Gap(8f));
-            _counter = Kk.Text(T("friends_hub.dm.counter", 0, 300), 11f, KkFont.BodyBold, KkColors.TextSecondary);
+            _counter = Kk.Text(T("friends_hub.dm.counter", 0, ChatConfig.MaxLength), 11f, KkFont.BodyBold, KkColors.TextSecondary);
             // Forced left-to-right so the numeric counter reads the same in right-to-left
             // languages.
             _counter.languageDirection = LanguageDirection.LTR;
@@ -340,7 +340,7 @@ namespace Fenverel.Social.Hub
             _composer.Add(_counter);
             _composer.Add(KkUi.Gap(10f));
             // Same 300-character limit that Changed colors against and Send enforces.
-            _field = new TextField { maxLength = 300 };
+            _field = new TextField { maxLength = ChatConfig.MaxLength };
             _field.textEdition.placeholder = T("friends_hub.dm.hint");
             _field.textEdition.hidePlaceholderOnFocus = false;
             _field.style.flexGrow = 1f;
@@ -377,8 +377,8 @@ namespace Fenverel.Social.Hub
         private void Changed()
         {
             var length = (_field.value ?? "").Length;
-            _counter.text = T("friends_hub.dm.counter", length, 300);
-            _counter.style.color = length >= 300 ? (StyleColor)KkColors.Coral : (StyleColor)KkColors.TextSecondary;
+            _counter.text = T("friends_hub.dm.counter", length, ChatConfig.MaxLength);
+            _counter.style.color = length >= ChatConfig.MaxLength ? (StyleColor)KkColors.Coral : (StyleColor)KkColors.TextSecondary;
             _send.Enabled = length > 0 && (_field.value ?? "").Trim().Length > 0;
         }
 
@@ -803,7 +803,7 @@ namespace Fenverel.Social.Hub
             // Trimmed text must be non-empty and at most 300 characters, and sending needs a
             // Ready, friended screen.
             var text = (raw ?? "").Trim();
-            if (_state != Load.Ready || !_friend || text.Length == 0 || text.Length > 300) return;
+            if (_state != Load.Ready || !_friend || text.Length == 0 || text.Length > ChatConfig.MaxLength) return;
             // The field is cleared only when the text came from it, so a chip reply leaves any
             // typed draft in place.
             if (raw == _field.value) _field.value = "";

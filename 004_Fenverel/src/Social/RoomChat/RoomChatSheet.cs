@@ -176,7 +176,7 @@ namespace Fenverel.Social.RoomChat
             _composer.Add(Gap(8));
             // The 300-character cap matches the limit PaintComposer checks, so Send cannot be
             // enabled for text the field would not accept.
-            _field = new TextField { maxLength = 300, name = "room-chat-field" };
+            _field = new TextField { maxLength = RoomChatConfig.MaxLength, name = "room-chat-field" };
             _field.textEdition.placeholder = T("room_chat.hint");
             _field.textEdition.hidePlaceholderOnFocus = false;
             _field.style.flexGrow = 1;
@@ -332,7 +332,7 @@ namespace Fenverel.Social.RoomChat
             // Length is checked on the trimmed text, the same text Send sends, so spaces alone
             // never enable Send.
             var len = (_field.value ?? "").Trim().Length;
-            _send.Enabled = writable && !_sending && len > 0 && len <= 300;
+            _send.Enabled = writable && !_sending && len > 0 && len <= RoomChatConfig.MaxLength;
         }
 
         // A single appended line rises into place; anything else rebuilds the list.

@@ -102,7 +102,7 @@ namespace Fenverel.Social.TableSocial
         /// A 40-character text becomes its first 37 characters plus the ellipsis, 38 in all; text
         /// of exactly 38 characters is kept whole, and null becomes empty.
         /// </summary>
-        public static string Clip(string text) => text == null ? "" : text.Length > 38 ? text.Substring(0, 37) + "…" : text;
+        public static string Clip(string text) => text == null ? "" : text.Length > RoomChatConfig.SeatLineChars ? text.Substring(0, 37) + "…" : text;
 
         /// <summary>
         /// True only while the roster tracks this room, lists the user, and the user is not the

@@ -171,7 +171,7 @@ namespace Fenverel.Social
             if (_router != null && _router.Top is MajlisRoomScreen room && room.MajlisId == e.MajlisId) return;
 
             // With six already waiting, a seventh pushes out the oldest.
-            if (Waiting.Count >= 6) Waiting.Dequeue();
+            if (Waiting.Count >= MajlisConfig.BannerQueueMax) Waiting.Dequeue();
             Waiting.Enqueue(e);
             if (!_showing) Next();
         }

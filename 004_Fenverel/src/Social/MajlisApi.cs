@@ -118,7 +118,7 @@ namespace Fenverel.Social
             var r = await Api.Get($"{G}/history", new Dictionary<string, object>
             {
                 ["direction"] = sent ? "sent" : "received",
-                ["limit"] = 30,
+                ["limit"] = MajlisConfig.HistoryLimit,
             });
             if (!r.Ok) return Res<List<GiftHistoryRow>>.From(r);
             var list = MajlisJson.History(r.Body);

@@ -331,13 +331,13 @@ namespace Fenverel.Social
 
             // The topic field sits in the right half of the card and the announcement in the left.
             _topic = new KkTextInput(Tr("majlis2.settings.topic", System.Array.Empty<object>()), "", Tr("majlis2.settings.topic_hint", System.Array.Empty<object>()),
-                252, false, 40);
+                252, false, MajlisConfig.TopicMax);
             _topic.Value = _room.Topic ?? "";
             _topic.Place(284, 48, 252, 80, 560);
             Card.Add(_topic);
 
             _announcement = new KkTextInput(Tr("majlis2.settings.announcement", System.Array.Empty<object>()), Tr("majlis2.settings.announcement_help", System.Array.Empty<object>()),
-                Tr("majlis2.settings.announcement_hint", System.Array.Empty<object>()), 252, false, 200);
+                Tr("majlis2.settings.announcement_hint", System.Array.Empty<object>()), 252, false, MajlisConfig.AnnouncementMax);
             _announcement.Value = _room.Announcement ?? "";
             _announcement.Place(24, 48, 252, 80, 560);
             Card.Add(_announcement);

@@ -366,7 +366,7 @@ namespace Fenverel.Social
                     // acknowledged emit is awaited so they are sent before the socket is disposed.
                     if (likes > 0 && socket.Connected)
                         await socket.EmitAck("majlisLike",
-                            new Dictionary<string, object> { { "majlisId", majlisId }, { "count", Mathf.Min(likes, 20) } }, 2f);
+                            new Dictionary<string, object> { { "majlisId", majlisId }, { "count", Mathf.Min(likes, MajlisConfig.LikeBatchMax) } }, 2f);
                     if (socket.Connected)
                         socket.Emit("unwatchMajlis", new Dictionary<string, object> { { "majlisId", majlisId } });
                     // The socket is disposed whether or not it is still connected. The leave
@@ -1112,9 +1112,9 @@ namespace Fenverel.Social
                 MajlisToast(T("majlis2.mic.waiting"));
                 // Up to four more tries 0.75 s apart, about 3 s in all. Each one stops if the room
                 // ended, voice dropped, or the seat was lost or muted.
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < MajlisConfig.MicRetries; i++)
                 {
-                    await Awaitable.WaitForSecondsAsync(0.75f);
+                    await Awaitable.WaitForSecondsAsync(MajlisConfig.MicRetryGap);
                     if (!Alive || _ending || _voice == null || !_voice.Current.Connected) return;
                     var now = _snap != null ? _snap.MySeat : null;
                     if (now == null || now.Muted) return;
@@ -1356,7 +1356,7 @@ namespace Fenverel.Social
                 }
             }
             // Twenty taps are sent straight away instead of waiting for the timer.
-            if (_pendingLikes >= 20) { FlushLikes(); return; }
+            if (_pendingLikes >= MajlisConfig.LikeBatchMax) { FlushLikes(); return; }
             // Only the first tap in a batch schedules the 1.2 s flush; later taps join that batch.
             if (_likeFlush == null) _likeFlush = Root.schedule.Execute(FlushLikes).StartingIn(1200);
         }
@@ -1370,7 +1370,7 @@ namespace Fenverel.Social
             _likeFlush?.Pause();
             _likeFlush = null;
             if (_pendingLikes <= 0) return;
-            int count = Mathf.Min(_pendingLikes, 20);
+            int count = Mathf.Min(_pendingLikes, MajlisConfig.LikeBatchMax);
             _pendingLikes -= count;
             if (_socket != null && _socket.Connected)
                 _socket.Emit("majlisLike", new Dictionary<string, object> { { "majlisId", _id }, { "count", count } });

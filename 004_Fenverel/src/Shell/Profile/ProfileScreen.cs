@@ -23,7 +23,7 @@ using Ease = PrimeTween.Ease;
 
 namespace Fenverel.Shell.Profile
 {
-    /// R1212 - `Profile/Profile`.
+    /// `Profile/Profile`.
     ///
     ///   header        Profile, settings, gift wall, wallet      (no hamburger)
     ///   subscription  plan card
@@ -33,7 +33,7 @@ namespace Fenverel.Shell.Profile
     ///   friends       strip to the Friends list
     public sealed class ProfileScreen : ShellScreen
     {
-        /// App wiring - opens the R6203 modal so the profile keeps its screen stack.
+        /// App wiring - opens the emotes modal so the profile keeps its screen stack.
         public static Action OpenEmotes;
 
         /// <summary>
@@ -360,7 +360,7 @@ namespace Fenverel.Shell.Profile
             actions.Add(new KkButton(T("profile.edit"), () =>
                 Router.Push(App.AppRoutes.ProfileSetup(edit: true)), width: 128,
                 fontSize: 13));
-            // The R6203 view toggle sits behind a remote flag, on by default.
+            // The emotes view toggle sits behind a remote flag, on by default.
             if (RemoteContent.Flag("emotes", fallback: true))
             {
                 actions.Add(KkUi.Gap(8, 0));
@@ -426,7 +426,7 @@ namespace Fenverel.Shell.Profile
                 .StartingIn(2000);
         }
 
-        /// R1203 - the player's own laurel badge, shown only while the account
+        /// The player's own laurel badge, shown only while the account
         /// holds a championship.
         private void PaintChampion()
         {
@@ -494,7 +494,7 @@ namespace Fenverel.Shell.Profile
             // Title and level count sit at the end title-first, one visual
             // direction on both languages, like the XP plate.
             var meta = KkUi.Row(0, Align.Center);
-            // The rank taps through to the whole ladder (R1800).
+            // The rank taps through to the whole ladder.
             var title = ShellArt.TitleBadge(level.Title, 10.5f, maxWidth: 124);
             // The title badge taps through to the titles route.
             Kk.Tap(title, () => Router.Push(Progress.ProgressRoutes.Titles()), Cue.UiTap);
@@ -519,8 +519,8 @@ namespace Fenverel.Shell.Profile
             if (_shownLevel == level.Level && Mathf.Approximately(_shownFraction, level.Fraction))
                 _xpFill.style.width = target;
             // Repainting on every visit re-ran the fill and rolled the counter back
-            // to zero, so the bar read as empty and reset each time the tab opened
-            // (R7042). Animates only when the reading moves - a client cache settling
+            // to zero, so the bar read as empty and reset each time the tab opened.
+            // Animates only when the reading moves - a client cache settling
             // the same numbers a second time changes nothing.
             else
             {
@@ -548,7 +548,7 @@ namespace Fenverel.Shell.Profile
                                  T("level.next_xp", Loc.Number(remaining))),
                 10, KkFont.Body, KkColors.TextSecondary, TextAnchor.MiddleRight);
             tag.style.height = 16;
-            // Fit - a long tag would otherwise ride off the card unseen (R1700).
+            // Fit - a long tag would otherwise ride off the card unseen.
             Kk.Fit(tag, 7);
             _levelBlock.Add(tag);
         }
@@ -635,7 +635,7 @@ namespace Fenverel.Shell.Profile
             label.text = Loc.Number(0) + suffix;
             KkMotion.CountUp(label, 0, value, 1.0f, v => Loc.Number(v) + suffix, delay);
             // The value lands as it settles - a figure just rewriting itself read as
-            // arriving with no motion (R1218: scale 0.8 up to 1.0 over 0.36s, ease
+            // arriving with no motion (scale 0.8 up to 1.0 over 0.36s, ease
             // outBack, staggered with the count-up through the same delay).
             KkMotion.ScaleTo(label, 0.8f, 1f, 0.36f, delay, Ease.OutBack);
         }
@@ -662,7 +662,7 @@ namespace Fenverel.Shell.Profile
                 row.Add(content);
             }
             // The empty line and its icon sit against the strip's right edge, under
-            // the title (R7080).
+            // the title.
             else
             {
                 var body = KkUi.Row(0, Align.Center);

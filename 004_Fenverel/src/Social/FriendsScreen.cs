@@ -21,7 +21,7 @@ using UnityEngine.UIElements;
 
 namespace Fenverel.Social
 {
-    /// <summary>T-062 фаза 12 — Друзья.</summary>
+    /// <summary>Друзья.</summary>
     public sealed class FriendsScreen : ShellScreen
     {
         /// <summary>
@@ -144,7 +144,7 @@ namespace Fenverel.Social
             // a reconnect first. Fixture mode never fetches.
             if (Server && SocialApi.Available) Load();
             else if (Server) ReconnectThenLoad();
-            // Замер T-062: снимок с раскрытой карточкой прямо из сцены.
+            // Замер: снимок с раскрытой карточкой прямо из сцены.
             if (_fixture != null && _fixture.OpenCard != null)
                 _list.schedule.Execute(() => Router.Open(
                     new PlayerCardSheet(_fixture.OpenCard.UserId, _fixture.OpenCard, null, true)))
@@ -337,7 +337,7 @@ namespace Fenverel.Social
             // An offline friend shows a last-seen line computed against local time. If that
             // returns null, the long-ago text is used instead.
             if (!f.Online) return f.LastSeenLine(DateTime.Now) ?? T("progress.friends.s_seen_long");
-            // Что сейчас проходит — между «В сети» и предложением сыграть (T-063).
+            // Что сейчас проходит — между «В сети» и предложением сыграть.
             return FriendPlaying.OnlineLine(f);
         }
 
@@ -515,7 +515,7 @@ namespace Fenverel.Social
             }
         }
 
-        /// <summary>Вызов в бой / ты нужен (T-055): без сервера — просто квита.</summary>
+        /// <summary>Вызов в бой / ты нужен: без сервера — просто квита.</summary>
         private async void Nudge(FriendEntry f, FriendNudge kind)
         {
             // Fixture mode shows the success toast without any call.

@@ -7,7 +7,7 @@ using System;
 namespace Fenverel.Social
 {
     /// <summary>
-    /// MAJLIS2-7 — the fixed set of room backgrounds an owner or moderator may
+    /// The fixed set of room backgrounds an owner or moderator may
     /// choose. An UNKNOWN value is sanitised to the neutral default, never
     /// rendered raw — an unknown value can no longer draw a dark placeholder.
     /// </summary>

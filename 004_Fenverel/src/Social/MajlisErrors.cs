@@ -109,7 +109,7 @@ namespace Fenverel.Social
         public enum Entry { Unreachable, Closed, Full, NotFound, Refused }
 
         /// <summary>
-        /// MAJLIS2-5 — the distinct card/entry copy for a refused open. Closed
+        /// The distinct card/entry copy for a refused open. Closed
         /// and full are DIFFERENT states with different calm copy; an unreachable
         /// server is not a refused room.
         /// </summary>
@@ -131,7 +131,7 @@ namespace Fenverel.Social
         }
 
         /// <summary>
-        /// MAJLIS2-5 — did the roster confirm I was removed? An absence inside the
+        /// Did the roster confirm I was removed? An absence inside the
         /// first-frame window is NOT evidence. Pure so a Play-mode test can drive
         /// it; the host's timeout decides WHEN it applies.
         /// </summary>
@@ -151,7 +151,7 @@ namespace Fenverel.Social
         }
 
         /// <summary>
-        /// MAJLIS2-5 — failures a renew must NOT retry. A flaky link retries at a
+        /// Failures a renew must NOT retry. A flaky link retries at a
         /// visible cadence (the host owns the backoff); a definitive refusal
         /// surfaces once and stops, so a denied sender cannot spin against the
         /// throttle.
@@ -186,7 +186,7 @@ namespace Fenverel.Social
         }
 
         /// <summary>
-        /// MAJLIS2-5 — read a reconcile-page entry (request or invite). THE
+        /// Read a reconcile-page entry (request or invite). THE
         /// request entry has NO outer `request` object: {id, status, userId,
         /// player}, where `player.userId` is the TARGET for an invite and the
         /// REQUESTER for a request — so userId is taken from the top level FIRST

@@ -74,7 +74,7 @@ namespace Fenverel.Social
     }
 
     /// <summary>
-    /// B-2 — one realtime gift event as the phone adopts it: the verified
+    /// One realtime gift event as the phone adopts it: the verified
     /// payload from the service, nothing invented locally (email seven). The
     /// catalogue is always re-resolved by id so art/period/name never drift.
     /// </summary>
@@ -97,7 +97,7 @@ namespace Fenverel.Social
     }
 
     /// <summary>
-    /// B-4 — the PLATFORM-GLOBAL gift strip payload. Channel-derived
+    /// The PLATFORM-GLOBAL gift strip payload. Channel-derived
     /// props the service will not and cannot verify (seats, names, topic):
     /// presentation only, never a value authority (INV 3).
     /// </summary>

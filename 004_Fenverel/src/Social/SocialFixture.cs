@@ -15,8 +15,8 @@ using Fenverel.Tournaments;
 namespace Fenverel.Social
 {
     /// <summary>
-    /// Representative state for dev captures (SHELL1-8 R4 / R9 / SOCIAL2-5 R7 /
-    /// SOCIAL4-4 R10). Never persisted. Copy is LOCALISED: the sample NAMES are
+    /// Representative state for dev captures.
+    /// Never persisted. Copy is LOCALISED: the sample NAMES are
     /// fixed human names, but their ROLE-bearing chat lines go through the
     /// catalogue so an English session reads in English like the rest of the
     /// screens.
@@ -137,7 +137,7 @@ namespace Fenverel.Social
             f.Rooms.Add(new VoiceRoom { Id = "r3", Name = Fenverel.Core.Loc.Loc.Tr("social.rooms.abu_salman"), Host = P("u-salman", "salman", "salman", vip: true), CoverKey = "diwaniya", Listeners = 310, Topic = Fenverel.Core.Loc.Loc.Tr("social.tags.fenverel"), Tags = { "fenverel" }, Following = true });
             f.Rooms.Add(new VoiceRoom { Id = "r4", Name = Fenverel.Core.Loc.Loc.Tr("social.rooms.challenge"), Host = P("u-khaled", "left", "khaled"), CoverKey = "desert_night", Listeners = 95, StageSize = 8 });
 
-            // MAJLIS2-1 — one offline room for the capture pass. Host seated,
+            // One offline room for the capture pass. Host seated,
             // five more on the stage, three open seats, a mute, a lock, two waiting
             // to speak, three supporters, and a chat that already has a life in
             // it. The roster is presentation data; the server stays authoritative.
@@ -248,8 +248,8 @@ namespace Fenverel.Social
         public bool OpenGifts;
         public PlayerCard OpenCard;
 
-        /// <summary>Names a capture should land on without tapping through
-        /// (BUG-WFR2-2): "sheet:rankings" / "sheet:wall" / "sheet:history:sent".</summary>
+        /// <summary>Names a capture should land on without tapping through:
+        /// "sheet:rankings" / "sheet:wall" / "sheet:history:sent".</summary>
         public string Scene;
         public string OpenSheet;
 

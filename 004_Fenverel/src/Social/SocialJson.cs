@@ -16,9 +16,9 @@ using Fenverel.Core.Json;
 namespace Fenverel.Social
 {
     /// <summary>
-    /// Pure projection of the SOCIAL-1 wire shapes (api/social/index.ts's mappers).
+    /// Pure projection of the wire shapes (api/social/index.ts's mappers).
     /// Unknown presence/action → the entry is dropped; never a silent fallback
-    /// that would render a false state (same family as KN-096's progression parser).
+    /// that would render a false state (same family as the progression parser).
     /// </summary>
     public static class SocialJson
     {
@@ -54,7 +54,7 @@ namespace Fenverel.Social
                 : null;
         }
 
-        /// <summary>UX-FIX-1: null = the server didn't say (old build) — UI then shows nothing.
+        /// <summary>null = the server didn't say (old build) — UI then shows nothing.
         /// A string roomPrivacy wins over a stale boolean in the same index.</summary>
         private static bool? RoomPublicOf(Dictionary<string, object> j)
         {
@@ -287,7 +287,7 @@ namespace Fenverel.Social
         }
 
         /// <summary>A majlis row. Required: id + name. Everything else has a safe default —
-        /// a scalar where an object is expected (the KN-102-13 hazard) is absent, not fatal.</summary>
+        /// a scalar where an object is expected is absent, not fatal.</summary>
         public static VoiceRoom Room(object raw)
         {
             var j = Map(raw);
@@ -295,7 +295,7 @@ namespace Fenverel.Social
             var name = JsonRead.Str(j, "name");
             // Only id and name are required. Everything else falls back to a default.
             if (id == null || name == null) return null;
-            // UX-FIX-1: the real meaning of the privacy flag is "this one is public".
+            // The real meaning of the privacy flag is "this one is public".
             var pub = JsonRead.Str(j, "privacy") != "private";
             // Listeners fall back from listenerCount to onlineCount, and followers from followers
             // to followerCount. A missing coverKey uses a fixed cover. StageSize is 10 when
@@ -333,7 +333,7 @@ namespace Fenverel.Social
             return r;
         }
 
-        /// <summary>R2-1.5: optional room-owned fields a participant snapshot carries, the
+        /// <summary>Optional room-owned fields a participant snapshot carries, the
         /// list row may not — applied once, on top of the shared parse.</summary>
         private static void Overlay(VoiceRoom room, Dictionary<string, object> j)
         {

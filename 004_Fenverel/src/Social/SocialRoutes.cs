@@ -28,7 +28,7 @@ namespace Fenverel.Social
     /// </summary>
     public static class SocialRoutes
     {
-        /// <summary>RM-ROOM-CODES: friend/invite Join → typed-code entry with find-by-code.</summary>
+        /// <summary>Friend/invite Join → typed-code entry with find-by-code.</summary>
         public static Action<string> JoinRoomByCode;
         /// <summary>
         /// Receives a room id. Watch calls it only after the privacy and room-id checks pass.
@@ -38,7 +38,7 @@ namespace Fenverel.Social
         /// Receives a room id. Play calls it only when SeatOfferOf gives Take or Reserve.
         /// </summary>
         public static Action<string> PlayRoom;
-        /// <summary>VIP-GEM-GATES: the gift sheet's Recharge goes here when wired.</summary>
+        /// <summary>The gift sheet's Recharge goes here when wired.</summary>
         public static Action RechargeGems;
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace Fenverel.Social
             return f != null && f.Action == FriendAction.Watch && f.RoomPublic != false;
         }
 
-        /// <summary>UX-FIX-1: the join button's truth — a seat to take right now, a seat
+        /// <summary>The join button's truth — a seat to take right now, a seat
         /// to ask for, or nothing.</summary>
         public enum SeatOffer { None, Take, Reserve }
 
@@ -97,7 +97,7 @@ namespace Fenverel.Social
             return f.RoomQuick ? SeatOffer.None : SeatOffer.Reserve;
         }
 
-        /// <summary>TABLE-FS-RESULT-JOIN: take a free chair (or claim a freed seat) and land
+        /// <summary>Take a free chair (or claim a freed seat) and land
         /// seated. Every refusal is a chip — never a dead tap.</summary>
         public static void Play(FriendEntry f, Action<string> toast)
         {
@@ -113,7 +113,7 @@ namespace Fenverel.Social
             PlayRoom(f.RoomId);
         }
 
-        /// <summary>S2-CLAIM: the friends surface opens the social hub on its Friends tab.</summary>
+        /// <summary>The friends surface opens the social hub on its Friends tab.</summary>
         public static KkScreen Friends() => HubRoutes.Hub(HubTab.Friends);
 
         /// <summary>The full friends list screen.</summary>
@@ -158,7 +158,7 @@ namespace Fenverel.Social
                 inMajlis ? ReportSheet.Kind.Majlis : ReportSheet.Kind.Player));
         }
 
-        /// <summary>S2-CLAIM: invite friends to a room.</summary>
+        /// <summary>Invite friends to a room.</summary>
         public static void OpenInviteFriends(string roomId, string titleKey = null,
                                              Func<string, UnityEngine.Awaitable<Res<bool>>> invite = null,
                                              string emptyActionKey = null, Action whenEmpty = null)
@@ -211,7 +211,7 @@ namespace Fenverel.Social
                 Level = 18, PublicId = "20771", MatchesPlayed = 520, MatchesWon = 213,
                 Relation = Relation.Incoming, Subscriber = true, Title = 3,
             })),
-            // R12-03: the Winter Cup flag on a friend row and on the player card.
+            // The Winter Cup flag on a friend row and on the player card.
             "r1203_friends" => new FriendsScreen(SocialFixture.Sample()),
             "r1203_player_card" => new FriendsScreen(Sample(fx => fx.OpenCard = new PlayerCard
             {
@@ -226,14 +226,14 @@ namespace Fenverel.Social
             "chat_demo" => new ChatScreen(SocialFixture.Sample()),
             "majalis_demo" => new MajalisScreen(SocialFixture.Sample()),
             "majlis_demo" => new MajlisRoomScreen("fixture", SocialFixture.Sample()),
-            // R1-1: a majlis that slid away WHILE open → UNAVAILABLE, not a live room.
+            // A majlis that slid away WHILE open → UNAVAILABLE, not a live room.
             "majlis_demo_removed" => new MajlisRoomScreen("fixture", SocialFixture.Sample())
                 .DevRemoveAfter("m2", 1500L),
-            // R1-2: live mic with two speakers — the evidence screen.
+            // Live mic with two speakers — the evidence screen.
             "majlis_voice_demo" => new MajlisRoomScreen("fixture", SocialFixture.Sample(),
                 SpeakActive(new Fenverel.Core.Voice.FixtureVoiceEngine())),
             "voice_probe" => new DevVoiceProbeScreen(),
-            // TABLE-SOCIAL-DOCK-1 evidence — the dock in its states.
+            // The dock in its states.
             "table_social_bar" => TableSocialDev("bar"),
             "table_social_bubbles" => TableSocialDev("bubbles"),
             "table_social_voice" => TableSocialDev("voice"),
@@ -254,7 +254,7 @@ namespace Fenverel.Social
             "table_room_chat_unread" => TableSocialDev("room_chat_unread"),
             "table_room_chat_quick" => TableSocialDev("room_chat_quick"),
             "gift_demo" => new MajlisRoomScreen("fixture", Sample(fx => fx.OpenGifts = true)),
-            // S2-CLAIM artifacts: each S2 surface on the fixture path.
+            // Each surface on the fixture path.
             _ => HubRoutes.Named(name) ?? EmoteRoutes.Named(name) ?? Majlis2(name),
         };
 
@@ -269,7 +269,7 @@ namespace Fenverel.Social
             return fx;
         }
 
-        /// <summary>S2-CLAIM driver names, on the fixture path.</summary>
+        /// <summary>Driver names, on the fixture path.</summary>
         private static KkScreen Majlis2(string name)
         {
             // Only names with the majlis2_ prefix qualify. Substring(8) strips exactly that
@@ -311,7 +311,7 @@ namespace Fenverel.Social
             return new MajlisRoomScreen("fixture", fx);
         }
 
-        // TABLE-SOCIAL-DEV artifacts build the LIVE table screen over a deterministic deal
+        // Dev artifacts build the LIVE table screen over a deterministic deal
         // — same seed every build; nothing else differs between the captures.
         private static KkScreen TableSocialDev(string state)
         {

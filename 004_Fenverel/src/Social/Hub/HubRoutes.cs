@@ -105,7 +105,7 @@ namespace Fenverel.Social.Hub
                     return new DirectChatScreen("u-nawal-f", N("nawal"), "nawal",
                         DmFixture.Sample("u-nawal-f", N("nawal"), "nawal"), true)
                         .Playing(PlayingGame.Bint);
-                // DM-3: للتثبيت فقط — ورقة الدعوة فوق المحادثة بعد أن ينتهي دخولها.
+                // للتثبيت فقط — ورقة الدعوة فوق المحادثة بعد أن ينتهي دخولها.
                 case "dm_invite_demo":
                 {
                     var s = new DirectChatScreen("u-khaled", N("left"), "khaled",
@@ -122,7 +122,7 @@ namespace Fenverel.Social.Hub
                     }).StartingIn(600);
                     return s;
                 }
-                // DM-5: للتثبيت — قائمة المزيد من الصف.
+                // للتثبيت — قائمة المزيد من الصف.
                 case "dm_more_demo":
                 {
                     var f = HubFixture.Sample();

@@ -216,7 +216,7 @@ namespace Fenverel.Social.TableSocial
             _talk.Add(KkUi.Gap(4, 0));
             _talkNames = Kk.Text("", 10, KkFont.Body, KkColors.TextPrimary, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft, false);
             _talkNames.style.width = 104;
-            // No taller than its neighbour, even on a fallback glyph (K-13, P23).
+            // No taller than its neighbour, even on a fallback glyph.
             _talkNames.style.height = 16;
             _talkNames.style.flexShrink = 0;
             Kk.Fit(_talkNames, 6.5f);
@@ -265,7 +265,7 @@ namespace Fenverel.Social.TableSocial
             if (_eyes != null) Kk.Border(_eyes, n > 0 ? KkColors.VoiceSpeaking : KkColors.GlassStroke, n > 0 ? 1.5f : 1f);
             if (n == 0) return;
             _talkNames.text = n > 2 ? $"{names} +{n - 2}" : names;
-            // The beat's width to fit AR, and no more (K-13).
+            // The beat's width to fit AR, and no more.
             Kk.FitWidth(_talkNames, 104);
             if (!wasOn) KkMotion.Pop(_talk, 0f, .85f, .14f);
         }
@@ -375,7 +375,7 @@ namespace Fenverel.Social.TableSocial
 
             var o = _origins[seat];
             // Beside the photo, not over it, and grown away from the screen
-            // edge so neither seat's reaction is cut off (K-114 P1-3).
+            // edge so neither seat's reaction is cut off.
             var left = o.x + 70f + BubbleRoom <= 844f;
             var fx = Bubble(b, tailLeft: left);
             fx.style.position = Position.Absolute;
@@ -571,7 +571,7 @@ namespace Fenverel.Social.TableSocial
         }
 
         // Not a filing: you are deciding you do not want to see this person
-        // (K-30.3). After it, their words no longer reach this table.
+        // After it, their words no longer reach this table.
         async void Block(int seat)
         {
             var p = _s.PersonAt(seat);
@@ -655,7 +655,7 @@ namespace Fenverel.Social.TableSocial
             _s.Dispose();
             _fx.Dispose();
             // Everything here is foreground motion, and none of it is allowed
-            // to survive the teardown (K-114 P1-4).
+            // to survive the teardown.
             KkMotion.StopTree(_root);
             _root.RemoveFromHierarchy();
         }
@@ -737,7 +737,7 @@ namespace Fenverel.Social.TableSocial
             return e;
         }
 
-        // Fixtures for the screenshot pass (P4).
+        // Fixtures for the screenshot pass.
         void Dev(string state)
         {
             var t0 = Time.realtimeSinceStartup;
@@ -761,7 +761,7 @@ namespace Fenverel.Social.TableSocial
                     _root.schedule.Execute(OpenVoice).StartingIn(300);
                     break;
                 case "offline":
-                    // A screen with no network has no way to speak (K-35.1).
+                    // A screen with no network has no way to speak.
                     _root.schedule.Execute(OpenVoice).StartingIn(300);
                     break;
                 case "chat":
@@ -801,7 +801,7 @@ namespace Fenverel.Social.TableSocial
                     _root.schedule.Execute(() => OpenGifts(1)).StartingIn(300);
                     break;
                 case "emote":
-                    // Your own emote, then two from other seats (K-105).
+                    // Your own emote, then two from other seats.
                     EmoteRoutes.Fixture(true);
                     _root.schedule.Execute(() => _s.PlayEmote(EmoteDef.ById("g_salam"), Time.realtimeSinceStartup)).StartingIn(200);
                     _root.schedule.Execute(() => _s.Heard(1, new SeatBubble(null, null, 911, EmoteDef.ById("g_salam_r")), Time.realtimeSinceStartup)).StartingIn(500);
@@ -809,7 +809,7 @@ namespace Fenverel.Social.TableSocial
                     break;
                 case "emote_show":
                     EmoteRoutes.Fixture(true);
-                    // Emotes one after another, from different seats (K-101).
+                    // Emotes one after another, from different seats.
                     var plan = new[]
                     {
                         (t: .3f, seat: 0, id: "g_salam"), (t: 2.8f, seat: 1, id: "g_salam_r"),
@@ -829,7 +829,7 @@ namespace Fenverel.Social.TableSocial
                     }).Every(16);
                     break;
                 case "gift_show":
-                    // Gifts between seats, one after another (K-103).
+                    // Gifts between seats, one after another.
                     var gplan = new[] { (t: .3f, from: 2, to: 0, id: "rose", qty: 5, rarity: "small"), (t: 2.6f, from: 1, to: 3, id: "coffee", qty: 1, rarity: "small"), (t: 4.8f, from: 3, to: 0, id: "vip_golden_falcon", qty: 1, rarity: "grand") };
                     var gstart = Time.time; var gnext = 0;
                     _root.schedule.Execute(() =>

@@ -16,17 +16,17 @@ using static Fenverel.Core.UI.Kk;
 namespace Fenverel.Store
 {
     /// <summary>
-    /// [[r12/r14/r28]] The one language for "a better price than usual", used everywhere a priced thing
+    /// The one language for "a better price than usual", used everywhere a priced thing
     /// appears (shell §6 — the treatment identical in every place) so the player learns which shape it is. An ACTIVE
-    /// promotion draws as strikethrough full → discounted → a percent badge (<c>-15%</c>); the gold and the gem [[r12]]
-    /// price on the SAME treatment; a plain price stays exactly as it always looked ([[r14]] off-promotion byte-identity).
+    /// promotion draws as strikethrough full → discounted → a percent badge (<c>-15%</c>); the gold and the gem
+    /// price on the SAME treatment; a plain price stays exactly as it always looked (off-promotion byte-identity).
     /// </summary>
     public static class OfferPriceUi
     {
         /// <summary>
-        /// One "pay X, was Y, a badge" run ([[r12]]): percent badge → struck listed → newly charged, in that order.
+        /// One "pay X, was Y, a badge" run: percent badge → struck listed → newly charged, in that order.
         /// <paramref name="fontSize"/> is the charged figure's; the struck figure scales with it
-        /// ([[r12]] "the struck-through is the smaller, fainter of the two"). The gold/gem icon closes it ([[r06]]).
+        /// ("the struck-through is the smaller, fainter of the two"). The gold/gem icon closes it.
         /// </summary>
         public static VisualElement Amount(OfferPrice p, float iconSize, float fontSize, Color color,
             bool gold = false, bool badge = true, float gap = 5f, Color? wasColor = null)
@@ -61,7 +61,7 @@ namespace Fenverel.Store
         /// </summary>
         public static string BadgeText(int percent) => Loc.Tr("r28offer.badge", percent);
 
-        /// <summary>The percent chip alone — for the corner of a card that has no text row for it ([[r12]]).</summary>
+        /// <summary>The percent chip alone — for the corner of a card that has no text row for it.</summary>
         public static VisualElement Badge(int percent, float fontSize = 10f, Color? fill = null, Color? ink = null)
         {
             // Fill defaults to coral. Horizontal padding is half the font size, so a size-10 badge
@@ -81,7 +81,7 @@ namespace Fenverel.Store
             return chip;
         }
 
-        /// <summary>The listed figure with a bar struck through it — the same struck-through number [[r12]] used.</summary>
+        /// <summary>The listed figure with a bar struck through it — the same struck-through number.</summary>
         public static VisualElement Struck(int listed, float fontSize, Color color)
         {
             // The struck figure is a container that holds the number and an absolutely positioned
@@ -123,7 +123,7 @@ namespace Fenverel.Store
 
         /// <summary>
         /// The corner badge, or null when there is nothing discounted to show — the caller absolutely positions it
-        /// over a container over its own top-right corner ([[r12]]). Null rather than invisible because callers add and
+        /// over a container over its own top-right corner. Null rather than invisible because callers add and
         /// remove it wholesale when the promotion begins or ends.
         /// </summary>
         public static VisualElement CornerBadge(OfferPrice p, float right, float top, float fontSize = 10f)

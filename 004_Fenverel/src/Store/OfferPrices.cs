@@ -14,11 +14,11 @@ using Fenverel.Shell.Data;
 namespace Fenverel.Store
 {
     /// <summary>
-    /// What one store product costs right now, what it is listed at and the advertised percent, as one immutable value ([[r12]]).
+    /// What one store product costs right now, what it is listed at and the advertised percent, as one immutable value.
     /// </summary>
     public readonly struct OfferPrice : IEquatable<OfferPrice>
     {
-        /// <summary>The listed, never-discounted price for this gift and term ([[r06]]).</summary>
+        /// <summary>The listed, never-discounted price for this gift and term.</summary>
         public readonly int Listed;
         /// <summary>The price charged — equal to <see cref="Listed"/> off promotion.</summary>
         public readonly int Charged;
@@ -54,7 +54,7 @@ namespace Fenverel.Store
     }
 
     /// <summary>
-    /// The server-priced promotion overlay for the store's prices ([[r28]]).
+    /// The server-priced promotion overlay for the store's prices.
     /// <para>
     /// Rows are keyed by server id; each carries the percent, the end instant, and the coin, gem and per-term gem prices
     /// (<see cref="Coins"/>, <see cref="Gems"/>, <see cref="Term"/>).</para>
@@ -106,7 +106,7 @@ namespace Fenverel.Store
 
         /// <summary>"Somebody is signed in" — rows only apply then.</summary>
         public static Func<bool> Active = () => Session.SignedInRemote;
-        /// <summary>Whose rows these are, when somebody is signed in — an account switch replaces them before reading (r25).</summary>
+        /// <summary>Whose rows these are, when somebody is signed in — an account switch replaces them before reading.</summary>
         public static Func<string> Owner = () => Session.UserId;
 
         /// <summary>
@@ -188,17 +188,17 @@ namespace Fenverel.Store
             Changed?.Invoke();
         }
 
-        /// <summary>The gift's coin price for its default term, with its current promotion — listed when none is on offer ([[r12]]).</summary>
+        /// <summary>The gift's coin price for its default term, with its current promotion — listed when none is on offer.</summary>
         public static OfferPrice Coins(string serverId, int listed)
             => Of(serverId, listed, r => r.Coins);
-        /// <summary>The gift's full-term gem price, with its current promotion ([[r12]]).</summary>
+        /// <summary>The gift's full-term gem price, with its current promotion.</summary>
         public static OfferPrice Gems(string serverId, int listed)
             => Of(serverId, listed, r => r.Gems);
-        /// <summary>A non-default term's gem price, with its current promotion — <paramref name="wireTerm"/> is the money-side <c>TermPass.Wire</c> name ([[r12]]).</summary>
+        /// <summary>A non-default term's gem price, with its current promotion — <paramref name="wireTerm"/> is the money-side <c>TermPass.Wire</c> name.</summary>
         public static OfferPrice Term(string serverId, string wireTerm, int listed)
             => Of(serverId, listed, r => r.Terms is { } t && wireTerm != null && t.TryGetValue(wireTerm, out var w) ? w : (int?)null);
 
-        /// <summary>The server's end instant of the promotion that applies now, by server ID ([[r18]]).</summary>
+        /// <summary>The server's end instant of the promotion that applies now, by server ID.</summary>
         public static long? EndsAt(string serverId) => Find(serverId)?.EndsAtMillis;
 
         static OfferPrice Of(string serverId, int listed, System.Func<Row, int?> pick)

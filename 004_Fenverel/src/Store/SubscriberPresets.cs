@@ -17,7 +17,7 @@ using static Fenverel.Core.UI.Kk;
 namespace Fenverel.Store
 {
     /// <summary>
-    /// The presets affordance ([[r25]]) — a button that opens the presets sheet for a composer, reading its current
+    /// The presets affordance — a button that opens the presets sheet for a composer, reading its current
     /// selections and applying a chosen preset through the composer's own callbacks. Hidden while presets are not
     /// available rather than offering an affordance that can only fail.
     /// </summary>
@@ -33,7 +33,7 @@ namespace Fenverel.Store
             Action<Dictionary<string, object>> apply)
         {
             // Callers must handle the null return by adding nothing in its place.
-            if (!SubscriberPerksApi.Available && !DevAvailable) return null;   // "exists only while available" — [[r25]]
+            if (!SubscriberPerksApi.Available && !DevAvailable) return null;   // "exists only while available"
             var chip = Fenverel.Core.UI.Kk.Solid(KkColors.WithAlpha(KkColors.BgDeep, 0.55f), 14f, KkColors.GlassStroke);
             chip.name               = "presets-button";
             chip.style.height       = 34;

@@ -16,7 +16,7 @@ using UnityEngine;
 namespace Fenverel.Store
 {
     /// <summary>
-    /// SUBSCRIPTION-UI-1. The truth about the signed-in device, read from
+    /// The truth about the signed-in device, read from
     /// the backend (ADR-063/065): the one the server filters with, the one
     /// the paywall counts.
     ///

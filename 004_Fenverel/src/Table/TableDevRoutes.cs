@@ -31,7 +31,7 @@ namespace Fenverel.Table
             // DevShowZones is a static, so it is set for every route; that way a later route turns
             // the zones off after a zones route turned them on.
             TableLayout.DevShowZones = name.StartsWith("r28_zones");
-            // R28 / R37 dev suffix — "r28_melds4__bismillah1" force-publishes the look:
+            // Dev suffix — "r28_melds4__bismillah1" force-publishes the look:
             // melds and hand backs share it.
             if (name.StartsWith("r28_"))
             {
@@ -46,7 +46,7 @@ namespace Fenverel.Table
             }
             switch (name)
             {
-                // R37: the crafted floors, clock on.
+                // The crafted floors, clock on.
                 case "r28_melds4": return Crafted(4, Clocked);
                 case "r28_melds5": return Crafted(5, Clocked);
                 case "r28_melds6": return Crafted(6, Clocked);
@@ -78,7 +78,7 @@ namespace Fenverel.Table
                 case "r28_busy5": return Busiest(5, Clocked);
                 case "r28_busy6": return Busiest(6, Clocked);
                 case "r28_busy7": return Busiest(7, Clocked);
-                // R31: the hand itself — grouped, with the discard to take back.
+                // The hand itself — grouped, with the discard to take back.
                 case "r28_hand_groups": return HandTable(hand: false, press: false);
                 case "r28_hand_groups_done": return HandTable(hand: false, press: true);
                 // Unarranged, then declared.
@@ -180,11 +180,11 @@ namespace Fenverel.Table
                         s => s.ShofohSeat is int d && d != 0 && s.Phase == TurnPhase.Draw && s.CurrentSeat == 0,
                         a => a.TurnClock = false);
                 case "table_menu": return Table(4, edit: a => a.OpenMenu = true);
-                // R37 — the hand's colour rule.
+                // The hand's colour rule.
                 case "r37_hand_color": return HandColorTable(selected: false);
                 case "r37_hand_color_selected": return HandColorTable(selected: true);
                 case "r37_hand_color_done": return HandColorTable(selected: false, declare: true);
-                // R37: the groups highlight.
+                // The groups highlight.
                 case "r37_groups": return GroupsTable();
                 case "table_ledger":
                     // Seed 11, stopping at the first awaiting state from round 3 onward, with the
@@ -330,7 +330,7 @@ namespace Fenverel.Table
         /// </summary>
         static void Clocked(TableArgs a) => a.TurnClock = true;
 
-        // ―――― Craft (R37) ――――――――――――――――――――――――――――――――――――――
+        // ―――― Craft ――――――――――――――――――――――――――――――――――――――
         // One fixed floor per seat. Runs are (suit, first rank, length); sets carry
         // their rank in the fourth field and list their suits.
         static readonly (Suit s, int r, int len, int copy, Suit[] suits)[][] Floors =
@@ -486,7 +486,7 @@ namespace Fenverel.Table
             return new TableScreen(args);
         }
 
-        // ―――― Busiest open set (R37) ――――――――――――――――――――――――
+        // ―――― Busiest open set ――――――――――――――――――――――――
         // Plays seeds 1-24 through the real engine and keeps the seat-0 turn with the
         // most descended seats, then the most laid cards, then the most melds.
         static Fenverel.Core.UI.KkScreen Busiest(int seats, Action<TableArgs> edit)
@@ -534,7 +534,7 @@ namespace Fenverel.Table
             return -1;
         }
 
-        // ―――― R37: the hand's colour rule ――――
+        // ―――― The hand's colour rule ――――
         // The finisher holds an all-diamonds run and an all-clubs run; seat 1 has
         // descended and holds the Shofoh with an empty hand.
         static KkScreen HandColorTable(bool selected, bool declare = false, float declareAt = 0f, int finisher = 0)
@@ -598,7 +598,7 @@ namespace Fenverel.Table
             return new TableScreen(args);
         }
 
-        // ―――― R37: find groups ――――
+        // ―――― Find groups ――――
         // Seat 0 holds two runs and a set beside one odd card, arranged on open.
         static KkScreen GroupsTable()
         {
@@ -638,7 +638,7 @@ namespace Fenverel.Table
             });
         }
 
-        // ―――― R31: the hand ――――
+        // ―――― The hand ――――
         // Unarranged: fifteen cards to arrange and declare. Grouped: the king of clubs
         // waits on the discard, taken back before the hand is laid down.
         static KkScreen HandTable(bool hand, bool press, int select = 0, int style = 0)

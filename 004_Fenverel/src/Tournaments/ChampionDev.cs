@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Fenverel.Tournaments
 {
-    /// <summary>R12.13 dev toggle: a stand-in that claims a knockout for the local
+    /// <summary>Dev toggle: a stand-in that claims a knockout for the local
     /// user. Cleared at the start of every play session.</summary>
     public static class ChampionDev
     {

@@ -19,7 +19,7 @@ using UnityEngine.UIElements;
 
 namespace Fenverel.Tournaments
 {
-    /// <summary>Block 22 — league tables, the bracket tree and the registration lists, as VisualTrees.</summary>
+    /// <summary>League tables, the bracket tree and the registration lists, as VisualTrees.</summary>
     public static class CompViews
     {
         /// <summary>

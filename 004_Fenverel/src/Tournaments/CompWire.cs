@@ -15,7 +15,7 @@ using Fenverel.Core.Json;
 namespace Fenverel.Tournaments
 {
     /// <summary>
-    /// The contract v22 vocabulary as wire names (//api/CONTRACT.md §2, listed in v20).
+    /// The contract vocabulary as wire names (//api/CONTRACT.md §2).
     /// CARDINAL RULE: a name the client does not know is treated as nothing, never as a
     /// player — so every decoder defaults to the conservative value.
     /// </summary>
@@ -221,7 +221,7 @@ namespace Fenverel.Tournaments
         }
     }
 
-    /// <summary>The game's rule block on the definition (§2.3) — never re-derived (COD16).</summary>
+    /// <summary>The game's rule block on the definition (§2.3) — never re-derived.</summary>
     public sealed class CompRules
     {
         public int[] LeaguePoints = new int[0];
@@ -781,7 +781,7 @@ namespace Fenverel.Tournaments
         }
     }
 
-    /// <summary>The consolation bracket, stage by stage, resolved from its placements (§2.8.18, CONTRACT v22).</summary>
+    /// <summary>The consolation bracket, stage by stage, resolved from its placements (§2.8.18).</summary>
     public sealed class BracketData
     {
         public List<BracketStage> Stages = new List<BracketStage>();

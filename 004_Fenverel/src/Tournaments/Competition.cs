@@ -53,7 +53,7 @@ namespace Fenverel.Tournaments
         }
     }
 
-    /// <summary>whats-new.md חלק 22. Separate from <see cref="Fenverel.Tournaments.Tournament"/>: a competition has stages, tables with seats,
+    /// <summary>Separate from <see cref="Fenverel.Tournaments.Tournament"/>: a competition has stages, tables with seats,
     /// and a more specific lifecycle than a pairing, so it needs its own model instead of stretching the old one.</summary>
     public sealed class CompetitionDetail
     {

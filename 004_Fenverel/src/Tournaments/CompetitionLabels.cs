@@ -42,7 +42,7 @@ namespace Fenverel.Tournaments
         /// </summary>
         public static string Fee(int fee) => fee == 0 ? T("rooms.free") : Coins(fee);
 
-        /// <summary>Every bare ق in the product on one path (bug #147).</summary>
+        /// <summary>Every bare ق in the product on one path.</summary>
         public static string Seconds(int n) => T("rooms.seconds_short", n);
 
         // ---- Cards ----
@@ -131,7 +131,7 @@ namespace Fenverel.Tournaments
             return s.ToString();
         }
 
-        /// <summary>A date without its time — under a league's start-mode line the clock read like a second start time (bug #120).</summary>
+        /// <summary>A date without its time — under a league's start-mode line the clock read like a second start time.</summary>
         public static string DayMonth(DateTime t) =>
             t.Day + " " + (Loc.IsRtl ? MonthsAr[t.Month - 1] : MonthsEn[t.Month - 1]);
 
@@ -143,7 +143,7 @@ namespace Fenverel.Tournaments
         public static string MinTitle(int min) => TitleGate.Gates(min)
             ? T("title_gate.and_above", TitleName(min)) : T("title_gate.open");
 
-        /// <summary>A refusal that names both sides; the short form for a command button (§50.1 #11, §18 P3#43).</summary>
+        /// <summary>A refusal that names both sides; the short form for a command button (§50.1 #11, §18).</summary>
         public static string TitleRefusal(bool league, int min, int? mine)
         {
             // Selects between the league and tournament key families.
@@ -154,8 +154,8 @@ namespace Fenverel.Tournaments
                 : T("title_gate.refusal_" + k, TitleName(min), TitleName(mine.Value));
         }
 
-        /// <summary>How many more players a start needs, in Fenverel's own plurals (§50.2 #5, §18 P3#62). The key reads the same on every
-        /// platform; the branch names which plural the language took — two and three found their own plurals (bug #163).</summary>
+        /// <summary>How many more players a start needs, in Fenverel's own plurals (§50.2 #5, §18). The key reads the same on every
+        /// platform; the branch names which plural the language took — two and three found their own plurals.</summary>
         public static string MissingPlayers(int n)
         {
             // Buckets by value: 1 is one, 2 is two, and last two digits of 3–10 are few;

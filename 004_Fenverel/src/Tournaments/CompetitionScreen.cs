@@ -19,14 +19,14 @@ using UnityEngine.UIElements;
 
 namespace Fenverel.Tournaments
 {
-    /// <summary>The competition screen, R22 and family (§§18, 20; §2.6).
+    /// <summary>The competition screen (§§18, 20; §2.6).
     /// The minimal rewrite of TournamentScreen's left and right panels: the
     /// left panel gains the liga/mean format chips and the official stamp;
     /// the right panel gains the 4-tab strip, where bracket and table
     /// replace the "draw" tab; the bottom bar gains Play, the live-game
     /// strips and Start; host-only seat and partner editing; the empty-state
     /// rules. The header, the mirrored two-column layout, the overlay and the
-    /// confirmation are the family's (§18.7, §18.9). An R22.6 table of
+    /// confirmation are the family's (§18.7, §18.9). A table of
     /// groups and knockout falls through to the legacy screen, which fetched
     /// it first (§13.1).</summary>
     public sealed class CompetitionScreen : ShellScreen
@@ -298,7 +298,7 @@ namespace Fenverel.Tournaments
             // or tournament, which replaces this screen.
             if (r.Value.Competition == null || !r.Value.Competition.Known)
             {
-                // Rung 0 or R22.6: the legacy screen, which fetched the page
+                // Rung 0 or a groups-and-knockout table: the legacy screen, which fetched the page
                 // first (§13.1, §16.3).
                 Router.Replace(r.Value.Card.Format == TournamentFormat.League
                     ? LeaguesRoutes.Legacy(_id, _g)

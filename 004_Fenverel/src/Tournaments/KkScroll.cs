@@ -15,7 +15,7 @@ using UnityEngine.UIElements;
 
 namespace Fenverel.Tournaments
 {
-    /// <summary>A scroller that scrolls. ScrollView's own wheel scroll didn't fire on panel-settings documents (bug #74), so content
+    /// <summary>A scroller that scrolls. ScrollView's own wheel scroll didn't fire on panel-settings documents, so content
     /// lived below the clip with no way to reach it. This implements wheel and drag itself.</summary>
     public sealed class KkScroll : VisualElement
     {
@@ -41,10 +41,10 @@ namespace Fenverel.Tournaments
         /// </summary>
         private float _startY, _startOffset, _lastY, _lastT, _offset, _velocity;
 
-        /// <summary>Momentum and the rubber band past an edge. Momentum AND bounce (bug #189): clamping offsets gave a finger nothing to
+        /// <summary>Momentum and the rubber band past an edge. Momentum AND bounce: clamping offsets gave a finger nothing to
         /// pull against at the ends, and a throw-and-release rolled to a dead stop the instant content ran out.</summary>
         const float Friction = 4.5f, Rubber = 0.45f;
-        /// <summary>The drift rides a scheduled tick callback (bug #189).</summary>
+        /// <summary>The drift rides a scheduled tick callback.</summary>
         IVisualElementScheduledItem _fling;
 
         /// <summary>The thumb's opacity between gestures.</summary>
@@ -103,7 +103,7 @@ namespace Fenverel.Tournaments
         public void Clear() => Clear(false);
 
         /// <summary>Clear without snapping to the top — the Auto-Start drain switches to an empty state every tick and must not undo a
-        /// scroll the user is in the middle of (bug #319).</summary>
+        /// scroll the user is in the middle of.</summary>
         public void Clear(bool keepOffset)
         {
             KkMotion.StopTree(Content);
@@ -174,7 +174,7 @@ namespace Fenverel.Tournaments
         }
 
         /// <summary>Past an edge the finger is stretching an elastic band — the offset may go beyond the clamp, resisted, and
-        /// snaps back on release (bug #189).</summary>
+        /// snaps back on release.</summary>
         float Stretch(float o)
         {
             float max = Max; // re-read: a GeometryChanged between frames must not hold a stale edge
@@ -184,7 +184,7 @@ namespace Fenverel.Tournaments
             return o;
         }
 
-        /// <summary>A press that became a drag must not click whatever row it started on (bug #189).</summary>
+        /// <summary>A press that became a drag must not click whatever row it started on.</summary>
         void OnUp(PointerUpEvent e)
         {
             if (e.pointerId != _pointer) return;

@@ -254,7 +254,7 @@ namespace Fenverel.Tournaments
             right.Add(count);
             row.Add(right);
 
-            // اللاعب لا يشاهد نفسه، ولا المقعد الذي بلغ حدّه (S-31)؛ يظل المقعد ظاهرًا ليُرى أنه ممتلئ.
+            // اللاعب لا يشاهد نفسه، ولا المقعد الذي بلغ حدّه؛ يظل المقعد ظاهرًا ليُرى أنه ممتلئ.
             KkButton button = null;
             bool full = t.Watch.Full;
             bool mine = false;

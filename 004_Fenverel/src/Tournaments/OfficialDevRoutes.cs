@@ -7,7 +7,7 @@ using Fenverel.Core.UI;
 namespace Fenverel.Tournaments
 {
     /// <summary>
-    /// R12.13 dev routes: named screens over the fixture gateway - the competition
+    /// Dev routes: named screens over the fixture gateway - the competition
     /// browsers, competition details (optionally on a given tab) and the create flows
     /// preset to Bint.
     /// </summary>

@@ -18,7 +18,7 @@ using Fenverel.Shell;
 namespace Fenverel.Tournaments
 {
     /// <summary>
-    /// R12.12 - the Tournaments section. Tournaments and leagues are ONE competition
+    /// The Tournaments section. Tournaments and leagues are ONE competition
     /// engine with two formats, so this is the same browser as <c>LeaguesListScreen</c>
     /// pointed at a different wire: an "Official" scope that does not exist here (tournaments
     /// have no global pool the way leagues do), the same join-by-invite-code affordance, and a
@@ -69,7 +69,7 @@ namespace Fenverel.Tournaments
         {
             var header = Header("tournaments.title");
 
-            // R12.14 §3.2 - "Create" stops being a modal in the same screen and becomes
+            // §3.2 - "Create" stops being a modal in the same screen and becomes
             // its own page, reachable from here: Tournaments has exactly one action that
             // is not about an existing competition, so it lives in the header, where
             // every other screen's primary action lives.
@@ -312,7 +312,7 @@ namespace Fenverel.Tournaments
                        CompLabels.Counts(c.Shape) + PrizeLine.Then(PrizeLine.NoStakes(c.Extras));
             // Official with stakes: organiser, counts, official prize and fee, joined with " · ".
             if (c.Official)
-                // R22.11 item 5 - the whole sentence, verbatim, instead of just the colour: an
+                // The whole sentence, verbatim, instead of just the colour: an
                 // app prize with no mention that it is the app's is a misleading list line.
                 return T("leagues.organiser_app") + " · " + CompLabels.Counts(c.Shape) +
                        " · " + PrizeLine.Official(c.PrizeEnabled, c.PrizeHostAmount, c.Extras) +

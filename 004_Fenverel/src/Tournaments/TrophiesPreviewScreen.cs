@@ -9,7 +9,7 @@ using Fenverel.Shell;
 namespace Fenverel.Tournaments
 {
     /// <summary>
-    /// R12.13 §3.5 - the two trophy-strip states one above the other: won before, and
+    /// §3.5 - the two trophy-strip states one above the other: won before, and
     /// never won (the empty state must state the condition, not be a void - the
     /// stat-cards rule).
     /// </summary>

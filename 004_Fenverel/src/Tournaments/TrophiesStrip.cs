@@ -14,7 +14,7 @@ using Fenverel.Core.UI;
 namespace Fenverel.Tournaments
 {
     /// <summary>
-    /// R12.13 §3.5 - the trophies strip under Profile's identity card: up to three
+    /// §3.5 - the trophies strip under Profile's identity card: up to three
     /// chips and an empty state that states the condition instead of a blank void
     /// (the stat-cards rule). Fetched via the shared <see cref="ICompetitionsGateway"/>.
     /// </summary>

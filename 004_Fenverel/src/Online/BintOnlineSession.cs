@@ -431,7 +431,7 @@ namespace Fenverel.Online
                 var av = JsonRead.Str(p, "avatarId");
                 // An avatar id the catalog cannot draw is replaced by the fixed id, and the cast
                 // key records the replacement, not the wire value.
-                var drawable = AvatarCatalog.IsDrawable(av) ? av : "p_free_01";        // SC2/SC3
+                var drawable = AvatarCatalog.IsDrawable(av) ? av : "p_free_01";
                 var female = AvatarCatalog.IsFemale(drawable);
                 // A level that is absent or null stays null rather than becoming 0.
                 int? rec = p.TryGetValue("level", out var lv) && lv != null ? JsonRead.Int(p, "level") : null;
@@ -439,7 +439,7 @@ namespace Fenverel.Online
                 // The wire title counts from 1, so a value of 3 becomes 2. A value of 0, a
                 // negative value, or an absent or null field gives no title.
                 int? title = p.TryGetValue("title", out var tv) && tv != null && JsonRead.Int(p, "title") >= 1
-                    ? JsonRead.Int(p, "title") - 1 : null;                              // SC2/SC3 wire
+                    ? JsonRead.Int(p, "title") - 1 : null;
                 var champ = JsonRead.Bool(p, "champion");
                 cast[s] = new Table.SeatProfile("players.me", drawable, female,
                     string.IsNullOrEmpty(nm) ? null : nm, rec, vip: pro, title: title, champion: champ);

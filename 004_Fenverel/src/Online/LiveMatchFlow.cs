@@ -27,13 +27,13 @@ namespace Fenverel.Online
     /// </summary>
     public static class LiveMatchFlow
     {
-        /// <summary>Card prompt seam: lets the harness (r42net 06) answer the prompt.</summary>
+        /// <summary>Card prompt seam: lets the harness answer the prompt.</summary>
         public static Func<LiveMatchInfo, bool, Awaitable<LiveChoice>> PromptHook;
 
         /// <summary>What "return" does once live is established; by default it goes back to the room.</summary>
         public static Action<LiveMatchInfo> ReturnHook;
 
-        /// <summary>Leave-seat seam (r42net 07); null uses LiveMatch.Leave.</summary>
+        /// <summary>Leave-seat seam; null uses LiveMatch.Leave.</summary>
         public static Func<string, Awaitable<bool>> LeaveHook;
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace Fenverel.Online
             return source.Awaitable;
         }
 
-        /// <summary>Lobby verdict (r42net 06/07).</summary>
+        /// <summary>Lobby verdict.</summary>
         public static async void LobbyShown(Router router)
         {
             // As an async void method, its exceptions are caught below and only logged. It skips

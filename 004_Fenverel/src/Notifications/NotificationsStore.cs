@@ -205,13 +205,13 @@ namespace Fenverel.Notifications
         }
 
         /// <summary>
-        /// Fills the inbox with local sample items without touching the network. With r1203, an
+        /// Fills the inbox with local sample items without touching the network. With competition, an
         /// extra unread competitionOpen item goes first, so Unread is 3 instead of 2.
         /// </summary>
-        public static void DevFixture(bool r1203 = false)
+        public static void DevFixture(bool competition = false)
         {
             Items.Clear();
-            if (r1203)
+            if (competition)
             {
                 Items.Add(new AppNotification
                 {
@@ -230,12 +230,12 @@ namespace Fenverel.Notifications
             Add("matchResult", "notifications.matchResult.win", null, true, new string[0]);
             Add("moderation", "notifications.moderation.muted", "notifications.moderation.body_hours",
                 true, new[] { "24" });
-            Unread = r1203 ? 3 : 2;
+            Unread = competition ? 3 : 2;
             Status = InboxStatus.Ready;
         }
 
         /// <summary>
-        /// Ids come from the list size at insert time, so the first sample is dev1 with r1203 and
+        /// Ids come from the list size at insert time, so the first sample is dev1 with competition and
         /// dev0 without. Only tournamentInvite gets a deep link.
         /// </summary>
         internal static void Add(string kind, string title, string body, bool read, string[] args)

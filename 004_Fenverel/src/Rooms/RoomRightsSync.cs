@@ -28,7 +28,7 @@ namespace Fenverel.Rooms
         static readonly Dictionary<string, HashSet<object>> Holders = new Dictionary<string, HashSet<object>>();
 
         // The waiting sheet's own claim.
-        static readonly object B6Token = new object();
+        static readonly object WaitingToken = new object();
 
         // Race guard: a refresh started earlier must not overwrite a fresher one for the room
         // it was asked about.
@@ -98,11 +98,11 @@ namespace Fenverel.Rooms
         public static void WaitingOpened(Room room)
         {
             if (room == null || string.IsNullOrEmpty(room.Id)) return;
-            Hold(room.Id, B6Token);
+            Hold(room.Id, WaitingToken);
             Track(room);
         }
 
-        public static void WaitingClosed(string roomId) => Release(roomId, B6Token);
+        public static void WaitingClosed(string roomId) => Release(roomId, WaitingToken);
 
         // A table has just been seated. The rights read starts here and settles in the
         // background, so the seat sheet can then be opened from anywhere.

@@ -270,7 +270,7 @@ public sealed class BintScreen : KkScreen, IOnlineScreen
         _hinted = false;
         // After a resume the check waits for the same 2500 ms hold that is used before the results
         // hand-off.
-        Root.schedule.Execute(HintIfAuto).StartingIn((long)MatchOverHoldMs);
+        Root.schedule.Execute(HintIfAuto).StartingIn(MatchOverHoldMs);
     }
 
     /// <summary>إخراج من المباراة — إلى القاعة مع الشرح.</summary>
@@ -291,7 +291,7 @@ public sealed class BintScreen : KkScreen, IOnlineScreen
         var done = _args.MatchOver;
         // The callback is wrapped so an exception is logged instead of escaping the scheduler.
         Root.schedule.Execute(() => { try { done(); } catch (Exception e) { Debug.LogException(e); } })
-            .StartingIn((long)MatchOverHoldMs);
+            .StartingIn(MatchOverHoldMs);
     }
 
     /// <summary>ملفات المقاعد: من الجلسة إن وُجدت، وإلا الافتراضية.</summary>

@@ -334,7 +334,7 @@ namespace Fenverel.MusicRoom
             // resolves — never "discover silence, then seek"
             Music.PlayRoom(clip,
                 RoomMusicCodec.OffsetSeconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                                             m.StartedAt, (float)clip.length));
+                                             m.StartedAt, clip.length));
         }
 
         // A bare path gets the file scheme; file and http URLs pass through

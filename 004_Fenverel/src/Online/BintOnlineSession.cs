@@ -103,8 +103,8 @@ namespace Fenverel.Online
         /// </summary>
         void ReadSeats(Dictionary<string, object> raw)
         {
-            Players = SeatsFrom((List<object>)JsonRead.List(raw, "players"));
-            Waiting = OnlineView.WaitersFrom((List<object>)JsonRead.List(raw, "waiting"));
+            Players = SeatsFrom(JsonRead.List(raw, "players"));
+            Waiting = OnlineView.WaitersFrom(JsonRead.List(raw, "waiting"));
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace Fenverel.Online
                 if (!ack.Ok)
                     return (null, ack.Key);
                 // The ack may carry the view under a view key or be the view itself.
-                var raw = (Dictionary<string, object>)JsonRead.Obj(ack.Data, "view") ?? ack.Data;
+                var raw = JsonRead.Obj(ack.Data, "view") ?? ack.Data;
                 // As a side effect of opening the watch, the ack's spectator list, when present,
                 // is applied to the room's shared spectator record.
                 var spectators = RoomWire.Spectators(ack.Data, roomId);
@@ -397,9 +397,9 @@ namespace Fenverel.Online
             // outside 0..N-1 is kept in PlayerSeats but sets no flag or profile. With N=4, a rail
             // of [{seat:2}, {name only}, {seat:7}] gives PlayerSeats [2,-1,7] and touches only
             // index 2 of auto, away and cast.
-            var stateRaw = (Dictionary<string, object>)JsonRead.Obj(raw, "state");
+            var stateRaw = JsonRead.Obj(raw, "state");
             var view = BintView.FromJson(OnlineView.ToDomain(stateRaw));
-            var rail = (List<object>)JsonRead.List(raw, "players") ?? new List<object>();
+            var rail = JsonRead.List(raw, "players") ?? new List<object>();
             var playerSeats = new int[rail.Count];
             var auto = new bool[view.N];
             var away = new bool[view.N];

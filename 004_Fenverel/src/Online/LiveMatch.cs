@@ -201,7 +201,7 @@ namespace Fenverel.Online
             // A stale reply is not the server saying there is nothing.
             if (!r.Ok || r.Stale || r.Map == null) return (null, null, false);
             // Once past the checks, Parse always reports Ok true, whatever the map holds.
-            return Parse((Dictionary<string, object>)r.Map);
+            return Parse(r.Map);
         }
 
         /// <summary>The wire answer into the two reads, nulls meaning absent — no network, no engine.
@@ -237,7 +237,7 @@ namespace Fenverel.Online
             // to resolve.
             if (r.Ok || r.Key != ElsewhereKey) return null;
             // The conflicting match is read from the details object inside the refusal's map.
-            return LiveMatchInfo.From((Dictionary<string, object>)Fenverel.Core.Json.JsonRead.Obj((Dictionary<string, object>)r.Map, "details"));
+            return LiveMatchInfo.From(Fenverel.Core.Json.JsonRead.Obj(r.Map, "details"));
         }
     }
 

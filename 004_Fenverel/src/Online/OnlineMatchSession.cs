@@ -223,7 +223,7 @@ namespace Fenverel.Online
                 if (!ack.Ok) return (null, ack.Key);
                 // The ack either nests the frame under "view" or is the frame itself; the fallback
                 // covers both shapes.
-                var view = (Dictionary<string, object>)Fenverel.Core.Json.JsonRead.Obj(ack.Data, "view") ?? ack.Data;
+                var view = Fenverel.Core.Json.JsonRead.Obj(ack.Data, "view") ?? ack.Data;
                 var partialSpectators = RoomWire.Spectators(ack.Data, roomId);
                 if (partialSpectators != null) RoomSpectators.Apply(roomId, partialSpectators);
                 // The ack's own frame is checked for the unsupported game so the wait below can

@@ -76,7 +76,7 @@ namespace Fenverel.Progress
 
             // _streak is only assigned by BuildRecords through its out parameter, so this line
             // must stay after that call.
-            _streak.text = Loc.Number((long) ProgressCounterStore.Current.BestWinStreak);
+            _streak.text = Loc.Number(ProgressCounterStore.Current.BestWinStreak);
         }
 
         public override void OnEnter()

@@ -151,7 +151,7 @@ namespace Fenverel.Progress
             // next-title line below is skipped.
             _mine.Add(nextTitle < 0
                 ? Line(ShellScreen.T("titles.top"), 12f, KkFont.Title, KkColors.Gold300, iw, 18f)
-                : Line(ShellScreen.T("titles.remaining", Loc.Number((long)remaining), ShellScreen.T(LevelConfig.TitleKeys[nextTitle])), 12f, KkFont.Title, KkColors.TextPrimary, iw, 18f));
+                : Line(ShellScreen.T("titles.remaining", Loc.Number(remaining), ShellScreen.T(LevelConfig.TitleKeys[nextTitle])), 12f, KkFont.Title, KkColors.TextPrimary, iw, 18f));
             if (nextTitle >= 0)
                 _mine.Add(Line(ShellScreen.T("titles.next_at", ShellScreen.T(LevelConfig.TitleKeys[nextTitle]), LevelConfig.TitleFromLevel[nextTitle]),
                     11f, KkFont.Body, KkColors.TextSecondary, iw, 16f));
@@ -245,14 +245,14 @@ namespace Fenverel.Progress
                 }
                 else
                 {
-                    status = ShellScreen.T("titles.state_ahead", Loc.Number((long)Math.Max(0, XpTo(idx) - total)));
+                    status = ShellScreen.T("titles.state_ahead", Loc.Number(Math.Max(0, XpTo(idx) - total)));
                     statusColor = KkColors.TextSecondary;
                 }
                 Color ink = KkColors.TextPrimary;
                 var row = Cells(
                     ShellArt.TitleBadge(idx, 10f, 124f),
                     Cell(ShellScreen.T("titles.from_level", LevelConfig.TitleFromLevel[idx]), ink),
-                    Cell(ShellScreen.T("titles.xp_total", Loc.Number((long)XpTo(idx))), ink),
+                    Cell(ShellScreen.T("titles.xp_total", Loc.Number(XpTo(idx))), ink),
                     Cell(status, statusColor, 10.5f));
                 row.style.height = 38f;   // maquette rows 37-38
                 row.style.marginTop = 3f;

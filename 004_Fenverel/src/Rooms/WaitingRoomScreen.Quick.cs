@@ -279,7 +279,7 @@ namespace Fenverel.Rooms
             }
             // Unchanged text is not rewritten, which also leaves the colour as it was.
             if (((TextElement)_hint).text == text) return;
-            ((TextElement)_hint).text = text;
+            _hint.text = text;
             // Problems show in coral, everything else in the secondary text colour.
             _hint.style.color = _problem != null ? KkColors.CoralLight : KkColors.TextSecondary;
         }

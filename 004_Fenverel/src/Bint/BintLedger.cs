@@ -867,26 +867,26 @@ namespace Fenverel.Bint
                 return row;
             }
 
-            var seat2 = SeatOf(res, seat);
+            var seatRound = SeatOf(res, seat);
             // Card points are dimmed for Collector and Collected results.
-            bool aloof = seat2.Kind == RoundKind.Collector || seat2.Kind == RoundKind.Collected;
-            var pts = BintPanelUi.Cell(seat2.CardPoints.ToString(), DPoints, 13f, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleCenter);
+            bool aloof = seatRound.Kind == RoundKind.Collector || seatRound.Kind == RoundKind.Collected;
+            var pts = BintPanelUi.Cell(seatRound.CardPoints.ToString(), DPoints, 13f, KkFont.BodyHeavy, KkColors.TextPrimary, TextAnchor.MiddleCenter);
             if (aloof) pts.style.opacity = 0.4f;
             row.Add(pts);
 
             var effectCell = H.Row(Align.Center);
             effectCell.style.width = DEffect;
             effectCell.style.justifyContent = Justify.Center;
-            effectCell.Add(BintRoundResult.EffectChip(seat2, DEffect));
+            effectCell.Add(BintRoundResult.EffectChip(seatRound, DEffect));
             row.Add(effectCell);
 
-            row.Add(BintPanelUi.Cell(H.Signed(seat2.Delta), DResult, 15f, KkFont.TitleBlack, BintPanelUi.Good(seat2.Delta), TextAnchor.MiddleCenter));
+            row.Add(BintPanelUi.Cell(H.Signed(seatRound.Delta), DResult, 15f, KkFont.TitleBlack, BintPanelUi.Good(seatRound.Delta), TextAnchor.MiddleCenter));
 
             var after = Fenverel.Core.UI.Kk.Solid(KkColors.WithAlpha(KkColors.Gold500, 0.12f), 8f);
             after.style.width = DAfter;
             after.style.height = 26f;
             after.style.justifyContent = Justify.Center;
-            after.Add(BintPanelUi.Cell(H.Num(before + seat2.Delta), DAfter, 14f, KkFont.TitleBlack, KkColors.Gold300, TextAnchor.MiddleCenter));
+            after.Add(BintPanelUi.Cell(H.Num(before + seatRound.Delta), DAfter, 14f, KkFont.TitleBlack, KkColors.Gold300, TextAnchor.MiddleCenter));
             row.Add(after);
             return row;
         }

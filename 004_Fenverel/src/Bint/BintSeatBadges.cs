@@ -144,16 +144,16 @@ namespace Fenverel.Bint
             Toggle(_queen, q); Toggle(_ten, t);
             // the mini lane shows only when one of its cards does
             Toggle(_minis, q || t);
-            bool phase0 = v.Phase == BintPhase.Pass;
-            bool phase1 = v.Phase == BintPhase.Play;
+            bool passing = v.Phase == BintPhase.Pass;
+            bool playing = v.Phase == BintPhase.Play;
             // The minus pill follows v.Minus in every phase except Result and Rematch.
             Toggle(_minus, v.Minus[seat]
                 && v.Phase != BintPhase.RoundOver
                 && v.Phase != BintPhase.GameOver);
             // READY is limited to the Play phase and PASSED to Passing, so a stale flag from
             // another phase stays hidden.
-            Toggle(_ready, phase1 && v.Ready[seat]);
-            Toggle(_passed, phase0 && v.PassConfirmed[seat]);
+            Toggle(_ready, playing && v.Ready[seat]);
+            Toggle(_passed, passing && v.PassConfirmed[seat]);
             Toggle(_auto, auto);
             Toggle(_away, away);
         }

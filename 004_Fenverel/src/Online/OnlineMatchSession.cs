@@ -230,8 +230,8 @@ namespace Fenverel.Online
                 // end at once.
                 if (view != null) keepRaw(view);
 
-                var ack0 = OnlineView.From(view);
-                if (ack0 != null && ack0.Spectator) return (ack0, null);
+                var ackView = OnlineView.From(view);
+                if (ackView != null && ackView.Spectator) return (ackView, null);
 
                 // 确认里没带可用视图时，等推送来的首帧，最多 FirstViewWait 秒。
                 var deadline = Time.realtimeSinceStartup + FirstViewWait;

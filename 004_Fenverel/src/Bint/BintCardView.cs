@@ -46,7 +46,7 @@ namespace Fenverel.Bint
         public bool Dragging;
         public bool InHand;
         /// <summary>
-        /// Lift amount from 0 to 1. Multiplied by HandEase, it gives the height in units used by
+        /// Lift amount from 0 to 1. Multiplied by BintLayout.SelectLift, it gives the height in units used by
         /// both Apply and Contains.
         /// </summary>
         float _lift;
@@ -76,7 +76,7 @@ namespace Fenverel.Bint
         public Action<BintCardView> Landed;
 
         /// <summary>
-        /// Easing rates per second. HandEase is also reused as the lift height in units.
+        /// Easing rates per second.
         /// </summary>
         const float Ease = 16f, HandEase = 24f;
         static readonly Color Gold = new Color32(233, 190, 110, 255);
@@ -286,7 +286,7 @@ namespace Fenverel.Bint
             }
             // X is stretched and Y divided by up to 1.05, peaking 0.10 s after landing.
             float land = _land >= 0 ? 1f + 0.05f * Mathf.Sin(_land / 0.20f * Mathf.PI) : 1f;
-            float lift = _lift * HandEase;
+            float lift = _lift * BintLayout.SelectLift;
 
             // Y and Angle are negated because Unity's y axis points up. The lift is added after
             // Stage.Warp, raising the card by up to 24 units.
@@ -389,7 +389,7 @@ namespace Fenverel.Bint
         public bool Contains(float x, float y)
         {
             if (!Shown) return false;
-            float lift = _lift * HandEase;
+            float lift = _lift * BintLayout.SelectLift;
             float rx = x - X, ry = y - (Y - lift);
             float cos = Mathf.Cos(-Angle), sin = Mathf.Sin(-Angle);
             float lx = rx * cos - ry * sin, ly = rx * sin + ry * cos;

@@ -25,8 +25,7 @@ namespace Fenverel.Bint
     internal sealed class BintGameResult
     {
         /// <summary>
-        /// Vertical positions of the stacked sections, from the podium down to the buttons;
-        /// PodiumTop also doubles as the starting downward offset of each podium place in Reveal.
+        /// Vertical positions of the stacked sections, from the podium down to the buttons.
         /// </summary>
         internal const float PodiumTop = 22;
         internal const float RestTop = 258;
@@ -207,7 +206,7 @@ namespace Fenverel.Bint
             var delay = 0.03f * order * 3 + 0.25f;
             var seq = Sequence.Create()
                 .Group(KkMotion.Opacity(place, 0, 1, 0.36f, delay, Ease.OutCubic))
-                .Group(KkMotion.Translate(place, new Vector2(0, PodiumTop), Vector2.zero, 0.36f, delay, order == 2 ? Ease.OutBack : Ease.OutQuint))
+                .Group(KkMotion.Translate(place, new Vector2(0, 22), Vector2.zero, 0.36f, delay, order == 2 ? Ease.OutBack : Ease.OutQuint))
                 .Group(KkMotion.ScaleTo(place, 0.94f, 1, 0.36f, delay, order == 2 ? Ease.OutBack : Ease.OutCubic));
             TableTweens.Track(seq);
         }

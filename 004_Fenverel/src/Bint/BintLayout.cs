@@ -89,9 +89,6 @@ namespace Fenverel.Bint
 
         /// <summary>The centre ring's own centre and half-axes.</summary>
         public static readonly Vector2 RingCentre = new(422f, 209f);
-        /// <summary>
-        /// RingRx is also used as the x of seat 0's badge in Badges.
-        /// </summary>
         public const float RingRx = 138f, RingRy = 70f;
 
         /// <summary>The captured piles, one per seat. Four and five seats each keep their own spots.</summary>
@@ -221,11 +218,11 @@ namespace Fenverel.Bint
                 return;
             }
             step = new(4f, 0f);
-            // This five-seat seat's fan sits BadgeWidth to the right of the photo; every other top
+            // This five-seat seat's fan sits 86 to the right of the photo; every other top
             // seat's fan sits 70 to the left.
             if (n == 5 && rel == 3)
             {
-                centre = seat + new Vector2(BadgeWidth, 12f);
+                centre = seat + new Vector2(86f, 12f);
                 return;
             }
             centre = seat + new Vector2(-70f, -4f);
@@ -286,15 +283,12 @@ namespace Fenverel.Bint
 
         public static readonly Rect ChatButton = new(786f, 330f, 48f, 48f);
 
-        /// <summary>
-        /// Also used as an x offset in Fan and as a y value in Badges.
-        /// </summary>
         public const float BadgeWidth = 86f;
 
         /// <summary>Where one seat's badge sits, and on which side.</summary>
         public static BadgeSpot Badges(int n, int rel)
         {
-            if (rel == 0) return new BadgeSpot(RingRx, 266f, false);
+            if (rel == 0) return new BadgeSpot(138f, 266f, false);
             // Every count other than four, including three, goes on to the second switch.
             if (n == 4)
                 switch (rel)
@@ -306,8 +300,8 @@ namespace Fenverel.Bint
             switch (rel)
             {
                 case 1: return new BadgeSpot(698f, 184f, true);
-                case 2: return new BadgeSpot(702f, BadgeWidth, false);
-                case 3: return new BadgeSpot(148f, BadgeWidth, true);
+                case 2: return new BadgeSpot(702f, 86f, false);
+                case 3: return new BadgeSpot(148f, 86f, true);
                 default: return new BadgeSpot(146f, 194f, false);
             }
         }

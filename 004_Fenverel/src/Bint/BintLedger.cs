@@ -29,10 +29,6 @@ namespace Fenverel.Bint
         /// </summary>
         public enum Tab { Standing, History, Detail }
 
-        /// <summary>
-        /// PanelY is also reused below as a small font size, gap and padding, and PanelX as the
-        /// header row height, so changing either resizes those elements as well as the panel.
-        /// </summary>
         private const float PanelX = 44f;
         private const float PanelY = 10f;
         private const float PanelW = 756f;
@@ -292,7 +288,7 @@ namespace Fenverel.Bint
         private VisualElement Header()
         {
             var row = BintPanelUi.RowRead(Align.Center);
-            row.style.height = PanelX;
+            row.style.height = 44f;
 
             var col = H.Column(Loc.IsRtl ? Align.FlexEnd : Align.FlexStart);
             var title = Fenverel.Core.UI.Kk.Text(BintPanelUi.T("ledger.title"), 22f, KkFont.SerifBold, KkColors.TextPrimary, TextAnchor.MiddleRight, false);
@@ -322,11 +318,11 @@ namespace Fenverel.Bint
                 chip.name = "mine";
                 row.Add(chip);
             }
-            row.Add(H.Gap(PanelY, 0f));
+            row.Add(H.Gap(10f, 0f));
             // The corner close icon is omitted in next mode, matching the scrim, so the step can
             // only be left through Next.
             if (_onNext == null)
-                row.Add(new KkIconButton("close", 16f, Close, 32f, PanelY, Cue.UiBack));
+                row.Add(new KkIconButton("close", 16f, Close, 32f, 10f, Cue.UiBack));
             return row;
         }
 
@@ -378,12 +374,12 @@ namespace Fenverel.Bint
 
             var head = BintPanelUi.RowRead(Align.Center);
             head.style.height = 18f;
-            H.Pad(head, PanelY, 0f, PanelY, 0f);
+            H.Pad(head, 10f, 0f, 10f, 0f);
             var faint = KkColors.TextSecondary;
-            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_place"), ColPlace, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
-            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_player"), PlayerW, PanelY, KkFont.BodyHeavy, faint, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft));
-            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_total"), ColTotal, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
-            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_status"), ColStatus, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_place"), ColPlace, 10f, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_player"), PlayerW, 10f, KkFont.BodyHeavy, faint, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft));
+            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_total"), ColTotal, 10f, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            head.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_status"), ColStatus, 10f, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
             col.Add(head);
 
             var list = Scroll();
@@ -406,7 +402,7 @@ namespace Fenverel.Bint
         /// Remainder after the fixed columns and the 10-unit row padding on each side: 716 − 72 −
         /// 120 − 190 − 20 = 314.
         /// </summary>
-        private static float PlayerW => ContentW - ColPlace - ColTotal - ColStatus - 2f * PanelY;
+        private static float PlayerW => ContentW - ColPlace - ColTotal - ColStatus - 2f * 10f;
         private const float ColTotal = 120f;
         private const float ColStatus = 190f;
 
@@ -435,7 +431,7 @@ namespace Fenverel.Bint
             row.style.height = h;
             row.style.marginBottom = 4f;
             row.style.flexShrink = 0;
-            H.Pad(row, PanelY, 0f, PanelY, 0f);
+            H.Pad(row, 10f, 0f, 10f, 0f);
 
             // Before any round every seat shows a dash for place and status, and no seat gets the
             // first-place gold chip.
@@ -474,7 +470,7 @@ namespace Fenverel.Bint
             if (mine)
             {
                 who.Add(H.Gap(8f, 0f));
-                who.Add(BintPanelUi.Chip(BintPanelUi.T("ledger.you"), KkColors.Gold500, KkColors.TextInverse, PanelY, default));
+                who.Add(BintPanelUi.Chip(BintPanelUi.T("ledger.you"), KkColors.Gold500, KkColors.TextInverse, 10f, default));
             }
             row.Add(who);
 
@@ -524,7 +520,7 @@ namespace Fenverel.Bint
             var row = H.Capsule(KkColors.Gold500);
             row.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
             row.style.alignItems = Align.Center;
-            H.Pad(row, 8f, 2f, PanelY, 3f);
+            H.Pad(row, 8f, 2f, 10f, 3f);
             row.Add(KkUi.Icon(icon, 14f));
             row.Add(H.Gap(4f, 0f));
             row.Add(H.Text(text, 11f, KkFont.TitleBlack, KkColors.TextInverse));
@@ -591,12 +587,12 @@ namespace Fenverel.Bint
 
         private VisualElement Names()
         {
-            var row = Fenverel.Core.UI.Kk.Solid(KkColors.GlassFillStrong, PanelY);
+            var row = Fenverel.Core.UI.Kk.Solid(KkColors.GlassFillStrong, 10f);
             row.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
             row.style.alignItems = Align.Center;
             row.style.height = 32f;
             row.style.flexShrink = 0;
-            row.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.round"), LabelW, PanelY, KkFont.BodyHeavy, KkColors.TextSecondary, TextAnchor.MiddleCenter));
+            row.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.round"), LabelW, 10f, KkFont.BodyHeavy, KkColors.TextSecondary, TextAnchor.MiddleCenter));
             float cw = ColW;
             for (int s = 0; s < _v.N; s++)
             {
@@ -627,7 +623,7 @@ namespace Fenverel.Bint
             bool fule = res.Fasl;
             var row = Fenverel.Core.UI.Kk.Solid(fule
                     ? KkColors.WithAlpha(KkColors.Gold500, 0.13f)
-                    : H.RowFill, PanelY, KkColors.GlassStroke, 1f);
+                    : H.RowFill, 10f, KkColors.GlassStroke, 1f);
             // Added before Mark and in round order, so _rows[i] is the row of history index i,
             // which the tap handler relies on.
             _rows.Add(row);
@@ -688,7 +684,7 @@ namespace Fenverel.Bint
                 int before = _before[r][s];
                 // Shows the total before and after the round, e.g. 40 with a delta of +13 reads 40
                 // → 53.
-                cell.Add(H.Text(before + " → " + (before + seat.Delta), PanelY, KkFont.BodyBlack, KkColors.TextSecondary));
+                cell.Add(H.Text(before + " → " + (before + seat.Delta), 10f, KkFont.BodyBlack, KkColors.TextSecondary));
                 row.Add(cell);
             }
             return row;
@@ -752,22 +748,22 @@ namespace Fenverel.Bint
             head.style.height = 24f;
             head.Add(H.Text(BintPanelUi.T("ledger.detail_title", res.Round), 15f, KkFont.SerifBold, KkColors.TextPrimary));
             head.Add(H.Gap(8f, 0f));
-            head.Add(BintPanelUi.Chip(BintPanelUi.T("rr.dir", BintPanelUi.T(BintPanelUi.DirKey(BintRules.Direction(_v.N, res.Round)))), KkColors.GlassFill, KkColors.TextSecondary, PanelY, KkColors.GlassStroke));
+            head.Add(BintPanelUi.Chip(BintPanelUi.T("rr.dir", BintPanelUi.T(BintPanelUi.DirKey(BintRules.Direction(_v.N, res.Round)))), KkColors.GlassFill, KkColors.TextSecondary, 10f, KkColors.GlassStroke));
             if (res.Fasl)
             {
                 head.Add(H.Gap(6f, 0f));
-                head.Add(BintPanelUi.Chip(BintPanelUi.T("fasl_tag"), KkColors.Gold500, KkColors.TextInverse, PanelY));
+                head.Add(BintPanelUi.Chip(BintPanelUi.T("fasl_tag"), KkColors.Gold500, KkColors.TextInverse, 10f));
             }
             // Revealer chips appear only for seat indexes of zero or more.
             if (res.QueenRevealer >= 0)
             {
                 head.Add(H.Gap(6f, 0f));
-                head.Add(BintPanelUi.Chip(BintPanelUi.T("rr.q_by", Name(res.QueenRevealer)), KkColors.WithAlpha(KkColors.Gold500, 0.18f), KkColors.Gold300, PanelY, KkColors.Gold500));
+                head.Add(BintPanelUi.Chip(BintPanelUi.T("rr.q_by", Name(res.QueenRevealer)), KkColors.WithAlpha(KkColors.Gold500, 0.18f), KkColors.Gold300, 10f, KkColors.Gold500));
             }
             if (res.TenRevealer >= 0)
             {
                 head.Add(H.Gap(6f, 0f));
-                head.Add(BintPanelUi.Chip(BintPanelUi.T("rr.t_by", Name(res.TenRevealer)), KkColors.WithAlpha(KkColors.Gold500, 0.18f), KkColors.Gold300, PanelY, KkColors.Gold500));
+                head.Add(BintPanelUi.Chip(BintPanelUi.T("rr.t_by", Name(res.TenRevealer)), KkColors.WithAlpha(KkColors.Gold500, 0.18f), KkColors.Gold300, 10f, KkColors.Gold500));
             }
             col.Add(head);
             col.Add(H.Gap(0f, 4f));
@@ -776,12 +772,12 @@ namespace Fenverel.Bint
             header.style.height = 16f;
             H.Pad(header, 8f, 0f, 8f, 0f);
             var faint = KkColors.TextSecondary;
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_player"), DPlayer, PanelY, KkFont.BodyHeavy, faint, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_before"), DBefore, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_points"), DPoints, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_effect"), DEffect, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_result"), DResult, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
-            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_after"), DAfter, PanelY, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_player"), DPlayer, 10f, KkFont.BodyHeavy, faint, Loc.IsRtl ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_before"), DBefore, 10f, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_points"), DPoints, 10f, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_effect"), DEffect, 10f, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_result"), DResult, 10f, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
+            header.Add(BintPanelUi.Cell(BintPanelUi.T("ledger.col_after"), DAfter, 10f, KkFont.BodyHeavy, faint, TextAnchor.MiddleCenter));
             col.Add(header);
 
             var list = Scroll();
@@ -824,7 +820,7 @@ namespace Fenverel.Bint
         private VisualElement DetailRow(RoundResult res, int seat)
         {
             bool mine = seat == _v.Me;
-            var row = Fenverel.Core.UI.Kk.Solid(mine ? KkColors.WithAlpha(KkColors.Gold500, 0.12f) : H.RowFill, PanelY, mine ? KkColors.WithAlpha(KkColors.Gold300, 0.7f) : KkColors.GlassStroke, 1f);
+            var row = Fenverel.Core.UI.Kk.Solid(mine ? KkColors.WithAlpha(KkColors.Gold500, 0.12f) : H.RowFill, 10f, mine ? KkColors.WithAlpha(KkColors.Gold300, 0.7f) : KkColors.GlassStroke, 1f);
             row.style.flexDirection = Loc.IsRtl ? FlexDirection.RowReverse : FlexDirection.Row;
             row.style.alignItems = Align.Center;
             row.style.height = _v.N > 4 ? 32f : 36f;

@@ -27,8 +27,8 @@ namespace Fenverel.Online
         /// </summary>
         public const string Namespace = "/game";
         /// <summary>
-        /// ConnectTimeout, in seconds, is the default both for how long Ensure waits for a
-        /// connection and for how long Emit waits for an ack.
+        /// ConnectTimeout, in seconds, is the default for how long Ensure waits for a
+        /// connection, and AckTimeout for how long Emit waits for an ack.
         /// </summary>
         const float ConnectTimeout = 12, AckTimeout = 12;
         // A move ack is not the same thing as the move arriving. This

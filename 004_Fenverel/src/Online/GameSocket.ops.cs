@@ -70,7 +70,7 @@ namespace Fenverel.Online
 
         /// <summary>Ensure the socket, say something, await the server's reply.</summary>
         public static async UnityEngine.Awaitable<GameAck> Emit(string evt, Dictionary<string, object> body,
-            float ackTimeout = ConnectTimeout)
+            float ackTimeout = AckTimeout)
         {
             // Offline is decided here, once: a short connect attempt (none
             // at all when offline is simulated) and then NO_INTERNET.

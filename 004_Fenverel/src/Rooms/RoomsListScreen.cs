@@ -33,8 +33,7 @@ namespace Fenverel.Rooms
     {
         /// <summary>
         /// Shared sizes: ListW is both the scroll view width and each row's fixed width, RowH is
-        /// also the first placement value for the bar, list and state block, and Gap is the
-        /// vertical space between rows and cards.
+        /// each row's height, and Gap is the vertical space between rows and cards.
         /// </summary>
         private const float ListW = 756f, ListH = 276f, RowH = 44f, Gap = 8f;
 
@@ -185,7 +184,7 @@ namespace Fenverel.Rooms
             // The bar holds the search pill, the game chip when enabled, then a gap and a chip for
             // each filter in Order.
             _bar = KkUi.Row();
-            KkUi.PlaceRight(_bar, RowH, 64);
+            KkUi.PlaceRight(_bar, 44f, 64);
             _bar.style.height = 30;
 
             var pill = KkUi.Row();
@@ -360,7 +359,7 @@ namespace Fenverel.Rooms
             // Both scrollers are hidden, so content scrolls without visible bars; the bottom
             // padding keeps the last row Gap clear of the edge.
             _list = new ScrollView(ScrollViewMode.Vertical);
-            KkUi.Place(_list, RowH, 104, ListW, ListH);
+            KkUi.Place(_list, 44f, 104, ListW, ListH);
             _list.verticalScrollerVisibility = ScrollerVisibility.Hidden;
             _list.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
             _list.contentContainer.style.paddingBottom = Gap;
@@ -368,7 +367,7 @@ namespace Fenverel.Rooms
 
             // Non-blocking state line: rooms may already be painted above.
             _offline = Text(T("social.unreachable"), 11, KkFont.BodyBold, KkColors.StateWarning);
-            KkUi.Place(_offline, RowH, 360, ListW, 16);
+            KkUi.Place(_offline, 44f, 360, ListW, 16);
             Kk.Fit(_offline, 7);
             Kk.Show(_offline, false);
             Root.Add(_offline);
@@ -376,7 +375,7 @@ namespace Fenverel.Rooms
             // The state block covers the list's exact rectangle: the spinner and loading text
             // until the first Paint, then the empty message when nothing is listed.
             _state = KkUi.Column(Align.Center);
-            KkUi.Place(_state, RowH, 104, ListW, ListH);
+            KkUi.Place(_state, 44f, 104, ListW, ListH);
             _state.style.justifyContent = Justify.Center;
             _spinner = RoomsUi.Spinner();
             _state.Add(_spinner);

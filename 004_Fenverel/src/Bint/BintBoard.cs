@@ -153,8 +153,8 @@ namespace Fenverel.Bint {
             }
             _piles = new BintCardView[_n][];
             for (int s = 0; s < _n; s++) {
-                _piles[s] = new BintCardView[6];
-                for (int i = 0; i < 6; i++) {
+                _piles[s] = new BintCardView[PileMax];
+                for (int i = 0; i < PileMax; i++) {
                     _piles[s][i] = new BintCardView(0, _cards);
                 }
             }
@@ -345,7 +345,7 @@ namespace Fenverel.Bint {
                     int card = pCards[i];
                     Vector2 at = TrickSlot(_n, _c.RelOf(pSeats[i]));
                     BintCardView view = _views[card];
-                    view.SetTarget(at.x, at.y, TrickTilt(card), 0.66f, true, true, 300 + i);
+                    view.SetTarget(at.x, at.y, TrickTilt(card), TrickScale, true, true, 300 + i);
                     view.InHand = false;
                     view.Lifted = false;
                     view.Dim = false;
@@ -373,14 +373,14 @@ namespace Fenverel.Bint {
                 int n = _c.Picking ? 0 : Mathf.Min(FanMax, Mathf.Max(0, v.Counts[seat]));
                 for (int i = 0; i < FanMax; i++) {
                     FanCard(_n, s, i, n, out float x, out float y, out float angle);
-                    _fans[s][i].SetTarget(x, y, angle, 0.5f, false, i < n, 10 + i);
+                    _fans[s][i].SetTarget(x, y, angle, SeatFanScale, false, i < n, 10 + i);
                 }
             }
             for (int s = 0; s < _n; s++) {
-                int take = Mathf.Min(6, PileCount(_c.SeatAt(s)));
-                for (int i = 0; i < 6; i++) {
+                int take = Mathf.Min(PileMax, PileCount(_c.SeatAt(s)));
+                for (int i = 0; i < PileMax; i++) {
                     PileLayer(_n, s, i, out float x, out float y, out float angle);
-                    _piles[s][i].SetTarget(x, y, angle, 0.46f, false, i < take, 40 + i);
+                    _piles[s][i].SetTarget(x, y, angle, PileScale, false, i < take, 40 + i);
                 }
             }
         }
@@ -399,7 +399,7 @@ namespace Fenverel.Bint {
             }
             if (winner >= 0) {
                 _reading = true;
-                _readLeft = 1.3f;
+                _readLeft = BintTimings.TrickRead;
                 _readWinner = winner;
                 _readCards = next.LastTrickCards;
                 _readSeats = next.LastTrickSeats;
@@ -473,13 +473,13 @@ namespace Fenverel.Bint {
                     BintCardView view = _views[hand[i]];
                     view.InHand = view.Lifted = view.Dim = view.Lit = view.Fresh = view.Marked = view.Winner = view.Danger = false;
                     if (_sawaSwept) {
-                        view.SetTarget(px, py, pa, 0.46f, false, false, 18);
+                        view.SetTarget(px, py, pa, PileScale, false, false, 18);
                     } else if (s == 0 && !_c.Spectator) {
                         HandSlot(hand.Length, i, out float x, out float y, out float angle);
                         view.SetTarget(x, y - 28, angle, 1.008f, true, true, 400 + i);
                     } else {
                         SawaRow(_n, s, i, hand.Length, out float x, out float y);
-                        view.SetTarget(x, y, 0, 0.52f, true, true, 400 + seat * 20 + i);
+                        view.SetTarget(x, y, 0, SawaScale, true, true, 400 + seat * 20 + i);
                     }
                     _placed[hand[i]] = true;
                 }
@@ -498,7 +498,7 @@ namespace Fenverel.Bint {
                 }
                 Vector2 hand = FanCentre(_n, s);
                 for (int i = 0; i < v.SawaHands[seat].Length; i++) {
-                    _views[v.SawaHands[seat][i]].Fly(hand.x, hand.y, 0, 0.5f, false,
+                    _views[v.SawaHands[seat][i]].Fly(hand.x, hand.y, 0, SeatFanScale, false,
                         0.42f, i * 0.035f, 22, 0.2f, false, 0.06f);
                 }
             }
@@ -555,7 +555,7 @@ namespace Fenverel.Bint {
                 view.Fly(view.X, view.Y, view.Angle, view.Scale, true, Flight, 0, 28, side, false, 0.06f);
             } else {
                 Vector2 at = FanCentre(_n, _c.RelOf(seat));
-                view.Fly(at.x, at.y, 0, 0.5f, false, Flight, 0, 26, side, false, 0.06f);
+                view.Fly(at.x, at.y, 0, SeatFanScale, false, Flight, 0, 26, side, false, 0.06f);
             }
         }
 
@@ -573,7 +573,7 @@ namespace Fenverel.Bint {
                     BintCardView view = _views[prev.PassMine[i]];
                     view.Tx = at.x;
                     view.Ty = at.y;
-                    view.TScale = 0.5f;
+                    view.TScale = SeatFanScale;
                     view.TAngle = 0;
                     view.TargetFace = false;
                     view.Lifted = false;
@@ -610,7 +610,7 @@ namespace Fenverel.Bint {
                 }
                 view.Tx = x;
                 view.Ty = y;
-                view.TScale = 0.46f;
+                view.TScale = PileScale;
                 view.TAngle = angle;
                 view.TargetFace = false;
                 view.Winner = false;
@@ -618,7 +618,7 @@ namespace Fenverel.Bint {
                 // With slow = 1 and 4 cards, the delays are 0, 0.045, 0.09 and 0.135, and the
                 // 0.135 card gets the landing handler.
                 float delay = i * 0.045f * slow;
-                view.Fly(view.X, view.Y, view.Angle, view.Scale, true, 0.4f * slow, delay, 18, 0.35f, true, 0.06f);
+                view.Fly(view.X, view.Y, view.Angle, view.Scale, true, BintTimings.TrickSweep * slow, delay, 18, 0.35f, true, 0.06f);
                 if (delay >= latest) {
                     latest = delay;
                     last = view;
@@ -662,7 +662,6 @@ namespace Fenverel.Bint {
                 c.Landed = null;
             }
             Vector2 box = Photo(_n, _c.RelOf(v.Dealer));
-            const float Gap = 0.04f;
             int per = v.HandSize;
             for (int seat = 0; seat < _n; seat++) {
                 // The seat's place after the dealer, wrapped into 0..n-1 even when the difference
@@ -674,13 +673,13 @@ namespace Fenverel.Bint {
                         BintCardView view = _views[v.Hand[i]];
                         // Card i leaves at (i × n + order) × 0.04 + 0.10; for example, n = 4,
                         // order 1, i = 2 leaves at 0.46.
-                        float at = (i * _n + order) * Gap + 0.10f;
+                        float at = (i * _n + order) * BintTimings.DealStep + 0.10f;
                         view.Fly(box.x, box.y, 0, 0.3f, false, 0.28f, at, 34, -0.25f, false, 0.06f);
                     }
                 } else {
                     BintCardView[] fan = _fans[_c.RelOf(seat)];
                     for (int i = 0; i < FanMax && i < v.Counts[seat]; i++) {
-                        float at = (i * _n + order) * Gap + 0.10f;
+                        float at = (i * _n + order) * BintTimings.DealStep + 0.10f;
                         fan[i].Fly(box.x, box.y, 0, 0.3f, false, 0.26f, at, 20, 0, false, 0.06f);
                     }
                 }
@@ -719,10 +718,10 @@ namespace Fenverel.Bint {
             if (_sawaOn && !_c.Paused) {
                 _sawaT += dt;
                 // The sawa sweeps about 3.3 after the lay-down and ends about 4.1 after it.
-                if (!_sawaSwept && _sawaT >= 3.3000002f) {
+                if (!_sawaSwept && _sawaT >= BintTimings.SawaLay + BintTimings.SawaRead) {
                     SweepSawa();
                 }
-                if (_sawaT >= 4.1000004f) {
+                if (_sawaT >= BintTimings.SawaShow) {
                     EndSawa();
                 }
             }
@@ -737,7 +736,7 @@ namespace Fenverel.Bint {
                 _dealT += dt;
                 // The loop catches up when one frame spans several cues; at a time of 0.2, cues 0,
                 // 1 and 2 (due at 0.10, 0.14 and 0.18) all play.
-                while (_dealCue < _dealTotal && _dealT >= _dealCue * 0.04f + 0.10f) {
+                while (_dealCue < _dealTotal && _dealT >= _dealCue * BintTimings.DealStep + 0.10f) {
                     _c.Sound(Cue.Deal);
                     _dealCue++;
                 }

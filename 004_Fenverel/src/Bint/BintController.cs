@@ -210,7 +210,7 @@ namespace Fenverel.Bint
         }
 
         /// How long the deal takes on a view: 0.04 per card thrown.
-        private static float DealTime(BintView v) { return v.HandSize * v.N * 0.04f + 0.45f; }
+        private static float DealTime(BintView v) { return v.HandSize * v.N * BintTimings.DealStep + BintTimings.DealTail; }
 
         public void Detach()
         {
@@ -452,7 +452,7 @@ namespace Fenverel.Bint
             if (ClockSeat == Me && !MeAuto)
             {
                 int whole = (int)Math.Ceiling(ClockLeft);
-                if (whole != _lastWarn && whole <= 5 && whole > 0 && before > ClockLeft) { _lastWarn = whole; Sound(Cue.ClockWarn); }
+                if (whole != _lastWarn && whole <= BintTimings.ClockWarnSeconds && whole > 0 && before > ClockLeft) { _lastWarn = whole; Sound(Cue.ClockWarn); }
             }
             // Online the clock only counts down for display; expiry is left to the server.
             if (ClockLeft > 0 || _online != null) return;
@@ -491,17 +491,17 @@ namespace Fenverel.Bint
                         hold = Math.Max(hold, 0.15f); break;
                     // The human's own reveal adds no pause; another seat's reveal holds 0.4
                     // seconds.
-                    case BintEventKind.Revealed: Sound(e.Seat == Me ? Cue.BintReveal : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
-                    case BintEventKind.MinusRequested: Sound(e.Seat == Me ? Cue.BintMinus : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.4f); break;
-                    case BintEventKind.Ready: if (e.Seat == Me) Sound(Cue.BintReady); hold = Math.Max(hold, e.Seat == Me ? 0 : 0.25f); break;
+                    case BintEventKind.Revealed: Sound(e.Seat == Me ? Cue.BintReveal : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : BintTimings.DeclareHold); break;
+                    case BintEventKind.MinusRequested: Sound(e.Seat == Me ? Cue.BintMinus : Cue.Notice); hold = Math.Max(hold, e.Seat == Me ? 0 : BintTimings.DeclareHold); break;
+                    case BintEventKind.Ready: if (e.Seat == Me) Sound(Cue.BintReady); hold = Math.Max(hold, e.Seat == Me ? 0 : BintTimings.ReadyHold); break;
                     // The taken trick stays on the table to be read before the next lead.
                     case BintEventKind.TrickWon: Sound(e.Seat == Me ? Cue.BintTrickWin : Cue.BintTrickCollect); hold = Math.Max(hold, 1.9f); break;
                     case BintEventKind.Sawa:
                         Sound(Cue.BintCollectAll);
-                        hold += 4.1000004f; // its own reveal + re-score rest, past the shared hold
+                        hold += BintTimings.SawaShow; // its own reveal + re-score rest, past the shared hold
                         SawaCalled?.Invoke(e.Seat, e.Aux);
                         break;
-                    case BintEventKind.RoundEnded: hold = Math.Max(hold, 0.35f); RoundFinished?.Invoke(v); break;
+                    case BintEventKind.RoundEnded: hold = Math.Max(hold, BintTimings.RoundEndHold); RoundFinished?.Invoke(v); break;
                     case BintEventKind.GameEnded: GameFinished?.Invoke(v); break;
                 }
             }
@@ -522,9 +522,9 @@ namespace Fenverel.Bint
         {
             switch (v.Phase)
             {
-                case BintPhase.Pass: return Between(0.6f, 1.5f);
-                case BintPhase.Window: return (Me >= 0 && v.Ready[Me]) ? 0.25f : Between(0.4f, 0.75f);
-                case BintPhase.Play: return v.Turn == Me && MeAuto ? Between(0.45f, 0.8f) : Between(0.7f, 1.1f);
+                case BintPhase.Pass: return Between(BintTimings.PassThinkMin, BintTimings.PassThinkMax);
+                case BintPhase.Window: return (Me >= 0 && v.Ready[Me]) ? BintTimings.ReadyHold : Between(BintTimings.WindowThinkMin, BintTimings.WindowThinkMax);
+                case BintPhase.Play: return v.Turn == Me && MeAuto ? Between(BintTimings.AutoThinkMin, BintTimings.AutoThinkMax) : Between(BintTimings.PlayThinkMin, BintTimings.PlayThinkMax);
                 default: return 0;
             }
         }

@@ -912,7 +912,7 @@ namespace Fenverel.Bint
             bool fasl = false;
             if (v.Last != null) fasl = v.Last.Fasl;
             c.Sound(fasl ? Cue.BintFasl : mine <= 0 ? Cue.RoundWin : Cue.RoundLose);
-            _result = BintPanels.RoundResult(v, c.Cast, 8, () => OnNext(v), OpenLedger);
+            _result = BintPanels.RoundResult(v, c.Cast, BintTimings.NextRoundSeconds, () => OnNext(v), OpenLedger);
             _panels.Add(_result);
         }
 

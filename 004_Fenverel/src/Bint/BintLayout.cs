@@ -44,14 +44,14 @@ namespace Fenverel.Bint
         // Four and five played cards each have their own fixed spots.
         private static readonly Vector2[] TrickFour =
         {
-            new(422f, 239f), new(488f, 208f), new(422f, 176f), new(356f, 208f),
+            new(422f, TrickMine), new(488f, TrickSide), new(422f, TrickTop), new(356f, TrickSide),
         };
         /// <summary>
         /// Indexed by rel, so a five-seat table's rel must stay within 0..4.
         /// </summary>
         private static readonly Vector2[] TrickFive =
         {
-            new(422f, 239f), new(494f, 208f), new(446f, 176f), new(398f, 176f), new(350f, 208f),
+            new(422f, TrickMine), new(494f, TrickSide), new(446f, TrickTop), new(398f, TrickTop), new(350f, TrickSide),
         };
 
         /// <summary>One played card's tilt in radians, a small fixed nudge per card.</summary>

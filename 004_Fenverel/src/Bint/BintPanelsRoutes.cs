@@ -26,10 +26,10 @@ namespace Fenverel.Bint
                 case "bint_dealer_pick_tie": return Host(() => BintPanels.DealerPick(BintPanelsFixtures.Dealer(true), null, null));
                 // Round-result looks pass 8 seconds of auto-advance, except the Minus and standing
                 // looks, which pass 0.
-                case "bint_round_result": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.Normal(), null, 8, null, null));
-                case "bint_round_result_collect": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.Collection(), null, 8, null, null));
+                case "bint_round_result": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.Normal(), null, BintTimings.NextRoundSeconds, null, null));
+                case "bint_round_result_collect": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.Collection(), null, BintTimings.NextRoundSeconds, null, null));
                 case "bint_round_result_minus": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.Minus(), null, 0, null, null));
-                case "bint_round_result_fasl": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.FaslRound(), null, 8, null, null));
+                case "bint_round_result_fasl": return Host(() => BintPanels.RoundResult(BintPanelsFixtures.FaslRound(), null, BintTimings.NextRoundSeconds, null, null));
                 case "bint_game_result": return Host(() => BintPanels.GameResult(BintPanelsFixtures.Game(false), null, null, null, null, null));
                 case "bint_game_result_fasl": return Host(() => BintPanels.GameResult(BintPanelsFixtures.Game(true), null, null, null, null, null));
                 case "bint_game_ledger": return Host(() => BintPanels.Ledger(BintPanelsFixtures.Game(true), null, null));

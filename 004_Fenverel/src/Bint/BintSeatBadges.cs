@@ -237,8 +237,8 @@ namespace Fenverel.Bint
         {
             var c = BintLayout.RingCentre;
             return new Vector2(
-                c.x + Mathf.Sin(a) * 138f,
-                c.y + Mathf.Cos(a) * 70f);
+                c.x + Mathf.Sin(a) * BintLayout.RingRx,
+                c.y + Mathf.Cos(a) * BintLayout.RingRy);
         }
 
         void Paint(MeshGenerationContext ctx)

@@ -99,7 +99,7 @@ public sealed class CodeEntry : VisualElement
             string clean = RoomCodes.Normalize(e.newValue);
             // For example, a pasted value that normalises to ten characters keeps only its first
             // six.
-            if (clean.Length > 6) clean = clean[..6];
+            if (clean.Length > RoomsConfig.CodeLength) clean = clean[..RoomsConfig.CodeLength];
             // Written back without notify, so this callback isn't re-entered. Any edit, even one
             // left unchanged, clears the previous error.
             if (clean != e.newValue) _field.SetValueWithoutNotify(clean);

@@ -138,7 +138,7 @@ namespace Fenverel.Rooms
             _form.style.width = FormW;
 
             _name = new KkTextInput(T("rooms.name_label"), T("rooms.name_helper"), T("rooms.default_name"),
-                320f, false, 24);
+                320f, false, RoomsConfig.NameMaxLength);
             _name.Value = _draft.Name;
             // Every keystroke writes the draft, clears any earlier error mark and refreshes the
             // preview; Enter in the field goes straight to Create.

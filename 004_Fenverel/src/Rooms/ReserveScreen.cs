@@ -151,7 +151,7 @@ namespace Fenverel.Rooms
         }
 
         // ── Polling ──────────────────────────────────────────────────────────
-        private float _pollIn = 5f;
+        private float _pollIn = RoomsConfig.ReservePoll;
         /// <summary>
         /// _loaded gates Tick: Load sets it after the first queue read and StateLine clears it,
         /// which stops polling. _painted limits the rise animation to the first paint.
@@ -166,7 +166,7 @@ namespace Fenverel.Rooms
             if (_pollIn > 0f) return;
             // The countdown is reset before Refresh, so with no events the queue is read every 5
             // seconds; the handlers below set smaller values to bring the next read forward.
-            _pollIn = 5f;
+            _pollIn = RoomsConfig.ReservePoll;
             Refresh();
         }
 

@@ -569,7 +569,7 @@ namespace Fenverel.Rooms
         /// Starts at four, which is playable for both games in Standard mode; switching Game or
         /// Mode can make it unplayable until Seats changes.
         /// </summary>
-        public int Seats = 4;
+        public int Seats = RoomsConfig.DefaultSeats;
         // Expressed as a household choice, not a betting/economy choice: the per-seat stake
         // that funds the prize. Zero means an unstaked family round — no prize, no losing.
         public int Fee = StoreEconomy.NoStakes ? 0 : RoomsConfig.DefaultFee;

@@ -93,7 +93,7 @@ namespace Fenverel.Rooms
         /// Seconds left until the next live refresh, counted down in Tick and reset to 8 after each
         /// refresh.
         /// </summary>
-        private float _liveIn = 8f;
+        private float _liveIn = RoomsConfig.LiveRefresh;
         /// <summary>
         /// Keeps LoadLive to one request at a time; Tick also skips while it is set.
         /// </summary>
@@ -458,7 +458,7 @@ namespace Fenverel.Rooms
             _liveIn -= dt;
             if (_liveIn > 0f) return;
             // At 60 frames a second, dt ≈ 0.0167, so about 480 ticks pass before the next refresh.
-            _liveIn = 8f;
+            _liveIn = RoomsConfig.LiveRefresh;
             LoadLive();
         }
 

@@ -116,7 +116,7 @@ namespace Fenverel.Rooms
             // Newest first. The cap removes from the end, so with 20 rooms stored, inserting a
             // 21st drops the oldest, the last one.
             Mine.Insert(0, room);
-            while (Mine.Count > 20) Mine.RemoveAt(Mine.Count - 1);
+            while (Mine.Count > RoomsConfig.MaxMineRooms) Mine.RemoveAt(Mine.Count - 1);
             // Saved before returning, so the new table survives even if the caller never asks
             // again.
             SaveMine();
@@ -138,15 +138,15 @@ namespace Fenverel.Rooms
                 // server answered with a refusal; a network failure stops at once, since a smaller
                 // query would not reach it either.
                 var result = await Api.Get("/rooms", new Dictionary<string, object>
-                    { { "limit", 50 }, { "offset", 0 }, { "game", "all" }, { "mode", "all" } });
+                    { { "limit", RoomsConfig.PageLimit }, { "offset", 0 }, { "game", "all" }, { "mode", "all" } });
                 // An older web server can refuse a listing filter.
                 if (!result.Ok && !result.IsNetwork)
                     result = await Api.Get("/rooms", new Dictionary<string, object>
-                        { { "limit", 50 }, { "offset", 0 }, { "game", "all" } });
+                        { { "limit", RoomsConfig.PageLimit }, { "offset", 0 }, { "game", "all" } });
                 // The last fallback drops the game filter as well and asks only for the first 50.
                 if (!result.Ok && !result.IsNetwork)
                     result = await Api.Get("/rooms", new Dictionary<string, object>
-                        { { "limit", 50 }, { "offset", 0 } });
+                        { { "limit", RoomsConfig.PageLimit }, { "offset", 0 } });
                 // Null both for a failed call and for an answer without a "rooms" list; either way
                 // the listing counts as failed.
                 var list = result.Ok ? JsonRead.List(result.Map, "rooms") : null;

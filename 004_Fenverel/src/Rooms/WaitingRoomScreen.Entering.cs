@@ -93,7 +93,7 @@ namespace Fenverel.Rooms
             if (_atTable) return;
             _pollIn -= dt;
             if (_pollIn > 0) return;
-            _pollIn = 5f;
+            _pollIn = RoomsConfig.RosterRefresh;
             // Overdue means a quick room past its start time, with no match and no late-join wait.
             var overdue = Quick && !_lateWaiting && QuickLeft is float o && o < 0 && !_started;
             // Every overdue poll counts as an ask. The 13th, one past QuickOverdueMax, shows the
@@ -144,7 +144,7 @@ namespace Fenverel.Rooms
             if (!_online) return;
             // Three seconds past zero with no start, one resync is asked for; PlayAgain clears
             // _quickReread for the next game.
-            if (held > 3f && !_quickReread)
+            if (held > RoomsConfig.QuickLateRead && !_quickReread)
             {
                 _quickReread = true;
                 Resync();

@@ -187,7 +187,7 @@ namespace Fenverel.Rooms
             // leaves it running, one showing 1 restarts it at 30, and a full room cancels it.
             if (empty == _autoArmedFor) return;
             _autoArmedFor = empty;
-            _autoStartLeft = 30f;
+            _autoStartLeft = RoomsConfig.AutoStartWait;
             PaintHint();
         }
 

@@ -266,7 +266,7 @@ namespace Fenverel.Rooms
             }
             // Tick counts this down and then swaps the icons back; _checkIcon is null when the
             // room has no code box.
-            _copiedLeft = 1.6f;
+            _copiedLeft = RoomsConfig.CopiedFeedback;
             if (_checkIcon != null)
             {
                 Fenverel.Core.UI.Kk.Show(_copyIcon, false);

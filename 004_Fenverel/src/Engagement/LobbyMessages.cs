@@ -269,7 +269,7 @@ namespace Fenverel.Engagement
                         Pending.Enqueue(message);
                 }
                 // ترك المشهد يدخل نهائياً قبل أن يطفو شيء فوقه.
-                await Awaitable.WaitForSecondsAsync(0.8f);
+                await Awaitable.WaitForSecondsAsync(EngagementConfig.FirstPopupDelay);
             }
             catch (Exception e) { Debug.LogWarning("[Engagement] lobby messages: " + e.Message); }
             finally { _busy = false; }
@@ -289,7 +289,7 @@ namespace Fenverel.Engagement
                 // Floored whole days: last open 4.5 days ago gives 4 and a welcome quoting 4; 2.9
                 // days gives 2 and nothing.
                 var days = (int)Math.Floor((nowUtc - before.ToUniversalTime()).TotalDays);
-                if (days >= 3)
+                if (days >= EngagementConfig.WelcomeBackAfterDays)
                     messages.Add(new LobbyMessage
                     {
                         Id = "welcome", Local = true,
@@ -307,7 +307,7 @@ namespace Fenverel.Engagement
                 var left = (until.ToUniversalTime() - nowUtc).TotalDays;
                 // Window is (0, 3] days: 2.4 left gives whole 2 and the "days" body; 0.5 gives 0
                 // and the "today" body; already expired or more than 3 gives nothing.
-                if (left > 0 && left <= 3)
+                if (left > 0 && left <= EngagementConfig.VipWarnDays)
                 {
                     var whole = (int)Math.Floor(left);
                     messages.Add(new LobbyMessage
@@ -345,7 +345,7 @@ namespace Fenverel.Engagement
 
         private static void ShowNext(Router router)
         {
-            if (_showing || Pending.Count == 0 || _shown >= 3) return;
+            if (_showing || Pending.Count == 0 || _shown >= EngagementConfig.MaxPopupsPerSession) return;
             // لا رسالة فوق ورقة أخرى ولا فوق شاشة ليست الصالة.
             if (router.HasSheet || !IsLobby(router.Top)) return;
             var message = Pending.Dequeue();
@@ -369,7 +369,7 @@ namespace Fenverel.Engagement
         /// </summary>
         private static async void Continue(Router router)
         {
-            try { await Awaitable.WaitForSecondsAsync(0.5f); } catch (Exception) { return; }
+            try { await Awaitable.WaitForSecondsAsync(EngagementConfig.NextPopupDelay); } catch (Exception) { return; }
             ShowNext(router);
         }
 

@@ -558,7 +558,7 @@ namespace Fenverel.App
                 // Text counts only when it is non-blank, not a TextField's inner text, attached to
                 // a parent, at least 30% effective alpha, and not on a card face.
                 if (e is TextElement te && !string.IsNullOrWhiteSpace(te.text) && !(e.parent is TextField) && te.parent != null
-                    && rs.color.a * opacity >= 0.3f && !InCardFace(te))
+                    && rs.color.a * opacity >= ReadableAlpha && !InCardFace(te))
                 {
                     it.IsText = true; it.Painted = true; it.Kind = "text"; it.Paint = TextRect(te);
                 }

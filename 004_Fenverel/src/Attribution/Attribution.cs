@@ -55,7 +55,7 @@ namespace Fenverel.Attribution
                 // The handler is attached before Start, so a link the SDK reports while starting
                 // is still forwarded.
                 sdk.DeepLinked += link => DeepLinked?.Invoke(link);
-                sdk.Start(key, "YOUR_APPLE_APP_ID", 60, customerUserId);
+                sdk.Start(key, AttributionConfig.AppleAppId, AttributionConfig.AttWaitSeconds, customerUserId);
                 // The SDK is stored only after Start returned, so Enabled never reports an SDK
                 // whose start threw.
                 _sdk = sdk;

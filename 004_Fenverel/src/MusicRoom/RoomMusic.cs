@@ -426,7 +426,7 @@ namespace Fenverel.MusicRoom
                                                 string.Join(" · ", MusicFileRules.Extensions, 0, 5));
                 case ErrorTooLarge: case "UPLOAD_TOO_LARGE":
                                            return Loc.Tr("music.error_too_large",
-                                                15.ToString());
+                                                MusicFileRules.MaxMegabytes.ToString());
                 case ErrorPicker:          return Loc.Tr("music.error_picker");
                 case ErrorUnplayable:      return Loc.Tr("music.error_unplayable");
                 // Network codes mean we never reached the server; its own reasons fall to

@@ -185,7 +185,7 @@ namespace Fenverel.Progress
             // The query always asks for the first five entries of the chosen category.
             ApiResult result = await Api.Get("/progress/honor", new Dictionary<string, object>
             {
-                { "category", Wire(category) }, { "limit", 5 }, { "offset", 0 },
+                { "category", Wire(category) }, { "limit", ProgressConfig.HonorBoardLimit }, { "offset", 0 },
             });
             if (!result.Ok || result.Map == null) return null;
             RankBoard board = new RankBoard();
@@ -213,7 +213,7 @@ namespace Fenverel.Progress
         {
             if (!Session.SignedInRemote) return null;
             // This endpoint's body is read as a bare JSON array through result.List, not as a map.
-            ApiResult result = await Api.Get("/leaderboard", new Dictionary<string, object> { { "limit", 6 }, { "offset", 0 } });
+            ApiResult result = await Api.Get("/leaderboard", new Dictionary<string, object> { { "limit", ProgressConfig.LeaderboardLimit }, { "offset", 0 } });
             if (!result.Ok || result.List == null) return null;
             RankBoard board = new RankBoard();
             foreach (object item in result.List)

@@ -10,13 +10,13 @@ using Xunit;
 namespace Fenverel.Loc.Tests;
 
 /// <summary>
-/// The bundled text catalogues (004_Fenverel/Text/ar.json and en.json) against the keys the code
+/// The bundled text catalogues (Fenverel/Text/ar.json and en.json) against the keys the code
 /// of 002 and 004 passes to Loc.Tr, TrNamed, Has, TryBundled, "key".Tr() and the T/Tr wrappers.
 /// </summary>
 public class CatalogueTests
 {
     static readonly string Root = FindRoot();
-    static readonly string[] SourceDirs = { "002_FenverelCore/src", "004_Fenverel/src" };
+    static readonly string[] SourceDirs = { "FenverelCore/src", "Fenverel/src" };
 
     // Wrappers that put a prefix before the key they are given.
     static readonly Dictionary<string, string> ClassPrefix = new()
@@ -78,7 +78,7 @@ public class CatalogueTests
     [Fact]
     public void EveryNotificationKindTheInboxAcceptsHasText()
     {
-        var src = File.ReadAllText(Path.Combine(Root, "004_Fenverel", "src", "Notifications", "NotificationsStore.cs"));
+        var src = File.ReadAllText(Path.Combine(Root, "Fenverel", "src", "Notifications", "NotificationsStore.cs"));
         var set = Regex.Match(src, @"HashSet<string> Kinds = new HashSet<string>\s*\{([^}]*)\}").Groups[1].Value;
         var kinds = Regex.Matches(set, Lit).Select(m => m.Groups[1].Value).ToList();
         Assert.Contains("friendRequest", kinds);
@@ -92,7 +92,7 @@ public class CatalogueTests
 
     static Dictionary<string, string> Catalogue(string name)
     {
-        var path = Path.Combine(Root, "004_Fenverel", "Text", name + ".json");
+        var path = Path.Combine(Root, "Fenverel", "Text", name + ".json");
         using var doc = JsonDocument.Parse(File.ReadAllText(path, Encoding.UTF8));
         return doc.RootElement.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetString());
     }

@@ -224,7 +224,6 @@ namespace Fenverel.Store
             // Under reduced motion no tween starts and a default Tween is returned; the bar stays
             // parked at left -40, outside the clip.
             if (KkMotion.Reduced) return default;
-            Tween tween = default;
             System.Func<Tween> start = () => Tween.Custom(bar, 0f, 1f, 0.8f, (e, t) =>
                 {
                     // Width is read on every frame because layout may not be resolved when the
@@ -234,7 +233,7 @@ namespace Fenverel.Store
                     // 200, t = 0.5 puts the bar at left 90.
                     e.style.left = Mathf.Lerp(-40, w + 20, t);
                 }, Ease.InOutSine, -1, CycleMode.Restart, delay, every);
-            tween = start();
+            var tween = start();
             bar.RegisterCallback<DetachFromPanelEvent>(_ => tween.Stop());
             bar.RegisterCallback<AttachToPanelEvent>(_ => { if (!tween.isAlive) tween = start(); });
             return tween;

@@ -3,12 +3,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using Fenverel.Core.Loc;
 using Fenverel.Core.Net;
+using Fenverel.Core.UI;
 using Fenverel.GameServer;
 using Fenverel.Shell.Data;
 using Fenverel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 using static Fenverel.Tests.FrameLoop;
 
@@ -83,6 +87,44 @@ namespace Fenverel.Tournaments.Tests
         void Result(CompTable t, params int[] ranking)
         {
             Assert.True(_server.App.Services.GetRequiredService<GameServer.Tournaments>().Result(t.MatchId, ranking, ranking.Select(s => 10 * s).ToArray()));
+        }
+
+        /// <summary>The program's gateway, except that once a leave was sent its detail reloads ask for a tournament the server does not know.</summary>
+        public class ReloadFails : DispatchProxy
+        {
+            public ICompetitionsGateway Real;
+            bool _left;
+
+            protected override object Invoke(MethodInfo m, object[] args)
+            {
+                _left |= m.Name == nameof(ICompetitionsGateway.Leave);
+                return m.Invoke(Real, _left && m.Name == nameof(ICompetitionsGateway.Detail) ? new object[] { "gone" } : args);
+            }
+        }
+
+        [Fact]
+        public void A_leave_whose_detail_reload_fails_leaves_the_page_usable()
+        {
+            var joiner = Guest();
+            var id = Created(Guest(), joiner).Value.Card.Id;
+
+            var enabled = Frames(async () =>
+            {
+                var g = DispatchProxy.Create<ICompetitionsGateway, ReloadFails>();
+                ((ReloadFails)(object)g).Real = As(joiner);
+                var screen = new TournamentDetailScreen(id, g);
+                new Router(new Stage(new GameObject("ui").AddComponent<UIDocument>(), ScriptableObject.CreateInstance<PanelSettings>())).Push(screen);
+                List<KkButton> Buttons() => screen.Root.Query<KkButton>().ToList();
+                for (var i = 0; i < 500 && !Buttons().Any(b => b.Label.text == Loc.Tr("tournaments.leave")); i++) await Awaitable.NextFrameAsync();
+                StubInput.Tap(Buttons().Single(b => b.Label.text == Loc.Tr("tournaments.leave")));
+                // The leave and the failing reload both answer within this real second.
+                for (var until = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < until;) await Awaitable.NextFrameAsync();
+                return Buttons().Select(b => b.Enabled).ToList();
+            });
+
+            Assert.False(Detail(joiner, id).Value.Me.Joined);
+            Assert.NotEmpty(enabled);
+            Assert.All(enabled, Assert.True);
         }
 
         [Fact]

@@ -357,9 +357,10 @@ namespace Fenverel.Tournaments
             if (!Alive) return;
             _busy = false;
             // Leave keeps the same problem rules as Act, but on success it reloads, because its
-            // result carries no detail to show.
+            // result carries no detail to show; it first repaints from the last detail, so the
+            // buttons come back enabled even when that quiet reload fails and keeps the page.
             _problem = r.Ok ? null : (r.Key ?? "FAILED");
-            if (r.Ok) Load(true); else { Feedback.Play(Cue.InvalidInput); Show(_d); }
+            if (r.Ok) { Show(_d); Load(true); } else { Feedback.Play(Cue.InvalidInput); Show(_d); }
         }
 
         private void SetBusy(bool busy)
